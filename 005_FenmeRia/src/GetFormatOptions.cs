@@ -1,0 +1,97 @@
+using Autodesk.Revit.DB;
+
+namespace FenmeRia
+{
+    public static class GetFormatOptions
+    {
+        /// <summary>
+        /// Changes the pipe size display for the whole document; this must run inside an open
+        /// transaction. The units are written back only after the options are edited, because
+        /// GetUnits hands back a copy.
+        /// </summary>
+        public static void SetPipeSizeRounding(Document doc, double roundTo)
+        {
+            var unit = doc.GetUnits();
+            var fo = getPipeSizeFormatOptions(doc, unit);
+            fo.Accuracy = roundTo;
+            setFractionalInchesDisplayUnit(doc, fo);
+            setPipeSizeFormatOptions(doc, unit, fo);
+            doc.SetUnits(unit);
+        }
+
+
+        public static FormatOptions getLengthFormatOptions(Document doc, Units unit)
+        {
+            return unit.GetFormatOptions(SpecTypeId.Length);
+        }
+
+        public static FormatOptions getPipeSizeFormatOptions(Document doc, Units unit)
+        {
+            return unit.GetFormatOptions(SpecTypeId.PipeSize);
+        }
+
+        public static void setFractionalDisplayUnit(Document doc, FormatOptions fo)
+        {
+            fo.SetUnitTypeId(UnitTypeId.FeetFractionalInches);
+        }
+        public static void setFractionalInchesDisplayUnit(Document doc, FormatOptions fo)
+        {
+            fo.SetUnitTypeId(UnitTypeId.FractionalInches);
+
+        }
+
+        public static void setPipeSizeFormatOptions(Document doc, Units units, FormatOptions fo)
+        {
+            units.SetFormatOptions(SpecTypeId.PipeSize, fo);
+        }
+
+        public static void setLengthFormatOptions(Document doc, Units units, FormatOptions fo)
+        {
+            units.SetFormatOptions(SpecTypeId.Length, fo);
+        }
+
+        public static string getFormattedDiameter(Document doc, double value, Units unit)
+        {
+            return UnitFormatUtils.Format(
+                unit,
+                SpecTypeId.PipeSize,
+                value,
+                true);
+        }
+
+        /// <summary>
+        /// Accuracy is given in inches and converted to feet for the format options; the default of
+        /// 0.25 gives quarter-inch rounding.
+        /// </summary>
+        public static string getFormattedLength(Document doc, double value, double accuracy = 0.25)
+        {
+            // Fixed imperial units are used here, so the output ignores the document's own unit
+            // settings.
+            Units u_0 = new Units(UnitSystem.Imperial);
+            // need this for some reason
+            FormatValueOptions o_0 = new FormatValueOptions();
+            FormatOptions formatOptions_0 = new FormatOptions(UnitTypeId.FeetFractionalInches);
+            formatOptions_0.Accuracy = accuracy / 12;
+            o_0.SetFormatOptions(formatOptions_0);
+
+            string string_0 = UnitFormatUtils.Format(u_0, SpecTypeId.Length, value, true, o_0);
+
+            return string_0;
+        }
+
+        /// <summary>
+        /// The result of TryParse is ignored; an unparsable string yields 0, which cannot be told
+        /// apart from a real zero length.
+        /// </summary>
+        public static double getRevitLength(Document doc, string value)
+        {
+            Units u_0 = new Units(UnitSystem.Imperial);
+            ForgeTypeId units = SpecTypeId.Length;
+            double result;
+            string errorMsg;
+            UnitFormatUtils.TryParse(u_0, units, value, out result, out errorMsg);
+
+            return result;
+        }
+    }
+}

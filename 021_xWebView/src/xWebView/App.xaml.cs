@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace xWebView
+{
+    public partial class App : Application
+    {
+    }
+}

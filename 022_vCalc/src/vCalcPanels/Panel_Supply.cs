@@ -1,0 +1,23 @@
+using OxyPlot;
+using OxyPlot.Series;
+using OxyPlot.Wpf;
+using System.Windows;
+using System.Windows.Controls;
+using vListData;
+
+namespace vCalcPanels
+{
+  /// <summary>
+  /// Interaction logic for Panel Supply.xaml
+  /// </summary>
+  public partial class Panel_Supply : Page
+  {
+    /// <summary>
+    /// The page only builds its layout; this class fills none of the values or the plot.
+    /// </summary>
+    public Panel_Supply()
+    {
+      InitializeComponent();
+    }
+  }
+}

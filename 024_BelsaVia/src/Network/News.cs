@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+
+using Newtonsoft.Json;
+using BelsaVia.configNameSpace;
+
+namespace BelsaVia.Network
+{
+    public class NewsResponse
+    {
+        public string description { get; set; }
+
+        public string title { get; set; }
+        public string date  { get; set; }
+        public string url   { get; set; }
+    }
+
+    public static class News
+    {
+        public static List<NewsResponse> getNews()
+        {
+            var jsonResponse = new List<NewsResponse>();
+            var body         = http.get("https://api.vendor.example/news/get");
+            if (body is null) return null;
+            jsonResponse = JsonConvert.DeserializeObject<List<NewsResponse>>(body);
+            return jsonResponse;
+        }
+    }
+}

@@ -1,0 +1,155 @@
+using ZenbeRel;
+using configNameSpace;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace BelsaVia
+{
+    public static class log
+    {
+        public enum eApp
+        {
+            unknown = -1,
+            BelsaVia = 0,
+            FenmeRia = 1,
+            vDesign = 2,
+            HA = 3,
+            CAA1 = 4,
+            CAA = 5,
+            vList = 6,
+            WEBV = 7,
+            Ins = 8,
+            vListQuote = 9,
+            vListImportPdf =10
+        }
+
+        // map app to messages
+        private static readonly Dictionary<eApp, string> dApp = new Dictionary<eApp, string>
+        {
+            { eApp.unknown, "Unknown" },
+            { eApp.BelsaVia, "Common " },
+            { eApp.FenmeRia, "vRevit " },
+            { eApp.vDesign, "vDesign" },
+            { eApp.HA, "vCalc  " },
+            { eApp.CAA1, "CAA1   " },
+            { eApp.CAA, "vInert " },
+            { eApp.vList, "vList  " },
+            { eApp.WEBV, "WebView" },
+            { eApp.Ins, "Install" },
+            { eApp.vListQuote, "vQuote "},
+            { eApp.vListImportPdf, "vListImportPdf "}
+        };
+
+        private static string? logPath = null;
+        /// <summary>
+        /// Lazily creates the log file name on first use, so logging works even before init is
+        /// called.
+        /// </summary>
+        private static void message(eApp who, string msg, string lvl = "INFO")
+        {
+            if (logPath == null)
+                init("Viking");
+
+            string formattedMsg = string.Format("{0} {1} {2} {3}{4}",
+                DateTime.Now.ToString("yy-MM-dd HH:mm:ss"),
+                lvl,
+                dApp[who],
+                msg,
+                Environment.NewLine);
+            try
+            {
+                // FileShare.ReadWrite lets other processes keep the same log open while this call
+                // appends.
+                using (FileStream fs = new FileStream(logPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                {
+                    using (StreamWriter w = new StreamWriter(fs))
+                    {
+                        w.Write(formattedMsg);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // Failures show a message box rather than throwing, so callers never see a logging
+                // exception.
+                MsgBox.Show(string.Format(res.Str("Logging error: {0}"), ex.Message), MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+        }
+        public static void info(eApp who, string msg)
+        {
+            message(who, msg, "I");
+        }
+        public static void warn(eApp who, string msg)
+        {
+            message(who, msg, "W");
+        }
+        public static void fatal(eApp who, string msg, bool showMessage = true)
+        {
+            if (showMessage)
+                MsgBox.Show(msg, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            message(who, msg, "F");
+        }
+        /// <summary>
+        /// Files written more than 14 whole days ago are deleted; Installation logs are kept unless
+        /// the current log is itself an Installation log.
+        /// </summary>
+        public static void removeOldLogs(string logPath)
+        {
+            try
+            {
+                var logFiles = Directory.EnumerateFiles(configCommon.vikingProgramData + @"\logs\", "*.log");
+                foreach (var file in logFiles)
+                {
+                    try
+                    {
+                        if (file.Contains("Installation") && !logPath.Contains("Installation")) continue;
+                        FileInfo info = new FileInfo(file);
+                        if ((long)(DateTime.Now - info.LastWriteTime).TotalDays > 14)
+                        {
+                            File.Delete(file);
+                        }
+                    }
+                    catch { }
+                }
+            }
+            catch (Exception ex)
+            {
+                info(eApp.BelsaVia, "removeOldLogs error:" + ex.Message);
+            }
+        }
+        /// <summary>
+        /// Only the first call chooses the file name; later calls reuse it but still log the
+        /// version and start pruning again.
+        /// </summary>
+        public static int init(string v)
+        {
+            if (logPath == null)
+            {
+                string ts = DateTime.Now.ToString("yyMMddHHmmss");
+                logPath = configCommon.vikingProgramData + @"\logs\" + v + " " + ts + ".log";
+            }
+            try
+            {
+                FileInfo fi = new FileInfo(logPath);
+                Directory.CreateDirectory(fi.DirectoryName);
+            }
+            catch (Exception ex) 
+            {
+                MsgBox.Show(string.Format(res.Str("Logging file init file={0} error: {1}"), logPath, ex.Message), MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+            info(eApp.BelsaVia, "Version:" + Assembly.GetExecutingAssembly().GetName().Version);
+
+            // Registration is logged through this log so resolver messages land in the same file.
+            SqliteAssemblyResolver.Register(msg => info(eApp.BelsaVia, msg));
+
+            // Pruning runs in the background so startup is not delayed by the directory scan.
+            Task.Run(() => removeOldLogs(logPath));
+
+            return 0;
+        }
+    }
+}

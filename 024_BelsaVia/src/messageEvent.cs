@@ -1,0 +1,15 @@
+namespace BelsaVia
+{
+    /// <summary>
+    /// Listeners receive the message and a level; with no subscriber Send does nothing.
+    /// </summary>
+    public static class MessageEvent
+    {
+        public delegate void messageEventDelegate(string newMessage, int level);
+        public static event messageEventDelegate? messageEvent;
+        public static void Send(string msg, int level = 0)
+        {
+            messageEvent?.Invoke(msg, level);
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace DraneVik.Plugin.Features.Geology;
+
+public static partial class GeologySectionService
+{
+}

@@ -1,0 +1,7 @@
+namespace vCalcReports.data {
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class ReportData {
+    }
+}
