@@ -14,7 +14,7 @@ using Microsoft.Win32;
 
 namespace ZenbeRel
 {
-    public static class Localizer
+    public static class res
     {
         public delegate void localizationEventDelegate(string Name);
 
@@ -231,7 +231,7 @@ namespace ZenbeRel
             {
                 // Resource names cannot hold spaces or ampersands, so both become underscores. For
                 // example, "Cut & Paste" becomes "Cut___Paste".
-                object obj = ZenbeRel.Localizer.LoadObject(key.Replace(" ", "_").Replace("&", "_"));
+                object obj = ZenbeRel.res.LoadObject(key.Replace(" ", "_").Replace("&", "_"));
                 if (obj is Bitmap bitmap)
                 {
                     return bitmap;
@@ -325,7 +325,7 @@ namespace ZenbeRel
         {
             try
             {
-                object obj = ZenbeRel.Localizer.rawObj(key);
+                object obj = ZenbeRel.res.rawObj(key);
                 // Byte arrays become an Icon or Bitmap when their header is recognized. Anything
                 // else is returned exactly as stored.
                 if (obj is byte[] bytes)
@@ -377,12 +377,12 @@ namespace ZenbeRel
 
         public static System.Windows.Input.Cursor SpinningWaterDrop()
         {
-            return ZenbeRel.Localizer.cursor("SpinningWaterDrop48");
+            return ZenbeRel.res.cursor("SpinningWaterDrop48");
         }
 
         public static System.Windows.Media.ImageSource imageSourceIcon(string key)
         {
-            object obj = ZenbeRel.Localizer.LoadObject(key);
+            object obj = ZenbeRel.res.LoadObject(key);
             if (obj is byte[] bytes && LooksLikeIcon(bytes))
             {
                 obj = iconFromBytes(bytes);
@@ -400,7 +400,7 @@ namespace ZenbeRel
             object obj;
             try
             {
-                obj = ZenbeRel.Localizer.LoadObject(key);
+                obj = ZenbeRel.res.LoadObject(key);
             }
             catch
             {

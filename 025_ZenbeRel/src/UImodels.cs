@@ -223,7 +223,7 @@ public sealed class TranslateExtension : System.Windows.Markup.MarkupExtension
 		{
 			// The singleton lives for the whole process, so this handler is added once and never
 			// removed.
-			Localizer.localizationEvent += delegate
+			res.localizationEvent += delegate
 			{
 				// Each language switch yields a new value, so every binding on Revision sees a
 				// change and re-runs its converter; after 3 switches Revision is 3.
@@ -245,7 +245,7 @@ public sealed class TranslateExtension : System.Windows.Markup.MarkupExtension
 		/// </summary>
 		public object Convert(object value, Type type, object parameter, CultureInfo culture)
 		{
-			return Localizer.Str((string)parameter);
+			return res.Str((string)parameter);
 		}
 
 		/// <summary>
@@ -276,13 +276,13 @@ public sealed class TranslateExtension : System.Windows.Markup.MarkupExtension
 		FrameworkElement frameworkElement = obj?.TargetObject as FrameworkElement;
 		if (propertyInfo != null && frameworkElement != null)
 		{
-			Localizer.localizationEventDelegate refresh = delegate
+			res.localizationEventDelegate refresh = delegate
 			{
 				// localizationEvent may be raised off the UI thread; the element may only be
 				// touched on its own Dispatcher, so the setter is marshalled there synchronously.
 				frameworkElement.Dispatcher.Invoke(delegate
 				{
-					propertyInfo.SetValue(frameworkElement, Localizer.Str(Text), null);
+					propertyInfo.SetValue(frameworkElement, res.Str(Text), null);
 				});
 			};
 			// Subscription is tied to Loaded/Unloaded so an element that leaves the visual tree
@@ -292,19 +292,19 @@ public sealed class TranslateExtension : System.Windows.Markup.MarkupExtension
 			{
 				// Removing first keeps exactly one subscription per element even when Loaded fires
 				// several times, so a language switch sets the property once, not once per load.
-				Localizer.localizationEvent -= refresh;
-				Localizer.localizationEvent += refresh;
+				res.localizationEvent -= refresh;
+				res.localizationEvent += refresh;
 				// Applies the current language on load, covering a switch that happened while the
 				// element was unloaded and unsubscribed.
-				refresh(Localizer.getCulture());
+				refresh(res.getCulture());
 			};
 			frameworkElement.Unloaded += delegate
 			{
-				Localizer.localizationEvent -= refresh;
+				res.localizationEvent -= refresh;
 			};
 			// Initial value for the first render; the Loaded handler later overwrites it with the
 			// same text in the then-current language.
-			return Localizer.Str(Text);
+			return res.Str(Text);
 		}
 		// OneWay because a translated label is never written back; the bound value itself is
 		// ignored and only serves as a change signal.
@@ -336,7 +336,7 @@ public sealed class TranslateValueExtension : System.Windows.Markup.MarkupExtens
 			}
 			// The value is formatted with the binding culture before lookup, so a non-string value
 			// such as an enum is looked up by its ToString text.
-			return Localizer.Str(System.Convert.ToString(values[0], culture));
+			return res.Str(System.Convert.ToString(values[0], culture));
 		}
 
 		public object[] ConvertBack(object value, Type[] types, object parameter, CultureInfo culture)

@@ -34,7 +34,7 @@ namespace xWizard
         {
             // This runs before InitializeComponent so control setup is in place when the XAML
             // controls are created.
-            ControlLib.ZenvizoControl.blueTurtle();
+            ControlLib.VikingControl.blueTurtle();
             this.InitializeComponent();
             this.Icon = res.imageSourceIcon("vInert_icon");
 

@@ -67,7 +67,7 @@ namespace Zenvizo
             //      start up process - 
             if (!!!startup.check()) { return Result.Cancelled; }
 
-            ControlLib.ZenvizoControl.blueTurtle();
+            ControlLib.VikingControl.blueTurtle();
 
             // The update check is started before the ribbon is built. configureRibbon reads
             // CheckForUpdate.isAvailable, which may not be set yet at this point.
