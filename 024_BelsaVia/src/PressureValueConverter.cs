@@ -9,10 +9,7 @@ using System.Windows.Data;
 using System.Windows.Markup;
 using static System.Windows.Data.Binding;
 
-using ZenvizoAPI;
 
-using ZenvizoCore.Core;
-using ZenvizoCore.Core.PDF;
 
 using ZenbeRel;
 

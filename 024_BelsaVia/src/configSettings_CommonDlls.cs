@@ -14,9 +14,7 @@ using System.Windows.Forms;
 
 using configNameSpace;
 
-using Zenvizo;
 
-using ZenvizoAPI;
 
 using BelsaVia.Network;
 

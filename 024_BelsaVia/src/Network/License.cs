@@ -8,7 +8,7 @@ using Microsoft.IdentityModel.JsonWebTokens;
 
 using Newtonsoft.Json;
 
-using BelsaVia.configNameSpace;
+using configNameSpace;
 
 namespace BelsaVia.Network
 {

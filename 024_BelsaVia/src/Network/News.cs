@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using Newtonsoft.Json;
-using BelsaVia.configNameSpace;
+using configNameSpace;
 
 namespace BelsaVia.Network
 {

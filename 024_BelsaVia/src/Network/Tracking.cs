@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System.Reflection;
-using CalbeTra;
 using configNameSpace;
 
 

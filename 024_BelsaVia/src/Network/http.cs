@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 using Newtonsoft.Json;
 
-using BelsaVia.configNameSpace;
+using configNameSpace;
 
 namespace BelsaVia.Network
 {

@@ -4,11 +4,11 @@ using System.Net.Http;
 
 using Newtonsoft.Json;
 
-using BelsaVia.configNameSpace;
+using configNameSpace;
 
 namespace BelsaVia.Network
 {
-    using global::BelsaVia.configNameSpace;
+    using global::configNameSpace;
     using System;
     using System.Linq;
     public class RDGResponse

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("ZenbeRel")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+629d23cf228e874f8761fe7a37465b1303834c21")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+1da307f7f45556f669b52e21d7664b3dfdc3efc5")]
 [assembly: System.Reflection.AssemblyProductAttribute("ZenbeRel")]
 [assembly: System.Reflection.AssemblyTitleAttribute("ZenbeRel")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
