@@ -160,9 +160,9 @@ namespace ZenmeNix
             requiredFolders.Add(@"C:\ProgramData\Zenvizo\vList\data");
             requiredFolders.Add(@"C:\ProgramData\Zenvizo\vList\work");
             requiredFolders.Add(@"C:\ProgramData\Zenvizo\Revit");
-            requiredFolders.Add(configCommon.zenvizoSupportData);
+            requiredFolders.Add(configCommon.vikingSupportData);
             requiredFolders.Add(configCommon.zenvizoConfig);
-            requiredFolders.Add(configCommon.zenvizoConfigPipes);
+            requiredFolders.Add(configCommon.vikingConfigPipes);
             requiredFolders.Add(configCommon.zenvizoConfigPipesZenvizo);
 
             foreach(string f in requiredFolders)

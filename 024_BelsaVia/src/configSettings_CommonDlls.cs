@@ -155,7 +155,7 @@ namespace BelsaVia
                 // The file is read only once per process; later calls just invoke the callback.
                 if (serverVersion == "--")
                 {
-                    string? localFile = configCommon.zenvizoProgramDataTemp + "\\update.ver";
+                    string? localFile = configCommon.vikingProgramDataTemp + "\\update.ver";
 
                     int res = http.getFileFromEnvOrDownload("ZENVIZO_VLIST_DATA","update.ver", downloadUrl + "update.ver", localFile);
 
@@ -194,9 +194,13 @@ namespace BelsaVia
         /// <summary>
         /// The default buttons value is zero, which is MessageBoxButtons.OK.
         /// </summary>
-        public static DialogResult Show(string message, MessageBoxButtons btns = new MessageBoxButtons(), MessageBoxIcon ico = MessageBoxIcon.Information)
+        public static DialogResult Show(string message, MessageBoxButtons btns = new MessageBoxButtons(), MessageBoxIcon icon = MessageBoxIcon.Information)
         {
-            return  System.Windows.Forms.MessageBox.Show(message, "Zenvizo", btns, ico);
+            return  System.Windows.Forms.MessageBox.Show(message, "Zenvizo", btns, icon);
         }
+
+        public enum msgButtons { OK = MessageBoxButtons.OK, YesNo = MessageBoxButtons.YesNo }
+        public enum msgImage { Error = MessageBoxIcon.Error, Question = MessageBoxIcon.Question }
+        public static DialogResult Show(string message, msgButtons btns, msgImage img) => Show(message, (MessageBoxButtons)btns, (MessageBoxIcon)img);
     }
 }

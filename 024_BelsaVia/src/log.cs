@@ -24,8 +24,37 @@ namespace BelsaVia
             WEBV = 7,
             Ins = 8,
             vListQuote = 9,
-            vListImportPdf =10
+            vListImportPdf =10,
+            // the names the other programs log under
+            AD3D, AddIn, adeskApi, agent, AllViking, alter, app, APP_EQUATION,
+            APP_VCALC, ARGUS, ASVV, autoMEP, autoSPRK, avCli, blender, caa,
+            Calc, calc, CalcData, CalcSummarySheet, CENTRAL, chkmar, clistmanager, COMMON,
+            common, Compliance, component, Components, config, configData, Configuration, core,
+            CPM, CSharp, CSR, CURRENT, currentApp, D6, Data, DataProcessing,
+            DB, Design3d, DESIGN_MANAGER, designManager, desktop, dlls, drawing, elist,
+            ElvoLix, Engine, eQuote, eVList, EXCEPTION_CONTINUE, ExportComponents, Extensibility, fab,
+            file, fileManager, Form, forms, frame, frameWeldPieces, freeVersion, General,
+            generic, HangerError, Hyprison, ignoreErr, IN, inert, Inertgas, LANVOZO,
+            lib, Magellan, Main, MainApp, Master, mepConnector, MERGE, merge,
+            none, NORLATRA, OPT, OPTIMIZER, oxeo, panel, Pipe, PipeSizing,
+            plugin, PmRevit, Project, project, puller, rApp, raum, ReportManager,
+            reportManager, reportmanager, REPORTS, REVIT, Revit, revit, RevitAddin, revitAdmin,
+            revitAPI, revitAPIUI, RevitApp, revitPlugin, ROT, rp, rSrvRevit, server,
+            Setup, setup, SIM, Simple_Sections, Socketnewsdlg, SPRVWR, sql, SQLData,
+            Storz, SupplyLayoutGenerator, SymbolManager, system, TableDB, TCMA, trimble, UI,
+            ui, uiElement, Undefined, Unknown, userinterface, UTILITIES, UtilitiesLibrary, vApp,
+            vc, vCalc, vcalc, vCalc60, VCALCDATA, vCalcData, vCalcRevit, vDataRpt,
+            VDesign, vGIS, VICADS, VIEWER, Vik2, ViKING, Viking, viking,
+            VIKINGCALC, VikingCalcs, VikingDraw, VikingReportsGui, VIKINGREVIT, VikingRevit, VIKINGUTILSLIB, VIKINGVDC,
+            VInert, Vinert, vInert, vInertRevit, VkRevit, VkRevitData, VL, VLIST,
+            Vlist, vLIST, vlist, vList_Gui, vlist_reports, vList_revit, vlist_Revit, vListAll,
+            vListBase, vListController, vListCS, VLISTDATA, vListData, vListDesign3d, VLISTEXPORT, vListImportExport,
+            vListManager, vListReports, vListRevit, vListRevitFrameHangers, vlisttabs, vListWizard, VMERGE, vMerge,
+            vMergeConsole, vpart, VR, VR6, VReports, vReports, vReportsNET35, weld,
+            wizard, wizardRevit, x, xDesignManager, XUtilities, xUtilities, xWebView, ZenvizoCalc
         }
+
+        public enum eRet { ok = 0 }
 
         // map app to messages
         private static readonly Dictionary<eApp, string> dApp = new Dictionary<eApp, string>
@@ -57,7 +86,7 @@ namespace BelsaVia
             string formattedMsg = string.Format("{0} {1} {2} {3}{4}",
                 DateTime.Now.ToString("yy-MM-dd HH:mm:ss"),
                 lvl,
-                dApp[who],
+                dApp.TryGetValue(who, out string? name) ? name : who.ToString(),
                 msg,
                 Environment.NewLine);
             try

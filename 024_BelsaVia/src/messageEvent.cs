@@ -11,5 +11,9 @@ namespace BelsaVia
         {
             messageEvent?.Invoke(msg, level);
         }
+
+        public enum eMessageSeverity { Warn = 1 }
+        public enum eAlertType { TaskDialog = 3 }
+        public static void Send(string msg, eAlertType alert) => Send(msg, (int)alert);
     }
 }

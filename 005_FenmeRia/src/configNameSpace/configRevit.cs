@@ -67,7 +67,7 @@ namespace configNameSpace
 		{
 			get
 			{
-				return configCommon.zenvizoProgramData + @"SymbolManager\Project\" + configCommon.revitYear + @"\";
+				return configCommon.vikingProgramData + @"SymbolManager\Project\" + configCommon.revitYear + @"\";
 			}
 		}
 
@@ -75,14 +75,14 @@ namespace configNameSpace
 		{
 			get
 			{
-				return configCommon.zenvizoProgramData + @"SymbolManager\Library\" + configCommon.revitYear + @"\";
+				return configCommon.vikingProgramData + @"SymbolManager\Library\" + configCommon.revitYear + @"\";
 			}
 		}
 		public static string annotationWorkFolder
 		{
 			get
 			{
-				return configCommon.zenvizoProgramData + @"SymbolManager\Work\" + configCommon.revitYear + @"\";
+				return configCommon.vikingProgramData + @"SymbolManager\Work\" + configCommon.revitYear + @"\";
 			}
 		}
 

@@ -497,7 +497,7 @@ namespace PDFShopRpt
         {
             // QR code on the left, Code 128 barcode on the right
 
-            if (!configNameSpace.configCommon.isVFabProductionMachine && !configNameSpace.configCommon.isVFabDevMachine && !configNameSpace.configCommon.isVikingMachine)
+            if (!configNameSpace.configCommon.isVFabProductionMachine && !configNameSpace.configCommon.isVFabDevMachine && !configNameSpace.configCommon.isZenvizoMachine)
             {
                 return currentY;
             }

@@ -43,19 +43,19 @@ namespace vCalcData
         {
             log.info(log.eApp.none, "Updating components");
 
-            string zipFile = configNameSpace.configCommon.zenvizoProgramDataTemp + @"\" + configNameSpace.config_vList.componentsMarketDbDownload + ".zip";
-            string downloadFileDB = configNameSpace.configCommon.zenvizoProgramDataTemp + @"\\" + configNameSpace.config_vList.componentsMarketDb + ".vdb";
-            string downloadFileMessage = configNameSpace.configCommon.zenvizoProgramDataTemp + @"\" + configNameSpace.config_vList.componentsMarketDb + ".txt";
+            string zipFile = configNameSpace.configCommon.vikingProgramDataTemp + @"\" + configNameSpace.config_vList.componentsMarketDbDownload + ".zip";
+            string downloadFileDB = configNameSpace.configCommon.vikingProgramDataTemp + @"\\" + configNameSpace.config_vList.componentsMarketDb + ".vdb";
+            string downloadFileMessage = configNameSpace.configCommon.vikingProgramDataTemp + @"\" + configNameSpace.config_vList.componentsMarketDb + ".txt";
                         
-            string downloadFileHangers = configNameSpace.configCommon.zenvizoProgramDataTemp + @"\hangers.zip";
+            string downloadFileHangers = configNameSpace.configCommon.vikingProgramDataTemp + @"\hangers.zip";
 
             string finalFile = configNameSpace.config_vList.zenvizoStockListingData + configNameSpace.config_vList.componentsMarketDb + ".vdb";
-            string finalLocation = configNameSpace.configCommon.zenvizoProgramDataTemp;
+            string finalLocation = configNameSpace.configCommon.vikingProgramDataTemp;
             string finalHangerLocation = configNameSpace.config_vList.zenvizoStockListingData + @"\images\hangers";
 
             // This extraction is outside any try. A failure here reaches the caller instead of
             // returning 1. The files read below are expected to come out of this zip.
-            System.IO.Compression.ZipFile.ExtractToDirectory(zipFile, configNameSpace.configCommon.zenvizoProgramDataTemp);
+            System.IO.Compression.ZipFile.ExtractToDirectory(zipFile, configNameSpace.configCommon.vikingProgramDataTemp);
 
             if (File.Exists(downloadFileDB))
             {
@@ -97,7 +97,7 @@ namespace vCalcData
                         File.Delete(delEmptyDB);
                     }
 
-                    File.Copy(configNameSpace.configCommon.zenvizoProgramDataTemp + @"\" + @"empty.vdb", delEmptyDB);
+                    File.Copy(configNameSpace.configCommon.vikingProgramDataTemp + @"\" + @"empty.vdb", delEmptyDB);
                 }
                 catch (Exception exc)
                 {

@@ -33,7 +33,7 @@ namespace BelsaVia.Network
         public static bool            isCAAValid      { get; set; } = false;
         public static bool            isVListValid    { get; set; } = false;
         public static bool            isVikingAmerica { get; set; } = false;
-        public static bool            isVikingEMEA    { get; set; } = false;
+        public static bool            isZenvizoEMEA    { get; set; } = false;
         public static bool            isOffline       { get; set; } = false;
         public static bool            licenseCheckWasDone { get; set; } = false;
 
@@ -100,7 +100,7 @@ namespace BelsaVia.Network
 
             var market = resp.market;
             isVikingAmerica = market.ToUpper().Contains("AMERICA");
-            isVikingEMEA    = market.ToUpper().Contains("EMEA");
+            isZenvizoEMEA    = market.ToUpper().Contains("EMEA");
             log.info(log.eApp.BelsaVia,
                                  "Authorized HA:"  + (isHAValid    ? "Y " : "N ")
                                                    + " CAA:"  + (isCAAValid   ? "Y " : "N ")

@@ -28,8 +28,8 @@ namespace BelsaVia.Network
             string app,
             string source,
             string eventDesc,
-            string eventText,
-            string rguid
+            string eventText = "",
+            string rguid = ""
         )
         {
             // Takes the units flag from the current ConvertMetricImperial setting.

@@ -20,7 +20,7 @@ namespace configNameSpace
         /// zenvizoProgramDataDir checks for that.
         /// </summary>
         public static string? vpgmData = "";
-        public static string? rpgmData;
+        public static string? rpgmData = "";
 
         /// <summary>
         /// Initialised from DigitialURL, a computed property, so it does not depend on static field
@@ -44,12 +44,12 @@ namespace configNameSpace
         public static readonly string CSRSqlURL_DEV = "https://aws-iis-beta.partner.example/crwebservice.asmx?WSDL";
         public static readonly string CSRSqlURL_PROD = "https://aws-iis.partner.example/crwebservice.asmx?WSDL";
 
-        public static string zenvizoSupportData = "";
-        public static string zenvizoSupportDataASC = "";
-        public static string zenvizoConfig = "";
+        public static string vikingSupportData = zenvizoProgramDataDir + "Data";
+        public static string vikingSupportDataASC = vikingSupportData + "\\asc.js";
+        public static string zenvizoConfig = zenvizoProgramDataDir + "config";
             
-        public static string zenvizoConfigPipes = "";           
-        public static string zenvizoConfigPipesZenvizo = "";
+        public static string vikingConfigPipes = zenvizoConfig + "\\pipes";           
+        public static string zenvizoConfigPipesZenvizo = vikingConfigPipes + "\\viking";
 
         public static string RDGURL = "https://www.vendor.example/resources/Unified_Technical_Guide.html";
         public static string FAQURL = "https://www.vendor.example/support/faq";
@@ -98,7 +98,7 @@ namespace configNameSpace
 
         public static readonly string find_image = "find_16";
 
-        public static readonly string zenvizoExePath = "C:\\Program Files\\Zenvizo";
+        public static readonly string vikingExePath = "C:\\Program Files\\Zenvizo";
         /// <summary>
         /// Defaults to production; the _DEV addresses are only used if this is reassigned.
         /// </summary>
@@ -240,9 +240,9 @@ namespace configNameSpace
 
         public static string DigitalSolutionsTrackingURL => baseURL+"stat/tracking";
 
-        public static string? zenvizoProgramData { get; set; } = null;
+        public static string? vikingProgramData { get; set; } = zenvizoProgramDataDir;
 
-        public static string? zenvizoProgramDataTemp { get; set; } = null;
+        public static string? vikingProgramDataTemp { get; set; } = vikingProgramData + "temp";
 
         public static string ContactUs(bool isEmea)
         {
@@ -255,9 +255,7 @@ namespace configNameSpace
         {
             string filePath; 
 
-            // With zenvizoSupportData still empty this yields the rooted path "\images\CYNOTOR" on
-            // the current drive.
-            filePath = configCommon.zenvizoSupportData + "\\images\\CYNOTOR";
+            filePath = configCommon.vikingSupportData + "\\images\\CYNOTOR";
             if (!Directory.Exists(filePath))
             {
                 _ = Directory.CreateDirectory(filePath);
@@ -370,9 +368,7 @@ namespace configNameSpace
 
         private static string ConfigPath()
         {
-            // If zenvizoProgramData is null, this becomes the relative path "config\", resolved
-            // against the current directory.
-            string datadir = zenvizoProgramData + "config\\";
+            string datadir = vikingProgramData + "config\\";
 
             if (!System.IO.Directory.Exists(datadir))
             {

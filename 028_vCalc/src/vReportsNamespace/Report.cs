@@ -69,7 +69,7 @@ namespace vReportsNamespace {
 				}
 			}
 
-			string exePath = Path.Combine(configCommon.zenvizoExePath, "vCalcReports.exe");
+			string exePath = Path.Combine(configCommon.vikingExePath, "vCalcReports.exe");
 			if (!File.Exists(exePath)) {
 				MsgBox.Show(ZenbeRel.res.Str("Could not find vCalcReports.exe at: ") + exePath, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
 				return;

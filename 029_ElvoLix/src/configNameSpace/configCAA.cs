@@ -67,7 +67,7 @@ namespace configNameSpace
         /// <summary>
         /// Ends with a backslash so the getters can append relative paths directly.
         /// </summary>
-        static string zenvizoProgramDataDesignManager { get; set; } = configCommon.zenvizoProgramData + "vInert\\";
+        static string zenvizoProgramDataDesignManager { get; set; } = configCommon.vikingProgramData + "vInert\\";
 
         /// <summary>
         /// Set only in the static constructor, since it needs the work folder created first.
@@ -79,7 +79,7 @@ namespace configNameSpace
         {
             // Creates the folder on first access, so every path built on it has an existing
             // directory.
-            string path = configCommon.zenvizoProgramData + "config\\";
+            string path = configCommon.vikingProgramData + "config\\";
 
             if (!System.IO.Directory.Exists(path))
                 System.IO.Directory.CreateDirectory(path);

@@ -59,7 +59,7 @@ namespace vListReports.reports {
             if (configCommon.isJohnMachine || configCommon.isSarahMachine || configCommon.isScottMachine || configCommon.isBrendanMachine) {
                 // The NICE button is visible only when one of the four listed machine flags and
                 // isVikingMachine are both true. Every other combination collapses it.
-                if (configCommon.isVikingMachine) {
+                if (configCommon.isZenvizoMachine) {
                     btnNICE.Visibility = Visibility.Visible;
                 }
                 else {

@@ -16,7 +16,7 @@ namespace vList.frames
         readonly Highlighted highlighted = new Highlighted();
 
         readonly List<Highlighted.CYNOTORHighlighted> all = new List<Highlighted.CYNOTORHighlighted>(){
-            new Highlighted.CYNOTORHighlighted(){ name="All Supply Net Products", png=configNameSpace.configCommon.briveNo+"\\Resources\\Images\\CYNOTORLogo_blue.png" }
+            new Highlighted.CYNOTORHighlighted(){ name="All Supply Net Products", png=configNameSpace.configCommon.vikingProgramData+"\\Resources\\Images\\CYNOTORLogo_blue.png" }
         };
 
         public frameLooseRibbon()

@@ -147,12 +147,12 @@ namespace xUtiltiesLibrary.Common
             {
                 process = new Process();
 
-                process.StartInfo.FileName = Path.Combine(configCommon.zenvizoExePath, "xWebView.exe");
+                process.StartInfo.FileName = Path.Combine(configCommon.vikingExePath, "xWebView.exe");
                 // Arguments are the pipe id, then quoted title and URL; quotes inside become ' in
                 // the title and %22 in the URL so they cannot end the quoted argument early.
                 process.StartInfo.Arguments = $" {serverChannel} \"{windowTitle?.Replace("\"", "'")}\" \"{url?.Replace("\"", "%22")}\"";
                 process.StartInfo.ErrorDialog = true;
-                process.StartInfo.WorkingDirectory = configCommon.zenvizoExePath;
+                process.StartInfo.WorkingDirectory = configCommon.vikingExePath;
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
                 // UseShellExecute true is needed for ErrorDialog to show a dialog when the exe
                 // cannot be started.
