@@ -311,6 +311,69 @@ namespace FenmeRia
             return null;
         }
 
+        /// <summary>
+        /// The sprinkler's first End connector that is still free, or null when it is connected.
+        /// </summary>
+        public static Connector getUnconnectedSprinklerConnector(FamilyInstance spk)
+        {
+            ConnectorSetIterator iterator = getConnectorSetIterator(spk, true);
+            while (iterator != null && iterator.MoveNext())
+            {
+                Connector c = (Connector)iterator.Current;
+                if (c.ConnectorType == ConnectorType.End)
+                {
+                    return c;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// A free, physical pipe end: an End connector that nothing is connected to.
+        /// </summary>
+        public static bool isValidUnconnectedPipeConnector(Connector c)
+        {
+            return c != null && !c.IsConnected && !checkIfLogicalConnector(c) && c.ConnectorType == ConnectorType.End;
+        }
+
+        public static bool hasValidUnconnectedPipeConnector(Element e)
+        {
+            return getClosestValidUnconnectedPipeConnector(e, XYZ.Zero) != null;
+        }
+
+        /// <summary>
+        /// Of the element's free pipe ends, the one nearest xyz; null when it has none.
+        /// </summary>
+        public static Connector getClosestValidUnconnectedPipeConnector(Element e, XYZ xyz)
+        {
+            ConnectorSetIterator iterator = getConnectorSetIterator(e, true);
+            Connector closest_connector = null;
+            double closest_distance = 0;
+            while (iterator != null && iterator.MoveNext())
+            {
+                Connector c = (Connector)iterator.Current;
+                double distance = c.Origin.DistanceTo(xyz);
+                if (isValidUnconnectedPipeConnector(c) && (closest_connector == null || distance < closest_distance))
+                {
+                    closest_connector = c;
+                    closest_distance = distance;
+                }
+            }
+
+            return closest_connector;
+        }
+
+        /// <summary>
+        /// True when the element has no connectors (only free ones when unused is set), or none
+        /// can be read.
+        /// </summary>
+        public static bool isConnectorSetEmpty(Element e, bool unused = false)
+        {
+            ConnectorSetIterator iterator = getConnectorSetIterator(e, unused);
+            return iterator == null || !iterator.MoveNext();
+        }
+
         public static bool checkIfLogicalConnector(Connector c)
         {
             return c.ConnectorType == ConnectorType.Logical;

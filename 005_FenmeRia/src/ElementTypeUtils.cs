@@ -12,19 +12,19 @@ namespace FenmeRia
     /// MechanicalFitting; the is* fitting tests return false for anything that is not a
     /// FamilyInstance in the pipe fitting category.
     /// </summary>
-    public class ElementTypeUtils
+    public static class ElementTypeUtils
     {
 
         /// <summary>
         /// True for a union, a two-piece flange assembly or a multi-port fitting, so all three are
         /// handled alike by callers.
         /// </summary>
-        public static bool isUnionOrFlange(Element e)
+        public static bool isUnionOrFlange(this Element e)
         {
             return isUnion(e) || isFlange(e) || isMultiPort(e);
         }
 
-        public static bool isTransition(Element e)
+        public static bool isTransition(this Element e)
         {
             // The check is by runtime type name, so subclasses of FamilyInstance with another type
             // name are rejected here.
@@ -110,7 +110,7 @@ namespace FenmeRia
             return false;
 
         }
-        public static bool isFamilyInstance(Element e)
+        public static bool isFamilyInstance(this Element e)
         {
             return e.GetType().Name == "FamilyInstance";
         }
@@ -173,7 +173,7 @@ namespace FenmeRia
         /// Null-safe on both the element and its category; returns false for either.
         /// </summary>
         public static bool isSprinkler(
-          Element e)
+          this Element e)
         {
             if (e == null)
                 return false;
@@ -181,7 +181,7 @@ namespace FenmeRia
             return e.Category == null ? false : GetElementId.getElementId(e.Category.Id) == -2008099L;
         }
 
-        public static bool isTap(Element e)
+        public static bool isTap(this Element e)
         {
             if (e.GetType().Name == "FamilyInstance")
             {
@@ -258,7 +258,7 @@ namespace FenmeRia
             return false;
         }
         
-        public static bool isPipeOrFlexPipe(Element e)
+        public static bool isPipeOrFlexPipe(this Element e)
         {
             return isPipe(e) || isFlexPipe(e);
         }
@@ -268,7 +268,7 @@ namespace FenmeRia
         /// Each of these tests compares the category id with a fixed built-in category value and
         /// returns false when the element has no category.
         /// </summary>
-        public static bool isPipe(Element e)
+        public static bool isPipe(this Element e)
         {
             return e.Category != null && GetElementId.getElementId(e.Category.Id) == -2008044L;
         }
@@ -278,16 +278,16 @@ namespace FenmeRia
             return e.Category != null && GetElementId.getElementId(e.Category.Id) == -2008050L;
         }
 
-        public static bool isPipeFitting(Element e)
+        public static bool isPipeFitting(this Element e)
         {
             return e.Category != null && GetElementId.getElementId(e.Category.Id) == -2008049L;
         }
-        public static bool isMechanicalEquipment(Element e)
+        public static bool isMechanicalEquipment(this Element e)
         {
             return e.Category != null && GetElementId.getElementId(e.Category.Id) == -2001140L;
         }
 
-        public static bool isPipeAccessory(Element e)
+        public static bool isPipeAccessory(this Element e)
         {
             return e.Category != null && GetElementId.getElementId(e.Category.Id) == -2008055L;
         }
@@ -296,7 +296,7 @@ namespace FenmeRia
         /// Pipes always count as having connectors; for anything else a failed cast or a null
         /// MEPModel is caught and gives false.
         /// </summary>
-        public static bool hasConnectors(Element e)
+        public static bool hasConnectors(this Element e)
         {
 
             if (e.Category == null)

@@ -11,7 +11,7 @@ namespace FenmeRia
         /// <summary>
         /// Returns the long element id for an element.
         /// </summary>
-        public static long getElementId(ElementId id)
+        public static long getElementId(this ElementId id)
         {
             try
             {

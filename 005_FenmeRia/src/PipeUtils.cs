@@ -1,7 +1,6 @@
 using System;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
-using BelsaVia.MEP;
 
 namespace FenmeRia
 {

@@ -105,7 +105,7 @@ namespace FenmeRia
          doc = Doc;
 
          //crate the element
-         ElementId elementId = BelsaVia.GetElementId.createElementId(id);
+         ElementId elementId = GetElementId.createElementId(id);
          List<ElementId> idList = new List<ElementId>() { elementId };
          Element e = doc.GetElement(elementId);
 
@@ -142,7 +142,7 @@ namespace FenmeRia
                   {
                      foreach (var id_each in list_ids)
                      {
-                        var each_elementId = BelsaVia.GetElementId.createElementId(id_each);
+                        var each_elementId = GetElementId.createElementId(id_each);
                         var each_ele = Doc.GetElement(each_elementId);
 
                         if (each_ele != null)

@@ -37,7 +37,7 @@ namespace BelsaVia
             TAP,
             FLEXPIPE,
             SPRINKLER,
-            PART
+            PART, STRAIGHT, HOSE, ELBOW_90, ELBOW_45, ELBOW_225, ELBOW_1125, IRR_ELBOW, RED_90, RED_45, MECH_TEE, RED_TEE, FITTING, UNION_FLANGE, TRANS_COUP, ADAPTER
         }
 
         /// <summary>

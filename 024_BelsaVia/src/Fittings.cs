@@ -29,7 +29,7 @@ namespace BelsaVia
             OUTLET,
             PART,
             THROUGHTEE,
-            THROUGHCROSS
+            THROUGHCROSS, Main, FlexPipe, Sprinkler, Cap, Cross, Elbow, Elbow180, Reducing, Tee, Union, Transition, Any
         }
 
         /// <summary>

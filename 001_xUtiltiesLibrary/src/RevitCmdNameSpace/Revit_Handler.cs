@@ -233,7 +233,7 @@ namespace RevitCmdNameSpace {
 			return System.IO.Path.GetFileNameWithoutExtension(doc.PathName);
 		}
 		public string getProjectPath() {
-			return ZenvizoRevit.ProjectPath.getProjectPathHash(doc);
+			return FenmeRia.ProjectPath.getProjectPathHash(doc);
 		}
 	}
 	#endregion
@@ -302,7 +302,7 @@ namespace RevitCmdNameSpace {
 						// Outer diameter, not nominal size, is copied into ND.
 						double nd = pipe.get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER).AsDouble();
 						
-						ICollection<ElementId> deps = ZenvizoRevit.GetElementId.getDependentElements(pipe);
+						ICollection<ElementId> deps = FenmeRia.GetElementId.getDependentElements(pipe);
 						foreach (ElementId depId in deps) {
 							Element dep = doc.GetElement(depId);
 							if (dep != null) {

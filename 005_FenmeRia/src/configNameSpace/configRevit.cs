@@ -42,7 +42,7 @@ namespace configNameSpace
 				return configCommon.rpgmData;
 			}
 		}
-		public static string zenvizoProgramDataRevit { get; set; }
+		public static string zenvizoProgramDataRevit { get; set; } = configCommon.zenvizoProgramDataDir + @"Revit\";
 		/// <summary>
 		/// Derived paths end with a backslash, so names can be appended directly.
 		/// </summary>

@@ -14,7 +14,7 @@ namespace RevitCmdNameSpace
         {
             // The family name becomes the file name, so a missing file makes StreamReader throw to
             // the caller.
-            string filePath = configNameSpace.configRevit.vikingProgramDataRevitFamiliesYear + @"CleanAgent\models\" + familyName + ".txt";
+            string filePath = configNameSpace.configRevit.zenvizoProgramDataRevitFamiliesYear + @"CleanAgent\models\" + familyName + ".txt";
             string totalAgentNeeded = xDesignManagerData.table.plant.FlaschenArtikelnummer.ToString();
 
             Dictionary<string, string> cabinets = new Dictionary<string, string>();

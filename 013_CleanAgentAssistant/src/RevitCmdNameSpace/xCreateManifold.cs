@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BelsaVia;
-using ZenvizoRevit;
+using FenmeRia;
 using xWizard;
 
 namespace RevitCmdNameSpace

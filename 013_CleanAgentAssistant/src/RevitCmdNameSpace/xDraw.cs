@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BelsaVia;
-using ZenvizoRevit;
+using FenmeRia;
 using xConfig;
 using xDesignManagerData;
 

@@ -125,7 +125,7 @@ namespace vInert
             // configureRibbon returns false and the rest is skipped.
             DalsaVia.appInfo.rt.projectPath = args.CurrentActiveView.Document.PathName;
             DalsaVia.appInfo.rt.doc = args.Document;
-            Boolean b = ZenvizoRevit.Ribbon.configureRibbon(args.Document, myApp, configNameSpace.configCAA.titleCAA, DalsaVia.appInfo.dockablePaneIdCAA);
+            Boolean b = FenmeRia.Ribbon.configureRibbon(args.Document, myApp, configNameSpace.configCAA.titleCAA, DalsaVia.appInfo.dockablePaneIdCAA);
             if (b == false) return;
             DalsaVia.appInfo.rt.uidoc = ((Autodesk.Revit.UI.UIApplication)sender).ActiveUIDocument;
             DalsaVia.appInfo.rt.app = args.Document.Application;

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Windows.Forms;
 using BelsaVia;
 using ZenbeRel;
-using static ZenvizoRevit.Utilities.GetData;
+using static FenmeRia.Utilities.GetData;
 using System.Windows;
 
 namespace xDesignManagerData

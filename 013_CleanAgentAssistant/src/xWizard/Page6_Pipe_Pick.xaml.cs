@@ -4,7 +4,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using ZenbeRel;
-using ZenvizoRevit;
+using FenmeRia;
 using xDesignManagerData;
 using CAA2.Testing;
 

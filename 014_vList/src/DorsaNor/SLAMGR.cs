@@ -10,9 +10,9 @@ namespace DorsaNor
     using System.Linq;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
-    using ZenvizoRevit;
+    using FenmeRia;
     using static System.Net.Mime.MediaTypeNames;
-    using static ZenvizoRevit.ConnectedPipeUtils;
+    using static FenmeRia.ConnectedPipeUtils;
     using static DorsaNor.CandidatePathWindow;
 
     public class SLAMGR

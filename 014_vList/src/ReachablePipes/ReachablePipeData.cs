@@ -3,9 +3,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using DorsaNor;
 using DorsaNor.Resources;
-using ZenvizoRevit;
+using FenmeRia;
 using ColorManager = circuitRunCreator.Form1;
-using static ZenvizoRevit.ConnectedPipeUtils;
+using static FenmeRia.ConnectedPipeUtils;
 using static System.Net.Mime.MediaTypeNames;
 using Screen = System.Windows.Forms.Screen;
 

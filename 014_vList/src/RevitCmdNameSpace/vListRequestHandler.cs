@@ -7,7 +7,7 @@ using System.IO;
 using System.Windows.Forms;
 using BelsaVia;
 using ZenvizoControls;
-using ZenvizoRevit;
+using FenmeRia;
 using vListData;
 using System.Linq;
 

@@ -7,7 +7,7 @@ using static BelsaVia.log;
 using ZenbeRel;
 using vList.helpers;
 using vList.forms;
-using ZenvizoRevit;
+using FenmeRia;
 using Zenvizo;
 using configNameSpace;
 

@@ -6,7 +6,7 @@ using System.Data;
 using System.Windows.Forms;
 using ZenbeRel;
 using BelsaVia;
-using ZenvizoRevit;
+using FenmeRia;
 using vListQuoteManager.helpers;
 
 namespace vListData

@@ -15,7 +15,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using BelsaVia;
-using ZenvizoRevit;
+using FenmeRia;
 using DalsaVia;
 using utilsNameSpace;
 
@@ -128,7 +128,7 @@ namespace Zenvizo
 
             // When the shared ribbon check returns false, the unit-based button visibility and
             // configureRibbon are skipped for this view.
-            if (!!!ZenvizoRevit.Ribbon.configureRibbon(e.Document, null, utilsNameSpace.config.title, null)) { return; }
+            if (!!!FenmeRia.Ribbon.configureRibbon(e.Document, null, utilsNameSpace.config.title, null)) { return; }
 
             // The metric flag comes from the document's display unit system, so switching between
             // metric and imperial documents re-evaluates the buttons on each view activation.

@@ -8,7 +8,7 @@ using System.Windows.Input;
 using vList.helpers;
 using BelsaVia;
 using ZenbeRel;
-using ZenvizoRevit;
+using FenmeRia;
 
 namespace vListDockedPannels
 {

@@ -3,7 +3,7 @@ using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
 using vListDockedPannelsUtils;
-using ZenvizoRevit;
+using FenmeRia;
 
 namespace vListDockedPannels{
     public partial class Panel_Info_Component : Page

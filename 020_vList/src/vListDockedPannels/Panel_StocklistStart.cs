@@ -9,7 +9,7 @@ using vListData.table;
 using vListDockedPannelsUtils;
 using vListWizard;
 using BelsaVia;
-using ZenvizoRevit;
+using FenmeRia;
 
 namespace vListDockedPannels{
     public partial class Panel_StocklistStart : Page

@@ -6,7 +6,7 @@ using System.Diagnostics;
 using BelsaVia;
 using ZenvizoControls;
 using RevitTraceUtils;
-using ZenvizoRevit;
+using FenmeRia;
 using vCalcData;
 using configNameSpace;
 using DalsaVia;

@@ -8,7 +8,7 @@ using ZenvizoControls;
 using vCalcData;
 using vCalcPanels;
 using Autodesk.Revit.UI.Selection;
-using ZenvizoRevit;
+using FenmeRia;
 using DalsaVia;
 
 namespace SignificantNodes

@@ -1,7 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using OxyPlot.Wpf;
-using ZenvizoRevit;
+using FenmeRia;
 using RevitCmdNameSpace; // vCalcRequests
 using vCalc;
 using vCalc.Calculations; // hydraulicCalculation

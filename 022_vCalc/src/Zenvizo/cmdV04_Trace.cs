@@ -4,7 +4,7 @@ using Autodesk.Revit.UI;
 using BelsaVia;
 using ZenbeRel;
 using System.Windows.Forms;
-using ZenvizoRevit;
+using FenmeRia;
 using RevitCmdNameSpace; // vCalcRequests
 using vCalcData;
 using Autodesk.Revit.UI.Selection;

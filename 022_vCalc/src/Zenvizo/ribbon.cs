@@ -6,7 +6,7 @@ using ZenvizoControls;
 using vCalcPanels;
 using BelsaVia;
 using RevitCmdNameSpace;
-using ZenvizoRevit;
+using FenmeRia;
 using vCalcData;
 using configNameSpace;
 using DalsaVia;

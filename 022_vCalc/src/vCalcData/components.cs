@@ -7,7 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using BelsaVia;
-using ZenvizoRevit;
+using FenmeRia;
 using ZenbeRel;
 using vProjInfo;
 using vCalc.helpers;

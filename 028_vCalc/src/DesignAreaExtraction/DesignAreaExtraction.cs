@@ -11,8 +11,8 @@ using Autodesk.Revit.UI.Selection;
 using PointInPoly;
 using vCalcResources;
 using BelsaVia;
-using ZenvizoRevit;
-using ZenvizoRevit.PickUtils;
+using FenmeRia;
+using FenmeRia.PickUtils;
 using vCalc.Dialogs;
 
 namespace DesignAreaExtraction {
@@ -39,7 +39,7 @@ namespace DesignAreaExtraction {
         /// </summary>
         public ExtractionResultSet getFromExistingElement() {
             // get from existing data
-            var region = (FilledRegion)DalsaVia.appInfo.rt.doc.GetElement(ZenvizoRevit.GetElementId.createElementId(vCalcData.table.designAreas.FilledRegionId));
+            var region = (FilledRegion)DalsaVia.appInfo.rt.doc.GetElement(FenmeRia.GetElementId.createElementId(vCalcData.table.designAreas.FilledRegionId));
             extractRegionData(region);
             updateDesignArea();
 

@@ -7,7 +7,7 @@ using ZenbeRel;
 using Zenvizo;
 using Wpf = System.Windows.Controls;
 using System.Data;
-using ZenvizoRevit;
+using FenmeRia;
 using System.Windows.Interop;
 using System.Windows.Media.Media3D;
 using DataTable = System.Data.DataTable;

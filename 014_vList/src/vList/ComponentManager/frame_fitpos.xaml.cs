@@ -2,11 +2,11 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using ZenvizoRevit.Support;
+using FenmeRia.Support;
 using ZenbeRel;
 using ZenvizoSchemaClass3.Schema;
 using static vListData.SubCategory;
-using static ZenvizoRevit.Support.calc;
+using static FenmeRia.Support.calc;
 using ComponentManager.support;
 
 namespace vList.ComponentManager

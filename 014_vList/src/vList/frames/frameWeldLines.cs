@@ -10,7 +10,7 @@ using System.Windows.Shapes;
 using DalsaVia;
 using BelsaVia;
 using ZenvizoControls;
-using ZenvizoRevit;
+using FenmeRia;
 using ZenbeRel;
 using vList.Managers;
 using vList.tabs;

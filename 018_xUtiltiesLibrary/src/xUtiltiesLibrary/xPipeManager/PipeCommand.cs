@@ -544,7 +544,7 @@ namespace xUtiltiesLibrary.xPipeManager
         private static bool isFamilyCached(string product, string familyName)
         {
             string fileName = familyName + ".rfa";
-            return File.Exists(configRevit.vikingProgramDataRevitFamiliesYear + product + "\\models" + "\\" + fileName);
+            return File.Exists(configRevit.zenvizoProgramDataRevitFamiliesYear + product + "\\models" + "\\" + fileName);
         }
         #endregion
 

@@ -1,7 +1,7 @@
 using HelixToolkit.Geometry;
 using HelixToolkit.Wpf;
 using vCalc.Properties;
-using ZenvizoRevit;
+using FenmeRia;
 using static vCalc.Managers.SimpleDrawNode;
 
 namespace vCalc.Managers;

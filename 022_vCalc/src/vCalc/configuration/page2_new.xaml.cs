@@ -9,7 +9,7 @@ using vCalc.helpers;
 using ZenbeRel;
 using configNameSpace;
 using BelsaVia.Network;
-using ZenvizoRevit;
+using FenmeRia;
 
 namespace vCalc.configuration {
     /// <summary>

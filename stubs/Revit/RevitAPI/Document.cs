@@ -1,0 +1,202 @@
+// Stand-in for Revit's Document, Transaction, FilteredElementCollector and ElementTransformUtils.
+// A document is an in-memory set of elements keyed by id; a collector filters that set.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public class Document
+    {
+        private readonly SortedDictionary<long, Element> elements = new SortedDictionary<long, Element>();
+        private Units units = new Units(UnitSystem.Imperial);
+        internal Transaction openTransaction;
+
+        internal Document(ApplicationServices.Application application)
+        {
+            Application = application;
+            Create = new Creation.Document(this);
+        }
+
+        public ApplicationServices.Application Application { get; }
+        public Creation.Document Create { get; }
+        public string PathName { get; internal set; } = "";
+        public bool IsFamilyDocument { get; internal set; }
+        public View ActiveView { get; internal set; }
+
+        /// <summary>The names of the transactions committed, in order.</summary>
+        internal List<string> CommittedTransactions { get; } = new List<string>();
+
+        /// <summary>What the user picks when a command asks: element ids, and the point picked.</summary>
+        internal Queue<(List<ElementId> ids, XYZ point)> Picks { get; } = new Queue<(List<ElementId>, XYZ)>();
+
+        internal IEnumerable<Element> Elements => elements.Values;
+
+        public Element GetElement(ElementId id) =>
+            id != null && elements.TryGetValue(id.Value, out Element e) ? e : null;
+
+        public Element GetElement(Reference reference) => GetElement(reference.ElementId);
+
+        /// <summary>
+        /// Loads a family file, which in this stand-in lists the family's types as "symbol" lines of
+        /// the document format; false when a family of that name is loaded already.
+        /// </summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            family = null;
+            if (!System.IO.File.Exists(filename)) throw new Exceptions.ArgumentException("The family file " + filename + " does not exist.");
+            // Revit runs on Windows, so either slash separates the folders of a family path.
+            string name = System.IO.Path.GetFileNameWithoutExtension(filename.Split('/', '\\').Last());
+            if (elements.Values.OfType<Family>().Any(f => f.Name == name)) return false;
+            family = DocumentFile.ReadFamily(this, name, System.IO.File.ReadAllLines(filename));
+            return true;
+        }
+
+        public Units GetUnits() => units.Copy();
+        public void SetUnits(Units newUnits) => units = newUnits.Copy();
+
+        /// <summary>Puts an element in the document, under its own id or the next free one.</summary>
+        internal T Add<T>(T element, long id = 0) where T : Element
+        {
+            if (id <= 0) id = elements.Count == 0 ? 1 : Math.Max(elements.Keys.Max() + 1, 1);
+            if (elements.ContainsKey(id)) throw new Exceptions.ArgumentException("Element id " + id + " is already used.");
+            element.Id = new ElementId(id);
+            element.Document = this;
+            elements[id] = element;
+            element.Added();
+            return element;
+        }
+
+        public ICollection<ElementId> Delete(ElementId elementId)
+        {
+            Element element = GetElement(elementId) ?? throw new Exceptions.ArgumentException("The element does not exist in the document.");
+            var deleted = new List<ElementId> { elementId };
+            elements.Remove(elementId.Value);
+            element.Removed();
+            if (element is FamilyInstance instance)
+            {
+                foreach (ElementId pointId in instance.PlacementPoints.Where(p => GetElement(p) != null))
+                    deleted.AddRange(Delete(pointId));
+            }
+            return deleted;
+        }
+
+        /// <summary>Moves each hosted point to where its reference now puts it.</summary>
+        public void Regenerate()
+        {
+            foreach (ReferencePoint point in elements.Values.OfType<ReferencePoint>().ToList())
+            {
+                if (point.Host is PointOnEdge edge && GetElement(edge.Reference.ElementId) is Element host &&
+                    host.GetGeometryObjectFromReference(edge.Reference) is Curve curve)
+                {
+                    point.Position = edge.Evaluate(curve);
+                }
+            }
+        }
+
+        internal IEnumerable<Element> DependentsOf(Element element)
+        {
+            foreach (ReferencePoint point in elements.Values.OfType<ReferencePoint>().ToList())
+            {
+                if (point.Host is PointOnEdge edge && edge.Reference.ElementId == element.Id)
+                {
+                    yield return point;
+                    if (GetElement(point.OwnerId) is Element owner) yield return owner;
+                }
+            }
+        }
+    }
+
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Error }
+
+    public class Transaction : IDisposable
+    {
+        private readonly Document document;
+        private readonly string name;
+        private TransactionStatus status = TransactionStatus.Uninitialized;
+
+        public Transaction(Document document, string name)
+        {
+            this.document = document;
+            this.name = name;
+        }
+
+        public TransactionStatus Start()
+        {
+            if (document.openTransaction != null) throw new Exceptions.InvalidOperationException("A transaction is already open in the document.");
+            document.openTransaction = this;
+            return status = TransactionStatus.Started;
+        }
+
+        public TransactionStatus Commit()
+        {
+            if (status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
+            document.openTransaction = null;
+            document.CommittedTransactions.Add(name);
+            return status = TransactionStatus.Committed;
+        }
+
+        public void Dispose()
+        {
+            if (document.openTransaction == this) document.openTransaction = null;
+        }
+    }
+
+    /// <summary>Filters the document's elements; each call narrows the set, which is read afresh every time.</summary>
+    public class FilteredElementCollector : IEnumerable<Element>
+    {
+        private readonly Document document;
+        private readonly List<Func<Element, bool>> filters = new List<Func<Element, bool>>();
+
+        public FilteredElementCollector(Document document) { this.document = document; }
+
+        public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
+
+        public FilteredElementCollector OfCategory(BuiltInCategory category) =>
+            Where(e => e.Category != null && e.Category.BuiltInCategory == category);
+
+        public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
+        public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
+
+        public Element FirstElement() => this.FirstOrDefault();
+        public int GetElementCount() => this.Count();
+
+        private FilteredElementCollector Where(Func<Element, bool> filter)
+        {
+            filters.Add(filter);
+            return this;
+        }
+
+        public IEnumerator<Element> GetEnumerator() =>
+            document.Elements.Where(e => filters.All(f => f(e))).ToList().GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public static class ElementTransformUtils
+    {
+        public static void MoveElement(Document document, ElementId elementToMove, XYZ translation)
+        {
+            Element element = document.GetElement(elementToMove);
+            if (element.Location is LocationCurve lc && lc.Curve is Line line) lc.Curve = line.Moved(translation);
+            else if (element.Location is LocationPoint lp) lp.Point = lp.Point.Add(translation);
+            else throw new Exceptions.ArgumentException("The element cannot be moved.");
+        }
+
+        /// <summary>Copies the element, unconnected, moved by the translation.</summary>
+        public static ICollection<ElementId> CopyElement(Document document, ElementId elementToCopy, XYZ translation)
+        {
+            Element copy = document.GetElement(elementToCopy).Clone();
+            document.Add(copy);
+            if (!translation.IsAlmostEqualTo(XYZ.Zero)) MoveElement(document, copy.Id, translation);
+            return new List<ElementId> { copy.Id };
+        }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A set of elements, as handed to a command for the elements it should act on.</summary>
+    public class ElementSet : System.Collections.Generic.List<Element> { }
+}

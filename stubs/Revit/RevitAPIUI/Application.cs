@@ -1,0 +1,79 @@
+// Stand-in for Revit's add-in entry points and UI application: the interfaces an add-in
+// implements, the data a command gets, and the active document with its open views.
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public class ExternalCommandData
+    {
+        internal ExternalCommandData(UIApplication application) { Application = application; }
+
+        public UIApplication Application { get; }
+    }
+
+    public class UIApplication
+    {
+        internal UIApplication(ApplicationServices.Application application, Document document)
+        {
+            ActiveUIDocument = document == null ? null : new UIDocument(document);
+        }
+
+        public UIDocument ActiveUIDocument { get; }
+    }
+
+    public class UIDocument
+    {
+        private readonly List<UIView> views;
+
+        public UIDocument(Document document)
+        {
+            Document = document;
+            Selection = new Selection.Selection(document);
+            views = new FilteredElementCollector(document).OfClass(typeof(View)).Select(v => new UIView((View)v)).ToList();
+        }
+
+        public Document Document { get; }
+        public Selection.Selection Selection { get; }
+
+        public IList<UIView> GetOpenUIViews() => views.ToList();
+    }
+
+    /// <summary>A view window; it is zoomed to show everything in the document until told otherwise.</summary>
+    public class UIView
+    {
+        private XYZ min, max;
+
+        internal UIView(View view)
+        {
+            ViewId = view.Id;
+            var boxes = new FilteredElementCollector(view.Document).Select(e => e.get_BoundingBox(view)).Where(b => b != null).ToList();
+            min = boxes.Count == 0 ? XYZ.Zero : new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z));
+            max = boxes.Count == 0 ? XYZ.Zero : new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z));
+        }
+
+        public ElementId ViewId { get; }
+
+        public IList<XYZ> GetZoomCorners() => new List<XYZ> { min, max };
+
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2)
+        {
+            min = viewCorner1;
+            max = viewCorner2;
+        }
+    }
+}

@@ -1,0 +1,55 @@
+// Stand-in for Revit's selection: the selected ids, and picks. A pick takes what the document file
+// scripted for the user ("pick" lines) in order; an element the filter refuses can't be picked,
+// and when nothing is left the user has cancelled, as Escape does in Revit.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face }
+
+    public interface ISelectionFilter
+    {
+        bool AllowElement(Element elem);
+        bool AllowReference(Reference reference, XYZ position);
+    }
+
+    public class Selection
+    {
+        private readonly Document document;
+        private List<ElementId> selected = new List<ElementId>();
+
+        internal Selection(Document document) { this.document = document; }
+
+        public ICollection<ElementId> GetElementIds() => selected.ToList();
+        public void SetElementIds(ICollection<ElementId> elementIds) => selected = elementIds.ToList();
+
+        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
+        {
+            while (document.Picks.Count > 0)
+            {
+                var (ids, point) = document.Picks.Dequeue();
+                Element element = document.GetElement(ids[0]);
+                if (element != null && (selectionFilter == null || selectionFilter.AllowElement(element)))
+                    return new Reference(element.Id, point ?? Center(element));
+                Console.WriteLine("[pick] " + statusPrompt + ": element " + ids[0] + " can't be picked here");
+            }
+            throw new Exceptions.OperationCanceledException("The user cancelled the pick: " + statusPrompt);
+        }
+
+        public IList<Element> PickElementsByRectangle(ISelectionFilter selectionFilter, string statusPrompt)
+        {
+            if (document.Picks.Count == 0) throw new Exceptions.OperationCanceledException("The user cancelled the pick: " + statusPrompt);
+            var (ids, _) = document.Picks.Dequeue();
+            return ids.Select(document.GetElement).Where(e => e != null && (selectionFilter == null || selectionFilter.AllowElement(e))).ToList();
+        }
+
+        private static XYZ Center(Element element)
+        {
+            BoundingBoxXYZ box = element.get_BoundingBox(null);
+            return box == null ? XYZ.Zero : box.Min.Add(box.Max).Multiply(0.5);
+        }
+    }
+}
