@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using DraneVik.Plugin.Core;
 using DraneVik.Plugin.Features.Cartography.Logic;
-using DraneVik.Plugin.Features.Surveying.Geometry;
 
 namespace DraneVik.Plugin.Features.Cartography
 {

@@ -1,8 +1,8 @@
 /*
  * Builds the fixed, ordered list of help topics for the geology tools, entirely from static data
- * with no state and no input. Each topic is a UI.GuideTopic made from four parts: the shared
+ * with no state and no input. Each topic is a Plugin.UI.GuideTopic made from four parts: the shared
  * category string, a title, a one-line summary, and an array of content blocks. The blocks come
- * from the P, Step, Tip and Warn helpers, which are imported statically from UI.G. Some Step calls
+ * from the P, Step, Tip and Warn helpers, which are imported statically from Plugin.UI.G. Some Step calls
  * pass two extra strings, a command name and a short button label, after the instruction text.
  * Other Step calls give only the instruction text.
  */
@@ -30,12 +30,12 @@ public static class GeologyGuide
     /// occurrence here must be edited by hand, because nothing ties these strings to the command
     /// definitions.
     /// </summary>
-    public static IEnumerable<UI.GuideTopic> Topics() => new[]
+    public static IEnumerable<Plugin.UI.GuideTopic> Topics() => new[]
     {
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Lỗ khoan: nhập tệp txt, dự án địa chất",
             "Đưa số liệu lỗ khoan vào ZALDELIA, kiểm lỗi, sửa, xuất txt / Excel — dùng chung cho bình đồ và mặt cắt.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 P("Số liệu lỗ khoan lưu trong một TỆP DỰ ÁN (.thgdc) đặt cạnh bản vẽ — bình đồ và các bản vẽ mặt cắt cùng mở một dự án. Bản vẽ nhớ đường dẫn tệp dự án; gửi bản vẽ cho người khác thì gửi kèm tệp .thgdc (cùng thư mục)."),
                 Step("Tab ZALDELIA Địa chất → mục \"Lỗ khoan\" → bấm \"Lỗ khoan\".", "ZALDELIA_DC_LOKHOAN", "Lỗ khoan"),
@@ -47,10 +47,10 @@ public static class GeologyGuide
                 Tip("Lỗ khoan cong: cột 2, 3 các dòng lớp là độ lệch và phương vị lệch (độ) — toạ độ thân lỗ tính theo phương pháp góc trung bình. Bỏ tick \"Tính lỗ khoan cong\" để coi thẳng đứng."),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Định dạng tệp lỗ khoan txt",
             "Mỗi tệp một lỗ khoan, cột cách nhau tab hoặc dấu cách.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 P("Dòng 1: tên lỗ khoan · X (Bắc) · Y (Đông) · cao độ miệng. Ví dụ: LK901  28790.12  433641.801  27.23"),
                 P("Các dòng tiếp: chiều sâu nóc lớp (m) · độ lệch (°) · phương vị lệch (°) · mã nham thạch · tên vỉa (chỉ ghi ở các lớp thuộc vỉa, kể cả lớp kẹp). Dòng số liệu CUỐI là đáy lỗ khoan (mã ở dòng đáy không thành lớp)."),
@@ -58,10 +58,10 @@ public static class GeologyGuide
                 Tip("Số thập phân dùng dấu chấm hoặc dấu phẩy. Dòng thiếu mã (vd \"0 0 0\") vẫn đọc với mã 0 và được báo để sửa."),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Bảng mã nham thạch",
             "Mã, tên, mẫu tô, màu, tỷ trọng, than — dùng chung cả phòng.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 Step("Bấm \"Bảng mã nham thạch\" (hoặc nút \"Bảng mã…\" trong hộp thoại Lỗ khoan).", "ZALDELIA_DC_BANGMA", "Bảng mã"),
                 P("Mặc định theo mã trong số liệu lỗ khoan mẫu: 1 dăm kết · 2 cuội kết · 3 sạn kết · 4 cát kết · 5 bột kết · 6 sét kết · 7 sét than · 8 than bẩn · 10 than. Thêm mã của phòng, nhập tỷ trọng (để tính tấn), tick THAN cho các mã tính vào chiều dày than của vỉa."),
@@ -70,10 +70,10 @@ public static class GeologyGuide
                 Warn("Tỷ trọng để trống tới khi phòng nhập — plugin không tự đặt số."),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Mặt cắt địa chất theo tuyến",
             "Thiết đồ lỗ khoan chiếu lên tuyến, nối vách / trụ vỉa, tô vỉa, thước cao độ hai bên — bố cục như bản vẽ của phòng.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 P("Tuyến lấy từ HỆ TUYẾN ZALDELIA: tạo bằng ZALDELIA_LT_TUYEN (theo trục, cách đều) hoặc ZALDELIA_LT_TUYENLE (vẽ tuyến lẻ). Lỗ khoan lấy từ dự án địa chất bản vẽ đang nhớ."),
                 Step("Tab ZALDELIA Địa chất → mục \"Mặt cắt địa chất\" → bấm \"Mặt cắt địa chất\".", "ZALDELIA_DC_MATCAT", "Mặt cắt địa chất"),
@@ -89,10 +89,10 @@ public static class GeologyGuide
                 Warn("Mẫu tô đá của phòng (CAT_KET, BOT_KET…) cần tệp .pat trên máy; chưa có thì ZALDELIA dùng mẫu AutoCAD thay và báo trên dòng lệnh."),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Thành lò địa chất",
             "Ghi đá – than dọc thành lò, vẽ tờ thành lò khai triển như tờ của phòng.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 Step("Tab ZALDELIA Địa chất → mục \"Địa chất đường lò\" → bấm \"Thành lò địa chất\". Chọn lò đã có hoặc (lò mới); bấm \"Dữ liệu mẫu\" để xem cách điền.", "ZALDELIA_DC_THANHLO", "Thành lò"),
                 Step("Thông số tờ: tên lò (tiêu đề), tỷ lệ (1:200 như tờ của phòng), chiều cao / rộng lò, lý trình đầu – cuối, bước ghi lý trình; tick \"lý trình tăng từ phải sang trái\" nếu tờ vẽ ngược."),
@@ -102,10 +102,10 @@ public static class GeologyGuide
                 Tip("Mẫu tô đá theo bảng chỉ dẫn của phòng (CAT_KET, BOT_KET, SET_KET, CUOI, SANKET, SET_THAN, THAN_BAN) ZALDELIA tự cài. Mẫu khác của phòng: \"Lấy mẫu tô\" bấm vào hatch có sẵn."),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Mặt cắt phòng vẽ sẵn: nhận, tô, khối lượng",
             "Dùng Tô nham thạch / Khối lượng trên các mặt cắt địa chất đã vẽ tay (vd V11) mà không vẽ lại.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 P("ZALDELIA tìm chữ \"mặt cắt địa chất tuyến …\" (TCVN3 hay Unicode), khung kín chứa chữ, các số thước cao độ ở mép khung (bỏ số chiều sâu lỗ khoan, cao độ lò lẫn vào) → phóng đứng; tìm tuyến cùng tên trên bình đồ (chữ T.IX, TXA, C4… trên layer tuyến) → gom hệ tuyến theo họ tên + hướng, lý trình = khoảng cách vuông góc giữa các tuyến."),
                 Step("Bấm \"Nhận mặt cắt có sẵn\". Đọc cột TÌNH TRẠNG: \"đủ\" đã tick; thiếu tuyến thì gõ HỆ TUYẾN + LÝ TRÌNH (m); thước ít số / phóng đứng lẻ thì kiểm lại; tên trùng chỉ tick một khung.", "ZALDELIA_DC_NHANMC", "Nhận mặt cắt có sẵn"),
@@ -116,20 +116,20 @@ public static class GeologyGuide
                 Warn("Hình của phòng không bị sửa; ZALDELIA chỉ thêm mảng tô (layer DC-MC_NHAM_THACH) và lưu thông tin khung trong bản vẽ."),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Vẽ lỗ khoan lên bình đồ",
             "Ký hiệu, tên, cao độ miệng / đáy, vết lỗ cong, vỉa gặp.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 Step("Bấm \"Vẽ lên bình đồ\" (hoặc nút cùng tên trong hộp thoại Lỗ khoan), đặt bán kính ký hiệu, cao chữ, chọn vỉa ghi chiều dày, ghi đáy / vết lỗ cong / vỉa gặp → Vẽ.", "ZALDELIA_DC_VELK", "Vẽ lên bình đồ"),
                 P("Kiểu như bình đồ vỉa của phòng: tên bên trái vòng tròn; bên phải cao độ miệng trên gạch ngang, dưới gạch cao độ TRỤ của vỉa đang vẽ; chiều dày TÍNH TRỮ LƯỢNG (chiều dày chung − lớp kẹp) chữ nhỏ dưới tên. Không chọn vỉa: dưới gạch là cao độ đáy lỗ khoan (tuỳ chọn)."),
                 P("Vòng tròn tại miệng lỗ + POINT ở đúng cao độ miệng (dùng dựng bề mặt được), chữ trên layer DC-NHAN_LO_KHOAN, ký hiệu trên DC-LO_KHOAN. Vẽ lại thì thay đúng hình cũ của từng lỗ khoan, không động tới hình khác."),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Lỗ khoan 3D",
             "Xem lỗ khoan trong không gian: thân lỗ theo quỹ đạo thật, các lớp nham thạch tô màu theo bảng mã, vỉa than nét đậm.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 Step("Tab ZALDELIA Địa chất → mục \"Lỗ khoan\" → panel \"Lỗ khoan\" → bấm \"Lỗ khoan 3D\".", "ZALDELIA_DC_LK3D", "Lỗ khoan 3D"),
                 Step("Tick \"Vẽ tất cả lỗ khoan\" hoặc bỏ tick rồi tick từng lỗ trong danh sách (cột SÂU · VỈA GẶP để nhận lỗ). Bán kính ống trụ để 0 = chỉ vẽ đường (nhẹ); > 0 = thêm khối trụ Solid3d mỗi đoạn (than to gấp 1,5) cho đẹp khi xoay. Cao chữ, ghi tên vỉa → Vẽ."),
@@ -138,10 +138,10 @@ public static class GeologyGuide
                 Tip("Vẽ lại thay đúng hình 3D cũ của từng lỗ khoan; vẽ tất cả thì hình 3D của lỗ đã xóa khỏi dự án cũng được xóa. Hình bình đồ (Vẽ lên bình đồ) không bị động tới."),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Bề mặt vách / trụ vỉa (dùng khi tính khối lượng)",
             "Dựng bề mặt vách / trụ một vỉa từ lỗ khoan → bề mặt ZALDELIA chọn được để tính khối lượng than.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 Step("Tab ZALDELIA Địa chất → mục \"Vỉa & trữ lượng\" → bấm \"Bề mặt vách / trụ\".", "ZALDELIA_DC_BEMATVIA", "Bề mặt vách / trụ"),
                 Step("Chọn VỈA và BỀ MẶT: vách, trụ hoặc cả hai. Dòng dưới báo số lỗ khoan gặp vỉa (mỗi lỗ một điểm X, Y, Z tại vách / trụ theo quỹ đạo thật của lỗ cong; lỗ gặp vỉa 2 lần lấy lần đầu). Ít hơn 3 lỗ khoan thì cảnh báo; dưới 3 điểm / các điểm thẳng hàng thì không dựng."),
@@ -153,10 +153,10 @@ public static class GeologyGuide
                 Warn("Bề mặt là nội suy tuyến tính giữa các lỗ khoan — chỉ đúng tới đâu số liệu khoan tới đó; kiểm theo hiểu biết vỉa (vát vỉa, đứt gãy). Có đứt gãy: bấm \"Cập nhật\" bề mặt (tab ZALDELIA Bản đồ → Bản đồ → mục Bề mặt & đồng mức) sẽ dựng lại từ điểm mà không ngắt đứt gãy — sửa số liệu xong thì chạy lại Bề mặt vách / trụ."),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Lỗ khoan từ Excel mẫu ZALDELIA, trạng thái lỗ khoan",
             "Nhập lỗ khoan bằng Excel (Lỗ khoan · Lớp · Đo nghiêng · Góc dốc); lỗ đã khoan / đang thi công / phương án — ký hiệu riêng, lọc khi vẽ.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 Step("Hộp thoại Lỗ khoan → \"Excel mẫu…\" lấy tệp mẫu (chọn từ 2 lỗ khoan trở lên trong danh sách thì ghi kèm số liệu các lỗ đó).", "ZALDELIA_DC_LOKHOAN", "Lỗ khoan"),
                 P("Sheet Lỗ khoan: tên · X (Bắc) · Y (Đông) · Z miệng · chiều sâu đáy · trạng thái (đã khoan / thi công / phương án) · năm · ghi chú. Sheet Lớp: lỗ khoan · từ · đến · mã · vỉa. Sheet Đo nghiêng (lỗ cong): lỗ khoan · chiều sâu · độ lệch · phương vị — ZALDELIA nội suy cho từng lớp. Sheet Góc dốc: góc dốc đo trên lõi khoan. Cột nhận theo tên tiêu đề."),
@@ -165,10 +165,10 @@ public static class GeologyGuide
                 Step("Vẽ lên bình đồ: tick trạng thái cần vẽ — đã khoan (vòng tròn), thi công (vòng tròn + tam giác, ghi \"TC 2026\"), phương án (vòng tròn nét đứt + chữ thập, ghi \"PA\"). Mặt cắt địa chất vẽ lỗ phương án bằng thân lỗ nét đứt (không tô lớp), lỗ thi công ghi \"(TC …)\" cạnh tên.", "ZALDELIA_DC_VELK", "Vẽ lên bình đồ"),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Đứt gãy trên bình đồ và mặt cắt địa chất",
             "Vết đứt gãy trên bình đồ + hướng cắm, góc dốc → mặt cắt tự vẽ đường đứt gãy; vỉa / tô nham thạch bị cắt tại đứt gãy.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 Step("Mục \"Mặt cắt địa chất\" → nút xổ \"Đứt gãy, ra bình đồ\" → \"Đứt gãy\".", "ZALDELIA_DC_DUTGAY", "Đứt gãy"),
                 Step("\"Thêm / lấy lại vết từ đường trên bình đồ…\": chọn polyline vết đứt gãy → tên → cao độ vết (mặt đất / mức vẽ vết) → bấm một điểm về PHÍA CẮM → góc dốc (90 = thẳng đứng). Sửa thế nằm, loại, biên độ ngay trong bảng; \"Vẽ ký hiệu lên bình đồ\" ghi tên + góc dốc + vạch hướng cắm (layer DC-DUT_GAY)."),
@@ -176,20 +176,20 @@ public static class GeologyGuide
                 Step("\"Vẽ đứt gãy trên mặt cắt…\": bấm các điểm trong khung mặt cắt (Enter = xong) — đường giữ nguyên khi vẽ lại mặt cắt; ZALDELIA_DC_CAPNHATMC để dò lại vùng tô.", "ZALDELIA_DC_CAPNHATMC", "Cập nhật mặt cắt"),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Tô nham thạch tự động, chép vùng tô sang mặt cắt kề, hệ số nhân",
             "Bản nháp tô đá giữa lỗ khoan (mặc định tắt); chép vùng tô sang mặt cắt kề; khối lượng V·k theo hệ số mã.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 P("Nối ranh giới lớp / nối vỉa là việc người làm địa chất (nội suy). Ô \"Tô nham thạch tự động giữa các lỗ khoan\" trong hộp thoại Mặt cắt địa chất MẶC ĐỊNH TẮT; bật thì ZALDELIA ghép lớp cùng mã + vỉa giữa hai lỗ khoan liền nhau (giữ thứ tự từ trên xuống), lớp chỉ có ở một lỗ vát nhọn về lỗ kia, không nối qua đứt gãy — chỉ là bản nháp để sửa."),
                 Step("Chép vùng tô: \"Chép sang MC kề\" → bấm mặt cắt nguồn → bấm mặt cắt đích (hoặc gõ S / T = mặt cắt sau / trước trong hệ tuyến) → Có = dò lại theo đường vỉa mặt cắt đích (như bấm tay, cập nhật được); không dò được thì chép nguyên hình.", "ZALDELIA_DC_CHEPNT", "Chép sang MC kề"),
                 Step("Hệ số nhân: Bảng mã nham thạch → cột \"HỆ SỐ NHÂN k\" (mặc định 1). Khối lượng vỉa (ZALDELIA_DC_KLVIA) ghi V, k, V·k và tấn = V·k·d.", "ZALDELIA_DC_BANGMA", "Bảng mã"),
             }),
 
-        new UI.GuideTopic(D,
+        new Plugin.UI.GuideTopic(D,
             "Chiếu ranh giới mặt cắt ra bình đồ",
             "Ranh giới vỉa / nham thạch / điểm vách trụ trên các mặt cắt địa chất → điểm + đường trên bình đồ theo tuyến.",
-            new UI.GuideBlock[]
+            new Plugin.UI.GuideBlock[]
             {
                 Step("Nút xổ \"Đứt gãy, ra bình đồ\" → \"Ranh giới ra bình đồ\".", "ZALDELIA_DC_RABINHDO", "Ranh giới ra bình đồ"),
                 P("Ranh giới = đường vách / trụ ZALDELIA vẽ + các đường trên layer ranh giới (mặc định DC-MC_VIA — nơi người làm vẽ SPLINE vỉa) + biên vùng tô nham thạch; mặt cắt có sẵn dùng thêm các layer làm biên và tuyến đã gióng (ZALDELIA_DC_CHIEUTD)."),

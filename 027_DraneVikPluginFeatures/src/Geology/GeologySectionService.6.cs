@@ -16,7 +16,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using DraneVik.Plugin.Core;
-using DraneVik.Plugin.Core.Fonts;
 using DraneVik.Plugin.Core.Geometry;
 using DraneVik.Plugin.Features.Geology.Logic;
 using DraneVik.Plugin.Features.OpenPit;

@@ -6,8 +6,6 @@
  */
 using System;
 using DraneVik.Plugin.Core;
-using DraneVik.Plugin.Features.Learning.Lessons;
-using DraneVik.Plugin.Features.Learning.UI;
 
 namespace DraneVik.Plugin.Features.Learning
 {

@@ -27,7 +27,7 @@ public static class MineRoadGuide
     /// receives, and it follows the design workflow, so moving a yield statement reorders the
     /// guide. A caller that needs a count or indexed access must collect the sequence itself.
     /// </summary>
-    public static IEnumerable<UI.GuideTopic> Topics()
+    public static IEnumerable<Plugin.UI.GuideTopic> Topics()
     {
         // First topic walks the whole route in working order. The items run from the basis
         // standards, preparing terrain and drawing the centreline polyline, to creating the route.
@@ -36,7 +36,7 @@ public static class MineRoadGuide
         // a closing warning. Step calls with two extra strings pair the text with a ZALDELIA_
         // command name and a short caption. Steps without them describe work done inside the route
         // dialog.
-        yield return new UI.GuideTopic(D, "Đường mỏ — thiết kế tuyến từ đầu đến cuối",
+        yield return new Plugin.UI.GuideTopic(D, "Đường mỏ — thiết kế tuyến từ đầu đến cuối",
             "Từ polyline tim + bề mặt địa hình → bình đồ, trắc dọc, trắc ngang, bảng khối lượng, kiểm tra tiêu chuẩn.",
             new[]
             {
@@ -63,7 +63,7 @@ public static class MineRoadGuide
         // and K = π·100·60/180 ≈ 104.7 m. They also give P = 100(sec 30° − 1) ≈ 15.5 m and D = 2T
         // − K ≈ 10.8 m. The staking text maps R < 100 m to a 5 m step, 100–500 m to 10 m and above
         // 500 m to 20 m, so R = 300 m reads 10 m.
-        yield return new UI.GuideTopic(D, "Đường mỏ — đường cong, cọc, cắm cong",
+        yield return new Plugin.UI.GuideTopic(D, "Đường mỏ — đường cong, cọc, cắm cong",
             "Bán kính tại đỉnh, yếu tố cong, siêu cao / mở rộng, cọc và lý trình, bảng cắm cong cho trắc địa.",
             new[]
             {
@@ -80,7 +80,7 @@ public static class MineRoadGuide
         // own text, a vertical curve with R = 2000 m between grades of +3 % and −1 % gives T =
         // 2000·0.04/2 = 40 m and P = 40²/(2·2000) = 0.4 m. End areas of 12 m² and 18 m² at stakes
         // 20 m apart give V = (12 + 18)/2·20 = 300 m³ by the averaging rule.
-        yield return new UI.GuideTopic(D, "Đường mỏ — trắc dọc, trắc ngang, đào đắp",
+        yield return new Plugin.UI.GuideTopic(D, "Đường mỏ — trắc dọc, trắc ngang, đào đắp",
             "Đường đỏ + cong đứng, trắc ngang thiết kế tại mọi cọc, diện tích và bảng khối lượng.",
             new[]
             {
@@ -99,7 +99,7 @@ public static class MineRoadGuide
         // requires a safety berm of at least 2 m. The same clause and table numbers are repeated
         // as literal text in the earlier topics, and nothing links the copies, so a change to one
         // must be made to the others by hand.
-        yield return new UI.GuideTopic(D, "Đường mỏ — kiểm tra theo tiêu chuẩn",
+        yield return new Plugin.UI.GuideTopic(D, "Đường mỏ — kiểm tra theo tiêu chuẩn",
             "Mỗi chỉ tiêu ghi trị số thiết kế, giới hạn, văn bản và điều / bảng.",
             new[]
             {

@@ -106,10 +106,10 @@ public sealed class DrawHelper : IDisposable
     /// Returns the cached id when present; otherwise the assignment expression both stores and
     /// returns the id from EnsureStandard.
     /// </summary>
-    public ObjectId Layer(string name, short color = 7, LineWeight lw = LineWeight.ByLineWeightDefault)
+    public ObjectId Layer(string name, short color = 7, LineWeight lw = LineWeight.ByLineWeightDefault, LineWeight? lineWeight = null)
         => _layers.TryGetValue(name, out var id)
             ? id
-            : _layers[name] = LayerService.EnsureStandard(_db, _tr, name, color, lw);
+            : _layers[name] = LayerService.EnsureStandard(_db, _tr, name, color, lineWeight ?? lw);
 
     /// <summary>
     /// Bật hiện layer nếu nó đang TẮT hoặc ĐÓNG BĂNG. Trả tên trạng thái cũ ("tắt" / "đóng băng" /
@@ -152,8 +152,12 @@ public sealed class DrawHelper : IDisposable
         return e;
     }
 
-    public Polyline Poly(IEnumerable<(double X, double Y)> pts, string layer, bool closed = false, short? color = null, double width = 0)
+    public Polyline Poly(IEnumerable<(double X, double Y)> pts, string layer, bool closed = false, short? color = null, double width = 0,
+        bool? close = null, short? colorIndex = null, double? weight = null)
     {
+        closed = close ?? closed;
+        color = colorIndex ?? color;
+        width = weight ?? width;
         var pl = new Polyline();
         int i = 0;
         // Vertices are added in sequence order with zero bulge and the same width at both ends. An
@@ -166,8 +170,12 @@ public sealed class DrawHelper : IDisposable
     public DBText Text(string s, double x, double y, double h, string layer,
         TextHorizontalMode hm = TextHorizontalMode.TextLeft,
         TextVerticalMode vm = TextVerticalMode.TextBase,
-        double rotation = 0, short? color = null)
+        double rotation = 0, short? color = null,
+        TextHorizontalMode? horiz = null, TextVerticalMode? vert = null, short? colorIndex = null)
     {
+        hm = horiz ?? hm;
+        vm = vert ?? vm;
+        color = colorIndex ?? color;
         var t = new DBText { TextString = s, Height = h, Rotation = rotation, HorizontalMode = hm, VerticalMode = vm,
             TextStyleId = TextStyle };
         var p = new Point3d(x, y, 0);

@@ -152,24 +152,3 @@ public class LevelContourCommands
     internal static bool SamePoint((double X, double Y) a, (double X, double Y) b)
         => Math.Abs(a.X - b.X) < 1e-6 && Math.Abs(a.Y - b.Y) < 1e-6;
 }
-
-/// <summary>A cut/fill table row.</summary>
-public sealed record SectionVolumeRow(
-    string From, string To, double Distance,
-    double CutA1, double CutA2, double FillA1, double FillA2,
-    double Cut, double Fill, bool Edge = false);
-
-/// <summary>Number formatting for the volume reports.</summary>
-public static class VolumeText
-{
-    /// <summary>Rounded to whole numbers and space-grouped; below 0.5 in size shows as 0.</summary>
-    public static string N(double v) => (Math.Abs(v) < 0.5 ? 0.0 : v).ToString("#,##0", Num);
-    /// <summary>Up to 2 decimals with trailing zeros trimmed; below 0.005 in size shows as 0.</summary>
-    public static string F(double v) => (Math.Abs(v) < 0.005 ? 0.0 : v).ToString("#,##0.##", Num);
-
-    /// <summary>
-    /// N and F both use this format: groups of three separated by a space, and a dot for decimals.
-    /// For example, 1234567.891 shows as "1 234 568" through N and "1 234 567.89" through F.
-    /// </summary>
-    public static readonly NumberFormatInfo Num = new() { NumberGroupSeparator = " ", NumberDecimalSeparator = ".", NumberGroupSizes = [3] };
-}

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.BoundaryRepresentation;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;

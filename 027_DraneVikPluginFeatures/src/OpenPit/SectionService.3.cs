@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Linq;
 using DraneVik.Plugin.Features.Geology.Logic;
 using DraneVik.Plugin.Features.OpenPit.Logic;
-using DraneVik.Plugin.Shared;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 

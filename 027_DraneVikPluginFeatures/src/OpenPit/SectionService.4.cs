@@ -10,7 +10,6 @@
  */
 using System.Globalization;
 using Autodesk.AutoCAD.DatabaseServices;
-using DraneVik.Plugin.Editors.SpreadsheetEditor;
 using DraneVik.Plugin.Features.Geology.Logic;
 using DraneVik.Plugin.Features.OpenPit.Logic;
 

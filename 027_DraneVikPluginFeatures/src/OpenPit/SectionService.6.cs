@@ -12,8 +12,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using DraneVik.Plugin.Features.Geology.Logic;
 using DraneVik.Plugin.Features.OpenPit.Logic;
-using DraneVik.Plugin.Features.OpenPit.Output;
-using DraneVik.Plugin.Infrastructure;
 using AttachmentPoint = Autodesk.AutoCAD.DatabaseServices.AttachmentPoint;
 using AcLayer = Autodesk.AutoCAD.DatabaseServices.LayerTableRecord;
 using AcColor = Autodesk.AutoCAD.Colors.Color;

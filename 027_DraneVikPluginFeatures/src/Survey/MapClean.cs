@@ -20,7 +20,6 @@ using DraneVik.Plugin.Features.Utilities;
 using WinForms = System.Windows.Forms;
 using System;
 using System.Linq;
-using static DraneVik.Plugin.Core.PluginCore;
 
 #pragma warning disable CA1416
 

@@ -23,7 +23,6 @@ using DraneVik.Plugin.Features.Cartography.Logic;
 using DraneVik.Plugin.Features.OpenPit;
 using DraneVik.Plugin.Features.OpenPit.Logic;
 using DraneVik.Plugin.Features.Survey.Logic;
-using DraneVik.Plugin.Features.Survey.Model;
 using AcEntity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 namespace DraneVik.Plugin.Features.Survey;

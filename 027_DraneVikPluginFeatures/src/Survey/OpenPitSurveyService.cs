@@ -15,7 +15,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using DraneVik.Plugin.Core;
 using DraneVik.Plugin.Features.OpenPit;
-using DraneVik.Plugin.Features.OpenPit.Import;
 using DraneVik.Plugin.Features.OpenPit.Logic;
 using DraneVik.Plugin.Features.Survey.Logic;
 

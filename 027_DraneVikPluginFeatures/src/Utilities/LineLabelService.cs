@@ -11,7 +11,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using DraneVik.Plugin.Features.OpenPit;
 using DraneVik.Plugin.Features.Utilities.Logic;
-using DraneVik.Plugin.Utils;
 
 namespace DraneVik.Plugin.Features.Utilities;
 

@@ -41,7 +41,7 @@ public static class BlastCharge
         var r = new ChargeResult();
 
         // Quyền quyết định hàng 1 phải hiện rõ trên bảng tính, không giấu nơi khác.
-        BlastLayout.AssignRows(s, keepDirection: true);
+        BlastLayout.AssignRows(s, onlyUnknown: true);
         var note = BlastLayout.GuessNote(s);
         if (!string.IsNullOrEmpty(note))
             r.Notes.Add(char.ToUpperInvariant(note[0]) + note[1..]

@@ -64,8 +64,8 @@ public static class BlastTables
         {
             (i + 1).ToString(Inv), w.Hole.Name,
             w.Hole.Row > 0 ? w.Hole.Row.ToString(Inv) : "",
-            F(w.WaterLen, "0.0#"),
-            F(w.Hole.DepthActual ?? w.Hole.DepthDesign), w.Action
+            F(w.Water, "0.0#"),
+            F(w.Hole.DepthActual ?? w.Hole.DepthDesign), w.Remedy
         }).ToList();
         // The water table always carries this note. The depth table repeats it only when there are
         // no water holes, so the note is still visible when the water table is empty.

@@ -7,6 +7,7 @@
  * passes its result to Idle handlers through two static version fields.
  */
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
@@ -259,7 +260,7 @@ namespace DraneVik.Plugin
                 var stg = Updater.LoadSettings();
                 _whatsNewAfter = UpdateNotice.UpdatedFrom(
                     stg.LastRunVersion, stg.LastCheck != default,
-                    Updater.Current, UpdateNotice.EmbeddedNotes().Select(n => n.Ver));
+                    Updater.Current, UpdateNotice.EmbeddedNotes().Select(n => n.Version));
                 if (_whatsNewAfter != null)
                     Application.Idle += ShowWhatsNew;
                 // The running version is stored after UpdatedFrom has read the old value, so the

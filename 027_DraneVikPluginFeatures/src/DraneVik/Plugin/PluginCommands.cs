@@ -6,6 +6,7 @@
  * static helper that hands a URL to the shell and turns any launch failure into a UserException.
  */
 using System;
+using Exception = System.Exception;
 using System.Linq;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;

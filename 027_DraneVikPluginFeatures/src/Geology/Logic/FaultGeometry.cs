@@ -210,7 +210,7 @@ public static class FaultGeometry
         // Each middle point is tested against the line from the last kept point to the next input
         // point. It is dropped when within 1e-6 of that line or when those two points coincide,
         // and the endpoints are always kept.
-        var o = new List<(double, double)> { p[0] };
+        var o = new List<(double s, double z)> { p[0] };
         for (int i = 1; i < p.Count - 1; i++)
         {
             var a = o[^1];

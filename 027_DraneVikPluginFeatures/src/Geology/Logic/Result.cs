@@ -20,7 +20,7 @@ public sealed class GeoFault
     /// entries.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore]
-    public List<(double X, double Y)> Points =>
+    public List<(double x, double y)> Points =>
         Trace.Where(p => p.Length >= 2).Select(p => (p[0], p[1])).ToList();
     public double ZRef { get; set; }
     public double Dip { get; set; } = 70;

@@ -23,7 +23,7 @@ public static class ReserveGuide
     private const string D = "Địa chất";
 
     /// <summary>Chủ đề hướng dẫn chức năng nhóm "Địa chất" — thêm vào cửa sổ Hướng dẫn.</summary>
-    public static IEnumerable<UI.GuideTopic> Topics()
+    public static IEnumerable<Plugin.UI.GuideTopic> Topics()
     {
         // Guide page for seam thickness and ash at boreholes. The steps follow the tool's order:
         // import samples, read the data check, read the per-intersection table, save or export,
@@ -32,7 +32,7 @@ public static class ReserveGuide
         // total 3.05 m with 0.20 m of partings gives a reserve thickness of 2.85 m, measured along
         // the hole. The closing warning states that the seam-splitting and thin-layer rules are
         // not applied yet.
-        yield return new UI.GuideTopic(D, "Chiều dày, độ tro vỉa tại lỗ khoan",
+        yield return new Plugin.UI.GuideTopic(D, "Chiều dày, độ tro vỉa tại lỗ khoan",
             "Nhập kết quả phân tích mẫu than, xem chiều dày tính trữ lượng và độ tro bình quân từng vỉa, xuất Excel có căn cứ.",
             [
                 P("Cần có dự án lỗ khoan (.thgdc) của bản vẽ (ZALDELIA_DC_LOKHOAN). Mẫu phân tích lưu trong tệp dự án — bình đồ và mặt cắt dùng chung."),
@@ -51,7 +51,7 @@ public static class ReserveGuide
         // text says the convex hull of the boreholes limits drawing. Triangles that cross a fault
         // are dropped rather than interpolated. Redrawing the same seam and quantity replaces the
         // previous set.
-        yield return new UI.GuideTopic(D, "Bình đồ đẳng vách, đẳng trụ, đồng chiều dày, đồng độ tro",
+        yield return new Plugin.UI.GuideTopic(D, "Bình đồ đẳng vách, đẳng trụ, đồng chiều dày, đồng độ tro",
             "Đường đẳng trị của một vỉa nội suy từ các lỗ khoan, nhãn mức chẵn, góc dốc đo tại lỗ khoan.",
             [
                 Step("Tab ZALDELIA Địa chất → mục \"Vỉa & trữ lượng\" → bấm \"Bình đồ đẳng trị\".", "ZALDELIA_DC_DANGTRI", "Bình đồ đẳng trị"),
@@ -67,7 +67,7 @@ public static class ReserveGuide
         // It also covers drawing scaled columns at 1:50, 1:100 or 1:200. Layer data is said to
         // persist in the drawing, and the warning notes that thicknesses run along the working and
         // are not corrected for dip.
-        yield return new UI.GuideTopic(D, "Cấu tạo vỉa than (cột cấu tạo, công thức cấu tạo)",
+        yield return new Plugin.UI.GuideTopic(D, "Cấu tạo vỉa than (cột cấu tạo, công thức cấu tạo)",
             "Lớp than + lớp kẹp của một vỉa tại lỗ khoan, giếng, hào, gương lò → công thức cấu tạo, chiều dày, hệ số chứa than, độ tro; cột cấu tạo vỉa theo tỷ lệ, nhiều công trình cạnh nhau; bảng tổng hợp, Excel có căn cứ.",
             [
                 Step("Tab ZALDELIA Địa chất → mục \"Vỉa & trữ lượng\" → bấm \"Cấu tạo vỉa\".", "ZALDELIA_DC_CAUTAOVIA", "Cấu tạo vỉa"),
@@ -85,7 +85,7 @@ public static class ReserveGuide
         // thicknesses inside the block, or within D m of it when D is entered. Manual entries in
         // the NHẬP columns override computed m, α, d and Ak. The Excel export keeps live formulas,
         // including S/COS(RADIANS(α)) and SUMIFS totals by seam and category.
-        yield return new UI.GuideTopic(D, "Tính trữ lượng theo khối địa chất",
+        yield return new Plugin.UI.GuideTopic(D, "Tính trữ lượng theo khối địa chất",
             "Khối = polyline kín trên bình đồ; S thật = S bằng / cos α, V = S thật · m, Q = V · d; tổng theo vỉa / cấp; nhãn, bảng, Excel có công thức.",
             [
                 P("Cần: dự án lỗ khoan (.thgdc) có chiều dày tính trữ lượng tại lỗ khoan (ZALDELIA_DC_CHIEUDAY), nên có bề mặt vách / trụ vỉa (ZALDELIA_DC_BEMATVIA) để lấy góc dốc."),
@@ -102,7 +102,7 @@ public static class ReserveGuide
         // start to end in fixed steps; for example, −200 to 0 in steps of 10 gives 21 levels. If
         // no seam surface has been built, a temporary TIN from the boreholes is used. The warning
         // marks the resulting lines as a draft to be checked by hand.
-        yield return new UI.GuideTopic(D, "Bình đồ mức cao (đường vỉa trên các mức)",
+        yield return new Plugin.UI.GuideTopic(D, "Bình đồ mức cao (đường vỉa trên các mức)",
             "Giao bề mặt vách / trụ vỉa với các mức từ – đến – bước → đường vỉa trên từng mức, nhãn, bảng chiều dài, Excel.",
             [
                 Step("Nên dựng bề mặt vách / trụ vỉa trước (ZALDELIA_DC_BEMATVIA — có thể kèm điểm trên mặt cắt, ngắt đứt gãy). Chưa có thì ZALDELIA dựng tạm TIN từ lỗ khoan.", "ZALDELIA_DC_BEMATVIA", "Bề mặt vách / trụ"),
@@ -115,7 +115,7 @@ public static class ReserveGuide
         // code:name:unit pairs separated by semicolons. Each index is averaged over the seam by
         // thickness weighting, in the same way as Ak. Samples that lack an index leave that cell
         // empty.
-        yield return new UI.GuideTopic(D, "Chỉ tiêu chất lượng W, V, Q, S…",
+        yield return new Plugin.UI.GuideTopic(D, "Chỉ tiêu chất lượng W, V, Q, S…",
             "Ngoài độ tro Ak: độ ẩm, chất bốc, nhiệt lượng, lưu huỳnh (danh sách sửa được) — bình quân gia quyền theo chiều dày như Ak.",
             [
                 Step("\"Chiều dày / độ tro\" → thẻ \"Mẫu phân tích\" → ô \"Chỉ tiêu khác\": danh sách dạng mã:tên:đơn vị (mặc định W:Độ ẩm:%; V:Chất bốc:%; Q:Nhiệt lượng:kcal/kg; S:Lưu huỳnh:%) → \"Áp dụng chỉ tiêu\" (lưu trong dự án).", "ZALDELIA_DC_CHIEUDAY", "Chiều dày / độ tro"),

@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using DraneVik.Plugin.Polyfills;
 
 namespace DraneVik.Plugin.Features.Layers.Logic;
 

@@ -16,7 +16,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using DraneVik.Plugin.Core;
 using DraneVik.Plugin.Core.Reference;
-using DraneVik.Plugin.Features.Demo;
 using DraneVik.Plugin.Features.Learning.Logic;
 using DraneVik.Plugin.Features.OpenPit;
 using DraneVik.Plugin.Features.Survey;

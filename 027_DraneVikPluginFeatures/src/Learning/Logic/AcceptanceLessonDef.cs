@@ -106,7 +106,7 @@ public static class AcceptanceLessonDef
         if (_data is { } cached) return cached;
         // Start surface built from Points1 and Lines1; only Over uses it.
         var t1 = Tin(d.Points1, d.Lines1);
-        var lot = d.Boundary.Select(b => (b.E, b.N)).ToList();
+        var lot = d.Boundary.Select(b => (b.X, b.Y)).ToList();
         // True only when (e, n) lies inside the lot polygon, the start surface has a height there,
         // and that height exceeds z by more than 0.5. Example: a start height of 112.40 over a
         // point at 111.80 gives 0.60, so the point drops to 111.600. A start height of 112.20
@@ -125,8 +125,8 @@ public static class AcceptanceLessonDef
         // vertices stay as in d.Lines2.
         var plines = d.Lines2
             .Select(l => l
-                .Select(v => Over(v.E, v.N, v.Z)
-                    ? (v.E, v.N, Math.Round(v.Z - PlanDeeper, 3)) : v)
+                .Select(v => Over(v.X, v.Y, v.Z)
+                    ? (v.X, v.Y, Math.Round(v.Z - PlanDeeper, 3)) : v)
                 .ToList())
             .ToList();
         // The cache holds these very lists, so a caller that modifies a returned list changes what
@@ -148,7 +148,7 @@ public static class AcceptanceLessonDef
         if (_planVolume is { } v) return v;
         var (_, plan, plines) = Build(d);
         var r = TinTinVolume.Compute(Tin(d.Points1, d.Lines1), Tin(plan, plines),
-            d.Boundary.Select(b => (b.E, b.N)).ToList());
+            d.Boundary.Select(b => (b.X, b.Y)).ToList());
         // Values are rounded before caching, so every caller sees the same one-decimal figures;
         // for example, 118234.56 becomes 118234.6.
         _planVolume = (Math.Round(r.Cut, 1), Math.Round(r.Fill, 1));

@@ -167,37 +167,37 @@ public static class AutoBenchLessonDef
         .Select(t => (E: Math.Round(Center.E + SemiE * Math.Cos(t), 3), N: Math.Round(Center.N + SemiN * Math.Sin(t), 3))).ToList();
 
     public static readonly LessonDef Lesson = new(
-        Key: Key, Subject: "Thiết kế mỏ", Order: 4,
-        Title: "Tầng tự động từ đáy moong", EstMinutes: 20,
-        Intro: "Đáy moong kế hoạch (polyline kín cao độ −160) đã vẽ sẵn ở đáy moong demo. Tầng tự động dựng các tầng cao "
+        Key: Key, Group: "Thiết kế mỏ", Number: 4,
+        Title: "Tầng tự động từ đáy moong", Minutes: 20,
+        Summary: "Đáy moong kế hoạch (polyline kín cao độ −160) đã vẽ sẵn ở đáy moong demo. Tầng tự động dựng các tầng cao "
             + "15 m, góc sườn 60°, mặt tầng rộng 10 m từ đáy đi lên, dừng ở tầng có mép đã nhô khỏi địa hình; ghép với địa "
             + "hình thành bề mặt thiết kế, vẽ biên khai thác. Thêm gờ chắn và rãnh cơ trên mặt tầng, rồi lập bảng khối lượng "
             + "đào thiết kế — cuối bài so với đáp số của bộ số liệu.",
-        DataNotes: new[] { $"Đáy moong kế hoạch: polyline kín cao độ −160, {Vertices} đỉnh (rộng 120 m × 80 m), ở đáy moong "
+        Given: new[] { $"Đáy moong kế hoạch: polyline kín cao độ −160, {Vertices} đỉnh (rộng 120 m × 80 m), ở đáy moong "
                          + $"quanh E 432 605, N 2 315 495 — layer {BottomLayer}",
                            "Thông số tầng: H 15 m, góc sườn 60°, mặt tầng 10 m; "
                            + "gờ chắn rộng 2 m cao 1 m, rãnh cơ rộng 1 m sâu 0,5 m (hệ số mái 1)" },
         Steps: new LessonStep[]
         {
-            new(Id: "bemat", Title: $"Tạo bề mặt hiện trạng \"{TerrainName}\"", CommandGlobal: "ZALDELIA_LT_TAO",
+            new(Key: "bemat", Title: $"Tạo bề mặt hiện trạng \"{TerrainName}\"", Command: "ZALDELIA_LT_TAO",
                 Instruction: "Tầng tự động cần bề mặt địa hình để biết dừng ở tầng nào và để ghép bề mặt thiết kế: dựng bề mặt từ điểm đo và đường mép / chân tầng kỳ 1.",
-                ClickHint: $"Tên bề mặt: {TerrainName}. Bảng layer — cột ĐIỂM: chỉ tick DEMO-KY1-DIEM; cột ĐƯỜNG GÃY: chỉ tick DEMO-KY1-MEP (không tick {BottomLayer} — đáy moong là thiết kế, không phải địa hình đo). BỎ TICK \"Vẽ tam giác (mặt 3D tô màu)\" ở cuối hộp — mặt tam giác che kín bản đồ, các bước sau bấm chọn đường sẽ trúng mặt tam giác (cần xem thì Xem 3D). Mục \"Thông số — khoảng cao đều…\": Khoảng cao đều (m) = 5 → Lưu và dựng bề mặt.",
-                Expect: "lt.bemat", 1, WhyReal: "Địa hình đầu kỳ là nền để ghép bề mặt thiết kế và tính khối lượng"),
-            new(Id: "tang", Title: "Tầng tự động từ đáy moong kế hoạch", CommandGlobal: "ZALDELIA_LT_TANG",
+                DialogHint: $"Tên bề mặt: {TerrainName}. Bảng layer — cột ĐIỂM: chỉ tick DEMO-KY1-DIEM; cột ĐƯỜNG GÃY: chỉ tick DEMO-KY1-MEP (không tick {BottomLayer} — đáy moong là thiết kế, không phải địa hình đo). BỎ TICK \"Vẽ tam giác (mặt 3D tô màu)\" ở cuối hộp — mặt tam giác che kín bản đồ, các bước sau bấm chọn đường sẽ trúng mặt tam giác (cần xem thì Xem 3D). Mục \"Thông số — khoảng cao đều…\": Khoảng cao đều (m) = 5 → Lưu và dựng bề mặt.",
+                RefTopic: "lt.bemat", 1, Cite: "Địa hình đầu kỳ là nền để ghép bề mặt thiết kế và tính khối lượng"),
+            new(Key: "tang", Title: "Tầng tự động từ đáy moong kế hoạch", Command: "ZALDELIA_LT_TANG",
                 Instruction: $"Chọn polyline kín đáy moong kế hoạch ở đáy moong (layer {BottomLayer}, chữ \"Đáy moong KH −160\"). Các tầng lùi ra ngoài, cao dần; "
                            + $"có chọn bề mặt địa hình thì ZALDELIA dừng ở tầng có mép đã vượt địa hình, ghép thành bề mặt thiết kế và vẽ biên khai thác.",
-                ClickHint: $"THÔNG SỐ TẦNG — Cao độ đáy: −160 (tự điền theo cao độ polyline); Chiều cao tầng H: 15; Góc dốc sườn tầng α: 60; Bề rộng mặt tầng: 10; Số tầng tối đa: 10; Hướng vẽ: Lên. ĐỊA HÌNH VÀ KẾT QUẢ — Dừng khi mép tầng vượt bề mặt: chọn {TerrainName} (để trống thì không có bề mặt ghép, biên khai thác); Kỳ: {Period}; tick Vẽ ký hiệu taluy và Tạo bề mặt thiết kế → Vẽ tầng.",
-                Expect: "lt.thietke", 1,
-                WhyReal: $"H, α, bề rộng mặt tầng theo thiết kế / hộ chiếu được duyệt — ZALDELIA không tự đặt"),
-            new(Id: "gochan", Title: "Thêm gờ chắn và rãnh cơ trên mặt tầng",
-                CommandGlobal: "ZALDELIA_LT_TANG",
+                DialogHint: $"THÔNG SỐ TẦNG — Cao độ đáy: −160 (tự điền theo cao độ polyline); Chiều cao tầng H: 15; Góc dốc sườn tầng α: 60; Bề rộng mặt tầng: 10; Số tầng tối đa: 10; Hướng vẽ: Lên. ĐỊA HÌNH VÀ KẾT QUẢ — Dừng khi mép tầng vượt bề mặt: chọn {TerrainName} (để trống thì không có bề mặt ghép, biên khai thác); Kỳ: {Period}; tick Vẽ ký hiệu taluy và Tạo bề mặt thiết kế → Vẽ tầng.",
+                RefTopic: "lt.thietke", 1,
+                Cite: $"H, α, bề rộng mặt tầng theo thiết kế / hộ chiếu được duyệt — ZALDELIA không tự đặt"),
+            new(Key: "gochan", Title: "Thêm gờ chắn và rãnh cơ trên mặt tầng",
+                Command: "ZALDELIA_LT_TANG",
                 Instruction: $"Chạy lại Tầng tự động, chọn đúng đường đáy cũ (thay thiết kế cũ, không vẽ chồng): mỗi mặt tầng có gờ chắn phía mép tầng (giáp moong) và rãnh thoát nước phía chân tầng trên.",
-                ClickHint: $"Giữ các ô như bước trước → \"Nhóm tầng, gờ chắn, rãnh cơ, giật cơ...\": GỜ CHẮN — Vị trí: Trái — phía mép tầng (giáp moong), rộng đáy gờ 2, cao gờ 1, hệ số mái 1; RÃNH CƠ — Vị trí: Phải — phía chân tầng trên, rộng miệng rãnh 1, sâu rãnh 0,5, hệ số mái 1; giật cơ 0 → OK → Vẽ tầng. Gờ ở layer {DesignBund}, rãnh ở {DesignDitch}.",
-                Expect: "lt.thietke", 0, WhyReal: ""),
-            new(Id: "khoiluong", Title: "Bảng khối lượng đào thiết kế", CommandGlobal: "ZALDELIA_LT_KHOILUONG",
+                DialogHint: $"Giữ các ô như bước trước → \"Nhóm tầng, gờ chắn, rãnh cơ, giật cơ...\": GỜ CHẮN — Vị trí: Trái — phía mép tầng (giáp moong), rộng đáy gờ 2, cao gờ 1, hệ số mái 1; RÃNH CƠ — Vị trí: Phải — phía chân tầng trên, rộng miệng rãnh 1, sâu rãnh 0,5, hệ số mái 1; giật cơ 0 → OK → Vẽ tầng. Gờ ở layer {DesignBund}, rãnh ở {DesignDitch}.",
+                RefTopic: "lt.thietke", 0, Cite: ""),
+            new(Key: "khoiluong", Title: "Bảng khối lượng đào thiết kế", Command: "ZALDELIA_LT_KHOILUONG",
                 Instruction: "Lập bảng khối lượng giữa địa hình và bề mặt thiết kế tầng, chèn vào bản vẽ.",
-                ClickHint: $"Trước (hiện trạng) = {TerrainName}, Sau (KH / thiết kế) = Thiết kế tầng {Period} (Tầng tự động đã chọn sẵn). Phạm vi: không cần ranh giới (Bỏ) → Tính khối lượng → Chèn bảng vào bản vẽ → bấm chỗ trống bên phải tờ bản đồ.",
-                Expect: "lt.khoiluong", 2, WhyReal: "TCVN 10673:2015 mục 5.2.4"),
+                DialogHint: $"Trước (hiện trạng) = {TerrainName}, Sau (KH / thiết kế) = Thiết kế tầng {Period} (Tầng tự động đã chọn sẵn). Phạm vi: không cần ranh giới (Bỏ) → Tính khối lượng → Chèn bảng vào bản vẽ → bấm chỗ trống bên phải tờ bản đồ.",
+                RefTopic: "lt.khoiluong", 2, Cite: "TCVN 10673:2015 mục 5.2.4"),
         });
     // Vòng đỉnh đáy
     static IReadOnlyList<(double E, double N)> Ring { get; } = Bottom.Select(q => (q.E, q.N)).ToList();

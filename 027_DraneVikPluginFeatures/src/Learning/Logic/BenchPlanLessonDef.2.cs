@@ -227,7 +227,7 @@ public static class BenchPlanLessonDef
         return new BenchPlanAnswer(
             Math.Round(vol.Cut, 1), Math.Round(vol.Fill, 1),
             HillSide: side,
-            DigLength: Math.Round(dig, 1), FillLength: Math.Round(fill, 1),
+            CutLength: Math.Round(dig, 1), FillLength: Math.Round(fill, 1),
             Warnings: shape.Warnings.Count);
     }
 

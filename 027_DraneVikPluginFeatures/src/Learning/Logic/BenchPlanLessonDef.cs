@@ -267,7 +267,7 @@ public static class BenchEdgeLessonDef
                   + "→ Chèn bảng vào bản vẽ → bấm điểm đặt bảng.",
                 "lt.khoiluong", 2, "TCVN 10673:2015 mục 5.2.4", false),
         ],
-        requirements:
+        Given:
         [
             "5 mép tầng kế hoạch KÍN DEMO-TK3-MEP (LWPOLYLINE có cao độ) lồng nhau trong lòng moong: "
               + "−100, −110, −120, −130, −140 (ngoài → trong); đáy moong kế hoạch −150",

@@ -12,8 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using DraneVik.Plugin.Features.MineRoad.Domain;
-using DraneVik.Plugin.Features.MineRoad.Ui;
 
 namespace DraneVik.Plugin.Features.MineRoad.Logic
 {
@@ -53,12 +51,12 @@ namespace DraneVik.Plugin.Features.MineRoad.Logic
                 // 7.0 m against a template lane of 3.5 m gives 7.0 m, which passes. The 1e-6
                 // margin stops rounding from failing an exact match.
                 var cs = RoadStandard.CrossSection(d.Class, d.Terrain);
-                double roadway = cs.Lanes * cs.Lane;
+                double roadway = cs.Lanes * cs.LaneWidth;
                 double built = 2.0 * d.Template.Lane;
                 Add("Toàn tuyến", "Bề rộng phần xe chạy", N(built) + " m", new RoadLimit(roadway, cs.Item5, ""),
                     built >= roadway - 1e-6, " m");
                 Add("Toàn tuyến", "Bề rộng lề mỗi bên", N(d.Template.Shoulder) + " m",
-                    new RoadLimit(cs.Shoulder, cs.Item5, ""), d.Template.Shoulder >= cs.Shoulder - 1e-6, " m");
+                    new RoadLimit(cs.VergeWidth, cs.Item5, ""), d.Template.Shoulder >= cs.VergeWidth - 1e-6, " m");
             }
             else
             {

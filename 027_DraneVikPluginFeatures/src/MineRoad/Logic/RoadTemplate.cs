@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using DraneVik.Plugin.Features.MineRoad.Domain;
 
 namespace DraneVik.Plugin.Features.MineRoad.Logic
 {
@@ -189,8 +188,8 @@ namespace DraneVik.Plugin.Features.MineRoad.Logic
                 Speed = RoadStandard.DesignSpeed(Class, Terrain).Value;
                 var cs = RoadStandard.CrossSection(Class, Terrain);
                 Lanes = cs.Lanes;
-                Template.Lane = cs.Lanes * cs.Lane / 2.0;
-                Template.Shoulder = cs.Shoulder;
+                Template.Lane = cs.Lanes * cs.LaneWidth / 2.0;
+                Template.Shoulder = cs.VergeWidth;
             }
             else Template.Lane = RoadStandard.RoadwayWidth(Vehicle.Width, Lanes, PedestrianWay).Value / 2.0;
             MaxGrade = RoadStandard.MaxGrade(Class, Terrain).Value;

@@ -259,8 +259,8 @@ public static class Stationing
             double phi = l / c.Radius;
             var sp = al.At(station);
             pts.Add(new CurveStakePoint(c.Name, from, l,
-                X0: c.Radius * Math.Sin(phi),
-                Y: c.Radius * (1 - Math.Cos(phi)),
+                Xl: c.Radius * Math.Sin(phi),
+                Yl: c.Radius * (1 - Math.Cos(phi)),
                 sp.X, sp.Y, station));
         }
 

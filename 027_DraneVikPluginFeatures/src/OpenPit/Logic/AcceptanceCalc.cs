@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DraneVik.Plugin.Polyfills;
 
 namespace DraneVik.Plugin.Features.OpenPit.Logic;
 

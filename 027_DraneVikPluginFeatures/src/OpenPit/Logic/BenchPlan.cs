@@ -72,7 +72,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
             // terrain; a miss on either side skips that station.
             double diff = 0;
             int counted = 0;
-            foreach (var (a, b) in BenchEdge.Stations(line, open: false, maxSeg: 24))
+            foreach (var (a, b) in BenchEdge.Stations(line, closed: false, count: 24))
             {
                 var (dx, dy) = a;
                 var (ux, uy) = b;
@@ -102,7 +102,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
             var z = baseLine.Select(p => p.Z).ToArray();
             Breakline Line(List<P3> pts, double dz) => new Breakline(
                 Math.Abs(dz) < 1e-12 ? pts : pts.Select(p => new P3(p.X, p.Y, p.Z + dz)).ToList(),
-                open: false);
+                Closed: false);
 
             // A 0 from HillSide is mapped to the left, so a Side role still has one side to put
             // the full width on.
@@ -187,8 +187,8 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
                         // one band covers every level from the edge out.
                         if (walled || below)
                         {
-                            shape.Bands.Add(up ? new BenchBand(ring, inner, dist - innerDist, up: true)
-                                               : new BenchBand(inner, ring, dist - innerDist, up: false));
+                            shape.Bands.Add(up ? new BenchBand(ring, inner, dist - innerDist, Up: true)
+                                               : new BenchBand(inner, ring, dist - innerDist, Up: false));
                             inner = ring; innerDist = dist;
                         }
                         lines.Add(Line(ring, 0));

@@ -11,7 +11,6 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using P3 = ZALDELIA.Earthworks.Geometry.Point3d;
 
 /// <summary>
 /// Check đường cản cho lỗ khoan nổ mìn: W_ct — khoảng cách ngang từ trục lỗ đến đường chân tầng

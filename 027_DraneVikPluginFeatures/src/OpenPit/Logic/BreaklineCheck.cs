@@ -1,7 +1,6 @@
 namespace DraneVik.Plugin.Features.OpenPit.Logic;
 
 using System.Collections.Generic;
-using P3 = ZALDELIA.Earthworks.Geometry.Point3d;
 
 /// <summary>Đỉnh/đoạn đứt gãy tách khỏi đa đoạn.</summary>
 public sealed record BreaklineOutlier(P3 Vertex, double NearMin, double NearMax, int Near, int LineVertices, int Line);

@@ -149,7 +149,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
             t.Parts.Add(target.ToList());
             var refKeys = target.Select(p => ((double S, bool kept))(p.S, true))
                 .Concat(refs.SelectMany(r => r.Parts).SelectMany(p => p)
-                    .Where(p => p.S > s0 && p.S < s1).Select(p => (p.S, false)))
+                    .Where(p => p.S > s0 && p.S < s1).Select(p => (p.S, kept: false)))
                 .OrderBy(x => x.S).ToList();
             var outp = new List<SZ>();
             for (int i = 0; i < refKeys.Count; i++)

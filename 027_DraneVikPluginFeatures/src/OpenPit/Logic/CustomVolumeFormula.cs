@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
 using DraneVik.Plugin.Core;
-using DraneVik.Plugin.Features.OpenPit.Models;
 
 namespace DraneVik.Plugin.Features.OpenPit.Logic;
 

@@ -8,7 +8,6 @@
  * nearby points into clusters, and PickKeeper with PlaneAt decides which duplicate elevation to
  * keep.
  */
-using DraneVik.Plugin.Features.OpenPit.Model;
 using Polyfills;
 
 namespace DraneVik.Plugin.Features.OpenPit.Logic;

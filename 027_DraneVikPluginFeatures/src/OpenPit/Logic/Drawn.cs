@@ -19,15 +19,15 @@ public sealed record DrawnLine(int Id, IReadOnlyList<(double X, double Y)> Pts)
     /// minimum and maximum X and Y of the vertices. With no vertices it is all zeros, because Min
     /// and Max would throw on an empty sequence. Example: (2,5) and (8,1) give (2,1,8,5).
     /// </summary>
-    public (double X0, double Y0, double X1, double Y1) Box { get; } = Pts.Count == 0
+    public (double X, double Y, double Mx, double My) Box { get; } = Pts.Count == 0
         ? (0, 0, 0, 0)
         : (Pts.Min(p => p.X), Pts.Min(p => p.Y), Pts.Max(p => p.X), Pts.Max(p => p.Y));
 
     /// <summary>
-    /// The width is never negative, since X1 is the maximum and X0 the minimum. It is zero for a
+    /// The width is never negative, since Mx is the maximum and X the minimum. It is zero for a
     /// single vertex or no vertices, and the example box gives 6.
     /// </summary>
-    public double Width => Box.X1 - Box.X0;
+    public double Width => Box.Mx - Box.X;
 }
 
 /// <summary>A line of text somewhere in the drawing (a section name, for now). Read-only.</summary>
@@ -37,7 +37,7 @@ public readonly record struct DrawnText(string Text, double X, double Y);
 /// The one section between a wall's two reveals: the Before line, the After line, the wall's
 /// printed name, and the rectangle that joins them.
 /// </summary>
-public sealed record DrawnPair(DrawnLine Before, DrawnLine After, string Name, (double X0, double Y0, double X1, double Y1) Box)
+public sealed record DrawnPair(DrawnLine Before, DrawnLine After, string Name, (double X, double Y, double Mx, double My) Box)
 {
     /// <summary>The wall's number, parsed from its printed name.</summary>
     public int? Number => DrawnSections.Number(Name);

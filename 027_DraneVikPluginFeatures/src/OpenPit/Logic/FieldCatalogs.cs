@@ -7,7 +7,6 @@
  * what order. All gathers the five catalogs and Get looks one up by its kind code, so callers
  * reach a catalog either through its static field or through a stored code.
  */
-using DraneVik.Plugin.Export.Catalog;
 
 namespace DraneVik.Plugin.Features.OpenPit.Logic;
 
@@ -66,18 +65,18 @@ public static class FieldCatalogs
             new("S_DAO1", "Diện tích đào MC đầu (m²)", "Diện tích đào mặt cắt đầu khoảng", FieldValueKind.Number),
             new("S_DAO2", "Diện tích đào MC cuối (m²)", "Diện tích đào mặt cắt cuối khoảng", FieldValueKind.Number),
             new("S_DAO_TB", "Diện tích đào trung bình (m²)", "Trung bình cộng diện tích đào 2 mặt cắt", FieldValueKind.Number),
-            new("V_DAO", "Khối lượng đào (m³)", "Thể tích đào giữa 2 mặt cắt (theo công thức đã chọn)", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
-            new("V_DAO_LK", "Khối lượng đào lũy kế (m³)", "Cộng dồn thể tích đào", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
+            new("V_DAO", "Khối lượng đào (m³)", "Thể tích đào giữa 2 mặt cắt (theo công thức đã chọn)", FieldValueKind.Number, Decimals: 0),
+            new("V_DAO_LK", "Khối lượng đào lũy kế (m³)", "Cộng dồn thể tích đào", FieldValueKind.Number, Decimals: 0),
             new("S_DAP1", "Diện tích đắp MC đầu (m²)", "Diện tích đắp (bồi) mặt cắt đầu khoảng", FieldValueKind.Number),
             new("S_DAP2", "Diện tích đắp MC cuối (m²)", "Diện tích đắp (bồi) mặt cắt cuối khoảng", FieldValueKind.Number),
-            new("V_DAP", "Khối lượng đắp (m³)", "Thể tích đắp giữa 2 mặt cắt", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
-            new("V_THUCBOC", "Khối lượng thực bóc (m³)", "V đào − V đắp / K (khối lượng TIN: khi nhập hệ số K đắp; mặt cắt vẽ sẵn: luôn có, chưa nhập K thì K = 1)", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
+            new("V_DAP", "Khối lượng đắp (m³)", "Thể tích đắp giữa 2 mặt cắt", FieldValueKind.Number, Decimals: 0),
+            new("V_THUCBOC", "Khối lượng thực bóc (m³)", "V đào − V đắp / K (khối lượng TIN: khi nhập hệ số K đắp; mặt cắt vẽ sẵn: luôn có, chưa nhập K thì K = 1)", FieldValueKind.Number, Decimals: 0),
             new("S_THAN1", "Diện tích than MC đầu (m²)", "Diện tích than (khoáng sản) mặt cắt đầu — khi khai vách / trụ vỉa", FieldValueKind.Number),
             new("S_THAN2", "Diện tích than MC cuối (m²)", "Diện tích than mặt cắt cuối", FieldValueKind.Number),
-            new("V_THAN", "Khối lượng than (m³)", "Thể tích than (chia theo tỷ lệ diện tích than trong phần đào)", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
-            new("V_DATDA", "Khối lượng đất đá (m³)", "V đào − V than", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
-            new("V_LOP", "Khối lượng {} (m³)", "Thể tích từng lớp hatch (mặt cắt vẽ sẵn)", FieldValueKind.Number, DefaultNumberFormatIndex: 0, IsDynamic: true),
-            new("TAN_LOP", "Tấn {} (t)", "Tấn = V lớp × tỷ trọng (lớp có nhập tỷ trọng)", FieldValueKind.Number, DefaultNumberFormatIndex: 0, IsDynamic: true),
+            new("V_THAN", "Khối lượng than (m³)", "Thể tích than (chia theo tỷ lệ diện tích than trong phần đào)", FieldValueKind.Number, Decimals: 0),
+            new("V_DATDA", "Khối lượng đất đá (m³)", "V đào − V than", FieldValueKind.Number, Decimals: 0),
+            new("V_LOP", "Khối lượng {} (m³)", "Thể tích từng lớp hatch (mặt cắt vẽ sẵn)", FieldValueKind.Number, Decimals: 0, Expand: true),
+            new("TAN_LOP", "Tấn {} (t)", "Tấn = V lớp × tỷ trọng (lớp có nhập tỷ trọng)", FieldValueKind.Number, Decimals: 0, Expand: true),
             new("CONG_THUC", "Công thức", "Công thức đã dùng cho dòng (chóp cụt, TBC, ven rìa, tự nhập…)", T),
         },
         DefaultRow: new List<FieldItem>
@@ -114,14 +113,14 @@ public static class FieldCatalogs
             new("MUC", "Mức", "Dải mức \"+60 ÷ +70\"", T),
             new("MUC_DUOI", "Mức dưới (m)", "Cao độ dưới của dải", FieldValueKind.Number),
             new("MUC_TREN", "Mức trên (m)", "Cao độ trên của dải", FieldValueKind.Number),
-            new("V_VL", "{} (m³)", "Thể tích đào từng vật liệu (khối lượng TIN)", FieldValueKind.Number, DefaultNumberFormatIndex: 0, IsDynamic: true),
-            new("V_DAO", "Khối lượng đào (m³)", "Tổng đào của dải", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
-            new("V_THAN", "Khối lượng than (m³)", "Than trong phần đào (khi khai vỉa)", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
-            new("V_DATDA", "Khối lượng đất đá (m³)", "Đào − than", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
-            new("TAN", "Khối lượng (tấn)", "Tấn theo tỷ trọng / công thức than từng vật liệu (khối lượng TIN)", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
-            new("V_DAP", "Khối lượng đắp (m³)", "Đắp (bồi) của dải", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
-            new("V_THUCBOC", "Khối lượng thực bóc (m³)", "Đào − đắp / K (khi nhập hệ số nở rời K của hệ tuyến / bảng; K = 0 thì cột tự ẩn)", FieldValueKind.Number, DefaultNumberFormatIndex: 0),
-            new("TY_LE", "Tỷ lệ đào (%)", "Phần trăm đào của dải trong tổng đào", FieldValueKind.Number, DefaultNumberFormatIndex: 1),
+            new("V_VL", "{} (m³)", "Thể tích đào từng vật liệu (khối lượng TIN)", FieldValueKind.Number, Decimals: 0, Expand: true),
+            new("V_DAO", "Khối lượng đào (m³)", "Tổng đào của dải", FieldValueKind.Number, Decimals: 0),
+            new("V_THAN", "Khối lượng than (m³)", "Than trong phần đào (khi khai vỉa)", FieldValueKind.Number, Decimals: 0),
+            new("V_DATDA", "Khối lượng đất đá (m³)", "Đào − than", FieldValueKind.Number, Decimals: 0),
+            new("TAN", "Khối lượng (tấn)", "Tấn theo tỷ trọng / công thức than từng vật liệu (khối lượng TIN)", FieldValueKind.Number, Decimals: 0),
+            new("V_DAP", "Khối lượng đắp (m³)", "Đắp (bồi) của dải", FieldValueKind.Number, Decimals: 0),
+            new("V_THUCBOC", "Khối lượng thực bóc (m³)", "Đào − đắp / K (khi nhập hệ số nở rời K của hệ tuyến / bảng; K = 0 thì cột tự ẩn)", FieldValueKind.Number, Decimals: 0),
+            new("TY_LE", "Tỷ lệ đào (%)", "Phần trăm đào của dải trong tổng đào", FieldValueKind.Number, Decimals: 1),
         },
         DefaultRow: new List<FieldItem>
         {
@@ -150,17 +149,17 @@ public static class FieldCatalogs
         IsDynamic: true,
         Fields: new List<FieldDef>
         {
-            new("CAO_BM", "Cao độ {}", "Cao độ từng bề mặt đang vẽ, ghi theo bước \"Ghi số mỗi\"", FieldValueKind.Number, IsDynamic: true),
+            new("CAO_BM", "Cao độ {}", "Cao độ từng bề mặt đang vẽ, ghi theo bước \"Ghi số mỗi\"", FieldValueKind.Number, Expand: true),
             new("CAO_DAU", "Cao độ đầu kỳ", "Cao độ bề mặt TRƯỚC (đầu kỳ) theo bước", FieldValueKind.Number),
             new("CAO_CUOI", "Cao độ cuối kỳ", "Cao độ bề mặt SAU (cuối kỳ, gồm kế hoạch vẽ trên mặt cắt) theo bước", FieldValueKind.Number),
             new("CAO_KH", "Cao độ kế hoạch", "Cao độ đường kế hoạch vẽ trên mặt cắt: theo bước + tại các đỉnh", FieldValueKind.Number),
             new("CHENH", "Chênh cao (m)", "Đầu kỳ − cuối kỳ (+ đào, − đắp) theo bước", FieldValueKind.Number),
-            new("KHOANG_CACH", "Khoảng cách (m)", "Khoảng cách cộng dồn từ đầu trái mặt cắt", FieldValueKind.Number, DefaultNumberFormatIndex: 1),
-            new("KC_LE", "Khoảng cách lẻ (m)", "Khoảng cách giữa 2 vị trí ghi liền nhau (ghi ở giữa)", FieldValueKind.Number, DefaultNumberFormatIndex: 1),
+            new("KHOANG_CACH", "Khoảng cách (m)", "Khoảng cách cộng dồn từ đầu trái mặt cắt", FieldValueKind.Number, Decimals: 1),
+            new("KC_LE", "Khoảng cách lẻ (m)", "Khoảng cách giữa 2 vị trí ghi liền nhau (ghi ở giữa)", FieldValueKind.Number, Decimals: 1),
             new("DINH_DAU", "Cao độ đỉnh đầu kỳ", "Cao độ tại các đỉnh (điểm gãy) của đường đầu kỳ (bỏ đỉnh quá sát nhau)", FieldValueKind.Number),
             new("DINH_CUOI", "Cao độ đỉnh cuối kỳ", "Cao độ tại các đỉnh của đường cuối kỳ", FieldValueKind.Number),
-            new("KC_DINH_DAU", "Khoảng cách đỉnh đầu kỳ", "Khoảng cách tại các đỉnh của đường đầu kỳ", FieldValueKind.Number, DefaultNumberFormatIndex: 1),
-            new("KC_DINH_CUOI", "Khoảng cách đỉnh cuối kỳ", "Khoảng cách tại các đỉnh của đường cuối kỳ", FieldValueKind.Number, DefaultNumberFormatIndex: 1),
+            new("KC_DINH_DAU", "Khoảng cách đỉnh đầu kỳ", "Khoảng cách tại các đỉnh của đường đầu kỳ", FieldValueKind.Number, Decimals: 1),
+            new("KC_DINH_CUOI", "Khoảng cách đỉnh cuối kỳ", "Khoảng cách tại các đỉnh của đường cuối kỳ", FieldValueKind.Number, Decimals: 1),
         },
         DefaultRow: new List<FieldItem>
         {

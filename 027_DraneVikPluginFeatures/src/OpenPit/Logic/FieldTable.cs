@@ -175,15 +175,15 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
         /// </summary>
         private readonly IReadOnlyList<FieldItem> defaults;
 
-        public FieldCatalog(string kind, string title, string usage, bool rows,
-            IReadOnlyList<FieldDef> fields, IReadOnlyList<FieldItem> defaults)
+        public FieldCatalog(string Kind, string DisplayName, string Description, bool IsDynamic,
+            IReadOnlyList<FieldDef> Fields, IReadOnlyList<FieldItem> DefaultRow)
         {
-            this.defaults = defaults;
-            Kind = kind;
-            Title = title;
-            Usage = usage;
-            Rows = rows;
-            Fields = fields;
+            this.defaults = DefaultRow;
+            this.Kind = Kind;
+            Title = DisplayName;
+            Usage = Description;
+            Rows = IsDynamic;
+            this.Fields = Fields;
         }
 
         /// <summary>Mã chuẩn của loại bảng.</summary>

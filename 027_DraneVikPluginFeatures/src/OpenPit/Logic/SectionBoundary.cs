@@ -19,7 +19,7 @@ public static class SectionBoundary
 {
     /// <summary>تقاطع خط برش (گذرنده از cx,cy با جهت nx,ny) با حلقهٔ مرز. خروجی دو سر وتر است: اول سرِ بزرگ‌ترین پارامتر، سپس سرِ کوچک‌ترین.
     /// اگر تقاطعی نباشد یا وتر تبهگن باشد، null برمی‌گردد.</summary>
-    public static ((double X, double Y), (double X, double Y))? Chord(double cx, double cy, double nx, double ny,
+    public static ((double X, double Y) a, (double X, double Y) b)? Chord(double cx, double cy, double nx, double ny,
         IReadOnlyList<(double X, double Y)> ring)
     {
         // tmin and tmax collect the smallest and largest line parameters over all crossed sides,

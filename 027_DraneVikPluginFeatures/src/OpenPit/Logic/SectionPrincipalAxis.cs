@@ -21,7 +21,7 @@ public static class SectionPrincipalAxis
     /// </summary>
     /// <param name="polygon">Read-only collection of closed perimeter boundary vertices.</param>
     /// <returns>A list containing exactly 2 endpoints, or a copy of the input when it has fewer than 3 vertices.</returns>
-    public static List<(double x, double y)> Of(IReadOnlyList<(double x, double y)> polygon)
+    public static List<(double X, double Y)> Of(IReadOnlyList<(double x, double y)> polygon)
     {
         int n = polygon.Count;
         // With fewer than three vertices there is no area to orient, so the input comes back

@@ -38,7 +38,7 @@ public sealed class SectionLine
     /// <summary>Per-leg areas of the section. Null until measured.</summary>
     public double[]? Areas { get; set; }
 
-    public List<(double x, double y)> Xy() => Points.Select(p => (p[0], p[1])).ToList();
+    public List<(double X, double Y)> Xy() => Points.Select(p => (p[0], p[1])).ToList();
     /// <summary>
     /// Design entries shorter than two values are dropped here rather than failing, unlike Xy,
     /// which needs every point complete.

@@ -137,7 +137,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
                 method == SectionVolumeMethod.Frustum && !edge
                     ? "Khối ven rìa ngoài mặt cắt đầu / cuối: cách tính chóp cụt mọi khoảng không tính (TT 34/2018/TT-BCT Điều 12.1c tính V = h'/3 · S)."
                     : "Khối ven rìa dạng chóp, nêm ngoài mặt cắt biên (TT 34/2018/TT-BCT Điều 12.1c): V = h'/3 · S; h' — chiều dài nằm ngang trung bình của khối ven rìa (m), S — diện tích mặt cắt biên (m²)" + (edge ? "." : " — lần tính này chưa nhập h', chưa tính khối ven rìa."),
-                method == SectionVolumeMethod.Custom && custom.Edge != EdgeFormula.None
+                method == SectionVolumeMethod.Custom && custom.Edge != EdgeFormulaKind.Pyramid
                     ? "Khối ở mặt cắt đầu / cuối lần tính này theo công thức người tính chọn V = " + VolumeExpression.Pretty(custom.EdgeText) + " (S — diện tích mặt cắt biên, L = h') — khác TT 34/2018/TT-BCT Điều 12.1c (V = h'/3 · S)."
                     : null,
                 levels ? "Chia theo mức: diện tích đào (đắp) từng dải mức trên mỗi mặt cắt; khối lượng từng khoảng mặt cắt tính trên tổng diện tích rồi chia cho các mức theo tỷ lệ diện tích dải → tổng các mức bằng tổng theo mặt cắt (thông lệ, " + HartmanRef + ")." : null,

@@ -5,10 +5,6 @@
 using System;
 using System.Drawing;
 using System.Numerics;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
-using AcColor = Autodesk.AutoCAD.Colors.Color;
 
 namespace DraneVik.Plugin.Features.OpenPit.Logic;
 

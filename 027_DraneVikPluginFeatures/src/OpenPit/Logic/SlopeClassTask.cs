@@ -6,14 +6,7 @@
 using System.IO;
 using System.Text.Json;
 using System.Windows;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
-using HelixToolkit.SharpDX;
-using HelixToolkit.Wpf.SharpDX;
 using Polyfills;
-using AcColor = Autodesk.AutoCAD.Colors.Color;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using WinPath = System.Windows.Shapes.Path;
 
 namespace DraneVik.Plugin.Features.OpenPit.Logic;

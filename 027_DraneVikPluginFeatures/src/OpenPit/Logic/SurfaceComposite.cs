@@ -388,7 +388,7 @@ public static class SurfaceComposite
         for (int t = 0; t < tin.TriangleCount; t++)
         {
             var tri = tin.Triangle(t);
-            int i = tri.I, j = tri.J, k = tri.K;
+            int i = tri.A, j = tri.B, k = tri.C;
             double ux = tin.X[j] - tin.X[i], uy = tin.Y[j] - tin.Y[i], uz = tin.Z[j] - tin.Z[i];
             double vx = tin.X[k] - tin.X[i], vy = tin.Y[k] - tin.Y[i], vz = tin.Z[k] - tin.Z[i];
             double nx = uy * vz - uz * vy;
@@ -425,7 +425,7 @@ public static class SurfaceComposite
         for (int i = 0; i < tin.TriangleCount; i++)
         {
             var t = tin.Triangle(i);
-            foreach (var (a, b) in new[] { (t.I, t.J), (t.J, t.K), (t.K, t.I) })
+            foreach (var (a, b) in new[] { (t.A, t.B), (t.B, t.C), (t.C, t.A) })
             {
                 long key = System.Math.Min(a, b) * n + System.Math.Max(a, b);
                 count[key] = count.TryGetValue(key, out int c) ? c + 1 : 1;
@@ -454,9 +454,9 @@ public static class SurfaceComposite
             var t = tin.Triangle(i);
             // The centroid is shifted by the offsets so keep receives world coordinates, matching
             // the points returned by World.
-            double cx = (tin.X[t.I] + tin.X[t.J] + tin.X[t.K]) / 3 + tin.OffsetX;
-            double cy = (tin.Y[t.I] + tin.Y[t.J] + tin.Y[t.K]) / 3 + tin.OffsetY;
-            if (keep(cx, cy)) list.AddRange(new[] { t.I, t.J, t.K });
+            double cx = (tin.X[t.A] + tin.X[t.B] + tin.X[t.C]) / 3 + tin.OffsetX;
+            double cy = (tin.Y[t.A] + tin.Y[t.B] + tin.Y[t.C]) / 3 + tin.OffsetY;
+            if (keep(cx, cy)) list.AddRange(new[] { t.A, t.B, t.C });
             else removed++;
         }
         // Keeping no triangle is an error rather than an empty TIN.
@@ -473,7 +473,7 @@ public static class SurfaceComposite
         for (int i = 0; i < tin.TriangleCount; i++)
         {
             var t = tin.Triangle(i);
-            used[t.I] = used[t.J] = used[t.K] = true;
+            used[t.A] = used[t.B] = used[t.C] = true;
         }
         return used;
     }
@@ -489,7 +489,7 @@ public static class SurfaceComposite
         for (int i = 0; i < tin.TriangleCount; i++)
         {
             var t = tin.Triangle(i);
-            foreach (var (a, b) in new[] { (t.I, t.J), (t.J, t.K), (t.K, t.I) })
+            foreach (var (a, b) in new[] { (t.A, t.B), (t.B, t.C), (t.C, t.A) })
             {
                 long key = Math.Min(a, b) * n + Math.Max(a, b);
                 if (seen.Add(key)) yield return (a, b);

@@ -144,7 +144,7 @@ public static class TaluyStretch
         // Each tick start is projected back onto the full crest to get its s for the range test.
         if (o.Reverse && toe != null && toe.Count >= 2)
             return TaluyPattern.Ticks(crest, toe, o, maxLength)
-                .Where(t => InRange(Project(crest, t.start).Item1, s0, s1, crestClosed)).ToList();
+                .Where(t => InRange(Project(crest, t.P1).Item1, s0, s1, crestClosed)).ToList();
         // Here s0..s1 serve only to cut the crest, and ticks are generated on the cut piece alone.
         return TaluyPattern.Ticks(SubLine(crest, crestClosed, s0, s1), toe, o, maxLength);
     }

@@ -7,13 +7,7 @@
  * and Barycentric supplies the weights that elevation and slope both use.
  */
 using System.Windows;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
-using HelixToolkit.SharpDX;
-using HelixToolkit.Wpf.SharpDX;
 using Polyfills;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using WinPath = System.Windows.Shapes.Path;
 
 namespace DraneVik.Plugin.Features.OpenPit.Logic;

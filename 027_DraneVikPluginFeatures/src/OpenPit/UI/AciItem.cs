@@ -7,14 +7,9 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Windows;
-using DraneVik.Plugin.Core.Auth;
-using DraneVik.Plugin.Core.Models.Design;
-using DraneVik.Plugin.Features.OpenPit.Autocad.Helpers;
-using DraneVik.Plugin.Features.OpenPit.Autocad.Services;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using static DraneVik.Plugin.Features.OpenPit.Autocad.Services.DrillMarkerEntityService;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace DraneVik.Plugin.Features.OpenPit.UI

@@ -48,7 +48,7 @@ public static class BlockNames {
         // Both dimensions must agree with the catalogue entry within 1e-9. A profile that
         // overrides either one falls through to the footprint hash.
         if (ProfileCatalog.Steels.TryGetValue(cat.ToUpperInvariant(), out var c)
-            && Math.Abs(c.Height - p.SteelHeight) < 1e-9 && Math.Abs(c.Width - p.SteelWidth) < 1e-9)
+            && Math.Abs(c.H - p.SteelHeight) < 1e-9 && Math.Abs(c.B - p.SteelWidth) < 1e-9)
             return Key(cat);
 
         // Invariant culture and the round-trip R format print the doubles the same way on every

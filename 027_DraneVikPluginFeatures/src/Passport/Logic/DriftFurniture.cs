@@ -3,7 +3,6 @@
  * steep drift gets the chute-in, chute, steps, handrail and vertical bar. Any other drift gets
  * only a chute and a drain on the far wall. Positions that don't apply are NaN.
  */
-using DraneVik.Plugin.Features.Passport.Polyfills;
 
 namespace DraneVik.Plugin.Features.Passport.Logic;
 

@@ -182,12 +182,12 @@ public static class JunctionBuilder
             // is not Steep.
             bool steepForm = cut && !spec.OldSetup.Steep && spec.LaneWidth > 0 && x - oldHalfCap >= xL1 + spec.LaneWidth && x + oldHalfCap <= xL2 - spec.LaneWidth;
             oldSupports.Add(new(new V2(x, 0), new V2(0, 1), oldInner,
-                Cluster: true, Braces: !cut | steepForm, Pos: x));
+                LeftLeg: true, RightLeg: !cut | steepForm, S: x));
         }
 
         var newSupports = new List<SupportMark>
         {
-            new(o2, new V2(1, 0), newInner, Cluster: true, Braces: true, Pos: Math.Abs(y0))
+            new(o2, new V2(1, 0), newInner, LeftLeg: true, RightLeg: true, S: Math.Abs(y0))
         };
         // Pos is the running distance along the new axis, starting from |y0| at the first support.
         double posRun = Math.Abs(y0);
@@ -202,7 +202,7 @@ public static class JunctionBuilder
                 // by arc length at the axis radius innerSpan.
                 double t = (double)k / fullSteps;
                 newSupports.Add(new(s.PointAt(t), s.TangentAt(t).Left, newInner,
-                    Cluster: true, Braces: true, Pos: posRun + innerSpan * stepAng * k));
+                    LeftLeg: true, RightLeg: true, S: posRun + innerSpan * stepAng * k));
             }
             posRun += innerSpan * stepAng * fullSteps;
         }
@@ -212,7 +212,7 @@ public static class JunctionBuilder
             // The partial arc's axis radius is changR, so its length is changR·partialAng.
             posRun += changR * partialAng;
             newSupports.Add(new(s.PointAt(1), s.TangentAt(1).Left, newInner,
-                Cluster: true, Braces: true, Pos: posRun));
+                LeftLeg: true, RightLeg: true, S: posRun));
         }
         var uFwd = fwd.Left;
         {
@@ -220,7 +220,7 @@ public static class JunctionBuilder
             int nMain = (int)Math.Round(mainLen / spec.NewStep);
             for (int k = 1; k <= nMain; k++)
                 newSupports.Add(new(p1 + fwd * (k * spec.NewStep), uFwd,
-                    newInner, Cluster: true, Braces: true, Pos: posRun + k * spec.NewStep));
+                    newInner, LeftLeg: true, RightLeg: true, S: posRun + k * spec.NewStep));
         }
 
         var plan = new JunctionPlan

@@ -62,7 +62,7 @@ public static class PathOps
                     {   // hai đoạn thẳng: kéo đến giao nhau
                         // The previous segment is already in r, so its moved end is written back;
                         // s takes the same point before it is appended below.
-                        p.B = x; s.A = x; r[^1] = p;
+                        p = p with { B = x }; s = s with { A = x }; r[^1] = p;
                     }
                     else r.Add(new PathSeg(p.B, s.A));       // còn lại: nối bằng đoạn thẳng
                 }

@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static DraneVik.Polyfills.Polyfill;
 
 namespace DraneVik.Plugin.Features.Passport.Logic
 {

@@ -28,7 +28,7 @@ public readonly record struct V2(double X, double Y)
 /// <summary>
 /// Отрезок пути, возможно дуга. Bulge как в DXF: положительный bulge = дуга CCW.
 /// </summary>
-public readonly record struct PathSeg(V2 A, V2 B, double Bulge)
+public readonly record struct PathSeg(V2 A, V2 B, double Bulge = 0)
 {
     public bool IsArc => Math.Abs(Bulge) > 1e-9;
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DraneVik.Plugin.Features.Passport.Commands;
 using DraneVik.Plugin.Features.Passport.Logic;
 using DraneVik.Plugin.UI;
 using Autodesk.AutoCAD.Runtime;

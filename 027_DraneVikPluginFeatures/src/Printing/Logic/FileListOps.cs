@@ -74,16 +74,16 @@ public static class FileListOps
         // Each folder's own files come before the files of its subfolders, giving a depth-first
         // order.
         result.AddRange(files.Where(f => HasExtension(f, extension))
-            .OrderBy(Path.GetFileName, NaturalNameComparer.Instance));
+            .OrderBy(Path.GetFileName, Survey.Logic.NaturalComparer.Instance));
         // When recursive is false, subs is empty, so only the top folder is read.
-        foreach (var sub in subs.OrderBy(Path.GetFileName, NaturalNameComparer.Instance))
+        foreach (var sub in subs.OrderBy(Path.GetFileName, Survey.Logic.NaturalComparer.Instance))
             Collect(sub, extension, true, result);
     }
 
     /// <summary>Sắp theo tên file tự nhiên, rồi theo thư mục cha.</summary>
     public static List<string> SortNatural(IEnumerable<string> paths)
-        => paths.OrderBy(Path.GetFileName, NaturalNameComparer.Instance)
-            .ThenBy(p => LongPath.GetParent(p) ?? "", NaturalNameComparer.Instance)
+        => paths.OrderBy(Path.GetFileName, Survey.Logic.NaturalComparer.Instance)
+            .ThenBy(p => LongPath.GetParent(p) ?? "", Survey.Logic.NaturalComparer.Instance)
             .ToList();
 
     /// <summary>Dời các mục đang chọn lên/xuống một bậc: trả lại chỉ số sau dời.</summary>

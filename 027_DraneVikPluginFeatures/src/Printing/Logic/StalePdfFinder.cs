@@ -97,7 +97,7 @@ public static class StalePdfFinder
                 if (produced.Contains(System.IO.Path.GetFileName(f))) return false;
                 return re.IsMatch(System.IO.Path.GetFileNameWithoutExtension(f));
             })
-            .OrderBy(f => System.IO.Path.GetFileName(f), NaturalNameComparer.Instance)
+            .OrderBy(f => System.IO.Path.GetFileName(f), Survey.Logic.NaturalComparer.Instance)
             .ToList();
     }
 }

@@ -6,7 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DraneVik.Plugin.Common.Text;
+using DraneVik.Plugin.Features.Survey.Logic;
 
 namespace DraneVik.Plugin.Features.Printing.Logic;
 

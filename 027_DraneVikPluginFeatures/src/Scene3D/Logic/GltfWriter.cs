@@ -104,9 +104,7 @@ namespace DraneVik.Plugin.Features.Scene3D.Logic
                 return known;
             // The with expression copies the shared grey material, so renaming the copy never
             // alters Unknown for later calls.
-            var baseline = Unknown with { };
-            baseline.Name = name;
-            return baseline;
+            return Unknown with { Name = name };
         }
 
         /// <summary>Lưới có đủ toạ độ UV cho từng đỉnh (lưới đường thì không có).</summary>

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DraneVik.Plugin.Core.Geometry;
-using DraneVik.Plugin.Features.Coords.Logic;
 using DraneVik.Plugin.Features.OpenPit.Logic;
 
 namespace DraneVik.Plugin.Features.Scene3D.Logic;

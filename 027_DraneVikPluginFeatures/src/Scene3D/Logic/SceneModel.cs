@@ -18,7 +18,8 @@ public enum SceneRole
     Ignore, TerrainPoint, Contour, Breakline, SlopeTop, SlopeToe,
     Road, RoadEdge, Water, Ditch, Building, BuildingLabel,
     Fence, Wall, Tree, Shrub, Pole, PowerLine, Conveyor, Rail,
-    Boundary, Label, TerrainOverlay, Reference
+    Boundary, Label, TerrainOverlay, Reference,
+    Skip = Ignore, TreeInstance = Tree, PoleInstance = Pole, PylonInstance = Pole, Light = Pole
 }
 
 /// <summary>Bảng vai trò (dùng chung DWG + UI, tránh lệch chuỗi). Giá trị key lưu bản đồ lớp.</summary>

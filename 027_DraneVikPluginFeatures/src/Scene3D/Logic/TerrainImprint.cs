@@ -306,7 +306,7 @@ namespace DraneVik.Plugin.Features.Scene3D.Logic
                     }
                 if (win >= 0) triMat[t] = matIdx[cleanZones[win].Zone.Material];
                 else if (doRock) { triMat[t] = iGrass; rockFallback[t] = true; }
-                else triMat[t] = TinRegions.TriangleSlope(cut, t, allowDownward: true) is { } slp && slp > options.RockSlopeDeg ? iRock : iGrass;
+                else triMat[t] = TinRegions.TriangleSlope(cut, t, degrees: true) is { } slp && slp > options.RockSlopeDeg ? iRock : iGrass;
                 if (san >= 0)
                 {
                     var z = cleanZones[san].Zone;

@@ -14,7 +14,7 @@ namespace DraneVik.Plugin.Features.Survey.Logic
     /// </summary>
     public sealed record StationOrientation(
         string Station, NE? Pos, double? H, double? Omega,
-        string Source, double? SpreadSec, bool ByKnownPoints = false);
+        string Source, double? SpreadSec = null, bool ByKnownPoints = false);
 
     /// <summary>
     /// Результат обработки журнала: ведомости + итоги проверок полигона.

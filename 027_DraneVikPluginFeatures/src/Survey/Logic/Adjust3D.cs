@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DraneVik.Plugin.Polyfills;
 
 namespace DraneVik.Plugin.Features.Survey.Logic;
 

@@ -61,7 +61,7 @@ public sealed class AdjustOutcome
                     Name = h.Name,
                     N = double.NaN, E = double.NaN
                 };
-                cp.H = h.H;
+                cp = cp with { H = h.H };
                 map[h.Name] = cp;
             }
         // Output is ordered by name through NaturalComparer.Instance, not in the order the

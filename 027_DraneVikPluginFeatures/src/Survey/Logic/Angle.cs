@@ -134,7 +134,7 @@ public static class Angle
     /// Ghi theo dd°mm'ss.s". Giây được làm tròn trước khi tách độ/phút nên không ra 60":
     /// 44°59'59.99" → "45°00'00.0\"".
     /// </summary>
-    public static string ToDms(double degrees, int secDecimals = 1)
+    public static string ToDms(this double degrees, int secDecimals = 1)
     {
         bool neg = degrees < 0;
         double total = Math.Abs(degrees);

@@ -149,8 +149,8 @@ public static class BatchIntersection
     /// <summary>Một khối → danh sách điểm giao, mỗi dòng đo một điểm.</summary>
     public static List<IntersectionPoint> Solve(IntersectionFile f, IntersectionColumn4 col4)
     {
-        var az1 = SurveyMath.Azimuth(f.PA, f.PBackA);   // phương vị trạm 1 tới điểm định hướng
-        var az2 = SurveyMath.Azimuth(f.PB, f.PBackB);   // phương vị trạm 2 tới điểm định hướng
+        var az1 = SurveyMath.Azimuth(f.PA.Value, f.PBackA.Value);   // phương vị trạm 1 tới điểm định hướng
+        var az2 = SurveyMath.Azimuth(f.PB.Value, f.PBackB.Value);   // phương vị trạm 2 tới điểm định hướng
         var result = new List<IntersectionPoint>();
 
         foreach (var s in f.Shots)
@@ -164,21 +164,21 @@ public static class BatchIntersection
             var det = du1.N * du2.E - du1.E * du2.N;
             // A parallel pair still yields one row per shot, at PA with zero gamma and distances.
             if (Math.Abs(det) < 1e-12)
-            { result.Add(new IntersectionPoint(s.Name, f.PA, null, 0, 0, 0, "2 tia song song — không giao hội được")); continue; }
+            { result.Add(new IntersectionPoint(s.Name, f.PA.Value, null, 0, 0, 0, "2 tia song song — không giao hội được")); continue; }
 
             // PA + a·du1 = PB + b·du2 : giải Cramer trên d = PB − PA
-            var dst = f.PB - f.PA;
+            var dst = f.PB.Value - f.PA.Value;
             // Because du1 and du2 are unit vectors, a and b are distances along the rays. Example
             // in (N,E): PA=(0,0), PB=(0,100), dir1=45°, dir2=315° give det=−1, a=b=70.71,
             // p=(50,50).
             var a = (dst.N * du2.E - dst.E * du2.N) / det;
             var b = (dst.N * du1.E - dst.E * du1.N) / det;
-            var p = f.PA + du1 * a;
+            var p = f.PA.Value + du1 * a;
             var warn = new List<string>();
             if (a < 0 || b < 0) warn.Add("giao phía sau trạm (kiểm lại chiều góc / điểm định hướng)");
 
             // Góc giao hội tính từ phương vị tại điểm giao.
-            var gamma = GammaAtPoint(f.PA, f.PB, p);
+            var gamma = GammaAtPoint(f.PA.Value, f.PB.Value, p);
             if (gamma < 30 || gamma > 150) warn.Add($"góc giao hội {gamma:0}° (nên 30° – 150°)");
 
             // Distances are stored as absolute values, so a behind-station point shows only

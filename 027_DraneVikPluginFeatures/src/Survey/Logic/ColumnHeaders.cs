@@ -25,6 +25,8 @@ public enum HeaderRole
     X,
     Y,
     Z,
+    Easting = East,
+    HEasting = East,
 }
 
 /// <summary>Auto-detect coordinate columns from spreadsheet header text.</summary>

@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DraneVik.Plugin.Polyfills;
 
 namespace DraneVik.Plugin.Features.Survey.Logic;
 
@@ -485,7 +484,7 @@ public static class FieldBookCalc
                 int discarded = oms.Count - cluster.Count;
                 return new StationOrientation(st.Name, pos, hst, omega,
                     $"trung bình {cluster.Count} điểm đã biết toạ độ" + (discarded > 0 ? $" (loại {discarded} điểm lệch)" : ""), spread,
-                    Estimated: true);
+                    ByKnownPoints: true);
             }
         }
         return new StationOrientation(st.Name, pos, hst, null, "chưa định hướng");

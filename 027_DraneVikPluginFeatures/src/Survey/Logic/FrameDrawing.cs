@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Generic;
-using DraneVik.Plugin.Core.Logic;
 
 namespace DraneVik.Plugin.Features.Survey.Logic;
 

@@ -160,7 +160,7 @@ public static class HoleThrough
         var list = new List<DirectionCheck>();
         // Both control points are checked only once the faces are within the dt.m50 distance. A
         // point passes only if it is in the catalogue and has a height H.
-        if (t.Marks[0].Required)
+        if (t.Marks[0].Done)
         {
             foreach (var (name, cp) in new[] { mark1, mark2 })
             {

@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using Autodesk.AutoCAD.Geometry;
 
 namespace DraneVik.Plugin.Features.Survey.Logic;
 

@@ -4,7 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Autodesk.AutoCAD.Geometry;
 
 namespace DraneVik.Plugin.Features.Survey.Logic;
 

@@ -171,7 +171,7 @@ public static class LevelAdjust
             for (int i = 0; i + 1 < rt.Count && closed; i++)   // cộng chênh cao (trung bình các lần đo) từng đoạn
             {
                 var fwd = mapSegs.Where(s => s.a == rt[i] && s.b == rt[i + 1]).Select(s => (s.dpp, s.sec))
-                    .Concat(mapSegs.Where(s => s.b == rt[i] && s.a == rt[i + 1]).Select(s => (-s.dpp, s.sec))).ToList();
+                    .Concat(mapSegs.Where(s => s.b == rt[i] && s.a == rt[i + 1]).Select(s => (dpp: -s.dpp, s.sec))).ToList();
                 // A leg with no observation stops the walk, and the route is reported and skipped.
                 if (fwd.Count == 0) { closed = false; break; }
                 fhSum += fwd.Average(s => s.dpp);

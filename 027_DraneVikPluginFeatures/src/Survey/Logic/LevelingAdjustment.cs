@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DraneVik.Plugin.Core;
-using DraneVik.Plugin.Polyfills;
 
 namespace DraneVik.Plugin.Features.Survey.Logic;
 
@@ -42,5 +41,5 @@ public sealed class HeightResult
 
     /// <summary>Highest mean error among the non-fixed points - the network's weakest point.</summary>
     public HeightPointResult? Weakest => Points.Where(p => !p.Fixed).MaxBy(p => p.MH);
-    public HeightWeight? Weight { get; set; }
+    public HeightWeight Weight { get; set; }
 }

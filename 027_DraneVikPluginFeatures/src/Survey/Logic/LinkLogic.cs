@@ -6,7 +6,6 @@
  * they are created empty and filled by whoever builds the result.
  */
 using System.Collections.Generic;
-using DraneVik.Plugin.Core.Geo;
 
 namespace DraneVik.Plugin.Features.Survey.Logic;
 
@@ -30,19 +29,19 @@ public sealed record TriangleSolution
     public double SpreadB { get; init; }
     public double SpreadC { get; init; }
     public double CCalc { get; init; }
-    public double AngleA { get; init; }
-    public double AngleB { get; init; }
-    public bool NearB { get; init; }
-    public double Small { get; init; }
-    public double SmallApprox { get; init; }
-    public double Ratio { get; init; }
-    public double MSmall { get; init; }
-    public double MAngleA { get; init; }
+    public double AngleA { get; set; }
+    public double AngleB { get; set; }
+    public bool NearB { get; set; }
+    public double Small { get; set; }
+    public double SmallApprox { get; set; }
+    public double Ratio { get; set; }
+    public double MSmall { get; set; }
+    public double MAngleA { get; set; }
     /// <summary>
     /// Closure is nullable, so null means no closure value was set, which is different from a
     /// closure of zero.
     /// </summary>
-    public double? Closure { get; init; }
+    public double? Closure { get; set; }
 }
 
 /// <summary>

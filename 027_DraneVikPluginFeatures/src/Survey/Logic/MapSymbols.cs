@@ -11,7 +11,7 @@ public sealed record SymPrim(
     SymPrimKind Kind,
     double X1 = 0, double Y1 = 0, double X2 = 0, double Y2 = 0,
     double R = 0, bool Filled = false,
-    (double,double)[]? Pts = null, bool Closed = false,
+    (double X, double Y)[]? Pts = null, bool Closed = false,
     string Text = "");
 
 public sealed record MapSymbol(string Key, string Name, string Group, string Layer,

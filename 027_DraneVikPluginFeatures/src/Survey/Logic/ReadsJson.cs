@@ -8,7 +8,6 @@
  */
 using System;
 using System.Text.Json.Serialization;
-using CDT.Models;
 
 namespace DraneVik.Plugin.Features.Survey.Logic
 {

@@ -5,8 +5,6 @@
  * a station by a weighted mean, with InteriorAngle, Cot and Circumcircle as helpers. Bad geometry
  * raises ArgumentException instead of returning NaN.
  */
-using DraneVik.Plugin.Features.Survey.Logic.Models;
-using DraneVik.Plugin.Features.Survey.Logic.Polyfills;
 
 namespace DraneVik.Plugin.Features.Survey.Logic;
 

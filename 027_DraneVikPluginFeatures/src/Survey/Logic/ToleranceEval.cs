@@ -6,8 +6,6 @@
  * both end with the shared Sides checks. Traverse can also call PredictedClosure for an expected
  * f_S that the grade allows.
  */
-using DraneVik.Plugin.Domain;
-using DraneVik.Plugin.Pipelines.Traverse;
 using static DraneVik.Plugin.Features.Survey.Logic.ToleranceTable;
 
 namespace DraneVik.Plugin.Features.Survey.Logic;

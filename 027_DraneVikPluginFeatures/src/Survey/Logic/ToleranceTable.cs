@@ -151,7 +151,7 @@ public sealed record ToleranceGrade
 /// </summary>
 public sealed record ToleranceCheck(
     string Item, string Value, string Limit, bool? Pass,
-    string Clause, bool Provisional)
+    string Clause = "", bool Provisional = false)
 {
     /// <summary>
     /// A null Pass means the item was not judged, and shows as a dash.

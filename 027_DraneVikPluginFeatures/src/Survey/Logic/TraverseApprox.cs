@@ -42,7 +42,7 @@ public static class TraverseApprox
             .Select(d => (K(d.From), K(d.To), PlanAdjust.CorrectDistance(proj, d.Dist))).ToList();
 
         var azs = proj.Azimuths.Where(a => !a.Off).ToList();
-        bool hasGyro = azs.Any(a => a.Kind != AzKind.Grid);
+        bool hasGyro = azs.Any(a => a.Kind != AzimuthKind.Grid);
 
         bool perLine = proj.Reduce == ReduceMode.PerLine;
         double delta = hasGyro ? PlanAdjust.GyroConstantSec(proj, cs!, azs, known, K, null) : 0.0;
@@ -66,7 +66,7 @@ public static class TraverseApprox
             // after scaling, e.g. 100.02 and 100.04 at factor 1 give 100.03.
             var dd = dists.GroupBy(d => Key(d.Item1, d.Item2)).ToDictionary(g => g.Key, g => g.Average(d => d.Item3 * LineFactor(d.Item1, d.Item2)));
             var az = azs.Select(a => (K(a.From), K(a.To),
-                a.Kind == AzKind.Grid ? a.Deg : PlanAdjust.GyroToGrid(a.Deg, delta, PlanAdjust.Convergence(cs!, PointPos(K(a.From)))))).ToList();
+                a.Kind == AzimuthKind.Grid ? a.Deg : PlanAdjust.GyroToGrid(a.Deg, delta, PlanAdjust.Convergence(cs!, PointPos(K(a.From)))))).ToList();
             res = Solve(proj, known, dd, az); // bước 1: không đổi (không có toạ độ); bước sau: theo tỉ lệ
             coords = new System.Collections.Generic.Dictionary<string, NE>();
             foreach (var r in res.Rows) coords[K(r.Name)] = r.Pos;

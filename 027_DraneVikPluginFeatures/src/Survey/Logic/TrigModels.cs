@@ -42,7 +42,7 @@ public sealed class TrigResult
     /// Lists start empty and have no setter, so callers add to them rather than replace them.
     /// </summary>
     public List<TrigLegResult> Legs { get; } = [];
-    public List<(string Id, double HProm)> Heights { get; } = [];
+    public List<(string To, double H)> Heights { get; } = [];
     public double SumF { get; init; }
     public double? SumB { get; init; }
     public double Dh { get; init; }

@@ -5,7 +5,6 @@
  * them unset.
  */
 using System.Collections.Generic;
-using DraneVik.Plugin.Core.Geo;
 
 namespace DraneVik.Plugin.Features.Survey.Logic;
 

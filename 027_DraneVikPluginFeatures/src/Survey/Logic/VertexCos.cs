@@ -237,9 +237,7 @@ public static class VertexCos
         switch (hit.Kind)
         {
             case VertexHitKind.Existing:
-                var p = res[hit.Index];
-                p.Z = z;
-                res[hit.Index] = p;
+                res[hit.Index] = res[hit.Index] with { Z = z };
                 break;
             case VertexHitKind.Insert:
                 // The new vertex goes right after the span's start. On a closed line's closing
@@ -265,9 +263,7 @@ public static class VertexCos
         // endpoint that both the output and the neighbouring arc spans receive.
         if (hit.Kind == VertexHitKind.Existing && hit.Index >= 0 && hit.Index < n)
         {
-            var p0 = work[hit.Index];
-            p0.Z = z;
-            work[hit.Index] = p0;
+            work[hit.Index] = work[hit.Index] with { Z = z };
         }
 
         var res = new List<P3>();

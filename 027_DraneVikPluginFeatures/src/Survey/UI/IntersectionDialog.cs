@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using DraneVik.Plugin.Features.Survey.Logic;
-using DraneVik.Plugin.Ui;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace DraneVik.Plugin.Features.Survey.UI;

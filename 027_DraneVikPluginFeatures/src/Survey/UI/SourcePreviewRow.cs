@@ -5,7 +5,6 @@
  */
 using System.Globalization;
 using DraneVik.Plugin.Features.Survey.Logic;
-using DraneVik.Plugin.Shared.UI;
 
 namespace DraneVik.Plugin.Features.Survey.UI;
 

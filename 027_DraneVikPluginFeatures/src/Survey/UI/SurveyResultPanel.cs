@@ -5,8 +5,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Autodesk.AutoCAD.ApplicationServices;
-using DraneVik.Plugin.Features.Survey.Models;
-using DraneVik.Plugin.Features.Survey.Services;
 
 namespace DraneVik.Plugin.Features.Survey.UI;
 

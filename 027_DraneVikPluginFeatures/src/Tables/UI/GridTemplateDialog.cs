@@ -14,6 +14,7 @@ using System.Windows.Controls;
 using DraneVik.Plugin.Core;
 using DraneVik.Plugin.Features.Survey.UI;
 using DraneVik.Plugin.Features.Tables.Logic;
+using DraneVik.Plugin.Features.Utilities.UI;
 using static DraneVik.Plugin.Features.Utilities.UI.UKit;
 
 namespace DraneVik.Plugin.Features.Tables.UI;

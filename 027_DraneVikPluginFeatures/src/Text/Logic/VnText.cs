@@ -13,8 +13,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using DraneVik.Plugin.Features.Export.Logic;
-using DraneVik.Plugin.Polyfills;
 
 namespace DraneVik.Plugin.Features.Text.Logic
 {

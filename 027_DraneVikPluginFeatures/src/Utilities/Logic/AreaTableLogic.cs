@@ -7,13 +7,7 @@
  * come before arranging.
  */
 using ClosedXML.Excel;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using DraneVik.Plugin.Core.Autocad;
 using DraneVik.Plugin.Core.Geometry;
-using DraneVik.Plugin.Core.Services;
-using DraneVik.Plugin.Features.Ship.Logic;
 using Excel = ClosedXML.Excel;
 
 namespace DraneVik.Plugin.Features.Utilities.Logic;

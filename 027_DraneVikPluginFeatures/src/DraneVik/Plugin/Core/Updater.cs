@@ -381,9 +381,3 @@ public static class UpdateSignature
         catch (Exception ex) when (ex is FormatException or System.Security.Cryptography.CryptographicException) { return false; }
     }
 }
-
-/// <summary>Lỗi người dùng cần biết (không kèm stack trace).</summary>
-public sealed class UserException : Exception
-{
-    public UserException(string message) : base(message) { }
-}

@@ -13,8 +13,9 @@ public static class G
     /// A Step has no command and shows "Làm ngay" unless the caller passes other values, while Cmd
     /// always sets a command and the "Chạy" label.
     /// </summary>
-    public static GuideBlock Step(string text, string? command = null, string action = "Làm ngay") =>
-        new(GuideKind.Step, text, command, action);
+    public static GuideBlock Step(string text, string? command = null, string action = "Làm ngay",
+        string? cmd = null, string? Cmd = null, string? button = null, string? cta = null, string? RunLabel = null) =>
+        new(GuideKind.Step, text, command ?? cmd ?? Cmd, button ?? cta ?? RunLabel ?? action);
     public static GuideBlock Tip(string text) => new(GuideKind.Tip, text);
     public static GuideBlock Warn(string text) => new(GuideKind.Warning, text);
 

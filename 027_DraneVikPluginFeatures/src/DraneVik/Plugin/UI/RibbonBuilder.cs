@@ -8,7 +8,7 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Windows;
-using DraneVik.Plugin.Polyfills;
+using Polyfills;
 using static DraneVik.Plugin.Core.UiGuard;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 

@@ -397,7 +397,7 @@ public static class FaceMath
 
     /// <summary>Đọc số đo góc từ chuỗi ghi tay. Nếu có số đứng trước '∠': dip = số sát trước '∠',
     /// phương vị = số đầu tiên sau '∠'; không thì lấy hai số đầu có ký hiệu độ (hoặc hai số đầu).</summary>
-    public static (double dip, double? azimuth)? ParseAngles(string? text)
+    public static (double? Angle, double? Azimuth)? ParseAngles(string? text)
     {
         // Numbers are read as unsigned decimals with . or , as separator, so minus signs are
         // ignored and '30,45' reads as 30.45. A number directly after a letter is skipped, and one

@@ -168,7 +168,7 @@ namespace DraneVik.Plugin.Features.Geology.Drift.Logic
             // that has a parsed angle.
             if (dipsOnHeight.Count > 0)
             {
-                c.DipAzimuth = dipsOnHeight[0].a.Value.Azimuth;
+                c.DipAzimuth = dipsOnHeight[0].a.Value.Azimuth ?? c.DipAzimuth;
                 c.Dip = dipsOnHeight[0].a.Value.Angle.Value;
                 foreach (var d in dipsOnHeight.Skip(1))
                 {
@@ -186,7 +186,7 @@ namespace DraneVik.Plugin.Features.Geology.Drift.Logic
             var ngoài = w.Bearings.Select(b => FaceMath.ParseAngles(b.Text)).FirstOrDefault(a => a.HasValue);
             // Only the first bearing that parses is used; otherwise DriftAzimuth keeps its
             // default.
-            if (ngoài.HasValue) c.DriftAzimuth = ngoài.Value.Azimuth;
+            if (ngoài.HasValue) c.DriftAzimuth = ngoài.Value.Azimuth ?? ngoài.Value.Angle!.Value;
             var duyệt = w.Points.OrderBy(p => p.Station).ToList();
             // Slope uses only the first and last points by station, taking the arctangent of rise
             // over run in degrees, rounded to two places. Example: Z 0 at station 0 and Z 5 at

@@ -83,13 +83,13 @@ namespace DraneVik.Plugin.Features.Geology.Exploration.Logic
 
     /// A stratigraphic strip of the section rectangle. `Top` is the exposed top of the
     /// layer along the trench; the bottom is the flat line `Depth` below it.
-    public sealed record TrenchStrip(ExpInterval Layer, List<(double X, double Y)> Top, double Depth)
+    public sealed record TrenchStrip(ExpInterval Layer, List<(double S, double Z)> Top, double Depth)
     {
         /// <summary>
         /// Each top point is shifted straight down by Depth, keeping its X, so the strip has a
         /// constant thickness.
         /// </summary>
-        public List<(double X, double Y)> Bottom => Top.Select(p => (p.X, p.Y - Depth)).ToList();
+        public List<(double X, double Y)> Bottom => Top.Select(p => (p.S, p.Z - Depth)).ToList();
     }
 
     /// A structure measurement projected into 2D section coordinates.
@@ -116,6 +116,6 @@ namespace DraneVik.Plugin.Features.Geology.Exploration.Logic
         /// <summary>
         /// Spread is the X range over all strip tops, and 0 when there are no strips.
         /// </summary>
-        public double Spread => Strips.Count == 0 ? 0 : Strips.SelectMany(s => s.Top).Max(q => q.X) - Strips.SelectMany(s => s.Top).Min(q => q.X);
+        public double Spread => Strips.Count == 0 ? 0 : Strips.SelectMany(s => s.Top).Max(q => q.S) - Strips.SelectMany(s => s.Top).Min(q => q.S);
     }
 }

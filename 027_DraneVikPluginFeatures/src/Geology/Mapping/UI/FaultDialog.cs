@@ -11,8 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using DraneVik.Plugin.Core;
 using DraneVik.Plugin.Features.Geology.Logic;
-using DraneVik.Plugin.Features.Geology.Section.Runner;
-using DraneVik.Plugin.Features.Geology.Support;
 using DraneVik.Plugin.Features.Survey.UI;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 

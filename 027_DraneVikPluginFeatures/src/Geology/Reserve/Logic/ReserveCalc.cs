@@ -18,6 +18,7 @@ using DraneVik.Plugin.Core.Geometry;
 
 namespace DraneVik.Plugin.Features.Geology.Reserve.Logic;
 
+#if RESERVE_RECORDS_IN_CALC // an older copy of ReserveRow and ReserveTotal: the build takes ReserveRow.cs and ReserveTotal.cs
 /// <summary>Kết quả tính một khối.</summary>
 public sealed record ReserveRow(
     ReserveBlock Block,
@@ -47,6 +48,7 @@ public sealed record ReserveRow(
 public sealed record ReserveTotal(
     string Seam, string Category, int Count,
     double PlanArea, double TrueArea, double Volume, double Tonnes);
+#endif
 
 public static class ReserveCalc
 {

@@ -250,7 +250,7 @@ public static class LicenseManager
             // A reply counts as an answer only if it states success or carries an error code;
             // anything else is handled by HTTP status.
             bool replied = reply is not null && (reply.Ok || reply.Error is not null);
-            bool fallback = ServerRoots.ShouldFallBack(definitiveRejection: false, status, replied, reply?.Error);
+            bool fallback = ServerRoots.ShouldFallBack(network: false, status, replied, reply?.Error);
             if (!replied)
                 return ((null, $"Máy chủ kích hoạt trả lời lỗi ({status})."),
                         fallback, $"HTTP {status}");

@@ -16,7 +16,8 @@ public static class R
 	/// The citation begins with the same text as Tc and ends with the clause reference, so it
 	/// always passes Validate's prefix check.
 	/// </summary>
-	public static RefClause Tcvn(string id, string clause, string title, string text = "", RefFormula[] f = null, string[][] table = null, string note = "")
+	public static RefClause Tcvn(string id, string clause, string title, string text = "", RefFormula[] formulas = null, string[][] table = null, string note = "",
+		string[][] tableRows = null, string notes = "", string sub = "", string sourceGap = "")
 	{
 		return new RefClause
 		{
@@ -25,9 +26,9 @@ public static class R
 			Cite = "TCVN 10673:2015, " + clause,
 			Title = title,
 			Text = text,
-			Formulas = (f ?? Array.Empty<RefFormula>()),
-			Table = (table ?? Array.Empty<string[]>()),
-			Note = note
+			Formulas = (formulas ?? Array.Empty<RefFormula>()),
+			Table = (table ?? tableRows ?? Array.Empty<string[]>()),
+			Note = Notes(note, notes, sub, sourceGap)
 		};
 	}
 
@@ -35,7 +36,8 @@ public static class R
 	/// The source is also set to Tcvn, so Validate reports this clause unless the standard text
 	/// begins with "TCVN ".
 	/// </summary>
-	public static RefClause Std(string id, string standard, string clause, string title, string text = "", RefFormula[] f = null, string[][] table = null, string note = "")
+	public static RefClause Std(string id, string standard, string clause, string title, string text = "", RefFormula[] formulas = null, string[][] table = null, string note = "",
+		string[][] tableRows = null, string notes = "", string sub = "", string sourceGap = "")
 	{
 		return new RefClause
 		{
@@ -44,16 +46,17 @@ public static class R
 			Cite = standard + ", " + clause,
 			Title = title,
 			Text = text,
-			Formulas = (f ?? Array.Empty<RefFormula>()),
-			Table = (table ?? Array.Empty<string[]>()),
-			Note = note
+			Formulas = (formulas ?? Array.Empty<RefFormula>()),
+			Table = (table ?? tableRows ?? Array.Empty<string[]>()),
+			Note = Notes(note, notes, sub, sourceGap)
 		};
 	}
 
 	/// <summary>
 	/// The source text is used unchanged as the citation, and Validate reports it if it is empty.
 	/// </summary>
-	public static RefClause Practice(string id, string source, string title, string text = "", RefFormula[] f = null, string[][] table = null, string note = "")
+	public static RefClause Practice(string id, string source, string title, string text = "", RefFormula[] formulas = null, string[][] table = null, string note = "",
+		string[][] tableRows = null, string notes = "", string sub = "", string sourceGap = "")
 	{
 		return new RefClause
 		{
@@ -62,16 +65,17 @@ public static class R
 			Cite = source,
 			Title = title,
 			Text = text,
-			Formulas = (f ?? Array.Empty<RefFormula>()),
-			Table = (table ?? Array.Empty<string[]>()),
-			Note = note
+			Formulas = (formulas ?? Array.Empty<RefFormula>()),
+			Table = (table ?? tableRows ?? Array.Empty<string[]>()),
+			Note = Notes(note, notes, sub, sourceGap)
 		};
 	}
 
 	/// <summary>
 	/// The cite text is stored unchanged, and Validate requires it to be non-empty.
 	/// </summary>
-	public static RefClause Law(string id, string cite, string title, string text = "", RefFormula[] f = null, string[][] table = null, string note = "")
+	public static RefClause Law(string id, string cite, string title, string text = "", RefFormula[] formulas = null, string[][] table = null, string note = "",
+		string[][] tableRows = null, string notes = "", string sub = "", string sourceGap = "")
 	{
 		return new RefClause
 		{
@@ -80,9 +84,9 @@ public static class R
 			Cite = cite,
 			Title = title,
 			Text = text,
-			Formulas = (f ?? Array.Empty<RefFormula>()),
-			Table = (table ?? Array.Empty<string[]>()),
-			Note = note
+			Formulas = (formulas ?? Array.Empty<RefFormula>()),
+			Table = (table ?? tableRows ?? Array.Empty<string[]>()),
+			Note = Notes(note, notes, sub, sourceGap)
 		};
 	}
 
@@ -90,8 +94,16 @@ public static class R
 	/// Each (Symbol, Meaning) pair becomes a RefSymbol in the order it was given. With no symbols
 	/// the list is empty, and PlainText then prints only the expression line.
 	/// </summary>
-	public static RefFormula F(string expr, string number = "", params (string Symbol, string Meaning)[] symbols)
+	public static RefFormula F(string expr, params (string Symbol, string Meaning)[] vars) => F(expr, "", vars);
+
+	public static RefFormula F(string expr, string number = "", params (string Symbol, string Meaning)[] vars)
 	{
-		return new RefFormula(expr, number, symbols.Select<(string, string), RefSymbol>(((string Symbol, string Meaning) s) => new RefSymbol(s.Item1, s.Item2)).ToList());
+		return new RefFormula(expr, number, vars.Select<(string, string), RefSymbol>(((string Symbol, string Meaning) s) => new RefSymbol(s.Item1, s.Item2)).ToList());
 	}
+
+	/// <summary>
+	/// The note, a second note, a sub-note and a missing-source remark, in that order, one a line.
+	/// </summary>
+	private static string Notes(string note, string notes, string sub, string sourceGap) =>
+		string.Join("\n", new[] { note, notes, sub, string.IsNullOrEmpty(sourceGap) ? "" : "Căn cứ chờ bổ sung: " + sourceGap }.Where(n => !string.IsNullOrEmpty(n)));
 }

@@ -1,0 +1,9 @@
+namespace DraneVik.Plugin.Features.Printing.Logic;
+
+/// <summary>How the paper size of a plot is chosen.</summary>
+public enum PaperMode
+{
+    Auto,
+    ExactFrame,
+    Fixed,
+}
