@@ -43,7 +43,7 @@ namespace DraneVik.Plugin.Features.Geology
                         // straight points instead of a single chord.
                         var poly = loop.Polyline.Cast<BulgeVertex>().ToList();
                         pts = PolyArc.Densify(poly.Select(v => (v.Vertex.X, v.Vertex.Y)).ToList(),
-                            poly.Select(v => v.Bulge).ToList(), closed: true, chord: 5.0 * Math.PI / 180.0);
+                            poly.Select(v => v.Bulge).ToList(), closed: true, maxStep: 5.0 * Math.PI / 180.0);
                     }
                     else
                     {

@@ -115,7 +115,7 @@ namespace DraneVik.Plugin.Features.Geology
                         // ObjectId.Null marks a side not yet seen; if it stays Null the band is
                         // warned about below and never filled.
                         var pair = seams.TryGetValue(key, out var x) ? x : (ObjectId.Null, ObjectId.Null);
-                        seams[key] = p[2] == "V" ? (id, pair.h) : (pair.v, id);
+                        seams[key] = p[2] == "V" ? (id, pair.Item2) : (pair.Item1, id);
                     }
                     tr.Commit();
                 }

@@ -112,7 +112,7 @@ namespace DraneVik.Plugin.Features.Geology
             // erasures.
             using (doc.LockDocument())
             {
-                var drifts = s.Drifts ? SurveyStore.ListDrifts(doc.Database) : new List<Drift>();
+                var drifts = s.Drifts ? SurveyStore.ListDrifts(doc.Database) : new List<Survey.Logic.Drift>();
                 // Lines are processed in Station order, so the grid fills left to right and then
                 // downward by station.
                 foreach (SectionLine line in lines.OrderBy(l => l.Station))
@@ -138,7 +138,9 @@ namespace DraneVik.Plugin.Features.Geology
                     // Faults that do not cross the line are dropped. Their crossing pieces are
                     // flattened into cuts, which are used both for building bands and for
                     // auto-filling.
-                    var faults = s.Faults ? p.Faults.Select(fl => (F: fl, Parts: FaultGeometry.OnSection(fl, xy))).Where(x => x.Parts.Count > 0).ToList() : new List<(GeoFault F, List<List<(double, double)>> Parts)>();
+                    // The faults are traced over the depth the holes reach, with a margin.
+                    double zLo = hs.Count > 0 ? hs.Min(h => h.Bottom.Z) - 100 : -1000, zHi = hs.Count > 0 ? hs.Max(h => h.Collar.Z) + 100 : 1000;
+                    var faults = s.Faults ? p.Faults.Select(fl => (F: fl, Parts: FaultGeometry.OnSection(fl, xy, zLo, zHi))).Where(x => x.Parts.Count > 0).ToList() : new List<(GeoFault F, List<List<(double, double)>> Parts)>();
                     List<IReadOnlyList<(double, double)>> cuts = faults.SelectMany(x => x.Parts).Select(l => (IReadOnlyList<(double, double)>)l).ToList();
                     List<SeamBand> bands = GeoSection.Bands(hs, cuts);
                     int drawn = 0;
@@ -164,7 +166,7 @@ namespace DraneVik.Plugin.Features.Geology
                     foreach (var kv in prev.Where(kv => !used.Contains(kv.Key)))
                     { bands.Add(new SeamBand(kv.Key.Seam, kv.Value.Roof, kv.Value.Floor, new List<string>())); drawnSet.Add(bands.Count - 1); drawn++; }
                     var drifted = new List<(string Name, double S, double H, double W)>();
-                    foreach (Drift d in drifts)
+                    foreach (Survey.Logic.Drift d in drifts)
                     {
                         // A drift is traced from its start point through its faces in order.
                         var pts = new List<(double E, double N, double? H)> { (d.StartE, d.StartN, d.StartH) };

@@ -48,7 +48,7 @@ public static class RockPatternInstaller
                 // The file name is the upper-cased pattern name, e.g. "abc" becomes "ABC.pat".
                 var path = Path.Combine(Folder, name.ToUpperInvariant() + ".pat");
                 var content = RockPatterns.FileText(name,
-                    $"{cad} - ZALDELIA, theo {basis}", lines, explicitGradient: true);
+                    $"{cad} - ZALDELIA, theo {basis}", lines, marker: true);
                 if (File.Exists(path))
                 {
                     var old = File.ReadAllText(path);

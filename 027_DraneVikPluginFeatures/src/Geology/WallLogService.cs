@@ -121,7 +121,7 @@ public static class WallLogService
                     // unhatched.
                     var rock = rocks.Find(type);
                     if (rock is not null && GeologySectionService.HatchRing(
-                        d, ring.Select(q => (Map(q.X), bot + (q.Y * k))).ToList(),
+                        d, ring.Select(q => (Map(q.S), bot + (q.H * k))).ToList(),
                         RockLayer, rock, 1000, subst))
                         hatches++;
                 }

@@ -85,8 +85,8 @@ namespace DraneVik.Plugin.Features.Layers
 						new LayerContent(c[0], c[1], c[2], c[3], c[4], c[5], c[6], c[7], c[8]),
 						ltr.Color.IsByAci ? ltr.Color.ColorIndex : (short)7,
 						LayerStandard.IsStandard(specs, ltr.Name),
-						off: ltr.IsOff || ltr.IsFrozen,
-						locked: ltr.IsLocked));
+						IsOff: ltr.IsOff || ltr.IsFrozen,
+						IsLocked: ltr.IsLocked));
 				}
 				tr.Commit();
 			}

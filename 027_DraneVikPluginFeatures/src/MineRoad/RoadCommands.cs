@@ -84,7 +84,7 @@ namespace DraneVik.Plugin.Features.MineRoad
             // On first use the base defaults to the road's own ground surface when the ground
             // comes from a surface that still exists. Otherwise it is the first surface in the
             // list.
-            var s0 = d.Three ?? new Road3dSettings { Base = d.Ground == RoadGroundSource.Surface && surfaces.Contains(d.Surface)
+            var s0 = d.Three ?? new Road3dSettings { Base = d.Ground == GroundKind.Surface && surfaces.Contains(d.Surface)
                     ? d.Surface : surfaces[0] };
             string current = s0.EffectiveName(d.Name);
             // The dialog is offered every base except the current result name. It returns null on
@@ -274,7 +274,7 @@ namespace DraneVik.Plugin.Features.MineRoad
             // The per-stake cut/fill comparison is added only when the 3D base is the same surface
             // the road's sections were computed on. Otherwise the message warns that the two
             // figures use different ground.
-            string cut = (d.Ground == RoadGroundSource.Surface && d.Surface == comp.Name)
+            string cut = (d.Ground == GroundKind.Surface && d.Surface == comp.Name)
                 ? string.Format(" Đối chiếu bảng đào đắp theo cọc (trung bình mặt cắt cách {0:0.#} m): đào nền + rãnh {1} m³, ",
                     d.StakeStep, VolumeService.N(r.Volume.Cut + r.Volume.Ditch)) +
                   "đắp nền + bờ an toàn " + VolumeService.N(r.Volume.Fill + r.Volume.Berm) +

@@ -44,7 +44,7 @@ namespace DraneVik.Plugin.Features.MineRoad {
             // continue directly below the last pair.
             int rErr = 3;
             foreach (var (k, v) in rows) { info.Cell(rErr, 1).Value = k; Set(info.Cell(rErr, 2), v); rErr++; }
-            foreach (var n in r.Notes) info.Cell(rErr++, 1).Value = "⚠ " + n;
+            foreach (var note in r.Notes) info.Cell(rErr++, 1).Value = "⚠ " + note;
             info.Column(1).Width = 28;
             info.Column(2).Width = 70;
 
@@ -77,7 +77,7 @@ namespace DraneVik.Plugin.Features.MineRoad {
                     // areas times the distance in column C. For example, areas 10 and 20 over 20 m
                     // give (10+20)/2*20 = 300. Other methods write the precomputed volume,
                     // rounded.
-                    if (r.Volume.Method == RoadVolumeMethod.EndArea)
+                    if (r.Volume.Method == OpenPit.Logic.SectionVolumeMethod.Average)
                         vol.Cell(y, 8 + k).FormulaA1 = $"({XlKit.Col(4 + k)}{y - 1}+{XlKit.Col(4 + k)}{y})/2*C{y}";
                     else vol.Cell(y, 8 + k).Value = Math.Round(vvals[k], 2);
                 }
@@ -90,7 +90,7 @@ namespace DraneVik.Plugin.Features.MineRoad {
                     var row = r.Volume.Rows[i]; int y = r0 + i;
                     vol.Cell(y, c0).Value = Math.Round(row.Strip, 3);
                     if (i == 0) continue;
-                    if (r.Volume.Method == RoadVolumeMethod.EndArea)
+                    if (r.Volume.Method == OpenPit.Logic.SectionVolumeMethod.Average)
                         vol.Cell(y, c0 + 1).FormulaA1 = $"({XlKit.Col(c0)}{y - 1}+{XlKit.Col(c0)}{y})/2*C{y}";
                     else vol.Cell(y, c0 + 1).Value = Math.Round(row.VStrip, 2);
                 }

@@ -155,7 +155,7 @@ public static class RoadService
     {
         // In surface mode the stamp is "S:name:checksum", so rebuilding the TIN with different
         // triangles changes the stamp even if the name stays the same.
-        if (d.Ground == RoadGround.Surface)
+        if (d.Ground == GroundKind.Surface)
         {
             if (d.Surface.Length == 0) return (null, "", "Chưa chọn bề mặt địa hình.");
             var s = SurfaceStore.List(doc.Database).FirstOrDefault(x => x.Name == d.Surface);

@@ -14,6 +14,7 @@ using DraneVik.Plugin.Features.OpenPit.Logic;
 using DraneVik.Plugin.Features.OpenPit.UI;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
@@ -84,7 +85,7 @@ public class AcceptanceCommands
                 // polyline handle. The save and delete callbacks lock the document before writing
                 // to its database.
                 var d = AcceptanceDialog.Show(history, current, loaded, surfaceNames, dwgName,
-                    measureZone: (baseSurface, endSurface) => AcceptanceService.Measure(doc,
+                    measure: (baseSurface, endSurface) => AcceptanceService.Measure(doc,
                         baseSurface, endSurface, ""),
                     save: (rec, old) =>
                     {

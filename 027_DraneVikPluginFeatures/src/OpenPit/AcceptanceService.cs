@@ -80,7 +80,7 @@ namespace DraneVik.Plugin.Features.OpenPit
             // An empty zoneHandle leaves the boundary from the last request in place rather than
             // clearing it.
             if (zoneHandle.Length > 0) req.BoundaryHandle = zoneHandle;     // phân loại trong chu vi khu phép
-            return VolumeService.Compute(doc, req, recordLast: false);
+            return VolumeService.Compute(doc, req, remember: false);
         }
 
         /// <summary>Đổ lũy kế + phân loại theo khu phép vào nghiệm thu.</summary>

@@ -288,7 +288,7 @@ namespace DraneVik.Plugin.Features.OpenPit
         private static List<(double X, double Y)> OffsetOpen(IReadOnlyList<(double X, double Y)> line,
             double dist, int sign) =>
             BenchEdgeCommands.OffsetSide(line.ToList(), false, dist, sign)
-                .OrderByDescending(c => BenchEdge.Length(c.Pts, c.Closed)).FirstOrDefault().Pts;
+                .OrderByDescending(c => BenchEdge.Length(c.xy, c.closed)).FirstOrDefault().xy;
 
         /// <summary>Dựng lại cả kỳ: mọi đường tầng đã lưu của kỳ → sườn đào / đắp gộp, bề mặt kế
         /// hoạch ghép trên nền, đường mép / chân, vạch taluy, biên đào / đắp, khối lượng so với nền.</summary>
@@ -374,7 +374,7 @@ namespace DraneVik.Plugin.Features.OpenPit
                 if (pl.All(p => terrain.TryGetZ(p.X, p.Y, out _) == false)) { warnings.Add($"Đường tầng (handle {rec.Handle}) nằm ngoài bề mặt \"{terrainName}\" — bỏ qua."); continue; }
                 var pts = pl.Select((p, i) => new P3(p.X, p.Y, z[i])).ToList();
                 int side = 1;   // +1 = sườn bên trái hướng vẽ
-                if (o.Role == BenchPlanRole.Bench)
+                if (o.Role == BenchLineRole.Edge)
                 {
                     // HillSide compares terrain on both sides of the line at a distance of at
                     // least 20 or the bench width, whichever is larger. A result of 0 means no

@@ -443,10 +443,10 @@ public class BenchRowsCommands
                     (baseLine.Xy.ToList(), baseLine.Closed),
                 }
                 : BenchEdgeCommands.OffsetSide(baseLine.Xy, baseLine.Closed, row.Offset, sign)
-                    .Where(c => BenchEdge.Length(c.Pts, c.Cl) > 1)
-                    .Where(c => BenchRows.PieceFits(baseLine.Xy, baseLine.Closed, c.Pts, c.Cl, row.Offset))
+                    .Where(c => BenchEdge.Length(c.xy, c.closed) > 1)
+                    .Where(c => BenchRows.PieceFits(baseLine.Xy, baseLine.Closed, c.xy, c.closed, row.Offset))
                     // Đảo hướng các mảnh theo phía đa số so với đường gốc.
-                    .Select(c => (Pts: AlignToMajority(c.Pts, c.Cl), c.Cl))
+                    .Select(c => (Pts: AlignToMajority(c.xy, c.closed), Cl: c.closed))
                     .ToList();
             // The first row with no usable piece stops the loop, so the plan always holds a
             // leading run of rows and nothing after a gap.
@@ -513,8 +513,7 @@ public class BenchRowsCommands
             (p.Row.IsToe ? "chân " : "mép ") + BenchRows.Level(p.Row.Z) +
             (p.Pieces.Count > 1 ? $" ({p.Pieces.Count} mảnh)" : "")));
         var message = FormattableString.Invariant(
-            $"Rải tầng từ đường {baseLine.Handle} ({(kind == BenchEdgeKind.Crest ? "mép" : "chân")} tầng, " +
-            $"cos {BenchRows.Level(z0)}), đi {(o.Up ? "lên" : "xuống")}: ") +
+            $"Rải tầng từ đường {baseLine.Handle} ({(kind == BenchEdgeKind.Crest ? "mép" : "chân")} tầng, cos {BenchRows.Level(z0)}), đi {(o.Up ? "lên" : "xuống")}: ") +
             $"vẽ được {completeBenches} / {o.Count} tầng — {drawn.Count} đường " +
             $"({toeCount} chân trên layer {ToeLayer(period)}, {crestCount} mép " +
             $"trên layer {CrestLayer(period)})" +

@@ -8,6 +8,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using DraneVik.Plugin.Core;
 using DraneVik.Plugin.Features.OpenPit.Logic;
 

@@ -158,7 +158,7 @@ namespace DraneVik.Plugin.Features.OpenPit
                 throw new UserException($"Lần tính khối lượng gần nhất không chia theo mức (bước mức = 0) — mở"
                     + $" Khối lượng (ZALDELIA_LT_KHOILUONG), nhập bước mức hoặc danh sách mức, tính lại rồi vẽ biểu đồ.");
 
-            var result = VolumeService.Compute(doc, req, record: false);
+            var result = VolumeService.Compute(doc, req, remember: false);
             var bands = result.Grid.Levels;
             // The check fails when no bands exist, or when every band has both cut and fill below
             // 0.5 m³.

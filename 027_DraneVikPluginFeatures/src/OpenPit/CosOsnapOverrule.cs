@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using DraneVik.Plugin.Core;
+using Exception = System.Exception;
 
 namespace DraneVik.Plugin.Features.OpenPit
 {

@@ -20,8 +20,8 @@ namespace DraneVik.Plugin.Features.OpenPit
     {
         public sealed class Data
         {
-            public List<(ObjectId, CosTarget)> Targets { get; } = new List<(ObjectId, CosTarget)>();
-            public List<(ObjectId, ElevTextBox)> Labels { get; } = new List<(ObjectId, ElevTextBox)>();
+            public List<(ObjectId Id, CosTarget Target)> Targets { get; } = new List<(ObjectId Id, CosTarget Target)>();
+            public List<(ObjectId Id, ElevTextBox Label)> Labels { get; } = new List<(ObjectId Id, ElevTextBox Label)>();
 
             /// <summary>
             /// This takes the upper middle for an even count; heights 1, 2, 3 and 4 give 3. With no

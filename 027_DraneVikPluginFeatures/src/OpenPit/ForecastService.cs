@@ -62,7 +62,7 @@ public static class ForecastService
     public static ForecastPeriod Create(string name) => new()
     {
         Name = name,
-        Items = ForecastMath.Standard.Select(s => new ForecastItem { Name = s.name, Unit = s.unit }).ToList(),
+        Items = ForecastMath.Standard.Select(s => new ForecastItem { Name = s.Name, Unit = s.Unit }).ToList(),
     };
 
     // ---- luồng chính ----------------------------------------------------

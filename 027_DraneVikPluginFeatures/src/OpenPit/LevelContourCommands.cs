@@ -55,7 +55,7 @@ public class LevelContourCommands
 
         ed.WriteMessage($"\n[ZALDELIA] {LevelInput.Summary(
             SurfaceDrawer.LevelLayer(picked), result.Drawn, result.Lines, result.Removed,
-            result.Empty, result.Outside, tin.MinZ, tin.MaxZ, hasRegion: region is not null)}\n");
+            result.Empty, result.Outside, tin.MinZ, tin.MaxZ, clipped: region is not null)}\n");
     });
 
     /// <summary>The write pass.</summary>
@@ -73,7 +73,7 @@ public class LevelContourCommands
     /// <summary>The level line — an invalid entry re-asks in place.</summary>
     private static (string Raw, List<double> Levels)? AskLevels(Editor ed, string last, TinModel tin)
     {
-        var hint = $"bề mặt {LevelInput.Format(tin.MinZ)} … {LevelInput.Format(tin.MaxZ)}";
+        var hint = $"bề mặt {LevelInput.Format(new[] { tin.MinZ })} … {LevelInput.Format(new[] { tin.MaxZ })}";
         while (true)
         {
             var opts = new PromptStringOptions($"\nNhập cos cần vẽ ({hint}; vd 47.5 · 40,45,47.5 · dải 40:60:5)")

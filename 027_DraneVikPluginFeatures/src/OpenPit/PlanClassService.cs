@@ -44,7 +44,7 @@ public static class PlanClassService
             DrawHelper.Clear(doc.Database, tag);
             using var d = new DrawHelper(doc.Database, tag);
             // Gộp theo loại, mỗi hatch tối đa 400 dải.
-            foreach (var grp in strips.GroupBy(s => s.Class))
+            foreach (var grp in strips.GroupBy(s => s.Cls))
                 foreach (var byColor in grp.Select((s, i) => (s, i)).GroupBy(x => x.i / 400, x => x.s))
                     AddHatch(d, byColor.ToList(), PlanClassification.Color(grp.Key));
             int n = strips.Count;
@@ -56,7 +56,7 @@ public static class PlanClassService
                 // strip. It is then raised by one 2.2-height row per present class, so the rows,
                 // written downward, end above the strips. Example: text height 2, top 100, three
                 // classes gives yT = 104 + 13.2 = 117.2, with rows at 117.2, 112.8 and 108.4.
-                double x0 = strips.Min(s => s.Xl), yT = strips.Max(s => s.Yt) + textHeight * 2;
+                double x0 = strips.Min(s => s.X0), yT = strips.Max(s => s.Y1) + textHeight * 2;
                 // Classes totalling under 0.5 get no legend row.
                 var present = PlanClassification.All.Where(c => r.ClassTotal(c) >= 0.5).ToList();
                 yT += textHeight * 2.2 * present.Count;

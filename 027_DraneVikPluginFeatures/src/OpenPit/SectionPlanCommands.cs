@@ -257,7 +257,7 @@ public class SectionPlanCommands
         // this line and then reports whole-set volumes.
         bool had = l.Design.Count > 0;
         SectionService.SetDesign(l, design);
-        Apply(doc, ed, hit.Value.Set, l, defs, had ? "thay kế hoạch" : "vẽ kế hoạch");
+        Apply(doc, ed, hit.Value.Item1, l, defs, had ? "thay kế hoạch" : "vẽ kế hoạch");
         return true;
     }
 

@@ -365,10 +365,10 @@ namespace DraneVik.Plugin.Features.OpenPit
             int at = 0;
             foreach (double z in SectionFrameDecor.Levels(bottom, top, set.GridZ))
             {
-                for (; at < marks.Count && marks[at].Z == z; at++)
+                for (; at < marks.Count && marks[at].Y == z; at++)
                     d.Poly(new List<ValueTuple<double, double>>
                     {
-                        W(s0 + marks[at].S0, z), W(s0 + marks[at].S1, z)
+                        W(s0 + marks[at].X1, z), W(s0 + marks[at].X2, z)
                     }, GridLayer, false, colorIndex: thick ? (short)9 : (short)8);
 
                 string lab = FormatLevel(z);

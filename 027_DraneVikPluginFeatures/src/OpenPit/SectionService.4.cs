@@ -219,14 +219,14 @@ public static partial class SectionService
                 TextHorizontalMode.TextLeft, TextVerticalMode.TextVerticalMid, 0, row.Color);
 
             // Hàng toàn chữ số thì dùng bề rộng chữ số.
-            var vw = row.Values.All(q => SectionBand.IsAsciiNumber(q.Value)) ? d.NumberWidth : 1.0;
+            var vw = row.Values.All(q => SectionBand.IsAsciiNumber(q.T)) ? d.NumberWidth : 1.0;
             double mid = (yTop + yBot) / 2;
             // Layout gets each value's start and text along the span and returns slots with an
             // index, an x offset from ax, a placement and a text height.
-            foreach (var slot in SectionBand.Layout(row.Values.Select(q => (start: q.Start, text: q.Value)).ToList(),
+            foreach (var slot in SectionBand.Layout(row.Values.Select(q => (start: q.X, text: q.T)).ToList(),
                 spanLen, row.ValueHeight, row.Height, vw))
             {
-                var text = row.Values[slot.Index].Value;
+                var text = row.Values[slot.Index].T;
                 (TextHorizontalMode hMode, double rot) = slot.Place switch
                 {
                     SectionBand.Place.Start => (TextHorizontalMode.TextLeft, 0d),
@@ -294,9 +294,9 @@ public static partial class SectionService
             };
             if (style.AreaVolume)
             {
-                var lab = areaVolume is { } a ? "tới MC " + a.Line : "tới MC sau";
-                rows.Add(($"Khối lượng đào {lab} (m³)", areaVolume is { } av ? M3(av.Qc) : "-", areaVolume is not null));
-                rows.Add(($"Khối lượng đắp {lab} (m³)", areaVolume is { } af ? M3(af.Qf) : "-", areaVolume is not null));
+                var lab = areaVolume is { } a ? "tới MC " + a.name : "tới MC sau";
+                rows.Add(($"Khối lượng đào {lab} (m³)", areaVolume is { } av ? M3(av.cut) : "-", areaVolume is not null));
+                rows.Add(($"Khối lượng đắp {lab} (m³)", areaVolume is { } af ? M3(af.fill) : "-", areaVolume is not null));
             }
             var bY = bandTop - bandH;
             // Cells share AreaH equally, e.g. AreaH 20 with four volume rows gives 5 per row.
@@ -374,7 +374,7 @@ public static partial class SectionService
                 d.Text(subtitle, txLeft, stackTop, th * 0.9,
                     NoteLayer, anchorMode, TextVerticalMode.TextBase);
             // The golden-ratio card is anchored at the frame's top-right corner.
-            if (style.Area == SectionAreaPlace.GoldenRatio)
+            if (style.Area == SectionAreaDisplay.Card)
                 Card(d, style, res.CutFill, areaVolume, f.At(s1, top), th);
         }
 

@@ -1372,7 +1372,7 @@ namespace DraneVik.Plugin.Features.OpenPit
                 double axLen = 0;
                 if (axis != null)
                     for (int i = 1; i < axis.Count; i++)
-                        axLen += Math.Sqrt(Math.Pow(axis[i].X - axis[i - 1].X, 2) + Math.Pow(axis[i].Y - axis[i - 1].Y, 2));
+                        axLen += Math.Sqrt(Math.Pow(axis[i].x - axis[i - 1].x, 2) + Math.Pow(axis[i].y - axis[i - 1].y, 2));
                 // A colour of 0 or less falls back to ACI 7 for the row's colour swatch.
                 short rc = s.Color > 0 ? s.Color : (short)7;
                 var cv = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, rc).ColorValue;

@@ -95,8 +95,8 @@ namespace DraneVik.Plugin.Features.OpenPit
             }
 
             // No custom formula is passed, so the table uses the set's calculation method as is.
-            var (hdrP, rowsP, widthP) = VolumeService.SectionTable(vols, set.TextHeight, fill: fill,
-                method: method, customFormula: null, coalMass: coal);
+            var (hdrP, rowsP, widthP) = VolumeService.SectionTable(vols, set.TextHeight, fillSwell: fill,
+                method: method, custom: null, coal: coal);
             return (hdrP, rowsP, widthP,
                 SectionService.WithEditNote(
                     VolumeService.SectionNote(method, SectionVolumeMethods.CalcEdgeBlocks(set), fill, null), set));
@@ -264,7 +264,7 @@ namespace DraneVik.Plugin.Features.OpenPit
 
         /// <summary>Xoá các Layout mặt cắt có chỉ số ≥ from (from=0: cả bộ). Không đụng
         /// Layout khác (xdata khác); Layout đang mở bị chuyển về Model kẻo AutoCAD từ chối xoá.</summary>
-        public static int DeleteLayouts(Autodesk.AutoCAD.ApplicationServices.Document doc, string set, int from)
+        public static int DeleteLayouts(Autodesk.AutoCAD.ApplicationServices.Document doc, string set, int from = 0)
         {
             // Names are collected first and deleted after the transaction ends, so the layout
             // dictionary is not modified while it is being enumerated.

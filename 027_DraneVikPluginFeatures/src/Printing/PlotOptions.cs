@@ -23,7 +23,7 @@ namespace DraneVik.Plugin.Features.Printing
         /// Copies every flag from the profile, while the caller supplies the device and copy count
         /// for each run.
         /// </summary>
-        public static PlotOptions From(Logic.PrintProfile p, string device, int copies)
+        public static PlotOptions From(Logic.PrintProfile p, string device, int copies = 1)
             => new(device, p.StyleSheet, p.PlotLineweights, p.Center, copies,
                    p.ScaleLineweights, p.PlotTransparency, p.UseLayoutPageSetup, p.PdfShxComments);
     }

@@ -24,6 +24,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using DraneVik.Plugin.Core;
 using DraneVik.Plugin.Features.Printing.Logic;
+using DraneVik.Plugin.Features.Tables.Logic;
 using DraneVik.Plugin.UI;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using PrintOption = DraneVik.Plugin.UI.Option<DraneVik.Plugin.Features.Printing.Logic.PaperMode>;

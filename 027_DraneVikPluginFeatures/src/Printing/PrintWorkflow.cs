@@ -407,8 +407,8 @@ public static class PrintWorkflow
                     if (style.IsShapeFile || style.Name.Length == 0) continue;
                     // A style is flagged if either its typeface or its font file name is not
                     // detected as Unicode.
-                    if (VnText.FontEncoding(style.Font.TypeFace) != VnText.Encoding.Unicode
-                        || VnText.FontEncoding(style.FileName) != VnText.Encoding.Unicode)
+                    if (VnText.FontEncoding(style.Font.TypeFace) != VnLegacy.None
+                        || VnText.FontEncoding(style.FileName) != VnLegacy.None)
                         names.Add(style.Name);
                 }
                 t.Commit();

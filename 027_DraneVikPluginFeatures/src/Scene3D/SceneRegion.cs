@@ -8,6 +8,7 @@
  */
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.DatabaseServices;
 using DraneVik.Plugin.Core;
 using DraneVik.Plugin.Features.OpenPit;

@@ -306,7 +306,7 @@ public static class AreaFrameUpdater
                 if (frame.Style.Round && pl.NumberOfVertices == 4)
                 {
                     var sn = MapFrame.SnapNearest((s0, w0, n0, e0), frame.Style.GridStep(frame.Scale));
-                    snapped = Math.Abs(sn.s - s0) > 1e-6 || Math.Abs(sn.w - w0) > 1e-6 || Math.Abs(sn.n - n0) > 1e-6 || Math.Abs(sn.e - e0) > 1e-6;
+                    snapped = Math.Abs(sn.n0 - s0) > 1e-6 || Math.Abs(sn.e0 - w0) > 1e-6 || Math.Abs(sn.n1 - n0) > 1e-6 || Math.Abs(sn.e1 - e0) > 1e-6;
                     (s0, w0, n0, e0) = sn;
                 }
 

@@ -260,11 +260,11 @@ namespace DraneVik.Plugin.Features.Survey
             // The cell size comes from the widest, highest and lowest of all sections, so every
             // cell in the grid is the same size and the sections share a common scale.
             double halfMax = results.Max(r =>
-                Math.Max(r.Measured.Max(q => Math.Abs(q.X)), r.Design.Max(q => Math.Abs(q.X))));
-            double upMax = results.Max(r => Math.Max(r.Measured.Max(q => q.Z), r.Design.Max(q => q.Z)));
+                Math.Max(r.Measured.Max(q => Math.Abs(q.D)), r.Design.Max(q => Math.Abs(q.D))));
+            double upMax = results.Max(r => Math.Max(r.Measured.Max(q => q.H), r.Design.Max(q => q.H)));
             // The lowest level is design floor or zero, minus the drain depth, minus 0.1. Example:
             // design minimum z 0, drain 0.4 gives lowMin −0.5, and with upMax 3.2 the span is 3.7.
-            double lowMin = Math.Min(0, results.Min(r => r.Design.Min(q => q.Z))) - Math.Max(0, p.Design.DrainDepth) - 0.1;
+            double lowMin = Math.Min(0, results.Min(r => r.Design.Min(q => q.H))) - Math.Max(0, p.Design.DrainDepth) - 0.1;
             double cellW = Math.Max(2 * halfMax + 2.5 + 30 * k, 6);
             const double reserveH = 6.0;                // số dòng kết luận
             double spanH = upMax - lowMin;
@@ -426,7 +426,7 @@ namespace DraneVik.Plugin.Features.Survey
             if (s.Roof != null) T(s.Roof.Value.ToString("0.00", Inv), ox + 0.8 * k, oy + r.Height + 0.6 * k, tv, vm: TextVerticalMode.TextBottom);
             if (s.Floor != null) T(s.Floor.Value.ToString("0.00", Inv), ox + 0.8 * k, oy - 0.6 * k, tv, vm: TextVerticalMode.TextTop);
             // kết luận
-            double lowZ = Math.Min(0, r.Design.Min(q => q.Z)) - Math.Max(0, d.DrainDepth) - 0.1;
+            double lowZ = Math.Min(0, r.Design.Min(q => q.H)) - Math.Max(0, d.DrainDepth) - 0.1;
             double textY = oy + lowZ - 0.3;
             double lh = th * 1.8;
             // Up to six lines, which matches the six lines reserved in the cell height; an empty
@@ -593,8 +593,8 @@ namespace DraneVik.Plugin.Features.Survey
                         {
                             dz.Cell(dr, 1).Value = q.Station.Name;
                             dz.Cell(dr, 2).Value = kind;
-                            dz.Cell(dr, 3).Value = Math.Round(pt.X, 4);
-                            dz.Cell(dr, 4).Value = Math.Round(pt.Z, 4);
+                            dz.Cell(dr, 3).Value = Math.Round(pt.D, 4);
+                            dz.Cell(dr, 4).Value = Math.Round(pt.H, 4);
                             dr++;
                         }
 

@@ -304,8 +304,8 @@ public static class DriftStakeService
             // Squared plan distances are enough to decide which end is nearer. If the click is
             // closer to the last vertex, ReadAxis reverses the axis. On a tie the axis is not
             // reversed.
-            double d0 = Math.Pow(first[0].N - click.X, 2) + Math.Pow(first[0].E - click.Y, 2);
-            double d1 = Math.Pow(first[first.Count - 1].N - click.X, 2) + Math.Pow(first[first.Count - 1].E - click.Y, 2);
+            double d0 = Math.Pow(first[0].X - click.X, 2) + Math.Pow(first[0].Y - click.Y, 2);
+            double d1 = Math.Pow(first[first.Count - 1].X - click.X, 2) + Math.Pow(first[first.Count - 1].Y - click.Y, 2);
             (pts, bulges, hasZ) = ReadAxis(tr, e, d1 < d0);
             // The handle is the key that links this axis to its stakes and table across runs.
             handle = e.Handle.ToString();

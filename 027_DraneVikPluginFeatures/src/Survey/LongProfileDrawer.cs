@@ -333,7 +333,7 @@ namespace DraneVik.Plugin.Features.Survey
                     // 90° counterclockwise gives (−yh, xh), the normal used for the tick and label
                     // offsets.
                     var pr = LongProfile.Project(res.Axis, s.E, s.N);
-                    double nx = -pr.yh, ny = pr.xh; // pháp tuyến của trục
+                    double nx = -pr.Ty, ny = pr.Tx; // pháp tuyến của trục
                     h.Add(new Line(
                             new Point3d(pr.E - nx * 1.5 * k, pr.N - ny * 1.5 * k, 0),
                             new Point3d(pr.E + nx * 1.5 * k, pr.N + ny * 1.5 * k, 0)), PlanLayer);
@@ -350,9 +350,9 @@ namespace DraneVik.Plugin.Features.Survey
                     // stations' plan coordinates.
                     var pp = LongProfile.Project(res.Axis, (pv.E + s.E) / 2, (pv.N + s.N) / 2);
                     // khoảng cách lẻ ghi giữa hai trạm, xoay theo trục
-                    double rot = Readable(Math.Atan2(pp.yh, pp.xh));
+                    double rot = Readable(Math.Atan2(pp.Ty, pp.Tx));
                     NumberFont.Apply(h.Text(s.Step.ToString("0.000", Inv),
-                        pp.E + (-pp.yh) * 1.5 * k, pp.N + pp.xh * 1.5 * k, vh,
+                        pp.E + (-pp.Ty) * 1.5 * k, pp.N + pp.Tx * 1.5 * k, vh,
                         PlanLayer, TextHorizontalMode.TextCenter, TextVerticalMode.TextBottom, rot), h.Db, numStyle, wf);
                     n += 1;
                 }

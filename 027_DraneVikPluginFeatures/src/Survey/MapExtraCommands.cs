@@ -378,11 +378,11 @@ public class MapExtraCommands
         List<double> widths;
         // FromWalls returns the raw centre points and the wall-to-wall widths; argument errors
         // become UserException messages.
-        try { (raw, widths) = TunnelAxis.FromWalls(w1, w2); }
+        try { (raw, widths) = TunnelAxis.FromWalls(w1, w2, 1.0); }
         catch (ArgumentException ex) { throw new UserException(ex.Message); }
         // Only the simplified vertices are drawn and returned, so the vertex count reported by the
         // command is the one after simplification.
-        List<(double X, double Y)> axis = MapTools.Simplify(raw);
+        List<(double X, double Y)> axis = MapTools.Simplify(raw, false, 0.05);
         using (doc.LockDocument())
         using (var d = new DrawHelper(doc.Database, "TD:TIMLO|" + Guid.NewGuid().ToString("N")[..10]))
         {

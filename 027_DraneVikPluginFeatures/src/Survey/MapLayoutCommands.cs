@@ -421,8 +421,8 @@ public class MapLayoutCommands
         for (int k = 0; k < files.Count; k++)
         {
             var b = files[k]; var res = BatchIntersection.Solve(b, c4);
-            ed.WriteMessage($"\n  Khối {k + 1}: trạm A ({b.PA.N:0.###}, {b.PA.E:0.###}) → định hướng ({b.PBackA.N:0.###}, {b.PBackA.E:0.###}); trạm B ({b.PB.N:0.###}, {b.PB.E:0.###}) → "
-                + $"định hướng ({b.PBackB.N:0.###}, {b.PBackB.E:0.###}): {res.Count} điểm, góc giao hội trung vị {Median(res.Select(x => x.Gamma)):0}°, {res.Count(x => x.Warning.Length > 0)} cần xem.");
+            ed.WriteMessage($"\n  Khối {k + 1}: trạm A ({b.PA?.N:0.###}, {b.PA?.E:0.###}) → định hướng ({b.PBackA?.N:0.###}, {b.PBackA?.E:0.###}); trạm B ({b.PB?.N:0.###}, {b.PB?.E:0.###}) → "
+                + $"định hướng ({b.PBackB?.N:0.###}, {b.PBackB?.E:0.###}): {res.Count} điểm, góc giao hội trung vị {Median(res.Select(x => x.Gamma)):0}°, {res.Count(x => x.Warning.Length > 0)} cần xem.");
         }
         // Lists at most 8 warnings and 5 line errors so the command line stays readable.
         foreach (var x in all.Where(x => x.Warning.Length > 0).Take(8))

@@ -180,11 +180,11 @@ public class PointToolCommands
                 {
                     // The 3D branch keeps each point's Z. The 2D branch passes only X and Y to
                     // draw.Poly, so elevations are dropped there.
-                    var pts = new Point3dCollection(r.Points.Select(p => new Point3d(p.X, p.Y, p.Z)).ToArray());
+                    var pts = new Point3dCollection(r.Points.Select(p => new Point3d(p.E, p.N, p.H)).ToArray());
                     ent = draw.Add(new Polyline3d(Poly3dType.SimplePoly, pts, closed), layer);
                 }
                 else
-                    ent = draw.Poly(r.Points.Select(p => (p.X, p.Y)), layer, closed);
+                    ent = draw.Poly(r.Points.Select(p => (p.E, p.N)), layer, closed);
                 ids.Add(ent.ObjectId);
             }
             // A single Commit after the loop writes all polylines together.

@@ -225,6 +225,6 @@ public static class SurveyStore
         // only in case still map to the same key.
         return key.Length > 0 && key.Length < 200 && key.All(c => char.IsLetterOrDigit(c) || c is ' ' or '-' or '.' or '_')
             ? key
-            : "H" + SHA1.HashData(Encoding.UTF8.GetBytes(key)).ToHexString()[..16];
+            : "H" + Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(key)))[..16];
     }
 }

@@ -316,7 +316,7 @@ internal static class RegionToolService
                     var c = UtilDraw.Center(t);
                     // Line breaks are flattened to spaces so a multi-line MTEXT becomes a one-line
                     // name. Text with no centre point is dropped.
-                    if (c != null) texts.Add((c.Value.X, c.Value.Y, raw.Replace("\r", " ").Replace("\n", " ").Trim(), th));
+                    if (c != null) texts.Add((c.Value.x, c.Value.y, raw.Replace("\r", " ").Replace("\n", " ").Trim(), th));
                 }
                 foreach (var it in items) it.Name = AreaMath.PickName(it, texts);
             }

@@ -44,13 +44,11 @@ using DraneVik.Plugin.Features.Blasting;
 using DraneVik.Plugin.UI;
 using DraneVik.Plugin.UI.FloatBar;
 
-[assembly: CommandClass(typeof(DraneVik.Plugin.PluginApp))]
-
 namespace DraneVik.Plugin
 {
     /// <summary>
-    /// The assembly attribute above also registers this class as a command class; as an extension
-    /// application, the host calls Initialize on load and Terminate on unload.
+    /// The assembly names no command class, so the host registers the commands of every class; as
+    /// an extension application, the host calls Initialize on load and Terminate on unload.
     /// </summary>
     public class PluginApp : IExtensionApplication
     {

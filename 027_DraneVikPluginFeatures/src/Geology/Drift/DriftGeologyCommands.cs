@@ -216,23 +216,23 @@ namespace DraneVik.Plugin.Features.Geology.Drift
                 // only wants to save.
                 using (_.LockDocument())
                 {
-                    StrataColumnService.Save(_.Database, res.Value.item, res.Value.wallName);
+                    StrataColumnService.Save(_.Database, res.Value.Column, res.Value.OldName);
                 }
                 // When no drawing is requested, the command reports the save and stops before
                 // asking for a corner.
-                if (!res.Value.doDraw)
+                if (!res.Value.Draw)
                 {
-                    ed.WriteMessage($"\n[ZALDELIA] Đã lưu số liệu cột địa tầng \"{res.Value.item.Name}\".\n");
+                    ed.WriteMessage($"\n[ZALDELIA] Đã lưu số liệu cột địa tầng \"{res.Value.Column.Name}\".\n");
                     return;
                 }
-                var ins = PickCorner(ed, "cột địa tầng", res.Value.item.X, res.Value.item.Y);
+                var ins = PickCorner(ed, "cột địa tầng", res.Value.Column.X, res.Value.Column.Y);
                 if (ins == null) return;
 
                 // Total is the summed true thickness. For example, a 10 m level leg crossing
                 // strike at right angles with α = 35° gives m = 10 · sin 35° ≈ 5.74 m.
-                var (nU, warnings) = StrataColumnService.Draw(_, res.Value.item, rocks, ins.Value, res.Value.wallName);
-                ed.WriteMessage($"\n[ZALDELIA] Đã vẽ cột địa tầng \"{res.Value.item.Name}\" (tỷ lệ 1:{res.Value.item.Scale:0}): " +
-                    $"{nU} lớp tô, tổng chiều dày thật {res.Value.item.Total:0.00} m.");
+                var (nU, warnings) = StrataColumnService.Draw(_, res.Value.Column, rocks, ins.Value, res.Value.OldName);
+                ed.WriteMessage($"\n[ZALDELIA] Đã vẽ cột địa tầng \"{res.Value.Column.Name}\" (tỷ lệ 1:{res.Value.Column.Scale:0}): " +
+                    $"{nU} lớp tô, tổng chiều dày thật {res.Value.Column.Total:0.00} m.");
                 foreach (var w in warnings) ed.WriteMessage($"\n[ZALDELIA] {w}");
                 ed.WriteMessage("\n");
             });

@@ -21,6 +21,7 @@ using DraneVik.Plugin.Features.Geology.Drift.Logic;
 using DraneVik.Plugin.Features.Geology.Logic;
 using DraneVik.Plugin.Features.OpenPit;
 using MathFace = DraneVik.Plugin.Features.Geology.Drift.Logic.FaceMath;
+using PointD = (double X, double Y);
 
 namespace DraneVik.Plugin.Features.Geology.Drift
 {
@@ -119,8 +120,8 @@ namespace DraneVik.Plugin.Features.Geology.Drift
                 // At Scale 50, k = 20, so a 4.5 m face is 90 drawing units wide.
                 double k = 1000 / f.Scale;                       // m ngoài đời → mm trên bản vẽ in tỷ lệ 1/Scale
                 var ring = f.Ring();
-                double xmin = ring.Min(p => p.X), xmax = ring.Max(p => p.X);
-                double ybot = ring.Min(p => p.Y), ytop = ring.Max(p => p.Y);
+                double xmin = ring.Min(p => p.x), xmax = ring.Max(p => p.x);
+                double ybot = ring.Min(p => p.y), ytop = ring.Max(p => p.y);
                 double faceW = (xmax - xmin) * k;
                 double x0 = origin.X, y0top = origin.Y;          // gốc = mép trên bên trái khung mặt cắt
                 const double colW = 170; // bề ngang bảng mô tả
@@ -164,7 +165,7 @@ namespace DraneVik.Plugin.Features.Geology.Drift
                     var pa = To(p); var pb = To(q);
                     d.Add(new Line(new Point3d(pa.X, pa.Y, 0), new Point3d(pb.X, pb.Y, 0)), FaultLayer).LineWeight = LineWeight.LineWeight035;
                     // The label goes at the higher end of the trace, measured in face coordinates.
-                    double tx2 = p.Y > q.Y ? p.X : q.X, ty2 = p.Y > q.Y ? p.Y : q.Y; // ghi nhãn phía trên
+                    double tx2 = p.y > q.y ? p.x : q.x, ty2 = p.y > q.y ? p.y : q.y; // ghi nhãn phía trên
                     Text(ft.Name, tx2 * k + 1 + fx, ty2 * k + 2 + fy, 2.5, TextHorizontalMode.TextLeft, TextVerticalMode.TextBottom);
                     // Mũi tên dọc vết đứt gãy ở giữa vết, lệch sang phía cánh hạ.
                     double dx = pb.X - pa.X, dy = pb.Y - pa.Y;

@@ -648,11 +648,11 @@ public static class ExplorationService
             {
                 // dải đá dưới đáy từng đoạn + một polyline HỞ: miệng đầu → dọc đáy → miệng cuối.
                 foreach (var w in st.Strips)
-                    HatchBand(w.Bottom.Select(p => S(p.S, p.Z)).ToList(), w.Layer.Code);
+                    HatchBand(w.Bottom.Select(p => S(p.X, p.Y)).ToList(), w.Layer.Code);
                 var bot = st.Strips.SelectMany(x => x.Bottom).ToList();
                 var top = st.Strips.SelectMany(x => x.Top).ToList();
                 if (bot.Count >= 2)
-                    d.Poly(new[] { S(top[0].S, top[0].Z) }.Concat(bot.Select(p => S(p.S, p.Z)))
+                    d.Poly(new[] { S(top[0].S, top[0].Z) }.Concat(bot.Select(p => S(p.X, p.Y)))
                             .Concat(new[] { S(top[^1].S, top[^1].Z) }).ToList(), SectionLayer, close: false);
                 bs = (top.Min(p => p.S) + top.Max(p => p.S)) / 2;
                 bz = top.Max(p => p.Z);

@@ -252,7 +252,7 @@ public class MappingCommands
         if (dip.Value > 90) return "Góc dốc phải ≤ 90°.";
         var f = new GeoFault
         {
-            Name = name, Trace = trace.Select(q => new[] { q.x, q.y }).ToList(),
+            Name = name, Trace = trace.Select(q => new[] { q.X, q.Y }).ToList(),
             ZRef = zr.Value, Dip = dip.Value, DipAzimuth = Math.Round(az, 1),
             Handle = handle, Kind = existing?.Kind ?? "", Throw = existing?.Throw ?? 0, Note = existing?.Note ?? ""
         };

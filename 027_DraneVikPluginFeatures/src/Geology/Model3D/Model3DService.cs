@@ -108,7 +108,7 @@ namespace DraneVik.Plugin.Features.Geology.Model3D
                                     // Equal base and top radii make a cylinder of the segment
                                     // length, built along Z and centred on the origin.
                                     piece.CreateFrustum(tube.Length, r, r, r);
-                                    var dirV = new Vector3d(tube.Direction.X, tube.Direction.Y, tube.Direction.Z);
+                                    var dirV = new Vector3d(tube.Direction.Dx, tube.Direction.Dy, tube.Direction.Dz);
                                     var x = dirV.GetPerpendicularVector().GetNormal();
                                     var y = dirV.CrossProduct(x).GetNormal();
                                     // Maps the origin to the segment midpoint and the Z axis to
@@ -204,7 +204,7 @@ namespace DraneVik.Plugin.Features.Geology.Model3D
                 bool any = false;
                 // Several seam keys can match one name, ignoring case, and each one adds its own
                 // points.
-                foreach (var kv in seams.Where(kv => string.Equals(kv.Key.Seam, seam, StringComparison.OrdinalIgnoreCase)))
+                foreach (var kv in seams.Where(kv => string.Equals(kv.Key.code, seam, StringComparison.OrdinalIgnoreCase)))
                 {
                     var pts = side == SeamSide.Wall ? kv.Value.Wall : kv.Value.Floor;
                     // The fixed 1.0 and maxNear are handed to SeamSurface.SectionPoints together

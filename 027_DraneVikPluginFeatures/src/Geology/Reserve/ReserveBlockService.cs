@@ -111,7 +111,7 @@ namespace DraneVik.Plugin.Features.Geology.Reserve
             if (!closed || DrawHelper.Xy(c, tr) is not { } ring) return null;
             // The repeated closing vertex is dropped: a square drawn with 5 points whose last
             // equals its first becomes 4 vertices, so area code never sees a zero-length edge.
-            if (ring.Count > 1 && System.Math.Abs(ring[0].x - ring[ring.Count - 1].x) < 1e-9 && System.Math.Abs(ring[0].y - ring[ring.Count - 1].y) < 1e-9)
+            if (ring.Count > 1 && System.Math.Abs(ring[0].X - ring[ring.Count - 1].X) < 1e-9 && System.Math.Abs(ring[0].Y - ring[ring.Count - 1].Y) < 1e-9)
                 ring.RemoveAt(ring.Count - 1);
             // Fewer than 3 distinct vertices cannot enclose an area, so the result is null.
             return ring.Count >= 3 ? ring : null;

@@ -6,6 +6,9 @@
  * Accept stored. Accept checks the numeric fields and requires at least one ticked line. Only then
  * does it build the result and close the window, so a cancelled or failed dialog yields null.
  */
+using System.Collections.ObjectModel;
+using System.Windows;
+using System.Windows.Controls;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using DraneVik.Plugin.Features.Geology.Logic;
 using DraneVik.Plugin.Features.OpenPit.Logic;

@@ -36,7 +36,7 @@ public static class PluginLayers
     /// The surface name passes through LayerStandard.ToToken but the part is appended unchanged, so
     /// callers must pass a part already in standard form.
     /// </summary>
-    public static string Surface(string surfaceName, string part)
+    public static string Surface(string surfaceName, string part = "")
         => OpenPitPrefix + LayerStandard.ToToken(surfaceName) + "-" + part;
 
     /// <summary>Layer surface do plugin vẽ lại (lưới, đường đồng mức và bản in của chúng).</summary>

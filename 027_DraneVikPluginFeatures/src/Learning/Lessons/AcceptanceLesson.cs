@@ -64,10 +64,10 @@ public sealed class AcceptanceLesson : ILessonRuntime, ILessonDemo, ILessonVerif
                 Add(new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(poly.Select(q => new Point3d(q.E, q.N, q.Z)).ToArray()), false), planLines);
             // The statistics label is anchored to the northernmost boundary vertex: 60 units west
             // and 12 north of it, at elevation 0.
-            var topRight = data.Boundary.OrderByDescending(b => b.N).First();
+            var topRight = data.Boundary.OrderByDescending(b => b.Y).First();
             Add(new DBText
             {
-                Position = new Point3d(topRight.E - 60, topRight.N + 12, 0),
+                Position = new Point3d(topRight.X - 60, topRight.Y + 12, 0),
                 Height = 4,
                 TextStyleId = DrawHelper.EnsureTextStyle(db, tr),
                 TextString = "Số thống kê đất đá bóc tháng 9 (sổ xe): 117 800 m³"
@@ -338,8 +338,8 @@ public sealed class AcceptanceLesson : ILessonRuntime, ILessonDemo, ILessonVerif
         var kh = PeriodOf(periods, s.Start, s.Plan);
         // The expected actual and plan volumes come from the regenerated demo data, not from
         // anything stored in the drawing.
-        var (actualVolume, _, _) = DemoTerrain.ExpectedVolume(Data);
-        var (plannedVolume, _, _) = AcceptanceLessonDef.ExpectedPlanVolume(Data);
+        var (actualVolume, _) = DemoTerrain.ExpectedVolume(Data);
+        var (plannedVolume, _) = AcceptanceLessonDef.ExpectedPlanVolume(Data);
         var rows = new List<(bool, string)>
         {
             (th is not null && AcceptanceLessonDef.Near(th.Cut, actualVolume, 2), Inv($"đào thực hiện {th?.Cut ?? 0:0} m³ ≈ đáp số {actualVolume:0} m³ (± 2 %)")),
@@ -373,8 +373,8 @@ public sealed class AcceptanceLesson : ILessonRuntime, ILessonDemo, ILessonVerif
         var lines = new List<string>();
         try
         {
-            var (actualTruth, _, _) = DemoTerrain.ExpectedVolume(Data);
-            var (planTruth, _, _) = AcceptanceLessonDef.ExpectedPlanVolume(Data);
+            var (actualTruth, _) = DemoTerrain.ExpectedVolume(Data);
+            var (planTruth, _) = AcceptanceLessonDef.ExpectedPlanVolume(Data);
             lines.Add($"Đáp số của bộ số liệu (TIN chồng TIN, trong ranh giới): kế hoạch {VolumeService.N(planTruth)} m³, thực hiện {VolumeService.N(actualTruth)} m³ — hoàn thành {(actualTruth / planTruth * 100).ToString("0.0", CultureInfo.InvariantCulture)} %.");
             var db = doc.Database;
             var s = Find(db);

@@ -79,7 +79,7 @@ internal static class BenchLessonKit
         return o;
     }
 
-    public static List<(double x, double y, double z)> Vertices(Database db, ObjectId id)
+    public static List<(double X, double Y, double Z)> Vertices(Database db, ObjectId id)
     {
         var o = new List<(double, double, double)>();
         using var tr = db.TransactionManager.StartOpenCloseTransaction();

@@ -160,7 +160,7 @@ public sealed class BenchRowsLesson : ILessonRuntime, ILessonDemo, ILessonVerify
         if (pts.Count < 2) return false;
         var bases = BenchRowsLessonDef.BaseXy;
         var dz = pts.Select(p => p.Z - BenchRowsLessonDef.BaseZAt(p.X, p.Y)).ToList();    // độ sâu rải
-        var dd = pts.Select(p => BenchRows.MinDistance(bases, closed: false, (p.X, p.Y))).ToList(); // khoảng cách tới đường gốc
+        var dd = pts.Select(p => BenchRows.MinDistance(bases, closed: false, new[] { (p.X, p.Y) }, pieceClosed: false)).ToList(); // khoảng cách tới đường gốc
         var mz = Median(dz);
         var md = Median(dd);
         return dz.Any(z => Math.Abs(z - mz) > 0.05) || dd.Any(d => d < md - 1 || d > md + 2);
@@ -434,9 +434,9 @@ public sealed class BenchRowsLesson : ILessonRuntime, ILessonDemo, ILessonVerify
         // the expected ones as formatted strings.
         var areRows = actual.Count == expects.Count
                       && Describe(actual.Where(a => a.Drawn).Select(a => a.Offset)) ==
-                      Describe(expects.Where(e => e.Drawn).Select(e => e.Offset))
+                      Describe(expects.Where(e => e.IsToe).Select(e => e.Z))
                       && Describe(actual.Where(a => !a.Drawn).Select(a => a.Offset)) ==
-                      Describe(expects.Where(e => !e.Drawn).Select(e => e.Offset));
+                      Describe(expects.Where(e => !e.IsToe).Select(e => e.Z));
         w.Add((areRows, $"rải {actual.Count(a => a.Drawn)} chân (chênh cos so gốc {Describe(actual.Where(a => a.Drawn).Select(a => a.Offset))}) + {actual.Count(a => !a.Drawn)} mép ({Describe(actual.Where(a => !a.Drawn).Select(a => a.Offset))}) — chờ 3 chân −10/−20/−30, 2 mép −10/−20"));
 
         // With no rows the spread is NaN, and NaN < 0.01 is false, so this check fails.

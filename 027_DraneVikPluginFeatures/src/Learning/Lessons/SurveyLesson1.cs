@@ -114,7 +114,7 @@ public sealed partial class SurveyLesson1 : ILessonRuntime, ILessonDemo, ILesson
             foreach (ObjectId id in ms)
             {
                 if (id.IsErased) continue;
-                ObjectClass cls = id.ObjectClass;
+                RXClass cls = id.ObjectClass;
                 if (cls == vertexClass || cls == refClass)
                 {
                     // A DBPoint counts only when it is off layer "DEMO-KY1-DIEM", compared without

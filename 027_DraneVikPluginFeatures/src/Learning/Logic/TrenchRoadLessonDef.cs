@@ -44,7 +44,7 @@ public static class TrenchRoadLessonDef
     public const double TrenchAngle = 60.0;
 
     /// <summary>Tim 3D (x, y, cao độ thiết kế) — nguồn duy nhất; trạm và cos lấy từ đây.</summary>
-    public static readonly IReadOnlyList<(double X, double Y, double Z)> Road = new[]
+    public static readonly IReadOnlyList<(double E, double N, double Z)> Road = new[]
     {
         (432100.000, 2315155.000, 14.5),
         (432240.000, 2315150.000, 24.0),
@@ -53,14 +53,14 @@ public static class TrenchRoadLessonDef
     };
 
     /// <summary>Đường chân hào (x, y, cos đáy hào).</summary>
-    public static readonly IReadOnlyList<(double X, double Y, double Z)> Trench = new[]
+    public static readonly IReadOnlyList<(double E, double N, double Z)> Trench = new[]
     {
         (432215.000, 2316070.000, 3.5),
         (432280.000, 2316075.000, 6.0),
     };
 
     /// <summary>Điểm trong lòng hào, phía Bắc đường chân hào.</summary>
-    public static readonly (double X, double Y) TrenchInside = (432250.000, 2316090.000);
+    public static readonly (double E, double N) TrenchInside = (432250.000, 2316090.000);
 
     /// <summary>
     /// The tuyen step spells out the centreline elevations 14,5 · 24 · 33 · 27,5, and the

@@ -91,6 +91,13 @@ public sealed class SectionFrame
     /// -30) is inside and (50, 10) is not.
     /// </summary>
     public bool InSlot(double x, double y) => x >= X0 - 1e-6 && x <= X0 + W + 1e-6 && y <= Y0 + 1e-6 && y >= Y0 - H - 1e-6;
+
+    /// <summary>The drawing point of (s, z), as ToXy; also usable as a converter of SZ points.</summary>
+    public (double x, double y) At(double s, double z) => ToXy(s, z);
+    public (double x, double y) At(SZ p) => ToXy(p.S, p.Z);
+
+    /// <summary>An elevation between Bottom and Top (1e-6 of slack).</summary>
+    public bool InRange(double z) => z >= Bottom - 1e-6 && z <= Top + 1e-6;
 }
 
 /// <summary>

@@ -26,13 +26,13 @@ public sealed record SheetPlan(
     int Cols, int Rows,
     double CellW, double CellH,      // bước giữa hai mặt cắt
     (double W, double H)? Level,
-    (double W, double H) Detail,
+    (double X, double Y) Detail,
     double Unit)
 {
     /// <summary>
     /// Defaults to an empty list, so a plan built without it has no legend sizes.
     /// </summary>
-    public List<(double W, double H)?> Legends { get; init; } = new();
+    public List<(double X, double Y)?> Legends { get; init; } = new();
 
     public bool LegendReserved { get; init; }
 }

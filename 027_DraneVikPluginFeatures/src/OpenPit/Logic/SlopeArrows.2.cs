@@ -57,4 +57,28 @@ public static class SlopeArrows
         while (c < breaks.Count && value >= breaks[c]) c++;
         return c;
     }
+
+    /// <summary>Plan centroid of triangle t.</summary>
+    public static (double X, double Y) Centroid(TinModel tin, int t)
+    {
+        var (a, b, c) = tin.Triangle(t);
+        return ((tin.X[a] + tin.X[b] + tin.X[c]) / 3.0, (tin.Y[a] + tin.Y[b] + tin.Y[c]) / 3.0);
+    }
+
+    /// <summary>Numbers as the dialogs show them: "5; 15; 30".</summary>
+    public static string FormatList(IEnumerable<double> values) =>
+        string.Join("; ", System.Linq.Enumerable.Select(values, v => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)));
+
+    /// <summary>Numbers separated by ';' (empty parts skipped); null when a part is not a number.</summary>
+    public static List<double>? ParseList(string text)
+    {
+        var list = new List<double>();
+        foreach (var part in (text ?? "").Split(';'))
+        {
+            if (part.Trim().Length == 0) continue;
+            if (!double.TryParse(part.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v)) return null;
+            list.Add(v);
+        }
+        return list;
+    }
 }

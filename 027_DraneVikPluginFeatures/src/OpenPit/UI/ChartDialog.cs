@@ -227,7 +227,7 @@ public sealed class ChartDialog : Window
         // FindIndex gives -1 when the saved source is absent, and Math.Max turns that into 0, the
         // first source.
         if (_src.PeriodSources.Count > 0) _source.SelectedIndex = Math.Max(0, src);
-        var it = _src.ForecastItems.ToList().FindIndex(i => i.Name == s.PeriodItem);
+        var it = _src.ForecastItems.ToList().FindIndex(i => i.Key == s.PeriodItem);
         if (_src.ForecastItems.Count > 0) _item.SelectedIndex = Math.Max(0, it);
         // Layout fields are loaded after the selections, and Sync runs last. The radio events
         // fired while the combos were still empty, so this call brings the panels and status up to
@@ -308,7 +308,7 @@ public sealed class ChartDialog : Window
                 // PeriodItem changes only for a forecast source with a valid item index; otherwise
                 // the copied value stays.
                 if (src == ChartPeriodSource.Forecast && _item.SelectedIndex >= 0 && _item.SelectedIndex < _src.ForecastItems.Count)
-                    s.PeriodItem = _src.ForecastItems[_item.SelectedIndex].Name;
+                    s.PeriodItem = _src.ForecastItems[_item.SelectedIndex].Key;
                 break;
         }
         _result = s;

@@ -18,6 +18,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using DraneVik.Plugin.Features.OpenPit.Logic;
 using DraneVik.Plugin.Features.Survey.UI;
 using Microsoft.Win32;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace DraneVik.Plugin.Features.OpenPit.UI
 {

@@ -45,4 +45,16 @@ public static class LongPath
         if (overwrite && FileExists(target)) DeleteFile(target);
         File.Move(ForIo(source), ForIo(target));
     }
+
+    public static bool DirectoryExists(string path) => Directory.Exists(ForIo(path));
+
+    public static void CreateDirectory(string path) => Directory.CreateDirectory(ForIo(path));
+
+    /// <summary>A full path in composed Unicode form (FormC), without trailing separators.</summary>
+    public static string Normalize(string path)
+    {
+        string full = Path.GetFullPath(path.Trim()).Normalize(System.Text.NormalizationForm.FormC);
+        string root = Path.GetPathRoot(full) ?? "";
+        return full.Length > root.Length ? full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) : full;
+    }
 }

@@ -42,7 +42,7 @@ namespace DraneVik.Plugin.Features.Survey.UI
         /// <summary>
         /// Returns the same element so calls can be nested inline, as Section, Label and Hint do.
         /// </summary>
-        public static T Styled<T>(T e, string key) where T : FrameworkElement
+        public static T Styled<T>(this T e, string key) where T : FrameworkElement
         { e.SetResourceReference(FrameworkElement.StyleProperty, key); return e; }
 
         /// <summary>Form 2 cột: nhãn cố định | ô. Trả Grid; từng hàng cao bằng ô.</summary>

@@ -119,7 +119,7 @@ public sealed class DriftCrossDialog : Window
         top.Children.Add(_summary);
         DockPanel.SetDock(top, Dock.Top);
 
-        var grid = GridKit.Table(_rows, readOnly: false,
+        var grid = GridKit.Table(_rows, ro: false,
             ("TÊN CỌC", nameof(CrossRow.Name), 80), ("LÝ TRÌNH (m)", nameof(CrossRow.Chain), 90),
             ("COS NỀN", nameof(CrossRow.Floor), 85), ("COS NÓC", nameof(CrossRow.Roof), 85),
             ("TRÁI (m)", nameof(CrossRow.Left), 70), ("PHẢI (m)", nameof(CrossRow.Right), 70),

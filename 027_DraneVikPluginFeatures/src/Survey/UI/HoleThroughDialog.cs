@@ -483,8 +483,8 @@ public sealed class HoleThroughDialog : Window
       return TunnelDrive.AzimuthAt(d1.DesignAxis, TunnelDrive.Length(d1.DesignAxis));
     if (d1 is not null && d2 is not null)
     {
-      var a1 = HoleThrough.Face(d1).Face;
-      var a2 = HoleThrough.Face(d2).Face;
+      var a1 = HoleThrough.Face(d1).P;
+      var a2 = HoleThrough.Face(d2).P;
       // Faces closer than 0.01 give no usable direction, so the line between the two drift starts
       // is used instead. For example, faces 0.005 apart fall through to the start points.
       return SurveyMath.Distance(a1, a2) > 0.01 ? SurveyMath.Azimuth(a1, a2) : SurveyMath.Azimuth(d1.Start, d2.Start);
@@ -596,7 +596,7 @@ public sealed class HoleThroughDialog : Window
     var needed = new[] { "Mốc cho hướng 2 phía phải có X, Y, Z (7.4.4)",
       "Báo lần 1 bằng văn bản (7.4.5)", "Báo lần 2 (7.4.5)", "Báo lần 3 (7.4.5)" };
     for (int i = 0; i < tr.Marks.Count; i++)
-      _marks.Add(new MarkRow($"≤ {tr.Marks[i].Mark:0} m", tr.Marks[i].Reached ? "Đã tới" : "", needed[i]));
+      _marks.Add(new MarkRow($"≤ {tr.Marks[i].Mark:0} m", tr.Marks[i].Done ? "Đã tới" : "", needed[i]));
     // For example, a distance of 12.4 with Next 7 prints "mốc kế tiếp 7 m (còn 5.4 m)". A null
     // Next prints that the last mark is passed.
     _trSummary.Text = $"Gương {d1.Name}: {tr.Date1?.ToString("dd.MM.yyyy", GridKit.Inv) ?? "chưa đo"} · gương {d2.Name}: {tr.Date2?.ToString("dd.MM.yyyy", GridKit.Inv) ?? "chưa đo"}" +

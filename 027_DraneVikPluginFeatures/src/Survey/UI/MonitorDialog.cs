@@ -310,7 +310,7 @@ public sealed class MonitorDialog : Window
               $"  Mốc nguy hiểm: {string.Join(", ", _res.Rows.Where(r => r.Date == _p.Epochs.Max(x => x.Date) && r.Level == 2).Select(r => r.Point).DefaultIfEmpty("không"))}.";
         // Publishes the checks under the key td.quantrac, the same key passed to Td4Kit.Foot.
         RefCatalog.Publish("td.quantrac", _p.Name,
-            _res.Checks.Select(c => new RefLive(c.Item, c.Value, c.Limit, c.Pass, c.Clause)), _summary.Text);
+            _res.Checks.Select(c => new RefLive(c.Item, c.Value, c.Limit, c.Pass, c.Clause)), new[] { _summary.Text });
         if (_res.Rows.Count == 0 && show) _status.Text = "Cần ít nhất 2 chu kỳ đo.";
         // True only when displacement rows exist, which needs at least two epochs.
         return _res.Rows.Count > 0;

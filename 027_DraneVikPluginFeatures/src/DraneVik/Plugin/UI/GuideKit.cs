@@ -14,8 +14,9 @@ public static class G
     /// always sets a command and the "Chạy" label.
     /// </summary>
     public static GuideBlock Step(string text, string? command = null, string action = "Làm ngay",
-        string? cmd = null, string? Cmd = null, string? button = null, string? cta = null, string? RunLabel = null) =>
-        new(GuideKind.Step, text, command ?? cmd ?? Cmd, button ?? cta ?? RunLabel ?? action);
+        string? cmd = null, string? Cmd = null, string? button = null, string? cta = null, string? RunLabel = null,
+        string? CmdLabel = null, string? btn = null) =>
+        new(GuideKind.Step, text, command ?? cmd ?? Cmd, button ?? cta ?? RunLabel ?? CmdLabel ?? btn ?? action);
     public static GuideBlock Tip(string text) => new(GuideKind.Tip, text);
     public static GuideBlock Warn(string text) => new(GuideKind.Warning, text);
 

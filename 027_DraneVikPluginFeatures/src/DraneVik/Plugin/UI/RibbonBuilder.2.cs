@@ -601,6 +601,8 @@ public static class RibbonBuilder
         return new RibbonPanel { Source = source };
     }
 
+    public static RibbonPanel PanelMore(string title, params RibbonItem[] main) => PanelMore(title, main, Array.Empty<RibbonItem>());
+
     /// <summary>Panel có phần mở rộng (▾) chứa các mục phụ.</summary>
     public static RibbonPanel PanelMore(string title, RibbonItem[] main, params RibbonItem[] more)
     {
@@ -652,6 +654,9 @@ public static class RibbonBuilder
     /// With IsSplit true, the main part runs the first item's command through CommandHandler. With
     /// no items, it keeps the drop-down behaviour and carries no command.
     /// </summary>
+    public static RibbonSplitButton Split(string text, string tooltip, string icon, params RibbonButton[] items) =>
+        Split(text, tooltip, icon, false, items);
+
     public static RibbonSplitButton Split(string text, string tooltip, string icon, bool large, params RibbonButton[] items)
     {
         var split = Menu(text, tooltip, icon, large, items);

@@ -153,7 +153,7 @@ public sealed class FaceLogDialog : System.Windows.Window
             new[] { new Col("MÃ", "Code", 70), new Col("DÀY (m)", "Thickness", 90), new Col("VỈA / TÊN", "Seam", 110), new Col("MÔ TẢ", "Note") })));
         tabs.Items.Add(DriftUi.Tab("Đứt gãy", DriftUi.Grid(_faults, 200,
             new[] { new Col("TÊN", "Name", 60), new Col("CÁCH GIỮA GƯƠNG Ở NỀN (m, + phải)", "X", 200), new Col("GÓC (°)", "Angle", 60),
-                new Col("HẠ VỀ PHẢI", "DipRight", 80, Bool: true), new Col("BIÊN ĐỘ (m)", "Throw", 85), new Col("CÁNH HẠ BÊN PHẢI", "DownRight", 110, Bool: true), new Col("GHI CHÚ", "Note") })));
+                new Col("HẠ VỀ PHẢI", "DipRight", 80, Check: true), new Col("BIÊN ĐỘ (m)", "Throw", 85), new Col("CÁNH HẠ BÊN PHẢI", "DownRight", 110, Check: true), new Col("GHI CHÚ", "Note") })));
         tabs.Items.Add(DriftUi.Tab("Ghi chú", _note));
         panel.Children.Add(tabs);
         panel.Children.Add(Hint("Nhìn từ trong lò vào gương: x sang phải, lớp 1 bắt đầu từ nền ở giữa gương; lớp trên cùng để dày 0 = tới hết gương. "

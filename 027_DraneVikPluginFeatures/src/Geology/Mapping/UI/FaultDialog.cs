@@ -140,7 +140,7 @@ public sealed class FaultDialog : Window
         Name = f.Name, Azimuth = f.DipAzimuth.ToString("0.#", Inv), Dip = f.Dip.ToString("0.#", Inv),
         ZRef = f.ZRef.ToString("0.##", Inv), Kind = f.Kind,
         Throw = f.Throw > 0 ? f.Throw.ToString("0.##", Inv) : "", Note = f.Note, Src = f,
-        Info = $"{f.Points.Count} đỉnh, dài {LevelPlan.Length(f.Points):0.0} m",
+        Info = $"{f.Points.Count} đỉnh, dài {LevelPlan.Length(f.Points, false):0.0} m",
     };
 
     /// <summary>

@@ -688,8 +688,8 @@ public sealed class SeamStructureDialog : Window
             _sums.Add(new SumRow
             {
                 Name = "Bình quân", Total = F(avg.Total, "0.00"), Coal = F(avg.Coal, "0.00"),
-                Parting = F(avg.Parting, "0.00"), Reserve = F(avg.Reserve, "0.00"), Ratio = F(avg.Ratio, "0.00"),
-                Ash = F(avg.Ash, "0.0"), Formula = $"{sums.Count} công trình", Extra = ExtraText(SeamStructure.AverageExtra(sums)),
+                Parting = F(avg.Parting, "0.00"), Reserve = F(avg.Reserve, "0.00"), Ratio = F(avg.K, "0.00"),
+                Ash = F(avg.Ak, "0.0"), Formula = $"{sums.Count} công trình", Extra = ExtraText(SeamStructure.AverageExtra(sums)),
             });
         // The selected work's index also indexes sums, because Collect adds one work per row in
         // grid order and Summarize one summary per work.

@@ -18,7 +18,7 @@ namespace DraneVik.Plugin.Core.Excel
         public const string HeaderFill = "#DDE6F0";
 
         /// <summary>Một dòng tiêu đề: đậm, nền xanh nhạt, căn giữa, wrap.</summary>
-        public static void HeaderRow(IXLWorksheet ws, int row, string[] h)
+        public static void HeaderRow(this IXLWorksheet ws, int row, string[] h)
         {
             for (int c = 0; c < h.Length; c++) ws.Cell(row, c + 1).Value = h[c];
             var rg = ws.Range(row, 1, row, h.Length);
@@ -31,7 +31,7 @@ namespace DraneVik.Plugin.Core.Excel
         /// Both row bounds are inclusive and the block always starts at column 1, matching the
         /// layout HeaderRow writes.
         /// </summary>
-        public static void Grid(IXLWorksheet ws, int r0, int r1, int cols)
+        public static void Grid(this IXLWorksheet ws, int r0, int r1, int cols)
         {
             var rg = ws.Range(r0, 1, r1, cols);
             rg.Style.Border.InsideBorder = rg.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
@@ -42,7 +42,7 @@ namespace DraneVik.Plugin.Core.Excel
         public static string Col(int c) => XLHelper.GetColumnLetterFromNumber(c);
 
         /// <summary>Lưu sổ: co lại các cột quá rộng rồi ghi file.</summary>
-        public static void Save(XLWorkbook wb, string path)
+        public static void Save(this XLWorkbook wb, string path)
         {
             FitWideColumns(wb);
             wb.SaveAs(path);

@@ -1,0 +1,13 @@
+/*
+ * What the delay dialog was closed to do.
+ */
+namespace DraneVik.Plugin.Features.Blasting.UI;
+
+public enum DelayAction
+{
+    Close,
+    PickStart,
+    PickLinks,
+    Draw,
+    Insert
+}
