@@ -356,7 +356,7 @@ public static class CartoService
 
     /// <summary>Vẽ ký hiệu đường lên nguồn (xóa bản vẽ cũ cùng tag). Nguồn mang tag loại khác: vẽ polyline mới làm đường mang.
     /// `ix`=null → quét DB tìm nhóm cũ. Tự khóa tài liệu.</summary>
-    public static (int Parts, bool New) ApplyLine(AAS.Document doc, ADB.ObjectId id, LineStyle st, LineInstance inst, CartoIndex? ix = null)
+    public static (int Symbols, bool Copied) ApplyLine(AAS.Document doc, ADB.ObjectId id, LineStyle st, LineInstance inst, CartoIndex? ix = null)
     {
         // Returns the number of derived entities drawn and whether a new carrier polyline was
         // created instead of using the source.

@@ -313,7 +313,7 @@ namespace DraneVik.Plugin.Features.Cartography
             {
                 // Item2 of ApplyArea's result is the number of spread symbols, which is added to
                 // sym.
-                var s = CartoService.ApplyArea(doc, keep[a.Outer],
+                var s = CartoService.ApplyArea(doc, keep[a.Idx],
                     a.Holes.Select(h => keep[h]).ToList(), style, inst, ix).Item2;
                 made++; sym += s; holes += a.Holes.Count;
             });
@@ -348,7 +348,7 @@ namespace DraneVik.Plugin.Features.Cartography
                             var errs = CartoService.Batch(doc, polys, id =>
                             { area += CartoService.ApplyHouse(doc, id, type, inst, ix); n++; });
                             ed.WriteMessage($"\n[ZALDELIA] {n} nhà \"{Houses.Label(type, inst.Floors)}\" ({type.Name}), tổng diện tích "
-                                + $"{CartoService.F(area)} m², layer {type.Layer}"
+                                + $"{CartoService.F(area, 1)} m², layer {type.Layer}"
                                 + (skippedPick > 0 ? $"; bỏ {skippedPick} nét của ký hiệu khác" : "") + Errors(errs) + ".\n");
                             break;
                         }
@@ -445,9 +445,9 @@ namespace DraneVik.Plugin.Features.Cartography
             List<(string, int, string)> stats;
             using (var t = doc.Database.TransactionManager.StartOpenCloseTransaction())
             {
-                // cat is null and only the kind narrows the query. Each tuple carries a name, a
+                // area is null and only the kind narrows the query. Each tuple carries a name, a
                 // count and the text shown after the dash.
-                stats = CartoService.Stats(doc.Database, t, cat: null, kind);
+                stats = CartoService.Stats(doc.Database, t, area: null, kind);
                 t.Commit();
             }
             if (stats.Count == 0)

@@ -80,12 +80,12 @@ namespace DraneVik.Plugin.Features.Geology
         // --- vẽ hatch ---
 
         /// <summary>
-        /// Xóa các dải tô cũ rồi tô lại từng dải vỉa có đủ đường vách và trụ; khi <paramref name="retrace"/> thì dò lại
+        /// Xóa các dải tô cũ rồi tô lại từng dải vỉa có đủ đường vách và trụ; khi <paramref name="radiateFromSaved"/> thì dò lại
         /// các vùng dựng theo điểm bấm hoặc theo đường kín nguồn. Dải thiếu đường và vùng không dò lại được báo vào
         /// <paramref name="warnings"/>. Diện tích cộng vào f.Areas rồi lưu cùng khung mặt cắt.
         /// </summary>
         public static Dictionary<string, double> Refresh(Document doc, GeoSectionFrame f,
-            bool retrace = false, List<string> warnings = null)
+            bool radiateFromSaved = false, List<string> warnings = null)
         {
             // The lock spans the whole refresh because hatches are erased and created and the
             // frame is saved.
@@ -156,7 +156,7 @@ namespace DraneVik.Plugin.Features.Geology
                 // afterwards.
                 var rocks = GeologyService.LoadRocks();
                 // Tô LẠI các vùng dựng: theo đường kín nguồn nếu có, còn lại theo điểm bấm (S, Z).
-                if (retrace)
+                if (radiateFromSaved)
                 {
                     // One set is passed to every retrace call in this pass, so whatever they
                     // record in it carries from one region to the next.

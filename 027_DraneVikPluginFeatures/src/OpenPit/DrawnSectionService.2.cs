@@ -292,12 +292,12 @@ public static class DrawnSectionService
                 // Size limits: the widest real line and the tallest one, at least 10 units; e.g.
                 // width 80 and height 30 reject any object wider than 240 or taller than 90.
                 var w = real.Max(l => l.Width);
-                var h = Math.Max(real.Max(l => l.Box.MaxY - l.Box.MinY), 10);
+                var h = Math.Max(real.Max(l => l.Box.My - l.Box.Y), 10);
                 const double margin = 50;
                 // A 50-unit margin on every side of the union of the real lines; objects whose
                 // extents lie fully outside it are skipped.
-                var minX = real.Min(l => l.Box.MinX) - margin; var minY = real.Min(l => l.Box.MinY) - margin;
-                var maxX = real.Max(l => l.Box.MaxX) + margin; var maxY = real.Max(l => l.Box.MaxY) + margin;
+                var minX = real.Min(l => l.Box.X) - margin; var minY = real.Min(l => l.Box.Y) - margin;
+                var maxX = real.Max(l => l.Box.Mx) + margin; var maxY = real.Max(l => l.Box.My) + margin;
                 foreach (var id in proxies)
                 {
                     try
@@ -396,7 +396,7 @@ public static class DrawnSectionService
                 r.AfterId = ids[p.After.Id];
                 // Both profiles are measured from the left edge of the cell, so the before and
                 // after lines share one X origin.
-                var x0 = p.Box.MinX; // gốc x = cận trái ô mặt cắt
+                var x0 = p.Box.X; // gốc x = cận trái ô mặt cắt
                 // The second value returned is a count of dropped vertices, summed below into the
                 // note for the row.
                 var (bef, db2) = Logic.DrawnSections.ToProfile(p.Before.Pts, x0, r.Axis);
@@ -415,7 +415,7 @@ public static class DrawnSectionService
             var scale = r.Axis?.A ?? 1;
             // A hatch belongs to a cell when its centre is inside the cell in X exactly and in Y
             // with 1 unit to spare; a hatch whose centre falls in two cells is added to both.
-            foreach (var hatch in hatches.Where(x => x.Cx >= p.Box.MinX && x.Cx <= p.Box.MaxX && x.Cy >= p.Box.MinY - 1 && x.Cy <= p.Box.MaxY + 1))
+            foreach (var hatch in hatches.Where(x => x.Cx >= p.Box.X && x.Cx <= p.Box.Mx && x.Cy >= p.Box.Y - 1 && x.Cy <= p.Box.My + 1))
                 r.Layers[hatch.Layer] = (r.Layers.TryGetValue(hatch.Layer, out var sum) ? sum : 0) + hatch.Area * scale;
 
             r.Note = string.Join("; ", notes);
@@ -593,7 +593,7 @@ public static class DrawnSectionService
                                string.Concat(r.Layers.Select(kv => $" · {kv.Key} {A(kv.Value)} m²"));
                     // Centred over the cell, 1.2 text heights above its top edge, on the note
                     // layer.
-                    dh.Text(text, (r.Box.MinX + r.Box.MaxX) / 2, r.Box.MaxY + h * 1.2, h, NoteLayer, TextHorizontalMode.TextMid, TextVerticalMode.TextBase);
+                    dh.Text(text, (r.Box.L + r.Box.R) / 2, r.Box.T + h * 1.2, h, NoteLayer, TextHorizontalMode.TextMid, TextVerticalMode.TextBase);
                     dh.Commit();
                     n++;
                 }
@@ -633,7 +633,7 @@ public static class DrawnSectionService
             "Từ MC", "Đến MC", "Khoảng cách / h' (m)",
             "Diện tích đào MC đầu (m²)", "Diện tích đào MC cuối (m²)", "Khối lượng đào (m³)",
             "Diện tích đắp MC đầu (m²)", "Diện tích đắp MC cuối (m²)", "Khối lượng đắp (m³)",
-            .. layers.Select(l => $"Khối lượng {l} (m³)"), .. dens.Select(d => $"Tấn {d.Name} (t)"),
+            .. layers.Select(l => $"Khối lượng {l} (m³)"), .. dens.Select(d => $"Tấn {d.Layer} (t)"),
             "Khối lượng thực bóc (m³)",
         ];
     }
@@ -649,7 +649,7 @@ public static class DrawnSectionService
         {
             var cells = new List<string> { st.From, st.To, Dec(st.L), Dec(st.C1), Dec(st.C2), Whole(st.Cut), Dec(st.F1), Dec(st.F2), Whole(st.Fill) };
             cells.AddRange(layers.Select(l => Whole(LayerVolume(st, l))));
-            cells.AddRange(dens.Select(d => Whole(LayerVolume(st, d.Name) * d.Density)));
+            cells.AddRange(dens.Select(d => Whole(LayerVolume(st, d.Layer) * d.Density)));
             // Net volume is cut minus fill divided by K; e.g. cut 1000, fill 240 and K 1.2 give
             // 800.
             cells.Add(Whole(st.Cut - st.Fill / k));
@@ -660,7 +660,7 @@ public static class DrawnSectionService
         var tot = new List<string> { "Tổng", "", Dec(rep.Steps.Where(x => !x.Edge).Sum(x => x.L)), "", "", Whole(rep.Cut), "", "", Whole(rep.Fill) };
         // Layer and tonne totals are summed from unrounded step values, then formatted once.
         tot.AddRange(layers.Select(l => Whole(rep.Steps.Sum(st => LayerVolume(st, l)))));
-        tot.AddRange(dens.Select(d => Whole(rep.Steps.Sum(st => LayerVolume(st, d.Name)) * d.Density)));
+        tot.AddRange(dens.Select(d => Whole(rep.Steps.Sum(st => LayerVolume(st, d.Layer)) * d.Density)));
         tot.Add(Whole(rep.Cut - rep.Fill / k));
         rows.Add(tot.ToArray());
         return rows;
@@ -672,7 +672,7 @@ public static class DrawnSectionService
         var dens = Logic.DrawnVolume.DensityLayers(HatchLayers(rep), s.Density);
         // Density is printed with up to three decimals in invariant culture, so a decimal point is
         // used whatever the system locale.
-        return dens.Count == 0 ? null : "Tấn = V × tỷ trọng (người dùng nhập): " + string.Join("; ", dens.Select(d => $"{d.Name} {d.Density.ToString("0.###", Inv)} t/m³")) + ".";
+        return dens.Count == 0 ? null : "Tấn = V × tỷ trọng (người dùng nhập): " + string.Join("; ", dens.Select(d => $"{d.Layer} {d.Density.ToString("0.###", Inv)} t/m³")) + ".";
     }
 
     /// <summary>Dữ liệu trường cho bảng vẽ ("KL-BANG"): mỗi khoảng một dòng, cuối cùng là dòng tổng.</summary>
@@ -689,7 +689,7 @@ public static class DrawnSectionService
         if (layers.Count > 0) f.Has("V_LOP");
         if (dens.Count > 0) f.Has("TAN_LOP");
         f.Expand["V_LOP"] = layers;
-        f.Expand["TAN_LOP"] = dens.Select(d => d.Name).ToList();
+        f.Expand["TAN_LOP"] = dens.Select(d => d.Layer).ToList();
         foreach (var l in layers) f.Labels[Logic.FieldData.Key("V_LOP", l)] = $"Khối lượng {l} (m³)";
         foreach (var (n, _) in dens) f.Labels[Logic.FieldData.Key("TAN_LOP", n)] = $"Tấn {n} (t)";
         // Rows gives Steps.Count + 1 string rows in the same column order; v[0]..v[8] are the
@@ -747,7 +747,7 @@ public static class DrawnSectionService
     /// <summary>Biểu thức tính thể tích của một khoảng theo cách tính đã chọn.</summary>
     private static string StepFormula(Logic.DrawnStep st, DrawnSettings s) =>
         VolumeService.RowFormula(
-            new SectionVolumeRow(st.From, st.To, st.L, st.C1, st.C2, st.F1, st.F2, st.Cut, st.Fill, st.Edge), s.Calc);
+            new SectionVolumeRow(st.From, st.To, st.L, st.C1, st.C2, st.F1, st.F2, st.Cut, st.Fill, st.Edge), s.Calc, s.Formula);
 
     /// <summary>Dữ liệu bảng theo mức cho bảng vẽ: dòng có khối lượng từ cao xuống thấp, cuối cùng là dòng tổng.</summary>
     public static Logic.FieldData LevelFields(DrawnReport rep, DrawnSettings s)

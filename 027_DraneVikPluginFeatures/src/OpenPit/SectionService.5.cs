@@ -73,8 +73,8 @@ namespace DraneVik.Plugin.Features.OpenPit
         /// <summary>Exact marker-tag match first, then handle and point as a fallback.
         /// The point is the marker insert: a renumbered or deleted line is looked up
         /// by the slot it lies in.</summary>
-        public static (SectionSet, SectionLine)? Locate(List<SectionSet> sets, string tag,
-                                                        string handle, (double X, double Y)? point = null)
+        public static (SectionSet Set, SectionLine Section)? Locate(List<SectionSet> sets, string tag,
+                                                        string handle = null, (double X, double Y)? point = null)
         {
             // Tags are split on '|'. Part 0 must be one of four marker prefixes, part 1 names the
             // set and the optional part 2 names the line.

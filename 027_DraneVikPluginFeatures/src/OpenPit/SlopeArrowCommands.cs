@@ -317,7 +317,7 @@ public class SlopeArrowCommands
         var parts = new List<string>
         {
             $"Bề mặt \"{def.Name}\": {drawn.Arrows} mũi tên hướng dốc " +
-                $"({(s.Placement == SlopePlacement.Grid ? "lưới " + N(s.Step) + " m" : "trọng tâm tam giác")}, " +
+                $"({(s.Placement == SlopeArrowPlacement.Grid ? "lưới " + N(s.Step) + " m" : "trọng tâm tam giác")}, " +
                 $"tỷ lệ 1:{N(scale)}), layer {ArrowLayer(def)}"
         };
         if (drawn.Labels > 0) parts.Add($"{drawn.Labels} số độ dốc (layer {LabelLayer(def)})");

@@ -26,7 +26,7 @@ public static class SurfaceDrawer
     public static string LevelLayer(SurfaceDefinition def) => PluginLayers.Surface(def.Name, "DONG_MUC_THEO_COS");
 
     /// <summary>Bản đồ tỷ lệ: theo bề mặt, chưa đặt thì 1:1000.</summary>
-    public static double ContourScale(Database db, SurfaceDefinition def) => def.MapScale > 0 ? def.MapScale : 1000;
+    public static int ContourScale(Database db, SurfaceDefinition def) => def.MapScale > 0 ? def.MapScale : 1000;
 
     /// <summary>Layer có sẵn hoặc tạo mới (màu 7).</summary>
     public static ObjectId EnsureLayer(Database db, Transaction tr, string name, short color = 7)

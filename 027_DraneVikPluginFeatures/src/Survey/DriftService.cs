@@ -79,7 +79,7 @@ public static class DriftService
     public static void NewDrift(Document doc)
     {
         var names = C.Drifts.Select(d => d.Name).ToList();
-        var drift = DriftDialog.Show(new Drift(), names, edit: true);
+        var drift = DriftDialog.Show(new Drift(), names, isNew: true);
         if (drift == null) return;
         var start = Pick(doc, "Điểm đầu lò \"" + drift.Name + "\"");
         if (start == null) return;

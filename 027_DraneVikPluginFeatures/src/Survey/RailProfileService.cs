@@ -335,7 +335,7 @@ public static class RailProfileService
         // one grade allows live formulas, several force computed values.
         var designGrades = LongProfile.ParseGrades(p.DesignGrades, issues);
         bool designUniform = designGrades.Count <= 1;
-        double designSlope = designGrades.Count == 1 ? designGrades[0].Grade : 0;
+        double designSlope = designGrades.Count == 1 ? designGrades[0].G : 0;
 
         var sta = res.Stations;
         for (int i = 0; i < sta.Count; i++)

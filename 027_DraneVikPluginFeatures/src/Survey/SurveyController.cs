@@ -40,6 +40,8 @@ public sealed class DriftRow(Drift drift)
     public string Name => Drift.Name;
     public int Faces => Drift.Faces.Count;
     public string Seam => Drift.Seam;
+    public string LastFace => Drift.Faces.Count > 0 ? DriftMath.Date(Drift.Faces[^1].Date) : "chưa đo gương";
+    public string Chainage => (Drift.Faces.Count > 0 ? DriftMath.Chainages(Drift)[^1] : Drift.StartChainage).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m";
 }
 
 /// <summary>Trắc địa của bản vẽ đang mở: danh mục mốc, lò, dòng trạng thái.</summary>

@@ -122,7 +122,7 @@ internal static class DraftToolService
                 // style is used.
                 var dim = new RotatedDimension(ang, p1, p2, line, "", db.Dimstyle);
                 d.Add(dim, s.DimLayer, AxisTag);
-                CurveToolService.StyleDimension(dim, dimH, style, dec, bearing: true);
+                CurveToolService.StyleDimension(dim, dimH, style, dec, comma: true);
                 // Set after StyleDimension, so this tick size is the value kept.
                 dim.Dimtsz = dimH * 0.6;
                 dims++;

@@ -130,6 +130,7 @@ namespace DraneVik.Plugin.Features.Utilities
                 if (!pick.HasValue) return;
                 PatternAction action = pick.Value.Item1;
                 PatternToolSettings s = pick.Value.Item2;
+                SettingsStore.Save(PatternSettingsName, s);
 
                 switch (action)
                 {

@@ -152,7 +152,7 @@ public sealed class DepthTableDialog : Window
         _rows.Clear();
         // Advice is looked up by hole name, ignoring case; ToDictionary throws if two water holes
         // have names that differ only in case.
-        var handling = BlastCharge.WaterHoles(_s).ToDictionary(x => x.Hole.Name, x => x.Advice,
+        var handling = BlastCharge.WaterHoles(_s).ToDictionary(x => x.Hole.Name, x => x.Remedy,
             StringComparer.OrdinalIgnoreCase);
         var rs = BlastCharge.Compare(_s);
         foreach (var c in rs)

@@ -8,12 +8,12 @@ namespace DraneVik.Plugin.Features.Cartography.Logic;
 
 /// <summary>
 /// The short texts that map symbols keep on the drawing: the group tag of a placed symbol
-/// ("KH|LINE|3f2a…") and the settings blob "key=value;key=value" with '%', ';' and '=' escaped
+/// ("TD:BV|LINE|3f2a…") and the settings blob "key=value;key=value" with '%', ';' and '=' escaped
 /// as %XX, read back with typed lookups that fall back to a default.
 /// </summary>
 public static class CartoTag
 {
-    public const string Prefix = "KH";
+    public const string Prefix = "TD:BV";
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>A new tag for a symbol of the given kind.</summary>

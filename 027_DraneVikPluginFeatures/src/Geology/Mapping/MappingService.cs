@@ -110,7 +110,7 @@ public static class MappingService
         {
             // A nonzero cut count adds the number of project faults to the note. That is the total
             // fault count, not the number that actually cut the TIN.
-            var (t, cut, _) = SeamSurface.BuildTin(chk.Points, faultLines: faultRanges);
+            var (t, cut, _) = SeamSurface.BuildTin(chk.Points, faults: faultRanges);
             var g = $"TIN tạm qua {chk.Holes} lỗ khoan" +
                     (cut > 0 ? $", ngắt {faultRanges.Count} đứt gãy dự án" : "") +
                     $" (chưa có bề mặt {sname} — ZALDELIA_DC_BEMATVIA)";
@@ -179,7 +179,7 @@ public static class MappingService
         // Walks the segments, adding up length until the running total reaches half the total
         // length, then interpolates inside that segment. Example: (0,0),(10,0),(10,10) has length
         // 20 and half 10; the first segment reaches 10 with f = 1, giving (10,0) at angle 0.
-        double half = LevelPlan.Length(pts) / 2, acc = 0;
+        double half = LevelPlan.Length(pts, false) / 2, acc = 0;
         for (int i = 1; i < pts.Count; i++)
         {
             double dx = pts[i].X - pts[i - 1].X, dy = pts[i].Y - pts[i - 1].Y, seg = Math.Sqrt(dx * dx + dy * dy);
@@ -377,7 +377,7 @@ public static class MappingService
                             // Example: suffix "12|A" gives "NT A"; suffix "12" gives "NT mã 12".
                             string nm = r.Length > 1 && r[1].Length > 0 ? r[1] : $"mã {(r.Length > 0 ? r[0] : "?")}";
                             foreach (var loop in GeologySectionService.HatchLoops(h))
-                                fs.Bounds.Add(($"NT {nm}", loop.Select(q => fs.F.ToSz(q.X, q.Y)).ToList()));
+                                fs.Bounds.Add(($"NT {nm}", loop.Select(q => fs.F.ToSz(q.s, q.z)).ToList()));
                         }
                 // Hatches always stop here, whether or not they matched any frame.
                 continue;
@@ -411,7 +411,7 @@ public static class MappingService
             }
             // Samples are taken lazily, at most once per curve, and reused for every frame and the
             // ground pass.
-            List<(double, double)> samp = null;
+            List<(double X, double Y)> samp = null;
             // vỉa đã khoanh (tag VIA): nhãn "tên vỉa vách/trụ"; đường thường: theo layer ranh giới
             foreach (var fs in scans)
             {

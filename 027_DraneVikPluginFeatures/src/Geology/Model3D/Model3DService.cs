@@ -206,7 +206,7 @@ namespace DraneVik.Plugin.Features.Geology.Model3D
                 // points.
                 foreach (var kv in seams.Where(kv => string.Equals(kv.Key.code, seam, StringComparison.OrdinalIgnoreCase)))
                 {
-                    var pts = side == SeamSide.Wall ? kv.Value.Wall : kv.Value.Floor;
+                    var pts = side == SeamSide.Wall ? kv.Value.v : kv.Value.h;
                     // The fixed 1.0 and maxNear are handed to SeamSurface.SectionPoints together
                     // with the line's plan XY and the hole points.
                     result.AddRange(SeamSurface.SectionPoints(f.Line, sl.Xy(), pts, holes, 1.0, maxNear));

@@ -50,8 +50,8 @@ public sealed class PlanStyleDialog : Window
     private PlanStyleDialog(GeoPlanStyle s, int holes, string project, IReadOnlyList<string> seams)
     {
         ApplyTheme(this, "Vẽ lỗ khoan lên bình đồ", 520);
-        _r.Text = F(s.Radius, 2);
-        _h.Text = F(s.TextHeight, 2);
+        _r.Text = DialogKit.F(s.Radius, 2);
+        _h.Text = DialogKit.F(s.TextHeight, 2);
         _bottom.IsChecked = s.ShowBottom;
         _trace.IsChecked = s.ShowTrace;
         _seams.IsChecked = s.ShowSeams;

@@ -65,6 +65,90 @@ public static class SlopeArrows
         return ((tin.X[a] + tin.X[b] + tin.X[c]) / 3.0, (tin.Y[a] + tin.Y[b] + tin.Y[c]) / 3.0);
     }
 
+    /// <summary>
+    /// Mũi tên của bề mặt: mẫu theo lưới bước Step (tọa độ WORLD, bỏ điểm ngoài TIN / ngoài ranh
+    /// giới) hoặc trọng tâm từng tam giác; bỏ chỗ dốc dưới FlatPercent; độ dài ArrowMm × scale / 1000,
+    /// theo dốc thì ngắn lại tới 30 %.
+    /// </summary>
+    public static SlopeArrowResult Compute(TinModel tin, SlopeArrowSettings s, double scale,
+        IReadOnlyList<(double X, double Y)>? boundary)
+    {
+        double len = s.ArrowMm * scale / 1000.0;
+        var samples = new List<(double X, double Y, double Z, double Gx, double Gy)>();
+        int count = 0, outside = 0, outsideBoundary = 0, flat = 0;
+        if (s.Placement == SlopeArrowPlacement.Centroid)
+        {
+            for (int t = 0; t < tin.TriangleCount; t++)
+            {
+                if (TriangleGradient(tin, t) is not var (gx, gy, z)) continue;
+                var (cx, cy) = Centroid(tin, t);
+                count++;
+                if (boundary != null && !TinBuilder.PointInPolygon(cx + tin.OffsetX, cy + tin.OffsetY, boundary)) { outsideBoundary++; continue; }
+                samples.Add((cx + tin.OffsetX, cy + tin.OffsetY, z, gx, gy));
+            }
+        }
+        else
+        {
+            long nx = (long)Math.Floor((tin.MaxX - tin.MinX) / s.Step) + 1, ny = (long)Math.Floor((tin.MaxY - tin.MinY) / s.Step) + 1;
+            if (nx * ny > 500_000)
+                throw new InvalidOperationException($"Lưới {nx} × {ny} điểm quá dày — tăng bước lưới (đang {s.Step:0.##} m).");
+            for (long i = 0; i < nx; i++)
+                for (long j = 0; j < ny; j++)
+                {
+                    double x = tin.MinX + i * s.Step, y = tin.MinY + j * s.Step;
+                    count++;
+                    if (boundary != null && !TinBuilder.PointInPolygon(x, y, boundary)) { outsideBoundary++; continue; }
+                    if (!tin.TryGetSlope(x, y, out var z, out var slope, out var az)) { outside++; continue; }
+                    double rad = az * Math.PI / 180.0;
+                    var (gx, gy) = (-slope * Math.Sin(rad), -slope * Math.Cos(rad));
+                    if (s.Smooth && MeanGradient(tin, x, y, s.Step / 2) is { } m) (gx, gy) = m;
+                    samples.Add((x, y, z, gx, gy));
+                }
+        }
+        var arrows = new List<SlopeArrow>();
+        foreach (var (x, y, z, gx, gy) in samples)
+        {
+            double percent = Math.Sqrt(gx * gx + gy * gy) * 100.0;
+            if (percent < s.FlatPercent) { flat++; continue; }
+            double l = s.LengthMode == SlopeArrowLength.BySlope ? len * Math.Max(0.3, Math.Min(1.0, percent / s.FullPercent)) : len;
+            arrows.Add(new SlopeArrow(x, y, z, gx, gy, percent, Classify(percent, s.Breaks), l));
+        }
+        return new SlopeArrowResult(arrows, count, outside, flat, outsideBoundary);
+    }
+
+    /// <summary>Gradient trung bình (theo diện tích) của các tam giác có trọng tâm cách điểm WORLD không quá r; null khi không có.</summary>
+    private static (double Gx, double Gy)? MeanGradient(TinModel tin, double x, double y, double r)
+    {
+        double sx = 0, sy = 0, sa = 0;
+        foreach (int t in tin.TrianglesNear(x - r, y - r, x + r, y + r))
+        {
+            var (cx, cy) = Centroid(tin, t);
+            if (Math.Pow(cx + tin.OffsetX - x, 2) + Math.Pow(cy + tin.OffsetY - y, 2) > r * r || TriangleGradient(tin, t) is not var (gx, gy, _)) continue;
+            var (a, b, c) = tin.Triangle(t);
+            double area = Math.Abs((tin.X[b] - tin.X[a]) * (tin.Y[c] - tin.Y[a]) - (tin.X[c] - tin.X[a]) * (tin.Y[b] - tin.Y[a])) / 2.0;
+            sx += gx * area; sy += gy * area; sa += area;
+        }
+        return sa > 0 ? (sx / sa, sy / sa) : null;
+    }
+
+    /// <summary>Hình mũi tên dài <paramref name="length"/> có tâm (x, y), hướng angle (radian từ +X): thân 0,7, đầu 0,3 độ dài, rộng đầu 0,2 độ dài.</summary>
+    public static ArrowShape Shape(double x, double y, double angle, double length)
+    {
+        double dx = Math.Cos(angle) * length, dy = Math.Sin(angle) * length;
+        return new ArrowShape((x - dx / 2, y - dy / 2), (x + dx * 0.2, y + dy * 0.2), (x + dx / 2, y + dy / 2), length * 0.2);
+    }
+
+    /// <summary>Số ghi cạnh mũi tên: "12,5%" hoặc "7,1°" (dấu phẩy thập phân); rỗng khi không ghi.</summary>
+    public static string LabelText(double percent, SlopeLabelUnit unit) => unit switch
+    {
+        SlopeLabelUnit.Percent => percent.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + "%",
+        SlopeLabelUnit.Degree => Degrees(percent).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + "°",
+        _ => "",
+    };
+
+    /// <summary>Tên cấp dốc theo các ranh giới %: "0 – 5 %", "5 – 15 %", "> 30 %".</summary>
+    public static string ClassName(int c, IReadOnlyList<double> breaks) => TinRegions.ClassName(c, breaks, false);
+
     /// <summary>Numbers as the dialogs show them: "5; 15; 30".</summary>
     public static string FormatList(IEnumerable<double> values) =>
         string.Join("; ", System.Linq.Enumerable.Select(values, v => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)));

@@ -59,3 +59,6 @@ public sealed record SlopeArrow(double X, double Y, double Z, double Gx, double 
 /// </summary>
 public sealed record SlopeArrowResult(List<SlopeArrow> Arrows, int Samples, int Outside,
     int Flat, int OutsideBoundary);
+
+/// <summary>Hình một mũi tên: đuôi → cổ (thân mảnh), cổ → mũi (đầu rộng HeadWidth nhọn dần).</summary>
+public readonly record struct ArrowShape((double X, double Y) Tail, (double X, double Y) Neck, (double X, double Y) Tip, double HeadWidth);

@@ -977,7 +977,7 @@ public static class JunctionDrawer
     {
         // Returns 0 unless the profile is a vault with geometry. x is folded to its absolute
         // value, so both sides give the same tilt.
-        if (p.Kind != ProfilePreset.Vault || ProfileGeometry.Vault(p) is not { } v) return 0;
+        if (p.Kind != ProfileKind.Vom || ProfileGeometry.Vault(p) is not { } v) return 0;
         double xa = Math.Abs(x), h = ProfileGeometry.InnerHeightAt(p, xa);
         // Up to the tangent point the crown arc's centre is used; beyond it, the shoulder arc's.
         V2 c = xa <= v.Tangent.X ? v.CrownCenter : v.ShoulderCenter;
@@ -1008,7 +1008,7 @@ public static class JunctionDrawer
             var ref0 = o.Beams.MaxBy(b => b.Y);
             w.Callout("Thanh dầm " + BeamText(o), G(ref0.Y, ProfileGeometry.InnerHeightAt(po, Math.Abs(ref0.Y)) - 61), 0, "HC-GC_GHI_CHU");
         }
-        if (holder && o.HolderGongs.Count > 0 && po.Kind == ProfilePreset.Vault)
+        if (holder && o.HolderGongs.Count > 0 && po.Kind == ProfileKind.Vom)
         {
             // The holder bar sits at a fixed fraction of the half-width, above the vault's inner
             // line by the steel height plus 89. flip mirrors it to the other side.
@@ -1291,7 +1291,7 @@ public static class JunctionDrawer
         w.Rotated(Math.PI / 2, Q(half + steel, -embed), Q(half + steel, 0), Q(dimX, 0), "HC-GC_KICH_THUOC");
         w.Rotated(Math.PI / 2, Q(half, 0), Q(0, p.Height), Q(dimX, 0), "HC-GC_KICH_THUOC");
         w.Rotated(Math.PI / 2, Q(excHalf, 0), Q(0, p.Height + exc), Q(dimX + w.P(5), 0), "HC-GC_KICH_THUOC");
-        if (p.Kind == ProfilePreset.Vault && ProfileGeometry.Vault(p) is { } v)
+        if (p.Kind == ProfileKind.Vom && ProfileGeometry.Vault(p) is { } v)
         {
             double tangentAngle = (v.Tangent - v.CrownCenter).Angle;
             // A single arc is dimensioned at 135°. Otherwise the leader bisects 90° and the
@@ -1313,7 +1313,7 @@ public static class JunctionDrawer
             w.Rotated(0, Q(-p.TopWidth / 2, p.Height), Q(p.TopWidth / 2, p.Height), Q(0, p.Height + exc + w.P(5)), "HC-GC_KICH_THUOC");
         // Vault titles sit 4 mm above the excavation; other profiles 10 mm, clearing the top-width
         // dimension.
-        double titleY = p.Height + exc + w.P(p.Kind == ProfilePreset.Vault ? 4 : 10);
+        double titleY = p.Height + exc + w.P(p.Kind == ProfileKind.Vom ? 4 : 10);
         w.Text("\\LMẶT CẮT " + no + "\\l", Q(0, titleY), 2.5, "HC-GC_TEN_HINH", AttachmentPoint.BottomCenter, false, 0, 0);
         string area = p.NominalArea.ToString("0.0", Vi);
         w.Text(name.Trim() + " — vì " + p.Code + ", " + p.Steel + ", Sđ = " + area + " m²", Q(0, -embed - w.P(13)), 2,

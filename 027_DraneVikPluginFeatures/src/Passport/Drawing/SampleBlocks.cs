@@ -112,7 +112,7 @@ public static class SampleBlocks {
     /// within Near of fixed values; any other kind fails on the first test.
     /// </summary>
     public static bool IsK01Profile(SupportProfile p) {
-        return p.Kind == SupportKind.Vi
+        return p.Kind == ProfileKind.Vom
             && Near(p.Width, 3570) && Near(p.Height, 2980)
             && Near(p.CrownRadius, 1785) && Near(p.ShoulderRadius, 1785) && Near(p.SteelHeight, ChanViSteelH) && Near(p.Embed, 250);
     }
@@ -120,7 +120,7 @@ public static class SampleBlocks {
     /// Same test as IsK01Profile against a second set of values, with the steel height fixed at 94.
     /// </summary>
     public static bool IsSample94(SupportProfile p) {
-        return p.Kind == SupportKind.Vi
+        return p.Kind == ProfileKind.Vom
             && Near(p.Width, 3270) && Near(p.Height, 2760)
             && Near(p.CrownRadius, 1635) && Near(p.ShoulderRadius, 1635) && Near(p.SteelHeight, 94) && Near(p.Embed, 250);
     }
@@ -129,7 +129,7 @@ public static class SampleBlocks {
     /// take any value.
     /// </summary>
     public static bool IsK01Mrt(SupportProfile p) =>
-        p.Kind == SupportKind.Vi && Near(p.Width, 3750) && Near(p.SteelHeight, ChanViSteelH);
+        p.Kind == ProfileKind.Vom && Near(p.Width, 3750) && Near(p.SteelHeight, ChanViSteelH);
 
     /// <summary>
     /// Strict tolerance of one drawing unit either way, e.g. 3570.9 matches 3570 but 3571 and 3569

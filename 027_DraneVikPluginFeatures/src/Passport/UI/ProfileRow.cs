@@ -48,7 +48,7 @@ public sealed class ProfileRow
     public string TUsed { get; set; } = "";
 
     static string S(double v) => v == 0 ? "" : v.ToString("0.###", CultureInfo.InvariantCulture);
-    public static ProfileRow From(SupportProfile p) => new()
+    public static ProfileRow From(SupportProfile p) => new ProfileRow()
     {
         Code = p.Code, Sd = S(p.NominalArea), Kind = p.Kind == ProfileKind.Vom ? Vom : Thang,
         B = S(p.Width), H = S(p.Height), Rn = S(p.CrownRadius), Rv = S(p.ShoulderRadius), Bt = S(p.TopWidth),
@@ -103,7 +103,7 @@ public sealed class ProfileRow
             TopWidth = vom ? 0 : D(Bt, "rộng đỉnh", true),
             Steel = steel,
             SteelHeight = Hs.Trim().Length == 0 && sect.H > 0 ? sect.H : D(Hs, "chiều cao thép", true),
-            SteelWidth = Ws.Trim().Length == 0 && sect.W > 0 ? sect.W : D(Ws, "bề rộng cánh thép", true),
+            SteelWidth = Ws.Trim().Length == 0 && sect.B > 0 ? sect.B : D(Ws, "bề rộng cánh thép", true),
             Excavation = D(T, "T", false),                                // T TÙY CHỌN
             Embed = D(Embed, "M chôn sâu", false), Overlap = D(Overlap, "N giao thép", false),
             CrownAngle = D(CrownAngle, "phóng đỉnh", false),

@@ -14,4 +14,10 @@ public sealed class RailResult
 
     /// <summary>The segments of one level line, in chainage order.</summary>
     public IEnumerable<RailSegment> Of(RailLine line) => Segments.Where(s => s.Line == line);
+
+    /// <summary>Chainage from the first to the last station (m).</summary>
+    public double Length => Stations.Count > 1 ? Stations[^1].Chain - Stations[0].Chain : 0;
+    public int BadRail => Of(RailLine.Rail).Count(s => s.Bad);
+    public int BadDrain => Of(RailLine.Drain).Count(s => s.Bad);
+    public bool HasDesign => Stations.Any(s => s.Design != null);
 }

@@ -10,4 +10,5 @@ public sealed class RailSettings
     public double RailMax { get; set; } = 5;
     public double DrainMin { get; set; }
     public int DrainFlow { get; set; }
+    public RailStyle Style { get; set; } = new();
 }

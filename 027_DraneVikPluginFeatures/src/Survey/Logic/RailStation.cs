@@ -9,4 +9,6 @@ public sealed class RailStation
     public double Step { get; set; }
     public double? Design { get; set; }
     public string Name => Peg.Name;
+    /// <summary>Design minus measured rail level (m): positive = raise the rail.</summary>
+    public double? Shift => Design is { } d && Peg.Rail is { } r ? d - r : null;
 }

@@ -76,7 +76,7 @@ public sealed class CloudDialog : Window
     /// </summary>
     private CloudDialog(CloudState s)
     {
-        DialogKit.ApplyTheme(this, "Đám mây điểm — lọc, thưa hóa, bề mặt");
+        DialogKit.ApplyTheme(this, "Đám mây điểm — lọc, thưa hóa, bề mặt", 900);
         _s = s;
         _file.Text = s.File;
         _name.Text = s.Name;

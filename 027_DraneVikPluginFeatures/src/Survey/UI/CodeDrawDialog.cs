@@ -9,6 +9,8 @@
  */
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Windows;
+using System.Windows.Controls;
 using Autodesk.AutoCAD.ApplicationServices;
 using DraneVik.Plugin.Core;
 using DraneVik.Plugin.Features.OpenPit.Logic;

@@ -72,7 +72,7 @@ namespace DraneVik.Plugin.Features.Survey.UI
         /// Always prints exactly dec decimals, e.g. F(1234.5) → "1234.500". This differs from
         /// CoordSystemDialog's format, which drops trailing zeros.
         /// </summary>
-        public static string F(double v, int dec = 3) => v.ToString("0." + new string('0', dec), CultureInfo.InvariantCulture);
+        public static string F(this double v, int dec = 3) => v.ToString("0." + new string('0', dec), CultureInfo.InvariantCulture);
     }
 
     /// <summary>Dòng nhập 1 điểm: ComboBox tên điểm (gõ được, chọn = tự điền toạ độ

@@ -93,7 +93,7 @@ public sealed class FacesDialog : Window
         lining.Click += (_, _) =>
         {
             if (!Apply()) return;
-            var e = DriftDialog.Show(_drift, _others, edit: false);
+            var e = DriftDialog.Show(_drift, _others, isNew: false);
             // A null result leaves the applied edits in place without refilling; a new drift
             // refills so chainages reflect the changed settings.
             if (e is not null) { _drift = e; Fill(); }

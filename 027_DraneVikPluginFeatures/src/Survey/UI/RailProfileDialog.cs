@@ -507,9 +507,7 @@ public sealed class RailProfileDialog : System.Windows.Window
                 $"{RailProfile.Fmt(settings.RailMin)}‰ ≤ |i| ≤ {RailProfile.Fmt(settings.RailMax)}‰ → 0 đoạn", r.BadRail == 0, "Thiết lập"));
         if (r.Of(RailLine.Drain).Any())
             live.Add(new RefLive("Đoạn cống bằng / dốc ngược", r.BadDrain.ToString(Inv), "0 đoạn", r.BadDrain == 0, "Thiết lập"));
-        // The lambda reads the summary text when the catalog calls it, not when the entry is
-        // published.
-        RefCatalog.Publish("td.dinhray", _p.Name, live, () => _summary.Text);
+        RefCatalog.Publish("td.dinhray", _p.Name, live, [_summary.Text]);
     }
 
     /// <summary>bấm Đề xuất: điền cao độ + độ dốc của đường thẳng sát đỉnh ray đo rồi tính lại — người dùng vẫn sửa được ô tuỳ ý.</summary>

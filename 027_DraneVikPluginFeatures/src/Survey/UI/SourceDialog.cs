@@ -1053,7 +1053,7 @@ public sealed class SourceDialog : Window
         // the Safe wrapper of the button.
         try
         {
-            SourceExcel.Write(dlg.FileName, _plan, Thresholds(), stations);
+            SourceExcel.Write(dlg.FileName, _plan, Thresholds(), stations.Select(s => (s.Book, s.Station, s.X, s.Y, s.H, s.HI, s.Backsight, s.Orientation.Omega, s.Orientation.How)));
             Say("Đã xuất " + Path.GetFileName(dlg.FileName) + ".");
         }
         catch (IOException ex) { Say("Không ghi được (tệp đang mở?): " + ex.Message); }

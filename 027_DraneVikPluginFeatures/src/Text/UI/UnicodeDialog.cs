@@ -10,6 +10,8 @@
  */
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
 using Autodesk.AutoCAD.DatabaseServices;
 using DraneVik.Plugin.Core;
 using DraneVik.Plugin.Features.Text.Logic;
@@ -25,6 +27,9 @@ using Orientation = System.Windows.Controls.Orientation;
 using WindowStartupLocation = System.Windows.WindowStartupLocation;
 
 namespace DraneVik.Plugin.Features.Text.UI;
+
+/// <summary>What the dialog was closed for.</summary>
+public enum UnicodeDialogAction { None, Select, Apply }
 
 /// <summary>
 ///     Dialog for <see cref="UnicodeCommand" />: pick the range and direction, review the planned

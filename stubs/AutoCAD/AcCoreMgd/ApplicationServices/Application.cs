@@ -35,7 +35,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["QAFLAGS"] = (short)0, ["UCSICON"] = (short)3, ["GRIDMODE"] = (short)0, ["PEDITACCEPT"] = (short)1,
             ["MIRRTEXT"] = (short)0, ["DELOBJ"] = (short)1, ["HPASSOC"] = (short)1, ["ATTREQ"] = (short)1, ["ATTDIA"] = (short)0,
             ["LOCALE"] = "ENU", ["PRODUCT"] = "AutoCAD", ["ACADVER"] = "24.3s (stand-in)", ["LOGINNAME"] = Environment.UserName,
-            ["VIEWCTR"] = new Geometry.Point3d(0, 0, 0), ["BACKGROUNDPLOT"] = (short)2, ["PDFSHX"] = (short)1, ["TILEMODE"] = (short)1, ["TRAYICONS"] = (short)1, ["STATUSBAR"] = (short)1
+            ["VIEWCTR"] = new Geometry.Point3d(0, 0, 0), ["BACKGROUNDPLOT"] = (short)2, ["PDFSHX"] = (short)1, ["TILEMODE"] = (short)1, ["LAYOUTCREATEVIEWPORT"] = (short)1, ["TRAYICONS"] = (short)1, ["STATUSBAR"] = (short)1, ["DIMBLK"] = ""
         };
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
@@ -90,6 +90,26 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 case "PDMODE" when db != null: db.Pdmode = Convert.ToInt32(value, CultureInfo.InvariantCulture); break;
                 case "PDSIZE" when db != null: db.Pdsize = Convert.ToDouble(value, CultureInfo.InvariantCulture); break;
                 case "CTAB": LayoutManager.Current.CurrentLayout = Convert.ToString(value, CultureInfo.InvariantCulture); break;
+                case "DIMBLK":
+                    var arrow = Convert.ToString(value, CultureInfo.InvariantCulture);
+                    Variables[key] = arrow == "." ? "" : arrow;
+                    // Naming the oblique tick makes the host add its block (a 1-unit diagonal) to the drawing.
+                    if (db != null && string.Equals(arrow, "_OBLIQUE", StringComparison.OrdinalIgnoreCase))
+                        using (var tr = db.TransactionManager.StartTransaction())
+                        {
+                            var blocks = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                            if (!blocks.Has(arrow))
+                            {
+                                var tick = new BlockTableRecord { Name = arrow };
+                                blocks.Add(tick);
+                                tr.AddNewlyCreatedDBObject(tick, true);
+                                var line = new Line(new Geometry.Point3d(-0.5, -0.5, 0), new Geometry.Point3d(0.5, 0.5, 0));
+                                tick.AppendEntity(line);
+                                tr.AddNewlyCreatedDBObject(line, true);
+                            }
+                            tr.Commit();
+                        }
+                    break;
                 default:
                     if (!Variables.ContainsKey(key) && db == null) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Unknown system variable " + name);
                     Variables[key] = value;

@@ -64,6 +64,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsTransactionResident => _db != null && _db.TransactionManager.TopTransaction != null;
         public IntPtr UnmanagedObject => new IntPtr(HandleValue);
         public ObjectId ExtensionDictionary { get; private set; }
+        /// <summary>A field is kept in the object's extension dictionary under ACAD_FIELD.</summary>
+        public bool HasFields => !ExtensionDictionary.IsNull && _db?.Find(ExtensionDictionary.HandleValue) is DBDictionary d && d.Contains("ACAD_FIELD");
 
         public void UpgradeOpen()
         {

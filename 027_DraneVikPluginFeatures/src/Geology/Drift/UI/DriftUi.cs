@@ -115,6 +115,19 @@ internal static class DriftUi
     /// <summary>Read a TextBox as a double; false if blank/unparseable.</summary>
     public static bool N(TextBox t, out double v) => Numbers.TryParse(t.Text, out v);
 
+    /// <summary>Read-only, wrapping, scrolling box for messages.</summary>
+    public static TextBox Messages(double height) => new()
+    {
+        IsReadOnly = true, Height = height, TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+    };
+
+    /// <summary>Runs one button's work; a user error or a file error is shown in <paramref name="status"/> instead of thrown.</summary>
+    public static void Run(TextBlock status, Action work)
+    {
+        try { work(); }
+        catch (Exception ex) when (ex is UserException or System.IO.IOException or UnauthorizedAccessException) { status.Text = ex.Message; }
+    }
+
     /// <summary>
     /// Clears then re-adds every item, so an empty source leaves the collection empty.
     /// </summary>

@@ -89,7 +89,7 @@ public sealed class ExpVolumeDialog : Window
         Content = body;
     }
 
-    public static (ExpVolumeSettings S, bool Table, bool Excel)? Show(ExpVolumeSettings s, string info)
+    public static (ExpVolumeSettings settings, bool insert, bool excel)? Show(ExpVolumeSettings s, string info)
     {
         var dlg = new ExpVolumeDialog(s, info);
         Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(dlg);
