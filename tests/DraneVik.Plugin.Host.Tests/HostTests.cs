@@ -11,6 +11,9 @@ using DraneVik.Plugin.Features.Utilities.Logic;
 using Xunit;
 using CoreApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
+// The tests share one host (documents, settings folder), which runs one command at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DraneVik.Plugin.Host.Tests;
 
 /// <summary>The add-in's settings folder is a fresh one of the tests' own, so nothing is activated there.</summary>

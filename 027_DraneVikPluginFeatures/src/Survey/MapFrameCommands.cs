@@ -153,6 +153,7 @@ public class MapFrameCommands
                 MapLayoutCommands.CreateLayout(doc, name, new RotatedFrame(cx, cy, 0, e1 - e0, n1 - n0, 1, 1), scale, media, center,
                     (tr, btr, vp) =>
                     {
+                        Xd.EnsureApp(db, tr, "ZALDELIA");
                         Xd.Set(vp, new TypedValue(1001, "ZALDELIA"), new TypedValue(1000, tag), new TypedValue(1000, handle));
                         if (!title.IsNull)
                             AreaFrameService.InsertTitleBlock(tr, btr, title,
