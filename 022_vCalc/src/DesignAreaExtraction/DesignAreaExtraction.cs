@@ -8,7 +8,6 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.UI.Selection;
-using VikingRevit.PickUtils;
 using vCalc;
 using vCalcData;
 using BelsaVia;

@@ -4,11 +4,9 @@ using vCalc;
 using vCalcData;
 using FenmeRia;
 using vCalcPanels;
-using VikingRevit.IFC;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Newtonsoft.Json;
-using VikingRevit.PickUtils;
 using DesignAreaExtraction;
 using System.Diagnostics;
 using System.Windows.Forms;
@@ -16,7 +14,7 @@ using RevitTraceUtils;
 using RevitTraceInterface;
 using vCalc.Dialogs;
 using ReachablePipes;
-using BelsaVia.Fittings;
+using static BelsaVia.Fittings;
 using BelsaVia;
 using ZenbeRel;
 using BelsaVia.Network;
@@ -24,7 +22,7 @@ using configHA = configNameSpace.configHA;
 
 namespace RevitCmdNameSpace
 {
-    class vCalcRequests
+    class HACommands
     {
         private static IntPtr revit_window;
 
@@ -284,7 +282,7 @@ namespace RevitCmdNameSpace
 
 
 
-        public static void setSupply() {
+        public static void SetSupply() {
             if (DalsaVia.appInfo.rt.Handler != null) {
                 MakeRequest(xRequestId.SetSupply, "setSupply");
             }
@@ -358,7 +356,7 @@ namespace RevitCmdNameSpace
         /// <summary>
         /// All three arguments are not used. The pick happens later in selectSupplyActual.
         /// </summary>
-        public static void selectSupply(string vHA, string vCalcSupply, string v)
+        public static void selectSupply(string vHA = null, string vCalcSupply = null, string v = null)
         {
             if (DalsaVia.appInfo.rt.Handler != null) {
                 MakeRequest(xRequestId.pickSupply, "selectSupply");
@@ -524,6 +522,13 @@ namespace RevitCmdNameSpace
 
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Inserts the vCalc supply family (product VHA, family vCalcSupply), its first type.
+        /// </summary>
+        public static int insertSupply() {
+            return insertInToRevit(configHA.VHA, configHA.vCalcSupply);
         }
 
         #region Insert
@@ -1186,13 +1191,35 @@ namespace RevitCmdNameSpace
         #region Zoom and show in current view
 
         /// <summary>
+        /// What a showMe call highlights, as its state: a node is highlighted afresh, as a table
+        /// row shows one (state 2).
+        /// </summary>
+        public enum objectType {
+            node = 2,
+        }
+
+        /// <summary>
+        /// Makes the vCalc tab the active one of Revit's ribbon, once a project is open.
+        /// </summary>
+        public static void activateAnalysisTab() {
+            if (!DalsaVia.appInfo.isRevit) {
+                return;
+            }
+            foreach (Autodesk.Windows.RibbonTab tab in Autodesk.Windows.ComponentManager.Ribbon.Tabs) {
+                if (tab.Id == configHA.title) {
+                    tab.IsActive = true;
+                }
+            }
+        }
+
+        /// <summary>
         /// Blocks overlapping highlight requests until the queued one runs. State 2 is let through
         /// even while a request is pending.
         /// </summary>
         private static bool inShowMe = false;
         private static Zoom.ZoomInfo ogs = null;
 
-        public static void showMe(long eId, int state) {
+        public static void showMe(long eId, int state = 2) {
             if (inShowMe && state != 2)
                 return;
 
@@ -1238,7 +1265,7 @@ namespace RevitCmdNameSpace
 
         #region Modify Element Parameters
 
-        internal static void changeAllNodeNames(Dictionary<long,string> newNames) {
+        internal static void changeRenamedNodes(Dictionary<long,string> newNames) {
 
             // Unlike the other requests, this one and changeNodeName do not check that a handler
             // exists.

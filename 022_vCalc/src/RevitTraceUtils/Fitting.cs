@@ -4,7 +4,7 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using BelsaVia;
-using BelsaVia.Fittings;
+using static BelsaVia.Fittings;
 using FenmeRia;
 
 namespace RevitTraceUtils {

@@ -3,7 +3,7 @@ using Autodesk.Revit.DB.Plumbing;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BelsaVia.Fittings;
+using static BelsaVia.Fittings;
 using FenmeRia;
 using static FenmeRia.ConnectorUtilities;
 using static FenmeRia.PipeUtils;

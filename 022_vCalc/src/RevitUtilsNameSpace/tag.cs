@@ -4,12 +4,13 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using System.Diagnostics;
 using BelsaVia;
-using ZenvizoControls;
 using RevitTraceUtils;
 using FenmeRia;
 using vCalcData;
 using configNameSpace;
 using DalsaVia;
+using vAppInfo = DalsaVia;
+using vRevit = FenmeRia;
 
 namespace RevitUtilsNameSpace
 {

@@ -4,12 +4,12 @@ using System.Data;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BelsaVia;
-using ZenvizoControls;
 using vCalcData;
 using vCalcPanels;
 using Autodesk.Revit.UI.Selection;
 using FenmeRia;
 using DalsaVia;
+using vAppInfo = DalsaVia;
 
 namespace SignificantNodes
 {

@@ -8,7 +8,6 @@ using FenmeRia;
 using RevitCmdNameSpace; // vCalcRequests
 using vCalcData;
 using Autodesk.Revit.UI.Selection;
-using OxyPlot.Wpf;
 using BelsaVia.Network;
 using configNameSpace;
 using vCalc.Dialogs;
@@ -60,9 +59,9 @@ namespace Zenvizo
                 Tracking mytrack = new Tracking(configHA.TID, "R", "ShowReachable", "", DalsaVia.appInfo.rt.getProjectPath());
                 // The dialog is kept in a shared static so it stays reachable after Execute
                 // returns; a second run replaces the reference without closing the earlier dialog.
-                RevitCmdNameSpace.vCalcRequests.pipeColorDialog = new PromptForColorPipes(element);
+                RevitCmdNameSpace.HACommands.pipeColorDialog = new PromptForColorPipes(element);
                 // Shown modeless, so Succeeded is returned while the dialog is still open.
-                RevitCmdNameSpace.vCalcRequests.pipeColorDialog.Show();
+                RevitCmdNameSpace.HACommands.pipeColorDialog.Show();
                 
                 return Result.Succeeded;
             }

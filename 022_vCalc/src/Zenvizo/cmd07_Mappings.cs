@@ -23,7 +23,7 @@ namespace Zenvizo
             {
                 // Without a trace the command shows a hint and still returns Succeeded, so Revit
                 // shows no error dialog and no undo is recorded.
-                if (vCalcRequests.pipeTrace == null)
+                if (HACommands.pipeTrace == null)
                 {
                     MsgBox.Show(res.Str("Trace the pipe network before viewing mappings."), MessageBoxButtons.OK,
                         MessageBoxIcon.Asterisk);

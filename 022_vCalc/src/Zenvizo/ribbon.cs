@@ -2,7 +2,6 @@ using System.Windows;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using ZenvizoControls;
 using vCalcPanels;
 using BelsaVia;
 using RevitCmdNameSpace;
@@ -10,6 +9,7 @@ using FenmeRia;
 using vCalcData;
 using configNameSpace;
 using DalsaVia;
+using vAppInfo = DalsaVia;
 
 namespace Zenvizo
 {

@@ -13,7 +13,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.ApplicationServices;
 using System.Windows.Controls;
 using System.ComponentModel;
-using VikingRevit.Classes;
 
 using vCalc.helpers;
 

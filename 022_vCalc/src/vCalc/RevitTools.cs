@@ -12,7 +12,6 @@ using configNameSpace;
 using InformationLibrary;
 using RevitCmdNameSpace;
 using RevitUtilsNameSpace;
-using utilsNameSpace;
 using vCalc.helpers;
 using vCalcPanels;
 using DalsaVia;
@@ -296,7 +295,7 @@ namespace vCalc
         /// </summary>
         private static void FileManager_projectChangedEvent(bool bInitial, bool bNewProject, string action)
         {
-            List<RibbonPanel> panelList = myApp.GetRibbonPanels(configAnalysis.RibbonName);
+            List<RibbonPanel> panelList = myApp.GetRibbonPanels(configHA.title);
             bool updateAvailable = BelsaVia.CheckForUpdate.isAvailable;
 
             foreach (RibbonPanel panel in panelList)
@@ -439,7 +438,7 @@ namespace vCalc
                 appInfo.rt.ExEvent = ExternalEvent.Create(appInfo.rt.Handler);
 
 
-                vCalcRequests.goToDockedPanel(panelName, pid);
+                HACommands.goToDockedPanel(panelName, pid);
             }
             catch (Exception err)
             {

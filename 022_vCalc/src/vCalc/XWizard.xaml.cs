@@ -10,7 +10,6 @@ using BelsaVia;
 using ZenbeRel;
 using System.Windows.Input;
 using FenmeRia;
-using LorneBex;
 using vCalc.helpers;
 using vCalc.controlls;
 

@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SQLite;
 using System.Linq;
 using Autodesk.Revit.UI.Selection;
-using vCalcRevit;
 using RevitCmdNameSpace;
 using BelsaVia;
 using Autodesk.Revit.UI;

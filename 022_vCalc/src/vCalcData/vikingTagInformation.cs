@@ -3,7 +3,6 @@ using System;
 using System.Data;
 using System.Data.SQLite;
 using System.Linq;
-using RevitCmdIUserInterface;
 
 namespace vCalcData
 {

@@ -1,5 +1,4 @@
 using ControlLib;
-using RevitLib;
 using System;
 using System.Windows;
 using System.Windows.Controls;

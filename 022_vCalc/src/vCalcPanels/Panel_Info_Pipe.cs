@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using ControlLib;
-using RevitLib;
 using System;
 using System.Windows;
 using System.Windows.Controls;

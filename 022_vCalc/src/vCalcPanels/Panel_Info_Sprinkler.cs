@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using ControlLib;
-using RevitLib;
 using System.Windows;
 using System.Windows.Controls;
 using vCalcPanels;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using BelsaVia;
 using vCalcData;
-using vCalcRevit;
 using static vCalcPanels.panel;
 
 namespace vCalcPanels

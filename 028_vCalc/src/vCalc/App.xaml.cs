@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using System.Windows;
-using MainWindowDir;
-using utilsNameSpace;
 using BelsaVia;
-using BelsaVia.theme.colors;
 using ZenbeRel;
 using vMerge;
 
@@ -88,7 +85,7 @@ namespace vCalc
             }
             else
             {
-                startWindow = new MainWindowDir.MainWindow();
+                startWindow = new MainWindow();
                 if (Environment.GetCommandLineArgs().Length > 1)
                 {
                     arguementIfAny = Environment.GetCommandLineArgs()[1];

@@ -7,7 +7,6 @@ using System.Reflection.Emit;
 using System.Windows;
 using System.Windows.Controls;
 using ZenbeRel;
-using vCalc.Domain.Models;
 using ControlLib;
 using vCalc.Dialogs;
 using vCalc.Managers;

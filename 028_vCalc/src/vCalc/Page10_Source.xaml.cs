@@ -1,6 +1,5 @@
 using System;
 using BelsaVia;
-using vWizard = BelsaVia.vWizard;
 using System.Windows.Controls;
 
 namespace vCalc

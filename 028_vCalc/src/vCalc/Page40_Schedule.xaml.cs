@@ -1,11 +1,9 @@
 using System;
 using BelsaVia;
-using vWizard = BelsaVia.vWizard;
 using System.Windows.Controls;
 using BelsaVia.Network;
 using configNameSpace;
 using RevitCmdNameSpace;
-using LorneBex;
 using vCalc.helpers;
 
 namespace vCalc

@@ -1,8 +1,6 @@
 using System.Windows.Forms;
 
 using System.Data.Common;
-using vCalc.Revit;
-using FenmeRia.vCalcExtensions;
 using System.Windows.Controls;
 using BelsaVia;
 using System.Windows.Media.Media3D;

@@ -11,7 +11,6 @@ using vCalcData;
 using vCalcUtils;
 using BelsaVia;
 using BelsaVia.Network;
-using vCalcResources;
 using configNameSpace;
 
 namespace vReportsNamespace {

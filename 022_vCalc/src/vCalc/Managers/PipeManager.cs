@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using HelixToolkit.Wpf;
 using BelsaVia;
 using ZenbeRel;
-using ZenbeRel.FileAssociation;
 using vCalc;
 using vCalc.Calculations;
 using vCalcData;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using BelsaVia;
-using LorneBex;
 using ZenbeRel;
 using ControlLib;
 using vCalc.Dialogs;

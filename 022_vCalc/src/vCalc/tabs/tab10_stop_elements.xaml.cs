@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using FenmeRia;
-using VikingRevit.Get;
 
 namespace vCalc.tabs
 {

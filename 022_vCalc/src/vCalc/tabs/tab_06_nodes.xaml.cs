@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using ControlLib;
 using OxyPlot;
-using RevitApplicationNameSpace;
 using RevitCmdNameSpace;
 using BelsaVia;
 using ZenbeRel;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using vCalc;
-using LorneBex;
 
 
 namespace vCalc.Dialogs

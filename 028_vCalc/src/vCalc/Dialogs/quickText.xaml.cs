@@ -1,5 +1,4 @@
 using System.Windows;
-using DataTableNameSpace;
 using BelsaVia;
 using ZenbeRel;
 

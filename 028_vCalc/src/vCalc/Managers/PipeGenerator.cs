@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Windows.Threading;
 
 using vCalcData;
-using VikingControls;
 using ZenbeRel;
 using vCalc.Calculations;
 using BelsaVia;

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Data;
 using BelsaVia;
 using ZenbeRel;
-using vCalc.Forms;
 
 namespace vCalc.Managers
 {

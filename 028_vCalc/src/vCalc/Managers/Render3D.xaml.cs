@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using BelsaVia;
 
 using vCalc.Calculations;
-using vCalc.ControlLib;
 using vCalc.Dialogs;
 using vCalc.helpers;
 using vCalc.tabs;

@@ -12,11 +12,9 @@ using RevitCmdNameSpace;
 
 using vCalcData;
 
-using Unit = VikingControls.DataInput.Unit;
 
 using configNameSpace;
 using BelsaVia;
-using VikingDWG;
 using FenmeRia;
 using vCalc.helpers;
 using vCalc.Calculations;

@@ -7,7 +7,6 @@ using BelsaVia;
 
 using vCalc.helpers;
 using vCalc.Managers;
-using vCalc.Projects;
 
 namespace vCalc.Testing {
     public static class Tests {

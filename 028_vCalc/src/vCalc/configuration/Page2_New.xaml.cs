@@ -1,4 +1,4 @@
-using ASTM = vCalc.configNameSpace.configHA;
+using ASTM = configNameSpace.configHA;
 using System;
 using System.Collections.Generic;
 using System.Windows;

@@ -3,10 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using vCalc.helpers;
-using vCalc.Properties;
 using vCalcData;
 using BelsaVia;
-using VikingControls;
 
 namespace vCalc.tabs {
     /// <summary>

@@ -10,7 +10,6 @@ using System.Windows.Input;
 
 using ZenbeRel;
 using System.Windows.Threading;
-using System.Runtime.Remoting.Messaging;
 
 using DialogResult = System.Windows.Forms.DialogResult;
 using MessageBoxButtons = System.Windows.Forms.MessageBoxButtons;

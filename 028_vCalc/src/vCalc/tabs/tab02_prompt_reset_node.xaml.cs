@@ -9,7 +9,6 @@ using System.Windows.Input;
 using BelsaVia;
 using ZenbeRel;
 using vCalcData;
-using vCalc.factory;
 using WinForms = System.Windows.Forms;
 
 namespace vCalc.tabs
