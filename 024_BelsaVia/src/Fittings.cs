@@ -29,7 +29,9 @@ namespace BelsaVia
             OUTLET,
             PART,
             THROUGHTEE,
-            THROUGHCROSS, Main, FlexPipe, Sprinkler, Cap, Cross, Elbow, Elbow180, Reducing, Tee, Union, Transition, Any
+            THROUGHCROSS, Main, FlexPipe, Sprinkler, Cap, Cross, Elbow, Elbow180, Reducing, Tee, Union, Transition, Any,
+            // The names that vCalc's pipe trace gives the fittings it records.
+            None, Pipe, Plug, Tee_Butt, Tee_Through, Cross_Through, USButterfly, USCap, USCheckValve, USElbow45, USElbowCoverPlate
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using PointInPoly;
 using DalsaVia;
 using FenmeRia;
+using static FenmeRia.PickUtils;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
@@ -291,7 +292,7 @@ namespace DesignAreaExtraction
                                           || fItem.FacingOrientation.IsAlmostEqualTo(fItem.HandOrientation, 0.01)
                                 ? SprinklerOrientation.SidewallShort
                                 : SprinklerOrientation.SidewallLong;
-                        sprinklerType = ConnectorUtilities.getSprinklerType(fItem);
+                        sprinklerType = orientation;
                     }
 
                     element_sprinklers[GetElementId.getElementId(sprinkler.Id)] = new sprinklerInfo(GetElementId.getElementId(sprinkler.Id), k_factor, orientation, pipe_od_guess, sprinklerType);

@@ -15,6 +15,7 @@ using RevitTraceInterface;
 using vCalc.Dialogs;
 using ReachablePipes;
 using static BelsaVia.Fittings;
+using static FenmeRia.PickUtils;
 using BelsaVia;
 using ZenbeRel;
 using BelsaVia.Network;
@@ -228,7 +229,7 @@ namespace RevitCmdNameSpace
 
             // Create the design area from an existing region.
             DesignAreaExtraction.DesignAreaExtraction daAreaData = new DesignAreaExtraction.DesignAreaExtraction();
-            FilledRegion filledRegion = daAreaData.getNewFromExistingElement();
+            ExtractionResultSet filledRegion = daAreaData.getNewFromExistingElement();
             if (filledRegion == null)
                 return;
 
@@ -753,7 +754,7 @@ namespace RevitCmdNameSpace
             int row = 1;
             // Plain pipe, sprinkler and cover-plate fittings are not counted as fittings of a
             // section.
-            HashSet<SystemComponent> skipFittings = new HashSet<SystemComponent> { SystemComponent.Pipe, SystemComponent.Sprinkler, SystemComponent.USElbowCoverPlate };
+            HashSet<SystemComponent> skipFittings = new HashSet<SystemComponent> { SystemComponent.Main, SystemComponent.Sprinkler, SystemComponent.USElbowCoverPlate };
             Dictionary<string, SimpleGUIDStore> pipeFittingPipeNames = new Dictionary<string, SimpleGUIDStore>();
             Dictionary<string, SimpleGUIDStore> pipeFittingFittingNames = new Dictionary<string, SimpleGUIDStore>();
 
@@ -908,7 +909,7 @@ namespace RevitCmdNameSpace
                 }
 
                 foreach (Fitting f in s.fittings) {
-                    if (f.type != SystemComponent.Pipe && f.type != SystemComponent.USElbowCoverPlate) { // Special case is counted in pipe
+                    if (f.type != SystemComponent.Main && f.type != SystemComponent.USElbowCoverPlate) { // Special case is counted in pipe
                         // Caps are mapped as plugs, and 45-degree elbows get a " 45" suffix. These
                         // changes are made to the fitting objects themselves, so they carry into
                         // setComponents and the JSON dump.
@@ -983,7 +984,7 @@ namespace RevitCmdNameSpace
                 foreach (Fitting f in s.fittings) {
                     unMatchedFittingName = "Unknown";
                     unMatchedFittingGid = "";
-                    if (f.type != SystemComponent.Pipe && f.type != SystemComponent.USElbowCoverPlate) {
+                    if (f.type != SystemComponent.Main && f.type != SystemComponent.USElbowCoverPlate) {
                         if (f.type == SystemComponent.USCap)
                             f.type = SystemComponent.Plug;
 

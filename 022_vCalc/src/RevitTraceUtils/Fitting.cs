@@ -31,7 +31,7 @@ namespace RevitTraceUtils {
                 FamilyInstance fitting = (FamilyInstance)element;
                 family_name = fitting.Symbol.FamilyName;
                 type_name   = fitting.Symbol.Name;
-            } else if (type == SystemComponent.Hose) {
+            } else if (type == SystemComponent.FlexPipe) {
                 FlexPipe fitting = (FlexPipe)element;
                 family_name      = fitting.FlexPipeType.FamilyName;
                 // Revit stores lengths in feet, so the diameter is multiplied by 12 to get inches;

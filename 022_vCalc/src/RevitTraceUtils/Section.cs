@@ -221,7 +221,7 @@ namespace RevitTraceUtils
             if (PipeTraceData.processed_taps_global.Contains(GetElementId.getElementId(current_process.owner.Id)))
             {
                 //pipe has been split before, and we need to split by already split locations
-                if (current_process.type == SystemComponent.Pipe)
+                if (current_process.type == SystemComponent.Main)
                 {
                     // 0.0001 in is the tolerance for the size comparison. A smaller branch keeps
                     // the tee itself, and a branch of equal size lets the pipe side carry it
@@ -775,7 +775,7 @@ namespace RevitTraceUtils
             if (PipeTraceData.processed_taps_global.Contains(GetElementId.getElementId(current_process.owner.Id)))
             {
                 //pipe has been split before, and we need to split by already split locations
-                if (current_process.type == SystemComponent.Pipe)
+                if (current_process.type == SystemComponent.Main)
                 {
                     if (this.diameter < ((Pipe)current_process.owner).Diameter * 12 - 0.0001)
                     {
@@ -1143,7 +1143,7 @@ namespace RevitTraceUtils
 
                 // A butt tee met after a pipe is remembered so the section can end on it instead
                 // of on the last element reached.
-                if (current_process.type == SystemComponent.Tee_Butt)
+                if (current_process.type == SystemComponent.Reducing)
                 {
                     if (passed_pipe)
                     {
@@ -1160,14 +1160,14 @@ namespace RevitTraceUtils
                 // No connectors beyond the inlet means a dead end, such as a cap or a sprinkler.
                 if (end_count == 0)
                 {
-                    if (configNameSpace.configHA.AddEndItemsToTrace == 1 && current_process.type == SystemComponent.None)
+                    if (configNameSpace.configHA.AddEndItemsToTrace == 1 && current_process.type == SystemComponent.Any)
                     {
                         fittings.Add(new Fitting(current_process.owner, current_process.type));
                     }
                     processEndElement();
                     break;
                 }
-                if (current_process.type == SystemComponent.Flex_Pipe)
+                if (current_process.type == SystemComponent.FlexPipe)
                 {
                     processFlexPipe();
                     current_process = next_process;
@@ -1449,7 +1449,7 @@ namespace RevitTraceUtils
         {
             Connector next_connector = getNextConnector(current_process.connectors[0]);
             bool is_terminal = next_process.owner.isSprinkler();
-            bool is_first_pipe_element = current_process.type == SystemComponent.Pipe_Segment && this.pipe_type == null;
+            bool is_first_pipe_element = current_process.type == SystemComponent.Main && this.pipe_type == null;
 
             // For flex, the first fitting with a positive flex length is written to the element's
             // "Flex Pipe Length" parameter. Any "Hose Length L1" is then added to the length
@@ -1503,7 +1503,7 @@ namespace RevitTraceUtils
             {
                 // Only the first butt tee becomes split_fitting, which the split handling can
                 // later move to other sections.
-                if(current_process.type == SystemComponent.Tee_Butt && split_fitting == null)
+                if(current_process.type == SystemComponent.Reducing && split_fitting == null)
                 {
                     split_fitting = new Fitting(current_process.owner, current_process.type);
                     fittings.Add(split_fitting);

@@ -180,7 +180,7 @@ namespace vCalc
 
             // The status text is replaced with the project's safety string only when no validation
             // message is pending, so a design area change never hides an active message.
-            if (vCalcData.table.messages.validationMessageLevel == vCalcData.emessageLevel.none)
+            if (vCalcData.table.messages.validationMessageLevel == vCalcData.Messages.eLevel.none)
             {
                 imgShowMe.Visibility = Visibility.Collapsed;
                 imgShowURL.Visibility = Visibility.Collapsed;

@@ -372,7 +372,7 @@ namespace vCalc
 
             // Only cmdV50_ComMgr creates a new manager. Any other name reshows the previous
             // mgrWindow, which stays null if none was created before.
-            if (commandName == "cmdV50_ComMgr") appInfo.mgrWindow = new vCalc.Managers.ComponentMgr(sender: null); 
+            if (commandName == "cmdV50_ComMgr") appInfo.mgrWindow = new vCalc.Managers.ComponentMgr(null); 
 
             appInfo.mgrWindow.Show();
         }

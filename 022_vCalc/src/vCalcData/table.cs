@@ -63,7 +63,7 @@ namespace vCalcData
             // this class still holds open.
             close();
 
-            ConvertMetricImperial.setImperialMetric(configNameSpace.configHA.massSystem == configNameSpace.configProject.EMassSystem.Imperial, false);
+            ConvertMetricImperial.setImperialMetric(configNameSpace.configHA.massSystem == 1, false);
 
             int mergeResult = vMerge.MergeMain.process(prjFilePath);
             if (mergeResult != 0)
@@ -122,7 +122,7 @@ namespace vCalcData
         {
             if (merge)
             {
-                ConvertMetricImperial.setImperialMetric(configNameSpace.configHA.massSystem == configNameSpace.configProject.EMassSystem.Imperial, false);
+                ConvertMetricImperial.setImperialMetric(configNameSpace.configHA.massSystem == 1, false);
                 int mergeResult = vMerge.MergeMain.process(configNameSpace.configHA.UserComponentPath);
                 if (mergeResult != 0)
                 {

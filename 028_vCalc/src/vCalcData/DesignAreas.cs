@@ -291,6 +291,15 @@ namespace vCalcData
         }
 
         /// <summary>
+        /// Clears the results of the last calculation, which no longer hold once the design areas
+        /// change.
+        /// </summary>
+        public void clearCalcs()
+        {
+            vCalc.Calculations.hydraulicCalculation.resetResults();
+        }
+
+        /// <summary>
         /// Unlike delete, this neither reloads dt nor raises events nor marks results out of date,
         /// so the caller has to do that.
         /// </summary>

@@ -323,7 +323,7 @@ namespace vCalcData
                 // the cache and the grid always hold metres. ElevationNW is used because it writes
                 // the row directly; the Elevation setter would convert again and save to the
                 // database.
-                ElevationNW = ConvertMetricImperial.FtoM(ElevationNW, storeRounded: false);
+                ElevationNW = ConvertMetricImperial.FtoM(ElevationNW);
                 currentNodeNames[Node] = new dNodes(Node, NodeName, Sprinkler, ElevationNW, Significant);
             }
         }
@@ -407,7 +407,7 @@ namespace vCalcData
             }
         }
 
-        internal long insert(long eId, string nodename, long sprinkler, double elevation)
+        internal long insert(long eId, string nodename, long sprinkler = 0, double elevation = 0)
         {
             long nodeId = eId; //revit element Id
             if (nodeId == -1)
@@ -766,7 +766,7 @@ namespace vCalcData
             public long isSignificant { get; set; }
             public double Elevation { get; set; }
      
-            public dNodes(long node, string nodeName, long isSprinkler, double elevation, long significant)
+            public dNodes(long node, string nodeName, long isSprinkler, double elevation, long significant = 0)
             {
                 this.isSprinkler = isSprinkler;
                 this.Node = node;

@@ -9,5 +9,7 @@ namespace vCalcData
         Upright = 1,
         Pendent = 2,
         Horizontal = 3,
+        SidewallShort = 4,
+        SidewallLong = 5,
     }
 }

@@ -456,6 +456,7 @@ namespace vCalcData
             Pump = 4,
             Fitting = 5,
             FlexPipe = 6,
+            Heater = 7,
         }
 
         /// <summary>

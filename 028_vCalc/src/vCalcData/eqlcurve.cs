@@ -479,12 +479,12 @@ namespace vCalcData
 
                 // A terminal product gets one size 0 row with eql 0; a flex pipe gets one row per
                 // flex length. Other types insert nothing.
-                if (componentType == (long)table.components.eType.TERMINALPRODUCT)
+                if (componentType == (long)Components.eComponentType.Curve)
                 {
                     this.insertSize(componentgId, 0, 0.0, true); // add the default null eql
 
                 }
-                else if (componentType == (long)table.components.eType.FLEXPIPE)
+                else if (componentType == (long)Components.eComponentType.FlexPipe)
                 {
                     foreach (DataRow row in table.flexLengths.dt.Rows)
                     {

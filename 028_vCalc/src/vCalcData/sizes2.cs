@@ -191,7 +191,7 @@ namespace vCalcData
         /// Same query as readForPopup, but a null componentgId drops the component filter, so every
         /// component's rows are returned.
         /// </summary>
-        public Dictionary<long, string> readForPopupD(string componentgId)
+        public Dictionary<long, string> readForPopupD(string componentgId = null)
         {
             Dictionary<long,string> list = new Dictionary<long, string>();
             try

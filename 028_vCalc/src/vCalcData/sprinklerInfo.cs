@@ -13,6 +13,7 @@ namespace vCalcData
         public string nodeName;
         public SprinklerOrientation orientation;
         public double connectorDiameter;
+        public SprinklerOrientation sprinklerType;
         public sprinklerInfo(long eId, double kFactor)
         {
             this.eId = eId;
@@ -21,12 +22,13 @@ namespace vCalcData
             connectorDiameter = 0;
         }
 
-        public sprinklerInfo(long eId, double kFactor, SprinklerOrientation orientation, double connectorDiameter)
+        public sprinklerInfo(long eId, double kFactor, SprinklerOrientation orientation, double connectorDiameter, SprinklerOrientation sprinklerType = SprinklerOrientation.Unknown)
         {
             this.eId = eId;
             this.kFactor = kFactor;
             this.orientation = orientation;
             this.connectorDiameter = connectorDiameter;
+            this.sprinklerType = sprinklerType;
         }
     }
 }

@@ -88,7 +88,7 @@ namespace vCalcPanels
 
         private void DesignAreas_designAreaChanged(string action) {
 
-            if ((int)vCalcData.table.messages.validationMessageLevel  == (int)vCalcData.table.messages.messageLevel.ok) {
+            if ((int)vCalcData.table.messages.validationMessageLevel  == (int)vCalcData.Messages.eLevel.none) {
                 //Update Safety Message
                 imgShowMe.Visibility = Visibility.Collapsed;
                 imgShowURL.Visibility = Visibility.Collapsed;

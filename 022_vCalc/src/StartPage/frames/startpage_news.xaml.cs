@@ -134,5 +134,24 @@ namespace StartPage.frames {
             BelsaVia.goToUrl.go("https://blog.vendor.example");
             new BelsaVia.Network.Tracking("StartPage", DalsaVia.appInfo.isDesktop ? "D" : "R", "NewsAll", "", "");
         }
+
+        /// <summary>
+        /// The hovered tile's frame (its Rectangle children) turns blue, and back on leaving.
+        /// </summary>
+        private void Grid_MouseEnter(object sender, MouseEventArgs e) {
+            setFrameStroke((Panel)sender, "VikingButtonBlueBrush");
+        }
+
+        private void Grid_MouseLeave(object sender, MouseEventArgs e) {
+            setFrameStroke((Panel)sender, "VikingButtonDefaultBorderBrush");
+        }
+
+        private void setFrameStroke(Panel tile, string brushKey) {
+            foreach (UIElement child in tile.Children) {
+                if (child is System.Windows.Shapes.Rectangle frame) {
+                    frame.Stroke = (System.Windows.Media.Brush)TryFindResource(brushKey);
+                }
+            }
+        }
     }
 }

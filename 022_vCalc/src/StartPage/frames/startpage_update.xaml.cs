@@ -57,5 +57,24 @@ namespace StartPage.frames {
         private void eventsOn() {
             grdUpdate.MouseUp += GrdNews_MouseUp;
         }
+
+        /// <summary>
+        /// The hovered tile's frame (its Rectangle children) turns blue, and back on leaving.
+        /// </summary>
+        private void Grid_MouseEnter(object sender, MouseEventArgs e) {
+            setFrameStroke((Panel)sender, "VikingButtonBlueBrush");
+        }
+
+        private void Grid_MouseLeave(object sender, MouseEventArgs e) {
+            setFrameStroke((Panel)sender, "VikingButtonDefaultBorderBrush");
+        }
+
+        private void setFrameStroke(Panel tile, string brushKey) {
+            foreach (UIElement child in tile.Children) {
+                if (child is System.Windows.Shapes.Rectangle frame) {
+                    frame.Stroke = (System.Windows.Media.Brush)TryFindResource(brushKey);
+                }
+            }
+        }
     }
 }

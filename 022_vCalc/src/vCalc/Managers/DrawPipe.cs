@@ -250,7 +250,7 @@ namespace vCalc.Managers
             if (vCalcData.table.simplePipes.Count > 0)
             {
                 // In INFLOW mode, only pipes touching at least one significant node are labelled.
-                if(DrawOptions.LabelNodes == DrawOptions.LabelNodeSetting.INFLOW)
+                if(DrawOptions.LabelNodes == DrawOptions.NodeLabel.SIGNIFICANT)
                 {
                     if (!(vCalcData.table.simplePipes.significantNodes.ContainsKey(start.node_id) || vCalcData.table.simplePipes.significantNodes.ContainsKey(end.node_id)))
                         return null;

@@ -119,7 +119,7 @@ namespace vCalc.Managers
         public void setPipeSizes()
         {
             pipesizes.Clear();
-            List<KeyValuePair<string, long>> tsizes = form.getPipeSizes(pgo.BranchSchGID);
+            List<KeyValuePair<string, long>> tsizes = form.getPipeSizes(pgo.BranchSchGID).ToList();
             foreach (KeyValuePair<string, long> sz in tsizes)
             {
                 pipesizes.Add(sz);
@@ -214,7 +214,7 @@ namespace vCalc.Managers
             double min_depth = 0;
             string top_node_name = "TOR";
 
-            if (pgo.LayoutMethod == PipeGeneratorOptions.LayoutType.LOOP && pgo.MainLocation == PipeGeneratorOptions.MainLocationType.CENTER)
+            if (pgo.LayoutMethod == PipeGeneratorOptions.LayoutType.LOOP && pgo.MainLocation == PipeGeneratorOptions.MainLocationType.CENTERED)
             {
                 // For a centred loop, half a sprinkler spacing is added only when the sprinkler
                 // count is odd and its integer half is also odd. For example, 7 gives a half of 3,
@@ -327,7 +327,7 @@ namespace vCalc.Managers
                     priority = 925;
                 else if (node.IsSignificant)
                     priority = 900;
-                else if (node.nt == SimpleDrawNode.NodeType.NONE)
+                else if (node.nt == SimpleDrawNode.NodeType.NODE)
                     priority = 300;
 
                 LabelCandidate candidate = node.GetLabelCandidate(priority);
@@ -417,7 +417,7 @@ namespace vCalc.Managers
             }
 
             // Depending on the selected MainLocation, either add just one, or the right and left mains
-            if (pgo.MainLocation == PipeGeneratorOptions.MainLocationType.CENTER)
+            if (pgo.MainLocation == PipeGeneratorOptions.MainLocationType.CENTERED)
             {
                 nodes[second_peak_node] = new SimpleDrawNode(next_node_id++, second_peak_node, new Point3D(min_depth, 0, main_l_z), draw_options);
                 // Left mains use negative X and right mains use positive X. The "R" and "L" names
@@ -487,7 +487,7 @@ namespace vCalc.Managers
                             string tr_peak_node = "BL0F";
 
                             // If mainlocation is side, then it's oriented differently for some reason
-                            if (pgo.MainLocation == PipeGeneratorOptions.MainLocationType.CENTER)
+                            if (pgo.MainLocation == PipeGeneratorOptions.MainLocationType.CENTERED)
                             {
                                 tl_peak_node = "BL0R";
                                 tr_peak_node = "BL0L";
@@ -539,7 +539,7 @@ namespace vCalc.Managers
                         string tr_peak_node = "RN0F";
 
                         // If mainlocation is side, then it's oriented differently for some reason
-                        if (pgo.MainLocation == PipeGeneratorOptions.MainLocationType.CENTER)
+                        if (pgo.MainLocation == PipeGeneratorOptions.MainLocationType.CENTERED)
                         {
                             tl_peak_node = "RN0R";
                             tr_peak_node = "RN0L";

@@ -254,7 +254,7 @@ namespace vCalc.Managers
         /// </summary>
         public long insertPipe()
         {
-            return vCalcData.table.pipes.insert(start_node: Id, length: pipe_length_w, schedule_gid: ScheduleGID, sizeId: SizeId, d: direction, _x: Direction3D.X, _y: Direction3D.Y, _z: Direction3D.Z);
+            return vCalcData.table.pipes.insert(Id, pipe_length_w, ScheduleGID, SizeId, direction, Direction3D.X, Direction3D.Y, Direction3D.Z);
         }
 
         /// <summary>

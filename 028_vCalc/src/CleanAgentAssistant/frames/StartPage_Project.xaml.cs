@@ -79,7 +79,7 @@ namespace CleanAgentAssistant.frames
         
         private void btnNewStart_Click(object sender, EventArgs e)
         {
-            string nf = fileManager.newProject("");
+            int nf = fileManager.newProject("");
         }
 
         private void btnOpenStart_Click(object sender, EventArgs e)

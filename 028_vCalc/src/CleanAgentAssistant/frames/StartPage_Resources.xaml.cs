@@ -53,7 +53,7 @@ namespace CleanAgentAssistant.frames
 
         private static void BtnNew_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            string nf = fileManager.newProject("");
+            int nf = fileManager.newProject("");
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e) {

@@ -103,7 +103,7 @@ namespace vCalc.Calculations
         private static void showMessageWizard(eCalcStatus oldState)
         {
 
-            if (vCalc.configNameSpace.configHA.calcPopup == "off")
+            if (configNameSpace.configHA.calcPopup == "off")
             {
                 return;
             }
@@ -219,7 +219,7 @@ namespace vCalc.Calculations
                     // The solver reads the project from the file at prjFileName, so the current
                     // data must already be saved there. A positive return value is the iteration
                     // count, or the number of pipes changed for optimization runs.
-                    int ret = adv_solve(vCalcData.table.projectInformation.CalculationIterations, vCalc.helpers.fileManager.prjFileName, solveData);
+                    int ret = adv_solve((int)vCalcData.table.projectInformation.CalculationIterations, vCalc.helpers.fileManager.prjFileName, solveData);
                     watch.Stop();
                     TimeSpan tSpan = watch.Elapsed;
                     if (ret > 0)
@@ -257,7 +257,7 @@ namespace vCalc.Calculations
                         // codes from -2 to -7 map to specific messages.
                         if (ret <= -1000)
                         {
-                            new BelsaVia.Network.Tracking(vCalc.configNameSpace.configHA.TID, DalsaVia.appInfo.isDesktop ? "D" : "R",
+                            new BelsaVia.Network.Tracking(configNameSpace.configHA.TID, DalsaVia.appInfo.isDesktop ? "D" : "R",
                                 "CalcError", ret.ToString(), DalsaVia.appInfo.rt.getProjectPath());
                             strMsg = getDataErrorMessage(ret);
                             vCalcData.table.messages.log(vCalcData.Messages.eNumber.eCalcError, "", -1, "", strMsg, 0);

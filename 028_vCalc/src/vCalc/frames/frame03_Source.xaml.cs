@@ -100,7 +100,7 @@ namespace vCalc.frames
             // wizard window open.
             if (NodeNameValidationRule.errorsExist) return;
             // Any result other than errNone from the pressure check also keeps the window open.
-            if (vCalcData.table.supply.validate_static_residual_pressure() != vCalcData.Errors.errNone) return;
+            if (vCalcData.table.supply.validate_static_residual_pressure() != 0) return;
 
             if (DalsaVia.appInfo.wizardWindow != null)
             {

@@ -30,7 +30,7 @@ namespace vCalc.tabs
         private double posX;
         private double posY;
 
-        public PromptResetNode(Window parent, string CurrDiameterName)
+        public PromptResetNode(Window parent, string CurrDiameterName = "")
         {
             Point mousePointInPopupSpace = System.Windows.Input.Mouse.GetPosition(parent);
             InitializeComponent();
