@@ -124,22 +124,22 @@ namespace RevitCmdNameSpace
                     // units. For example, a radius of 0.0208 gives 0.0416. Orientation stays
                     // Unknown when there is no connector or none of the three tests match.
                     double fThreadSize = 0d; 
-                    Connector conn = FI.getSprinklerConnector();
+                    Connector conn = ConnectorUtilities.getSprinklerConnector(FI);
                     if (conn != null)
                     {
                         // Thread size
                         fThreadSize = conn.Radius * 2;
 
                         // Orientation
-                        if (FI.isUpright())
+                        if (ConnectorUtilities.isUpright(FI))
                         {
                             fOr = SprinklerOrientation.Upright;
                         }
-                        else if (FI.isPendent())
+                        else if (ConnectorUtilities.isPendent(FI))
                         {
                             fOr = SprinklerOrientation.Pendent;
                         }
-                        else if (FI.isHorizontal())
+                        else if (ConnectorUtilities.isHorizontal(FI))
                         {
                             fOr = SprinklerOrientation.Horizontal;
                         }

@@ -1570,11 +1570,11 @@ namespace RevitTraceUtils
                 {
                     if (start.isTap())
                     {
-                        start_location = start.GetRealTapLocation();
+                        start_location = PipeUtils.GetRealTapLocation(start);
                     }
                     else
                     {
-                        start_location = start.getElementCenterByConnector();
+                        start_location = ConnectorUtilities.getElementCenterByConnector(start);
                     }
                     PipeTraceData.resolved_locations[start.Id] = start_location;
                 }
@@ -1593,11 +1593,11 @@ namespace RevitTraceUtils
                 {
                     if (end.isTap())
                     {
-                        end_location = end.GetRealTapLocation();
+                        end_location = PipeUtils.GetRealTapLocation(end);
                     }
                     else
                     {
-                        end_location = end.getElementCenterByConnector();
+                        end_location = ConnectorUtilities.getElementCenterByConnector(end);
                     }
                     PipeTraceData.resolved_locations[end.Id] = end_location;
                 }

@@ -375,7 +375,7 @@ namespace RevitUtilsNameSpace
         internal static void loadC2CParameters()
         {
 
-            Category c = vAppInfo.appInfo.rt.doc.Settings.Categories.get_Item(BuiltInCategory.OST_PipeCurves);
+            Autodesk.Revit.DB.Category c = vAppInfo.appInfo.rt.doc.Settings.Categories.get_Item(BuiltInCategory.OST_PipeCurves);
             vAppInfo.appInfo.rt.doc.Application.Create.NewCategorySet().Insert(c);
         }
         private static ElementId pipeFittingTagId = null;
@@ -425,7 +425,7 @@ namespace RevitUtilsNameSpace
                             if (e.OwnerViewId == doc.ActiveView.Id)
                             {
 
-                                foreach (Autodesk.Revit.DB.ElementId tgeId in e.get_TaggedLocalElementId(doc))
+                                foreach (Autodesk.Revit.DB.ElementId tgeId in e.GetTaggedLocalElementIds())
                                 {
                                     long taggedId = GetElementId.getElementId(tgeId);
 

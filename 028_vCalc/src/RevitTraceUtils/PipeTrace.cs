@@ -63,7 +63,7 @@ namespace RevitTraceUtils
             Transaction tx = new Transaction(src.Document, "PipeTrace");
             tx.Start();
             PipeTraceData.reset();
-            ConnectorSet salida = ConnectorUtilities.getAllNextElementConnectors(src);
+            List<Connector> salida = ConnectorUtilities.getAllNextElementConnectors(src);
             foreach (Connector cn in salida)
             {
                 // The source is marked as seen before each branch is traced, so no branch can walk

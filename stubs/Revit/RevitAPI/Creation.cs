@@ -66,7 +66,7 @@ namespace Autodesk.Revit.Creation
         }
     }
 
-    public class Application
+    public partial class Application
     {
         internal Application() { }
 

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Document
+    public partial class Document
     {
         private readonly SortedDictionary<long, Element> elements = new SortedDictionary<long, Element>();
         private Units units = new Units(UnitSystem.Imperial);
@@ -113,13 +113,21 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         private readonly Document document;
-        private readonly string name;
+        private string name;
         private TransactionStatus status = TransactionStatus.Uninitialized;
 
         public Transaction(Document document, string name)
         {
             this.document = document;
             this.name = name;
+        }
+
+        public Transaction(Document document) : this(document, null) { }
+
+        public TransactionStatus Start(string transactionName)
+        {
+            name = transactionName;
+            return Start();
         }
 
         public TransactionStatus Start()
@@ -137,6 +145,14 @@ namespace Autodesk.Revit.DB
             return status = TransactionStatus.Committed;
         }
 
+        /// <summary>Ends the transaction without committing it (the stand-in keeps no undo record).</summary>
+        public TransactionStatus RollBack()
+        {
+            if (status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
+            document.openTransaction = null;
+            return status = TransactionStatus.RolledBack;
+        }
+
         public void Dispose()
         {
             if (document.openTransaction == this) document.openTransaction = null;
@@ -144,7 +160,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Filters the document's elements; each call narrows the set, which is read afresh every time.</summary>
-    public class FilteredElementCollector : IEnumerable<Element>
+    public partial class FilteredElementCollector : IEnumerable<Element>
     {
         private readonly Document document;
         private readonly List<Func<Element, bool>> filters = new List<Func<Element, bool>>();

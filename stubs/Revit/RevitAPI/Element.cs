@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Element
+    public partial class Element
     {
         internal Dictionary<string, Parameter> parameters = new Dictionary<string, Parameter>();
         private string name;
@@ -151,7 +151,7 @@ namespace Autodesk.Revit.DB
         internal BuiltInCategory BuiltInCategory { get; }
     }
 
-    internal enum StorageType { None, Integer, Double, String, ElementId }
+    public enum StorageType { None, Integer, Double, String, ElementId }
 
     public class Definition
     {
@@ -161,7 +161,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A parameter value; one that Revit computes reads (and may write) its element.</summary>
-    public class Parameter
+    public partial class Parameter
     {
         private object value;
         private readonly Func<object> read;
@@ -193,7 +193,7 @@ namespace Autodesk.Revit.DB
             : StorageType.None;
 
         public Definition Definition { get; }
-        internal StorageType StorageType { get; }
+        public StorageType StorageType { get; }
         internal bool IsReadOnly => read != null && write == null;
         internal object Value => read != null ? read() : value;
 

@@ -21,6 +21,11 @@ namespace Autodesk.Revit.DB
         OST_Tags = -9000007,
         OST_Levels = -9000008,
         OST_GenericModel = -9000009,
+        OST_Walls = -2000011,
+        OST_Windows = -2000014,
+        OST_Floors = -2000032,
+        OST_Roofs = -2000035,
+        OST_Ceilings = -2000038,
     }
 
     public enum BuiltInParameter : long
@@ -32,5 +37,15 @@ namespace Autodesk.Revit.DB
         RBS_PIPING_SYSTEM_TYPE_PARAM = -9100005,
         ALL_MODEL_MANUFACTURER = -9100006,
         MATERIAL_PARAM_COLOR = -9100007,
+        ALL_MODEL_MARK = -9200001,
+        ELEM_TEXT_MARK = -9200002,
+        ALL_MODEL_INSTANCE_COMMENTS = -9200003,
+        CURVE_ELEM_LENGTH = -9200004,
+        REVIT_PARAM_HH_K_FACTOR = -9200005,
+        SPRINKLERFACTOR = -9200006,
+        RBS_PIPE_MANUFACTURER_PARAM = -9200007,
+        RBS_PIPESEGMENT_DIAMETER_PARAM = -9200008,
+        RBS_MATERIAL_MENU_NAME_PARAM = -9200009,
+        RBS_FITTING_SIZE_PARAM = -9200010,
     }
 }

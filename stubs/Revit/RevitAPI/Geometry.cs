@@ -44,7 +44,7 @@ namespace Autodesk.Revit.DB
         public FaceArray Faces { get; }
     }
 
-    public abstract class Face : GeometryObject { }
+    public abstract partial class Face : GeometryObject { }
 
     public class PlanarFace : Face
     {
@@ -63,7 +63,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A reference to an element, or to a curve of its geometry, with the point picked on it.</summary>
-    public class Reference
+    public partial class Reference
     {
         internal Reference(ElementId elementId, XYZ globalPoint = null, bool centerline = false)
         {

@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
         public double Diameter { get; internal set; }
         internal Line Line => (Line)((LocationCurve)Location).Curve;
         internal ElementId SystemTypeId { get; set; } = ElementId.InvalidElementId;
-        internal ElementId LevelId { get; set; } = ElementId.InvalidElementId;
 
         private void AddEnds()
         {
@@ -196,7 +195,7 @@ namespace Autodesk.Revit.DB.Plumbing
         }
     }
 
-    public class FlexPipe : MEPCurve
+    public partial class FlexPipe : MEPCurve
     {
         internal FlexPipe(Document document, Line line, double diameter) : base(document, BuiltInCategory.OST_FlexPipeCurves, line, diameter) { }
     }

@@ -3,7 +3,7 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    public class XYZ
+    public partial class XYZ
     {
         public static XYZ Zero { get; } = new XYZ(0, 0, 0);
 
@@ -48,7 +48,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A placement: an origin and three unit axes.</summary>
-    public class Transform
+    public partial class Transform
     {
         internal Transform(XYZ origin, XYZ basisX, XYZ basisY, XYZ basisZ)
         {

@@ -26,17 +26,18 @@ namespace Autodesk.Revit.UI
         public UIApplication Application { get; }
     }
 
-    public class UIApplication
+    public partial class UIApplication
     {
         internal UIApplication(ApplicationServices.Application application, Document document)
         {
+            Application = application;
             ActiveUIDocument = document == null ? null : new UIDocument(document);
         }
 
         public UIDocument ActiveUIDocument { get; }
     }
 
-    public class UIDocument
+    public partial class UIDocument
     {
         private readonly List<UIView> views;
 

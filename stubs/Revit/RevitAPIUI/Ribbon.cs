@@ -8,11 +8,11 @@ using Autodesk.Windows;
 
 namespace Autodesk.Revit.UI
 {
-    public class UIControlledApplication
+    public partial class UIControlledApplication
     {
         private readonly Dictionary<DockablePaneId, DockablePane> panes = new Dictionary<DockablePaneId, DockablePane>();
 
-        internal UIControlledApplication() { }
+        internal UIControlledApplication() { Current = this; }
 
         /// <summary>The panels created, per tab, in order.</summary>
         internal Dictionary<string, List<RibbonPanel>> Tabs { get; } = new Dictionary<string, List<RibbonPanel>>();
@@ -52,6 +52,7 @@ namespace Autodesk.Revit.UI
         internal bool Shown { get; private set; } = true;
 
         public void Hide() => Shown = false;
+        public void Show() => Shown = true;
     }
 
     public class RibbonPanel
@@ -99,7 +100,7 @@ namespace Autodesk.Revit.UI
         internal override RibbonItem Create() => new PushButton(Name, AssemblyName, ClassName) { ItemText = Text };
     }
 
-    public abstract class RibbonItem
+    public abstract partial class RibbonItem
     {
         protected RibbonItem(string name) { Name = name; }
 
@@ -114,7 +115,7 @@ namespace Autodesk.Revit.UI
         protected RibbonButton(string name) : base(name) { }
     }
 
-    public class PushButton : RibbonButton
+    public partial class PushButton : RibbonButton
     {
         internal PushButton(string name, string assemblyName, string className) : base(name)
         {
@@ -132,7 +133,7 @@ namespace Autodesk.Revit.UI
     }
 
     /// <summary>A button that drops down a list of push buttons.</summary>
-    public class PulldownButton : RibbonButton
+    public partial class PulldownButton : RibbonButton
     {
         internal readonly List<PushButton> items = new List<PushButton>();
 

@@ -16,7 +16,7 @@ namespace Autodesk.Revit.UI.Selection
         bool AllowReference(Reference reference, XYZ position);
     }
 
-    public class Selection
+    public partial class Selection
     {
         private readonly Document document;
         private List<ElementId> selected = new List<ElementId>();

@@ -2,6 +2,8 @@ using HelixToolkit.Wpf;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
+using System.Windows.Media.Media3D;
+using BelsaVia;
 
 namespace vCalc.Managers;
 

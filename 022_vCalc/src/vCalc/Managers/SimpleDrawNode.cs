@@ -1,6 +1,7 @@
 using HelixToolkit.Geometry;
 using HelixToolkit.Wpf;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Media3D;
 
 namespace vCalc.Managers;

@@ -19,6 +19,7 @@ using vCalc.tabs;
 using vCalcData;
 
 using HelixToolkit.Wpf;
+using ControlLib;
 
 using DalsaVia;
 

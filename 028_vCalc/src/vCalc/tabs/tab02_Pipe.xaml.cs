@@ -1692,7 +1692,7 @@ namespace vCalc.tabs
             if (sender != null)
             {
                 ControlLib.GridComboBoxComponent comboBox = (ControlLib.GridComboBoxComponent)sender;
-                long pipeId = (long)comboBox.callingDataRow[(int)vCalcData.table.pipes.field.id];
+                long pipeId = (long)comboBox.callingDataRow["id"];
                 vCalcData.table.pipes.setRow(pipeId);
                 if (comboBox.ClearComponents)
                 {
@@ -1792,7 +1792,7 @@ namespace vCalc.tabs
                     return;
                 }
 
-                long pipeId = (long)comboBox.callingDataRow[(int)vCalcData.table.pipes.field.id];
+                long pipeId = (long)comboBox.callingDataRow["id"];
                 vCalcData.table.pipes.setRow(pipeId);
 
                 switch (((System.Windows.FrameworkElement)button).Name)
@@ -1833,7 +1833,7 @@ namespace vCalc.tabs
                         MainWindow.componentManagerWindow.Visibility = System.Windows.Visibility.Collapsed;
                         MainWindow.componentManagerWindow.Visibility = System.Windows.Visibility.Visible;
 
-                        string cid = (string)dataRow[(int)vCalcData.table.components.field.Id];
+                        string cid = (string)dataRow["gid"];
                         ((Managers.ComponentMgr)MainWindow.componentManagerWindow).goToComponent(cid);
                         break;
                 }                
