@@ -136,7 +136,7 @@ public class SteelCommands
             // I-section of 120 × 64 mm at unit 1 gives 120 / 14 ≈ 8.57, which becomes a pattern
             // scale of about 2.7 in a metric drawing.
             double hatchUnit = System.Math.Max(steel.H, steel.B) * unit / 14;
-            d.Poly(poly, Layer);
+            d.Poly(poly, Layer, true);
             n++;
             // If Hatch returns null it is not counted, but the outline is still kept.
             if (d.Hatch(poly, Layer, "ANSI31", hatchUnit / (mm ? (1 / 8.0 * 25.4) : 1 / 8.0)) != null) n++;
