@@ -5,7 +5,6 @@ namespace LorneBex {
     using System.IO;
     using System.Windows.Forms;
     using BelsaVia;
-    using VikingControls;
     using ZenbeRel;
     using static SqlUtils;
     using static table;

@@ -5,7 +5,6 @@ namespace LorneBex {
     using System.Windows.Forms;
     using System.IO;
     using BelsaVia;
-    using VikingControls;
     using ZenbeRel;
     using static SqlUtils;
     using static table;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using BelsaVia;
 using vList.Managers;
-using BelsaVia.lib;
-using VikingControls;
 using LorneBex;
 
 namespace vMergeCommon

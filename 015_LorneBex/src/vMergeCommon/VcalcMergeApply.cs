@@ -1,5 +1,4 @@
 using System.Text;
-using BelsaVia.lib;
 using BelsaVia;
 using LorneBex;
 using vList.Managers;

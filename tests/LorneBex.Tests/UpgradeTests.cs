@@ -1,0 +1,70 @@
+using TestSupport;
+using vMerge;
+using Xunit;
+
+namespace LorneBex.Tests
+{
+    [Collection("database")]
+    public class UpgradeTests
+    {
+        [Fact]
+        public void An_old_project_is_upgraded_to_the_latest_schema_after_a_backup_is_taken()
+        {
+            string project = Databases.Create("old.vlist", "components.sql", "project.sql");
+            int shown = MessageBoxes.Shown.Count;
+
+            new vListMergeTable().open(project);
+
+            Assert.Equal(4.1, Convert.ToDouble(Databases.Scalar(project, "select schema_version from version")));
+            // v1: location codes, kit and project columns, the loose parts table rebuilt
+            Assert.Equal("30", Databases.Scalar(project, "select code from locations where gid='db8f2d27-bd39-4167-bcc4-66b85bf54454'"));
+            Assert.Equal("V", Databases.Scalar(project, "select owner from locations where gid='baccebc2-b67d-46f6-bdc4-79e56ea38a36'"));
+            Assert.DoesNotContain("rod_code", Databases.Columns(project, "components_hanger_kits"));
+            Assert.Contains("saved_at_utc", Databases.Columns(project, "project"));
+            Assert.DoesNotContain("revit_family", Databases.Columns(project, "LooseParts"));
+            Assert.Contains("makeon_start", Databases.Columns(project, "ThreadPieces"));
+            // v3: the default pipe mappings; v4: labour columns and components
+            Assert.Equal(3L, Databases.Scalar(project, "select count(*) from map where owner='V' and family_name='Pipe' and type_name like 'PipeDefault%'"));
+            Assert.Contains("labor_gid", Databases.Columns(project, "HangerParts"));
+            Assert.Contains("labor_where", Databases.Columns(project, "components_hanger_kits"));
+            Assert.Equal(6L, Databases.Scalar(project, "select count(*) from components where subcategory_gid='V-Labor'"));
+            Assert.Equal(shown, MessageBoxes.Shown.Count);
+
+            string backup = project + ".schema_update_backup";
+            Assert.True(File.Exists(backup));
+            Assert.Equal(0.0, Convert.ToDouble(Databases.Scalar(backup, "select schema_version from version")));
+            Assert.Equal(1L, Databases.Scalar(backup, "select count(*) from LooseParts"));
+        }
+
+        [Fact]
+        public void A_project_at_the_latest_schema_is_left_alone_without_a_backup()
+        {
+            string project = Databases.Create("current.vlist", "components.sql", "project.sql");
+            new vListMergeTable().open(project);
+            File.Delete(project + ".schema_update_backup");
+            Databases.Execute(project, "insert into LooseParts (gid, description) values ('LP-2', 'Plug 1\"')");
+
+            new vListMergeTable().open(project);
+
+            Assert.False(File.Exists(project + ".schema_update_backup"));
+            Assert.Equal(1L, Databases.Scalar(project, "select count(*) from LooseParts"));
+        }
+
+        [Fact]
+        public void A_failing_step_is_shown_to_the_user_and_the_project_keeps_the_steps_before_it()
+        {
+            string project = Databases.Create("failing.vlist", "components.sql", "project.sql");
+            // v3 adds map.owner when map has no user column: here it has owner already.
+            Databases.Execute(project, "alter table map add column owner TEXT default 'U';");
+            int shown = MessageBoxes.Shown.Count;
+
+            new vListMergeTable().open(project);
+
+            Assert.Contains(MessageBoxes.Shown.Skip(shown), text => text.Contains("duplicate column name: owner"));
+            Assert.Equal(2.0, Convert.ToDouble(Databases.Scalar(project, "select schema_version from version")));
+            Assert.Contains("code", Databases.Columns(project, "locations"));
+            Assert.DoesNotContain("labor_gid", Databases.Columns(project, "HangerParts"));
+            Assert.Equal(0L, Databases.Scalar(project, "select count(*) from map where type_name like 'PipeDefault%'"));
+        }
+    }
+}
