@@ -1,0 +1,39 @@
+using System.Data.SQLite;
+using System.Runtime.CompilerServices;
+using configNameSpace;
+using HarmonyLib;
+using TestSupport;
+
+namespace vCalc.Tests
+{
+    // vCalc's program data in a folder of its own: the shipped data files where the program
+    // looks for them (configHA.HAData), and projects made from the shipped template.
+    public static class Projects
+    {
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "vCalc.Tests." + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            Directory.CreateDirectory(Folder);
+            configCommon.vikingProgramData = Folder;
+            MessageBoxes.Install();
+            // The busy cursor is WPF's, which can't start here; the program's calls of it pass.
+            var harmony = new Harmony("tests.cursor");
+            foreach (var cursor in typeof(ZenbeRel.res).GetMethods().Where(m => m.Name == "waitCursor" || m.Name == "normalCursor"))
+                harmony.Patch(cursor, prefix: new HarmonyMethod(typeof(Projects).GetMethod(nameof(Skip), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)));
+            foreach (string data in new[] { "emptyProject.vdb", "components.vdb" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "data", data), configHA.HAData + data, true);
+        }
+
+        static bool Skip() => false;
+
+        public static object Scalar(string path, string sql)
+        {
+            using var cn = new SQLiteConnection("Data Source=" + path + ";Version=3");
+            cn.Open();
+            using var cmd = new SQLiteCommand(sql, cn);
+            return cmd.ExecuteScalar();
+        }
+    }
+}
