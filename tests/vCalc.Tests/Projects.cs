@@ -1,7 +1,6 @@
 using System.Data.SQLite;
 using System.Runtime.CompilerServices;
 using configNameSpace;
-using HarmonyLib;
 using TestSupport;
 
 namespace vCalc.Tests
@@ -18,15 +17,9 @@ namespace vCalc.Tests
             Directory.CreateDirectory(Folder);
             configCommon.vikingProgramData = Folder;
             MessageBoxes.Install();
-            // The busy cursor is WPF's, which can't start here; the program's calls of it pass.
-            var harmony = new Harmony("tests.cursor");
-            foreach (var cursor in typeof(ZenbeRel.res).GetMethods().Where(m => m.Name == "waitCursor" || m.Name == "normalCursor"))
-                harmony.Patch(cursor, prefix: new HarmonyMethod(typeof(Projects).GetMethod(nameof(Skip), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)));
             foreach (string data in new[] { "emptyProject.vdb", "components.vdb" })
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "data", data), configHA.HAData + data, true);
         }
-
-        static bool Skip() => false;
 
         public static object Scalar(string path, string sql)
         {

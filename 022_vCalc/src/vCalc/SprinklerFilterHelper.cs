@@ -194,6 +194,8 @@ namespace vCalc
                 case vCalcData.SprinklerOrientation.Upright: return "Upright";
                 case vCalcData.SprinklerOrientation.Pendent: return "Pendent";
                 case vCalcData.SprinklerOrientation.Horizontal: return "Horizontal";
+                case vCalcData.SprinklerOrientation.SidewallShort: return "Sidewall Short";
+                case vCalcData.SprinklerOrientation.SidewallLong: return "Sidewall Long";
                 default: return "Unknown";
             }
         }
