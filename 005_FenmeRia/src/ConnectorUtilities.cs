@@ -69,6 +69,15 @@ namespace FenmeRia
             return connector.CoordinateSystem.BasisZ.IsAlmostEqualTo(new XYZ(0, 0, 1), 0.001);
         }
 
+        /// <summary>
+        /// A sprinkler as its family places it: connector straight up (pendent) or straight down
+        /// (upright). Angled heads are not.
+        /// </summary>
+        public static bool isSprinklerDefaultOrientation(FamilyInstance spk)
+        {
+            return isPendent(spk) || isUpright(spk);
+        }
+
         public static bool isHorizontal(FamilyInstance spk)
         {
             Connector connector = getSprinklerConnector(spk);

@@ -6,7 +6,7 @@ namespace DalsaVia
 {
     public static class appInfo
     {
-        internal static VikingDockableDialog dockedWindow;
+        internal static ZenvizoDockableDialog dockedWindow;
         internal static DockablePaneId dockablePaneId;
 
         internal static Zenvizo.vDesign thisApp = null;

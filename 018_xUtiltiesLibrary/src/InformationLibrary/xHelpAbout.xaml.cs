@@ -7,11 +7,9 @@ using System.Reflection;
 using Autodesk.Revit.UI;
 using System.Windows.Threading;
 using System.Linq.Expressions;
-using ZaldeTia.InstalledConfigs;
 using ZenbeRel;
 using FenmeRia;
 using System.Web;
-using VikingControls;
 using System.Windows.Forms;
 using utilsNameSpace;
 

@@ -5,7 +5,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using BelsaVia;
-using VikingControls;
 using ZenbeRel;
 using FenmeRia;
 using static BelsaVia.log;
@@ -320,7 +319,7 @@ namespace RevitCmdNameSpace
                         "Unable to find a valid adaptive point for hanger placement."));
                 }
 
-                var hangerId = getElementId(fi.Id);
+                var hangerId = fi.Id.getElementId();
 
                 // this is a detail line that is dependent on a host pipe
                 var pipe = getHostPipe(rp.Position, hangerId) ?? throw new HangerPlacementException(res.Str("Can't find associated host pipe."));
@@ -403,7 +402,7 @@ namespace RevitCmdNameSpace
                     }
 
                     newopen.AddRange(
-                        from x in @group.GetEndElements() where !seen.Contains(getElementId(x.Id)) select x);
+                        from x in @group.GetEndElements() where !seen.Contains(x.Id.getElementId()) select x);
                 }
 
 
@@ -679,9 +678,9 @@ namespace RevitCmdNameSpace
             // At this point we have a hanger associated with a new Point on Edge instance that we're keeping track of
             // We need to retrieve the associated Element Ids for the revit hanger and the host pipe.
             
-            var hid = getElementId(instance.Id);
+            var hid = instance.Id.getElementId();
             var hangerData = new HangerData(
-                getElementId(pipe1.Id),
+                pipe1.Id.getElementId(),
                 hid,
                 diameter,
                 length,
@@ -776,7 +775,7 @@ namespace RevitCmdNameSpace
                 if (element is Autodesk.Revit.DB.Plumbing.Pipe pipe){
                     foreach (var de in getDependentElements(element))
                     {
-                        if (getElementId(de) == hid)
+                        if (de.getElementId() == hid)
                         {
                            return pipe; 
                         }

@@ -5,7 +5,6 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using BelsaVia;
-using VikingControls;
 using FenmeRia;
 using ZenbeRel;
 

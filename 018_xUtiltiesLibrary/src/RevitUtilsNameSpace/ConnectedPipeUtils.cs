@@ -11,6 +11,7 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using System.Windows.Media.Media3D;
 using System.Windows.Controls;
+using ConnectorUtilities = FenmeRia.ConnectorUtilities;
 
 namespace RevitUtilsNameSpace
 {

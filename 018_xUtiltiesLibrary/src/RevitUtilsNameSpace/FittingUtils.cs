@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
+using ConnectorUtilities = FenmeRia.ConnectorUtilities;
 
 namespace RevitUtilsNameSpace
 {

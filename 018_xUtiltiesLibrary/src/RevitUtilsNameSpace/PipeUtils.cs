@@ -2,6 +2,7 @@ using System;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Architecture;
+using ConnectorUtilities = FenmeRia.ConnectorUtilities;
 
 namespace RevitUtilsNameSpace
 {

@@ -29,7 +29,7 @@ namespace Zenvizo
         public static void StartSplash(string version)
         {
             SplashWindow.m_instance = new SplashWindow();
-            SplashWindow.m_instance.BackgroundImage = res.Bmp("zenvizoSplash");
+            SplashWindow.m_instance.BackgroundImage = res.LoadBitmap("zenvizoSplash");
             SplashWindow.m_instance.version.Text = version;
             SplashWindow.m_instance.TopMost = true;
             SplashWindow.InstanceCaller = new Thread(new ThreadStart(SplashWindow.MySplashThreadFunc));

@@ -73,7 +73,7 @@ namespace Zenvizo
             // CheckForUpdate.isAvailable, which may not be set yet at this point.
             CheckForUpdate.startCheck(null);
 
-            ribbonLocalization = zenvizoRibbon.ZenvizoRibbon(application);
+            ribbonLocalization = vikingRibbon.VikingRibbon(application);
             configureRibbon();
             RevitPL.getServerInfo(application);
 

@@ -17,10 +17,7 @@ using Autodesk.Revit.UI;
 using System.Net.Http;
 using RibbonPanel = Autodesk.Revit.UI.RibbonPanel;
 using FenmeRia;
-using Autodesk.Windows.Data;
 using Autodesk.Windows;
-using Autodesk.Windows.Themes;
-using Autodesk.Windows.Settings;
 
 
 
@@ -36,7 +33,7 @@ namespace Zenvizo
     class vikingRibbon
 	{
         // Get the absolute path for this assembley after ot has been built.
-        static readonly string _path = typeof(VikingSplash).Assembly.Location;
+        static readonly string _path = typeof(ZenvizoSplash).Assembly.Location;
 
         public static FenmeRia.RibbonLocalization VikingRibbon(UIControlledApplication application)
         {

@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Structure.StructuralSections;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using System;
@@ -13,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using BelsaVia;
-using VikingControls;
 using Application = Autodesk.Revit.ApplicationServices.Application;
 using Document = Autodesk.Revit.DB.Document;
 using Line = Autodesk.Revit.DB.Line;
@@ -113,7 +111,7 @@ namespace configNameSpace
 
         public static string projectPath
         {
-            get => Regkey.getKey(baseRegKey, "defaultProjectPath", vikingStocklistingWork(), "");
+            get => (string)Regkey.getKey(baseRegKey, "defaultProjectPath", vikingStocklistingWork(), "");
             set => Regkey.setKey(baseRegKey, "defaultProjectPath", value, "");
         }
 
@@ -206,41 +204,41 @@ namespace configNameSpace
         };
 
         public static bool showAllColumns { get => pipeDetails == "on"; set => pipeDetails = value ? "on" : "off"; }
-        private static string pipeDetails { get => Regkey.getKey(baseRegKey, "pipeDetails", "off", @"\configuration"); set { Regkey.setKey(baseRegKey, "pipeDetails", value, @"\configuration"); configurationChangedEvent?.Invoke("pipeDetails"); } }
-        public static string UseImp { get => Regkey.getKey(baseRegKey, "UseImp", "on", @"\configuration"); set { Regkey.setKey(baseRegKey, "UseImp", value, @"\configuration"); configurationChangedEvent?.Invoke("UseImp"); } }
-        public static string Include300 { get => Regkey.getKey(baseRegKey, "Include300", "off", @"\configuration"); set { Regkey.setKey(baseRegKey, "Include300", value, @"\configuration"); configurationChangedEvent?.Invoke("Include300"); } }
-        public static string showStockListTraceOptions { get => Regkey.getKeyLU("showStockListTraceOptions", "Y", title); set => Regkey.setKeyLU("showStockListTraceOptions", value, title); }
-        public static bool StockListTraceBreakOnPipeType { get => Regkey.getKeyLU("StockListTraceBreakOnPipeType", "True", title) == "True"; set => Regkey.setKeyLU("StockListTraceBreakOnPipeType", value, title); }
-        public static bool StockListTraceBreakAboveSize { get => Regkey.getKeyLU("StockListTraceBreakAboveSize", "False", title) == "True"; set => Regkey.setKeyLU("StockListTraceBreakAboveSize", value, title); }
-        public static double StockListTraceBreakAboveSizeV { get { double.TryParse(Regkey.getKeyLU("StockListTraceBreakAboveSizeV", "2.5", title), out double size); return size; } set => Regkey.setKeyLU("StockListTraceBreakAboveSizeV", value.ToString(), title); }
-        public static bool StockListTraceBreakBelowSize { get => Regkey.getKeyLU("StockListTraceBreakBelowSize", "False", title) == "True"; set => Regkey.setKeyLU("StockListTraceBreakBelowSize", value.ToString(), title); }
-        public static double StockListTraceBreakBelowSizeV { get { double.TryParse(Regkey.getKeyLU("StockListTraceBreakBelowSizeV", "2.5", title), out double size); return size; } set => Regkey.setKeyLU("StockListTraceBreakBelowSizeV", value, title); }
-        public static bool StockListTraceBreakOnDirectionChange { get => Regkey.getKeyLU("StockListTraceBreakOnDirectionChange", "False", title) == "True"; set => Regkey.setKeyLU("StockListTraceBreakOnDirectionChange", value, title); }
-        public static bool JustDoItBreakOnThreadSize { get => Regkey.getKeyLU("JustDoItBreakOnThreadSize", "False", title) == "True"; set => Regkey.setKeyLU("JustDoItBreakOnThreadSize", value, title); }
-        public static bool JustDoItBreakOnWeldSize { get => Regkey.getKeyLU("JustDoItBreakOnWeldSize", "False", title) == "True"; set => Regkey.setKeyLU("JustDoItBreakOnWeldSize", value, title); }
-        public static string showDockedPanel { get => Regkey.getKeyLU("dockedPanel", "Y", title); set => Regkey.setKeyLU("dockedPanel", value, title); }
-        public static int revitLengthRoundTo { get => Regkey.getKeyLU("revitLengthRoundTo", 1, title); set => Regkey.setKeyLU("revitLengthRoundTo", value, title); }
-        public static string ShowOutAt45 { get => Regkey.getKey(baseRegKey, "ShowOutAt45", "off", @"\configuration"); set { Regkey.setKey(baseRegKey, "ShowOutAt45", value, @"\configuration"); configurationChangedEvent?.Invoke("ShowOutAt45"); } }
-        public static int LengthKeyPadType { get => Regkey.getKey(baseRegKey, "LengthKeyPadType", 1, @"\configuration"); set { Regkey.setKey(baseRegKey, "LengthKeyPadType", value, @"\configuration"); configurationChangedEvent?.Invoke("LengthKeyPadType"); } }
-        public static string enforceUniqueLines { get => Regkey.getKey(baseRegKey, "enforceUniqueLines", "on", @"\configuration"); set { Regkey.setKey(baseRegKey, "enforceUniqueLines", value, @"\configuration"); configurationChangedEvent?.Invoke("enforceUniqueLines"); } }
-        public static string autoIncrementNewLines { get => Regkey.getKey(baseRegKey, "autoIncrementNewLines", "on", @"\configuration"); set { Regkey.setKey(baseRegKey, "autoIncrementNewLines", value, @"\configuration"); configurationChangedEvent?.Invoke("enforceUniqueLines"); } }
-        public static string extractNonPipes { get => Regkey.getKey(baseRegKey, "extractNonPipes", "off", @"\configuration"); set { Regkey.setKey(baseRegKey, "extractNonPipes", value, @"\configuration"); configurationChangedEvent?.Invoke("extractNonPipes"); } }
-        public static string initialWeldLineName { get => Regkey.getKey(baseRegKey, "initialWeldLineName", "ML-1", @"\configuration"); set { Regkey.setKey(baseRegKey, "initialWeldLineName", value, @"\configuration"); configurationChangedEvent?.Invoke("initialWeldLineName"); } }
-        public static string initialThreadLineName { get => Regkey.getKey(baseRegKey, "initialThreadLineName", "BL-1", @"\configuration"); set { Regkey.setKey(baseRegKey, "initialThreadLineName", value, @"\configuration"); configurationChangedEvent?.Invoke("initialThreadLineName"); } }
-        public static string initialISPDropLineName { get => Regkey.getKey(baseRegKey, "initialISPDropLineName", "ISP-1", @"\configuration"); set { Regkey.setKey(baseRegKey, "initialISPDropLineName", value, @"\configuration"); configurationChangedEvent?.Invoke("initialISPDropLineName"); } }
-        public static string FavoriteHangers { get => Regkey.getKey(baseRegKey, "favoriteHangers", "", ""); set => Regkey.setKey(baseRegKey, "favoriteHangers", value, ""); }
-        public static bool supportEightthInch { get => Regkey.getKeyLU("supportEightthInch", false, title); set { Regkey.setKeyLU("supportEightthInch", value, title); configurationChangedEvent?.Invoke("supportEightthInch"); } }
+        private static string pipeDetails { get => (string)Regkey.getKey(baseRegKey, "pipeDetails", "off", @"\configuration"); set { Regkey.setKey(baseRegKey, "pipeDetails", value, @"\configuration"); configurationChangedEvent?.Invoke("pipeDetails"); } }
+        public static string UseImp { get => (string)Regkey.getKey(baseRegKey, "UseImp", "on", @"\configuration"); set { Regkey.setKey(baseRegKey, "UseImp", value, @"\configuration"); configurationChangedEvent?.Invoke("UseImp"); } }
+        public static string Include300 { get => (string)Regkey.getKey(baseRegKey, "Include300", "off", @"\configuration"); set { Regkey.setKey(baseRegKey, "Include300", value, @"\configuration"); configurationChangedEvent?.Invoke("Include300"); } }
+        public static string showStockListTraceOptions { get => (string)Regkey.getKeyLU("showStockListTraceOptions", "Y", title); set => Regkey.setKeyLU("showStockListTraceOptions", value, title); }
+        public static bool StockListTraceBreakOnPipeType { get => (string)Regkey.getKeyLU("StockListTraceBreakOnPipeType", "True", title) == "True"; set => Regkey.setKeyLU("StockListTraceBreakOnPipeType", value, title); }
+        public static bool StockListTraceBreakAboveSize { get => (string)Regkey.getKeyLU("StockListTraceBreakAboveSize", "False", title) == "True"; set => Regkey.setKeyLU("StockListTraceBreakAboveSize", value, title); }
+        public static double StockListTraceBreakAboveSizeV { get { double.TryParse((string)Regkey.getKeyLU("StockListTraceBreakAboveSizeV", "2.5", title), out double size); return size; } set => Regkey.setKeyLU("StockListTraceBreakAboveSizeV", value.ToString(), title); }
+        public static bool StockListTraceBreakBelowSize { get => (string)Regkey.getKeyLU("StockListTraceBreakBelowSize", "False", title) == "True"; set => Regkey.setKeyLU("StockListTraceBreakBelowSize", value.ToString(), title); }
+        public static double StockListTraceBreakBelowSizeV { get { double.TryParse((string)Regkey.getKeyLU("StockListTraceBreakBelowSizeV", "2.5", title), out double size); return size; } set => Regkey.setKeyLU("StockListTraceBreakBelowSizeV", value, title); }
+        public static bool StockListTraceBreakOnDirectionChange { get => (string)Regkey.getKeyLU("StockListTraceBreakOnDirectionChange", "False", title) == "True"; set => Regkey.setKeyLU("StockListTraceBreakOnDirectionChange", value, title); }
+        public static bool JustDoItBreakOnThreadSize { get => (string)Regkey.getKeyLU("JustDoItBreakOnThreadSize", "False", title) == "True"; set => Regkey.setKeyLU("JustDoItBreakOnThreadSize", value, title); }
+        public static bool JustDoItBreakOnWeldSize { get => (string)Regkey.getKeyLU("JustDoItBreakOnWeldSize", "False", title) == "True"; set => Regkey.setKeyLU("JustDoItBreakOnWeldSize", value, title); }
+        public static string showDockedPanel { get => (string)Regkey.getKeyLU("dockedPanel", "Y", title); set => Regkey.setKeyLU("dockedPanel", value, title); }
+        public static int revitLengthRoundTo { get => (int)Regkey.getKeyLU("revitLengthRoundTo", 1, title); set => Regkey.setKeyLU("revitLengthRoundTo", value, title); }
+        public static string ShowOutAt45 { get => (string)Regkey.getKey(baseRegKey, "ShowOutAt45", "off", @"\configuration"); set { Regkey.setKey(baseRegKey, "ShowOutAt45", value, @"\configuration"); configurationChangedEvent?.Invoke("ShowOutAt45"); } }
+        public static int LengthKeyPadType { get => (int)Regkey.getKey(baseRegKey, "LengthKeyPadType", 1, @"\configuration"); set { Regkey.setKey(baseRegKey, "LengthKeyPadType", value, @"\configuration"); configurationChangedEvent?.Invoke("LengthKeyPadType"); } }
+        public static string enforceUniqueLines { get => (string)Regkey.getKey(baseRegKey, "enforceUniqueLines", "on", @"\configuration"); set { Regkey.setKey(baseRegKey, "enforceUniqueLines", value, @"\configuration"); configurationChangedEvent?.Invoke("enforceUniqueLines"); } }
+        public static string autoIncrementNewLines { get => (string)Regkey.getKey(baseRegKey, "autoIncrementNewLines", "on", @"\configuration"); set { Regkey.setKey(baseRegKey, "autoIncrementNewLines", value, @"\configuration"); configurationChangedEvent?.Invoke("enforceUniqueLines"); } }
+        public static string extractNonPipes { get => (string)Regkey.getKey(baseRegKey, "extractNonPipes", "off", @"\configuration"); set { Regkey.setKey(baseRegKey, "extractNonPipes", value, @"\configuration"); configurationChangedEvent?.Invoke("extractNonPipes"); } }
+        public static string initialWeldLineName { get => (string)Regkey.getKey(baseRegKey, "initialWeldLineName", "ML-1", @"\configuration"); set { Regkey.setKey(baseRegKey, "initialWeldLineName", value, @"\configuration"); configurationChangedEvent?.Invoke("initialWeldLineName"); } }
+        public static string initialThreadLineName { get => (string)Regkey.getKey(baseRegKey, "initialThreadLineName", "BL-1", @"\configuration"); set { Regkey.setKey(baseRegKey, "initialThreadLineName", value, @"\configuration"); configurationChangedEvent?.Invoke("initialThreadLineName"); } }
+        public static string initialISPDropLineName { get => (string)Regkey.getKey(baseRegKey, "initialISPDropLineName", "ISP-1", @"\configuration"); set { Regkey.setKey(baseRegKey, "initialISPDropLineName", value, @"\configuration"); configurationChangedEvent?.Invoke("initialISPDropLineName"); } }
+        public static string FavoriteHangers { get => (string)Regkey.getKey(baseRegKey, "favoriteHangers", "", ""); set => Regkey.setKey(baseRegKey, "favoriteHangers", value, ""); }
+        public static bool supportEightthInch { get => Convert.ToBoolean(Regkey.getKeyLU("supportEightthInch", false, title)); set { Regkey.setKeyLU("supportEightthInch", value, title); configurationChangedEvent?.Invoke("supportEightthInch"); } }
         public static string VikingLocation = "Viking-Fabrication-Services";
 
-        public static string FabLocationGid { get => Regkey.getKeyLU("fabLocationGid", VikingLocation, title); set { Regkey.setKeyLU("fabLocationGid", value, title); configurationChangedEvent?.Invoke("fabLocationGid"); } }
+        public static string FabLocationGid { get => (string)Regkey.getKeyLU("fabLocationGid", VikingLocation, title); set { Regkey.setKeyLU("fabLocationGid", value, title); configurationChangedEvent?.Invoke("fabLocationGid"); } }
 
-        public static string stockList_IncludeCapsPlugs { get => Regkey.getKeyLU("stockList_IncludeCapsPlugs", "N", title); set => Regkey.setKeyLU("stockList_IncludeCapsPlugs", value, title); }
+        public static string stockList_IncludeCapsPlugs { get => (string)Regkey.getKeyLU("stockList_IncludeCapsPlugs", "N", title); set => Regkey.setKeyLU("stockList_IncludeCapsPlugs", value, title); }
 
-        public static string GroupBySelection { get => Regkey.getKeyLU("GroupBySelection", "none", title); set => Regkey.setKeyLU("GroupBySelection", value, title); }
-        public static string QuotedBy { get => Regkey.getKeyLU("QuotedBy", "", title); set => Regkey.setKeyLU("QuotedBy", value, title); }
+        public static string GroupBySelection { get => (string)Regkey.getKeyLU("GroupBySelection", "none", title); set => Regkey.setKeyLU("GroupBySelection", value, title); }
+        public static string QuotedBy { get => (string)Regkey.getKeyLU("QuotedBy", "", title); set => Regkey.setKeyLU("QuotedBy", value, title); }
 
 
-        public static string ignoreNetworkDriveWarning { get => Regkey.getKey(baseRegKey, "ignoreNetworkDriveWarning", "", ""); set => Regkey.setKey(baseRegKey, "ignoreNetworkDriveWarning", value, ""); }
+        public static string ignoreNetworkDriveWarning { get => (string)Regkey.getKey(baseRegKey, "ignoreNetworkDriveWarning", "", ""); set => Regkey.setKey(baseRegKey, "ignoreNetworkDriveWarning", value, ""); }
 
         public static string CurrentOwner { get; set; } = "U";
 
@@ -272,7 +270,7 @@ namespace configNameSpace
                 {
                     return "off";
                 }
-                return Regkey.getKeyLU("CSRCentralMode", "off", title);
+                return (string)Regkey.getKeyLU("CSRCentralMode", "off", title);
             }
             set
             {
@@ -288,7 +286,7 @@ namespace configNameSpace
                 {
                     return "off";
                 }
-                return Regkey.getKeyLU("CSRMode", "off", title);
+                return (string)Regkey.getKeyLU("CSRMode", "off", title);
             }
             set
             {

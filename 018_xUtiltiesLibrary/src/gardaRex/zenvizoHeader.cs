@@ -86,14 +86,14 @@ namespace gardaRex {
             this.f.ControlBox = false;
             this.f.SizeGripStyle = SizeGripStyle.Hide;
             this.f.FormBorderStyle = FormBorderStyle.FixedSingle;
-            this.f.Icon = (Icon)res.obj("zenvizo1");
+            this.f.Icon = (Icon)res.LoadObject("zenvizo1");
 
             this.pan = pan;
 
             // Without an icon, the standard 24x24 brand image fills the title bar icon.
             if (icon == null)
             {
-                this.icon = (System.Drawing.Image)res.obj("ZenvizoBlue_V24X24");
+                this.icon = (System.Drawing.Image)res.LoadObject("ZenvizoBlue_V24X24");
             }
             else
             {
@@ -228,11 +228,11 @@ namespace gardaRex {
             this.btnLogo.TabIndex = 23;
             this.btnLogo.TabStop = false;
             this.btnLogo.UseVisualStyleBackColor = false;
-            this.btnLogo.Image = (System.Drawing.Image)res.Bmp("zenvizoSplash");
+            this.btnLogo.Image = (System.Drawing.Image)res.LoadBitmap("zenvizoSplash");
             // 
             // line1
             // 
-            this.line1.FlatAppearance.BorderColor = configWinForm.colorZenvizoHeaderGreyeLine;
+            this.line1.FlatAppearance.BorderColor = configWinForm.colorVikingHeaderGreyeLine;
             this.line1.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
             this.line1.Location = new System.Drawing.Point(2, 83);
             this.line1.Margin = new System.Windows.Forms.Padding(0);
@@ -241,8 +241,8 @@ namespace gardaRex {
             // 
             // btnHidden
             // 
-            this.btnHidden.BackColor = configWinForm.colorZenvizoHeaderBlueLine;
-            this.btnHidden.FlatAppearance.BorderColor = configWinForm.colorZenvizoHeaderGreyeLine;
+            this.btnHidden.BackColor = configWinForm.colorVikingHeaderBlueLine;
+            this.btnHidden.FlatAppearance.BorderColor = configWinForm.colorVikingHeaderGreyeLine;
             this.btnHidden.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
             this.btnHidden.FlatAppearance.MouseOverBackColor = this.btnHidden.BackColor;
             this.btnHidden.ForeColor = Color.Transparent;
@@ -256,7 +256,7 @@ namespace gardaRex {
             // 
             // line2
             // 
-            this.line2.FlatAppearance.BorderColor = configWinForm.colorZenvizoHeaderGreyeLine;
+            this.line2.FlatAppearance.BorderColor = configWinForm.colorVikingHeaderGreyeLine;
             this.line2.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
             // Line2 runs from the button's right edge to 2 px short of the form's right edge. With
             // a form 600 wide, the width is 600 - 289 - 2 = 309.
@@ -270,7 +270,7 @@ namespace gardaRex {
             // 
             this.lblTrusted.AutoSize = false;
             this.lblTrusted.Font = new System.Drawing.Font("Arial Unicode MS", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.lblTrusted.ForeColor = configWinForm.colorZenvizoHeaderBlueText;
+            this.lblTrusted.ForeColor = configWinForm.colorVikingHeaderBlueText;
             // Right-aligned text sits 22 px above line2, so it ends 5 px inside the form's right
             // edge (200 - 195).
             this.lblTrusted.Location = new System.Drawing.Point(f.Width - 200, this.line2.Top - 22);
@@ -437,13 +437,13 @@ namespace gardaRex {
             // minimise button.
             this.btnIcon.BackgroundImage = this.icon;
             this.btnClose.BackgroundImageLayout = ImageLayout.Zoom;
-            this.btnClose.BackgroundImage = (System.Drawing.Image)res.obj("CancelButton_16x16");
+            this.btnClose.BackgroundImage = (System.Drawing.Image)res.LoadObject("CancelButton_16x16");
             this.btnHelp.Text = "";
             this.btnHelp.BackgroundImageLayout = ImageLayout.Stretch;
-            this.btnHelp.BackgroundImage = (System.Drawing.Image)res.obj("Help_16x16");
+            this.btnHelp.BackgroundImage = (System.Drawing.Image)res.LoadObject("Help_16x16");
             this.btnMin.Text = "";
             this.btnMin.BackgroundImageLayout = ImageLayout.Zoom;
-            this.btnMin.BackgroundImage = (System.Drawing.Image)res.obj("Minimize_16x16");
+            this.btnMin.BackgroundImage = (System.Drawing.Image)res.LoadObject("Minimize_16x16");
         }
     }
 }

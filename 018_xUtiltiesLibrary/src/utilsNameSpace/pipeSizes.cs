@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ZenvizoControls;
 using BelsaVia;
 
 namespace utilsNameSpace

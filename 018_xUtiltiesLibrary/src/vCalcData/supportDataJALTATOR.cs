@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.Revit.UI;
 using vDesignData;
 using ControlLib;
-using vStockData;
 using BelsaVia;
 using System.Diagnostics.Eventing;
 using ZenbeRel;
@@ -30,7 +29,7 @@ namespace vCalcData
         {
             // Always true in this call.
             bool runOnceDuringTheSessionForComponents = true;
-            string localMarketDb = configNameSpace.config_vList.zenvizoStockListingData + configNameSpace.config_vList.componentsMarketDb + ".vdb";
+            string localMarketDb = configNameSpace.config_vList.vikingStockListingData + configNameSpace.config_vList.componentsMarketDb + ".vdb";
             if (supportData.getSupportData_JALTATOR(runningOnDesktop, runOnceDuringTheSessionForComponents, configNameSpace.config_vList.componentsMarketDbDownload, localMarketDb) == 0)
             {
                 return processComponents();
@@ -49,9 +48,9 @@ namespace vCalcData
                         
             string downloadFileHangers = configNameSpace.configCommon.vikingProgramDataTemp + @"\hangers.zip";
 
-            string finalFile = configNameSpace.config_vList.zenvizoStockListingData + configNameSpace.config_vList.componentsMarketDb + ".vdb";
+            string finalFile = configNameSpace.config_vList.vikingStockListingData + configNameSpace.config_vList.componentsMarketDb + ".vdb";
             string finalLocation = configNameSpace.configCommon.vikingProgramDataTemp;
-            string finalHangerLocation = configNameSpace.config_vList.zenvizoStockListingData + @"\images\hangers";
+            string finalHangerLocation = configNameSpace.config_vList.vikingStockListingData + @"\images\hangers";
 
             // This extraction is outside any try. A failure here reaches the caller instead of
             // returning 1. The files read below are expected to come out of this zip.
@@ -91,7 +90,7 @@ namespace vCalcData
 
                     // empty.vdb is replaced from the package on every update. It is deleted first
                     // because File.Copy without overwrite throws when the target exists.
-                    string delEmptyDB = configNameSpace.config_vList.zenvizoStockListingData + @"\" + @"empty.vdb";
+                    string delEmptyDB = configNameSpace.config_vList.vikingStockListingData + @"\" + @"empty.vdb";
                     if (File.Exists(delEmptyDB))
                     {
                         File.Delete(delEmptyDB);
@@ -118,7 +117,7 @@ namespace vCalcData
                     string[] files = Directory.GetFiles(finalLocation + @"\hangers", "*.*", SearchOption.TopDirectoryOnly);
                     foreach (string file in files)
                     {
-                        string newFile = file.Replace(finalLocation, configNameSpace.config_vList.zenvizoStockListingData + @"\images");
+                        string newFile = file.Replace(finalLocation, configNameSpace.config_vList.vikingStockListingData + @"\images");
                         File.Copy(file, newFile, true);
                     }
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ZenbeRel;
-using VikingControls;
 using utilsNameSpace;
 using Microsoft.Win32;
 using System.Windows.Forms;

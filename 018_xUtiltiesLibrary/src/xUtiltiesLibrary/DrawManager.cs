@@ -8,9 +8,6 @@ using System;
 using System.Collections.Generic;
 using ZenbeRel;
 using FenmeRia;
-using VikingRevit.FamilyCreation;
-using static xUtiltiesLibrary.FilledRegionPoint;
-using static xUtiltiesLibrary.Helpers_Math;
 
 namespace xUtiltiesLibrary
 {

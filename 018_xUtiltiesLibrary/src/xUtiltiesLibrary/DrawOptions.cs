@@ -20,7 +20,15 @@ namespace xUtiltiesLibrary
             PickedRooms,
             PickedSpaces,
             PickedRoomsLinked,
-            PickedSpacesLinked
+            PickedSpacesLinked,
+            Box
+        }
+
+        /// <summary>The values of coverageType.</summary>
+        public static class eType
+        {
+            public const int MaxAreaCoverage = 1;
+            public const int FixedCoverage = -1;
         }
 
         /// <summary>

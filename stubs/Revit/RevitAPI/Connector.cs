@@ -38,6 +38,7 @@ namespace Autodesk.Revit.DB
         public double Radius => radius();
 
         public bool IsConnected => refs.Count > 0;
+        public bool IsValidObject => Owner.IsValidObject;
         public ConnectorSet AllRefs => new ConnectorSet(refs.ToList());
         /// <summary>Family parameters that drive this connector's properties.</summary>
         internal Dictionary<ElementId, ElementId> AssociatedParameters { get; } = new Dictionary<ElementId, ElementId>();
@@ -144,6 +145,6 @@ namespace Autodesk.Revit.DB
         Undefined = 0, Normal = 1, DuctMounted = 2, JunctionBox = 3, AttachesTo = 4, BreaksInto = 5,
         Elbow = 6, Transition = 7, Tee = 8, Cross = 9, Cap = 10, TapPerpendicular = 11, TapAdjustable = 12,
         Offset = 13, Union = 14, SpudPerpendicular = 15, SpudAdjustable = 16, ValveNormal = 17,
-        ValveBreaksInto = 18, MultiPort = 19, TransitionCap = 20, FlangeAssemblyTwoPiece = 21,
+        ValveBreaksInto = 18, MultiPort = 19, TransitionCap = 20, FlangeAssemblyTwoPiece = 21, Flange = 22, Plug = 23,
     }
 }

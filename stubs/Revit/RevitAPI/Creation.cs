@@ -7,7 +7,7 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.Creation
 {
-    public class Document
+    public partial class Document
     {
         private readonly DB.Document document;
 

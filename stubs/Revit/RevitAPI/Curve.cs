@@ -43,6 +43,33 @@ namespace Autodesk.Revit.DB
         }
 
         internal abstract SetComparisonResult Compare(Curve other, out List<XYZ> points);
+
+        public double ApproximateLength => Length;
+
+        private Line AsLine => this as Line ?? throw new NotSupportedException("The stand-in has lines only.");
+
+        /// <summary>The nearest point of the curve, with its parameter along it and its distance.</summary>
+        public IntersectionResult Project(XYZ point)
+        {
+            Line line = AsLine;
+            double along = line.Project(point);
+            if (line.IsBound) along = Math.Max(0, Math.Min(line.Length, along));
+            XYZ nearest = line.Evaluate(along, false);
+            return new IntersectionResult { XYZPoint = nearest, Parameter = along, Distance = nearest.DistanceTo(point) };
+        }
+
+        /// <summary>The point at the parameter, with the first derivative (for a line, its direction times length) as BasisX.</summary>
+        public Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            Line line = AsLine;
+            return new Transform(line.Evaluate(parameter, normalized), line.Direction.Multiply(line.IsBound ? line.Length : 1), XYZ.Zero, XYZ.Zero);
+        }
+
+        public IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
+
+        /// <summary>The curve moved sideways by the distance, in the plane normal to the reference vector.</summary>
+        public Curve CreateOffset(double offsetDist, XYZ referenceVector) =>
+            AsLine.Moved(referenceVector.CrossProduct(AsLine.Direction).Normalize().Multiply(offsetDist));
     }
 
     public class Line : Curve
@@ -139,6 +166,8 @@ namespace Autodesk.Revit.DB
     public class IntersectionResult
     {
         public XYZ XYZPoint { get; internal set; }
+        public double Parameter { get; internal set; }
+        public double Distance { get; internal set; }
     }
 
     public class IntersectionResultArray

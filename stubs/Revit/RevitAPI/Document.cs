@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Document
+    public partial class Document
     {
         private readonly SortedDictionary<long, Element> elements = new SortedDictionary<long, Element>();
         private Units units = new Units(UnitSystem.Imperial);
@@ -129,6 +129,17 @@ namespace Autodesk.Revit.DB
             return status = TransactionStatus.Started;
         }
 
+        public TransactionStatus GetStatus() => status;
+        public bool IsValidObject => true;
+
+        /// <summary>Ends the transaction unrecorded. The stand-in keeps no undo: what it changed stays.</summary>
+        public TransactionStatus RollBack()
+        {
+            if (status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
+            document.openTransaction = null;
+            return status = TransactionStatus.RolledBack;
+        }
+
         public TransactionStatus Commit()
         {
             if (status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
@@ -160,6 +171,9 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
 
         public Element FirstElement() => this.FirstOrDefault();
+        public IList<Element> ToElements() => this.ToList();
+        public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
+        public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesElement);
         public int GetElementCount() => this.Count();
 
         private FilteredElementCollector Where(Func<Element, bool> filter)
@@ -182,6 +196,41 @@ namespace Autodesk.Revit.DB
             if (element.Location is LocationCurve lc && lc.Curve is Line line) lc.Curve = line.Moved(translation);
             else if (element.Location is LocationPoint lp) lp.Point = lp.Point.Add(translation);
             else throw new Exceptions.ArgumentException("The element cannot be moved.");
+        }
+
+        public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
+        {
+            foreach (ElementId id in elementsToMove) MoveElement(document, id, translation);
+        }
+
+        /// <summary>Turns the element about the axis by the angle (radians, right-handed).</summary>
+        public static void RotateElement(Document document, ElementId elementToRotate, Line axis, double angle)
+        {
+            Element element = document.GetElement(elementToRotate);
+            XYZ origin = axis.Origin, direction = axis.Direction;
+            if (element.Location is LocationCurve lc && lc.Curve is Line line)
+                lc.Curve = Line.CreateBound(Rotate(line.GetEndPoint(0), origin, direction, angle), Rotate(line.GetEndPoint(1), origin, direction, angle));
+            else if (element.Location is LocationPoint lp)
+            {
+                lp.Point = Rotate(lp.Point, origin, direction, angle);
+                if (element is FamilyInstance instance) instance.Turn(direction, angle);
+            }
+            else throw new Exceptions.ArgumentException("The element cannot be rotated.");
+        }
+
+        public static void RotateElements(Document document, ICollection<ElementId> elementsToRotate, Line axis, double angle)
+        {
+            foreach (ElementId id in elementsToRotate) RotateElement(document, id, axis, angle);
+        }
+
+        /// <summary>A point turned about the axis through origin (Rodrigues' formula).</summary>
+        internal static XYZ Rotate(XYZ point, XYZ origin, XYZ axis, double angle) => Turn(point.Subtract(origin), axis, angle).Add(origin);
+
+        internal static XYZ Turn(XYZ v, XYZ axis, double angle)
+        {
+            XYZ u = axis.Normalize();
+            double cos = System.Math.Cos(angle), sin = System.Math.Sin(angle);
+            return v.Multiply(cos).Add(u.CrossProduct(v).Multiply(sin)).Add(u.Multiply(u.DotProduct(v) * (1 - cos)));
         }
 
         /// <summary>Copies the element, unconnected, moved by the translation.</summary>

@@ -21,6 +21,19 @@ namespace Autodesk.Revit.DB
         public Document Document { get; internal set; }
         public Category Category { get; internal set; }
         public Location Location { get; internal set; }
+        public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
+        public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
+        internal ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+
+        public virtual ElementId GetTypeId() => TypeId;
+
+        /// <summary>Gives the element another type of its kind.</summary>
+        public virtual ElementId ChangeTypeId(ElementId typeId)
+        {
+            if (Document.GetElement(typeId) is not ElementType) throw new Exceptions.ArgumentException("The id is not an element type.");
+            TypeId = typeId;
+            return Id;
+        }
 
         public virtual string Name { get => name ?? ""; set => name = value; }
 
@@ -151,7 +164,7 @@ namespace Autodesk.Revit.DB
         internal BuiltInCategory BuiltInCategory { get; }
     }
 
-    internal enum StorageType { None, Integer, Double, String, ElementId }
+    public enum StorageType { None, Integer, Double, String, ElementId }
 
     public class Definition
     {
@@ -193,8 +206,8 @@ namespace Autodesk.Revit.DB
             : StorageType.None;
 
         public Definition Definition { get; }
-        internal StorageType StorageType { get; }
-        internal bool IsReadOnly => read != null && write == null;
+        public StorageType StorageType { get; }
+        public bool IsReadOnly => read != null && write == null;
         internal object Value => read != null ? read() : value;
 
         public double AsDouble() => Value is double d ? d : 0;
@@ -205,6 +218,10 @@ namespace Autodesk.Revit.DB
         public bool Set(double v) => Store(StorageType.Double, v);
         public bool Set(int v) => Store(StorageType.Integer, v);
         public bool Set(string v) => Store(StorageType.String, v);
+        public bool Set(ElementId v) => Store(StorageType.ElementId, v);
+
+        /// <summary>The value as the user sees it: a number as entered, an id as its number.</summary>
+        public string AsValueString() => Value is double d ? d.ToString(System.Globalization.CultureInfo.InvariantCulture) : Value?.ToString();
 
         private bool Store(StorageType storage, object v)
         {
@@ -230,7 +247,7 @@ namespace Autodesk.Revit.DB
     {
         internal LocationPoint(XYZ point) { Point = point; }
 
-        public XYZ Point { get; internal set; }
+        public XYZ Point { get; set; }
     }
 
     public class LocationCurve : Location

@@ -47,7 +47,30 @@ namespace Autodesk.Revit.DB
                 : new MEPModel(this);
         }
 
-        public FamilySymbol Symbol { get; }
+        public FamilySymbol Symbol { get; private set; }
+
+        /// <summary>How far the instance is turned from its family's own axes, as a rotation of its ports.</summary>
+        private (XYZ axis, double angle)[] turns = System.Array.Empty<(XYZ, double)>();
+
+        internal void Turn(XYZ axis, double angle) => turns = turns.Append((axis, angle)).ToArray();
+
+        private XYZ Turned(XYZ v)
+        {
+            foreach (var (axis, angle) in turns) v = ElementTransformUtils.Turn(v, axis, angle);
+            return v;
+        }
+
+        public override ElementId GetTypeId() => Symbol.Id;
+
+        /// <summary>The instance's placement points as references, for dimensions.</summary>
+        public IList<FamilyPointPlacementReference> GetFamilyPointPlacementReferences() =>
+            PlacementPoints.Select(id => new FamilyPointPlacementReference(new Reference(id, ((ReferencePoint)Document.GetElement(id)).Position))).ToList();
+
+        public override ElementId ChangeTypeId(ElementId typeId)
+        {
+            Symbol = Document.GetElement(typeId) as FamilySymbol ?? throw new Exceptions.ArgumentException("The id is not a family type.");
+            return Id;
+        }
         public MEPModel MEPModel { get; private set; }
         public override string Name { get => Symbol.Name; set => Symbol.Name = value; }
 
@@ -56,7 +79,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Adds a port placed relative to the instance's location point.</summary>
         internal Connector AddConnector(XYZ offset, XYZ direction, double radius, ConnectorType type = ConnectorType.End, int id = -1) =>
-            MEPModel.ConnectorManager.Add(type, () => Transform.FromZAxis(((LocationPoint)Location).Point.Add(offset), direction), () => radius, id);
+            MEPModel.ConnectorManager.Add(type, () => Transform.FromZAxis(((LocationPoint)Location).Point.Add(Turned(offset)), Turned(direction)), () => radius, id);
 
         internal XYZ OffsetOf(XYZ point) => point.Subtract(((LocationPoint)Location).Point);
 
@@ -65,6 +88,7 @@ namespace Autodesk.Revit.DB
             var copy = (FamilyInstance)base.Clone();
             copy.MEPModel = MEPModel is MechanicalFitting m ? new MechanicalFitting(copy, m.PartType) : new MEPModel(copy);
             copy.PlacementPoints = new List<ElementId>();
+            copy.turns = System.Array.Empty<(XYZ, double)>();
             foreach (Connector c in MEPModel.ConnectorManager.list)
             {
                 Connector added = copy.AddConnector(OffsetOf(c.Origin), c.CoordinateSystem.BasisZ, c.Radius, c.ConnectorType, c.Id);
@@ -99,6 +123,15 @@ namespace Autodesk.Revit.DB
         public static bool IsAdaptiveComponentInstance(FamilyInstance familyInstance) => familyInstance.PlacementPoints.Count > 0;
 
         public static IList<ElementId> GetInstancePlacementPointElementRefIds(FamilyInstance familyInstance) => familyInstance.PlacementPoints.ToList();
+
+        /// <summary>An adaptive instance of the type, its one placement point at the origin until the caller places it.</summary>
+        public static FamilyInstance CreateAdaptiveComponentInstance(Document document, FamilySymbol familySymbol)
+        {
+            FamilyInstance instance = document.Add(new FamilyInstance(document, familySymbol, XYZ.Zero));
+            ReferencePoint point = document.Add(new ReferencePoint(document, instance.Id, XYZ.Zero));
+            instance.PlacementPoints.Add(point.Id);
+            return instance;
+        }
     }
 
     /// <summary>An adaptive placement point; it may be hosted on an edge, which then places it.</summary>
@@ -136,6 +169,11 @@ namespace Autodesk.Revit.DB
         }
 
         internal override IEnumerable<XYZ> PointsForBounds() { yield return Position; }
+
+        internal override IEnumerable<GeometryObject> Geometry(Options options)
+        {
+            yield return new Point(Position, options.ComputeReferences ? new Reference(Id, Position) : null);
+        }
     }
 
     public abstract class PointElementReference { }
@@ -178,5 +216,15 @@ namespace Autodesk.Revit.DB
         internal PointOnCurveMeasurementType MeasurementType { get; }
         internal double MeasurementValue { get; }
         internal PointOnCurveMeasureFrom MeasureFrom { get; }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public class FamilyPointPlacementReference
+    {
+        internal FamilyPointPlacementReference(Reference pointReference) { PointReference = pointReference; }
+
+        public Reference PointReference { get; }
     }
 }

@@ -72,8 +72,52 @@ namespace Autodesk.Revit.DB
             IsCenterline = centerline;
         }
 
+        /// <summary>A reference to the whole element.</summary>
+        public Reference(Element element) : this(element.Id) { }
+
         public ElementId ElementId { get; }
         public XYZ GlobalPoint { get; }
+        /// <summary>The element in a linked document, when the reference is to one.</summary>
+        public ElementId LinkedElementId { get; internal set; } = ElementId.InvalidElementId;
         internal bool IsCenterline { get; }
     }
+}
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A point of an element's geometry, such as a reference point's own.</summary>
+    public class Point : GeometryObject
+    {
+        internal Point(XYZ coord, Reference reference) { Coord = coord; Reference = reference; }
+
+        public XYZ Coord { get; }
+        public Reference Reference { get; }
+    }
+
+    /// <summary>A model or detail line: an element along a curve.</summary>
+    public class CurveElement : Element
+    {
+        internal CurveElement(Document document, Curve curve) : base(document, BuiltInCategory.OST_Lines) { Location = new LocationCurve(curve); }
+
+        public Curve GeometryCurve => ((LocationCurve)Location).Curve;
+    }
+
+    /// <summary>A linked model placed in the document.</summary>
+    public class RevitLinkInstance : Element
+    {
+        private readonly Document linked;
+
+        internal RevitLinkInstance(Document document, Document linked) : base(document, BuiltInCategory.OST_RvtLinks)
+        {
+            this.linked = linked;
+            linked.IsLinked = true;
+        }
+
+        public Document GetLinkDocument() => linked;
+    }
+}
+
+namespace Autodesk.Revit.DB.Structure
+{
+    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
 }

@@ -5,3 +5,4 @@ namespace Autodesk.Revit.DB.Mechanical { internal static class NamespaceMarker {
 namespace Autodesk.Revit.DB.Structure { internal static class NamespaceMarker { } }
 namespace Autodesk.Revit.DB.Analysis { internal static class NamespaceMarker { } }
 namespace Autodesk.Revit.Attributes { internal static class NamespaceMarker { } }
+namespace Autodesk.Revit.DB.ExtensibleStorage { internal static class NamespaceMarker { } }

@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
         public double Diameter { get; internal set; }
         internal Line Line => (Line)((LocationCurve)Location).Curve;
         internal ElementId SystemTypeId { get; set; } = ElementId.InvalidElementId;
-        internal ElementId LevelId { get; set; } = ElementId.InvalidElementId;
 
         private void AddEnds()
         {
@@ -91,9 +90,9 @@ namespace Autodesk.Revit.DB
             UsedInSizing = usedInSizing;
         }
 
-        internal double NominalDiameter { get; }
-        internal double InnerDiameter { get; }
-        internal double OuterDiameter { get; }
+        public double NominalDiameter { get; }
+        public double InnerDiameter { get; }
+        public double OuterDiameter { get; }
         internal bool UsedInSizeLists { get; }
         internal bool UsedInSizing { get; }
     }
@@ -174,11 +173,14 @@ namespace Autodesk.Revit.DB.Plumbing
     {
         internal Pipe(Document document, Line line, double diameter) : base(document, BuiltInCategory.OST_PipeCurves, line, diameter) { }
 
-        internal ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         internal ElementId SegmentId { get; set; } = ElementId.InvalidElementId;
 
         public PipeType PipeType => Document.GetElement(TypeId) as PipeType;
         public PipeSegment PipeSegment => Document.GetElement(SegmentId) as PipeSegment;
+        public Level ReferenceLevel => Document.GetElement(LevelId) as Level;
+
+        /// <summary>The piping system the pipe belongs to; of the pipe's system type.</summary>
+        public MEPSystem MEPSystem => Document.GetElement(SystemTypeId) is PipingSystemType ? new MEPSystem(Document, SystemTypeId) : null;
         public override string Name { get => PipeType?.Name ?? ""; set { } }
 
         /// <summary>A pipe of the type's first segment, one inch across until the caller sizes it.</summary>
@@ -199,20 +201,28 @@ namespace Autodesk.Revit.DB.Plumbing
     public class FlexPipe : MEPCurve
     {
         internal FlexPipe(Document document, Line line, double diameter) : base(document, BuiltInCategory.OST_FlexPipeCurves, line, diameter) { }
+
+        /// <summary>A flex pipe through the points (the stand-in runs it straight from the first to the last), one inch across.</summary>
+        public static FlexPipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, XYZ startTangent, XYZ endTangent, IList<XYZ> points) =>
+            Create(document, systemTypeId, pipeTypeId, levelId, points);
+
+        public static FlexPipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, IList<XYZ> points)
+        {
+            if (document.GetElement(pipeTypeId) is not FlexPipeType) throw new Exceptions.ArgumentException("pipeTypeId is not a flex pipe type.");
+            if (points.Count < 2) throw new Exceptions.ArgumentException("A flex pipe needs two points at least.");
+            var flex = new FlexPipe(document, Line.CreateBound(points[0], points[points.Count - 1]), 1.0 / 12)
+            {
+                TypeId = pipeTypeId,
+                SystemTypeId = systemTypeId,
+                LevelId = levelId,
+            };
+            return document.Add(flex);
+        }
     }
 
-    public class PipeType : ElementType
+    public class PipeType : MEPCurveType
     {
         internal PipeType(Document document) : base(document, BuiltInCategory.OST_PipeCurves) { }
-
-        public RoutingPreferenceManager RoutingPreferenceManager { get; private set; } = new RoutingPreferenceManager();
-
-        internal override Element Clone()
-        {
-            var copy = (PipeType)base.Clone();
-            copy.RoutingPreferenceManager = RoutingPreferenceManager.Copy();
-            return copy;
-        }
     }
 
     public class PipingSystemType : ElementType
@@ -225,6 +235,9 @@ namespace Autodesk.Revit.DB.Plumbing
         internal PipeScheduleType(Document document, string name) : base(document, BuiltInCategory.OST_PipeSchedules) { Name = name; }
 
         public static PipeScheduleType Create(Document document, string name) => document.Add(new PipeScheduleType(document, name));
+
+        public static ElementId GetPipeScheduleId(Document document, string name) =>
+            new FilteredElementCollector(document).OfClass(typeof(PipeScheduleType)).FirstOrDefault(s => s.Name == name)?.Id ?? ElementId.InvalidElementId;
     }
 
     /// <summary>A material and schedule with the sizes made in it; named "material - schedule".</summary>

@@ -11,6 +11,11 @@ namespace Autodesk.Revit.DB
 
         internal View(Document document, string name) : base(document, BuiltInCategory.OST_Views) { Name = name; }
 
+        public ViewType ViewType { get; internal set; } = ViewType.FloorPlan;
+
+        /// <summary>The level a plan view shows.</summary>
+        public Level GenLevel => Document.GetElement(LevelId) as Level;
+
         internal IReadOnlyDictionary<ElementId, OverrideGraphicSettings> Overrides => overrides;
 
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
@@ -120,10 +125,35 @@ namespace Autodesk.Revit.DB
         internal List<ElementId> Tagged { get; }
 
         public ISet<ElementId> GetTaggedLocalElementIds() => new HashSet<ElementId>(Tagged);
+
+        /// <summary>A tag of the referenced element, in the view, with its head at the point.</summary>
+        public static IndependentTag Create(Document document, ElementId ownerDBViewId, Reference referenceToTag, bool addLeader, TagMode tagMode, TagOrientation tagOrientation, XYZ pnt)
+        {
+            if (document.GetElement(referenceToTag.ElementId) == null) throw new Exceptions.ArgumentException("The reference is not to an element of the document.");
+            var tag = document.Add(new IndependentTag(document, new List<ElementId> { referenceToTag.ElementId }) { OwnerViewId = ownerDBViewId, Location = new LocationPoint(pnt) });
+            return tag;
+        }
         public ISet<LinkElementId> GetTaggedElementIds() => new HashSet<LinkElementId>(Tagged.Select(id => new LinkElementId(id)));
 
         /// <summary>The first tagged element, as older Revit versions give it.</summary>
         public ElementId TaggedLocalElementId => Tagged.FirstOrDefault() ?? ElementId.InvalidElementId;
         public LinkElementId TaggedElementId => new LinkElementId(TaggedLocalElementId);
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Section, Legend, DraftingView }
+
+    public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY, TM_ADDBY_MATERIAL }
+
+    public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
+
+    public class View3D : View
+    {
+        internal View3D(Document document, string name) : base(document, name) { ViewType = ViewType.ThreeD; }
+
+        /// <summary>From the eye toward the model; the stand-in's 3D views look down from the south-east.</summary>
+        public XYZ ViewDirection { get; internal set; } = new XYZ(-1, 1, -1).Normalize();
     }
 }

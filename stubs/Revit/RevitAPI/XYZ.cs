@@ -6,6 +6,9 @@ namespace Autodesk.Revit.DB
     public class XYZ
     {
         public static XYZ Zero { get; } = new XYZ(0, 0, 0);
+        public static XYZ BasisX { get; } = new XYZ(1, 0, 0);
+        public static XYZ BasisY { get; } = new XYZ(0, 1, 0);
+        public static XYZ BasisZ { get; } = new XYZ(0, 0, 1);
 
         public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
@@ -18,6 +21,8 @@ namespace Autodesk.Revit.DB
         public XYZ Subtract(XYZ o) => new XYZ(X - o.X, Y - o.Y, Z - o.Z);
         public XYZ Multiply(double f) => new XYZ(X * f, Y * f, Z * f);
         public XYZ Negate() => new XYZ(-X, -Y, -Z);
+        public XYZ Divide(double f) => new XYZ(X / f, Y / f, Z / f);
+
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double GetLength() => Math.Sqrt(DotProduct(this));
@@ -43,6 +48,11 @@ namespace Autodesk.Revit.DB
             Math.Abs(X - o.X) <= tolerance && Math.Abs(Y - o.Y) <= tolerance && Math.Abs(Z - o.Z) <= tolerance;
 
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
+        public static XYZ operator -(XYZ a) => a.Negate();
+        public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
+        public static XYZ operator *(XYZ a, double f) => a.Multiply(f);
+        public static XYZ operator *(double f, XYZ a) => a.Multiply(f);
+        public static XYZ operator /(XYZ a, double f) => a.Divide(f);
 
         public override string ToString() => FormattableString.Invariant($"{X + 0.0:0.######},{Y + 0.0:0.######},{Z + 0.0:0.######}");
     }

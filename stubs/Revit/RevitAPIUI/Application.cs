@@ -30,10 +30,33 @@ namespace Autodesk.Revit.UI
     {
         internal UIApplication(ApplicationServices.Application application, Document document)
         {
+            Application = application;
             ActiveUIDocument = document == null ? null : new UIDocument(document);
         }
 
+        /// <summary>The UI of the application, on the document it opened first.</summary>
+        public UIApplication(ApplicationServices.Application application) : this(application, application.ActiveDocument) { }
+
         public UIDocument ActiveUIDocument { get; }
+        public ApplicationServices.Application Application { get; }
+        public AddInId ActiveAddInId { get; } = new AddInId(new System.Guid("6c1a6e4e-3f1d-4c8e-9a55-0d2b1f6a9c01"));
+
+        /// <summary>The started add-in's host side, whose panes this application shows.</summary>
+        internal UIControlledApplication Host { get; set; }
+
+        public event System.EventHandler<Events.ViewActivatingEventArgs> ViewActivating;
+
+        public DockablePane GetDockablePane(DockablePaneId id) =>
+            Host != null && Host.Panes.TryGetValue(id, out DockablePane pane) ? pane : throw new Exceptions.InvalidOperationException("No dockable pane is registered with this id.");
+
+        /// <summary>The user switches to another view: ViewActivating, then the host's ViewActivated.</summary>
+        internal void ActivateView(View view)
+        {
+            View previous = view.Document.ActiveView;
+            ViewActivating?.Invoke(this, new Events.ViewActivatingEventArgs(previous, view));
+            view.Document.ActiveView = view;
+            Host?.ActivateView(this, previous, view);
+        }
     }
 
     public class UIDocument
@@ -49,6 +72,17 @@ namespace Autodesk.Revit.UI
 
         public Document Document { get; }
         public Selection.Selection Selection { get; }
+        public View ActiveView => Document.ActiveView;
+
+        /// <summary>The type the user was handed to place, last.</summary>
+        internal ElementType PlacementRequest { get; private set; }
+
+        /// <summary>Hands the type to the user to place, after the command; the stand-in notes it.</summary>
+        public void PostRequestForElementTypePlacement(ElementType elementType)
+        {
+            PlacementRequest = elementType;
+            System.Console.WriteLine("[place] " + elementType.Name + " (" + elementType.Id + ") is handed to the user to place");
+        }
 
         public IList<UIView> GetOpenUIViews() => views.ToList();
     }

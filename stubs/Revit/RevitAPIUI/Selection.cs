@@ -8,7 +8,18 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face }
+    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement }
+
+    public enum PickBoxStyle { Crossing, Enclosing, Directional }
+
+    /// <summary>The corners of a box the user dragged.</summary>
+    public class PickedBox
+    {
+        internal PickedBox(XYZ min, XYZ max) { Min = min; Max = max; }
+
+        public XYZ Min { get; }
+        public XYZ Max { get; }
+    }
 
     public interface ISelectionFilter
     {
@@ -37,6 +48,24 @@ namespace Autodesk.Revit.UI.Selection
                 Console.WriteLine("[pick] " + statusPrompt + ": element " + ids[0] + " can't be picked here");
             }
             throw new Exceptions.OperationCanceledException("The user cancelled the pick: " + statusPrompt);
+        }
+
+        /// <summary>Several elements, picked together (one "pick" line naming them).</summary>
+        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
+            PickElementsByRectangle(selectionFilter, statusPrompt).Select(e => new Reference(e.Id, Center(e))).ToList();
+
+        /// <summary>A point the user clicks: the point of the next pick.</summary>
+        public XYZ PickPoint(string statusPrompt)
+        {
+            if (document.Picks.Count == 0) throw new Exceptions.OperationCanceledException("The user cancelled the pick: " + statusPrompt);
+            return document.Picks.Dequeue().point ?? throw new Exceptions.OperationCanceledException("No point was picked: " + statusPrompt);
+        }
+
+        /// <summary>A box the user drags: from the points of the next two picks.</summary>
+        public PickedBox PickBox(PickBoxStyle style, string statusPrompt)
+        {
+            XYZ a = PickPoint(statusPrompt), b = PickPoint(statusPrompt);
+            return new PickedBox(new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)), new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)));
         }
 
         public IList<Element> PickElementsByRectangle(ISelectionFilter selectionFilter, string statusPrompt)

@@ -7,7 +7,6 @@ using RevitNameSpaceUT;
 using static System.Net.Mime.MediaTypeNames;
 using RevitCmdNameSpace;
 using ZenbeRel;
-using Parameters;
 using Autodesk.Revit.DB.Plumbing;
 
 namespace QuavaTor.frames

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using vListData;
 using System.Data;
-using static Zenvizo_Chat.Chat;
 using System.Xml.Linq;
 using Autodesk.Revit.UI;
 using RevitCmdNameSpace;

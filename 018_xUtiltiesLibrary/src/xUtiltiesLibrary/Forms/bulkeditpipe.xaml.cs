@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using vDesignRevit;
 using RevitNameSpaceUT;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Selection;

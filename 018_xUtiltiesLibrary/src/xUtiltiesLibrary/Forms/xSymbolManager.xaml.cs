@@ -8,9 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using BelsaVia;
 using BelsaVia.Network;
-using VikingControls.Programs;
 using ZenbeRel;
-using static BelsaVia.DBConnection;
 using static ZenbeRel.res;
 using Autodesk.Revit.DB;
 using FenmeRia;
@@ -21,7 +19,6 @@ using DataGridRow = System.Windows.Controls.DataGridRow;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
-using vDesignRevit;
 using RevitNameSpaceUT;
 using RevitCmdNameSpace;
 using RevitUtilsNameSpace;
@@ -287,7 +284,7 @@ namespace xUtiltiesLibrary.Forms
                 _lastShowMeKey = item.key;
                 _lastShowMeIndex = 0;
             }
-            RevitUT.showMe(item.ElementIds[_lastShowMeIndex]);
+            RevitUT.showMe(item.ElementIds[_lastShowMeIndex], 0);
         }
         #endregion
     }

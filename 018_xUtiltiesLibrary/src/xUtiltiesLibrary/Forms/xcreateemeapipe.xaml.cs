@@ -1,7 +1,5 @@
 using Autodesk.Revit.DB;
 using ControlLib;
-using GeometryLib;
-using GeometryLib.HydraulicCalcs;
 using Microsoft.Win32;
 using RevitCmdNameSpace;
 using RevitNameSpaceUT;
@@ -12,15 +10,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using BelsaVia;
-using VikingControls;
 using ZenbeRel;
 using FenmeRia;
-using VikingRevit.DesignData.UserControls;
-using VikingRevit.Family;
-using VikingRevit.Finish.FlexHoseUnits.Joints;
-using VikingRevit.Finish.FlexHoseUnits.Reducer;
-using VikingRevit.Finish.FlexHoseUnits.Rigid;
-using VikingRevit.HydCalc;
 
 namespace xUtiltiesLibrary.Forms
 {

@@ -11,7 +11,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using BelsaVia;
-using VikingControls;
 using ZenbeRel;
 using FenmeRia;
 

@@ -1,8 +1,6 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using ControlLib;
-using GeometryLib;
-using GeometryLib.HydraulicCalcs;
 using Microsoft.Win32;
 using RevitCmdNameSpace;
 using RevitNameSpaceUT;
@@ -13,14 +11,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using BelsaVia;
-using VikingControls;
 using ZenbeRel;
 using FenmeRia;
-using VikingRevit.DesignData.UserControls;
-using VikingRevit.Finish.FlexHoseUnits.Joints;
-using VikingRevit.Finish.FlexHoseUnits.Reducer;
-using VikingRevit.Finish.FlexHoseUnits.Rigid;
-using VikingRevit.HydCalc;
 
 namespace xUtiltiesLibrary.Forms
 {

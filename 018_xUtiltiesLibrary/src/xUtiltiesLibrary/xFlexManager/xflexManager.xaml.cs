@@ -12,7 +12,6 @@ using RevitCmdNameSpace;
 using FenmeRia;
 using ZenbeRel;
 using System.Linq;
-using ZaldeTia.FilterHelper;
 using BelsaVia;
 using System;
 using System.Collections.ObjectModel;

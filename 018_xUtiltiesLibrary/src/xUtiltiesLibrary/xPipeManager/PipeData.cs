@@ -8,7 +8,6 @@ using System.Windows;
 using BelsaVia;
 using static BelsaVia.log;
 using Newtonsoft.Json;
-using vDesign.libpipes;
 using System.Security.Cryptography;
 using ZenbeRel;
 using Autodesk.Revit.DB.ExtensibleStorage;

@@ -99,7 +99,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                     Pipe pipe = pp.element as Pipe;
                     RoutingPreferenceManager rpm = ((MEPCurveType)pipe.PipeType).RoutingPreferenceManager;
 
-                    var rpmBackup = RPMUtils.BackupRPM(rpm);
+                    var rpmBackup = RPMUtils.BackupRPM(rpm, RoutingPreferenceRuleGroupType.MechanicalJoints);
 
                     JoinRunData joinRun = null;
                     // That pipe may have ended up being deleted, during the previous iteration
@@ -108,7 +108,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                         joinRun = JoinPipe(doc, pipe, options);
                     }
 
-                    RPMUtils.RestoreRPM(rpm, rpmBackup);
+                    RPMUtils.RestoreRPM(rpm, rpmBackup, RoutingPreferenceRuleGroupType.MechanicalJoints);
 
                     tr.Commit();
 
@@ -379,7 +379,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                                     // does not cut the same run again from another of its pipes.
                                     completedPipeIds.UnionWith(to_process.consumed);
                                     RoutingPreferenceManager rpm = ((MEPCurveType)to_cut.PipeType).RoutingPreferenceManager;
-                                    var rpmrules = RPMUtils.BackupRPM(rpm);
+                                    var rpmrules = RPMUtils.BackupRPM(rpm, RoutingPreferenceRuleGroupType.MechanicalJoints);
                                     if (to_process.type == LineType.TAP)
                                     {
                                         var taps = getConnectedTaps(to_cut);
@@ -389,7 +389,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                                     {
                                         CutLine(to_process, options, hanger_hosts);
                                     }
-                                    RPMUtils.RestoreRPM(rpm, rpmrules);
+                                    RPMUtils.RestoreRPM(rpm, rpmrules, RoutingPreferenceRuleGroupType.MechanicalJoints);
                                 }
                             }
                         }
@@ -525,7 +525,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                             try
                             {
                                 RoutingPreferenceManager rpm = ((MEPCurveType)intersection_pipe.PipeType).RoutingPreferenceManager;
-                                var rpmrules = RPMUtils.BackupRPM(rpm);
+                                var rpmrules = RPMUtils.BackupRPM(rpm, RoutingPreferenceRuleGroupType.MechanicalJoints);
 
                                 Line line = (Line)((intersection_pipe.Location as LocationCurve).Curve as Line);
                                 XYZ direction = tap.ConnectedConnector.CoordinateSystem.BasisZ.Negate();
@@ -555,7 +555,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                                 Connector temp_conn = ConnectorUtilities.getClosestConnector(nc, tap.Origin);
                                 temp_conn.ConnectTo(tap.ConnectedConnector);
 
-                                RPMUtils.RestoreRPM(rpm, rpmrules);
+                                RPMUtils.RestoreRPM(rpm, rpmrules, RoutingPreferenceRuleGroupType.MechanicalJoints);
 
                                 str.Commit();
                             }
@@ -1827,7 +1827,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                 return;
             }
 
-            Connector pipeConnector = RevitUtilsNameSpace.ConnectorUtilities.getClosestValidUnconnectedPipeConnector(pipe, boundary.Origin);
+            Connector pipeConnector = FenmeRia.ConnectorUtilities.getClosestValidUnconnectedPipeConnector(pipe, boundary.Origin);
             if (pipeConnector == null)
             {
                 pipeConnector = getPipeEndConnectorAt(pipe, boundary.Origin);
@@ -1943,7 +1943,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
             // keeps its original orientation.
             bool preserveCurveDirection = isPipeConnectorAtCurveStart(location, matchedConnector);
             RoutingPreferenceManager rpm = ((MEPCurveType)pipe.PipeType).RoutingPreferenceManager;
-            var rpmbackups = RPMUtils.BackupRPM(rpm);
+            var rpmbackups = RPMUtils.BackupRPM(rpm, RoutingPreferenceRuleGroupType.MechanicalJoints);
             HashSet<long> deletedIds = new HashSet<long>();
 
             try
@@ -2009,7 +2009,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
             {
                 // Routing preferences are restored in a finally block, so an exception partway
                 // through a join still leaves the pipe type's rules as they were.
-                RPMUtils.RestoreRPM(rpm, rpmbackups);
+                RPMUtils.RestoreRPM(rpm, rpmbackups, RoutingPreferenceRuleGroupType.MechanicalJoints);
             }
 
             return joinRun;
@@ -2024,7 +2024,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
             Dictionary<Connector, Connector> map = new Dictionary<Connector, Connector>();
             ConnectorSetIterator csi = pipe.ConnectorManager.Connectors.ForwardIterator();
             RoutingPreferenceManager rpm = ((MEPCurveType)pipe.PipeType).RoutingPreferenceManager;
-            var rpmrules = RPMUtils.BackupRPM(rpm);
+            var rpmrules = RPMUtils.BackupRPM(rpm, RoutingPreferenceRuleGroupType.MechanicalJoints);
             while (csi.MoveNext())
             {
                 Connector cc = (Connector)csi.Current;
@@ -2052,7 +2052,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                     }
                 }
             }
-            RPMUtils.RestoreRPM(rpm, rpmrules);
+            RPMUtils.RestoreRPM(rpm, rpmrules, RoutingPreferenceRuleGroupType.MechanicalJoints);
             return map;
         }
 
@@ -2070,7 +2070,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
 
             // Disable Routing Preferences temporarily to allow for disconnecting of taps
             RoutingPreferenceManager rpm = ((MEPCurveType)pipe.PipeType).RoutingPreferenceManager;
-            var rpmrules = RPMUtils.BackupRPM(rpm);
+            var rpmrules = RPMUtils.BackupRPM(rpm, RoutingPreferenceRuleGroupType.MechanicalJoints);
 
             // Divide pipe Curve
             XYZ new_loc = geo_curve.Evaluate(0, true);
@@ -2109,7 +2109,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                 }
                 if (break_yes) break;
             }
-            RPMUtils.RestoreRPM(rpm, rpmrules);
+            RPMUtils.RestoreRPM(rpm, rpmrules, RoutingPreferenceRuleGroupType.MechanicalJoints);
             return output;
         }
 
@@ -2130,7 +2130,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                 output.Add(pipe);
                 // Grab taps
                 RoutingPreferenceManager rpm = ((MEPCurveType)pipe.PipeType).RoutingPreferenceManager;
-                var rpmrules = RPMUtils.BackupRPM(rpm);
+                var rpmrules = RPMUtils.BackupRPM(rpm, RoutingPreferenceRuleGroupType.MechanicalJoints);
                 List<XYZ> tap_locs = getTapLocations(pipe);
 
                 XYZ orig = locationCurve.Curve.Evaluate(0, true);
@@ -2242,7 +2242,7 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                         if (break_yes) break;
                     }
                 }
-                RPMUtils.RestoreRPM(rpm, rpmrules);
+                RPMUtils.RestoreRPM(rpm, rpmrules, RoutingPreferenceRuleGroupType.MechanicalJoints);
             }
             return output;
         }

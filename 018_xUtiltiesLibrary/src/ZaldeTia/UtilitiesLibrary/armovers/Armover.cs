@@ -10,6 +10,7 @@ using BelsaVia;
 using ZaldeTia.UtilitiesLibrary.xSprinkler2Tee;
 using RevitUtilsNameSpace;
 using utilsNameSpace;
+using ConnectorUtilities = FenmeRia.ConnectorUtilities;
 
 namespace ZaldeTia.UtilitiesLibrary.armovers
 {

@@ -8,6 +8,9 @@ namespace ZaldeTia.UtilitiesLibrary.armovers;
 /// </summary>
 public enum ArmoverStrategy
 {
+    // Not yet chosen: resolved from the layout and sprinkler type (NormalizeLegacyLayout).
+    AUTO = -1,
+
     PENDENT_DROP,
     PENDENT_OVER_DOWN,
     PENDENT_UP_OVER_DOWN,
@@ -59,7 +62,8 @@ public enum ArmoverSidewallElevationMode
 {
     MAINTAIN_EXISTING,
     B_DIMENSION,
-    D_DIMENSION
+    D_DIMENSION,
+    MATCH_TEE
 }
 
 /// <summary>
@@ -68,7 +72,8 @@ public enum ArmoverSidewallElevationMode
 public enum ArmoverFlexSprinklerConnectionType
 {
     COUPLING_OR_REDUCER,
-    DIRECT
+    DIRECT,
+    RUN_OUT
 }
 
 public enum ArmoverFlexHandoffType

@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using RevitUtilsNameSpace;
+using ConnectorUtilities = FenmeRia.ConnectorUtilities;
 
 namespace ZaldeTia.UtilitiesLibrary.armovers
 {

@@ -7,6 +7,7 @@ using RevitUtilsNameSpace;
 using ZaldeTia.UtilitiesLibrary.armovers;
 using syscomp = System.ComponentModel;
 using syscolGnrc = System.Collections.Generic;
+using ConnectorUtilities = FenmeRia.ConnectorUtilities;
 
 namespace ZaldeTia.UtilitiesLibrary.armovers
 {

@@ -10,11 +10,10 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using System.IO;
 using FenmeRia;
-using static BelsaVia.utils;
 using utilsNameSpace;
 using static RevitUtilsNameSpace.PickUtils;
 using RevitUtilsNameSpace;
-using static RevitUtilsNameSpace.ConnectorUtilities;
+using static FenmeRia.ConnectorUtilities;
 using static RevitUtilsNameSpace.ElementTypeUtils;
 
 namespace ZaldeTia.UtilitiesLibrary.xConnectSprinkler

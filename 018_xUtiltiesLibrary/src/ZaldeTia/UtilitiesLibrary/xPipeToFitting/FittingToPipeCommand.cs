@@ -223,7 +223,7 @@ namespace ZaldeTia.UtilitiesLibrary.xPipeToFitting {
         /// <summary>
         /// Allow selection of any pipe that has at least 1 unused connector.
         /// </summary>
-        private class PipeWithUnusedConnectorFilter : ISelectionFilter {
+        internal class PipeWithUnusedConnectorFilter : ISelectionFilter {
             public PipeWithUnusedConnectorFilter() {
             }
 

@@ -12,11 +12,11 @@ using System.Linq;
 
 using System.Windows.Forms;
 
-using ZaldeTia.SettingsLibrary.xRevit;
 using BelsaVia;
 using FenmeRia;
 using Application = Autodesk.Revit.ApplicationServices.Application;
 using Parameter = Autodesk.Revit.DB.Parameter;
+using ConnectorUtilities = FenmeRia.ConnectorUtilities;
 
 
 namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
@@ -150,7 +150,7 @@ namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
 
         private static XYZ GetSprinklerOrigin(FamilyInstance sprinkler)
         {
-            return RevitUtilsNameSpace.ConnectorUtilities.getSprinklerConnectorOrigin(sprinkler);
+            return FenmeRia.ConnectorUtilities.getSprinklerConnectorOrigin(sprinkler);
         }
 
         private static XYZ GetTeeOrigin(RevitUtilsNameSpace.PipeUtils.PipeAttributes pipe_attr, XYZ real_spk_location)
@@ -211,7 +211,7 @@ namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
             if (!HasValidPipingSystemType(doc, pipe))
                 return false;
 
-            Connector spk_connector = RevitUtilsNameSpace.ConnectorUtilities.getSprinklerConnector(sprinkler);
+            Connector spk_connector = FenmeRia.ConnectorUtilities.getSprinklerConnector(sprinkler);
             if (spk_connector == null)
                 return false;
 
@@ -221,8 +221,8 @@ namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
             if (GetElementId.getElementId(level_id) == -1)
                 level_id = sprinkler.LevelId;
 
-            bool isHorizontal = RevitUtilsNameSpace.ConnectorUtilities.isHorizontal(sprinkler);
-            bool isSprinklerDefaultOrientation = RevitUtilsNameSpace.ConnectorUtilities.isSprinklerDefaultOrientation(sprinkler);
+            bool isHorizontal = FenmeRia.ConnectorUtilities.isHorizontal(sprinkler);
+            bool isSprinklerDefaultOrientation = FenmeRia.ConnectorUtilities.isSprinklerDefaultOrientation(sprinkler);
             XYZ tap_direction;
             FamilyInstance tee_tap;
 
@@ -237,7 +237,7 @@ namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
                 ElementTransformUtils.RotateElement(doc, sprinkler.Id, axis_connector, pipe_attr.angle);
                 // The connector is fetched again because the cached one keeps its pre-rotation
                 // origin and basis.
-                spk_connector = RevitUtilsNameSpace.ConnectorUtilities.getSprinklerConnector(sprinkler);
+                spk_connector = FenmeRia.ConnectorUtilities.getSprinklerConnector(sprinkler);
             }
 
             // Horizontal sprinkler with flat tee: recompute direction in which to create the tee
@@ -256,7 +256,7 @@ namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
                 XYZ spk_basisZ = spk_connector.CoordinateSystem.BasisZ;
                 if (!spk_basisZ.IsAlmostEqualTo(tap_basisZ, 0.001))
                     RotateSprinkler(doc, sprinkler, spk_basisZ, tap_basisZ);
-                spk_connector = RevitUtilsNameSpace.ConnectorUtilities.getSprinklerConnector(sprinkler);
+                spk_connector = FenmeRia.ConnectorUtilities.getSprinklerConnector(sprinkler);
             }
             else if (!isSprinklerDefaultOrientation)
             {
@@ -278,7 +278,7 @@ namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
                     // Rotate the connector toward the pipe
                     ElementTransformUtils.RotateElement(doc, sprinkler.Id, axis_connector, pipe_attr.angle);
                 }
-                spk_connector = RevitUtilsNameSpace.ConnectorUtilities.getSprinklerConnector(sprinkler);
+                spk_connector = FenmeRia.ConnectorUtilities.getSprinklerConnector(sprinkler);
             }
             else
             {
@@ -312,17 +312,17 @@ namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
             Connector tap_spk_connector = null;
             // Takes the last connector that is not the logical one as the branch for the
             // sprinkler.
-            for (ConnectorSetIterator iterator = RevitUtilsNameSpace.ConnectorUtilities.getConnectorSetIterator(tee_tap, true); iterator.MoveNext();)
+            for (ConnectorSetIterator iterator = FenmeRia.ConnectorUtilities.getConnectorSetIterator(tee_tap, true); iterator.MoveNext();)
             {
                 Connector con = (Connector)iterator.Current;
-                if (!RevitUtilsNameSpace.ConnectorUtilities.checkIfLogicalConnector(con)) //The other connector to the sprinkler is the logical connector and we don't need it.
+                if (!FenmeRia.ConnectorUtilities.checkIfLogicalConnector(con)) //The other connector to the sprinkler is the logical connector and we don't need it.
                     tap_spk_connector = con;
             }
             if (tap_spk_connector == null)
                 return false;
 
             // Move sprinkler connector to new Tee
-            RevitUtilsNameSpace.ConnectorUtilities.moveAndConnectConnector(doc, tap_spk_connector, spk_connector, true);
+            FenmeRia.ConnectorUtilities.moveAndConnectConnector(doc, tap_spk_connector, spk_connector, true);
 
             return true;
         }
@@ -413,7 +413,7 @@ namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
 
             // If the tee came with a transition or flange on the branch, that fitting is returned
             // instead, so the sprinkler attaches to the outermost piece.
-            foreach (Connector conn in RevitUtilsNameSpace.ConnectorUtilities.getAllNextElementConnectors(temp_pipe))
+            foreach (Connector conn in FenmeRia.ConnectorUtilities.getAllNextElementConnectors(temp_pipe))
             {
                 if (RevitUtilsNameSpace.ElementTypeUtils.isTransition(conn.Owner) || RevitUtilsNameSpace.ElementTypeUtils.isFlange(conn.Owner))
                 {
@@ -443,7 +443,7 @@ namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
 
             temp_pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(sp_diam);
 
-            Connector conn = RevitUtilsNameSpace.ConnectorUtilities.getClosestPipeConnector(temp_pipe, break_xyz); //pick closest connector to point
+            Connector conn = FenmeRia.ConnectorUtilities.getClosestPipeConnector(temp_pipe, break_xyz); //pick closest connector to point
 
             RoutingPreferenceManager rpm = pipe.PipeType.RoutingPreferenceManager;
             // Backup RPM rules
