@@ -785,17 +785,17 @@ namespace RevitNameSpaceUT
         }
 
         /// <summary>
-        /// The arguments arrive untyped and must be strings, or the casts throw. The type name
-        /// given to processHangerPlacement is not received here.
+        /// The arguments arrive untyped, as processHangerPlacement gave them, and must be strings,
+        /// or the casts throw.
         /// </summary>
         public static void processHangerPlacementActual(object obj1, object obj2, object obj3)
         {
-            var desc = (string)obj1;
-            var gid = (string)obj2;
-            var familyName = (string)obj3;
+            var gid = (string)obj1;
+            var familyName = (string)obj2;
+            var typeName = (string)obj3;
 
-            new BelsaVia.Network.Tracking("util", "R", "insertHangers", desc, DalsaVia.appInfo.rt.getProjectPath());
-            RevitCmdNameSpace.HangerCommand.InsertHangerCommand(desc, gid, familyName);
+            new BelsaVia.Network.Tracking("util", "R", "insertHangers", familyName, DalsaVia.appInfo.rt.getProjectPath());
+            RevitCmdNameSpace.HangerCommand.InsertHangerCommand(gid, familyName, typeName);
 
         }
 

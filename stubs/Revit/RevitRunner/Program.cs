@@ -10,6 +10,9 @@ using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
+// WPF, which add-ins name, would otherwise set the process DPI-aware through Windows as it loads.
+[assembly: System.Windows.Media.DisableDpiAwareness]
+
 namespace RevitRunner
 {
     internal static class Program
@@ -25,6 +28,19 @@ The document file is the stand-in's plain format (stubs/Revit/RevitAPI/DocumentF
 
         private static int Main(string[] args)
         {
+            // The Windows Desktop assemblies carry Windows machine code beside their IL; the runtime
+            // must run their IL, so the runner starts itself again with that code switched off.
+            if (Environment.GetEnvironmentVariable("DOTNET_ReadyToRun") != "0")
+            {
+                var start = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath) { UseShellExecute = false };
+                if (!Path.GetFileNameWithoutExtension(Environment.ProcessPath).Equals("RevitRunner", StringComparison.OrdinalIgnoreCase))
+                    start.ArgumentList.Add(typeof(Program).Assembly.Location);
+                foreach (string arg in args) start.ArgumentList.Add(arg);
+                start.Environment["DOTNET_ReadyToRun"] = "0";
+                using var child = System.Diagnostics.Process.Start(start);
+                child.WaitForExit();
+                return child.ExitCode;
+            }
             try
             {
                 if (args.Length == 3 && args[0] == "start") return Start(args[1], args[2], out _);
@@ -50,7 +66,19 @@ The document file is the stand-in's plain format (stubs/Revit/RevitAPI/DocumentF
         {
             ui = new UIControlledApplication();
             var application = (IExternalApplication)Create(assemblyPath, className);
-            Result result = application.OnStartup(ui);
+            Result result;
+            try
+            {
+                result = application.OnStartup(ui);
+            }
+            catch (Exception e)
+            {
+                // Revit reports an add-in whose start throws, and leaves it unloaded.
+                for (; e.InnerException != null && (e is TypeInitializationException || e is TargetInvocationException); e = e.InnerException) { }
+                Console.WriteLine("OnStartup threw " + e.GetType().FullName + ": " + e.Message.Split('\n')[0].Trim());
+                Console.WriteLine("  in " + string.Join(" <- ", AddInFrames(e).Take(3)));
+                result = Result.Failed;
+            }
             Console.WriteLine("OnStartup: " + result);
             foreach (var tab in ui.Tabs)
             {
@@ -63,6 +91,12 @@ The document file is the stand-in's plain format (stubs/Revit/RevitAPI/DocumentF
             }
             return result == Result.Succeeded ? 0 : 1;
         }
+
+        /// <summary>Where in the add-in's own code (not .NET's or Windows') the exception came from, innermost first.</summary>
+        private static IEnumerable<string> AddInFrames(Exception e) =>
+            new System.Diagnostics.StackTrace(e).GetFrames().Select(f => f.GetMethod()).Where(m => m?.DeclaringType != null)
+                .Where(m => !m.DeclaringType.Assembly.GetName().Name.StartsWith("System") && !m.DeclaringType.Assembly.GetName().Name.StartsWith("Microsoft"))
+                .Select(m => m.DeclaringType.FullName + "." + m.Name);
 
         private static void Print(RibbonItem item, string indent)
         {
