@@ -196,7 +196,7 @@ namespace Autodesk.Revit.DB
         private static object Value(string text)
         {
             if (text == null) return "";
-            if (text.StartsWith("\u0001")) return text.Substring(1);
+            if (text.StartsWith('\u0001')) return text.Substring(1);
             if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i)) return i;
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return d;
             return text;

@@ -8,7 +8,14 @@ namespace Autodesk.Revit.DB
 {
     public class Family : Element
     {
-        internal Family(Document document, string name, BuiltInCategory? category) : base(document, category) { Name = name; }
+        internal Family(Document document, string name, BuiltInCategory? category) : base(document, null)
+        {
+            Name = name;
+            FamilyCategory = category == null ? null : Category.Get(category.Value);
+        }
+
+        /// <summary>The category of the family's elements (the family element itself has none).</summary>
+        public Category FamilyCategory { get; }
 
         public ISet<ElementId> GetFamilySymbolIds() =>
             new HashSet<ElementId>(Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));

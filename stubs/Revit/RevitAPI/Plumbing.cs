@@ -41,6 +41,8 @@ namespace Autodesk.Revit.DB
         {
             DB.BuiltInParameter.RBS_PIPE_DIAMETER_PARAM => Parameter.Computed("Diameter", () => Diameter, v => Diameter = v),
             DB.BuiltInParameter.RBS_CALCULATED_SIZE => Parameter.Computed("Size", () => Units.FormatInches(Diameter)),
+            DB.BuiltInParameter.RBS_PIPE_OUTER_DIAMETER => Parameter.Computed("Outside Diameter", () =>
+                (this as Pipe)?.PipeSegment?.Sizes.FirstOrDefault(s => System.Math.Abs(s.NominalDiameter - Diameter) < 1e-9)?.OuterDiameter ?? Diameter),
             DB.BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM => Parameter.Computed("System Type", () => SystemTypeId),
             _ => null,
         };
