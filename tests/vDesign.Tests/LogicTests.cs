@@ -1,0 +1,163 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
+using Xunit;
+using ZaldeTia.UtilitiesLibrary.xDownstreamPipe;
+using ZaldeTia.UtilitiesLibrary.xHealPipe;
+using ZaldeTia.UtilitiesLibrary.xPipesAtPeak;
+using ZaldeTia.UtilitiesLibrary.xTagSize;
+
+namespace vDesign.Tests
+{
+    /// <summary>The logic behind the tool windows, run as Revit runs it once the window has asked.</summary>
+    public class LogicTests
+    {
+        private const string Types = @"
+view 1 name=""Level 1"" active
+systemtype 2 name=""Fire Protection Other""
+pipetype 3 name=""Standard""
+symbol 4 category=PipeFitting family=""VPF Elbow"" name=""Standard"" part=Elbow
+symbol 5 category=PipeFitting family=""VPF Tee"" name=""Standard"" part=Tee
+";
+
+        private static List<Connector> Ports(Element e) =>
+            (e is MEPCurve c ? c.ConnectorManager : ((FamilyInstance)e).MEPModel.ConnectorManager).Connectors.Cast<Connector>().ToList();
+
+        [Fact]
+        public void SprinklerIsTeedIntoThePipeAboveIt()
+        {
+            UIApplication app = Documents.Open(Types + @"
+symbol 6 category=Sprinklers family=""VK Pendent"" name=""K5.6""
+pipe 10 type=3 system=2 from=0,0,10 to=20,0,10 diameter=0.1667
+instance 30 symbol=6 at=5,0,9 ports=""5,0,9>0,0,1@0.0417""
+pick 30
+pick 10 at=5,0,10");
+            Assert.Equal(Result.Succeeded, Documents.Run(new UtilitiesLibrary.sprinkler2Tee(), app, out _));
+            Connector head = Ports(app.Get<Element>(30)).Single();
+            var tee = (FamilyInstance)head.AllRefs.Cast<Connector>().Single().Owner;
+            Assert.Equal(PartType.Tee, ((MechanicalFitting)tee.MEPModel).PartType);
+            Assert.Equal(3, Ports(tee).Count(c => c.IsConnected));
+            Assert.Equal(5, app.Get<Pipe>(10).Location is LocationCurve lc ? lc.Curve.GetEndPoint(1).X : 0, 6);
+        }
+
+        [Fact]
+        public void ThisIsMovedOntoThatAndConnected()
+        {
+            UIApplication app = Documents.Open(Types + @"
+symbol 6 category=Sprinklers family=""VK Sidewall"" name=""K5.6""
+pipe 10 type=3 system=2 from=0,0,10 to=5,0,10 diameter=0.0833
+instance 30 symbol=6 at=8,2,9 ports=""8,2,9>-1,0,0@0.0417""
+pick 30 at=8,2,9
+pick 10 at=5,0,10");
+            Assert.Equal(Result.Succeeded, Documents.Run(new UtilitiesLibrary.connectSprinkler(), app, out _));
+            Connector head = Ports(app.Get<Element>(30)).Single();
+            Assert.True(head.IsConnectedTo(Ports(app.Get<Element>(10)).Single(c => c.Origin.X > 4)));
+            Assert.True(head.Origin.IsAlmostEqualTo(new XYZ(5, 0, 10), 1e-6));
+        }
+
+        [Fact]
+        public void RiserNippleJoinsTheBranchLineToTheMainBelow()
+        {
+            UIApplication app = Documents.Open(Types + @"
+pipe 10 type=3 system=2 from=0,0,10 to=20,0,10 diameter=0.3333
+pipe 20 type=3 system=2 from=8,-10,12 to=8,-1,12 diameter=0.0833
+pick 10 at=8,0,10
+pick 20 at=8,-1,12");
+            Assert.Equal(0, new ZaldeTia.UtilitiesLibrary.riserNipple.RiserNipple().process(1.0 / 12, app));
+
+            Pipe branch = app.Get<Pipe>(20);
+            Connector branchEnd = Ports(branch).Single(c => c.Origin.Y > -5);
+            Assert.True(branchEnd.Origin.IsAlmostEqualTo(new XYZ(8, 0, 12), 1e-6));
+            var elbow = (FamilyInstance)branchEnd.AllRefs.Cast<Connector>().Single().Owner;
+            Pipe nipple = (Pipe)Ports(elbow).Select(c => c.AllRefs.Cast<Connector>().Single().Owner).Single(o => o.Id != branch.Id);
+            Assert.Equal(1.0 / 12, nipple.Diameter, 6);
+            Assert.Equal(2, nipple.Location is LocationCurve lc ? lc.Curve.Length : 0, 6);
+            var tee = (FamilyInstance)Ports(nipple).Single(c => c.Origin.Z < 11).AllRefs.Cast<Connector>().Single().Owner;
+            Assert.Equal(PartType.Tee, ((MechanicalFitting)tee.MEPModel).PartType);
+            Assert.All(Ports(tee), c => Assert.True(c.IsConnected));
+        }
+
+        [Fact]
+        public void RiserNippleRefusesAFittingAndStopsWhenNothingElseIsPicked()
+        {
+            // The user clicks the tee, which is no pipe, then cancels.
+            UIApplication app = Documents.Open(Types + @"
+pipe 10 type=3 system=2 from=0,0,10 to=20,0,10 diameter=0.3333
+instance 21 symbol=5 at=25,0,10 ports=""25,0,10>-1,0,0@0.1667""
+pick 21");
+            Assert.Equal(1, new ZaldeTia.UtilitiesLibrary.riserNipple.RiserNipple().process(1.0 / 12, app));
+            Assert.Empty(app.Doc().CommittedTransactions);
+        }
+
+        [Fact]
+        public void SlopedPipesAreExtendedToTheirPeakAndJoinedByAnElbow()
+        {
+            PipesAtPeakOptions.SeekIntercept = true;
+            PipesAtPeakOptions.InterceptMode = InterceptMode.EXTEND;
+            PipesAtPeakOptions.UseNipple = false;
+            UIApplication app = Documents.Open(Types + @"
+pipe 10 type=3 system=2 from=0,0,10 to=4,0,10.4 diameter=0.1667
+pipe 11 type=3 system=2 from=6,0,10.4 to=10,0,10 diameter=0.1667
+pick 10 at=4,0,10.4
+pick 11 at=6,0,10.4");
+            Assert.Equal(1, PipesAtPeakCommand.Process(app));
+            Connector a = Ports(app.Get<Pipe>(10)).Single(c => c.Origin.X > 1);
+            Assert.True(a.Origin.IsAlmostEqualTo(new XYZ(5, 0, 10.5), 1e-6));
+            Connector elbowPort = a.AllRefs.Cast<Connector>().Single();
+            Assert.Contains(Ports(elbowPort.Owner), c => c.AllRefs.Cast<Connector>().Any(o => o.Owner.Id.Value == 11));
+        }
+
+        [Fact]
+        public void TagFamilyTakesTheNewBaseTextSize()
+        {
+            UIApplication app = Documents.Open(@"
+symbol 7 category=PipeFitting family=""VK Pipe Tag"" name=""Size""
+symbol 8 category=PipeFitting family=""VK Pipe Tag"" name=""Size and Elevation""
+param 7 ""Text Size""=0.0078125
+param 8 ""Text Size""=0.0078125
+");
+            TagSizeOptions.TagFamily = app.Get<FamilySymbol>(7);
+            TagSizeOptions.TextSize = .125;
+            Assert.Equal(0, TagSizeCommand.Process(app));
+            Assert.Equal(.125 / 12, app.Get<Element>(7).LookupParameter("Text Size").AsDouble(), 9);
+            Assert.Equal(.125 / 12, app.Get<Element>(8).LookupParameter("Text Size").AsDouble(), 9);
+        }
+
+        [Fact]
+        public void CollinearPipesWithOpenEndsCloseTogetherAreHealedIntoOne()
+        {
+            HealPipeOptions.HealType = HealType.ALL;
+            HealPipeOptions.MaxDistance = 4;
+            UIApplication app = Documents.Open(Types + @"
+pipe 10 type=3 system=2 from=0,0,10 to=5,0,10 diameter=0.1667
+pipe 11 type=3 system=2 from=5.2,0,10 to=10,0,10 diameter=0.1667
+pipe 12 type=3 system=2 from=12,0,10 to=20,0,10 diameter=0.1667
+");
+            Assert.Equal(1, HealPipeCommand.Process(app));
+            var pipes = new FilteredElementCollector(app.Doc()).OfClass(typeof(Pipe)).Cast<Pipe>().ToList();
+            Assert.Equal(2, pipes.Count);
+            Assert.Contains(pipes, p => ((LocationCurve)p.Location).Curve.Length > 9.99);
+        }
+
+        [Fact]
+        public void DownstreamSelectionFollowsThePipeRunFromThePickedEnd()
+        {
+            DownstreamPipeOptions.AddToSelection = false;
+            UIApplication app = Documents.Open(Types + @"
+symbol 6 category=Sprinklers family=""VK Sidewall"" name=""K5.6""
+pipe 10 type=3 system=2 from=0,0,10 to=9.9,0,10 diameter=0.1667
+instance 20 symbol=5 at=10,0,10 ports=""9.9,0,10>-1,0,0@0.0833; 10.1,0,10>1,0,0@0.0833; 10,0.1,10>0,1,0@0.0417""
+pipe 11 type=3 system=2 from=10.1,0,10 to=19.9,0,10 diameter=0.1667
+instance 30 symbol=6 at=10,0.1,10 ports=""10,0.1,10>0,-1,0@0.0417""
+connect 10:1 20:0
+connect 20:1 11:0
+connect 20:2 30:0
+pick 10 at=2,0,10
+pick 10 at=8,0,10");
+            DownstreamPipe.Process(app);
+            var selected = app.ActiveUIDocument.Selection.GetElementIds().Select(id => id.Value).ToList();
+            Assert.Contains(11L, selected);
+            Assert.Contains(20L, selected);
+        }
+    }
+}
