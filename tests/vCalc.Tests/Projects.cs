@@ -21,6 +21,7 @@ namespace vCalc.Tests
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "data", data), configHA.HAData + data, true);
         }
 
+
         public static object Scalar(string path, string sql)
         {
             using var cn = new SQLiteConnection("Data Source=" + path + ";Version=3");

@@ -1,3 +1,4 @@
+extern alias vDesign;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +10,7 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using configNameSpace;
-using InformationLibrary;
+using vDesign::InformationLibrary;
 using RevitCmdNameSpace;
 using RevitUtilsNameSpace;
 using vCalc.helpers;

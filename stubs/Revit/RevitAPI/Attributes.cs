@@ -1,5 +1,5 @@
-// Stand-in for Revit's command attributes: how Revit opens transactions and regenerates the model
-// for an external command or application. The runner reads none of them.
+// Stand-in for Revit's add-in attributes (Autodesk.Revit.Attributes): how the host runs a command's
+// transactions, regeneration and journal. The stand-in reads none of them; commands carry them.
 using System;
 
 namespace Autodesk.Revit.Attributes
@@ -10,7 +10,7 @@ namespace Autodesk.Revit.Attributes
 
     public enum JournalingMode { UsingCommandData, NoCommandData }
 
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
         public TransactionAttribute(TransactionMode mode) { Mode = mode; }
@@ -18,7 +18,7 @@ namespace Autodesk.Revit.Attributes
         public TransactionMode Mode { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Class)]
     public class RegenerationAttribute : Attribute
     {
         public RegenerationAttribute(RegenerationOption option) { Option = option; }
@@ -26,7 +26,7 @@ namespace Autodesk.Revit.Attributes
         public RegenerationOption Option { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Class)]
     public class JournalingAttribute : Attribute
     {
         public JournalingAttribute(JournalingMode mode) { Mode = mode; }

@@ -9,16 +9,10 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum DisplayUnit { IMPERIAL = 0, METRIC = 1 }
-
     public enum UndoOperation { TransactionCommitted = 0, TransactionUndone = 1, TransactionRedone = 2, TransactionRolledBack = 3, TransactionCancelled = 4 }
 
     public partial class Document
     {
-        /// <summary>Metric when the document file says units=metric.</summary>
-        public DisplayUnit DisplayUnitSystem =>
-            GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId().Equals(UnitTypeId.Millimeters) ? DisplayUnit.METRIC : DisplayUnit.IMPERIAL;
-
         public Settings Settings { get; } = new Settings();
     }
 
@@ -48,12 +42,6 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public partial class FilteredElementCollector
-    {
-        public IList<Element> ToElements() => this.ToList();
-        public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
-    }
-
     public class ParameterSet : IEnumerable<Parameter>
     {
         private readonly List<Parameter> parameters;
@@ -68,19 +56,6 @@ namespace Autodesk.Revit.DB
     public partial class Element
     {
         public ParameterSet Parameters => new ParameterSet(parameters.Values);
-        public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
-    }
-
-    public partial class Parameter
-    {
-        /// <summary>The value as Revit shows it: numbers in the stand-in's plain invariant form.</summary>
-        public string AsValueString() => Value switch
-        {
-            double d => d.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture),
-            int i => i.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            ElementId id => id.ToString(),
-            _ => Value as string,
-        };
     }
 
     public partial class FamilyInstance
@@ -92,6 +67,8 @@ namespace Autodesk.Revit.DB
 
     public partial class Transform
     {
+        public static Transform Identity { get; } = new Transform(XYZ.Zero, new XYZ(1, 0, 0), new XYZ(0, 1, 0), new XYZ(0, 0, 1));
+
         public XYZ OfPoint(XYZ point) =>
             Origin.Add(BasisX.Multiply(point.X)).Add(BasisY.Multiply(point.Y)).Add(BasisZ.Multiply(point.Z));
     }
@@ -106,17 +83,9 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Plumbing
 {
-    public class FlexPipeType : ElementType
-    {
-        internal FlexPipeType(Document document, string name) : base(document, BuiltInCategory.OST_FlexPipeCurves) { Name = name; }
-    }
-
     public partial class FlexPipe
     {
-        internal ElementId FlexTypeId { get; set; } = ElementId.InvalidElementId;
-
-        /// <summary>The flex pipe's type; one named "Default" when the file gives none.</summary>
-        public FlexPipeType FlexPipeType => Document.GetElement(FlexTypeId) as FlexPipeType ?? new FlexPipeType(Document, "Default");
+        public FlexPipeType FlexPipeType => Document.GetElement(TypeId) as FlexPipeType;
     }
 }
 
@@ -168,23 +137,42 @@ namespace Autodesk.Revit.Creation
     }
 }
 
+namespace Autodesk.Revit.DB.Events
+{
+    public class DocumentOpenedEventArgs : EventArgs
+    {
+        internal DocumentOpenedEventArgs(Document document) { Document = document; }
+
+        public Document Document { get; }
+    }
+
+    public class DocumentSavingAsEventArgs : EventArgs
+    {
+        internal DocumentSavingAsEventArgs(Document document, string pathName)
+        {
+            Document = document;
+            PathName = pathName;
+        }
+
+        public Document Document { get; }
+        public string PathName { get; }
+    }
+}
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public partial class ControlledApplication
+    {
+        public event EventHandler<DB.Events.DocumentOpenedEventArgs> DocumentOpened;
+        public event EventHandler<DB.Events.DocumentSavingAsEventArgs> DocumentSavingAs;
+    }
+}
+
 namespace Autodesk.Revit.ApplicationServices
 {
     public partial class Application
     {
-        public string VersionNumber => new ControlledApplication().VersionNumber;
-    }
-
-    public partial class ControlledApplication
-    {
-        public event EventHandler<DB.Events.DocumentClosingEventArgs> DocumentClosing;
-    }
-}
-
-namespace Autodesk.Revit.DB
-{
-    public partial class XYZ
-    {
-        public static XYZ operator -(XYZ point) => new XYZ(-point.X, -point.Y, -point.Z);
+        /// <summary>Raised after a transaction changed a document; the stand-in raises it for none.</summary>
+        public event EventHandler<DB.Events.DocumentChangedEventArgs> DocumentChanged;
     }
 }

@@ -78,23 +78,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>A model linked into the host document; the stand-in links none of its own.</summary>
-    public class RevitLinkInstance : Element
-    {
-        private readonly Document linked;
-        private readonly Transform transform;
-
-        internal RevitLinkInstance(Document document, Document linked, Transform transform) : base(document, null)
-        {
-            this.linked = linked;
-            this.transform = transform;
-        }
-
-        public string UniqueId => "link-" + Id;
-        public Document GetLinkDocument() => linked;
-        public Transform GetTotalTransform() => transform;
-    }
-
     public partial class Wall : Element
     {
         internal Wall(Document document) : base(document, BuiltInCategory.OST_Walls) { }
@@ -134,5 +117,16 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>The curtain grid of a curtain wall; null for a basic wall, as all the stand-in's walls are.</summary>
         public CurtainGrid CurtainGrid => null;
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public partial class RevitLinkInstance
+    {
+        public string UniqueId => "link-" + Id;
+
+        /// <summary>Where the linked model stands in the host: the stand-in links models in place.</summary>
+        public Transform GetTotalTransform() => Transform.Identity;
     }
 }

@@ -1,6 +1,6 @@
-// Stand-in for Revit's schedule views and their tables (ViewSchedule, TableData, TableSectionData):
-// a schedule is a view of one category whose header and body sections each hold a grid of cell
-// texts and styles, changed row by row and column by column as in Revit.
+// Stand-in for Revit's schedule tables (TableData, TableSectionData) and filters: a schedule's
+// header and body sections each hold a grid of cell texts and styles, changed row by row and
+// column by column as in Revit.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,74 +11,33 @@ namespace Autodesk.Revit.DB
 
     public enum HorizontalAlignmentStyle { Left = 1, Center = 2, Right = 4 }
 
-    public enum ScheduleFieldType { Instance = 0, ElementType = 1, Count = 2, RevitLinkType = 13 }
-
     public enum ScheduleFilterType { Equal = 0, NotEqual = 1, GreaterThan = 2, GreaterThanOrEqual = 3, LessThan = 4, LessThanOrEqual = 5, Contains = 6 }
 
-    public class ViewSchedule : View
+    public partial class ViewSchedule
     {
-        internal ViewSchedule(Document document, string name, ElementId categoryId) : base(document, name)
-        {
-            Definition = new ScheduleDefinition(categoryId);
-        }
-
-        public ScheduleDefinition Definition { get; }
         private readonly TableData tableData = new TableData();
 
-        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId)
-        {
-            if (document.openTransaction == null) throw new Exceptions.InvalidOperationException("A schedule is created inside a transaction.");
-            return document.Add(new ViewSchedule(document, "Schedule", categoryId));
-        }
+        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) =>
+            CreateSchedule(document, categoryId, ElementId.InvalidElementId);
 
         public TableData GetTableData() => tableData;
     }
 
-    public class ScheduleDefinition
+    public partial class ScheduleDefinition
     {
-        private readonly List<ScheduleField> fields = new List<ScheduleField>();
         private readonly List<ScheduleFilter> filters = new List<ScheduleFilter>();
-
-        internal ScheduleDefinition(ElementId categoryId) { CategoryId = categoryId; }
-
-        public ElementId CategoryId { get; }
-
-        public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId)
-        {
-            var field = new ScheduleField(new ScheduleFieldId(fields.Count), fieldType, parameterId);
-            fields.Add(field);
-            return field;
-        }
 
         public void AddFilter(ScheduleFilter filter)
         {
-            if (!fields.Any(f => f.FieldId.IntegerValue == filter.FieldId.IntegerValue)) throw new Exceptions.ArgumentException("The filter names no field of the schedule.");
+            if (!fields.Any(f => f.FieldId.Index == filter.FieldId.Index)) throw new Exceptions.ArgumentException("The filter names no field of the schedule.");
             filters.Add(filter);
         }
 
-        public int GetFieldCount() => fields.Count;
         public int GetFilterCount() => filters.Count;
     }
 
-    public class ScheduleFieldId
+    public partial class ScheduleField
     {
-        public ScheduleFieldId(int id) { IntegerValue = id; }
-
-        public int IntegerValue { get; }
-    }
-
-    public class ScheduleField
-    {
-        internal ScheduleField(ScheduleFieldId fieldId, ScheduleFieldType fieldType, ElementId parameterId)
-        {
-            FieldId = fieldId;
-            FieldType = fieldType;
-            ParameterId = parameterId;
-        }
-
-        public ScheduleFieldId FieldId { get; }
-        public ScheduleFieldType FieldType { get; }
-        public ElementId ParameterId { get; }
         public string ColumnHeading { get; set; } = "";
         public double SheetColumnWidth { get; set; }
     }

@@ -1,5 +1,5 @@
-// Stand-in for more of Revit's UI API: posting a built-in or add-in command, placing a family
-// instance, picking several elements, a ribbon item's visibility and images, and pulldown buttons.
+// Stand-in for more of Revit's UI API: posting a built-in or add-in command, and placing a family
+// instance.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,75 +41,38 @@ namespace Autodesk.Revit.UI
             throw new Exceptions.OperationCanceledException("The user placed no " + familySymbol.Name + ".");
         }
     }
-
-    public abstract partial class RibbonItem
-    {
-        public bool Visible { get; set; } = true;
-        public bool Enabled { get; set; } = true;
-    }
-
-    public partial class PushButton
-    {
-        /// <summary>The button's images (WPF image sources; kept as objects, the stand-in draws nothing).</summary>
-        public object Image { get; set; }
-        public object LargeImage { get; set; }
-    }
-
-    public class PulldownButtonData : RibbonItemData
-    {
-        public PulldownButtonData(string name, string text) : base(name) { Text = text; }
-
-        public string Text { get; }
-
-        internal override RibbonItem Create() => new PulldownButton(Name) { ItemText = Text };
-    }
-
-    public partial class PulldownButton
-    {
-        public object Image { get; set; }
-        public object LargeImage { get; set; }
-
-        public PushButton AddPushButton(PushButtonData buttonData)
-        {
-            if (items.Any(i => i.Name == buttonData.Name)) throw new Exceptions.ArgumentException("An item named " + buttonData.Name + " already exists in the pulldown.");
-            var button = (PushButton)buttonData.Create();
-            items.Add(button);
-            return button;
-        }
-    }
 }
 
-namespace Autodesk.Revit.UI.Selection
+namespace Autodesk.Revit.UI.Events
 {
-    public partial class Selection
+    public class ApplicationClosingEventArgs : EventArgs { }
+
+    public class IdlingEventArgs : EventArgs { }
+
+    public class DockableFrameVisibilityChangedEventArgs : EventArgs
     {
-        /// <summary>The next scripted pick, all its ids that the filter allows; nothing left is Escape.</summary>
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
+        internal DockableFrameVisibilityChangedEventArgs(DockablePaneId paneId, bool shown)
         {
-            if (document.Picks.Count == 0) throw new Exceptions.OperationCanceledException("The user cancelled the pick: " + statusPrompt);
-            var (ids, point) = document.Picks.Dequeue();
-            return ids.Select(document.GetElement)
-                .Where(e => e != null && (selectionFilter == null || selectionFilter.AllowElement(e)))
-                .Select(e => new Reference(e))
-                .ToList();
+            PaneId = paneId;
+            DockableFrameShown = shown;
         }
+
+        public DockablePaneId PaneId { get; }
+        public bool DockableFrameShown { get; }
     }
 }
 
 namespace Autodesk.Revit.UI
 {
-    public partial class UIApplication
-    {
-        public ApplicationServices.Application Application { get; }
-
-        /// <summary>A pane that the started add-in registered.</summary>
-        public DockablePane GetDockablePane(DockablePaneId id) =>
-            UIControlledApplication.Current?.GetDockablePane(id) ?? throw new Exceptions.InvalidOperationException("No add-in has started.");
-    }
-
     public partial class UIControlledApplication
     {
-        /// <summary>The add-in side of the running session, as Revit keeps one.</summary>
-        internal static UIControlledApplication Current { get; private set; }
+        public event EventHandler<Events.ApplicationClosingEventArgs> ApplicationClosing;
+        public event EventHandler<Events.DockableFrameVisibilityChangedEventArgs> DockableFrameVisibilityChanged;
+    }
+
+    public partial class UIApplication
+    {
+        /// <summary>Raised when Revit is idle; the stand-in is never idle between a command and its external events.</summary>
+        public event EventHandler<Events.IdlingEventArgs> Idling;
     }
 }
