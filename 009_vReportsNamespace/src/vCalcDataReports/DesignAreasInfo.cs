@@ -438,7 +438,7 @@ namespace vCalcDataReports
             object result = SqlUtils.executeScalar(sql,true);
 
             // Return as data URL
-            if (result != null)
+            if (!string.IsNullOrEmpty(result as string))
             {
                 // The stored column is assumed to hold base64 PNG text. A missing row or a NULL
                 // column yields an empty string.

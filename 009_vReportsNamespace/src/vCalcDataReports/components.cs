@@ -6,12 +6,9 @@ using System.Globalization;
 using System.Linq;
 using static vCalcDataReports.SqlUtils;
 using static vCalcDataReports.table;
-using static vCalcDataReports.vCalc;
 using BelsaVia;
 using ZenbeRel;
 using static BelsaVia.ConvertMetricImperial;
-using static vCalcDataReports.vCalc.Members;
-using static VikingControls.VikingForm;
 
 namespace vCalcDataReports
 {

@@ -1,5 +1,4 @@
 using System;
-using vCalcSharedCommonCSharp;
 using configNameSpace;
 using System.Data;
 using BelsaVia;

@@ -19,6 +19,7 @@ namespace vCalcDataReports
         public static DesignAreasInfo designAreasInfo { get; set; }
         public static Messages messages { get; set; }
         public static VikingScreenshots vikingScreenshots { get; set; }
+        public static VikingScreenshots zenvizoScreenshots => vikingScreenshots;
         public static Pipes pipes { get; set; }
         public static SimplePipes simplePipes { get; set; }
         public static NodeNames nodeNames { get; set; }

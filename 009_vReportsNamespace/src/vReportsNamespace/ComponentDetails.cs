@@ -4,8 +4,6 @@ using System.Text;
 using reportsNamespace.Html;
 using System.Data;
 using vCalcDataReports;
-using vSchedules;
-using WinFormCharts;
 using configNameSpace;
 using BelsaVia;
 

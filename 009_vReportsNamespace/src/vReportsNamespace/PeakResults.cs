@@ -3,8 +3,6 @@ using System.Text;
 using reportsNamespace.Html;
 using System.Data;
 using vCalcDataReports;
-using vSchedules;
-using WinFormCharts;
 using BelsaVia;
 
 

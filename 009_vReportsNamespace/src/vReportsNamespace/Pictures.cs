@@ -2,8 +2,6 @@ using System;
 using reportsNamespace.Html;
 using System.Data;
 using vCalcDataReports;
-using vSchedules;
-using WinFormCharts;
 using BelsaVia;
 
 

@@ -1,8 +1,6 @@
 using System.Text;
 using reportsNamespace.Html;
 using vCalcDataReports;
-using vSchedules;
-using WinFormCharts;
 using BelsaVia;
 
 namespace vReportsNamespace

@@ -2,8 +2,6 @@ using System.Text;
 using reportsNamespace.Html;
 using System.Data;
 using vCalcDataReports;
-using vSchedules;
-using WinFormCharts;
 using BelsaVia;
 using configNameSpace;
 

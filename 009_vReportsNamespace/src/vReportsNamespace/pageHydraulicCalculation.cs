@@ -2,11 +2,8 @@ using System;
 using System.Text;
 using reportsNamespace.Html;
 using vCalcDataReports;
-using vSchedules;
-using WinFormCharts;
 using BelsaVia;
 using configNameSpace;
-using calcGlobals;
 
 namespace vReportsNamespace
 {

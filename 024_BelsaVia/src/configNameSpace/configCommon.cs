@@ -82,7 +82,7 @@ namespace configNameSpace
 
         public static readonly string findPng = "pack://application:,,,/ZenvizoBitmapResources/find_16.png";
 
-        public static readonly string loc_image = "vLocation16";
+        public static readonly string loc_image = ",'vLocation16' as loc_image";
 
         public static readonly string edit_image = "Edit_16x16";
 
@@ -94,7 +94,7 @@ namespace configNameSpace
 
         public static readonly string no_image = "";
 
-        public static readonly string play_video = "youTube26H";
+        public static readonly string play_video = ",'youTube26H' as video_image";
 
         public static readonly string find_image = "find_16";
 

@@ -2,7 +2,6 @@ using System;
 using BelsaVia;
 using vCalcDataReports;
 using ZenbeRel;
-using BelsaVia.B011_ConfigHA;
 
 namespace vCalc.helpers
 {
@@ -41,6 +40,7 @@ namespace vCalc.helpers
                 close();
 
                 BelsaVia.log.fatal(BelsaVia.log.eApp.vCalc, "openProject failed:" + ex.Message,true);
+                return 1;
 			}
 			return 0;
 		}

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using vCalcDataReports.table;
+using static vCalcDataReports.table;
 using ZenbeRel;
 
 namespace vCalcReports.frames {
