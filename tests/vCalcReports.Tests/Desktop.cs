@@ -22,7 +22,8 @@ namespace vCalcReports.Tests
         public static readonly List<string> Messages = new List<string>();
         public static readonly List<string> Opened = new List<string>();
 
-        // The report program's settings and log go to Folder.
+        // The report program's settings and log go to Folder. The tests are the program that WPF
+        // starts in (Assembly.SetEntryAssembly, .NET 9 and later).
         [ModuleInitializer]
         internal static void Init()
         {

@@ -18,7 +18,6 @@ namespace vCalcReports.Tests
         {
             // The help video list would be fetched from the maker's server: none here.
             HelpVideos.videoList[configHA.title] = new List<HelpVideos.Video>();
-            Directory.CreateDirectory(configHA.HAData);
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "submittal.html"), configHA.HAData + "submittal.html", true);
             File.Delete(configHA.CompanyInfoFilePath);
             File.Delete(configHA.vCalcReportOptions);
@@ -89,7 +88,6 @@ namespace vCalcReports.Tests
         [Fact]
         public void The_company_and_the_layout_options_come_from_their_JSON_files_and_the_options_are_kept_on_close()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(configHA.CompanyInfoFilePath));
             File.WriteAllText(configHA.CompanyInfoFilePath, "{\"Company\":\"Northwind Sprinkler\",\"City\":\"Dayton\",\"State\":\"OH\",\"Fax\":\"555-0199\"}");
             File.WriteAllText(configHA.vCalcReportOptions, "{\"TitleBoxText\":\"Riser 3 Calculation\",\"ReportType\":\"\"}");
             string project = Open(Desktop.Project("Warehouse 12.vdb"));
