@@ -218,7 +218,7 @@ namespace configNameSpace
 
 
         public static string DigitialURL => "https://digital.vendor.example/";
-        public static string baseURL => "https://api.vendor.example/";
+        public static string baseURL { get; set; } = "https://api.vendor.example/";
 
         public static string DigitalSolutionsLANLEBEXMail => baseURL + "mail/sendODAMail";
 

@@ -144,7 +144,7 @@ namespace ElvoLix
             {
                 // Falls back to the design manager work folder when no project path has been
                 // stored.
-                return (string)Regkey.getKey(regKey, "ProjektPfad", configCAA.vikingDesignManagerWork());
+                return (string)Regkey.getKey(regKey, "ProjektPfad", configCAA.zenvizoDesignManagerWork());
             }
             set
             {

@@ -2,7 +2,6 @@ namespace ElvoLix {
     using System;
     using System.Data.SQLite;
     using BelsaVia;
-    using vDataAccess;
 
     public class NozzleTypeData {
 
@@ -16,7 +15,7 @@ namespace ElvoLix {
                 // carry quotes.
                 var query = $@"
                     SELECT Duese
-                    FROM {config.mxdm}.DuesenBlendenZuordnung
+                    FROM {table.MxdmSchema}.DuesenBlendenZuordnung
                     WHERE Blende = {orificePartNumber}
                       AND Spruehwinkel = {sprayAngle}
                       AND Gewinde = 'NPT'

@@ -175,7 +175,7 @@ namespace ElvoLix
         /// <summary>
         /// Returns a comma-joined list of unique node ids across all zones, in first-seen order.
         /// </summary>
-        public string getAllNetworkNodesNodes(bool includeSelectorValve)
+        public string getAllNetworkNodesNodes(bool includeSelectorValve = false)
         {
             try
             {

@@ -46,7 +46,7 @@ namespace ElvoLix
 				SqlConnection.Open();
 				// The paths go through fixText because they are embedded in single-quoted SQL
 				// literals.
-				string viknasDBPath = SqlUtils.fixText(BelsaVia.configNameSpace.configCAA.vikingProductsDB);
+				string viknasDBPath = SqlUtils.fixText(configNameSpace.configCAA.zenvizoProductsDB);
 				// The schema names dm and mxdm must match DmSchema and MxdmSchema, which close()
 				// uses to detach them.
 				SqlUtils.executeNonQuery("ATTACH DATABASE '" + viknasDBPath + "' AS dm");

@@ -2,7 +2,6 @@ namespace ElvoLix {
     using System;
     using BelsaVia;
     using ZenbeRel;
-    using vDataAccess;
 
     public static class designManager {
         private static eCalcStatus _state;
@@ -37,7 +36,7 @@ namespace ElvoLix {
             try {
                 var result = SqlUtils.executeScalar(
                     "SELECT CalculationState FROM viking LIMIT 1",
-                    ignoreError: true
+                    logError: false
                 );
 
                 if (result != null) {

@@ -5,7 +5,6 @@ using System.Data.SQLite;
 using System.Linq;
 using ConvertMetricImperialCAA;
 using BelsaVia;
-using VikingControls;
 using ZenbeRel;
 
 namespace ElvoLix

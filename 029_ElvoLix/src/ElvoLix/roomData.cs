@@ -6,7 +6,6 @@ using System.Data.Common;
 using System.Data.SQLite;
 using System.Linq;
 using BelsaVia;
-using VikingControls;
 using ZenbeRel;
 
 namespace ElvoLix

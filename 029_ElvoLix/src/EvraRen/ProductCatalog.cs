@@ -21,6 +21,8 @@ namespace EvraRen
     public class ProductCatalog
     {
         private readonly string _agentType;
+        // The open project's design options; the type of the same name is imported too.
+        static velriRix velriRix => ElvoLix.table.velriRix;
         public static void init(string agentType)
         {
             // Replaces the shared instance, so any existing bom on the old instance is no longer

@@ -11,7 +11,7 @@ namespace vListReportManager
         {
             // The culture is set in the constructor so that it is in force before the startup
             // window loads its resources.
-            ZenbeRel.res.setCulture(BelsaVia.configNameSpace.configCAA.language, false);
+            ZenbeRel.res.setCulture(configNameSpace.configCAA.language, false);
          }
     }
 }

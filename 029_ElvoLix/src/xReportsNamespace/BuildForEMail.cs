@@ -14,11 +14,7 @@ using System.Reflection;
 using System.Text;
 using System.Data;
 using EvraRen;
-using ZenvizoDesgin;
 using reportsNamespace;
-using reportsQuotationSelection;
-using PDFSubmittal;
-using ZenvizoGenericReport;
 using static xReportsNamespace.BuildForEmail;
 using System.Net;
 using System.Windows.Forms;
@@ -294,14 +290,14 @@ namespace xReportsNamespace
             /// PhoneNumber is a field and is captured at construction time, while the other members
             /// are read when the object is serialized.
             /// </summary>
-            public string PhoneNumber = ZenvizoEmail.Options.Phone;
+            public string PhoneNumber = VikingEmail.Options.Phone;
 
-            public string FirstName => ZenvizoEmail.Options.FirstName;
-            public string LastName => ZenvizoEmail.Options.LastName;
-            public string Email => ZenvizoEmail.Options.Email;
-            public string Company => ZenvizoEmail.Options.Company;
+            public string FirstName => VikingEmail.Options.FirstName;
+            public string LastName => VikingEmail.Options.LastName;
+            public string Email => VikingEmail.Options.Email;
+            public string Company => VikingEmail.Options.Company;
 
-            public string Branch =>  ZenvizoEmailCLass.Branch;
+            public string Branch =>  VikingEmailCLass.Branch;
         }
 
         /// <summary>
@@ -384,7 +380,7 @@ namespace xReportsNamespace
                 String output = JsonConvert.SerializeObject(payload);
                 File.WriteAllText(name(prjFileName), output);
 
-                status = Network.post(configCommon.DigitalSolutionsCAAMail, output, ref statusCode, true);
+                status = Network.post(configCommon.DigitalSolutionsCAAMail, output, out statusCode, true);
             }finally
             {
                 res.normalCursor();
@@ -517,14 +513,14 @@ namespace xReportsNamespace
 
         private static void insert_Pictures()
         {
-            table.zenvizoScreenshots.read();
+            table.vikingScreenshots.read();
 
-            if (table.zenvizoScreenshots.dt == null || table.zenvizoScreenshots.dt.Rows.Count == 0)
+            if (table.vikingScreenshots.dt == null || table.vikingScreenshots.dt.Rows.Count == 0)
             {
                 return;
             }
             
-            foreach (DataRow r in table.zenvizoScreenshots.dt.Rows)
+            foreach (DataRow r in table.vikingScreenshots.dt.Rows)
             {
                 // Only screenshots flagged for printing are sent, and each is keyed by its id.
                 if ((long)r["selected_for_print"]!=0)
@@ -654,7 +650,7 @@ namespace xReportsNamespace
                 return;
             }
 
-            string where = "where systemPart=" + (int)eSystemPart.isPipe;
+            string where = "where systemPart=" + (int)PipeData.eSystemPart.Pipe;
 
             // For multi-zone systems the node filter replaces the systemPart filter entirely;
             // single-zone systems also include multi-pipe parts.
@@ -665,7 +661,7 @@ namespace xReportsNamespace
             }
             else
             {
-                where = where + " or systemPart=  " + (int)eSystemPart.isMultiPipe;
+                where = where + " or systemPart=  " + (int)PipeData.eSystemPart.Manifold;
             }
 
             long j = 0;

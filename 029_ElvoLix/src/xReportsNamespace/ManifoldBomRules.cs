@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using EvraRen;
-using ElvoLix;
 using ZenbeRel;
 using xReportsNamespace;
-using vikingBOM = ElvoLix.table.vikingBOM;
-using velriRix = ElvoLix.table.velriRix;
-using plant = ElvoLix.table.plant;
+using static ElvoLix.table;
 using ProductCatalog = EvraRen.ProductCatalog;
 
 namespace xReportsNamespace

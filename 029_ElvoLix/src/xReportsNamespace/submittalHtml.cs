@@ -83,7 +83,7 @@ namespace xReportsNamespace
         {
             pipeFlow.read();
             systemValues.read();
-            string templatePath = configCAA.vikingDesignManagerTemplates + "submittal2.html";
+            string templatePath = configCAA.zenvizoDesignManagerTemplates + "submittal2.html";
             if (false == File.Exists(templatePath))
             {
                 MsgBox.Show(string.Format(res.Str("The report template was not found :{0}"), templatePath), MessageBoxButtons.OK, MessageBoxIcon.Information);

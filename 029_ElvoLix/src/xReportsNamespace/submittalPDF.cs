@@ -10,7 +10,6 @@ using Atalasoft.PdfDoc.Generating.Rendering;
 using Atalasoft.PdfDoc.Generating.Shapes;
 using Atalasoft.PdfDoc.Geometry;
 using BelsaVia;
-using ZenvizoControls;
 using ElvoLix;
 using ZenbeRel;
 
@@ -949,12 +948,12 @@ namespace xReportsNamespace
         //---- pictures
         static double insert_Pictures(double y)
         {
-            table.zenvizoScreenshots.read();
-            if (table.zenvizoScreenshots.dt == null || table.zenvizoScreenshots.dt.Rows.Count == 0)
+            table.vikingScreenshots.read();
+            if (table.vikingScreenshots.dt == null || table.vikingScreenshots.dt.Rows.Count == 0)
                 return y;
 
             int imageIdx = 0;
-            foreach (DataRow row in table.zenvizoScreenshots.dt.Rows)
+            foreach (DataRow row in table.vikingScreenshots.dt.Rows)
             {
                 // Only screenshots flagged as selected are printed, each on its own page.
                 if ((long)row["selected_for_print"] == 0) // only include selected ones
@@ -1219,7 +1218,7 @@ namespace xReportsNamespace
                 }
             }
             // The note about lengths from Revit is shown only when imported Revit elements exist.
-            if (table.zenvizoRevitElements.dt != null && table.zenvizoRevitElements.dt.Rows.Count > 0)
+            if (table.vikingRevitElements.dt != null && table.vikingRevitElements.dt.Rows.Count > 0)
             {
                 y -= 3; 
                 y = drawNote(y, ZenbeRel.res.Str("The length of the pipe is from Revit, and depending on the fittings used, may not be the actual cut length."));
@@ -1762,7 +1761,7 @@ namespace xReportsNamespace
  
             // In single-zone mode, pipes to the container valve and to the first manifold are
             // listed. In multi-zone mode, every pipe touching a network node is listed.
-            string strWhere= "where systemPart=" + ((int)(eSystemPart.pipeToCV)).ToString();
+            string strWhere= "where systemPart=" + ((int)(PipeData.eSystemPart.Pipe)).ToString();
 
             if (table.selneRix.isMultiZone)
             {
@@ -1772,7 +1771,7 @@ namespace xReportsNamespace
             }
             else
             {
-                strWhere += " or systemPart=" + ((int)(eSystemPart.pipeToManifold1)).ToString();
+                strWhere += " or systemPart=" + ((int)(PipeData.eSystemPart.Manifold)).ToString();
 
             }
             bool alt = false;
@@ -1786,7 +1785,7 @@ namespace xReportsNamespace
                     string length = ConvertMetricImperialCAA.convertMetricImperialCAA.MtoF((double)dataRow["Laenge"], true, false).ToString();
                     // Manifold rows show "Manifold" and no length. Their lengths still go into the
                     // pipe totals below, under the "Manifold" key.
-                    if ((long)dataRow["systemPart"] == (int)(eSystemPart.pipeToManifold1))
+                    if ((long)dataRow["systemPart"] == (int)(PipeData.eSystemPart.Manifold))
                     {
                         length = "";
                         pipeType = "Manifold";
@@ -1819,7 +1818,7 @@ namespace xReportsNamespace
                 }
             }
 
-            if (table.zenvizoRevitElements.dt != null && table.zenvizoRevitElements.dt.Rows.Count > 0)
+            if (table.vikingRevitElements.dt != null && table.vikingRevitElements.dt.Rows.Count > 0)
             {
                 y -= 3; 
                 y = drawNote(y, ZenbeRel.res.Str("The length of the pipe is from Revit, and depending on the fittings used, may not be the actual cut length."));

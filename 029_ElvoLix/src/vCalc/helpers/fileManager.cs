@@ -51,6 +51,7 @@ static class fileManager
             table.room?.read();
             table.nozzle?.read(true);
             table.vikingScreenshots?.read();
+            table.vikingRevitElements?.read();
             log.info(eApp.VikingCalcs, "initProject finish");
         }
         catch (InvalidOperationException exception)

@@ -1,7 +1,6 @@
 namespace vCalcReports.frames {
     using System.Collections.Generic;
     using System.Windows;
-    using vDataAccess;
     using System;
     using ControlLib;
     using ElvoLix;
