@@ -1,0 +1,100 @@
+using configNameSpace;
+using ElvoLix;
+using TestSupport;
+using UglyToad.PdfPig;
+using xReportsNamespace;
+using Xunit;
+
+namespace rendaDex.Tests
+{
+    [Collection("project")]
+    public class SubmittalTests
+    {
+        [Fact]
+        public void The_PDF_submittal_holds_the_projects_values_under_the_company_address()
+        {
+            string path = Project.Open();
+            File.WriteAllText(configCAA.CompanyInfoFilePath, "{\"Company\": \"Fireside Engineering\", \"City\": \"Springfield\", \"State\": \"IL\"}");
+
+            submittalPDF.create(path);
+
+            using var pdf = PdfDocument.Open(Path.ChangeExtension(path, ".pdf"));
+            string text = string.Join("\n", pdf.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));
+            Assert.Contains("Fireside Engineering", text);
+            Assert.Contains("Springfield, IL", text);
+            Assert.Contains("Harbour Data Ltd", text);
+            Assert.Contains("Server Hall North", text);
+            // The room's part with its volume in cubic feet and its agent in pounds, the cylinders
+            Assert.Contains("Hall A | Main space", text);
+            Assert.Contains("8,828.75", text);
+            Assert.Contains("265.66", text);
+            Assert.Contains("4001080", text);
+            Assert.Contains("Image: Riser view", text);
+        }
+
+        [Fact]
+        public void The_HTML_submittal_fills_the_templates_sections_with_the_projects_values()
+        {
+            string path = Project.Open();
+
+            submittalHtml.create(path, false);
+
+            string html = File.ReadAllText(Path.ChangeExtension(path, ".html"));
+            Assert.DoesNotMatch("%[A-Z_]+%", html);
+            Assert.Contains("<td>Harbour Data Ltd</td>", html);
+            Assert.Contains("<td>P-4711</td>", html);
+            Assert.Contains("<tr><td>Hall A | Main space</td><td>32.81</td><td>26.25</td><td>10.25</td><td>8,828.75</td>", html);
+            Assert.Contains("<tr><td>1</td><td>2</td><td>2</td><td>9.84</td><td>+X</td><td>Manifold</td>", html);
+            Assert.Contains("<h3> Image name: Riser view</h3>", html);
+        }
+
+        [Fact]
+        public void Without_its_template_the_HTML_submittal_is_not_written_and_the_user_is_told()
+        {
+            string path = Project.Open();
+            string template = configCAA.zenvizoDesignManagerTemplates + "submittal2.html";
+            int shown = MessageBoxes.Shown.Count;
+            File.Move(template, template + ".away");
+            try
+            {
+                submittalHtml.create(path, false);
+            }
+            finally
+            {
+                File.Move(template + ".away", template);
+            }
+
+            Assert.False(File.Exists(Path.ChangeExtension(path, ".html")));
+            Assert.Equal(new[] { "The report template was not found :" + template }, MessageBoxes.Shown.Skip(shown));
+        }
+
+        // The hydraulic program's direction codes are printed as the same axis in both reports.
+        [Theory]
+        [InlineData(6, "+X")]
+        [InlineData(4, "-X")]
+        [InlineData(8, "+Y")]
+        [InlineData(2, "-Y")]
+        [InlineData(9, "+Z")]
+        [InlineData(3, "-Z")]
+        [InlineData(5, "")]
+        public void Both_reports_name_a_pipe_direction_alike(long code, string axis)
+        {
+            Assert.Equal(axis, submittalHtml.getDirectionString(code));
+            Assert.Equal(axis, submittalPDF.getDirectionString(code));
+        }
+
+        [Fact]
+        public void The_manifold_list_replaces_superseded_parts_lists_pipe_last_and_doubles_for_a_connected_reserve()
+        {
+            Project.Open();
+            var lines = ManifoldBomRules.build();
+
+            Assert.Equal(new[] { "28634", "Pipe", "24196W/B" }, lines.Select(l => l.PartNumber));
+            // two brackets a cylinder
+            Assert.Equal(new[] { 1.0, 2.0, 4.0 }, lines.Select(l => l.Quantity));
+
+            Project.Open("UPDATE viking SET bom_reserve = 1;");
+            Assert.Equal(new[] { 2.0, 4.0, 8.0 }, ManifoldBomRules.build().Select(l => l.Quantity));
+        }
+    }
+}
