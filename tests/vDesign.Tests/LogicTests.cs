@@ -108,6 +108,25 @@ pick 11 at=6,0,10.4");
         }
 
         [Fact]
+        public void CouplingsArePutAtEachPipeJointOfAFitting()
+        {
+            UIApplication app = Documents.Open(Types + @"
+symbol 9 category=PipeFitting family=""VPF Coupling"" name=""Standard"" part=Union
+pipe 10 type=3 system=2 from=0,0,10 to=10,0,10 diameter=0.1667
+instance 21 symbol=4 at=10,0,10 ports=""10,0,10>-1,0,0@0.0833; 10,0,10>0,1,0@0.0833""
+pipe 11 type=3 system=2 from=10,0,10 to=10,10,10 diameter=0.1667
+connect 10:1 21:0
+connect 21:1 11:0
+pick 21");
+            var options = new ZaldeTia.UtilitiesLibrary.CutsNCouplings.CutsNCouplings.CutsNCouplingsOptions
+            { cut_type = ZaldeTia.UtilitiesLibrary.CutsNCouplings.CutsNCouplings.CouplingCommandType.CREATECOUPLINGS };
+            new ZaldeTia.UtilitiesLibrary.CutsNCouplings.CutsNCouplings().process(options, app);
+
+            Assert.All(Ports(app.Get<Element>(21)), port =>
+                Assert.Equal(PartType.Union, ((MechanicalFitting)((FamilyInstance)port.AllRefs.Cast<Connector>().Single().Owner).MEPModel).PartType));
+        }
+
+        [Fact]
         public void TagFamilyTakesTheNewBaseTextSize()
         {
             UIApplication app = Documents.Open(@"
