@@ -3,96 +3,100 @@ using System.Text;
 namespace reportsNamespace.Html
 {
     /// <summary>
-    /// Writes the inside of an HTML table into a StringBuilder: head, body and foot sections, their
-    /// rows and cells. The callers write the table element around it. A row is closed by the next
-    /// row, by the end of its section or when the table is disposed; a cell added to a row that is
-    /// closed opens that row again. Cells of the head are th, the others td; text goes in as given
-    /// (callers pass markup such as b).
+    /// Writes an HTML table into a StringBuilder: the table element opens here and closes when the
+    /// writer is disposed; head, body and foot sections open and close on request, and each row
+    /// closes when the next one starts or its section ends; a cell added to a row that is closed
+    /// opens that row again. Cell text is written as given, so it may hold markup such as &lt;br&gt;.
     /// </summary>
     public class Table : IDisposable
     {
         readonly StringBuilder sb;
-        Row openRow;
+        Row open;
         bool inHead;
 
-        // The id and class name the table for its callers; the table element is theirs to write.
-        public Table(StringBuilder sb, string id = "", string cssClass = "")
+        public Table(StringBuilder sb, string id, string cls = "")
         {
             this.sb = sb;
+            sb.Append("<table id=\"" + id + "\"");
+            if (!string.IsNullOrEmpty(cls))
+                sb.Append(" class=\"" + cls + "\"");
+            sb.AppendLine(">");
         }
 
-        public void StartHead(string cssClass = "", string id = "") => Start("thead", cssClass, id, head: true);
-        public void EndHead() => End("thead");
-        public void StartBody(string cssClass = "", string id = "") => Start("tbody", cssClass, id, head: false);
-        public void EndBody() => End("tbody");
-        public void StartFoot(string cssClass = "", string id = "") => Start("tfoot", cssClass, id, head: false);
-        public void EndFoot() => End("tfoot");
+        public void StartHead() { sb.AppendLine("<thead>"); inHead = true; }
+        public void EndHead() { closeRow(); sb.AppendLine("</thead>"); inHead = false; }
+        public void StartBody() => sb.AppendLine("<tbody>");
+        public void EndBody() { closeRow(); sb.AppendLine("</tbody>"); }
+        public void StartFoot() => sb.AppendLine("<tfoot>");
+        public void EndFoot() { closeRow(); sb.AppendLine("</tfoot>"); }
 
-        public Row AddRow(string cssClass = "", string id = "")
+        // The vCalc report pages name each section's and row's class and id.
+        public void StartHead(string cls, string id) { sb.AppendLine("<thead" + attributes(cls, id) + ">"); inHead = true; }
+        public void StartBody(string cls, string id) => sb.AppendLine("<tbody" + attributes(cls, id) + ">");
+
+        public Row AddRow() => AddRow("", "");
+
+        public Row AddRow(string cls, string id)
         {
-            var row = new Row(this, cssClass, id);
-            Open(row);
+            var row = new Row(this);
+            openRow(row, attributes(cls, id));
             return row;
         }
 
-        public void Dispose() => CloseRow();
-
-        void Start(string tag, string cssClass, string id, bool head)
+        /// <summary>A row of a label and its value.</summary>
+        public void addRow2column(string label, string value)
         {
-            CloseRow();
-            inHead = head;
-            sb.AppendLine("<" + tag + Attribute("class", cssClass) + Attribute("id", id) + ">");
+            Row row = AddRow();
+            row.AddCell(label);
+            row.AddCell(value);
         }
 
-        void End(string tag)
+        internal void write(Row row, string text, string cellAttributes)
         {
-            CloseRow();
-            inHead = false;
-            sb.AppendLine("</" + tag + ">");
-        }
-
-        internal void Open(Row row)
-        {
-            if (openRow == row) return;
-            CloseRow();
-            sb.Append("<tr" + Attribute("class", row.CssClass) + Attribute("id", row.Id) + ">");
-            openRow = row;
-        }
-
-        void CloseRow()
-        {
-            if (openRow == null) return;
-            sb.AppendLine("</tr>");
-            openRow = null;
-        }
-
-        internal void Cell(string innerText, string cssClass, string colSpan, string rowSpan)
-        {
+            if (open != row)
+                openRow(row, "");
             string tag = inHead ? "th" : "td";
-            sb.Append("<" + tag + Attribute("class", cssClass) + Attribute("colspan", colSpan) + Attribute("rowspan", rowSpan) + ">" + innerText + "</" + tag + ">");
+            sb.Append("<" + tag + cellAttributes + ">" + text + "</" + tag + ">");
         }
 
-        static string Attribute(string name, string value) => string.IsNullOrEmpty(value) ? "" : " " + name + "=\"" + value + "\"";
+        void openRow(Row row, string rowAttributes)
+        {
+            closeRow();
+            sb.Append("<tr" + rowAttributes + ">");
+            open = row;
+        }
+
+        internal static string attribute(string name, string value) => string.IsNullOrEmpty(value) ? "" : " " + name + "=\"" + value + "\"";
+
+        static string attributes(string cls, string id) => attribute("class", cls) + attribute("id", id);
+
+        void closeRow()
+        {
+            if (open == null)
+                return;
+            sb.AppendLine("</tr>");
+            open = null;
+        }
+
+        public void Dispose()
+        {
+            closeRow();
+            sb.AppendLine("</table>");
+        }
     }
 
     public class Row
     {
         readonly Table table;
 
-        internal Row(Table table, string cssClass, string id)
+        internal Row(Table table)
         {
             this.table = table;
-            CssClass = cssClass;
-            Id = id;
         }
 
-        internal string CssClass { get; }
-        internal string Id { get; }
+        public void AddCell(string text) => table.write(this, text, "");
 
-        public void AddCell(string innerText, string cssClass = "", string colSpan = "", string rowSpan = "")
-        {
-            table.Open(this);
-            table.Cell(innerText, cssClass, colSpan, rowSpan);
-        }
+        public void AddCell(string text, string cls, string colSpan, string rowSpan) =>
+            table.write(this, text, Table.attribute("class", cls) + Table.attribute("colspan", colSpan) + Table.attribute("rowspan", rowSpan));
     }
 }
