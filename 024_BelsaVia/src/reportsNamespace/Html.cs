@@ -5,8 +5,8 @@ namespace reportsNamespace.Html
     /// <summary>
     /// Writes an HTML table into a StringBuilder: the table element opens here and closes when the
     /// writer is disposed; head, body and foot sections open and close on request, and each row
-    /// closes when the next one starts or its section ends. Cell text is written as given, so it
-    /// may hold markup such as &lt;br&gt;.
+    /// closes when the next one starts or its section ends; a cell added to a row that is closed
+    /// opens that row again. Cell text is written as given, so it may hold markup such as &lt;br&gt;.
     /// </summary>
     public class Table : IDisposable
     {
@@ -30,12 +30,17 @@ namespace reportsNamespace.Html
         public void StartFoot() => sb.AppendLine("<tfoot>");
         public void EndFoot() { closeRow(); sb.AppendLine("</tfoot>"); }
 
-        public Row AddRow()
+        // The vCalc report pages name each section's and row's class and id.
+        public void StartHead(string cls, string id) { sb.AppendLine("<thead" + attributes(cls, id) + ">"); inHead = true; }
+        public void StartBody(string cls, string id) => sb.AppendLine("<tbody" + attributes(cls, id) + ">");
+
+        public Row AddRow() => AddRow("", "");
+
+        public Row AddRow(string cls, string id)
         {
-            closeRow();
-            sb.Append("<tr>");
-            open = new Row(sb, inHead ? "th" : "td");
-            return open;
+            var row = new Row(this);
+            openRow(row, attributes(cls, id));
+            return row;
         }
 
         /// <summary>A row of a label and its value.</summary>
@@ -45,6 +50,25 @@ namespace reportsNamespace.Html
             row.AddCell(label);
             row.AddCell(value);
         }
+
+        internal void write(Row row, string text, string cellAttributes)
+        {
+            if (open != row)
+                openRow(row, "");
+            string tag = inHead ? "th" : "td";
+            sb.Append("<" + tag + cellAttributes + ">" + text + "</" + tag + ">");
+        }
+
+        void openRow(Row row, string rowAttributes)
+        {
+            closeRow();
+            sb.Append("<tr" + rowAttributes + ">");
+            open = row;
+        }
+
+        internal static string attribute(string name, string value) => string.IsNullOrEmpty(value) ? "" : " " + name + "=\"" + value + "\"";
+
+        static string attributes(string cls, string id) => attribute("class", cls) + attribute("id", id);
 
         void closeRow()
         {
@@ -63,15 +87,16 @@ namespace reportsNamespace.Html
 
     public class Row
     {
-        readonly StringBuilder sb;
-        readonly string tag;
+        readonly Table table;
 
-        internal Row(StringBuilder sb, string tag)
+        internal Row(Table table)
         {
-            this.sb = sb;
-            this.tag = tag;
+            this.table = table;
         }
 
-        public void AddCell(string text) => sb.Append("<" + tag + ">" + text + "</" + tag + ">");
+        public void AddCell(string text) => table.write(this, text, "");
+
+        public void AddCell(string text, string cls, string colSpan, string rowSpan) =>
+            table.write(this, text, Table.attribute("class", cls) + Table.attribute("colspan", colSpan) + Table.attribute("rowspan", rowSpan));
     }
 }
