@@ -178,6 +178,11 @@ namespace PDFCommon
         public double LeftMargin { get; set; } = 10;
         public double RightMargin { get; set; } = 10;
 
+        /// <summary>
+        /// Height of one listed row, as the listing pages step down the page.
+        /// </summary>
+        public double yStepSize { get; set; } = 12;
+
         public void init(PdfDocumentLayout docLayout)
         {
             this.docLayout = docLayout;

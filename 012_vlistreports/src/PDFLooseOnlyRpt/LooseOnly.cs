@@ -5,7 +5,6 @@ using Atalasoft.PdfDoc.Generating.Shapes;
 using Atalasoft.PdfDoc.Generating;
 using System.Data;
 using vListReports.reports.common;
-using DataTableUtilities;
 
 
 namespace PDFLooseOnlyRpt

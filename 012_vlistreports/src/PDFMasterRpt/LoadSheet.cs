@@ -15,7 +15,6 @@ using Atalasoft.PdfDoc.Text;
 using System.Windows;
 
 using PDFCommon;
-using LorneBex;
 
 
 namespace PDFMasterRpt

@@ -6,8 +6,6 @@ namespace PDFShopRpt {
     using Atalasoft.PdfDoc.Generating.Shapes;
     using Atalasoft.PdfDoc.Geometry;
     using PDFCommon;
-    using Zenvizo.UI.Messages;
-    using vModel = ViewModel;
     using vC = vListReports.reports.common;
     using ZenbeRel;
     [Serializable]

@@ -7,7 +7,6 @@ using Atalasoft.PdfDoc.Generating.Shapes;
 using Atalasoft.PdfDoc.Geometry;
 using Atalasoft.PdfDoc.Objects;
 using PDFCommon;
-using UIControls;
 using ZenbeRel;
 using BelsaVia;
 

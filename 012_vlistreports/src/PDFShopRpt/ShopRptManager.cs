@@ -8,7 +8,6 @@ using Atalasoft.PdfDoc;
 using vListReports.reports.common;
 using vListReports.optimizer;
 using BelsaVia;
-using BelsaVia.vFab;
 
 namespace PDFShopRpt
 {
@@ -159,7 +158,7 @@ namespace PDFShopRpt
                                 PdfUtils.progressHandler("Listing Errors");
                                 // Takes no colour code, and its progress text has no colour
                                 // prefix, so each colour pass adds the same listing.
-                                vListReports.reports.common.ListingErrors le = new vListReports.reports.common.ListingErrors(documentLayout);
+                                PDFShopRpt.ListingErrors le = new PDFShopRpt.ListingErrors(documentLayout);
                             }
                         }
                     }
@@ -193,7 +192,7 @@ namespace PDFShopRpt
 
                                     // Built after all material types are written, so it reads the
                                     // data just written for this colour.
-                                    vListReports.reports.common.RawMaterials rm = new vListReports.reports.common.RawMaterials(documentLayout, color_code);
+                                    PDFShopRpt.RawMaterials rm = new PDFShopRpt.RawMaterials(documentLayout, color_code);
                                 }
                             }
                             else
@@ -213,7 +212,7 @@ namespace PDFShopRpt
                                 // The second argument picks the checklist type: 1 is welded here,
                                 // 2 threaded, 4 hangers, and 5 InstaSeal, matching each progress
                                 // label.
-                                vListReports.reports.common.MaterialCheckList wmcl = new vListReports.reports.common.MaterialCheckList(documentLayout, 1, color_code);
+                                PDFShopRpt.MaterialCheckList wmcl = new PDFShopRpt.MaterialCheckList(documentLayout, 1, color_code);
                             }
                         }
                     }
@@ -225,7 +224,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Welded Pipe Summary");
-                                vListReports.reports.common.PipeSummary ps = new vListReports.reports.common.PipeSummary(documentLayout, 1, color_code);
+                                PDFShopRpt.PipeSummary ps = new PDFShopRpt.PipeSummary(documentLayout, 1, color_code);
                             }
                         }
                     }
@@ -238,7 +237,7 @@ namespace PDFShopRpt
                                 PdfUtils.progressHandler(color_msg + "Weld Report");
                                 // False here and for the plain nipple list selects the standard
                                 // layout. The By Id sheet passes true instead.
-                                vListReports.reports.common.WeldedPipeLines pl = new vListReports.reports.common.WeldedPipeLines(documentLayout, color_code, false);
+                                PDFShopRpt.WeldedPipeLines pl = new PDFShopRpt.WeldedPipeLines(documentLayout, color_code, false);
                             }
                         }
                     }
@@ -249,7 +248,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Non Weld");
-                                vListReports.reports.common.NonWeldedPipes wp = new vListReports.reports.common.NonWeldedPipes(documentLayout, color_code);
+                                PDFShopRpt.NonWeldedPipes wp = new PDFShopRpt.NonWeldedPipes(documentLayout, color_code);
                             }
                         }
                     }
@@ -261,7 +260,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Pipe Piece Summary");
-                                vListReports.reports.common.PipeSketchSummary2 pps = new vListReports.reports.common.PipeSketchSummary2(documentLayout, color_code);
+                                PDFShopRpt.PipeSketchSummary2 pps = new PDFShopRpt.PipeSketchSummary2(documentLayout, color_code);
                             }
                         }
                     }
@@ -273,7 +272,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Welded by Diameter");
-                                vListReports.reports.common.WeldedByDiameter wbd = new vListReports.reports.common.WeldedByDiameter(documentLayout, color_code);
+                                PDFShopRpt.WeldedByDiameter wbd = new PDFShopRpt.WeldedByDiameter(documentLayout, color_code);
                             }
                         }
                     }
@@ -285,7 +284,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Threaded Material Check List");
-                                vListReports.reports.common.MaterialCheckList tmcl = new vListReports.reports.common.MaterialCheckList(documentLayout, 2, color_code);
+                                PDFShopRpt.MaterialCheckList tmcl = new PDFShopRpt.MaterialCheckList(documentLayout, 2, color_code);
                             }
                         }
                     }
@@ -297,7 +296,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Threaded Pipe Summary");
-                                vListReports.reports.common.PipeSummary tps = new vListReports.reports.common.PipeSummary(documentLayout, 2, color_code);
+                                PDFShopRpt.PipeSummary tps = new PDFShopRpt.PipeSummary(documentLayout, 2, color_code);
                             }
                         }
                     }
@@ -308,7 +307,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Threaded MakeOn Stock List");
-                                vListReports.reports.common.ThreadedMakeOnStockList tn = new vListReports.reports.common.ThreadedMakeOnStockList(documentLayout, color_code);
+                                PDFShopRpt.ThreadedMakeOnStockList tn = new PDFShopRpt.ThreadedMakeOnStockList(documentLayout, color_code);
                             }
                         }
                     }
@@ -319,7 +318,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Nipple MakeOn Stock List");
-                                vListReports.reports.common.NippleMakeOnStockList nn = new vListReports.reports.common.NippleMakeOnStockList(documentLayout, color_code, false);
+                                PDFShopRpt.NippleMakeOnStockList nn = new PDFShopRpt.NippleMakeOnStockList(documentLayout, color_code, false);
                             }
                         }
                     }
@@ -332,7 +331,7 @@ namespace PDFShopRpt
                                 PdfUtils.progressHandler(color_msg + "Nipple MakeOn Stock List By Id");
                                 // Same report class as the plain nipple list. Only the true flag
                                 // differs.
-                                vListReports.reports.common.NippleMakeOnStockList nn = new vListReports.reports.common.NippleMakeOnStockList(documentLayout, color_code, true);
+                                PDFShopRpt.NippleMakeOnStockList nn = new PDFShopRpt.NippleMakeOnStockList(documentLayout, color_code, true);
                             }
                         }
                     }
@@ -344,7 +343,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "InstaSeal Material Check List");
-                                vListReports.reports.common.MaterialCheckList ismcl = new vListReports.reports.common.MaterialCheckList(documentLayout, 5, color_code);
+                                PDFShopRpt.MaterialCheckList ismcl = new PDFShopRpt.MaterialCheckList(documentLayout, 5, color_code);
                             }
                         }
                     }
@@ -372,7 +371,7 @@ namespace PDFShopRpt
                                 PdfUtils.progressHandler("Fabricated Hangers");
                                 // Progress text has no colour prefix, although the colour code is
                                 // still passed in.
-                                vListReports.reports.common.FabricatedHangers tps = new vListReports.reports.common.FabricatedHangers(documentLayout, color_code);
+                                PDFShopRpt.FabricatedHangers tps = new PDFShopRpt.FabricatedHangers(documentLayout, color_code);
                             }
                         }
                     }
@@ -384,7 +383,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Hangers Material Check List");
-                                vListReports.reports.common.MaterialCheckList wmcl = new vListReports.reports.common.MaterialCheckList(documentLayout, 4, color_code);
+                                PDFShopRpt.MaterialCheckList wmcl = new PDFShopRpt.MaterialCheckList(documentLayout, 4, color_code);
                             }
                         }
                     }
@@ -396,7 +395,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Hanger Rod Cut list");
-                                vListReports.reports.common.AtrCuts cuts = new vListReports.reports.common.AtrCuts(documentLayout, color_code);
+                                PDFShopRpt.AtrCuts cuts = new PDFShopRpt.AtrCuts(documentLayout, color_code);
                             }
                         }
                     }
@@ -408,7 +407,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Hanger Rod Cut Optimized Summary");
-                                vListReports.reports.common.AtrSummary maHrsum = new vListReports.reports.common.AtrSummary(documentLayout, color_code);
+                                PDFShopRpt.AtrSummary maHrsum = new PDFShopRpt.AtrSummary(documentLayout, color_code);
                             }
                         }
                     }
@@ -422,8 +421,8 @@ namespace PDFShopRpt
                                 PdfUtils.progressHandler(color_msg + "Loose Material list");
                                 // One copy adds two parts in a row: the loose material list for
                                 // "L", then the hanger material list.
-                                vListReports.reports.common.MaterialList ml = new vListReports.reports.common.MaterialList(documentLayout, "L");
-                                vListReports.reports.common.HangerMaterialList hml = new vListReports.reports.common.HangerMaterialList(documentLayout, true);
+                                PDFShopRpt.MaterialList ml = new PDFShopRpt.MaterialList(documentLayout, "L");
+                                PDFShopRpt.HangerMaterialList hml = new PDFShopRpt.HangerMaterialList(documentLayout, true);
                             }
                         }
                     }
@@ -435,7 +434,7 @@ namespace PDFShopRpt
                             for (int i = 1; (i <= rs.num_copies); i++)
                             {
                                 PdfUtils.progressHandler(color_msg + "Fabrication Report");
-                                vListReports.reports.common.FabricationReport fr = new vListReports.reports.common.FabricationReport(documentLayout, color_code);
+                                PDFShopRpt.FabricationReport fr = new PDFShopRpt.FabricationReport(documentLayout, color_code);
                             }
                         }
                     }

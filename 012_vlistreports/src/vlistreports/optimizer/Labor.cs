@@ -242,7 +242,7 @@ namespace vListReports.optimizer
                                                 finish = weldedFabOptimizedStockPipe.stock_pipe_sched.Substring(2,1),
                                                 size_d1 = weldedFabOptimizedStockPipe.stock_diameter_id,
                                                 size_string = weldedFabOptimizedStockPipe.stock_diameter_str,
-                                                location_gid = vListReports.reports.common.config_vList.ZenvizoLocation
+                                                location_gid = vListReports.reports.common.config_vList.VikingLocation
                                             };                                            
                                             this.labor_charges_end_prep.Add(endPrepCharge);
                                         }
@@ -259,7 +259,7 @@ namespace vListReports.optimizer
                                                 finish = weldedFabOptimizedStockPipe.stock_pipe_sched.Substring(2, 1),
                                                 size_d1 = weldedFabOptimizedStockPipe.stock_diameter_id,
                                                 size_string = weldedFabOptimizedStockPipe.stock_diameter_str,
-                                                location_gid = vListReports.reports.common.config_vList.ZenvizoLocation                                                
+                                                location_gid = vListReports.reports.common.config_vList.VikingLocation                                                
                                             };
                                             this.labor_charges_end_prep.Add(endPrepCharge);
                                         }
@@ -372,7 +372,7 @@ namespace vListReports.optimizer
                                                 finish = ThreadedFabOptimizedStockPipe.stock_pipe_sched.Substring(2, 1),
                                                 size_d1 = ThreadedFabOptimizedStockPipe.stock_diameter_id,
                                                 size_string = ThreadedFabOptimizedStockPipe.stock_diameter_str,
-                                                location_gid = vListReports.reports.common.config_vList.ZenvizoLocation
+                                                location_gid = vListReports.reports.common.config_vList.VikingLocation
                                             };
                                             this.labor_charges_end_prep.Add(endPrepCharge);
                                         }
@@ -389,7 +389,7 @@ namespace vListReports.optimizer
                                                 finish = ThreadedFabOptimizedStockPipe.stock_pipe_sched.Substring(2, 1),
                                                 size_d1 = ThreadedFabOptimizedStockPipe.stock_diameter_id,
                                                 size_string = ThreadedFabOptimizedStockPipe.stock_diameter_str,
-                                                location_gid = vListReports.reports.common.config_vList.ZenvizoLocation
+                                                location_gid = vListReports.reports.common.config_vList.VikingLocation
                                             };
                                             this.labor_charges_end_prep.Add(endPrepCharge);
                                         }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows;
-using vListReports.configNameSpace;
+using configNameSpace;
 
 namespace vListReports.optimizer
 {

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BelsaVia;
-using vListReports.configNameSpace;
+using configNameSpace;
 using vListReports.reports.common;
 
 namespace vListReports.optimizer
@@ -352,7 +352,7 @@ namespace vListReports.optimizer
             int cnt = 0;
             // Single quotes are doubled because the location is placed inside a SQL string literal
             // rather than passed as a parameter.
-            string location = (config_vList.ZenvizoLocation + "").Replace("'", "''");
+            string location = (config_vList.VikingLocation + "").Replace("'", "''");
             // Each part takes its number from the project's own location first (priority 1) and
             // then from the configured location (priority 2). When neither has one, it falls back
             // to 'NoPartNumber', so a part is never dropped for lacking a number.

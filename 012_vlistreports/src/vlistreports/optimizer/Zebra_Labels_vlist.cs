@@ -2050,7 +2050,7 @@ namespace vListReports.optimizer
 
                                         Barcode_Generator.nap_outlet out_nap = new Barcode_Generator.nap_outlet();
                                         out_nap.set_location((double)o.run_length);
-                                        out_nap.set_outlet_diameter_vlist((double)o.d2);
+                                        out_nap.set_outlet_diameter_vlist(o.d2);
                                         out_nap.set_outlet_type_vlist(o.fitting);
                                         out_nap.set_outlet_position(o.fitting_pos_str);
                                         nap_bar_code = out_nap.nap_outlet_code;

@@ -8,7 +8,7 @@ using System.IO;
 using System.Linq;
 using BelsaVia;
 using vListReports.reports.common;
-using static BelsaVia.configNameSpace;
+using configNameSpace;
 
 namespace vListReports.optimizer
 {

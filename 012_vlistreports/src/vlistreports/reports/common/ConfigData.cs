@@ -1,6 +1,4 @@
-using Config;
 using BelsaVia;
-using static Config.config_vList;
 
 namespace vListReports.reports.common
 {
@@ -16,7 +14,7 @@ namespace vListReports.reports.common
 
         public static void write(string regKey, string key, object value)
         {
-            object currentValue = Regkey.getKey(regKey, key);
+            object currentValue = Regkey.getKey(regKey, key, null);
             if (currentValue != value || (currentValue == null))
             {
                 if (value != null)

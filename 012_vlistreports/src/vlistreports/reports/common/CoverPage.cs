@@ -2,13 +2,11 @@ using Atalasoft.PdfDoc;
 using Atalasoft.PdfDoc.Generating;
 using Atalasoft.PdfDoc.Geometry;
 using Atalasoft.PdfDoc.Generating.Shapes;
-using config_vList = Config.config_vList;
-using static vListReports.reports.PDFCommon.ReportData;
+using static PDFCommon.ReportData;
 using BelsaVia;
 using System;
 using System.Data;
 using System.Data.SQLite;
-using vList.Print_Support;
 
 namespace vListReports.reports.common
 {
@@ -131,12 +129,12 @@ namespace vListReports.reports.common
             currentY = sectionHeader(currentY, "Project Information", color_code);
 
             // let's just do one at a time
-            currentY = write2(localX, currentY, vList.table.project.strProjectName, dr["project_name"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strProjectNumber, dr["project_number"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strProjectDate, dr["project_date"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strColorCode, dr["color_code"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strPONumber, dr["po_number"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strListedBy, dr["listed_by"].ToString());
+            currentY = write2(localX, currentY, table.project.strProjectName, dr["project_name"].ToString());
+            currentY = write2(localX, currentY, table.project.strProjectNumber, dr["project_number"].ToString());
+            currentY = write2(localX, currentY, table.project.strProjectDate, dr["project_date"].ToString());
+            currentY = write2(localX, currentY, table.project.strColorCode, dr["color_code"].ToString());
+            currentY = write2(localX, currentY, table.project.strPONumber, dr["po_number"].ToString());
+            currentY = write2(localX, currentY, table.project.strListedBy, dr["listed_by"].ToString());
 
             return currentY;
         }
@@ -146,10 +144,10 @@ namespace vListReports.reports.common
             double localX = LeftMargin;
             currentY = sectionHeader(currentY, "Customer Information", color_code);
 
-            currentY = write2(localX, currentY, vList.table.project.strCustomerName, dr["customer_name"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strCustomerPhone, dr["customer_phone"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strContractNumber, dr["contract_number"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strCustomerId, dr["customer_id"].ToString());
+            currentY = write2(localX, currentY, table.project.strCustomerName, dr["customer_name"].ToString());
+            currentY = write2(localX, currentY, table.project.strCustomerPhone, dr["customer_phone"].ToString());
+            currentY = write2(localX, currentY, table.project.strContractNumber, dr["contract_number"].ToString());
+            currentY = write2(localX, currentY, table.project.strCustomerId, dr["customer_id"].ToString());
 
             return currentY;
         }
@@ -159,20 +157,20 @@ namespace vListReports.reports.common
             double localX = LeftMargin;
             currentY = sectionHeader(currentY, "Shipping Information", color_code);
 
-            currentY = write2(localX, currentY, vList.table.project.strShipToJobName, dr["ship_to_job_name"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strShipToCustomerName, dr["ship_to_customer_name"].ToString());
+            currentY = write2(localX, currentY, table.project.strShipToJobName, dr["ship_to_job_name"].ToString());
+            currentY = write2(localX, currentY, table.project.strShipToCustomerName, dr["ship_to_customer_name"].ToString());
             // Each non-empty line of a multi-line address gets its own row. Only the first row
             // carries the label, and an empty address writes no row at all.
             var items = dr["ship_to_address"].ToString().Split(new char[] { '\r', '\n'}, StringSplitOptions.RemoveEmptyEntries);
-            string tag = vList.table.project.strShipToAddress;
+            string tag = table.project.strShipToAddress;
             foreach (string s in items)
             {
                 currentY = write2(localX, currentY, tag, s);
                 tag = "";
             }
-            currentY = write2(localX, currentY, vList.table.project.strShipToCityStateZip, dr["ship_to_city_state_zip"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strSpecificLocation, dr["specific_location"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strPackaging, dr["packaging"].ToString());
+            currentY = write2(localX, currentY, table.project.strShipToCityStateZip, dr["ship_to_city_state_zip"].ToString());
+            currentY = write2(localX, currentY, table.project.strSpecificLocation, dr["specific_location"].ToString());
+            currentY = write2(localX, currentY, table.project.strPackaging, dr["packaging"].ToString());
 
             return currentY;
         }
@@ -182,8 +180,8 @@ namespace vListReports.reports.common
             double localX = LeftMargin;
             currentY = sectionHeader(currentY, "Notes", color_code);
 
-            currentY = write2(localX, currentY, vList.table.project.strPageNotes.ToString(), dr["notes"].ToString());
-            currentY = write2(localX, currentY, vList.table.project.strOfficeNotes.ToString(), dr["office_notes"].ToString());
+            currentY = write2(localX, currentY, table.project.strPageNotes.ToString(), dr["notes"].ToString());
+            currentY = write2(localX, currentY, table.project.strOfficeNotes.ToString(), dr["office_notes"].ToString());
 
             return currentY;
         }

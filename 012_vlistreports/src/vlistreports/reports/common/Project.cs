@@ -1,7 +1,6 @@
 using System.Data;
 using System.Globalization;
 using System.IO;
-using vList.Fittings;
 using ZenbeRel;
 
 namespace vListReports.reports.common
@@ -112,7 +111,7 @@ namespace vListReports.reports.common
         {
             row[index] = newVal;
             string query = "update project set " + index + "='" + SqlUtils.fixText(string.Format(CultureInfo.InvariantCulture, "{0}",newVal))+"'";
-            SqlUtils.executeScalar(query,leaveSQLTextAlone:true);
+            SqlUtils.executeScalar(query, true);
             propertyChangedEvent?.Invoke("project", index, newVal);
         }
     }

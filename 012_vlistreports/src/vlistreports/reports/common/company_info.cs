@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Newtonsoft.Json;
 using BelsaVia;
-using config_vList = Config.config_vList;
 using log = BelsaVia.log;
 
 namespace vListReports.reports.common

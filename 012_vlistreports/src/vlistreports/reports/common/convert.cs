@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using config_vList = Config.config_vList;
 
 namespace vListReports.reports.common
 {
-    public class convert
+    public static class convert
     {
 
         private static readonly Dictionary<string, string> oneToThree = new Dictionary<string, string>
@@ -109,7 +108,7 @@ namespace vListReports.reports.common
         /// inch, so 12.8 gives "1'1". The result is "feet'inches" with no inch mark. Inches can
         /// reach 12 after rounding up, for example 23.9 gives "1'12".
         /// </summary>
-        public static string DoubleToFeetString(double length)
+        public static string DoubleToFeetString(this double length)
         {
             int iLength = (int)length;
             int feet = (int)(iLength / 12.0);

@@ -185,7 +185,7 @@ namespace vListReports.reports.common
 
           using (SaveFileDialog sfd = new SaveFileDialog())
           {
-            sfd.InitialDirectory = config_vList.zenvizoStocklistingWork();
+            sfd.InitialDirectory = config_vList.vikingStocklistingWork();
             var fi = new FileInfo(prjFileName);
             // The project's own folder takes the place of the work folder set on the line above.
             sfd.InitialDirectory = fi.DirectoryName;

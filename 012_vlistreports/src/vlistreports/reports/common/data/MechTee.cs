@@ -31,7 +31,7 @@ namespace vListReports.reports.common.data
                     "  join WeldLines wl on wl.gid = wp.line_gid " +
                     "  join components c on c.gid = wo.component_gid " +
                     "  left join components_parts cp on cp.gid = wo.component_part_gid " +
-                    " where c.component_type = " + (int)vMechTees.ComponentType.MechanicalTee + " and wo.deleted_at is null;";
+                    " where c.component_type = " + (int)Components.eComponentType.MechTee + " and wo.deleted_at is null;";
 
                 var dt = SqlUtils.read(sql);
                 // Returns silently when nothing matches, so the prompt appears only when there is
@@ -79,7 +79,7 @@ namespace vListReports.reports.common.data
 
                     object outletPartObj = SqlUtils.executeScalar("select cp.gid from components_parts cp " +
                         " join components c on c.gid = cp.component_gid " +
-                        " where c.component_type = " + (int)vMechTees.ComponentType.DrillHole + " and cp.d1 = " + d3.ToString() + " limit 1;", true);
+                        " where c.component_type = " + (int)Components.eComponentType.DrillHole + " and cp.d1 = " + d3.ToString() + " limit 1;", true);
 
                     // Outlets without a matching drill-hole part are logged and left unchanged.
                     // They are still counted in the final message.
