@@ -15,7 +15,7 @@ namespace TestSupport
         {
             Directory.CreateDirectory(Folder);
             configCommon.vikingProgramData = Folder;
-            MessageBoxes.Install();
+            Screen.Install();
         }
 
         public static string Create(string name, params string[] scripts)

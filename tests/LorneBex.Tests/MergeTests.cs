@@ -21,7 +21,7 @@ namespace LorneBex.Tests
             Databases.Execute(parts, "alter table map_pipeType add column weight double default 0.0;" +
                 "update version set date='2025-03-01';" +
                 "insert into components (gid, subcategory_gid, name) values ('V-Elbow-2', 'V-Tee', 'Elbow 2\"');" +
-                "update components set name='Tee 2\" grooved' where gid='V-Tee-2';" +
+                "update components set name='Tee 2\" grooved' where gid='00000000-0000-4000-8000-000000000003';" +
                 "insert into deleted_gids (gid, table_name, description) values ('V-Old', 'components', 'withdrawn');");
             project = Databases.Create("merge.vlist", "components.sql", "project.sql");
             Databases.Execute(project, "insert into components (gid, subcategory_gid, name) values ('V-Old', 'V-Tee', 'Coupling');");
@@ -52,7 +52,7 @@ namespace LorneBex.Tests
             merge.Apply(parts, project);
 
             Assert.Equal("Elbow 2\"", component("V-Elbow-2"));
-            Assert.Equal("Tee 2\" grooved", component("V-Tee-2"));
+            Assert.Equal("Tee 2\" grooved", component("00000000-0000-4000-8000-000000000003"));
             Assert.Null(component("V-Old"));
             Assert.Equal("2025-03-01", Databases.Scalar(project, "select date from version"));
             Assert.Equal(4.1, Convert.ToDouble(Databases.Scalar(project, "select schema_version from version")));
@@ -77,7 +77,7 @@ namespace LorneBex.Tests
             Assert.Equal("Fittings", category.Name);
             var components = Assert.Single(category.Children).Children;
             Assert.Contains(components, c => c.Gid == "V-Elbow-2" && c.ChangeType == MergeChangeType.New);
-            Assert.Contains(components, c => c.Gid == "V-Tee-2" && c.ChangeType == MergeChangeType.Changed && c.OldName == "Tee 2\"");
+            Assert.Contains(components, c => c.Gid == "00000000-0000-4000-8000-000000000003" && c.ChangeType == MergeChangeType.Changed && c.OldName == "Tee");
             Assert.Contains(components, c => c.Gid == "V-Old" && c.ChangeType == MergeChangeType.Delete);
         }
 
@@ -97,11 +97,11 @@ namespace LorneBex.Tests
             Databases.Execute(parts, "drop table class_fitting");
             Databases.Execute(project, "update version set date=''");
             var merge = upgraded();
-            int shown = MessageBoxes.Shown.Count;
+            int shown = Screen.Shown.Count;
 
             merge.Apply(parts, project);
 
-            Assert.Contains(MessageBoxes.Shown.Skip(shown), text => text.Contains("no such table: c.class_fitting"));
+            Assert.Contains(Screen.Shown.Skip(shown), text => text.Contains("no such table: c.class_fitting"));
             Assert.Null(component("V-Elbow-2"));
             Assert.Equal("Coupling", component("V-Old"));
             Assert.Equal("", Databases.Scalar(project, "select date from version"));

@@ -11,7 +11,9 @@ namespace LorneBex.Tests
         public void An_old_project_is_upgraded_to_the_latest_schema_after_a_backup_is_taken()
         {
             string project = Databases.Create("old.vlist", "components.sql", "project.sql");
-            int shown = MessageBoxes.Shown.Count;
+            // Loose parts as the oldest programs kept them, before they joined the hanger parts.
+            Databases.Execute(project, "alter table LooseParts add column revit_family text default ''");
+            int shown = Screen.Shown.Count;
 
             new vListMergeTable().open(project);
 
@@ -28,7 +30,7 @@ namespace LorneBex.Tests
             Assert.Contains("labor_gid", Databases.Columns(project, "HangerParts"));
             Assert.Contains("labor_where", Databases.Columns(project, "components_hanger_kits"));
             Assert.Equal(6L, Databases.Scalar(project, "select count(*) from components where subcategory_gid='V-Labor'"));
-            Assert.Equal(shown, MessageBoxes.Shown.Count);
+            Assert.Equal(shown, Screen.Shown.Count);
 
             string backup = project + ".schema_update_backup";
             Assert.True(File.Exists(backup));
@@ -42,7 +44,8 @@ namespace LorneBex.Tests
             string project = Databases.Create("current.vlist", "components.sql", "project.sql");
             new vListMergeTable().open(project);
             File.Delete(project + ".schema_update_backup");
-            Databases.Execute(project, "insert into LooseParts (gid, description) values ('LP-2', 'Plug 1\"')");
+            // What v1 would drop, were it run again.
+            Databases.Execute(project, "alter table LooseParts add column revit_family text default ''");
 
             new vListMergeTable().open(project);
 
@@ -56,11 +59,11 @@ namespace LorneBex.Tests
             string project = Databases.Create("failing.vlist", "components.sql", "project.sql");
             // v3 adds map.owner when map has no user column: here it has owner already.
             Databases.Execute(project, "alter table map add column owner TEXT default 'U';");
-            int shown = MessageBoxes.Shown.Count;
+            int shown = Screen.Shown.Count;
 
             new vListMergeTable().open(project);
 
-            Assert.Contains(MessageBoxes.Shown.Skip(shown), text => text.Contains("duplicate column name: owner"));
+            Assert.Contains(Screen.Shown.Skip(shown), text => text.Contains("duplicate column name: owner"));
             Assert.Equal(2.0, Convert.ToDouble(Databases.Scalar(project, "select schema_version from version")));
             Assert.Contains("code", Databases.Columns(project, "locations"));
             Assert.DoesNotContain("labor_gid", Databases.Columns(project, "HangerParts"));

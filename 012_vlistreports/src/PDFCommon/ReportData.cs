@@ -84,6 +84,8 @@ namespace PDFCommon
                     command.Parameters.AddWithValue("@color", color ?? "None");
                     for (int i = 0; values != null && i < values.Length; i++)
                         command.Parameters.AddWithValue("@" + (char)('a' + i), values[i]);
+                    // The rows of one piece's fittings share the piece's key.
+                    new DataSet { EnforceConstraints = false }.Tables.Add(dt);
                     using (var reader = command.ExecuteReader())
                         dt.Load(reader);
                 }
@@ -117,8 +119,9 @@ namespace PDFCommon
             if (!tables.Contains("opt_raw_materials"))
                 projOptimizer.genOptRawMaterials();
             if (!tables.Contains("alnenex_material_pipe"))
-                SqlUtils.executeNonQuery("create table alnenex_material_pipe (id integer primary key autoincrement, part_number text, description text, qty integer," +
-                    " cut_length_str text, cut_length real, scrap_length_str text, scrap_length real, pipe_length_str text, pipe_length real, note text);");
+                SqlUtils.executeNonQuery("create table alnenex_material_pipe (id integer primary key autoincrement, part_number text default '', description text default '', qty integer default 0," +
+                    " cut_length_str text default '', cut_length real default 0, scrap_length_str text default '', scrap_length real default 0," +
+                    " pipe_length_str text default '', pipe_length real default 0, note text default '');");
         }
 
         public static DataTable readProject() => read("select * from project limit 1;");
@@ -129,17 +132,17 @@ namespace PDFCommon
 
         /// <summary>
         /// The welded pieces as cut from stock: those with welds, or with none (no_welds). With
-        /// show_flag they come by diameter and schedule, the pieces without welds flagged as not
-        /// fabricated.
+        /// show_flag every piece comes, by diameter and schedule, those without welds flagged as
+        /// not fabricated.
         /// </summary>
         public static DataTable readWeldPipes(string color, bool no_welds = false, bool show_flag = false) =>
             read("select pp.gid, pp.line_name, pp.piece_id, pp.section_id, pp.piece_length, pp.piece_length_str, pp.end_prep, pp.color_code," +
                 " pp.outlet_count, pp.robot_pipe_code, 1 as qty, sp.pipe_desc as pipe_name, sp.diameter_str, sp.pipe_schedule as sched," +
                 " sp.diameter_str || '\" ' || sp.pipe_desc as report_desc, ifnull(wp.notes, '') as notes, iif(pp.outlet_count = 0, 'X', '') as not_fabbed" +
                 " from opt_pipe_pieces pp join opt_stock_pipes sp on sp.gid = pp.opt_stock_pipe_gid left join WeldPieces wp on wp.gid = pp.weldPieces_gid" +
-                " where pp.piece_type = 'W' and (pp.outlet_count = 0) = @a" + byColor("pp.color_code") +
+                " where pp.piece_type = 'W' and (@b or (pp.outlet_count = 0) = @a)" + byColor("pp.color_code") +
                 " order by " + (show_flag ? "sp.diameter_dbl desc, sp.pipe_schedule, " : "") + "pp.line_name, cast(pp.piece_id as integer);",
-                color, new object[] { no_welds });
+                color, new object[] { no_welds, show_flag });
 
         public static DataTable readWeldPipes_field(string color, bool no_welds = false, bool show_flag = false) => readWeldPipes(color, no_welds, show_flag);
 
@@ -198,10 +201,10 @@ namespace PDFCommon
 
         /// <summary>The pieces of a threaded line of one pipe type, a row for each fitting.</summary>
         public static DataTable readThreadPieces(string line_gid, string pipe_type_gid) =>
-            read(fittingRows("tp.gid, tp.gid as tp_gid, {type} as fit_type, {make_on} as make_on, tp.qty, tp.piece_id, s.imperial_desc as diameter_str," +
+            read("select * from (" + fittingRows("tp.gid, tp.gid as tp_gid, {type} as fit_type, {make_on} as make_on, tp.qty, tp.piece_id, s.imperial_desc as diameter_str," +
                 " tp.end_prep, tp.length, tp.notes, tp.color_name, pipe.name as pipe_name",
                 " from ThreadPieces tp left join sizes2 s on s.id = tp.diameter_id left join components pipe on pipe.gid = tp.pipe_type_gid",
-                " where tp.deleted_at is null and tp.line_gid = @a and tp.pipe_type_gid = @b") + " order by piece_id, fit_type <> 'normal', fit_type;",
+                " where tp.deleted_at is null and tp.line_gid = @a and tp.pipe_type_gid = @b") + ") order by piece_id, fit_type <> 'normal', fit_type;",
                 null, new object[] { line_gid, pipe_type_gid });
 
         /// <summary>The fittings of the threaded lines as a material list.</summary>
@@ -224,7 +227,7 @@ namespace PDFCommon
                     (f.Item1 == "normal" ? "" : " and ifnull(pp.fitting" + f.Item2 + ", '') <> ''")));
 
         public static DataTable readThreadedMakeOnStockList(string color) =>
-            read(threadedCut(byColor("pp.color_code")) + " order by line_name, diameter_dbl desc, pipe_schedule, color_code, cast(piece_id as integer), type <> 'normal', type;", color);
+            read("select * from (" + threadedCut(byColor("pp.color_code")) + ") order by line_name, diameter_dbl desc, pipe_schedule, color_code, cast(piece_id as integer), type <> 'normal', type;", color);
 
         public static DataTable readThreadedMakeOnStockList_field(string color) => readThreadedMakeOnStockList(color);
 
@@ -233,10 +236,10 @@ namespace PDFCommon
         /// order, else by schedule, diameter and length.
         /// </summary>
         public static DataTable readNippleMakeOnStockList(string color, bool byId) =>
-            read(fittingRows("tp.gid, tl.line_name, tp.piece_id, tp.length as piece_length, tp.qty * tl.qty as qty, " + pipeSchedule + " as pipe_schedule," +
+            read("select * from (" + fittingRows("tp.gid, tl.line_name, tp.piece_id, tp.length as piece_length, tp.qty * tl.qty as qty, " + pipeSchedule + " as pipe_schedule," +
                     " s.imperial_desc as diameter_str, s.imperial_val as diameter_dbl, {type} as type, {make_on} as make_on",
                     threadPieces.Substring(0, threadPieces.IndexOf(" where ")), threadPieces.Substring(threadPieces.IndexOf(" where ")) + nipple + byColor("tp.color_name")) +
-                " order by " + (byId ? "line_name, piece_id" : "pipe_schedule, diameter_dbl desc, piece_length, line_name, piece_id") + ", type <> 'normal', type;", color);
+                ") order by " + (byId ? "line_name, piece_id" : "pipe_schedule, diameter_dbl desc, piece_length, line_name, piece_id") + ", type <> 'normal', type;", color);
 
         #endregion
 
