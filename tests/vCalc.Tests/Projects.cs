@@ -16,7 +16,7 @@ namespace vCalc.Tests
         {
             Directory.CreateDirectory(Folder);
             configCommon.vikingProgramData = Folder;
-            MessageBoxes.Install();
+            Screen.Install();
             foreach (string data in new[] { "emptyProject.vdb", "components.vdb" })
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "data", data), configHA.HAData + data, true);
         }
