@@ -1,4 +1,7 @@
-// Stand-in for HelixToolkit.Maths: the colour value of the scene (red, green, blue, alpha as 0..1).
+// Stand-in for HelixToolkit.Maths: the colour value of the scene (red, green, blue, alpha as 0..1)
+// and the sphere that bounds a geometry (its centre).
+using System.Numerics;
+
 namespace HelixToolkit.Maths
 {
     public struct Color4
@@ -9,5 +12,10 @@ namespace HelixToolkit.Maths
         public float Green { get; set; }
         public float Blue { get; set; }
         public float Alpha { get; set; }
+    }
+
+    public struct BoundingSphere
+    {
+        public Vector3 Center { get; set; }
     }
 }

@@ -2,7 +2,6 @@ namespace CleanAgentAssistantDockedPannels
 {
     using CleanAgentAssistant.extensionData;
     using CleanAgentAssistant.Revit;
-    using OxyPlot.Wpf;
     using System.Security.Cryptography;
     using System.Windows;
     using System.Windows.Controls;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using OxyPlot.Series;
 using OxyPlot;
-using OxyPlot.Wpf;
 using vCalcUtils;
 using System;
 using BelsaVia;

@@ -10,7 +10,6 @@ using FenmeRia;
 
 using appInfo = DalsaVia.appInfo;
 using System.Windows.Automation.Peers;
-using OxyPlot.Wpf.Shapes;
 using Autodesk.Revit.UI.Selection;
 using OxyPlot;
 using System.Windows.Controls.Ribbon;

@@ -16,7 +16,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using HelixToolkit.Wpf.SharpDX.Controls;
 using Newtonsoft.Json;
 using RevitTraceInterface;
 using BelsaVia;

@@ -17,7 +17,6 @@ using static vListData.ConstraintsPipes;
 using static vListData.Lines;
 using static vListData.ngon;
 using static vListUtils.convert;
-using OxyPlot.Wpf;
 using Autodesk.Revit.UI;
 using static vListData.dataError;
 using System.CodeDom;

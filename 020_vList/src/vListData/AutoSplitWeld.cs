@@ -22,7 +22,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Interop;
-using OxyPlot.Wpf;
 
 
 

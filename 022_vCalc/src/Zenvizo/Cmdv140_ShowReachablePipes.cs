@@ -8,7 +8,6 @@ using FenmeRia;
 using RevitCmdNameSpace; // vCalcRequests
 using vCalcData;
 using Autodesk.Revit.UI.Selection;
-using OxyPlot.Wpf;
 using BelsaVia.Network;
 using configNameSpace;
 using vCalc.Dialogs;

@@ -1,6 +1,5 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
-using OxyPlot.Wpf;
 using FenmeRia;
 using RevitCmdNameSpace; // vCalcRequests
 using vCalc;

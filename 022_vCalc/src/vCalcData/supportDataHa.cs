@@ -1,4 +1,3 @@
-using HelixToolkit.Wpf;
 using System;
 using System.IO;
 using System.IO.Compression;

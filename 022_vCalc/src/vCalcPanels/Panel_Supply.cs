@@ -1,6 +1,5 @@
 using OxyPlot;
 using OxyPlot.Series;
-using OxyPlot.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 using vListData;

@@ -1,5 +1,4 @@
 using Autodesk.Revit.ApplicationServices;
-using OxyPlot.Wpf;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -7,12 +7,8 @@ using System.Windows.Threading;
 
 using Point = System.Windows.Point;
 
-using HelixToolkit.Wpf.SharpDX;
-using HelixToolkit;
-using SharpDX;
 using System.Windows.Media.Media3D;
 using VikingControls;
-using OxyPlot.Wpf;
 
 namespace vList.Managers
 {

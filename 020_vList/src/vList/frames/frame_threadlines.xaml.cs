@@ -1,4 +1,3 @@
-using HelixToolkit.Wpf.SharpDX;
 using System;
 using System.Data;
 using System.Drawing.Printing;

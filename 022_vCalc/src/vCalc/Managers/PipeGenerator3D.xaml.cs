@@ -1,5 +1,4 @@
 using ControlLib;
-using HelixToolkit.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,4 +1,3 @@
-using HelixToolkit.Wpf;
 using System.Windows.Media;
 
 namespace vCalc.Managers

@@ -3,7 +3,6 @@ using System.Windows;
 using log = BelsaVia.log;
 
 using Autodesk.Revit.DB;
-using HelixToolkit.Wpf;
 using ZenbeRel;
 using configNameSpace;
 

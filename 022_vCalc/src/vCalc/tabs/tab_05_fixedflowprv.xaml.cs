@@ -9,7 +9,6 @@ using static ControlLib.camera;
 using ZenbeRel;
 using System.Windows.Media.Media3D;
 
-using HelixToolkit.Wpf;
 using System.Runtime.CompilerServices;
 
 
@@ -17,7 +16,6 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using OxyPlot.Annotations;
-using OxyPlot.Wpf;
 using RevitApplicationNameSpace;
 using System.Windows.Threading;
 using OxyPlot.Legends;

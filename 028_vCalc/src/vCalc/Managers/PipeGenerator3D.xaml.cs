@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using HelixToolkit.Wpf;
 using ControlLib;
 using ZenbeRel;
 using static BelsaVia.ConvertMetricImperial;

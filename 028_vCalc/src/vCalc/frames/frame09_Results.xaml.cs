@@ -9,7 +9,6 @@ using System.Data.SQLite;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using OxyPlot.Wpf;
 using OxyPlot.Legends;
 
 namespace vCalc.frames
