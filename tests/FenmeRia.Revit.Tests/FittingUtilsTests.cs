@@ -31,11 +31,11 @@ pipe 12 type=3 system=2 from=0,5,10 to=5,5,10 diameter=0.1667
             FamilyInstance tee = FittingUtils.createTeeAtPoint(doc, main, ElementId.InvalidElementId, new XYZ(4, 0, 10), new XYZ(0, -1, 0), 1.0 / 12);
 
             Assert.Equal("VPF Tee", tee.Symbol.FamilyName);
-            Assert.Equal(new XYZ(4, 0, 10).ToString(), main.ConnectorManager.Connectors.Cast<Connector>().Last().Origin.ToString());
+            Assert.Equal(new XYZ(4, 0, 10).ToString(), main.ConnectorManager.Connectors.Cast<Connector>().First().Origin.ToString());
             Connector[] ports = tee.MEPModel.ConnectorManager.Connectors.Cast<Connector>().ToArray();
             Assert.Equal(10, ConnectorUtilities.getNextConnector(ports[0]).Owner.Id.Value);
-            var rest = (Pipe)ConnectorUtilities.getNextConnector(ports[1]).Owner;
-            Assert.Equal(6, ((LocationCurve)rest.Location).Curve.Length, 9);
+            var first = (Pipe)ConnectorUtilities.getNextConnector(ports[1]).Owner;
+            Assert.Equal(4, ((LocationCurve)first.Location).Curve.Length, 9);
             Assert.False(ports[2].IsConnected);
             Assert.Equal(4, new FilteredElementCollector(doc).OfClass(typeof(Pipe)).GetElementCount());
         }

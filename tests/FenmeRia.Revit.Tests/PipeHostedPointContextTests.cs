@@ -23,14 +23,14 @@ refpoint 41 at=7,0,10 host=10
             Pipe pipe = doc.Get<Pipe>(10);
 
             var context = PipeHostedPointContext.CaptureAndDetach(doc, new[] { pipe });
-            ElementId rest = PlumbingUtils.BreakCurve(doc, pipe.Id, new XYZ(5, 0, 10));
-            context.RegisterSplit(pipe.Id, rest);
+            ElementId first = PlumbingUtils.BreakCurve(doc, pipe.Id, new XYZ(8, 0, 10));
+            context.RegisterSplit(pipe.Id, first);
             context.Restore();
 
             var point = doc.Get<ReferencePoint>(41);
-            Assert.Equal(rest, ((PointOnEdge)point.GetPointElementReference()).GetEdgeReference().ElementId);
+            Assert.Equal(first, ((PointOnEdge)point.GetPointElementReference()).GetEdgeReference().ElementId);
             Assert.Equal(new XYZ(7, 0, 10).ToString(), point.Position.ToString());
-            Assert.Contains(new ElementId(41), GetElementId.getDependentElements(doc.GetElement(rest)));
+            Assert.Contains(new ElementId(41), GetElementId.getDependentElements(doc.GetElement(first)));
         }
 
         [Fact]
@@ -40,13 +40,13 @@ refpoint 41 at=7,0,10 host=10
             Pipe pipe = doc.Get<Pipe>(10);
 
             var context = PipeHostedPointContext.CaptureAndDetach(doc, new[] { pipe });
-            ElementId rest = PlumbingUtils.BreakCurve(doc, pipe.Id, new XYZ(5, 0, 10));
-            ((LocationCurve)doc.GetElement(rest).Location).Curve = Line.CreateBound(new XYZ(7.5, 0, 10), new XYZ(10, 0, 10));
-            context.RegisterSplit(pipe.Id, rest);
+            ElementId first = PlumbingUtils.BreakCurve(doc, pipe.Id, new XYZ(5, 0, 10));
+            ((LocationCurve)pipe.Location).Curve = Line.CreateBound(new XYZ(7.5, 0, 10), new XYZ(10, 0, 10));
+            context.RegisterSplit(pipe.Id, first);
 
             var error = Assert.Throws<InvalidOperationException>(() => context.Restore());
             Assert.Contains("coupling gap", error.Message);
-            Assert.Throws<InvalidOperationException>(() => context.RegisterSplit(new ElementId(99), rest));
+            Assert.Throws<InvalidOperationException>(() => context.RegisterSplit(new ElementId(99), first));
         }
     }
 }

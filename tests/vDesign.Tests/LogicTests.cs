@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Xunit;
+using ZaldeTia.UtilitiesLibrary.CutsNCouplings;
 using ZaldeTia.UtilitiesLibrary.xDownstreamPipe;
 using ZaldeTia.UtilitiesLibrary.xHealPipe;
 using ZaldeTia.UtilitiesLibrary.xPipesAtPeak;
@@ -23,6 +24,10 @@ symbol 5 category=PipeFitting family=""VPF Tee"" name=""Standard"" part=Tee
         private static List<Connector> Ports(Element e) =>
             (e is MEPCurve c ? c.ConnectorManager : ((FamilyInstance)e).MEPModel.ConnectorManager).Connectors.Cast<Connector>().ToList();
 
+        /// <summary>Every pipe of the document as "start>end".</summary>
+        private static List<string> Runs(UIApplication app) => new FilteredElementCollector(app.Doc()).OfClass(typeof(Pipe))
+            .Select(p => ((LocationCurve)p.Location).Curve).Select(c => c.GetEndPoint(0) + ">" + c.GetEndPoint(1)).ToList();
+
         [Fact]
         public void SprinklerIsTeedIntoThePipeAboveIt()
         {
@@ -37,7 +42,7 @@ pick 10 at=5,0,10");
             var tee = (FamilyInstance)head.AllRefs.Cast<Connector>().Single().Owner;
             Assert.Equal(PartType.Tee, ((MechanicalFitting)tee.MEPModel).PartType);
             Assert.Equal(3, Ports(tee).Count(c => c.IsConnected));
-            Assert.Equal(5, app.Get<Pipe>(10).Location is LocationCurve lc ? lc.Curve.GetEndPoint(1).X : 0, 6);
+            Assert.Equal(5, app.Get<Pipe>(10).Location is LocationCurve lc ? lc.Curve.GetEndPoint(0).X : 0, 6);
         }
 
         [Fact]
@@ -177,6 +182,25 @@ pick 10 at=8,0,10");
             var selected = app.ActiveUIDocument.Selection.GetElementIds().Select(id => id.Value).ToList();
             Assert.Contains(11L, selected);
             Assert.Contains(20L, selected);
+        }
+
+        [Fact]
+        public void LongRunIsCutIntoMaximumLengthsFromThePickedEnd()
+        {
+            // Measured from the start, then from the end of the pipe.
+            foreach (var (pick, runs) in new[] { ("1,0,10", "0,0,10>21,0,10 21,0,10>42,0,10 42,0,10>50,0,10"), ("49,0,10", "0,0,10>8,0,10 29,0,10>50,0,10 8,0,10>29,0,10") })
+            {
+                UIApplication app = Documents.Open(Types + @"
+symbol 9 category=PipeFitting family=""VPF Coupling"" name=""Standard"" part=Union
+pipe 10 type=3 system=2 from=0,0,10 to=50,0,10 diameter=0.1667
+pick 10 at=" + pick);
+                Assert.Equal(0, new CutsNCouplings().process(new CutsNCouplings.CutsNCouplingsOptions { cut_type = CutsNCouplings.CouplingCommandType.CUT }, app));
+
+                Assert.Equal(runs, string.Join(" ", Runs(app).OrderBy(r => r, StringComparer.Ordinal)));
+                var couplings = new FilteredElementCollector(app.Doc()).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
+                Assert.Equal(2, couplings.Count);
+                Assert.All(couplings, f => Assert.Equal(2, Ports(f).Count(c => c.IsConnected)));
+            }
         }
     }
 }

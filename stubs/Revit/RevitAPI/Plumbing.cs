@@ -259,8 +259,8 @@ namespace Autodesk.Revit.DB.Plumbing
     public static class PlumbingUtils
     {
         /// <summary>
-        /// Breaks a pipe at a point on it: the pipe keeps the part from its start to the point and a
-        /// new pipe takes the rest, with the connections and taps of that part.
+        /// Breaks a pipe at a point on it: a new pipe takes the part from the start to the point,
+        /// with the connections and taps of that part, and the pipe keeps the rest.
         /// </summary>
         public static ElementId BreakCurve(Document document, ElementId pipeId, XYZ ptBreak)
         {
@@ -271,23 +271,25 @@ namespace Autodesk.Revit.DB.Plumbing
                 throw new Exceptions.ArgumentException("The break point is not on the pipe, or lies at its end.");
 
             XYZ start = line.GetEndPoint(0), end = line.GetEndPoint(1);
-            var rest = (MEPCurve)pipe.Clone();
-            ((LocationCurve)rest.Location).Curve = Line.CreateBound(ptBreak, end);
-            document.Add(rest);
-            ((LocationCurve)pipe.Location).Curve = Line.CreateBound(start, ptBreak);
+            var taps = pipe.ConnectorManager.list.Where(c => c.ConnectorType == ConnectorType.Curve)
+                .Select(c => (tap: c, position: c.Origin.Subtract(start).DotProduct(line.Direction))).ToList();
+            var first = (MEPCurve)pipe.Clone();
+            ((LocationCurve)first.Location).Curve = Line.CreateBound(start, ptBreak);
+            document.Add(first);
+            ((LocationCurve)pipe.Location).Curve = Line.CreateBound(ptBreak, end);
 
-            // The far end's connections, and taps past the point, go with the new part.
-            Connector oldEnd = pipe.ConnectorManager.Find(1), newEnd = rest.ConnectorManager.Find(1);
-            foreach (Connector other in oldEnd.refs.ToList())
+            // The start's connections, and taps before the point, go with the new part; taps past
+            // it stay, measured from the pipe's new start.
+            Connector oldStart = pipe.ConnectorManager.Find(0), newStart = first.ConnectorManager.Find(0);
+            foreach (Connector other in oldStart.refs.ToList())
             {
-                oldEnd.DisconnectFrom(other);
-                newEnd.ConnectTo(other);
+                oldStart.DisconnectFrom(other);
+                newStart.ConnectTo(other);
             }
-            foreach (Connector tap in pipe.ConnectorManager.list.Where(c => c.ConnectorType == ConnectorType.Curve).ToList())
+            foreach (var (tap, position) in taps)
             {
-                double position = tap.Origin.Subtract(start).DotProduct(line.Direction);
-                if (position <= along) continue;
-                Connector moved = rest.AddCurveConnector(position - along, tap.CoordinateSystem.BasisZ);
+                Connector moved = position <= along ? first.AddCurveConnector(position, tap.CoordinateSystem.BasisZ)
+                    : pipe.AddCurveConnector(position - along, tap.CoordinateSystem.BasisZ);
                 foreach (Connector other in tap.refs.ToList())
                 {
                     tap.DisconnectFrom(other);
@@ -295,7 +297,7 @@ namespace Autodesk.Revit.DB.Plumbing
                 }
                 pipe.ConnectorManager.list.Remove(tap);
             }
-            return rest.Id;
+            return first.Id;
         }
     }
 }
