@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Xunit;
+using xUtiltiesLibrary;
 using ZaldeTia.UtilitiesLibrary.CutsNCouplings;
 using ZaldeTia.UtilitiesLibrary.xDownstreamPipe;
 using ZaldeTia.UtilitiesLibrary.xHealPipe;
@@ -182,6 +183,35 @@ pick 10 at=8,0,10");
             var selected = app.ActiveUIDocument.Selection.GetElementIds().Select(id => id.Value).ToList();
             Assert.Contains(11L, selected);
             Assert.Contains(20L, selected);
+        }
+
+        [Fact]
+        public void LayoutEstimateSpacesSprinklersEvenlyOverThePickedRectangle()
+        {
+            // Imperial document, as the add-in sets before any tool window; the rectangle is
+            // picked corner to corner, then the next layout's pick is cancelled.
+            utilsNameSpace.convertMetricImperial.setImperialMetric(true, true);
+            UIApplication app = Documents.Open(@"
+view 1 name=""Level 1"" active
+param 1 PLAN_VIEW_LEVEL=""Level 1""
+symbol 6 category=Sprinklers family=""VK Pendent"" name=""K5.6""
+pick 1 at=0,0,0
+pick 1 at=30,25,0");
+            DrawManager.init(app.ActiveUIDocument, app.Doc());
+            DrawManager.drawOptions.layoutType = DrawOptions.eLayoutType.Rectangle;
+            DrawManager.drawOptions.coverageType = DrawOptions.eType.MaxAreaCoverage;
+            DrawManager.drawOptions.max_aoc_spk = app.Get<FamilySymbol>(6);
+            (DrawManager.drawOptions.max_aoc_raw, DrawManager.drawOptions.max_aoc_spacing_raw, DrawManager.drawOptions.max_aoc_height_raw) = (100, 15, 9);
+
+            Assert.True(DrawManager.specifyProtectedLocation());
+            Assert.Equal(8, DrawManager.drawSprinklers());
+            SummaryRow row = DrawManager.commitChanges().Single();
+            Assert.Equal((8, 15, 6.25, 93.75), (row.sprinklers, row.branch, row.spk_spac, row.actual_aoc));
+            var heads = new FilteredElementCollector(app.Doc()).OfClass(typeof(FamilyInstance)).Select(e => ((LocationPoint)e.Location).Point).ToList();
+            Assert.Contains(new XYZ(7.5, 3.125, 9).ToString(), heads.Select(h => h.ToString()));
+            Assert.Contains(new XYZ(22.5, 21.875, 9).ToString(), heads.Select(h => h.ToString()));
+
+            Assert.False(DrawManager.specifyProtectedLocation());
         }
 
         [Fact]

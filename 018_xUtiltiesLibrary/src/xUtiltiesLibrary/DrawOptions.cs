@@ -21,7 +21,8 @@ namespace xUtiltiesLibrary
             PickedSpaces,
             PickedRoomsLinked,
             PickedSpacesLinked,
-            Box
+            // The layout window's rectangle, as the draw manager calls it.
+            Box = Rectangle
         }
 
         /// <summary>The values of coverageType.</summary>
