@@ -3,6 +3,7 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Xunit;
 using xUtiltiesLibrary;
+using ZaldeTia.UtilitiesLibrary.armovers;
 using ZaldeTia.UtilitiesLibrary.CutsNCouplings;
 using ZaldeTia.UtilitiesLibrary.xDownstreamPipe;
 using ZaldeTia.UtilitiesLibrary.xHealPipe;
@@ -212,6 +213,30 @@ pick 1 at=30,25,0");
             Assert.Contains(new XYZ(22.5, 21.875, 9).ToString(), heads.Select(h => h.ToString()));
 
             Assert.False(DrawManager.specifyProtectedLocation());
+        }
+
+        [Fact]
+        public void ArmoverRisesCrossesAndDropsToEachPendentBelowTheBranch()
+        {
+            // Sprinkler 32 hangs above the branch, where a pendent can't be reached: it is left out.
+            UIApplication app = Documents.Open(Types + @"
+symbol 6 category=Sprinklers family=""VK Pendent"" name=""K5.6""
+symbol 9 category=PipeFitting family=""VPF Coupling"" name=""Standard"" part=Union
+pipe 10 type=3 system=2 from=0,0,10 to=20,0,10 diameter=0.1667
+instance 30 symbol=6 at=5,3,9 ports=""5,3,9>0,0,1@0.0417""
+instance 31 symbol=6 at=12,3,9 ports=""12,3,9>0,0,1@0.0417""
+instance 32 symbol=6 at=8,3,11 ports=""8,3,11>0,0,1@0.0417""
+pick 30,31,32
+pick 10 at=1,0,10");
+            var options = new ArmoverUtilities.ArmoverOptions
+            { layoutType = ArmoverLayoutType.ARMOVER, sprinklerType = ArmoverSprinklerType.PENDENT, armover_offset = 1, arm_diam = 1.0 / 12 };
+            Assert.Equal(0, new Armover().process(options, app));
+
+            Assert.Subset(Runs(app).ToHashSet(), new HashSet<string> { "0,0,10>5,0,10", "5,0,10>12,0,10", "12,0,10>20,0,10",
+                "5,0,10>5,0,11", "5,0,11>5,3,11", "5,3,11>5,3,9", "12,0,10>12,0,11", "12,0,11>12,3,11", "12,3,11>12,3,9" });
+            Assert.True(Ports(app.Get<Element>(30)).Single().IsConnected);
+            Assert.True(Ports(app.Get<Element>(31)).Single().IsConnected);
+            Assert.False(Ports(app.Get<Element>(32)).Single().IsConnected);
         }
 
         [Fact]
