@@ -22,7 +22,8 @@ namespace FenmeRia
         /// <summary>
         /// Returns the family, loading it from rfaName (default familyName + ".rfa") when it is not
         /// in the document or reload is set; activate readies its types for placing. Without
-        /// inTransaction the load runs in a transaction of its own. Null when it can't be had.
+        /// inTransaction, and with none open, the load runs in a transaction of its own. Null when
+        /// it can't be had.
         /// </summary>
         public static Family loadFamily(Document doc, string group, string familyName, string rfaName = null,
             bool reload = false, bool activate = true, bool inTransaction = false)
@@ -40,7 +41,7 @@ namespace FenmeRia
                 return null;
             }
 
-            Transaction t = inTransaction ? null : new Transaction(doc, "Load family " + familyName);
+            Transaction t = inTransaction || doc.IsModifiable ? null : new Transaction(doc, "Load family " + familyName);
             try
             {
                 t?.Start();

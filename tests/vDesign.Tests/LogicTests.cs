@@ -3,6 +3,7 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Xunit;
 using xUtiltiesLibrary;
+using xUtiltiesLibrary.xPipeManager;
 using ZaldeTia.UtilitiesLibrary.armovers;
 using ZaldeTia.UtilitiesLibrary.CutsNCouplings;
 using ZaldeTia.UtilitiesLibrary.xDownstreamPipe;
@@ -256,6 +257,38 @@ pick 10 at=" + pick);
                 Assert.Equal(2, couplings.Count);
                 Assert.All(couplings, f => Assert.Equal(2, Ports(f).Count(c => c.IsConnected)));
             }
+        }
+
+        [Fact]
+        public void PipeTypeIsMadeFromTheUsersPipeFileWithItsFittings()
+        {
+            // The user's .vpipe file in the pipe manager's folder (relative here, where that
+            // Windows path is a plain name), and two fitting families in the family folder.
+            string folder = @"C:\ProgramData\Viking\config\pipes\" + PipeData.UserName;
+            Directory.CreateDirectory(@"C:\ProgramData\Viking\config\pipes");
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, "Threaded.vpipe");
+            File.WriteAllText(file, @"{""GUID"":""" + Guid.NewGuid() + @""",""Name"":""VK Threaded"",""Data"":[{""PipeSchedule"":""Schedule 40"",""MinSize"":""1/2\"""",""MaxSize"":""2\"""",""OutletType"":""POL"",""FittingType"":""Threaded""}]}");
+            File.WriteAllText(configNameSpace.configRevit.zenvizoProgramDataRevitFamiliesYear + @"Pipe\models\VPF Threaded Elbow.rfa", "symbol category=PipeFitting name=Standard part=Elbow");
+            File.WriteAllText(configNameSpace.configRevit.zenvizoProgramDataRevitFamiliesYear + @"PipeV2\models\VPF POL.rfa", "symbol category=PipeFitting name=Standard part=TapPerpendicular");
+            UIApplication app = Documents.Open(Types);
+            string done = null;
+            try
+            {
+                // The manager window binds its lists, which reads the files, and sends the chosen type.
+                _ = new ProxyPipeData();
+                Assert.Contains(PipeData.PipeTypes, t => t.Name == "VK Threaded");
+                PipeCommand.CreatePipe(app.Doc(), PipeData.PipeTypeData, onComplete: m => done = m);
+            }
+            finally { File.Delete(file); }
+
+            Assert.Equal(string.Format(ZenbeRel.res.Str("Pipe type {0} has been created!"), "VK Threaded"), done);
+            RoutingPreferenceManager rpm = new FilteredElementCollector(app.Doc()).OfClass(typeof(PipeType)).Cast<PipeType>().Single(t => t.Name == "VK Threaded").RoutingPreferenceManager;
+            Assert.Equal("Steel, Carbon - VK Schedule 40", app.Doc().GetElement(rpm.GetRule(RoutingPreferenceRuleGroupType.Segments, 0).MEPPartId).Name);
+            Assert.Equal("VPF Threaded Elbow", ((FamilySymbol)app.Doc().GetElement(rpm.GetRule(RoutingPreferenceRuleGroupType.Elbows, 0).MEPPartId)).FamilyName);
+            Assert.Equal("VPF POL", ((FamilySymbol)app.Doc().GetElement(rpm.GetRule(RoutingPreferenceRuleGroupType.Junctions, 0).MEPPartId)).FamilyName);
+            // The cross family is not in the folder, so its rule is left out.
+            Assert.Equal(0, rpm.GetNumberOfRules(RoutingPreferenceRuleGroupType.Crosses));
         }
     }
 }

@@ -23,6 +23,8 @@ namespace Autodesk.Revit.DB
         public Creation.Document Create { get; }
         public string PathName { get; internal set; } = "";
         public bool IsFamilyDocument { get; internal set; }
+        /// <summary>True while a transaction is open.</summary>
+        public bool IsModifiable => openTransaction != null;
         public View ActiveView { get; internal set; }
 
         /// <summary>The names of the transactions committed, in order.</summary>

@@ -76,6 +76,7 @@ namespace Autodesk.Revit.DB
         {
             Name = name;
             SetParameter(DB.BuiltInParameter.MATERIAL_PARAM_COLOR.ToString(), 0);
+            SetParameter(DB.BuiltInParameter.MATERIAL_COLOR.ToString(), 0);
         }
 
         public static ElementId Create(Document document, string name) => document.Add(new Material(document, name)).Id;
