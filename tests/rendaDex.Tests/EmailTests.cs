@@ -67,7 +67,7 @@ namespace rendaDex.Tests
         public void The_e_mail_to_self_posts_the_project_as_JSON_and_keeps_a_copy_beside_it()
         {
             string path = Project.Open();
-            int shown = MessageBoxes.Shown.Count;
+            int shown = Screen.Shown.Count;
             using var service = new MailService(HttpStatusCode.OK);
 
             BuildForEmail.create(path, true);
@@ -82,14 +82,14 @@ namespace rendaDex.Tests
             Assert.Equal(4001080L, (long)payload["container"]["0"]["FlaschenArtikelnummer"]);
             Assert.Equal("889040", (string)payload["nozzles"]["0"]["PartNumber"]);
             Assert.Equal("Riser view", (string)payload["imagePayload"]["1"]["name"]);
-            Assert.Equal(new[] { "E-mail request processed." }, MessageBoxes.Shown.Skip(shown));
+            Assert.Equal(new[] { "E-mail request processed." }, Screen.Shown.Skip(shown));
         }
 
         [Fact]
         public void A_quote_that_the_service_refuses_shows_each_field_error()
         {
             string path = Project.Open();
-            int shown = MessageBoxes.Shown.Count;
+            int shown = Screen.Shown.Count;
             using var service = new MailService((HttpStatusCode)422,
                 "{\"options.0.email\": [\"options.0. Email is required\"], \"options.0.branch\": [\"options.0. Branch is required\", \"Unknown branch\"]}");
 
@@ -97,19 +97,19 @@ namespace rendaDex.Tests
 
             Assert.False((bool)JObject.Parse(service.Body)["selfOnly"]);
             string nl = Environment.NewLine;
-            Assert.Equal(new[] { "Email is required" + nl + "Branch is required" + nl + "Unknown branch" + nl }, MessageBoxes.Shown.Skip(shown));
+            Assert.Equal(new[] { "Email is required" + nl + "Branch is required" + nl + "Unknown branch" + nl }, Screen.Shown.Skip(shown));
         }
 
         [Fact]
         public void Any_other_answer_is_reported_with_the_service_text()
         {
             string path = Project.Open();
-            int shown = MessageBoxes.Shown.Count;
+            int shown = Screen.Shown.Count;
             using var service = new MailService(HttpStatusCode.InternalServerError, "mail queue down");
 
             BuildForEmail.create(path, true);
 
-            Assert.Equal(new[] { "Unexpected response from server: mail queue down" }, MessageBoxes.Shown.Skip(shown));
+            Assert.Equal(new[] { "Unexpected response from server: mail queue down" }, Screen.Shown.Skip(shown));
         }
     }
 }

@@ -24,7 +24,7 @@ namespace TestSupport
             Directory.CreateDirectory(Folder);
             configCommon.vikingProgramData = Folder;
             configCommon.baseURL = NoServer;
-            MessageBoxes.Install();
+            Screen.Install();
             Desktop.Install();
             Desktop.WithoutCursor(typeof(fileManager).GetMethod(nameof(fileManager.initProject)));
             Desktop.WithoutCursor(typeof(xReportsNamespace.BuildForEmail).GetMethod(nameof(xReportsNamespace.BuildForEmail.create)));

@@ -53,7 +53,7 @@ namespace rendaDex.Tests
         {
             string path = Project.Open();
             string template = configCAA.zenvizoDesignManagerTemplates + "submittal2.html";
-            int shown = MessageBoxes.Shown.Count;
+            int shown = Screen.Shown.Count;
             File.Move(template, template + ".away");
             try
             {
@@ -65,7 +65,7 @@ namespace rendaDex.Tests
             }
 
             Assert.False(File.Exists(Path.ChangeExtension(path, ".html")));
-            Assert.Equal(new[] { "The report template was not found :" + template }, MessageBoxes.Shown.Skip(shown));
+            Assert.Equal(new[] { "The report template was not found :" + template }, Screen.Shown.Skip(shown));
         }
 
         // The hydraulic program's direction codes are printed as the same axis in both reports.
