@@ -56,14 +56,14 @@ public class LayerCommands
     {
         var cur = OpenPit.NumberFont.Load();
         ed.WriteMessage($"\n[ZALDELIA] Font số liệu hiện tại: {cur.Font}, hệ số rộng {cur.Width:0.##}.");
-        // AllowNone lets Enter keep the current font. That returns a non-keyword status, so the
-        // switch is skipped and the width prompt still follows.
+        // AllowNone lets Enter keep the current font. That returns status None, so the switch is
+        // skipped and the width prompt still follows.
         var ko = new PromptKeywordOptions("\nFont số liệu [Isocp/Romans/Simplex/Times/Khac] <giữ nguyên>: ") { AllowNone = true };
         foreach (var k in new[] { "Isocp", "Romans", "Simplex", "Times", "Khac" }) ko.Keywords.Add(k);
         var r = ed.GetKeywords(ko);
         if (r.Status == PromptStatus.Cancel) return;
 
-        if (r.Status == PromptStatus.Keyword)
+        if (r.Status == PromptStatus.OK)
         {
             switch (r.StringResult)
             {

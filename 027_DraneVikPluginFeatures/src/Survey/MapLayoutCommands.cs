@@ -174,7 +174,7 @@ public class MapLayoutCommands
         foreach (var f in frames)
         {
             var cs = f.Corners();
-            d.Poly(cs, FrameLayer);
+            d.Poly(cs, FrameLayer, closed: true);
             // The label is anchored at the fourth corner returned by Corners.
             var (x, y) = cs[3];
             // This is the unit vector along the frame direction; (uy, -ux) is its clockwise

@@ -114,7 +114,8 @@ public sealed class ChargeDialog : Window
     public static (ChargeAction, BlastSite?) Show(BlastSite s)
     {
         var d = new ChargeDialog(s);
-        return (d._action, Application.ShowModalWindow(d) == true ? d._s : null);
+        bool ok = Application.ShowModalWindow(d) == true;
+        return (d._action, ok ? d._s : null);
     }
 
     /// <summary>Candidate explosives for both boxes, keeping the typed text.</summary>

@@ -123,7 +123,8 @@ public sealed class DepthTableDialog : Window
     public static (DepthTableAction, BlastSite?) Show(BlastSite s)
     {
         var d = Build(s);
-        return (d._action, Application.ShowModalWindow(d) == true ? d.Result : null);
+        bool ok = Application.ShowModalWindow(d) == true;
+        return (d._action, ok ? d.Result : null);
     }
 
     public static DepthTableDialog Build(BlastSite s) => new(s);

@@ -24,9 +24,9 @@ public sealed record TinRegion(
 public sealed class SlopeClassSettings
 {
     /// <summary>Ranh giới cấp dốc, tăng dần (°: 0 &lt; b &lt; 90; tỷ lệ: b &gt; 0).</summary>
-    public List<double> Breaks { get; set; } = null!;
+    public List<double> Breaks { get; set; } = new() { 5.0, 15.0, 30.0 };
     /// <summary>Màu ACI của từng cấp: |Breaks| + 1 màu.</summary>
-    public List<int> Colors { get; set; } = null!;
+    public List<int> Colors { get; set; } = new() { 5, 3, 2, 1 };
     /// <summary>Ranh giới tính bằng độ.</summary>
     public bool Degrees { get; set; }
     public bool Legend { get; set; }
@@ -34,8 +34,7 @@ public sealed class SlopeClassSettings
     /// <summary>null nếu hợp lệ, ngược lại là thông báo lỗi.</summary>
     public string? Validate()
     {
-        // Checks run in order and return the first failure's message. Breaks and Colors must
-        // already be set, because they are read directly.
+        // Checks run in order and return the first failure's message.
         if (Breaks.Count == 0) return "Cần ít nhất một ranh giới cấp dốc.";
         for (int i = 0; i < Breaks.Count; i++)
         {

@@ -91,7 +91,8 @@ public sealed class BurdenDialog : Window
         Func<BurdenProject, BurdenInput> read, IReadOnlyList<string> names)
     {
         var d = new BurdenDialog(p, blasts, surfaces, read, names);
-        return (d._action, Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(d) == true ? d._p : null);
+        bool ok = Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(d) == true;
+        return (d._action, ok ? d._p : null);
     }
 
     private bool Collect()
