@@ -71,7 +71,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId AddObject(DBObject obj, ObjectId owner)
         {
             if (obj.Database != null) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Object is already in a database");
-            var h = _next++;
+            var h = _kept ?? _next++;
+            _kept = null;
             obj.Attach(this, h, owner);
             _objects[h] = obj;
             TransactionManager.TopTransaction?.RecordNew(obj);
@@ -79,6 +80,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Dirty = true;
             ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
             return obj.ObjectId;
+        }
+
+        private long? _kept;
+
+        /// <summary>A drawing file names its entities' handles: the next object added keeps this one (if free),
+        /// and objects without one are numbered above <paramref name="highest"/>.</summary>
+        internal void KeepHandle(long handle, long highest)
+        {
+            _next = Math.Max(_next, highest + 1);
+            _kept = handle > 0 && !Has(handle) ? handle : (long?)null;
         }
 
         internal bool Has(long handle) => _objects.ContainsKey(handle);

@@ -14,6 +14,13 @@
 //   INSERT [..] blockName x,y,z [scale=s] [rot=degrees]
 //   BLOCK name [x,y,z] ... END        (a block definition; its entities in between)
 //   XDATA app code=value code=value   (extended data of the entity on the line above)
+//   DICTIONARY path                   (a dictionary: its keys from the named-objects dictionary, '/' between)
+//   XRECORD path/key                  (an Xrecord; its typed values follow, one a line:)
+//     code value                      (by the code's DXF range: text to the end of the line as written (it
+//                                      can't hold a line break), x,y,z points, reals, integers, 1/0 booleans,
+//                                      #handle object ids)
+//   A path that starts with ~/ is in the extension dictionary of the entity above. handle=H (hex) on an
+//   entity line gives it that handle, so the records that name it by handle find it again.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -50,14 +57,27 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var space = (BlockTableRecord)db.Find(SymbolUtilityServices.GetBlockModelSpaceId(db).HandleValue);
                 BlockTableRecord target = space;
                 DBObject last = null;
+                Xrecord record = null;
                 var n = 0;
-                foreach (var raw in File.ReadAllLines(path, Encoding.UTF8))
+                var lines = File.ReadAllLines(path, Encoding.UTF8);
+                long highest = lines.SelectMany(l => l.Split(' ', '\t')).Where(w => w.StartsWith("handle=", StringComparison.OrdinalIgnoreCase))
+                    .Select(w => long.TryParse(w.Substring(7), NumberStyles.HexNumber, Inv, out var k) ? k : 0).DefaultIfEmpty(0).Max();
+                db.KeepHandle(0, highest);
+                foreach (var raw in lines)
                 {
                     n++;
                     var line = raw.Trim();
                     if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
                     try
                     {
+                        var head = line.Split(' ', '\t')[0];
+                        if (record != null && int.TryParse(head, NumberStyles.AllowLeadingSign, Inv, out var vcode))
+                        {
+                            var text = raw.TrimStart();
+                            record.Data.Add(new TypedValue(vcode, Value(db, vcode, text.Length > head.Length ? text.Substring(head.Length + 1) : "")));
+                            continue;
+                        }
+                        record = null;
                         var words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                         var kind = words[0].ToUpperInvariant();
                         var opts = words.Skip(1).Where(w => w.Contains("=") && kind != "XDATA").ToDictionary(w => w.Split('=')[0].ToLowerInvariant(), w => w.Substring(w.IndexOf('=') + 1));
@@ -96,10 +116,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
                                 foreach (var w in words.Skip(2))
                                 {
                                     var code = int.Parse(w.Substring(0, w.IndexOf('=')), Inv);
-                                    var val = w.Substring(w.IndexOf('=') + 1);
-                                    rb.Add(new TypedValue(code, code >= 1040 && code < 1060 ? D(val) : code >= 1060 && code < 1072 ? (object)int.Parse(val, Inv) : val));
+                                    rb.Add(new TypedValue(code, Value(db, code, w.Substring(w.IndexOf('=') + 1))));
                                 }
                                 last.XData = rb;
+                                continue;
+                            case "DICTIONARY":
+                                Folder(db, last, Rest(0).Split('/'));
+                                continue;
+                            case "XRECORD":
+                                var keys = Rest(0).Split('/');
+                                record = new Xrecord { Data = new ResultBuffer() };
+                                Folder(db, last, keys.Take(keys.Length - 1)).SetAt(keys[keys.Length - 1], record);
                                 continue;
                         }
                         Entity e = kind switch
@@ -125,6 +152,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                             e.Layer = layer;
                         }
                         if (opts.TryGetValue("color", out var ci)) e.ColorIndex = int.Parse(ci, Inv);
+                        if (opts.TryGetValue("handle", out var h)) db.KeepHandle(long.Parse(h, NumberStyles.HexNumber, Inv), highest);
                         target.AppendEntity(e);
                         last = e;
                     }
@@ -140,6 +168,58 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 tr.Dispose();
             }
         }
+
+        /// <summary>The dictionary at these keys (made where missing), under the named-objects dictionary or, after "~", the extension dictionary of <paramref name="owner"/>.</summary>
+        private static DBDictionary Folder(Database db, DBObject owner, IEnumerable<string> keys)
+        {
+            var d = (DBDictionary)db.Find(db.NamedObjectsDictionaryId.HandleValue);
+            foreach (var key in keys)
+            {
+                if (key == "~")
+                {
+                    if (owner == null) throw new FormatException("~ names the extension dictionary of the entity above, and there is none");
+                    owner.CreateExtensionDictionary();
+                    d = (DBDictionary)db.Find(owner.ExtensionDictionary.HandleValue);
+                }
+                else if (d.Contains(key)) d = (DBDictionary)db.Find(d.GetAt(key).HandleValue);
+                else
+                {
+                    var sub = new DBDictionary();
+                    d.SetAt(key, sub);
+                    d = sub;
+                }
+            }
+            return d;
+        }
+
+        /// <summary>A typed value from its text, by the DXF range of its code.</summary>
+        private static object Value(Database db, int code, string s)
+        {
+            bool In(params int[] ranges)
+            {
+                for (int i = 0; i < ranges.Length; i += 2) if (code >= ranges[i] && code < ranges[i + 1]) return true;
+                return false;
+            }
+            if (In(10, 40, 1010, 1040)) return Pt(s.Trim('(', ')'));
+            if (In(40, 60, 110, 150, 210, 240, 460, 470, 1040, 1060)) return D(s);
+            if (In(60, 80, 170, 180, 270, 290, 370, 390, 400, 410, 1070, 1071)) return short.Parse(s, Inv);
+            if (In(90, 100, 420, 430, 440, 460, 1071, 1072)) return int.Parse(s, Inv);
+            if (In(160, 170)) return long.Parse(s, Inv);
+            if (In(290, 300)) return s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase);
+            if (In(320, 370, 390, 400, 480, 482))
+                return db.TryGetObjectId(new Handle(long.Parse(s.TrimStart('#'), NumberStyles.HexNumber, Inv)), out var id) ? id : ObjectId.Null;
+            return s;
+        }
+
+        /// <summary>The text of a typed value, as Value reads it back.</summary>
+        private static string Text(TypedValue v) => v.Value switch
+        {
+            double d => d.ToString("R", Inv),
+            Point3d p => p.X.ToString("R", Inv) + "," + p.Y.ToString("R", Inv) + "," + p.Z.ToString("R", Inv),
+            bool b => b ? "1" : "0",
+            ObjectId id => "#" + id.Handle,
+            _ => (Convert.ToString(v.Value, Inv) ?? "").Replace('\r', ' ').Replace('\n', ' ')
+        };
 
         private static bool IsFlag(string w) => w.Equals("closed", StringComparison.OrdinalIgnoreCase) || w.Equals("off", StringComparison.OrdinalIgnoreCase)
             || w.Equals("frozen", StringComparison.OrdinalIgnoreCase) || w.Equals("locked", StringComparison.OrdinalIgnoreCase);
@@ -171,22 +251,43 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             var ms = (BlockTableRecord)db.Find(SymbolUtilityServices.GetBlockModelSpaceId(db).HandleValue);
             foreach (var e in ms.Entities) sb.Append(Line(e)).Append('\n');
+            Records(sb, db, "", (DBDictionary)db.Find(db.NamedObjectsDictionaryId.HandleValue));
+            sb.Append('\n');
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
         }
 
         private static string Line(Entity e)
         {
             var d = Describe(e);
-            var x = e.XData;
-            if (x == null) return d;
-            var sb = new StringBuilder(d);
-            string app = null;
-            foreach (var v in x)
+            // A kind the format can't read back keeps neither its data nor its handle.
+            if (d.StartsWith("#", StringComparison.Ordinal)) return d;
+            var sb = new StringBuilder(d.Insert(d.IndexOf(' '), " handle=" + e.Handle));
+            foreach (var v in e.XData ?? new ResultBuffer())
             {
-                if (v.TypeCode == 1001) { app = Convert.ToString(v.Value, Inv); sb.Append("\nXDATA ").Append(app); }
-                else sb.Append(' ').Append(v.TypeCode).Append('=').Append(Convert.ToString(v.Value, Inv)?.Replace(' ', '_'));
+                if (v.TypeCode == 1001) sb.Append("\nXDATA ").Append(Convert.ToString(v.Value, Inv));
+                else sb.Append(' ').Append(v.TypeCode).Append('=').Append(Text(v).Replace(' ', '_'));
             }
+            if (!e.ExtensionDictionary.IsNull) Records(sb, e.Database, "~/", (DBDictionary)e.Database.Find(e.ExtensionDictionary.HandleValue));
             return sb.ToString();
+        }
+
+        /// <summary>The Xrecords under a dictionary, and the dictionaries that hold none (AutoCAD's own empty ones aside).</summary>
+        private static void Records(StringBuilder sb, Database db, string path, DBDictionary d)
+        {
+            foreach (var entry in d)
+                switch (db.Find(entry.Value.HandleValue))
+                {
+                    case DBDictionary sub when sub.Count == 0:
+                        if (!entry.Key.StartsWith("ACAD_", StringComparison.OrdinalIgnoreCase)) sb.Append("\nDICTIONARY ").Append(path).Append(entry.Key);
+                        break;
+                    case DBDictionary sub:
+                        Records(sb, db, path + entry.Key + "/", sub);
+                        break;
+                    case Xrecord x:
+                        sb.Append("\nXRECORD ").Append(path).Append(entry.Key);
+                        foreach (var v in x.Data ?? new ResultBuffer()) sb.Append("\n  ").Append(v.TypeCode).Append(' ').Append(Text(v));
+                        break;
+                }
         }
 
         /// <summary>One line for the entity; kinds the format cannot read back start with '#'.</summary>
