@@ -3,7 +3,8 @@
 // commands as AutoCAD does (the types named by CommandClass attributes, or every type when there
 // are none), calls IExtensionApplication.Initialize, lists what was registered (commands, ribbon
 // tabs, palettes, overrules), then runs one command with the given answers to its prompts and
-// prints what the command added, changed or erased in the drawing.
+// prints what the command added, changed or erased in the drawing. Message boxes are printed and
+// answered from the same answers (MessageBoxes.cs).
 //
 //   mono AcadRunner.exe <add-in.dll> [--drawing <file>] [--run <COMMAND>] [--answer <text>]...
 //                       [--answers <file, one answer a line>] [--pick #handle,#handle] [--save <file>]
@@ -75,6 +76,7 @@ namespace AcadRunner
                 }
             }
 
+            MessageBoxes.Install();
             // AutoCAD starts with a drawing open; the add-in is loaded into it.
             var doc = drawing != null ? CoreApp.DocumentManager.Open(drawing) : CoreApp.DocumentManager.Add("");
             Console.WriteLine($"AutoCAD stand-in R{CoreApp.Version}: drawing {doc.Name}, {Entities(doc.Database).Count} entities");

@@ -1,12 +1,13 @@
 // Stand-in for AutoCAD's Autodesk.AutoCAD.Windows.Window: the host's main window (focus, handle,
-// place on screen). The stand-in has no screen, so it has no handle and stays where it is.
+// place on screen). It stays where it is; its handle is that of the runner's hidden form, which
+// owns the add-ins' message boxes (none outside the runner).
 using System;
 
 namespace Autodesk.AutoCAD.Windows
 {
     public class Window
     {
-        public IntPtr Handle => IntPtr.Zero;
+        public IntPtr Handle { get; internal set; }
         public string Text { get; set; } = "AutoCAD stand-in";
         public bool Visible { get; set; } = true;
         public System.Windows.Point DeviceIndependentLocation { get; set; } = new System.Windows.Point(0, 0);
