@@ -51,6 +51,61 @@ public class MapFrameWindowCommands
     [Autodesk.AutoCAD.Runtime.CommandMethod("ZALDELIA_TD_LUOIKM")]
     public void CoordGrid() => CommandGuard.Run("ZALDELIA_TD_LUOIKM", (doc, ed) => GridLoop(doc, ed, null));
 
+    /// <summary>Lưới &amp; khung asked on the command line (for scripts): scale, how the area is picked, the name;
+    /// the frame style and layout are the window's saved ones.</summary>
+    [Autodesk.AutoCAD.Runtime.CommandMethod("ZALDELIA_TD_LUOIKHUNGDL")]
+    public void AreaFrameLine() => CommandGuard.Run("ZALDELIA_TD_LUOIKHUNGDL", (doc, ed) =>
+    {
+        var st = new AreaFrameState { S = AreaFrameSettings.Load() };
+        var s = st.S;
+        if (AskScale(ed, s.Scale) is not int scale) return;
+        var pick = AskKeyword(ed, "\nChọn vùng khung [Haigoc/Polyline]", s.Pick == AreaPick.Polyline ? "Polyline" : "Haigoc", "Haigoc", "Polyline");
+        if (pick == null) return;
+        var name = ed.GetString(new Autodesk.AutoCAD.EditorInput.PromptStringOptions("\nTên khung (cũng là tên Layout) <Enter = Khung n>: ") { AllowSpaces = true });
+        if (name.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
+        (s.Scale, s.Pick, s.Name) = (scale, pick == "Polyline" ? AreaPick.Polyline : AreaPick.Corners, name.StringResult.Trim());
+        s.Save();
+        if (Create(doc, ed, st) == null) Say(ed, "Chưa chọn vùng.");
+    });
+
+    /// <summary>Lưới tọa độ asked on the command line (for scripts): scale, step, kind, labels and area.</summary>
+    [Autodesk.AutoCAD.Runtime.CommandMethod("ZALDELIA_TD_LUOIKMDL")]
+    public void CoordGridLine() => CommandGuard.Run("ZALDELIA_TD_LUOIKMDL", (doc, ed) =>
+    {
+        var s = CoordGridSettings.Load();
+        if (AskScale(ed, s.Scale) is not int scale) return;
+        s.Scale = scale;
+        var step = ed.GetDouble(new Autodesk.AutoCAD.EditorInput.PromptDoubleOptions("\nBước lưới (m)") { DefaultValue = s.Step, UseDefaultValue = true, AllowNegative = false, AllowZero = false });
+        if (step.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
+        s.StepM = step.Value;
+        var kind = AskKeyword(ed, "\nKiểu lưới [Dau/Duong/Ca]", s.Kind == GridKind.Lines ? "Duong" : s.Kind == GridKind.CrossLines ? "Ca" : "Dau", "Dau", "Duong", "Ca");
+        if (kind == null) return;
+        s.Kind = kind == "Duong" ? GridKind.Lines : kind == "Ca" ? GridKind.CrossLines : GridKind.Cross;
+        var labels = AskKeyword(ed, "\nGhi toạ độ [Khong/Mep/Nut]", s.Labels == GridLabelMode.Edges ? "Mep" : s.Labels == GridLabelMode.Nodes ? "Nut" : "Khong", "Khong", "Mep", "Nut");
+        if (labels == null) return;
+        s.Labels = labels == "Mep" ? GridLabelMode.Edges : labels == "Nut" ? GridLabelMode.Nodes : GridLabelMode.None;
+        var area = AskKeyword(ed, "\nVùng lưới [Haigoc/Polyline/Banve]", s.Area == 2 ? "Polyline" : s.Area == 1 ? "Banve" : "Haigoc", "Haigoc", "Polyline", "Banve");
+        if (area == null) return;
+        s.Area = area == "Polyline" ? 2 : area == "Banve" ? 1 : 0;
+        s.Save();
+        DrawGrid(doc, ed, s, null);
+    });
+
+    private static int? AskScale(Autodesk.AutoCAD.EditorInput.Editor ed, int current)
+    {
+        var r = ed.GetInteger(new Autodesk.AutoCAD.EditorInput.PromptIntegerOptions("\nTỷ lệ bản đồ 1:") { DefaultValue = current, UseDefaultValue = true, LowerLimit = 1 });
+        return r.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK ? r.Value : null;
+    }
+
+    /// <summary>One keyword of a list, the current one as default; null when cancelled.</summary>
+    private static string? AskKeyword(Autodesk.AutoCAD.EditorInput.Editor ed, string message, string current, params string[] keywords)
+    {
+        var o = new Autodesk.AutoCAD.EditorInput.PromptKeywordOptions(message, string.Join(" ", keywords));
+        o.Keywords.Default = current;
+        var r = ed.GetKeywords(o);
+        return r.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK ? r.StringResult : null;
+    }
+
     /// <summary>
     /// Area tuples are ordered (N0, E0, N1, E1), so Item4 − Item2 is the east width and Item3 −
     /// Item1 the north height. For example, (1000, 2000, 1400, 2600) shows as "600 × 400".
@@ -438,21 +493,9 @@ public class MapFrameWindowCommands
                     case CoordGridAction.Save:
                         s.Save(); st.Status = "Đã lưu thông số."; break;
                     case CoordGridAction.Draw:
-                    {
                         s.Save();
-                        // A null area means the user cancelled a pick. A missing frame or an empty
-                        // drawing throws instead.
-                        var area = GridArea(doc, ed, s, st.Frame);
-                        if (area == null) { st.Status = "Chưa chọn vùng."; break; }
-                        // A null Id makes DrawGrid create a new grid. dups counts old marks in the
-                        // area that were replaced.
-                        var (drawn, dups) = MapFrameCommands.DrawGrid(doc, area.Value, s.Step, s.Scale,
-                            s.Labels, s.TextMm, s.CrossMm, null, s.Kind);
-                        st.Status = $"Đã vẽ lưới {drawn} nút, bước {F(s.Step)} m, 1:{s.Scale}"
-                                  + (dups > 0 ? $"; thay {dups} dấu cũ trong vùng." : ".");
-                        Say(ed, st.Status);
+                        st.Status = DrawGrid(doc, ed, s, st.Frame);
                         break;
-                    }
                     case CoordGridAction.Zoom:
                         if (picked != null) Zoom(ed, new[] { (picked.N0, picked.E0, picked.N1, picked.E1) });
                         break;
@@ -492,6 +535,24 @@ public class MapFrameWindowCommands
             }
             catch (UserException ex) { st.Status = ex.Message; }
         }
+    }
+
+    /// <summary>Draws a new grid on the area the settings choose; returns the status.</summary>
+    private static string DrawGrid(Autodesk.AutoCAD.ApplicationServices.Document doc,
+        Autodesk.AutoCAD.EditorInput.Editor ed, CoordGridSettings s, string? frame)
+    {
+        // A null area means the user cancelled a pick. A missing frame or an empty drawing throws
+        // instead.
+        var area = GridArea(doc, ed, s, frame);
+        if (area == null) return "Chưa chọn vùng.";
+        // A null Id makes DrawGrid create a new grid. dups counts old marks in the area that were
+        // replaced.
+        var (drawn, dups) = MapFrameCommands.DrawGrid(doc, area.Value, s.Step, s.Scale,
+            s.Labels, s.TextMm, s.CrossMm, null, s.Kind);
+        var status = $"Đã vẽ lưới {drawn} nút, bước {F(s.Step)} m, 1:{s.Scale}"
+                     + (dups > 0 ? $"; thay {dups} dấu cũ trong vùng." : ".");
+        Say(ed, status);
+        return status;
     }
 
     /// <summary>Vùng lưới theo lựa chọn "Vùng": 2 góc, toàn bản vẽ, polyline, một khung có sẵn hoặc tọa độ nhập tay.</summary>
