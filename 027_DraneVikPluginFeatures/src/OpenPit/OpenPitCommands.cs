@@ -56,6 +56,9 @@ public class OpenPitCommands
     [CommandMethod("ZALDELIA_LT_MAT3D")]
     public void Mesh() => Run("ZALDELIA_LT_MAT3D", C.DrawMesh);
 
+    [CommandMethod("ZALDELIA_LT_MAT3DVUNG")]
+    public void RegionMesh() => Run("ZALDELIA_LT_MAT3DVUNG", C.DrawRegionMesh);
+
     [CommandMethod("ZALDELIA_LT_DONGMUC")]
     public void Contours() => Run("ZALDELIA_LT_DONGMUC", C.DrawContours);
 

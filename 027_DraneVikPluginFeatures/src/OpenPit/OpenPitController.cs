@@ -3,7 +3,8 @@
  * commands. It lists the surface definitions and section sets for the panel, keeps the panel's
  * choice (a command sent from the panel acts on the surface picked there, otherwise the user is
  * asked), and carries out the surface commands: create and edit through the surface dialog,
- * rebuild, delete, set the boundary, draw and clear the mesh, contours and elevation points, view
+ * rebuild, delete, set the boundary, draw and clear the mesh (or the mesh of chosen regions only),
+ * contours and elevation points, view
  * in 3D, check the data and list the issues, zoom to an issue, remove duplicate lines, and import
  * points from a text file.
  */
@@ -303,6 +304,60 @@ public sealed class OpenPitController : INotifyPropertyChanged
 
     public void DrawMesh(Document doc) => Draw(doc, "vẽ lưới 3D", (db, def, built) =>
         $"Lưới 3D \"{def.Name}\": {VolumeText.N(SurfaceDrawer.DrawMesh(db, def, built.Tin))} tam giác (layer {SurfaceDrawer.MeshLayer(def)}).");
+
+    /// <summary>Bước lưới ô vuông của mặt 3D theo vùng; 0 = tam giác của bề mặt.</summary>
+    public double RegionStep { get; set; }
+
+    /// <summary>Mặt 3D chỉ trong polyline kín (C = cửa sổ 2 góc, N = nhiều polyline, K = kiểu tam giác / lưới bước d).</summary>
+    public void DrawRegionMesh(Document doc)
+    {
+        SurfaceDefinition? def = ResolveSurface(doc, "vẽ mặt 3D theo vùng");
+        if (def == null) return;
+        Editor ed = doc.Editor;
+        var regions = new List<IReadOnlyList<(double X, double Y)>>();
+        while (regions.Count == 0)
+        {
+            var kind = RegionStep > 0 ? $"lưới ô {RegionStep.ToString("0.##", CultureInfo.InvariantCulture)} m" : "tam giác";
+            var o = new PromptEntityOptions($"\nChọn polyline kín vùng vẽ mặt 3D ({kind}) [Cuaso/Nhieu/Kieu]: ", "Cuaso Nhieu Kieu");
+            o.SetRejectMessage("\nChỉ chọn polyline.");
+            foreach (var t in new[] { typeof(Polyline), typeof(Polyline2d), typeof(Polyline3d) }) o.AddAllowedClass(t, true);
+            var r = ed.GetEntity(o);
+            if (r.Status == PromptStatus.OK) regions.Add(ClosedCurve.Xy(doc.Database, r.ObjectId) ?? throw new UserException(ClosedCurve.NotClosedMessage));
+            else if (r.Status != PromptStatus.Keyword) return;
+            else if (r.StringResult == "Cuaso")
+            {
+                var a = ed.GetPoint("\nGóc thứ nhất: ");
+                if (a.Status != PromptStatus.OK) return;
+                var b = ed.GetCorner("\nGóc đối diện: ", a.Value);
+                if (b.Status != PromptStatus.OK) return;
+                Point3d p = a.Value.TransformBy(ed.CurrentUserCoordinateSystem), q = b.Value.TransformBy(ed.CurrentUserCoordinateSystem);
+                regions.Add(RegionMesh.Rectangle((p.X, p.Y), (q.X, q.Y)));
+            }
+            else if (r.StringResult == "Nhieu")
+            {
+                var sel = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = "\nChọn các polyline kín: " },
+                    new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "LWPOLYLINE,POLYLINE") }));
+                if (sel.Status != PromptStatus.OK) return;
+                var rings = sel.Value.GetObjectIds().Select(id => ClosedCurve.Xy(doc.Database, id)).ToList();
+                regions.AddRange(rings.OfType<List<(double X, double Y)>>());
+                if (rings.Count > regions.Count) ed.WriteMessage($"\n  Bỏ {rings.Count - regions.Count} polyline không kín.");
+            }
+            else
+            {
+                var ko = new PromptKeywordOptions("\nKiểu mặt [Tamgiac/Luoi]", "Tamgiac Luoi");
+                ko.Keywords.Default = RegionStep > 0 ? "Luoi" : "Tamgiac";
+                var k = ed.GetKeywords(ko);
+                if (k.Status != PromptStatus.OK) return;
+                if (k.StringResult == "Tamgiac") { RegionStep = 0; continue; }
+                var d = ed.GetDouble(new PromptDoubleOptions("\nBước lưới d (m)") { DefaultValue = RegionStep > 0 ? RegionStep : 5, UseDefaultValue = true, AllowNegative = false, AllowZero = false });
+                if (d.Status == PromptStatus.OK) RegionStep = d.Value;
+            }
+        }
+        BuiltSurface built = SurfaceService.GetOrBuild(doc, def);
+        int n;
+        using (doc.LockDocument()) n = SurfaceDrawer.DrawRegionMesh(doc.Database, def, built.Tin, regions, RegionStep);
+        Say(doc, $"Mặt 3D theo vùng \"{def.Name}\": {VolumeText.N(n)} {(RegionStep > 0 ? "ô lưới" : "tam giác")} trong {regions.Count} vùng (layer {SurfaceDrawer.RegionMeshLayer(def)}; ranh giới bề mặt không đổi).");
+    }
 
     public void DrawContours(Document doc) => Draw(doc, "vẽ đường mức", (db, def, built) =>
         $"Đường mức \"{def.Name}\" cách {def.ContourInterval:0.##} m: {VolumeText.N(SurfaceDrawer.DrawContours(db, def, built.Tin, built.Data.Breaklines))} nhãn cao độ.");

@@ -2,8 +2,9 @@
  * Draws a surface into model space on its own layers (PluginLayers.Surface): the coloured 3D mesh
  * (a polyface mesh, each face coloured by its elevation band), the contours (major and minor lines
  * at their elevation, smoothed as the surface asks, with level labels on the major ones) and
- * contours at chosen levels, optionally clipped to a region. Each draw first erases what the same
- * layer held, so a redraw replaces the old picture.
+ * contours at chosen levels, optionally clipped to a region, and the mesh of chosen regions only
+ * (the surface's triangles there, or a square grid), one mesh per elevation band. Each draw first
+ * erases what the same layer held, so a redraw replaces the old picture.
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +25,7 @@ public static class SurfaceDrawer
     public static string MinorLayer(SurfaceDefinition def) => PluginLayers.Surface(def.Name, PluginLayers.Minor);
     public static string LabelLayer(SurfaceDefinition def) => PluginLayers.Surface(def.Name, PluginLayers.Label);
     public static string LevelLayer(SurfaceDefinition def) => PluginLayers.Surface(def.Name, "DONG_MUC_THEO_COS");
+    public static string RegionMeshLayer(SurfaceDefinition def) => PluginLayers.Surface(def.Name, PluginLayers.Mesh + "_VUNG");
 
     /// <summary>Bản đồ tỷ lệ: theo bề mặt, chưa đặt thì 1:1000.</summary>
     public static int ContourScale(Database db, SurfaceDefinition def) => def.MapScale > 0 ? def.MapScale : 1000;
@@ -90,6 +92,62 @@ public static class SurfaceDrawer
         }
         tr.Commit();
         return tin.TriangleCount;
+    }
+
+    /// <summary>Mặt 3D chỉ trong các vùng: tam giác của bề mặt (step ≤ 0) hoặc lưới ô vuông bước step; thay mặt vùng cũ.
+    /// Trả số mặt đã vẽ; lỗi của lưới (bước, quá nhiều nút) thành UserException.</summary>
+    public static int DrawRegionMesh(Database db, SurfaceDefinition def, TinModel tin, IReadOnlyList<IReadOnlyList<(double X, double Y)>> regions, double step)
+    {
+        var layer = RegionMeshLayer(def);
+        Clear(db, layer);
+        List<P3> nodes;
+        List<int[]> faces;
+        if (step > 0)
+        {
+            var (gridNodes, quads, error) = RegionMesh.Grid(RegionMesh.ZOf(tin), regions, step);
+            if (error != null) throw new Core.UserException(error);
+            (nodes, faces) = (gridNodes, quads.Select(q => new[] { q.A, q.B, q.C, q.D }).ToList());
+        }
+        else
+        {
+            nodes = Enumerable.Range(0, tin.VertexCount).Select(tin.World).ToList();
+            faces = RegionMesh.Triangles(tin, regions).Select(t => tin.Triangle(t)).Select(t => new[] { t.A, t.B, t.C }).ToList();
+        }
+        if (faces.Count == 0) return 0;
+        int bands = Math.Max(2, def.ColorBands);
+        using var tr = db.TransactionManager.StartTransaction();
+        EnsureLayer(db, tr, layer, 8);
+        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+        var byBand = RegionMesh.ByBand(faces.Select(f => f.Average(i => nodes[i].Z)).ToList(), tin.MinZ, tin.MaxZ, bands);
+        for (int band = 0; band < byBand.Length; band++)
+        {
+            if (byBand[band] is not { } list) continue;
+            var (r, g, b) = ColorRamp.At((band + 0.5) / byBand.Length);
+            // A polyface mesh numbers its vertices with 16-bit integers: a band that needs more takes several meshes.
+            for (int start = 0; start < list.Count; start += 8000)
+            {
+                var mesh = new PolyFaceMesh { Layer = layer, Color = Color.FromRgb(r, g, b) };
+                ms.AppendEntity(mesh);
+                tr.AddNewlyCreatedDBObject(mesh, true);
+                var index = new Dictionary<int, short>();
+                foreach (var f in list.Skip(start).Take(8000).Select(i => faces[i]))
+                {
+                    var v = f.Select(i =>
+                    {
+                        if (index.TryGetValue(i, out var k)) return k;
+                        var vertex = new PolyFaceMeshVertex(new Point3d(nodes[i].X, nodes[i].Y, nodes[i].Z));
+                        mesh.AppendVertex(vertex);
+                        tr.AddNewlyCreatedDBObject(vertex, true);
+                        return index[i] = (short)(index.Count + 1);
+                    }).ToArray();
+                    var face = new FaceRecord(v[0], v[1], v[2], v.Length > 3 ? v[3] : (short)0);
+                    mesh.AppendFaceRecord(face);
+                    tr.AddNewlyCreatedDBObject(face, true);
+                }
+            }
+        }
+        tr.Commit();
+        return faces.Count;
     }
 
     /// <summary>Đồng mức cái / con theo khoảng cao đều của bề mặt, nhãn cao độ trên đường cái; trả số nhãn.</summary>
