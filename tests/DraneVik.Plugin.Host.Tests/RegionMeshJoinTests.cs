@@ -42,3 +42,31 @@ public class RegionMeshJoinTests
         Assert.Equal(8, Meshes().Sum(m => m.NumFaces)); // 4 × 2 squares of 5 m
     }
 }
+
+/// <summary>-ZALDELIA_LT_HAO: the planned trench asked on the command line.</summary>
+public class TrenchLineJoinTests
+{
+    public TrenchLineJoinTests() => Profile.Use();
+
+    [Fact]
+    public void TrenchIsDesignedFromTheCommandLine()
+    {
+        var doc = Drawing();
+        var db = doc.Database;
+        for (int x = -20; x <= 120; x += 20)
+            for (int y = 0; y <= 120; y += 20)
+                Append(db, new DBPoint(new Point3d(x, y, 100)));
+        SurfaceStore.Save(db, new SurfaceDefinition { Name = "Địa hình", PointLayers = { "0" } });
+        var toe = Append(db, Pline(false, (0, 50), (100, 50)));
+        foreach (var a in new[] { "#" + toe.Handle, "50,70", "Haidau", "95", "95", "8", "60", "y26" }) doc.Editor.Answers.Enqueue(a);
+
+        new TrenchCommands().TrenchLine();
+
+        using var tr = db.TransactionManager.StartTransaction();
+        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+        var toes = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Polyline3d>().Where(p => p.Layer == TrenchCommands.ToeLayer("y26")).ToList();
+        Assert.Equal(2, toes.Count);
+        Assert.All(toes, p => Assert.Equal(95, p.StartPoint.Z, 6));
+        Assert.Contains(SurfaceStore.List(db), d => d.Name == TrenchOptions.SurfaceName("y26"));
+    }
+}

@@ -33,33 +33,78 @@ public class TrenchCommands
     [CommandMethod(Command)]
     public void Trench() => CommandGuard.Run(Command, (doc, ed) =>
     {
+        if (PickToe(doc, ed) is not { } input) return;
+        var o = SettingsStore.Load<TrenchOptions>(SettingsName);
+        var surfaces = SurfaceStore.List(doc.Database).Select(d => d.Name).ToList();
+        double length = TrenchDesign.Chainage(input.Pts.Select(p => (p.X, p.Y)).ToList()).Last();
+        var r = TrenchDialog.Show(o, new TaluyOptions(), surfaces, length, input.Pts.Any(p => Math.Abs(p.Z) > 1e-9), _ => null);
+        if (r == null) return;
+        var (opts, taluy) = r.Value;
+        Run(doc, ed, input, opts, taluy);
+    });
+
+    /// <summary>The command-line form (for scripts): the levels, B, α and the period are asked in turn; Enter keeps the saved value.</summary>
+    [CommandMethod("-" + Command)]
+    public void TrenchLine() => CommandGuard.Run("-" + Command, (doc, ed) =>
+    {
+        if (PickToe(doc, ed) is not { } input) return;
+        var o = SettingsStore.Load<TrenchOptions>(SettingsName);
+        var surfaces = SurfaceStore.List(doc.Database).Select(d => d.Name).ToList();
+        if (!surfaces.Contains(o.Terrain)) o.Terrain = surfaces.FirstOrDefault() ?? "";
+        var ko = new PromptKeywordOptions("\nCách lấy cos đáy hào [Haidau/Doc/Cossan]", "Haidau Doc Cossan");
+        ko.Keywords.Default = o.CosMode == TrenchCosMode.Grade ? "Doc" : o.CosMode == TrenchCosMode.Existing ? "Cossan" : "Haidau";
+        var k = ed.GetKeywords(ko);
+        if (k.Status != PromptStatus.OK) return;
+        o.CosMode = k.StringResult == "Doc" ? TrenchCosMode.Grade : k.StringResult == "Cossan" ? TrenchCosMode.Existing : TrenchCosMode.EndPoints;
+        double? Ask(string message, double current, bool positive)
+        {
+            var r = ed.GetDouble(new PromptDoubleOptions(message) { DefaultValue = current, UseDefaultValue = true, AllowNegative = !positive, AllowZero = !positive });
+            return r.Status == PromptStatus.OK ? r.Value : null;
+        }
+        if (o.CosMode != TrenchCosMode.Existing)
+        {
+            if (Ask("\nCos đầu hào (m)", o.StartZ, false) is not double z0) return;
+            o.StartZ = z0;
+            if (o.CosMode == TrenchCosMode.EndPoints) { if (Ask("\nCos cuối hào (m)", o.EndZ, false) is not double z1) return; o.EndZ = z1; }
+            else { if (Ask("\nĐộ dốc đáy (‰, âm = đi xuống)", o.Grade, false) is not double g) return; o.Grade = g; }
+        }
+        if (Ask("\nChiều rộng lòng hào B (m)", o.Width, true) is not double b) return;
+        if (Ask("\nGóc sườn hào α (°)", o.FaceAngle, true) is not double a) return;
+        var pr = ed.GetString(new PromptStringOptions($"\nKỳ <{o.Period}>: ") { AllowSpaces = false });
+        if (pr.Status != PromptStatus.OK) return;
+        (o.Width, o.FaceAngle) = (b, a);
+        if (pr.StringResult.Trim().Length > 0) o.Period = pr.StringResult.Trim();
+        Run(doc, ed, input, o, new TaluyOptions());
+    });
+
+    /// <summary>The toe line, picked near the start of the trench, and the side of the floor; null when cancelled.</summary>
+    private static TrenchInput? PickToe(Document doc, Editor ed)
+    {
         var pe = new PromptEntityOptions("\nChọn đường chân hào (polyline hở), bấm gần ĐẦU hào: ");
         pe.SetRejectMessage("\nChỉ chọn polyline.");
         foreach (var t in new[] { typeof(Polyline), typeof(Polyline2d), typeof(Polyline3d) }) pe.AddAllowedClass(t, true);
         PromptEntityResult pr = ed.GetEntity(pe);
-        if (pr.Status != PromptStatus.OK) return;
+        if (pr.Status != PromptStatus.OK) return null;
         var (pts, closed) = ReadLine(doc.Database, pr.ObjectId);
         if (closed || pts.Count < 2) throw new UserException("Đường chân hào phải là polyline hở có ít nhất 2 đỉnh.");
         Point3d pick = pr.PickedPoint.TransformBy(ed.CurrentUserCoordinateSystem);
         if (TrenchDesign.StartsAtEnd(pts.Select(p => (p.X, p.Y)).ToList(), (pick.X, pick.Y))) pts.Reverse();
         PromptPointResult side = ed.GetPoint("\nBấm một điểm về phía lòng hào: ");
-        if (side.Status != PromptStatus.OK) return;
+        if (side.Status != PromptStatus.OK) return null;
         Point3d s = side.Value.TransformBy(ed.CurrentUserCoordinateSystem);
         pts = TrenchDesign.Densify(pts);
         int inside = BenchEdge.SideOf(pts.Select(p => (p.X, p.Y)).ToList(), false, (s.X, s.Y));
+        return new TrenchInput(pr.ObjectId.Handle.ToString(), pts, inside);
+    }
 
-        var o = SettingsStore.Load<TrenchOptions>(SettingsName);
-        var surfaces = SurfaceStore.List(doc.Database).Select(d => d.Name).ToList();
-        double length = TrenchDesign.Chainage(pts.Select(p => (p.X, p.Y)).ToList()).Last();
-        var r = TrenchDialog.Show(o, new TaluyOptions(), surfaces, length, pts.Any(p => Math.Abs(p.Z) > 1e-9), _ => null);
-        if (r == null) return;
-        var (opts, taluy) = r.Value;
+    private static void Run(Document doc, Editor ed, TrenchInput input, TrenchOptions opts, TaluyOptions taluy)
+    {
         SettingsStore.Save(SettingsName, opts);
-        TrenchReport rep = Execute(doc, new TrenchInput(pr.ObjectId.Handle.ToString(), pts, inside), opts, taluy);
+        TrenchReport rep = Execute(doc, input, opts, taluy);
         foreach (string w in rep.Warnings) ed.WriteMessage("\n[ZALDELIA] ⚠ " + w);
         ed.WriteMessage("\n[ZALDELIA] " + rep.Message + "\n");
         OpenPitController.Instance.Refresh(doc);
-    });
+    }
 
     /// <summary>Các đỉnh (kèm cao độ) của một polyline 2D / 3D / thường và có kín không.</summary>
     internal static (List<P3> Pts, bool Closed) ReadLine(Database db, ObjectId id)

@@ -42,14 +42,20 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Commands[entry.Name] = entry;
         }
 
-        public static bool Has(string name) => Commands.ContainsKey(name.TrimStart('_', '.', '-'));
+        public static bool Has(string name) => Commands.ContainsKey(Key(name));
+
+        /// <summary>The registered name typed: '_' and '.' prefixes dropped, and '-' too unless a command's own name starts with it (-LAYER).</summary>
+        private static string Key(string name)
+        {
+            var key = name.TrimStart('_', '.');
+            return Commands.ContainsKey(key) ? key : key.TrimStart('-');
+        }
 
         /// <summary>Runs a command in the document as the host does, and tells how it ended.</summary>
         public static CommandOutcome Run(Document doc, string name, out System.Exception failure)
         {
             failure = null;
-            var key = name.TrimStart('_', '.', '-');
-            if (!Commands.TryGetValue(key, out var cmd))
+            if (!Commands.TryGetValue(Key(name), out var cmd))
             {
                 CommandLine.Write($"\nUnknown command \"{name.ToUpperInvariant()}\".");
                 return CommandOutcome.Unknown;
