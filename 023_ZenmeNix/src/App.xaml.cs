@@ -9,7 +9,6 @@ using configNameSpace;
 using System.Windows.Forms;
 using BelsaVia.Network;
 using ZenbeRel;
-using utilsNameSpace.inspect;
 using System.Xml.Linq;
 
 namespace ZenmeNix
@@ -367,9 +366,9 @@ namespace ZenmeNix
                         }
                     }
 
-                    // The name written differs from every entry in addinFiles, so DeleteAddinFiles
-                    // never removes it on a later run or uninstall.
-                    string addinName = useCoreAddin ? "vikingcore.addin" : "zenvizo.addin";
+                    // The name written is the merged file's own, one of addinFiles, so DeleteAddinFiles
+                    // removes it on a later run or uninstall.
+                    string addinName = useCoreAddin ? "ZenvizoCore.addin" : "Zenvizo.addin";
                     // The merged core addin where selected; 2017/2018 the plain
                     // vaDesign.addin; otherwise the merged Zenvizo.addin.
                     string destAddin = useCoreAddin ? core2025_2026Addin

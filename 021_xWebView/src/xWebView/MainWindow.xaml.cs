@@ -79,7 +79,7 @@ namespace xWebView
                         try
                         {
                             string support=@".\data\viking.js";
-                            if(title.Contains("ASC Related Products")) support = config.vikingSupportDataASC;
+                            if(title.Contains("ASC Related Products")) support = config.zenvizoSupportDataASC;
                             log.info(eApp.xWebView, "Using script:" + support);
                             string script = System.IO.File.ReadAllText(support);
                             if(script.Length==0) { log.fatal(eApp.xWebView, "Could not load :"+ support,true); return; }
