@@ -20,7 +20,16 @@ namespace xUtiltiesLibrary
             PickedRooms,
             PickedSpaces,
             PickedRoomsLinked,
-            PickedSpacesLinked
+            PickedSpacesLinked,
+            // The layout window's rectangle, as the draw manager calls it.
+            Box = Rectangle
+        }
+
+        /// <summary>The values of coverageType.</summary>
+        public static class eType
+        {
+            public const int MaxAreaCoverage = 1;
+            public const int FixedCoverage = -1;
         }
 
         /// <summary>

@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
         public double Diameter { get; internal set; }
         internal Line Line => (Line)((LocationCurve)Location).Curve;
         internal ElementId SystemTypeId { get; set; } = ElementId.InvalidElementId;
-        internal ElementId LevelId { get; set; } = ElementId.InvalidElementId;
 
         private void AddEnds()
         {
@@ -42,6 +41,8 @@ namespace Autodesk.Revit.DB
         {
             DB.BuiltInParameter.RBS_PIPE_DIAMETER_PARAM => Parameter.Computed("Diameter", () => Diameter, v => Diameter = v),
             DB.BuiltInParameter.RBS_CALCULATED_SIZE => Parameter.Computed("Size", () => Units.FormatInches(Diameter)),
+            DB.BuiltInParameter.RBS_PIPE_OUTER_DIAMETER => Parameter.Computed("Outside Diameter", () =>
+                (this as Pipe)?.PipeSegment?.Sizes.FirstOrDefault(s => System.Math.Abs(s.NominalDiameter - Diameter) < 1e-9)?.OuterDiameter ?? Diameter),
             DB.BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM => Parameter.Computed("System Type", () => SystemTypeId),
             _ => null,
         };
@@ -75,6 +76,7 @@ namespace Autodesk.Revit.DB
         {
             Name = name;
             SetParameter(DB.BuiltInParameter.MATERIAL_PARAM_COLOR.ToString(), 0);
+            SetParameter(DB.BuiltInParameter.MATERIAL_COLOR.ToString(), 0);
         }
 
         public static ElementId Create(Document document, string name) => document.Add(new Material(document, name)).Id;
@@ -91,9 +93,9 @@ namespace Autodesk.Revit.DB
             UsedInSizing = usedInSizing;
         }
 
-        internal double NominalDiameter { get; }
-        internal double InnerDiameter { get; }
-        internal double OuterDiameter { get; }
+        public double NominalDiameter { get; }
+        public double InnerDiameter { get; }
+        public double OuterDiameter { get; }
         internal bool UsedInSizeLists { get; }
         internal bool UsedInSizing { get; }
     }
@@ -174,11 +176,14 @@ namespace Autodesk.Revit.DB.Plumbing
     {
         internal Pipe(Document document, Line line, double diameter) : base(document, BuiltInCategory.OST_PipeCurves, line, diameter) { }
 
-        internal ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         internal ElementId SegmentId { get; set; } = ElementId.InvalidElementId;
 
         public PipeType PipeType => Document.GetElement(TypeId) as PipeType;
         public PipeSegment PipeSegment => Document.GetElement(SegmentId) as PipeSegment;
+        public Level ReferenceLevel => Document.GetElement(LevelId) as Level;
+
+        /// <summary>The piping system the pipe belongs to; of the pipe's system type.</summary>
+        public MEPSystem MEPSystem => Document.GetElement(SystemTypeId) is PipingSystemType ? new MEPSystem(Document, SystemTypeId) : null;
         public override string Name { get => PipeType?.Name ?? ""; set { } }
 
         /// <summary>A pipe of the type's first segment, one inch across until the caller sizes it.</summary>
@@ -199,20 +204,28 @@ namespace Autodesk.Revit.DB.Plumbing
     public class FlexPipe : MEPCurve
     {
         internal FlexPipe(Document document, Line line, double diameter) : base(document, BuiltInCategory.OST_FlexPipeCurves, line, diameter) { }
+
+        /// <summary>A flex pipe through the points (the stand-in runs it straight from the first to the last), one inch across.</summary>
+        public static FlexPipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, XYZ startTangent, XYZ endTangent, IList<XYZ> points) =>
+            Create(document, systemTypeId, pipeTypeId, levelId, points);
+
+        public static FlexPipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, IList<XYZ> points)
+        {
+            if (document.GetElement(pipeTypeId) is not FlexPipeType) throw new Exceptions.ArgumentException("pipeTypeId is not a flex pipe type.");
+            if (points.Count < 2) throw new Exceptions.ArgumentException("A flex pipe needs two points at least.");
+            var flex = new FlexPipe(document, Line.CreateBound(points[0], points[points.Count - 1]), 1.0 / 12)
+            {
+                TypeId = pipeTypeId,
+                SystemTypeId = systemTypeId,
+                LevelId = levelId,
+            };
+            return document.Add(flex);
+        }
     }
 
-    public class PipeType : ElementType
+    public class PipeType : MEPCurveType
     {
         internal PipeType(Document document) : base(document, BuiltInCategory.OST_PipeCurves) { }
-
-        public RoutingPreferenceManager RoutingPreferenceManager { get; private set; } = new RoutingPreferenceManager();
-
-        internal override Element Clone()
-        {
-            var copy = (PipeType)base.Clone();
-            copy.RoutingPreferenceManager = RoutingPreferenceManager.Copy();
-            return copy;
-        }
     }
 
     public class PipingSystemType : ElementType
@@ -225,6 +238,9 @@ namespace Autodesk.Revit.DB.Plumbing
         internal PipeScheduleType(Document document, string name) : base(document, BuiltInCategory.OST_PipeSchedules) { Name = name; }
 
         public static PipeScheduleType Create(Document document, string name) => document.Add(new PipeScheduleType(document, name));
+
+        public static ElementId GetPipeScheduleId(Document document, string name) =>
+            new FilteredElementCollector(document).OfClass(typeof(PipeScheduleType)).FirstOrDefault(s => s.Name == name)?.Id ?? ElementId.InvalidElementId;
     }
 
     /// <summary>A material and schedule with the sizes made in it; named "material - schedule".</summary>
@@ -244,8 +260,8 @@ namespace Autodesk.Revit.DB.Plumbing
     public static class PlumbingUtils
     {
         /// <summary>
-        /// Breaks a pipe at a point on it: the pipe keeps the part from its start to the point and a
-        /// new pipe takes the rest, with the connections and taps of that part.
+        /// Breaks a pipe at a point on it: a new pipe takes the part from the start to the point,
+        /// with the connections and taps of that part, and the pipe keeps the rest.
         /// </summary>
         public static ElementId BreakCurve(Document document, ElementId pipeId, XYZ ptBreak)
         {
@@ -256,23 +272,25 @@ namespace Autodesk.Revit.DB.Plumbing
                 throw new Exceptions.ArgumentException("The break point is not on the pipe, or lies at its end.");
 
             XYZ start = line.GetEndPoint(0), end = line.GetEndPoint(1);
-            var rest = (MEPCurve)pipe.Clone();
-            ((LocationCurve)rest.Location).Curve = Line.CreateBound(ptBreak, end);
-            document.Add(rest);
-            ((LocationCurve)pipe.Location).Curve = Line.CreateBound(start, ptBreak);
+            var taps = pipe.ConnectorManager.list.Where(c => c.ConnectorType == ConnectorType.Curve)
+                .Select(c => (tap: c, position: c.Origin.Subtract(start).DotProduct(line.Direction))).ToList();
+            var first = (MEPCurve)pipe.Clone();
+            ((LocationCurve)first.Location).Curve = Line.CreateBound(start, ptBreak);
+            document.Add(first);
+            ((LocationCurve)pipe.Location).Curve = Line.CreateBound(ptBreak, end);
 
-            // The far end's connections, and taps past the point, go with the new part.
-            Connector oldEnd = pipe.ConnectorManager.Find(1), newEnd = rest.ConnectorManager.Find(1);
-            foreach (Connector other in oldEnd.refs.ToList())
+            // The start's connections, and taps before the point, go with the new part; taps past
+            // it stay, measured from the pipe's new start.
+            Connector oldStart = pipe.ConnectorManager.Find(0), newStart = first.ConnectorManager.Find(0);
+            foreach (Connector other in oldStart.refs.ToList())
             {
-                oldEnd.DisconnectFrom(other);
-                newEnd.ConnectTo(other);
+                oldStart.DisconnectFrom(other);
+                newStart.ConnectTo(other);
             }
-            foreach (Connector tap in pipe.ConnectorManager.list.Where(c => c.ConnectorType == ConnectorType.Curve).ToList())
+            foreach (var (tap, position) in taps)
             {
-                double position = tap.Origin.Subtract(start).DotProduct(line.Direction);
-                if (position <= along) continue;
-                Connector moved = rest.AddCurveConnector(position - along, tap.CoordinateSystem.BasisZ);
+                Connector moved = position <= along ? first.AddCurveConnector(position, tap.CoordinateSystem.BasisZ)
+                    : pipe.AddCurveConnector(position - along, tap.CoordinateSystem.BasisZ);
                 foreach (Connector other in tap.refs.ToList())
                 {
                     tap.DisconnectFrom(other);
@@ -280,7 +298,7 @@ namespace Autodesk.Revit.DB.Plumbing
                 }
                 pipe.ConnectorManager.list.Remove(tap);
             }
-            return rest.Id;
+            return first.Id;
         }
     }
 }
