@@ -63,6 +63,18 @@ namespace BelsaVia
             {(int)SystemComponent.PART, "Part" },
             {(int)SystemComponent.THROUGHTEE, "Through Tee" },
             {(int)SystemComponent.THROUGHCROSS, "Through Cross" },
+            // The kinds that the pipe trace gives the fittings it records (FenmeRia's connector walk).
+            {(int)SystemComponent.FlexPipe, "Flex Pipe" },
+            {(int)SystemComponent.Sprinkler, "Sprinkler" },
+            {(int)SystemComponent.Cap, "Cap" },
+            {(int)SystemComponent.Cross, "Cross" },
+            {(int)SystemComponent.Elbow, "Elbow" },
+            {(int)SystemComponent.Elbow180, "180 Elbow" },
+            {(int)SystemComponent.Reducing, "Reducing" },
+            {(int)SystemComponent.Tee, "Tee" },
+            {(int)SystemComponent.Union, "Union" },
+            {(int)SystemComponent.Transition, "Transition" },
+            {(int)SystemComponent.Any, "Part" },
         };
         /// <summary>
         /// The subset offered for picking, keyed as long to match partId.

@@ -1,39 +1,127 @@
+using System.Data;
+using vCalc.Calculations;
+using vCalc.helpers;
 using vCalcData;
+using static vCalcData.Messages;
 
 namespace vCalc.Tests
 {
     public class ProjectTests
     {
-        // A new project as New makes it: the shipped template copied, then opened with the user's
-        // component database (the merge between them asks in a window, which can't open here).
-        static string NewProject()
-        {
-            string path = Projects.Folder + "new-" + Guid.NewGuid().ToString("N") + ".vdb";
-            File.Copy(configNameSpace.configHA.HAData + "emptyProject.vdb", path);
-            table.openProject(path);
-            table.openComponent(false);
-            table.projectInformation.read();
-            table.supply.read();
-            table.nodeNames.read();
-            table.designAreas.read();
-            return path;
-        }
+        static List<eNumber> Logged() =>
+            SqlUtils.read("select eid from messages").Rows.Cast<DataRow>().Select(r => (eNumber)Convert.ToInt32(r[0])).ToList();
 
         [Fact]
-        public void TheTemplateOpensWithTheUsersComponentDatabase()
+        public void NewProjectIsSavedUnderANameAndOpensAgain()
         {
-            NewProject();
-
-            Assert.True(File.Exists(configNameSpace.configHA.userComponentPath()));
+            string scratch = Projects.New();
+            Assert.Equal(configNameSpace.configHA.vCalcWorkFolder() + "new.vdb", scratch);
             Assert.Equal(62.4, table.projectInformation.DensityNoWrite, 6);
+            Assert.True(File.Exists(configNameSpace.configHA.userComponentPath()));
+            table.projectInformation.ProjectName = "Warehouse 7";
+
+            string saved = Projects.Folder + Guid.NewGuid().ToString("N") + ".vdb";
+            Projects.SaveAs = saved;
+            Assert.Equal(0, fileManager.saveAsProject(false));
+            Assert.Equal(saved, fileManager.prjFileName);
+            Assert.Equal("Warehouse 7", table.projectInformation.ProjectName);
+
+            // The scratch project is no longer the open one, so closing asks nothing.
+            int shown = TestSupport.Screen.Shown.Count;
+            Assert.Equal(0, fileManager.close(false));
+            Assert.False(fileManager.projectIsOpen);
+            Assert.Equal(shown, TestSupport.Screen.Shown.Count);
+
+            Assert.Equal(0, fileManager.openProject(true, saved));
+            Assert.Equal("Warehouse 7", table.projectInformation.ProjectName);
         }
 
         [Fact]
-        public void AnEmptyProjectFailsValidationForWantOfPipes()
+        public void SavingOverTheOpenProjectIsRefused()
         {
-            NewProject();
+            string path = Projects.Open();
+            Projects.SaveAs = path;
+
+            Assert.Equal(1, fileManager.saveAsProject(false));
+            Assert.Contains(TestSupport.Screen.Shown, m => m.StartsWith("You are trying to save the current project under its existing name."));
+            Assert.Equal(path, fileManager.prjFileName);
+        }
+
+        [Fact]
+        public void ClosingTheScratchProjectAsksForANameAndCancelKeepsItOpen()
+        {
+            string scratch = Projects.New();
+            TestSupport.Screen.Answer = System.Windows.Forms.DialogResult.Cancel;
+            try
+            {
+                Assert.Equal(1, fileManager.close(false));
+            }
+            finally
+            {
+                TestSupport.Screen.Answer = System.Windows.Forms.DialogResult.OK;
+            }
+            Assert.Equal(scratch, fileManager.prjFileName);
+        }
+
+        [Fact]
+        public void AFileThatIsNoProjectIsNotOpened()
+        {
+            string path = Projects.Folder + Guid.NewGuid().ToString("N") + ".vdb";
+            File.WriteAllText(path, "not a database");
+
+            Assert.Equal(1, fileManager.openProject(true, path));
+        }
+
+        [Fact]
+        public void AWholeProjectPassesValidation()
+        {
+            Projects.Open(Projects.Network);
+
+            Assert.Equal(0, Validate.validation());
+            Assert.Empty(Logged());
+        }
+
+        // Each check before a solve, in order, with the input it rejects; the first check that
+        // fails stops the validation with its own message.
+        [Theory]
+        [InlineData(eNumber.eDarcyWiesbachDensity, "update project set calctype=1, density=0")]
+        [InlineData(eNumber.eUnassignedNodesStart, "update pipes set start=-1 where id=3")]
+        [InlineData(eNumber.eStaticLtResidual, "update src set static_pressure=50")]
+        [InlineData(eNumber.eCfactorRoughness, "update pipes set cfactor=0 where id=2")]
+        [InlineData(eNumber.eDuplicateStartEndNodes, "insert into pipes (id, start, \"end\", diameter, cfactor, roughness, size_id, display_id) values (4, 21, 30, 2.157, 120, 0.00015, 4, 4)")]
+        [InlineData(eNumber.ePipeDiameter, "update pipes set diameter=0 where id=2")]
+        [InlineData(eNumber.eSupplyIsNotAStartNode, "update src set node=30")]
+        [InlineData(eNumber.eNoDesignArea, "delete from design_areas")]
+        [InlineData(eNumber.eSprinklerKFactor, "update sprinklers set kfactor=0 where node=31")]
+        [InlineData(eNumber.eFixedFlowUnassigned, "insert into fixed_flows (node, flow) values (-1, 50)")]
+        [InlineData(eNumber.ePRVUnassigned, "insert into prv (node, max_pressure) values (-1, 60)")]
+        [InlineData(eNumber.eCurveNoPoints, "update pipes set curves='no-such-curve' where id=2")]
+        [InlineData(eNumber.eComponentUnknown, "update pipes set components_ids='1' || char(9) || 'no-such-component' where id=2")]
+        public void EachCheckRejectsItsBadInput(eNumber expected, string bad)
+        {
+            Projects.Open(Projects.Network, bad);
 
             Assert.Equal(1, Validate.validation());
+            Assert.Equal(expected, Logged().First());
+        }
+
+        [Fact]
+        public void TheCalculationStopsAtTheLicenceWithoutSolving()
+        {
+            Projects.Open(Projects.Network, "update sprinklers set real_flow=20, pressure=12");
+
+            Assert.Equal(eCalcStatus.notAuthorized, hydraulicCalculation.run(eCalcType.NoPeak));
+            Assert.Equal(new[] { eNumber.eCalcNotAuthorized }, Logged());
+            Assert.Equal(20.0, Projects.Scalar(fileManager.prjFileName, "select real_flow from sprinklers where node=30"));
+        }
+
+        [Fact]
+        public void BehindTheLicenceTheSolverStandInReportsThatNoSolverIsPresent()
+        {
+            string path = Projects.Open(Projects.Network);
+            Assert.Equal(0, Validate.validation());
+
+            Assert.Equal(-1, hydraulicCalculation.adv_solve((int)table.projectInformation.CalculationIterations, path, hydraulicCalculation.solveData));
         }
     }
 }

@@ -11,7 +11,7 @@ CREATE TABLE sizes2 (id INTEGER PRIMARY KEY AUTOINCREMENT, metric_desc TEXT DEFA
 CREATE TABLE eqlcurve (gid TEXT DEFAULT '' PRIMARY KEY, component_gid TEXT DEFAULT '', size_id INTEGER DEFAULT 0, eql REAL DEFAULT 0, owner TEXT DEFAULT 'U');
 CREATE TABLE curves (gid TEXT DEFAULT '' PRIMARY KEY, eqlcurve_gid TEXT DEFAULT '', x REAL DEFAULT 0, y REAL DEFAULT 0, owner TEXT DEFAULT 'U');
 CREATE TABLE flex_lengths (id INTEGER PRIMARY KEY AUTOINCREMENT, metric_desc TEXT DEFAULT '', metric_val REAL DEFAULT 0, imperial_desc TEXT DEFAULT '', imperial_val REAL DEFAULT 0, owner TEXT DEFAULT 'V');
-CREATE TABLE map (id INTEGER PRIMARY KEY AUTOINCREMENT, family_name TEXT DEFAULT '', type_name TEXT DEFAULT '', part_name TEXT DEFAULT '', part_id INTEGER DEFAULT 0, component_gid TEXT DEFAULT '', owner TEXT DEFAULT 'U');
+CREATE TABLE map (id INTEGER PRIMARY KEY AUTOINCREMENT, family_name TEXT DEFAULT '', type_name TEXT DEFAULT '', part_name TEXT DEFAULT '', part_id INTEGER DEFAULT 0, component_gid TEXT DEFAULT '', component_name TEXT DEFAULT '', fitting_standard_member_gid TEXT DEFAULT '', owner TEXT DEFAULT 'U');
 
 INSERT INTO version (gid, date, table_name, user, schema_version) VALUES ('V', '2025-01-01T00:00:00', 'components', 'V', 2.2);
 INSERT INTO category (gid, name, owner, type) VALUES ('c0a1f3de-0000-4000-8000-000000000001', 'Pipe', 'V', 'Pipe');

@@ -41,17 +41,18 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    /// <summary>As Revit's, the iterator starts on the loop's first curve; MoveNext goes on to the next.</summary>
     public class CurveLoopIterator : IEnumerator<Curve>
     {
         private readonly List<Curve> curves;
-        private int index = -1;
+        private int index;
 
         internal CurveLoopIterator(List<Curve> curves) { this.curves = curves; }
 
         public Curve Current => curves[index];
         object IEnumerator.Current => Current;
         public bool MoveNext() => ++index < curves.Count;
-        public void Reset() => index = -1;
+        public void Reset() => index = 0;
         public void Dispose() { }
     }
 

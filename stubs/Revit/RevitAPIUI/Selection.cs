@@ -37,6 +37,8 @@ namespace Autodesk.Revit.UI.Selection
         public ICollection<ElementId> GetElementIds() => selected.ToList();
         public void SetElementIds(ICollection<ElementId> elementIds) => selected = elementIds.ToList();
 
+        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
+
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
         {
             while (document.Picks.Count > 0)

@@ -327,6 +327,7 @@ namespace vCalc.helpers
 
         public static void RevitDocumentOpened(string projectPath)
         {
+            DocumentOpened(projectPath);
         }
 
         public static void RevitDocumentClosed(string projectPathClosing)
