@@ -42,7 +42,7 @@ namespace FenmeRia
         /// <summary>
         /// Returns null on failure, and callers must check for it.
         /// </summary>
-        public static ElementId createElementId(long id)
+        public static ElementId createElementId(this long id)
         {
             try
             {

@@ -75,6 +75,15 @@ namespace FenmeRia
         }
 
         /// <summary>
+        /// Takes the family file rfaName of the group's family library into the document, loading it
+        /// again when reload is set (the library is kept current by the installer, not here).
+        /// </summary>
+        public static Family downloadRevitFamily(Document doc, string group, string rfaName, bool reload = true)
+        {
+            return loadFamily(doc, group, Path.GetFileNameWithoutExtension(rfaName), rfaName, reload, false);
+        }
+
+        /// <summary>
         /// Returns the type typeName of the family in rfaName, loading the family when the type is
         /// not in the document; useTransaction loads it in a transaction of its own.
         /// </summary>

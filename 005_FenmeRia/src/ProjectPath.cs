@@ -7,6 +7,14 @@ namespace FenmeRia
 {
 	public static class ProjectPath
 	{
+        /// <summary>
+        /// The desktop program's form, with no document: every model shares this constant.
+        /// </summary>
+        public static string getProjectPathHash()
+        {
+            return "desktop";
+        }
+
         public static string getProjectPathHash(Document doc)
         {
             try { 

@@ -17,7 +17,7 @@ namespace Calculations
     using ZenbeRel;
     using configNameSpace;
     using xDesignManagerData;
-    using static DesignManagerData;
+    using DesignManagerData;
 
     /// <summary>
     /// Runs the outside hydraulic calculation on a background worker, copying the project file to a
@@ -139,13 +139,13 @@ namespace Calculations
 
         private static void worker_DoWork(object sender, DoWorkEventArgs e)
         {
-            string tempmxdm=configCAA.zenvizoDesignManagerWork()+"mxdm.temp";
+            string tempmxdm=configCAA.vikingDesignManagerWork()+"mxdm.temp";
 
             ZoneArgs zoneArgs=(ZoneArgs)e.Argument;
 
             if (configCommon.isJohnMachine)
             {
-                File.Copy(zoneArgs.ZoneFilePath, configCAA.zenvizoDesignManagerWork()+"mxdm_start.temp", true);
+                File.Copy(zoneArgs.ZoneFilePath, configCAA.vikingDesignManagerWork()+"mxdm_start.temp", true);
             }
 
             try
@@ -245,10 +245,10 @@ namespace Calculations
             
             // Copies the result produced by the outside program back over the zone file before the
             // tables are read.
-            File.Copy(configCAA.zenvizoDesignManagerWork()+"mxdm.temp", zoneArgs.ZoneFilePath, true);
+            File.Copy(configCAA.vikingDesignManagerWork()+"mxdm.temp", zoneArgs.ZoneFilePath, true);
             if (configCommon.isJohnMachine)
             {
-                File.Copy(configCAA.zenvizoDesignManagerWork()+"mxdm.temp", configCAA.zenvizoDesignManagerWork()+"mxdm_end.temp", true);
+                File.Copy(configCAA.vikingDesignManagerWork()+"mxdm.temp", configCAA.vikingDesignManagerWork()+"mxdm_end.temp", true);
             }
 
             table.open(fileManager.prjFileName, xDesignManagerData.ConfigData.designManagerDatPath);  //read from file

@@ -206,11 +206,11 @@ namespace CleanAgentAssistant
 
             // Without this template the program cannot go on. Exit code 10 marks this case, and
             // the return stops the rest of the start-up.
-            if (!System.IO.File.Exists(configCAA.zenvizoDesignManagerTemplates + "empty1230V2.mxdm"))
+            if (!System.IO.File.Exists(configCAA.vikingDesignManagerTemplates + "empty1230V2.mxdm"))
             {
                 // The first entry logs the path without showing it. The second shows the user a
                 // short message.
-                log.fatal(log.eApp.app, "A template file is missing." + configCAA.zenvizoDesignManagerTemplates + "empty1230V2.mxdm", false);
+                log.fatal(log.eApp.app, "A template file is missing." + configCAA.vikingDesignManagerTemplates + "empty1230V2.mxdm", false);
                 log.fatal(log.eApp.app, "A template file is missing. You need to reinstall !", true);
                 System.Windows.Application.Current.Shutdown(10);
                 return;

@@ -28,7 +28,7 @@ namespace CleanAgentAssistantDockedPannels
             switch (pId)
             {
                 case panelId.Panel_Default:
-                    newPage = new Panel_Default();
+                    newPage = new Panel_Supply();
                     break;
                 default:
                     BelsaVia.log.fatal(BelsaVia.log.eApp.vInert, "Unknow pageid:" + pId.ToString());

@@ -7,14 +7,12 @@ using CleanAgentAssistant.helpers;
 using BelsaVia;
 using configNameSpace;
 using ZenbeRel;
-using static configNameSpace.config;
 using static ZenbeRel.res;
 using static CleanAgentAssistantDockedPannels.panel;
 using Autodesk.Revit.DB;
 using Newtonsoft.Json;
 using Autodesk.Revit.UI.Events;
 using System.Media;
-using CleanAgentAssistant.images.CAA;
 using Autodesk.Revit.Creation;
 using FenmeRia;
 

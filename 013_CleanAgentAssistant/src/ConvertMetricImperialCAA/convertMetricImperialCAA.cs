@@ -1,5 +1,4 @@
 using CleanAgentAssistant.helpers;
-using CleanAgentAssistant.sketchEngine;
 using BelsaVia;
 using System;
 using System.Collections.Generic;
@@ -501,7 +500,7 @@ namespace ConvertMetricImperialCAA
         /// Converts meters to feet only when the project is imperial, unless alwaysConvert is set.
         /// For example 10 m gives 32.81 ft with decimalPts_ft = 2.
         /// </summary>
-        public static double MtoF(double x, bool bRound = true, bool alwaysConvert = false)
+        public static double MtoF(this double x, bool bRound = true, bool alwaysConvert = false)
         {
             double ret = (convert || alwaysConvert) ? x * 3.28084 : x;
             return bRound ? Math.Round(ret, decimalPts_ft) : ret;
@@ -516,7 +515,7 @@ namespace ConvertMetricImperialCAA
             return (convert || alwaysConvert) ? x / 3.28084 : x;
         }
 
-        public static double MmToInch(double x)
+        public static double MmToInch(this double x)
         {
             return Math.Round(convert ? x / 25.4 : x, decimalPts_ft);
         }
@@ -559,13 +558,13 @@ namespace ConvertMetricImperialCAA
         {
             return (convert || forceConvert) ? x / 35.315 : x;
         }
-        public static double KgToLb(double x, bool bRound = true, bool forceConvert = false)
+        public static double KgToLb(this double x, bool bRound = true, bool forceConvert = false)
         {
             double ret = (convert || forceConvert) ? x * 2.2046225 : x;
             return bRound ? Math.Round(ret, decimalPts_lb) : ret;
         }
 
-        public static double LbToKg(double x)
+        public static double LbToKg(this double x)
         {
             return convert ? x / 2.2046225 : x;
         }
@@ -632,7 +631,7 @@ namespace ConvertMetricImperialCAA
             double ret = convert ? x * 2.2046225 : x;
             return bRound ? Math.Round(ret, 2) : ret;
         }
-        public static double barToPsi(double x, bool bRound = true)
+        public static double barToPsi(this double x, bool bRound = true)
         {
             double ret = convert ? x * 14.503 : x;
             return bRound ? Math.Round(ret, 2) : ret;

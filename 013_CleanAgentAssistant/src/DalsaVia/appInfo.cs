@@ -12,7 +12,7 @@ namespace DalsaVia
     public static class appInfo
     {
          internal static RevitTools thisApp = null;
-        internal static ZenvizoDockableDialog dockedWindow;
+        internal static VikingDockableDialog dockedWindow;
         public static RevitCmdNameSpace.RevitInfo rt=new RevitCmdNameSpace.RevitInfo();
         public static string prjOpenFileName { get; internal set; } 
         public static Window mgrWindow = null;

@@ -1,6 +1,5 @@
 using CleanAgentAssistant.helpers;
 using ConvertMetricImperialCAA;
-using OxyPlot;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -16,7 +15,6 @@ using xDesignManagerData;
 using static DesignManagerData.SelneRix;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.Tab;
 using static xDesignManagerData.Configuration;
-using static xDesignManagerData.Calculate;
 using Window = System.Windows.Window;
 using Path = System.IO.Path;
 

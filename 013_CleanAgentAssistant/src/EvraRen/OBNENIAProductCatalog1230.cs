@@ -43,9 +43,9 @@ namespace EvraRen
              
                 // When a OBNENIA2x1 part number is set, that part goes in with quantity 1 and the
                 // looked-up cylinder is listed with quantity "0", so the passed count is not used.
-                if (table.velriRix.OBNENIA2x1PartNumber != "")
+                if (xDesignManagerData.table.velriRix.OBNENIA2x1PartNumber != "")
                 {
-                    bom.Add(new billOfMaterial(table.velriRix.OBNENIA2x1PartNumber, table.velriRix.OBNENIA2x1Desc, "1"));
+                    bom.Add(new billOfMaterial(xDesignManagerData.table.velriRix.OBNENIA2x1PartNumber, xDesignManagerData.table.velriRix.OBNENIA2x1Desc, "1"));
                     bom.Add(new billOfMaterial(partNumber, description, "0"));
                 }
                 else
@@ -154,7 +154,7 @@ namespace EvraRen
         public override void createStockList(string strAgent, string strPsi, long containerPartNumber, long containerCount,
             Dictionary<string, pnDesc> nozzles, double totalRequredAgent)
         {
-            string connectionType = table.flask.containerConnectionType;
+            string connectionType = xDesignManagerData.table.flask.containerConnectionType;
             if (!getCylinderInformation(containerPartNumber.ToString(), containerCount.ToString()))
                 return;
 

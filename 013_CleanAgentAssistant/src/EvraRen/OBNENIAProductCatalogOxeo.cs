@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Linq;
 using System.Text;
-using Viking.xDesign;
 using EvraRen;
-using static BelsaVia.xDesignManagerCommon;
 
 namespace EvraRen
 {

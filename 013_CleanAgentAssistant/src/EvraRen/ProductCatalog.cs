@@ -2,8 +2,6 @@ using DesignManager.Dialogs;
 using System.Collections.Generic;
 using System.Data;
 using BelsaVia;
-using EvraRen.Structs;
-using ElbeTia;
 using xDesignManagerData;
 using static ZenbeRel.res;
 
@@ -121,14 +119,14 @@ namespace EvraRen
         public void createBillOfMaterial()
         {
             // Total agent is cylinder count times fill quantity, e.g. 3 cylinders at 100 give 300.
-            double totalRequredAgent = (table.plant.FlaschenAnzahl * table.containerCalculation.fillQtyCVT);
+            double totalRequredAgent = (xDesignManagerData.table.plant.FlaschenAnzahl * xDesignManagerData.table.containerCalculation.fillQtyCVT);
 
-            string agent = Configuration.mapAgentName[table.systemConfig.currentAgentInfo.Agent];
+            string agent = Configuration.mapAgentName[xDesignManagerData.table.systemConfig.currentAgentInfo.Agent];
 
-            long containerPartNumber = table.plant.FlaschenArtikelnummer;
+            long containerPartNumber = xDesignManagerData.table.plant.FlaschenArtikelnummer;
 
-            string psi = table.plant.Flaschendruck.ToString();
-            long containerCount = table.plant.FlaschenAnzahl;
+            string psi = xDesignManagerData.table.plant.Flaschendruck.ToString();
+            long containerCount = xDesignManagerData.table.plant.FlaschenAnzahl;
 
 
 
@@ -136,14 +134,14 @@ namespace EvraRen
             // regions the numeric Artikelnummer, and OXEO adds a second line per nozzle for the
             // nozzle type Duese part.
             Dictionary<string, pnDesc> nozzles = new Dictionary<string, pnDesc>();
-            foreach (DataRow rwN in table.nozzle.dt.Rows)
+            foreach (DataRow rwN in xDesignManagerData.table.nozzle.dt.Rows)
             {
-                // setRow moves table.nozzle to each row in turn, so the nozzle fields read below
+                // setRow moves xDesignManagerData.table.nozzle to each row in turn, so the nozzle fields read below
                 // belong to this row.
-                table.nozzle.setRow(rwN);
-                if (table.config.isAmericas)
+                xDesignManagerData.table.nozzle.setRow(rwN);
+                if (xDesignManagerData.table.config.isAmericas)
                 {
-                    var pn = table.nozzle.PartNumber;
+                    var pn = xDesignManagerData.table.nozzle.PartNumber;
 
                     if (nozzles.ContainsKey(pn))
                     {
@@ -151,13 +149,13 @@ namespace EvraRen
                     }
                     else
                     {
-                        nozzles.Add(pn, new pnDesc(pn, table.nozzle.Nennweite, table.nozzle.Bezeichnung));
+                        nozzles.Add(pn, new pnDesc(pn, xDesignManagerData.table.nozzle.Nennweite, xDesignManagerData.table.nozzle.Bezeichnung));
 
                     }
                 }
                 else
                 {
-                    var partNumber = table.nozzle.Artikelnummer.ToString();
+                    var partNumber = xDesignManagerData.table.nozzle.Artikelnummer.ToString();
 
 
                     if (nozzles.ContainsKey(partNumber))
@@ -166,13 +164,13 @@ namespace EvraRen
                     }
                     else
                     {
-                        nozzles.Add(partNumber, new pnDesc(partNumber, table.nozzle.Nennweite, table.nozzle.Bezeichnung));
+                        nozzles.Add(partNumber, new pnDesc(partNumber, xDesignManagerData.table.nozzle.Nennweite, xDesignManagerData.table.nozzle.Bezeichnung));
 
                     }
 
-                    if (table.systemConfig.isOXEO)
+                    if (xDesignManagerData.table.systemConfig.isOXEO)
                     {
-                        partNumber = table.nozzleType.Duese.ToString();
+                        partNumber = xDesignManagerData.table.nozzleType.Duese.ToString();
 
                         if (nozzles.ContainsKey(partNumber))
                         {
@@ -180,7 +178,7 @@ namespace EvraRen
                         }
                         else
                         {
-                            nozzles.Add(partNumber, new pnDesc(partNumber, table.nozzle.Nennweite, table.nozzleType.Spruehwinkel.ToString() + " " + table.nozzleType.Name));
+                            nozzles.Add(partNumber, new pnDesc(partNumber, xDesignManagerData.table.nozzle.Nennweite, xDesignManagerData.table.nozzleType.Spruehwinkel.ToString() + " " + xDesignManagerData.table.nozzleType.Name));
 
                         }
 

@@ -10,24 +10,16 @@ using FenmeRia;
 
 using appInfo = DalsaVia.appInfo;
 using System.Windows.Automation.Peers;
-using OxyPlot.Wpf.Shapes;
 using Autodesk.Revit.UI.Selection;
-using OxyPlot;
 using System.Windows.Controls.Ribbon;
-using vTableNameSpace;
 using Application = Autodesk.Revit.ApplicationServices.Application;
-using ZenbeRel.Resources.Localizations.appLog;
 using xDesignManagerData;
-using VikingRevit.UIHelpers;
 using System.Windows.Media;
 using Color = Autodesk.Revit.DB.Color;
-using DataStorageAgent;
-using AdWindows.Dynamics.Util;
 using System.Drawing;
 using Microsoft.Win32;
 using SystemConfiguration;
 using static SystemConfiguration.Nozzle;
-using Autodesk.Revit.DB.Architecture;
 
 namespace RevitCmdNameSpace
 {

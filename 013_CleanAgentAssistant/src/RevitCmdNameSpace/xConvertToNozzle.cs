@@ -66,7 +66,7 @@ namespace RevitCmdNameSpace
                 
                 // Matching is a substring test on the element description, so any description
                 // containing the cap or nozzle label qualifies.
-                if (Description.Contains(xDesignManagerData.PipeData.dComponentStr[(int)PipeData.eComponent.cap]) || Description.Contains(xDesignManagerData.PipeData.dComponentStr[(int)PipeData.eComponent.nozzle]))
+                if (Description.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Cap]) || Description.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Nozzle]))
                 {
                     e = (FamilyInstance)DalsaVia.appInfo.rt.doc.GetElement(delId);
                     // Location and level are read before the delete, because the element cannot be

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BelsaVia;
 using FenmeRia;
-using xConfig;
 using xDesignManagerData;
 
 namespace RevitCmdNameSpace
@@ -100,7 +99,7 @@ namespace RevitCmdNameSpace
                 ((LocationPoint)newNozzle.Location).Point = ((LocationPoint)newNozzle.Location).Point.Add(new XYZ(0, 0, pipeLen));
 
             // If there is no end node, the nozzle is recorded against the start node.
-            table.zenvizoRevitElements.Update(GetElementId.getElementId(newNozzle.Id), "Nozzle " + nozzlesToAdd.Name, (endNode == ZenvizoRevitElements.NoEndNode ? startNode : endNode), ZenvizoRevitElements.NoEndNode, 0, 0, "", 0,-1,DNr, roomPart, discharge, partNumber, "", sprayAngle,0, end1_new.Origin.X, end1_new.Origin.Y, end1_new.Origin.Z);
+            table.vikingRevitElements.Update(GetElementId.getElementId(newNozzle.Id), "Nozzle " + nozzlesToAdd.Name, (endNode == VikingRevitElements.NoEndNode ? startNode : endNode), VikingRevitElements.NoEndNode, 0, 0, "", 0,-1,DNr, roomPart, discharge, partNumber, "", sprayAngle,0, end1_new.Origin.X, end1_new.Origin.Y, end1_new.Origin.Z);
             
             // The pipe's free end is the one the nozzle attaches to; the other end sets the pipe
             // direction used to orient the nozzle.

@@ -19,7 +19,6 @@ using Calculations;
 using CleanAgentAssistant.Managers;
 using Autodesk.Revit.UI.Events;
 using System.Windows;
-using Autodesk.Revit.DB.Visual;
 using System.Runtime.CompilerServices;
 using System.Runtime.Intrinsics.X86;
 using Autodesk.Windows;
@@ -446,7 +445,7 @@ namespace RevitCmdNameSpace
             xDesignManagerData.table.vikingRevitElements.read();
 
             xTrace2 traceRevit = new xTrace2();
-            int error = traceRevit.tracePipeNetwork(element);
+            int error = traceRevit.tracePipeNetwork(element, false);
             // Written before the error check, so the dump below always holds what was traced,
             // including a partial trace.
             xDesignManagerData.table.vikingRevitElements.write();

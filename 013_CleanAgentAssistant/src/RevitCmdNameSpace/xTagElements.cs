@@ -11,7 +11,6 @@ using configNameSpace;
 using ConvertMetricImperialCAA;
 using DalsaVia;
 using BelsaVia;
-using VikingControls;
 using FenmeRia;
 using xDesignManagerData;
 

@@ -15,7 +15,6 @@ using configNameSpace;
 using ZenbeRel;
 using Autodesk.Revit.DB.Mechanical;
 using System.ComponentModel;
-using BelsaVia.converters;
 using Document = Autodesk.Revit.DB.Document;
 using Autodesk.Revit.UI.Selection;
 using System.Windows.Ink;
@@ -267,7 +266,7 @@ namespace RevitCmdNameSpace
 
                 var rayX = Autodesk.Revit.DB.Line.CreateUnbound(connectableConnector.Origin, connectableConnector.CoordinateSystem.BasisZ);
 
-                SetComparisonResult result = CurveIntersectUtil.Intersect(rayX, l_line, ref l_intersection_points);
+                SetComparisonResult result = CurveIntersectUtil.Intersect(rayX, l_line, out l_intersection_points);
                 if (result == SetComparisonResult.Overlap && l_intersection_points.Count > 0)
                 {
 
@@ -289,7 +288,7 @@ namespace RevitCmdNameSpace
             double returnLength = 0d;
             for (; ; )
             {
-                Connector nextConnector = nextEnd.getNextConnector();
+                Connector nextConnector = ConnectorUtilities.getNextConnector(nextEnd);
                 if (nextConnector is null)
                 {
                     break;
@@ -307,7 +306,7 @@ namespace RevitCmdNameSpace
                 {
                     // If a pipe follows directly, only half of this fitting is counted, since the
                     // pipe on the other side adds the other half.
-                    if (getOppositeConnector(nextConnector).getNextConnector().Owner.GetType().Name == "Pipe")
+                    if (ConnectorUtilities.getNextConnector(getOppositeConnector(nextConnector)).Owner.GetType().Name == "Pipe")
                     {
                         returnLength += getFittingLength(((FamilyInstance)nextConnector.Owner).MEPModel as MechanicalFitting) / 2;
                         break;
@@ -372,7 +371,7 @@ namespace RevitCmdNameSpace
             Element returnV = null;
             for (; ; )
             {
-                Connector nextConnector = nextEnd.getNextConnector();
+                Connector nextConnector = ConnectorUtilities.getNextConnector(nextEnd);
                 if (nextConnector is null)
                 {
                     break;
@@ -388,7 +387,7 @@ namespace RevitCmdNameSpace
                 PartType partType = ((MechanicalFitting)((FamilyInstance)nextConnector.Owner).MEPModel).PartType;
                 if (partType == PartType.Transition || partType == PartType.Union || partType == PartType.SolidConnectInUse)
                 {
-                    if (getOppositeConnector(nextConnector).getNextConnector().Owner.Category.Id.getElementId() == (long)BuiltInCategory.OST_PipeCurves)
+                    if (ConnectorUtilities.getNextConnector(getOppositeConnector(nextConnector)).Owner.Category.Id.getElementId() == (long)BuiltInCategory.OST_PipeCurves)
                     {
                         break;
                     }
@@ -425,7 +424,7 @@ namespace RevitCmdNameSpace
             Element returnV = null;
             for (; ; )
             {
-                Connector nextConnector = nextEnd.getNextConnector();
+                Connector nextConnector = ConnectorUtilities.getNextConnector(nextEnd);
                 if (nextConnector is null)
                 {
                     break;
@@ -1457,7 +1456,7 @@ namespace RevitCmdNameSpace
             xManifoldDetails manifoldDetails = new xManifoldDetails(0, 0, new XYZ(direction.Y * -1, direction.X, direction.Z));
 
 
-            Connector nextConnector = getOppositeConnector(lastPipeconnector).getNextConnector();
+            Connector nextConnector = ConnectorUtilities.getNextConnector(getOppositeConnector(lastPipeconnector));
             Element firstElementFound = null;
             bool failedTags = false;
             List<ElementId> manifoldElementsTemp = new List<ElementId>();
@@ -1498,12 +1497,12 @@ namespace RevitCmdNameSpace
                         }
                         else
                         {
-                            nextConnector = getOppositeConnector(nextConnector).getNextConnector();
+                            nextConnector = ConnectorUtilities.getNextConnector(getOppositeConnector(nextConnector));
                         }
                     } 
                     else
                     {
-                        nextConnector = getOppositeConnector(nextConnector).getNextConnector();
+                        nextConnector = ConnectorUtilities.getNextConnector(getOppositeConnector(nextConnector));
                     }
 
                 }
@@ -1515,7 +1514,7 @@ namespace RevitCmdNameSpace
 
                     if (foundDirection.IsAlmostEqualTo(containerDirection, .001) || foundDirection.IsAlmostEqualTo(containerDirection.Negate(), .001))
                     {
-                        nextConnector = getOppositeConnector(nextConnector).getNextConnector();
+                        nextConnector = ConnectorUtilities.getNextConnector(getOppositeConnector(nextConnector));
                     }
                     else
                     {
@@ -1646,7 +1645,7 @@ namespace RevitCmdNameSpace
             {
 
                 Connector myConnector = (Connector)manifoldConnectors.Current;
-                Connector otherConnector = myConnector.getNextConnector();
+                Connector otherConnector = ConnectorUtilities.getNextConnector(myConnector);
                 if (manifoldElementsTemp.Contains(otherConnector.Owner.Id))
                 {
                     xyz = myConnector.Origin;
@@ -1680,7 +1679,7 @@ namespace RevitCmdNameSpace
 
             if (previousContainerConnecter.Owner.Category.Id.getElementId() != (long)eRevitCategory.Pipe)
             {
-                previousContainerConnecter = previousContainerConnecter.getNextConnector();
+                previousContainerConnecter = ConnectorUtilities.getNextConnector(previousContainerConnecter);
             }
 
             if (previousContainerConnecter.Owner.Category.Id.getElementId() == (long)eRevitCategory.Pipe)
@@ -1742,7 +1741,7 @@ namespace RevitCmdNameSpace
 
             if (previousContainerOrCabinetConnecter.Owner.Category.Id.getElementId() != (long)eRevitCategory.Pipe)
             {
-                previousContainerOrCabinetConnecter = previousContainerOrCabinetConnecter.getNextConnector();
+                previousContainerOrCabinetConnecter = ConnectorUtilities.getNextConnector(previousContainerOrCabinetConnecter);
             }
             if(type.StartsWith("OBNENIA 2x1 Cabinet") && previousContainerOrCabinetConnecter is null)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
 using System.Windows.Media;
-using vTableNameSpace;
 using xDesignManagerData;
 
 namespace SystemConfiguration

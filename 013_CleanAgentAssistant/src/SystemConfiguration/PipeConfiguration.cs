@@ -33,8 +33,8 @@ namespace SystemConfiguration {
 			dPipeQualityUp = new Dictionary<string, pipeInfo>();
 			dPipeQualityDn = new Dictionary<string, pipeInfo>();
 			switch (agentInfo.Agent) {
-				case xDesignManagerData.Configuration.eAgent.CO2HighPressure:
-				case xDesignManagerData.Configuration.eAgent.CO2LowPressure:
+				case xDesignManagerData.Configuration.eAgent.Co2hp:
+				case xDesignManagerData.Configuration.eAgent.Co2lp:
 				// CO2 is rejected here; the log entry is written before the throw.
 				log.fatal(log.eApp.CAA, "No pipe type support for CO2", true);
 				throw new Exception("CO2 is not supported in set pipe type");

@@ -1,4 +1,3 @@
-using CleanAgentAssistant.DBHelpers;
 using BelsaVia;
 using Newtonsoft.Json;
 using System.Collections.Generic;

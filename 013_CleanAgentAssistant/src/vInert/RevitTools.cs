@@ -52,7 +52,7 @@ namespace vInert
             DalsaVia.appInfo.dockablePaneIdCAA = new Autodesk.Revit.UI.DockablePaneId(new Guid("{7D03FAB9-8DF2-4AF1-9279-9E8A8D795F4F}"));
             // Dockable panes can only be registered during startup, so this cannot move into a
             // command.
-            application.RegisterDockablePane(DalsaVia.appInfo.dockablePaneIdCAA, configNameSpace.configCAA.titleCAA, new CleanAgentAssistantDockedPannels.ZenvizoDockableDialog(application));
+            application.RegisterDockablePane(DalsaVia.appInfo.dockablePaneIdCAA, configNameSpace.configCAA.titleCAA, new CleanAgentAssistantDockedPannels.VikingDockableDialog(application));
             application.ViewActivated += new EventHandler<Autodesk.Revit.UI.Events.ViewActivatedEventArgs>(OnViewActivated);
             application.ApplicationClosing += Application_ApplicationClosing;
             application.ControlledApplication.DocumentSavingAs += ControlledApplication_DocumentSavingAs;

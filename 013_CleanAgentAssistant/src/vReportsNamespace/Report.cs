@@ -37,7 +37,7 @@ namespace vReportsNamespace
          }
 
          // check that calculations are done
-         if (Calculations.designManager.calcState == Calculations.eDesignManagerCalcState.needRun)
+         if (Calculations.designManager.calcState == Calculations.eCalcStatus.outofDate)
          {
             MsgBox.Show(res.Str("Hydraulic calculations are out of date. Please run the calculations before generating reports.")
                , MessageBoxButtons.OK, MessageBoxIcon.Information);

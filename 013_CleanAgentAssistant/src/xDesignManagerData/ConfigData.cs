@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using BelsaVia;
 using ZenbeRel;
-using ConvertMetricImperialCAA = ModelStatusBar.ConvertMetricImperialCAA;
 
 namespace xDesignManagerData
 {

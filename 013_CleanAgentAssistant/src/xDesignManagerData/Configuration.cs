@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using FormulaHelper;
 using SystemConfiguration;
 using BelsaVia;
 using CleanAgentAssistant.helpers;
-using RevitHelper;
 using ZenbeRel;
 using ConvertMetricImperialCAA;
 
@@ -245,7 +243,7 @@ namespace xDesignManagerData
             // all skipped. The agent, tables, ranges, pipe and pressure are still updated.
             if (fileManager.isNotOpened)
                 return;
-            table.plant.SystemType = (long)CagentInfo.SystemType;
+            table.plant.SystemType = (int)CagentInfo.SystemType;
             table.plant.ConstantFlow = (CagentInfo.SystemType == eSystemType.OXEOCF) ? 1 : 0;
             // Changing agenttype
             table.plant.ApplicationType = (int)eApplicationType.totalFlooding;

@@ -1,4 +1,3 @@
-using ModelStatusBar;
 using BelsaVia;
 using ZenbeRel;
 

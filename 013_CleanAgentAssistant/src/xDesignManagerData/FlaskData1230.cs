@@ -8,7 +8,6 @@ using System.Linq;
 using System.Windows.Forms;
 using BelsaVia;
 using ZenbeRel;
-using static FenmeRia.Utilities.GetData;
 using System.Windows;
 
 namespace xDesignManagerData

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Windows.Forms;
 using BelsaVia;
 using ZenbeRel;
-using static FenmeRia.Utilities.GetData;
 using System.Windows;
 
 namespace xDesignManagerData
@@ -18,7 +17,7 @@ namespace xDesignManagerData
 
     /// <summary>
     /// Flask catalogue for inert-gas agents, read from the flaschenInert table. Argon and nitrogen
-    /// have container lists; IG100 and IG55 leave the list empty.
+    /// have container lists; IG541 and IG55 leave the list empty.
     /// </summary>
     public class FlaskDataOxeo : FlaskData
     {
@@ -75,7 +74,7 @@ namespace xDesignManagerData
                     sqlSelector = " ArtNr IN(" + string.Join(",", validNitrogenContainers) + ") ";
                     break;
 
-                case Configuration.eAgent.IG100:
+                case Configuration.eAgent.IG541:
                 case Configuration.eAgent.IG55:
                     // Returns before eventsOn(), so for these agents events stay switched off and
                     // no flask-changed event is raised.
@@ -196,7 +195,7 @@ namespace xDesignManagerData
                         sqlSelector = " ArtNr IN(" + string.Join(",", validNitrogenContainers) + ") ";
                         break;
 
-                    case Configuration.eAgent.IG100:
+                    case Configuration.eAgent.IG541:
                     case Configuration.eAgent.IG55:
                         return flaskList;
                 }

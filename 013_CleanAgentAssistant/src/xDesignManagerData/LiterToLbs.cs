@@ -27,7 +27,7 @@ namespace xDesignManagerData
         public double getLbs(double liter)
         {
             // In the metric system the value is returned unchanged, without touching the database.
-            if (table.config.massSystem == (long)Configuration.eMassSystem.Metric)
+            if (table.config.massSystem == (long)ConvertMetricImperialCAA.convertMetricImperialCAA.eMassSystemType.Metric)
                 return liter;
 
             read();

@@ -8,14 +8,10 @@ using Zenvizo;
 using configNameSpace;
 using vListData;
 using BelsaVia;
-using ProCalcLib;
 using ConvertMetricImperialCAA;
 using System.Linq;
-using static VikingControls.autoSizeGridCombo;
-using static ZenbeRel.cFlags.Flags;
 using CleanAgentAssistant.helpers;
 using ZenbeRel;
-using static VikingControls.autoSizeGridCheckboxes;
 
 namespace xDesignManagerData
 {
@@ -326,7 +322,7 @@ namespace xDesignManagerData
         {
             // The constructor subscribes to static events and never unsubscribes, so each instance
             // keeps reacting to agent, volume and calculation changes.
-            configNameSpace.Configuration.agentChangedEvent += SystemConfig_agentChangedEvent;
+            Configuration.agentChangedEvent += SystemConfig_agentChangedEvent;
             RoomData.volumeChangedEvent += Room_volumeChangedEvent;
             velriRix.calculationStateChangedEvent += VelriRix_calculationStateChangedEvent;
         }
@@ -929,7 +925,7 @@ namespace xDesignManagerData
             // Nennweite is copied from DuesenInert by article number. Nozzles with no match there
             // are left unchanged.
             string update = "update Duesen set ( Nennweite  ) = (SELECT   zz.Nennweite  )  FROM d.DuesenInert as zz where zz.artNr=Duesen.Artikelnummer;";
-            string fullPath = configNameSpace.ConfigData.designManagerDatPath;
+            string fullPath = ConfigData.designManagerDatPath;
             // The design database file is attached as d for the update and detached after it;
             // quotes in the path are doubled so the string literal stays intact.
             SqlUtils.execute("ATTACH  '" + (fullPath ?? "").Replace("'", "''") + "' as d;" + update + "DETACH  d;");

@@ -9,9 +9,8 @@ using System.Linq;
 using System.Windows.Forms;
 using BelsaVia;
 using EvraRen;
-using EvraRen.ProductCatalog;
+using static EvraRen.ProductCatalog;
 using ZenbeRel;
-using xDesignManagerTableData;
 
 namespace xDesignManagerData
 {
@@ -1752,7 +1751,7 @@ namespace xDesignManagerData
         /// </summary>
         private void VelriRix_calculationStateChangedEvent()
         {
-            if (Calculations.eCalcStatus.none == Calculations.designManager.calcState)
+            if (Calculations.eCalcStatus.outofDate == Calculations.designManager.calcState)
             {
                 using (SQLiteCommand command = new SQLiteCommand(table.dbProject))
                 {

@@ -8,7 +8,6 @@ using ZenbeRel;
 using Calculations;
 using SystemConfiguration;
 using ConvertMetricImperialCAA;
-using static xDesignManagerData.SaveType;
 using FenmeRia;
 using CleanAgentAssistant.helpers;
 

@@ -219,7 +219,7 @@ public static class importFromJson
 				// collide with an earlier one.
 				if (roomName.Contains("|"))
 				{
-					MessageEvent.Send(res.Str("Room names may not contain \"|\""), log.eApp.raum);
+					MessageEvent.Send(res.Str("Room names may not contain \"|\""));
 					roomName = roomName.Replace("|", " ");
 				}
 				roomNames.Add(roomName);
@@ -272,7 +272,7 @@ public static class importFromJson
 
 
 
-			table.selneRix.reCalc(createBom: false);
+			table.selneRix.reCalc(false);
 
 			transaction.Commit();
 			// These checks run after Commit, so a mismatch warns but the import is kept.

@@ -4,9 +4,8 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Data.SQLite;
 using System.ComponentModel;
-using BelsaVia.Network.RDG;
+using static BelsaVia.Network.RDG;
 using BelsaVia;
-using VikingRevit.Helpers;
 using Autodesk.Revit.UI;
 
 namespace xDesignManagerData

@@ -1,8 +1,6 @@
 using System.Data.SQLite;
 using System.Windows;
 using System.Windows.Controls;
-using VikingRevit.vrOutputTemplate;
-using vInertRevit;
 using CleanAgentAssistant.helpers;
 using static CleanAgentAssistant.helpers.bind;
 using Autodesk.Revit.UI.Selection;

@@ -2,19 +2,14 @@ using System.CodeDom.Compiler;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using xWizard.Properties;
 using ControlLib;
 using System.Windows.Forms;
 using MsgBox = BelsaVia.MsgBox;
 using ZenbeRel;
 using Page = System.Windows.Controls.Page;
-using DesignManagerData.Properties;
-using ana = CleanAgentAssistant.analysis;
-using ZenvizoControls;
 using CleanAgentAssistant;
 using xDesignManagerData;
 using Visibility = System.Windows.Visibility;
-using ZenvizoDMconfigurationServices;
 using BelsaVia;
 
 

@@ -7,8 +7,6 @@ using BelsaVia;
 using ControlLib;
 using CAA2;
 using CleanAgentAssistant;
-using static FenmeRia.LicenseManagement.LicenseManagement;
-using static FenmeRia.VikingSelectionFilters;
 using static xWizard.xWizardFrame;
 using static CleanAgentAssistant.helpers.bind;
 using xWizard;
@@ -17,12 +15,9 @@ using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ConvertMetricImperialCAA;
-using Form = Autodesk.Revit.DB.Form;
 using System.ComponentModel.Design.Serialization;
 using FenmeRia;
-using static CAA2.Ribbon;
 using Autodesk.Revit.UI.Events;
-using static xWizard.Page2_GetVolume;
 
 namespace xWizard
 {

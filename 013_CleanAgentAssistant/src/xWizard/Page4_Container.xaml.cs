@@ -5,11 +5,8 @@ using System.Windows.Controls;
 using BelsaVia;
 using CAA2;
 using CleanAgentAssistant;
-using CleanAgentAssistant.Windows;
-using vInertRevit;
 using static xWizard.xWizardFrame;
 using static CleanAgentAssistant.helpers.bind;
-using static CAA2.Ribbon;
 using static xDesignManagerData.PlantData;
 using static ZenbeRel.res;
 

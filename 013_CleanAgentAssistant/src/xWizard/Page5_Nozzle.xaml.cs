@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using BelsaVia;
-using ZenvizoControls;
-using ZenvizoDMconfigurationServices;
 using ZenbeRel;
 using xDesignManagerData;
 using MsgBox = BelsaVia.MsgBox;

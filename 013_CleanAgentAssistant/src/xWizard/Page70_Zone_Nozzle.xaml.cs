@@ -6,7 +6,6 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using BelsaVia;
-using ZenvizoDMconfigurationServices;
 using ZenbeRel;
 using xDesignManagerData;
 using CAA2.Testing;
@@ -92,7 +91,7 @@ namespace xWizard
             // The zone list is reloaded on every localize call, and the combo box binds again to
             // zi.zoneName.
             cmbZone.ItemsSource = xDesignManagerData.table.selneRix.allZones;
-			helpers.bind.toControl(cmbZone, zi, "zoneName");
+			CleanAgentAssistant.helpers.bind.toControl(cmbZone, zi, "zoneName");
         }
 
         private void buildDataTable()

@@ -145,7 +145,7 @@ namespace xWizard
                 lbl2.Visibility = rooms.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
                 NozzleInfo.Info.SprayAngle = 360;
             }
-            else if (SystemConfiguration.Nozzle.currentNozzleInfo.NozzleId == SystemConfiguration.Nozzle.eNozzle.VN180)
+            else if (SystemConfiguration.Nozzle.currentNozzleInfo.NozzleId == SystemConfiguration.Nozzle.eNozzle.VN)
             {
                 cmbSpray.Visibility = Visibility.Collapsed;
                 lblSpray.Text = ZenbeRel.res.Str("Using VN 180 spray angle");

@@ -1,29 +1,17 @@
-using CleanAgentAssistant.general;
 using CleanAgentAssistant.helpers;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using Zenvizo;
-using static configNameSpace.config;
-using static configNameSpace.config.colorsGroup;
-using static Zenvizo.agent;
 using static ZenbeRel.res;
 using static xWizard.xWizardFrame;
-using static xWizard.wizardData;
-using static xWizard.xWizard;
-using xDesignManagerData.table;
+using static xDesignManagerData.table;
 using ZenbeRel;
-using Viking.pipeDimensionCalcs;
 using ControlLib;
-using CleanAgentAssistant.helpers.design_manager_v2;
 using Autodesk.Revit.DB;
-using BelsaVia.licensing;
-using CleanAgentAssistantProgressBar;
-using Viking.Revit;
 using static ControlLib.ActionButton;
 using BelsaVia;
 using System.Windows.Controls.Primitives;
-using static OxyPlot.PlotModel;
 
 namespace xWizard
 {

@@ -18,13 +18,13 @@ namespace xWizard
 
             this.btnNext.Click += BtnNext_Click;
 
-            helpers.bind.toControl(this.txtName, table.velriRix, nameof(table.velriRix.ScheduleName));
+            CleanAgentAssistant.helpers.bind.toControl(this.txtName, table.velriRix, nameof(table.velriRix.ScheduleName));
         }
 
         public void Page_Loaded(object sender, RoutedEventArgs e)
         {
 
-            if (Calculations.designManager.calcState == Calculations.DesignCalculator.eCalcState.No_error)
+            if (Calculations.designManager.calcState == Calculations.eCalcStatus.noErrors)
             {
                 DalsaVia.appInfo.CAAWizardWindow.Visibility = Visibility.Hidden;
                 BelsaVia.MsgBox.Show(Calculations.designManager.getCalcStateText, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);

@@ -275,8 +275,8 @@ namespace xWizard
             localize();
         }
 
-        public NozzleInfo N0 { get; set; }
-        public NozzleInfo N1 { get; set; }
+        public SystemConfiguration.Nozzle.NozzleInfo N0 { get; set; }
+        public SystemConfiguration.Nozzle.NozzleInfo N1 { get; set; }
 
         public void localize(string name = "")
         {

@@ -218,7 +218,7 @@ namespace configNameSpace
 
 
         public static string DigitialURL => "https://digital.vendor.example/";
-        public static string baseURL => "https://api.vendor.example/";
+        public static string baseURL { get; set; } = "https://api.vendor.example/";
 
         public static string DigitalSolutionsLANLEBEXMail => baseURL + "mail/sendODAMail";
 
@@ -288,7 +288,7 @@ namespace configNameSpace
 
         public static string? revitDisplayUnit { get; set; } = null;
 
-        public static string MXDMPath => "C:\\Program Files\\Zenvizo\\core\\MXDMRoot175";
+        public static string MXDMPath { get; set; } = "C:\\Program Files\\Zenvizo\\core\\MXDMRoot175";
         public static string baseRegKey => @"Software\Zenvizo\common";
         public static int ShowKPA
         {

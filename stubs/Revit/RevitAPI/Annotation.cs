@@ -58,7 +58,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB
 {
-    public enum ScheduleFieldType { Instance, ElementType, Count }
+    public enum ScheduleFieldType { Instance, ElementType, Count, Material = 10 }
 
     public enum ScheduleSortOrder { Ascending, Descending }
 
@@ -86,7 +86,7 @@ namespace Autodesk.Revit.DB
         internal int Index { get; }
     }
 
-    public class ScheduleField
+    public partial class ScheduleField
     {
         internal ScheduleField(SchedulableField field, int index)
         {
@@ -112,7 +112,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>What a schedule lists: its fields in order, how rows sort and group, itemized or not.</summary>
-    public class ScheduleDefinition
+    public partial class ScheduleDefinition
     {
         private readonly ViewSchedule schedule;
         internal readonly List<ScheduleField> fields = new List<ScheduleField>();
@@ -147,7 +147,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A schedule view of one category.</summary>
-    public class ViewSchedule : View
+    public partial class ViewSchedule : View
     {
         internal ViewSchedule(Document document, ElementId categoryId) : base(document, "Schedule")
         {

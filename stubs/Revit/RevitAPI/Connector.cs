@@ -36,6 +36,7 @@ namespace Autodesk.Revit.DB
         public Transform CoordinateSystem => frame();
         public XYZ Origin => frame().Origin;
         public double Radius => radius();
+        public string Description { get; internal set; } = "";
 
         public bool IsConnected => refs.Count > 0;
         public bool IsValidObject => Owner.IsValidObject;
@@ -99,6 +100,8 @@ namespace Autodesk.Revit.DB
         }
 
         internal Connector Find(int id) => list.FirstOrDefault(c => c.Id == id);
+
+        public Connector Lookup(int index) => Find(index) ?? throw new Exceptions.ArgumentException("There is no connector " + index + ".");
     }
 
     public class ConnectorSet : IEnumerable
@@ -145,6 +148,6 @@ namespace Autodesk.Revit.DB
         Undefined = 0, Normal = 1, DuctMounted = 2, JunctionBox = 3, AttachesTo = 4, BreaksInto = 5,
         Elbow = 6, Transition = 7, Tee = 8, Cross = 9, Cap = 10, TapPerpendicular = 11, TapAdjustable = 12,
         Offset = 13, Union = 14, SpudPerpendicular = 15, SpudAdjustable = 16, ValveNormal = 17,
-        ValveBreaksInto = 18, MultiPort = 19, TransitionCap = 20, FlangeAssemblyTwoPiece = 21, Flange = 22, Plug = 23,
+        ValveBreaksInto = 18, MultiPort = 19, TransitionCap = 20, FlangeAssemblyTwoPiece = 21, Flange = 22, Plug = 23, SolidConnectInUse = 24,
     }
 }

@@ -64,6 +64,7 @@ namespace Autodesk.Revit.DB
             element.Id = new ElementId(id);
             element.Document = this;
             elements[id] = element;
+            if (openTransaction != null) AddedInTransaction.Add(element.Id);
             element.Added();
             return element;
         }
@@ -113,7 +114,7 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         private readonly Document document;
-        private readonly string name;
+        private string name;
         private TransactionStatus status = TransactionStatus.Uninitialized;
 
         public Transaction(Document document, string name)
@@ -122,10 +123,19 @@ namespace Autodesk.Revit.DB
             this.name = name;
         }
 
+        public Transaction(Document document) : this(document, null) { }
+
+        public TransactionStatus Start(string transactionName)
+        {
+            name = transactionName;
+            return Start();
+        }
+
         public TransactionStatus Start()
         {
             if (document.openTransaction != null) throw new Exceptions.InvalidOperationException("A transaction is already open in the document.");
             document.openTransaction = this;
+            document.AddedInTransaction.Clear();
             return status = TransactionStatus.Started;
         }
 
@@ -145,6 +155,7 @@ namespace Autodesk.Revit.DB
             if (status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
             document.openTransaction = null;
             document.CommittedTransactions.Add(name);
+            document.Application.RaiseDocumentChanged(new Events.DocumentChangedEventArgs(document, document.AddedInTransaction.ToList()));
             return status = TransactionStatus.Committed;
         }
 

@@ -14,10 +14,18 @@ namespace Autodesk.Revit.DB.Events
 
     public class DocumentChangedEventArgs : EventArgs
     {
-        internal DocumentChangedEventArgs(Document document) { Document = document; }
+        private readonly ICollection<ElementId> added;
+
+        internal DocumentChangedEventArgs(Document document, ICollection<ElementId> added = null)
+        {
+            Document = document;
+            this.added = added ?? new List<ElementId>();
+        }
 
         public Document GetDocument() => Document;
         internal Document Document { get; }
+
+        public ICollection<ElementId> GetAddedElementIds() => new List<ElementId>(added);
     }
 }
 

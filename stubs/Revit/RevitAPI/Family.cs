@@ -61,6 +61,9 @@ namespace Autodesk.Revit.DB
 
         internal void Turn(XYZ axis, double angle) => turns = turns.Append((axis, angle)).ToArray();
 
+        /// <summary>The instance's hand (x) direction, turned as the instance is.</summary>
+        public XYZ HandOrientation => Turned(new XYZ(1, 0, 0));
+
         private XYZ Turned(XYZ v)
         {
             foreach (var (axis, angle) in turns) v = ElementTransformUtils.Turn(v, axis, angle);

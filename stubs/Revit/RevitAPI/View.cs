@@ -155,5 +155,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>From the eye toward the model; the stand-in's 3D views look down from the south-east.</summary>
         public XYZ ViewDirection { get; internal set; } = new XYZ(-1, 1, -1).Normalize();
+
+        public bool IsLocked { get; internal set; }
     }
 }

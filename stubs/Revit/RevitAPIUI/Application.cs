@@ -26,7 +26,7 @@ namespace Autodesk.Revit.UI
         public UIApplication Application { get; }
     }
 
-    public class UIApplication
+    public partial class UIApplication
     {
         internal UIApplication(ApplicationServices.Application application, Document document)
         {
@@ -59,7 +59,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public class UIDocument
+    public partial class UIDocument
     {
         private readonly List<UIView> views;
 

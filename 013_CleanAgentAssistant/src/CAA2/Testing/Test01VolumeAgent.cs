@@ -25,7 +25,7 @@ namespace CAA2.Testing {
 				return;
 			}
 
-			RevitCmdNameSpace.xRevitDM.getVolume();
+			RevitCmdNameSpace.xRevitDM.getVolume(0);
 
 			string setupJsons = "";
 			// Concentration comes from the current nozzle's class B discharge; quantity is then

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using BelsaVia;
 using ZenbeRel;
-using ElbeTia;
 using xDesignManagerData;
 using xWizard;
 using static ZenbeRel.res;

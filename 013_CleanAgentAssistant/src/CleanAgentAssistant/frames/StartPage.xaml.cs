@@ -1,4 +1,3 @@
-using CleanAgentAssistant.frames.helpPage;
 using ZenbeRel;
 using System;
 using System.Windows;

@@ -1,4 +1,3 @@
-using CleanAgentAssistant.frames.helpPage;
 using DalsaVia;
 using BelsaVia;
 using ZenbeRel;

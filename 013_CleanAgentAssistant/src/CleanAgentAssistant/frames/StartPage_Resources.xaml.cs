@@ -91,7 +91,7 @@ namespace CleanAgentAssistant.frames
 		/// </summary>
 		private void grdContact_MouseUp(object sender, MouseButtonEventArgs e)
 		{
-            BelsaVia.goToUrl.go(configNameSpace.configCommon.ContactUs());
+            BelsaVia.goToUrl.go(configNameSpace.configCommon.ContactUs(false));
 			new BelsaVia.Network.Tracking("StartPage", appInfo.isDesktop ? "D" : "R", "contactus");
 
         }
@@ -130,6 +130,22 @@ namespace CleanAgentAssistant.frames
             // The link target comes from configuration, not from a fixed address.
             BelsaVia.goToUrl.go(xDesignManagerData.Configuration.dmOxeoMore);
 			new BelsaVia.Network.Tracking("StartPage", appInfo.isDesktop ? "D" : "R", "oxeo viking reasearch");
+        }
+
+        /// <summary>
+        /// The border rectangles of the hovered grid take the highlight brush, and the default
+        /// border brush again when the mouse leaves.
+        /// </summary>
+        private void Grid_MouseEnter(object sender, MouseEventArgs e) => setBorder(sender, "VikingButtonBlueBrush");
+
+        private void Grid_MouseLeave(object sender, MouseEventArgs e) => setBorder(sender, "VikingButtonDefaultBorderBrush");
+
+        private void setBorder(object sender, string brushKey)
+        {
+            foreach (System.Windows.Shapes.Rectangle rectangle in ((System.Windows.Controls.Panel)sender).Children.OfType<System.Windows.Shapes.Rectangle>())
+            {
+                rectangle.Stroke = (System.Windows.Media.Brush)TryFindResource(brushKey);
+            }
         }
     }
 		#endregion

@@ -1,5 +1,4 @@
 using Calculations;
-using Calculations.CsCode;
 using CleanAgentAssistant.helpers;
 using CleanAgentAssistant.Managers;
 using configNameSpace;
@@ -13,9 +12,7 @@ using BelsaVia.Network;
 using ZenbeRel;
 using vReportsNamespace;
 using xDesignManagerData;
-using xDesignManagerData.CsCode;
 using xWizard;
-using xWizard.Managers;
 
 namespace CleanAgentAssistant.helpers
 {
@@ -80,7 +77,7 @@ namespace CleanAgentAssistant.helpers
                 DalsaVia.appInfo.CAAMainWindow.btnSupplyLayoutGenerator.Visibility = 
                 DalsaVia.appInfo.CAAMainWindow.btnDesign3d.Visibility = Visibility.Collapsed;
 
-            MenuBar.syncPrintMenuItem();
+            CleanAgentAssistant.MenuBar.syncPrintMenuItem();
         }
         /// <summary>
         /// Base layout for an open project. Wizard and Draw are always collapsed here, and the
@@ -198,7 +195,7 @@ namespace CleanAgentAssistant.helpers
             Visibility visibility = Visibility.Visible;
             // Schedule and tag stay hidden until some calculation state exists. Outside Revit they
             // are always collapsed.
-            if (designManager.calcState == eCalcStatus.none) visibility = Visibility.Collapsed;
+            if (designManager.calcState == eCalcStatus.outofDate) visibility = Visibility.Collapsed;
             DalsaVia.appInfo.CAAMainWindow.btnSchedule.Visibility = DalsaVia.appInfo.isRevit ? visibility : Visibility.Collapsed;
             DalsaVia.appInfo.CAAMainWindow.btnTag.Visibility = DalsaVia.appInfo.isRevit ? visibility : Visibility.Collapsed;
             // Nozzle, calculation and print buttons appear only when the room's total agent
@@ -217,7 +214,7 @@ namespace CleanAgentAssistant.helpers
                 DalsaVia.appInfo.CAAMainWindow.btnErrors.Visibility = Visibility.Collapsed;
             }
             enableDisableButtons();
-            MenuBar.syncPrintMenuItem();
+            CleanAgentAssistant.MenuBar.syncPrintMenuItem();
         }
         /// <summary>
         /// The name argument exists so this can be a localization event handler. It is ignored, and

@@ -1,20 +1,15 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
-using cmdVIKINGOXEO;
 using CAA2.Testing;
 using ZenbeRel;
 using Calculations;
-using Archive;
 using BelsaVia;
-using xVikingOXEODefinitions;
 using xDesignManagerData;
 using configNameSpace;
 using ConvertMetricImperialCAA;
 using System.Diagnostics;
 using RevitCmdNameSpace;
-using CleanAgentAssistant.pipingplan;
-using CleanAgentAssistant.pipingplan.pipecalculator;
 
 namespace CleanAgentAssistant.helpers
 {

@@ -4,13 +4,11 @@ using DalsaVia;
 using ZenbeRel;
 using System.Windows.Media;
 using System.Windows.Controls;
-using VikingControls;
 using Element = Autodesk.Revit.DB.Element;
 using Calculations;
 using DesignManagerData;
 using xDesignManagerData;
 
-using CleanAgentAssistant.frames.projectPage;
 
 
 namespace CleanAgentAssistant.helpers

@@ -376,7 +376,7 @@ namespace CleanAgentAssistant.tabs
             // is told instead.
             if (id != 0)
             {
-                RevitCmdNameSpace.xRevitDM.showMe(id);
+                RevitCmdNameSpace.xRevitDM.showMe(id, 2);
             }
             else MessageEvent.Send(res.Str("Element was not found"));
         }

@@ -41,7 +41,7 @@ namespace CleanAgentAssistant.tabs
             // Static events can fire before the main window exists, so nothing is touched until it
             // does.
             if (DalsaVia.appInfo.CAAMainWindow == null) return;
-            if (designManager.calcState == Calculations.designManager.eState.unknown)
+            if (designManager.calcState == Calculations.eCalcStatus.outofDate)
             {
                 lbl1.Visibility = Visibility.Visible;
                 grpMaterial.Visibility = Visibility.Hidden;
@@ -66,7 +66,7 @@ namespace CleanAgentAssistant.tabs
         {
             // The bill of materials is built only from a known calculation state; otherwise the
             // grid stays as it was.
-            if (designManager.calcState == Calculations.designManager.eState.unknown) return;
+            if (designManager.calcState == Calculations.eCalcStatus.outofDate) return;
             EvraRen.table.productCatalog.createBillOfMaterial();
         }
 

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows.Controls;
 using Zenvizo;
 using BelsaVia;
+using ZenbeRel;
 using BelsaVia.Network;
 using System.Net.Http.Headers;
 using Wpf = System.Windows.Controls;
@@ -215,6 +216,22 @@ namespace StartPage.frames
         {
             BelsaVia.goToUrl.go("https://blog.example");
             new Tracking("StartPage", DalsaVia.appInfo.isDesktop ? "D" : "R", "NewsAll", "", "", "no");
+        }
+
+        /// <summary>
+        /// The border rectangles of the hovered grid take the highlight brush, and the default
+        /// border brush again when the mouse leaves.
+        /// </summary>
+        private void Grid_MouseEnter(object sender, MouseEventArgs e) => setBorder(sender, "VikingButtonBlueBrush");
+
+        private void Grid_MouseLeave(object sender, MouseEventArgs e) => setBorder(sender, "VikingButtonDefaultBorderBrush");
+
+        private void setBorder(object sender, string brushKey)
+        {
+            foreach (System.Windows.Shapes.Rectangle rectangle in ((System.Windows.Controls.Panel)sender).Children.OfType<System.Windows.Shapes.Rectangle>())
+            {
+                rectangle.Stroke = (System.Windows.Media.Brush)TryFindResource(brushKey);
+            }
         }
     }
 }

@@ -96,5 +96,21 @@ namespace StartPage.frames
         {
             grdUpdate.MouseUp += GrdNews_MouseUp;
         }
+
+        /// <summary>
+        /// The border rectangles of the hovered grid take the highlight brush, and the default
+        /// border brush again when the mouse leaves.
+        /// </summary>
+        private void Grid_MouseEnter(object sender, MouseEventArgs e) => setBorder(sender, "VikingButtonBlueBrush");
+
+        private void Grid_MouseLeave(object sender, MouseEventArgs e) => setBorder(sender, "VikingButtonDefaultBorderBrush");
+
+        private void setBorder(object sender, string brushKey)
+        {
+            foreach (System.Windows.Shapes.Rectangle rectangle in ((System.Windows.Controls.Panel)sender).Children.OfType<System.Windows.Shapes.Rectangle>())
+            {
+                rectangle.Stroke = (System.Windows.Media.Brush)TryFindResource(brushKey);
+            }
+        }
     }
 }

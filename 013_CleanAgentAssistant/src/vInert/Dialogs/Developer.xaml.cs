@@ -26,7 +26,7 @@ using DataGrid = System.Windows.Controls.DataGrid;
 #endregion
 namespace vInert.Dialogs
 {
-    public partial class Developer : Wpf.Window
+    public partial class Developer : System.Windows.Window
     {
         /// <summary>
         /// Window for developer tools; its data binding and localization are still empty.

@@ -15,7 +15,6 @@ using HelixToolkit.SharpDX.Assimp;
 using HelixToolkit.Wpf.SharpDX;
 using BelsaVia;
 using Color = System.Windows.Media.Color;
-using ConnectingPipe = CleanAgentAssistant.Managers.ConnectingPipe;
 using MeshBuilder = HelixToolkit.Geometry.MeshBuilder;
 using OrthographicCamera = HelixToolkit.Wpf.SharpDX.OrthographicCamera;
 using ProjectionCamera = HelixToolkit.Wpf.SharpDX.ProjectionCamera;
