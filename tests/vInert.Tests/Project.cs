@@ -33,6 +33,7 @@ view 1 name=""Level 1"" active
         internal static void Init()
         {
             Directory.CreateDirectory(Folder);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => { try { Directory.Delete(Folder, true); } catch (IOException) { } };
             configCommon.vikingProgramData = Folder;
             string shipped = Path.Combine(AppContext.BaseDirectory, "ProgramData", "vInert");
             File.Copy(Path.Combine(shipped, "templates", "empty1230V2.mxdm"), Folder + "vInert\\templates\\empty1230V2.mxdm");
@@ -41,7 +42,10 @@ view 1 name=""Level 1"" active
 
             configCommon.MXDMPath = Folder + "mxdm";
             Directory.CreateDirectory(configCommon.MXDMPath);
-            foreach (string file in new[] { "DesignManager.dll", "DesignManager.deps.json", "DesignManager.runtimeconfig.json" })
+            string native = Path.Combine("runtimes", System.Runtime.InteropServices.RuntimeInformation.RuntimeIdentifier, "native");
+            Directory.CreateDirectory(Folder + native);
+            foreach (string file in new[] { "DesignManager.dll", "DesignManager.deps.json", "DesignManager.runtimeconfig.json", "System.Data.SQLite.dll" }
+                .Concat(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, native)).Select(f => Path.Combine(native, Path.GetFileName(f)))))
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), Folder + file);
             File.Copy(Path.Combine(AppContext.BaseDirectory, "DesignManager.dat"), configCommon.MXDMPath + "\\DesignManager.dat");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "DesignManager"), configCommon.MXDMPath + "\\DesignManager.exe");
@@ -110,6 +114,18 @@ view 1 name=""Level 1"" active
             New();
             table.systemConfig.set(agent);
             table.room.createRoom("Room 1", "Main", length, width, height, 0, -1, true, 0);
+        }
+    
+        public static void Execute(string sql)
+        {
+            using var c = new System.Data.SQLite.SQLiteCommand(sql, table.dbProject);
+            c.ExecuteNonQuery();
+        }
+
+        public static object Scalar(string sql)
+        {
+            using var c = new System.Data.SQLite.SQLiteCommand(sql, table.dbProject);
+            return c.ExecuteScalar();
         }
     }
 }

@@ -181,9 +181,9 @@ namespace RevitCmdNameSpace
             // they are loaded together.
             if (pipeFittingTagId == null)
             {
-                pipeFittingTagId = LoadFamily.loadFamily(appInfo.rt.doc, "CleanAgent", configRevit.pipeFittingTag, configRevit.pipeFittingTag + ".rfa").Id;
-                nozzleTagId = LoadFamily.loadFamily(appInfo.rt.doc, "CleanAgent", configRevit.nozzleTag, configRevit.nozzleTag + ".rfa").Id;
-                pipeTagId = LoadFamily.loadFamily(appInfo.rt.doc, "CleanAgent", configRevit.pipeTag, configRevit.pipeTag + ".rfa").Id;
+                pipeFittingTagId = LoadFamily.loadFamily(appInfo.rt.doc, "CleanAgent", utilsNameSpace.config.pipeFittingTag, utilsNameSpace.config.pipeFittingTag + ".rfa").Id;
+                nozzleTagId = LoadFamily.loadFamily(appInfo.rt.doc, "CleanAgent", utilsNameSpace.config.nozzleTag, utilsNameSpace.config.nozzleTag + ".rfa").Id;
+                pipeTagId = LoadFamily.loadFamily(appInfo.rt.doc, "CleanAgent", utilsNameSpace.config.pipeTag, utilsNameSpace.config.pipeTag + ".rfa").Id;
             }
 
 

@@ -90,7 +90,7 @@ public static class alterTables
 
 				// When the column already exists, both tank flags are reset on every run to 140L
 				// shown and 30L hidden.
-				if (!colNames.Contains("show140LTanks"))
+				if (!colNames.Contains("show140LTanks", StringComparer.OrdinalIgnoreCase))
 				{
 					vListData.SqlUtils.executeNonQueryProject("alter table viking add column show140LTanks INTEGER default 1;" +
 						"alter table viking add column show30LTanks INTEGER default 0;", false);

@@ -44,6 +44,7 @@ namespace Autodesk.Revit.DB
             DB.BuiltInParameter.RBS_PIPE_OUTER_DIAMETER => Parameter.Computed("Outside Diameter", () =>
                 (this as Pipe)?.PipeSegment?.Sizes.FirstOrDefault(s => System.Math.Abs(s.NominalDiameter - Diameter) < 1e-9)?.OuterDiameter ?? Diameter),
             DB.BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM => Parameter.Computed("System Type", () => SystemTypeId),
+            DB.BuiltInParameter.CURVE_ELEM_LENGTH => Parameter.Computed("Length", () => Line.Length),
             _ => null,
         };
 

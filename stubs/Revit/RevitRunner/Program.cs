@@ -131,6 +131,16 @@ The document file is the stand-in's plain format (stubs/Revit/RevitAPI/DocumentF
                 result = Result.Failed;
             }
             Console.WriteLine("Execute: " + result + (string.IsNullOrEmpty(message) ? "" : " (" + message + ")"));
+            try
+            {
+                // Revit goes idle: the external events the command raised run their handlers.
+                int handled = ExternalEvent.RunPending(uiApp);
+                if (handled > 0) Console.WriteLine("external events run: " + handled);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("An external event threw " + e.GetType().FullName + ": " + e.Message.Split('\n')[0].Trim());
+            }
             foreach (string name in doc.CommittedTransactions) Console.WriteLine("transaction \"" + name + "\" committed");
             List<string> after = DocumentFile.Write(doc);
             foreach (string line in Except(before, after)) Console.WriteLine("- " + line);

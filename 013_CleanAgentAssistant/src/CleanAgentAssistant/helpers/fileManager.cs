@@ -266,6 +266,8 @@ namespace CleanAgentAssistant.helpers
                 }
                 
                 calculation.init();
+                // The pipe list shows the working pressure of the system values at the first pipe.
+                table.systemValues.read();
                 table.pipe.read();
                 table.vent.init();
                 table.room.checkZone();

@@ -1,0 +1,43 @@
+using Calculations;
+using RevitCmdNameSpace;
+using xDesignManagerData;
+
+namespace vInert.Tests
+{
+    /// <summary>What the program tells the user, and leaves, when the design cannot go on.</summary>
+    public class ErrorPathTests
+    {
+        [Fact]
+        public void APipeCannotBeTracedIntoAProjectWithoutVolume()
+        {
+            Project.New();
+            Project.Shown.Clear();
+            xRevitDM.tracePipe("");
+            Assert.Equal(new[] { ZenbeRel.res.Str("Please define a volume before tracing pipe") }, Project.Shown);
+        }
+
+        [Fact]
+        public void TheVentIsNotCalculatedForAConcentrationOutsideTheStandard()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            table.vent.read("Room 1");
+            table.vent.XX_neg = 12;
+            table.vent.konzentration = 6.5;
+            Assert.Equal("For FSSA vent calculations, the concentration must be >=4.2% and <=6%", new CalcVent().doit());
+            Assert.Equal(0, table.vent.XX_neg);
+            Assert.Equal(0, table.vent.XX_pos);
+        }
+
+        [Fact]
+        public void WithoutACylinderTheBillOfMaterialsStaysEmpty()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            table.plant.FlaschenArtikelnummer = 0;
+            Project.Shown.Clear();
+            EvraRen.table.init("1230");
+            EvraRen.table.productCatalog.createBillOfMaterial();
+            Assert.Empty(EvraRen.table.productCatalog.bom);
+            Assert.Contains(Project.Shown, text => text.Contains("Could not find clyinder"));
+        }
+    }
+}
