@@ -37,7 +37,8 @@ namespace BelsaVia
             TAP,
             FLEXPIPE,
             SPRINKLER,
-            PART, STRAIGHT, HOSE, ELBOW_90, ELBOW_45, ELBOW_225, ELBOW_1125, IRR_ELBOW, RED_90, RED_45, MECH_TEE, RED_TEE, FITTING, UNION_FLANGE, TRANS_COUP, ADAPTER
+            PART, STRAIGHT, HOSE, ELBOW_90, ELBOW_45, ELBOW_225, ELBOW_1125, IRR_ELBOW, RED_90, RED_45, MECH_TEE, RED_TEE, FITTING, UNION_FLANGE, TRANS_COUP, ADAPTER,
+            Notch, threadOlet, weldOlet, bushingPlug, couplingWeldEnd, couplingWeldBoth
         }
 
         /// <summary>

@@ -29,7 +29,8 @@ namespace BelsaVia
             OUTLET,
             PART,
             THROUGHTEE,
-            THROUGHCROSS, Main, FlexPipe, Sprinkler, Cap, Cross, Elbow, Elbow180, Reducing, Tee, Union, Transition, Any
+            THROUGHCROSS, Main, FlexPipe, Sprinkler, Cap, Cross, Elbow, Elbow180, Reducing, Tee, Union, Transition, Any,
+            INSULATION
         }
 
         /// <summary>

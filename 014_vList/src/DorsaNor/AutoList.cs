@@ -180,13 +180,13 @@ namespace DorsaNor
 
                 // More than two connectors marks a tee or other branching fitting, which needs the
                 // connector facing back toward p to tell the run from the branches.
-                if (child.connector_map.ContainsKey(ConnectorType.Connector) && child.connector_map[ConnectorType.Connector].Count > 2)
+                if (child.connector_map.ContainsKey(ConnectorType.End) && child.connector_map[ConnectorType.End].Count > 2)
                 {
                     if (!child.element_connector_map.ContainsKey(p.Last()))
                     {
                         // When the fitting does not touch the last element of p, the newest
                         // earlier element that does is used; if none does, the fitting is skipped.
-                        foreach (long preID in p.Path.Reverse().AsEnumerable())
+                        foreach (long preID in p.Path.AsEnumerable().Reverse())
                         {
                             if (child.element_connector_map.ContainsKey(preID))
                             {

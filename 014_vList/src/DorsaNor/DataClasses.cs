@@ -14,7 +14,7 @@ namespace DorsaNor
     /// </summary>
     public class Outlet
     {
-        public ConnectedPipeUtils.OutletTypes OutletType = ConnectedPipeUtils.OutletTypes.Pump1;
+        public ConnectedPipeUtils.OutletTypes OutletType = ConnectedPipeUtils.OutletTypes.NOT_SET;
         public double Diameter;
         public double Distance;
         public XYZ Direction;
@@ -243,7 +243,7 @@ namespace DorsaNor
             bool VikingItem = element.IsViking;
             ConnectedPipeUtils.VikingOutletData outletData = element.GetOutletData();
 
-            foreach (int index in element.connector_map[ConnectorType.Connector])
+            foreach (int index in element.connector_map[ConnectorType.End])
             {
                 Connector connection = element.connectors[index];
 
@@ -272,38 +272,38 @@ namespace DorsaNor
                     if(VikingItem)
                     {
                         // Connector ids 3 to 7 are matched to outlet slots A to D from the
-                        // family's outlet data. A Pump2 on slot A at id 4 is checked first. Where
-                        // the family gives no outlet type, the default Pump1 is kept.
-                        if (connection.Id == 4 && outletData.OutletA == ConnectedPipeUtils.OutletTypes.Pump2)
+                        // family's outlet data. A POL on slot A at id 4 is checked first. Where
+                        // the family gives no outlet type, the default NOT_SET is kept.
+                        if (connection.Id == 4 && outletData.OutletA == ConnectedPipeUtils.OutletTypes.POL)
                         {
-                            outlet.OutletType = ConnectedPipeUtils.OutletTypes.Pump2;
+                            outlet.OutletType = ConnectedPipeUtils.OutletTypes.POL;
                         } else if (connection.Id == 3)
                         {
-                            if (outletData.OutletA != ConnectedPipeUtils.OutletTypes.None)
+                            if (outletData.OutletA != ConnectedPipeUtils.OutletTypes.NO_OUTLET)
                             {
                                 outlet.OutletType = outletData.OutletA;
                             }
                         } else if(connection.Id == 4)
                         {
-                            if (outletData.OutletA != ConnectedPipeUtils.OutletTypes.None)
+                            if (outletData.OutletA != ConnectedPipeUtils.OutletTypes.NO_OUTLET)
                             {
                                 outlet.OutletType = outletData.OutletA;
                             }
                         } else if (connection.Id == 5)
                         {
-                            if (outletData.OutletB != ConnectedPipeUtils.OutletTypes.None)
+                            if (outletData.OutletB != ConnectedPipeUtils.OutletTypes.NO_OUTLET)
                             {
                                 outlet.OutletType = outletData.OutletB;
                             }
                         } else if (connection.Id == 6)
                         {
-                            if (outletData.OutletC != ConnectedPipeUtils.OutletTypes.None)
+                            if (outletData.OutletC != ConnectedPipeUtils.OutletTypes.NO_OUTLET)
                             {
                                 outlet.OutletType = outletData.OutletC;
                             }
                         } else if (connection.Id == 7)
                         {
-                            if (outletData.OutletD != ConnectedPipeUtils.OutletTypes.None)
+                            if (outletData.OutletD != ConnectedPipeUtils.OutletTypes.NO_OUTLET)
                             {
                                 outlet.OutletType = outletData.OutletD;
                             }

@@ -9,7 +9,6 @@ using vList;
 using DorsaNor;
 using System.Windows;
 using System.Data;
-using VikingRevitControls;
 using Autodesk.Revit.UI.Events;
 using System.Collections.Concurrent;
 

@@ -132,7 +132,7 @@ namespace DorsaNor {
         }
         private void buildHangers() {
             if(Element.IsPipe()) {
-                ICollection<ElementId> dependent_elements = Element.base_element.getDependentElements();
+                ICollection<ElementId> dependent_elements = GetElementId.getDependentElements(Element.base_element);
                 foreach (ElementId dep_eid in dependent_elements) {
                     FamilyInstance fi = DalsaVia.appInfo.rt.doc.GetElement(dep_eid) as FamilyInstance;
                     if(fi != null) {
@@ -209,7 +209,7 @@ namespace DorsaNor {
                     TypeName = TypeName + " - " + p.PipeSegment.Name;
                 }
                 Diameter = Element.base_element.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsString();
-                DiameterValue = Element.base_element.get_Parameter((BuiltInParameter)Element.base_element.getBipID("RBS_CURVE_DIAMETER_PARAM")).AsDouble();
+                DiameterValue = Element.base_element.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).AsDouble();
             }
         }
 

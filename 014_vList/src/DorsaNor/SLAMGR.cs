@@ -13,7 +13,6 @@ namespace DorsaNor
     using FenmeRia;
     using static System.Net.Mime.MediaTypeNames;
     using static FenmeRia.ConnectedPipeUtils;
-    using static DorsaNor.CandidatePathWindow;
 
     public class SLAMGR
     {
@@ -295,7 +294,7 @@ namespace DorsaNor
                                         // whose origin lies within 1/384 of a unit of it counts as
                                         // the run's continuation, so the trace goes straight
                                         // through and does not turn onto the branch.
-                                        if (conn.Id != from_con.Id && conn.IsConnected && !from_con.connectorDirectionDiffers(conn) && from_con.Origin.DistanceTo(conn.Origin) <= (1.0 / 384.0))
+                                        if (conn.Id != from_con.Id && conn.IsConnected && !ConnectorUtilities.connectorDirectionDiffers(from_con, conn) && from_con.Origin.DistanceTo(conn.Origin) <= (1.0 / 384.0))
                                         {
                                             // Only the element past the straight-through connector
                                             // is queued, so the trace never follows the side

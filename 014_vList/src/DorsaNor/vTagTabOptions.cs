@@ -8,7 +8,6 @@ using Autodesk.Revit.DB;
 using BelsaVia;
 using FenmeRia;
 using DalsaVia;
-using static vList.windows.vTag;
 using System.Collections.Specialized;
 
 namespace DorsaNor

@@ -93,7 +93,7 @@ namespace LANVOZO
 
         }
 
-        public static int export(string vListPath, string lanvozoPath)
+        public static int export(string vListPath, string lanvozoPath = "")
         {
 
             // Export is refused when no project is open, or when there are no weld lines, thread

@@ -93,7 +93,7 @@ namespace ReachablePipes
 			OverrideGraphicSettings settings = OGSUtil.get_OGS(doc, color);
 			if (halftone)
 			{
-				settings.SetHalftone(bHalftone: true);
+				settings.SetHalftone(true);
 			}
 			ElementId[] array2 = array;
 			foreach (ElementId item in array2)
@@ -134,7 +134,7 @@ namespace ReachablePipes
 			OverrideGraphicSettings settings = OGSUtil.get_OGS(doc, color);
 			if (halftone)
 			{
-				settings.SetHalftone(bHalftone: true);
+				settings.SetHalftone(true);
 			}
 			transaction.Start("ChangeColor");
 			foreach (BuiltInCategory cat in cats)

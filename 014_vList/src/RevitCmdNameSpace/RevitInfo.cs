@@ -13,7 +13,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;
 using vList;
 using vListReports;
-using BelsaVia.FabFittings;
 
 namespace RevitCmdNameSpace
 {

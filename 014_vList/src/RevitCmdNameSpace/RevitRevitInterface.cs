@@ -2,15 +2,10 @@ using System.IO.Compression;
 using System.Media;
 using System.Windows.Forms;
 using BelsaVia.Network;
-using VikingController;
 using BelsaVia;
 using Autodesk.Revit.DB;
-using vList.RevitObjects;
 using DalsaVia;
-using VikingLicenseManager;
 using ZenbeRel;
-using BelsaViaLogs;
-using vListQuoteManager;
 
 namespace RevitCmdNameSpace
 {

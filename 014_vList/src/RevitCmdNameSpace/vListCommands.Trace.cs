@@ -16,38 +16,16 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using HelixToolkit.Wpf.SharpDX.Controls;
 using Newtonsoft.Json;
 using RevitTraceInterface;
 using BelsaVia;
-using BelsaVia.api;
-using VikingControls.view;
-using VikingControls.view.TEC;
 using FenmeRia;
-using VikingRevit.ConnectedPipeUtils;
+using static FenmeRia.ConnectedPipeUtils;
 using DorsaNor;
-using vList.Data.Managers;
 using vList.Managers;
-using vListReports.view;
-using vListReports.view.PDF;
 using static RevitCmdNameSpace.StockList;
 using static RevitCmdNameSpace.vListCommands;
 using static BelsaVia.log;
-using static VikingControls.Spreadsheet.SpreadsheetExtensions;
-using static VikingControls.utility.VikingControlsCommonUtilities;
-using static VikingControls.view.PDFViewWindow;
-using static VikingControls.view.TEC.TrackComparisonChart;
-using static VikingControls.view.TEC.TrackComparisonGrid_Grid;
-using static VikingControls.view.TEC.TrackComparisonGrid_Grid_Filter;
-using static VikingControls.view.TEC.TrackComparisonGrid_Grid_Filter_PeakTransport;
-using static VikingControls.view.TEC.TrackComparisonGrid_Grid_Filters;
-using static VikingControls.view.TEC.TrackComparisonGrid_Grid_Filters_Filter;
-using static FenmeRia.modules.revitGeometry.RevitGeometryDimensionsPlanes;
-using static DorsaNor.vListCommands;
-using static vListQuoteManager.view.screens.WorkPacketSetup;
-using static vListReports.vGridHelpers;
-using VikingRevit.modules.revitGeometry;
-using vList.Spools;
 
 namespace RevitCmdNameSpace
 {
@@ -480,7 +458,7 @@ namespace RevitCmdNameSpace
                                 }
                             }
 
-                            oType = outlet.OutletType;
+                            oType = (eOutletTypes)outlet.OutletType;
 
                             p.outlets.Add(new InterfaceOutlets(outletId, parentId, type, outlet.Diameter, outlet.Distance,thisRun*12,runLength*12, dir, spoolUpsteamLength, thisSpool, oType));
                         }

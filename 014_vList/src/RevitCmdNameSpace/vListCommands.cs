@@ -10,9 +10,7 @@ using System.Diagnostics;
 
 using configNameSpace;
 
-using vListData.Models;
 using BelsaVia;
-using VikingControls;
 using System.Windows.Forms;
 using System.Windows.Threading;
 
@@ -20,26 +18,19 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI.Events;
 
 using vListDockedPannels;
-using vListData.Models.mapping;
 using Newtonsoft.Json;
 using ZenbeRel;
 using Autodesk.Revit.Attributes;
 using FenmeRia;
 
-using vListCommands;
 using Autodesk.Revit.DB.Plumbing;
 using RevitUtilsNameSpace;
-using MidPointTagRevitExtension;
 using vListWizard;
 using System.Windows;
 using ReachablePipes;
 
-using vListData.Models.viking.export;
 using BelsaVia.Network;
-using JALTATORExtension;
 using RevitTraceInterface;
-using JALTATORLibrary.Models;
-using vListData.Models.viking;
 
 #endregion
 

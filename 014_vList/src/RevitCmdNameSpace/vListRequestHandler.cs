@@ -6,7 +6,6 @@ using static BelsaVia.log;
 using System.IO;
 using System.Windows.Forms;
 using BelsaVia;
-using ZenvizoControls;
 using FenmeRia;
 using vListData;
 using System.Linq;

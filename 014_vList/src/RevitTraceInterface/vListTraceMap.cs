@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Generic.ListExtensions;
 using System.Windows;
 using System.Windows.Forms;
 using BelsaVia;
-using BelsaVia.Alter;
-using BelsaVia.Fittings;
-using BelsaVia.FabFittings;
+using static BelsaVia.Fittings;
+using static BelsaVia.FabFittings;
 using vListData;
 using vListWizard;
 
@@ -111,7 +109,7 @@ namespace RevitTraceInterface
 		public double Length;
 		public string DiameterStr = "";
 		public double Diameter;
-		public SystemComponent Component = SystemComponent._PIPE; // for pipe
+		public SystemComponent Component = SystemComponent.PIPE; // for pipe
 
 		public InterfaceFittings         FirstFitting = null;
 		public List<InterfaceOutlets>    outlets      = null;
@@ -146,7 +144,7 @@ namespace RevitTraceInterface
 		public eOutletTypes OutletType { get; internal set; }
 		public string FamilyName = "";
 		public string TypeName = "";
-		public SystemComponent Component = SystemComponent.__INSULATION;
+		public SystemComponent Component = SystemComponent.INSULATION;
 		public double Diameter;
         public double RevitDistance;          // for locating
         public double CenterLength;
@@ -222,7 +220,7 @@ namespace RevitTraceInterface
 		public bool HasGroovedFittings { get; internal set; }
 		public bool HasThreadFittings { get; internal set; }
 		public bool HasFlangeFittings { get; internal set; }
-		public eFittings Component = eFittings.nil;
+		public eFittings Component = eFittings.UNKNOWN;
 		public FittingData Info = null;
 		public double FlexLength = 0.0;
 
@@ -254,7 +252,7 @@ namespace RevitTraceInterface
 							 || TypeName?.IndexOf("POL", StringComparison.OrdinalIgnoreCase) >= 0
 							 || TypeName?.IndexOf("Instaseal", StringComparison.OrdinalIgnoreCase) >= 0
 							 || TypeName?.IndexOf("Instaseal", StringComparison.OrdinalIgnoreCase) >= 0
-							 || component == eFittings.bushing;
+							 || component == eFittings.BUSHING;
 			// Flange is tested on its own, so a fitting can be flanged and also grooved or
 			// threaded.
 			HasFlangeFittings = FamilyName?.IndexOf("Flange", StringComparison.OrdinalIgnoreCase) >= 0
@@ -264,8 +262,7 @@ namespace RevitTraceInterface
 		}
 
 		/// <summary>
-		/// Gathers only the diameters present in Info, in a fixed order: outside, inlet, outlet,
-		/// pipe. Throws if Info is null.
+		/// Gathers only the diameters present in Info, in a fixed order: D1 to D4. Throws if Info is null.
 		/// </summary>
 		public List<double> Dimensions
 		{
@@ -273,10 +270,10 @@ namespace RevitTraceInterface
 			{
 				List<double> dimensions = new List<double> ();
 				List<DiameterData> diameterData = new List<DiameterData>();
-				diameterData.Add(DiameterData.OutsideDiameter);
-				diameterData.Add(DiameterData.InletDiameter);
-				diameterData.Add(DiameterData.OutletDiameter);
-				diameterData.Add(DiameterData.PipeDiameter);
+				diameterData.Add(DiameterData.D1);
+				diameterData.Add(DiameterData.D2);
+				diameterData.Add(DiameterData.D3);
+				diameterData.Add(DiameterData.D4);
 				foreach (DiameterData dd in diameterData)
 				{
 					if (Info.Diameters.ContainsKey(dd))

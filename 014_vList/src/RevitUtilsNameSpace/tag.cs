@@ -39,6 +39,14 @@ namespace RevitUtilsNameSpace
         /// </summary>
         public static bool TaggingInProgress = false;
 
+        /// <summary>A started transaction on the active document, named as createTags names its own.</summary>
+        internal static Transaction beginTransaction()
+        {
+            Transaction t = new Transaction(appInfo.rt.doc);
+            t.Start("vTag");
+            return t;
+        }
+
         public static XYZ Midpoint(XYZ p, XYZ q)
         {
             return p + (0.5 * (q - p));

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using BelsaVia;
-using LorneBex;
 using ZenbeRel;
 using vList.ComponentManager;
 using vList.helpers;

@@ -3,7 +3,6 @@ using System.Windows;
 using Zenvizo;
 using DalsaVia;
 using BelsaVia;
-using VikingControls;
 using ZenbeRel;
 using vList.helpers;
 using vListProgramConfiguration;

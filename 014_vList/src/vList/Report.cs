@@ -10,9 +10,9 @@ using vListReports.reports.common;
 using static vList.helpers.fileManager;
 using configNameSpace;
 using vListData;
+using table = vListData.table;
 using ZenbeRel;
 using vListDockedPannels;
-using vListControls;
 using System.Windows;
 
 namespace vList
@@ -43,9 +43,8 @@ namespace vList
                 table.close();
                 process = new Process();
                 process.StartInfo.FileName = Path.Combine(configCommon.vikingExePath, "vListReportManager.exe");
-                // The first argument tells the report program which host started it: D for
-                // desktop, R for Revit.
-                process.StartInfo.Arguments = (appInfo.isDesktop ? "D \"" : "R \"") + prjFileName + "\"";
+                // The report program reads the options file saved above, which names the project.
+                process.StartInfo.Arguments = "\"" + configCommon.vListReportJson + "\"";
                 process.StartInfo.ErrorDialog = true;
                 process.StartInfo.WorkingDirectory = configCommon.vikingExePath;
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;

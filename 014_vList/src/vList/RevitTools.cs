@@ -1,3 +1,4 @@
+extern alias vDesign;
 using Autodesk.Revit.UI;
 using System;
 using System.Collections.Generic;
@@ -18,7 +19,6 @@ using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB;
 using DalsaVia;
-using VikingControls;
 using vListDockedPannels;
 using vListWizard;
 using vList.helpers;
@@ -246,7 +246,7 @@ namespace vList
         }
         public void ShowInformationLibrary()
         {
-            appInfo.informationWindow = new InformationLibrary.xHelpAbout();
+            appInfo.informationWindow = new vDesign::InformationLibrary.xHelpAbout();
             appInfo.informationWindow.ShowDialog();
         }
 

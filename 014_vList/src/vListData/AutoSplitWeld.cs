@@ -116,7 +116,7 @@ namespace vListData
             }
             catch (Exception ex)
             {
-                BelsaVia.log.fatal(BelsaVia.log.eApp.Hyprison, "AutoSplitWeld.Process error: " + ex.Message, log2Server: true);
+                BelsaVia.log.fatal(BelsaVia.log.eApp.Hyprison, "AutoSplitWeld.Process error: " + ex.Message, showMessage: false);
                 BelsaVia.MsgBox.Show("AutoSplit error: " + ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
                 return -1;
             }

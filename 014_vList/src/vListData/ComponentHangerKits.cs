@@ -5,7 +5,7 @@ using System.Data;
 using System.Linq;
 using System.Runtime.InteropServices;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.Window;
-using static vListData.configNameSpace;
+using configNameSpace;
 
 namespace vListData
 {

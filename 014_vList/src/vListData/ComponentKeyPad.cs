@@ -6,7 +6,6 @@ using BelsaVia;
 using static BelsaVia.log;
 using ZenbeRel;
 using vList.helpers;
-using vList.forms;
 using FenmeRia;
 using Zenvizo;
 using configNameSpace;

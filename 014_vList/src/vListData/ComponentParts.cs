@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using BelsaVia;
 using configNameSpace;
 using vListUtils;
-using Messages2;
 
 namespace vListData
     {
@@ -96,7 +95,7 @@ namespace vListData
             // When no project is open, the configured fabrication location is used in place of the
             // project's location.
             string FabLocationGid = table.project== null ? config_vList.FabLocationGid : table.project.Location ;
-            string ZenvizoLocationGid = config_vList.ZenvizoLocation;
+            string ZenvizoLocationGid = config_vList.VikingLocation;
 
             // Owner "V" may edit and delete every row. In CSR mode at a non-home location, and in
             // the final fallback branch, only rows owned by 'U' get enabled fields and a delete
@@ -109,13 +108,13 @@ namespace vListData
                 addIcon      = " , '" + configCommon.addPng + "' add_image ";
                 sDeleteIcon  = " , '" + configCommon.delPng + "' as " + "del_image ";
                 }
-            else if (config_vList.isCSRMode && config_vList.ZenvizoLocation != config_vList.FabLocationGid) {
+            else if (config_vList.isCSRMode && config_vList.VikingLocation != config_vList.FabLocationGid) {
                 sDisable_part_number = " , IIF(cp.owner='U', 1, 0) as " + "enable_part_number \n";
                 showHideRows         = " , IIF(cp.owner='U', 1, 0) as " + "disable_row \n";
                 addIcon              = " , '" + configCommon.addPng + "' add_image ";
                 sDeleteIcon          = " , IIF(cp.owner='U', '" + configCommon.delPng + "', null) as " + "del_image ";
                 }
-            else if (config_vList.ZenvizoLocation== config_vList.FabLocationGid )
+            else if (config_vList.VikingLocation== config_vList.FabLocationGid )
                 {
                 sDisable_part_number = " , 0 as " + "enable_part_number \n";
                 showHideRows         = " , 0 as " + "disable_row \n";
@@ -343,7 +342,7 @@ namespace vListData
             // {0} is replaced later with the column name. For pipe and terminal components the
             // condition becomes D1=D1, so the diameter is ignored and every size is returned.
             string where = " where component_gid= '" + sqlText(componentgId) + "'" +
-                " " + "and " + "iif(c.component_type in(" + (int)compType.pipe + "," + (int)compType.terminal + ")," + "D1" + "=" + "D1" + "," + "{0}" + "=" + "'" + diameterId + "')" + "\n";
+                " " + "and " + "iif(c.component_type in(" + (int)Components.eComponentType.UnKnown + "," + (int)Components.eComponentType.ATR + ")," + "D1" + "=" + "D1" + "," + "{0}" + "=" + "'" + diameterId + "')" + "\n";
 
             string sSql = " select components_parts.*,\n IFNULL(s1.imperial_desc is null, '') as d1str,\n IFNULL(s2.imperial_desc is null, '') as d2str,\n IFNULL(s3.imperial_desc is null, '') as d3str,\n IFNULL(s4.imperial_desc is null, '') as d4str\n from components_parts \n left join components c on c.gid=component_gid \n left join sizes2 as s1 on s1.id=d1 \n left join sizes2 as s2 on s2.id=d2 \n left join sizes2 as s3 on s3.id=d3 \n left join sizes2 as s4 on s4.id=d4 \n" + where + " order by s1.imperial_val,s2.imperial_val";
             try
@@ -491,7 +490,7 @@ namespace vListData
         public void delete(DataRow dr)
             {
             // Owners other than V cannot delete anything at the home location.
-            if (config_vList.CurrentOwner != "V" && config_vList.ZenvizoLocation== config_vList.FabLocationGid)
+            if (config_vList.CurrentOwner != "V" && config_vList.VikingLocation== config_vList.FabLocationGid)
                 {
                 return;
                 }
@@ -499,8 +498,8 @@ namespace vListData
                 {
                 // Outside CSR mode at another location, owned rows must pass the corporate check
                 // before they can be deleted.
-                if (!config_vList.isCSRMode || !(config_vList.ZenvizoLocation != config_vList.FabLocationGid)) {
-                    if (!table.ZenvizoCorporateCheck(TableName, (string)dr["owner"], false))
+                if (!config_vList.isCSRMode || !(config_vList.VikingLocation != config_vList.FabLocationGid)) {
+                    if (!table.VikingCorporateCheck(TableName, (string)dr["owner"], false))
                         {
                         return;//no can do
                         }
@@ -539,7 +538,7 @@ namespace vListData
             return SqlUtils
                 .read("select 'None' as cgid,'None' as nam  union select c.gid as cgid,s.short_name||'-'||c.name as nam from components c " +
                 " join subcategory s on s.gid=c.subcategory_gid " +
-                "where c.component_type='" + (int)compType.nipple + "' order by nam;")
+                "where c.component_type='" + (int)Components.eComponentType.Nipple + "' order by nam;")
                 .AsEnumerable()
                 .ToDictionary(row => row.Field<String>(0),
                               row => row.Field<String>(1));
@@ -593,7 +592,7 @@ namespace vListData
             // A cap keeps its stored d2 unchanged. For other types, every size that equals d1
             // follows the new pipe diameter. For example, with d1=5, d2=5, d3=3 and new diameter
             // 7, the search is d1=7, d2=7, d3=3.
-            if (component_type == (long)compType.cap)
+            if (component_type == (long)Components.eComponentType.Cap)
                 {
                 whereClauses.Add("d2='" + d2 + "'");
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
 using System.Windows.Forms;
 using BelsaVia;
 using ZenbeRel;
@@ -42,7 +41,7 @@ namespace vListData
             // Without an open project, the configured fabrication location stands in for the
             // project location.
             string projLoc =  table.project==null ? configNameSpace.config_vList.FabLocationGid : table.project.Location ;
-            string vikLoc = configNameSpace.config_vList.ZenvizoLocation;
+            string vikLoc = configNameSpace.config_vList.VikingLocation;
             bool isZenvizoLoc = vikLoc== projLoc;
             string enableV, enableU;
             if (isZenvizoLoc) {
@@ -122,7 +121,7 @@ namespace vListData
             string sql = "begin transaction;";
 
             string loc = table.project == null ? configNameSpace.config_vList.FabLocationGid : table.project.Location;
-            string vikLocationId = configNameSpace.config_vList.ZenvizoLocation;
+            string vikLocationId = configNameSpace.config_vList.VikingLocation;
 
             string owner, location;
 

@@ -244,7 +244,7 @@ namespace vListData
                 " join components c on c.gid=wo.component_gid " +
                 " join subcategory sc on sc.gid=c.subcategory_gid " +
                 " join category cat on cat.gid=sc.category_gid " +
-                " where l.deleted_at is null and cat.e_type=" + ((int)table_component.category_type.Weld).ToString() +
+                " where l.deleted_at is null and cat.e_type=" + ((int)Category.eCategoryType.Weld).ToString() +
                 whereForPieces("Weld", "wp", false, false, false, false, true /*excludeOutlet*/, false) +
                 " group by wo.component_gid";
 
@@ -263,7 +263,7 @@ namespace vListData
                 " join components c on c.gid=tp.component_gid " +
                 " join subcategory sc on sc.gid=c.subcategory_gid " +
                 " join category cat on cat.gid=sc.category_gid " +
-                " where l.deleted_at is null and cat.e_type=" + ((int)table_component.category_type.Thread).ToString() +
+                " where l.deleted_at is null and cat.e_type=" + ((int)Category.eCategoryType.Fittings).ToString() +
                 whereForPieces("Thread", "tp", false, false, false, false, false, false, true /*excludeThreadFitting*/) +
                 " group by tp.component_gid";
 
@@ -283,7 +283,7 @@ namespace vListData
                 " join components c on c.gid=wp.component_gid " +
                 " join subcategory sc on sc.gid=c.subcategory_gid " +
                 " join category cat on cat.gid=sc.category_gid " +
-                " where l.deleted_at is null and cat.e_type=" + ((int)table_component.category_type.Grooved).ToString() +
+                " where l.deleted_at is null and cat.e_type=" + ((int)Category.eCategoryType.Grooved).ToString() +
                 whereForPieces("Weld", "wp", false, false, false, false, false, false, false, true /*excludeGroovedFitting*/) +
                 " group by wp.component_gid";
 

@@ -90,7 +90,7 @@ namespace vListData
             }
             ss += "select s.gid,s.name,s.sort_order as sort from subcategory s " +
                     " join category cat on cat.gid=s.category_gid " +
-                    " where e_type='" + (Category.eHanger).ToString() + "' order by s.name;";
+                    " where e_type='" + ((int)Category.eCategoryType.HangerKits).ToString() + "' order by s.name;";
             DataTable dt = SqlUtils.read(ss);
 
             return dt.AsEnumerable().ToDictionary(row => row.Field<string>(1), row => row.Field<string>(0));
@@ -103,7 +103,7 @@ namespace vListData
         {
             var favs = Newtonsoft.Json.JsonConvert.DeserializeObject<List<string>>(configNameSpace.config_vList.FavoriteHangers) ?? new List<string>();
             string imageWidth = this.ImageWidth.ToString("N2");
-            var dir = configNameSpace.config_vList.zenvizoStockListingData + "\\images\\hangers\\";
+            var dir = configNameSpace.config_vList.vikingStockListingData + "\\images\\hangers\\";
             string ss = "select '" + sqlText(dir) + "'||png_default as png,k.component_gid as gid,iif(png_default='cynotor.png',c.name,'') as txt ,'' as fav_image," +
                 "'" + imageWidth + "' as ImageWidth, m.family_name,m.type_name " +
                 "  from " + table.componentKeyPad.TableName + " k " +
@@ -113,7 +113,7 @@ namespace vListData
                 " left join map m on m.component_gid=c.gid ";
             if (!this.HangerKitGid.Contains("Favorites") || favs.Count == 0)
             {
-                ss += " where cat.e_type='" + (Category.eHanger).ToString() + "' and s.gid='" + sqlText(this.HangerKitGid) + "'";
+                ss += " where cat.e_type='" + ((int)Category.eCategoryType.HangerKits).ToString() + "' and s.gid='" + sqlText(this.HangerKitGid) + "'";
             }
             else
             {
@@ -366,7 +366,7 @@ namespace vListData
 
         public DataTable read()
         {
-            var dir = configNameSpace.config_vList.zenvizoStockListingData + "\\images\\hangers\\";
+            var dir = configNameSpace.config_vList.vikingStockListingData + "\\images\\hangers\\";
             string ss = "select hl.id,hl.gid,line_name,qty,IFNULL(import_desc, name) as hanger_kit_name,hanger_kit_gid,element_id,fabricate_hanger,hl.notes,color_name,user_modified," +
                 " '' as error_text, '' as error_column_name , 0 as error_number " +
                 configCommon.add_image + configCommon.del_image + configCommon.loc_image +
@@ -388,7 +388,7 @@ namespace vListData
 
         internal DataTable read2(bool fabIt)
         {
-            var dir = configNameSpace.config_vList.zenvizoStockListingData + "\\images\\hangers\\";
+            var dir = configNameSpace.config_vList.vikingStockListingData + "\\images\\hangers\\";
             string ss = "select hl.gid,line_name,qty, name,hanger_kit_gid,element_id,user_modified,hl.notes," +
                 " '' error_text, '' error_column_name , 0 as error_number, " +
                 "'" + sqlText(dir) + "' || IIF(png_defined is not '',png_defined,png_default) as png  " +
@@ -732,7 +732,7 @@ namespace vListData
 
                 //we need to delete the mismatched diameter message if there is one
 
-                SqlUtils.executeNonQuery("delete from " + table.messages.TableName + "  where line_gid='" + sqlText(hanger_line_gid) + "' and eid='" + (long)Messages.eNumber.eMismatchedDiameters + "'");
+                SqlUtils.executeNonQuery("delete from " + table.messages.TableName + "  where line_gid='" + sqlText(hanger_line_gid) + "' and eid='" + (long)Messages.eNumber.eInvalidHangerDiameter + "'");
 
 
                 DataTable dt = SqlUtils.read("select * from " + this.TableNameParts + " where hanger_line_gid='" + sqlText(hanger_line_gid) + "';");

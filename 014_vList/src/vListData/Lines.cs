@@ -5,21 +5,14 @@ using System.Linq;
 using System.Windows;
 using BelsaVia;
 using LorneBex;
-using vListRevitInterfaceLib;
-using vListReports.pipeNailCode;
 using vListReports;
-using static vListReports.clsValidateData;
 using static BelsaVia.log;
-using static LorneBex.alterClass;
-using static vListData.tableStats;
 using static ZenbeRel.res;
-using MsgBox = VikingControls.MsgBox;
 
 using RevitTraceInterface;
 using static vListData.table;
 using static vListData.Messages;
 using System.Data.SQLite;
-using static vListRevitInterface.vListRevit;
 using RevitCmdNameSpace;
 
 namespace vListData
@@ -725,7 +718,7 @@ namespace vListData
 
 
                     //  if this is a coupling or notch, it goes to the looseparts
-                    if (f.Component == FabFittings.eFittings.Coupling || f.Component == FabFittings.eFittings.Notch)
+                    if (f.Component == FabFittings.eFittings.COUPLING || f.Component == FabFittings.eFittings.Notch)
                     {
                         looseParts.insertFromRevit(gidPiece, lineName, f.FamilyName, f.TypeName, f.ElementId, sizes.getSizeString(f.Dimensions), f.PartNumber, 1, true);
                         lastComponent = f.Component;
@@ -742,7 +735,7 @@ namespace vListData
                     // going to loose parts below.
                     if (nMakeOnFlangeCount == 0)
                     {
-                        if (bFirstMakeOnFlange || f.Component == FabFittings.eFittings.Flange)
+                        if (bFirstMakeOnFlange || f.Component == FabFittings.eFittings.FLANGE)
                         {
                             nMakeOnFlangeCount++;
                             if (p.isWeldLine && table.config.WeldMakeOnFlange == "Y")
@@ -751,7 +744,7 @@ namespace vListData
                             }
                             else if (p.isThreadLine && table.config.ThreadMakeOnFlange == "Y")
                             {
-                                bFirstMakeOnFlange = f.Component == FabFittings.eFittings.Flange;
+                                bFirstMakeOnFlange = f.Component == FabFittings.eFittings.FLANGE;
 
                                 gidFlangeOutlet = System.Guid.NewGuid().ToString();
                                 q += "insert into  '" + TableNamePieces + 
@@ -798,7 +791,7 @@ namespace vListData
                             messages.log(eNumber.eTooManyOutlets, strMarkLocPiece, warnMsg, f.ElementId, lineGid_, "", "");
                         }
                     }
-                    if (f.Component == FabFittings.eFittings.Elbow)
+                    if (f.Component == FabFittings.eFittings.ELBOW)
                     {
                         string warnMsg = $"Invalid {f.Info.ElbowAngle.ToString()} degree angle on elbow fitting:{f.FamilyName} {f.TypeName}";
                         messages.log(eNumber.eElbowAngle, strMarkLocPiece, warnMsg, f.ElementId, lineGid_, "", "");
@@ -813,13 +806,13 @@ namespace vListData
                     } 
                     //  end add error checks
 
-                    if (!(endPrep.EndsWith("T")) && !(endPrep.EndsWith("P") && f.Component == FabFittings.eFittings.Flange))
+                    if (!(endPrep.EndsWith("T")) && !(endPrep.EndsWith("P") && f.Component == FabFittings.eFittings.FLANGE))
                         makeOn = false;
                     // Only the first non-coupling fitting on the piece is fabricated on. Later
                     // ones fall to the loose-part branch.
                     if (makeOn && nFittingCount == 1)
                     {
-                        if (f.Component == FabFittings.eFittings.Flange)
+                        if (f.Component == FabFittings.eFittings.FLANGE)
                         {
                             // will not fab flanges on start with flange
                             // they may want another flange at the end 
@@ -827,7 +820,7 @@ namespace vListData
                             outletComponentGid = p.isThreadLine ? table.config.ThreadMakeOnFlangeType : table.config.WeldMakeOnFlangeType;
                         }
                         string outletComponentPartGid = components.getPart(outletComponentGid, f.Dimensions);
-                        string strMakeOn = f.Component == FabFittings.eFittings.Coupling || f.Component == FabFittings.eFittings.Notch ? "B" : "Y";
+                        string strMakeOn = f.Component == FabFittings.eFittings.COUPLING || f.Component == FabFittings.eFittings.Notch ? "B" : "Y";
                         // A null part means no catalog part fits these sizes. The fitting is then
                         // marked with a note, logged, and added to loose parts instead.
                         if (outletComponentPartGid != null)
@@ -846,7 +839,7 @@ namespace vListData
                         else
                         {
                             //  dont alter the type if its a coupling or notch they are already loose parts 
-                            strMakeOn = f.Component == FabFittings.eFittings.Coupling || f.Component == FabFittings.eFittings.Notch ? "B" : "Y";
+                            strMakeOn = f.Component == FabFittings.eFittings.COUPLING || f.Component == FabFittings.eFittings.Notch ? "B" : "Y";
                             string strProblem = "A fitting was not found for:"
                                 + sizes.getSizeString(f.Dimensions) + " " + f.FamilyName + " " + f.TypeName + ". The item will be added to loose.";
                             q += $"update {TableNameOutlet} set make_on='{strMakeOn}',notes='{SqlUtils.fixText(strProblem)}' where gid='{gidPiece}';";
@@ -857,10 +850,10 @@ namespace vListData
                     else
                     {
                         //  dont add flange after grooved flange starts.
-                        if (!(nMakeOnFlangeCount > 0 && f.Component == FabFittings.eFittings.Flange))
+                        if (!(nMakeOnFlangeCount > 0 && f.Component == FabFittings.eFittings.FLANGE))
                         {
                             int qty = 1;
-                            if (f.Component == FabFittings.eFittings.Coupling && f.Component == lastComponent)
+                            if (f.Component == FabFittings.eFittings.COUPLING && f.Component == lastComponent)
                             {
                                 // double couplings at end remove one but save for validation
                                 string strWarning = $"Duplicate coupling found qty will be zero for fitting :{f.FamilyName} {f.TypeName}";

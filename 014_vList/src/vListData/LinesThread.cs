@@ -1,10 +1,7 @@
 using System.Windows.Controls;
 using vListUtils;
 using BelsaVia;
-using VikingDB;
-using VikingRevit.Tables;
 using static vListData.Lines;
-using static VikingDB.vikDB;
 
 namespace vListData
 {

@@ -77,7 +77,7 @@ namespace vListData {
         }
 
         internal void delete (DataRow dr) {
-            if (!table.ZenvizoCorporateCheck(TableName, (string)dr["owner"], false)) {
+            if (!table.VikingCorporateCheck(TableName, (string)dr["owner"], false)) {
                 return;
             }
 

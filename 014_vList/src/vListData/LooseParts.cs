@@ -258,7 +258,7 @@ namespace vListData
         }
 
         internal string insertFromRevitSql
-            (string gidPiece, string lineName, string familyName, string _1, long elementId, string dims, string partNumber, int qty = 1, bool deleteElement = true)
+            (string gidPiece, string lineName, string familyName, string _1, long elementId, string dims, string partNumber = "", int qty = 1, bool deleteElement = true)
         {
             var fam = familyName.ToUpper();
 
@@ -286,7 +286,7 @@ namespace vListData
             return sql;
         }
 
-        internal void insertFromRevit(string gidPiece, string lineName, string familyName, string typeName, long elementId, string dims, string partNumber, int qty = 1, bool deleteElement = true)
+        internal void insertFromRevit(string gidPiece, string lineName, string familyName, string typeName, long elementId, string dims, string partNumber = "", int qty = 1, bool deleteElement = true)
         {
             var sql = insertFromRevitSql(gidPiece, lineName, familyName, typeName, elementId, dims, partNumber, qty, deleteElement);
             if (sql != "")
@@ -305,7 +305,7 @@ namespace vListData
 
         internal Dictionary<string, string> getPartsKitSubCategories()
         {
-            var dt = SqlUtils.read($"select gid, name from subcategory where type_code='{(int)vListEnums.subCategoryType.PartKits}' order by name;");
+            var dt = SqlUtils.read($"select gid, name from subcategory where type_code='{(int)SubCategory.eSubCategoryType.PartsKit}' order by name;");
 
             var result = new Dictionary<string, string>();
             foreach (DataRow dr in dt.Rows)
@@ -323,13 +323,13 @@ namespace vListData
         {
             if (String.IsNullOrEmpty(subCatGid))
             {
-                var catGid = (string)SqlUtils.executeScalar($"select gid from category where e_type='{(int)vListEnums.categoryType.Parts}' limit 1;", true);
+                var catGid = (string)SqlUtils.executeScalar($"select gid from category where e_type='{(int)Category.eCategoryType.Parts}' limit 1;", true);
                 if (String.IsNullOrEmpty(catGid)) { return false; }
 
                 subCatGid = Guid.NewGuid().ToString();
 
                 SqlUtils.execute($"insert into subcategory (gid, category_gid, name, owner, notes, type_code) " +
-                                        $"values ('{subCatGid}','{catGid}','" + SqlUtils.fixText(newSubCatName) + "','" + configNameSpace.config_vList.CurrentOwner + $"','','{(int)vListEnums.subCategoryType.PartKits }');");
+                                        $"values ('{subCatGid}','{catGid}','" + SqlUtils.fixText(newSubCatName) + "','" + configNameSpace.config_vList.CurrentOwner + $"','','{(int)SubCategory.eSubCategoryType.PartsKit }');");
             }
 
             var kitGid = Guid.NewGuid().ToString();

@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
-using VikingControls;
 using Autodesk.Revit.DB;
 using System.Linq;
 using LorneBex;
 using System.Data;
 using System.Windows.Forms;
-using vListForms;
 using log = BelsaVia.log;
-using vListDataSet;
 using configNameSpace;
-using vListQuoteManager;
 using static vListData.MapParts;
 
 namespace vListData

@@ -38,7 +38,7 @@ namespace vListData {
             string locationgid = table.project == null ? configNameSpace.config_vList.FabLocationGid : table.project.Location;
 
             if (fieldName == "part_number") {
-                if (locationgid != configNameSpace.config_vList.ZenvizoLocation && (string)dr["owner"] == "V") {
+                if (locationgid != configNameSpace.config_vList.VikingLocation && (string)dr["owner"] == "V") {
                     gid = "";
                 }
 
@@ -121,19 +121,19 @@ namespace vListData {
 
                 partNumberJoin = "  left join part_numbers p on cp.gid=p.component_part_gid and p.location_gid='" + locationgid + "' \n";
                 partNumberJoinZenvizo = "  left join part_numbers p on cp.gid=p.component_part_gid" +
-                    " and p.location_gid='" + configNameSpace.config_vList.ZenvizoLocation + "' \n";
+                    " and p.location_gid='" + configNameSpace.config_vList.VikingLocation + "' \n";
 
             } else {
                 vlistNameFld = " IIF(s.short_name is null or s.short_name='',s.name, s.short_name) ||' '||c.name ||' '||  "+
                     "IIF(cp.name is NULL,c.name,cp.name)   as vlist_name, \n";
                 tableName = " from components_parts cp \n";
                 partNumberJoin = "  left join part_numbers p on cp.gid=p.component_part_gid and p.location_gid='" + locationgid + "' \n";
-                partNumberJoinZenvizo = "  left join part_numbers p on cp.gid=p.component_part_gid and p.location_gid='" + configNameSpace.config_vList.ZenvizoLocation + "' \n";
+                partNumberJoinZenvizo = "  left join part_numbers p on cp.gid=p.component_part_gid and p.location_gid='" + configNameSpace.config_vList.VikingLocation + "' \n";
             }
 
             string sqlStrUser = "";
             string notIn = "";
-            if (locationgid != configNameSpace.config_vList.ZenvizoLocation) {
+            if (locationgid != configNameSpace.config_vList.VikingLocation) {
                 sqlStrUser = "select 'parts_user' as table_type,\n " +
                     vlistNameFld +
                     " p.gid as part_number_gid,\n" +
@@ -155,7 +155,7 @@ namespace vListData {
                 notIn = "   and component_part_gid not in (select component_part_gid from part_numbers where  location_gid='" + locationgid + "' )\n ";
             }
             string editlock = "1";
-            if (locationgid == configNameSpace.config_vList.ZenvizoLocation && configNameSpace.config_vList.CurrentOwner != "V") {
+            if (locationgid == configNameSpace.config_vList.VikingLocation && configNameSpace.config_vList.CurrentOwner != "V") {
                 editlock = "0";
             }
             sqlStrUser = sqlStrUser + "select 'parts_zenvizo' as table_type,\n" +

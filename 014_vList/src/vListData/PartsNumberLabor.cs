@@ -65,14 +65,14 @@ namespace vListData
                 del_image = " , '" + configNameSpace.configCommon.delPng + "' as del_image ";
             }
             else if (configNameSpace.config_vList.isCSRMode && (
-                configNameSpace.config_vList.ZenvizoLocation != configNameSpace.config_vList.FabLocationGid ))
+                configNameSpace.config_vList.VikingLocation != configNameSpace.config_vList.FabLocationGid ))
             {
                 enable_part_number = " , IIF(cp.owner='U', 1, 0) as enable_part_number \n";
                 disable_row = " , IIF(cp.owner='U', 1, 0) as disable_row \n";
                 add_image = " , '" + configNameSpace.configCommon.addPng + "' add_image ";
                 del_image = " , IIF(cp.owner='U', '" + configNameSpace.configCommon.delPng + "', null) as del_image ";
             }
-            else if (configNameSpace.config_vList.ZenvizoLocation == configNameSpace.config_vList.FabLocationGid)
+            else if (configNameSpace.config_vList.VikingLocation == configNameSpace.config_vList.FabLocationGid)
             {
                 enable_part_number = " , 0 as enable_part_number \n";
                 disable_row = " , 0 as disable_row \n";

@@ -8,7 +8,6 @@ namespace vListData
     using System.Linq;
     using System.Windows.Forms;
     using BelsaVia;
-    using VikingControls;
     using vListReports;
     using vListUtils;
 

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
-using OxyPlot;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -8,18 +7,12 @@ using System.Linq;
 using System.Security.Cryptography;
 using vListUtils;
 using BelsaVia;
-using VikingDB;
-using VikingRevit.Tables;
 using configNameSpace;
 using static configNameSpace.configCommon;
 using static configNameSpace.config_vList;
-using static vListData.ConstraintsPipes;
 using static vListData.Lines;
-using static vListData.ngon;
 using static vListUtils.convert;
-using OxyPlot.Wpf;
 using Autodesk.Revit.UI;
-using static vListData.dataError;
 using System.CodeDom;
 
 namespace vListData
@@ -518,7 +511,7 @@ namespace vListData
                  order by piece_id";
 
 
-            DataTable dt = vikDB.SqlUtils.read(sql);
+            DataTable dt = SqlUtils.read(sql);
             return dt;
         }
 
@@ -552,13 +545,13 @@ namespace vListData
 
                 // When the line has no rows, max returns null and this cast fails, so the call
                 // ends in the catch and returns "".
-                object count = vikDB.SqlUtils.executeScalar("select IIF(piece_id is null, 1,max(piece_id) )  " +
+                object count = SqlUtils.executeScalar("select IIF(piece_id is null, 1,max(piece_id) )  " +
                      "from threadPieces where line_gid='" + sqlText((string)dr["line_gid"]) + "'", true);
 
                 long newPieceId = (long)count + 1;
 
                 //insert the record with the new gid and piece id
-                vikDB.SqlUtils.executeScalar("insert into threadPieces (" + columnNamewithsliceWithGid + ")  " +
+                SqlUtils.executeScalar("insert into threadPieces (" + columnNamewithsliceWithGid + ")  " +
                     "select '" + newGid + "','" + newPieceId.ToString() + "'," + columnNamewithslice +
                     " from threadPieces where gid ='" + sqlText((string)dr["gid"]) + "';", true);
 
@@ -614,13 +607,13 @@ namespace vListData
                 if (pieceType != "h")
                 {
                     //shift the next records 
-                    vikDB.SqlUtils.executeScalar("update threadPieces set piece_id=piece_id+1 " +
+                    SqlUtils.executeScalar("update threadPieces set piece_id=piece_id+1 " +
                         "where line_gid='" + sqlText(line_gid) + "' and piece_id>'" + source_piece_id.ToString() + "';", true);
 
                     source_piece_id++;
                 }
                 //insert the record with the new gid and piece id
-                vikDB.SqlUtils.executeScalar("insert into threadPieces (" + columnNamewithsliceWithGid + ")  " +
+                SqlUtils.executeScalar("insert into threadPieces (" + columnNamewithsliceWithGid + ")  " +
                     "select '" + newGid + "','" + source_piece_id.ToString() + "','" + sqlText(line_gid) + "'," + columnNamewithslice +
                     " from threadPieces where gid ='" + sqlText((string)dr["gid"]) + "';", true);
 
@@ -689,7 +682,7 @@ namespace vListData
                           " join ThreadLines tl on tl.gid=line_gid where tp.deleted_at is null and tp.element_id='" +
                           elementId.ToString() + "' and length>0;";
 
-            DataTable dt = vikDB.SqlUtils.read(sql);
+            DataTable dt = SqlUtils.read(sql);
             var names = dt.AsEnumerable().Select(p => p.Field<string>("name")).ToList();
 
 
@@ -707,7 +700,7 @@ namespace vListData
             where t.gid='{sqlText(lineGid)}' 
             and deleted_at is null";
 
-            DataTable dt = vikDB.SqlUtils.read(sql);
+            DataTable dt = SqlUtils.read(sql);
 
             if (dt.Rows.Count == 0)
             {
@@ -738,7 +731,7 @@ namespace vListData
              update(tableName, lineGid, "component_part_gid_second", new_component_part_gid_second,transactionId);
 
 
-            object start_fitting_name = vikDB.SqlUtils.executeScalar("select  sSecond.short_name||'-'|| cSecond.name ||'-'||pSecond.name" +
+            object start_fitting_name = SqlUtils.executeScalar("select  sSecond.short_name||'-'|| cSecond.name ||'-'||pSecond.name" +
                      " as second_fitting_name " +
                      " from components_parts pSecond" +
                      " left join components cSecond on cSecond.gid=pSecond.component_gid" +

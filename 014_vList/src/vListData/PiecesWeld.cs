@@ -5,7 +5,6 @@ using System.Text;
 using System.Data;
 using System.Windows.Controls;
 using BelsaVia;
-using systemwide;
 using System.Windows.Controls.Primitives;
 using vListUtils;
 using configNameSpace;
@@ -673,9 +672,9 @@ namespace vListData
             // Pipe and nipple parts are left out here, so their outlets have no entry in innerDir
             // and keep their current part.
             var innerRows = SqlUtils.read("select cp.gid as cp_gid, cp.d1, cp.d2, cp.d3, cp.d4, c.component_type, c.gid as component_gid from components_parts cp join components c on c.gid = cp.component_gid where cp.gid in (" + inner + ")" +
-                // =3 means PIPE, =4 means NIPPLE. See BelsaVia.vList.e_type(). Excluding these items because they are
+                // Nipple and plain (pipe) components are excluded because they are
                 // capable of a much more complex set of properties with different diameters and other properties.
-                " and c.component_type not in (" + ((long)vList.e_type.NIPPLE).ToString() + "," + ((long)vList.e_type.PIPE).ToString() + ")"
+                " and c.component_type not in (" + ((long)Components.eComponentType.Nipple).ToString() + "," + ((long)Components.eComponentType.UnKnown).ToString() + ")"
             );
             var innerDir = innerRows.AsEnumerable().ToDictionary(r => (string)r["cp_gid"]);
 
@@ -708,7 +707,7 @@ namespace vListData
                         , $"d1='{SqlText(diameterId)}'"
                     };
                     // A reducer keeps its second size and only its first size follows the piece.
-                    if (compType == (long) vList.e_type.REDUCER)
+                    if (compType == (long) Components.eComponentType.Fitting)
                     {
                         sqlParts.Add($"d2='{d2}'");
                     }
@@ -794,7 +793,7 @@ namespace vListData
                 + " join components_parts cp on l.component_part_gid=cp.gid join components c on cp.component_gid=c.gid "
                 + " join subcategory s on s.gid=c.subcategory_gid "
                 + " join category cat on cat.gid=s.category_gid "
-                +(fittings? " where cat.e_type is not '"+(long)vList.e_type.OUTLET+"' ": " where cat.e_type='" + (long)vList.e_type.OUTLET + "' ")
+                +(fittings? " where cat.e_type is not '"+(long)Category.eCategoryType.Weld+"' ": " where cat.e_type='" + (long)Category.eCategoryType.Weld + "' ")
                 +" and  (l.component_gid !='"+config_vList.OINoFitting+"' and l.component_gid != '"+config_vList.ODINoFitting+"' and l.component_gid!='')"
                 +"group by component_part_gid");
         }
@@ -825,7 +824,7 @@ namespace vListData
         /// from the piece start. Rows are read ordered by piece and outlet so that each piece's
         /// outlets arrive together and in sequence. Only deleted_at-null outlets take part.
         /// </summary>
-        public void setAllCenterLengths(string transactionId)
+        public void setAllCenterLengths(string transactionId = "")
         {
             try
             {
@@ -875,7 +874,7 @@ namespace vListData
         /// sum of center lengths within its piece, in outlet order. For example, centers of 2.0,
         /// 3.5 and 3.5 give runs of 2.0, 5.5 and 9.0.
         /// </summary>
-        public void setAllRunLengths(string transactionId)
+        public void setAllRunLengths(string transactionId = "")
         {
             try
             {

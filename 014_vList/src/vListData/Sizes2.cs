@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Data;
 using vList;
-using VikingControls;
 using BelsaVia;
 using ZenbeRel;
 using vList.helpers;

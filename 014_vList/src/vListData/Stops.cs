@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using ZenbeRel;
 using BelsaVia;
 using FenmeRia;
-using vListQuoteManager.helpers;
 
 namespace vListData
 {
@@ -159,7 +158,7 @@ namespace vListData
         /// </summary>
         private void processVideoUrls()
         {
-            HelpVideos.Video  [] vids = HelpVideos.getList(configNameSpace.config_vList.title);
+            HelpVideos.Video  [] vids = HelpVideos.getList(configNameSpace.config_vList.title).ToArray();
             foreach (HelpVideos.Video video in vids)
             {
                 eNumber eVideo = (eNumber)((int)video.error);

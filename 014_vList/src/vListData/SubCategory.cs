@@ -549,7 +549,7 @@ namespace vListData
             // the repeats from the join. Names get a "source-" prefix when the category has a
             // source, for example "X-Elbow".
             Dictionary<string, string> dList =
-               SqlUtils.read($@"select s.gid,iif(cat.source is null,s.name, cat.source||'-'||s.name) as name from subcategory s join category cat on cat.gid=s.category_gid join components c on c.subcategory_gid=s.gid  where e_type='" + (int)category.eCatType.Fitting + $@"'  and s.type_code != '" + (int)eSubCategoryType.WeldOutlet + $@"'  and s.type_code != '" + (int)eSubCategoryType.UnKnown + $@"'  and s.type_code != '' " + SourceWhere("s") + " group by s.gid order by cat.source,s.name;")
+               SqlUtils.read($@"select s.gid,iif(cat.source is null,s.name, cat.source||'-'||s.name) as name from subcategory s join category cat on cat.gid=s.category_gid join components c on c.subcategory_gid=s.gid  where e_type='" + (int)Category.eCategoryType.Fittings + $@"'  and s.type_code != '" + (int)eSubCategoryType.WeldOutlet + $@"'  and s.type_code != '" + (int)eSubCategoryType.UnKnown + $@"'  and s.type_code != '' " + SourceWhere("s") + " group by s.gid order by cat.source,s.name;")
                    .AsEnumerable().ToDictionary(row => row.Field<string>(0), row => row.Field<string>(1));
 
             return dList;
@@ -578,7 +578,7 @@ namespace vListData
         internal Dictionary<string, string> getSubCategoryFittingsWeld()
         {
             Dictionary<string, string> dList =
-               SqlUtils.read($@"select s.gid,s.name as name from subcategory s join category cat on cat.gid=s.category_gid where cat.e_type='" + (int)category.eCatType.Weld + $@"' ")
+               SqlUtils.read($@"select s.gid,s.name as name from subcategory s join category cat on cat.gid=s.category_gid where cat.e_type='" + (int)Category.eCategoryType.Weld + $@"' ")
                    .AsEnumerable().ToDictionary(row => row.Field<string>(0), row => row.Field<string>(1));
 
             return dList;
@@ -631,7 +631,7 @@ namespace vListData
             // otherwise it is the plain name.
             string s = "select s.gid, IIF(s.short_name is null or s.short_name='',s.name, s.short_name||'-'||s.name) as name"
                   + "  from subcategory s join category c on c.gid=s.category_gid"
-                  + "  where e_type='" + (int)category.eCatType.HangingHardware + "' order by s.sort_order,s.name;";
+                  + "  where e_type='" + (int)Category.eCategoryType.HangerKits + "' order by s.sort_order,s.name;";
 
             // ToDictionary throws if a gid repeats. gid is the key of each subcategory row, and
             // the category join does not repeat rows.
@@ -656,7 +656,7 @@ namespace vListData
             dCategories.Add("All", "All");
             string w;
             if (cat == "All")
-                w = "  where ( e_type='" + (int)category.eCatType.Fitting + "' or e_type='" + (int)category.eCatType.Weld + "' )";
+                w = "  where ( e_type='" + (int)Category.eCategoryType.Fittings + "' or e_type='" + (int)Category.eCategoryType.Weld + "' )";
             else
                 w = " where s.category_gid='" + quoteSql(cat) + "'";
 

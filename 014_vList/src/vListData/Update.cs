@@ -8,8 +8,6 @@ using System.Globalization;
 using BelsaVia;
 using Newtonsoft.Json;
 using FenmeRia;
-using HelixToolkit.Wpf.SharpDX;
-using SharpDX;
 using System.Runtime.CompilerServices;
 using System.Data.Common;
 using configNameSpace;

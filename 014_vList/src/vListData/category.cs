@@ -240,7 +240,7 @@ namespace vListData
             if( index == "name")
                 if (validName( (string) newVal) == false)  return;
 
-            if (!table.ZenvizoCorporateCheck(TableName, (string)row["gid"]))
+            if (!table.VikingCorporateCheck(TableName, (string)row["gid"]))
                 return;
 
             // The in-memory row is updated before the database save, so the row and the table stay
@@ -284,7 +284,7 @@ namespace vListData
         /// </summary>
         public void delete(string gid)
         {
-            if (!table.ZenvizoCorporateCheck(TableName, Owner))
+            if (!table.VikingCorporateCheck(TableName, Owner))
                 return;
             // The deleted gid is recorded ahead of the delete in the same batch. Name also comes
             // from the current row.

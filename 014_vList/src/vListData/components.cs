@@ -437,7 +437,7 @@ namespace vListData
             res.waitCursor();
             var gid = GID;
             var memberGid = MemberGID;
-            if (!table.ZenvizoCorporateCheck(TableName, Owner, false)) { return; }
+            if (!table.VikingCorporateCheck(TableName, Owner, false)) { return; }
             var catGid = table.subCategory.CategoryGID;
             string q = "";
 
@@ -629,6 +629,12 @@ namespace vListData
             read(GID);
         }
 
+        /// <summary>Keeps the component at the top of the user's recently used components.</summary>
+        private void insertIntoLastUsed()
+        {
+            LastFilesUsed.set(config_vList.title + "\\LastUsedComponents", GID);
+        }
+
         public void getComponentForFitting(long fittingId, string fittingStandardMemberGid, ref string newName, ref string componentgId)
         {
             newName = "";
@@ -764,7 +770,7 @@ namespace vListData
         {
             var dt = SqlUtils.read(@"select components.gid,category.name||' '||components.name from components join subcategory on subcategory_gid=subcategory.gid
                            join category on category_gid=category.gid
-                           where category_gid='" + SqlUtils.fixText(catGid ?? "") + "' and subcategory.type_code!='" + (long)SubCategory.eSubCategoryType.ISPDrip + "';");
+                           where category_gid='" + SqlUtils.fixText(catGid ?? "") + "' and subcategory.type_code!='" + (long)SubCategory.eSubCategoryType.ISPDrop + "';");
             return dt.AsEnumerable().ToDictionary<DataRow, string, string>(row => row.Field<string>(0),
                                         row => row.Field<string>(1));
         }
@@ -773,7 +779,7 @@ namespace vListData
         {
             var dt = SqlUtils.read(@"select components.gid,category.name||' '||components.name from components join subcategory on subcategory_gid=subcategory.gid
                            join category on category_gid=category.gid
-                           where subcategory.type_code='" + (long)SubCategory.eSubCategoryType.ISPDrip + "';");
+                           where subcategory.type_code='" + (long)SubCategory.eSubCategoryType.ISPDrop + "';");
             return dt.AsEnumerable().ToDictionary<DataRow, string, string>(row => row.Field<string>(0),
                                         row => row.Field<string>(1));
         }
@@ -895,7 +901,7 @@ namespace vListData
             {
                 return AllEndPrepWeld;
             }
-            var q = @"select c.name,c.name from components c join subcategory s on s.gid=c.subcategory_gid where s.type_code='" + (long)SubCategory.eSubCategoryType.EndPrepWeld + "'";
+            var q = @"select c.name,c.name from components c join subcategory s on s.gid=c.subcategory_gid where s.type_code='" + (long)SubCategory.eSubCategoryType.EndPrep + "'";
             AllEndPrepWeld = SqlUtils.read(q).AsEnumerable()
                             .ToDictionary<DataRow, string, string>(row => row.Field<string>(0), row => row.Field<string>(1));
 
@@ -945,7 +951,7 @@ namespace vListData
         {
             // Names containing "No " are left out. A subcategory with an empty short name shows
             // only the component name.
-            var q = "select c.gid,IIF(s.short_name='',c.name,s.short_name||'-'||c.name) as name from components c join subcategory s on s.gid=c.subcategory_gid where s.type_code='" + (long)SubCategory.eSubCategoryType.WeldOUt + "' and c.name not like '%No %' order by c.sort_order";
+            var q = "select c.gid,IIF(s.short_name='',c.name,s.short_name||'-'||c.name) as name from components c join subcategory s on s.gid=c.subcategory_gid where s.type_code='" + (long)SubCategory.eSubCategoryType.WeldOutlet + "' and c.name not like '%No %' order by c.sort_order";
             return SqlUtils.read(q).AsEnumerable()
                             .ToDictionary<DataRow, string, string>(row => row.Field<string>(0), row => row.Field<string>(1));
 
@@ -959,7 +965,7 @@ namespace vListData
             // subcategory.
             if (component == BelsaVia.FabFittings.eFittings.weldOlet || component == BelsaVia.FabFittings.eFittings.threadOlet)
             {
-                component = BelsaVia.FabFittings.eFittings.tee;
+                component = BelsaVia.FabFittings.eFittings.TEE;
             }
 
             var dt = SqlUtils.read("select c.gid,c.name,number_of_outlets as n from components c join subcategory s on s.gid=c.subcategory_gid where c.fitting_id='" + (int)component + "' and s.gid='" + SqlUtils.fixText(fittingSubCategory ?? "") + "';");
@@ -1015,7 +1021,7 @@ namespace vListData
 
             // Hanger kits are copied and then the method carries on to the checks below, so a
             // hanger kit type also runs the components_parts branch in the final else.
-            if ((long)o == (long)SubCategory.eSubCategoryType.HangerKits)
+            if ((long)o == (long)SubCategory.eSubCategoryType.Hangers)
             {
 
                 //hanger kits
@@ -1042,7 +1048,7 @@ namespace vListData
                 SqlUtils.execute(q);
             }
 
-            if ((long)o == (long)SubCategory.eSubCategoryType.PartKit)
+            if ((long)o == (long)SubCategory.eSubCategoryType.PartsKit)
             {
                 q = "select gid from components_parts_kits where kit_gid='" + SqlUtils.fixText(copyComponentGid) + "';";
                 DataTable dt = SqlUtils.read(q);
@@ -1075,7 +1081,7 @@ namespace vListData
                 return;
             }
 
-            if ((long)o == (long)SubCategory.eSubCategoryType.MemberSize || (long)o == (long)SubCategory.eSubCategoryType.Pipe)
+            if ((long)o == (long)SubCategory.eSubCategoryType.ThreadPipe || (long)o == (long)SubCategory.eSubCategoryType.WeldPipe)
             {
                 q = "select gid from components_pipe where component_gid='" + SqlUtils.fixText(copyComponentGid) + "';";
                 DataTable dt = SqlUtils.read(q);
@@ -1207,7 +1213,7 @@ namespace vListData
             // every component.
             if (sub == "All")
             {
-                where = "  where (e_type='" + (long)Markup.eMarkupTypeCode.OnTop + "' or e_type='" + (long)Markup.eMarkupTypeCode.Background + "') ";
+                where = "  where (e_type='" + (long)Category.eCategoryType.Weld + "' or e_type='" + (long)Category.eCategoryType.Fittings + "') ";
             }
             else
             {
@@ -1232,7 +1238,7 @@ namespace vListData
             {
                 q = "select c.gid,c.name from components c " +
                     " join subcategory s on subcategory_gid=s.gid " +
-                    " where s.type_code='" + (long)SubCategory.eSubCategoryType.ThreadFlanged + "'  and fitting_id='" + ((long)BelsaVia.FabFittings.eFittings.threadOlet) + "';";
+                    " where s.type_code='" + (long)SubCategory.eSubCategoryType.ThreadFlanges + "'  and fitting_id='" + ((long)BelsaVia.FabFittings.eFittings.threadOlet) + "';";
             }
 
             return SqlUtils.read(q)
@@ -1251,7 +1257,7 @@ namespace vListData
                             join components c on c.gid=cp.component_gid
                             join subcategory s on s.gid=c.subcategory_gid
                             join sizes2 si on si.id=size_id
-                        where s.type_code='" + (long)SubCategory.eSubCategoryType.ISPDrip + @"'
+                        where s.type_code='" + (long)SubCategory.eSubCategoryType.ISPDrop + @"'
                         group by size_id;")
                     .AsEnumerable()
                     .ToDictionary<DataRow, long, string>(row => this.getLong(row.Field<string>(1)),
@@ -1275,26 +1281,26 @@ namespace vListData
         internal bool isBushingPlugReducer(string gid)
         {
             return SqlUtils.executeScalar($@"Select gid from components where gid='{SqlUtils.fixText(gid ?? "")}' 
-                                             and fitting_id in ('{(long)BelsaVia.FabFittings.eFittings.bushingPlug}' , '{(long)BelsaVia.FabFittings.eFittings.Plug}' , '{(long)BelsaVia.FabFittings.eFittings.Reducer}');") != null;
+                                             and fitting_id in ('{(long)BelsaVia.FabFittings.eFittings.bushingPlug}' , '{(long)BelsaVia.FabFittings.eFittings.PLUG}' , '{(long)BelsaVia.FabFittings.eFittings.REDUCER}');") != null;
             
         }
 
         internal bool isBushingPlug(string gid)
         {
             return SqlUtils.executeScalar($@"Select gid from components where gid='{SqlUtils.fixText(gid ?? "")}' 
-                                             and fitting_id in ('{(long)BelsaVia.FabFittings.eFittings.bushingPlug}' , '{(long)BelsaVia.FabFittings.eFittings.Plug}');") != null;
+                                             and fitting_id in ('{(long)BelsaVia.FabFittings.eFittings.bushingPlug}' , '{(long)BelsaVia.FabFittings.eFittings.PLUG}');") != null;
         }
 
         internal bool isTee(string gid)
         {
             return SqlUtils.executeScalar($@"Select gid from components where gid='{SqlUtils.fixText(gid ?? "")}' 
-                                             and ( fitting_id ='{(long)BelsaVia.FabFittings.eFittings.reducingTee}' or fitting_id ='{(long)BelsaVia.FabFittings.eFittings.tee}');") != null;
+                                             and ( fitting_id ='{(long)BelsaVia.FabFittings.eFittings.REDTEE}' or fitting_id ='{(long)BelsaVia.FabFittings.eFittings.TEE}');") != null;
         }
 
         internal bool isReducingTee(string gid)
         {
             return SqlUtils.executeScalar($@"Select gid from components where gid='{SqlUtils.fixText(gid ?? "")}' 
-                                             and fitting_id ='{(long)BelsaVia.FabFittings.eFittings.reducingTee}';") != null;
+                                             and fitting_id ='{(long)BelsaVia.FabFittings.eFittings.REDTEE}';") != null;
         }
 
         internal Dictionary<string, string> getGetCouplings(string fitCat)
@@ -1317,9 +1323,9 @@ namespace vListData
             var q = $@"select cat.gid,cat.name from category cat
                 join subcategory s on cat.gid=s.category_gid
                 join components c on s.gid=subcategory_gid 
-                where ((( e_type='{(int)Markup.eMarkupTypeCode.OnTop}' or e_type='{(int)Markup.eMarkupTypeCode.Background}')
+                where ((( e_type='{(int)Category.eCategoryType.Weld}' or e_type='{(int)Category.eCategoryType.Fittings}')
                                     and ( fitting_id='{(long)BelsaVia.FabFittings.eFittings.couplingWeldBoth}' or fitting_id='{(long)BelsaVia.FabFittings.eFittings.couplingWeldEnd}')) or 
-                      ( e_type='{(int)Markup.eMarkupTypeCode.Taps}'  and fitting_id='{(long)BelsaVia.FabFittings.eFittings.couplingWeldEnd}') )
+                      ( e_type='{(int)Category.eCategoryType.Grooved}'  and fitting_id='{(long)BelsaVia.FabFittings.eFittings.couplingWeldEnd}') )
                 group by cat.gid order by cat.sort_order ";
 
             return SqlUtils.getDict(q);

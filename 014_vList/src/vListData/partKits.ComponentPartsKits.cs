@@ -6,7 +6,6 @@ using configNameSpace;
 using vCalcData;
 using vList;
 using vListUtils;
-using vList.helpers.supportMethods;
 
 namespace vListData
 {

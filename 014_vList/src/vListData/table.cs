@@ -4,13 +4,9 @@ using System.Data;
 using System.Data.SQLite;
 using System.Runtime.InteropServices.ComTypes;
 using System.Security.Cryptography.X509Certificates;
-using vList.screens.fabricator;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.ListView;
-using vList.panelsForModes.SizeOnly.additionalScreens;
 using vListReports;
 using configNameSpace;
-using vList.licenseManger;
-using VikingPhotosAPI;
 using vList.helpers;
 using BelsaVia;
 

@@ -11,7 +11,6 @@ using vListWizard;
 using static RevitTraceInterface.Interface;
 using RevitTraceInterface;
 using vList.helpers;
-using vList.controls;
 using vListData;
 using ControlLib;
 using DalsaVia;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using ZenbeRel;
 using BelsaVia;
 using vList.helpers;
-using vList.controls;
 using vListData;
 using LANVOZO;
 

@@ -10,7 +10,6 @@ using vListWizard;
 using static RevitTraceInterface.Interface;
 using RevitTraceInterface;
 using vList.helpers;
-using vList.controls;
 using vListData;
 using ControlLib;
 using DalsaVia;

@@ -14,6 +14,6 @@ namespace vListProgramConfiguration {
     /// <summary>
     /// Unlike revitInfo, this returns a computed path hash, not "desktop".
     /// </summary>
-    public string getProjectPath() { return FenmeRia.ProjectPath.getProjectPathHash(); }
+    public string getProjectPath() { return FenmeRia.ProjectPath.getProjectPathHash(null); }
   }
 }

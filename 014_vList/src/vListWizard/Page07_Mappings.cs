@@ -18,7 +18,7 @@ namespace vListWizard {
         /// <summary>
         /// This is the mappings form.
         /// </summary>
-        public Page07_Mappings(object obj) {
+        public Page07_Mappings(object obj = null) {
             // A null argument means the page runs inside the wizard already in progress and reuses
             // its window.
             if (obj == null) // from running wizard

@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using ZenbeRel;
 using vListReports;
 using vListData;
-using vListDatabase;
-using vListWindows;
 
 namespace vListWizard
 {

@@ -151,7 +151,7 @@ namespace vListWizard
             else if (table.componentKeyPad.CurrentType == SubCategory.eSubCategoryType.Length || table.componentKeyPad.CurrentType == SubCategory.eSubCategoryType.RunLength || table.componentKeyPad.CurrentType == SubCategory.eSubCategoryType.CenterLength)
             {
                 Messages.eNumber messageEnum = convert.checkString(valText.Text, out double length, false);
-                if (messageEnum != Messages.eNumber.Valid)
+                if (messageEnum != Messages.eNumber.eNone)
                 {
                     MsgBox.Show(Messages.MessageText[messageEnum].Msg, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
                     eventsOn();

@@ -3,9 +3,7 @@ using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
 //Viking
-using VikingLib.XMLStorage;
 using ZenbeRel;
-using vList.XAMLSupport;
 
 namespace vListWizard
 {

@@ -2,8 +2,6 @@ using ControlLib;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using vListCalculationDataItemsES;
-using vCalc = vListCalculationDataItemsES.itemCalculationDataItemsES;
 using ZenbeRel;
 using BelsaVia;
 using configNameSpace;

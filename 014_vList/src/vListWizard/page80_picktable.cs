@@ -5,10 +5,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
-using AutodeskExplorer;
 using ControlLib;
-using VikingControls;
-using vListTools;
 using ControlItem = ControlLib.ControlItem;
 using UserControl = System.Windows.Controls.UserControl;
 

@@ -5,20 +5,8 @@ using System.Windows.Input;
 using vList.helpers;
 using BelsaVia;
 
-using vListWizard.Page2;
-using vListWizard.Page20_Choose;
-using vListWizard.Page20s;
-using vListWizard.Page30s;
-using vListWizard.Page40;
-using vListWizard.Page50;
-using vListWizard.Page60;
-using vListWizard.Page80;
-using vListWizard.Page890;
-using vListWizard.Page90_Pipe;
-using vListWizard.Page98;
-using vListWizard.Page9c;
 using ZenbeRel;
-using static BelsaVia.DalsaVia;
+using DalsaVia;
 
 namespace vListWizard {
     /// <summary>

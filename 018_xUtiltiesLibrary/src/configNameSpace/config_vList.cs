@@ -36,6 +36,17 @@ namespace configNameSpace
         public delegate void configurationChangedEventDelegate(string config);
 
         public static event configurationChangedEventDelegate configurationChangedEvent;
+
+        /// <summary>Raised before a setting changes; a handler that returns false keeps the old value.</summary>
+        public delegate bool configurationChangeingEventDelegate(string config);
+        public static event configurationChangeingEventDelegate configurationChangeing;
+        private static bool mayChange(string config) =>
+            configurationChangeing == null || configurationChangeing.GetInvocationList().All(h => ((configurationChangeingEventDelegate)h)(config));
+
+        public static string language { get => ZenbeRel.res.Language; set => ZenbeRel.res.Language = value; }
+
+        /// <summary>Who owns a component row: the user, Viking, or the corporate database.</summary>
+        public enum eOwners { U, V, C }
         public static Dictionary<string, ribbonInfo> ribbonItems = new Dictionary<string, ribbonInfo>()
         {
             {"cmdHome", new ribbonInfo{ shortName = "Home", pngName = "V02_Project", toolTip = "Open an existing or start a new vList."} },
@@ -98,7 +109,7 @@ namespace configNameSpace
 
         };
 
-        public static int MarketComponentDb { get => 0; }
+        public static int MarketComponentDb { get => 0; set => Regkey.setKey(baseRegKey, "Market", value, ""); }
 
         public static string componentsMarketDb { get { return dMarketComponentDb[MarketComponentDb]; } }
         public static string componentsMarketDbDownload { get { return dMarketComponentDbDownload[MarketComponentDb]; } }
@@ -230,7 +241,7 @@ namespace configNameSpace
         public static bool supportEightthInch { get => Convert.ToBoolean(Regkey.getKeyLU("supportEightthInch", false, title)); set { Regkey.setKeyLU("supportEightthInch", value, title); configurationChangedEvent?.Invoke("supportEightthInch"); } }
         public static string VikingLocation = "Viking-Fabrication-Services";
 
-        public static string FabLocationGid { get => (string)Regkey.getKeyLU("fabLocationGid", VikingLocation, title); set { Regkey.setKeyLU("fabLocationGid", value, title); configurationChangedEvent?.Invoke("fabLocationGid"); } }
+        public static string FabLocationGid { get => (string)Regkey.getKeyLU("fabLocationGid", VikingLocation, title); set { if (!mayChange("fabLocationGid")) return; Regkey.setKeyLU("fabLocationGid", value, title); configurationChangedEvent?.Invoke("fabLocationGid"); } }
 
         public static string stockList_IncludeCapsPlugs { get => (string)Regkey.getKeyLU("stockList_IncludeCapsPlugs", "N", title); set => Regkey.setKeyLU("stockList_IncludeCapsPlugs", value, title); }
 
@@ -298,6 +309,7 @@ namespace configNameSpace
     }
 }
 
+#if !VLIST // the vList add-in builds its own vListData classes
 namespace vListData
 {
     public class Category
@@ -490,3 +502,4 @@ namespace vListData
         public readonly string TableName = "components_keypad";
     }
 }
+#endif

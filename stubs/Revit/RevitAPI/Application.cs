@@ -29,7 +29,7 @@ namespace Autodesk.Revit.ApplicationServices
     public enum LanguageType { Unknown = -1, English_USA = 0, German = 1, Spanish = 2, French = 3, Italian = 4, Dutch = 5, English_GB = 15 }
 
     /// <summary>The application as an add-in sees it while it starts: its version, language and document events.</summary>
-    public class ControlledApplication
+    public partial class ControlledApplication
     {
         internal ControlledApplication() { }
 

@@ -113,13 +113,21 @@ namespace Autodesk.Revit.DB
     public class Transaction : IDisposable
     {
         private readonly Document document;
-        private readonly string name;
+        private string name;
         private TransactionStatus status = TransactionStatus.Uninitialized;
 
         public Transaction(Document document, string name)
         {
             this.document = document;
             this.name = name;
+        }
+
+        public Transaction(Document document) : this(document, null) { }
+
+        public TransactionStatus Start(string transactionName)
+        {
+            name = transactionName;
+            return Start();
         }
 
         public TransactionStatus Start()

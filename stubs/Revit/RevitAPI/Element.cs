@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Element
+    public partial class Element
     {
         internal Dictionary<string, Parameter> parameters = new Dictionary<string, Parameter>();
         private string name;

@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
         OST_Dimensions = -2000260,
         OST_Lines = -2000051,
         OST_RvtLinks = -2001352,
+        OST_TextNotes = -2000300,
     }
 
     public enum BuiltInParameter : long
@@ -66,5 +67,12 @@ namespace Autodesk.Revit.DB
         SPOT_ELEV_IND_TYPE_ELEVATION = -9100033,
         SPOT_ELEV_SYMBOL = -9100034,
         SPOT_ELEV_TEXT_LOCATION = -9100035,
+        ALL_MODEL_MARK = -9100040,
+        DOOR_NUMBER = ALL_MODEL_MARK,
+        RBS_CURVE_DIAMETER_PARAM = -9100051,
+        RBS_REFERENCE_DIAMETER_PARAM = -9100052,
+        RBS_PIPE_MATERIAL_PARAM = -9100053,
+        RBS_MANUFACTURER_PARAM = -9100054,
+        RBS_ELEM_FABRICATION_PART_NUTBOLT_NAME = -9100055,
     }
 }

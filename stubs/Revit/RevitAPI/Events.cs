@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB.Events
         public Document Document { get; }
     }
 
-    public class DocumentChangedEventArgs : EventArgs
+    public partial class DocumentChangedEventArgs : EventArgs
     {
         internal DocumentChangedEventArgs(Document document) { Document = document; }
 

@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
         public void Activate() => IsActive = true;
     }
 
-    public class FamilyInstance : Element
+    public partial class FamilyInstance : Instance
     {
         internal FamilyInstance(Document document, FamilySymbol symbol, XYZ point) : base(document, null)
         {

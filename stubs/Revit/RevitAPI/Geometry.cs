@@ -44,7 +44,7 @@ namespace Autodesk.Revit.DB
         public FaceArray Faces { get; }
     }
 
-    public abstract class Face : GeometryObject { }
+    public abstract partial class Face : GeometryObject { }
 
     public class PlanarFace : Face
     {
@@ -120,4 +120,17 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+}
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>One triangle of a face's mesh, by its three corners.</summary>
+    public class MeshTriangle
+    {
+        private readonly XYZ[] vertices;
+
+        internal MeshTriangle(XYZ a, XYZ b, XYZ c) { vertices = new[] { a, b, c }; }
+
+        public XYZ get_Vertex(int index) => vertices[index];
+    }
 }

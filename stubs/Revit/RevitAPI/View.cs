@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class View : Element
+    public partial class View : Element
     {
         private readonly Dictionary<ElementId, OverrideGraphicSettings> overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
 
@@ -38,14 +38,14 @@ namespace Autodesk.Revit.DB
         public override string ToString() => Red + "," + Green + "," + Blue;
     }
 
-    public class OverrideGraphicSettings
+    public partial class OverrideGraphicSettings
     {
         internal Color CutLineColor { get; private set; }
         internal Color ProjectionLineColor { get; private set; }
         internal Color SurfaceForegroundPatternColor { get; private set; }
         internal ElementId SurfaceForegroundPatternId { get; private set; }
 
-        internal bool IsEmpty => CutLineColor == null && ProjectionLineColor == null && SurfaceForegroundPatternColor == null && SurfaceForegroundPatternId == null;
+        internal bool IsEmpty => !Halftone && CutLineColor == null && ProjectionLineColor == null && SurfaceForegroundPatternColor == null && SurfaceForegroundPatternId == null;
 
         public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
@@ -155,5 +155,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>From the eye toward the model; the stand-in's 3D views look down from the south-east.</summary>
         public XYZ ViewDirection { get; internal set; } = new XYZ(-1, 1, -1).Normalize();
+
+        public bool IsLocked { get; internal set; }
     }
 }

@@ -58,7 +58,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A placement: an origin and three unit axes.</summary>
-    public class Transform
+    public partial class Transform
     {
         internal Transform(XYZ origin, XYZ basisX, XYZ basisY, XYZ basisZ)
         {

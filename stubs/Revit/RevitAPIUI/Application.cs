@@ -26,7 +26,7 @@ namespace Autodesk.Revit.UI
         public UIApplication Application { get; }
     }
 
-    public class UIApplication
+    public partial class UIApplication
     {
         internal UIApplication(ApplicationServices.Application application, Document document)
         {

@@ -945,7 +945,7 @@ namespace vList.ComponentManager
             
             // The ownership check runs before the confirmation prompt, so rows that fail it never
             // reach the delete question.
-            if (!table.ZenvizoCorporateCheck(table.components.TableName, table.components.Owner, false)) { return; }
+            if (!table.VikingCorporateCheck(table.components.TableName, table.components.Owner, false)) { return; }
             if (MsgBox.Show("Are you sure you want to delete " + strName + "?", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Asterisk) == System.Windows.Forms.DialogResult.Yes)
             {
                 try
@@ -967,7 +967,7 @@ namespace vList.ComponentManager
             string strName = table.subCategory.Name;
             string gid = table.subCategory.GID;
 
-            if (!table.ZenvizoCorporateCheck(table.subCategory.TableName, table.subCategory.Owner, false)) { return; }
+            if (!table.VikingCorporateCheck(table.subCategory.TableName, table.subCategory.Owner, false)) { return; }
             if (MsgBox.Show("Are you sure you want to delete " + strName + "?", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Asterisk) == System.Windows.Forms.DialogResult.Yes)
             {
                 try
@@ -990,7 +990,7 @@ namespace vList.ComponentManager
             table.category.setRow(dr);
             string strName = table.category.Name;
             string gid = table.category.GID;
-            if (!table.ZenvizoCorporateCheck(table.category.TableName,table.category.Owner, false)) { return; }
+            if (!table.VikingCorporateCheck(table.category.TableName,table.category.Owner, false)) { return; }
             if (MsgBox.Show("Are you sure you want to delete " + strName + "?", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Asterisk) == System.Windows.Forms.DialogResult.Yes)
             {
                 try
@@ -1036,7 +1036,7 @@ namespace vList.ComponentManager
             {
                 var dr = ((DataRowView)tree.SelectedItem).Row;
                 table.category.setRow(dr);
-                if (!table.ZenvizoCorporateCheck(table.category.TableName, table.category.Owner, false)) { return; }
+                if (!table.VikingCorporateCheck(table.category.TableName, table.category.Owner, false)) { return; }
                 string text = table.category.Name;
                 string gid = table.category.GID;
 
@@ -1071,7 +1071,7 @@ namespace vList.ComponentManager
             {
                 var dr = ((DataRowView)tree.SelectedItem).Row;
                 table.subCategory.setRow(dr);
-                if (!table.ZenvizoCorporateCheck(table.subCategory.TableName, table.subCategory.Owner, false)) { return; }
+                if (!table.VikingCorporateCheck(table.subCategory.TableName, table.subCategory.Owner, false)) { return; }
                 string text = table.subCategory.Name;
                 string gid = table.subCategory.GID;
                 PromptForName dlg = new PromptForName(ref text)
@@ -1101,7 +1101,7 @@ namespace vList.ComponentManager
             {
                 var dr = ((DataRowView)tree.SelectedItem).Row;
                 table.components.setRow(dr);
-                if (!table.ZenvizoCorporateCheck(table.components.TableName, table.components.Owner, false)) { return; }
+                if (!table.VikingCorporateCheck(table.components.TableName, table.components.Owner, false)) { return; }
                 string text = table.components.Name;
                 string gid = table.components.GID;
                 PromptForName dlg = new PromptForName(ref text)

@@ -80,10 +80,10 @@ namespace vList.ComponentManager
         {
             this.DataContext = null;
             this.DataContext = vListData.table.category;
-            // Details and notes become read-only unless ZenvizoCorporateCheck permits editing for
+            // Details and notes become read-only unless VikingCorporateCheck permits editing for
             // this owner.
             grpCategoryDetails.IsEnabled =
-            grpNotes.IsEnabled = vListData.table.ZenvizoCorporateCheck(vListData.table.category.TableName, vListData.table.category.Owner, true);
+            grpNotes.IsEnabled = vListData.table.VikingCorporateCheck(vListData.table.category.TableName, vListData.table.category.Owner, true);
             frameHelpVideo.IsEnabled = true;
             cbxTypes.ItemsSource = vListData.table.category.dCategoryTypes;
             cbxTypes.SelectedValuePath = "Key";

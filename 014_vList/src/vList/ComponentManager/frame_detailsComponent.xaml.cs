@@ -1,9 +1,6 @@
 using ControlLib;
-using VikingApplication;
 using BelsaVia;
 using ZenbeRel;
-using VikingControls;
-using BelsaVia.Utils;
 using System;
 
 using System.Windows;

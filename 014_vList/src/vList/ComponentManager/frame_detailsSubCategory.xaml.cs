@@ -156,10 +156,10 @@ namespace vList.ComponentManager
             // Clearing first makes bindings re-read even when the same object is bound again.
             this.DataContext = null;
             this.DataContext = table.subCategory;
-            // Both panels are disabled unless ZenvizoCorporateCheck permits editing for this
+            // Both panels are disabled unless VikingCorporateCheck permits editing for this
             // table and owner.
             grpSubCategory.IsEnabled =
-            grdOptional.IsEnabled = table.ZenvizoCorporateCheck(table.subCategory.TableName, table.subCategory.Owner, true);
+            grdOptional.IsEnabled = table.VikingCorporateCheck(table.subCategory.TableName, table.subCategory.Owner, true);
             // Handlers are off while the type list is filled so loading the stored TypeCode does
             // not write it back through CbxTypes_SelectionChanged.
             eventsOff();

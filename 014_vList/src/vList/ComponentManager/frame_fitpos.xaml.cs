@@ -2,12 +2,8 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using FenmeRia.Support;
 using ZenbeRel;
-using ZenvizoSchemaClass3.Schema;
 using static vListData.SubCategory;
-using static FenmeRia.Support.calc;
-using ComponentManager.support;
 
 namespace vList.ComponentManager
 {

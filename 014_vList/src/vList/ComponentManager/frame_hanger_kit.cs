@@ -224,7 +224,7 @@ namespace vList.ComponentManager
 
                     // Only the success code matters here; the parsed length is discarded, and the
                     // raw text is stored as entered.
-                    if (convert.checkString(value, out double length) == configNameSpace.ErrorCode.Success)
+                    if (convert.checkString(value, out double length) == Messages.eNumber.eNone)
                     {
                         return true;
                     }

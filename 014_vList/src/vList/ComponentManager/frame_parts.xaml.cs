@@ -17,7 +17,6 @@ using VikingConfig = configNameSpace.config_vList;
 using vListData;
 using System.IO;
 using Microsoft.Win32;
-using vList.reportFilterWindows;
 using System.Security.Principal;
 
 namespace vList.ComponentManager
@@ -258,10 +257,10 @@ namespace vList.ComponentManager
                     Category.eCategoryType sel = vListData.table.category.ECategoryType;
                     switch (sel)
                     {
-                        case Category.eCategoryType.Hangers:
-                        case Category.eCategoryType.Nipples:
-                        case Category.eCategoryType.ATR:
-                        case Category.eCategoryType.Tubing:
+                        case Category.eCategoryType.Fittings:
+                        case Category.eCategoryType.Grooved:
+                        case Category.eCategoryType.Weld:
+                        case Category.eCategoryType.Parts:
                             reloadDataGrid();
                             break;
                     }

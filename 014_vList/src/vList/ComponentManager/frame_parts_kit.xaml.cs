@@ -159,7 +159,7 @@ namespace vList.ComponentManager
             {
                 Messages.eNumber en = convert.checkString(value, out d, false);
                 outVal = d;
-                if (en != Messages.eNumber.success)
+                if (en != Messages.eNumber.eNone)
                     outVal = 0.0;
                 return true;
             }

@@ -97,7 +97,7 @@ namespace vList.ComponentManager
                         var eCategory = vListData.table.category.ECategoryType;
                         // Only the four pipe category types refresh this grid; other component
                         // types leave the previous contents in place.
-                        if (eCategory == vListData.Category.eCategoryType.PIPE || eCategory == vListData.Category.eCategoryType.PIPE_ELBOW || eCategory == vListData.Category.eCategoryType.PIPE_TEE || eCategory == vListData.Category.eCategoryType.PIPE_REDUCER)
+                        if (eCategory == vListData.Category.eCategoryType.PDB || eCategory == vListData.Category.eCategoryType.PDG || eCategory == vListData.Category.eCategoryType.PIB || eCategory == vListData.Category.eCategoryType.PIG)
                         {
                             bindControls();
                         }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media.Media3D;
 using FenmeRia;
-using FenmeRia.ConnectedPipeUtils;
+using static FenmeRia.ConnectedPipeUtils;
 
 namespace vList.Managers
 {

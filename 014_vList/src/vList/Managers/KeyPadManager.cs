@@ -104,7 +104,7 @@ namespace vList.Managers
                 if (keyPressEvent != null)
                     keyPressEvent(source, vListData.SubCategory.eSubCategoryType.FunctionKeys, a, ref autoNext, ref processed, key);
             }
-            else if ( vListData.table.componentKeyPad.CurrentType != vListData.SubCategory.eSubCategoryType.None)
+            else if ( vListData.table.componentKeyPad.CurrentType != vListData.SubCategory.eSubCategoryType.UnKnown)
             {
                 
                 var kp = vListData.table.componentKeyPad.dPad[key];

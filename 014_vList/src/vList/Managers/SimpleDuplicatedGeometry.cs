@@ -1,26 +1,13 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ComponentManager;
-using ManagerServices;
-using Manager_Entities;
-using Manager_Functions;
-using Material;
 using Newtonsoft.Json.Linq;
-using Penetration_Manager;
-using SpoolParameterManager;
-using Supports_Manager;
-using vList.Creators.Connectors.Creators;
 using vList.Managers;
-using vList.RevitObjects;
-using vListUIManagers.Managers;
 using DalsaVia;
 using BelsaVia;
 using BelsaVia.Network;
-using VikingControls;
 using ZenbeRel;
 using vList;
 using DorsaNor;
-using BelsaVia.RevitFunctions;
 
 namespace vList.Managers
 {

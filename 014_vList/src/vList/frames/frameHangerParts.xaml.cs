@@ -213,7 +213,7 @@ namespace vList.frames {
       vListWizard.vWizard.goToPage(vListWizard.vWizard.eWizardPage.p80_PickAPart, true, "hangerpart");
       if (!vListWizard.Page80_PickAPart.isCanceled) {
         if (vListData.table.config.PartPart != "")
-          vListData.table.hangers.insertSelectedPart(vListData.table.config.PartPart, isAutoList: false, isPipe: false);
+          vListData.table.hangers.insertSelectedPart(vListData.table.config.PartPart, promptForLength: false, promptForDiameter: false);
 
         bindControls();
       }
@@ -225,7 +225,7 @@ namespace vList.frames {
       vListWizard.vWizard.goToPage(vListWizard.vWizard.eWizardPage.p80_PickAFitting, true, new vListWizard.Page80_PickAFitting.Args("hangerfitting"));
       if (!vListWizard.Page80_PickAFitting.isCanceled) {
         if (vListData.table.config.FitPart != "")
-          vListData.table.hangers.insertSelectedPart(vListData.table.config.FitPart, isAutoList: false, isPipe: false);
+          vListData.table.hangers.insertSelectedPart(vListData.table.config.FitPart, promptForLength: false, promptForDiameter: false);
 
         bindControls();
       }
@@ -238,7 +238,7 @@ namespace vList.frames {
       vListWizard.vWizard.goToPage(vListWizard.vWizard.eWizardPage.p80_PickAPipe, true, "handerparts");
       if (!vListWizard.Page80_PickAPipe.isCanceled) {
         if (vListData.table.config.PipePart != "")
-          vListData.table.hangers.insertSelectedPart(vListData.table.config.PipePart, isAutoList: true, isPipe: false);
+          vListData.table.hangers.insertSelectedPart(vListData.table.config.PipePart, promptForLength: true, promptForDiameter: false);
       }
       bindControls();
     }

@@ -9,13 +9,12 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using DalsaVia;
 using BelsaVia;
-using ZenvizoControls;
 using FenmeRia;
 using ZenbeRel;
 using vList.Managers;
 using vList.tabs;
 using vListData;
-using vListData.BulkChange;
+using static vListData.BulkChange;
 using vListReports.reports.common.data;
 using vListWizard;
 

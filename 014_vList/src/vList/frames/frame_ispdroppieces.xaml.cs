@@ -21,9 +21,7 @@ using static vListData.BulkChange;
 using static BelsaVia.DataGridViewUtils;
 using static vListData.MoveTo;
 using System.Linq;
-using vListData.n_ISP;
 using System.Windows.Controls.Primitives;
-using vListData.n_Thread;
 
 namespace vList.frames {
     /// <summary>

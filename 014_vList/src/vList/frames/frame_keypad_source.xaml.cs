@@ -21,7 +21,6 @@ using configNameSpace;
 
 using vList.helpers;
 
-using vList.ucControls;
 
 using vListData;
 
@@ -315,7 +314,7 @@ namespace vList.frames
             else if (sortMemberPath == "fitting_pos")
             {
                 lblMode.Text = "Fitting Position";
-                table.componentKeyPad.buildKeyPad(config_vList.ShowOutAt45 == "on" ? SubCategory.eSubCategoryType.FittingPosition45 : SubCategory.eSubCategoryType.FittingPosition);
+                table.componentKeyPad.buildKeyPad(config_vList.ShowOutAt45 == "on" ? SubCategory.eSubCategoryType.WeldFitPositionAll : SubCategory.eSubCategoryType.WeldFitPosition);
                 btnEdit.Visibility = Visibility.Collapsed;
             }
             else if (sortMemberPath == "fitting_sizes")

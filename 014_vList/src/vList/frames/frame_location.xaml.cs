@@ -7,9 +7,6 @@ using vListData;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using static vListData.Enums;
-using static vListReports.template;
-using vListData.reports;
 namespace vList.frames
 {
     public partial class frameLocation : Page
@@ -58,7 +55,7 @@ namespace vList.frames
                 // ZenvizoLocation value is used instead.
                 if (cbxLocation.SelectedIndex == -1)
                 {
-                    cbxLocation.SelectedValue = config_vList.ZenvizoLocation;
+                    cbxLocation.SelectedValue = config_vList.VikingLocation;
                 }
             }
             if (config == "CSRMode")
@@ -115,7 +112,7 @@ namespace vList.frames
             cbxLocation.SelectedValue = (table.project == null) ? config_vList.FabLocationGid : table.project.Location;
             if (cbxLocation.SelectedIndex == -1)
             {
-                cbxLocation.SelectedValue = config_vList.ZenvizoLocation;
+                cbxLocation.SelectedValue = config_vList.VikingLocation;
             }
         }
 

@@ -1,4 +1,3 @@
-using vList.vlist.tabs.looseribbon;
 using System.Windows;
 using System.Windows.Controls;
 using BelsaVia.CYNOTOR;
@@ -6,8 +5,7 @@ using ZenbeRel;
 using System.Collections.Generic;
 using xUtiltiesLibrary.ProductSelector;
 using System.Windows.Input;
-using vList.configNameSpace;
-using VikingControls;
+using configNameSpace;
 namespace vList.frames
 {
     public partial class frameLooseRibbon : Page

@@ -5,8 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using vListData;
-using vListData.table;
-using vListData.gui;
+using static vListData.table;
 using configNameSpace;
 
 namespace vList.frames

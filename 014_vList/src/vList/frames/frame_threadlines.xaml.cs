@@ -8,15 +8,12 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using BelsaVia;
-using VikingControls.cUtils;
 using ZenbeRel;
 using configNameSpace;
 using vList.helpers;
 using vList.Managers;
 using vList.tabs;
-using vList.util;
 using vListData;
-using vListData.util;
 using vListWizard;
 
 namespace vList.frames

@@ -9,9 +9,7 @@ using vList.Managers;
 using vList.Dialogs;
 using BelsaVia;
 using BelsaVia.Network;
-using VikingControls.WPF.Dialogs;
 using ZenbeRel;
-using VikingRevit.Data;
 using vList.helpers;
 using vListData;
 using configNameSpace;
@@ -298,7 +296,7 @@ namespace vList.helpers
                 MsgBox.Show("Reports are not authorized.\n\nContact your Northwind sales representative for vList authorization.\n\nIf you have been authorized, please make sure your internet connection is working, then restart ", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                 return;
             }
-            vList.Managers.Report.run();
+            vList.Report.run();
         }
 
         private static void BtnPrint_MouseUp(object sender, MouseButtonEventArgs e)

@@ -7,10 +7,9 @@ using LANVOZO;
 using RevitCmdNameSpace;
 using vListData;
 using BelsaVia;
-using ZenvizoControls_namespace;
 using ZenbeRel;
 using vReportsNamespace;
-using modelDef_namespace;
+using Network = BelsaVia.Network;
 using configNameSpace;
 using System.Diagnostics;
 using vList.QuoteManager;
@@ -96,7 +95,7 @@ namespace vList.helpers
                     // Candidate names run new_0.vlist, new_1.vlist and so on in the work folder.
                     // Opening an existing candidate throws if another process holds it, and that
                     // moves the search to the next number.
-                    newProjectPath = config_vList.zenvizoStocklistingWork() + "new_" + iterationCnt.ToString() + ".vlist";
+                    newProjectPath = config_vList.vikingStocklistingWork() + "new_" + iterationCnt.ToString() + ".vlist";
                     if (File.Exists(newProjectPath))
                     {
                         // This FileStream is only a lock probe and is closed at once. A file that
@@ -138,7 +137,7 @@ namespace vList.helpers
             // from the previous project is cleared.
             prjFileNameNetwork = null;
             isNetworkFile = false;
-            File.Copy(config_vList.zenvizoStockListingData + "empty.vdb", newProjectPath);
+            File.Copy(config_vList.vikingStockListingData + "empty.vdb", newProjectPath);
 
             // The table has to be opened before the project defaults below can be written to it.
             if (initProject(true) != 0)

@@ -1,7 +1,6 @@
 using LANVOZO;
 using System.Windows;
 using vList.helpers;
-using vList.wizardPages;
 using ZenbeRel;
 using vListData;
 namespace vList.helpers

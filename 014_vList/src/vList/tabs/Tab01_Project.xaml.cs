@@ -6,6 +6,7 @@ using System.Windows.Threading;
 using vListReports.reports.common;
 
 using vList.helpers;
+using fileManager = vList.helpers.fileManager;
 
 namespace vList.tabs {
 public partial class Tab01_Project : Page 

@@ -17,13 +17,11 @@ using vList.Dialogs;
 using vList.helpers;
 
 using vListData;
-using vListData.table;
+using static vListData.table;
 
-using vListQuoteManager;
 
 using vListWizard;
 
-using WarningDialogLib;
 using configNameSpace;
 
 namespace vList.tabs

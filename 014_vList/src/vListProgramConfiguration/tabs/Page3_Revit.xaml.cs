@@ -68,4 +68,13 @@ namespace vListProgramConfiguration.tabs
 
 
     }
+
+    /// <summary>A combo box item: the value kept (Key) and the text shown (Display).</summary>
+    public class m<TKey, TDisplay>
+    {
+        public m(TKey key, TDisplay display) { Key = key; Display = display; }
+
+        public TKey Key { get; }
+        public TDisplay Display { get; }
+    }
 }

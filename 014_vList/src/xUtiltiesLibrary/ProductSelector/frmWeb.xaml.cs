@@ -2,7 +2,6 @@ using System;
 using System.Data.SQLite;
 using System.Windows;
 using xUtiltiesLibrary.Common;
-using static xUtiltiesLibrary.CommonRoutines.genericTools;
 
 namespace xUtiltiesLibrary.ProductSelector
 {

@@ -176,7 +176,8 @@ namespace vList.tabs
             else
             {
                 // Non-Enter keys are passed to the keypad handler with source "K".
-                e.Handled = KeyPadManager.processKey(e.Key.ToString(), "K", out bool bKeyUsedForAction);
+                bool bKeyUsedForAction = false;
+                e.Handled = KeyPadManager.processKey(e.Key.ToString(), "K", ref bKeyUsedForAction);
                 // After a keypad action, Escape then Tab are replayed to leave the current edit
                 // and move focus on.
                 if (e.Handled && bKeyUsedForAction)

@@ -119,7 +119,8 @@ namespace vList.tabs
             {
                 // Every non-Enter key goes to the keypad handler under the "K" source; the key is
                 // swallowed only when that handler reports it handled.
-                e.Handled = KeyPadManager.processKey(e.Key.ToString(), "K", out bool bKeyUsedForAction);
+                bool bKeyUsedForAction = false;
+                e.Handled = KeyPadManager.processKey(e.Key.ToString(), "K", ref bKeyUsedForAction);
                 // When the key fired a keypad action, a synthetic Escape and then Tab are sent, in
                 // that order, to leave the current edit and move focus on.
                 if (e.Handled && bKeyUsedForAction)

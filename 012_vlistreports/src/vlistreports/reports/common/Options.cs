@@ -29,7 +29,8 @@ namespace vListReports.reports.common
       unknown,
       vList,
       vLIstRevit,
-      vFab
+      vFab,
+      quote
     }
 
     public enum eOptimizationType
