@@ -82,7 +82,8 @@ namespace BelsaVia.Network
 
             this.machineName = Crypt.enCrypt(Environment.MachineName);
             // For example, "Windows 10 Pro" becomes "WIN 10 Pro".
-            this.OS = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", "").ToString()?.Replace("Windows", "WIN") ?? "";
+            // Only Windows has a registry; elsewhere the runtime names the system.
+            this.OS = (OperatingSystem.IsWindows() ? Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", "").ToString() : System.Runtime.InteropServices.RuntimeInformation.OSDescription)?.Replace("Windows", "WIN") ?? "";
             this.UID = configCommon.userId;
             this.RGUID = rguid;
             this.URole = configCommon.userRole;

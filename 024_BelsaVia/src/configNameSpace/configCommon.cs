@@ -86,9 +86,9 @@ namespace configNameSpace
 
         public static readonly string edit_image = "Edit_16x16";
 
-        public static readonly string del_image = "Close16x16Black";
+        public static readonly string del_image = ",'Close16x16Black' as del_image";
 
-        public static readonly string add_image = "Add_16x16";
+        public static readonly string add_image = ",'Add_16x16' as add_image";
 
         public static readonly string ins_image = "Add_16x16Blue";
 
@@ -96,7 +96,7 @@ namespace configNameSpace
 
         public static readonly string play_video = ",'youTube26H' as video_image";
 
-        public static readonly string find_image = "find_16";
+        public static readonly string find_image = ",'find_16' as find_image";
 
         public static readonly string vikingExePath = "C:\\Program Files\\Zenvizo";
         /// <summary>

@@ -3,6 +3,7 @@
 //
 //   document path="C:\Jobs\demo.rvt" units=imperial          (family=true for a family document)
 //   view 1 name="Level 1" active
+//   projectinfo 5                                           (its values are param lines: "Project Name", "Client Name", ...)
 //   systemtype 2 name="Fire Protection Other"
 //   pipetype 3 name="Standard" junction=tee                 (or tap)
 //   symbol 4 category=PipeFitting family="VPF Elbow" name="Standard" part=Elbow
@@ -108,6 +109,7 @@ namespace Autodesk.Revit.DB
                     if (args.ContainsKey("active") || doc.ActiveView == null) doc.ActiveView = view;
                     break;
                 case "systemtype": Named(new PipingSystemType(doc)); break;
+                case "projectinfo": doc.Add(new ProjectInfo(doc), id); break;
                 case "schedule": Named(new PipeScheduleType(doc, "")); break;
                 case "material": doc.Add(new Material(doc, Arg("name")), id); break;
                 case "segment": doc.Add(new PipeSegment(doc, Arg("name")), id); break;

@@ -1,0 +1,52 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.UI;
+using configNameSpace;
+using TestSupport;
+
+// WPF sets the process DPI-aware through Windows as it loads, unless the program says not to.
+[assembly: System.Windows.Media.DisableDpiAwareness]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace vList.Tests
+{
+    /// <summary>
+    /// The machine as the installer leaves it (the templates in ProgramData's vList\data folder),
+    /// the web services at an address where nothing answers, and vList started in Revit on a
+    /// stand-in document, as its OnViewActivated sets the document context.
+    /// </summary>
+    static class Setup
+    {
+        public const string NoServer = "http://127.0.0.1:9/";
+
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            typeof(Assembly).GetMethod("SetEntryAssembly")?.Invoke(null, new object[] { typeof(Setup).Assembly });
+            Directory.CreateDirectory(Databases.Folder);
+            configCommon.vikingProgramData = Databases.Folder;
+            configCommon.baseURL = NoServer;
+            Screen.Install();
+            // As vList's start does.
+            ZenbeRel.res.setCulture(config_vList.language);
+            Directory.CreateDirectory(config_vList.vikingStockListingData);
+            foreach (string template in new[] { "empty.vdb", "viking_parts.vdb" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "data", template), config_vList.vikingStockListingData + template, true);
+            foreach (var method in typeof(vList.helpers.fileManager).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(m => m.DeclaringType == typeof(vList.helpers.fileManager)))
+                Screen.WithoutCursor(method);
+        }
+
+        /// <summary>A Revit document open in the stand-in, handed to vList as its commands hand it on.</summary>
+        public static UIApplication Revit(string text)
+        {
+            string path = Path.Combine(Databases.Folder, Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(path, text);
+            var app = new Application();
+            app.OpenDocumentFile(path);
+            var ui = new UIApplication(app);
+            DalsaVia.appInfo.rt.commandData = new ExternalCommandData(ui);
+            return ui;
+        }
+    }
+}
