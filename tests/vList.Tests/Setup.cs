@@ -28,6 +28,7 @@ namespace vList.Tests
             configCommon.vikingProgramData = Databases.Folder;
             configCommon.baseURL = NoServer;
             Screen.Install();
+            Registry.Install();
             // As vList's start does.
             ZenbeRel.res.setCulture(config_vList.language);
             Directory.CreateDirectory(config_vList.vikingStockListingData);

@@ -209,7 +209,7 @@ namespace DorsaNor {
                     TypeName = TypeName + " - " + p.PipeSegment.Name;
                 }
                 Diameter = Element.base_element.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsString();
-                DiameterValue = Element.base_element.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).AsDouble();
+                DiameterValue = Element.base_element.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble();
             }
         }
 

@@ -42,6 +42,8 @@ namespace vListData
             string gidPartReducer;
             string gidSocketReducing = "";
             string intSocketReducingPartGid = "";
+            // The outlets' diameter columns hold size ids; the pipe's diameter is in feet.
+            long pipeDiameterId = table.sizes.getSizeIdFromRevitDiameter(pipeDiameter * 12);
 
             //start socket  and end rate will follow this outlet create code, 
             //we use a reducing socket for make on. so we have the correct label for this pipe, may be different for other manufactuers
@@ -52,9 +54,9 @@ namespace vListData
                 outletCount++;
                 //insert start socket outlet reduced
                 sqlOut = sqlOut +
-                    "insert into " + this.TableNameOutlet + "  (gid,weld_piece_gid,piece_id,outlet_id,diameter_id,diameter_id,component_gid,component_part_gid,fitting_pos,  " +
+                    "insert into " + this.TableNameOutlet + "  (gid,weld_piece_gid,piece_id,outlet_id,diameter_id,d1,component_gid,component_part_gid,fitting_pos,  " +
                     $"center_length,run_length,make_on)" +
-                    $" values ('{Guid.NewGuid().ToString()}','{gidPiece}','{pieceId.ToString()}','{outletCount.ToString()}','{pipeDiameter.ToString()}','{pipeDiameter.ToString()}','{gidSocketReducing}','{intSocketReducingPartGid}','-1','{"0"}','{"0"}','Y'); ";
+                    $" values ('{Guid.NewGuid().ToString()}','{gidPiece}','{pieceId.ToString()}','{outletCount.ToString()}','{pipeDiameterId}','{pipeDiameterId}','{gidSocketReducing}','{intSocketReducingPartGid}','-1','{"0"}','{"0"}','Y'); ";
 
             }
 
@@ -96,7 +98,7 @@ namespace vListData
                 sqlOut = sqlOut +
                     $"insert into {TableNameOutlet} " +
                     $" (gid,weld_piece_gid,piece_id,outlet_id,diameter_id,d1,d2,component_gid,fitting_pos,  center_length,run_length,element_id,pipe_element_id,component_part_gid,notes,make_on)" +
-                    $" values ( '{outLetGid}','{gidPiece}','{pieceId.ToString()}','{outletCount.ToString()}','{pipeDiameter.ToString()}','{pipeDiameter.ToString()}','{diameterId.ToString()}','{gidPartReducer}','{outlet.FittingPos}','{outlet.CenterLength.ToString()}','{outlet.RunLength.ToString()}','{outlet.ElementId.ToString()}','{outlet.PipeElementId.ToString()}','{gidPart}' ,'{noteOutLet}','N'); ";
+                    $" values ( '{outLetGid}','{gidPiece}','{pieceId.ToString()}','{outletCount.ToString()}','{pipeDiameterId}','{pipeDiameterId}','{diameterId.ToString()}','{gidPartReducer}','{outlet.FittingPos}','{outlet.CenterLength.ToString()}','{outlet.RunLength.ToString()}','{outlet.ElementId.ToString()}','{outlet.PipeElementId.ToString()}','{gidPart}' ,'{noteOutLet}','N'); ";
 
                 if (outlet.OutletType == eOutletTypes.GOL)
                 {
@@ -122,7 +124,7 @@ namespace vListData
             }
             sqlOut = sqlOut +
                 $"insert into {this.TableNameOutlet}  " +
-                $" (gid,weld_piece_gid,piece_id,outlet_id,diameter_id,diameter_id,component_gid,component_part_gid,fitting_pos,  center_length,run_length,element_id,pipe_element_id,make_on)" +
+                $" (gid,weld_piece_gid,piece_id,outlet_id,diameter_id,d1,component_gid,component_part_gid,fitting_pos,  center_length,run_length,element_id,pipe_element_id,make_on)" +
                 $" values ('{outletGidEndSocket}','{gidPiece}','{pieceId.ToString()}','{outletCount.ToString()}','{pipeDiameter.ToString()}','{pipeDiameter.ToString()}','{componentGid}','{gidPart}','','{(pieces.Length - lastRunLength).ToString()}','{pieces.Length.ToString()}','{0}','{pipeElementId}','{table.config.WeldMakeOn}');   ";
             lastGid = outletGidEndSocket;
 
