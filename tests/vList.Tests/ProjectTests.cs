@@ -7,21 +7,46 @@ namespace vList.Tests
 {
     public class ProjectTests
     {
-        const string Model = "document path=\"C:\\Jobs\\Tower.rvt\"\nview 1 name=\"Level 1\" active\nprojectinfo 2\nparam 2 \"Project Name\"=\"Tower\" \"Client Name\"=\"Acme Sprinkler\" \"Project Number\"=\"2417\"";
-
         [Fact]
         public void NewProjectIsCopiedFromTheTemplateAndTakesTheRevitProjectInformation()
         {
-            Setup.Revit(Model);
-            Screen.Shown.Clear();
-            Assert.Equal(0, fileManager.newProject());
+            string path = Projects.New();
             Assert.Empty(Screen.Shown);
             Assert.Equal("Tower", table.project.ProjectName);
             Assert.Equal("Acme Sprinkler", table.project.CustomerName);
-            string path = fileManager.prjFileName;
+            // The schema steps brought the template up to date and the merge took in the parts.
             Assert.Contains("ISPDropLines", SqlUtils.tableNames());
+            Assert.Equal("Sch 10 Black", SqlUtils.executeScalar("select name from components where gid='T-Pipe10'"));
             fileManager.close(true, true);
             Assert.Equal("Tower", Databases.Scalar(path, "select project_name from project"));
+        }
+
+        [Fact]
+        public void SavedAsProjectOpensWithItsLines()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0 });
+            string saved = Path.Combine(Databases.Folder, "Tower " + Guid.NewGuid().ToString("N") + ".vlist");
+            fileManager.saveAsProject(false, saved);
+            Assert.Equal(saved, fileManager.prjFileName);
+            fileManager.close(true, true);
+
+            Assert.Equal(0, fileManager.openProject(true, saved));
+            Assert.Equal("ML-1", SqlUtils.executeScalar("select line_name from WeldLines"));
+        }
+
+        [Fact]
+        public void AMissingFileOrAFileThatIsNoProjectIsNotOpened()
+        {
+            Projects.New();
+            fileManager.close(true, true);
+            Assert.Equal(1, fileManager.openProject(true, Path.Combine(Databases.Folder, "missing.vlist")));
+
+            string notes = Path.Combine(Databases.Folder, Guid.NewGuid().ToString("N") + " notes.vlist");
+            File.WriteAllText(notes, "not a project");
+            Screen.Shown.Clear();
+            Assert.Equal(1, fileManager.openProject(true, notes));
+            Assert.Contains(Screen.Shown, text => text.Contains("not a database"));
         }
     }
 }

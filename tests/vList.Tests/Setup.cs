@@ -34,9 +34,30 @@ namespace vList.Tests
             Directory.CreateDirectory(config_vList.vikingStockListingData);
             foreach (string template in new[] { "empty.vdb", "viking_parts.vdb" })
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "data", template), config_vList.vikingStockListingData + template, true);
+            var harmony = new HarmonyLib.Harmony("tests.setup");
             foreach (var method in typeof(vList.helpers.fileManager).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(m => m.DeclaringType == typeof(vList.helpers.fileManager)))
+            {
                 Screen.WithoutCursor(method);
+                harmony.Patch(method, transpiler: new HarmonyLib.HarmonyMethod(typeof(Setup).GetMethod(nameof(LocalPaths), BindingFlags.Static | BindingFlags.NonPublic)));
+            }
         }
+
+        /// <summary>
+        /// The Windows shell, which tells a network share from a local folder, is not here: every
+        /// path is a local one.
+        /// </summary>
+        static IEnumerable<HarmonyLib.CodeInstruction> LocalPaths(IEnumerable<HarmonyLib.CodeInstruction> body)
+        {
+            var shell = typeof(BelsaVia.CheckFilePath).GetMethod(nameof(BelsaVia.CheckFilePath.PathIsNetworkPath));
+            foreach (var instruction in body)
+            {
+                if (instruction.operand as MethodInfo == shell)
+                    instruction.operand = typeof(Setup).GetMethod(nameof(IsNetworkPath), BindingFlags.Static | BindingFlags.NonPublic);
+                yield return instruction;
+            }
+        }
+
+        static bool IsNetworkPath(string path) => false;
 
         /// <summary>A Revit document open in the stand-in, handed to vList as its commands hand it on.</summary>
         public static UIApplication Revit(string text)

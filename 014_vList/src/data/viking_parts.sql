@@ -1,7 +1,7 @@
 -- viking_parts.vdb, the Viking component database that the program copies to the user's
 -- component database and merges into every project: the component tables in their first form,
--- the pipe sizes and the Viking fabrication location. The program's schema steps (the merge's
--- upgrades and vMerge.alterTables) bring the tables to their current form when a project opens.
+-- the pipe sizes and the Viking fabrication location. The program's schema upgrade (run by the
+-- merge, vMerge) brings the tables to their current form when a project opens.
 -- empty.vdb starts from this script too: a project holds the component tables beside its own.
 CREATE TABLE version (gid TEXT PRIMARY KEY, date TEXT DEFAULT '', components TEXT DEFAULT '');
 CREATE TABLE sizes2 (gid TEXT, id INTEGER PRIMARY KEY, imperial_desc TEXT, metric_desc TEXT, imperial_val DOUBLE, metric_val DOUBLE, pipe_diameter TEXT DEFAULT '00',
@@ -12,7 +12,7 @@ CREATE TABLE components (gid TEXT PRIMARY KEY, subcategory_gid TEXT, name TEXT, 
 CREATE TABLE components_fitpos (key TEXT PRIMARY KEY, keypad TEXT DEFAULT '', sdesc TEXT DEFAULT '', ldesc TEXT DEFAULT '', user_ldesc TEXT DEFAULT '', user_sdesc TEXT DEFAULT '');
 CREATE TABLE components_pipe (gid TEXT PRIMARY KEY, component_gid TEXT, size_id INTEGER, length DOUBLE DEFAULT 0);
 CREATE TABLE components_keypad (gid TEXT PRIMARY KEY, component_gid TEXT, 'group' TEXT DEFAULT '', desc TEXT DEFAULT '', key_default TEXT DEFAULT '', key_defined TEXT DEFAULT '', png_default TEXT DEFAULT '', png_defined TEXT DEFAULT '', owner TEXT DEFAULT 'V');
-CREATE TABLE components_hanger_kits (gid TEXT PRIMARY KEY, component_gid TEXT, qty INTEGER DEFAULT 1, rod_code TEXT DEFAULT '');
+CREATE TABLE components_hanger_kits (gid TEXT PRIMARY KEY, component_gid TEXT, qty INTEGER DEFAULT 1, rod_code TEXT DEFAULT '', takeout_a DOUBLE DEFAULT 0, takeout_b DOUBLE DEFAULT 0);
 CREATE TABLE components_parts_kits (gid TEXT DEFAULT '' UNIQUE, kit_gid TEXT DEFAULT '', qty INTEGER DEFAULT 1, length DOUBLE DEFAULT 0.0, desc TEXT DEFAULT '', part_number TEXT DEFAULT '', component_part_gid TEXT DEFAULT NULL, source TEXT DEFAULT '', d_code TEXT DEFAULT '', l_code TEXT DEFAULT '', owner TEXT DEFAULT '', PRIMARY KEY(gid));
 CREATE TABLE components_parts (gid TEXT PRIMARY KEY, component_gid TEXT, name TEXT DEFAULT '', short_name TEXT DEFAULT '', d1 INTEGER DEFAULT 0, d2 INTEGER DEFAULT 0, d3 INTEGER DEFAULT 0, d4 INTEGER DEFAULT 0, length DOUBLE DEFAULT 0, available TEXT DEFAULT 'Y', is_close_nipple INTEGER DEFAULT 0, owner TEXT DEFAULT 'V');
 CREATE TABLE deleted_gids (gid TEXT PRIMARY KEY, table_name TEXT DEFAULT '', description TEXT DEFAULT '');

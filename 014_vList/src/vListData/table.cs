@@ -127,10 +127,6 @@ namespace vListData
             openProject(prjFilePath);
             log.info(log.eApp.DB, "open component");
             openComponent();
-            // The program's own schema steps for the project and the component databases, which the
-            // merge's upgrades do not take.
-            vMerge.alterTables.process();
-            vMerge.alterTables.alterComponents();
             log.info(log.eApp.DB, "open finished");
         }
 
