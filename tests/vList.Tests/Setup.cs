@@ -29,6 +29,7 @@ namespace vList.Tests
             configCommon.baseURL = NoServer;
             Screen.Install();
             Registry.Install();
+            Wizard.Install();
             // As vList's start does.
             ZenbeRel.res.setCulture(config_vList.language);
             Directory.CreateDirectory(config_vList.vikingStockListingData);

@@ -1,0 +1,105 @@
+using TestSupport;
+using vList.helpers;
+using vListData;
+using Xunit;
+
+namespace vList.Tests
+{
+    /// <summary>The editor's jobs on a project, run as its windows run them.</summary>
+    public class JobTests
+    {
+        static object Scalar(string sql) => SqlUtils.executeScalar(sql, true);
+
+        [Fact]
+        public void AnOlderProjectIsUpgradedWhenItOpensAndKeepsItsLines()
+        {
+            Projects.New();
+            fileManager.close(true, true);
+            // A project as an older program left it: the template's first form, with a line.
+            string old = Databases.Create("old.vlist");
+            File.Copy(configNameSpace.config_vList.vikingStockListingData + "empty.vdb", old, true);
+            Databases.Execute(old, "insert into WeldLines (gid, line_name) values ('L1', 'ML-7');insert into WeldPieces (gid, line_gid, piece_id, diameter_id, length) values ('P1', 'L1', 1, 7, 120);");
+            Assert.DoesNotContain("saved_at_utc", Databases.Columns(old, "project"));
+
+            Assert.Equal(0, fileManager.openProject(true, old));
+            Assert.Contains("saved_at_utc", SqlUtils.columnNames("project"));
+            Assert.Contains("makeon_start", SqlUtils.columnNames("ThreadPieces"));
+            Assert.Contains("map_loose_parts", SqlUtils.tableNames());
+            Assert.Equal("ML-7", Scalar("select line_name from WeldLines"));
+            Assert.True(File.Exists(old + ".schema_update_backup"));
+        }
+
+        [Fact]
+        public void TheUsersComponentsAreMergedIntoTheProjectWhenItOpens()
+        {
+            string project = Projects.New();
+            fileManager.close(true, true);
+            Databases.Execute(configNameSpace.config_vList.UserComponentPath,
+                "insert or replace into components (gid, subcategory_gid, name) values ('T-Cap', 'T-Out', 'Cap');" +
+                "insert or replace into deleted_gids (gid, table_name) values ('T-Tee', 'components');");
+
+            Assert.Equal(0, fileManager.openProject(true, project));
+            Assert.Equal("Cap", Scalar("select name from components where gid='T-Cap'"));
+            Assert.Null(Scalar("select name from components where gid='T-Tee'"));
+            Databases.Execute(configNameSpace.config_vList.UserComponentPath, "delete from deleted_gids; delete from components where gid='T-Cap';");
+        }
+
+        [Fact]
+        public void ATabIsCopiedOrCutToANewProject()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0 });
+            SqlUtils.executeNonQuery("insert into ThreadLines (gid, line_name) values ('T1', 'BL-1');insert into LooseParts (gid, qty, description) values ('LP1', 2, 'Cap');");
+            string copy = Path.Combine(Databases.Folder, Guid.NewGuid().ToString("N") + " weld.vlist");
+
+            CopyTab.split(new List<string> { "Weld" }, true, copy);
+            Assert.Equal("ML-1", Databases.Scalar(copy, "select group_concat(line_name) from WeldLines"));
+            Assert.Equal(0L, Databases.Scalar(copy, "select count(*) from ThreadLines"));
+            Assert.Equal(0L, Databases.Scalar(copy, "select count(*) from LooseParts"));
+            // Cut: the weld tab leaves the open project, the rest stays.
+            Assert.Equal(0L, Scalar("select count(*) from WeldLines"));
+            Assert.Equal("BL-1", Scalar("select line_name from ThreadLines"));
+        }
+
+        [Fact]
+        public void AutoSplitCutsAPieceLongerThanThePipeStock()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 60.0, 300.0 });
+            // The coupling that joins the cut pieces is asked for once per pipe type.
+            Wizard.Answer = (page, args) => { table.config.FitSub = "T-Coup"; table.config.FitCom = "T-Coupling"; };
+            Assert.Equal(1, AutoSplitWeld.Process(Guid.NewGuid().ToString()));
+            Wizard.Answer = null;
+            Assert.Equal(vListWizard.vWizard.eWizardPage.p80_PickACoupling, Wizard.Opened.Last());
+            Assert.Equal("1:60.0,2:252.0,3:48.0", Scalar("select group_concat(piece_id || ':' || length) from (select * from WeldPieces where deleted_at is null order by piece_id)"));
+            Assert.Equal(-1, AutoSplitWeld.Process(Guid.NewGuid().ToString()));
+        }
+
+        [Fact]
+        public void RenumberClosesGapsInPieceNumbers()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0, 120.0, 120.0 });
+            SqlUtils.executeNonQuery("update WeldPieces set piece_id = 5 where gid = 'P2'; delete from WeldPieces where gid = 'P1';");
+            List<ReNumber.LineIssue> issues = ReNumber.GetWeldIssues();
+            Assert.Equal("ML-1", Assert.Single(issues).LineName);
+            ReNumber.RenumberLines(issues);
+            Assert.Equal("P3:1,P2:2", Scalar("select group_concat(gid || ':' || piece_id) from (select * from WeldPieces order by piece_id)"));
+            Assert.Empty(ReNumber.GetWeldIssues());
+        }
+
+        [Fact]
+        public void TheWeldCheckListsAnOutletEndingAPieceAndAnUnknownPipe()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0, 120.0 }, (1, 60), (2, 60));
+            SqlUtils.executeNonQuery("update WeldPieces set pipe_type_gid = 'no-such-pipe' where gid = 'P2';");
+            table.weldLines.read(true);
+            Validate.validateWeldLines();
+            // The last outlet ends a piece, so it needs a fitting that may stand there; the second
+            // piece's pipe is no component of the project.
+            Assert.Equal("ML-1.1.1:" + (int)Messages.eNumber.eOutletNotAtEndingOfLine + ",ML-1.2.2:" + (int)Messages.eNumber.eInvalidPipeDiameter,
+                Scalar("select group_concat(line_name || ':' || eid) from (select * from messages order by line_name)"));
+        }
+    }
+}
