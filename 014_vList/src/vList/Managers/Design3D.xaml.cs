@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using Point = System.Windows.Point;
 
 using System.Windows.Media.Media3D;
-using VikingControls;
 
 namespace vList.Managers
 {

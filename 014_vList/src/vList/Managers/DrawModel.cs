@@ -439,7 +439,7 @@ namespace vList.Managers
                 var distData = current.GetDistData(after);
                 // With no piece before, the piece runs from its start when it meets the following
                 // piece at its origin or in the CS_NE case.
-                fromStart = distData == BasicLine.DISTDATA.ORIGIN || distData == BasicLine.DISTDATA.CS_NE;
+                fromStart = distData == BasicLine.DISTDATA.CS_NS || distData == BasicLine.DISTDATA.CS_NE;
                 return true;
             }
 
@@ -451,7 +451,7 @@ namespace vList.Managers
             // at its origin, which is the reverse of the test against the following neighbour
             // above. Both tests must stay mirrored or arrows and labels flip on one side of the
             // run.
-            fromStart = wrapDistData != BasicLine.DISTDATA.ORIGIN && wrapDistData != BasicLine.DISTDATA.CS_NE;
+            fromStart = wrapDistData != BasicLine.DISTDATA.CS_NS && wrapDistData != BasicLine.DISTDATA.CS_NE;
             return true;
         }
 
@@ -675,7 +675,7 @@ namespace vList.Managers
                         {
                             var after = lines[pair.Value.After];
                             BasicLine.DISTDATA dd = target.GetDistData(after);
-                            if (dd == BasicLine.DISTDATA.ORIGIN || dd == BasicLine.DISTDATA.CS_NE)
+                            if (dd == BasicLine.DISTDATA.CS_NS || dd == BasicLine.DISTDATA.CS_NE)
                             {
                                 origin = target.OffsetPointAt(lnw, true, 1);
                                 start = target.PointAt(lnw, true);
@@ -691,7 +691,7 @@ namespace vList.Managers
                         {
                             var before = lines[pair.Value.Before];
                             BasicLine.DISTDATA dd = target.GetDistData(before);
-                            if (dd == BasicLine.DISTDATA.ORIGIN || dd == BasicLine.DISTDATA.CS_NE)
+                            if (dd == BasicLine.DISTDATA.CS_NS || dd == BasicLine.DISTDATA.CS_NE)
                             {
                                 origin = target.OffsetPointAt(1.0f - lnw, false, 1);
                                 start = target.PointAt(1.0f - lnw, false);
