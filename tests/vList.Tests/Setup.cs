@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using configNameSpace;
 using TestSupport;
@@ -16,7 +17,7 @@ namespace vList.Tests
     /// the web services at an address where nothing answers, and vList started in Revit on a
     /// stand-in document, as its OnViewActivated sets the document context.
     /// </summary>
-    static class Setup
+    static partial class Setup
     {
         public const string NoServer = "http://127.0.0.1:9/";
 
@@ -59,6 +60,8 @@ namespace vList.Tests
         }
 
         static bool IsNetworkPath(string path) => false;
+
+        public static Document Doc(this UIApplication ui) => ui.ActiveUIDocument.Document;
 
         /// <summary>A Revit document open in the stand-in, handed to vList as its commands hand it on.</summary>
         public static UIApplication Revit(string text)

@@ -121,10 +121,10 @@ namespace vListData
         {
 
             // The keys are tag ids, not element ids. Stops are matched to them through
-            // zenvizoTagInformation.element_id. An empty list gives in(''), which removes only
+            // vikingTagInformation.element_id. An empty list gives in(''), which removes only
             // stops whose tag id is an empty string.
             string keys = "'" + string.Join("','", removedKeys) + "'";
-             SqlUtils.executeScalar(@"delete from stops where ROWID in ( select s.ROWID from stops s join zenvizoTagInformation t on s.element_id=t.element_id" +
+             SqlUtils.executeScalar(@"delete from stops where ROWID in ( select s.ROWID from stops s join vikingTagInformation t on s.element_id=t.element_id" +
                                     @" where t.tag_id in(" + keys + @") );", true);
             // The event fires even when nothing was deleted.
             stopsChanged?.Invoke("delete");

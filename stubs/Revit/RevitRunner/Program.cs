@@ -71,12 +71,16 @@ The document file is the stand-in's plain format (stubs/Revit/RevitAPI/DocumentF
             {
                 result = application.OnStartup(ui);
             }
-            catch (Exception e)
+            catch (Exception thrown)
             {
                 // Revit reports an add-in whose start throws, and leaves it unloaded.
+                Exception e = thrown;
                 for (; e.InnerException != null && (e is TypeInitializationException || e is TargetInvocationException); e = e.InnerException) { }
                 Console.WriteLine("OnStartup threw " + e.GetType().FullName + ": " + e.Message.Split('\n')[0].Trim());
-                Console.WriteLine("  in " + string.Join(" <- ", AddInFrames(e).Take(3)));
+                // A library the add-in calls may have thrown (a type of WPF that can't start here): then the add-in's call is named.
+                List<string> frames = AddInFrames(e).Take(3).ToList();
+                if (frames.Count == 0) frames = AddInFrames(thrown).Take(3).ToList();
+                Console.WriteLine("  in " + string.Join(" <- ", frames));
                 result = Result.Failed;
             }
             Console.WriteLine("OnStartup: " + result);
@@ -96,6 +100,7 @@ The document file is the stand-in's plain format (stubs/Revit/RevitAPI/DocumentF
         private static IEnumerable<string> AddInFrames(Exception e) =>
             new System.Diagnostics.StackTrace(e).GetFrames().Select(f => f.GetMethod()).Where(m => m?.DeclaringType != null)
                 .Where(m => !m.DeclaringType.Assembly.GetName().Name.StartsWith("System") && !m.DeclaringType.Assembly.GetName().Name.StartsWith("Microsoft"))
+                .Where(m => !m.DeclaringType.Assembly.GetName().Name.StartsWith("Presentation") && m.DeclaringType.Assembly.GetName().Name != "WindowsBase")
                 .Select(m => m.DeclaringType.FullName + "." + m.Name);
 
         private static void Print(RibbonItem item, string indent)
