@@ -1,18 +1,10 @@
 using System;
 using System.Windows;
 using configNameSpace;
-using configNameSpace;
-using resources;
-using VikingDataManagement;
 using vList;
 using vListMapManager;
-using VikingAlter;
 using BelsaVia;
 using VikingControlLibrary;
-using vList.extentionMethods;
-using static FenmeRia.fileExtentions;
-using resources;
-using VikingDataMethods;
 using Atalasoft.Imaging;
 using RevitCmdNameSpace;
 using vMerge;
