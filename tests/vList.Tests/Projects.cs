@@ -16,6 +16,8 @@ namespace vList.Tests
             fileManager.close(true, true);
             Databases.Execute(configNameSpace.config_vList.UserComponentPath, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "parts.sql")).Replace("INSERT INTO", "INSERT OR IGNORE INTO"));
             Screen.Shown.Clear();
+            // As the add-in's handler of a project change does: no stock list is being made.
+            RevitCmdNameSpace.StockList.Processing = false;
             if (fileManager.newProject() != 0) throw new InvalidOperationException(string.Join("\n", Screen.Shown));
             return fileManager.prjFileName;
         }

@@ -30,6 +30,7 @@ connect 11:2 13:0
         {
             UIApplication ui = Setup.Revit(Network + "pick 10 at=0.1,0,10\npick 12 at=19.9,0,10\n");
             DalsaVia.appInfo.thisApp = new RevitTools();
+            StockList.Processing = false;
             Assert.Equal(0, vList.helpers.fileManager.newProject());
             // As the create-lines page does when it opens.
             table.config.WeldLineName = configNameSpace.config_vList.initialWeldLineName;

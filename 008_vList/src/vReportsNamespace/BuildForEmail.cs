@@ -39,7 +39,6 @@ internal static class BuildForEmail
             new BelsaVia.Network.Tracking(vList.ReportManager.Report.TrackingId,
                 Options.opt.source == Options.eSource.data ? "D" : "R",
                 Options.opt.reportType.ToString(),
-                Options.opt.reportType.ToString(),
                 isSelfOnly ? "emailself" : "emailquote",
                 Options.opt.trackingProjectPath);
 

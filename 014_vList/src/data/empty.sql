@@ -34,6 +34,7 @@ CREATE TABLE 'ISPDropPieces' ( 'id' INTEGER DEFAULT 0, 'gid' TEXT DEFAULT '', 'l
   'color_name' TEXT DEFAULT '', 'end_prep' TEXT DEFAULT '', 'notes' TEXT DEFAULT '', 'length' REAL DEFAULT 0, 'pipe_type_gid' TEXT DEFAULT '', 'component_gid' TEXT DEFAULT '', 'component_part_gid' TEXT DEFAULT '',
   'diameter_id' INTEGER DEFAULT 0, 'd1' INTEGER DEFAULT 0, 'd2' INTEGER DEFAULT 0, 'd3' INTEGER DEFAULT 0, 'd4' INTEGER DEFAULT 0, 'make_on' TEXT DEFAULT 'N', 'element_id' INTEGER DEFAULT 0,
   'import_size_class_name' TEXT DEFAULT '', 'import_size_class_name_nobull' TEXT DEFAULT '', 'qty' INTEGER DEFAULT 1, 'deleted_at' TEXT, 'pipe_type' TEXT, PRIMARY KEY('id' AUTOINCREMENT) );
+CREATE TABLE trace (date_time TEXT DEFAULT '', type TEXT DEFAULT '', trace TEXT DEFAULT '');
 CREATE TABLE mappings (family_name TEXT DEFAULT '', type_name TEXT DEFAULT '', part_id INTEGER DEFAULT 0, component_gid TEXT DEFAULT '', in_use TEXT DEFAULT 'Y');
 
 INSERT INTO project (gid) VALUES ('project');
