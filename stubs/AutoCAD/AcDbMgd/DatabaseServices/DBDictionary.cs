@@ -249,15 +249,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private static DBDictionary Layouts(Database db) => (DBDictionary)db.Find(db.LayoutDictionaryId.HandleValue);
 
-        private string _current = "Model";
+        // Each drawing keeps its own current layout.
+        private readonly Dictionary<Database, string> _current = new Dictionary<Database, string>();
 
         public string CurrentLayout
         {
-            get => _current;
+            get => _current.TryGetValue(Db, out var name) ? name : "Model";
             set
             {
                 if (!LayoutExists(value)) throw new Runtime.Exception(ErrorStatus.KeyNotFound, value);
-                _current = value;
+                _current[Db] = value;
                 var db = Db;
                 var lay = (Layout)db.Find(Layouts(db).GetAt(value).HandleValue);
                 db.CurrentSpaceId = lay.BlockTableRecordId;
@@ -296,7 +297,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             db.Find(lay.BlockTableRecordId.HandleValue)?.Erase();
             lay.Erase();
             dict.Remove(name);
-            if (string.Equals(_current, name, StringComparison.OrdinalIgnoreCase)) _current = "Model";
+            if (string.Equals(CurrentLayout, name, StringComparison.OrdinalIgnoreCase)) _current[db] = "Model";
         }
 
         public void RenameLayout(string oldName, string newName)
@@ -306,7 +307,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var lay = (Layout)db.Find(dict.GetAt(oldName).HandleValue);
             dict.SetName(oldName, newName);
             lay.LayoutName = newName;
-            if (string.Equals(_current, oldName, StringComparison.OrdinalIgnoreCase)) _current = newName;
+            if (string.Equals(CurrentLayout, oldName, StringComparison.OrdinalIgnoreCase)) _current[db] = newName;
         }
     }
 }
