@@ -62,6 +62,19 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void BulkChangeGivesEveryPieceOfAPipeTheNewPipe()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0, 120.0, 60.0 });
+            SqlUtils.executeNonQuery("update WeldPieces set pipe_type_gid = 'T-Other' where gid = 'P3';");
+            // The row the bulk edit page hands on: the piece whose pipe is changed, as it lists it.
+            System.Data.DataRow row = SqlUtils.read("select p.*, c.name as pipe_name from WeldPieces p join components c on c.gid = p.pipe_type_gid where p.gid = 'P1'").Rows[0];
+            var change = new BulkChange.BulkChangeInfo(row, "pipe_name", "", table.weldOutlet.TableName) { newComponentGid = "T-Pipe40" };
+            new BulkChange(change);
+            Assert.Equal("P1:T-Pipe40,P2:T-Pipe40,P3:T-Other", Scalar("select group_concat(gid || ':' || pipe_type_gid) from (select * from WeldPieces order by gid)"));
+        }
+
+        [Fact]
         public void AutoSplitCutsAPieceLongerThanThePipeStock()
         {
             Projects.New();
