@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
         OST_Dimensions = -2000260,
         OST_Lines = -2000051,
         OST_RvtLinks = -2001352,
+        OST_TextNotes = -2000300,
     }
 
     public enum BuiltInParameter : long
@@ -70,5 +71,10 @@ namespace Autodesk.Revit.DB
         ALL_MODEL_INSTANCE_COMMENTS = -9100041,
         ELEM_CATEGORY_PARAM = -9100042,
         ELEM_FAMILY_AND_TYPE_PARAM = -9100043,
+        DOOR_NUMBER = ALL_MODEL_MARK,
+        RBS_REFERENCE_DIAMETER_PARAM = -9100052,
+        RBS_PIPE_MATERIAL_PARAM = -9100053,
+        RBS_MANUFACTURER_PARAM = -9100054,
+        RBS_ELEM_FABRICATION_PART_NUTBOLT_NAME = -9100055,
     }
 }

@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB.Events
         public Document Document { get; }
     }
 
-    public class DocumentChangedEventArgs : EventArgs
+    public partial class DocumentChangedEventArgs : EventArgs
     {
         private readonly ICollection<ElementId> added;
 
