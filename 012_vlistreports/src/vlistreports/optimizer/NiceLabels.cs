@@ -421,8 +421,8 @@ namespace vListReports.optimizer
 
                 string xmlContent = "";
 
-                string serverAddress = "labelserver.example";
-                int port = 5670;
+                string serverAddress = reports.common.Options.opt.niceLabelServer;
+                int port = reports.common.Options.opt.niceLabelPort;
 
                 //Welded
                 if (File.Exists(weldedFilePath))

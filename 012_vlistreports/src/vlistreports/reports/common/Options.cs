@@ -185,6 +185,9 @@ namespace vListReports.reports.common
     [JsonIgnore]
     public static Options opt { get; set; } = new Options();
     public string outputPathName { get; set; } = "C:\\ProgramData\\Zenvizo\\vList\\work\\";
+    /// <summary>The label print server that the NICE label files are sent to.</summary>
+    public string niceLabelServer { get; set; } = "labelserver.example";
+    public int niceLabelPort { get; set; } = 5670;
     public string vListReportsJsonFileName = "";
     /// <summary>
     /// A missing file is not an error: defaults are used and the path is kept so that a later save
