@@ -211,7 +211,10 @@ namespace PDFCommon
             StockList = 2,
             ShopReport = 3,
             Field = 4,
-            LooseOnly = 5
+            LooseOnly = 5,
+            // the names the report manager uses for them
+            MASTER_SHEET = MasterSheets, MasterStockList = MasterSheets, STOCKLIST = StockList, stock_list = StockList,
+            SHOP = ShopReport, shop_report = ShopReport, ShopDrawing = ShopReport, FIELD = Field, LOOSE_ONLY = LooseOnly,
         }
 
         /// <summary>

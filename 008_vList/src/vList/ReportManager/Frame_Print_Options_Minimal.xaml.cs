@@ -2,7 +2,7 @@ using System;
 using System.Media;
 using System.Windows;
 using System.Windows.Controls;
-using PDFCommon.ReportOptions;
+using static PDFCommon.ReportOptions;
 using ZenbeRel;
 
 namespace vList.ReportManager;

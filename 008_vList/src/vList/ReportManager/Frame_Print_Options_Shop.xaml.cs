@@ -1,5 +1,5 @@
 using ControlLib;
-using PDFCommon.ReportOptions;
+using static PDFCommon.ReportOptions;
 using System;
 using System.Media;
 using System.Windows;

@@ -118,7 +118,7 @@ public partial class ReportManager : Window
     void BtnLooseOnly_Click(object? sender, EventArgs e)
     {
         // The loose only dialog is not opened when the project has no loose parts.
-        if (ReportData.contains_loose() == 0)
+        if (ReportData.getTotalLoose() == 0)
         {
             MessageBox.Show("No Loose Parts Found.  Loose Only Report will not be generated.", "Loose Only Report", MessageBoxButton.OK, MessageBoxImage.Information);
             log.info(log.eApp.reportmanager, "No Loose Parts Found.  Loose Only Report will not be generated.");

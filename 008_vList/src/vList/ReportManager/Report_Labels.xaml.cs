@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using vListReports.reports;
+using common = vListReports.reports.common;
 using BelsaVia;
 using ZenbeRel;
 

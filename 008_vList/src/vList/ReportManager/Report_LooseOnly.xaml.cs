@@ -82,14 +82,14 @@ namespace vList.ReportManager
 			this.eventsOff();
 			res.localizationEvent += new res.localizationEventDelegate(this.localize);
             this.btnPrint.Click += new EventHandler(this.BtnPrint_Click);
-			ReportManager.FrameStyle.frameEvent += new ReportManager.FrameStyle.eventDeligate(this.FrameStyle_frameEvent);
+			FrameStyle.frameEvent += new FrameStyle.eventDeligate(this.FrameStyle_frameEvent);
 		}
 
 		private void eventsOff()
 		{
 			res.localizationEvent -= new res.localizationEventDelegate(this.localize);
             this.btnPrint.Click -= new EventHandler(this.BtnPrint_Click);
-			ReportManager.FrameStyle.frameEvent -= new ReportManager.FrameStyle.eventDeligate(this.FrameStyle_frameEvent);
+			FrameStyle.frameEvent -= new FrameStyle.eventDeligate(this.FrameStyle_frameEvent);
 		}
 
 		/// <summary>

@@ -77,7 +77,7 @@ namespace vList.ReportManager
 			res.localizationEvent += new res.localizationEventDelegate(this.localize);
 			this.btnNext.Click += new EventHandler(this.BtnNext_Click);
 			this.btnClose.Click += new EventHandler(this.BtnClose_Click);
-			ReportManager.FrameStyle.frameEvent += new ReportManager.FrameStyle.eventDeligate(this.FrameStyle_frameEvent);
+			FrameStyle.frameEvent += new FrameStyle.eventDeligate(this.FrameStyle_frameEvent);
 		}
 
 		private void BtnClose_Click(object sender, EventArgs e)
@@ -90,7 +90,7 @@ namespace vList.ReportManager
 			res.localizationEvent -= new res.localizationEventDelegate(this.localize);
 			this.btnNext.Click -= new EventHandler(this.BtnNext_Click);
 			this.btnClose.Click -= new EventHandler(this.BtnClose_Click);
-			ReportManager.FrameStyle.frameEvent -= new ReportManager.FrameStyle.eventDeligate(this.FrameStyle_frameEvent);
+			FrameStyle.frameEvent -= new FrameStyle.eventDeligate(this.FrameStyle_frameEvent);
 		}
 
 		public void localize(string name = "")

@@ -5,7 +5,7 @@ namespace vList.ReportManager {
     using BelsaVia;
     using System;
     using System.Windows;
-    using BelsaVia.VikingEmail;
+    using static BelsaVia.VikingEmail;
     using System.Windows.Input;
 
     public partial class EmailOptions: Window {

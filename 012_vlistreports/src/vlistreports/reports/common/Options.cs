@@ -21,7 +21,12 @@ namespace vListReports.reports.common
       Field,
       All,
       Quote,
-      LooseOnly
+      LooseOnly,
+      // the names the report manager and vList use for the types above, and their other reports
+      field = Field, FIELD = Field, LOOSE_ONLY = LooseOnly, MASTER_SHEET = Master, SHOP = Shop, shop_report = Shop,
+      STOCKLIST = StockList, stock_list = StockList,
+      html = 9,
+      rebar
     }
 
     public enum eSource
@@ -29,7 +34,11 @@ namespace vListReports.reports.common
       unknown,
       vList,
       vLIstRevit,
-      vFab
+      vFab,
+      // the desktop sources under the names the report manager uses, and vList's other menus
+      design = vList, data = vList,
+      fieldMenu = 4,
+      quote
     }
 
     public enum eOptimizationType

@@ -25,7 +25,7 @@ namespace vListReports.reports.common
     /// </summary>
     public static List<SQLiteConnection> vListComponentSqlConnections { get; set; } = null;
 
-    public static void open(string prjFilePath, bool _)
+    public static void open(string prjFilePath, bool _ = false)
     {
       // Closes any previous connections first so that they are not left open or pooled.
       log.info(log.eApp.vMergeConsole, "open start"); close();
