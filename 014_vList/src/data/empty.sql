@@ -11,16 +11,16 @@ CREATE TABLE WeldLines (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE, l
 CREATE TABLE WeldPieces (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE, line_gid TEXT, piece_name TEXT DEFAULT '', section_id TEXT DEFAULT '', piece_id INTEGER, diameter_id INTEGER, color_name TEXT DEFAULT 'None',
   end_prep TEXT DEFAULT '', notes TEXT DEFAULT '', length DOUBLE DEFAULT 0, make_on TEXT DEFAULT 'N', element_id INTEGER DEFAULT 0, pipe_type TEXT DEFAULT '', pipe_type_gid TEXT DEFAULT '', import_type TEXT DEFAULT '', owner TEXT DEFAULT '', deleted_at TEXT);
 CREATE TABLE WeldOutLets (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE, weld_piece_gid TEXT, pipe_element_id INTEGER DEFAULT 0, section_id TEXT DEFAULT '', piece_id INTEGER DEFAULT 0, outlet_id INTEGER, name TEXT DEFAULT '',
-  type_code INTEGER DEFAULT 0, center_length DOUBLE DEFAULT 0, run_length DOUBLE DEFAULT 0, length DOUBLE DEFAULT 0, fitting_pos TEXT DEFAULT '', d1 INTEGER DEFAULT 0, d2 INTEGER DEFAULT 0, d3 INTEGER DEFAULT 0, d4 INTEGER DEFAULT 0, diameter_id INTEGER, notes TEXT DEFAULT '',
+  type_code INTEGER DEFAULT 0, fitting_id INTEGER DEFAULT 0, center_length DOUBLE DEFAULT 0, run_length DOUBLE DEFAULT 0, length DOUBLE DEFAULT 0, fitting_pos TEXT DEFAULT '', d1 INTEGER DEFAULT 0, d2 INTEGER DEFAULT 0, d3 INTEGER DEFAULT 0, d4 INTEGER DEFAULT 0, diameter_id INTEGER, notes TEXT DEFAULT '',
   make_on TEXT DEFAULT 'N', element_id INTEGER DEFAULT 0, component_gid TEXT, component_part_gid TEXT, import_size_class_name TEXT DEFAULT '', import_size_class_name_nobull TEXT DEFAULT '', deleted_at TEXT);
 CREATE TABLE ThreadLines (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE, line_name TEXT DEFAULT '', qty INTEGER DEFAULT 1, notes TEXT DEFAULT '', element_id INTEGER DEFAULT 0, pipe_type TEXT DEFAULT '', deleted_at TEXT);
 CREATE TABLE ThreadPieces (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE, line_gid TEXT, piece_name TEXT DEFAULT '', section_id TEXT DEFAULT '', piece_id INTEGER, color_name TEXT DEFAULT 'None', end_prep TEXT DEFAULT '',
   length DOUBLE DEFAULT 0, notes TEXT DEFAULT '', pipe_type TEXT DEFAULT '', component_gid TEXT DEFAULT '', component_part_gid TEXT DEFAULT '', diameter_id INTEGER, d1 INTEGER DEFAULT 0, qty INTEGER DEFAULT 1,
   make_on TEXT DEFAULT '', size_class_name TEXT DEFAULT '', import_size_class_name TEXT DEFAULT '', import_size_class_name_nobull TEXT DEFAULT '', import_type TEXT DEFAULT '', owner TEXT DEFAULT '', element_id INTEGER DEFAULT 0, pipe_type_gid TEXT DEFAULT '', deleted_at TEXT);
 CREATE TABLE HangerLines (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE, line_name TEXT DEFAULT '', qty INTEGER DEFAULT 1, hanger_kit_gid TEXT, element_id INTEGER DEFAULT 0, fabricate_hanger INTEGER DEFAULT 1,
-  notes TEXT DEFAULT '', color_name TEXT DEFAULT 'None', user_modified INTEGER DEFAULT 0, import_diameter TEXT DEFAULT '', import_length TEXT DEFAULT '', import_length_type TEXT DEFAULT '', deleted_at TEXT);
+  notes TEXT DEFAULT '', color_name TEXT DEFAULT 'None', user_modified INTEGER DEFAULT 0, import_diameter DOUBLE DEFAULT 0, import_length DOUBLE DEFAULT 0, import_length_type TEXT DEFAULT '', deleted_at TEXT);
 CREATE TABLE HangerParts (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE, hanger_line_gid TEXT, part_gid TEXT DEFAULT '', component_gid TEXT DEFAULT '', qty INTEGER DEFAULT 1, notes TEXT DEFAULT '', length DOUBLE DEFAULT 0,
-  length_str TEXT DEFAULT '', takeout_b DOUBLE DEFAULT 0, diameter_id INTEGER DEFAULT 0, d_code TEXT DEFAULT '', l_code TEXT DEFAULT '', deleted_at TEXT);
+  length_str TEXT DEFAULT '', takeout_a DOUBLE DEFAULT 0, takeout_b DOUBLE DEFAULT 0, diameter_id INTEGER DEFAULT 0, d_code TEXT DEFAULT '', l_code TEXT DEFAULT '', deleted_at TEXT);
 CREATE TABLE LooseParts (gid TEXT PRIMARY KEY, qty INTEGER DEFAULT 1, length DOUBLE DEFAULT 0, description TEXT DEFAULT '', part_number TEXT DEFAULT '', revit_family TEXT DEFAULT '', element_id INTEGER DEFAULT 0);
 CREATE TABLE messages (gid TEXT PRIMARY KEY, message TEXT DEFAULT '', eid INTEGER DEFAULT 0, element_id INTEGER DEFAULT 0, level INTEGER DEFAULT 0, line_name TEXT DEFAULT '', can_ignore INTEGER DEFAULT 0,
   line_gid TEXT DEFAULT '', table_name TEXT DEFAULT '', 'column' TEXT DEFAULT '', family_name TEXT DEFAULT '', fitting_name TEXT DEFAULT '', hidden TEXT DEFAULT 'N');
@@ -35,6 +35,17 @@ CREATE TABLE 'ISPDropPieces' ( 'id' INTEGER DEFAULT 0, 'gid' TEXT DEFAULT '', 'l
   'diameter_id' INTEGER DEFAULT 0, 'd1' INTEGER DEFAULT 0, 'd2' INTEGER DEFAULT 0, 'd3' INTEGER DEFAULT 0, 'd4' INTEGER DEFAULT 0, 'make_on' TEXT DEFAULT 'N', 'element_id' INTEGER DEFAULT 0,
   'import_size_class_name' TEXT DEFAULT '', 'import_size_class_name_nobull' TEXT DEFAULT '', 'qty' INTEGER DEFAULT 1, 'deleted_at' TEXT, 'pipe_type' TEXT, PRIMARY KEY('id' AUTOINCREMENT) );
 CREATE TABLE trace (date_time TEXT DEFAULT '', type TEXT DEFAULT '', trace TEXT DEFAULT '');
+-- The staging tables that the .lanvozo import reads the exchange file's MainData, LineData and
+-- HangerData into (LANVOZO.mainData, lineData, hangerData), before the mapping pages and the
+-- project's lines read them.
+CREATE TABLE lanvozo_mainData (section_id TEXT DEFAULT '', piece_id INTEGER DEFAULT 0, outlet_id INTEGER DEFAULT 0, ref_num TEXT DEFAULT '', break_mark TEXT DEFAULT '', length DOUBLE DEFAULT 0,
+  length_raw TEXT DEFAULT '', length_str TEXT DEFAULT '', fitting TEXT DEFAULT '', fitting_sizes TEXT DEFAULT '', fitting_pos TEXT DEFAULT '', diameter DOUBLE DEFAULT 0, diameter_raw TEXT DEFAULT '',
+  diameter_str TEXT DEFAULT '', color_code TEXT DEFAULT '', pipe_type TEXT DEFAULT '', end_prep TEXT DEFAULT '', coupling TEXT DEFAULT '', coupling_end TEXT DEFAULT '', num_dups TEXT DEFAULT '', extra1 TEXT DEFAULT '');
+CREATE TABLE lanvozo_lineData (section_id TEXT DEFAULT '', piece_id INTEGER DEFAULT 0, outlet_id INTEGER DEFAULT 0, ref_num TEXT DEFAULT '', break_mark TEXT DEFAULT '', length DOUBLE DEFAULT 0,
+  length_raw TEXT DEFAULT '', length_str TEXT DEFAULT '', fitting TEXT DEFAULT '', fitting_sizes TEXT DEFAULT '', fitting_pos TEXT DEFAULT '', diameter DOUBLE DEFAULT 0, diameter_raw TEXT DEFAULT '',
+  diameter_str TEXT DEFAULT '', color_code TEXT DEFAULT '', pipe_type TEXT DEFAULT '', end_prep TEXT DEFAULT '', num_dups TEXT DEFAULT '', qty INTEGER DEFAULT 1, extra1 TEXT DEFAULT '');
+CREATE TABLE lanvozo_hangerData (section_id TEXT DEFAULT '', ref_num TEXT DEFAULT '', quan INTEGER DEFAULT 0, code TEXT DEFAULT '', size DOUBLE DEFAULT 0, size_str TEXT DEFAULT '', size_raw TEXT DEFAULT '',
+  dim DOUBLE DEFAULT 0, dim_str TEXT DEFAULT '', dim_raw TEXT DEFAULT '', dim_type TEXT DEFAULT '', note TEXT DEFAULT '', num_dups TEXT DEFAULT '', extra1 TEXT DEFAULT '', color_code TEXT DEFAULT '');
 CREATE TABLE mappings (family_name TEXT DEFAULT '', type_name TEXT DEFAULT '', part_id INTEGER DEFAULT 0, component_gid TEXT DEFAULT '', in_use TEXT DEFAULT 'Y');
 
 INSERT INTO project (gid) VALUES ('project');

@@ -12,14 +12,15 @@ CREATE TABLE components (gid TEXT PRIMARY KEY, subcategory_gid TEXT, name TEXT, 
 CREATE TABLE components_fitpos (key TEXT PRIMARY KEY, keypad TEXT DEFAULT '', sdesc TEXT DEFAULT '', ldesc TEXT DEFAULT '', user_ldesc TEXT DEFAULT '', user_sdesc TEXT DEFAULT '');
 CREATE TABLE components_pipe (gid TEXT PRIMARY KEY, component_gid TEXT, size_id INTEGER, length DOUBLE DEFAULT 0);
 CREATE TABLE components_keypad (gid TEXT PRIMARY KEY, component_gid TEXT, 'group' TEXT DEFAULT '', desc TEXT DEFAULT '', key_default TEXT DEFAULT '', key_defined TEXT DEFAULT '', png_default TEXT DEFAULT '', png_defined TEXT DEFAULT '', owner TEXT DEFAULT 'V');
-CREATE TABLE components_hanger_kits (gid TEXT PRIMARY KEY, component_gid TEXT, qty INTEGER DEFAULT 1, rod_code TEXT DEFAULT '', takeout_a DOUBLE DEFAULT 0, takeout_b DOUBLE DEFAULT 0);
+CREATE TABLE components_hanger_kits (gid TEXT PRIMARY KEY, component_gid TEXT, qty INTEGER DEFAULT 1, rod_code TEXT DEFAULT '', takeout_a DOUBLE DEFAULT 0, takeout_b DOUBLE DEFAULT 0,
+  part_component_gid TEXT DEFAULT '', component_part_gid TEXT DEFAULT '', d_code TEXT DEFAULT '', l_code TEXT DEFAULT '', owner TEXT DEFAULT 'V');
 CREATE TABLE components_parts_kits (gid TEXT DEFAULT '' UNIQUE, kit_gid TEXT DEFAULT '', qty INTEGER DEFAULT 1, length DOUBLE DEFAULT 0.0, desc TEXT DEFAULT '', part_number TEXT DEFAULT '', component_part_gid TEXT DEFAULT NULL, source TEXT DEFAULT '', d_code TEXT DEFAULT '', l_code TEXT DEFAULT '', owner TEXT DEFAULT '', PRIMARY KEY(gid));
 CREATE TABLE components_parts (gid TEXT PRIMARY KEY, component_gid TEXT, name TEXT DEFAULT '', short_name TEXT DEFAULT '', d1 INTEGER DEFAULT 0, d2 INTEGER DEFAULT 0, d3 INTEGER DEFAULT 0, d4 INTEGER DEFAULT 0, length DOUBLE DEFAULT 0, available TEXT DEFAULT 'Y', is_close_nipple INTEGER DEFAULT 0, owner TEXT DEFAULT 'V');
 CREATE TABLE deleted_gids (gid TEXT PRIMARY KEY, table_name TEXT DEFAULT '', description TEXT DEFAULT '');
 CREATE TABLE map (gid TEXT PRIMARY KEY, family_name TEXT DEFAULT '', type_name TEXT DEFAULT '', part_id INTEGER DEFAULT 0, component_gid TEXT DEFAULT '');
-CREATE TABLE map_parts (gid TEXT PRIMARY KEY, component_gid TEXT DEFAULT '');
-CREATE TABLE map_pipeType (gid TEXT PRIMARY KEY, pipe_type TEXT DEFAULT '', component_gid TEXT DEFAULT '');
-CREATE TABLE map_hangers (gid TEXT PRIMARY KEY, hanger_code TEXT DEFAULT '', component_gid TEXT DEFAULT '');
+CREATE TABLE map_parts (gid TEXT PRIMARY KEY, component_part_gid TEXT DEFAULT '', owner TEXT DEFAULT 'V', size TEXT DEFAULT '', class_name TEXT DEFAULT '', tyl_desc TEXT DEFAULT '');
+CREATE TABLE map_pipeType (gid TEXT PRIMARY KEY, pipe_type TEXT DEFAULT '', component_gid TEXT DEFAULT '', owner TEXT DEFAULT 'V');
+CREATE TABLE map_hangers (gid TEXT PRIMARY KEY, hanger_code TEXT DEFAULT '', component_gid TEXT DEFAULT '', owner TEXT DEFAULT 'V');
 CREATE TABLE part_numbers (gid TEXT PRIMARY KEY, component_gid TEXT DEFAULT '', component_part_gid TEXT DEFAULT '', location_gid TEXT DEFAULT '', part_number TEXT DEFAULT '', size TEXT DEFAULT '', class_name TEXT DEFAULT '', owner TEXT DEFAULT 'V', price DOUBLE DEFAULT 0, cost DOUBLE DEFAULT 0, tyl_desc TEXT DEFAULT '');
 CREATE TABLE part_numbers_labor (gid TEXT PRIMARY KEY, component_gid TEXT DEFAULT '', location_gid TEXT DEFAULT '', labor DOUBLE DEFAULT 0, d1 INTEGER DEFAULT 0, schedule TEXT DEFAULT '', cost DOUBLE DEFAULT 0);
 CREATE TABLE locations (gid TEXT PRIMARY KEY, name TEXT DEFAULT '', cynotor_name TEXT DEFAULT '', visible TEXT DEFAULT 'Y', owner TEXT DEFAULT 'V');

@@ -7,7 +7,6 @@ using static BelsaVia.log;
 using ZenbeRel;
 using vList.helpers;
 using FenmeRia;
-using Zenvizo;
 using configNameSpace;
 
 namespace vListData

@@ -31,6 +31,8 @@ namespace vListData
             ThreadPipe = 13,
             WeldOutlet = 14,
             WeldFitting = 15,
+            TapestubFitting = 16,
+            VictaulicFitting = 17,
             Length = 106,
             WeldedFlanges = 18,
             ThreadFlanges = 19,

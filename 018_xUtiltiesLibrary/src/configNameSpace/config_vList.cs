@@ -47,6 +47,14 @@ namespace configNameSpace
 
         /// <summary>Who owns a component row: the user, Viking, or the corporate database.</summary>
         public enum eOwners { U, V, C }
+
+        /// <summary>
+        /// Subcategory type codes (subcategory.type_code) whose weld outlets the takeoff import
+        /// leaves unmade: valves and couplings also take fitting position W. Bolts share
+        /// SubCategory.eSubCategoryType.Bolts; the Viking component database that sets the other
+        /// codes is not in the repo, so they are chosen apart from its known codes.
+        /// </summary>
+        public enum eSubCatType { eValves = 1030, eCouplings = 1031, eBolts = 1004, eVictaulic_Couplings = 1032 }
         public static Dictionary<string, ribbonInfo> ribbonItems = new Dictionary<string, ribbonInfo>()
         {
             {"cmdHome", new ribbonInfo{ shortName = "Home", pngName = "V02_Project", toolTip = "Open an existing or start a new vList."} },
@@ -307,6 +315,13 @@ namespace configNameSpace
         }
 
     }
+
+    /// <summary>
+    /// Component types (components.component_type) that the .lanvozo exchange treats as no fitting
+    /// to make: pipes and bull heads, which the pipe machines handle. Chosen apart from
+    /// Components.eComponentType's codes, as the component database that sets them is not in the repo.
+    /// </summary>
+    public enum eItemType { ePipe = 14, eBullHead = 15 }
 }
 
 #if !VLIST // the vList add-in builds its own vListData classes

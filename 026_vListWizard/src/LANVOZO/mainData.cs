@@ -3,6 +3,7 @@ using LANVOZO;
 using System;
 using System.Collections.Generic;
 using System.Windows;
+using sc = vListData.SubCategory.eSubCategoryType;
 
 namespace LANVOZO {
   internal class mainData {

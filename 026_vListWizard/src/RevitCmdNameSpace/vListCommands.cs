@@ -7,10 +7,6 @@ using Microsoft.Win32;
 
 using RevitTraceInterface;
 
-using vListCommon;
-
-using static BelsaVia.helper;
-
 using config = configNameSpace.config_vList;
 
 using vList;
@@ -29,7 +25,7 @@ namespace RevitCmdNameSpace
         public static void tracePipe(Boolean isSupply, string path)
         {
             //just in case.
-            helpers.fileManager.saveProject();
+            vList.helpers.fileManager.saveProject();
             // The source tag is set before the read, so it stays set even when the file cannot be
             // read or parsed.
             vListData.table.project.ProjectSource = "vList_Revit";

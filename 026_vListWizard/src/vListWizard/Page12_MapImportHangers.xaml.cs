@@ -218,7 +218,7 @@ namespace vListWizard
             {
                 dgvImport.Visibility = Visibility.Collapsed;
                 dgvExport.Visibility = Visibility.Visible;
-                dgvExport.ItemsSource = vListData.table.mapHangers.readHangerParts(type: "export").DefaultView;
+                dgvExport.ItemsSource = vListData.table.mapHangers.readHangerParts(typ: "export").DefaultView;
             }
             else
             {
@@ -227,11 +227,11 @@ namespace vListWizard
                 dgvImport.ItemsSource = null;
                 if (lanvozoTableName == "tyl")
                 {
-                    dgvImport.ItemsSource = vListData.table.mapHangers.readHangerParts(type: "tyl").DefaultView;
+                    dgvImport.ItemsSource = vListData.table.mapHangers.readHangerParts(typ: "tyl").DefaultView;
                 }
                 else
                 {
-                    dgvImport.ItemsSource = vListData.table.mapHangers.readHangerParts(type: "lanvozo").DefaultView;
+                    dgvImport.ItemsSource = vListData.table.mapHangers.readHangerParts(typ: "lanvozo").DefaultView;
                 }
                 // With nothing to map on import, the page accepts at once through the Ok path,
                 // which then closes the wizard.
@@ -262,7 +262,7 @@ namespace vListWizard
             if (Page80_PickAHangerKit.isCanceled == false)
             {
                 DataRow dr = (dgvImport.CurrentItem as DataRowView).Row;
-                vListData.table.mapHangers.update(dr: dr, Gid: vListData.table.config.HangerKitCom);
+                vListData.table.mapHangers.update(dr: dr, kitGid: vListData.table.config.HangerKitCom);
             }
         }
 

@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Transactions;
 using System.Windows;
-using vListCommon;
 using ZenbeRel;
 using Page = System.Windows.Controls.Page;
 
@@ -207,7 +206,7 @@ namespace vListWizard
                             string cg = (string)args.dr["component_part_gid"];
                             string made = (string)args.dr["make_on"];
 
-                            table.config.PartFits = table.componentHangerKits.getPartsForComponentBushing(table.config.FitCom, args.d1, componentpart_gid: cg, make_on: made, isBushing: isBushing);
+                            table.config.PartFits = table.componentHangerKits.getPartsForComponentBushing(table.config.FitCom, args.d1, lastFittingGid: cg, makeOn: made, isBushing: isBushing);
                             lblFit.Visibility = cbxFit.Visibility = Visibility.Visible;
                             // The first part is selected by default, or an empty string when there
                             // are no parts.

@@ -6,7 +6,6 @@ using vListData;
 using Page = System.Windows.Controls.Page;
 using System;
 using System.Transactions;
-using vListCommon;
 using DalsaVia;
 using ZenbeRel;
 

@@ -11,7 +11,6 @@ using Page = System.Windows.Controls.Page;
 using System;
 using System.Transactions;
 using System.Windows.Controls;
-using vListCommon;
 using ZenbeRel;
 
 namespace vListWizard

@@ -5,7 +5,6 @@ using Page = System.Windows.Controls.Page;
 
 using System;
 using vListData;
-using vListCommon;
 using ZenbeRel;
 
 

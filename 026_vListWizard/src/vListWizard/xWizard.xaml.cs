@@ -28,6 +28,8 @@ namespace vListWizard {
             p10_MapImportPipe,
             p11_MapImportParts,
             p12_MapImportHangers,
+            p40_HangerNoFamily,
+            p40_HangerManyFamily,
             p15_MapExportPipe,
             p80_PickAPart,
             p50_CreateLine,

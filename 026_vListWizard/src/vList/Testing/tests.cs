@@ -6,7 +6,6 @@ using System.Windows.Documents;
 using vList.windows;
 using System.IO;
 using ZenbeRel;
-using VikingControls;
 using BelsaVia;
 using System.Linq;
 using Newtonsoft.Json;
