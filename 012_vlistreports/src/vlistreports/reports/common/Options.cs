@@ -21,7 +21,12 @@ namespace vListReports.reports.common
       Field,
       All,
       Quote,
-      LooseOnly
+      LooseOnly,
+      // the names the report manager and vList use for the types above, and their other reports
+      field = Field, FIELD = Field, LOOSE_ONLY = LooseOnly, MASTER_SHEET = Master, SHOP = Shop, shop_report = Shop,
+      STOCKLIST = StockList, stock_list = StockList,
+      html = 9,
+      rebar
     }
 
     public enum eSource
@@ -30,6 +35,9 @@ namespace vListReports.reports.common
       vList,
       vLIstRevit,
       vFab,
+      // the desktop sources under the names the report manager uses, and vList's other menus
+      design = vList, data = vList,
+      fieldMenu = 4,
       quote
     }
 
@@ -186,6 +194,9 @@ namespace vListReports.reports.common
     [JsonIgnore]
     public static Options opt { get; set; } = new Options();
     public string outputPathName { get; set; } = "C:\\ProgramData\\Zenvizo\\vList\\work\\";
+    /// <summary>The label print server that the NICE label files are sent to.</summary>
+    public string niceLabelServer { get; set; } = "labelserver.example";
+    public int niceLabelPort { get; set; } = 5670;
     public string vListReportsJsonFileName = "";
     /// <summary>
     /// A missing file is not an error: defaults are used and the path is kept so that a later save
