@@ -38,7 +38,11 @@ namespace HelixToolkit.Wpf.SharpDX
         public IList<Element3D> ItemsSource { get; set; }
     }
 
-    public class ItemsModel3D : Element3D { }
+    /// <summary>Elements taken from ItemsSource, such as a network's pipes.</summary>
+    public class ItemsModel3D : Element3D
+    {
+        public System.Collections.IEnumerable ItemsSource { get; set; }
+    }
 
     /// <summary>A group that holds scene nodes, such as the root of an imported scene.</summary>
     public class SceneNodeGroupModel3D : Element3D
@@ -318,6 +322,7 @@ namespace HelixToolkit.Wpf.SharpDX
 
         private static IEnumerable<GeometryModel3D> Models(IEnumerable<Element3D> elements) =>
             elements.SelectMany(e => e is GroupModel3D group ? Models(group.Children.Concat(group.ItemsSource ?? new List<Element3D>()))
+                : e is ItemsModel3D items ? Models(items.ItemsSource?.OfType<Element3D>() ?? Enumerable.Empty<Element3D>())
                 : e is GeometryModel3D model ? new[] { model } : Enumerable.Empty<GeometryModel3D>());
 
         public void Dispose()

@@ -1,6 +1,6 @@
-// Stand-in for Revit's project information and site location, which a document carries, and for
-// the application's document-changed event: the stand-in's site is Revit's default one, the project
-// information starts empty, and a committed transaction tells which elements it added.
+// Stand-in for Revit's site location, which a document carries, and for the application's
+// document-changed event: the stand-in's site is Revit's default one, and a committed transaction
+// tells which elements it added.
 using System;
 using System.Collections.Generic;
 
@@ -23,21 +23,9 @@ namespace Autodesk.Revit.DB
         public SiteLocation GetSiteLocation() => site;
     }
 
-    public class ProjectInfo
-    {
-        internal ProjectInfo() { }
-
-        public string Name { get; set; } = "";
-        public string Number { get; set; } = "";
-        public string ClientName { get; set; } = "";
-        public string Address { get; set; } = "";
-        public string BuildingName { get; set; } = "";
-    }
-
     public partial class Document
     {
         public ProjectLocation ActiveProjectLocation { get; } = new ProjectLocation();
-        public ProjectInfo ProjectInformation { get; } = new ProjectInfo();
 
         /// <summary>The ids added since the open transaction started.</summary>
         internal List<ElementId> AddedInTransaction { get; } = new List<ElementId>();

@@ -21,6 +21,7 @@ using ProjectionCamera = HelixToolkit.Wpf.SharpDX.ProjectionCamera;
 using SceneNodeGroupModel3D = HelixToolkit.Wpf.SharpDX.SceneNodeGroupModel3D;
 using Trace = System.Diagnostics.Trace;
 using vCalc.CleanAgentAssistant2.managers.Design3d;
+using vList.Managers;
 
 namespace vCalc.CleanAgentAssistant2.managers.SupplyLayoutGenerator;
 

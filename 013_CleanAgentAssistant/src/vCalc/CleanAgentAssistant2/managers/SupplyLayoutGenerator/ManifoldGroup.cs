@@ -170,7 +170,7 @@ namespace vCalc.CleanAgentAssistant2.managers.SupplyLayoutGenerator {
                 // Larger container volumes use a wider container pitch. The same plinth gap is
                 // placed between containers and at both ends, so n containers have n+1 gaps. For 6
                 // containers: 0.9375*6 + 0.135*7 = 6.57.
-                if (TalvoRo.xDesignManager.xDesignManagerData.table.plant.Flaschenvolumen > 81) {
+                if (xDesignManagerData.table.plant.Flaschenvolumen > 81) {
                     containerWidth = 1.2083333333333333;
                 }
 
