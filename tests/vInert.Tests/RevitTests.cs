@@ -60,6 +60,20 @@ pick 10 at=0,0,10
         }
 
         [Fact]
+        public void TheRibbonHasAButtonForEachCommandOfTheAddIn()
+        {
+            var ui = new UIControlledApplication();
+            // The last step wraps the panel for language changes on WPF's dispatcher, which needs
+            // Windows; the panel is built before it.
+            Exception last = Record.Exception(() => Zenvizo.zenvizoRibbon.ZenvizoRibbon(ui));
+            Assert.True(last == null || last.StackTrace.Contains("RibbonLocalization"), last?.ToString());
+
+            var buttons = ui.GetRibbonPanels("vInert").Single().GetItems().Cast<PushButton>().ToList();
+            Assert.Equal(configNameSpace.configCAA.ribbonItems.Keys, buttons.Select(b => b.Name));
+            Assert.All(buttons, b => Assert.True(typeof(IExternalCommand).IsAssignableFrom(typeof(cmd40_Trace).Assembly.GetType(b.ClassName)), b.ClassName));
+        }
+
+        [Fact]
         public void TheTraceTakesThePipeNetworkIntoTheProject()
         {
             Traced();
