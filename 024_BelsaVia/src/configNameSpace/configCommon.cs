@@ -288,7 +288,7 @@ namespace configNameSpace
 
         public static string? revitDisplayUnit { get; set; } = null;
 
-        public static string MXDMPath => "C:\\Program Files\\Zenvizo\\core\\MXDMRoot175";
+        public static string MXDMPath { get; set; } = "C:\\Program Files\\Zenvizo\\core\\MXDMRoot175";
         public static string baseRegKey => @"Software\Zenvizo\common";
         public static int ShowKPA
         {

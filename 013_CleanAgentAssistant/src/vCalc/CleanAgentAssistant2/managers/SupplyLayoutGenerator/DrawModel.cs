@@ -15,13 +15,13 @@ using HelixToolkit.SharpDX.Assimp;
 using HelixToolkit.Wpf.SharpDX;
 using BelsaVia;
 using Color = System.Windows.Media.Color;
-using ConnectingPipe = CleanAgentAssistant.Managers.ConnectingPipe;
 using MeshBuilder = HelixToolkit.Geometry.MeshBuilder;
 using OrthographicCamera = HelixToolkit.Wpf.SharpDX.OrthographicCamera;
 using ProjectionCamera = HelixToolkit.Wpf.SharpDX.ProjectionCamera;
 using SceneNodeGroupModel3D = HelixToolkit.Wpf.SharpDX.SceneNodeGroupModel3D;
 using Trace = System.Diagnostics.Trace;
 using vCalc.CleanAgentAssistant2.managers.Design3d;
+using vList.Managers;
 
 namespace vCalc.CleanAgentAssistant2.managers.SupplyLayoutGenerator;
 
