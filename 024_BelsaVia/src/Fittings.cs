@@ -30,6 +30,7 @@ namespace BelsaVia
             PART,
             THROUGHTEE,
             THROUGHCROSS, Main, FlexPipe, Sprinkler, Cap, Cross, Elbow, Elbow180, Reducing, Tee, Union, Transition, Any,
+            INSULATION,
             // The names that vCalc's pipe trace gives the fittings it records.
             None, Pipe, Plug, Tee_Butt, Tee_Through, Cross_Through, USButterfly, USCap, USCheckValve, USElbow45, USElbowCoverPlate
         }

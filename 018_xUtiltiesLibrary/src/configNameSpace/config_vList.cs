@@ -36,6 +36,25 @@ namespace configNameSpace
         public delegate void configurationChangedEventDelegate(string config);
 
         public static event configurationChangedEventDelegate configurationChangedEvent;
+
+        /// <summary>Raised before a setting changes; a handler that returns false keeps the old value.</summary>
+        public delegate bool configurationChangeingEventDelegate(string config);
+        public static event configurationChangeingEventDelegate configurationChangeing;
+        private static bool mayChange(string config) =>
+            configurationChangeing == null || configurationChangeing.GetInvocationList().All(h => ((configurationChangeingEventDelegate)h)(config));
+
+        public static string language { get => ZenbeRel.res.Language; set => ZenbeRel.res.Language = value; }
+
+        /// <summary>Who owns a component row: the user, Viking, or the corporate database.</summary>
+        public enum eOwners { U, V, C }
+
+        /// <summary>
+        /// Subcategory type codes (subcategory.type_code) whose weld outlets the takeoff import
+        /// leaves unmade: valves and couplings also take fitting position W. Bolts share
+        /// SubCategory.eSubCategoryType.Bolts; the Viking component database that sets the other
+        /// codes is not in the repo, so they are chosen apart from its known codes.
+        /// </summary>
+        public enum eSubCatType { eValves = 1030, eCouplings = 1031, eBolts = 1004, eVictaulic_Couplings = 1032 }
         public static Dictionary<string, ribbonInfo> ribbonItems = new Dictionary<string, ribbonInfo>()
         {
             {"cmdHome", new ribbonInfo{ shortName = "Home", pngName = "V02_Project", toolTip = "Open an existing or start a new vList."} },
@@ -98,7 +117,7 @@ namespace configNameSpace
 
         };
 
-        public static int MarketComponentDb { get => 0; }
+        public static int MarketComponentDb { get => 0; set => Regkey.setKey(baseRegKey, "Market", value, ""); }
 
         public static string componentsMarketDb { get { return dMarketComponentDb[MarketComponentDb]; } }
         public static string componentsMarketDbDownload { get { return dMarketComponentDbDownload[MarketComponentDb]; } }
@@ -230,7 +249,7 @@ namespace configNameSpace
         public static bool supportEightthInch { get => Convert.ToBoolean(Regkey.getKeyLU("supportEightthInch", false, title)); set { Regkey.setKeyLU("supportEightthInch", value, title); configurationChangedEvent?.Invoke("supportEightthInch"); } }
         public static string VikingLocation = "Viking-Fabrication-Services";
 
-        public static string FabLocationGid { get => (string)Regkey.getKeyLU("fabLocationGid", VikingLocation, title); set { Regkey.setKeyLU("fabLocationGid", value, title); configurationChangedEvent?.Invoke("fabLocationGid"); } }
+        public static string FabLocationGid { get => (string)Regkey.getKeyLU("fabLocationGid", VikingLocation, title); set { if (!mayChange("fabLocationGid")) return; Regkey.setKeyLU("fabLocationGid", value, title); configurationChangedEvent?.Invoke("fabLocationGid"); } }
 
         public static string stockList_IncludeCapsPlugs { get => (string)Regkey.getKeyLU("stockList_IncludeCapsPlugs", "N", title); set => Regkey.setKeyLU("stockList_IncludeCapsPlugs", value, title); }
 
@@ -296,8 +315,16 @@ namespace configNameSpace
         }
 
     }
+
+    /// <summary>
+    /// Component types (components.component_type) that the .lanvozo exchange treats as no fitting
+    /// to make: pipes and bull heads, which the pipe machines handle. Chosen apart from
+    /// Components.eComponentType's codes, as the component database that sets them is not in the repo.
+    /// </summary>
+    public enum eItemType { ePipe = 14, eBullHead = 15 }
 }
 
+#if !VLIST // the vList add-in builds its own vListData classes
 namespace vListData
 {
     public class Category
@@ -490,3 +517,4 @@ namespace vListData
         public readonly string TableName = "components_keypad";
     }
 }
+#endif

@@ -58,7 +58,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB
 {
-    public enum ScheduleFieldType { Instance, ElementType, Count, RevitLinkType }
+    public enum ScheduleFieldType { Instance, ElementType, Count, RevitLinkType, Material = 10 }
 
     public enum ScheduleSortOrder { Ascending, Descending }
 

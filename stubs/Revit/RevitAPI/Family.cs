@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
         public void Activate() => IsActive = true;
     }
 
-    public partial class FamilyInstance : Element
+    public partial class FamilyInstance : Instance
     {
         internal FamilyInstance(Document document, FamilySymbol symbol, XYZ point) : base(document, null)
         {
@@ -60,6 +60,9 @@ namespace Autodesk.Revit.DB
         private (XYZ axis, double angle)[] turns = System.Array.Empty<(XYZ, double)>();
 
         internal void Turn(XYZ axis, double angle) => turns = turns.Append((axis, angle)).ToArray();
+
+        /// <summary>The instance's hand (x) direction, turned as the instance is.</summary>
+        public XYZ HandOrientation => Turned(new XYZ(1, 0, 0));
 
         private XYZ Turned(XYZ v)
         {

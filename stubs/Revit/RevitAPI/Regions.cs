@@ -84,25 +84,6 @@ namespace Autodesk.Revit.DB
         internal Wall(Document document) : base(document, BuiltInCategory.OST_Walls) { }
     }
 
-    /// <summary>The triangles of a face; a stand-in face carries no boundary, so it has none.</summary>
-    public class Mesh : GeometryObject
-    {
-        private readonly List<MeshTriangle> triangles = new List<MeshTriangle>();
-
-        internal Mesh(IEnumerable<MeshTriangle> triangles) { this.triangles.AddRange(triangles); }
-
-        public int NumTriangles => triangles.Count;
-        public MeshTriangle get_Triangle(int index) => triangles[index];
-    }
-
-    public class MeshTriangle
-    {
-        private readonly XYZ[] vertices;
-
-        internal MeshTriangle(XYZ a, XYZ b, XYZ c) { vertices = new[] { a, b, c }; }
-
-        public XYZ get_Vertex(int index) => vertices[index];
-    }
 }
 
 namespace Autodesk.Revit.DB

@@ -1,7 +1,6 @@
-// Stand-in for Revit's schedule tables (TableData, TableSectionData) and filters: a schedule's
-// header and body sections each hold a grid of cell texts and styles, changed row by row and
-// column by column as in Revit.
-using System;
+// Stand-in for Revit's schedule tables and filters: a schedule's filters, and its table, whose
+// sections are grids of cells (text, a style, merged ranges, column widths) that the add-in fills.
+// Nothing is drawn.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -15,31 +14,18 @@ namespace Autodesk.Revit.DB
 
     public partial class ViewSchedule
     {
-        private readonly TableData tableData = new TableData();
+        private readonly TableData table = new TableData();
 
         public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) =>
             CreateSchedule(document, categoryId, ElementId.InvalidElementId);
 
-        public TableData GetTableData() => tableData;
-    }
-
-    public partial class ScheduleDefinition
-    {
-        private readonly List<ScheduleFilter> filters = new List<ScheduleFilter>();
-
-        public void AddFilter(ScheduleFilter filter)
-        {
-            if (!fields.Any(f => f.FieldId.Index == filter.FieldId.Index)) throw new Exceptions.ArgumentException("The filter names no field of the schedule.");
-            filters.Add(filter);
-        }
-
-        public int GetFilterCount() => filters.Count;
+        public TableData GetTableData() => table;
     }
 
     public partial class ScheduleField
     {
+        public double SheetColumnWidth { get; set; } = 0.1;
         public string ColumnHeading { get; set; } = "";
-        public double SheetColumnWidth { get; set; }
     }
 
     public class ScheduleFilter
@@ -56,106 +42,32 @@ namespace Autodesk.Revit.DB
         public string Value { get; }
     }
 
+    public partial class ScheduleDefinition
+    {
+        private readonly List<ScheduleFilter> filters = new List<ScheduleFilter>();
+
+        public void AddFilter(ScheduleFilter filter)
+        {
+            if (fields.All(f => f.FieldId.Index != filter.FieldId.Index)) throw new Exceptions.ArgumentException("The filter's field is not in the schedule.");
+            filters.Add(filter);
+        }
+
+        public IList<ScheduleFilter> GetFilters() => filters.ToList();
+    }
+
     public class TableData
     {
-        private readonly Dictionary<SectionType, TableSectionData> sections = new Dictionary<SectionType, TableSectionData>
+        private readonly Dictionary<SectionType, TableSectionData> sections = new Dictionary<SectionType, TableSectionData>();
+
+        internal TableData()
         {
-            { SectionType.Header, new TableSectionData(1, 1) },
-            { SectionType.Body, new TableSectionData(0, 1) },
-        };
+            // A new schedule has a title row in its header and nothing in its body.
+            sections[SectionType.Header] = new TableSectionData(1, 1);
+            sections[SectionType.Body] = new TableSectionData(0, 1);
+        }
 
         public TableSectionData GetSectionData(SectionType sectionType) =>
             sections.TryGetValue(sectionType, out TableSectionData section) ? section : null;
-    }
-
-    /// <summary>A grid of cells: texts, styles, merged ranges and column widths.</summary>
-    public class TableSectionData
-    {
-        private readonly List<List<string>> rows = new List<List<string>>();
-        private readonly Dictionary<(int, int), TableCellStyle> styles = new Dictionary<(int, int), TableCellStyle>();
-        private readonly Dictionary<(int, int), TableMergedCell> merged = new Dictionary<(int, int), TableMergedCell>();
-        private readonly List<double> widths = new List<double>();
-        private int columns;
-
-        internal TableSectionData(int rowCount, int columnCount)
-        {
-            columns = columnCount;
-            widths.AddRange(Enumerable.Repeat(0.0, columnCount));
-            for (int i = 0; i < rowCount; i++) rows.Add(Enumerable.Repeat("", columnCount).ToList());
-        }
-
-        public int NumberOfRows => rows.Count;
-        public int NumberOfColumns => columns;
-        public int LastRowNumber => rows.Count - 1;
-        public TableCellStyle DefaultStyle { get; private set; } = new TableCellStyle();
-
-        public void InsertRow(int index)
-        {
-            if (index < 0 || index > rows.Count) throw new Exceptions.ArgumentException("The " + nameof(index) + " is out of range.");
-            rows.Insert(index, Enumerable.Repeat("", columns).ToList());
-        }
-
-        public void RemoveRow(int index)
-        {
-            if (index < 0 || index >= rows.Count) throw new Exceptions.ArgumentException("The " + nameof(index) + " is out of range.");
-            rows.RemoveAt(index);
-        }
-
-        public void InsertColumn(int index)
-        {
-            if (index < 0 || index > columns) throw new Exceptions.ArgumentException("The " + nameof(index) + " is out of range.");
-            foreach (List<string> row in rows) row.Insert(index, "");
-            widths.Insert(index, 0);
-            columns++;
-        }
-
-        public void RemoveColumn(int index)
-        {
-            if (index < 0 || index >= columns) throw new Exceptions.ArgumentException("The " + nameof(index) + " is out of range.");
-            foreach (List<string> row in rows) row.RemoveAt(index);
-            widths.RemoveAt(index);
-            columns--;
-        }
-
-        public void SetCellText(int row, int column, string text)
-        {
-            Check(row, column);
-            rows[row][column] = text ?? "";
-        }
-
-        public string GetCellText(int row, int column)
-        {
-            Check(row, column);
-            return rows[row][column];
-        }
-
-        public void SetColumnWidth(int column, double width)
-        {
-            if (column < 0 || column >= columns) throw new Exceptions.ArgumentException("The " + nameof(column) + " is out of range.");
-            widths[column] = width;
-        }
-
-        public double GetColumnWidth(int column) => widths[column];
-
-        public void SetCellStyle(TableCellStyle style) => DefaultStyle = style;
-
-        public void SetCellStyle(int row, int column, TableCellStyle style)
-        {
-            Check(row, column);
-            styles[(row, column)] = style;
-        }
-
-        public void SetMergedCell(int row, int column, TableMergedCell mergedCell)
-        {
-            Check(row, column);
-            if (mergedCell.Right >= columns || mergedCell.Bottom >= rows.Count) throw new Exceptions.ArgumentException("The " + nameof(mergedCell) + " is out of range.");
-            merged[(row, column)] = mergedCell;
-        }
-
-        private void Check(int row, int column)
-        {
-            if (row < 0 || row >= rows.Count || column < 0 || column >= columns) throw new Exceptions.ArgumentException("The cell is outside the section.");
-        }
     }
 
     public class TableMergedCell
@@ -168,26 +80,153 @@ namespace Autodesk.Revit.DB
             Right = right;
         }
 
-        public int Top { get; }
-        public int Left { get; }
-        public int Bottom { get; }
-        public int Right { get; }
+        public int Top { get; set; }
+        public int Left { get; set; }
+        public int Bottom { get; set; }
+        public int Right { get; set; }
     }
 
     public class TableCellStyleOverrideOptions
     {
         public bool HorizontalAlignment { get; set; }
+        public bool VerticalAlignment { get; set; }
         public bool Bold { get; set; }
+        public bool Italics { get; set; }
+        public bool FontSize { get; set; }
+        public bool Font { get; set; }
+        public bool BackgroundColor { get; set; }
+        public bool FontColor { get; set; }
     }
 
     public class TableCellStyle
     {
-        private TableCellStyleOverrideOptions overrides = new TableCellStyleOverrideOptions();
+        private TableCellStyleOverrideOptions options = new TableCellStyleOverrideOptions();
 
         public HorizontalAlignmentStyle FontHorizontalAlignment { get; set; } = HorizontalAlignmentStyle.Left;
         public bool IsFontBold { get; set; }
+        public bool IsFontItalic { get; set; }
+        public double TextSize { get; set; } = 8;
+        public string FontName { get; set; } = "Arial";
+        public Color BackgroundColor { get; set; }
+        public Color TextColor { get; set; }
 
-        public void SetCellStyleOverrideOptions(TableCellStyleOverrideOptions options) => overrides = options;
-        public TableCellStyleOverrideOptions GetCellStyleOverrideOptions() => overrides;
+        public void SetCellStyleOverrideOptions(TableCellStyleOverrideOptions helper) => options = helper;
+        public TableCellStyleOverrideOptions GetCellStyleOverrideOptions() => options;
+    }
+
+    /// <summary>A section of a schedule's table: rows of cells, each with its text and style.</summary>
+    public class TableSectionData
+    {
+        private readonly List<List<(string text, TableCellStyle style)>> rows = new List<List<(string, TableCellStyle)>>();
+        private readonly List<double> widths = new List<double>();
+        private readonly List<TableMergedCell> merged = new List<TableMergedCell>();
+        private TableCellStyle sectionStyle = new TableCellStyle();
+
+        internal TableSectionData(int rowCount, int columnCount)
+        {
+            for (int c = 0; c < columnCount; c++) widths.Add(0.1);
+            for (int r = 0; r < rowCount; r++) InsertRow(r);
+        }
+
+        public int NumberOfRows => rows.Count;
+        public int NumberOfColumns => widths.Count;
+        public int FirstRowNumber => 0;
+        public int LastRowNumber => rows.Count - 1;
+        public int FirstColumnNumber => 0;
+        public int LastColumnNumber => widths.Count - 1;
+
+        public void InsertRow(int index)
+        {
+            Check(index, rows.Count, "row");
+            rows.Insert(index, Enumerable.Range(0, widths.Count).Select(_ => ("", (TableCellStyle)null)).ToList());
+        }
+
+        public void InsertColumn(int index)
+        {
+            Check(index, widths.Count, "column");
+            widths.Insert(index, 0.1);
+            foreach (var row in rows) row.Insert(index, ("", null));
+        }
+
+        public void RemoveRow(int index)
+        {
+            Check(index, rows.Count - 1, "row");
+            rows.RemoveAt(index);
+        }
+
+        public void RemoveColumn(int index)
+        {
+            Check(index, widths.Count - 1, "column");
+            widths.RemoveAt(index);
+            foreach (var row in rows) row.RemoveAt(index);
+        }
+
+        public bool CanRemoveRow(int index) => index >= 0 && index < rows.Count;
+        public bool CanRemoveColumn(int index) => index >= 0 && index < widths.Count && widths.Count > 1;
+
+        public void SetCellText(int row, int column, string text)
+        {
+            Cell(row, column);
+            rows[row][column] = (text, rows[row][column].style);
+        }
+
+        public string GetCellText(int row, int column)
+        {
+            Cell(row, column);
+            return rows[row][column].text;
+        }
+
+        public void SetCellStyle(int row, int column, TableCellStyle style)
+        {
+            Cell(row, column);
+            rows[row][column] = (rows[row][column].text, style);
+        }
+
+        public void SetCellStyle(TableCellStyle style) => sectionStyle = style;
+
+        public TableCellStyle GetTableCellStyle(int row, int column)
+        {
+            Cell(row, column);
+            return rows[row][column].style ?? sectionStyle;
+        }
+
+        public void SetColumnWidth(int column, double width)
+        {
+            Check(column, widths.Count - 1, "column");
+            widths[column] = width;
+        }
+
+        public double GetColumnWidth(int column)
+        {
+            Check(column, widths.Count - 1, "column");
+            return widths[column];
+        }
+
+        public void SetMergedCell(int row, int column, TableMergedCell mergedCell)
+        {
+            Cell(row, column);
+            MergeCells(mergedCell);
+        }
+
+        public void MergeCells(TableMergedCell mergedCell)
+        {
+            Cell(mergedCell.Top, mergedCell.Left);
+            Cell(mergedCell.Bottom, mergedCell.Right);
+            merged.Add(mergedCell);
+        }
+
+        public TableMergedCell GetMergedCell(int row, int column) =>
+            merged.LastOrDefault(m => m.Top <= row && row <= m.Bottom && m.Left <= column && column <= m.Right) ?? new TableMergedCell(row, column, row, column);
+
+        private void Cell(int row, int column)
+        {
+            Check(row, rows.Count - 1, "row");
+            Check(column, widths.Count - 1, "column");
+        }
+
+        private static void Check(int index, int max, string what)
+        {
+            if (index < 0 || index > max) throw new Exceptions.ArgumentException(what + " index " + index + " is out of range.");
+        }
     }
 }
