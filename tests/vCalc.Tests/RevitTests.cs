@@ -53,12 +53,12 @@ connect 12:1 31:0
         static Document Doc(ExternalCommandData data) => data.Application.ActiveUIDocument.Document;
 
         [Fact]
-        public void EveryRibbonButtonRunsACommandOfTheAddIn()
+        public void TheStartBuildsARibbonWhoseButtonsRunCommandsOfTheAddIn()
         {
             var ui = new UIControlledApplication();
-            // The last step wraps the panel for language changes on WPF's dispatcher, which needs
-            // Windows; the panel is built before it.
-            Exception last = Record.Exception(() => Zenvizo.vikingRibbon.VikingRibbon(ui));
+            // The ribbon's last step wraps the panel for language changes on WPF's dispatcher, which
+            // needs Windows, and the start stops there; the panel is built before it.
+            Exception last = Record.Exception(() => new vCalc.RevitTools().OnStartup(ui));
             Assert.True(last == null || last.StackTrace.Contains("RibbonLocalization"), last?.ToString());
 
             var buttons = ui.GetRibbonPanels(configNameSpace.configHA.title).SelectMany(p => p.GetItems())
