@@ -92,8 +92,8 @@ connect 12:1 31:0
             Assert.Equal(new[] { "20-21 10 4", "21-30 10 4", "21-31 10 1" }, pipes);
             var names = SqlUtils.read("select node, node_name, sprinkler from node_names order by node").Rows.Cast<DataRow>()
                 .Select(r => $"{r[0]} {r[1]} {r[2]}");
-            Assert.Equal(3, names.Count(n => n.EndsWith(" 0")) + names.Count(n => n.EndsWith(" 1")) - 1);
-            Assert.Equal(2, names.Count(n => n.EndsWith(" 1")));
+            // Nodes and sprinklers are numbered apart, each from 1.
+            Assert.Equal(new[] { "20 N1 0", "21 N2 0", "30 S1 1", "31 S2 1" }, names);
         }
 
         [Fact]
