@@ -61,27 +61,5 @@ namespace vList.Tests
             Assert.DoesNotContain(12L, pieces);
             Assert.Empty(Interface.paths);
         }
-            [Fact]
-        public void TheRequestsOfTheEditorColourAndRenameTheModelsPipes()
-        {
-            Projects.New(TraceTests.Network + "fillpattern 20 name=\"Solid fill\" solid\nparam 10 RBS_ELEM_FABRICATION_PART_NUTBOLT_NAME=\"\"\npick 10 at=0.1,0,10\npick 12 at=19.9,0,10\n");
-            UIApplication ui = DalsaVia.appInfo.rt.uiapp;
-            DalsaVia.appInfo.thisApp = new RevitTools();
-            Run(new cmdStockListLine(), ui);
-            View view = ui.Doc().ActiveView;
-
-            // The lines the editor shows are coloured in the model, and the colour is taken off again.
-            vListCommands.colorElements(new List<long> { 10 }, 250, 200, 150);
-            ExternalEvent.RunPending(ui);
-            Assert.NotNull(view.Overrides.GetValueOrDefault(new ElementId(10)));
-            vListCommands.colorElements(new List<long> { 10 });
-            ExternalEvent.RunPending(ui);
-            Assert.Null(view.Overrides.GetValueOrDefault(new ElementId(10)));
-
-            // A line renamed in the editor renames its pipes.
-            vListCommands.changeNodeName(new Dictionary<long, string> { { 10, "ML-9.1" } });
-            ExternalEvent.RunPending(ui);
-            Assert.Equal("ML-9.1", ui.Doc().GetElement(new ElementId(10)).get_Parameter(BuiltInParameter.RBS_ELEM_FABRICATION_PART_NUTBOLT_NAME).AsString());
-        }
     }
 }

@@ -27,6 +27,7 @@ namespace vList.Tests
             typeof(Assembly).GetMethod("SetEntryAssembly")?.Invoke(null, new object[] { typeof(Setup).Assembly });
             Directory.CreateDirectory(Databases.Folder);
             configCommon.vikingProgramData = Databases.Folder;
+            configRevit.zenvizoProgramDataRevit = Databases.Folder;
             configCommon.baseURL = NoServer;
             Screen.Install();
             Registry.Install();

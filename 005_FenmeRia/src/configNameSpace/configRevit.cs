@@ -174,12 +174,15 @@ namespace configNameSpace
 		public static string pipeFittingTag { get; set; }
 		public static string nozzleTag { get; set; }
 
-		public static string vl_line_tag { get; set; }
-		public static string vl_stop_tag { get; set; }
+		// vList's tag families (Families\<year>\vList\models\<name>.rfa), each with a type of its
+		// own name; the pipe tags' names are those vCalc's orphan-tag removal looks for, and every
+		// one begins with the "VL" that vList's does.
+		public static string vl_line_tag { get; set; } = "VL Line Tag";
+		public static string vl_stop_tag { get; set; } = "VL Stop Tag";
 
-		public static string vl_pipe_tag { get; set; }
-		public static string vl_pipe_tag_default_type { get; set; }
-		public static string vl_vertical_pipe_tag { get; set; }
+		public static string vl_pipe_tag { get; set; } = "VL Pipe Tag";
+		public static string vl_pipe_tag_default_type { get; set; } = "VL Pipe Tag";
+		public static string vl_vertical_pipe_tag { get; set; } = "VL Vertical Pipe Tag";
 
 		public static string BACK_SELECTED
 		{

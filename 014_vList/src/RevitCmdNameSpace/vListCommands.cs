@@ -164,14 +164,14 @@ namespace RevitCmdNameSpace
                 List<string> processedLineNames = (List<string>)obj2;
                 Transaction tran = new(DalsaVia.appInfo.rt.doc);
                 tran.Start("vList tag");
-                // This runs with useTransaction false because it is already inside the "vList tag"
+                // These run with useTransaction false because they are already inside the "vList tag"
                 // transaction started above. Revit does not allow a second Transaction to start
                 // while one is open.
                 colorElementsActual(processedElements, -1, -1, -1, false);
                 if (processedLineNames.Count > 0)
                     foreach (string lineName in processedLineNames)
                     {
-                        Tag.createTags(lineName, "line");
+                        Tag.createTags(lineName, "line", false);
                     }
                 tran.Commit();
                 // When there were no line names to tag, the user is sent back to the home panel.
@@ -537,7 +537,7 @@ namespace RevitCmdNameSpace
                         Element element = DalsaVia.appInfo.rt.doc.GetElement(elementId);
                         if (element != null)
                         {
-                            Parameter param = element.get_Parameter(BuiltInParameter.RBS_ELEM_FABRICATION_PART_NUTBOLT_NAME);
+                            Parameter param = element.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
                             if (param != null)
                             {
                                 // The cached tag is dropped before the parameter changes.

@@ -176,7 +176,8 @@ namespace Autodesk.Revit.DB
                     break;
                 case "param":
                     Element target = doc.GetElement(new ElementId(id)) ?? throw new FormatException("no element " + id);
-                    foreach (var pair in tokens.Skip(2)) target.SetParameter(pair.Key, Value(pair.Value));
+                    // A built-in parameter of two names (the Mark, DOOR_NUMBER) is kept under the one Revit gives it.
+                    foreach (var pair in tokens.Skip(2)) target.SetParameter(Enum.IsDefined(typeof(BuiltInParameter), pair.Key) ? Enum.Parse<BuiltInParameter>(pair.Key).ToString() : pair.Key, Value(pair.Value));
                     break;
                 case "pick":
                     doc.Picks.Enqueue((Ids(tokens[1].Key), args.ContainsKey("at") ? Point(Arg("at")) : null));
