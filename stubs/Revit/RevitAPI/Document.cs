@@ -66,6 +66,7 @@ namespace Autodesk.Revit.DB
             element.Id = new ElementId(id);
             element.Document = this;
             elements[id] = element;
+            if (openTransaction != null) AddedInTransaction.Add(element.Id);
             element.Added();
             return element;
         }
@@ -136,6 +137,7 @@ namespace Autodesk.Revit.DB
         {
             if (document.openTransaction != null) throw new Exceptions.InvalidOperationException("A transaction is already open in the document.");
             document.openTransaction = this;
+            document.AddedInTransaction.Clear();
             return status = TransactionStatus.Started;
         }
 
@@ -155,6 +157,7 @@ namespace Autodesk.Revit.DB
             if (status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
             document.openTransaction = null;
             document.CommittedTransactions.Add(name);
+            document.Application.RaiseDocumentChanged(new Events.DocumentChangedEventArgs(document, document.AddedInTransaction.ToList()));
             return status = TransactionStatus.Committed;
         }
 

@@ -59,7 +59,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public class UIDocument
+    public partial class UIDocument
     {
         private readonly List<UIView> views;
 
