@@ -23,6 +23,9 @@ namespace vList.Tests
         public void TheRibbonHasTheVListButtonsTheTagPulldownAndTheInformationPanel()
         {
             var ui = new UIControlledApplication();
+            // OnStartup registers the pane, whose page is WPF and can't be made here, before it builds the ribbon.
+            Exception start = Record.Exception(() => new RevitTools().OnStartup(ui));
+            Assert.Contains("VikingDockableDialog", start?.ToString());
             // The last step wraps the panels for language changes on WPF's dispatcher, which needs
             // Windows; every panel is built before it.
             Exception last = Record.Exception(() => Zenvizo.vikingRibbon.VikingRibbon(ui));
@@ -60,6 +63,19 @@ namespace vList.Tests
             // Without the stop this line is listed whole (TraceTests); the stop ends it before the end picked.
             Assert.DoesNotContain(12L, pieces);
             Assert.Empty(Interface.paths);
+        }
+
+        [Fact]
+        public void ResizeGivesEachHangerOnAPipeThePipesDiameter()
+        {
+            UIApplication ui = Setup.Revit("pipetype 3 name=\"Sch10\"\nsymbol 7 category=PipeAccessory family=\"VK Hgr Clevis\" name=\"Standard\"\n" +
+                "symbol 8 category=PipeAccessory family=\"Other Clevis\" name=\"Standard\"\npipe 10 type=3 from=0,0,10 to=20,0,10 diameter=0.1667\n" +
+                "instance 40 symbol=7 at=5,0,10 points=13\nrefpoint 13 at=5,0,10 host=10\nparam 40 ND=0.1\n" +
+                "instance 41 symbol=8 at=9,0,10 points=14\nrefpoint 14 at=9,0,10 host=10\nparam 41 ND=0.1\n");
+            Assert.Equal(Result.Succeeded, Run(new cmdResizeHanger(), ui));
+            Assert.Equal(0.1667, ui.Doc().GetElement(new ElementId(40)).LookupParameter("ND").AsDouble(), 4);
+            // Only vList's own hanger families are resized.
+            Assert.Equal(0.1, ui.Doc().GetElement(new ElementId(41)).LookupParameter("ND").AsDouble(), 4);
         }
     }
 }
