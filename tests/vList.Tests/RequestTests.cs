@@ -163,6 +163,12 @@ namespace vList.Tests
             HangerOptions.RodLength = 1.5;
             HangerOptions.LastLine = null;
 
+            // A hanger whose family is nowhere is not placed, and the user is told.
+            vListCommands.processHangerPlacement("T-Tee", "VL Hanger Missing", "Standard");
+            ExternalEvent.RunPending(ui);
+            Assert.Contains(Screen.Shown, text => text.Contains("Unable to load or find Revit family"));
+            Assert.Null(SqlUtils.executeScalar("select element_id from HangerLines", true));
+
             vListCommands.processHangerPlacement("T-Tee", "VL Hanger Clevis", "Standard");
             ExternalEvent.RunPending(ui);
             var hanger = Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>(), h => h.Symbol.FamilyName == "VL Hanger Clevis");
