@@ -48,5 +48,25 @@ namespace vList.Tests
             Assert.Equal(1, fileManager.openProject(true, notes));
             Assert.Contains(Screen.Shown, text => text.Contains("not a database"));
         }
+
+        [Fact]
+        public void TheDesktopProgramStopsAtTheRegistrationCheck()
+        {
+            var revit = DalsaVia.appInfo.rt;
+            Screen.Shown.Clear();
+            var start = typeof(vListProgramConfiguration.App).GetMethod("Application_Startup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            try
+            {
+                // No registration here: the check refuses, and the program asks WPF's current
+                // application, which a test has none of, to end it before any window opens.
+                Exception end = Record.Exception(() => start.Invoke(System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(vListProgramConfiguration.App)), new object[] { null, null }));
+                Assert.IsType<NullReferenceException>(end?.InnerException);
+                Assert.Contains(Screen.Shown, text => text.Contains("registration information is missing"));
+            }
+            finally
+            {
+                DalsaVia.appInfo.rt = revit;
+            }
+        }
     }
 }
