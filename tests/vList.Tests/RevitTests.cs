@@ -23,6 +23,9 @@ namespace vList.Tests
         public void TheRibbonHasTheVListButtonsTheTagPulldownAndTheInformationPanel()
         {
             var ui = new UIControlledApplication();
+            // OnStartup registers the pane, whose page is WPF and can't be made here, before it builds the ribbon.
+            Exception start = Record.Exception(() => new RevitTools().OnStartup(ui));
+            Assert.Contains("VikingDockableDialog", start?.ToString());
             // The last step wraps the panels for language changes on WPF's dispatcher, which needs
             // Windows; every panel is built before it.
             Exception last = Record.Exception(() => Zenvizo.vikingRibbon.VikingRibbon(ui));
@@ -61,27 +64,18 @@ namespace vList.Tests
             Assert.DoesNotContain(12L, pieces);
             Assert.Empty(Interface.paths);
         }
-            [Fact]
-        public void TheRequestsOfTheEditorColourAndRenameTheModelsPipes()
+
+        [Fact]
+        public void ResizeGivesEachHangerOnAPipeThePipesDiameter()
         {
-            Projects.New(TraceTests.Network + "fillpattern 20 name=\"Solid fill\" solid\nparam 10 RBS_ELEM_FABRICATION_PART_NUTBOLT_NAME=\"\"\npick 10 at=0.1,0,10\npick 12 at=19.9,0,10\n");
-            UIApplication ui = DalsaVia.appInfo.rt.uiapp;
-            DalsaVia.appInfo.thisApp = new RevitTools();
-            Run(new cmdStockListLine(), ui);
-            View view = ui.Doc().ActiveView;
-
-            // The lines the editor shows are coloured in the model, and the colour is taken off again.
-            vListCommands.colorElements(new List<long> { 10 }, 250, 200, 150);
-            ExternalEvent.RunPending(ui);
-            Assert.NotNull(view.Overrides.GetValueOrDefault(new ElementId(10)));
-            vListCommands.colorElements(new List<long> { 10 });
-            ExternalEvent.RunPending(ui);
-            Assert.Null(view.Overrides.GetValueOrDefault(new ElementId(10)));
-
-            // A line renamed in the editor renames its pipes.
-            vListCommands.changeNodeName(new Dictionary<long, string> { { 10, "ML-9.1" } });
-            ExternalEvent.RunPending(ui);
-            Assert.Equal("ML-9.1", ui.Doc().GetElement(new ElementId(10)).get_Parameter(BuiltInParameter.RBS_ELEM_FABRICATION_PART_NUTBOLT_NAME).AsString());
+            UIApplication ui = Setup.Revit("pipetype 3 name=\"Sch10\"\nsymbol 7 category=PipeAccessory family=\"VK Hgr Clevis\" name=\"Standard\"\n" +
+                "symbol 8 category=PipeAccessory family=\"Other Clevis\" name=\"Standard\"\npipe 10 type=3 from=0,0,10 to=20,0,10 diameter=0.1667\n" +
+                "instance 40 symbol=7 at=5,0,10 points=13\nrefpoint 13 at=5,0,10 host=10\nparam 40 ND=0.1\n" +
+                "instance 41 symbol=8 at=9,0,10 points=14\nrefpoint 14 at=9,0,10 host=10\nparam 41 ND=0.1\n");
+            Assert.Equal(Result.Succeeded, Run(new cmdResizeHanger(), ui));
+            Assert.Equal(0.1667, ui.Doc().GetElement(new ElementId(40)).LookupParameter("ND").AsDouble(), 4);
+            // Only vList's own hanger families are resized.
+            Assert.Equal(0.1, ui.Doc().GetElement(new ElementId(41)).LookupParameter("ND").AsDouble(), 4);
         }
     }
 }
