@@ -30,7 +30,9 @@ namespace BelsaVia
             PART,
             THROUGHTEE,
             THROUGHCROSS, Main, FlexPipe, Sprinkler, Cap, Cross, Elbow, Elbow180, Reducing, Tee, Union, Transition, Any,
-            INSULATION
+            INSULATION,
+            // The names that vCalc's pipe trace gives the fittings it records.
+            None, Pipe, Plug, Tee_Butt, Tee_Through, Cross_Through, USButterfly, USCap, USCheckValve, USElbow45, USElbowCoverPlate
         }
 
         /// <summary>
@@ -62,6 +64,18 @@ namespace BelsaVia
             {(int)SystemComponent.PART, "Part" },
             {(int)SystemComponent.THROUGHTEE, "Through Tee" },
             {(int)SystemComponent.THROUGHCROSS, "Through Cross" },
+            // The kinds that the pipe trace gives the fittings it records (FenmeRia's connector walk).
+            {(int)SystemComponent.FlexPipe, "Flex Pipe" },
+            {(int)SystemComponent.Sprinkler, "Sprinkler" },
+            {(int)SystemComponent.Cap, "Cap" },
+            {(int)SystemComponent.Cross, "Cross" },
+            {(int)SystemComponent.Elbow, "Elbow" },
+            {(int)SystemComponent.Elbow180, "180 Elbow" },
+            {(int)SystemComponent.Reducing, "Reducing" },
+            {(int)SystemComponent.Tee, "Tee" },
+            {(int)SystemComponent.Union, "Union" },
+            {(int)SystemComponent.Transition, "Transition" },
+            {(int)SystemComponent.Any, "Part" },
         };
         /// <summary>
         /// The subset offered for picking, keyed as long to match partId.

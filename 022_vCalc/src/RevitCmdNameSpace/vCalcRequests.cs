@@ -4,11 +4,9 @@ using vCalc;
 using vCalcData;
 using FenmeRia;
 using vCalcPanels;
-using VikingRevit.IFC;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Newtonsoft.Json;
-using VikingRevit.PickUtils;
 using DesignAreaExtraction;
 using System.Diagnostics;
 using System.Windows.Forms;
@@ -16,7 +14,8 @@ using RevitTraceUtils;
 using RevitTraceInterface;
 using vCalc.Dialogs;
 using ReachablePipes;
-using BelsaVia.Fittings;
+using static BelsaVia.Fittings;
+using static FenmeRia.PickUtils;
 using BelsaVia;
 using ZenbeRel;
 using BelsaVia.Network;
@@ -24,7 +23,7 @@ using configHA = configNameSpace.configHA;
 
 namespace RevitCmdNameSpace
 {
-    class vCalcRequests
+    class HACommands
     {
         private static IntPtr revit_window;
 
@@ -125,22 +124,22 @@ namespace RevitCmdNameSpace
                     // units. For example, a radius of 0.0208 gives 0.0416. Orientation stays
                     // Unknown when there is no connector or none of the three tests match.
                     double fThreadSize = 0d; 
-                    Connector conn = FI.getSprinklerConnector();
+                    Connector conn = ConnectorUtilities.getSprinklerConnector(FI);
                     if (conn != null)
                     {
                         // Thread size
                         fThreadSize = conn.Radius * 2;
 
                         // Orientation
-                        if (FI.isUpright())
+                        if (ConnectorUtilities.isUpright(FI))
                         {
                             fOr = SprinklerOrientation.Upright;
                         }
-                        else if (FI.isPendent())
+                        else if (ConnectorUtilities.isPendent(FI))
                         {
                             fOr = SprinklerOrientation.Pendent;
                         }
-                        else if (FI.isHorizontal())
+                        else if (ConnectorUtilities.isHorizontal(FI))
                         {
                             fOr = SprinklerOrientation.Horizontal;
                         }
@@ -230,7 +229,7 @@ namespace RevitCmdNameSpace
 
             // Create the design area from an existing region.
             DesignAreaExtraction.DesignAreaExtraction daAreaData = new DesignAreaExtraction.DesignAreaExtraction();
-            FilledRegion filledRegion = daAreaData.getNewFromExistingElement();
+            ExtractionResultSet filledRegion = daAreaData.getNewFromExistingElement();
             if (filledRegion == null)
                 return;
 
@@ -284,7 +283,7 @@ namespace RevitCmdNameSpace
 
 
 
-        public static void setSupply() {
+        public static void SetSupply() {
             if (DalsaVia.appInfo.rt.Handler != null) {
                 MakeRequest(xRequestId.SetSupply, "setSupply");
             }
@@ -358,7 +357,7 @@ namespace RevitCmdNameSpace
         /// <summary>
         /// All three arguments are not used. The pick happens later in selectSupplyActual.
         /// </summary>
-        public static void selectSupply(string vHA, string vCalcSupply, string v)
+        public static void selectSupply(string vHA = null, string vCalcSupply = null, string v = null)
         {
             if (DalsaVia.appInfo.rt.Handler != null) {
                 MakeRequest(xRequestId.pickSupply, "selectSupply");
@@ -524,6 +523,13 @@ namespace RevitCmdNameSpace
 
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Inserts the vCalc supply family (product VHA, family vCalcSupply), its first type.
+        /// </summary>
+        public static int insertSupply() {
+            return insertInToRevit(configHA.VHA, configHA.vCalcSupply);
         }
 
         #region Insert
@@ -748,7 +754,7 @@ namespace RevitCmdNameSpace
             int row = 1;
             // Plain pipe, sprinkler and cover-plate fittings are not counted as fittings of a
             // section.
-            HashSet<SystemComponent> skipFittings = new HashSet<SystemComponent> { SystemComponent.Pipe, SystemComponent.Sprinkler, SystemComponent.USElbowCoverPlate };
+            HashSet<SystemComponent> skipFittings = new HashSet<SystemComponent> { SystemComponent.Main, SystemComponent.Sprinkler, SystemComponent.USElbowCoverPlate };
             Dictionary<string, SimpleGUIDStore> pipeFittingPipeNames = new Dictionary<string, SimpleGUIDStore>();
             Dictionary<string, SimpleGUIDStore> pipeFittingFittingNames = new Dictionary<string, SimpleGUIDStore>();
 
@@ -903,7 +909,7 @@ namespace RevitCmdNameSpace
                 }
 
                 foreach (Fitting f in s.fittings) {
-                    if (f.type != SystemComponent.Pipe && f.type != SystemComponent.USElbowCoverPlate) { // Special case is counted in pipe
+                    if (f.type != SystemComponent.Main && f.type != SystemComponent.USElbowCoverPlate) { // Special case is counted in pipe
                         // Caps are mapped as plugs, and 45-degree elbows get a " 45" suffix. These
                         // changes are made to the fitting objects themselves, so they carry into
                         // setComponents and the JSON dump.
@@ -978,7 +984,7 @@ namespace RevitCmdNameSpace
                 foreach (Fitting f in s.fittings) {
                     unMatchedFittingName = "Unknown";
                     unMatchedFittingGid = "";
-                    if (f.type != SystemComponent.Pipe && f.type != SystemComponent.USElbowCoverPlate) {
+                    if (f.type != SystemComponent.Main && f.type != SystemComponent.USElbowCoverPlate) {
                         if (f.type == SystemComponent.USCap)
                             f.type = SystemComponent.Plug;
 
@@ -1186,13 +1192,35 @@ namespace RevitCmdNameSpace
         #region Zoom and show in current view
 
         /// <summary>
+        /// What a showMe call highlights, as its state: a node is highlighted afresh, as a table
+        /// row shows one (state 2).
+        /// </summary>
+        public enum objectType {
+            node = 2,
+        }
+
+        /// <summary>
+        /// Makes the vCalc tab the active one of Revit's ribbon, once a project is open.
+        /// </summary>
+        public static void activateAnalysisTab() {
+            if (!DalsaVia.appInfo.isRevit) {
+                return;
+            }
+            foreach (Autodesk.Windows.RibbonTab tab in Autodesk.Windows.ComponentManager.Ribbon.Tabs) {
+                if (tab.Id == configHA.title) {
+                    tab.IsActive = true;
+                }
+            }
+        }
+
+        /// <summary>
         /// Blocks overlapping highlight requests until the queued one runs. State 2 is let through
         /// even while a request is pending.
         /// </summary>
         private static bool inShowMe = false;
         private static Zoom.ZoomInfo ogs = null;
 
-        public static void showMe(long eId, int state) {
+        public static void showMe(long eId, int state = 2) {
             if (inShowMe && state != 2)
                 return;
 
@@ -1238,7 +1266,7 @@ namespace RevitCmdNameSpace
 
         #region Modify Element Parameters
 
-        internal static void changeAllNodeNames(Dictionary<long,string> newNames) {
+        internal static void changeRenamedNodes(Dictionary<long,string> newNames) {
 
             // Unlike the other requests, this one and changeNodeName do not check that a handler
             // exists.

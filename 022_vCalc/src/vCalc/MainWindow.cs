@@ -13,7 +13,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.ApplicationServices;
 using System.Windows.Controls;
 using System.ComponentModel;
-using VikingRevit.Classes;
 
 using vCalc.helpers;
 
@@ -181,7 +180,7 @@ namespace vCalc
 
             // The status text is replaced with the project's safety string only when no validation
             // message is pending, so a design area change never hides an active message.
-            if (vCalcData.table.messages.validationMessageLevel == vCalcData.emessageLevel.none)
+            if (vCalcData.table.messages.validationMessageLevel == vCalcData.Messages.eLevel.none)
             {
                 imgShowMe.Visibility = Visibility.Collapsed;
                 imgShowURL.Visibility = Visibility.Collapsed;

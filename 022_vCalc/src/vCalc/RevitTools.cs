@@ -1,3 +1,4 @@
+extern alias vDesign;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,10 +10,9 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using configNameSpace;
-using InformationLibrary;
+using vDesign::InformationLibrary;
 using RevitCmdNameSpace;
 using RevitUtilsNameSpace;
-using utilsNameSpace;
 using vCalc.helpers;
 using vCalcPanels;
 using DalsaVia;
@@ -296,7 +296,7 @@ namespace vCalc
         /// </summary>
         private static void FileManager_projectChangedEvent(bool bInitial, bool bNewProject, string action)
         {
-            List<RibbonPanel> panelList = myApp.GetRibbonPanels(configAnalysis.RibbonName);
+            List<RibbonPanel> panelList = myApp.GetRibbonPanels(configHA.title);
             bool updateAvailable = BelsaVia.CheckForUpdate.isAvailable;
 
             foreach (RibbonPanel panel in panelList)
@@ -373,7 +373,7 @@ namespace vCalc
 
             // Only cmdV50_ComMgr creates a new manager. Any other name reshows the previous
             // mgrWindow, which stays null if none was created before.
-            if (commandName == "cmdV50_ComMgr") appInfo.mgrWindow = new vCalc.Managers.ComponentMgr(sender: null); 
+            if (commandName == "cmdV50_ComMgr") appInfo.mgrWindow = new vCalc.Managers.ComponentMgr(null); 
 
             appInfo.mgrWindow.Show();
         }
@@ -439,7 +439,7 @@ namespace vCalc
                 appInfo.rt.ExEvent = ExternalEvent.Create(appInfo.rt.Handler);
 
 
-                vCalcRequests.goToDockedPanel(panelName, pid);
+                HACommands.goToDockedPanel(panelName, pid);
             }
             catch (Exception err)
             {

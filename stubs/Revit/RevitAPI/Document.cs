@@ -168,7 +168,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Filters the document's elements; each call narrows the set, which is read afresh every time.</summary>
-    public class FilteredElementCollector : IEnumerable<Element>
+    public partial class FilteredElementCollector : IEnumerable<Element>
     {
         private readonly Document document;
         private readonly List<Func<Element, bool>> filters = new List<Func<Element, bool>>();

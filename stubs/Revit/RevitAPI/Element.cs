@@ -174,7 +174,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A parameter value; one that Revit computes reads (and may write) its element.</summary>
-    public class Parameter
+    public partial class Parameter
     {
         private object value;
         private readonly Func<object> read;

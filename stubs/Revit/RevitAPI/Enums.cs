@@ -27,6 +27,11 @@ namespace Autodesk.Revit.DB
         OST_Dimensions = -2000260,
         OST_Lines = -2000051,
         OST_RvtLinks = -2001352,
+        OST_Walls = -2000011,
+        OST_Windows = -2000014,
+        OST_Floors = -2000032,
+        OST_Roofs = -2000035,
+        OST_Ceilings = -2000038,
         OST_TextNotes = -2000300,
     }
 
@@ -76,5 +81,12 @@ namespace Autodesk.Revit.DB
         RBS_PIPE_MATERIAL_PARAM = -9100053,
         RBS_MANUFACTURER_PARAM = -9100054,
         RBS_ELEM_FABRICATION_PART_NUTBOLT_NAME = -9100055,
+        ELEM_TEXT_MARK = -9200002,
+        REVIT_PARAM_HH_K_FACTOR = -9200005,
+        SPRINKLERFACTOR = -9200006,
+        RBS_PIPE_MANUFACTURER_PARAM = -9200007,
+        RBS_PIPESEGMENT_DIAMETER_PARAM = -9200008,
+        RBS_MATERIAL_MENU_NAME_PARAM = -9200009,
+        RBS_FITTING_SIZE_PARAM = -9200010,
     }
 }

@@ -63,7 +63,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A reference to an element, or to a curve of its geometry, with the point picked on it.</summary>
-    public class Reference
+    public partial class Reference
     {
         internal Reference(ElementId elementId, XYZ globalPoint = null, bool centerline = false)
         {
@@ -103,7 +103,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A linked model placed in the document.</summary>
-    public class RevitLinkInstance : Element
+    public partial class RevitLinkInstance : Element
     {
         private readonly Document linked;
 

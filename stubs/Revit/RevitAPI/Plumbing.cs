@@ -202,7 +202,7 @@ namespace Autodesk.Revit.DB.Plumbing
         }
     }
 
-    public class FlexPipe : MEPCurve
+    public partial class FlexPipe : MEPCurve
     {
         internal FlexPipe(Document document, Line line, double diameter) : base(document, BuiltInCategory.OST_FlexPipeCurves, line, diameter) { }
 
@@ -212,7 +212,7 @@ namespace Autodesk.Revit.DB.Plumbing
 
         public static FlexPipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, IList<XYZ> points)
         {
-            if (document.GetElement(pipeTypeId) is not FlexPipeType) throw new Exceptions.ArgumentException("pipeTypeId is not a flex pipe type.");
+            if (document.GetElement(pipeTypeId) is not Plumbing.FlexPipeType) throw new Exceptions.ArgumentException("pipeTypeId is not a flex pipe type.");
             if (points.Count < 2) throw new Exceptions.ArgumentException("A flex pipe needs two points at least.");
             var flex = new FlexPipe(document, Line.CreateBound(points[0], points[points.Count - 1]), 1.0 / 12)
             {

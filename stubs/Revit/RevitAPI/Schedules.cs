@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
 
     public enum HorizontalAlignmentStyle { Left = 1, Center = 2, Right = 4 }
 
-    public enum ScheduleFilterType { Equal = 0, NotEqual = 1, GreaterThan = 2, LessThan = 4, Contains = 6 }
+    public enum ScheduleFilterType { Equal = 0, NotEqual = 1, GreaterThan = 2, GreaterThanOrEqual = 3, LessThan = 4, LessThanOrEqual = 5, Contains = 6 }
 
     public partial class ViewSchedule
     {

@@ -118,7 +118,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A tag naming the elements it tags.</summary>
-    public class IndependentTag : Element
+    public partial class IndependentTag : Element
     {
         internal IndependentTag(Document document, List<ElementId> tagged) : base(document, BuiltInCategory.OST_Tags) { Tagged = tagged; }
 

@@ -202,7 +202,7 @@ namespace Autodesk.Revit.UI
         internal override RibbonItem Create() => Fill(new PushButton(Name, AssemblyName, ClassName) { ItemText = Text });
     }
 
-    public abstract class RibbonItem
+    public abstract partial class RibbonItem
     {
         protected RibbonItem(string name) { Name = name; }
 
@@ -224,7 +224,7 @@ namespace Autodesk.Revit.UI
         protected RibbonButton(string name) : base(name) { }
     }
 
-    public class PushButton : RibbonButton
+    public partial class PushButton : RibbonButton
     {
         internal PushButton(string name, string assemblyName, string className) : base(name)
         {
@@ -242,7 +242,7 @@ namespace Autodesk.Revit.UI
     }
 
     /// <summary>A button that drops down a list of push buttons.</summary>
-    public class PulldownButton : RibbonButton
+    public partial class PulldownButton : RibbonButton
     {
         internal readonly List<PushButton> items = new List<PushButton>();
 

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using BelsaVia;
 using ZenbeRel;
 using vCalcData;
-using vCalc.factory;
 using WinForms = System.Windows.Forms;
 
 namespace vCalc.tabs
@@ -31,7 +30,7 @@ namespace vCalc.tabs
         private double posX;
         private double posY;
 
-        public PromptResetNode(Window parent, string CurrDiameterName)
+        public PromptResetNode(Window parent, string CurrDiameterName = "")
         {
             Point mousePointInPopupSpace = System.Windows.Input.Mouse.GetPosition(parent);
             InitializeComponent();
