@@ -123,5 +123,19 @@ namespace vCalc.Tests
 
             Assert.Equal(-1, hydraulicCalculation.adv_solve((int)table.projectInformation.CalculationIterations, path, hydraulicCalculation.solveData));
         }
+    
+
+        [Fact]
+        public void TheDesktopProgramStopsAtTheRegistrationCheck()
+        {
+            // No registration here: the check refuses, and the program asks WPF's current
+            // application, which a test has none of, to end it before any upgrade or window.
+            var start = typeof(vCalc.App).GetMethod("Application_Startup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            TestSupport.Screen.Shown.Clear();
+            Exception end = Record.Exception(() => start.Invoke(System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(vCalc.App)), new object[] { null, null }));
+
+            Assert.IsType<NullReferenceException>(end?.InnerException);
+            Assert.Contains(TestSupport.Screen.Shown, text => text.Contains("registration information is missing"));
+        }
     }
 }
