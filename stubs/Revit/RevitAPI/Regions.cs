@@ -82,23 +82,16 @@ namespace Autodesk.Revit.DB
     public partial class Wall : Element
     {
         internal Wall(Document document) : base(document, BuiltInCategory.OST_Walls) { }
+
+        /// <summary>The curtain grid of a curtain wall; null for a basic wall, as all the stand-in's walls are.</summary>
+        public CurtainGrid CurtainGrid => null;
     }
 
-}
-
-namespace Autodesk.Revit.DB
-{
     public class CurtainGrid
     {
         private readonly List<ElementId> panels = new List<ElementId>();
 
         public ICollection<ElementId> GetPanelIds() => panels.ToList();
-    }
-
-    public partial class Wall
-    {
-        /// <summary>The curtain grid of a curtain wall; null for a basic wall, as all the stand-in's walls are.</summary>
-        public CurtainGrid CurtainGrid => null;
     }
 }
 
