@@ -24,6 +24,13 @@ namespace TestSupport
             harmony.Patch(show, prefix: new HarmonyMethod(typeof(Screen).GetMethod(nameof(Answered), BindingFlags.Static | BindingFlags.NonPublic)));
         }
 
+        /// <summary>Keeps WPF's tracing off: its switch is read from Windows' registry.</summary>
+        public static void WithoutWpfTracing() =>
+            harmony.Patch(AccessTools.Method(typeof(System.Windows.DependencyObject).Assembly.GetType("MS.Internal.AvTrace"), "ShouldCreateTraceSources"),
+                prefix: new HarmonyMethod(typeof(Screen).GetMethod(nameof(NoTracing), BindingFlags.Static | BindingFlags.NonPublic)));
+
+        static bool NoTracing(ref bool __result) => __result = false;
+
         /// <summary>Leaves out the method's calls that set the busy cursor (WPF's Mouse).</summary>
         public static void WithoutCursor(MethodBase method) =>
             harmony.Patch(method, transpiler: new HarmonyMethod(typeof(Screen).GetMethod(nameof(NoCursor), BindingFlags.Static | BindingFlags.NonPublic)));

@@ -34,8 +34,7 @@ namespace vCalc.Tests
             foreach (string warning in new[] { nameof(BelsaVia.networkDriveWarning.ignore), nameof(BelsaVia.networkDriveWarning.ignoreSaveAs) })
                 harmony.Patch(typeof(BelsaVia.networkDriveWarning).GetMethod(warning), Prefix(nameof(NotOnANetworkShare)));
             harmony.Patch(typeof(System.Windows.Forms.CommonDialog).GetMethod(nameof(System.Windows.Forms.CommonDialog.ShowDialog), Type.EmptyTypes), Prefix(nameof(SaveDialog)));
-            // WPF's tracing reads its switch from Windows' registry.
-            harmony.Patch(typeof(System.Windows.DependencyObject).Assembly.GetType("MS.Internal.AvTrace").GetMethod("ShouldCreateTraceSources", BindingFlags.Static | BindingFlags.NonPublic), Prefix(nameof(NoTracing)));
+            Screen.WithoutWpfTracing();
             foreach (string data in new[] { "emptyProject.vdb", "components.vdb" })
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "data", data), configHA.HAData + data, true);
         }
@@ -43,7 +42,6 @@ namespace vCalc.Tests
         static HarmonyMethod Prefix(string name) => new HarmonyMethod(typeof(Projects).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic));
 
         static bool Skip() => false;
-        static bool NoTracing(ref bool __result) => __result = false;
 
         // Windows' shell says whether a project is on a network share, which warns; none is here.
         static bool NotOnANetworkShare(ref int __result)

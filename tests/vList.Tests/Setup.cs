@@ -38,9 +38,7 @@ namespace vList.Tests
             foreach (string template in new[] { "empty.vdb", "viking_parts.vdb" })
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "data", template), config_vList.vikingStockListingData + template, true);
             var harmony = new HarmonyLib.Harmony("tests.setup");
-            // WPF's tracing reads its switch from Windows' registry.
-            harmony.Patch(typeof(System.Windows.DependencyObject).Assembly.GetType("MS.Internal.AvTrace").GetMethod("ShouldCreateTraceSources", BindingFlags.Static | BindingFlags.NonPublic),
-                prefix: new HarmonyLib.HarmonyMethod(typeof(Setup).GetMethod(nameof(NoTracing), BindingFlags.Static | BindingFlags.NonPublic)));
+            Screen.WithoutWpfTracing();
             foreach (var method in typeof(vList.helpers.fileManager).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(m => m.DeclaringType == typeof(vList.helpers.fileManager)))
             {
                 Screen.WithoutCursor(method);
@@ -64,7 +62,6 @@ namespace vList.Tests
         }
 
         static bool IsNetworkPath(string path) => false;
-        static bool NoTracing(ref bool __result) => __result = false;
 
         public static Document Doc(this UIApplication ui) => ui.ActiveUIDocument.Document;
 

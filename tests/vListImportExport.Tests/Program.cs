@@ -23,9 +23,7 @@ namespace vListImportExport.Tests
         static Program()
         {
             var harmony = new Harmony("tests.program");
-            // WPF's tracing reads its switch from Windows' registry.
-            harmony.Patch(AccessTools.Method(typeof(DependencyObject).Assembly.GetType("MS.Internal.AvTrace"), "ShouldCreateTraceSources"),
-                prefix: new HarmonyMethod(AccessTools.Method(typeof(Program), nameof(NoTracing))));
+            TestSupport.Screen.WithoutWpfTracing();
             var withoutWindow = new HarmonyMethod(AccessTools.Method(typeof(Program), nameof(WithoutWindow)));
             harmony.Patch(appStart, transpiler: withoutWindow);
             Harmony.ReversePatch(AccessTools.Constructor(typeof(MainWindow)), new HarmonyMethod(AccessTools.Method(typeof(Program), nameof(NewWindow))), withoutWindow.method);
@@ -84,7 +82,6 @@ namespace vListImportExport.Tests
             }
         }
 
-        static bool NoTracing(ref bool __result) => __result = false;
         static string[] CommandLine() => args;
         static bool IsNetworkPath(string path) => false;
         static void Shutdown(object application, int code) => exitCode ??= code;
