@@ -26,8 +26,8 @@ namespace TestSupport
             configCommon.baseURL = NoServer;
             Screen.Install();
             Desktop.Install();
-            Desktop.WithoutCursor(typeof(fileManager).GetMethod(nameof(fileManager.initProject)));
-            Desktop.WithoutCursor(typeof(xReportsNamespace.BuildForEmail).GetMethod(nameof(xReportsNamespace.BuildForEmail.create)));
+            Screen.WithoutCursor(typeof(fileManager).GetMethod(nameof(fileManager.initProject)));
+            Screen.WithoutCursor(typeof(xReportsNamespace.BuildForEmail).GetMethod(nameof(xReportsNamespace.BuildForEmail.create)));
             Execute(Folder + "vInert\\data\\caa_products.vdb", "products.sql");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "templates", "submittal2.html"), Folder + "vInert\\templates\\submittal2.html");
             // The hydraulic program's folder is named from the root of drive C:, which here is a

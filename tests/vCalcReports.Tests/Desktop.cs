@@ -2,7 +2,6 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Windows.Forms;
 using System.Windows.Threading;
 using configNameSpace;
 using HarmonyLib;
@@ -13,13 +12,12 @@ using HarmonyLib;
 namespace vCalcReports.Tests
 {
     // The parts of the desktop that the report program touches, played here, where no window can
-    // open: message boxes are answered OK and their text kept, the busy cursor is left alone,
+    // open: message boxes are answered OK and their text kept (Screen), the busy cursor is left alone,
     // files that the program hands to the shell to open are kept instead of opened, and the
     // program's window is a bare object whose dispatcher drops the progress bar's updates.
     public static class Desktop
     {
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "vCalcReports.Tests." + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-        public static readonly List<string> Messages = new List<string>();
         public static readonly List<string> Opened = new List<string>();
 
         // The report program's settings and log go to Folder. The tests are the program that WPF
@@ -31,7 +29,7 @@ namespace vCalcReports.Tests
             configCommon.vikingProgramData = Folder;
             typeof(Assembly).GetMethod("SetEntryAssembly").Invoke(null, new object[] { typeof(Desktop).Assembly });
             var harmony = new Harmony("tests.desktop");
-            Patch(harmony, typeof(MessageBox).GetMethod(nameof(MessageBox.Show), new[] { typeof(string), typeof(string), typeof(MessageBoxButtons), typeof(MessageBoxIcon) }), nameof(Answered));
+            TestSupport.Screen.Install();
             Patch(harmony, typeof(ZenbeRel.res).GetMethod(nameof(ZenbeRel.res.waitCursor)), nameof(Skip));
             Patch(harmony, typeof(ZenbeRel.res).GetMethod(nameof(ZenbeRel.res.normalCursor)), nameof(Skip));
             Patch(harmony, typeof(Dispatcher).GetMethod(nameof(Dispatcher.Invoke), new[] { typeof(Action), typeof(DispatcherPriority), typeof(CancellationToken), typeof(TimeSpan) }), nameof(Skip));
@@ -40,14 +38,6 @@ namespace vCalcReports.Tests
 
         static void Patch(Harmony harmony, MethodBase method, string prefix) =>
             harmony.Patch(method, prefix: new HarmonyMethod(typeof(Desktop).GetMethod(prefix, BindingFlags.Static | BindingFlags.NonPublic)));
-
-        static bool Answered(string text, ref DialogResult __result)
-        {
-            lock (Messages)
-                Messages.Add(text);
-            __result = DialogResult.OK;
-            return false;
-        }
 
         static bool Skip() => false;
 

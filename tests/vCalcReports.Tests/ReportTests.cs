@@ -12,7 +12,7 @@ namespace vCalcReports.Tests
     // window does at its start, then print the PDF report or the HTML submittal.
     public class ReportTests : IDisposable
     {
-        readonly int messages = Desktop.Messages.Count;
+        readonly int messages = TestSupport.Screen.Shown.Count;
 
         public ReportTests()
         {
@@ -62,7 +62,7 @@ namespace vCalcReports.Tests
             Assert.Contains("S1 10.00 5.60 0.00 0.00 28.70 30.00", text);
             Assert.Contains("Schedule 40 SRC N2 2\" 20.000 10.00 30.00", text);
             Assert.Contains("EQL Details", text);
-            Assert.Equal(messages, Desktop.Messages.Count);
+            Assert.Equal(messages, TestSupport.Screen.Shown.Count);
         }
 
         [Fact]
@@ -82,7 +82,7 @@ namespace vCalcReports.Tests
             Assert.Contains("<tr><td>S2</td><td>10.00</td><td>5.60</td>", text);
             Assert.Contains("<tr><td>Tee</td><td>T</td><td>5.00</td><td>10.00</td></tr>", text);
             Assert.Contains("<h5>Path 1</h5>", text);
-            Assert.Equal(messages, Desktop.Messages.Count);
+            Assert.Equal(messages, TestSupport.Screen.Shown.Count);
         }
 
         [Fact]
@@ -132,7 +132,7 @@ namespace vCalcReports.Tests
 
             Assert.NotEqual(0, fileManager.openProject(missing));
 
-            Assert.Contains(Desktop.Messages.Skip(messages), m => m.StartsWith("openProject failed:") && m.Contains("no such table"));
+            Assert.Contains(TestSupport.Screen.Shown.Skip(messages), m => m.StartsWith("openProject failed:") && m.Contains("no such table"));
             Assert.Equal("", fileManager.prjFileName);
         }
 
@@ -146,7 +146,7 @@ namespace vCalcReports.Tests
 
             Assert.False(File.Exists(Path.ChangeExtension(project, ".pdf")));
             Assert.False(File.Exists(Path.ChangeExtension(project, ".html")));
-            var shown = Desktop.Messages.Skip(messages).ToList();
+            var shown = TestSupport.Screen.Shown.Skip(messages).ToList();
             Assert.Equal(2, shown.Count);
             Assert.All(shown, m => Assert.StartsWith("This project does not have the required results", m));
         }

@@ -11,9 +11,9 @@ namespace vInert.Tests
         public void APipeCannotBeTracedIntoAProjectWithoutVolume()
         {
             Project.New();
-            Project.Shown.Clear();
+            TestSupport.Screen.Shown.Clear();
             xRevitDM.tracePipe("");
-            Assert.Equal(new[] { ZenbeRel.res.Str("Please define a volume before tracing pipe") }, Project.Shown);
+            Assert.Equal(new[] { ZenbeRel.res.Str("Please define a volume before tracing pipe") }, TestSupport.Screen.Shown);
         }
 
         [Fact]
@@ -33,11 +33,11 @@ namespace vInert.Tests
         {
             Project.WithRoom("rb1230", 10, 5, 3);
             table.plant.FlaschenArtikelnummer = 0;
-            Project.Shown.Clear();
+            TestSupport.Screen.Shown.Clear();
             EvraRen.table.init("1230");
             EvraRen.table.productCatalog.createBillOfMaterial();
             Assert.Empty(EvraRen.table.productCatalog.bom);
-            Assert.Contains(Project.Shown, text => text.Contains("Could not find clyinder"));
+            Assert.Contains(TestSupport.Screen.Shown, text => text.Contains("Could not find clyinder"));
         }
     }
 }

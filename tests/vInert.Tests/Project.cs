@@ -19,9 +19,6 @@ namespace vInert.Tests
     internal static class Project
     {
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "vInert.Tests." + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-        public static readonly List<string> Shown = new List<string>();
-        /// <summary>The answer to every box: No, so a new project is not saved before the next.</summary>
-        public static DialogResult Answer = DialogResult.No;
 
         /// <summary>The Revit project the add-in works in (a stand-in document).</summary>
         public const string Document = @"
@@ -64,18 +61,11 @@ view 1 name=""Level 1"" active
             // not to (DisableDpiAwareness, AssemblyInfo.cs): the tests are that program.
             typeof(Assembly).GetMethod("SetEntryAssembly")?.Invoke(null, new object[] { typeof(Project).Assembly });
             var harmony = new Harmony("vInert.Tests");
-            harmony.Patch(typeof(MessageBox).GetMethod(nameof(MessageBox.Show), new[] { typeof(string), typeof(string), typeof(MessageBoxButtons), typeof(MessageBoxIcon) }),
-                prefix: new HarmonyMethod(typeof(Project).GetMethod(nameof(Answered), BindingFlags.Static | BindingFlags.NonPublic)));
+            TestSupport.Screen.Install();
+            // Every box is answered No, so a new project is not saved before the next.
+            TestSupport.Screen.Answer = DialogResult.No;
             foreach (string cursor in new[] { nameof(ZenbeRel.res.waitCursor), nameof(ZenbeRel.res.normalCursor) })
                 harmony.Patch(typeof(ZenbeRel.res).GetMethod(cursor), transpiler: new HarmonyMethod(typeof(Project).GetMethod(nameof(NoCursor), BindingFlags.Static | BindingFlags.NonPublic)));
-        }
-
-        private static bool Answered(string text, ref DialogResult __result)
-        {
-            lock (Shown)
-                Shown.Add(text);
-            __result = Answer;
-            return false;
         }
 
         /// <summary>
