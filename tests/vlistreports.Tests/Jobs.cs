@@ -55,10 +55,16 @@ namespace vlistreports.Tests
             return File.Exists(path) ? Text(path) : null;
         }
 
+        /// <summary>The words of each page that lie on it: a word drawn off the page is not read.</summary>
         public static string Text(string pdf)
         {
             using var document = PdfDocument.Open(pdf);
-            return string.Join("\n", document.GetPages().Select(page => string.Join(" ", page.GetWords().Select(word => word.Text))));
+            return string.Join("\n", document.GetPages().Select(page => string.Join(" ", page.GetWords()
+                .Where(word => word.BoundingBox.Bottom >= 0 && word.BoundingBox.Top <= page.Height && word.BoundingBox.Left >= 0 && word.BoundingBox.Right <= page.Width)
+                .Select(word => word.Text))));
         }
+
+        /// <summary>The text of the one page that carries the title.</summary>
+        public static string Page(string text, string title) => text.Split('\n').Single(page => page.Contains(title));
     }
 }

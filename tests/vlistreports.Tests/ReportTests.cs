@@ -37,12 +37,14 @@ namespace vlistreports.Tests
         }
 
         [Fact]
-        public void The_field_report_lists_the_threaded_make_ons_and_the_fabricated_hangers()
+        public void The_field_report_lists_the_threaded_make_ons_the_pieces_without_welds_and_the_fabricated_hangers()
         {
             string text = Jobs.Report(Jobs.Project(), Options.eReportType.Field, ReportOptions.eReportType.Field, "Field");
 
             Assert.Contains("Threaded Make-On Stock List", text);
             Assert.Contains("TH-Elbow 90", text);
+            Assert.Contains("W1.3", Jobs.Page(text, "Non Weld Report"));
+            Assert.DoesNotContain("W1.1", Jobs.Page(text, "Non Weld Report"));
             Assert.Contains("Fabricated Hangers", text);
             Assert.Contains("All thread rod", text);
         }
@@ -52,10 +54,11 @@ namespace vlistreports.Tests
         {
             string text = Jobs.Report(Jobs.Project(), Options.eReportType.Master, ReportOptions.eReportType.MasterSheets, "Master");
 
-            Assert.Contains("Job Load / Delivery Sheet", text);
-            Assert.Contains("Welder Job Quality", text);
-            Assert.Contains("Bundle Log", text);
-            Assert.Contains("Acme Sprinkler", text);
+            foreach (string sheet in new[] { "Job Load / Delivery Sheet", "Welder Job Quality", "Coupon Certification", "Hanger Production Sheet", "Bundle Log" })
+            {
+                Assert.Contains("Warehouse 7", Jobs.Page(text, sheet));
+                Assert.Contains("Acme Sprinkler", Jobs.Page(text, sheet));
+            }
         }
 
         [Fact]

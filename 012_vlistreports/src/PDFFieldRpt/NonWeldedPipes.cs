@@ -20,7 +20,7 @@ namespace PDFFieldRpt
             
             int lineNo = 1;
 
-            DataRowCollection Welds = PDFCommon.ReportData.readWeldPipes(color_code, show_flag: true).Rows;
+            DataRowCollection Welds = PDFCommon.ReportData.readWeldPipes(color_code, no_welds: true).Rows;
             // With no matching rows, no page, header or footer is produced at all.
             if (Welds.Count == 0) return;
 

@@ -70,8 +70,8 @@ namespace PDFMasterRpt
                 currentX = currentX + logoWidth + _spaceBetweenLogoAndAddress;
                 logoBottomY = CompanyAddressText(currentX, logoBottomY);
                 // The section below starts under the lower of the two: the logo bottom
-                // (logoYasBottom) or the last address line.
-                if (logoYasBottom < logoBottomY)
+                // (logoYasBottom, 0 when no logo was drawn) or the last address line.
+                if (logoYasBottom > 0 && logoYasBottom < logoBottomY)
                     logoBottomY = logoYasBottom;
             }
             else

@@ -49,8 +49,8 @@ namespace PDFMasterRpt {
                 logoX += (logoBoxWidth + _spaceBetweenLogoAndAddress);
                 logoY = CompanyAddressText(logoX, logoY);
                 // This keeps the lower of the logo bottom and the address end as the next Y. With
-                // no logo, logoTop stays 0, so this test never fires and the address end is used.
-                if (logoTop < logoY) {
+                // no logo, logoTop stays 0 and the address end is used.
+                if (logoTop > 0 && logoTop < logoY) {
                     logoY = logoTop;
                 }
             } else {
