@@ -47,6 +47,18 @@ public class OpenPitJobTests
     }
 
     [Fact]
+    public void RebuildRedrawsTheOutlineAndTheSlopeFillThatAreDrawn()
+    {
+        var doc = Surveyed();
+        foreach (var tag in new[] { SurfaceStyleCommands.OutlineTag("BM"), SurfaceStyleCommands.SlopeTag("BM") })
+            using (var d = new DrawHelper(doc.Database, tag)) { d.Add(new Line(Point3d.Origin, new Point3d(1, 1, 0)), "0"); d.Commit(); }
+        var stale = DrawHelper.Collect(doc.Database, _ => true);
+        var line = Job.Run(doc, new OpenPitCommands().Rebuild);
+        Assert.Contains("32 tam giác · đã vẽ lại đường bao (1 vòng) · đã tô lại cấp dốc (1 vùng).", line);
+        Assert.All(stale, id => Assert.True(id.IsErased));
+    }
+
+    [Fact]
     public void SurfaceCheckComparesPointsWithTheSurfaceAndLeavesOutThoseOffIt()
     {
         // The command's file dialog needs WPF, which the test host lacks: its steps run here as it joins them.

@@ -159,7 +159,7 @@ public sealed class OpenPitController : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Dựng lại bề mặt theo định nghĩa; lưới và đường mức đã vẽ thì vẽ lại. Trả bề mặt mới và phần
+    /// Dựng lại bề mặt theo định nghĩa; lưới, đường mức, đường bao và tô cấp dốc đã vẽ thì vẽ lại. Trả bề mặt mới và phần
     /// ghi chú nối vào thông báo.
     /// </summary>
     public (BuiltSurface Built, string Note) Rebuild(Document doc, SurfaceDefinition def)
@@ -180,8 +180,9 @@ public sealed class OpenPitController : INotifyPropertyChanged
                 redrawn.Add("đường mức");
             }
         }
+        string styled = SurfaceStyleCommands.RedrawOutline(doc, built) + SurfaceStyleCommands.RedrawSlope(doc, def, built.Tin);
         Refresh(doc);
-        return (built, redrawn.Count == 0 ? "" : ", đã vẽ lại " + string.Join(" và ", redrawn));
+        return (built, (redrawn.Count == 0 ? "" : ", đã vẽ lại " + string.Join(" và ", redrawn)) + styled);
     }
 
     /// <summary>Khoanh các vị trí cần xem (layer ZALDELIA-LT-KIEM_TRA) và liệt kê trên bảng.</summary>
