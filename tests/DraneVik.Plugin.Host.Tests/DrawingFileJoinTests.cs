@@ -43,4 +43,15 @@ public class DrawingFileJoinTests
             Assert.Equal((60.0, 40.0, CosStatus.Conflict), CosPointBlock.GetState((BlockReference)tr.GetObject(id, OpenMode.ForRead)));
         }
     }
+
+    [Fact]
+    public void TagsWithSpacesComeBackWholeFromTheSavedDrawing()
+    {
+        var db = new Database(true, true);
+        var tag = SurfaceStyleCommands.SlopeTag("Địa hình 3D");
+        using (var d = new DrawHelper(db, tag)) { d.Add(new Line(Point3d.Origin, new Point3d(1, 1, 0)), "0"); d.Commit(); }
+        var file = Path.Combine(Profile.Folder, "dia-hinh.dwg");
+        db.SaveAs(file, DwgVersion.Current);
+        Assert.Single(DrawHelper.Collect(CoreApp.DocumentManager.Open(file).Database, t => t == tag));
+    }
 }

@@ -13,7 +13,8 @@
 //   MTEXT [..] x,y,z height text to the end of the line (\P breaks a line)
 //   INSERT [..] blockName x,y,z [scale=s] [rot=degrees]
 //   BLOCK name [x,y,z] ... END        (a block definition; its entities in between)
-//   XDATA app code=value code=value   (extended data of the entity on the line above)
+//   XDATA app                         (extended data of the entity above, under this application; its typed
+//                                      values follow, one a line, as an Xrecord's)
 //   DICTIONARY path                   (a dictionary: its keys from the named-objects dictionary, '/' between)
 //   XRECORD path/key                  (an Xrecord; its typed values follow, one a line:)
 //     code value                      (by the code's DXF range: text to the end of the line as written (it
@@ -57,7 +58,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var space = (BlockTableRecord)db.Find(SymbolUtilityServices.GetBlockModelSpaceId(db).HandleValue);
                 BlockTableRecord target = space;
                 DBObject last = null;
-                Xrecord record = null;
+                ResultBuffer values = null; // of the XRECORD or XDATA line above, while its value lines follow
                 var n = 0;
                 var lines = File.ReadAllLines(path, Encoding.UTF8);
                 long highest = lines.SelectMany(l => l.Split(' ', '\t')).Where(w => w.StartsWith("handle=", StringComparison.OrdinalIgnoreCase))
@@ -71,16 +72,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     try
                     {
                         var head = line.Split(' ', '\t')[0];
-                        if (record != null && int.TryParse(head, NumberStyles.AllowLeadingSign, Inv, out var vcode))
+                        if (values != null && int.TryParse(head, NumberStyles.AllowLeadingSign, Inv, out var vcode))
                         {
                             var text = raw.TrimStart();
-                            record.Data.Add(new TypedValue(vcode, Value(db, vcode, text.Length > head.Length ? text.Substring(head.Length + 1) : "")));
+                            values.Add(new TypedValue(vcode, Value(db, vcode, text.Length > head.Length ? text.Substring(head.Length + 1) : "")));
+                            if (values.First().TypeCode == 1001) last.XData = values;
                             continue;
                         }
-                        record = null;
+                        values = null;
                         var words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                         var kind = words[0].ToUpperInvariant();
-                        var opts = words.Skip(1).Where(w => w.Contains("=") && kind != "XDATA").ToDictionary(w => w.Split('=')[0].ToLowerInvariant(), w => w.Substring(w.IndexOf('=') + 1));
+                        var opts = words.Skip(1).Where(w => w.Contains("=")).ToDictionary(w => w.Split('=')[0].ToLowerInvariant(), w => w.Substring(w.IndexOf('=') + 1));
                         var flags = new HashSet<string>(words.Skip(1).Select(w => w.ToLowerInvariant()));
                         var args = words.Skip(1).Where(w => !w.Contains("=") && !IsFlag(w)).ToList();
                         // Text after the kind, the options and the first positional words, kept as written.
@@ -110,23 +112,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
                                 target = space;
                                 continue;
                             case "XDATA":
-                                var rb = new ResultBuffer(new TypedValue(1001, words[1]));
                                 var apps = (RegAppTable)db.Find(db.RegAppTableId.HandleValue);
                                 if (!apps.Has(words[1])) apps.Add(new RegAppTableRecord { Name = words[1] });
-                                foreach (var w in words.Skip(2))
-                                {
-                                    var code = int.Parse(w.Substring(0, w.IndexOf('=')), Inv);
-                                    rb.Add(new TypedValue(code, Value(db, code, w.Substring(w.IndexOf('=') + 1))));
-                                }
-                                last.XData = rb;
+                                values = new ResultBuffer(new TypedValue(1001, words[1]));
                                 continue;
                             case "DICTIONARY":
                                 Folder(db, last, Rest(0).Split('/'));
                                 continue;
                             case "XRECORD":
                                 var keys = Rest(0).Split('/');
-                                record = new Xrecord { Data = new ResultBuffer() };
-                                Folder(db, last, keys.Take(keys.Length - 1)).SetAt(keys[keys.Length - 1], record);
+                                values = new ResultBuffer();
+                                Folder(db, last, keys.Take(keys.Length - 1)).SetAt(keys[keys.Length - 1], new Xrecord { Data = values });
                                 continue;
                         }
                         Entity e = kind switch
@@ -265,7 +261,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var v in e.XData ?? new ResultBuffer())
             {
                 if (v.TypeCode == 1001) sb.Append("\nXDATA ").Append(Convert.ToString(v.Value, Inv));
-                else sb.Append(' ').Append(v.TypeCode).Append('=').Append(Text(v).Replace(' ', '_'));
+                else sb.Append("\n  ").Append(v.TypeCode).Append(' ').Append(Text(v));
             }
             if (!e.ExtensionDictionary.IsNull) Records(sb, e.Database, "~/", (DBDictionary)e.Database.Find(e.ExtensionDictionary.HandleValue));
             return sb.ToString();
