@@ -20,12 +20,12 @@ CREATE TABLE ThreadPieces (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE
 CREATE TABLE HangerLines (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE, line_name TEXT DEFAULT '', qty INTEGER DEFAULT 1, hanger_kit_gid TEXT, element_id INTEGER DEFAULT 0, fabricate_hanger INTEGER DEFAULT 1,
   notes TEXT DEFAULT '', color_name TEXT DEFAULT 'None', user_modified INTEGER DEFAULT 0, import_diameter DOUBLE DEFAULT 0, import_length DOUBLE DEFAULT 0, import_length_type TEXT DEFAULT '', deleted_at TEXT);
 CREATE TABLE HangerParts (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE, hanger_line_gid TEXT, part_gid TEXT DEFAULT '', component_gid TEXT DEFAULT '', qty INTEGER DEFAULT 1, notes TEXT DEFAULT '', length DOUBLE DEFAULT 0,
-  length_str TEXT DEFAULT '', takeout_a DOUBLE DEFAULT 0, takeout_b DOUBLE DEFAULT 0, diameter_id INTEGER DEFAULT 0, d_code TEXT DEFAULT '', l_code TEXT DEFAULT '', deleted_at TEXT);
+  length_str TEXT DEFAULT '', takeout_a DOUBLE DEFAULT 0, takeout_b DOUBLE DEFAULT 0, diameter_id INTEGER DEFAULT 0, d_code TEXT DEFAULT '', l_code TEXT DEFAULT '', deleted_at TEXT, color_name TEXT DEFAULT 'None');
 CREATE TABLE LooseParts (gid TEXT PRIMARY KEY, qty INTEGER DEFAULT 1, length DOUBLE DEFAULT 0, description TEXT DEFAULT '', part_number TEXT DEFAULT '', revit_family TEXT DEFAULT '', element_id INTEGER DEFAULT 0);
 CREATE TABLE messages (gid TEXT PRIMARY KEY, message TEXT DEFAULT '', eid INTEGER DEFAULT 0, element_id INTEGER DEFAULT 0, level INTEGER DEFAULT 0, line_name TEXT DEFAULT '', can_ignore INTEGER DEFAULT 0,
   line_gid TEXT DEFAULT '', table_name TEXT DEFAULT '', 'column' TEXT DEFAULT '', family_name TEXT DEFAULT '', fitting_name TEXT DEFAULT '', hidden TEXT DEFAULT 'N');
 CREATE TABLE stops (gid TEXT PRIMARY KEY, name TEXT DEFAULT '', element_id INTEGER DEFAULT 0);
-CREATE TABLE fabrication (gid TEXT PRIMARY KEY, part_gid TEXT DEFAULT '', piece_gid TEXT DEFAULT '', line_gid TEXT DEFAULT '', line_name TEXT DEFAULT '', qty INTEGER DEFAULT 1, revit_family TEXT DEFAULT '',
+CREATE TABLE fabrication (id INTEGER PRIMARY KEY AUTOINCREMENT, gid TEXT UNIQUE, part_gid TEXT DEFAULT '', piece_gid TEXT DEFAULT '', line_gid TEXT DEFAULT '', line_name TEXT DEFAULT '', qty INTEGER DEFAULT 1, revit_family TEXT DEFAULT '',
   revit_typename TEXT DEFAULT '', notes TEXT DEFAULT '', element_id INTEGER DEFAULT 0, 'column' TEXT DEFAULT '', table_name TEXT DEFAULT '', dimensions TEXT DEFAULT '');
 -- The ISP drop tables as vMerge.alterTables creates them.
 CREATE TABLE 'ISPDropLines' ( 'id' INTEGER, 'gid' Text DEFAULT '' UNIQUE, 'line_name' TEXT DEFAULT '', 'qty' INTEGER DEFAULT 1, 'notes' TEXT DEFAULT '', 'element_id' INTEGER DEFAULT 0, 'pipe_type' TEXT DEFAULT '',

@@ -67,10 +67,10 @@ namespace vListData
             else if (configNameSpace.config_vList.isCSRMode && (
                 configNameSpace.config_vList.VikingLocation != configNameSpace.config_vList.FabLocationGid ))
             {
-                enable_part_number = " , IIF(cp.owner='U', 1, 0) as enable_part_number \n";
-                disable_row = " , IIF(cp.owner='U', 1, 0) as disable_row \n";
+                enable_part_number = " , IIF(user='U', 1, 0) as enable_part_number \n";
+                disable_row = " , IIF(user='U', 1, 0) as disable_row \n";
                 add_image = " , '" + configNameSpace.configCommon.addPng + "' add_image ";
-                del_image = " , IIF(cp.owner='U', '" + configNameSpace.configCommon.delPng + "', null) as del_image ";
+                del_image = " , IIF(user='U', '" + configNameSpace.configCommon.delPng + "', null) as del_image ";
             }
             else if (configNameSpace.config_vList.VikingLocation == configNameSpace.config_vList.FabLocationGid)
             {
@@ -82,10 +82,10 @@ namespace vListData
             }
             else
             {
-                enable_part_number = " , IIF(cp.owner='U', 1, 0) as enable_part_number \n";
-                disable_row = " , IIF(cp.owner='U', 1, 0) as disable_row \n";
+                enable_part_number = " , IIF(user='U', 1, 0) as enable_part_number \n";
+                disable_row = " , IIF(user='U', 1, 0) as disable_row \n";
                 add_image = " , '" + configNameSpace.configCommon.addPng + "' add_image ";
-                del_image = " , IIF(cp.owner='U', '" + configNameSpace.configCommon.delPng + "', null) as del_image ";
+                del_image = " , IIF(user='U', '" + configNameSpace.configCommon.delPng + "', null) as del_image ";
             }
 
             // full_name joins its fields with an inch mark, as "Cat Sub B Sch 40   2"". The inner

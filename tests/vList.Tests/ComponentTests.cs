@@ -1,0 +1,74 @@
+using System.Data;
+using TestSupport;
+using vListData;
+using vMergeCommon;
+using Xunit;
+using static configNameSpace.config_vList;
+
+namespace vList.Tests
+{
+    /// <summary>
+    /// The component manager's jobs and the merge's change details, on the user's component
+    /// database and a project made from the shipped templates.
+    /// </summary>
+    public class ComponentTests
+    {
+        static void Select(string componentGid) => table.components.setRow(SqlUtils.read($"select * from components where gid='{componentGid}'").Rows[0]);
+
+        [Fact]
+        public void AnAddedPartIsSavedAndListedWithItsLengths()
+        {
+            Projects.New();
+            Select("T-Tee");
+            table.componentParts.insert();
+            Assert.Equal(2L, Databases.Scalar(UserComponentPath, "select count(*) from components_parts where component_gid='T-Tee'"));
+            Assert.Equal(new object[] { "0'0", "0'0" }, table.componentParts.readAll("T-Tee").AsEnumerable().Select(r => r["length_str2"]));
+        }
+
+        [Fact]
+        public void APartNumberGivenToANewPipeSizeIsSaved()
+        {
+            Projects.New();
+            Select("T-Pipe40");
+            DataRow size = table.componentPipe.readAllSizesForPipe("T-Pipe40").Table.Select("id = 7")[0];
+            table.componentPipe.setLineFieldValue(size, "P40-2");
+            Assert.Equal("P40-2", table.componentPipe.readAllSizesForPipe("T-Pipe40").Table.Select("id = 7")[0]["part_number"]);
+            Assert.Equal("U", Databases.Scalar(UserComponentPath, "select owner from components_pipe where component_gid='T-Pipe40'"));
+        }
+
+        [Fact]
+        public void ALabourRowIsSavedListedAndGivenAPartNumber()
+        {
+            Projects.New();
+            Assert.True(table.partsNumberLabor.insert("Cut", "ATR", "10", "B", 7));
+            Assert.False(table.partsNumberLabor.insert("Cut", "ATR", "10", "B", 7));
+            DataRowView row = Assert.Single(table.partsNumberLabor.readAll("Cut").Cast<DataRowView>());
+            Assert.Equal("Cut ATR B Sch 10   2\"", row["full_name"]);
+            table.partsNumberLabor.setLineFieldValue(row.Row, "part_number", "L-2");
+            Assert.Equal("L-2", table.partsNumberLabor.readAll("Cut")[0]["part_number"]);
+            // A user at a fabrication location of their own may change and delete their own rows.
+            FabLocationGid = "Acme-Fabrication";
+            Assert.Equal(1L, table.partsNumberLabor.readAll("Cut")[0]["enable_part_number"]);
+            FabLocationGid = VikingLocation;
+            Assert.Equal(1L, Databases.Scalar(UserComponentPath, "select count(*) from part_numbers_labor where category='Cut'"));
+            Databases.Execute(UserComponentPath, "delete from part_numbers_labor;");
+        }
+
+        [Fact]
+        public void TheMergeDetailsListACategoryChange()
+        {
+            string project = Projects.New();
+            vList.helpers.fileManager.close(true, true);
+            Databases.Execute(UserComponentPath, "update category set short_name='PI' where gid='T-Pipe';");
+            try
+            {
+                MergeTreeNode pipe = Assert.Single(vListMergeDetails.GetMergeChanges(UserComponentPath, project));
+                Assert.Equal(("Pipe", MergeChangeType.Changed), (pipe.Name, pipe.ChangeType));
+            }
+            finally
+            {
+                Databases.Execute(UserComponentPath, "update category set short_name='' where gid='T-Pipe';");
+            }
+        }
+    }
+}
