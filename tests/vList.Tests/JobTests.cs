@@ -75,16 +75,16 @@ namespace vList.Tests
         }
 
         [Fact]
-        public void AutoSplitCutsAPieceLongerThanThePipeStock()
+        public void AutoSplitCutsAPieceLongerThanThePipeStockAndKeepsTheCutsInPlace()
         {
             Projects.New();
-            Projects.WeldLine(new[] { 60.0, 300.0 });
+            Projects.WeldLine(new[] { 400.0, 100.0 });
             // The coupling that joins the cut pieces is asked for once per pipe type.
             Wizard.Answer = (page, args) => { table.config.FitSub = "T-Coup"; table.config.FitCom = "T-Coupling"; };
             Assert.Equal(1, AutoSplitWeld.Process(Guid.NewGuid().ToString()));
             Wizard.Answer = null;
             Assert.Equal(vListWizard.vWizard.eWizardPage.p80_PickACoupling, Wizard.Opened.Last());
-            Assert.Equal("1:60.0,2:252.0,3:48.0", Scalar("select group_concat(piece_id || ':' || length) from (select * from WeldPieces where deleted_at is null order by piece_id)"));
+            Assert.Equal("1:252.0,2:148.0,3:100.0", Scalar("select group_concat(piece_id || ':' || length) from (select * from WeldPieces where deleted_at is null order by piece_id)"));
             Assert.Equal(-1, AutoSplitWeld.Process(Guid.NewGuid().ToString()));
         }
 

@@ -230,7 +230,7 @@ namespace vListData
                     VALUES (
                         '{SqlUtils.fixText(newPieceGid)}',
                         '{SqlUtils.fixText(lineGid)}',
-                        {pieceId + i},
+                        {pieceId},
                         '',
                         {length},
                         {diameterId},
@@ -701,7 +701,7 @@ namespace vListData
                 FROM weldPieces 
                 WHERE line_gid = '" + lineGid + @"' 
                   AND deleted_at IS NULL
-                ORDER BY piece_id");
+                ORDER BY piece_id, rowid");
 
             // Both batches are wrapped in a transaction so the renumbering and its undo each apply
             // as a single unit.
