@@ -116,6 +116,25 @@ pick 11 at=6,0,10.4");
         }
 
         [Fact]
+        public void FixedLengthNippleIsCentredUnderThePeak()
+        {
+            PipesAtPeakOptions.SeekIntercept = PipesAtPeakOptions.UseNipple = PipesAtPeakOptions.UseFixedLengthNipple = true;
+            PipesAtPeakOptions.InterceptMode = InterceptMode.EXTEND;
+            PipesAtPeakOptions.NippleLength = 6;
+            UIApplication app = Documents.Open(Types + @"
+pipe 10 type=3 system=2 from=0,0,10 to=0,8,10.8 diameter=0.1667
+pipe 11 type=3 system=2 from=0,12,10.8 to=0,20,10 diameter=0.1667
+pick 10 at=0,8,10.8
+pick 11 at=0,12,10.8");
+            Assert.Equal(1, PipesAtPeakCommand.Process(app));
+            Curve nipple = new FilteredElementCollector(app.Doc()).OfClass(typeof(Pipe)).Where(p => p.Id.Value > 11)
+                .Select(p => ((LocationCurve)p.Location).Curve).Single();
+            Assert.Equal(0.5, nipple.Length, 2);
+            XYZ middle = (nipple.GetEndPoint(0) + nipple.GetEndPoint(1)) * 0.5;
+            Assert.True(middle.IsAlmostEqualTo(new XYZ(0, 10, 11), 0.03), middle.ToString());
+        }
+
+        [Fact]
         public void CouplingsArePutAtEachPipeJointOfAFitting()
         {
             UIApplication app = Documents.Open(Types + @"

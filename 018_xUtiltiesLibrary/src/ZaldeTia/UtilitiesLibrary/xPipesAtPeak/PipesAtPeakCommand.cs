@@ -110,11 +110,12 @@ namespace ZaldeTia.UtilitiesLibrary.xPipesAtPeak
 
         private static Line line(Pipe pipe) => (Line)((LocationCurve)pipe.Location).Curve;
 
-        /// <summary>The point distance back from "to" toward the pipe's far end, along the pipe.</summary>
+        /// <summary>The point distance back from "to" toward the pipe's far end, along the pipe's line (past its ends too).</summary>
         private static XYZ backAlong(Pipe pipe, Connector end, XYZ to, double distance)
         {
-            XYZ inward = line(pipe).Direction * (atStart(pipe, end) ? 1 : -1);
-            return line(pipe).Project(to).XYZPoint + inward * distance;
+            Line l = line(pipe);
+            XYZ inward = l.Direction * (atStart(pipe, end) ? 1 : -1);
+            return Line.CreateUnbound(l.Origin, l.Direction).Project(to).XYZPoint + inward * distance;
         }
 
         /// <summary>Moves one end of the pipe to the point; the other end stays.</summary>
