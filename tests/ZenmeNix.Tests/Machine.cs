@@ -51,6 +51,9 @@ namespace ZenmeNix.Tests
             Directory.CreateDirectory(@"C:\ProgramData\Zenvizo");
             Environment.SetEnvironmentVariable("ProgramData", ProgramData);
             configCommon.vikingProgramData = logFolder;
+            // The logs folder as the log's pruning names it, which on Windows is the log file's own
+            // folder: found, the pruning that runs beside the setup logs no error over its lines.
+            Directory.CreateDirectory(configCommon.vikingProgramData + @"\logs\");
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
