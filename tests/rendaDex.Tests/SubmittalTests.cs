@@ -33,6 +33,20 @@ namespace rendaDex.Tests
         }
 
         [Fact]
+        public void The_PDF_zone_table_heads_the_required_then_the_requested_containers_as_its_rows_give_them()
+        {
+            string path = Project.Open("INSERT INTO selneRix VALUES (2, 'Zone 2', 100.0, 50.0, 50.0, 18, 2, 50.0, 0.0, '', '', NULL);");
+
+            submittalPDF.create(path);
+
+            using var pdf = PdfDocument.Open(Path.ChangeExtension(path, ".pdf"));
+            string text = string.Join("\n", pdf.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));
+            // The labels' first line, then zone 2's row: 18 containers required, 2 requested.
+            Assert.Contains("Id Zone Volume Required Required Requested Calculated", text);
+            Assert.Contains("2 Zone 2 3,531.50 110.23 18 2 ", text);
+        }
+
+        [Fact]
         public void The_HTML_submittal_fills_the_templates_sections_with_the_projects_values()
         {
             string path = Project.Open();

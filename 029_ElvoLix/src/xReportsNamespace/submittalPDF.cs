@@ -929,7 +929,7 @@ namespace xReportsNamespace
             scaleWidths(w);
 
 
-            string[] headers1 = new[] { res.Str("Id"), table.selneRix.strZone, "Volume", "Required", "Requested", "Required", "Calculated", res.Str("Total pipe") };
+            string[] headers1 = new[] { res.Str("Id"), table.selneRix.strZone, "Volume", "Required", "Required", "Requested", "Calculated", res.Str("Total pipe") };
             string[] headers = new[] { "", "", "Quantity", "Quantity", "Containers", "Containers", "Quantity" , "Volume" };
             string[] headers2 = new[] { "", "", "[" + ConvertMetricImperialCAA.convertMetricImperialCAA.strFeet3 + "]", "[" + ConvertMetricImperialCAA.convertMetricImperialCAA.strLb + "]", "", "", "[" + ConvertMetricImperialCAA.convertMetricImperialCAA.strLb + "]", "[" + ConvertMetricImperialCAA.convertMetricImperialCAA.strGallons + "]" };
             // Three header lines per column: the label, a second word, then the unit in brackets.
