@@ -116,6 +116,18 @@ namespace vCalc.Tests
         }
 
         [Fact]
+        public void AProjectWithALoggedMessageAndResultsOpensAgain()
+        {
+            string path = Projects.Open(Projects.Network, Projects.Results);
+            hydraulicCalculation.run(eCalcType.NoPeak);
+            Assert.Equal(0, fileManager.close(false));
+
+            Assert.Equal(0, fileManager.openProject(true, path));
+            Assert.Equal(path, fileManager.prjFileName);
+            Assert.Equal(new[] { eNumber.eCalcNotAuthorized }, Logged());
+        }
+
+        [Fact]
         public void BehindTheLicenceTheSolverStandInReportsThatNoSolverIsPresent()
         {
             string path = Projects.Open(Projects.Network);

@@ -76,6 +76,17 @@ insert into design_area_info (id) values (1);
 insert into sprinklers (node, name, kfactor, density, area, min_flow, min_pressure, design_area_id) values
   (30, 'S1', 5.6, 0.1, 130, 13, 7, 1), (31, 'S2', 5.6, 0.1, 130, 13, 7, 1);";
 
+        /// <summary>What the solver writes for Network's design area: 41 gpm from the supply, 21 to S1 and 20 to S2.</summary>
+        public const string Results = @"
+insert into pipes_results (pipes_id, design_area_id, real_flow, pf, start_pressure, end_pressure, velocity) values
+  (1, 1, 41, 1.1, 16.2, 15.1, 3.6), (2, 1, 21, 0.3, 15.1, 14.8, 1.8), (3, 1, 20, 2.0, 15.1, 13.1, 6.8);
+insert into pipes_simple (design_area_id, start, ""end"", schedule_gid, size_id, diameter, c_factor, length, pipe_length, flow, pf, start_pressure, end_pressure, velocity) values
+  (1, 20, 21, 'c0a1f3de-0000-4000-8000-000000000040', 4, 2.157, 120, 10, 10, 41, 1.1, 16.2, 15.1, 3.6),
+  (1, 21, 30, 'c0a1f3de-0000-4000-8000-000000000040', 4, 2.157, 120, 10, 10, 21, 0.3, 15.1, 14.8, 1.8),
+  (1, 21, 31, 'c0a1f3de-0000-4000-8000-000000000040', 1, 1.097, 120, 10, 10, 20, 2.0, 15.1, 13.1, 6.8);
+update sprinklers set real_flow=21, pressure=14.8 where node=30;
+update sprinklers set real_flow=20, pressure=13.1 where node=31;";
+
         /// <summary>A new project as New makes it: the shipped template copied to the scratch file and opened.</summary>
         public static string New()
         {

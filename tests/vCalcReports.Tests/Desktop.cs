@@ -60,15 +60,17 @@ namespace vCalcReports.Tests
 
         public static MainWindow Window => Unsafe.As<MainWindow>(new WindowStandIn());
 
-        // A project file made from the SQL scripts in Data/ in a folder of its own.
+        // A project file in a folder of its own, made as vCalc makes it: the shipped template
+        // (vCalc's data/emptyProject.vdb), with the rows of Data/results.sql and the SQL given.
         public static string Project(string name, params string[] sql)
         {
             string folder = Path.Combine(Folder, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, name);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "emptyProject.vdb"), path);
             using var cn = new SQLiteConnection("Data Source=" + path + ";Version=3");
             cn.Open();
-            foreach (var text in sql.Prepend(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "project.sql"))))
+            foreach (var text in sql.Prepend(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "results.sql"))))
             {
                 using var cmd = new SQLiteCommand(text, cn);
                 cmd.ExecuteNonQuery();

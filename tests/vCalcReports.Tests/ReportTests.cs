@@ -8,8 +8,9 @@ using Xunit;
 
 namespace vCalcReports.Tests
 {
-    // The report program's jobs on a small calculated project (Data/project.sql): open it as the
-    // window does at its start, then print the PDF report or the HTML submittal.
+    // The report program's jobs on a small calculated project (Data/results.sql on the shipped
+    // template): open it as the window does at its start, then print the PDF report or the HTML
+    // submittal.
     public class ReportTests : IDisposable
     {
         readonly int messages = TestSupport.Screen.Shown.Count;
