@@ -127,6 +127,19 @@ namespace vCalc.Tests
             Assert.Equal(new[] { eNumber.eCalcNotAuthorized }, Logged());
         }
 
+        // Print draws each design area's supply plot (PNG) into the project for the report program.
+        [Fact]
+        public void PrintStoresTheDesignAreasPlotBeforeItStartsTheReportProgram()
+        {
+            string path = Projects.Open(Projects.Network, Projects.Results);
+
+            IconToolBar.Print();
+
+            byte[] png = Convert.FromBase64String((string)Projects.Scalar(path, "select plot_image from design_area_info where id=1"));
+            Assert.Equal("\x89PNG", System.Text.Encoding.Latin1.GetString(png, 0, 4));
+            Assert.StartsWith("Could not find vCalcReports.exe", TestSupport.Screen.Shown.Last());
+        }
+
         [Fact]
         public void BehindTheLicenceTheSolverStandInReportsThatNoSolverIsPresent()
         {
