@@ -119,7 +119,7 @@ namespace vCalc.frames
 
                 // The binding updates on every property change, so the row already holds the new
                 // checkbox value when it is saved here.
-                utils.saveNow("zenvizoScreenShots", (long)dataRow["id"], "selected", (long)dataRow["selected"]);
+                utils.saveNow("vikingScreenShots", (long)dataRow["id"], "selected", (long)dataRow["selected"]);
 
                 dataRow.EndEdit();
             }
