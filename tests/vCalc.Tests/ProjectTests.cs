@@ -127,6 +127,15 @@ namespace vCalc.Tests
             Assert.Equal(new[] { eNumber.eCalcNotAuthorized }, Logged());
         }
 
+        // The safety margin's elevation term: the remote (lowest pressure) sprinkler 10 ft above the supply.
+        [Fact]
+        public void TheRemoteSprinklerStandsItsElevationAboveTheSupply()
+        {
+            Projects.Open(Projects.Network, Projects.Results, "update pipes set end_elevation=10 where id=3");
+
+            Assert.Equal(4.33, table.results.srcToRemoteDifference, 6);
+        }
+
         // Print draws each design area's supply plot (PNG) into the project for the report program.
         [Fact]
         public void PrintStoresTheDesignAreasPlotBeforeItStartsTheReportProgram()
