@@ -116,6 +116,40 @@ namespace vCalc.Tests
         }
 
         [Fact]
+        public void AProjectWithALoggedMessageAndResultsOpensAgain()
+        {
+            string path = Projects.Open(Projects.Network, Projects.Results);
+            hydraulicCalculation.run(eCalcType.NoPeak);
+            Assert.Equal(0, fileManager.close(false));
+
+            Assert.Equal(0, fileManager.openProject(true, path));
+            Assert.Equal(path, fileManager.prjFileName);
+            Assert.Equal(new[] { eNumber.eCalcNotAuthorized }, Logged());
+        }
+
+        // The safety margin's elevation term: the remote (lowest pressure) sprinkler 10 ft above the supply.
+        [Fact]
+        public void TheRemoteSprinklerStandsItsElevationAboveTheSupply()
+        {
+            Projects.Open(Projects.Network, Projects.Results, "update pipes set end_elevation=10 where id=3");
+
+            Assert.Equal(4.33, table.results.srcToRemoteDifference, 6);
+        }
+
+        // Print draws each design area's supply plot (PNG) into the project for the report program.
+        [Fact]
+        public void PrintStoresTheDesignAreasPlotBeforeItStartsTheReportProgram()
+        {
+            string path = Projects.Open(Projects.Network, Projects.Results);
+
+            IconToolBar.Print();
+
+            byte[] png = Convert.FromBase64String((string)Projects.Scalar(path, "select plot_image from design_area_info where id=1"));
+            Assert.Equal("\x89PNG", System.Text.Encoding.Latin1.GetString(png, 0, 4));
+            Assert.StartsWith("Could not find vCalcReports.exe", TestSupport.Screen.Shown.Last());
+        }
+
+        [Fact]
         public void BehindTheLicenceTheSolverStandInReportsThatNoSolverIsPresent()
         {
             string path = Projects.Open(Projects.Network);
