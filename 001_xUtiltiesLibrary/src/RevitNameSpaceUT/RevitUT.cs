@@ -843,7 +843,7 @@ namespace RevitNameSpaceUT
 
             // Set before the request is queued. It is cleared only in showMeActual's finally
             // block, so it stays set until the handler runs.
-            inShowMe = true;
+            if (revitInfo.Handler != null) inShowMe = true;
 
             // The element id travels in the double slot of the string/double/double overload and
             // is cast back to long in showMeActual.
