@@ -249,10 +249,21 @@ namespace SymbolManager
                         // if deleteAll is set, Clear the list.
                         if (deleteAll)
                         {
-                            // When deleteAll is false, the entries for this view stay in the list
-                            // after their elements are deleted, and insertSymbols then adds new
-                            // entries alongside them.
+                            // When deleteAll is false, only the entries for this view are dropped
+                            // from the list after their elements are deleted.
                             legendItem.AngledSymbolIds = new List<string>();
+                        }
+                        else
+                        {
+                            List<string> keptIds = new List<string>();
+                            foreach (string entry in legendItem.AngledSymbolIds)
+                            {
+                                if (entry.Split('|')[0] != currentViewId)
+                                {
+                                    keptIds.Add(entry);
+                                }
+                            }
+                            legendItem.AngledSymbolIds = keptIds;
                         }
                     }
                 }
