@@ -44,9 +44,17 @@ namespace Zenvizo
             // If StartSplash was never called, this does nothing.
             if (m_instance != null)
             {
-                // Invoke runs the close on the thread that owns the window handle. Calling Close
-                // directly from another thread would touch the handle across threads.
-                m_instance.Invoke(m_instance.m_delegateClose); //调用在创建控件句柄的线程上
+                // Wait until the splash thread has created the window handle, then Invoke runs the
+                // close on the thread that owns it. Calling Close directly from another thread would
+                // touch the handle across threads.
+                while (!m_instance.IsHandleCreated && InstanceCaller != null && InstanceCaller.IsAlive)
+                {
+                    Thread.Sleep(10);
+                }
+                if (m_instance.IsHandleCreated)
+                {
+                    m_instance.Invoke(m_instance.m_delegateClose); //调用在创建控件句柄的线程上
+                }
             }
         }
         //关闭窗体  
