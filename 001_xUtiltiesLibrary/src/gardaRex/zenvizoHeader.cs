@@ -54,7 +54,9 @@ namespace gardaRex
         /// <summary>
         /// The help button searches the web for the form title.
         /// </summary>
-        private void btnHelp_ClickCommon(object sender, EventArgs e) { help.showHelp("https://www.google.com/search?q="+title, false); }
+        private void btnHelp_ClickCommon(object sender, EventArgs e) { help.showHelp("https://www.google.com/search?q="+Uri.EscapeDataString(title ?? ""), false); }
+
+        private void wireCommon(Button b, Action<object, EventArgs> a) { b.Click += new System.EventHandler(a); b.Visible = true; }
 
         private Point startPoint = new Point(0, 0);
         private bool drag;
@@ -63,9 +65,9 @@ namespace gardaRex
         /// Fills in the default close, help and minimize handlers, no hidden-button handler, and no
         /// header.
         /// </summary>
-        public zenvizoHeader(Form f, Panel pan, string title) { this.title = title; new zenvizoHeader(f, pan, null, title, false, btnClose_ClickCommon, btnHelp_ClickCommon, btnMin_ClickCommon, null); }
+        public zenvizoHeader(Form f, Panel pan, string title) : this(f, pan, null, title) { btnClose_Click = btnClose_ClickCommon; btnHelp_Click = btnHelp_ClickCommon; btnMin_Click = btnMin_ClickCommon; wireCommon(btnClose, btnClose_Click); wireCommon(btnHelp, btnHelp_Click); wireCommon(btnMin, btnMin_Click); }
 
-        public zenvizoHeader(Form f, Panel pan, string title, Action<object, EventArgs> btnHelp_Click) { new zenvizoHeader(f, pan, null, title, false, btnClose_ClickCommon, btnHelp_Click, btnMin_ClickCommon, null); }
+        public zenvizoHeader(Form f, Panel pan, string title, Action<object, EventArgs> btnHelp_Click) : this(f, pan, null, title, false, null, btnHelp_Click) { btnClose_Click = btnClose_ClickCommon; btnMin_Click = btnMin_ClickCommon; wireCommon(btnClose, btnClose_Click); wireCommon(btnMin, btnMin_Click); }
 
         /// <summary>
         /// For each of close, help and minimize, a null callback hides that button. A null
