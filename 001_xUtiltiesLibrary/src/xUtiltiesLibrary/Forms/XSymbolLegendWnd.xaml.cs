@@ -31,6 +31,8 @@ namespace xUtiltiesLibrary.Forms
   /// through its elements.
   /// </summary>
   int _lastShowMeIndex = 0;
+  Autodesk.Revit.UI.UIApplication _eventApp = null;
+  Document _eventDoc = null;
 
   public string picked { get; private set; }
   public xSymbolManager(RevitInfo rt)
@@ -77,8 +79,10 @@ namespace xUtiltiesLibrary.Forms
    btnRemove.Click += BtnRemove_Click;
    btnRemoveAll.Click += BtnRemoveAll_Click;
    btnLegend.Click += BtnLegend_Click;
-   RevitUT.revitInfo.uiapp.ViewActivating += Uiapp_ViewActivating;
-   RevitUT.revitInfo.doc.DocumentClosing += Doc_DocumentClosing;
+   _eventApp = RevitUT.revitInfo.uiapp;
+   _eventDoc = RevitUT.revitInfo.doc;
+   _eventApp.ViewActivating += Uiapp_ViewActivating;
+   _eventDoc.DocumentClosing += Doc_DocumentClosing;
    this.Closing += XSymbolLegend_Closing;
 
   }
@@ -90,10 +94,10 @@ namespace xUtiltiesLibrary.Forms
   //close if the active view moves to another document
   private void Uiapp_ViewActivating(object sender, Autodesk.Revit.UI.Events.ViewActivatingEventArgs e)
   {
-   // Compares document paths, so switching views inside the same document keeps the window open.
+   // Compares the documents, so switching views inside the same document keeps the window open.
    Document curdoc = e.CurrentActiveView.Document;
    Document newdoc = e.NewActiveView.Document;
-   if (curdoc.PathName == newdoc.PathName) return;
+   if (curdoc.Equals(newdoc)) return;
 
    Close();
   }
@@ -170,6 +174,9 @@ namespace xUtiltiesLibrary.Forms
   {
    // Saves the legend on every close, including closes caused by view or document changes.
    SymbolManager.LegendItem.save();
+   res.localizationEvent -= localize;
+   if (_eventApp != null) _eventApp.ViewActivating -= Uiapp_ViewActivating;
+   if (_eventDoc != null) _eventDoc.DocumentClosing -= Doc_DocumentClosing;
   }
 
   private void Doc_DocumentClosing(object sender, Autodesk.Revit.DB.Events.DocumentClosingEventArgs e)
