@@ -531,14 +531,14 @@ namespace xUtiltiesLibrary.armover
             numFlexSegment3.DecimalPlaces = convertMetricImperial.isMetric ? 0 : 2;
 
             numTeeAdj.Units = convertMetricImperial.strInch;
-            numTeeAdj.MinValue = convertMetricImperial.isMetric ? 150 : 1;
+            numTeeAdj.MinValue = convertMetricImperial.isMetric ? 25 : 1;
             numTeeAdj.MaxValue = convertMetricImperial.isMetric ? 1200 : 48;
             numTeeAdj.Value = convertMetricImperial.isMetric ? 25 : 1;
             numTeeAdj.Increment = convertMetricImperial.isMetric ? 1 : 0.5;
             numTeeAdj.DecimalPlaces = convertMetricImperial.isMetric ? 0 : 2;
 
             numTeeMargin.Units = convertMetricImperial.strInch;
-            numTeeMargin.MinValue = convertMetricImperial.isMetric ? 150 : 1;
+            numTeeMargin.MinValue = convertMetricImperial.isMetric ? 25 : 1;
             numTeeMargin.MaxValue = convertMetricImperial.isMetric ? 1200 : 48;
             numTeeMargin.Value = convertMetricImperial.isMetric ? 25 : 1;
             numTeeMargin.Increment = convertMetricImperial.isMetric ? 1 : 0.5;
