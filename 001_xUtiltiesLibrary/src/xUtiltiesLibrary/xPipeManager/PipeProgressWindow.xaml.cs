@@ -28,9 +28,11 @@ namespace xUtiltiesLibrary.xPipeManager {
 
             helper.Owner = _revitHandle;
 
-            // The host window stays disabled until Done or ForceClose re-enables it; closing by
-            // any other path leaves the host unresponsive.
+            // The host window stays disabled until Done, ForceClose or closing the window
+            // re-enables it.
             EnableWindow(_revitHandle, false);
+
+            Closed += (s, e) => EnableWindow(_revitHandle, true);
         }
 
         [DllImport("user32.dll")]
