@@ -19,13 +19,16 @@ using Newtonsoft.Json;
 
 namespace xUtiltiesLibrary.xPipeManager {
     public class ProxyPipeData : INotifyPropertyChanged {
+        private readonly PipeData.PipeDataChangedDelegate handler;
         public ProxyPipeData() {
-            // Subscribes to a static event; the static event keeps this object reachable, so the
-            // finalizer that unsubscribes does not run while the subscription is live.
-            PipeData.Changed += PipeData_Changed;
+            // Subscribes to a static event through a weak reference, so the static event does not
+            // keep this object reachable and the finalizer that unsubscribes can run.
+            var weak = new WeakReference<ProxyPipeData>(this);
+            handler = field => { if (weak.TryGetTarget(out var proxy)) proxy.PipeData_Changed(field); };
+            PipeData.Changed += handler;
         }
         ~ProxyPipeData() {
-            PipeData.Changed -= PipeData_Changed;
+            PipeData.Changed -= handler;
         }
         /// <summary>
         /// Field names raised by PipeData match this class's property names, so bindings on the
@@ -113,6 +116,7 @@ namespace xUtiltiesLibrary.xPipeManager {
                 Changed("ValidPipeType");
                 Changed("SelectedPipeType");
                 Changed("CanDeletePipe");
+                Changed("CanCreatePipeType");
             }
         }
         /// <summary>
@@ -173,11 +177,12 @@ namespace xUtiltiesLibrary.xPipeManager {
                 Directory.CreateDirectory(location);
             }
 
-            // Indexes come from the user list even when loading vendor files, so a vendor file
-            // whose GUID matches a user type replaces the vendor entry at that user index.
+            // Indexes come from the list being loaded, so a file whose GUID matches an existing
+            // entry replaces that entry.
             var pipetypedict = new Dictionary<Guid, int>();
-            for(var i = 0; i < _pipeTypes.Count; i++) {
-                pipetypedict[_pipeTypes[i].GUID] = i;
+            var targetList = directory == "Viking" ? _vikingPipeTypes : _pipeTypes;
+            for(var i = 0; i < targetList.Count; i++) {
+                pipetypedict[targetList[i].GUID] = i;
             }
 
 
@@ -251,13 +256,10 @@ namespace xUtiltiesLibrary.xPipeManager {
                 return;
             }
 
-            // All existing files are deleted before writing, so a type that was removed or renamed
-            // leaves no stale file; a failed write then loses that type on disk.
+            // Existing files that were not rewritten are deleted after writing, so a type that was
+            // removed or renamed leaves no stale file; a failed write leaves the old files in place.
             var files = Directory.GetFiles(location, "*.vpipe");
-
-            foreach(var f in files) {
-                File.Delete(f);
-            }
+            var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach(var pi in _pipeTypes) {
                 var name = pi.Name;
@@ -271,6 +273,7 @@ namespace xUtiltiesLibrary.xPipeManager {
                 try {
                     // The GUID suffix keeps file names unique when two types share a name.
                     File.WriteAllText(location + name + "-" + pi.GUID.ToString() + ".vpipe", data);
+                    written.Add(name + "-" + pi.GUID.ToString() + ".vpipe");
                 } catch(PathTooLongException) {
                     // The target length is 250 characters; diff is how far over it the path runs,
                     // e.g. a 270-character path gives diff 20 and trims 20 characters from the
@@ -279,13 +282,19 @@ namespace xUtiltiesLibrary.xPipeManager {
                     if(diff < name.Length) {
                         name = name.Substring(0, name.Length - diff);
                         File.WriteAllText(location + name + "-" + pi.GUID.ToString() + ".vpipe", data);
+                        written.Add(name + "-" + pi.GUID.ToString() + ".vpipe");
                     } else {
                         File.WriteAllText(location + pi.GUID.ToString() + ".vpipe", data);
+                        written.Add(pi.GUID.ToString() + ".vpipe");
                     }
                     
                 }
 
                 
+            }
+
+            foreach(var f in files) {
+                if(!written.Contains(Path.GetFileName(f))) File.Delete(f);
             }
         }
 
@@ -301,9 +310,9 @@ namespace xUtiltiesLibrary.xPipeManager {
                 foreach (var pt in PipeTypes) {
                     if (pt.GUID == PipeTypeData.GUID) {
                         _pipeTypes.Remove(pt);
-                        // When the last type is removed the loop breaks and the selection still
-                        // points at the removed type.
+                        // When the last type is removed the selection is cleared and the loop breaks.
                         if(_pipeTypes.Count <= 0) {
+                            PipeTypeData = null;
                             break;
                         }
                         PipeTypeData = _pipeTypes[0];
