@@ -190,6 +190,7 @@ namespace xUtiltiesLibrary.xValveConfigurator
             spFilter.Visibility = Visibility.Visible;
             dgProductLibrary.Visibility = Visibility.Visible;
             show(product, rfaName);
+            if (dt == null) return;
             // The filter is cleared before the new code is assigned, so the whole list is filtered
             // again from scratch.
             txtCode.Value = "";
@@ -237,6 +238,7 @@ namespace xUtiltiesLibrary.xValveConfigurator
         {
             // check if the file exists
             string file = config.ProductData + product + @"\" + rfaName + ".txt";
+            dt = null;
             if (!File.Exists(file))
                 ProductLibrary.productVersions.getCategoriesZip(product);
             
