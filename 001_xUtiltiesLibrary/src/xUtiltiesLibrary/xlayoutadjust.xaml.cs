@@ -37,6 +37,11 @@ namespace xUtiltiesLibrary
             // The sprinkler list must be filled before Window_Loaded runs, because both combo
             // boxes bind to spkOptions and getIndex searches it.
             LoadSprinklers();
+            if (isClosed)
+            {
+                RevitUT.xWindow.Show();
+                return;
+            }
             if (!DrawManager.specifyProtectedLocation())
             {
                 Close();
