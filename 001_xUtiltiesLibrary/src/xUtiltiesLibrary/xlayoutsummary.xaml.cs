@@ -12,6 +12,8 @@ namespace xUtiltiesLibrary
     /// </summary>
     public partial class xLayoutSummary : Window
     {
+        private bool copied;
+
         /// <summary>
         /// summary.summary is bound directly as the data source, so the grid shows that collection
         /// as it is at this moment.
@@ -43,7 +45,8 @@ namespace xUtiltiesLibrary
         private void bnCopy_Click(object sender, EventArgs e)
         {
             ExportToExcel(layoutSummary);
-            MessageBox.Show(res.Str("The table has been copied to the clipboard."), res.Str("Zenvizo"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            if (copied)
+                MessageBox.Show(res.Str("The table has been copied to the clipboard."), res.Str("Zenvizo"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
 
         /// <summary>
@@ -53,17 +56,19 @@ namespace xUtiltiesLibrary
         /// </summary>
         private void ExportToExcel(DataGrid dg)
         {
+            copied = false;
             try
             {
                 dg.SelectAllCells();
                 dg.ClipboardCopyMode = DataGridClipboardCopyMode.IncludeHeader;
                 ApplicationCommands.Copy.Execute(null, dg);
                 dg.UnselectAllCells();
+                copied = true;
             }
             catch (Exception ex)
             {
                 // Clipboard errors are shown to the user rather than rethrown. The success message
-                // in bnCopy_Click still appears afterwards.
+                // in bnCopy_Click is then not shown.
                 MessageBox.Show(ex.ToString());
             }
 
