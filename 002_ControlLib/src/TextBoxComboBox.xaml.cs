@@ -18,6 +18,18 @@ namespace ControlLib
             textBlock.Visibility = Visibility.Visible;
             comboBox.Visibility = Visibility.Hidden;
             comboBox.SelectionChanged += ComboBox_SelectionChanged;
+            IsVisibleChanged += TextBoxComboBox_IsVisibleChanged;
+        }
+
+        private bool dataPending;
+
+        private void TextBoxComboBox_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (IsVisible && dataPending)
+            {
+                dataPending = false;
+                OnSetTextChanged(new DependencyPropertyChangedEventArgs(SetDataProperty, null, data));
+            }
         }
 
         private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -38,19 +50,22 @@ namespace ControlLib
         private static void OnSetTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             TextBoxComboBox textInvestPoint = d as TextBoxComboBox;
-            // Changes made while the control is not visible are ignored, including the first
-            // assignment, so a value set before the control is shown never reaches the text block
-            // or combo.
+            // Changes made while the control is not visible are deferred and applied to the text
+            // block or combo once the control becomes visible.
             if (textInvestPoint.IsVisible)
             {
                 textInvestPoint.OnSetTextChanged(e);
+            }
+            else
+            {
+                textInvestPoint.dataPending = true;
             }
         }
 
         private void OnSetTextChanged(DependencyPropertyChangedEventArgs e)
         {
             // An empty string leaves the current display untouched rather than clearing it.
-            string val = e.NewValue.ToString();
+            string val = e.NewValue as string ?? "";
             if (val == "")
             {
                 return;
@@ -70,9 +85,9 @@ namespace ControlLib
                 textBlock.Visibility = Visibility.Visible;
                 comboBox.Visibility = Visibility.Hidden;
 
-                // When every entry is empty, for example "||||", word is empty and this indexing
-                // throws.
-                this.textBlock.Text = word[0];
+                // When every entry is empty, for example "||||", word is empty and the text is
+                // cleared.
+                this.textBlock.Text = word.Length > 0 ? word[0] : "";
             }
         }
 
