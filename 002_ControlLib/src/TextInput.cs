@@ -11,8 +11,8 @@ namespace ControlLib
         public static readonly DependencyProperty UnitsProperty = DependencyProperty.Register("Units", typeof(string), typeof(TextInput));
 
         /// <summary>
-        /// Placeholder boxes keep Value and Units usable before a template is applied; values set
-        /// on them are not copied into the template parts later.
+        /// Placeholder boxes keep Value and Units usable before a template is applied; the text
+        /// set on the value box is copied into the template part when it is applied.
         /// </summary>
         private TextBox PART_TextBox= new TextBox();
         private TextBox PART_Units= new TextBox();
@@ -29,6 +29,7 @@ namespace ControlLib
             TextBox textBox = GetTemplateChild("PART_TextBox") as TextBox;
             if (textBox != null)
             {
+                textBox.Text = PART_TextBox.Text;
                 PART_TextBox = textBox;
                 PART_TextBox.TextChanged += textBox_TextChanged;
                 PART_TextBox.KeyDown += keyDown;
