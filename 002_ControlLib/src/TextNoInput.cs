@@ -24,6 +24,7 @@ namespace ControlLib
             TextBox textBox = GetTemplateChild("PART_TextBox") as TextBox;
             if (textBox != null)
             {
+                textBox.Text = PART_TextBox.Text;
                 PART_TextBox = textBox;
                 PART_TextBox.TextChanged += textBox_TextChanged;
 
