@@ -36,9 +36,18 @@ namespace ControlLib
 
         /// <summary>
         /// The registered names differ in case from the CLR properties, so XAML binding goes
-        /// through the CLR setters, and setting the property through SetValue bypasses setImage.
+        /// through the CLR setters; a change through SetValue reaches setImage via the change callback.
         /// </summary>
-        public static readonly DependencyProperty ImageSourcedProperty = DependencyProperty.Register("imageSource", typeof(ImageSource), typeof(ToolBarButton));
+        public static readonly DependencyProperty ImageSourcedProperty = DependencyProperty.Register("imageSource", typeof(ImageSource), typeof(ToolBarButton), new PropertyMetadata(null, OnImageSourceChanged));
+
+        private static void OnImageSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ToolBarButton button = (ToolBarButton)d;
+            if (button.image != null)
+            {
+                button.setImage();
+            }
+        }
         public ImageSource ImageSource
         {
             get
