@@ -51,7 +51,7 @@ namespace CleanAgentAssistant
 			appInfo.CAAMainWindow.mnuFile.Header = res.Str("File");
 			appInfo.CAAMainWindow.mnuNew.Header = res.Str("New");
 			appInfo.CAAMainWindow.mnuNew.ToolTip = res.Str("Create a new project");
-			appInfo.CAAMainWindow.mnuOpen.ToolTip = res.Str("Create a new project");
+			appInfo.CAAMainWindow.mnuOpen.ToolTip = res.Str("Open an existing project");
 			appInfo.CAAMainWindow.mnuOpen.Header = res.Str("Open");
 			appInfo.CAAMainWindow.mnuImport.Header = res.Str("Import");
 			appInfo.CAAMainWindow.mnuImport.ToolTip = res.Str("Import json data from OXEO estimator");
