@@ -243,9 +243,14 @@ namespace CleanAgentAssistant.frames
                 // values.
                 if( currentRow != null ) currentRow.EndEdit();
                 table.room.setRow(dr);
-                // Values are passed on as raw text; any failure is swallowed and the edit is
-                // accepted.
-                table.room.setFieldValue(columnname, val);
+                // Values are passed on as raw text; a failure to store them is reported and the
+                // edit stays open.
+                try { table.room.setFieldValue(columnname, val); }
+                catch (Exception ex)
+                {
+                    e.Cancel = true;
+                    MessageEvent.Send(ex.Message, 1);
+                }
             }
             catch { e.Cancel = false; }
         }
