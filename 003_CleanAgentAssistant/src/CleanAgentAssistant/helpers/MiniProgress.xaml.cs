@@ -23,6 +23,7 @@ namespace CleanAgentAssistant.helpers
         }
         private void eventsOn() {
             res.localizationEvent += localize;
+            Closed += (s, e) => res.localizationEvent -= localize;
             btnOk.Click += BtnOk_Click;
         }
 
