@@ -250,9 +250,9 @@ namespace CleanAgentAssistant.helpers
                 log.fatal(eApp.fileManager, "Failed to open project. Starting a new project " + exception.Message, true);
                 newProject(false);
                 res.normalCursor();
+                return 1;
             }
-            // The catch path also returns 0, even though it replaced the requested project with a
-            // new one.
+            // The catch path returns 1, because it replaced the requested project with a new one.
             return 0;
         }
         /// <summary>
@@ -328,8 +328,8 @@ namespace CleanAgentAssistant.helpers
             }
             stopWatch.Stop();
             TimeSpan ts = stopWatch.Elapsed;
-            // Only ts.Seconds is shown, so a load of 1 min 5.23 s prints as 05.23.
-            string elapsedTime = String.Format("DB open took {0:00}.{1:00} seconds ", ts.Seconds, ts.Milliseconds / 10);
+            // The whole elapsed seconds are shown, so a load of 1 min 5.23 s prints as 65.23.
+            string elapsedTime = String.Format("DB open took {0:00}.{1:00} seconds ", (int)ts.TotalSeconds, ts.Milliseconds / 10);
             log.info(eApp.fileManager, elapsedTime);
             return 0;
         }
