@@ -103,12 +103,12 @@ namespace CleanAgentAssistant.tabs
         private void PopUp_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             // If the popup would extend past the main window's bottom edge (less a 5-unit margin),
-            // it is flipped to open above the cell. Height is only a number here when the grid
-            // height was set for long lists; otherwise it is NaN and the comparison is false.
+            // it is flipped to open above the cell. ActualHeight holds the measured height even
+            // under SizeToContent.
             double ptHeight = System.Windows.Application.Current.MainWindow.Top + System.Windows.Application.Current.MainWindow.ActualHeight - 5;
-            if ((this.Top + this.Height) > ptHeight)
+            if ((this.Top + this.ActualHeight) > ptHeight)
             {
-                this.Top = this.screenCoordinates.Y - this.Height;
+                this.Top = this.screenCoordinates.Y - this.ActualHeight;
             }
         }
 
@@ -143,9 +143,9 @@ namespace CleanAgentAssistant.tabs
             System.Windows.Point Position = e.GetPosition(this);
             this.posX = Position.X;
             this.posY = Position.Y;
-            // Width and Height are NaN under SizeToContent, which makes these comparisons false;
-            // then only a negative position counts as outside.
-            if (this.posX < 0 || this.posX > this.Width || this.posY < 0 || this.posY > this.Height)
+            // ActualWidth and ActualHeight hold the measured size even under SizeToContent, so
+            // leaving through any edge counts as outside.
+            if (this.posX < 0 || this.posX > this.ActualWidth || this.posY < 0 || this.posY > this.ActualHeight)
             {
                 // The popup only closes after the pointer has been inside it once, so it does not
                 // close as soon as it opens while the pointer is still over the cell.
