@@ -98,8 +98,17 @@ namespace CleanAgentAssistant.tabs
                     x.EndEdit();
                 }
 
-                selneRix.setRow(vZone);
-                selneRix.setFieldValue(colName, newValue);
+                // A failure to store the value is reported and the edit stays open.
+                try
+                {
+                    selneRix.setRow(vZone);
+                    selneRix.setFieldValue(colName, newValue);
+                }
+                catch (Exception ex)
+                {
+                    e.Cancel = true;
+                    MessageBox.Show(ex.Message);
+                }
             }
             catch
             {
@@ -153,6 +162,7 @@ namespace CleanAgentAssistant.tabs
         }
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            eventsOff();
         }
         private void reloadDataGrid()
         {
@@ -271,7 +281,7 @@ namespace CleanAgentAssistant.tabs
             else if (containers.Count == 1)
             {
                 cmbCylinder.Visibility = Visibility.Collapsed;
-                lblCylinder.Text = string.Format(res.Str("Size {0}"), containers.ElementAt(0));
+                lblCylinder.Text = string.Format(res.Str("Size {0}"), containers.ElementAt(0).Key);
             }
             else
             {
