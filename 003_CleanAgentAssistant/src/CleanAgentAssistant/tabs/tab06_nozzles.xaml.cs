@@ -300,6 +300,7 @@ namespace CleanAgentAssistant.tabs
         /// </summary>
         private void DgvNozzle_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel) return;
             try
             {
                 var element = (System.Windows.Controls.TextBox)e.EditingElement;
@@ -313,10 +314,11 @@ namespace CleanAgentAssistant.tabs
                 if (d != null) d.EndEdit();
                 table.nozzle.setFieldValue(field, v, id);
             }
-            catch
+            catch (Exception ex)
             {
-                // Any casting or write failure is swallowed and the edit still ends, so a bad
+                // Any casting or write failure is logged and the edit still ends, so a bad
                 // entry never locks the grid in edit mode.
+                log.warn(log.eApp.CAA, "DgvNozzle_CellEditEnding :" + ex.Message);
                 e.Cancel = false;
             }
         }
