@@ -25,6 +25,7 @@ namespace CleanAgentAssistant.tabs
             Icon = res.imageSourceIcon("vInert_icon");
             bindControls();
             res.localizationEvent += new res.localizationEventDelegate(localize);
+            Closed += (s, e) => res.localizationEvent -= new res.localizationEventDelegate(localize);
             // Assignment fires on selection change, so the first row click commits immediately;
             // there is no confirm step.
             dgAvailableNozzles.SelectedCellsChanged += DgAvailableNozzles_SelectedCellsChanged;
@@ -64,7 +65,7 @@ namespace CleanAgentAssistant.tabs
                 Close();
             }
             catch (Exception ex)
-            { throw new InvalidOperationException("DgAvailableNozzles_SelectedCellsChanged:" + ex.Message); }
+            { MessageBox.Show("DgAvailableNozzles_SelectedCellsChanged:" + ex.Message); }
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
