@@ -94,7 +94,14 @@ namespace StartPage.frames
                 }),
                 System.Windows.Threading.DispatcherPriority.ContextIdle);
             }
-            catch { }
+            catch
+            {
+                news = new List<NewsResponse>();
+                Dispatcher.BeginInvoke(new System.Action(() =>
+                {
+                    gotNews();
+                }));
+            }
         }
         /// <summary>
         /// If news is null or shorter than the slot clicked, the exception falls through to opening
