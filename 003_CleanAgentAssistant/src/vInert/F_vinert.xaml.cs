@@ -22,7 +22,7 @@ namespace vInert
             {
             }
             /// <summary>
-            /// Subscribes on load but nothing unsubscribes on unload, so the window stays hooked to
+            /// Subscribes on load; Page_Unloaded unsubscribes, so the window is released from
             /// the localization event after it closes.
             /// </summary>
             private void Page_Loaded(object sender, RoutedEventArgs e)
@@ -33,6 +33,7 @@ namespace vInert
             }
             private void Page_Unloaded(object sender, RoutedEventArgs e)
             {
+                eventsOff();
             }
             private void bindControls()
             {
