@@ -93,6 +93,7 @@ namespace xWizard
             bindControls();
 
             // resume events
+            PlantData.changeSelectedContainerEvent -= new PlantData.changeSelectedContainerDelegate(Plant_changeSelectedContainerEvent);
             PlantData.changeSelectedContainerEvent += new PlantData.changeSelectedContainerDelegate(Plant_changeSelectedContainerEvent);
         }
 
@@ -116,6 +117,7 @@ namespace xWizard
             localize();
 
             // resume events
+            ConfigData.configChangedEvent -= new ConfigData.configChangedEventDelegate(ConfigData_configChangedEvent);
             ConfigData.configChangedEvent += new ConfigData.configChangedEventDelegate(ConfigData_configChangedEvent);
         }
 
