@@ -340,6 +340,11 @@ namespace xWizard
             ZenbeRel.res.LocalizeItems(cmbClass, "Value");
             cmbClass.SelectedValuePath = "Key";
             cmbClass.SelectedValue = SystemConfiguration.FireClass.CurrentFireClass;
+            if (cmbClass.SelectedValue == null)
+            {
+                cmbClass.SelectedValue = SystemConfiguration.FireClass.eClass.B;
+                SystemConfiguration.FireClass.CurrentFireClass = SystemConfiguration.FireClass.eClass.B;
+            }
 
             var validNozzles = SystemConfiguration.Nozzle.GetValidNozzles(xDesignManagerData.table.systemConfig.currentAgentInfo.Agent, xDesignManagerData.table.systemConfig.isOXEOCF);
             cmbNozzle.ItemsSource = validNozzles;
