@@ -25,7 +25,7 @@ namespace xWizard
         /// <param name="extraData"></param>
         public Page19_RoomPick(Object extraData)
         {
-            // Handlers are wired here rather than on load, and this page never removes them.
+            // Handlers are wired here and again on load, and removed on unload.
             InitializeComponent();
 
             DalsaVia.appInfo.CAAWizardWindow.Width = 375;
@@ -43,7 +43,13 @@ namespace xWizard
         /// <param name="e"></param>
         public void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            eventsOn();
             localize();
+        }
+
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            eventsOff();
         }
 
         /// <summary>
