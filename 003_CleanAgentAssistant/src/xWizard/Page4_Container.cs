@@ -137,7 +137,7 @@ namespace xWizard {
       if (xDesignManagerData.table.systemConfig.isOXEO) {
         strLbs = "";
       }
-      string quantity = oneContainer ? "One " + strLbs + " container and " : Str.FirstCharToUpper(Str.NumberToWords((int)containerQty)) + strLbs + " containers and ";
+      string quantity = oneContainer ? "One " + strLbs + " container and " : Str.FirstCharToUpper(Str.NumberToWords((int)containerQty)) + " " + strLbs + " containers and ";
 
       // Orientation is set to true only for a single container.
       xDesignManagerData.table.plant.bAusrichtung = oneContainer;
