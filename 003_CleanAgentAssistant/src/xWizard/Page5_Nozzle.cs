@@ -42,6 +42,7 @@ namespace xWizard {
       btnPlaceNozzle.Selected = false;
       // Items from getNozzles are long/string pairs. The string is used as the placed instance's
       // title.
+      if (cmbNozzle.SelectedItem == null) return;
       string title = ((KeyValuePair<long, string>)(cmbNozzle.SelectedItem)).Value;
       string type = SystemConfiguration.Nozzle.currentNozzleInfo.RevitFamilyName;
       // The family file name is the current nozzle's RevitFamilyName with ".rfa" appended.
