@@ -145,9 +145,9 @@ namespace xWizard
         public void BtnNext_Click(object sender, EventArgs e)
         {
             this.btnNext.Selected = false;
-            // The zone name comes from the combo's SelectedValue, so a name typed into the
-            // editable combo and not picked from the list may not be what gets passed here.
-            xDesignManagerData.table.selneRix.update(this.cmbZone.SelectedValue, zi.selectorNode, zi.nozzles, zi.nodes);
+            // The zone name comes from zi.zoneName, which the combo's SelectedValue is bound to;
+            // update only changes a zone that already has that name.
+            xDesignManagerData.table.selneRix.update(zi.zoneName, zi.selectorNode, zi.nozzles, zi.nodes);
             // Reads the zone table back after updating it, so later reads see the new name.
             xDesignManagerData.table.selneRix.read();
 
