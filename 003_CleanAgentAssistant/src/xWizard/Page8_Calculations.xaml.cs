@@ -409,14 +409,14 @@ namespace xWizard
 
             if (xDesignManagerData.table.selneRix.isMultiZone)
             {
-                // The zone name is taken from the combo text before the fallback to the first
+                // The zone name is taken from the combo text after the fallback to the first
                 // entry. The cast to long needs the zone keys to be boxed longs, or it throws.
-                xDesignManagerData.table.selneRix.CurrentZoneName = cbxZones.Text;
                 if (cbxZones.SelectedValue == null)
                 {
                     cbxZones.SelectedIndex = 0;
                 }
 
+                xDesignManagerData.table.selneRix.CurrentZoneName = cbxZones.Text;
                 xDesignManagerData.table.selneRix.CurrentZoneId = (long)cbxZones.SelectedValue;
                 designManager.run(new DesignManagerData.ZoneArgs(xDesignManagerData.table.selneRix.CurrentZoneId, xDesignManagerData.table.selneRix.CurrentZoneName));
             }
@@ -586,7 +586,8 @@ namespace xWizard
         public void Window_Loaded(object sender, RoutedEventArgs e)
         {
             DalsaVia.appInfo.CAAWizardWindow.wTitle.Text = "";
-            DalsaVia.appInfo.CAAMainWindow.Visibility = System.Windows.Visibility.Visible;
+            if (DalsaVia.appInfo.CAAMainWindow != null)
+                DalsaVia.appInfo.CAAMainWindow.Visibility = System.Windows.Visibility.Visible;
             DalsaVia.appInfo.CAAWizardWindow.Visibility = System.Windows.Visibility.Collapsed;
         }
     }
