@@ -37,7 +37,7 @@ namespace FenmeRia
             BuiltInParameter connectorParameter)
         {
             //try and get the size parameter
-            MEPFamilyConnectorInfo mepFamCon = connector.GetMEPConnectorInfo();
+            MEPFamilyConnectorInfo mepFamCon = (MEPFamilyConnectorInfo)connector.GetMEPConnectorInfo();
             ElementId parmId = mepFamCon
                 .GetAssociateFamilyParameterId(
                     new ElementId(connectorParameter));
@@ -444,8 +444,8 @@ namespace FenmeRia
             }
             else if (e is FamilyInstance fi && fi.IsValidObject)
             {
-                // MEPModel can be null for non-MEP families, which would throw here.
-                cm = ((FamilyInstance)e).MEPModel.ConnectorManager;
+                // MEPModel can be null for non-MEP families, which leaves the manager null.
+                cm = ((FamilyInstance)e).MEPModel?.ConnectorManager;
             }
 
             if (cm == null || cm.IsValidObject == false)
