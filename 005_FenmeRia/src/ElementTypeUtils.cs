@@ -155,11 +155,15 @@ namespace FenmeRia
         {
             // Unlike the other fitting tests, this one skips the pipe fitting category check, so
             // it accepts pipe accessories as well; a FamilyInstance whose MEPModel is not a
-            // MechanicalFitting makes the cast throw.
+            // MechanicalFitting gives false.
             if (e.GetType().Name == "FamilyInstance")
             {
                 FamilyInstance familyMEP = (FamilyInstance)e;
-                MechanicalFitting mechanicalFittingMEP = (MechanicalFitting)familyMEP.MEPModel;
+                MechanicalFitting mechanicalFittingMEP = familyMEP.MEPModel as MechanicalFitting;
+                if (mechanicalFittingMEP == null)
+                {
+                    return false;
+                }
                 PartType partType = mechanicalFittingMEP.PartType;
                 if (partType == PartType.ValveBreaksInto  || partType == PartType.ValveNormal)
                 {
