@@ -45,9 +45,8 @@ public class IndependantTagUtil {
         }
         foreach (var i in t.GetTaggedElementIds())
         {
-            // Host and linked ids below one are skipped; both parts of one reference can be added.
+            // Host ids below one are skipped; a linked id names an element of the linked document, not of doc, so it is left out.
             if(i.HostElementId.Value > 0) ids.Add(i.HostElementId);
-            if(i.LinkedElementId.Value > 0) ids.Add(i.LinkedElementId);
         }
         // A host element reached through both lists appears once after Distinct.
         return ids.Distinct().ToList();
