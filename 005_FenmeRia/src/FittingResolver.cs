@@ -102,6 +102,11 @@ namespace FenmeRia
                     }
                 }
 
+                if(!found_face)
+                {
+                    return FittingType.UNKNOWN;
+                }
+
                 // If that face lies within 0.0001 ft of the connector origin the pipe meets the
                 // fitting face, so no takeout. Only the first End connector is checked, since both
                 // branches return.
