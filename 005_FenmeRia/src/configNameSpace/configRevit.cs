@@ -95,7 +95,7 @@ namespace configNameSpace
 			{
 				// Ends with two backslashes, since the verbatim part already ends in one before
 				// "\\" is added.
-				return revitProgramDataDir + @"Autodesk\RVT " + configCommon.revitYear + @"\Libraries\US Imperial\Pipe\Fittings\Malleable Iron\Class 300\Threaded\" + "\\";
+				return revitProgramDataDir + @"RVT " + configCommon.revitYear + @"\Libraries\US Imperial\Pipe\Fittings\Malleable Iron\Class 300\Threaded\" + "\\";
 			}
 		}
 
@@ -103,9 +103,9 @@ namespace configNameSpace
 		{
 			get
 			{
-				// revitProgramDataDir already ends in Autodesk\, so this path contains
-				// Autodesk\Autodesk\.
-				return revitProgramDataDir + @"Autodesk\RVT " + configCommon.revitYear + @"\Libraries\US Imperial\Pipe\Fittings\Generic\";
+				// revitProgramDataDir already ends in Autodesk\, so the RVT folder is appended
+				// directly.
+				return revitProgramDataDir + @"RVT " + configCommon.revitYear + @"\Libraries\US Imperial\Pipe\Fittings\Generic\";
 			}
 		}
 
@@ -504,8 +504,8 @@ namespace configNameSpace
 		/// </summary>
 		public static string getFamilyPath(string subFolder, string name)
 		{
-			return subFolder+
-						 zenvizoProgramDataRevitFamiliesYear +
+			return zenvizoProgramDataRevitFamiliesYear +
+						 subFolder +
 						 @"\" +
 						 name +
 						 ".rfa";
