@@ -56,6 +56,7 @@ namespace vList.ReportManager
     private void eventsOff()
     {
       res.localizationEvent             -= localize;
+      cmbBranch.SelectionChanged        -= CmbBranch_SelectionChanged;
     }
     //************************************************************************************
     public void localize(string name = "")
