@@ -39,8 +39,9 @@ public partial class Frame_Print_Options_Shop : Page
     {
         if (btnOptions != null)
         {
-            // Nothing unhooks this handler and each Loaded adds another, so a page that is
-            // reloaded opens the dialog once per accumulated handler.
+            // Loaded runs again when the page is reloaded, so the handler is removed before
+            // it is added to keep a single subscription.
+            btnOptions.Click -= BtnOptions_Click;
             btnOptions.Click += BtnOptions_Click;
         }
     }
