@@ -38,8 +38,9 @@ public partial class Frame_Print_Options_StockList : Page
     {
         if (btnOptions != null)
         {
-            // This handler is added on every Loaded and never removed, so handlers pile up if the
-            // page loads again.
+            // This handler is added on every Loaded; any earlier registration is removed first so
+            // only one stays attached if the page loads again.
+            btnOptions.Click -= BtnOptions_Click;
             btnOptions.Click += BtnOptions_Click;
         }
     }
