@@ -68,7 +68,7 @@ public partial class Report_Labels : Window
     /// </summary>
     public void localize(string name = "")
     {
-        txtPrintOptions.Text = "Print options";
+        txtPrintOptions.Text = res.Str("Print options");
         btnNext.Text = res.Str("Generate");
     }
 
@@ -121,7 +121,8 @@ public partial class Report_Labels : Window
         {
             FileName =
                 @"C:\ProgramData\Viking\vList\work\LABEL_raw.txt", // Set the full file path here
-            Verb = "PRINT"
+            Verb = "PRINT",
+            UseShellExecute = true
         };
 
         // Start the process
