@@ -169,16 +169,28 @@ namespace vList.ReportManager
 				MsgBox.Show(res.Str("Please a valid phone number"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
 				return;
 			}
-			// Nothing here catches errors, so if any step throws, the wait cursor stays on and the
-			// window stays open.
-			res.waitCursor();
-			Report.run(vListReports.reports.common.Options.eReportType.LOOSE_ONLY, false);
-			// The table is closed after the report run and before the e-mail build reads the
-			// project path.
-			vListReports.reports.common.table.close();
-			BuildForEmail.create(vListReports.reports.common.Options.opt.projectFullPath, false);
-			res.normalCursor(false);
-			base.Close();
+			// Errors are logged; if any step throws, the wait cursor is restored and the window
+			// stays open.
+			try
+			{
+				res.waitCursor();
+				Report.run(vListReports.reports.common.Options.eReportType.LOOSE_ONLY, false);
+				// The table is closed after the report run and before the e-mail build reads the
+				// project path.
+				vListReports.reports.common.table.close();
+				BuildForEmail.create(vListReports.reports.common.Options.opt.projectFullPath, false);
+				res.normalCursor(false);
+				base.Close();
+			}
+			catch (Exception ex)
+			{
+				log.fatal(
+					log.eApp.UI,
+					"submit loose only button click unexpected error:" + ex.Message,
+					true
+					);
+				res.normalCursor(false);
+			}
 		}
 
 		/// <summary>
