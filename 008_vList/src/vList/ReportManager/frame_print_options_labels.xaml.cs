@@ -90,12 +90,18 @@ namespace vList.ReportManager
       if (btnThreaded.Selected)
       {
         btnTAll.Selected   = true;
+        tbTFrom.Text       = null;
+        tbTTo.Text         = null;
+        tbTFrom.IsEnabled  = false;
+        tbTTo.IsEnabled    = false;
       }
       else
       {
         btnTAll.Selected            = false;
         btnNipples.Selected         = false;
         btnSepNipples.Selected      = false;
+        tbTFrom.Text                = null;
+        tbTTo.Text                  = null;
       }
       getOnOff();
     }
@@ -157,11 +163,17 @@ namespace vList.ReportManager
       if (btnWelded.Selected)
       {
         btnWAll.Selected          = true;
+        tbWFrom.Text              = null;
+        tbWTo.Text                = null;
+        tbWFrom.IsEnabled         = false;
+        tbWTo.IsEnabled           = false;
       }
       else
       {
         btnWAll.Selected          = false;
         btnSepWeld.Selected       = false;
+        tbWFrom.Text              = null;
+        tbWTo.Text                = null;
       }
       getOnOff();
     }
