@@ -41,7 +41,7 @@ namespace vList.ReportManager {
                     WindowStyle = ProcessWindowStyle.Normal,
                     UseShellExecute = true,
                 };
-                new Process() { StartInfo = pi }.Start();
+                using (Process p = new Process() { StartInfo = pi }) { p.Start(); }
                 return 0;
             }
             catch (Exception ex) {
