@@ -233,7 +233,7 @@ namespace vListReportManager
 
         public static bool supportEightthInch
         {
-            get => (bool) BelsaVia.Regkey.getKeyLU("supportEightthInch",false , title);
+            get => (string)BelsaVia.Regkey.getKeyLU("supportEightthInch", "False", title) == "True";
             set { BelsaVia.Regkey.setKeyLU("supportEightthInch", value, title); configurationChangedEvent?.Invoke("supportEightthInch"); }
         }
 
