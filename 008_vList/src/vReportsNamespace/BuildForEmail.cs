@@ -65,6 +65,7 @@ internal static class BuildForEmail
         {
             // A failure while building the files returns before any request is sent.
             log.fatal(log.eApp.dlls, res.Str("Error creating e-mail request: " + ex.Message));
+            deleteTemp(prjPath);
             return;
         }
         try
