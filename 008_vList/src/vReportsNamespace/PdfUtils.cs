@@ -15,10 +15,11 @@ namespace vReportsNamespace
     static class PdfUtils
     {
         /// <summary>
-        /// Cache shared by every document, so a font name maps to the resource name added the first
-        /// time it was seen.
+        /// Cache for the current document's resources, so a font name maps to the resource name added
+        /// the first time it was seen.
         /// </summary>
         static readonly Dictionary<string, string> fontNameToResourceName = new Dictionary<string, string>();
+        static GlobalResources cachedResources;
 
         public static double logoWidth = 0;
         public static double logoHeight = 0;
@@ -47,11 +48,16 @@ namespace vReportsNamespace
         public static string GetResourceName(string fontName, GlobalResources resources)
         {
             string resourceName;
+            if (!ReferenceEquals(cachedResources, resources))
+            {
+                fontNameToResourceName.Clear();
+                cachedResources = resources;
+            }
             if (fontNameToResourceName.TryGetValue(fontName, out resourceName))
                 return resourceName;
 
             // Only reached on a cache miss, so each font name is added to the resources once per
-            // process.
+            // document.
             resourceName = resources.Fonts.AddFromFontName(fontName);
             fontNameToResourceName.Add(fontName, resourceName);
             return resourceName;
@@ -71,7 +77,7 @@ namespace vReportsNamespace
             }
             catch
             {
-                logoWidth = 0;
+                // A missing or unreadable hanger image leaves the logo state untouched.
             }
 
         }
