@@ -99,9 +99,11 @@ namespace configNameSpace
         public static string UserComponentPath
         {
             // The registry value name is the market database name, so each market keeps its own
-            // user path. The default argument is evaluated on every read, so userComponentPath may
-            // copy the database even when a stored path exists.
-            get => (string)Regkey.getKey(baseRegKey, componentsMarketDb, userComponentPath());
+            // user path. userComponentPath is only called when no path is stored.
+            get {
+                var storedPath = (string)Regkey.getKey(baseRegKey, componentsMarketDb, "");
+                return string.IsNullOrEmpty(storedPath) ? userComponentPath() : storedPath;
+            }
             set => Regkey.setKey(baseRegKey, componentsMarketDb, value);
         }
 
