@@ -123,7 +123,13 @@ namespace vCalc.frames
 
                 dataRow.EndEdit();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MsgBox.Show(ex.Message, MsgBox.msgButtons.OK, MsgBox.msgImage.Error);
+
+                // Reload so the grid shows the stored selection rather than the unsaved one.
+                bindControls();
+            }
 
         }
     }
