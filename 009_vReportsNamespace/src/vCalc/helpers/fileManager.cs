@@ -89,6 +89,10 @@ namespace vCalc.helpers
                 res.normalCursor();
                 return 1;
             }
+            finally
+            {
+                res.normalCursor();
+            }
 
             res.normalCursor();
 			return 0;
