@@ -334,6 +334,8 @@ namespace vCalcDataReports
             dt = SqlUtils.read(sqlQuery);
             if (dt != null && dt.Rows.Count > 0)
                 row = dt.Rows[0];
+            else
+                row = null;
         }
 
         private void createTable()
