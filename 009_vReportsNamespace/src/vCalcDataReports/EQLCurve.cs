@@ -739,7 +739,7 @@ namespace vCalcDataReports
                     }
                     else
                     {
-                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + metric1 + "  > " + metric2 + "  order by imperial_val";
+                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + getLenInInches(componentgId).ToString(CultureInfo.InvariantCulture) + "  > " + (len * 12.0).ToString(CultureInfo.InvariantCulture) + "  order by imperial_val";
                     }
 
                     cmd.Parameters.Add("component_gid", DbType.String).Value = componentgId;
