@@ -99,6 +99,7 @@ namespace vCalcDataReports
             }
             catch
             {
+                throw;
             }
         }
 
@@ -129,6 +130,7 @@ namespace vCalcDataReports
             }
             catch
             {
+                throw;
             }
             
             return totalFixfedFlow;
