@@ -98,12 +98,14 @@ namespace vCalcDataReports
         }
 
         /// <summary>
-        /// sizeId is not used. The value comes from whichever row the last setRow or getName
-        /// selected.
+        /// Selects the row for sizeId and returns its value, or 0 when sizeId is not found.
         /// </summary>
         public double getValue(long sizeId)
         {
-
+            if (!setRow(sizeId))
+            {
+                return 0;
+            }
             if (ConvertMetricImperial.isMetric)
             {
                 return MetricValue;
