@@ -215,9 +215,9 @@ namespace vCalcDataReports
             // without a lookup.
             if (node <= -1)
                 return configNameSpace.configHA.unassigned;
-            // When no row matches, the name from the row selected earlier is returned, and it
-            // throws if none was ever selected.
-            setRow(node);
+            // When no row matches, the node is named by its number, as vCalc names a new node.
+            if (!setRow(node))
+                return node.ToString();
             return NodeName;
         }
     }
