@@ -423,16 +423,17 @@ namespace vCalcDataReports
 
                 foreach (DataRow r in dt.Rows) {
                     setRow(r);
+                    bOkConvert = true;
 
                     // pipe convert to metric
                     pipeRowMap[Id] = r;
 
                     if (ConvertMetricImperial.isImperial) {
-                        DiameterName = (string)r["imperialName"];
+                        DiameterName = r["imperialName"].ToString();
                     }
                     else
                     {
-                        DiameterName = (string)r["metricName"];
+                        DiameterName = r["metricName"].ToString();
 
                         // A flow of 1 gpm becomes about 3.785 L/min, 1 psi about 0.0689 bar, and 1
                         // ft 0.3048 m.
@@ -446,9 +447,8 @@ namespace vCalcDataReports
                         StartElevationNW = ConvertMetricImperial.FtoM(StartElevation);
                         EndElevationNW = ConvertMetricImperial.FtoM(EndElevation);
 
-                        // Result columns are NULL for pipes without results, so the first cast
-                        // failure turns off result conversion for all later rows; those later rows
-                        // keep their imperial result values.
+                        // Result columns are NULL for pipes without results, so a cast failure
+                        // stops result conversion for the rest of that row only.
                         if (bOkConvert){
                             try {
                                 RealFlow = ConvertMetricImperial.gpmToLpm(RealFlow, true);
@@ -539,13 +539,13 @@ namespace vCalcDataReports
 
             foreach (DataRow r in dt.Rows)
             {
-                // Only the first pipe touching the node decides the answer; other pipes connected
-                // to the same node are not checked.
+                // Every pipe touching the node is checked; any flowing one marks the node as flowing.
                 if ((long)r["start"] == nId || (long)r["end"] == nId)
                 {
                     // The threshold here is 0.010, while readFlowingNodes uses 0.001, so a flow of
                     // 0.005 counts as flowing there but not here.
-                    return Math.Abs((double)r["real_flow"]) >= .010 ? true : false;
+                    if (Math.Abs((double)r["real_flow"]) >= .010)
+                        return true;
                 }
             }
             return false;
