@@ -264,9 +264,9 @@ namespace vCalcDataReports
                         sourcePsiPump = xyCityDistinct[pressure];
                     }
 
-                    // This block only runs when Exclude_pump is 1, so the Exclude_pump == 0 branch
-                    // inside it never executes.
-                    if (Math.Abs(pressure - totalDemand) < 0.001 && table.projectInformation.Exclude_pump == 1 && hoseAllowance > 0.0d && xySafetyHose.Points.Count == 0)
+                    // This block runs for both Exclude_pump settings; the Exclude_pump == 0 branch
+                    // measures the required pressure with pumpEffect added.
+                    if (Math.Abs(pressure - totalDemand) < 0.001 && hoseAllowance > 0.0d && xySafetyHose.Points.Count == 0)
                     {
                         
                         xySafetyHose.Points.Add(new DataPoint(totalDemand, xyCityDistinct[pressure]));
@@ -324,8 +324,11 @@ namespace vCalcDataReports
 
             if (hoseAllowance > 0.0d && xySafetyHose.Points.Count == 0)
             {
-                // The hose fallback line always uses systemPressure, with no pump effect added.
-                xySafetyHose.Points.Add(new DataPoint(totalDemand, systemPressure));
+                // The hose fallback line adds the pump effect when the pump is included.
+                if (validPumpInclusion && table.projectInformation.Exclude_pump == 0)
+                    xySafetyHose.Points.Add(new DataPoint(totalDemand, systemPressure + pumpEffect));
+                else
+                    xySafetyHose.Points.Add(new DataPoint(totalDemand, systemPressure));
                 xySafetyHose.Points.Add(new DataPoint(totalDemand, getCity(totalDemand)));
             }
         }
