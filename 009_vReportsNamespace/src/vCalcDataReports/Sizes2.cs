@@ -211,10 +211,11 @@ namespace vCalcDataReports
             catch (Exception e)
             {
                 log.fatal(log.eApp.REPORTS, "readForPopup:No pipe sizes found for current schedule. ex:" + e.Message, false);
+                dtNonZero = new DataTable();
                 MsgBox.Show(res.Str("readForPopup::No pipe sizes found for current schedule."), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
-            // If the query throws before dtNonZero is assigned on the first call, dtNonZero is
-            // null and this line throws.
+            // If the query throws, dtNonZero is replaced by an empty table, so an empty view is
+            // returned.
             return dtNonZero.DefaultView;
         }
         /// <summary>
@@ -256,9 +257,10 @@ namespace vCalcDataReports
             catch (Exception e)
             {
                 log.fatal(log.eApp.REPORTS, "readForPopupD:No pipe sizes found for current schedule. ex:" + e.Message, false);
+                dtNonZero = new DataTable();
                 MsgBox.Show(res.Str("readForPopupD::No pipe sizes found for current schedule."), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
-            // Runs even after a failed query, over whatever dtNonZero held from the previous call.
+            // After a failed query dtNonZero is empty, so an empty dictionary is returned.
             foreach (DataRow r in dtNonZero.Rows)
             {
                 string sDesc = ConvertMetricImperial.isMetric ? (string)r["metric_desc"]
