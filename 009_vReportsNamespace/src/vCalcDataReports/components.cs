@@ -80,7 +80,7 @@ namespace vCalcDataReports
         /// The shorthand is written only if validateShortHand accepts it. That check may first
         /// blank the same shorthand on other components, so one shorthand never sits on two rows.
         /// </summary>
-        public string ShortName { get { return (string)row["short_name"]; } set { if (validateShortHand(value)) writeNow("short_name", value); } }
+        public string ShortName { get { return (string)row["short_name"]; } set { if (validateShortHand(value)) writeNow("short_name", value.Trim()); } }
         public long CheckValve { get { return (long)row["check_valve"]; } set { writeNow("check_valve", value); } }
         public double FlexMinDistance { get { return (double)row["flex_min_distance"]; } set { writeNow("flex_min_distance", value); } }
         /// <summary>
@@ -139,9 +139,9 @@ namespace vCalcDataReports
                 cacheReset();
                 saveNow(index, newVal);
                 // After this branch the code falls through to the generic write at the end, which
-                // sets the row and saves a second time. The event is raised without a null check,
-                // so it throws if no one has subscribed.
-                componentChangedEvent("update", GID);
+                // sets the row and saves a second time. The event is raised only when someone has
+                // subscribed.
+                componentChangedEvent?.Invoke("update", GID);
 
             }
             else if (index == "flex_min_distance")
@@ -151,7 +151,7 @@ namespace vCalcDataReports
                 // The row keeps millimetres while the database stores inches. read() converts back
                 // with InchtoMm, so both conversions must be kept as a pair.
                 saveNow(index, ConvertMetricImperial.MmToInch((double)newVal));
-                componentChangedEvent("update", GID);
+                componentChangedEvent?.Invoke("update", GID);
                 return;
             }
             else if (index == "cfactor")
@@ -162,7 +162,7 @@ namespace vCalcDataReports
                 // Pipe-level changes raise "pipeChanged" rather than "update", so listeners can
                 // recompute hydraulics. The code then falls through to the generic write, as the
                 // short_name branch does.
-                componentChangedEvent("pipeChanged", GID);
+                componentChangedEvent?.Invoke("pipeChanged", GID);
             }
             else if (index == "roughness")
             {
@@ -171,7 +171,7 @@ namespace vCalcDataReports
                 // The false argument must match the InchtoMm(Roughness, false) call in read(), or
                 // the value would not survive a round trip.
                 saveNow(index, ConvertMetricImperial.MmToInch((double)newVal, false));
-                componentChangedEvent("pipeChanged", GID);
+                componentChangedEvent?.Invoke("pipeChanged", GID);
                 return;
             }
             // This is the generic path for every other column, and the second write for cfactor,
@@ -263,8 +263,11 @@ namespace vCalcDataReports
                     RoughnessNW = InchtoMm(Roughness, false);
                 }
                 // An empty gid, which happens when the table was empty before, selects the first
-                // row. A gid that is no longer present falls back to read(GID) on the last row.
-                setRow(thisGID);
+                // row. A gid that is no longer present also selects the first row.
+                if (dt.Rows.Cast<DataRow>().Any(x => (string)x["gid"] == thisGID))
+                    setRow(thisGID);
+                else
+                    setRow("");
                 return dt.Rows.Count;
             }
             catch (Exception ex)
@@ -549,7 +552,7 @@ namespace vCalcDataReports
                         var sql = "update " + TableName + " set short_name ='' where short_name=:short_name";
                         cmd.CommandText = sql;
                         cmd.Parameters.Add("short_name", DbType.String).Value = newVal;
-                        cmd.ExecuteReader();
+                        cmd.ExecuteNonQuery();
                     }
                 }
                 catch (Exception e)
@@ -599,6 +602,8 @@ namespace vCalcDataReports
         bool validateShortHand(string newVal)
         {
             newVal = newVal.Trim();
+            if (newVal == ShortName)
+                return true;
             // Clearing the shorthand runs updateShortHand with an empty string, which targets rows
             // whose shorthand is already empty.
             if (newVal == "")
@@ -696,13 +701,14 @@ namespace vCalcDataReports
             dtFilteredList = dtAllList.Copy();
             if (words.Length == 0)
                 return;
+            DataRow current = row;
             foreach (string word in words)
             {
                 string lword = word.ToLower();
                 foreach (DataRow r in dtFilteredList.Rows)
                 {
-                    // This moves the current row into dtFilteredList, so after filtering, row may
-                    // point at a deleted or filtered row.
+                    // This moves the current row into dtFilteredList while scanning; the previous
+                    // row is restored after filtering.
                     setRow(r);
                     if (!((string)r["search"]).ToLower().Contains(lword))
                         r.Delete();
@@ -711,6 +717,7 @@ namespace vCalcDataReports
                 // that survived.
                 dtFilteredList.AcceptChanges();
             }
+            setRow(current);
         }
         public void insertCurrentComponent()
         {
