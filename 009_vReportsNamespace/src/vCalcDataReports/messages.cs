@@ -438,20 +438,22 @@ namespace vCalcDataReports
         public delegate void showMeErrorDelegate(string action, string tableName, long recId, string SortMemberPath);
 
         /// <summary>
-        /// Expects the current gid to match a stored row; Read's result is not checked, so reading
-        /// the columns fails when no row exists.
+        /// Expects the current gid to match a stored row; nothing is shown when no row exists.
         /// </summary>
         public void ShowMeMessage()
         {
-            DbDataReader r = (DbDataReader)SqlUtils.reader("select * from messages where gid='" + SqlUtils.fixText(validationMessageGid) + "';");
-            r.Read();
+            using (DbDataReader r = (DbDataReader)SqlUtils.reader("select * from messages where gid='" + SqlUtils.fixText(validationMessageGid) + "';"))
+            {
+                if (!r.Read())
+                    return;
 
-            // activate the correct tab in configuration and show the user what the error is.
-            string errorColumn = (string)r["column"];
-            string tableName = (string)r["table_name"];
-            long recId = (long)r["rec_id"];
-            long element_id = (long)r["element_id"];
-            Messages.showMeError?.Invoke("show", tableName, recId, errorColumn);
+                // activate the correct tab in configuration and show the user what the error is.
+                string errorColumn = (string)r["column"];
+                string tableName = (string)r["table_name"];
+                long recId = (long)r["rec_id"];
+                long element_id = (long)r["element_id"];
+                Messages.showMeError?.Invoke("show", tableName, recId, errorColumn);
+            }
         }
 
         /// <summary>
