@@ -131,6 +131,7 @@ namespace vCalcDataReports
                     '' AS diameter, s.imperial_desc AS imperialName, s.metric_desc AS metricName,
                     start_pressure, end_pressure, length, pipe_length, eql, curve_effect, pump_effect, 
                     velocity, flow, re, dw_f, pf, pe, ps.diameter AS internal_diameter, ps.c_factor, ps.components,
+                    ps.schedule_gid, ps.size_id, ps.design_area_id,
                     (SELECT elevation FROM
                                 (SELECT start_elevation AS elevation, 1 AS priority FROM pipes WHERE start = ps.start
                                 UNION SELECT end_elevation AS elevation, 2 AS priority FROM pipes WHERE end = ps.start
@@ -163,6 +164,7 @@ namespace vCalcDataReports
             }
 
             convert();
+            if (Count == -1) { return -1; }
             Count = dt.Rows.Count;
 
             return Count;
@@ -412,11 +414,11 @@ namespace vCalcDataReports
 
                     if (ConvertMetricImperial.convert)
                     {
-                        DiameterName = (string)r["metricName"];
+                        DiameterName = r["metricName"].ToString();
                     }
                     else
                     {
-                        DiameterName = (string)r["imperialName"];
+                        DiameterName = r["imperialName"].ToString();
                         // Imperial values are already in database units, so the numeric conversion
                         // is skipped.
                         continue;
@@ -436,8 +438,10 @@ namespace vCalcDataReports
                     PumpEffect = ConvertMetricImperial.psiToBar(PumpEffect);
                     CurveEffect = ConvertMetricImperial.psiToBar(CurveEffect);
                 }
-            } catch
+            } catch (Exception e)
             {
+                log.warn(log.eApp.REPORTS, TableName + " convert() error:" + e.Message);
+                Count = -1;
             }
         }
 
