@@ -13,9 +13,9 @@ namespace vCalcReports.frames
         public frameDesignInformation()
         {
             InitializeComponent();
-            // Subscribed once in the constructor and never removed, so every language change
-            // updates this control while it lives.
-            res.localizationEvent += Localize;
+            // Subscribed while the control is loaded and removed when it unloads, so every language
+            // change updates this control while it is shown.
+            Unloaded += (s, e) => res.localizationEvent -= Localize;
         }
 
         /// <summary>
@@ -52,6 +52,8 @@ namespace vCalcReports.frames
             // Reads fresh data each time the control is loaded. Setting DataContext to null first
             // forces a rebind to the same object. The labels are not refreshed here until the next
             // localization event.
+            res.localizationEvent -= Localize;
+            res.localizationEvent += Localize;
             table.designAreasInfo.read();
             this.DataContext = null;
             this.DataContext = table.designAreasInfo;
