@@ -17,6 +17,8 @@ namespace vCalcReports.frames {
             InitializeComponent();
             // Subscribing here means every language change reapplies all captions.
             res.localizationEvent += Localize;
+            Loaded += (s, e) => { res.localizationEvent -= Localize; res.localizationEvent += Localize; };
+            Unloaded += (s, e) => { res.localizationEvent -= Localize; };
 
         }
 
