@@ -140,9 +140,9 @@ namespace vReportsNamespace {
 			FontHeader1 = GetResourceNameSafe(options.Header1.FontFamily, "Arial");
 			FontHeader2 = GetResourceNameSafe(options.Header2.FontFamily, "Arial");
 			FontNormal = GetResourceNameSafe(options.Normal.FontFamily, "Arial");
-			// The bold font uses the Header1 family name as given, and falls back to "Arial Bold"
-			// only when that family cannot be added.
-			FontBold = GetResourceNameSafe(options.Header1.FontFamily, "Arial Bold");
+			// The bold font uses the Header1 family name with " Bold" appended, and falls back to
+			// "Arial Bold" only when that font cannot be added.
+			FontBold = GetResourceNameSafe(options.Header1.FontFamily + " Bold", "Arial Bold");
 			FontGridHeader = GetResourceNameSafe(options.GridColumnHeader.FontFamily, "Arial");
 			// A family name with " Italic" appended may not resolve to an installed font; in that
 			// case the fallback is used.
