@@ -226,7 +226,8 @@ namespace vReportsNamespace
 
         /// <summary>
         /// Scales the logo to a fixed height: 24 in portrait, 20 in landscape. The width keeps the
-        /// aspect ratio but is capped. For example, LogoHeight 48 in portrait gives scale 2, so
+        /// aspect ratio but is capped, and a capped logo shrinks its height by the same ratio. For
+        /// example, LogoHeight 48 in portrait gives scale 2, so
         /// LogoWidth 200 becomes 100. The cap is min(120, max(60, 250 × 0.45 = 112.5)) = 112.5, so
         /// 100 stays.
         /// </summary>
@@ -257,21 +258,23 @@ namespace vReportsNamespace
 
             double scaledLogoWidth = docLayout.LogoWidth / scale;
             double maxLogoWidth = Math.Min(landscape ? 90 : 120, Math.Max(60, blockWidth * 0.45));
+            double drawnLogoHeight = maxLogoHeight;
             if (scaledLogoWidth > maxLogoWidth)
             {
-                // Capping only the width stretches the image horizontally out of proportion rather
-                // than shrinking it evenly.
+                // The height shrinks by the same ratio as the width so the image keeps its
+                // proportions.
+                drawnLogoHeight = maxLogoHeight * maxLogoWidth / scaledLogoWidth;
                 scaledLogoWidth = maxLogoWidth;
             }
 
-            double logoBottomY = topY - maxLogoHeight;
+            double logoBottomY = topY - drawnLogoHeight;
             PdfImageShape logoImage = new PdfImageShape(
                 docLayout.LogoResourceName,
-                new PdfBounds(LeftMargin, logoBottomY, scaledLogoWidth, maxLogoHeight));
+                new PdfBounds(LeftMargin, logoBottomY, scaledLogoWidth, drawnLogoHeight));
             page.DrawingList.Add(logoImage);
 
             rightX = LeftMargin + scaledLogoWidth;
-            height = maxLogoHeight;
+            height = drawnLogoHeight;
         }
 
         /// <summary>
