@@ -127,7 +127,7 @@ namespace vReportsNamespace
 
             // UseShellExecute lets Windows open the .pdf with its default viewer, and ErrorDialog
             // shows a system message if no program is registered for that file type.
-            Process p = new()
+            using Process p = new()
             {
                 StartInfo =
                 {
