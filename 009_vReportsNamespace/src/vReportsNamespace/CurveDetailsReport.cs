@@ -82,8 +82,9 @@ namespace vReportsNamespace
                     {
                         EndPage(page);
                         page = BeginPage("Curve Details", false, out y);
-                        DrawSectionHeading(page, y, sectionTitle);
                         y -= Math.Max(docLayout.Header2FontSize + 6, 14);
+                        DrawSectionHeading(page, y, sectionTitle);
+                        y -= Math.Max(docLayout.Header2FontSize + 2, 10);
                         y = DrawTableHeader(page, y, cols, w, headerSize, false, null, null, 1, true);
                     }
 
