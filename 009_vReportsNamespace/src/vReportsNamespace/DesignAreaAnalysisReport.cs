@@ -76,7 +76,7 @@ namespace vReportsNamespace
                     var prv = ConvertMetricImperial.formatPressure(ConvertMetricImperial.psiToBar(maxPressure), "N2");
                     // A zero max pressure means no PRV limit, so the "(Active)" mark is added only
                     // when a positive limit is exceeded.
-                    if (maxPressure > 0 && (double)r["pressure"] > maxPressure)
+                    if (maxPressure > 0 && !(r["pressure"] is DBNull) && (double)r["pressure"] > maxPressure)
                     {
                         prv += " (Active)";
                     }
