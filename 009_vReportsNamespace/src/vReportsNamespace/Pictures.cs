@@ -29,7 +29,7 @@ namespace vReportsNamespace
             {
                 if ((Int64)dr["selected"] != 0)
                 {
-                    results += "<h3>" + (string)dr["name"] + "</h3>";
+                    results += "<h3>" + System.Net.WebUtility.HtmlEncode((string)dr["name"]) + "</h3>";
                     string sImage = (string)dr["image"];
                     // The image column must hold base64 PNG data; it is embedded inline so the
                     // HTML needs no separate files.
