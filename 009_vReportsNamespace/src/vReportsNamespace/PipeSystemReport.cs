@@ -145,21 +145,19 @@ namespace vReportsNamespace
 					double minimumBlockHeight = pathHeadingHeight + firstSectionHeadingHeight + pipeHeaderHeight + sectionHeight + 8;
 
 					// If the section will not fit, it moves to a new page that repeats the path
-					// heading and column header. The second check starts one more page when even a
-					// fresh page cannot hold the heading, header and this section together.
+					// heading and column header. When even a fresh page cannot hold the heading,
+					// header and this section together, they are not repeated, so the section gets the whole page.
 					if( NeedsPage( currentY, sectionHeight + 8 ) )
 					{
 						EndPage( page );
 						page = BeginPage( "Pipe System", false, out currentY );
-						if( NeedsPage( currentY, minimumBlockHeight ) )
+						if( !NeedsPage( currentY, minimumBlockHeight ) )
 						{
-							EndPage( page );
-							page = BeginPage( "Pipe System", false, out currentY );
+							currentY -= pathHeadingHeight;
+							DrawSectionHeading( page, currentY, res.Str( "Path" ) + " " + kvp.Key.ToString() + " (" + res.Str( "continued" ) + ")" );
+							currentY -= firstSectionHeadingHeight;
+							currentY = DrawPipeHeader( page, currentY );
 						}
-						currentY -= pathHeadingHeight;
-						DrawSectionHeading( page, currentY, res.Str( "Path" ) + " " + kvp.Key.ToString() + " (" + res.Str( "continued" ) + ")" );
-						currentY -= firstSectionHeadingHeight;
-						currentY = DrawPipeHeader( page, currentY );
 					}
 
 					// The argument order must match DrawPipeSection's parameters. The value passed
