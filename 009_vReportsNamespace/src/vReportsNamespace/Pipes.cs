@@ -21,7 +21,7 @@ internal static class Pipes
     internal static string InsertSimplePipes()
     {
         var sb = new StringBuilder();
-        using var table = new Table(sb, "SimplePipeSystem", string.Empty);
+        var table = new Table(sb, "SimplePipeSystem", string.Empty);
         table.StartHead(string.Empty, "SimplePipeSystem");
 
         var row = table.AddRow(string.Empty, string.Empty);
@@ -86,6 +86,7 @@ internal static class Pipes
         }
 
         table.EndBody();
+        table.Dispose();
         return sb.ToString();
     }
 
@@ -100,7 +101,7 @@ internal static class Pipes
         // distinct schedule rather than once per pipe.
         var scheduleMap = new Dictionary<string, bool>();
 
-        using var table = new Table(sb, "PipeSystem", string.Empty);
+        var table = new Table(sb, "PipeSystem", string.Empty);
         table.StartHead(string.Empty, "PipeSystem");
 
         var row = table.AddRow(string.Empty, string.Empty);
@@ -190,6 +191,7 @@ internal static class Pipes
         }
 
         table.EndBody();
+        table.Dispose();
         return sb.ToString();
     }
 }
