@@ -138,6 +138,19 @@ namespace vCalcReports.Tests
         }
 
         [Fact]
+        public void A_node_with_a_PRV_and_no_pressure_result_gets_a_blank_pressure_cell_in_both_reports()
+        {
+            string project = Open(Desktop.Project("PRV.vdb", "insert into prv (node, nodename, max_pressure) values (4, 'S2', 20); delete from pipes_results where pipes_id = 3;"));
+
+            printPdf.create(fileManager.prjFileName, Desktop.Window);
+            xSubmittal.create(fileManager.prjFileName, Desktop.Window);
+
+            // Node, elevation, K-factor, hose allowance, PRV, pressure (blank), real flow.
+            Assert.Contains("S2 10.00 5.60 0.00 20.00 30.00", PdfText(Path.ChangeExtension(project, ".pdf")));
+            Assert.Contains("<tr><td>S2</td><td>10.00</td><td>5.60</td><td>0.00</td><td>20.00</td><td></td><td>30.00</td></tr>", File.ReadAllText(Path.ChangeExtension(project, ".html")));
+        }
+
+        [Fact]
         public void A_project_without_results_gives_neither_report_and_says_why()
         {
             string project = Open(Desktop.Project("Not calculated.vdb", "delete from pipes_simple; delete from pipes_results;"));

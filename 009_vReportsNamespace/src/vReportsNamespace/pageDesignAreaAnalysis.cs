@@ -49,16 +49,20 @@ namespace vReportsNamespace
                     string prv = ConvertMetricImperial.formatPressure(ConvertMetricImperial.psiToBar(nodeMax), "N2");
                     // A PRV is shown as Active when a positive limit is set and the node's
                     // pressure is above it; a zero limit means no PRV.
-                    if (nodeMax > 0 && (double)dr["pressure"] > nodeMax)
+                    if (nodeMax > 0 && dr["pressure"].ToString() != "" && (double)dr["pressure"] > nodeMax)
                         prv += " (" + ZenbeRel.res.Str("Active") + ")";
                     row.AddCell(prv, "", "", "");
-                    // Pressure and flow cells are skipped when the value is empty. A cast failure
+                    // An empty pressure gets a blank cell; the flow cell is skipped when empty. A cast failure
                     // is swallowed, and the row is then left short of cells.
                     try
                     {
                         if (dr["pressure"].ToString() != "")
                         {
                             row.AddCell(ConvertMetricImperial.formatPressure(ConvertMetricImperial.psiToBar((double)dr["pressure"]), "N2"), "", "", "");
+                        }
+                        else
+                        {
+                            row.AddCell("", "", "", "");
                         }
                         if (dr["real_flow"].ToString() != "")
                         {
