@@ -55,9 +55,9 @@ namespace TelmeZa
 		public static double getRevitLength(string str) {
             double value;
             var units = new Units(UnitSystem.Imperial);
-            // The parse result is ignored, so text that fails to parse returns the value left by
-            // TryParse instead of an error.
-            UnitFormatUtils.TryParse(units, UnitType.UT_Length, str, out value);
+            // Text that fails to parse raises an error rather than returning a value.
+            if (!UnitFormatUtils.TryParse(units, UnitType.UT_Length, str, out value))
+                throw new System.ArgumentException("Length text could not be parsed.", "str");
             return value;
         }
 
