@@ -987,7 +987,7 @@ namespace PDFCommon
                         transaction.Commit();
                         
                         //Make sure the "Nipple Make-On Stock List By Id" report is present.
-                        if (add_additional_reports() < 0)
+                        if (report_type == eReportType.ShopReport && add_additional_reports() < 0)
                         {
                             opt_log("Error adding additional reports after saving defaults for report type: " + report_type.ToString(), "ERR");
                         }
