@@ -58,10 +58,10 @@ namespace PDFFieldRpt
 
                 int partCount = parts != null ? parts.Count : 0;
 
-                // This estimates the block height: a 15-point header plus 16 points per part. With
-                // 3 parts at currentY 120, 120-15-48=57 stays on the page; with 4 parts it falls
-                // to 41, below 50, so a new page starts. The 128-point image is not counted.
-                if (currentY - 15 - partCount * 16 < 50)
+                // This estimates the block height: a 15-point header plus 16 points per part, or
+                // the 22-point header step plus the 128-point image, whichever is taller. When the
+                // block would end below 50, a new page starts.
+                if (currentY - Math.Max(15 + partCount * 16, 22 + 128) < 50)
                 {
                     this.pageFooter(this.page);
                     this.page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
