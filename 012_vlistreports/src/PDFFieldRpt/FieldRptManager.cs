@@ -131,13 +131,14 @@ namespace PDFFieldRpt
                         {
                             if (sheet.num_copies > 0)
                             {
-                                // Raw material rows are cleared once, before the copy loop. Each
-                                // copy then writes the same twelve material types again, so later
-                                // copies add to what earlier copies wrote.
+                                // Raw material rows are cleared before the copy loop and again
+                                // before each later copy, so every copy writes the same twelve
+                                // material types onto empty rows.
                                 if (ReportData.clearRawMaterials() == 0)
                                 {
                                     for (int i = 0; i < sheet.num_copies; i++)
                                     {
+                                        if (i > 0) ReportData.clearRawMaterials();
                                         PdfUtils.progressHandler(scol + "Fab Materials");
 
                                         // The twelve calls run in the same order and all receive
