@@ -69,7 +69,9 @@ namespace PDFFieldRpt
       {
         if (prevCat != dr["category"].ToString() && prevCat != "none" )
         {
-          currentY = this.printHeader(currentY, lineNo, dr["category"].ToString(), dr["grp"].ToString());
+          // A header with no slot left for a row is drawn on the continued page instead.
+          if (lineNo < 38)
+            currentY = this.printHeader(currentY, lineNo, dr["category"].ToString(), dr["grp"].ToString());
           // A category header takes two line slots: the category band and the column-title band.
           lineNo++;
           lineNo++;
