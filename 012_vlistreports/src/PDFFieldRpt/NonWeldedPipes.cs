@@ -73,8 +73,8 @@ namespace PDFFieldRpt
            
                 // lineNo counts drawn rows, and the header takes number 1. Once it reaches 43 the
                 // current page is closed with a footer and the listing goes on under a fresh
-                // header. A row with notes uses two line heights but still counts as one.
-                if (lineNo >= max_line)
+                // header. A row with notes uses two line heights and counts as two.
+                if (lineNo + (pr["notes"].ToString() != "" ? 1 : 0) >= max_line)
                 {
                     lineNo = 1;
 
@@ -91,6 +91,7 @@ namespace PDFFieldRpt
                 }
 
                 currentY = printPiece(currentY, pr, lineNo++);
+                if (pr["notes"].ToString() != "") lineNo++;
             }
 
             pageFooter(page);
