@@ -65,7 +65,7 @@ namespace PDFFieldRpt
                 var num3 = 84L + (num2 * 12);
 
                 //Makes sure at least one weld is on a page
-                if ((endOfHeaderYPos_field - num3) < 50 && (endOfHeaderYPos_field - 15 - weld_pipes.Count * 16) < 50)
+                if ((endOfHeaderYPos_field - num3) < 50)
                 {
                     this.pageFooter(page);
                     this.page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
@@ -274,10 +274,10 @@ namespace PDFFieldRpt
                 {
 
                     string first_ep, second_ep;
-                    // Expects end_prep to hold at least two characters, the first for the start
-                    // end and the second for the far end; a shorter value throws here.
-                    first_ep = ep.Substring(0, 1);
-                    second_ep = ep.Substring(1, 1);
+                    // Expects end_prep to hold two characters, the first for the start
+                    // end and the second for the far end; a missing character is drawn as empty.
+                    first_ep = ep.Length > 0 ? ep.Substring(0, 1) : "";
+                    second_ep = ep.Length > 1 ? ep.Substring(1, 1) : "";
                     page.DrawingList.Add(new PdfTextLine(docLayout.FontNormal, 12, first_ep, new PdfPoint(rx - 12, currentY - 4)));
                     page.DrawingList.Add(new PdfTextLine(docLayout.FontNormal, 12, second_ep, new PdfPoint(firstx + 5, currentY - 4)));
                     currentY -= 30 + x2;
