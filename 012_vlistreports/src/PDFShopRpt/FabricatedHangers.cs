@@ -48,9 +48,9 @@ namespace PDFShopRpt
                 // no-details text is drawn instead of the table.
                 List<DataRow> hangerParts1 = null;  hangerParts.TryGetValue(gid, out hangerParts1);
                 int nHangerParts = hangerParts1 == null ? 0 : hangerParts1.Count;
-                // Estimates the height as 15 plus 16 per part and starts a new page if this would
-                // end below 50, e.g. three parts from y 120 gives 120-15-48=57, which fits.
-                if (currentY -15 - (nHangerParts * 16) < 50)
+                // Estimates the height as the 22-point row plus the larger of the 128-point drawing
+                // and 15 plus 16 per part, and starts a new page if this would end below 50.
+                if (currentY - 22 - Math.Max(128, 15 + (nHangerParts * 16)) < 50)
                 {
                     pageFooter(page);
 					page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
