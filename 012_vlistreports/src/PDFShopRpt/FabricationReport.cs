@@ -78,6 +78,7 @@ namespace PDFShopRpt
                         totalLengthUsed = 0;
                         last_pipe_type = "";
                         last_diameter = 0;
+                        piece_no = 1;
                         // Sorting by schedule and then by diameter, largest first, keeps each
                         // schedule/diameter pair together. The group-break test below depends on
                         // that, since it only compares against the previous stock pipe.
@@ -323,7 +324,7 @@ namespace PDFShopRpt
                         }
                         // Writes the total for the last threaded group, which the loop itself
                         // never writes.
-                        if (pipe_piece_no > 0)
+                        if (last_pipe_type != "")
                         {
                             currentY = writeTotal(currentY, last_diameter.ToString(), last_pipe_type, totalLength.ToString("#.##"),
                                                   totalLengthUsed.ToString("#.##"), totalScrap.ToString("#.##"));
