@@ -83,6 +83,7 @@ namespace PDFShopRpt
             }
 
             y -= 8;
+            y = printTotal(y, row_count);
 
             // page footer
             pageFooter(page);
@@ -278,6 +279,23 @@ namespace PDFShopRpt
                 // print another group header, if applicable
                 if (pg >= 43 || last_group != dr["common_name"].ToString() && last_group != "none")
                 {
+                    // start another page, if the current one is full
+                    if (pg >= 43)
+                    {
+                        // reset page line number
+                        pg = 1;
+
+                        // print page footer 
+                        pageFooter(page);
+
+                        // add another page
+                        page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
+
+                        // page heading
+                        y = pageHeight - pageHeader(page, title + " (Continued)");
+                        y = y - 2;
+                    }
+
                     y = printHeader(y, pg, dr);
                     pg += 1;
                 }
