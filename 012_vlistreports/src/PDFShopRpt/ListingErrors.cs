@@ -27,7 +27,7 @@ namespace PDFShopRpt {
             foreach (DataRow row in rows) {
                 // Only the first page gets the column heading line, so continued pages start
                 // straight with rows.
-                if (currentY < 30)  // end of page (allows 30 pts for footer)
+                if (currentY - 12 * (lineCount(row) - 1) < 30)  // end of page (allows 30 pts for footer)
                 {
                     pageFooter(page);
                     page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
@@ -48,6 +48,20 @@ namespace PDFShopRpt {
             return y - 1;
         }
         private bool colorRow = false;
+        private int lineCount(DataRow row) {
+            string note = res.Str(row["message"].ToString());
+            int idx = note.IndexOf("Choices");
+            if (idx > 0)
+                note = note.Substring(0, idx);
+            int lines = 0;
+            while (note.Length > 0) {
+                lines++;
+                if (note.Length <= 75)
+                    break;
+                note = note.Substring(note.Substring(75).IndexOf(" ") + 75);
+            }
+            return lines;
+        }
         /// <summary>
         /// Prints one error, wrapping the message into lines of about 75 characters broken at a
         /// space; the piece name appears only on the first line.
