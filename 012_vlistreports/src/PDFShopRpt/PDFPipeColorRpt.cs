@@ -205,10 +205,11 @@ namespace PDFShopRpt
 			DataRowCollection drc;
 			foreach (DataRow dr in tdrc)
 			{
-				// The schedule has just changed, so the piece counts for the group that ended are
+				// The schedule or category has just changed, so the piece counts for the group that ended are
 				// printed first, using the category, schedule and type saved from its last row,
 				// before the page break below.
-				if (old_pipe_schedule != dr["pipe_schedule"].ToString() && old_pipe_schedule != "none")
+				if ((old_pipe_schedule != dr["pipe_schedule"].ToString() && old_pipe_schedule != "none")
+					|| (old_pipe_cat != dr["pipe_cat"].ToString() && old_pipe_cat != "none"))
 				{
 					drc = ReportData.readPipeSummary_pieces(old_pipe_cat, old_pipe_schedule, old_pipe_type, color_code).Rows;
 					if (drc.Count > 0 )
@@ -221,6 +222,18 @@ namespace PDFShopRpt
 						{
 							// Adding 4 before each row makes rows 19 points apart instead of the
 							// full 23 that printPieces subtracts.
+							if (lineNo >= 43)
+							{
+								lineNo = 1;
+								pageFooter(page);
+
+								page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
+								currentY = pageHeight - pageHeader(page, title + " (Continued)");
+								currentY -= 2;  // skinny bar below header
+
+								currentY = printPiecesHeader(currentY, lineNo);
+								lineNo++;
+							}
 							currentY += 4; // quarter line before piece detail lines
 							currentY = printPieces(currentY, drp, lineNo);
 							lineNo++;
@@ -228,9 +241,10 @@ namespace PDFShopRpt
 					}
 				}
 
-				// Only a schedule change or a full page forces a break here; unlike the piece
-				// list, a change of category or type alone stays on the same page.
-				if (lineNo >= 43 || (old_pipe_schedule != dr["pipe_schedule"].ToString() && old_pipe_schedule != "none"))
+				// Only a schedule or category change or a full page forces a break here; unlike the piece
+				// list, a change of type alone stays on the same page.
+				if (lineNo >= 43 || (old_pipe_schedule != dr["pipe_schedule"].ToString() && old_pipe_schedule != "none")
+					|| (old_pipe_cat != dr["pipe_cat"].ToString() && old_pipe_cat != "none"))
 				{
 					lineNo = 1;
 					pageFooter(page);
@@ -264,6 +278,18 @@ namespace PDFShopRpt
 				currentY = printPiecesHeader(currentY, lineNo);
 				foreach (DataRow drp in drc)
 				{
+					if (lineNo >= 43)
+					{
+						lineNo = 1;
+						pageFooter(page);
+
+						page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
+						currentY = pageHeight - pageHeader(page, title + " (Continued)");
+						currentY -= 2;  // skinny bar below header
+
+						currentY = printPiecesHeader(currentY, lineNo);
+						lineNo++;
+					}
 					currentY += 4; // quarter line before piece detail lines
 					currentY = printPieces(currentY, drp, lineNo);
 					lineNo++;
