@@ -79,8 +79,13 @@ namespace PDFShopRpt
                   // second header.
                   if (lastCat != dr["cat"].ToString() && lastCat != "none")
                   {
-                     yPos = printHeader(yPos, dr);
-                     lineCnt++; lineCnt++;
+                     if (lineCnt + 2 >= 38)
+                        lineCnt = 38; // header would end the page; the new page prints it instead
+                     else
+                     {
+                        yPos = printHeader(yPos, dr);
+                        lineCnt++; lineCnt++;
+                     }
                   }
 
                   // Pages break on a fixed line count rather than on yPos, so header lines count
