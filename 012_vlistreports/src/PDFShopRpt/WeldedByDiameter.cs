@@ -140,7 +140,7 @@ namespace PDFShopRpt
       x = x + 50;
       // The no-fab flag is anchored 30 units from the right page edge. The header's "No Fab" is
       // right-aligned at the same point.
-      textLine = new PdfTextLine(this.docLayout.FontNormal, 12, pr["not_fabbed"].ToString(), new PdfPoint(pageWidth - 30, currentY));
+      textLine = new PdfTextLine(this.docLayout.FontNormal, 12, pr["not_fabbed"].ToString(), new PdfPoint(pageWidth - 30, currentY)) { Alignment = PdfTextAlignment.Right };
       page.DrawingList.Add(textLine);
 
       return currentY;
@@ -405,7 +405,7 @@ namespace PDFShopRpt
       textLine = new PdfTextLine(this.docLayout.FontBold, 12, hr["pipe_name"].ToString(), new PdfPoint(x, currentY));
       this.page.DrawingList.Add(textLine);
 
-      return lineHeight2 - 5;
+      return currentY;
     }
 
 
