@@ -91,13 +91,13 @@ namespace PDFShopRpt
                 outlet_count = outlets.Count;
                 moveby = 84 + (outlet_count * 12); // headers plus rows
 
-                // Start a new page only when both tests fail. The first is this piece's block (84
-                // plus 12 per outlet). The second is 15 plus 16 for every row in the whole report.
-                // For example, with currentY 300, 20 rows and 5 outlets, moveby is 144, so 300 -
+                // Start a new page when this piece's block (84 plus 12 per outlet) does not fit
+                // above the 50 points kept for the footer.
+                // For example, with currentY 300 and 5 outlets, moveby is 144, so 300 -
                 // 144 = 156, which is not below 50, and no page break happens. With currentY 100
-                // and the same data, 100 - 144 is below 50 and 100 - 15 - 320 is below 50, so the
+                // and the same data, 100 - 144 is below 50, so the
                 // page breaks.
-                if ((currentY - moveby) < 50 && (currentY - 15 - (rows.Count * 16)) < 50)
+                if ((currentY - moveby) < 50)
                 {
                     // change layout if not enough room for a single piece
                     pageFooter(page);
