@@ -57,9 +57,9 @@ namespace PDFStockList
                 if (parts != null)
                     numOfParts = parts.Count;
 
-                // Breaks the page when the part rows, at about 16 units each, would take the
-                // cursor below 100; the image height is not part of this check.
-                if (currentY - 15 - (numOfParts * 16) < 100)
+                // Breaks the page when the part rows, at about 16 units each, or the title bar,
+                // 128-unit image and note would take the cursor below 100.
+                if (Math.Min(currentY - 15 - (numOfParts * 16), currentY - 22 - 128 - 4 - 10) < 100)
                 {
                     pageFooter(page);
                     page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
