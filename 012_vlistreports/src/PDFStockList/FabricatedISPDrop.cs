@@ -33,10 +33,10 @@ namespace PDFStockList
                 // The pieces are read before the fit check so that a line and all of its pieces
                 // start on the same page.
                 DataRowCollection hangerPieces = ReportData.readISPDropPieces(row["gid"].ToString()).Rows;
-                // The fit check allows 15 points for the header and 16 per piece, and keeps 50
-                // points free. For example, at Y 120 with 3 pieces, 120-15-48 = 57, which is not
+                // The fit check allows 19 points for the header and 18 per piece, and keeps 50
+                // points free. For example, at Y 130 with 3 pieces, 130-19-54 = 57, which is not
                 // below 50, so the line stays on the page.
-                if (((currentY - 15) - (hangerPieces.Count * (18 - 2))) < 50)
+                if (((currentY - 19) - (hangerPieces.Count * 18)) < 50)
                 {
                     pageFooter(page);
                     page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
@@ -85,8 +85,8 @@ namespace PDFStockList
             dt = new PdfTextLine(docLayout.FontNormal, 12.0, ((long)pr["piece_id"]).ToString(), new PdfPoint(x, currentY));
             dt.FillColor = colorBlack;
             page.DrawingList.Add(dt);
-            // x is reset to an absolute 30 here instead of moving on from the piece id position.
-            x = 30;
+            // x moves on 30 points from the piece id position.
+            x = x + 30;
             // The qty is shown only for more than one piece, and the (long) cast expects a 64-bit
             // integer column.
             if ((long)pr["qty"] > 1)
