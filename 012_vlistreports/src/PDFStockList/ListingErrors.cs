@@ -36,7 +36,7 @@ namespace PDFStockList
             {
                 // After a page break only the page title is redrawn. The column header is not
                 // repeated.
-                if (currentY < 30)
+                if (currentY - 12 * (countLines(row) - 1) < 30)
                 {
                     pageFooter(page);
                     page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
@@ -112,6 +112,32 @@ namespace PDFStockList
             // same shading.
             colorRow = !colorRow;
             return y;
+        }
+
+        private int countLines(DataRow row)
+        {
+            string piece = res.Str((string)row["message"]);
+            int i = piece.IndexOf("Choices");
+            if (i > 0)
+            {
+                piece = piece.Substring(0, i);
+            }
+            int lines = 0;
+            while (piece.Length > 0)
+            {
+                lines++;
+                int n = 500;
+                if (piece.Length > 100)
+                {
+                    n = piece.Substring(100).IndexOf(" ");
+                }
+                if (piece.Length < n)
+                {
+                    break;
+                }
+                piece = piece.Substring(n + 100);
+            }
+            return lines;
         }
 
         private void writeOutlets(double x, double y, string v1, string v2 = "", string v3 = "", string v4 = "", string v5 = "")
