@@ -295,9 +295,8 @@ namespace PDFStockList
         double estimatePieceHeight(DataRow pr, bool includesPipeFooter)
         {
             double heightOfLine = 23;
-            // A piece with an empty fitting is estimated as one row even when it closes a pipe
-            // with notes, so its notes row is not counted.
-            if (pr["gid"] != DBNull.Value && pr["fitting"] != DBNull.Value && pr["fitting"].ToString().Trim().Length == 0)
+            // A piece with an empty fitting that does not close its pipe is estimated as one row.
+            if (!includesPipeFooter && pr["gid"] != DBNull.Value && pr["fitting"] != DBNull.Value && pr["fitting"].ToString().Trim().Length == 0)
                 return heightOfLine;
 
             if (includesPipeFooter && pr["notes"] != DBNull.Value && pr["notes"].ToString() != "")
