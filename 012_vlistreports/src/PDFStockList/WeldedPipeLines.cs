@@ -53,19 +53,14 @@ namespace PDFStockList
                     var num = drWlos.Count;
                     var reqSpace = 84 + num * 12;
                     // A piece needs 84 points plus 12 per outlet row. If that does not fit above
-                    // the 50-point floor, the line header is drawn again before the piece.
+                    // the 50-point floor, a new page starts and the line header is drawn again
+                    // before the piece.
                     if (currentY - reqSpace < 50)
                     {
-                        // A new page is started only when the room left is short of the 75-point
-                        // band, after allowing 16 points per piece of this line. Otherwise the
-                        // repeated line header stays on the current page.
-                        if (currentY - 15 - drWlps.Count * 16 < 75)
-                        {
-                            currentY = printLegend(currentY - 25, LeftMargin);
-                            pageFooter(page);
-                            page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
-                            currentY = pageHeight - pageHeader(page, "Welded Line");
-                        }
+                        currentY = printLegend(currentY - 25, LeftMargin);
+                        pageFooter(page);
+                        page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
+                        currentY = pageHeight - pageHeader(page, "Welded Line");
                         printLine(currentY, hr);
                         currentY -= 18;
                     }
