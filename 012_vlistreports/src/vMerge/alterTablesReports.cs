@@ -43,9 +43,9 @@ namespace vMerge
 
             if (!lstColumnNames.Contains("visible"))
             {
-                // Renames the existing id column instead of adding a new one, so the table keeps
-                // its column count and every row gets an initial value.
-                strSql = "alter table locations rename id to visible;";
+                // Adds the visible column, so every existing row gets an initial value from the
+                // column default.
+                strSql = "alter table locations add column visible text default 'N';";
                 SqlUtils.executeNonQuery(strSql);
             }
             // Visibility is reset on every start. Only the row with that gid and the rows with
