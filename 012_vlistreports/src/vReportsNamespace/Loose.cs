@@ -4,6 +4,7 @@ namespace vReportsNamespace
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.Runtime.InteropServices;
     using System.Windows.Forms;
     using vListReports.reports.common;
     using BelsaVia;
@@ -58,7 +59,7 @@ namespace vReportsNamespace
                 {
                     try
                     {
-                        outFileName = outFileName.Replace(".pdf", " - LooseOnly.pdf");
+                        outFileName = outFileName.Substring(0, outFileName.Length - ".pdf".Length) + " - LooseOnly.pdf";
                     }
                     catch { }
                 }
@@ -80,7 +81,7 @@ namespace vReportsNamespace
                     }
                     catch (Exception error)
                     {
-                        if (error.Message.Contains("The process cannot access the file") && error.Message.Contains("it is being used by another process."))
+                        if (error is IOException && ((Marshal.GetHRForException(error) & 0xFFFF) == 32 || (Marshal.GetHRForException(error) & 0xFFFF) == 33))
                         {
                             var result = MsgBox.Show(error.Message, MessageBoxButtons.RetryCancel, MessageBoxIcon.Asterisk);
                             if (result == DialogResult.Cancel)
@@ -110,12 +111,14 @@ namespace vReportsNamespace
                     // the file even in VList mode.
                     if (Options.opt.isVList == false || Options.opt.force_pdf_to_screen == 1)
                     {
-                        Process p = new Process();
-                        p.StartInfo.FileName = outFileName;
-                        p.StartInfo.ErrorDialog = true;
-                        p.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-                        p.StartInfo.UseShellExecute = true;
-                        p.Start();
+                        using (Process p = new Process())
+                        {
+                            p.StartInfo.FileName = outFileName;
+                            p.StartInfo.ErrorDialog = true;
+                            p.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+                            p.StartInfo.UseShellExecute = true;
+                            p.Start();
+                        }
                     }
                 }
             }
