@@ -93,12 +93,14 @@ namespace vReportsNamespace
                 }
             }
 
+            bool bSaved = false;
             try
             {
                 var masterMgr = new MasterRptManager();
                 masterMgr.GenerateReport();
                 // Unlike the other reports, the master save also receives the project file name.
                 masterMgr.Save(outFileName, prjFileName);
+                bSaved = true;
                 if ((bShow == true) && !Options.opt.isVList)
                 {
                     Process p = new Process();
@@ -111,8 +113,12 @@ namespace vReportsNamespace
             }
             catch (Exception ex)
             {
-                // Errors are logged and the file name is still returned.
+                // Errors are logged; an empty string is returned when the report was not saved.
                 log.fatal(log.eApp.vReportsNET35, "master.cs unexpected error :" + ex.Message, true);
+                if (!bSaved)
+                {
+                    return "";
+                }
             }
             return outFileName;
         }
