@@ -127,14 +127,13 @@ namespace vReportsNamespace
             }
             catch (Exception e)
             {
-                // Failures are only logged and the path is still returned, so a caller cannot tell
-                // from the result whether the file was written.
+                // Failures are logged and "error" is returned instead of the path.
                 log.fatal(log.eApp.D6, "shop.cs unexpected error :" + e.Message, true);
                 log.fatal(log.eApp.D6, "shop.cs unexpected error :" + e.StackTrace, true);
 
                 log.fatal(log.eApp.D6, "shop.cs unexpected error :" + e.InnerException, true);
                 log.fatal(log.eApp.D6, "shop.cs unexpected error :" + e.GetBaseException(), true);
-
+                return "error";
             }
 
             return fileName;
@@ -248,6 +247,7 @@ namespace vReportsNamespace
             catch (Exception e)
             {
                 log.fatal(log.eApp.D6, "stocklist.cs unexpected error :" + e.Message, true);
+                return "";
             }
 
             return fileName;
