@@ -195,9 +195,10 @@ order by hanger_len desc;
             // The query returns rows ordered by hanger_len descending, so longer pieces are
             // expanded and later placed first; the first-fit placement in optimizeFabRods depends
             // on that order to pack long pieces before short ones.
+            System.Data.IDataReader reader = null;
             try
             {
-                var reader = SqlUtils.reader(sql);
+                reader = SqlUtils.reader(sql);
                 if (reader is null)
                 {
                     return 0;
@@ -292,8 +293,8 @@ order by hanger_len desc;
                                 try
                                 {
                                     // The comparison uses stock_len as a double cast; a stock_len
-                                    // of zero or less with a positive hanger length would never
-                                    // reduce hanger_rod_len here.
+                                    // of zero or less with a positive hanger length gives an empty
+                                    // piece, which ends the load with -1 below.
                                     if (hanger_rod_len > (double)reader["stock_len"])
                                     {
                                         len_str = ((double)reader["stock_len"]).DoubleToFeetString();
@@ -329,6 +330,10 @@ order by hanger_len desc;
                                         description = reader["descr"]?.ToString() ?? string.Empty,
                                         hanger_name = reader["hanger_name"]?.ToString() ?? string.Empty
                                     };
+                                    if (hanger_rod_len2 <= 0)
+                                    {
+                                        throw new InvalidOperationException("Stock length must be greater than zero");
+                                    }
                                     atr_job_rods.Add(hanger_rod);
                                     // A coupling is counted for each piece cut at full stock
                                     // length, and only when couplings were loaded.
@@ -359,6 +364,7 @@ order by hanger_len desc;
             catch (Exception ex)
             {
                 projOptimizer.opt_log("Load Threaded Pipes(2) error - " + ex.ToString(), "ERR");
+                reader?.Close();
                 return -1;
             }
         }
@@ -689,11 +695,12 @@ order by hanger_len desc;
             if (fab_rods == null || fab_rods.Count == 0)
                 return false;
 
-            // First fit: the first rod with the same part number, color when required, and enough
-            // free length takes the piece, even if a tighter fit exists later in the list.
+            // First fit: the first rod with the same part number and diameter, color when required,
+            // and enough free length takes the piece, even if a tighter fit exists later in the list.
             foreach (var raw_rod in fab_rods)
             {
                 if (raw_rod.part_number == hanger_rod.part_number &&
+                    raw_rod.diameter_id == hanger_rod.diameter_id &&
                     (!byColor || string.Equals(raw_rod.color, hanger_rod.color_name, StringComparison.OrdinalIgnoreCase)) &&
                     raw_rod.available_len >= hanger_rod.hanger_len)
                 {
