@@ -69,6 +69,15 @@ namespace vlistreports.Tests
         }
 
         [Fact]
+        public void The_robot_code_gives_a_pipe_length_as_zero_padded_feet_inches_and_quarters()
+        {
+            new Barcode_Generator.robot_pipe().set_pipe_length(13);
+
+            string length = new string(Barcode_Generator.robot_pipe.pipe_length_feet) + new string(Barcode_Generator.robot_pipe.pipe_length_inches) + new string(Barcode_Generator.robot_pipe.pipe_length_quarters);
+            Assert.Equal("01010", length);
+        }
+
+        [Fact]
         public void Rods_take_a_stud_of_the_same_length_share_stock_first_fit_and_split_when_longer_than_stock()
         {
             Atr.AtrHangerRod rod(double length) => new Atr.AtrHangerRod

@@ -85,16 +85,15 @@ namespace vListReports.optimizer
                 if (pipe_length_dbl != 0.0)
                 {
                     int temp1 = (int)pipe_length_dbl / 12;
-                    double temp2 = (((pipe_length_dbl / 12) - temp1) * 12);
+                    double temp2 = pipe_length_dbl - (temp1 * 12);
                     int temp3 = (int)temp2;
                     int temp4 = (int)(((temp2 - temp3) * 4));
-                    // Digits are filled from the left with '0' as the second character, so 4 feet
-                    // becomes "40", not "04", and 2 inches becomes "20". Three-digit feet lose
-                    // their last digit.
-                    pipe_length_feet[0] = temp1.ToString()[0];
-                    pipe_length_feet[1] = temp1.ToString().Length > 1 ? temp1.ToString()[1] : '0';
-                    pipe_length_inches[0] = temp3.ToString()[0];
-                    pipe_length_inches[1] = temp3.ToString().Length > 1 ? temp3.ToString()[1] : '0';
+                    // Digits are zero-padded on the left, so 4 feet becomes "04" and 2 inches
+                    // becomes "02". Three-digit feet lose their last digit.
+                    pipe_length_feet[0] = temp1.ToString("00")[0];
+                    pipe_length_feet[1] = temp1.ToString("00")[1];
+                    pipe_length_inches[0] = temp3.ToString("00")[0];
+                    pipe_length_inches[1] = temp3.ToString("00")[1];
                     pipe_length_quarters[0] = temp4.ToString()[0];
                 }
                 return 0;
@@ -176,7 +175,7 @@ namespace vListReports.optimizer
                         location_feet[0] = temp1.ToString()[0];
                         location_feet[1] = temp1.ToString()[1];
                     }
-                    int temp2 = (int)(((location_inches_dbl / 12) - temp1) * 12);
+                    int temp2 = (int)(location_inches_dbl - (temp1 * 12));
                     if (temp2 < 10)
                     {
                         location_inches[0] = '0';
@@ -188,7 +187,7 @@ namespace vListReports.optimizer
                         location_inches[1] = temp2.ToString()[1];
                     }
                     // Quarters are truncated: a remainder of 0.3 inch gives 1 and 0.74 gives 2.
-                    int temp3 = (int)(((((location_inches_dbl / 12) - temp1) * 12) - temp2) * 4);
+                    int temp3 = (int)(((location_inches_dbl - (temp1 * 12)) - temp2) * 4);
                     location_quarters[0] = temp3.ToString()[0];
                 }
                 return 0;
@@ -379,10 +378,10 @@ namespace vListReports.optimizer
                         index = outlet_sizes.ToUpper().IndexOf("X");
                         outlet_sizes = outlet_sizes.Substring(index + 1, outlet_sizes.Length - index - 1);
                     }
-                    // The "¼" here is replaced with "3/4". Also, 1 1/4 only matches the hyphenated
+                    // The "¼" here is replaced with "1/4". Also, 1 1/4 only matches the hyphenated
                     // "1-1/4"; a spaced "1 1/4" matches "1/4"'s neighbour test "1/2" no, and falls
                     // through to '0'.
-                    outlet_sizes = outlet_sizes.Replace("½", "1/2").Replace("¼", "3/4");
+                    outlet_sizes = outlet_sizes.Replace(" ½", "½").Replace("½", " 1/2").Replace("¼", "1/4");
                     if (outlet_sizes.Contains("2 1/2"))
                         outlet_diameter[0] = '7'; // 2 1/2'
                     else if (outlet_sizes.Contains("1 1/2"))
