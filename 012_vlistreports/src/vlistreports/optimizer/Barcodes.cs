@@ -50,7 +50,7 @@ namespace vListReports.optimizer
                     cmdWPC.CommandText = weld_piece_select;
                     cmdWPC.Parameters.Add(":weld_piece_gid", DbType.String).Value = weld_piece_gid;
 
-                    SQLiteDataReader readerWPC = cmdWPC.ExecuteReader();
+                    using (SQLiteDataReader readerWPC = cmdWPC.ExecuteReader())
                     if (readerWPC != null)
                     {
                         while (readerWPC.Read())
@@ -108,9 +108,9 @@ namespace vListReports.optimizer
                             }
                             else if (index == 10)
                             {
-                                // The tenth row likewise closes the second barcode with eight
-                                // zeros and starts the third.
-                                barCodes2 += "00000000";
+                                // The tenth row likewise closes the second barcode, padding it
+                                // to 40 characters with zeros, and starts the third.
+                                barCodes2 = barCodes2.PadRight(40, '0');
                                 barCodes3 = barCodes;
                             }
                             else if (index == 12)
@@ -194,12 +194,17 @@ namespace vListReports.optimizer
                         quarters = 2;
                     if (frac > 0.50 && frac <= 0.75)
                         quarters = 3;
-                    // The remainder is always below 1 here, so this rollover branch does not run.
-                    // A remainder above 0.75 leaves quarters at 0.
-                    if (frac >= 1)
+                    // A remainder above 0.75 rounds up to the next whole inch, carrying into feet.
+                    if (frac > 0.75)
                     {
                         quarters = 0;
                         intInch += 1;
+                        if (intInch >= 12)
+                        {
+                            intInch = 0;
+                            intFt += 1;
+                            feet = intFt >= 10 ? intFt.ToString() : intFt.ToString().PadLeft(2, '0');
+                        }
                     }
                     if (intInch < 10)
                         inches = intInch.ToString().PadLeft(2, '0');
@@ -210,17 +215,18 @@ namespace vListReports.optimizer
                     quarters = 0;
             }
 
-            // IndexOf("x") > 0 means a reducing size such as "2 x 1". In that case the whole
-            // string never equals "1" to "4" after trimming, so the port size code stays 0.
+            // IndexOf("x") > 0 means a reducing size such as "2 x 1". In that case the port size
+            // is taken from the part after the last "x".
             if (fit_sizes.IndexOf("x") > 0)
             {
-                if (fit_sizes.Trim() == "1")
+                string portSize = fit_sizes.Substring(fit_sizes.LastIndexOf("x") + 1).Trim();
+                if (portSize == "1")
                     port_size_code = 3;
-                if (fit_sizes.Trim() == "2")
+                if (portSize == "2")
                     port_size_code = 6;
-                if (fit_sizes.Trim() == "3")
+                if (portSize == "3")
                     port_size_code = 8;
-                if (fit_sizes.Trim() == "4")
+                if (portSize == "4")
                     port_size_code = 9;
             }
             else
@@ -264,14 +270,13 @@ namespace vListReports.optimizer
                 fit_code = 0;
 
 
-            // Only fit_pos 1 and 2 map to nonzero values. For 2 the second assignment wins, so the
-            // result is 4; every other position gives 0.
+            // Only fit_pos 1, 2 and 3 map to nonzero values; every other position gives 0.
             coord_location_code = 0;
             if (fit_pos == 1)
                 coord_location_code = 1;
             if (fit_pos == 2)
                 coord_location_code = 3;
-            if (fit_pos == 2)
+            if (fit_pos == 3)
                 coord_location_code = 4;
             if (fit_pos == 5)
                 coord_location_code = 0;
