@@ -22,8 +22,8 @@ namespace vListReports.optimizer
 
             if (projOptimizer.is_vfab)
             {
-                // print_nice_labels and clearNiceLabelFiles_welded always use the project-name
-                // path, so they do not see the gid-named file written here.
+                // print_nice_labels always uses the project-name
+                // path, so it does not see the gid-named file written here.
                 fileNameWeldedSeldect = fileNameWeldedPath;
             }
 
@@ -101,8 +101,8 @@ namespace vListReports.optimizer
                                     foreach (nice_label_variable v in label.variables)
                                     {
 
-                                        // Each variable becomes one XML line. Only "&" is escaped,
-                                        // so values with "<" or "'" are written raw.
+                                        // Each variable becomes one XML line. Values have "&", "<"
+                                        // and ">" escaped.
                                         string nice_label_line = v.variable_file_line;
                                         fileLines.Add(nice_label_line);
 
@@ -140,11 +140,11 @@ namespace vListReports.optimizer
 
         }
         /// <summary>
-        /// Deletes only the project-name file, not the gid-named file that vfab projects use.
+        /// Deletes the welded file, using the gid-named file for vfab projects.
         /// </summary>
         public static int clearNiceLabelFiles_welded()
         {
-            string fileNameWelded = projOptimizer.output_folder + projOptimizer.project_name + "_NICE_W.XML";
+            string fileNameWelded = projOptimizer.is_vfab ? projOptimizer.output_folder + projOptimizer.vfm_project_gid.ToString() + "_NICE_W.XML" : projOptimizer.output_folder + projOptimizer.project_name + "_NICE_W.XML";
 
             try
             {
@@ -362,7 +362,7 @@ namespace vListReports.optimizer
                     {
                         // The variable name is not escaped and sits inside single quotes, so a
                         // quote in the name breaks the XML.
-                        return @"<variable name='" + variable_name + "'>" + variable_value.Replace("&", "&amp;") + "</variable>";
+                        return @"<variable name='" + variable_name + "'>" + variable_value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</variable>";
                     }
                     else
                     {
