@@ -427,7 +427,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                     }
                     catch
                     {
-                        reader.Close();
+                        continue;
                     }
                 }
                 reader.Close();
@@ -603,8 +603,8 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         {
                                             this.insert_plug_w(o.d1, 1);
                                             this.insert_plug_w(o.d2, 1);
+                                            this.doDebugLog(pipe_section_id, "Plug", 1, o.d1, "tee", o.fitting + " " + o.fitting_sizes_str);
                                             this.doDebugLog(pipe_section_id, "Plug", 1, o.d2, "tee", o.fitting + " " + o.fitting_sizes_str);
-                                            this.doDebugLog(pipe_section_id, "Plug", 1, o.d3, "tee", o.fitting + " " + o.fitting_sizes_str);
                                         }
                                         else
                                         {
@@ -1102,8 +1102,8 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                             this.doDebugLog(pipe_section_id, "Start Cap", 1, pipe_diameter_id, "NIPPLE", pipe_schedule);
                         }
                         //might have to have an outlet cut, so no caps, but need to test all outlets
-                        if (!string.IsNullOrEmpty(fit_global) && (!fit_global.ToLower().Contains("no fitting") ||
-                            !string.IsNullOrEmpty(fit_global_start)) && !fit_global_start.ToLower().Contains("no fitting")) //Have to test for cut ends anywhere else
+                        if ((!string.IsNullOrEmpty(fit_global) && !fit_global.ToLower().Contains("no fitting")) ||
+                            (!string.IsNullOrEmpty(fit_global_start) && !fit_global_start.ToLower().Contains("no fitting"))) //Have to test for cut ends anywhere else
                         {
                             string make_on_1 = g.make_on;
                             string make_on_2 = g.make_on_start;
@@ -1139,7 +1139,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                             rfd3 = g.fit_d3;
                                             rfd4 = g.fit_d4;
                                             rfd5 = g.fit_second_d1;
-                                            fittt_name = fit_global.ToLower();
+                                            fittt_name = fit_global?.ToLower() ?? "";
                                             fit_sizes = g.fit_sizes;
                                             fit_diameters = fit_global + " " + fit_sizes;
                                             // drillholes marks the end-fitting pass,
@@ -1156,7 +1156,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                             rfd2 = g.fit_start_d2;
                                             rfd3 = g.fit_start_d3;
                                             rfd4 = g.fit_start_d4;
-                                            fittt_name = fit_global_start.ToLower();
+                                            fittt_name = fit_global_start?.ToLower() ?? "";
                                             fit_sizes = g.fit_start_sizes;
                                             fit_diameters = fit_global_start + " " + fit_sizes;
                                             drillholes = false;
@@ -1169,7 +1169,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                             rfd2 = g.fit_second_d2;
                                             rfd3 = g.fit_second_d3;
                                             rfd4 = g.fit_second_d4;
-                                            fittt_name = fit_global_second.ToLower();
+                                            fittt_name = fit_global_second?.ToLower() ?? "";
                                             fit_sizes = g.fit_second_sizes;
                                             fit_diameters = fit_global_second + " " + fit_sizes;
                                             drillholes = false;
@@ -1324,7 +1324,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                                     this.insert_plug_t(rfd4, 1);
                                                     this.doDebugLog(pipe_section_id, "Plug", 1, rfd4, "NIP-CROSS", fit_diameters);
                                                 }
-                                                else if (rfd4 != rfd5)
+                                                else if (rfd4 == rfd5)
                                                 {
                                                     this.insert_plug_t(rfd1, 1);
                                                     this.doDebugLog(pipe_section_id, "Plug", 1, rfd1, "NIP-CROSS", fit_diameters);
