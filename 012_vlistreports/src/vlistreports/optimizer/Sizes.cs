@@ -129,7 +129,7 @@ namespace vListReports.optimizer
                     }
                     catch
                     {
-                        rdr.Close();
+                        continue;
                     }
                 }
 
