@@ -752,9 +752,10 @@ namespace vListReports.optimizer
             {
                 sql = sql + "ORDER BY tp.color_name, tl.line_name, tp.piece_id;";
             }
+            SQLiteDataReader reader = null;
             try
             {
-                SQLiteDataReader reader = SqlUtils.reader(sql);
+                reader = SqlUtils.reader(sql);
                 if (reader == null) return 0;
                 nippleList = new List<Nipple>();
                 // Column ordinals are resolved once before the loop. Renaming a column alias in
@@ -824,7 +825,7 @@ namespace vListReports.optimizer
                     string makeon_start = reader.IsDBNull(makeon_start_ord) ? string.Empty : reader.GetString(makeon_start_ord);
                     string nip_name = reader.IsDBNull(nip_name_ord) ? string.Empty : reader.GetString(nip_name_ord);
                     string nip_short_name = reader.IsDBNull(nip_short_name_ord) ? string.Empty : reader.GetString(nip_short_name_ord);
-                    int is_close_nipple = reader.GetInt32(is_close_nipple_ord);
+                    int is_close_nipple = reader.IsDBNull(is_close_nipple_ord) ? 0 : reader.GetInt32(is_close_nipple_ord);
                     string fitting = reader.IsDBNull(fitting_ord) ? string.Empty : reader.GetString(fitting_ord);
                     string fit_sizes = reader.IsDBNull(fit_sizes_ord) ? string.Empty : reader.GetString(fit_sizes_ord);
                     // COALESCE in the query makes the fitting size ids 0 instead of NULL when
@@ -914,6 +915,7 @@ namespace vListReports.optimizer
             catch (Exception ex)
             {
                 projOptimizer.opt_log("Load Nipples error - " + ex.ToString(), "ERR");
+                reader?.Close();
                 return -1;
             }
         }
@@ -948,6 +950,10 @@ namespace vListReports.optimizer
                     int fit_start_d2;
                     int fit_start_d3;
                     int fit_start_d4;
+                    int fit_second_d1;
+                    int fit_second_d2;
+                    int fit_second_d3;
+                    int fit_second_d4;
                     int is_close_nipple;
                     for (int i = 0; i < total_qty; i++)
                     {
@@ -1072,10 +1078,14 @@ namespace vListReports.optimizer
                             nip.fit_start_d4 = fit_start_d4;
                             nip.fitting_second = reader["fitting_second"].ToString();
                             nip.fit_second_sizes = reader["fit_sizes_second"].ToString();
-                            nip.fit_second_d1 = fit_start_d1;
-                            nip.fit_second_d2 = fit_start_d2;
-                            nip.fit_second_d3 = fit_start_d3;
-                            nip.fit_second_d4 = fit_start_d4;
+                            int.TryParse(reader["fit_second_d1"].ToString(), out fit_second_d1);
+                            int.TryParse(reader["fit_second_d2"].ToString(), out fit_second_d2);
+                            int.TryParse(reader["fit_second_d3"].ToString(), out fit_second_d3);
+                            int.TryParse(reader["fit_second_d4"].ToString(), out fit_second_d4);
+                            nip.fit_second_d1 = fit_second_d1;
+                            nip.fit_second_d2 = fit_second_d2;
+                            nip.fit_second_d3 = fit_second_d3;
+                            nip.fit_second_d4 = fit_second_d4;
                             nippleList.Add(nip);
 
                             rw_count++;
@@ -1151,9 +1161,11 @@ namespace vListReports.optimizer
                         threadedStockPipes.Add(tsp);
                         rw_count++;
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        projOptimizer.opt_log("Load Threaded Stockpipes error - " + ex.ToString(), "ERR");
                         reader.Close();
+                        return -1;
                     }
                 }
                 reader.Close();
