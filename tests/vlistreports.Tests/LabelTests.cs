@@ -11,10 +11,10 @@ namespace vlistreports.Tests
     public class LabelTests
     {
         // The labels job of the hand-made project: its files in the output folder.
-        static string labels()
+        static string labels(Action<Options> set = null)
         {
             string project = Jobs.Project();
-            Options.read(Jobs.WriteOptions(project, Options.eReportType.Labels, options => { options.doWeldLabels = 1; options.doThreadLabels = 1; }));
+            Options.read(Jobs.WriteOptions(project, Options.eReportType.Labels, options => { options.doWeldLabels = 1; options.doThreadLabels = 1; set?.Invoke(options); }));
             vListReports.App.process();
             return Jobs.Output(project) + "Warehouse 7";
         }
@@ -33,6 +33,14 @@ namespace vlistreports.Tests
             Assert.Contains("<!DOCTYPE html>", File.ReadAllText(files + "_thd_lbl_preview.html"));
             Assert.Contains("<variable name='label_type'>welded</variable>", File.ReadAllText(files + "_NICE_W.XML"));
             Assert.Contains("<variable name='label_type'>threaded</variable>", File.ReadAllText(files + "_NICE_T.XML"));
+        }
+
+        [Fact]
+        public void A_print_range_writes_the_welded_labels_of_that_range()
+        {
+            string files = labels(options => { options.doWeldRange = 1; options.wFrom = 3; options.wTo = 4; });
+
+            Assert.Equal(2, File.ReadAllText(files + "_wld_labels.lbl").Split("^XZ").Length - 1);
         }
 
         [Fact]

@@ -280,7 +280,7 @@ namespace vListReports.optimizer
                             // The QR text is built from the prefix, the piece GUID, the robot pipe
                             // code and the padded robot outlet codes.
                             string qr_url = $"{qr_url_prefix + qr_qr_code.ToString() + "#robot=" + qr_robot_pipe_code + all_robot_bar_codes + "&e=1"}";
-                            cmd = $"^A0N,30,33^FO650,10^BQN,2,3,H,7 ^FDMA,{qr_url}&e=1^FS";
+                            cmd = $"^A0N,30,33^FO650,10^BQN,2,3,H,7 ^FDMA,{qr_url}^FS";
                             nl.addVar("qrcode_value", qr_url);
                             lblFile.Add(cmd);
                         }
@@ -714,7 +714,7 @@ namespace vListReports.optimizer
                                 {
                                     // Rounding up can reach 12 inches, which is then carried into
                                     // the feet. For example, 1 ft 11.9 in becomes 2' - 0".
-                                    ft_rem = ft_rem + 1;
+                                    ft_rem = Math.Floor(ft_rem) + 1;
                                     if (ft_rem == 12)
                                     {
                                         ft = ft + 1;
@@ -1105,7 +1105,7 @@ namespace vListReports.optimizer
                 {
                     foreach (string lbl in lblFile)
                     {
-                        if (my_from != 0 && my_to != 0)
+                        if (optimizer.projOptimizer.doWeldRange != 1 && my_from != 0 && my_to != 0)
                         {
                             if (counter >= my_from && counter <= my_to)
                             {
@@ -1466,9 +1466,9 @@ namespace vListReports.optimizer
                 {
                     foreach (ThreadedPreviewLabel dr2 in prevPreviewLabelSort)
                     {
-                        // This filters by position in sort_order, in the same way as the welded
-                        // preview.
-                        if (my_from != 0 && my_to != 0)
+                        // This filters by position in sort_order, unless the labels were already
+                        // selected by range when they were generated.
+                        if (optimizer.projOptimizer.doThreadRange != 1 && my_from != 0 && my_to != 0)
                         {
                             if (counter >= my_from && counter <= my_to)
                             {
@@ -2102,7 +2102,10 @@ namespace vListReports.optimizer
             clearWldLabelfile();
 
 
-            addWeldedLabels();
+            if (addWeldedLabels() < 0)
+            {
+                weldedLabels.Clear();
+            }
 
             NiceLabels.NiceLabelJob.init();
             NiceLabels.NiceLabelJob.user = "vList";
