@@ -1141,9 +1141,9 @@ namespace vListReports.optimizer
 
                     string strHTML = "";
                     string report2 = "";
-                    thisScrap = (double)stockPipes.scrap / 12;
                     if (prevSched != stockPipes.stock_pipe_sched || prevDia != stockPipes.stock_diameter_dbl) // new pipe!
                     {
+                        thisScrap = (double)stockPipes.scrap / 12;
                         using (StreamWriter w = new StreamWriter(file_name, true))
                         {
                             strHTML = "<tr><td colspan=10 style=\"border-bottom:solid 1px black;\">PIPE:<b>  " + stockPipes.stock_diameter_dbl.ToString() + "\"   " + stockPipes.stock_pipe_sched + "   " + ((double)stockPipes.stock_length / 12).ToString("#.##") + "</td></tr>";
@@ -1157,7 +1157,7 @@ namespace vListReports.optimizer
                             w.WriteLine("<tr><td colspan=\"12\" style=\"border-bottom: solid 1px silver;\"> </td></tr>");
                             if (thisScrap > 0)
                             {
-                                strHTML = "<tr><td align=\"center\">Scrap " + stockPipes.scrap.ToString() + "</td><td align=\"center\">" + thisScrap.ToString("#.##") + " FT</td></tr>";
+                                strHTML = "<tr><td align=\"center\">Scrap</td><td align=\"center\">" + thisScrap.ToString("#.##") + " FT</td></tr>";
                             }
                             else
                             {
@@ -1373,7 +1373,7 @@ namespace vListReports.optimizer
                 span.Duration().Hours > 0 ? string.Format("{0:0} hour{1}, ", span.Hours, span.Hours == 1 ? string.Empty : "s") : string.Empty,
                 span.Duration().Minutes > 0 ? string.Format("{0:0} minute{1}, ", span.Minutes, span.Minutes == 1 ? string.Empty : "s") : string.Empty,
                 span.Duration().Seconds > 0 ? string.Format("{0:0} second{1} ", span.Seconds, span.Seconds == 1 ? string.Empty : "s") : string.Empty,
-                span.Duration().Milliseconds > 0 ? string.Format("{0:0} m{1}", span.Milliseconds, span.Milliseconds == 1 ? string.Empty : "s") : string.Empty);
+                span.Duration().Milliseconds > 0 ? string.Format("{0:0} millisecond{1}", span.Milliseconds, span.Milliseconds == 1 ? string.Empty : "s") : string.Empty);
 
             // Only a trailing ", " is trimmed. It appears when the smallest non-zero part is days,
             // hours or minutes, so exactly 2 minutes gives "2 minutes".
@@ -1466,12 +1466,12 @@ namespace vListReports.optimizer
 
                     plugsAndCaps.doPlugsAndCaps_Trapeze();
 
+                    // Saved loose parts are cleared before writing, so running this again
+                    // replaces the rows instead of adding duplicates.
+                    plugsAndCaps.clearLoose();
                     if (PlugsAndCaps.plugs_and_caps_loose.Count > 0)
                     {
                         progressHandler("Saving Plugs and Caps");
-                        // Saved loose parts are cleared before writing, so running this again
-                        // replaces the rows instead of adding duplicates.
-                        plugsAndCaps.clearLoose();
                         plugsAndCaps.writeLoose();
                     }
                     if (configCommon.isFenmenixMachine)
