@@ -244,7 +244,7 @@ namespace vListReports.optimizer
 
 
                     }
-                    return -1;
+                    return 0;
                 }
                 catch (Exception ex)
                 {
@@ -443,8 +443,8 @@ namespace vListReports.optimizer
                     command.Parameters.Add(":weld_line_gid", DbType.String).Value = pipe.weld_lines_gid;
                     command.Parameters.Add(":weld_piece_gid", DbType.String).Value = pipe.weld_pieces_gid;
 
-                    SQLiteDataReader reader = command.ExecuteReader();
-
+                    using (SQLiteDataReader reader = command.ExecuteReader())
+                    {
                     if (reader == null)
                     {
                         return rslt_outlets;
@@ -515,6 +515,7 @@ namespace vListReports.optimizer
 
 
                     reader.Close();
+                    }
                 }
             }
             catch (Exception ex)
@@ -558,9 +559,10 @@ namespace vListReports.optimizer
             {
                 weldedSql += "ORDER BY color_name, pipe_schedule, pipe_diameter_dbl DESC, section_id;";
             }
+            SQLiteDataReader reader = null;
             try
             {
-                SQLiteDataReader reader = vListReports.reports.common.SqlUtils.reader(weldedSql);
+                reader = vListReports.reports.common.SqlUtils.reader(weldedSql);
 
                 if (reader == null)
                 {
@@ -704,6 +706,7 @@ namespace vListReports.optimizer
             catch (Exception ex)
             {
                 projOptimizer.opt_log("Loading Welded Pipes(2) - " + ex.ToString(), "ERR");
+                reader?.Close();
                 return -1;
             }
         }
@@ -762,7 +765,6 @@ namespace vListReports.optimizer
                     }
                     catch
                     {
-                        reader.Close();
                         continue;
                     }
                 }
@@ -1640,9 +1642,8 @@ namespace vListReports.optimizer
             {
                 foreach (WeldedFabStockPipe wp in weldedStockPipes)
                 {
-                    // Duplicates are detected by substring, so a sub-category whose name is
-                    // contained in one already listed is skipped.
-                    if (!_pipe_types.Contains(wp.pipe_sub_cat))
+                    // Duplicates are detected by comparing against each name already listed.
+                    if (!_pipe_types.Split(new[] { ", " }, StringSplitOptions.None).Contains(wp.pipe_sub_cat))
                     {
                         if (cnt == 0)
                         {
@@ -1855,7 +1856,7 @@ namespace vListReports.optimizer
             {
                 _digit_9 = 3;
             }
-            if (fit_pos == 2)
+            if (fit_pos == 3)
             {
                 _digit_9 = 4;
             }
