@@ -194,7 +194,7 @@ namespace vListReports.reports.common
 
             // SUM over no rows yields NULL, which reads back as an empty string, so the loop shows
             // it as 0. The sort column fixes the display order across the UNION.
-            var dr = SqlUtils.reader("select 'Thread Pieces' as c0, sum(tl.qty*tp.qty) as c1, '10' as sort from ThreadPieces tp join ThreadLines tl on tl.gid=tp.line_gid and tl.deleted_at is null " +
+            var dr = SqlUtils.reader("select 'Thread Pieces' as c0, sum(tl.qty*tp.qty) as c1, '10' as sort from ThreadPieces tp join ThreadLines tl on tl.gid=tp.line_gid and tl.deleted_at is null where tp.deleted_at is null " +
                                     "UNION select 'Weld Pieces' as c0, sum(wl.qty) c1,'20' as sort from WeldPieces wp join WeldLines wl on wl.gid=wp.line_gid and wl.deleted_at is null where wp.deleted_at is null " +
                                     "and wp.gid not in(select weld_piece_gid from WeldOutLets where component_gid = '00f48461-81ab-4e18-86f3-DoNotFab') " +
                                     "UNION select 'Fab Hangers' as c0, sum(qty) as c1,'40' as sort from HangerLines where deleted_at is null and  fabricate_hanger='1' " +
