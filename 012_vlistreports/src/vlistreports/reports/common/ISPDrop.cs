@@ -33,10 +33,12 @@ namespace vListReports.reports.common
             {
                 DataRowCollection dpr = ReportData.readISPDropPieces(dr["gid"].ToString()).Rows;
 
-                // Checks whether the line header plus 16 per piece fits above a 50-point bottom
-                // limit, and starts a new page if not. A line with more pieces than fit on one
-                // page still overflows.
-                if (currentY - 15 - (dpr.Count * 16) < 50)
+                // Checks whether the line header plus 18 per piece (and 18 per note) fits above a
+                // 50-point bottom limit, and starts a new page if not. A line with more pieces
+                // than fit on one page still overflows.
+                double needed = 18 + (dpr.Count * 18);
+                foreach (DataRow dpn in dpr) { if (dpn["notes"].ToString() != "") needed += 18; }
+                if (currentY - needed < 50)
                 {
                     this.pageFooter(this.page);
                     page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
@@ -148,8 +150,7 @@ namespace vListReports.reports.common
             page.DrawingList.Add(info = new PdfTextLine(docLayout.FontNormal, 12, pr["end_prep"].ToString(), new PdfPoint(pageWidth - 10, currentY)));
 
             string notes = pr["notes"].ToString();
-            // Notes take an extra 18-point row, which the page-break estimate of 16 per piece does
-            // not include.
+            // Notes take an extra 18-point row, which the page-break estimate includes.
             if (notes != "")
             {
                 currentY = currentY - 18;
