@@ -76,7 +76,7 @@ namespace vListReports.reports.common
     public int force_pdf_to_screen { get; set; }
 
     [JsonIgnore]
-    public string pdfName { get { return projectFullPath.Replace(".vlist", " - " + Options.opt.reportType.ToString() + ".pdf"); } }
+    public string pdfName { get { return Path.ChangeExtension(projectFullPath, null) + " - " + Options.opt.reportType.ToString() + ".pdf"; } }
     /// <summary>
     /// Reads the static opt, so every instance gives the same answer.
     /// </summary>
