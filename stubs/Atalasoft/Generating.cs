@@ -151,6 +151,8 @@ namespace Atalasoft.PdfDoc.Generating.ResourceHandling
             return fontName;
         }
 
+        public bool Contains(string resourceName) => names.Contains(resourceName);
+
         internal XFont Create(string resourceName, double size)
         {
             string family = resourceName ?? "Arial";

@@ -34,13 +34,15 @@ namespace vListReports.reports.common
         {
           // The image is added once per document under logoName, but the size is updated on every
           // call.
-          if (!pdf.Resources.Images.Contains(logoName))
+          bool added = !pdf.Resources.Images.Contains(logoName);
+          if (added)
           {
             pdf.Resources.Images.AddImage(logoName, tstimage);
           }
 
           logoWidth = tstimage.Width;
           logoHeight = tstimage.Height;
+          if (!added) tstimage.Dispose();
         }
       }
       catch
@@ -51,11 +53,11 @@ namespace vListReports.reports.common
 
     public static string GetResourceName(string fontName, GlobalResources resources)
     {
-      // The cache is shared by all documents, so one font name keeps the resource name from its
-      // first document.
-      string resourceName; if (fontNameToResourceName.TryGetValue(fontName, out resourceName)) return resourceName;
+      // The cache is shared by all documents; a cached name is reused only when the given
+      // resources already hold that font.
+      string resourceName; if (fontNameToResourceName.TryGetValue(fontName, out resourceName) && resources.Fonts.Contains(resourceName)) return resourceName;
       resourceName = resources.Fonts.AddFromFontName(fontName);
-      fontNameToResourceName.Add(fontName, resourceName);
+      fontNameToResourceName[fontName] = resourceName;
       return resourceName;
     }
 
@@ -80,7 +82,6 @@ namespace vListReports.reports.common
       }
       catch
       {
-        logoWidth = 0;
       }
     }
 
