@@ -271,7 +271,7 @@ namespace vListReports.reports.common
         {
             get
             {
-                double.TryParse((string) Regkey.getKeyLU("StockListTraceBreakAboveSizeV", "2.5", title),
+                double.TryParse((string) Regkey.getKeyLU("StockListTraceBreakAboveSizeV", 2.5.ToString(), title),
                     out var retVal);
                 return retVal;
             }
@@ -288,7 +288,7 @@ namespace vListReports.reports.common
         {
             get
             {
-                double.TryParse((string) Regkey.getKeyLU("StockListTraceBreakBelowSizeV", "2.5", title),
+                double.TryParse((string) Regkey.getKeyLU("StockListTraceBreakBelowSizeV", 2.5.ToString(), title),
                     out var retVal);
                 return retVal;
             }
