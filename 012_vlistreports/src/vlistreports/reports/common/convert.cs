@@ -47,6 +47,10 @@ namespace vListReports.reports.common
             { "1/2", 0.5 },
             { "3/4", 0.75 },
             {"ONE", 1.0 },
+            { "1/8", 0.125 },
+            { "3/8", 0.375 },
+            { "5/8", 0.625 },
+            { "7/8", 0.875 },
         };
 
         /// <summary>
@@ -73,7 +77,7 @@ namespace vListReports.reports.common
             }
 
             // Mixed glyphs have already been expanded, so "½" no longer blocks this digit check.
-            if (!long.TryParse(sFormatted.Replace("/", "").Replace("'", "").Replace(" ", ""), out _))
+            if (!long.TryParse(sFormatted.Replace("/", "").Replace("'", "").Replace(" ", "").Replace("ONE", ""), out _))
             {
                 return 0;
             }
@@ -212,7 +216,7 @@ namespace vListReports.reports.common
             else if (fract > 0)
             {
                 var three = fractionToInches.Where(x => x.Value >= fract).FirstOrDefault().Key;
-                tmp += " " + ThreeToOne[three];
+                tmp += " " + (ThreeToOne.TryGetValue(three, out var one) ? one : three);
             }
             return tmp;
         }
