@@ -45,6 +45,7 @@ namespace vListReports.reports.common.data
                     return;
                 }
 
+                int converted = 0;
                 foreach (DataRow dr in dt.Rows)
                 {
                     string weld_outlet_gid = dr["weld_outlet_gid"]?.ToString() ?? "";
@@ -82,7 +83,7 @@ namespace vListReports.reports.common.data
                         " where c.component_type = " + (int)Components.eComponentType.DrillHole + " and cp.d1 = " + d3.ToString() + " limit 1;", true);
 
                     // Outlets without a matching drill-hole part are logged and left unchanged.
-                    // They are still counted in the final message.
+                    // They are not counted in the final message.
                     if (outletPartObj == null)
                     {
                         log.warn(log.eApp.fab, "MechTee.ProcessOnLoad: no drill-hole part found for size id d1=" + d3.ToString());
@@ -103,12 +104,13 @@ namespace vListReports.reports.common.data
                     // query does not filter on these values, so once the outlet points at a
                     // drill-hole component it is no longer selected on later loads.
                     SqlUtils.executeNonQuery("update WeldOutLets set component_part_gid = '" + SqlUtils.fixText(drillPartGid) + "', component_gid = '" + SqlUtils.fixText(drillCompGid) + "', make_on='N', notes='Moved to Loose'  where gid = '" + SqlUtils.fixText(weld_outlet_gid) + "';");
+                    converted++;
                 }
 
                 // Listeners are notified once after all rows, whether or not any row actually
                 // changed.
                 events?.Invoke("MechTee");
-                MsgBox.Show(count.ToString() + " Mech Tee outlet(s) converted to drill holes and original part(s) copied to Loose Parts.", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MsgBox.Show(converted.ToString() + " of " + count.ToString() + " Mech Tee outlet(s) converted to drill holes and original part(s) copied to Loose Parts.", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
             catch (Exception ex)
             {
