@@ -119,6 +119,10 @@ namespace vListReports.reports.common
         bFileLoading = false;
         return 1;
       }
+      finally
+      {
+        bFileLoading = false;
+      }
 
       start_instant.Stop();
       var duration = start_instant.Elapsed;
