@@ -173,7 +173,7 @@ namespace vListReports.reports.common
             // Each UNION branch carries a text sort key so the rows come out in a fixed order.
             // UNION also drops exact duplicate rows.
             string sql = @"select 'Thread Pieces' as c0, sum(tl.qty*tp.qty) as c1, '10' as sort from ThreadPieces tp 
- join ThreadLines tl on tl.gid=tp.line_gid and tl.deleted_at is null 
+ join ThreadLines tl on tl.gid=tp.line_gid and tl.deleted_at is null where tp.deleted_at is null 
 UNION select 'Weld Pieces' as c0, sum(wl.qty) c1,'20' as sort from WeldPieces wp 
  join WeldLines wl on wl.gid=wp.line_gid and wl.deleted_at is null where wp.deleted_at is null
 UNION select 'Fab Hangers' as c0, sum(qty) as c1,'40' as sort from HangerLines where deleted_at is null and  fabricate_hanger='1'
