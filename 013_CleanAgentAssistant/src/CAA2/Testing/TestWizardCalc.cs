@@ -19,6 +19,7 @@ namespace CAA2.Testing {
 			// failure test mode ends.
 			var ret = CleanAgentAssistant.helpers.fileManager.saveAsProject(false, configNameSpace.configCAA.vikingDesignManagerWork() + title + ".mxdm");
 			if (ret != 0 ) {
+				Tests.wizardShownEvent -= XWizardFrame_wizardShownEvent;
 				Tests.stopTesting();
 				return;
 			}
