@@ -34,9 +34,10 @@ namespace Calculations
             {
                 if (conc < 4.2 || conc > 6.0)
                 {
-                    // The negative vent value is cleared so that an old result is not shown
+                    // The vent values are cleared so that an old result is not shown
                     // alongside an invalid concentration.
                     table.vent.XX_neg = 0;
+                    table.vent.XX_pos = 0;
                     const string ErrorMessageConcentrationsHighLow="For FSSA vent calculations, the concentration must be >=4.2% and <=6%";
                     log.fatal(log.eApp.Calc, ErrorMessageConcentrationsHighLow, false);
                     return res.Str(ErrorMessageConcentrationsHighLow);
@@ -109,9 +110,9 @@ namespace Calculations
             double lvrn = getLVRN(negative_pressure, relative_humidity, concentration, discharge_time);
             double lvrp = getLVRP(positive_pressure, relative_humidity, concentration, discharge_time);
 
-            // A negative vent ratio returns -1, which is stored as the vent area without any
+            // A negative or undefined vent ratio returns -1, which is stored as the vent area without any
             // further check.
-            if (lvrn < 0 || lvrp < 0)
+            if (double.IsNaN(lvrn) || double.IsNaN(lvrp) || lvrn < 0 || lvrp < 0)
             {
                 return (-1);
             }
