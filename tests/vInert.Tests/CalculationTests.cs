@@ -127,5 +127,20 @@ namespace vInert.Tests
             Assert.Equal(Math.Round(20.9 * Math.Exp(-share), 2), (double)room["tNormO2"], 6);
             Assert.True((double)room["tMaxAgent"] > (double)room["tNormAgent"]);
         }
+
+        [Fact]
+        public void ARoomWithoutNozzlesOfItsOwnTakesItsShareOfTheStoredAgent()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            Project.Execute("insert into Duesen (DNr, RP_ein, Raum, Raumteil) values (1, 3, 'Room 2', 'Main');" +
+                "insert into Duesenauslegung (Duesennr, Rohrpunkt, Austrag_LM) values (1, 3, 40);" +
+                "update Raumteile set qsp = 20; update selneRix set qsp = 20");
+            table.room.allRoomsResidualOxygen();
+
+            // The zone's only room takes all of the stored agent, as if the nozzle were its own.
+            double agent = Math.Round(table.plant.FlaschenAnzahl * table.flask.get_max_fill(table.flask.Volumen), convertMetricImperialCAA.decimalPts_lb);
+            double share = agent * SpecificVolume.spez_vol(21) / Volume;
+            Assert.Equal(Math.Round(100 - 100 * Math.Exp(-share), 2), (double)table.room.dtResidualOxygen.Rows[0]["tNormAgent"], 6);
+        }
     }
 }

@@ -76,7 +76,8 @@ namespace Calculations
             double suppyRate=table.room.getQsp(roomName);
             double totalRate=table.room.getQsp((long)row["zone_id"]);
             // for multizone the actual discharge
-            Q_LM = Q_Ratio_e_s*(suppyRate/totalRate);                // [kg/s]
+            double zoneDischarge=table.selneRix.isMultiZone?table.nozzle.getTotalNozzleDischargeByZone((long)row["zone_id"]):qNoz;
+            Q_LM = Q_Ratio_e_s*(zoneDischarge>0.01?zoneDischarge:1)*(suppyRate/totalRate);                // [kg/s]
                 }
 
                 double V=(double)row["Volumen"];
@@ -90,14 +91,15 @@ namespace Calculations
                 calc(Q_LM, table.plant.normalTempNoConvert, V, H_NN);
                 row["tNormAgent"]=konzentration;
                 row["tNormO2"]=O2_rest;
+                double normKonzentration=konzentration;
 
                 calc(Q_LM, table.vent.getMaxTempNoConvert(), V, H_NN);
                 row["tMaxAgent"]=konzentration;
                 row["tMaxO2"]=O2_rest;
 
-                // The stored concentration is the one from the normal-temperature run, because
-                // that call ran last.
-                actualConcentration[roomName]=new VolCon(roomName, V, konzentration);
+                // The stored concentration is the one from the normal-temperature run, copied
+                // out right after that call.
+                actualConcentration[roomName]=new VolCon(roomName, V, normKonzentration);
             }
         }
         
@@ -170,9 +172,11 @@ namespace Calculations
                     break;
                 key1=key;
             }
-            // Heights beyond 4.5 or below -1 leave key1 equal to key2, which makes this a division
-            // by zero.
+            // Heights beyond 4.5 or below -1 leave key1 equal to key2, so the nearest table value
+            // is used.
             double lowVal=faktor[key1];
+            if (key1==key2)
+                return lowVal;
             return (faktor[key2]-lowVal)/(key2-key1)*(H_NN-key1)+lowVal;
         }
     }
