@@ -91,7 +91,9 @@ namespace CleanAgentAssistant.Managers
 
         private void BtnResetView_Click(object sender, RoutedEventArgs e)
         {
-            // Nodes[0] is used as the camera target, so an empty network throws here.
+            // Nodes[0] is used as the camera target, so an empty network has nothing to reset to.
+            if (drawModel.PipeNetwork.Nodes.Count == 0)
+                return;
             var topNodePoint = drawModel.PipeNetwork.Nodes[0].Point;
             // Looks from the node along (-1,-1,-1) with Z up, giving an isometric view, then fits
             // the whole model in 200 ms.
