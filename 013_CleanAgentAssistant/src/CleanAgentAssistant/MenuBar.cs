@@ -52,7 +52,7 @@ namespace CleanAgentAssistant
       DalsaVia.appInfo.CAAMainWindow.mnuFile.Header = res.Str("File");
       DalsaVia.appInfo.CAAMainWindow.mnuNew.Header = res.Str("New");
       DalsaVia.appInfo.CAAMainWindow.mnuNew.ToolTip = res.Str("Create a new project");
-      DalsaVia.appInfo.CAAMainWindow.mnuOpen.ToolTip = res.Str("Create a new project");
+      DalsaVia.appInfo.CAAMainWindow.mnuOpen.ToolTip = res.Str("Open an existing project");
       DalsaVia.appInfo.CAAMainWindow.mnuOpen.Header = res.Str("Open");
       DalsaVia.appInfo.CAAMainWindow.mnuImport.Header = res.Str("Import");
       DalsaVia.appInfo.CAAMainWindow.mnuImport.ToolTip = res.Str("Import json data from OXEO estimator");
