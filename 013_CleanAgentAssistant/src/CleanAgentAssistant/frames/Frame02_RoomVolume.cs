@@ -289,6 +289,10 @@ namespace CleanAgentAssistant.frames
         /// </summary>
         private void DgvPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+            {
+                return;
+            }
             try
             {
                 var editingElement = e.EditingElement as TextBox;
