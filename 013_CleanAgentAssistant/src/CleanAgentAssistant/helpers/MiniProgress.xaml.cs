@@ -25,6 +25,7 @@ namespace CleanAgentAssistant.helpers
         void eventsOn()
         {
             res.localizationEvent += new res.localizationEventDelegate(localize);
+            Closed += (s, e) => res.localizationEvent -= new res.localizationEventDelegate(localize);
             btnOk.Click += BtnOk_Click;
         }
 
