@@ -213,6 +213,7 @@ namespace CleanAgentAssistant.helpers
 
                 newProject(false);
                 res.normalCursor(true);
+                return 1;
             }
             return 0;
         }
@@ -234,6 +235,7 @@ namespace CleanAgentAssistant.helpers
             {
                 if (table.open(prjFileName, ConfigData.designManagerDatPath) != 0)
                 {
+                    fileManager.bFileLoading = false;
                     return 1;
                 }
 
@@ -382,9 +384,9 @@ namespace CleanAgentAssistant.helpers
                                 return 1;
                             }
 
-                            // The network warning is checked against the current file,
-                            // prjFileName, not against sf.FileName.
-                            if (BelsaVia.networkDriveWarning.ignoreSaveAs(configCAA.titleCAA, prjFileName) != 0)
+                            // The network warning is checked against the chosen target file,
+                            // sf.FileName.
+                            if (BelsaVia.networkDriveWarning.ignoreSaveAs(configCAA.titleCAA, sf.FileName) != 0)
                             {
                                 return 1;
                             }
@@ -469,6 +471,7 @@ namespace CleanAgentAssistant.helpers
                 // builds the empty project that the import fills.
                 if (newProject(true) == 1)
                 {
+                    res.normalCursor(true);
                     return 1;
                 }
 
