@@ -81,6 +81,7 @@ namespace CleanAgentAssistant
             xDesignManagerData.PlantData.changeSelectedContainerEvent -= Plant_changeSelectedContainerEvent;
             xDesignManagerData.PlantData.containerQtyValidateFillEvent -= Plant_containerQtyValidateFillEvent;
             xDesignManagerData.velriRix.calculationStateChangedEvent -= VelriRix_calculationStateChangedEvent;
+            BelsaVia.MessageEvent.messageEvent -= MainWindow_messageChangedEvent;
 
             mnuFile.SubmenuOpened -= MnuFile_SubmenuOpened;
 
@@ -245,7 +246,7 @@ namespace CleanAgentAssistant
                 // after the window has finished loading.
                 if (Environment.GetCommandLineArgs().Length > 1)
                 {
-                    this.Dispatcher.Invoke(new System.Action(() => {  CAA2.Testing.Tests.run(""); }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+                    this.Dispatcher.BeginInvoke(new System.Action(() => {  CAA2.Testing.Tests.run(""); }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                 }
             }
 
