@@ -123,10 +123,17 @@ namespace CleanAgentAssistant.tabs {
 
         private void Page_Loaded(object sender, RoutedEventArgs e) {
             eventsOn();
+            res.localizationEvent -= localize;
+            res.localizationEvent += localize;
             localize();
+            // The page heard no change while it was unloaded.
+            bindControls();
+            volumeChanged();
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e) {
+            eventsOff();
+            res.localizationEvent -= localize;
         }
 
 #endregion
