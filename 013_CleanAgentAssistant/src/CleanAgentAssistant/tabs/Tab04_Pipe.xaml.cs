@@ -82,12 +82,13 @@ namespace CleanAgentAssistant.tabs
             int rowIndex = -1;
             try
             {
-                // Rows are matched by the "UniqueId" column; a cast failure or a missing column is
-                // swallowed by the empty catch below, so a model selection with no matching row
-                // leaves the grid selection as it was.
+                // Rows are matched by the "UniqueId" column; rows that are not data rows or have no
+                // unique id are skipped, a missing column is swallowed by the empty catch below, so
+                // a model selection with no matching row leaves the grid selection as it was.
                 for (int i = 0; i < dgvPipe.Items.Count; i++)
                 {
-                    if ((string)((DataRowView)dgvPipe.Items[i]).Row["UniqueId"] == uniqueId)
+                    DataRowView drv = dgvPipe.Items[i] as DataRowView;
+                    if (drv != null && drv.Row["UniqueId"] as string == uniqueId)
                     {
                         rowIndex = i;
                         break;
