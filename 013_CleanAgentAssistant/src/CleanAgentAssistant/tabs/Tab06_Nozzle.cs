@@ -297,6 +297,10 @@ namespace CleanAgentAssistant.tabs
 
         private void DgvNozzle_CellEditEnding(object sender, System.Windows.Controls.DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == System.Windows.Controls.DataGridEditAction.Cancel)
+            {
+                return;
+            }
             try
             {
                 object toBeEdited = e.EditingElement;
@@ -317,7 +321,12 @@ namespace CleanAgentAssistant.tabs
                 // setFieldValue.
                 xDesignManagerData.table.nozzle.setFieldValue(path, newValStr, id);
             }
-            catch { e.Cancel = false; }
+            catch (Exception ex)
+            {
+                e.Cancel = true;
+                log.warn(log.eApp.Magellan, "DgvNozzle_CellEditEnding :" + ex.Message);
+                MsgBox.Show(res.Str("The value could not be saved.") + Environment.NewLine + ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            }
         }
 
         private void reloadDataGrid()
