@@ -326,7 +326,7 @@ namespace CleanAgentAssistant.tabs
             {
                 cmbPipeUp.Visibility = Visibility.Hidden;
                 txtPipeUp.Visibility = Visibility.Visible;
-                txtPipeUp.Text = PipeConfiguration.dPipeQualityUp.First().Value.DisplayName;
+                txtPipeUp.Text = PipeConfiguration.dPipeQualityUp.Count == 0 ? string.Empty : PipeConfiguration.dPipeQualityUp.First().Value.DisplayName;
             }
             else
             {
@@ -345,7 +345,7 @@ namespace CleanAgentAssistant.tabs
             {
                 cmbPipeDn.Visibility = Visibility.Hidden;
                 txtPipeDn.Visibility = Visibility.Visible;
-                txtPipeDn.Text = PipeConfiguration.dPipeQualityDn.First().Value.DisplayName;
+                txtPipeDn.Text = PipeConfiguration.dPipeQualityDn.Count == 0 ? string.Empty : PipeConfiguration.dPipeQualityDn.First().Value.DisplayName;
             }
             else
             {
