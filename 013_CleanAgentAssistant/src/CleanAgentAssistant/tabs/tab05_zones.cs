@@ -72,6 +72,10 @@ namespace CleanAgentAssistant.tabs
 
         private void DgContainers_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+            {
+                return;
+            }
             try
             {
                 DataRow row = ((DataRowView)e.Row.Item).Row;
@@ -84,12 +88,20 @@ namespace CleanAgentAssistant.tabs
                 // Commits the pending row edit before the value is handed over, so the DataRow
                 // passed on holds the committed state of the other columns.
                 var v = (DataRowView)dgContainers.CurrentItem; if (v != null) v.EndEdit();
-                xDesignManagerData.table.selneRix.setRow(row);
-                xDesignManagerData.table.selneRix.setFieldValue(path, newVal);
+                try
+                {
+                    xDesignManagerData.table.selneRix.setRow(row);
+                    xDesignManagerData.table.selneRix.setFieldValue(path, newVal);
+                }
+                catch (Exception ex)
+                {
+                    e.Cancel = true;
+                    MessageBox.Show(ex.Message);
+                }
             }
             catch
             {
-                // Any failure here (non-text editing element, non-bound column, write error) is
+                // Any other failure here (non-text editing element, non-bound column) is
                 // swallowed and the edit is still allowed to end.
                 e.Cancel = false;
             }
@@ -274,7 +286,7 @@ namespace CleanAgentAssistant.tabs
             {
                 cmbCylinder.Visibility = Visibility.Collapsed;
                 
-                lblCylinder.Text =  string.Format(res.Str("Size {0}"), validFlasks.ElementAt(0));
+                lblCylinder.Text =  string.Format(res.Str("Size {0}"), validFlasks.ElementAt(0).Key);
             }
             else
             {
