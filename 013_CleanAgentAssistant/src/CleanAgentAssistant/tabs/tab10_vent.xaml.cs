@@ -24,8 +24,8 @@ namespace CleanAgentAssistant.tabs
         {
             InitializeComponent();
 
-            // These two static subscriptions are never removed, so they keep the page alive and
-            // still fire while it is unloaded.
+            // These two static subscriptions are removed when the page unloads and added again
+            // when it loads.
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             res.localizationEvent += localize;
         }
@@ -105,6 +105,10 @@ namespace CleanAgentAssistant.tabs
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            fileManager.projectChangedEvent += FileManager_projectChangedEvent;
+            res.localizationEvent -= localize;
+            res.localizationEvent += localize;
             bindControls();
             localize();
             eventsOn();
@@ -112,6 +116,8 @@ namespace CleanAgentAssistant.tabs
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            res.localizationEvent -= localize;
             eventsOff();
         }
 
