@@ -22,6 +22,7 @@ namespace CleanAgentAssistant.tabs
             Icon = res.imageSourceIcon("vInert_icon");
             bindControls();
             localizationEvent += localize;
+            Closed += (s, e) => localizationEvent -= localize;
             dgAvailableNozzles.SelectedCellsChanged += DgAvailableNozzles_SelectedCellsChanged;
             localize();
         }
@@ -32,8 +33,9 @@ namespace CleanAgentAssistant.tabs
             string qtySpace = "";
             try
             {
-                // Throws through the outer catch when no node is selected, for example when
+                // Ignores the click when no node is selected, for example when
                 // unassignedNozzles() returned nothing and index 0 selected no item.
+                if (cbxAvailNodes.SelectedValue == null) return;
                 long nodeNr = (long)cbxAvailNodes.SelectedValue;
                 // Room values are "room|space". A value without '|' makes [1] throw, and that
                 // lands in the outer catch.
