@@ -569,12 +569,12 @@ namespace ConvertMetricImperialCAA
             return convert ? x / 2.2046225 : x;
         }
         /// <summary>
-        /// Converts liters the same way as ft³ to liters (× 28.3168), and rounds using the lb
+        /// Converts liters to ft³ (÷ 28.3168), and rounds using the lb
         /// decimal setting.
         /// </summary>
         public static double lToFt3(double x, bool bRound = true, bool forceConvert = false)
         {
-            double ret = (convert || forceConvert) ? x * 28.3168 : x;
+            double ret = (convert || forceConvert) ? x / 28.3168 : x;
             return bRound ? Math.Round(ret, decimalPts_lb) : ret;
         }
 
