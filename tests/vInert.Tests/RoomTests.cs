@@ -77,5 +77,23 @@ namespace vInert.Tests
             Assert.Equal("Nozzle pressure low", Project.Scalar($"select ErrText from ErrorList_{zones[0]}"));
             Assert.Equal(5L, Project.Scalar("select FlaschenAnzahl from Anlagendaten"));
         }
+
+        [Fact]
+        public void TheZonesTakeTheirCylindersWhereTheDecimalPointIsAComma()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Project.WithRoom("rb1230", 10, 5, 3);
+                double fill = table.flask.get_max_fill(table.flask.Volumen);
+                Assert.NotEqual(Math.Floor(fill), fill);
+                Assert.Equal(fill, Project.Scalar("select container_fill from selneRix"));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
     }
 }

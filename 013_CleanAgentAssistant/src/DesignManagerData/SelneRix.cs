@@ -342,7 +342,7 @@ namespace DesignManagerData
                         cmd.CommandText = "update Rohrnetz set NomPressure=60;";
                         // ExecuteReader still runs the update statement; its result set is not
                         // read.
-                        cmd.ExecuteReader();
+                        cmd.ExecuteReader().Close();
                         zoneChangedPipeEvent?.Invoke("fixPressure");
 
                         return;
@@ -520,7 +520,11 @@ namespace DesignManagerData
                 cnn.Open();
                 // Runs on the copy, not the project: stale results from the project must not reach
                 // the zone calculation.
-                clearCalculatedValuesFromZoneDB(cnn);
+                if (clearCalculatedValuesFromZoneDB(cnn) != 0)
+                {
+                    cnn.Close();
+                    return 1;
+                }
                 using (SQLiteCommand cmd = new SQLiteCommand(cnn))
                 {
                     List<long> notZoneNodes = new List<long>();
@@ -642,7 +646,7 @@ namespace DesignManagerData
                     {
                         double containerFill = table.flask.get_max_fill(table.flask.Volumen);
 
-                        sqlCmd =sqlCmd + "update selneRix set container_fill = " + containerFill.ToString() + ";" +
+                        sqlCmd =sqlCmd + "update selneRix set container_fill = " + containerFill.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" +
                         "update selneRix set calculated_containers = ceiling((agent_quantity / container_fill));" +
                         "update selneRix set requested_containers = calculated_containers where requested_containers < calculated_containers ;" +
                         "update selneRix set calculated_quantity = requested_containers * container_fill ;" +
@@ -806,6 +810,8 @@ namespace DesignManagerData
                 {
                     TotalVolume = 0;
                     TotalAgentQty = 0;
+                    TotalQSpec = 0;
+                    TotalCalculatedAgentQty = 0;
                     ZoneWithLargestVolume = "-nozone-";
                     cmd.CommandText = "select id,name,volume,IIF(agent_quantity is NULL,0.0,agent_quantity) as agent_quantity" +
                         ",IIF(qsp is NULL,0.0,qsp) as qsp, calculated_containers,requested_containers" +
@@ -1084,6 +1090,7 @@ namespace DesignManagerData
                     }
                     catch
                     {
+                        zoneConnection.Close();
                         return 3;
                     }
                 }
@@ -1094,8 +1101,8 @@ namespace DesignManagerData
                 //attach the dev db as D
                 using (SQLiteCommand cmd = new SQLiteCommand(table.dbProject))
                 {
-                    // Alias d is detached again at the end of the batch. On an exception it stays
-                    // attached to the project connection.
+                    // Alias d is detached again at the end of the batch. On an exception it is
+                    // detached in the catch below.
                     cmd.CommandText = "ATTACH  '" + ConfigData.designManagerDatPath + "' as d;";
                     cmd.ExecuteNonQuery();
                     // update connection id and article numbers, this needs to be done for Inert 367,464, etc
@@ -1141,7 +1148,7 @@ namespace DesignManagerData
                         long RP_aus= (long)row["RP_aus"];
                         long RP_ein = (long)row["RP_ein"];
                         double Laenge = (double)row["Laenge"];
-                        cmd.CommandText = "update Rohrnetz set Laenge='" + Laenge.ToString() + "' where RP_aus='"+RP_aus.ToString()+"' and RP_ein='"+RP_ein.ToString()+"';";
+                        cmd.CommandText = "update Rohrnetz set Laenge='" + Laenge.ToString(System.Globalization.CultureInfo.InvariantCulture) + "' where RP_aus='"+RP_aus.ToString()+"' and RP_ein='"+RP_ein.ToString()+"';";
                         cmd.ExecuteNonQuery();
                     }
 
@@ -1159,6 +1166,14 @@ namespace DesignManagerData
                 if (zoneConnection != null)
                     zoneConnection.Close();
                 log.fatal(log.eApp.designManager, "postCalcFixZones " + e.Message);
+                try
+                {
+                    using (SQLiteCommand cmdDetach = new SQLiteCommand("DETACH d;", table.dbProject))
+                        cmdDetach.ExecuteNonQuery();
+                }
+                catch
+                {
+                }
                 utils.detach();
                 return 1;
             }
@@ -1368,9 +1383,9 @@ namespace DesignManagerData
             using (SQLiteCommand cmd = new SQLiteCommand(table.dbProject))
                 try
                 {
-                    // LIKE matches substrings, e.g. 12 also matches a list holding 112. The update
-                    // runs only when exactly one zone matches.
-                    cmd.CommandText = "select id,name,nodes from selneRix where nodes like '%" + rP_aus.ToString() +"%'; ";
+                    // LIKE matches the node as a whole entry of the comma list, so 12 does not
+                    // match a list holding 112. The update runs only when exactly one zone matches.
+                    cmd.CommandText = "select id,name,nodes from selneRix where ',' || nodes || ',' like '%," + rP_aus.ToString() +",%'; ";
                     SQLiteDataReader dr = cmd.ExecuteReader();
                     DataTable dt = new DataTable();
                     dt.Load(dr);
@@ -1403,7 +1418,7 @@ namespace DesignManagerData
                 try
                 {
                     //find the Selnerix of the given pressure relief device network node
-                    cmd.CommandText = "select id,name,nodes from selneRix where nodes like '%" + rP_aus.ToString() + "%'; ";
+                    cmd.CommandText = "select id,name,nodes from selneRix where ',' || nodes || ',' like '%," + rP_aus.ToString() + ",%'; ";
                     SQLiteDataReader dr = cmd.ExecuteReader();
                     DataTable dt = new DataTable();
                     dt.Load(dr);
