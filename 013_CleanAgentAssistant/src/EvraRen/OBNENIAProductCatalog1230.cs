@@ -26,7 +26,8 @@ namespace EvraRen
             {
                 command.CommandText = "SELECT partnumber,description,category,sub,size from obnenia1230 WHERE partnumber=:partnumber";
                 command.Parameters.Add("partnumber", System.Data.DbType.String).Value = pn;
-                var reader = command.ExecuteReader();
+                using (var reader = command.ExecuteReader())
+                {
                 if (!reader.Read())
                 {
                     BelsaVia.log.fatal(BelsaVia.log.eApp.unknown, "Could not find clyinder in caa products db", true);
@@ -52,6 +53,7 @@ namespace EvraRen
                 {
                     bom.Add(new billOfMaterial(partNumber, description, count));
                 }
+                }
             }
             return true;
         }
@@ -70,7 +72,8 @@ namespace EvraRen
                     string pn = value.partNumber;
                     command.Parameters.Clear();
                     command.Parameters.Add("partnumber", System.Data.DbType.String).Value = pn;
-                    var reader = command.ExecuteReader();
+                    using (var reader = command.ExecuteReader())
+                    {
                     if (!reader.Read())
                     {
                         BelsaVia.log.fatal(BelsaVia.log.eApp.unknown, "Could not find nozzle in caa products db", true);
@@ -84,6 +87,7 @@ namespace EvraRen
                     }
                     description = reader.GetString(1);
                     bom.Add(new billOfMaterial(partNumber, description, value.count.ToString()));
+                    }
                 }
                 return true;
             }
@@ -94,7 +98,8 @@ namespace EvraRen
             {
                 // Only the first row with sub 'agent' is used.
                 command.CommandText = "SELECT partnumber,description from obnenia1230 WHERE sub='agent'";
-                var reader = command.ExecuteReader();
+                using (var reader = command.ExecuteReader())
+                {
                 if (!reader.Read())
                 {
                     BelsaVia.log.fatal(BelsaVia.log.eApp.unknown, "Could not find agent in caa products db", true);
@@ -105,6 +110,7 @@ namespace EvraRen
                 // The quantity is the agent amount with two decimals followed by the unit label,
                 // for example 12.5 becomes "12.50" plus that label.
                 bom.Add(new billOfMaterial(partNumber, description, v.ToString("N2")+" "+ConvertMetricImperialCAA.convertMetricImperialCAA.strLbL));
+                }
             }
             return true;
         }
@@ -131,7 +137,8 @@ namespace EvraRen
                     command.CommandText = command.CommandText + " and size=:size";
                     command.Parameters.Add("size", System.Data.DbType.String).Value = size;
                 }
-                var reader = command.ExecuteReader();
+                using (var reader = command.ExecuteReader())
+                {
                 while (reader.Read())
                 {
                     if (reader == null || reader.HasRows==false)
@@ -142,6 +149,7 @@ namespace EvraRen
                     partNumber = reader.GetString(0);
                     description = reader.GetString(1);
                     bom.Add(new billOfMaterial(partNumber, description, strCount.ToString()));
+                }
                 }
             }
             return true;
