@@ -87,7 +87,7 @@ namespace EvraRen
                     // The pressure is cast to long and formatted with "####", so 200.0 becomes
                     // "200". The quantity is the container count times the manifold count.
                     bomAdd(cyliderPartNumber, "Cylinder " + ((long)xDesignManagerData.table.plant.Flaschendruck).ToString("####") + " bar " + cylinterVolume + " " + strAgent, (containerCount * manifoldCount).ToString());
-                    SQLiteDataReader sqlite_datareader = cmd.ExecuteReader();
+                    using (SQLiteDataReader sqlite_datareader = cmd.ExecuteReader())
 
                     while (sqlite_datareader.Read())
                     {
@@ -531,12 +531,13 @@ namespace EvraRen
                 {
                     cmd.CommandText = "SELECT description,category from obneniaOxeo WHERE partnumber=:partnumber";
                     cmd.Parameters.Add("partnumber", System.Data.DbType.String).Value = partNumber ?? "";
-                    SQLiteDataReader sqlite_datareader = cmd.ExecuteReader();
-
+                    using (SQLiteDataReader sqlite_datareader = cmd.ExecuteReader())
+                    {
                     sqlite_datareader.Read();
                     description = sqlite_datareader.GetString(0);
                     category = sqlite_datareader.GetString(1);
                     return;
+                    }
                 }
 
             }
@@ -559,7 +560,7 @@ namespace EvraRen
                     cmd.CommandText = "SELECT partnumber,description from obneniaOxeo WHERE category=:category";
                     cmd.CommandText += psi;
                     cmd.Parameters.Add("category", System.Data.DbType.String).Value = category ?? "";
-                    SQLiteDataReader sqlite_datareader = cmd.ExecuteReader();
+                    using (SQLiteDataReader sqlite_datareader = cmd.ExecuteReader())
                     while (sqlite_datareader.Read())
                     {
                         partnumber = sqlite_datareader.GetString(0);
@@ -587,7 +588,7 @@ namespace EvraRen
             {
                 cmd.CommandText = "SELECT partnumber,description from obneniaOxeo WHERE sub=:sub";
                 cmd.Parameters.Add("sub", System.Data.DbType.String).Value = category ?? "";
-                SQLiteDataReader sqlite_datareader = cmd.ExecuteReader();
+                using (SQLiteDataReader sqlite_datareader = cmd.ExecuteReader())
                 while (sqlite_datareader.Read())
                 {
                     partnumber = sqlite_datareader.GetString(0);
