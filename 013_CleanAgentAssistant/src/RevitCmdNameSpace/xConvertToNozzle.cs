@@ -21,11 +21,22 @@ namespace RevitCmdNameSpace
         /// </summary>
         public static int convertCapToNozzle( long node, long elementId, int NozzleId, long partNumber, long sprayAngle, string roomPart, double discharge)
         {
-            Transaction tc = new Transaction(DalsaVia.appInfo.rt.doc, "convertCapToNozzle");
-            tc.Start();
-            int rc = convertCapToNozzleNoTransaction(node, elementId, NozzleId, partNumber, sprayAngle, roomPart, discharge);
-            tc.Commit();
-            return rc;
+            using (Transaction tc = new Transaction(DalsaVia.appInfo.rt.doc, "convertCapToNozzle"))
+            {
+                tc.Start();
+                try
+                {
+                    int rc = convertCapToNozzleNoTransaction(node, elementId, NozzleId, partNumber, sprayAngle, roomPart, discharge);
+                    tc.Commit();
+                    return rc;
+                }
+                catch
+                {
+                    if (tc.GetStatus() == TransactionStatus.Started)
+                        tc.RollBack();
+                    throw;
+                }
+            }
         }
         /// <summary>
         /// Return codes: 0 means the element already is the requested nozzle and only its
