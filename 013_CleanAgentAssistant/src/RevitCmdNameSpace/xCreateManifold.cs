@@ -42,7 +42,7 @@ namespace RevitCmdNameSpace
             if (typeName.Contains(" LF ") || shortName.Contains("LF"))
             {
                 containerOffsetLength_ = containerOffsetLength_ * -1;
-                manifoldSideShortNipple = manifoldSideShortNipple * -1;
+                manifoldSideShortNipple = -Math.Abs(manifoldSideShortNipple);
             }
 
             // Every pipe below is created in this clean-agent system; without it nothing is drawn
@@ -195,6 +195,8 @@ namespace RevitCmdNameSpace
                 }
             }
 
+            try
+            {
             // Connect all the tap connectors to the pipes starting at them
             foreach (Connector current in tapConnectors)
             {
@@ -332,6 +334,13 @@ namespace RevitCmdNameSpace
                 }
             }
             transaction.Commit();
+            }
+            catch
+            {
+                if (transaction.GetStatus() == TransactionStatus.Started)
+                    transaction.RollBack();
+                throw;
+            }
         }
         /// <summary>
         /// Collects what the user places while the family placement prompt is active.
