@@ -32,7 +32,8 @@ namespace RevitCmdNameSpace
 
                 long dia = (long)rows[0]["Nennweite"];
                 long angle = (long)rows[0]["Spruehwinkel"];
-                addNozzle(nozzleId, point, newPipe, start, end, desc, DNr, partNumber, angle, roomPart, dia, discharge);
+                if (addNozzle(nozzleId, point, newPipe, start, end, desc, DNr, partNumber, angle, roomPart, dia, discharge) == 0)
+                    return;
             }
             throw new System.Exception("orficePartnumber is 0  partNumber,0,");
         }
@@ -142,10 +143,21 @@ namespace RevitCmdNameSpace
             }
 
             // A subtransaction keeps the connection step separate inside the caller's transaction.
-            SubTransaction subTransaction2 = new SubTransaction(DalsaVia.appInfo.rt.doc);
-            subTransaction2.Start();
-            end1_new.ConnectTo(end2_unused);
-            subTransaction2.Commit();
+            using (SubTransaction subTransaction2 = new SubTransaction(DalsaVia.appInfo.rt.doc))
+            {
+                try
+                {
+                    subTransaction2.Start();
+                    end1_new.ConnectTo(end2_unused);
+                    subTransaction2.Commit();
+                }
+                catch
+                {
+                    if (subTransaction2.GetStatus() == TransactionStatus.Started)
+                        subTransaction2.RollBack();
+                    throw;
+                }
+            }
 
             return 0;
         }
