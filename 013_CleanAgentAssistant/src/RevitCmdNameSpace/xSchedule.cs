@@ -431,14 +431,14 @@ namespace RevitCmdNameSpace
 
             cell = new TableMergedCell(row, column, row, section.NumberOfColumns - 1);
             section.SetMergedCell(row, column, cell);
-            section.SetColumnWidth(1, pageWidth * 0.5);
+            section.SetColumnWidth(column, pageWidth * 0.5);
 
 
             section.SetCellText(row, 0, desc);
-            section.SetCellText(row, 1, value);
+            section.SetCellText(row, column, value);
 
             section.SetCellStyle(row, 0, styleLeft);
-            section.SetCellStyle(row, 1, styleLeft);
+            section.SetCellStyle(row, column, styleLeft);
         }
 
 
@@ -772,6 +772,10 @@ namespace RevitCmdNameSpace
 
 
             }
+
+            xDesignManagerData.table.selneRix.CurrentZoneId = originalZoneId;
+            xDesignManagerData.table.pipe.read();
+            xDesignManagerData.table.pipeFlow.read(originalZoneId);
 
 
 
