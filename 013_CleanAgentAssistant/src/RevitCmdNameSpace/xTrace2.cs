@@ -51,11 +51,9 @@ namespace RevitCmdNameSpace
                     // Nozzles whose part number is in the 180-degree list, or whose manufacturer
                     // text contains "180", are recorded with a 180-degree spray angle; all other
                     // nozzles get 360.
-                    if (xDesignManagerData.table.nozzleType.validNozzles180.Contains(partNumber) || description.Contains("180"))
+                    if (xDesignManagerData.table.nozzleType.validNozzles180.Contains(partNumber) || (description != null && description.Contains("180")))
                     {
-                        // The null check comes after description.Contains has already run, so a
-                        // null manufacturer value throws first and is caught by the outer handler,
-                        // which means no row is added.
+                        // A null manufacturer value falls back to the generic 180-degree nozzle text.
                         if (description == null)
                         {
                             description = xDesignManagerData.PipeData.dComponentStr[9002] + " 180\u00B0";
@@ -761,9 +759,9 @@ namespace RevitCmdNameSpace
                             return null;
                         }
 
-                        if (parameter is not null)
+                        if (parameter is not null && int.TryParse(partNumberString, out int nozzlePartNumber))
                         {
-                            addElement(-1, -1, -1, startnode, xDesignManagerData.VikingRevitElements.NoEndNode, element, new XYZ(), System.Convert.ToInt32(partNumberString), (long)eCategory.XsysNozzle, id, roomPart, discharge);
+                            addElement(-1, -1, -1, startnode, xDesignManagerData.VikingRevitElements.NoEndNode, element, new XYZ(), nozzlePartNumber, (long)eCategory.XsysNozzle, id, roomPart, discharge);
                         }
                         else
                         {
@@ -1067,7 +1065,7 @@ namespace RevitCmdNameSpace
                                 // capture the manifold length if this is the first pipe off the manifold.
                                 if (manifoldLength > 0 && pipe.startNode == 2)
                                 {
-                                    addElement(newAxis2, (long)manifoldSize, manifoldLength, newNode, endNode, pipe.owner, correctedDirection, (long)eCategory.RMP, (long)eCategory.XsysManifold);
+                                    addElement(newAxis2, (long)manifoldSize, manifoldLength, 1, 2, pipe.owner, correctedDirection, (long)eCategory.RMP, (long)eCategory.XsysManifold);
 
                                 }
 
@@ -1099,12 +1097,17 @@ namespace RevitCmdNameSpace
                     else
                     {
                         // Fittings and valves pass their own start node; if getConnected used up a
-                        // node, such as a pressure reducer, the global counter moves forward to
-                        // match.
+                        // node, such as a pressure reducer, its row and children take the next
+                        // global node and the global counter moves forward.
                         int nextUnusedEndNode = pipe.startNode;
                         List<xPipe2> additionalPipes = getConnected(pipe.owner, ref nextUnusedEndNode);
                         if (nextUnusedEndNode != pipe.startNode)
                         {
+                            xDesignManagerData.table.vikingRevitElements.EndNode = nextNode;
+                            if (additionalPipes != null)
+                            {
+                                additionalPipes = additionalPipes.Select(p => new xPipe2(p.xyz, (Element)p.owner, nextNode, p.redraw)).ToList();
+                            }
                             nextNode++;
                         }
                         if (additionalPipes != null)
@@ -1445,7 +1448,7 @@ namespace RevitCmdNameSpace
             Connector firstPipeConnector = get_next_container_connector(references["first_reference"]);
             Connector lastPipeconnector = get_next_container_connector(references["last_reference"]);
 
-            if (firstPipeConnector.Owner.GetType().Name != "Pipe" || lastPipeconnector.Owner.GetType().Name != "Pipe")
+            if (firstPipeConnector == null || lastPipeconnector == null || firstPipeConnector.Owner.GetType().Name != "Pipe" || lastPipeconnector.Owner.GetType().Name != "Pipe")
             {
                 throw new InvalidOperationException("Error, erroneous connection between container bank and manifold");
             }
@@ -1506,7 +1509,7 @@ namespace RevitCmdNameSpace
                     }
 
                 }
-                else if (nextConnector.Owner.Category.Id.getElementId() != (long)eRevitCategory.Pipe)
+                else if (nextConnector.Owner.Category.Id.getElementId() == (long)eRevitCategory.Pipe)
                 {
                     XYZ foundDirection = ((Autodesk.Revit.DB.Line)((Autodesk.Revit.DB.LocationCurve)nextConnector.Owner.Location).Curve).Direction;
                     XYZ containerDirection = ((Autodesk.Revit.DB.Line)((Autodesk.Revit.DB.LocationCurve)lastPipeconnector.Owner.Location).Curve).Direction;
@@ -1529,6 +1532,10 @@ namespace RevitCmdNameSpace
             }
 
             // If the walk stops without reaching a tee, firstElementFound is null here.
+            if (firstElementFound is null)
+            {
+                throw new InvalidOperationException("Error, final manifold tee was not found!");
+            }
             manifoldElementsTemp.Add(firstElementFound.Id);
             manifoldElementsTemp.Add(lastPipeconnector.Owner.Id);
             List<xPipe2> returnList = new List<xPipe2>();
