@@ -243,9 +243,9 @@ namespace RevitCmdNameSpace
                                         appInfo.rt.uidoc,
                                         nozzleNodeId, z1, true, true, null);
 
-                                    // Each nozzle overwrites this flag, so only the last nozzle
-                                    // decides the final warning.
-                                    errorMessage = NozzleInfo.Info.SprayAngle == 180 && sprayAngle != NozzleInfo.Info.SprayAngle;
+                                    // Once any nozzle sets this flag, it stays set for the final
+                                    // warning.
+                                    errorMessage = errorMessage || (NozzleInfo.Info.SprayAngle == 180 && sprayAngle != NozzleInfo.Info.SprayAngle);
 
                                     if (NozzleInfo.Info.PartNumber == 0)
                                         BelsaVia.MsgBox.Show(ZenbeRel.res.Str("A suitable nozzle was not found!\nPlease create the nozzle in the nozzles tab then import the pipe network again."),
