@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq.Expressions;
 
 namespace SystemConfiguration
@@ -24,21 +25,21 @@ namespace SystemConfiguration
                 // Argon, 3 VN Nitrogen, 4 VN long throw, 5 CF Argon, 6 CF Nitrogen. The columns
                 // appear in the file in another order than these keys.
                 Concentration = new();
-                double.TryParse(_dCM_IG01, out double ret);
+                double.TryParse(_dCM_IG01, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double ret);
                 Concentration.Add(0, ret);
-                double.TryParse(_dCM_IG100, out ret);
+                double.TryParse(_dCM_IG100, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out ret);
                 Concentration.Add(1, ret);
-                double.TryParse(_vN_IG01, out ret);
+                double.TryParse(_vN_IG01, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out ret);
                 Concentration.Add(2, ret);
-                double.TryParse(_vN_IG100, out ret);
+                double.TryParse(_vN_IG100, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out ret);
                 Concentration.Add(3, ret);
-                double.TryParse(_vnL_IG01, out ret);
+                double.TryParse(_vnL_IG01, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out ret);
                 Concentration.Add(4, ret);
                 
-                double.TryParse(_vn_cf_ig01, out ret);
+                double.TryParse(_vn_cf_ig01, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out ret);
                 Concentration.Add(5, ret);
                 
-                double.TryParse(_vn_cf_ig100, out ret);
+                double.TryParse(_vn_cf_ig100, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out ret);
                 Concentration.Add(6, ret);
 
             }
@@ -73,7 +74,7 @@ namespace SystemConfiguration
         private static List<agentConcentration> loadValues()
         {
             List<agentConcentration> result = new();
-            StreamReader sr = new StreamReader(configNameSpace.configCAA.vikingClassB);
+            using StreamReader sr = new StreamReader(configNameSpace.configCAA.vikingClassB);
             string line = sr.ReadLine();
             while (line != null)
             {
