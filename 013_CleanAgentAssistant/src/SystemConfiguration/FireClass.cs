@@ -55,9 +55,9 @@ namespace SystemConfiguration
                 CurrentFireClass_ = value;
                 xDesignManagerData.table.systemConfig.setDischargeTime();
                 xDesignManagerData.table.plant.Ausbringzeit = xDesignManagerData.table.systemConfig.DefaultDischarge;
-                // Invoke throws if no handler has subscribed, because the event is null until
-                // then.
-                fireClassEvent.Invoke(CurrentFireClass_);
+                // The event is null until a handler has subscribed, so it is raised only
+                // when one has.
+                fireClassEvent?.Invoke(CurrentFireClass_);
             }
         }
 
