@@ -309,5 +309,18 @@ pick 10 at=" + pick);
             // The cross family is not in the folder, so its rule is left out.
             Assert.Equal(0, rpm.GetNumberOfRules(RoutingPreferenceRuleGroupType.Crosses));
         }
+
+        [Fact]
+        public void ShowMeAskedBeforeTheHandlerIsThereIsAskedAgainOnceItIs()
+        {
+            var rt = new RevitCmdNameSpace.RevitInfo();
+            RevitNameSpaceUT.RevitUT.init(null, rt);
+            RevitNameSpaceUT.RevitUT.showMe(30, 0);
+
+            rt.Handler = new RevitCmdNameSpace.RequestHandler();
+            rt.ExEvent = ExternalEvent.Create(rt.Handler);
+            RevitNameSpaceUT.RevitUT.showMe(30, 0);
+            Assert.Equal(RevitCmdNameSpace.RequestId.showMe, rt.Handler.Request.Take()?.requestId);
+        }
     }
 }

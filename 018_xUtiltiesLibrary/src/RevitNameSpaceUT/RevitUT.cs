@@ -725,10 +725,10 @@ namespace RevitNameSpaceUT
         public static void showMe(long eId, int state)
         {
             if (inShowMe && state != 2) return;
-            inShowMe = true;
 
             if (revitInfo.Handler != null)
             {
+                inShowMe = true;
                 // The element id is widened to double to fit the string + double + double request.
                 // Ids above 2^53 would lose precision when cast back to long.
                 MakeRequest(RequestId.showMe, "showMe", eId, state);
