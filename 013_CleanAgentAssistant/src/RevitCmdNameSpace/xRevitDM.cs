@@ -553,9 +553,8 @@ namespace RevitCmdNameSpace
         static bool inShowMe = false;
         /// <summary>
         /// Re-entry guard. While a previous request is still pending, only state 2 is let through;
-        /// other states are dropped so that highlight requests do not pile up. The flag is cleared
-        /// in the finally block of showMeActual, so a request that never reaches the handler leaves
-        /// the flag set, and later calls with state 0 or 1 will return here.
+        /// other states are dropped so that highlight requests do not pile up. The flag is set only
+        /// when a request is queued and cleared in the finally block of showMeActual.
         /// </summary>
         public static void showMe(long eId, int state)
         {
@@ -564,10 +563,10 @@ namespace RevitCmdNameSpace
                 if (state != 2)
                     return;
             }
-            inShowMe = true;
 
             if (DalsaVia.appInfo.rt.Handler != null)
             {
+                inShowMe = true;
                 MakeRequest(xRequestId.showMe, "showMe", eId, state);
             }
         }
