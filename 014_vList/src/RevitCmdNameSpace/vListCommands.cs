@@ -395,9 +395,9 @@ namespace RevitCmdNameSpace
         public static void showMe(long eId, int state)
         {
             if (inShowMe && state != 2) return;
-            inShowMe = true;
             if (DalsaVia.appInfo.rt.Handler != null)
             {
+                inShowMe = true;
                 MakeRequest(xRequestId.showMe, "showMe", eId, state);
             }
         }
