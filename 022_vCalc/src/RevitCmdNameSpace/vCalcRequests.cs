@@ -1224,8 +1224,8 @@ namespace RevitCmdNameSpace
             if (inShowMe && state != 2)
                 return;
 
-            inShowMe = true;
             if (DalsaVia.appInfo.rt.Handler != null) {
+                inShowMe = true;
                 MakeRequest(xRequestId.showMe, "showMe", eId, state);
             }
         }
