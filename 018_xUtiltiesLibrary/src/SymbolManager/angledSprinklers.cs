@@ -220,9 +220,12 @@ namespace SymbolManager
 
                     if (deleteAll)
                     {
-                        // Records are cleared only for deleteAll; a per-view removal keeps stale
-                        // ids, which fail quietly on later deletes.
                         ls.AngledSymbolIds = new List<string>();
+                    }
+                    else
+                    {
+                        // A per-view removal drops only the records of this view.
+                        ls.AngledSymbolIds.RemoveAll(s => s.Split('|')[0] == currentId);
                     }
                 }
 
