@@ -43,7 +43,11 @@ namespace Zenvizo
         {
             if (SplashWindow.m_instance == null)
                 return;
-            SplashWindow.m_instance.Invoke(SplashWindow.m_instance.m_delegateClose);
+            // The splash thread may not have created the window handle yet; Invoke needs it.
+            while (!SplashWindow.m_instance.IsHandleCreated && SplashWindow.InstanceCaller != null && SplashWindow.InstanceCaller.IsAlive)
+                Thread.Sleep(10);
+            if (SplashWindow.m_instance.IsHandleCreated)
+                SplashWindow.m_instance.Invoke(SplashWindow.m_instance.m_delegateClose);
         }
 
         private void InternalCloseSplash()
