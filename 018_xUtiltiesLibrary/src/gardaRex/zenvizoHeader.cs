@@ -56,19 +56,31 @@ namespace gardaRex {
 
         void btnHelp_ClickCommon(object sender, System.EventArgs e)
         {
-            help.showHelp("https://www.google.com/search?q=" + title, false);
+            help.showHelp("https://www.google.com/search?q=" + Uri.EscapeDataString(title ?? ""), false);
         }
 
-
-        public zenvizoHeader(Form f, Panel pan, string title)
+        void wireCommon(Button b, Action<object, EventArgs> a)
         {
-            this.title = title;
-            new zenvizoHeader(f, pan, null, title, false, btnClose_ClickCommon, btnHelp_ClickCommon, btnMin_ClickCommon, null);
+            b.Click += new EventHandler(a);
+            b.Visible = true;
         }
 
-        public zenvizoHeader(Form f, Panel pan, string title, Action<object, EventArgs> btnHelp_Click)
+        public zenvizoHeader(Form f, Panel pan, string title) : this(f, pan, null, title)
         {
-            new zenvizoHeader(f, pan, null, title, false, btnClose_ClickCommon, btnHelp_Click, btnMin_ClickCommon, null);
+            btnClose_Click = btnClose_ClickCommon;
+            btnHelp_Click = btnHelp_ClickCommon;
+            btnMin_Click = btnMin_ClickCommon;
+            wireCommon(btnClose, btnClose_Click);
+            wireCommon(btnHelp, btnHelp_Click);
+            wireCommon(btnMin, btnMin_Click);
+        }
+
+        public zenvizoHeader(Form f, Panel pan, string title, Action<object, EventArgs> btnHelp_Click) : this(f, pan, null, title, false, null, btnHelp_Click)
+        {
+            btnClose_Click = btnClose_ClickCommon;
+            btnMin_Click = btnMin_ClickCommon;
+            wireCommon(btnClose, btnClose_Click);
+            wireCommon(btnMin, btnMin_Click);
         }
 
         /// <summary>
