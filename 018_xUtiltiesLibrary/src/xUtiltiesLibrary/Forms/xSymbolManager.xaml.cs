@@ -36,6 +36,8 @@ namespace xUtiltiesLibrary.Forms
         public string picked { get; private set; }
         private string _lastShowMeKey = null;
         private int _lastShowMeIndex = 0;
+        private Autodesk.Revit.UI.UIApplication _eventApp = null;
+        private Autodesk.Revit.DB.Document _eventDoc = null;
         #endregion
 
         #region // initialization
@@ -81,8 +83,10 @@ namespace xUtiltiesLibrary.Forms
             btnRemove.Click += BtnRemove_Click;
             btnRemoveAll.Click += BtnRemoveAll_Click;
             btnLegend.Click += BtnLegend_Click;
-            RevitUT.revitInfo.uiapp.ViewActivating += Uiapp_ViewActivating;
-            RevitUT.revitInfo.doc.DocumentClosing += Doc_DocumentClosing;
+            _eventApp = RevitUT.revitInfo.uiapp;
+            _eventDoc = RevitUT.revitInfo.doc;
+            _eventApp.ViewActivating += Uiapp_ViewActivating;
+            _eventDoc.DocumentClosing += Doc_DocumentClosing;
             this.Closing += XSymbolLegend_Closing;
         }
 
@@ -99,7 +103,7 @@ namespace xUtiltiesLibrary.Forms
         /// </summary>
         private void Uiapp_ViewActivating(object sender, Autodesk.Revit.UI.Events.ViewActivatingEventArgs e)
         {
-            if (e.CurrentActiveView.Document.PathName != e.NewActiveView.Document.PathName)
+            if (!e.CurrentActiveView.Document.Equals(e.NewActiveView.Document))
             {
                 Close();
             }
@@ -181,6 +185,9 @@ namespace xUtiltiesLibrary.Forms
         private void XSymbolLegend_Closing(object sender, CancelEventArgs e)
         {
             LegendItem.save();
+            res.localizationEvent -= new res.localizationEventDelegate(localize);
+            if (_eventApp != null) _eventApp.ViewActivating -= Uiapp_ViewActivating;
+            if (_eventDoc != null) _eventDoc.DocumentClosing -= Doc_DocumentClosing;
         }
         private void Doc_DocumentClosing(object sender, Autodesk.Revit.DB.Events.DocumentClosingEventArgs e)
         {
