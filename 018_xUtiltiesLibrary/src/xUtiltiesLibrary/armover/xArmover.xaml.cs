@@ -365,14 +365,14 @@ public partial class xArmover : Window
         this.numFlexSegment3.DecimalPlaces = convertMetricImperial.isMetric ? 0 : 2;
 
         this.numTeeAdj.Units = convertMetricImperial.strInch;
-        this.numTeeAdj.MinValue = convertMetricImperial.isMetric ? 150 : 1;
+        this.numTeeAdj.MinValue = convertMetricImperial.isMetric ? 25 : 1;
         this.numTeeAdj.MaxValue = convertMetricImperial.isMetric ? 1200 : 48;
         this.numTeeAdj.Value = convertMetricImperial.isMetric ? 25 : 1;
         this.numTeeAdj.Increment = convertMetricImperial.isMetric ? 1 : 0.5;
         this.numTeeAdj.DecimalPlaces = convertMetricImperial.isMetric ? 0 : 2;
 
         this.numTeeMargin.Units = convertMetricImperial.strInch;
-        this.numTeeMargin.MinValue = convertMetricImperial.isMetric ? 150 : 1;
+        this.numTeeMargin.MinValue = convertMetricImperial.isMetric ? 25 : 1;
         this.numTeeMargin.MaxValue = convertMetricImperial.isMetric ? 1200 : 48;
         this.numTeeMargin.Value = convertMetricImperial.isMetric ? 25 : 1;
         this.numTeeMargin.Increment = convertMetricImperial.isMetric ? 1 : 0.5;
