@@ -8,7 +8,7 @@ namespace xUtiltiesLibrary.xPipeManager
     {
         /// <summary>
         /// Main window handle of the host process, disabled while this window is up and re-enabled
-        /// by Done or ForceClose.
+        /// by Done, ForceClose or closing this window.
         /// </summary>
         private IntPtr _revitHandle;
 
@@ -27,6 +27,7 @@ namespace xUtiltiesLibrary.xPipeManager
             // Owning the host window keeps this window above it and ties its lifetime to it.
             new System.Windows.Interop.WindowInteropHelper(this).Owner = _revitHandle;
             EnableWindow(_revitHandle, false);   // block input before showing
+            Closed += (s, e) => EnableWindow(_revitHandle, true);
         }
 
         public void Update(int value, string status)
