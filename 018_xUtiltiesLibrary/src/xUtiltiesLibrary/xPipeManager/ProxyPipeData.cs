@@ -12,16 +12,20 @@ namespace xUtiltiesLibrary.xPipeManager
     /// </summary>
     public class ProxyPipeData : INotifyPropertyChanged
     {
+        private readonly PipeData.PipeDataChangedDelegate handler;
+
         public ProxyPipeData()
         {
-            // Subscribes to a static event, so PipeData holds a reference to this instance. The
-            // finalizer below cannot run while that reference remains.
-            PipeData.Changed += PipeData_Changed;
+            // Subscribes to a static event through a weak reference, so the event does not keep
+            // this instance alive and the finalizer below can unsubscribe it.
+            var weak = new System.WeakReference<ProxyPipeData>(this);
+            handler = field => { if (weak.TryGetTarget(out var proxy)) proxy.PipeData_Changed(field); };
+            PipeData.Changed += handler;
         }
 
         ~ProxyPipeData()
         {
-            PipeData.Changed -= PipeData_Changed;
+            PipeData.Changed -= handler;
         }
 
         private void PipeData_Changed(string field)
