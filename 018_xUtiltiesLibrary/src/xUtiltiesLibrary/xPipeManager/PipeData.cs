@@ -207,8 +207,8 @@ namespace xUtiltiesLibrary.xPipeManager
         #region Events
         public delegate void PipeDataChangedDelegate(string field);
         /// <summary>
-        /// Raised with a property name that ProxyPipeData forwards. It is invoked without a null
-        /// check, so a subscriber must exist first.
+        /// Raised with a property name that ProxyPipeData forwards. Proxies unsubscribe when they
+        /// are collected, so a selection set with none left raises nothing.
         /// </summary>
         public static event PipeDataChangedDelegate Changed;
         #endregion
@@ -252,11 +252,12 @@ namespace xUtiltiesLibrary.xPipeManager
             set
             {
                 pipeType = value;
-                Changed.Invoke("Data");
-                Changed.Invoke("Name");
-                Changed.Invoke("ValidPipeType");
-                Changed.Invoke("SelectedPipeType");
-                Changed.Invoke("CanDeletePipe");
+                Changed?.Invoke("Data");
+                Changed?.Invoke("Name");
+                Changed?.Invoke("ValidPipeType");
+                Changed?.Invoke("SelectedPipeType");
+                Changed?.Invoke("CanDeletePipe");
+                Changed?.Invoke("CanCreatePipeType");
             }
         }
 
@@ -352,12 +353,13 @@ namespace xUtiltiesLibrary.xPipeManager
                 Directory.CreateDirectory(folder);
             }
 
-            // Positions are taken from the user list. When a built-in file's GUID matches one of
-            // these positions, it replaces the item at that index in the built-in list.
+            // Positions are taken from the list being loaded, so a file whose GUID is already in it
+            // replaces that item.
+            var loaded = directory == "Viking" ? _vikingPipeTypes : _pipeTypes;
             Dictionary<Guid, int> foundGUID = new Dictionary<Guid, int>();
-            for (int i = 0; i < _pipeTypes.Count; i++)
+            for (int i = 0; i < loaded.Count; i++)
             {
-                foundGUID[_pipeTypes[i].GUID] = i;
+                foundGUID[loaded[i].GUID] = i;
             }
 
             string[] files = Directory.GetFiles(folder, "*.vpipe");
@@ -452,8 +454,8 @@ namespace xUtiltiesLibrary.xPipeManager
         }
 
         /// <summary>
-        /// Rewrites the user's folder from scratch. Old files are deleted first so renamed or
-        /// deleted types leave no stale files, and a failed write loses the type's file.
+        /// Rewrites the user's folder. Old files that were not rewritten are deleted afterwards so
+        /// renamed or deleted types leave no stale files, and a failed write keeps the old files.
         /// </summary>
         public static void WriteFiles()
         {
@@ -465,10 +467,8 @@ namespace xUtiltiesLibrary.xPipeManager
                 return;
             }
 
-            foreach (var item in Directory.GetFiles(folder, "*.vpipe"))
-            {
-                File.Delete(item);
-            }
+            string[] oldFiles = Directory.GetFiles(folder, "*.vpipe");
+            var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var PT in _pipeTypes)
             {
@@ -485,6 +485,7 @@ namespace xUtiltiesLibrary.xPipeManager
                     // The GUID in the name keeps files unique when two types have the same name
                     // after cleaning.
                     File.WriteAllText(folder + npt + "-" + PT.GUID.ToString() + ".vpipe", jsonData);
+                    written.Add(npt + "-" + PT.GUID.ToString() + ".vpipe");
                 }
                 catch (PathTooLongException)
                 {
@@ -495,13 +496,21 @@ namespace xUtiltiesLibrary.xPipeManager
                     {
                         npt = npt.Substring(0, npt.Length - maxLength);
                         File.WriteAllText(folder + npt + "-" + PT.GUID.ToString() + ".vpipe", jsonData);
+                        written.Add(npt + "-" + PT.GUID.ToString() + ".vpipe");
                     }
                     else
                     {
                         File.WriteAllText(folder + PT.GUID.ToString() + ".vpipe", jsonData);
+                        written.Add(PT.GUID.ToString() + ".vpipe");
                     }
                 }
 
+            }
+
+            foreach (var item in oldFiles)
+            {
+                if (!written.Contains(Path.GetFileName(item)))
+                    File.Delete(item);
             }
         }
 
@@ -523,11 +532,14 @@ namespace xUtiltiesLibrary.xPipeManager
                         // after it changes.
                         _pipeTypes.Remove(pt);
                         if (_pipeTypes.Count <= 0)
+                        {
+                            PipeTypeData = null;
                             break;
+                        }
                         else
                         {
-                            // Selects the first remaining type. If none remain, the deleted type
-                            // stays selected.
+                            // Selects the first remaining type; with none left the selection is
+                            // cleared.
                             PipeTypeData = _pipeTypes[0];
                             return;
                         }
