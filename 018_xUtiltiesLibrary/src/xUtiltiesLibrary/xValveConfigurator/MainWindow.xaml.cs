@@ -163,9 +163,10 @@ namespace xUtiltiesLibrary.xValveConfigurator
                 lbl1.Visibility = Visibility.Collapsed;
                 spFilter.Visibility = Visibility.Visible;
                 dgProductLibrary.Visibility = Visibility.Visible;
-                // show may close the window when the data file is missing or empty. The lines
-                // after it still run.
+                // show closes the window and leaves no table when the data file is missing or
+                // empty; nothing more is done then.
                 show(this.product, this.rfaName);
+                if (this.dt == null) return;
                 // The filter is cleared first, so the handler runs for the new grid before the
                 // built code is applied.
                 this.txtCode.Value = "";
@@ -248,6 +249,7 @@ namespace xUtiltiesLibrary.xValveConfigurator
         private void show(string product, string rfaName)
         {
             string productDataFilePath = config.ProductData + product + "\\" + rfaName + ".txt";
+            this.dt = null;
             if (!File.Exists(productDataFilePath))
             {
                 // When the file is missing, product data is fetched once and the file is checked
