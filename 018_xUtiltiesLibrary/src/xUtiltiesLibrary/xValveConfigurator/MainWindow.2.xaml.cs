@@ -158,9 +158,10 @@ namespace xUtiltiesLibrary.xValveConfigurator
                 this.lbl1.Visibility = Visibility.Collapsed;
                 this.spFilter.Visibility = Visibility.Visible;
                 this.dgProductLibrary.Visibility = Visibility.Visible;
-                // show may close the window when the data file is missing or empty. The lines
-                // after it still run.
+                // show closes the window and leaves no table when the data file is missing or
+                // empty; nothing more is done then.
                 show(this.product, this.rfaName);
+                if (this.dt == null) return;
                 // The filter is cleared first, so the handler runs for the new grid before the
                 // built code is applied.
                 this.txtCode.Value = "";
@@ -239,6 +240,7 @@ namespace xUtiltiesLibrary.xValveConfigurator
         void show(string product, string rfaName)
         {
             string productDataFilePath = config.ProductData + product + "\\" + rfaName + ".txt";
+            this.dt = null;
             if (!File.Exists(productDataFilePath))
             {
                 // When the file is missing, product data is fetched once and the file is checked
