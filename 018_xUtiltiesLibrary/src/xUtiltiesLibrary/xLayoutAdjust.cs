@@ -44,8 +44,13 @@ namespace xUtiltiesLibrary
             InitializeComponent();
             localize();
             // Sprinklers load before the location prompt; if none are found, LoadSprinklers
-            // already closes the window, and the prompt still runs.
+            // closes the window and the main layout window comes back without the prompt.
             LoadSprinklers();
+            if (isClosed)
+            {
+                RevitUT.xWindow.Show();
+                return;
+            }
             if (!DrawManager.specifyProtectedLocation())
             {
                 this.Close();
