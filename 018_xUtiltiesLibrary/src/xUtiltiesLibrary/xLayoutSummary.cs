@@ -42,9 +42,7 @@ namespace xUtiltiesLibrary
 
         private void bnCopy_Click(object? sender, EventArgs e)
         {
-            ExportToExcel(layoutSummary);
-            // This message is shown even when the copy failed and the error box has already
-            // appeared.
+            if (!ExportToExcel(layoutSummary)) return;
             MessageBox.Show(res.Str("The table has been copied to the clipboard."), res.Str("Viking"), MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
@@ -55,7 +53,7 @@ namespace xUtiltiesLibrary
             return;
         }
 
-        private void ExportToExcel(DataGrid dg)
+        private bool ExportToExcel(DataGrid dg)
         {
             try { 
                 // Selecting every cell with header mode on makes Copy place the entire table, with
@@ -69,8 +67,9 @@ namespace xUtiltiesLibrary
             catch (Exception e)
             {
                 MessageBox.Show(e.ToString());
+                return false;
             }
-            return;
+            return true;
         }
     }
 }
