@@ -115,12 +115,12 @@ namespace RevitUtilsNameSpace
         public static bool isInlineValve(Element e)
         {
             // Unlike the other PartType checks, this one does not test the pipe-fitting category
-            // first, so the cast to MechanicalFitting depends on what MEPModel the family instance
-            // carries.
+            // first; a family instance whose MEPModel is not a MechanicalFitting gives false.
             if (e.GetType().Name == "FamilyInstance") // Checks to see if the system is a family instance
             {
                 FamilyInstance f = (FamilyInstance)e;
-                PartType pt = ((MechanicalFitting)f.MEPModel).PartType;
+                if (!(f.MEPModel is MechanicalFitting mf)) { return false; }
+                PartType pt = mf.PartType;
                 return pt == PartType.ValveBreaksInto || pt == PartType.ValveNormal; // Returns a boolean based on if Revit identifies the PartType as a Valve
             }
             return false;
