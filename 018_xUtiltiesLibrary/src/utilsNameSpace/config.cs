@@ -124,10 +124,10 @@ namespace utilsNameSpace {
         // --------------------------------------------------------------------------------
 
         public static string getFamilyPath(string subFolder, string name) {
-            // The path is subFolder followed by the year families folder, a separator, the name
+            // The path is the year families folder followed by subFolder, a separator, the name
             // and ".rfa". The name should come without an extension, because ".rfa" is always
             // appended.
-            return subFolder + zenvizoProgramDataRevitFamiliesYear + @"\" + name + ".rfa";
+            return zenvizoProgramDataRevitFamiliesYear + subFolder + @"\" + name + ".rfa";
         }
 
         // --------------------------------------------------------------------------------
@@ -1117,10 +1117,10 @@ namespace utilsNameSpace {
         /// example, year 2024 gives ...\RVT 2024\Libraries\US Imperial\...
         /// </summary>
         public static string revitPipeBasePath =>
-            revitProgramDataDir + @"Autodesk\RVT " + configNameSpace.configCommon.revitYear + @"\Libraries\US Imperial\Pipe\Fittings\Malleable Iron\Class 300\Threaded\" + @"\";
+            revitProgramDataDir + @"RVT " + configNameSpace.configCommon.revitYear + @"\Libraries\US Imperial\Pipe\Fittings\Malleable Iron\Class 300\Threaded\" + @"\";
 
         public static string revitPipeBasePathGeneric =>
-            revitProgramDataDir + @"Autodesk\RVT " + configNameSpace.configCommon.revitYear + @"\Libraries\US Imperial\Pipe\Fittings\Generic\";
+            revitProgramDataDir + @"RVT " + configNameSpace.configCommon.revitYear + @"\Libraries\US Imperial\Pipe\Fittings\Generic\";
 
         /// <summary>
         /// This is a fixed root with no trailing backslash, so the name joined below supplies its
