@@ -66,9 +66,9 @@ namespace WelroBex
             ADB.Units rev_format_unit = new ADB.Units(ADB.UnitSystem.Imperial);
             double outParse = 0.0d;
             string outParseString;
-            // The parse result is not checked; text that fails to parse returns 0.0, the same as a
-            // typed zero.
-            ADB.UnitFormatUtils.TryParse(rev_format_unit, ADB.SpecTypeId.Length, value, out outParse, out outParseString);
+            // Text that fails to parse raises an error rather than returning a value.
+            if (!ADB.UnitFormatUtils.TryParse(rev_format_unit, ADB.SpecTypeId.Length, value, out outParse, out outParseString))
+                throw new System.ArgumentException(outParseString, "value");
             return outParse;
         }
     }
