@@ -213,7 +213,7 @@ namespace vListReports.reports.common
 
         public static bool supportEightthInch
         {
-            get { return (bool) Regkey.getKeyLU("supportEightthInch", false, title); }
+            get { return (string) Regkey.getKeyLU("supportEightthInch", "False", title) == "True"; }
             set
             {
                 Regkey.setKeyLU("supportEightthInch", value, title);
