@@ -25,9 +25,8 @@ namespace vReportsNamespace
 		public static string LastExtractedText { get; private set; } = string.Empty;
 		public static PdfType LastPdfType { get; private set; } = PdfType.Unknown;
 		/// <summary>
-		/// Static cache that lasts for the whole process: each font is added to the resources only
-		/// once. It is keyed only by font name, so a name already cached for an earlier document
-		/// returns that document's resource name.
+		/// Static cache that lasts for the whole process. It is keyed only by font name, so a cached
+		/// resource name is reused only when the given resources already hold that font.
 		/// </summary>
 		static readonly Dictionary<string, string> fontNameToResourceName = new Dictionary<string, string>();
 		public static double logoWidth = 0.0;
@@ -52,10 +51,10 @@ namespace vReportsNamespace
 		}
 		public static string GetResourceName(string fontName, GlobalResources resources)
 		{
-			if (fontNameToResourceName.TryGetValue(fontName, out var resourceName))
+			if (fontNameToResourceName.TryGetValue(fontName, out var resourceName) && resources.Fonts.Contains(resourceName))
 				return resourceName;
 			resourceName = resources.Fonts.AddFromFontName(fontName);
-			fontNameToResourceName.Add(fontName, resourceName);
+			fontNameToResourceName[fontName] = resourceName;
 			return resourceName;
 		}
 
@@ -70,7 +69,7 @@ namespace vReportsNamespace
 					pdf.Resources.Images.AddImage(v, im);
 				}
 			}
-			catch { PdfUtils.logoWidth = 0; }
+			catch { }
 		}
 
 		/// <summary>
