@@ -98,12 +98,14 @@ namespace vCalc.frames
                 // Written straight to storage for the current row on each click; the cast expects
                 // "selected" to be stored as a long.
                 vCalcData.utils.saveNow("vikingScreenShots", (long)dr["id"], "selected", (long)dr["selected"]);
-                // Any exception, such as no current item or an unexpected column type, is
-                // swallowed and the click is not saved.
                 dr.EndEdit();
             }
-            catch
+            catch (Exception ex)
             {
+                MsgBox.Show(ex.Message, MsgBox.msgButtons.OK, MsgBox.msgImage.Error);
+
+                // Reload so the grid shows the stored selection rather than the unsaved one.
+                bindControls();
             }
         }
     }
