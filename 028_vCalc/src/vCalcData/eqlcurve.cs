@@ -664,7 +664,7 @@ namespace vCalcData
                     }
                     else
                     {
-                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + len1s + "  > " + len2s + "  order by imperial_val";
+                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + getLenInInches(componentgId).ToString(CultureInfo.InvariantCulture) + "  > " + (len * 12.0).ToString(CultureInfo.InvariantCulture) + "  order by imperial_val";
                     }
                     /* 
                        the entered length of the flex pipe needs to be smaller then the flex_min_distance + difference betten EQL curve 
