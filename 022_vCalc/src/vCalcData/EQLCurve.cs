@@ -650,7 +650,7 @@ namespace vCalcData
                     }
                     else
                     {
-                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + lenInches + "  > " + lenMmStr + "  order by imperial_val";
+                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + getLenInInches(componentgId).ToString(System.Globalization.CultureInfo.InvariantCulture) + "  > " + (len * 12).ToString(System.Globalization.CultureInfo.InvariantCulture) + "  order by imperial_val";
                     }
                     cmd.Parameters.Add("component_gid", DbType.String).Value = componentgId;
                     var dr = cmd.ExecuteReader();
