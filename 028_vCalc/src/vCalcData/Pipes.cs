@@ -1543,15 +1543,16 @@ namespace vCalcData
                 foreach (DataRow r in dt.Rows)
                 {
                     setRow(r);
+                    bConvert = true;
                     // pipeRowMap is filled only here, so setRow(id) works only after a read().
                     pipeRowMap[Id] = r;
                     if (ConvertMetricImperial.isImperial)
                     {
-                        DiameterName =  (string)r["imperialName"];
+                        DiameterName =  r["imperialName"].ToString();
                     }
                     else
                     {
-                        DiameterName = (string)r["metricName"];
+                        DiameterName = r["metricName"].ToString();
                         PipeLength = ConvertMetricImperial.FtoM(PipeLength);
                         EQL = ConvertMetricImperial.FtoM(EQL);
                         EQLR = ConvertMetricImperial.FtoM(EQLR);
@@ -1560,9 +1561,8 @@ namespace vCalcData
                         StartElevationNW = ConvertMetricImperial.FtoM(StartElevation);
                         EndElevationNW = ConvertMetricImperial.FtoM(EndElevation);
 
-                        // After the first row whose results fail to convert (for example null
-                        // results before any calculation), results are not converted for the
-                        // remaining rows.
+                        // A row whose results fail to convert (for example null results before
+                        // any calculation) keeps the rest of its results unconverted.
                         if (bConvert)
                         {
                             try
@@ -2736,8 +2736,7 @@ namespace vCalcData
         }
 
         /// <summary>
-        /// The first pipe touching the node decides; flow magnitude of 0.01 or more counts as
-        /// flowing.
+        /// Any pipe touching the node with a flow magnitude of 0.01 or more makes it flowing.
         /// </summary>
         internal bool isflowing(long nId)
         {
@@ -2746,10 +2745,8 @@ namespace vCalcData
 
             foreach (DataRow row_ in dt.Rows)
             {
-                if ((long)row_["start"] == nId)
-                    return Math.Abs((double)row_["real_flow"]) >= .01;
-                if ((long)row_["end"] == nId)
-                    return Math.Abs((double)row_["real_flow"]) >= .01;
+                if (((long)row_["start"] == nId || (long)row_["end"] == nId) && Math.Abs((double)row_["real_flow"]) >= .01)
+                    return true;
             }
             return false;
         }
