@@ -1585,8 +1585,8 @@ namespace vCalcData
         }
         /// <summary>
         /// Fills pipeRowMap and the diameter name, and in metric mode converts every stored
-        /// imperial value to metric. After the first failure while converting results, results are
-        /// no longer converted for later rows, so those rows keep their raw values.
+        /// imperial value to metric. A row whose results fail to convert keeps the rest of its raw
+        /// result values.
         /// </summary>
         private void convert()
         {
@@ -1597,14 +1597,15 @@ namespace vCalcData
                 foreach (DataRow dr in dt.Rows)
                 {
                     setRow(dr);
+                    bConversionOK = true;
                     pipeRowMap[Id] = dr;
                     if (ConvertMetricImperial.isImperial)
                     {
-                        DiameterName = (string)dr["imperialName"];
+                        DiameterName = dr["imperialName"].ToString();
                     }
                     else
                     {
-                        DiameterName = (string)dr["metricName"];
+                        DiameterName = dr["metricName"].ToString();
                         // Length and EQL are converted separately. Each is converted exactly once
                         // per read.
                         PipeLength = ConvertMetricImperial.FtoM(PipeLength);
@@ -2769,8 +2770,7 @@ namespace vCalcData
 
         }
         /// <summary>
-        /// Uses only the first pipe touching the node. The node counts as flowing when that pipe
-        /// carries at least 0.01 in magnitude.
+        /// The node counts as flowing when any pipe touching it carries at least 0.01 in magnitude.
         /// </summary>
         internal bool isflowing(long nId)
         {
@@ -2780,9 +2780,9 @@ namespace vCalcData
             }
             foreach (DataRow dr in dt.Rows)
             {
-                if ((long)dr["start"] == nId || (long)dr["end"] == nId)
+                if (((long)dr["start"] == nId || (long)dr["end"] == nId) && Math.Abs((double)dr["real_flow"]) >= 0.01)
                 {
-                    return Math.Abs((double)dr["real_flow"]) >= 0.01;
+                    return true;
                 }
             }
             return false;
