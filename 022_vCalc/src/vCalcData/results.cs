@@ -385,9 +385,9 @@ namespace vCalcData
                         sourcePsiPump = distinctX[x];
                     }
 
-                    // This block runs only when Exclude_pump is 1, so its Exclude_pump == 0 branch
-                    // is never taken.
-                    if (Math.Abs(x - totalDemand) < 0.001 && table.projectInformation.Exclude_pump == 1 && hoseAllowance > 0 && xySafetyHose.Points.Count == 0)
+                    // Like the safety line above, the Exclude_pump == 0 branch adds the pump effect
+                    // to the required pressure.
+                    if (Math.Abs(x - totalDemand) < 0.001 && hoseAllowance > 0 && xySafetyHose.Points.Count == 0)
                     {
                         xySafetyHose.Points.Add(new DataPoint(totalDemand, distinctX[x]));
 
@@ -451,9 +451,14 @@ namespace vCalcData
             //===== Add Hose to Graph
             if (hoseAllowance > 0 && xySafetyHose.Points.Count == 0)
             {
-                // The hose fallback line always starts at the bare system pressure, with no pump
-                // effect added.
-                xySafetyHose.Points.Add(new DataPoint(totalDemand, systemPressure));
+                if (validPumpInclusion && table.projectInformation.Exclude_pump == 0)
+                {
+                    xySafetyHose.Points.Add(new DataPoint(totalDemand, systemPressure + pumpEffect));
+                }
+                else
+                {
+                    xySafetyHose.Points.Add(new DataPoint(totalDemand, systemPressure));
+                }
                 xySafetyHose.Points.Add(new DataPoint(totalDemand, getCity(totalDemand)));
             }
         }
