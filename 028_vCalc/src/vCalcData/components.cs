@@ -58,7 +58,7 @@ namespace vCalcData
         public string ShortName
         {
             get { return (string)row["short_name"]; }
-            set { if (validateShortHand(value)) writeNow("short_name", value); }
+            set { if (validateShortHand(value)) writeNow("short_name", value.Trim()); }
         }
 
         public long CheckValve
@@ -168,9 +168,7 @@ namespace vCalcData
                 row[index] = newVal;
                 cacheReset();
                 saveNow(index, newVal);
-                // This call has no null check, unlike the ?.Invoke calls elsewhere. A new
-                // subscriber list that is empty would throw here.
-                componentChangedEvent("update", GID);
+                componentChangedEvent?.Invoke("update", GID);
             }
             else if (index == "flex_min_distance")
             {
@@ -179,7 +177,7 @@ namespace vCalcData
                 row[index] = newVal;
                 cacheReset();
                 saveNow(index, BelsaVia.ConvertMetricImperial.MmToInch((double)newVal));
-                componentChangedEvent("update", GID);
+                componentChangedEvent?.Invoke("update", GID);
                 return;
             }
             else if (index == "cfactor")
@@ -189,7 +187,7 @@ namespace vCalcData
                 saveNow(index, newVal);
                 // A cfactor change raises "pipeChanged" rather than "update", so listeners that
                 // recompute pipes react to it.
-                componentChangedEvent("pipeChanged", GID);
+                componentChangedEvent?.Invoke("pipeChanged", GID);
             }
             else if (index == "roughness")
             {
@@ -198,7 +196,7 @@ namespace vCalcData
                 // The false argument matches the InchtoMm(…, false) in read(). Roughness is
                 // converted with the same flag in both directions.
                 saveNow(index, BelsaVia.ConvertMetricImperial.MmToInch((double)newVal,false));
-                componentChangedEvent("pipeChanged", GID);
+                componentChangedEvent?.Invoke("pipeChanged", GID);
                 return;
             }
             // This is the default path for columns with no special handling: the row is written
@@ -351,8 +349,8 @@ namespace vCalcData
                     FlexMinDistanceNW = ConvertMetricImperial.InchtoMm(FlexMinDistance );
                     RoughnessNW = ConvertMetricImperial.InchtoMm(Roughness, false);
                 }
-                // Restores the earlier selection. An empty gid falls back to the first row.
-                setRow(gid);
+                // Restores the earlier selection. An empty or vanished gid falls back to the first row.
+                setRow(dt.Rows.Cast<DataRow>().Any(x => (string)x["gid"] == gid) ? gid : "");
                 return dt.Rows.Count;
             }
             catch (System.Exception e)
@@ -661,7 +659,7 @@ namespace vCalcData
                         string sql = "update " + TableName + " set short_name ='' where short_name=:short_name";
                         cmd.CommandText = sql;
                         cmd.Parameters.Add("short_name", System.Data.DbType.String).Value = newVal;
-                        SQLiteDataReader r = cmd.ExecuteReader();
+                        cmd.ExecuteNonQuery();
                     }
                 }
                 catch (System.Exception e)
@@ -722,6 +720,8 @@ namespace vCalcData
         private bool validateShortHand(string newVal)
         {
             newVal = newVal.Trim();
+            if (newVal == ShortName)
+                return true;
             if (newVal == "")
             {
                 return updateShortHand(newVal);
@@ -1047,6 +1047,7 @@ namespace vCalcData
             string[] sf = text.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
             dtFilteredList = dtAllList.Copy();
             if (sf.Length == 0) return;
+            DataRow current = row;
             foreach (string sfLw in sf)
             {
                 string sl = sfLw.ToLower();
@@ -1062,6 +1063,7 @@ namespace vCalcData
                 }
                 dtFilteredList.AcceptChanges();
             }
+            setRow(current);
         }
 
         /// <summary>
