@@ -331,10 +331,10 @@ namespace vCalcData
         }
         public void ShowMeMessage()
         {
-            var reader = SqlUtils.reader("select * from messages where gid='" + SqlUtils.fixText(validationMessageGid) + "';");
-            // Advances to the first row matching the current gid. The column reads below assume
-            // such a row exists.
-            reader.GetEnumerator().MoveNext();
+            using var reader = SqlUtils.reader("select * from messages where gid='" + SqlUtils.fixText(validationMessageGid) + "';");
+            // Advances to the first row matching the current gid; without one nothing is shown.
+            if (!reader.Read())
+                return;
             var SortMemberPath = (string)reader["column"];
             var tableName = (string)reader["table_name"];
             var recId = (long)reader["rec_id"];
