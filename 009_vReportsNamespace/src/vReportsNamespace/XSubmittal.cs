@@ -204,7 +204,7 @@ namespace vReportsNamespace
 
             // Shell execute opens the HTML in the default associated program, and ErrorDialog
             // shows a system dialog if that fails.
-            Process.Start(procStartInfo);
+            Process.Start(procStartInfo)?.Dispose();
 
             dlg.Dispatcher.Invoke(new Action(() => dlg.progressReport.Value = 18), DispatcherPriority.Background);
 
