@@ -17,7 +17,7 @@ internal static class pageSupplyAnalysis
         // The leading blank line keeps this markup apart from whatever is added before it.
         sb.AppendLine();
 
-        using var table = new Table(sb, "SupplyAnalysis", string.Empty);
+        var table = new Table(sb, "SupplyAnalysis", string.Empty);
         table.StartHead(string.Empty, "SupplyAnalysis");
         var row = table.AddRow(string.Empty, string.Empty);
         row.AddCell("<b>" + res.Str("Supply") + ":</b>", string.Empty, string.Empty, string.Empty);
@@ -86,6 +86,7 @@ internal static class pageSupplyAnalysis
         r13.AddCell(ConvertMetricImperial.formatPressure(vCalcDataReports.table.results.safetyMarginHose) + " " + ConvertMetricImperial.strPsi, string.Empty, string.Empty, string.Empty);
 
         table.EndBody();
+        table.Dispose();
         return sb.ToString();
     }
 }
