@@ -172,6 +172,7 @@ namespace PDFShopRpt
                             {
                                 for (int i = 1; (i <= rs.num_copies); i++)
                                 {
+                                    if (i > 1) PDFCommon.ReportData.clearRawMaterials();
                                     PdfUtils.progressHandler(color_msg + "Fab Materials");
                                     // update data
                                     PDFCommon.ReportData.writeRawMaterials(PDFCommon.ReportData.eMaterialType.Pipe, color_code, projOptimizer.doWelded, projOptimizer.doThreaded, projOptimizer.doHangers);
