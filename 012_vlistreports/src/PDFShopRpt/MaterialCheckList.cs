@@ -60,7 +60,9 @@ namespace PDFShopRpt {
                 // A new heading is printed when the category changes from the previous row; it
                 // uses two line counts, one for the heading and one for its gap.
                 if (previous != row["category"].ToString() && previous != "none") {
-                    currentY = printHeader(currentY, lineNo, row["category"].ToString(), row["grp"].ToString());
+                    // A heading with no slot left for a row is drawn on the continued page instead.
+                    if (lineNo < 38)
+                        currentY = printHeader(currentY, lineNo, row["category"].ToString(), row["grp"].ToString());
                     lineNo++;
                     // space between header and first line
                     lineNo++;
