@@ -58,8 +58,9 @@ namespace PDFShopRpt
                 long fCount = ReportData.readWeldOutlets(ln, pi).Rows.Count;
 
                 // A page break happens once slot 43 is reached. After the break the header takes
-                // slot 1 again, so each page holds 41 piece rows (slots 2 to 42).
-                if (LineCount >= 43)
+                // slot 1 again, so each page holds 41 piece rows (slots 2 to 42). A row with notes
+                // takes two slots.
+                if (LineCount + (pr["notes"].ToString() != "" ? 1 : 0) >= 43)
                 {
                     LineCount = 1;
 
@@ -77,6 +78,7 @@ namespace PDFShopRpt
 
                 currentY = printPiece(currentY, pr, LineCount);
                 LineCount++;
+                if (pr["notes"].ToString() != "") LineCount++;
             }
 
             pageFooter(page);
