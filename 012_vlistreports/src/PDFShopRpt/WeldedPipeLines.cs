@@ -366,10 +366,10 @@ namespace PDFShopRpt
                 // add in small diagram for above and below the line
                 string end_preps = pr["end_prep"].ToString();
 
-                // end_prep must hold at least two characters, one for each pipe end. A shorter
-                // value makes Substring throw ArgumentOutOfRangeException.
-                string text1 = end_preps.Substring(0, 1);
-                string text2 = end_preps.Substring(1, 1);
+                // end_prep holds two characters, one for each pipe end; a missing character is
+                // drawn as empty.
+                string text1 = end_preps.Length > 0 ? end_preps.Substring(0, 1) : "";
+                string text2 = end_preps.Length > 1 ? end_preps.Substring(1, 1) : "";
                 var start_end = new PdfTextLine(docLayout.FontNormal, 12, text1, new PdfPoint(startX - 12, currentY - 4));
                 page.DrawingList.Add(start_end);
                 start_end = new PdfTextLine(docLayout.FontNormal, 12, text2, new PdfPoint(lastX + 5, currentY - 4));
