@@ -306,11 +306,10 @@ namespace PDFStockList
                     }
                 }
                 var end_prep = pr["end_prep"].ToString();
-                // The end preparation must hold at least two characters. The first letter is shown
-                // left of the pipe and the second right of the last outlet, and a shorter string
-                // makes Substring throw.
-                var s1 = end_prep.Substring(0,1);
-                var s2 = end_prep.Substring(1,1);
+                // The end preparation holds two characters. The first letter is shown left of the
+                // pipe and the second right of the last outlet; a missing one is drawn as empty.
+                var s1 = end_prep.Length > 0 ? end_prep.Substring(0,1) : "";
+                var s2 = end_prep.Length > 1 ? end_prep.Substring(1,1) : "";
                 var tlft = new PdfTextLine(docLayout.FontNormal, 12, s1, new PdfPoint(pipe_sx - 12, currentY - 4))
                 {
                     FillColor = colorBlack,
