@@ -34,9 +34,9 @@ namespace PDFFieldRpt
 
       foreach (DataRow row in locErr)
       {
-        // Starts a new page once fewer than 30 units remain above the bottom. The check runs
-        // before each row, so one long wrapped message can still run below 30.
-        if (currentY < 30)
+        // Starts a new page when the last wrapped line of the message would fall below 30 units
+        // above the bottom.
+        if (currentY - yStepSize * (lineCount(row) - 1) < 30)
         {
           //Footer
           this.pageFooter(page);
@@ -63,6 +63,23 @@ namespace PDFFieldRpt
       page.DrawingList.Add(rect);
       this.writeOutlets(x, y, ZenbeRel.res.Str("Piece Name"), ZenbeRel.res.Str("Error"));
       return y-1;
+    }
+
+    private int lineCount(DataRow row)
+    {
+      String txt = ZenbeRel.res.Str(row["message"].ToString());
+      int ii = txt.IndexOf("Choices");
+      if (ii > 0)
+        txt = txt.Substring(0, ii);
+      int lines = 0;
+      while (txt.Length > 0)
+      {
+        lines++;
+        if (txt.Length <= 75)
+          break;
+        txt = txt.Substring(txt.Substring(75).IndexOf(" ") + 75);
+      }
+      return lines;
     }
 
     /// <summary>
