@@ -72,9 +72,14 @@ namespace PDFFieldRpt
                         // are we in a new category? print the category header
                         if (last_cat != dto["cat"].ToString() && last_cat != "none")
                         {
-                            currentY = printHeader(currentY, dto);
-                            footerCount++;
-                            footerCount++;
+                            if (footerCount + 2 >= 40)
+                                footerCount = 40; // header would end the page; the new page prints it instead
+                            else
+                            {
+                                currentY = printHeader(currentY, dto);
+                                footerCount++;
+                                footerCount++;
+                            }
                         }
                         // Page break after about 40 counted lines, for example 2 header units plus
                         // 38 detail rows, rather than by measured Y position.
