@@ -80,9 +80,14 @@ namespace PDFStockList
                         // straight after the one above.
                         if ((old_cat != dr["cat"].ToString()) && (old_cat != "none"))
                         {
-                            currentY = printHeader(currentY, dr);
-                            Row++;
-                            Row++;
+                            if (Row + 2 >= 36)
+                                Row = 36; // header would end the page; the new page prints it instead
+                            else
+                            {
+                                currentY = printHeader(currentY, dr);
+                                Row++;
+                                Row++;
+                            }
                         }
 
                         // Pages break on a row count, not on currentY; at 36 rows the footer is
