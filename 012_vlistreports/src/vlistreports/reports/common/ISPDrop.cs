@@ -100,12 +100,12 @@ namespace vListReports.reports.common
 
 
             PdfTextLine info;
-            // The piece id is indented by twice the left margin. The next column is placed at an
-            // absolute X of 30, not offset from that indent.
+            // The piece id is indented by twice the left margin. The next column is placed 30
+            // points on from that indent.
             double currentX = LeftMargin + LeftMargin;
 
             page.DrawingList.Add(info = new PdfTextLine(docLayout.FontNormal, 12, ((long)pr["piece_id"]).ToString(), new PdfPoint(currentX, currentY)) { FillColor = colorBlack });
-            currentX = 30;
+            currentX = currentX + 30;
             // Quantity is printed only when it is above 1. This cast assumes piece_id and qty come
             // back as 64-bit integers.
             if ((long)pr["qty"] > 1)
