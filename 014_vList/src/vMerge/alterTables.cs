@@ -61,9 +61,8 @@ namespace vMerge
             columnNames = SqlUtils.columnNames("locations");
             if (!columnNames.Contains("visible"))
             {
-                // The old id column is renamed rather than added, so its existing values stay in
-                // visible until the next statement overwrites them.
-                strSql = "alter table locations rename id to visible;";
+                // The visible column is added, so the existing id values stay.
+                strSql = "alter table locations add column visible text default 'N';";
                 SqlUtils.executeNonQuery(strSql);
             }
             // Runs every time, not just once: all locations are hidden, then only the
