@@ -104,7 +104,7 @@ namespace vMerge
                         columnNames = getList(command, "locations");
                         if (!columnNames.Contains("visible"))
                         {
-                            strSql = "alter table locations rename id to visible;";
+                            strSql = "alter table locations add column visible text default 'N';";
                             command.CommandText = strSql;
                             command.ExecuteNonQuery();
                         }
