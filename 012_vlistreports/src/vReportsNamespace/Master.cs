@@ -2,6 +2,7 @@ namespace vReportsNamespace
 {
     using System;
     using System.IO;
+    using System.Runtime.InteropServices;
     using PDFMasterSheet;
     using vListReports.reports.common;
     using System.Diagnostics;
@@ -49,8 +50,8 @@ namespace vReportsNamespace
                 {
                     try
                     {
-                        // Replace changes every ".pdf" in the path, not only the extension.
-                        outFileName = outFileName.Replace(".pdf", " - Master.pdf");
+                        // Only the trailing ".pdf" extension is changed; the rest of the path stays.
+                        outFileName = outFileName.Substring(0, outFileName.Length - ".pdf".Length) + " - Master.pdf";
                     }
                     catch { }
                 }
@@ -72,9 +73,9 @@ namespace vReportsNamespace
                     }
                     catch (Exception error)
                     {
-                        // The lock check compares the English message text, so a localized message
-                        // skips the retry prompt.
-                        if (error.Message.Contains("The process cannot access the file") && error.Message.Contains("it is being used by another process."))
+                        // The lock check uses the sharing or lock violation error code, so it does not
+                        // depend on the message language.
+                        if (error is IOException && ((Marshal.GetHRForException(error) & 0xFFFF) == 32 || (Marshal.GetHRForException(error) & 0xFFFF) == 33))
                         {
                             var result = MsgBox.Show(error.Message, MessageBoxButtons.RetryCancel, MessageBoxIcon.Asterisk);
                             if (result == DialogResult.Cancel)
