@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 using BelsaVia;
 using vListReports.reports.common;
@@ -27,7 +28,7 @@ namespace vReportsNamespace
         public static string create(string prjFileName, bool bShow = true)
         {
 
-            // The derived name always ends in ".pdf", so the Replace calls below insert the report
+            // The derived name always ends in ".pdf", so the calls below insert the report
             // suffix just before the extension.
             string fileName = name(prjFileName);
 
@@ -46,9 +47,8 @@ namespace vReportsNamespace
             {
                 try
                 {
-                    // Replace acts on every ".pdf" in the path, so a folder name containing ".pdf"
-                    // also gets the suffix.
-                    fileName = fileName.Replace(".pdf", " - Shop.pdf");
+                    // Only the trailing ".pdf" extension is changed; the rest of the path stays.
+                    fileName = fileName.Substring(0, fileName.Length - ".pdf".Length) + " - Shop.pdf";
                 }
                 catch { }
             }
@@ -72,9 +72,8 @@ namespace vReportsNamespace
                     }
                     catch (Exception ex)
                     {
-                        //if Message contains "The process cannot access the file" and "it is being used by another process." we can assume that they opened the PDF and left it open.
-                        if (ex.Message.Contains("The process cannot access the file") && ex.Message.Contains("it is being used by another process.")
-                            )
+                        // A sharing or lock violation means that they opened the PDF and left it open.
+                        if (ex is IOException && ((Marshal.GetHRForException(ex) & 0xFFFF) == 32 || (Marshal.GetHRForException(ex) & 0xFFFF) == 33))
                         {
                             if (MsgBox.Show(ex.Message, System.Windows.Forms.MessageBoxButtons.RetryCancel, System.Windows.Forms.MessageBoxIcon.Asterisk) == System.Windows.Forms.DialogResult.Cancel)
                             {
@@ -164,7 +163,7 @@ namespace vReportsNamespace
                 bShow = false;
                 try
                 {
-                    fileName = fileName.Replace(".pdf", " - Stocklist.pdf");
+                    fileName = fileName.Substring(0, fileName.Length - ".pdf".Length) + " - Stocklist.pdf";
                 }
                 catch { }
             }
@@ -182,7 +181,7 @@ namespace vReportsNamespace
             {
                 try
                 {
-                    fileName = fileName.Replace(".pdf", " - Stocklist.pdf");
+                    fileName = fileName.Substring(0, fileName.Length - ".pdf".Length) + " - Stocklist.pdf";
                 }
                 catch { }
             }
@@ -202,9 +201,8 @@ namespace vReportsNamespace
                     }
                     catch (Exception ex)
                     {
-                        //if Message contains "The process cannot access the file" and "it is being used by another process." we can assume that they opened the PDF and left it open.
-                        if (ex.Message.Contains("The process cannot access the file") && ex.Message.Contains("it is being used by another process.")
-                            )
+                        // A sharing or lock violation means that they opened the PDF and left it open.
+                        if (ex is IOException && ((Marshal.GetHRForException(ex) & 0xFFFF) == 32 || (Marshal.GetHRForException(ex) & 0xFFFF) == 33))
                         {
                             if (MsgBox.Show(ex.Message, System.Windows.Forms.MessageBoxButtons.RetryCancel, System.Windows.Forms.MessageBoxIcon.Asterisk) == System.Windows.Forms.DialogResult.Cancel)
                             {
