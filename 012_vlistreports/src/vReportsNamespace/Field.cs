@@ -99,11 +99,13 @@ namespace vReportsNamespace
                 }
             }
 
+            bool bSaved = false;
             try
             {
                 var fieldMgr = new FieldRptManager();
                 fieldMgr.GenerateReport();
                 fieldMgr.Save(outFileName);
+                bSaved = true;
                 // The viewer is opened through the shell only when showing is on and not running
                 // in VList mode.
                 if (bShow && !Options.opt.isVList)
@@ -118,8 +120,12 @@ namespace vReportsNamespace
             }
             catch (Exception ex)
             {
-                // Generation or save errors are logged and the file name is still returned.
+                // Errors are logged; an empty string is returned when the report was not saved.
                 log.fatal(log.eApp.vReportsNET35, "field.cs unexpected error :" + ex.Message, true);
+                if (!bSaved)
+                {
+                    return "";
+                }
             }
             return outFileName;
         }
