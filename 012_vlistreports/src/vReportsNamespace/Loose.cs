@@ -100,11 +100,13 @@ namespace vReportsNamespace
                 }
             }
 
+            bool bSaved = false;
             try
             {
                 var looseMgr = new LooseOnlyRptManager();
                 looseMgr.GenerateReport();
                 looseMgr.Save(outFileName);
+                bSaved = true;
                 if (bShow == true)
                 {
                     // Unlike the field and master reports, force_pdf_to_screen equal to 1 opens
@@ -124,8 +126,12 @@ namespace vReportsNamespace
             }
             catch (Exception ex)
             {
-                // Errors are logged and the file name is still returned.
+                // Errors are logged; an empty string is returned when the report was not saved.
                 log.fatal(log.eApp.vReportsNET35, "Loose.cs unexpected error :" + ex.Message, true);
+                if (!bSaved)
+                {
+                    return "";
+                }
             }
 
             return outFileName;
