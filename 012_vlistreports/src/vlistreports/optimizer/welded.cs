@@ -1595,7 +1595,7 @@ namespace vListReports.optimizer
                         }
                         else if (_cnt == 10)
                         {
-                            _bar_code1 += "00000000";
+                            _bar_code1 = _bar_code1.PadRight(40, '0');
                             _bar_code2 = _bc;
                         }
                         else if (_cnt == 12)
@@ -1712,8 +1712,7 @@ namespace vListReports.optimizer
                 }
 
                 // A fraction up to .25 gives 1, up to .5 gives 2, and up to .75 gives 3. A
-                // fraction above .75 and below 1 leaves the digit at 0 and does not round the
-                // inches up.
+                // fraction above .75 rounds up to the next whole inch, carrying into feet.
                 if (hd > 0)
                 {
                     if (hd > 0 && hd <= .25)
@@ -1728,10 +1727,16 @@ namespace vListReports.optimizer
                     {
                         _digit_4 = 3;
                     }
-                    if (hd >= 1)
+                    if (hd > .75)
                     {
                         _digit_4 = 0;
                         rem = rem + 1;
+                        if (rem >= 12)
+                        {
+                            rem = 0;
+                            bal = bal + 1;
+                            _digit_3a = bal >= 10 ? bal.ToString() : bal.ToString().PadLeft(2, '0');
+                        }
                     }
                     if (rem < 10)
                     {
@@ -1749,23 +1754,23 @@ namespace vListReports.optimizer
             }
 
             // IndexOf > 0 means an "x" appears after the first character, as in a reducing size
-            // string.
+            // string; the port size is the part after the last "x".
             if (fit_sizes.IndexOf("x") > 0)
             {
-
-                if (fit_sizes.Trim() == "1")
+                string port_size = fit_sizes.Substring(fit_sizes.LastIndexOf("x") + 1).Trim();
+                if (port_size == "1")
                 {
                     _digit_6 = 3;
                 }
-                if (fit_sizes.Trim() == "2")
+                if (port_size == "2")
                 {
                     _digit_6 = 6;
                 }
-                if (fit_sizes.Trim() == "3")
+                if (port_size == "3")
                 {
                     _digit_6 = 8;
                 }
-                if (fit_sizes.Trim() == "4")
+                if (port_size == "4")
                 {
                     _digit_6 = 9;
                 }
