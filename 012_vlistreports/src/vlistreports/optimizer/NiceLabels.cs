@@ -159,7 +159,7 @@ namespace vListReports.optimizer
         }
         public static int clearNiceLabelFiles_threaded()
         {
-            string fileNameThreaded = projOptimizer.output_folder + projOptimizer.project_name + "_NICE_T.XML";
+            string fileNameThreaded = projOptimizer.is_vfab ? projOptimizer.output_folder + projOptimizer.vfm_project_gid.ToString() + "_NICE_T.XML" : projOptimizer.output_folder + projOptimizer.project_name + "_NICE_T.XML";
             try
             {
                 if (File.Exists(fileNameThreaded)) { File.Delete(fileNameThreaded); }
