@@ -794,7 +794,7 @@ namespace vListReports.optimizer
                                 }
                                 if (remainder > 0.76)
                                 {
-                                    ft_rem = ft_rem + 1;
+                                    ft_rem = Math.Floor(ft_rem) + 1;
                                     if (ft_rem == 12)
                                     {
                                         ft = ft + 1;
@@ -1195,7 +1195,7 @@ namespace vListReports.optimizer
                     {
                         // When a range is active, the label heading shows the range rather than a
                         // total. Outside a range, counter2 numbers every page.
-                        if (my_from != 0 && my_to != 0)
+                        if (optimizer.projOptimizer.doWeldRange != 1 && my_from != 0 && my_to != 0)
                         {
                             if (counter >= my_from && counter <= my_to)
                             {
@@ -1381,7 +1381,7 @@ namespace vListReports.optimizer
                 {
                     foreach (string lbl in lblFile)
                     {
-                        if (my_from != 0 && my_to != 0)
+                        if (optimizer.projOptimizer.doThreadRange != 1 && my_from != 0 && my_to != 0)
                         {
                             if (counter >= my_from && counter <= my_to)
                             {
