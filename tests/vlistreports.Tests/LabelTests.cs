@@ -41,6 +41,7 @@ namespace vlistreports.Tests
             string files = labels(options => { options.doWeldRange = 1; options.wFrom = 3; options.wTo = 4; });
 
             Assert.Equal(2, File.ReadAllText(files + "_wld_labels.lbl").Split("^XZ").Length - 1);
+            Assert.Equal(2, File.ReadAllText(files + "_NICE_W.XML").Split("<IT_LABEL_DATA>").Length - 1);
         }
 
         [Fact]

@@ -70,7 +70,7 @@ namespace vListReports.optimizer
                                 // 1-based label positions and inclusive. Example: from 3, to 5
                                 // writes labels 3, 4 and 5. A reversed range such as from 5, to 3
                                 // writes no label data, but the file is still written.
-                                if (NiceLabelJob.weldFrom != 0 && NiceLabelJob.weldTo != 0)
+                                if (projOptimizer.doWeldRange != 1 && NiceLabelJob.weldFrom != 0 && NiceLabelJob.weldTo != 0)
                                 {
                                     if (NiceLabelJob.weldFrom <= NiceLabelJob.weldTo)
                                     {
@@ -222,7 +222,7 @@ namespace vListReports.optimizer
 
                                 // Same inclusive, 1-based range rule as the welded labels. Both
                                 // bounds must be non-zero for the range to apply.
-                                if (NiceLabelJob.threadFrom != 0 && NiceLabelJob.threadTo != 0)
+                                if (projOptimizer.doThreadRange != 1 && NiceLabelJob.threadFrom != 0 && NiceLabelJob.threadTo != 0)
                                 {
                                     if (NiceLabelJob.threadFrom <= NiceLabelJob.threadTo)
                                     {
