@@ -1376,7 +1376,7 @@ namespace vListReports.optimizer
             {
                 foreach(ThreadedFabStockPipe tfsp in threadedStockPipes)
                 {
-                    if (!retVal.Contains(tfsp.pipe_sub_cat))
+                    if (!retVal.Split(new[] { ", " }, StringSplitOptions.None).Contains(tfsp.pipe_sub_cat))
                     {
                         if(cnt == 0)
                         {
