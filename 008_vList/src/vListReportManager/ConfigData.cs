@@ -269,7 +269,7 @@ namespace vListReportManager
         public static double StockListTraceBreakAboveSizeV
         {
             // Unparseable text yields 0 rather than the 2.5 default.
-            get { double.TryParse((string)BelsaVia.Regkey.getKeyLU("StockListTraceBreakAboveSizeV", "2.5", title), out var val); return val; }
+            get { double.TryParse((string)BelsaVia.Regkey.getKeyLU("StockListTraceBreakAboveSizeV", 2.5.ToString(), title), out var val); return val; }
             set { BelsaVia.Regkey.setKeyLU("StockListTraceBreakAboveSizeV", value.ToString(), title); }
         }
         public static bool StockListTraceBreakBelowSize
@@ -279,7 +279,7 @@ namespace vListReportManager
         }
         public static double StockListTraceBreakBelowSizeV
         {
-            get { double.TryParse((string)BelsaVia.Regkey.getKeyLU("StockListTraceBreakBelowSizeV", "2.5", title), out var val); return val; }
+            get { double.TryParse((string)BelsaVia.Regkey.getKeyLU("StockListTraceBreakBelowSizeV", 2.5.ToString(), title), out var val); return val; }
             set { BelsaVia.Regkey.setKeyLU("StockListTraceBreakBelowSizeV", value, title); }
         }
         public static bool StockListTraceBreakOnDirectionChange
