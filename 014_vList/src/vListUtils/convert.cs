@@ -100,12 +100,13 @@ namespace vListUtils {
             }
             double result = 0.0;
             // Once separators are stripped, only digits may remain. Anything else returns 0.
-            if (long.TryParse(length.Replace("/", "").Replace("'", "").Replace(" ", "").Replace("-", ""), out _) == false) return 0.0;
+            if (long.TryParse(length.Replace("/", "").Replace("'", "").Replace(" ", "").Replace("-", "").Replace("ONE", ""), out _) == false) return 0.0;
             // Only the first matching fraction is counted. The empty key would match every string,
             // so it is skipped.
-            foreach (string key in fractionToInches.Keys) {
+            var fractions = config_vList.supportEightthInch ? fractionToInchesEights : fractionToInches;
+            foreach (string key in fractions.Keys) {
                 if (key != "" && length.Contains(key) == true) {
-                    result += fractionToInches[key];
+                    result += fractions[key];
                     length = length.Replace(key, "");
                     break;
                 }
@@ -206,7 +207,7 @@ namespace vListUtils {
             else if (fract == 0.75) fraction += "¾";
             else if (fract > 0.0) {
                 string key = fractionToInches.FirstOrDefault(x => x.Value >= fract).Key;
-                fraction += " " + ThreeToOne[key];
+                fraction += " " + (ThreeToOne.TryGetValue(key, out string one) ? one : key);
             }
             return fraction;
         }
