@@ -333,8 +333,8 @@ namespace vList.helpers
         public static int initProject(bool newProject = false)
         {
             log.info(log.eApp.vList, "initProject start");
-            // bFileLoading is true while the table is being opened and read. Both the normal path
-            // and the InvalidOperationException path set it back to false.
+            // bFileLoading is true while the table is being opened and read. Every path, an
+            // unexpected exception included, sets it back to false.
             bFileLoading = true;
 
             Stopwatch stopWatch = new Stopwatch();
@@ -367,6 +367,10 @@ namespace vList.helpers
                 MsgBox.Show("Initialization error:" + e.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 bFileLoading = false;
                 return 1;
+            }
+            finally
+            {
+                bFileLoading = false;
             }
             stopWatch.Stop();
 
