@@ -205,6 +205,10 @@ namespace vList.helpers
                 bFileLoading = false;
                 return 1;
             }
+            finally
+            {
+                bFileLoading = false;
+            }
 
             stopwatch.Stop();
             TimeSpan ts = stopwatch.Elapsed;
