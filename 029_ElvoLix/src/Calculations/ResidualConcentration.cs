@@ -78,12 +78,13 @@ namespace Calculations
 				{
 					// the zone has no nozzles - share the total
 					double sp1 = table.room.getQsp(zoneName);
-					// Zones without nozzles get a share of the ratio weighted by their Qsp within
+					// Zones without nozzles get a share of the stored agent weighted by their Qsp within
 					// the zone, e.g. 20 out of 80 gives a quarter.
 					double sp_tot = table.room.getQsp((long)row["zone_id"]);
 					if (sp_tot > 0)
 					{
-						tlm = QeQS * (sp1 / sp_tot);
+						double dZone = table.selneRix.isMultiZone ? table.nozzle.getTotalNozzleDischargeByZone((long)row["zone_id"]) : dM_Lm;
+						tlm = QeQS * (dZone > 0.01 ? dZone : 1) * (sp1 / sp_tot);
 					}
 					else
 					{
@@ -206,11 +207,12 @@ namespace Calculations
 			foreach (double h_nn_left in hnn_to_factor.Keys)
 			{
 				right = h_nn_left;
-				// Above 4.5 the loop ends with left = right = 4.5, so the division below is by
-				// zero and gives NaN. Below -1 the first section is extrapolated.
+				// Above 4.5 the loop ends with left = right = 4.5, and below -1 with left = right
+				// = -1: the nearest table value is used.
 				if (right > H_NN) break;
 				left = right;
 			}
+			if (left == right) return hnn_to_factor[left];
 
 			// found "section", now do the interpolation
 			double factorLeft = hnn_to_factor[left];
