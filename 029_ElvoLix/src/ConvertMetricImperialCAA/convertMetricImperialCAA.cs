@@ -556,11 +556,11 @@ namespace ConvertMetricImperialCAA
         }
 
         /// <summary>
-        /// Multiplies by 28.3168, so 1 gives 28.32; rounding uses decimalPts_lb.
+        /// Divides by 28.3168, so 28.32 gives 1; rounding uses decimalPts_lb.
         /// </summary>
         public static double lToFt3(double c, bool bRound = true, bool forceConvert = false)
         {
-            double d = (convert || forceConvert) ? c * 28.3168 : c;
+            double d = (convert || forceConvert) ? c / 28.3168 : c;
             return bRound ? System.Math.Round(d, decimalPts_lb) : d;
         }
 
