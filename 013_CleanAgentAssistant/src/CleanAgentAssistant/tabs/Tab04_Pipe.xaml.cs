@@ -229,6 +229,10 @@ namespace CleanAgentAssistant.tabs
 
         private void DgvPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+            {
+                return;
+            }
             try
             {
                 var editingElement = e.EditingElement;
