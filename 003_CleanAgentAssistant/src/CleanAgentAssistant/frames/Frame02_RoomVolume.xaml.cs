@@ -218,6 +218,7 @@ namespace CleanAgentAssistant.frames
         //*************************
         private void DgvPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel) return;
             try
             {
                 var editor = e.EditingElement as TextBox;
