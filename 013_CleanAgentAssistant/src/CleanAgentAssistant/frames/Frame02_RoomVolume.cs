@@ -328,7 +328,16 @@ namespace CleanAgentAssistant.frames
 
 
                 xDesignManagerData.table.room.setRow(row);
-                xDesignManagerData.table.room.setFieldValue(property, newValue);
+                // A failure to store the value is reported and the edit stays open.
+                try
+                {
+                    xDesignManagerData.table.room.setFieldValue(property, newValue);
+                }
+                catch (Exception ex)
+                {
+                    e.Cancel = true;
+                    MessageEvent.Send(ex.Message);
+                }
 
             }
             catch
