@@ -262,8 +262,8 @@ namespace CleanAgentAssistant.helpers
         private static int initProject(bool newProject = false)
         {
             log.info(eApp.fileManager, "initProject start");
-            // bFileLoading tells other code that reads are in progress. The early return at 240
-            // and any exception other than InvalidOperationException leave it set to true.
+            // bFileLoading tells other code that reads are in progress. Any exception other than
+            // InvalidOperationException leaves it set to true.
             bFileLoading = true;
             Stopwatch stopWatch = new Stopwatch();
             stopWatch.Start();
@@ -274,7 +274,10 @@ namespace CleanAgentAssistant.helpers
                 // table.open opens the project file with prjFileName, so prjFileName must be set
                 // before this call.
                 if (table.open(prjFileName, ConfigData.designManagerDatPath) != 0)
+                {
+                    bFileLoading = false;
                     return 1;
+                }
 
                 table.velriRix.read(newProject);
                 table.project.read();
@@ -379,9 +382,8 @@ namespace CleanAgentAssistant.helpers
                                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 return 1;
                             }
-                            // The check runs against the current prjFileName, not against the
-                            // chosen target path.
-                            if (networkDriveWarning.ignoreSaveAs(configCAA.titleCAA, prjFileName) != 0)
+                            // The check runs against the chosen target path.
+                            if (networkDriveWarning.ignoreSaveAs(configCAA.titleCAA, SaveFileDialog1.FileName) != 0)
                                 return 1;
                             if (table.velriRix.dt != null)
                                 new Network.Tracking(configCAA.TID, DalsaVia.appInfo.isDesktop ? "D" : "R", "End", "",
@@ -494,7 +496,10 @@ namespace CleanAgentAssistant.helpers
                 // The project is created from the template before the import fills it. If the
                 // import fails, another blank project is started.
                 if (newProject(true) == 1)
+                {
+                    res.normalCursor();
                     return 1;
+                }
                 if (importFromJson.process(importFileName) != 0)
                     newProject(true);
                 res.normalCursor();
