@@ -293,9 +293,8 @@ namespace CleanAgentAssistant.helpers
             ws.Stop();
 
             TimeSpan ts = ws.Elapsed;
-            // Only Seconds and hundredths of a second are shown, so minutes are dropped. For
-            // example, 1:05.37 prints as "05.37".
-            string s = string.Format("DB open took {0:00}.{1:00} seconds " , ts.Seconds, ts.Milliseconds / 10);
+            // The whole elapsed seconds and hundredths are shown, so 1:05.37 prints as "65.37".
+            string s = string.Format("DB open took {0:00}.{1:00} seconds " , (int)ts.TotalSeconds, ts.Milliseconds / 10);
             log.info(log.eApp.Main, s);
 
             return 0;
