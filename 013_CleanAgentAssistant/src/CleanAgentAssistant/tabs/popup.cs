@@ -85,11 +85,11 @@ namespace CleanAgentAssistant.tabs {
         }
 
         private void PopUp_Loaded(object sender, RoutedEventArgs e) {
-            // Runs after layout so Height is known; if the popup would run past the main window's
-            // bottom (less 5 units), it flips to open above the cell.
+            // Runs after layout so ActualHeight is known; if the popup would run past the main
+            // window's bottom (less 5 units), it flips to open above the cell.
             var contentBottom = Application.Current.MainWindow.Top + Application.Current.MainWindow.ActualHeight - 5.0;
-            if (Top + Height > contentBottom) {
-                Top = screenCoordinates.Y - Height;
+            if (Top + ActualHeight > contentBottom) {
+                Top = screenCoordinates.Y - ActualHeight;
             }
         }
 
@@ -120,7 +120,7 @@ namespace CleanAgentAssistant.tabs {
             posY = mp.Y;
             // The popup only closes on leaving once the pointer has been inside it; this keeps it
             // from closing before the user first moves onto it.
-            if (posX < 0 || posX > Width || posY < 0 || posY > Height) {
+            if (posX < 0 || posX > ActualWidth || posY < 0 || posY > ActualHeight) {
                 if (onPopup) Close();
             } else {
                 onPopup = true;
