@@ -159,7 +159,7 @@ namespace CleanAgentAssistant.tabs
             eventsOn();
         }
 
-        private void Page_Unloaded(object sender, RoutedEventArgs e) { }
+        private void Page_Unloaded(object sender, RoutedEventArgs e) { eventsOff(); }
 
         #endregion
 
