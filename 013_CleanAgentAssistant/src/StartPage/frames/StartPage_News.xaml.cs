@@ -126,8 +126,8 @@ namespace StartPage.frames
             // back.
             grdNews1.Visibility = grdNews2.Visibility = grdNews3.Visibility = Visibility.Collapsed;
             txtAllNews.Text = res.Str("Loading");
-            // The fetch runs on its own thread to keep the page responsive; a failure is swallowed
-            // and leaves the loading text.
+            // The fetch runs on its own thread to keep the page responsive; a failure shows no
+            // news.
             Thread t = new Thread(() =>
             {
                 getNews();
@@ -144,7 +144,11 @@ namespace StartPage.frames
                 news = apiNews.OrderByDescending(o => o.date).ToList();
                 Dispatcher.Invoke(new Action(() => { gotNews(); }), DispatcherPriority.ContextIdle);
             }
-            catch { }
+            catch
+            {
+                news = new List<NewsResponse>();
+                Dispatcher.BeginInvoke(new Action(() => { gotNews(); }));
+            }
         }
 
         private void GrdNews_MouseUp(object sender, MouseButtonEventArgs e)
