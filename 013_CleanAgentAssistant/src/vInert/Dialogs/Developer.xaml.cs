@@ -78,6 +78,7 @@ namespace vInert.Dialogs
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            eventsOff();
         }
 
         #endregion
