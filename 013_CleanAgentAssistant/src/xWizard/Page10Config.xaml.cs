@@ -63,6 +63,7 @@ namespace xWizard
       // eventsOn, and writes made during binding must not re-enter this handler.
       PlantData.changeSelectedContainerEvent -= Plant_changeSelectedContainerEvent;
       bindControls();
+      PlantData.changeSelectedContainerEvent -= Plant_changeSelectedContainerEvent;
       PlantData.changeSelectedContainerEvent += Plant_changeSelectedContainerEvent;
     }
     private void agentChanged(long agent)
@@ -77,6 +78,7 @@ namespace xWizard
       ConfigData.configChangedEvent -= ConfigData_configChangedEvent;
       bindControls();
       localize();
+      ConfigData.configChangedEvent -= ConfigData_configChangedEvent;
       ConfigData.configChangedEvent += ConfigData_configChangedEvent;
     }
 
