@@ -352,6 +352,12 @@ namespace xWizard
             res.LocalizeItems(cmbClass, "Value");
             cmbClass.SelectedValuePath = "Key";
             cmbClass.SelectedValue = CurrentFireClass;
+            // A class the new list lacks (D after leaving Argon) falls back to class B.
+            if (cmbClass.SelectedValue == null)
+            {
+                cmbClass.SelectedValue = eClass.B;
+                CurrentFireClass = eClass.B;
+            }
 
             var nozzleList = GetValidNozzles(table.systemConfig.currentAgentInfo.Agent, table.systemConfig.isOXEOCF);
             cmbNozzle.ItemsSource = nozzleList;
