@@ -23,15 +23,20 @@ namespace xWizard
 			appInfo.CAAWizardWindow.Height = 150;
 
 			localize();
-			// Events are attached in the constructor and this page has no Unloaded detach, so
-			// eventsOn first removes any earlier subscription.
+			// Events are attached here and again on load, and removed on unload; eventsOn first
+			// removes any earlier subscription.
 			this.eventsOn();
 			this.DataContext = this;
 		}
 
 		public void Window_Loaded(object sender, RoutedEventArgs e)
 		{
+			this.eventsOn();
 			this.localize();
+		}
+		private void Page_Unloaded(object sender, RoutedEventArgs e)
+		{
+			this.eventsOff();
 		}
 		public void localize(string lang = "")
 		{
