@@ -128,7 +128,7 @@ namespace xWizard
 
             // With one container and a weight of 45 lb, this reads "One 45 lb container and ". The
             // agent total is appended later.
-            string lblString = oneContainer ? "One " + sAgentWeight + " container and " : BelsaVia.Str.FirstCharToUpper(BelsaVia.Str.NumberToWords((int)containerQty)) + sAgentWeight + " containers and ";
+            string lblString = oneContainer ? "One " + sAgentWeight + " container and " : BelsaVia.Str.FirstCharToUpper(BelsaVia.Str.NumberToWords((int)containerQty)) + " " + sAgentWeight + " containers and ";
             xDesignManagerData.table.plant.bAusrichtung = oneContainer;
 
 
