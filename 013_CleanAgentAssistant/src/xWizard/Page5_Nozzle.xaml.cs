@@ -48,7 +48,8 @@ public partial class Page5_Nozzle : Page
 	{
 		btnPlaceNozzle.Selected = false;
 		// Casts the selected item, so this needs a selection; reloadDataGrid selects index 0, and
-		// an empty nozzle list leaves nothing selected.
+		// an empty nozzle list leaves nothing selected, so the click does nothing.
+		if (cmbNozzle.SelectedItem == null) return;
 		var value = ((KeyValuePair<long, string>)cmbNozzle.SelectedItem).Value;
 		var currentNozzleInfo = SystemConfiguration.Nozzle.currentNozzleInfo.RevitFamilyName;
 		RevitCmdNameSpace.xRevitDM.insertInToRevit("nozzle", currentNozzleInfo + ".rfa", value);
