@@ -349,12 +349,11 @@ namespace xWizard
 
                 if(xDesignManagerData.table.selneRix.isMultiZone)
                 {
-                    // The name is taken from the combo text before an empty selection is
-                    // defaulted, so with no selection the name can be empty while the id is for
-                    // index 0.
-                    xDesignManagerData.table.selneRix.CurrentZoneName = cbxZones.Text;
+                    // The name is taken from the combo text after an empty selection is
+                    // defaulted, so name and id are both those of index 0.
                     if (cbxZones.SelectedValue == null)
                         cbxZones.SelectedIndex = 0;
+                    xDesignManagerData.table.selneRix.CurrentZoneName = cbxZones.Text;
                     // The cast assumes zone keys are long; a null SelectedValue after the default
                     // throws here.
                     xDesignManagerData.table.selneRix.CurrentZoneId = (long)cbxZones.SelectedValue;
