@@ -17,9 +17,8 @@ namespace xWizard
             // This page has no content; it hides the wizard and brings the main window back.
             DalsaVia.appInfo.CAAWizardWindow.wTitle.Text = "";
 
-            // This assumes the main window exists; unlike the other close paths it does not check
-            // for null.
-            DalsaVia.appInfo.CAAMainWindow.Visibility = System.Windows.Visibility.Visible;
+            if (DalsaVia.appInfo.CAAMainWindow != null)
+                DalsaVia.appInfo.CAAMainWindow.Visibility = System.Windows.Visibility.Visible;
             DalsaVia.appInfo.CAAWizardWindow.Visibility = System.Windows.Visibility.Collapsed;
         }
     }
