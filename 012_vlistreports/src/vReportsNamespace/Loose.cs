@@ -4,7 +4,6 @@ namespace vReportsNamespace
     using System;
     using System.Diagnostics;
     using System.IO;
-    using System.Runtime.InteropServices;
     using System.Windows.Forms;
     using vListReports.reports.common;
     using BelsaVia;
@@ -81,7 +80,7 @@ namespace vReportsNamespace
                     }
                     catch (Exception error)
                     {
-                        if (error is IOException && ((Marshal.GetHRForException(error) & 0xFFFF) == 32 || (Marshal.GetHRForException(error) & 0xFFFF) == 33))
+                        if (error is IOException && (error.HResult & 0xFFFF) is 32 or 33)
                         {
                             var result = MsgBox.Show(error.Message, MessageBoxButtons.RetryCancel, MessageBoxIcon.Asterisk);
                             if (result == DialogResult.Cancel)

@@ -2,7 +2,6 @@ namespace vReportsNamespace
 {
     using System;
     using System.IO;
-    using System.Runtime.InteropServices;
     using PDFMasterSheet;
     using vListReports.reports.common;
     using System.Diagnostics;
@@ -75,7 +74,7 @@ namespace vReportsNamespace
                     {
                         // The lock check uses the sharing or lock violation error code, so it does not
                         // depend on the message language.
-                        if (error is IOException && ((Marshal.GetHRForException(error) & 0xFFFF) == 32 || (Marshal.GetHRForException(error) & 0xFFFF) == 33))
+                        if (error is IOException && (error.HResult & 0xFFFF) is 32 or 33)
                         {
                             var result = MsgBox.Show(error.Message, MessageBoxButtons.RetryCancel, MessageBoxIcon.Asterisk);
                             if (result == DialogResult.Cancel)

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 
 using BelsaVia;
 using vListReports.reports.common;
@@ -73,7 +72,7 @@ namespace vReportsNamespace
                     catch (Exception ex)
                     {
                         // A sharing or lock violation means that they opened the PDF and left it open.
-                        if (ex is IOException && ((Marshal.GetHRForException(ex) & 0xFFFF) == 32 || (Marshal.GetHRForException(ex) & 0xFFFF) == 33))
+                        if (ex is IOException && (ex.HResult & 0xFFFF) is 32 or 33)
                         {
                             if (MsgBox.Show(ex.Message, System.Windows.Forms.MessageBoxButtons.RetryCancel, System.Windows.Forms.MessageBoxIcon.Asterisk) == System.Windows.Forms.DialogResult.Cancel)
                             {
@@ -202,7 +201,7 @@ namespace vReportsNamespace
                     catch (Exception ex)
                     {
                         // A sharing or lock violation means that they opened the PDF and left it open.
-                        if (ex is IOException && ((Marshal.GetHRForException(ex) & 0xFFFF) == 32 || (Marshal.GetHRForException(ex) & 0xFFFF) == 33))
+                        if (ex is IOException && (ex.HResult & 0xFFFF) is 32 or 33)
                         {
                             if (MsgBox.Show(ex.Message, System.Windows.Forms.MessageBoxButtons.RetryCancel, System.Windows.Forms.MessageBoxIcon.Asterisk) == System.Windows.Forms.DialogResult.Cancel)
                             {
