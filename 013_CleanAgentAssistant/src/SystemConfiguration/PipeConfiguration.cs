@@ -77,8 +77,8 @@ namespace SystemConfiguration {
 					}
 				}
 				else if (agentInfo.SystemType == xDesignManagerData.Configuration.eSystemType.OXEOCF) {
-					dPipeQualityUp["ISO870"] = ISO870;
-					dPipeQualityDn["ISO870"] = ISO870;
+					dPipeQualityUp[ISO870.Key] = ISO870;
+					dPipeQualityDn[ISO870.Key] = ISO870;
 					if (bUpdate) {
 						xDesignManagerData.table.plant.updatePipe(ISO870.Bar, ISO870.Bar, ISO870.Standard, ISO870.Standard, ISO870.Key, ISO870.Key);
 					}
