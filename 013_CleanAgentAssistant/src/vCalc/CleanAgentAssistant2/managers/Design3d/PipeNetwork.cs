@@ -110,6 +110,7 @@ namespace vCalc.CleanAgentAssistant2.managers.Design3d {
             // Without a pipe starting at node 0 there is no root to place nodes from, so nothing
             // is drawn.
             if (!Nodes.ContainsKey(0)) {
+                Labels.Geometry = BitmapExtensions.ToBillboardImage3D(LabelsText, parent.EffectsManager, 2048, 2048, true);
                 return;
             }
             followPipeNetwork();
@@ -233,9 +234,12 @@ namespace vCalc.CleanAgentAssistant2.managers.Design3d {
                 Pipes[pipeId].SetNodes(Nodes[Pipes[pipeId].Start], Nodes[Pipes[pipeId].End]);
 
 
+                bool endLabelled = endMap[Pipes[pipeId].End].Exists(id => seenPipes.ContainsKey(id));
                 seenPipes[pipeId] = true;
                 LabelsText.Add(Pipes[pipeId].GetLabelText());
-                LabelsText.Add(Nodes[Pipes[pipeId].End].GetLabelText());
+                if (!endLabelled) {
+                    LabelsText.Add(Nodes[Pipes[pipeId].End].GetLabelText());
+                }
                 endNodes.Add(Pipes[pipeId].End);
             }
             return endNodes;
