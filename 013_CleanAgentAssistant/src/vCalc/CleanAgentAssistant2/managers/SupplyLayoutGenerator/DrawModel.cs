@@ -591,16 +591,15 @@ internal class ManifoldBank : GroupModel3D
         qty -= TripleManifolds * 3;
         // A remainder of 1 cannot be built from doubles, so one triple is given back and 4
         // containers become 2 doubles. For example 7 gives 2 triples, becomes 1 triple and 2
-        // doubles. With fewer than 3 containers and a remainder of 1 the triple count goes
-        // negative.
-        if (qty % 2 == 1) //1 left, add one to the Triples
+        // doubles. With fewer than 3 containers and a remainder of 1 no triple is given back.
+        if (qty % 2 == 1 && TripleManifolds > 0) //1 left, add one to the Triples
         {
             TripleManifolds--;
             qty += 3;
         } //note we should never have a remainder of 2 here
 
-        // After the adjustment qty is even, so this division leaves no remainder.
-        DoubleManifolds = qty / 2;
+        // A single container left over is rounded up to one double.
+        DoubleManifolds = (qty + 1) / 2;
     }
 
     private static void ensureAssimpLoaded()
@@ -742,7 +741,8 @@ internal class ManifoldBank : GroupModel3D
         }
         catch (Exception e)
         {
-            log.info(log.eApp.SupplyLayoutGenerator, "SupplyLayoutGenerator importer exception " + e.Message);
+            log.warn(log.eApp.SupplyLayoutGenerator, "SupplyLayoutGenerator importer exception " + e.Message);
+            throw new Exception("Unable to load manifold FBX file - " + path, e);
         }
 
         if (scene == null)
