@@ -622,9 +622,12 @@ namespace vCalc.CleanAgentAssistant2.managers.SupplyLayoutGenerator {
                 long qty = Convert.ToInt64(Math.Floor(Convert.ToDouble(maxWidth) / maxDepth));
                 ret[lookup[Rows][maxDepth]] = qty;
                 remainder = maxWidth - (maxDepth * qty);
+                if (remainder == 0) {
+                    return ret;
+                }
             }
             if (lookup[Rows].ContainsKey(remainder)) {
-                ret[lookup[Rows][maxWidth]] = 1;
+                ret[lookup[Rows][remainder]] = 1;
                 return ret;
             }
             foreach (KeyValuePair<long, string> kvp in lookup[Rows]) {
