@@ -91,9 +91,8 @@ namespace vInert
         private void ControlledApplication_DocumentOpened(object sender, Autodesk.Revit.DB.Events.DocumentOpenedEventArgs e)
         {
             BelsaVia.log.info(BelsaVia.log.eApp.RevitApp, "ControlledApplication_DocumentOpened");
-            // Reads the document cached by OnViewActivated rather than the opened document in the
-            // event args.
-            configNameSpace.configCommon.revitDisplayUnit = DalsaVia.appInfo.rt.doc.DisplayUnitSystem == Autodesk.Revit.DB.DisplayUnit.IMPERIAL ? "Imperial" : "Metric";
+            // Reads the opened document from the event args.
+            configNameSpace.configCommon.revitDisplayUnit = e.Document.DisplayUnitSystem == Autodesk.Revit.DB.DisplayUnit.IMPERIAL ? "Imperial" : "Metric";
 
             // redisplay docked panel
             if (configNameSpace.configCAA.showDockedPanel == "Y")
