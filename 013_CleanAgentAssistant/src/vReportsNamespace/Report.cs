@@ -200,6 +200,7 @@ namespace vReportsNamespace
                finally
                {
                   CleanupReportRun();
+                  process.Dispose();
                }
             });
          }
