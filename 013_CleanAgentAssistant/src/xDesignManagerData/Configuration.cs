@@ -85,7 +85,7 @@ namespace xDesignManagerData
         { "rbIG541CF",      new AgentInfo(             eAgent.IG541,       "IG541 Constant Flow",              "IG541 CF",         "IG541 CF",      eSystemType.OXEOCF,         pmOxeo, dmOxeo) },
         { "rbNitrogenCF" ,  new AgentInfo(              eAgent.Nitrogen,      "Nitrogen (IG-100) Constant Flow",  "IG100/N2",         "Nitrogen CF",   eSystemType.OXEOCF,         pmOxeo, dmOxeo) },
         { "rbCO2HP" ,       new AgentInfo(                eAgent.Co2hp,      "CO2 High Pressure",                "CO2",              "CO2 HP",       eSystemType.CO2HP,          "", "") },
-        { "rbCO2LP" ,       new AgentInfo(                eAgent.Co2hp,      "CO2 Low Pressure",                 "CO2",              "CO2 LP",       eSystemType.CO2LP,          "", "") },
+        { "rbCO2LP" ,       new AgentInfo(                eAgent.Co2lp,      "CO2 Low Pressure",                 "CO2",              "CO2 LP",       eSystemType.CO2LP,          "", "") },
         };
         public static Dictionary<eAgent, string> mapAgentName = new Dictionary<eAgent, string>() {
         { eAgent.Argon, "Argon" },
