@@ -152,7 +152,7 @@ namespace xDesignManagerData
 							{
 								command.CommandText = command.CommandText + "insert into ErrorList select * from ErrorList_" + table.selneRix.CurrentZoneId.ToString() + ";";
 							}
-							command.ExecuteReader();
+							command.ExecuteNonQuery();
 						}
 						catch (System.Exception ex)
 						{
@@ -164,7 +164,7 @@ namespace xDesignManagerData
 								log.warn(log.eApp.xDesignManager, "ErrorList read " + ex.Message);
 							}
 							command.CommandText = "INSERT INTO 'ErrorList' ('Idx','ErrContext','ErrId','ErrText','ErrTyp') VALUES (0,32,10000,'Calculations have not been run',2);";
-							command.ExecuteReader();
+							command.ExecuteNonQuery();
 						}
 					}
 				}
@@ -270,8 +270,9 @@ namespace xDesignManagerData
 					}
 					issueRow["Issue"] = issueText;
 					dtWizard.Rows.Add(issueRow);
+					lastContext = ErrContext;
 				}
-				else
+				else if (issueRow != null)
 				{
 					issueRow["Issue"] = issueRow["Issue"]?.ToString() + ErrText + " ";
 				}
@@ -311,7 +312,7 @@ namespace xDesignManagerData
 				}
 				command.CommandText = "select count() from ErrorList";
 				long totalCount = (long)command.ExecuteScalar();
-				if (includeNoErrors && totalCount == 0L)
+				if ((includeNoErrors && totalCount == 0L) || totalCount > 0)
 				{
 					// The format string uses only argument {1}; the 0 passed as {0} is not shown.
 					dictionary[0L] = string.Format(res.Str("There are {1} errors"), 0L, totalCount);
