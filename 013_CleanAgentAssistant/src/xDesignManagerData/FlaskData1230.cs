@@ -94,7 +94,7 @@ namespace xDesignManagerData
                     // A for containers with a level indicator or Z without. Sorting by this string
                     // lists the fewest containers first and, for equal counts, containers with a
                     // level indicator first.
-                    containerRow["sort"] = minc + nomV.ToString("{0,4:###}") + (containers_WithLevel.Contains(artNrTemp) ? "A" : "Z");
+                    containerRow["sort"] = minc + String.Format("{0,4:###}", nomV) + (containers_WithLevel.Contains(artNrTemp) ? "A" : "Z");
 
                     if (artNr == artNrTemp) activeContainerRow = containerRow;
 
