@@ -30,7 +30,7 @@ namespace xDesignManagerData
 
         public override string Ventil => table.plant.Behaelterventil;
         public override double Volumen => (double)row["Nennvolumen"];
-        public override double Volumen_us => ConvertMetricImperialCAA.convertMetricImperialCAA.ft3ToL(Volumen);
+        public override double Volumen_us => Volumen / 28.3168;
         public override double FillVolume => (double)row["nomFuellmenge"];
         public override double Druck => (long)row["Druckstufe"];
         public override double Druck_us => ConvertMetricImperialCAA.convertMetricImperialCAA.barToPsi(Druck, true);
@@ -76,8 +76,9 @@ namespace xDesignManagerData
 
                 case Configuration.eAgent.IG541:
                 case Configuration.eAgent.IG55:
-                    // Returns before eventsOn(), so for these agents events stay switched off and
-                    // no flask-changed event is raised.
+                    // Returns early with events switched back on, and no flask-changed event is
+                    // raised.
+                    eventsOn();
                     return;
             }
 
