@@ -31,6 +31,8 @@ namespace xDesignManagerData
                 return liter;
 
             read();
+            if (row == null)
+                return 0;
             if (lastLiter == Liter)
                 return Lbs;
             foreach (DataRow r in dtLiterZuLbs.Rows)
@@ -54,7 +56,7 @@ namespace xDesignManagerData
         private void read()
         {
             // If the peviously read agent is the same as the requested agent return the previously returned results
-            if (table.systemConfig.agentName == lastLoeschmittel)
+            if (table.systemConfig.agentName == lastLoeschmittel && row != null && Loeschmittel == lastLoeschmittel)
                 return;
             lastLoeschmittel = table.systemConfig.agentName;
             lastLiter = -1;
@@ -71,8 +73,8 @@ namespace xDesignManagerData
                 dtLiterZuLbs.Clear();
                 dtLiterZuLbs.Load(sqlDr);
 
-                // row points at the first conversion row until getLbs moves it while scanning.
-                row = dtLiterZuLbs.Rows[0];
+                // row points at the first conversion row (null if the agent has none) until getLbs moves it while scanning.
+                row = dtLiterZuLbs.Rows.Count > 0 ? dtLiterZuLbs.Rows[0] : null;
             }
         }
 
