@@ -584,12 +584,12 @@ namespace xDesignManagerData
                             string space = (string)dr["Raum"];
                             double austrag = (double)dr["austrag"];
                             double austragAmt = 0;
-                            // A missing room is only logged; the lookup below then throws
-                            // KeyNotFoundException, and the catch logs that error and stops the
-                            // whole update.
+                            // A missing room is logged and that nozzle is skipped, so its
+                            // AustragAmt is left as it is.
                             if (!zoneQty.ContainsKey(space))
                             {
                                 log.warn(log.eApp.designManager, "updateAustragAmt room '" + space + " is not in a zone. ");
+                                continue;
                             }
                             // This branch is reached only when normalized is false, so the else
                             // part never runs here.
@@ -905,7 +905,7 @@ namespace xDesignManagerData
                 }
                 // The orifice is appended with three decimals and the point removed. Example:
                 // 0.126 becomes "0126".
-                nozzle_part_number +=  "D-" + Blende.ToString("N3");
+                nozzle_part_number +=  "D-" + Blende.ToString("N3", CultureInfo.InvariantCulture);
                 nozzle_part_number = nozzle_part_number.Replace(".", "");
                 return nozzle_part_number;
             }
