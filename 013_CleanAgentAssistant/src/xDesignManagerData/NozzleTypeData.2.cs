@@ -400,15 +400,15 @@ namespace xDesignManagerData
             return noz;
         }
         /// <summary>
-        /// A nozzleId of -1 means the next free number is picked from the Duesen table. It always
-        /// returns 1, and failures are only logged by NozzleTableAddActual.
+        /// A nozzleId of -1 means the next free number is picked from the Duesen table. It returns
+        /// 0 when no catalogue row matches, otherwise 1, and failures are only logged by NozzleTableAddActual.
         /// </summary>
         public int NozzleTableAdd(long partNumber, long orificePartNumber, long nozzleId, long node, double discharge, string room, string part)
         {
             // Points row at the catalogue entry that later reads of Name, DN, Typ and the other
-            // properties use. If nothing matches, setRow leaves row on the last row it checked, so
-            // the insert uses that entry's values.
-            setRow(partNumber, orificePartNumber);
+            // properties use. If nothing matches, no nozzle is added and 0 is returned.
+            if (!setRow(partNumber, orificePartNumber))
+                return 0;
             if (nozzleId == -1)
             {
                 using (SQLiteCommand cmd = new SQLiteCommand(table.dbProject))
