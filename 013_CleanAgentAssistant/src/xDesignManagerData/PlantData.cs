@@ -485,7 +485,7 @@ namespace xDesignManagerData
 				case "FlaschenAnzahl":
 					// A count of 0 or the same count again triggers nothing; a new count resets
 					// the manifold length and revalidates the container fill.
-					if (((long)newVal != 0) && ((long)oldVal != (long)newVal))
+					if (((long)newVal != 0) && (oldVal is DBNull || (long)oldVal != (long)newVal))
 					{
 						designManager.calcState = eCalcStatus.outofDate;
 						table.selneRix.setRequestedContainers((long)newVal);
