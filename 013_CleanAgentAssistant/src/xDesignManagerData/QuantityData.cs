@@ -152,9 +152,9 @@ namespace xDesignManagerData
                 if (Umgebungstemp < table.systemConfig.MinTemp || Umgebungstemp > table.systemConfig.MaxTemp) //  set to default
                 {
                     MsgBox.Show(string.Format(res.Str("Invalid Temperature. Setting to {0} {1}"), convertMetricImperialCAA.CtoF(21).ToString(), convertMetricImperialCAA.strDegrees), MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    // The reset always writes to the column being set, so with a concentration
-                    // change the concentration becomes 21 and the temperature stays as it was.
-                    row[index] = (double)21;
+                    // The reset always writes to the temperature column, so the temperature
+                    // becomes 21 and a concentration being set keeps its new value.
+                    row["Umgebungstemp"] = (double)21;
                 }
                 // The NoEvent setters pass false, so the value and the temperature check still
                 // apply but no listeners are notified.
