@@ -90,7 +90,7 @@ namespace xDesignManagerData
             // The select is tried at most three times; each of the first two failures rebuilds the
             // table and the third failure is rethrown.
             int stop = 0;
-            while (stop < 2)
+            while (stop < 3)
             {
 
                 using (var trans = new SQLiteCommand(table.dbProject))
@@ -169,13 +169,13 @@ namespace xDesignManagerData
             {
                 // All stored rows are cleared before the loop, so the database ends up holding
                 // exactly the rows of dt.
-                delete();
                 using (var trans = new SQLiteCommand(table.dbProject))
                 {
-                    // One transaction wraps every insert, so the rows are committed together at
-                    // the end.
+                    // One transaction wraps the clearing and every insert, so the rows are
+                    // committed together at the end.
                     using (var transtrans = table.dbProject.BeginTransaction())
                     {
+                        delete();
                         if (dt != null)
                         {
                             foreach (DataRow r in dt.Rows)
@@ -478,6 +478,7 @@ namespace xDesignManagerData
             }
             catch 
             {
+                throw;
             }
             return x;
 
