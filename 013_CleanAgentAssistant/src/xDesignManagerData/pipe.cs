@@ -115,9 +115,9 @@ namespace xDesignManagerData
         {
             // A non-numeric value for MP_GAS or MP_GES already reads as 0 in its getter, so the
             // catch is only reached if something else throws. Floating-point division does not
-            // throw, so MP_GES of 0 gives NaN or Infinity rather than 0. For example, MP_GAS 1.5
+            // throw, so MP_GES of 0 is checked first and returns 0. For example, MP_GAS 1.5
             // and MP_GES 4 gives 0.375.
-            get { try {  return Math.Round(MP_GAS / MP_GES,4); } catch { return 0; } }
+            get { try { if (MP_GES == 0) { return 0; } return Math.Round(MP_GAS / MP_GES,4); } catch { return 0; } }
         }
         public string gasPortionStr
         {
@@ -244,7 +244,7 @@ namespace xDesignManagerData
                         "OR(RP_aus IN (SELECT RP_aus FROM RohrnetzEx WHERE RP_aus IN (SELECT RP_ein FROM RohrnetzEx WHERE Ausrichtung = 6) AND Ausrichtung = 4) AND Ausrichtung = 4)))")},
             {3, new Validation(eValidationType.All, "Disconnected pipe segment – missing preceding section", "SELECT RP_ein, RP_aus FROM RohrnetzEx WHERE RP_ein NOT IN (SELECT RP_aus FROM RohrnetzEx) AND RP_ein > 0")},
             {4, new Validation(eValidationType.All, "Starting node used too many times (max 2)", "SELECT re.RP_ein, re.RP_aus FROM RohrnetzEx re " +
-                "JOIN (SELECT RP_aus, COUNT(*) as rowcount FROM RohrnetzEx WHERE RP_aus > 0 GROUP BY RP_aus HAVING rowcount > 1) AS dup ON dup.RP_aus = re.RP_aus")},
+                "JOIN (SELECT RP_ein, COUNT(*) as rowcount FROM RohrnetzEx WHERE RP_aus > 0 GROUP BY RP_ein HAVING rowcount > 2) AS dup ON dup.RP_ein = re.RP_ein")},
             {5, new Validation(eValidationType.All, "End node used too many times (max 1)", "SELECT re.RP_ein, re.RP_aus FROM RohrnetzEx re " +
                 "JOIN (SELECT RP_aus, COUNT(*) as rowcount FROM RohrnetzEx WHERE RP_aus > 0 GROUP BY RP_aus HAVING rowcount > 1) AS dup ON dup.RP_aus = re.RP_aus")},
             {6, new Validation(eValidationType.CHEMIE, "Invalid tee orientation, see manual", "SELECT re.RP_ein, re.RP_aus " +
@@ -291,7 +291,7 @@ namespace xDesignManagerData
                 " AND 2 IN (SELECT rs.Ausrichtung FROM RohrnetzEx rs WHERE re.RP_aus = rs.RP_ein)))  ")},
             {8, new Validation(eValidationType.CHEMIE, "Pipe section between tees is too short", "SELECT r.RP_ein, r.RP_aus," +
                 "CASE (SELECT System FROM Projekt LIMIT 1)" +
-                "\tWHEN " + Configuration.eAgent.MX1230.ToString() + " THEN" +
+                "\tWHEN " + (int)Configuration.eAgent.MX1230 + " THEN" +
                         "\t\tCASE r.Nennweite" +
                             "\t\t\tWHEN 10 THEN ROUND(((3/8.0) / 12) * 10, 2)" +
                             "\t\t\tWHEN 15 THEN ROUND(((0.5) / 12) * 10, 2)" +
@@ -304,7 +304,7 @@ namespace xDesignManagerData
                             "\t\t\tWHEN 80 THEN ROUND(((3.0) / 12) * 10, 2)" +
                             "\t\t\tWHEN 100 THEN ROUND(((4.0) / 12) * 10, 2)" +
                         "\t\tEND" +
-                "\tWHEN " + Configuration.eAgent.MX200.ToString() + " THEN" +
+                "\tWHEN " + (int)Configuration.eAgent.MX200 + " THEN" +
                         "\t\tCASE r.Nennweite" +
                             "\t\t\tWHEN 10 THEN ROUND(((3/8.0) / 12) * 6, 2)" +
                             "\t\t\tWHEN 15 THEN ROUND(((0.5) / 12) * 6, 2)" +
@@ -320,7 +320,7 @@ namespace xDesignManagerData
                 "FROM Rohrnetz r WHERE ((SELECT COUNT(*) FROM RohrnetzEx rc WHERE r.RP_ein = rc.RP_ein) = 2 " +
                 "AND(SELECT COUNT(*) FROM RohrnetzEx rc WHERE r.RP_aus = rc.RP_ein) = 2) AND " +
                 "CASE (SELECT System FROM Projekt LIMIT 1) " +
-                "\tWHEN " + Configuration.eAgent.MX1230.ToString() + " THEN " +
+                "\tWHEN " + (int)Configuration.eAgent.MX1230 + " THEN " +
                         "\t\tCASE r.Nennweite" +
                             "\t\t\tWHEN 10 THEN r.Laenge / .3048  < ((3/8.0) / 12) * 10" +
                             "\t\t\tWHEN 15 THEN r.Laenge / .3048  < ((0.5) / 12) * 10" +
@@ -333,7 +333,7 @@ namespace xDesignManagerData
                             "\t\t\tWHEN 80 THEN r.Laenge / .3048  < ((3.0) / 12) * 10" +
                             "\t\t\tWHEN 100 THEN r.Laenge / .3048  < ((4.0) / 12) * 10" +
                         "\t\tEND" +
-                "\tWHEN " + Configuration.eAgent.MX200.ToString() + " THEN" +
+                "\tWHEN " + (int)Configuration.eAgent.MX200 + " THEN" +
                         "\t\tCASE r.Nennweite" +
                             "\t\t\tWHEN 10 THEN r.Laenge / .3048  < ((3/8.0) / 12) * 6" +
                             "\t\t\tWHEN 15 THEN r.Laenge / .3048  < ((0.5) / 12) * 6" +
