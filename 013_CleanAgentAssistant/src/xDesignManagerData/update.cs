@@ -125,7 +125,7 @@ namespace xDesignManagerData
                 using (var c = new System.Data.SQLite.SQLiteCommand(table.dbProject))
                 {
                     c.CommandText = "update " + tableName + " set " + column + " =:value ";
-                    c.Parameters.Add("value", System.Data.DbType.Int32).Value = value;
+                    c.Parameters.Add("value", System.Data.DbType.Int64).Value = value;
                     c.ExecuteNonQuery();
                 }
                 if (propertyChangedEvent != null)
@@ -191,7 +191,7 @@ namespace xDesignManagerData
                 using (var c = new System.Data.SQLite.SQLiteCommand(table.dbProject))
                 {
                     c.CommandText = "update " + tableName + " set " + column + " =:value where id=:id";
-                    c.Parameters.Add("value", System.Data.DbType.Int32).Value = value;
+                    c.Parameters.Add("value", System.Data.DbType.Int64).Value = value;
                     c.Parameters.Add("id", System.Data.DbType.Int32).Value = id;
                     c.ExecuteNonQuery();
                 }
@@ -291,7 +291,7 @@ namespace xDesignManagerData
                 using (var c = new System.Data.SQLite.SQLiteCommand(table.dbProject))
                 {
                     c.CommandText = "update " + tableName + " set " + column + " =:value where  " + where;
-                    c.Parameters.Add("value", System.Data.DbType.Int32).Value = value;
+                    c.Parameters.Add("value", System.Data.DbType.Int64).Value = value;
                     c.ExecuteNonQuery();
                 }
                 if (propertyChangedEvent != null)
