@@ -44,12 +44,13 @@ namespace xDesignManagerData
                     SQLiteDataReader r = c.ExecuteReader();
                     dt = new DataTable();
                     dt.Load(r);
-                    checkValid();
                 }
                 catch
                 {
                     create();
+                    return;
                 }
+                checkValid();
             }
         }
 
