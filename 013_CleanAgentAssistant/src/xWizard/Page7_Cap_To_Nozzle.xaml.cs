@@ -104,8 +104,8 @@ namespace xWizard
             List<string> rooms = null;
             rooms = xDesignManagerData.table.room.allRoomPartsForZone(zoneId);
 
-            // With one room or fewer the else branch reads rooms[0], so an empty list for the zone
-            // throws there.
+            // With one room or fewer the else branch uses the first room, or an empty name when
+            // the zone has no rooms.
             if (rooms.Count > 1)
             {
                 cmbRooms.Visibility = Visibility.Visible;
@@ -122,11 +122,12 @@ namespace xWizard
             else
             {
                 cmbRooms.Visibility = Visibility.Collapsed;
-                lblRoom.Text = string.Format(ZenbeRel.res.Str("The room/space for this nozzle is {0}"), rooms[0]);
-                cmbRooms.SelectedValue = rooms[0];
+                string room = rooms.Count > 0 ? rooms[0] : "";
+                lblRoom.Text = string.Format(ZenbeRel.res.Str("The room/space for this nozzle is {0}"), room);
+                cmbRooms.SelectedValue = room;
                 // With a single room the value is written straight to the model, since a hidden
                 // combo would not push it through the binding.
-                NozzleInfo.Info.RoomPart = rooms[0];
+                NozzleInfo.Info.RoomPart = room;
             }
 
             // Fixed-angle nozzle types force the angle and hide the choice; lbl2 is only kept when
@@ -154,7 +155,7 @@ namespace xWizard
             }
             else
             {
-                cmbSpray.Visibility = Visibility.Visible;
+                cmbSpray.Visibility = NozzleInfo.Info.PartNumber == 0 ? Visibility.Visible : Visibility.Collapsed;
                 // Only 360 and 180 are offered; any stored angle other than 180 selects index 0,
                 // which is 360.
                 cmbSpray.ItemsSource = new long[] { 360, 180 };
