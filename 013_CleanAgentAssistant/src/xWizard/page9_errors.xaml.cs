@@ -97,9 +97,8 @@ namespace xWizard
 
         private void reloadDataGrid()
         {
-            // The zone name is taken from the combo text before any fallback below, so it can be
-            // empty when no zone was selected yet.
-            xDesignManagerData.table.selneRix.CurrentZoneName = this.cbxZones.Text;
+            // The zone name is taken from the selected item after any fallback below, so it
+            // matches the zone id stored with it.
             if (this.cbxZones.SelectedValue == null)
             {
                 // With no stored zone the first entry is picked; an empty zone list leaves
@@ -107,6 +106,7 @@ namespace xWizard
                 this.cbxZones.SelectedIndex = 0;
             }
             xDesignManagerData.table.selneRix.CurrentZoneId = (long)this.cbxZones.SelectedValue;
+            xDesignManagerData.table.selneRix.CurrentZoneName = System.Convert.ToString(this.cbxZones.SelectedItem.GetType().GetProperty("Value").GetValue(this.cbxZones.SelectedItem));
 
             // The error list is re-read for the zone just stored in CurrentZoneId, so that id must
             // be set before this call.
@@ -120,6 +120,7 @@ namespace xWizard
             {
                 this.dgErrors.ItemsSource = xDesignManagerData.table.errorList.dt.DefaultView;
                 this.dgErrors.Visibility  = System.Windows.Visibility.Visible;
+                this.lblMsg1.Text = res.Str("The table below show the errors and warnings found during calculation.");
             }
             else
             {
