@@ -142,7 +142,10 @@ namespace xWizard
                 return;
             // ShowDialog blocks the caller until the wizard closes; Show returns at once.
             if (modal)
+            {
+                DalsaVia.appInfo.CAAWizardWindow.Visibility = Visibility.Hidden;
                 DalsaVia.appInfo.CAAWizardWindow.ShowDialog();
+            }
             else
                 DalsaVia.appInfo.CAAWizardWindow.Show();
         }
