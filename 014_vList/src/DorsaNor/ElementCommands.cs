@@ -545,7 +545,7 @@ namespace DorsaNor
                 param.Set(HangerOptions.TightToPipe ? 1 : 0);
 
             // Determine the adaptive point on the offset line
-            PointLocationOnCurve pointLocation = new PointLocationOnCurve(PointOnCurveMeasurementType.SegmentLength, distance_to_intersect, PointOnCurveMeasureFrom.End);
+            PointLocationOnCurve pointLocation = new PointLocationOnCurve(PointOnCurveMeasurementType.SegmentLength, distance_to_intersect, PointOnCurveMeasureFrom.Beginning);
             PointOnEdge pt = doc.Application.Create.NewPointOnEdge(hostLine.Reference, pointLocation);
 
             // Get hanger start point to move to
