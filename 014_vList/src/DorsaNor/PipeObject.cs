@@ -208,7 +208,7 @@ namespace DorsaNor {
                 if(p.PipeSegment != null) {
                     TypeName = TypeName + " - " + p.PipeSegment.Name;
                 }
-                Diameter = Element.base_element.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsString();
+                Diameter = Element.base_element.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsValueString();
                 DiameterValue = Element.base_element.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble();
             }
         }
