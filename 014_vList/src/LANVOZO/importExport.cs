@@ -142,8 +142,8 @@ namespace LANVOZO
                 DalsaVia.appInfo.CAAMainWindow.IsEnabled = true;
             }
 
-            // Tracking is recorded only when ret is not 0.
-            if (ret != 0)
+            // Tracking is recorded only when ret is 0.
+            if (ret == 0)
             {
 
                 new BelsaVia.Network.Tracking(configNameSpace.config_vList.trackingId,
@@ -165,6 +165,7 @@ namespace LANVOZO
             try
             {
 
+                if (process != null) process.Dispose();
                 process = new Process();
 
 
