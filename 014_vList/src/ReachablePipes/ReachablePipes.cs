@@ -19,12 +19,14 @@ namespace ReachablePipes
 			// Ids from Lines are longs; GetElementId.createElementId converts each one to an
 			// ElementId for the Revit calls.
 			List<ElementId> reachableElementIds = Lines.getAllElementIds().Select((long id) => GetElementId.createElementId(id)).ToList();
-			Transaction transaction = new Transaction(activeDocument);
-			transaction.Start("ChangeColor");
-			// Temporary hide only lasts while the view stays in temporary hide/isolate mode, so
-			// UnHideReachable clears it by turning that mode off.
-			activeDocument.ActiveView.HideElementsTemporary(reachableElementIds);
-			transaction.Commit();
+			using (Transaction transaction = new Transaction(activeDocument))
+			{
+				transaction.Start("ChangeColor");
+				// Temporary hide only lasts while the view stays in temporary hide/isolate mode, so
+				// UnHideReachable clears it by turning that mode off.
+				activeDocument.ActiveView.HideElementsTemporary(reachableElementIds);
+				transaction.Commit();
+			}
 		}
 
 		public static void UnHideReachable()
