@@ -252,6 +252,7 @@ namespace RevitCmdNameSpace
             catch (Exception ex)
             {
                 BelsaVia.log.fatal(BelsaVia.log.eApp.vList, "Pipe trace failed! " + ex.Message, true);
+                queuePopulatingDone.Set();
                 StockList.Processing = false;
             }
         }
@@ -411,7 +412,7 @@ namespace RevitCmdNameSpace
                         // outlet measures from 0. For example, outlets at rounded 24 and 60 give
                         // thisRun values of 24 and 36.
                         double thisRun = (runLength - lastDistance);
-                        string thisSpool = GetFormatOptions.getFormattedLength(DalsaVia.appInfo.rt.doc, thisRun / 12.0, accuracy);
+                        string thisSpool = GetFormatOptions.getFormattedLength(DalsaVia.appInfo.rt.doc, thisRun, accuracy);
 
                         lastDistance = runLength;
 
