@@ -162,7 +162,7 @@ namespace RevitCmdNameSpace
             {
                 List<long> processedElements = (List<long>)obj1;
                 List<string> processedLineNames = (List<string>)obj2;
-                Transaction tran = new(DalsaVia.appInfo.rt.doc);
+                using Transaction tran = new(DalsaVia.appInfo.rt.doc);
                 tran.Start("vList tag");
                 // These run with useTransaction false because they are already inside the "vList tag"
                 // transaction started above. Revit does not allow a second Transaction to start
@@ -203,6 +203,7 @@ namespace RevitCmdNameSpace
         /// </summary>
         public static int colorElementsActual(object obj1, object obj2, object obj3, object obj4, object obj5)
         {
+            Transaction tranColor = null;
             try
             {
                 List<long> elementIds = (List<long>)obj1;
@@ -210,8 +211,6 @@ namespace RevitCmdNameSpace
                 int g = (int)obj3;
                 int b = (int)obj4;
                 bool useTransaction = (bool)obj5;
-
-                Transaction tranColor = null;
                 
                 // An empty or null list returns before any transaction starts, so no empty
                 // transaction is opened or committed.
@@ -253,12 +252,14 @@ namespace RevitCmdNameSpace
                 if (useTransaction)
                 {
                     // The commit is skipped if an exception fires part way through. The
-                    // transaction opened here is then left uncommitted.
+                    // transaction opened here is then rolled back in the catch block.
                     tranColor.Commit();
                 }
             }
             catch (Exception e)
             {
+                if (tranColor != null && tranColor.GetStatus() == TransactionStatus.Started)
+                    tranColor.RollBack();
                 log.warn(log.eApp.lib, "colorElementsActual() error:" + e.Message);
             }
             return 0;
@@ -892,6 +893,7 @@ namespace RevitCmdNameSpace
             catch (Exception e)
             {
                 message = e.Message;
+                StockList.Processing = false;
                 log.info(log.eApp.lib, "cmdStockListLine err=" + e.Message);
                 return Result.Failed;
             }
