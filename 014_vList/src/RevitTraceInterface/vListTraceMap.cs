@@ -330,13 +330,14 @@ namespace RevitTraceInterface
 					{
 						foreach ( InterfaceHangers h in p.hangers )
 						{
-							if (!tmpHash.Contains(h.FamilyName))
+							string familyTypeKey = h.FamilyName + "\u0001" + h.TypeName;
+							if (!tmpHash.Contains(familyTypeKey))
 							{
                                 // The first hanger family whose mapping is cancelled stops the
-                                // whole pass. Families are deduplicated by family name alone, so a
-                                // second type of a family already seen is not looked up.
+                                // whole pass. Hangers are deduplicated by family and type name
+                                // together, so each distinct type is looked up once.
                                 if (setGidKitFromRevitFamilyType(h.FamilyName, h.TypeName) == "") return 1;
-                                tmpHash.Add(h.FamilyName);
+                                tmpHash.Add(familyTypeKey);
                                 numHangers++;
                             }
                         }
