@@ -412,10 +412,14 @@ namespace RevitUtilsNameSpace
 
                     }
                 }
-                // Showing is a no-op here: the ids are collected, but only hiding is applied.
+                // The collected ids are hidden or unhidden in the active view.
                 if (!show)
                 {
                     appInfo.rt.doc.ActiveView.HideElements(ElementIds);
+                }
+                else
+                {
+                    appInfo.rt.doc.ActiveView.UnhideElements(ElementIds);
                 }
 
                 t.Commit();
