@@ -15,7 +15,7 @@ namespace utilsNameSpace.help {
                 url = configCommon.FAQURL;
             }
             if (useForm) {
-                _ = new formHelp(url);
+                new formHelp(url).Show();
             } else {
                 // UseShellExecute makes the shell open the URL with the default browser.
                 // ErrorDialog shows a system dialog if that fails.
