@@ -59,6 +59,7 @@ namespace vCalcData
                 // This is read before the copy so the merge message only appears when a catalog
                 // was already installed.
                 bool fileExists = File.Exists(dbOld);
+                bool dbReplaced = false;
 
                 try
                 {
@@ -80,6 +81,7 @@ namespace vCalcData
                     }
 
                     File.Copy(dbNewPath, dbOld, true);
+                    dbReplaced = true;
 
 
                     //copy empty db
@@ -131,7 +133,7 @@ namespace vCalcData
                 // any try block.
                 dbNewPath_txtValue = File.ReadAllText(dbNewPath_txt);
 
-                if (File.Exists(dbOld))
+                if (dbReplaced && File.Exists(dbOld))
                 {
                     // The popup is skipped when the command line contains "test", so automated
                     // runs do not block on it.
