@@ -335,7 +335,18 @@ namespace vList.ComponentManager
             txtFilter.TextChanged += TxtFilter_TextChanged;
         }
 
-        private void ComponentMgr_Closed(object sender, EventArgs e) => appInfo.componentManagerWindow = null;
+        private void ComponentMgr_Closed(object sender, EventArgs e)
+        {
+            appInfo.componentManagerWindow = null;
+            res.localizationEvent -= localize;
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            config_vList.configurationChangedEvent -= Config_vList_configurationChangedEvent;
+            Category.categoryChangedEvent -= Category_categoryChangedEvent;
+            SubCategory.subCategoryChangedEvent -= CategoryMember_categoryMemberChangedEvent;
+            Components.componentChangedEvent -= Components_componentChangedEvent;
+            MapHangers.mapSelectionEvent -= MapHangers_mapSelectionEvent;
+            MessageEvent.messageEvent -= MessageEvent_messageEvent;
+        }
 
         private bool bRevertingTab = false;
         private bool bSuppressSetTableFromShowSelected = false;
@@ -524,7 +535,10 @@ namespace vList.ComponentManager
                 if (tvi == null) { continue; }
                 if (tvi.Items.Count > 0)
                 {
+                    bool bPrevSuppress = bSuppressSetTableFromShowSelected;
+                    bSuppressSetTableFromShowSelected = true;
                     tvi.IsExpanded = true;
+                    bSuppressSetTableFromShowSelected = bPrevSuppress;
                     // UpdateLayout forces the child containers to be generated now; without it
                     // ContainerFromItem returns null for every child of a just-expanded node.
                     tvi.UpdateLayout();
@@ -825,8 +839,7 @@ namespace vList.ComponentManager
 
                 // gid_ starts non-empty so the dialog shows at least once. The loop keeps
                 // re-showing the same dialog while duplicateComponent returns a non-empty string,
-                // and ends only when the user submits an empty name. Any exception is swallowed
-                // silently.
+                // and ends only when the user submits an empty name. Any exception is logged.
                 string gid_ = "none";
                 while (gid_.Length > 0)
                 {
@@ -840,8 +853,9 @@ namespace vList.ComponentManager
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                log.fatal(log.eApp.vListReports, "Unexpected error in dupComponent() " + ex.Message, true);
             }
         }
 
@@ -1060,8 +1074,9 @@ namespace vList.ComponentManager
                     } else { bDone = true; }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                log.fatal(log.eApp.vListReports, "Unexpected error in renCategory() " + ex.Message, true);
             }
         }
 
@@ -1090,8 +1105,9 @@ namespace vList.ComponentManager
                     } else { bDone = true; }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                log.fatal(log.eApp.vListReports, "Unexpected error in renCategoryMember() " + ex.Message, true);
             }
         }
 
@@ -1122,8 +1138,9 @@ namespace vList.ComponentManager
                     } else { gid_ = ""; }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                log.fatal(log.eApp.vListReports, "Unexpected error in renComponent() " + ex.Message, true);
             }
         }
         #endregion Mouse_Up_Events
@@ -1131,6 +1148,7 @@ namespace vList.ComponentManager
         private void setIconBar(ActiveChoice ac)
         {
             activeChoice = ac;
+            FilterContextMenu.Visibility = Visibility.Visible;
             // Collapses every copy and paste entry in both menus first; each case below then turns
             // back on the ones that apply to it.
             cmfCopyC.Visibility = cmCopyC.Visibility = cmfCopyC.Visibility = cmCopyC.Visibility = cmfPasteC.Visibility = cmPasteC.Visibility = cmfPasteC.Visibility = cmPasteC.Visibility = cmfCopyS.Visibility = cmCopyS.Visibility = cmfCopyS.Visibility = cmCopyS.Visibility = cmfPasteS.Visibility = cmPasteS.Visibility = cmfPasteS.Visibility = cmPasteS.Visibility = cmfPasteCP.Visibility = cmPasteCP.Visibility = Visibility.Collapsed;
@@ -1153,8 +1171,7 @@ namespace vList.ComponentManager
 
                 case ActiveChoice.CategoryMember:
                     // Weld fit-position subcategories hide the toolbar and both context menus
-                    // completely. Only this case and the visible branch right after it set the
-                    // menus' own Visibility, so a later choice does not make them visible again.
+                    // completely. The filter menu is made visible again at the start of every call.
                     if (table.subCategory.TypeCode == SubCategory.eSubCategoryType.WeldFitPosition)
                     {
                         FilterContextMenu.Visibility = TreeContextMenu.Visibility = iconToolBar.Visibility = Visibility.Collapsed;
@@ -1242,6 +1259,9 @@ namespace vList.ComponentManager
             {
                 // Every tab except Details is collapsed, then the row type decides which single
                 // extra tab to show.
+                bool bPipeWasVisible = tabPipe.Visibility == Visibility.Visible, bHangerWasVisible = tabHanger.Visibility == Visibility.Visible,
+                    bPartsWasVisible = tabParts.Visibility == Visibility.Visible, bLaborWasVisible = tabLabor.Visibility == Visibility.Visible,
+                    bPartsKitWasVisible = tabPartsKit.Visibility == Visibility.Visible;
                 tabPipe.Visibility = Visibility.Collapsed;
                 tabHanger.Visibility = Visibility.Collapsed;
                 tabParts.Visibility = Visibility.Collapsed;
@@ -1292,7 +1312,7 @@ namespace vList.ComponentManager
                             // SelectedIndex returns to 0 (Details) only when the type tab was not
                             // already visible; moving between components of the same kind keeps
                             // the current tab.
-                            if (tabPipe.Visibility == Visibility.Collapsed)
+                            if (!bPipeWasVisible)
                             { tabAll.SelectedIndex = 0; }
                             tabPipe.Visibility = Visibility.Visible;
                             return;
@@ -1315,14 +1335,14 @@ namespace vList.ComponentManager
                             return;
 
                         case Category.eCategoryType.HangerKits:
-                            if (tabHanger.Visibility == Visibility.Collapsed)
+                            if (!bHangerWasVisible)
                             { tabAll.SelectedIndex = 0; }
                             tabHanger.Visibility = Visibility.Visible;
                             return;
 
                         case Category.eCategoryType.Parts:
                             tabParts.Header = res.Str("Parts");
-                            if (tabParts.Visibility == Visibility.Collapsed)
+                            if (!bPartsWasVisible)
                             { tabAll.SelectedIndex = 0; }
                             tabParts.Visibility = Visibility.Visible;
                             return;
@@ -1331,16 +1351,14 @@ namespace vList.ComponentManager
                             if (table.subCategory.TypeCode == SubCategory.eSubCategoryType.LaborCharge)
                             {
                                 tabLabor.Header = res.Str("Labor Charges");
-                                if (tabLabor.Visibility == Visibility.Collapsed)
+                                if (!bLaborWasVisible)
                                 { tabAll.SelectedIndex = 0; }
                                 tabLabor.Visibility = Visibility.Visible;
                             }
                             break;
 
                         case Category.eCategoryType.PartKits:
-                            // Tests tabHanger, which was collapsed a few lines above, so this
-                            // branch always switches back to the Details tab.
-                            if (tabHanger.Visibility == Visibility.Collapsed)
+                            if (!bPartsKitWasVisible)
                             { tabAll.SelectedIndex = 0; }
                             tabPartsKit.Header = res.Str("Kit Parts");
                             tabPartsKit.Visibility = Visibility.Visible;
