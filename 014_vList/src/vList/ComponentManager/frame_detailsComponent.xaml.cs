@@ -82,6 +82,7 @@ namespace vList.ComponentManager
             // The cast to eComponentType throws if nothing is selected.
             table.components.ComponentType = (Components.eComponentType)cbxTypes.SelectedValue;
             localize();
+            showHide();
         }
 
         void CbxNippleGid_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -137,10 +138,11 @@ namespace vList.ComponentManager
             {
                 cbxFittingTypes.SelectedIndex = 0;
             }
-            // Nipple and mill-groove values are loaded only for the four pipe categories, the same
-            // ones showHide makes these fields visible for.
+            // Nipple values are loaded only for the four pipe categories, the same ones showHide
+            // makes this field visible for.
             if (table.category.ECategoryType== Category.eCategoryType.PDB || table.category.ECategoryType== Category.eCategoryType.PDG || table.category.ECategoryType== Category.eCategoryType.PIB || table.category.ECategoryType== Category.eCategoryType.PIG)
             {
+                cbxNippleGid.SelectionChanged -= CbxNippleGid_SelectionChanged;
                 cbxNippleGid.ItemsSource = table.componentParts.getNipples();
 
                 try
@@ -153,10 +155,10 @@ namespace vList.ComponentManager
                 {
                     cbxNippleGid.SelectedValue = "None";
                 }
-
-                cbxMillGroove.IsChecked = (table.components.MillGrove == "GG");
+                cbxNippleGid.SelectionChanged += CbxNippleGid_SelectionChanged;
 
             }
+            cbxMillGroove.IsChecked = (table.components.MillGrove == "GG");
                                 
             showHide();
         }
