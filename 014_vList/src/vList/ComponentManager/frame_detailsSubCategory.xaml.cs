@@ -75,10 +75,18 @@ namespace vList.ComponentManager
         }
         private void CbxDomImp_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (cbxDomImp.SelectedValue == null)
+            {
+                return;
+            }
             table.subCategory.Source = (string)cbxDomImp.SelectedValue;
         }
         private void CbxPressureRating_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (cbxPressureRating.SelectedValue == null)
+            {
+                return;
+            }
             table.subCategory.PressureRating = (long)cbxPressureRating.SelectedValue;
         }
 
@@ -168,12 +176,13 @@ namespace vList.ComponentManager
             cbxTypes.DisplayMemberPath = "Value";
             cbxTypes.SelectedValue = table.subCategory.TypeCode;
             eventsOn();
-            // These lists are filled only for WeldPipe, ThreadPipe and Nipples; for other types
+            // These lists are filled only for WeldPipe, ThreadPipe, Nipples and WeldOutlet; for other types
             // they keep whatever a previous binding left, and their handlers stay on while they
             // are filled.
             if (table.subCategory.TypeCode == SubCategory.eSubCategoryType.WeldPipe
                 || table.subCategory.TypeCode == SubCategory.eSubCategoryType.ThreadPipe
-                || table.subCategory.TypeCode == SubCategory.eSubCategoryType.Nipples)
+                || table.subCategory.TypeCode == SubCategory.eSubCategoryType.Nipples
+                || table.subCategory.TypeCode == SubCategory.eSubCategoryType.WeldOutlet)
             {
                 cbxPipeSch.ItemsSource = table.subCategory.dPipeSchedule;
                 cbxPipeSch.SelectedValuePath = "Key";
