@@ -107,6 +107,8 @@ namespace vList.ComponentManager
         #endregion
         private void DgvMap_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction != DataGridEditAction.Commit)
+                return;
             DataRow row = ((DataRowView)e.Row.Item).Row;
             string columnName = ((Binding)((DataGridBoundColumn)e.Column).Binding).Path.Path;
 
