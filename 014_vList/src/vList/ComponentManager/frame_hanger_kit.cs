@@ -135,6 +135,11 @@ namespace vList.ComponentManager
         private void dgvHanger_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
 
+            if (e.EditAction == DataGridEditAction.Cancel)
+            {
+                return;
+            }
+
             // get sender column, path and original value
             DataRowView drv = (DataRowView)e.Row.Item;
             DataRow dr = ((DataRowView)e.Row.Item).Row;
@@ -189,9 +194,9 @@ namespace vList.ComponentManager
                     break;
                 case "takeout_a":
                 case "takeout_b":
-                    // Same substring test without a StartsWith guard, so an empty value or a lone
-                    // "D" is accepted as a takeout here.
-                    if ("D1\tD2\tD3\tD4\tD5\tD6\tD7\tD8\tD9".Contains(value))
+                    // Blank clears the takeout; otherwise the substring test is limited to two
+                    // characters starting with "D", so only D1..D9 are accepted as a takeout here.
+                    if (value.Length == 0 || (value.Length == 2 && value.StartsWith("D") && "D1\tD2\tD3\tD4\tD5\tD6\tD7\tD8\tD9".Contains(value)))
                     {
                         return true;
                     }
