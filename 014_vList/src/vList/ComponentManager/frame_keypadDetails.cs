@@ -119,6 +119,8 @@ namespace vList.ComponentManager
                     txtKeyValV.Visibility = cbxKeyValV.Visibility = Visibility.Visible;
                     txtKeyValU.Visibility = cbxKeyValU.Visibility = Visibility.Visible;
 
+                    cbxKeyValV.IsEnabled = enable;
+
                     // SelectedValue is set before ItemsSource; WPF holds the pending value and
                     // selects it once the items arrive.
                     cbxKeyValV.SelectedValue = table.componentKeyPad.KeyValDefault;
