@@ -138,6 +138,7 @@ namespace vList.ComponentManager
         /// </summary>
         private void DgvPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel) { return; }
             DataRow dr = ((DataRowView)e.Row.Item).Row;
             if(e.Column.GetType() == typeof(DataGridTemplateColumn)) { return; }
             if ((Binding)((DataGridBoundColumn)e.Column).Binding == null ) 
