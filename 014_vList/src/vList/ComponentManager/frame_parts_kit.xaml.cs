@@ -138,7 +138,7 @@ namespace vList.ComponentManager
             object outVal;
             // length_str always validates, falling back to 0.0 when the text does not parse; qty
             // must be a non-negative integer or the edit is not stored.
-            if ((dr != null) && validate(fieldName, newVal, out outVal))
+            if ((e.EditAction == DataGridEditAction.Commit) && (dr != null) && validate(fieldName, newVal, out outVal))
             {
                 table.componentPartsKits.setLineFieldValue(dr, fieldName, outVal);
                 // length_str is stored as a parsed number through setLineFieldValue, so the raw
