@@ -53,7 +53,7 @@ namespace vList.ComponentManager
             var columnHeader = ((System.Windows.Controls.TextBox)e.EditingElement).Text;
             vListData.table.componentPipe.setLineFieldValue(row, columnHeader);
             // Rebinding after the save reloads the sizes so the grid shows what was stored.
-            bindControls();
+            Dispatcher.BeginInvoke(new Action(bindControls), System.Windows.Threading.DispatcherPriority.Background);
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
