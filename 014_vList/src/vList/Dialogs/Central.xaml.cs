@@ -312,13 +312,16 @@ namespace vList.Dialogs
                 return;
             }
 
-            // The dialog closes with a true result only when SendToBranch returns without
-            // throwing. An exception is logged and the dialog stays open so the user can retry.
+            // The dialog closes with a true result only when SendToBranch returns true. A false
+            // result or an exception leaves the dialog open so the user can retry; an exception is
+            // logged.
             try
             {
-                SendToBranch(vListFile, isReview);
-                DialogResult = true;
-                Close();
+                if (SendToBranch(vListFile, isReview))
+                {
+                    DialogResult = true;
+                    Close();
+                }
             }
             catch (Exception ex)
             {
@@ -387,8 +390,8 @@ namespace vList.Dialogs
                 txtEmailReceived.Visibility = Visibility.Collapsed;
                 txtEmailReceivedEdit.Visibility = Visibility.Visible;
                 // The text is written month-first with a 12-hour clock. When focus leaves the box
-                // it is read back with DateTime.TryParse, which uses the current culture.
-                txtEmailReceivedEdit.Text = (stats.dtEmailReceivedDate ?? DateTime.Now).ToString("MM/dd/yyyy h:mm:ss tt");
+                // it is read back with DateTime.TryParse, using the invariant culture as here.
+                txtEmailReceivedEdit.Text = (stats.dtEmailReceivedDate ?? DateTime.Now).ToString("MM/dd/yyyy h:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture);
 
                 txtEmailSubject.Visibility = Visibility.Collapsed;
                 txtEmailSubjectEdit.Visibility = Visibility.Visible;
@@ -466,7 +469,7 @@ namespace vList.Dialogs
         /// </summary>
         private void TxtEmailReceivedEdit_LostFocus(object sender, RoutedEventArgs e)
         {
-            if (DateTime.TryParse(txtEmailReceivedEdit.Text, out DateTime parsedDate))
+            if (DateTime.TryParse(txtEmailReceivedEdit.Text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate))
                 stats.dtEmailReceivedDate = parsedDate.ToUniversalTime();
 
             // In drop mode the box turns back into a label once it holds a valid date. In manual
