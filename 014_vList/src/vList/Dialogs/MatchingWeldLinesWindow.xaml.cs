@@ -369,7 +369,7 @@ namespace vList.Dialogs
                     foreach (DataRow row in partsTable.Rows)
                     {
                         double length = Convert.ToDouble(row["length"]);
-                        string partName = (string)row["part_name"];
+                        string partName = row["part_name"] as string ?? string.Empty;
                         // Any part name containing "ATR" is shortened to "ATR". Identical
                         // length-and-name entries then collapse into one; for example, two rows of
                         // the same length and name show as a single entry.
