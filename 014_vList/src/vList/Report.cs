@@ -41,6 +41,7 @@ namespace vList
                 // Closes the project table so the external report program can use the project
                 // file; it is reopened after the wait, whether or not the run failed.
                 table.close();
+                process?.Dispose();
                 process = new Process();
                 process.StartInfo.FileName = Path.Combine(configCommon.vikingExePath, "vListReportManager.exe");
                 // The report program reads the options file saved above, which names the project.
