@@ -118,9 +118,9 @@ namespace vList
             // Called with null arguments to reuse the closing cleanup; that handler must tolerate
             // nulls.
             ControlledApplication_DocumentClosing(null, null);
-            // Reads appInfo.rt.doc, which OnViewActivated sets, so the value depends on that
-            // handler having run for this document.
-            configCommon.revitDisplayUnit = appInfo.rt.doc.DisplayUnitSystem == DisplayUnit.IMPERIAL ? "Imperial" : "Metric";
+            // Reads the opened document from the event arguments, so the value does not depend on
+            // OnViewActivated having run for this document.
+            configCommon.revitDisplayUnit = e.Document.DisplayUnitSystem == DisplayUnit.IMPERIAL ? "Imperial" : "Metric";
             if (config_vList.showDockedPanel == "Y")
             {
                 myApp.GetDockablePane(appInfo.dockablePaneId).Show();
@@ -292,7 +292,11 @@ namespace vList
                     }
                     if (Tag.allTags.Contains(GetElementId.getElementId(elemId)))
                     {
-                        Element elem = appInfo.rt.doc.GetElement(elemId);
+                        Element elem = e.GetDocument().GetElement(elemId);
+                        if (elem == null)
+                        {
+                            continue;
+                        }
 
                         // A pipe's name is read from the DOOR_NUMBER built-in parameter; elements
                         // without it or with a null value are skipped.
