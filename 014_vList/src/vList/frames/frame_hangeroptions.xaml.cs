@@ -59,12 +59,13 @@ namespace vList.frames
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            eventsOn();
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
-            // Handlers are attached only in the constructor. After Unloaded, the button and
-            // localization stay detached until a new page is built.
+            // Handlers are attached in the constructor and on each Loaded. After Unloaded, the
+            // button and localization stay detached until the page is loaded again.
             eventsOff();
         }
 
