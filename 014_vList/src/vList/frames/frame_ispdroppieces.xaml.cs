@@ -247,8 +247,10 @@ namespace vList.frames {
                 return;
             }
 
-            // r1 is assumed non-null from here; a missing current row makes this line throw
-            // outside the try block.
+            // Without a current row there is no piece to edit, so the key is left unhandled.
+            if (r1 == null) {
+                return;
+            }
             string columnName = "", tableName = "", targetGid = r1["gid"] + "", translatedString = keyPad.desc;
             try {
                 switch (eType) {
@@ -265,6 +267,7 @@ namespace vList.frames {
                         // description under pipe_name.
                         table.ispDropPieces.update(tableName, targetGid, columnName, keyPad.gid);
                         r1["pipe_name"] = translatedString;
+                        translatedString = keyPad.gid;
                         keyHandled = true;
                         autoNext = true;
                         break;
