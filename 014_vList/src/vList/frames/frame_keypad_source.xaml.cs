@@ -222,8 +222,10 @@ namespace vList.frames
                 lblMode.Visibility = Visibility.Collapsed;
                 bool isWeld = (tableName == table.weldLines.TableName || tableName == table.weldLines.TableNamePieces);
 
+                cbxCategory.SelectionChanged -= cbxCategory_SelectionChanged;
                 cbxCategory.ItemsSource = (table.category.getCategoryPipes());
                 cbxCategory.SelectedValue = (isWeld ? table.config.WeldPipeCategory : table.config.ThreadPipeCategory);
+                cbxCategory.SelectionChanged += cbxCategory_SelectionChanged;
 
                 table.componentKeyPad.buildKeyPad(isWeld ?
                     SubCategory.eSubCategoryType.WeldPipe :
@@ -478,6 +480,7 @@ namespace vList.frames
             {
                 bdrEdit.BorderBrush = System.Windows.Media.Brushes.Transparent;
                 lblDel.Visibility = lblEdit.Visibility = cbxSelectButton.Visibility = System.Windows.Visibility.Collapsed;
+                cbxSelectButton.SelectionChanged -= this.CbxSelectButton_SelectionChanged;
             }
             else
             {
@@ -524,6 +527,7 @@ namespace vList.frames
 
             //--------
 
+            cbxSelectButton.SelectionChanged -= this.CbxSelectButton_SelectionChanged;
             cbxCategoryType = table.componentKeyPad.CurrentType;
             switch (cbxCategoryType)
             {
@@ -704,7 +708,8 @@ namespace vList.frames
         }
 
         /// <summary>
-        /// Any table other than weld lines is treated as thread, and the config stores the chosen
+        /// ISP drop fittings rebuild their own keypad. Any other table than weld lines is treated
+        /// as thread, and the config stores the chosen
         /// fitting sub-category for each kind.
         /// </summary>
         private void cbxSubCategory_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -715,6 +720,11 @@ namespace vList.frames
                 table.config.WeldFittingSubCategoryGID = _value;
                 table.componentKeyPad.keypadReset(SubCategory.eSubCategoryType.WeldOutlet);
                 columnChangedEvent(table.weldOutlet.TableName, "fitting");
+            }
+            else if (table.componentKeyPad.CurrentType == SubCategory.eSubCategoryType.ISPDropFitting)
+            {
+                table.componentKeyPad.keypadReset(SubCategory.eSubCategoryType.ISPDropFitting);
+                columnChangedEvent(table.ispDropPieces.TableName, "fitting");
             }
             else
             {
