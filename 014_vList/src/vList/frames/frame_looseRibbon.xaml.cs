@@ -70,9 +70,10 @@ namespace vList.frames
         {
             try
             {
-                // The cast assumes the clicked item is already the list's selection; if nothing is
-                // selected, item is null and the exception is swallowed by the empty catch.
-                Highlighted.CYNOTORHighlighted item = (Highlighted.CYNOTORHighlighted)dgvHangers.SelectedItem;
+                // The item is taken from the clicked image's row, falling back to the list's selection;
+                // with neither there is nothing to open.
+                Highlighted.CYNOTORHighlighted item = ((sender as FrameworkElement)?.DataContext as Highlighted.CYNOTORHighlighted) ?? dgvHangers.SelectedItem as Highlighted.CYNOTORHighlighted;
+                if (item == null) return;
 
                 // Removing before adding keeps exactly one subscription however often an image is
                 // clicked, so one picked part is inserted once, not once per click.
