@@ -295,7 +295,7 @@ namespace vList.frames
 
                 if (ValidateCell.cellValidatePieces(row, fieldName, table.threadLines.TableName, (string)orgingalValue, out _))
                 {
-                    if (currentValue != orgingalValue)
+                    if (Convert.ToString(currentValue) != (string)orgingalValue)
                     {
                         // The edit is cancelled when the store rejects the value. The row is
                         // updated so the grid shows the new text.
