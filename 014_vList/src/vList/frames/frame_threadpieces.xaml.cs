@@ -151,7 +151,7 @@ namespace vList.frames
             // SortMemberPath tells listeners which column was picked, so they can open the keypad
             // that matches it. The text columns leave it unset and WPF fills it from the binding
             // path, so it is the bound field name in every column.
-            string sortMemberPath = ((DataGrid)sender).CurrentColumn.SortMemberPath?.ToString();
+            string sortMemberPath = ((DataGrid)sender).CurrentColumn?.SortMemberPath?.ToString();
 
             pieceChangedChangedEvent?.Invoke(vListData.table.threadPieces.TableName, sortMemberPath, (DataRowView)dgvPieces.CurrentItem);
 
@@ -254,6 +254,10 @@ namespace vList.frames
         #region btn
         private void BtnAddSecondFitting_MouseUp(object sender, MouseButtonEventArgs e)
         {
+            if (currentRow == null)
+            {
+                return;
+            }
             vWizard.goToPage(vWizard.eWizardPage.p80_PickAFitting, true, new Page80_PickAFitting.Args("threadSecondFitting", currentRow));
             // The fitting picker runs modally and leaves its outcome in static fields and in
             // config. A cancel or a "None" category clears the second fitting.
@@ -286,6 +290,10 @@ namespace vList.frames
         }
         private void BtnAddStartFitting_MouseUp(object sender, MouseButtonEventArgs e)
         {
+            if (currentRow == null)
+            {
+                return;
+            }
             // Both updates in each branch share this gid so they count as one change.
             string ssGidIsp = Guid.NewGuid().ToString();
             vWizard.goToPage(vWizard.eWizardPage.p80_PickAFitting, true, new Page80_PickAFitting.Args("threadStartFitting", currentRow));
@@ -346,8 +354,7 @@ namespace vList.frames
             catch { }
 
             // If no row is current, the piece last picked anywhere is found by its gid through
-            // threadLines.CurrentPieceGid. If neither gives a row, reading r1["gid"] below throws
-            // outside the try.
+            // threadLines.CurrentPieceGid. If neither gives a row, the key is left unhandled.
             if (r1 == null)
             {
                 foreach (DataRow r in ((DataView)dgvPieces.ItemsSource).Table.Rows)
@@ -377,6 +384,10 @@ namespace vList.frames
                 return;
             }
 
+            if (r1 == null)
+            {
+                return;
+            }
             string sColumn = "";
             string sTable = "";
             string gid = (string)r1["gid"];
@@ -399,6 +410,7 @@ namespace vList.frames
                         sTable = "threadPieces";
                         vListData.table.threadPieces.update(sTable, gid, sColumn, keyPad.gid, ssGidIsp);
                         r1["pipe_name"] = sValue;
+                        sValue = keyPad.gid;
                         keyHandled = true;
                         autoNext = true;
                         break;
@@ -549,9 +561,8 @@ namespace vList.frames
                         dgvPieces.SelectedCellsChanged += DgvPieces_SelectedCellsChanged;
                         return;
                 }
-                // Every case that reaches here has set sColumn. The displayed column is then set
-                // to the keypad description (for example pipe_name or fitting), while update()
-                // above stored the gid.
+                // Every case that reaches here has set sColumn. That column is then set to the
+                // keypad description, or for the pipe type to the gid that update() above stored.
                 r1.BeginEdit();
                 r1[sColumn] = sValue;
                 r1.EndEdit();
