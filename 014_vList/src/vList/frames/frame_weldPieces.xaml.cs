@@ -454,7 +454,7 @@ namespace vList.frames
                         field = "fitting";
                         tableName = table.weldOutlet.TableNameOutlets;
                         // Making the fitting the current value also clears the fitting size, and
-                        // clears the position when the size counts as no fitting. These are saved
+                        // clears the position when the new fitting counts as no fitting. These are saved
                         // under the same transaction id, so the fitting and everything that
                         // depends on it change together.
                         transactionId = updateMultipleColumns(r1, tableName, "component_gid", recordGid, keyPad.gid, transactionId);
@@ -602,6 +602,7 @@ namespace vList.frames
             // built as a string. For example, a'b becomes a''b.
             string whereClause = " where gid='" + lineGid?.Replace("'", "''") + "'";
             Update.saveNowProject(tableName, field, newValue, whereClause, transactionId);
+            string fittingGid = field == "component_gid" ? newValue : "";
 
             // Each branch rewrites field so that the next check fires as well. make_on falls
             // through into the component_gid block, which clears one level of dependent values
@@ -621,9 +622,9 @@ namespace vList.frames
                 r1[field] = "";
                 r1["fitting_sizes"] = "";
 
-                // This reads component_part_gid after it was cleared just above, so the test runs
-                // on an empty part gid and not on the selection being made.
-                if (config_vList.isNoFitting(r1["component_part_gid"].ToString()))
+                // This tests the fitting being selected, or the cleared fitting after a make_on
+                // change.
+                if (config_vList.isNoFitting(fittingGid))
                 {
                     field = "fitting_pos";
                     Update.saveNowProject(tableName, field, "0", whereClause, transactionId);
