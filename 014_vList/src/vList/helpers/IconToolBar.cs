@@ -206,7 +206,7 @@ namespace vList.helpers
         private static void Config_vList_configurationChangedEvent(string config)
         {
             if (config == "CSRMode")
-                showToolBar();
+                setToolBar();
         }
 
         /// <summary>
