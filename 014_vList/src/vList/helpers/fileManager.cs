@@ -126,7 +126,11 @@ namespace vList.helpers
 
             // The current project has to be closed before the delete so that the table no longer
             // holds the file it is about to remove.
-            close(true);
+            if (close(true) != 0)
+            {
+                res.normalCursor(false);
+                return 1;
+            }
 
             // Any earlier contents at this path are dropped so that empty.vdb can be copied fresh.
             // File.Copy without overwrite would throw if the file were still there.
@@ -176,8 +180,8 @@ namespace vList.helpers
         {
             try
             {
-                if (closeCurrent)
-                    close(false);
+                if (closeCurrent && close(false) != 0)
+                    return 1;
                 string localPrjFile = null;
 
                 if (projectName != null)
@@ -225,11 +229,12 @@ namespace vList.helpers
                 isNetworkFile = CheckFilePath.PathIsNetworkPath(localPrjFile);
                 if (isNetworkFile)
                 {
-                    prjFileNameNetwork = localPrjFile;
                     // The local copy is named by file name only, so two network files with the
                     // same name share one local path and the later open overwrites it.
-                    prjFileName = GetLocalFileName(localPrjFile);
-                    CopyToLocal(prjFileNameNetwork, prjFileName);
+                    string localCopy = GetLocalFileName(localPrjFile);
+                    CopyToLocal(localPrjFile, localCopy);
+                    prjFileNameNetwork = localPrjFile;
+                    prjFileName = localCopy;
                     log.info(log.eApp.vList, $"Opened network file. Network: {prjFileNameNetwork}, Local: {prjFileName}");
 
                     // The recent-files list keeps the network path so that reopening goes back to
@@ -378,7 +383,7 @@ namespace vList.helpers
             TimeSpan ts = stopWatch.Elapsed;
             // Format and display the TimeSpan value.
             string elapsedTime = String.Format("DB open took {0:00}.{1:00} seconds ",
-                ts.Seconds, ts.Milliseconds / 10);
+                (int)ts.TotalSeconds, ts.Milliseconds / 10);
             log.info(log.eApp.vList, elapsedTime);
 
             return 0;
@@ -576,8 +581,11 @@ namespace vList.helpers
                     {
                         // Save locally first, then copy to network
                         var localPath = GetLocalFileName(saveTo);
-                        File.Delete(localPath);
-                        File.Copy(prjFileName, localPath);
+                        if (!string.Equals(localPath, prjFileName, StringComparison.OrdinalIgnoreCase))
+                        {
+                            File.Delete(localPath);
+                            File.Copy(prjFileName, localPath);
+                        }
 
                         // Try to copy to network
                         CopyToNetwork(localPath, saveTo);
