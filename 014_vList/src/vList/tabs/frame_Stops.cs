@@ -74,6 +74,8 @@ namespace vList.tabs
                 // are skipped.
                 if (e.Column.GetType().Name != "DataGridTextColumn") return;
 
+                if (e.EditAction != DataGridEditAction.Commit) return;
+
 
                 // The binding path is the DataTable column name, so it doubles as the field name
                 // passed to the stops table.
