@@ -96,7 +96,7 @@ namespace vList.tabs
         }
         private void BtnByPipeType_Click(object sender , EventArgs e)
         {
-            this.btnByDim.Selected = this.btnByEndPrep.Selected = this.btnByLength.Selected = false;
+            this.btnByDim.Selected = this.btnByEndPrep.Selected = this.btnByLength.Selected = this.btnByColor.Selected = false;
             reloadDataGrid();
         }
 
