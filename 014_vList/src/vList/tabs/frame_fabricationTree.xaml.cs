@@ -114,7 +114,7 @@ namespace vList.tabs
     }
     private void CmfAdd_Click( object sender, RoutedEventArgs e )
     {
-      if( TreeTableName != table.fabrication.TableName )
+      if( TreeTableName != vListData.table.componentParts.dtFilteredList.TableName )
         return;
 
       string gid = (string)((DataRowView)dgvFilter.SelectedItem).Row["gid"];
