@@ -340,10 +340,10 @@ namespace vList.tabs
                 wizTemplate._mainFrame.Navigate(new Page80_PickAPartsKit(wizTemplate));
                 wizTemplate.ShowDialog();
 
-                // After the wizard closes, the cancel flag read is on Page80_PickAHangerKit, not
-                // on the parts-kit page it was opened with; only when that flag is false are parts
+                // After the wizard closes, the cancel flag read is on Page80_PickAPartsKit, the
+                // parts-kit page it was opened with; only when that flag is false are parts
                 // inserted from table.config.PartsKitCom.
-                if (Page80_PickAHangerKit.isCanceled == false)
+                if (Page80_PickAPartsKit.isCanceled == false)
                 {
                     looseParts.insertFromKit(table.config.PartsKitCom);
                 }
