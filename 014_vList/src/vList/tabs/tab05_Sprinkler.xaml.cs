@@ -36,11 +36,13 @@ namespace vList.tabs
         {
             eventsOff();
             helpers.fileManager.projectChangedEvent += FileManager_projectChangedEvent;
+            ZenbeRel.res.localizationEvent += localize;
         }
         //========================================================================================== eventsOff
         private void eventsOff()
         {
             helpers.fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            ZenbeRel.res.localizationEvent -= localize;
         }
         //============================================================================ Update_propertyChangedEvent
         private void Update_propertyChangedEvent(string tableName, string columnName, string newValue)
@@ -57,8 +59,7 @@ namespace vList.tabs
         //====================================================================================== Page_Unloaded
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
-            // Only the project event is removed here; the localization handler added in the
-            // constructor stays attached after unload.
+            // The project and localization handlers are removed here; eventsOn re-adds them on load.
             eventsOff();
         }
 
