@@ -73,7 +73,7 @@ namespace vListData
                     var lineName = (string)lineGroup.First()["line_name"];
 
                     // Track pieces to split in a separate list to avoid collection modification
-                    var pieces = lineGroup.ToList();
+                    var pieces = lineGroup.Reverse().ToList();
 
                     // The coupling is chosen per pipe type but resolved per diameter, so pipes of
                     // one type with different sizes can get different parts.
@@ -117,11 +117,11 @@ namespace vListData
             var pieceId = (long)piece["piece_id"];
             var totalLength = (double)piece["length"];
             var maxLength = (double)piece["max_length"];
-            var componentGid = (string)piece["component_part_gid"];
-            var componentGidStart = (string)piece["component_part_gid_start"];
-            var componentGidSecond = (string)piece["component_part_gid_second"];
+            var componentGid = piece["component_part_gid"] as string ?? "";
+            var componentGidStart = piece["component_part_gid_start"] as string ?? "";
+            var componentGidSecond = piece["component_part_gid_second"] as string ?? "";
             var makeonStart = (string)piece["makeon_start"];
-            var notes = (string)piece["notes"];
+            var notes = piece["notes"] as string;
             var endPrep = (string)piece["end_prep"];
             int pieceCount = 0;
 
@@ -169,6 +169,8 @@ namespace vListData
             var builderInsert = new System.Text.StringBuilder();
             var builderDelete = new System.Text.StringBuilder();
             bool hasComponentPart = !string.IsNullOrEmpty(componentGid);
+            // Later pieces on the line move up to make room for the new pieces.
+            builderInsert.Append($"UPDATE threadPieces SET piece_id = piece_id + {pieceLengths.Count - 1} WHERE line_gid = '{SqlUtils.fixText(lineGid)}' AND piece_id > {pieceId} AND deleted_at IS NULL;");
 
             for (int i = 0; i < pieceLengths.Count; i++)
             {
@@ -287,6 +289,8 @@ namespace vListData
                     }
                 }
             }
+
+            builderDelete.Append($"UPDATE threadPieces SET piece_id = piece_id - {pieceLengths.Count - 1} WHERE line_gid = '{SqlUtils.fixText(lineGid)}' AND piece_id > {pieceId} AND deleted_at IS NULL;");
 
             // Execute all piece insertions in one manager.insert call
             if (builderInsert.Length > 0)
