@@ -128,19 +128,25 @@ namespace vListData
                         // the current part, else nothing is changed.
                         sql = "select d1,d2,d3,d4 from components_parts  where gid='" + SqlUtils.fixText(currentCompValue) + "';";
                         SQLiteDataReader rdr = SqlUtils.reader(sql);
-                        if (rdr == null)
+                        if (rdr == null || !rdr.Read())
                         {
+                            rdr?.Close();
                             MsgBox.Show("No sizes for gid " + currentCompValue, MessageBoxButtons.OK, MessageBoxIcon.Information);
                             return;
                         }
                         // Only the first row is read; the d columns are cast to long, so a
                         // non-integer or null size throws here.
-                        rdr.Read();
-
-                        sql = "select gid from components_parts  where component_gid='" +
-                            SqlUtils.fixText(newValue)+"' and d1='" + ((long)rdr[0]).ToString() + "' and d2='" +
-                            ((long)rdr[1]).ToString() + "'  and d3='" + ((long)rdr[2]).ToString() + "' and d4='" + 
-                            ((long)rdr[3]).ToString() + "';";
+                        try
+                        {
+                            sql = "select gid from components_parts  where component_gid='" +
+                                SqlUtils.fixText(newValue)+"' and d1='" + ((long)rdr[0]).ToString() + "' and d2='" +
+                                ((long)rdr[1]).ToString() + "'  and d3='" + ((long)rdr[2]).ToString() + "' and d4='" + 
+                                ((long)rdr[3]).ToString() + "';";
+                        }
+                        finally
+                        {
+                            rdr.Close();
+                        }
 
                         object oGid = SqlUtils.executeScalar(sql,true);
 
@@ -214,17 +220,23 @@ namespace vListData
                         // sizes.
                         sql = "select d1,d2,d3,d4 from components_parts  where gid='" + SqlUtils.fixText(currentValue) + "';";
                         SQLiteDataReader rdr = SqlUtils.reader(sql);
-                        if (rdr == null)
+                        if (rdr == null || !rdr.Read())
                         {
+                            rdr?.Close();
                             MsgBox.Show("No sizes for gid " + currentValue, MessageBoxButtons.OK, MessageBoxIcon.Information);
                             return;
                         }
-                        rdr.Read();
-
-                        sql = "select gid from components_parts  where component_gid='" +
-                            SqlUtils.fixText(newValue) + "' and d1='" + ((long)rdr[0]).ToString() + "' and d2='" +
-                            ((long)rdr[1]).ToString() + "'  and d3='" + ((long)rdr[2]).ToString() + "' and d4='" +
-                            ((long)rdr[3]).ToString() + "';";
+                        try
+                        {
+                            sql = "select gid from components_parts  where component_gid='" +
+                                SqlUtils.fixText(newValue) + "' and d1='" + ((long)rdr[0]).ToString() + "' and d2='" +
+                                ((long)rdr[1]).ToString() + "'  and d3='" + ((long)rdr[2]).ToString() + "' and d4='" +
+                                ((long)rdr[3]).ToString() + "';";
+                        }
+                        finally
+                        {
+                            rdr.Close();
+                        }
 
                         object oGid = SqlUtils.executeScalar(sql, true);
 
