@@ -344,7 +344,7 @@ namespace vListData
             string where = " where component_gid= '" + sqlText(componentgId) + "'" +
                 " " + "and " + "iif(c.component_type in(" + (int)Components.eComponentType.UnKnown + "," + (int)Components.eComponentType.ATR + ")," + "D1" + "=" + "D1" + "," + "{0}" + "=" + "'" + diameterId + "')" + "\n";
 
-            string sSql = " select components_parts.*,\n IFNULL(s1.imperial_desc is null, '') as d1str,\n IFNULL(s2.imperial_desc is null, '') as d2str,\n IFNULL(s3.imperial_desc is null, '') as d3str,\n IFNULL(s4.imperial_desc is null, '') as d4str\n from components_parts \n left join components c on c.gid=component_gid \n left join sizes2 as s1 on s1.id=d1 \n left join sizes2 as s2 on s2.id=d2 \n left join sizes2 as s3 on s3.id=d3 \n left join sizes2 as s4 on s4.id=d4 \n" + where + " order by s1.imperial_val,s2.imperial_val";
+            string sSql = " select components_parts.*,\n IFNULL(s1.imperial_desc, '') as d1str,\n IFNULL(s2.imperial_desc, '') as d2str,\n IFNULL(s3.imperial_desc, '') as d3str,\n IFNULL(s4.imperial_desc, '') as d4str\n from components_parts \n left join components c on c.gid=component_gid \n left join sizes2 as s1 on s1.id=d1 \n left join sizes2 as s2 on s2.id=d2 \n left join sizes2 as s3 on s3.id=d3 \n left join sizes2 as s4 on s4.id=d4 \n" + where + " order by s1.imperial_val,s2.imperial_val";
             try
                 {
                 dtSizes = SqlUtils.read(string.Format(sSql, diameter_str));
@@ -400,7 +400,7 @@ namespace vListData
                 if (sizes.Count == 0)
                     return;
 
-                sizes.ForEach(s => convert.oneToThreeChar(s));
+                sizes = sizes.Select(s => convert.oneToThreeChar(s)).ToList();
 
                 // Null sizes drop out through the inner joins, so only the sizes that are set
                 // appear, in d1 to d4 order.
@@ -564,10 +564,10 @@ namespace vListData
 
             DataRow dr = dt.Rows[0];
             long component_type = (long)dr["component_type"];
-            long d1 = (long)dr["d1"];
-            long d2 = (long)dr["d2"];
-            long d3 = (long)dr["d3"];
-            long d4 = (long)dr["d4"];
+            long d1 = dr.Field<long?>("d1") ?? 0;
+            long d2 = dr.Field<long?>("d2") ?? 0;
+            long d3 = dr.Field<long?>("d3") ?? 0;
+            long d4 = dr.Field<long?>("d4") ?? 0;
             string current_component_gid = (string)dr["component_gid"];
 
             // If the new diameter text is empty or not a number, the part's own d1 is kept.
