@@ -996,10 +996,10 @@ namespace vListData
         public static void write(string regKey, string key, object value)
         {
             object orgValue = Regkey.getKey(regKey, key, null);
-            // The != here compares object references, and values are boxed when passed in, so an
-            // equal int or an equal string held in a separate instance still counts as changed and
-            // is rewritten with an event. A missing value (null) always counts as changed.
-            if (orgValue != value || orgValue == null)
+            // Values are compared with object.Equals, so an equal int or an equal string held in a
+            // separate instance is not rewritten and raises no event. A missing value (null) always
+            // counts as changed.
+            if (!object.Equals(orgValue, value) || orgValue == null)
             {
                 // A null value never writes or raises the event, so assigning null leaves the
                 // previous registry value in place.
