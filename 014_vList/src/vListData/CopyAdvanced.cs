@@ -121,13 +121,18 @@ namespace vListData
 				string outletTable = kv.Value.Outlet;
 				string lineGidCol = kv.Value.LineGidCol;
 
-				// A tab with no matches loses only its line rows here; its piece and outlet rows
-				// are not touched.
+				// A tab with no matches loses its outlet, piece and line rows here when keeping
+				// the selected slice.
 				if (!matches.TryGetValue(tab, out List<string> matchedLineGids) || matchedLineGids.Count == 0)
 				{
 					// If keeping only selected, wipe out this tab entirely from the copied project
 					if (keepSelected)
 					{
+						if (outletTable != null)
+						{
+							exec("delete from " + prefix + outletTable + ";");
+						}
+						exec("delete from " + prefix + pieceTable + ";");
 						exec("delete from " + prefix + lineTable + ";");
 					}
 					continue;
