@@ -325,6 +325,12 @@ namespace vListData
                     //the pieceTable has direct color data, but there is no problem deleting the whole outlet and piece
                     //we need pieces of this color to be gone (whether we want them or not), the other discipline(s) take care of the rest
 
+                    // On a cut, only the lines that hold the pieces about to be removed may become
+                    // empty and go; they are read before the pieces are deleted.
+                    string lineScope = keepSelected ? "" : " and gid in (" + string.Join(",",
+                        SqlUtils.read($"select distinct {d.PieceLineKey} from {prefix}{d.PieceTable}{strWhere};").AsEnumerable()
+                            .Select(r => "'" + SqlUtils.fixText(r[0].ToString()) + "'")) + ")";
+
                     if (!string.IsNullOrEmpty(d.OutletTable) && SqlUtils.Exists(d.OutletTable))
                     {
                         // Outlets are removed before their pieces, while the subquery can still
@@ -338,7 +344,7 @@ namespace vListData
                     {
                         // A line stays while any of its pieces remain, whatever the line's own
                         // color.
-                        exec(db, $"delete from {prefix}{d.LineTable} where gid not in (select {d.PieceLineKey} from {prefix}{d.PieceTable});");
+                        exec(db, $"delete from {prefix}{d.LineTable} where gid not in (select {d.PieceLineKey} from {prefix}{d.PieceTable}){lineScope};");
                     }
 
                 }
