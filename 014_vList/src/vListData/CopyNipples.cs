@@ -121,15 +121,19 @@ namespace vListData
             // kept pieces keep their outlets.
             string selectedNipOut = $@"(select gid from {prefix}WeldOutLets where gid in ({outletGids}) union select gid from {prefix}WeldOutLets where weld_piece_gid in ({weldGids}))";
 
+            // When cutting, only lines that held the removed pieces are candidates for removal.
+            string weldLineScope   = keepSelected ? "" : $" and gid in ({lineGidList($"select distinct line_gid from {prefix}WeldPieces where gid in {onSelectedPipe};")})";
+            string threadLineScope = keepSelected ? "" : $" and gid in ({lineGidList($"select distinct line_gid from {prefix}ThreadPieces where gid in ({threadGids});")})";
+
             // Outlets go before their weld pieces so the outlet subqueries can still read
             // weld_piece_gid from pieces that are about to be removed.
             exec($"delete from {prefix}WeldOutLets  where gid {not}in {selectedNipOut};");
             exec($"delete from {prefix}WeldPieces   where gid {not}in {onSelectedPipe};");
             exec($"delete from {prefix}ThreadPieces where gid {not}in ({threadGids});");
 
-            //delete any lines with no pieces
-            exec($"delete from {prefix}WeldLines   where gid not in (select line_gid from {prefix}WeldPieces);");
-            exec($"delete from {prefix}ThreadLines where gid not in (select line_gid from {prefix}ThreadPieces);");
+            //delete any lines with no pieces; a cut only removes lines it emptied
+            exec($"delete from {prefix}WeldLines   where gid not in (select line_gid from {prefix}WeldPieces){weldLineScope};");
+            exec($"delete from {prefix}ThreadLines where gid not in (select line_gid from {prefix}ThreadPieces){threadLineScope};");
 
             // Only the new project loses these tables; a cut leaves drops and hangers in the
             // original project untouched.
@@ -163,6 +167,19 @@ namespace vListData
             return gids.Count == 0 ? "''" : string.Join(",", gids);
 
         } //gidList
+
+        //********************************************************************************
+
+        private static string lineGidList(string strSql)
+        {
+
+            List<string> gids = SqlUtils.read(strSql)
+               .AsEnumerable()
+               .Select(r => "'" + SqlUtils.fixText(r["line_gid"].ToString()) + "'")
+               .ToList();
+            return gids.Count == 0 ? "''" : string.Join(",", gids);
+
+        } //lineGidList
 
         //********************************************************************************
 
