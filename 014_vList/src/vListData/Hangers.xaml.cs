@@ -524,7 +524,7 @@ namespace vListData
         {
             string ss = "select hp.*, h.line_name, h.gid as line_gid from " + this.TableNameParts + " hp " +
                 " join " + this.TableName + " h on h.gid=hp.hanger_line_gid " +
-                " where hanger_line_gid='" + sqlText(gidLine) + "' and (hp.deleted_at is null or h.deleted_at is null) " +
+                " where hanger_line_gid='" + sqlText(gidLine) + "' and (hp.deleted_at is null and h.deleted_at is null) " +
                 " order by id";
             DataTable dt = SqlUtils.read(ss);
 
