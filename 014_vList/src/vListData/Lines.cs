@@ -463,7 +463,7 @@ namespace vListData
                     else
                     {
                         n = SqlUtils.executeScalar(
-                            "select gid from ThreadPieces where deleted_at is null order by ROWID LIMIT 1"
+                            "select gid from '" + TableNamePieces + "' where deleted_at is null and line_gid='" + lineGid + "' order by ROWID LIMIT 1"
                             , true);
                         if (n != null)
                         {
@@ -575,10 +575,10 @@ namespace vListData
             //  read the Revit and add all pieces as pipe components
             foreach (var w in p.Pieces)
             {
-                // The line is looked up again only when the pipe component changes. A line that
-                // already has this name is appended to, and numbering continues from its highest
-                // piece_id. For example, a max of 4 means the next piece is 5.
-                if (w.ComponentGid != oldGidComponent)
+                // The line is looked up once a trace, when the pipe component first changes. A line
+                // that already has this name is appended to, and numbering continues from its
+                // highest piece_id. For example, a max of 4 means the next piece is 5.
+                if (w.ComponentGid != oldGidComponent && lineGid_ == "")
                 {
 
                     DataTable dtLine = SqlUtils.read(
@@ -643,6 +643,7 @@ namespace vListData
                 }
                 else
                 {
+                    endPrep = config.ThreadEndPrep;
                     bool bStartThread = w.FirstFitting?.HasThreadFittings ?? false;
                     bool bEndThread = w.fittings.Any(f => f.HasThreadFittings);
                     if (bStartThread || bEndThread)
@@ -842,7 +843,7 @@ namespace vListData
                             strMakeOn = f.Component == FabFittings.eFittings.COUPLING || f.Component == FabFittings.eFittings.Notch ? "B" : "Y";
                             string strProblem = "A fitting was not found for:"
                                 + sizes.getSizeString(f.Dimensions) + " " + f.FamilyName + " " + f.TypeName + ". The item will be added to loose.";
-                            q += $"update {TableNameOutlet} set make_on='{strMakeOn}',notes='{SqlUtils.fixText(strProblem)}' where gid='{gidPiece}';";
+                            q += $"update {TableNameOutlet} set make_on='{strMakeOn}',notes='{SqlUtils.fixText(strProblem)}' where gid='{(isWeldLine ? lastGid : gidPiece)}';";
                             table.messages.log(eNumber.eFittingNotFound, strMarkLocPiece, strProblem, f.ElementId, lineGid_, "fitting", TableNameOutlet);
                             looseParts.insertFromRevit(gidPiece, lineName, f.FamilyName, f.TypeName, f.ElementId, sizes.getSizeString(f.Dimensions), f.PartNumber, 1, true);
                         }
