@@ -118,7 +118,7 @@ namespace vListData
             string outletGidEndSocket = Guid.NewGuid().ToString();
             outletCount++;
             long pipeElementId = 0;
-            if (pieces.pipeObjects.Count > 1)
+            if (pieces.pipeObjects.Count > 0)
             {
                 pipeElementId = pieces.pipeObjects[pieces.pipeObjects.Count - 1].element_id;
             }
