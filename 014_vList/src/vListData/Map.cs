@@ -46,14 +46,14 @@ namespace vListData {
             return SqlUtils.read(sql);
         }
         /// <summary>
-        /// Returns false when a mapping already exists or a steel default was copied; true only
-        /// when a blank mapping was inserted.
+        /// Returns false when a mapping already exists or a steel default was copied; true when
+        /// the pipe has only a blank mapping, which is inserted once.
         /// </summary>
         internal bool addPipe( string familyName) {
             string selectSql = $"select Ifnull(component_gid,'') as component_gid from {TableName} where family_name='Pipe' and owner='{configNameSpace.config_vList.CurrentOwner}' and type_name='{SqlUtils.fixText(familyName)}';";
-            string doesComponentGidExists = SqlUtils.executeScalar(selectSql, true)?.ToString() ?? "";
-            // An existing non-empty component for this owner is left untouched.
-            if( doesComponentGidExists != "" ) { return false; }  //do not override map value
+            string doesComponentGidExists = SqlUtils.executeScalar(selectSql, true)?.ToString();
+            // An existing mapping for this owner is left untouched; a blank one is offered again.
+            if( doesComponentGidExists != null ) { return doesComponentGidExists == ""; }  //do not override map value
 
             var defaults = new[]
             {
