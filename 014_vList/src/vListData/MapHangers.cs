@@ -27,7 +27,7 @@ namespace vListData {
             if (typ == "tyl") {
                 sqlStr = "select 'hangers_tyl' as table_type, HangerType as import_name,\n" +
 
-                "iiF(mu.owner is null,mv.owner,mv.owner) as owner_,\n" +
+                "iiF(mu.owner is null,mv.owner,mu.owner) as owner_,\n" +
                 "IIF(cu.name is null,IIF(cv.name is null,'',cv.name),cu.name) as name,\n" +
                 "IIF(mu.gid is null,IIF(mv.gid is null,'',mv.gid),mu.gid) as gid,\n" +
                  "IIF(cu.gid is null,IIF(cv.gid is null,'',cv.gid),cu.gid) as component_gid,\n" +
@@ -58,15 +58,15 @@ namespace vListData {
 
             } else {
                 sqlStr = "Select 0 as idx,'hangers' as table_type, lanvozo_hangerData.code as import_name,\n" +
-                "iiF(mu.owner is null,mv.owner,mv.owner) as owner_,\n" +
+                "iiF(mu.owner is null,mv.owner,mu.owner) as owner_,\n" +
                 "IIF(cu.name is null,IIF(cv.name is null,'',cv.name),cu.name) as name,\n" +
                  "IIF(mu.gid is null,IIF(mv.gid is null,'',mv.gid),mu.gid) as gid,\n" +
                   "IIF(cu.gid is null,IIF(cv.gid is null,'',cv.gid),cu.gid) as component_gid,\n" +
                    "0 as hide_row,\n" +
                       "  '" + configNameSpace.configCommon.editPng + "' as  edit_image \n";
                    sqlStr += " from lanvozo_hangerData\n" +
-                " left join map_hangers mu on mu.hanger_code=lanvozo_hangerData.code\n" +
-                " left join map_hangers mv on mv.hanger_code=lanvozo_hangerData.code\n" +
+                " left join map_hangers mu on mu.hanger_code=lanvozo_hangerData.code and mu.owner ='U' \n" +
+                " left join map_hangers mv on mv.hanger_code=lanvozo_hangerData.code and mv.owner ='V'\n" +
                 "  left join components cu on cu.gid=mu.component_gid \n" +
                 "  left join components cv on cv.gid=mv.component_gid \n" +
                 " group by lanvozo_hangerData.code; ";
@@ -132,7 +132,9 @@ namespace vListData {
             try {
                 object ret = SqlUtils.executeScalar("select gid from map_hangers where component_gid='" + hangerKitCom + "' and owner='" + configNameSpace.config_vList.CurrentOwner + "';", true);
                 if (ret != null) {
-                    Update.saveNowComponent("map_hangers", "hanger_code", hangerCode, " where gid='" + ret.ToString() + "'", true);
+                    if (hangerCode != "") Update.saveNowComponent("map_hangers", "hanger_code", hangerCode, " where gid='" + ret.ToString() + "'", true);
+                    if (hangerCodeTyl != "") Update.saveNowComponent("map_hangers", "hanger_code_tyl", hangerCodeTyl, " where gid='" + ret.ToString() + "'", true);
+                    mapChangedEvent?.Invoke("insert");
                     return;
                 }
 
