@@ -50,7 +50,7 @@ namespace vListData
 
                 int idxONE = key.IndexOf("ONE");
                 int idxDRILL = key.IndexOf("DRILL");
-                if (idxONE > 0)
+                if (idxONE > 0 && idxDRILL > 0)
                 {
                     int idxx = key.IndexOf("x");
                     string len = "";
@@ -628,7 +628,7 @@ namespace vListData
             string sizesText = sizes.Replace("'", "''");
 
             object o = SqlUtils.executeScalar("select size_class_name from map_parts where class_name" +
-                               " like '%" + classNameText + "%';", true);
+                               " like '%" + classNameText + "%' and size='" + sizesText + "';", true);
             if (o != null)
             {
                 BelsaVia.MsgBox.Show("'" + up + "' is defined", MessageBoxButtons.OK, MessageBoxIcon.Information);
