@@ -76,16 +76,16 @@ namespace vListData
             }
             else
             {
-                // Any other import type reads the lanvozo tables. Unmapped rows show '?' as pipe_type,
-                // because the pipe type is taken from the mapping row, not the source row.
-                sql = " select IIF(m.pipe_type is null,'?',m.pipe_type) as pipe_type, IIF(m.owner is null,'U',m.owner) as owner, IIF(m.component_gid is NULL, '', m.component_gid) as component_gid,  category.type || '- ' || components.name as pipe_name,  '" + configNameSpace.configCommon.editPng + "' as  edit_image" +
+                // Any other import type reads the lanvozo tables. The pipe type is taken from the
+                // source row, so unmapped rows keep their own type; only a missing type shows '?'.
+                sql = " select IIF(w.pipe_type is null,'?',w.pipe_type) as pipe_type, IIF(m.owner is null,'U',m.owner) as owner, IIF(m.component_gid is NULL, '', m.component_gid) as component_gid,  category.type || '- ' || components.name as pipe_name,  '" + configNameSpace.configCommon.editPng + "' as  edit_image" +
                     "  from lanvozo_mainData w" +
                     "  left join map_pipeType m on m.pipe_type = w.pipe_type" +
                     " left join components on components.gid=m.component_gid" +
                     " left join subCategory s on subcategory_gid = s.gid " +
                     " left join category on category.gid=s.category_gid " +
                     " union" +
-                    " select IIF(m.pipe_type is null,'?',m.pipe_type) as pipe_type, IIF(m.owner is null,'U',m.owner) as owner, IIF(m.component_gid is NULL, '', m.component_gid) as component_gid,  category.type || '- ' || components.name as pipe_name,  '" + configNameSpace.configCommon.editPng + "' as  edit_image" +
+                    " select IIF(w.pipe_type is null,'?',w.pipe_type) as pipe_type, IIF(m.owner is null,'U',m.owner) as owner, IIF(m.component_gid is NULL, '', m.component_gid) as component_gid,  category.type || '- ' || components.name as pipe_name,  '" + configNameSpace.configCommon.editPng + "' as  edit_image" +
                     "  from lanvozo_linedata w" +
                     "  left join map_pipeType m on m.pipe_type = w.pipe_type" +
                     " left join components on components.gid=m.component_gid" +
