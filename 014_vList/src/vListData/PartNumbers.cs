@@ -75,7 +75,7 @@ namespace vListData {
                             if (filterOneChar == filter) {
                                 filterList.Add(" vlist_name like '%" + filter.Replace("'", "") + "%' ");
                             } else {
-                                filterList.Add(" (vlist_name like '%" + filterOneChar + "%' or  vlist_name like '%" + filter.Replace("'", "") + "%') ");
+                                filterList.Add(" (vlist_name like '%" + filterOneChar.Replace("'", "") + "%' or  vlist_name like '%" + filter.Replace("'", "") + "%') ");
 
                             }
                         } else {
