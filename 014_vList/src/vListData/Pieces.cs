@@ -480,11 +480,22 @@ namespace vListData
                 MsgBox.Show("No unknown gid " + gid, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            dataReaderParts.Read();
-            table.weldOutlet.update(tableName, lineGid, "d1", dataReaderParts[0].ToString(), transactionId);
-            table.weldOutlet.update(tableName, lineGid, "d2", dataReaderParts[1].ToString(), transactionId);
-            table.weldOutlet.update(tableName, lineGid, "d3", dataReaderParts[2].ToString(), transactionId);
-            table.weldOutlet.update(tableName, lineGid, "d4", dataReaderParts[3].ToString(), transactionId);
+            try
+            {
+                if (!dataReaderParts.Read())
+                {
+                    MsgBox.Show("No unknown gid " + gid, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return;
+                }
+                table.weldOutlet.update(tableName, lineGid, "d1", dataReaderParts[0].ToString(), transactionId);
+                table.weldOutlet.update(tableName, lineGid, "d2", dataReaderParts[1].ToString(), transactionId);
+                table.weldOutlet.update(tableName, lineGid, "d3", dataReaderParts[2].ToString(), transactionId);
+                table.weldOutlet.update(tableName, lineGid, "d4", dataReaderParts[3].ToString(), transactionId);
+            }
+            finally
+            {
+                dataReaderParts.Close();
+            }
         }
     }
 }
