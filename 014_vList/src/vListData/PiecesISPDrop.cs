@@ -282,8 +282,12 @@ namespace vListData
                 {
                     sql += " and d3='" + d3.ToString() + "' ";
                 }
-                // d4 is never remapped to the new diameter; only d2 and d3 follow d1.
+                // d4 follows d1 in the same way as d2 and d3.
                 Int64 d4 = (Int64)drsizes["d4"];
+                if (d4 == d1)
+                {
+                    d4 = diameterIdNum;
+                }
                 if (d4 > 0)
                 {
                     sql += " and d4='" + d4.ToString() + "' ";
