@@ -396,7 +396,7 @@ namespace vListData
               $"  left join components cL on cL.gid=ThreadLines.pipe_type_gid " +
                  $" join subcategory sL on cL.subcategory_gid=sL.gid " +
                    $" join category catL on catL.gid=sL.category_gid " +
-                $" ";
+                $" where threadPieces.deleted_at is null ";
 
 
             DataTable dtResult = new DataTable();
