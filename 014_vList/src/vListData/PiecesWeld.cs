@@ -248,9 +248,9 @@ namespace vListData
                         // gap. The copy then takes the source id plus one.
                         sql = "update weldPieces set piece_id=piece_id+1 where line_gid='" + SqlText(gidLine) +
                             "' and piece_id>'" + pieceId.ToString() + "';";
-                        sql += "update weldOutlets set piece_id=piece_id+1 from" +
-                            "(select line_gid from WeldPieces where line_gid = '" + SqlText(gidLine) + "') " +
-                            "where piece_id>'" + pieceId.ToString() + "'";
+                        sql += "update weldOutlets set piece_id=piece_id+1 where weld_piece_gid in " +
+                            "(select gid from WeldPieces where line_gid = '" + SqlText(gidLine) + "') " +
+                            "and piece_id>'" + pieceId.ToString() + "'";
                         SqlUtils.executeScalar(sql, true);
                         pieceId++;
                     }
@@ -362,7 +362,7 @@ namespace vListData
                  + "'," + colNamesExceptGid + " from weldOutlets where gid ='" + SqlText(outletGid) + "';"
                  //required to allow zero center for line error traveller
                  + "update weldOutlets set center_length=0 where gid ='" + tempgid
-                 + "'; update weldOutlets set gid=" + SqlUtils.SqlGid + " where gid ='tempgid';", true);
+                 + "'; update weldOutlets set gid='" + gidFitting + "' where gid ='tempgid';", true);
 
                 table.weldLines.CurrentPieceGid = weld_piece_gid;
 
@@ -810,7 +810,7 @@ namespace vListData
         internal List<string> getDups(long elementId)
         {
             return (from p in
-                        (SqlUtils.read(" select line_name||'.'||wp.piece_id||wo.outlet_id as name "
+                        (SqlUtils.read(" select line_name||'.'||wp.piece_id||'.'||wo.outlet_id as name "
                                                  + "  from weldoutlets wo "
                                                  + "  join weldpieces wp on wp.gid=wo.weld_piece_gid "
                                                  + " join weldLines wl on wl.gid=line_gid"
@@ -835,8 +835,7 @@ namespace vListData
                 {
                     // A new weld_piece_gid means the previous piece is finished. Its length, the
                     // last run length seen, is written before the running total resets to zero.
-                    // The piece being processed when the loop ends is not written inside this
-                    // loop.
+                    // The piece being processed when the loop ends is written after the loop.
                     if (pieceGid != (string)dr["weld_piece_gid"])
                     {
                         if (pieceGid != "")
@@ -861,6 +860,10 @@ namespace vListData
                     {
                         update("weldOutlets", (string)dr["gid"], "center_length", newCenter.ToString(), transactionId);
                     }
+                }
+                if (pieceGid != "")
+                {
+                    update("weldpieces", pieceGid, "length", spoolLength.ToString(), transactionId);
                 }
             }
             catch (Exception ex)
@@ -902,6 +905,10 @@ namespace vListData
                     {
                         update("weldOutlets", (string)dr["gid"], "run_length", spoolLength.ToString(), transactionId);
                     }
+                }
+                if (pieceGid != "")
+                {
+                    update("weldpieces", pieceGid, "length", spoolLength.ToString(), transactionId);
                 }
 
 
