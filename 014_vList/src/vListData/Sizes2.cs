@@ -94,10 +94,17 @@ namespace vListData
 
         private void Sizes2_massSystemChangedEvent(long newMassSystem)
         {
-            // This resets only diameterMap and dPartsSizes. The other cached lists keep their
-            // descriptions from the previous unit system.
+            // This resets the cached maps and lists and rebuilds them in the new unit system.
             diameterMap.Clear(); // force recalc
             dPartsSizes = null;  // force recalc
+            dPartsSizes2 = null;
+            dPartsSizes3 = null;
+            // The diameter lists are rebuilt only while a database is open.
+            if (table.vListComponentSqlConnections != null)
+            {
+                AllDiameter.Clear();
+                getPipeDiameters();
+            }
         }
         public void setRow(DataRow r)
         {
@@ -335,8 +342,7 @@ namespace vListData
 
         private void getPipeDiameters()
         {
-            // This runs only once per instance. Descriptions built in one unit system stay as they
-            // are after a unit change.
+            // This runs once per instance and again after a unit change.
             if (AllDiameter.Count > 0) return;
 
             AllDiameter = new Dictionary<long, string>();
