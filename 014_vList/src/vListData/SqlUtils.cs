@@ -174,8 +174,8 @@ namespace vListData
         /// </summary>
         public static bool isEmpty(string tableName)
         {
-            long count = (long)executeScalar("SELECT COUNT(rowid) from " + tableName);
-            return (count == 0);
+            object count = executeScalar("SELECT COUNT(rowid) from " + tableName);
+            return (count == null || (long)count == 0);
         }
 
         /// <summary>
