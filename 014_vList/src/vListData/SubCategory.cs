@@ -310,9 +310,8 @@ namespace vListData
             // Unchanged values return here, so no duplicate check, owner check, save or change
             // event runs for them.
             if (this.row[index].Equals(newVal)) return;
-            // Only a rename runs the duplicate check. It passes the row's own gid where validName
-            // expects a category gid, so the count is against the category named by that value.
-            if (index == "name" && !this.validName((string)this.row["gid"], (string)newVal)) return;
+            // Only a rename runs the duplicate check, counted against the row's own category.
+            if (index == "name" && !this.validName((string)this.row["category_gid"], (string)newVal)) return;
             // Edits are dropped without saving when the corporate check on this table and gid
             // fails. The in-memory row stays as it was.
             if (!table.VikingCorporateCheck(this.TableName, (string)this.row["gid"], false)) return;
@@ -508,13 +507,13 @@ namespace vListData
         /// </summary>
         public string rename(string gid, string newName)
         {
-            if (!this.validName(gid, newName)) return "";
             this.read(gid);
             if (this.dt.Rows.Count == 0)
             {
                 BelsaVia.MsgBox.Show(res.Str("The Subcategory could not be found?. Subcategory=") + this.Name, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 return "";
             }
+            if (!this.validName(this.CategoryGID, newName)) return "";
             this.write("name", (object)newName);
             return "done";
         }
@@ -615,9 +614,8 @@ namespace vListData
             foreach (string Gid in lGids)
             {
                 string newID = System.Guid.NewGuid().ToString();
-                // The columns are matched by position. nipple_gid appears twice in the column
-                // list, and pipe_length feeds the first of them.
-                sql += @"insert into components ('gid','subcategory_gid','name', 'owner', 'notes', 'short_name', 'component_type', 'fitting_id', 'changed_gid', 'id', 'part_number', 'alt_part_number', 'encoded_part_number', 'type_code', 'nipple_gid', 'image', 'nipple_gid', 'sort_order', 'takeout_a', 'takeout_b', 'number_of_outlets', 'group_code') " +
+                // The columns are matched by position.
+                sql += @"insert into components ('gid','subcategory_gid','name', 'owner', 'notes', 'short_name', 'component_type', 'fitting_id', 'changed_gid', 'id', 'part_number', 'alt_part_number', 'encoded_part_number', 'type_code', 'pipe_length', 'image', 'nipple_gid', 'sort_order', 'takeout_a', 'takeout_b', 'number_of_outlets', 'group_code') " +
                     @" select '" + newID + @"','" + quoteSql(subCategoryGid) + @"' , " +
                     @"  c2.name,c2.owner,c2.notes,c2.short_name,c2.component_type,c2.fitting_id,c2.changed_gid,c2.id,c2.part_number,c2.alt_part_number,c2.encoded_part_number,c2.type_code,c2.pipe_length,c2.image,c2.nipple_gid,c2.sort_order,c2.takeout_a,c2.takeout_b,c2.number_of_outlets,c2.group_code " +
                     @" from components c2 where c2.gid='" + quoteSql(Gid) + @"';";
@@ -672,6 +670,7 @@ namespace vListData
             if (rdr == null) return dCategories;
             while (rdr.Read())
                 dCategories.Add((string)rdr[0], (string)rdr[1]);
+            rdr.Close();
 
             // The same query runs a second time. Assigning by index overwrites entries instead of
             // throwing on a key that is already there.
