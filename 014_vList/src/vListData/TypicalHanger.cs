@@ -42,7 +42,7 @@ namespace vListData {
                                 IFNULL(hl.color_name, ''),
                                 IFNULL(GROUP_CONCAT(pf.part_fingerprint, ';;;'), '')
                             ) AS line_fingerprint
-                        FROM part_fingerprints pf
+                        FROM (SELECT * FROM part_fingerprints ORDER BY hanger_line_gid, part_fingerprint) pf
                         LEFT JOIN HangerLines hl ON hl.gid = pf.hanger_line_gid
                         WHERE hl.deleted_at IS NULL
                         GROUP BY pf.hanger_line_gid
