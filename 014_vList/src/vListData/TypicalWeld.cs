@@ -240,8 +240,9 @@ ORDER BY d.match_count DESC, wl.line_name;";
                 combineLines += CopyPiecesAndOutlets(firstLineGid, newTypicalLineGid);
                 // Pieces are marked deleted before outlets; the outlet update finds its pieces by
                 // line_gid, not by deleted_at, so it still matches them.
-                combineLines += $"UPDATE WeldPieces SET deleted_at = datetime('now') WHERE line_gid IN ({lineGidFilter});\n";
-                combineLines += $"UPDATE WeldOutlets SET deleted_at = datetime('now') WHERE weld_piece_gid IN (SELECT gid FROM WeldPieces WHERE line_gid IN ({lineGidFilter}));\n";
+                string deletedStamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                combineLines += $"UPDATE WeldPieces SET deleted_at = '{deletedStamp}' WHERE line_gid IN ({lineGidFilter}) AND deleted_at IS NULL;\n";
+                combineLines += $"UPDATE WeldOutlets SET deleted_at = '{deletedStamp}' WHERE weld_piece_gid IN (SELECT gid FROM WeldPieces WHERE line_gid IN ({lineGidFilter})) AND deleted_at IS NULL;\n";
                 combineLines += $"UPDATE WeldLines SET deleted_at = datetime('now') WHERE gid IN ({lineGidFilter});\n";
                 // Messages for the original lines are hard-deleted, and the undo script does not
                 // bring them back.
@@ -252,8 +253,8 @@ ORDER BY d.match_count DESC, wl.line_name;";
                 // Undo restores the originals first, then deletes the copies. It finds the new
                 // outlets through the new pieces, so outlets must be deleted before their pieces.
                 combineLinesUndo += $"UPDATE WeldLines SET deleted_at = NULL WHERE gid IN ({lineGidFilter});\n";
-                combineLinesUndo += $"UPDATE WeldPieces SET deleted_at = NULL WHERE line_gid IN ({lineGidFilter});\n";
-                combineLinesUndo += $"UPDATE WeldOutlets SET deleted_at = NULL WHERE weld_piece_gid IN (SELECT gid FROM WeldPieces WHERE line_gid IN ({lineGidFilter}));\n";
+                combineLinesUndo += $"UPDATE WeldPieces SET deleted_at = NULL WHERE line_gid IN ({lineGidFilter}) AND deleted_at = '{deletedStamp}';\n";
+                combineLinesUndo += $"UPDATE WeldOutlets SET deleted_at = NULL WHERE weld_piece_gid IN (SELECT gid FROM WeldPieces WHERE line_gid IN ({lineGidFilter})) AND deleted_at = '{deletedStamp}';\n";
                 combineLinesUndo += $"DELETE FROM WeldOutlets WHERE weld_piece_gid IN (SELECT gid FROM WeldPieces WHERE line_gid = '{newTypicalLineGid}');\n";
                 combineLinesUndo += $"DELETE FROM WeldPieces WHERE line_gid = '{newTypicalLineGid}';\n";
                 combineLinesUndo += $"DELETE FROM WeldLines WHERE gid = '{newTypicalLineGid}';\n";
