@@ -13,6 +13,8 @@ namespace vListData{
 
     private static Dictionary<string,Stack<Items>> redoQ = new Dictionary<string,Stack<Items>>();
     private static Dictionary<string,Stack<Items>> undoQ = new Dictionary<string,Stack<Items>>();
+    // True while undo or redo runs, so the edits they cause do not clear the redo stack.
+    private static bool replaying;
 
     public class Items{
       public long index {get; set; }
@@ -47,6 +49,7 @@ namespace vListData{
         redoQ.Add(tab,new Stack<Items>());
       }
       undoQ[tab].Push(item);
+      if (!replaying) redoQ[tab].Clear();
     }
 
     private void FileManager_projectChangedEvent(string action, bool bInitial) {
@@ -61,6 +64,7 @@ namespace vListData{
     /// <param name="tab"></param>
     internal void undo(string tab){
       try{
+        replaying = true;
         if (undoQ.ContainsKey("BulkDelete") && undoQ["BulkDelete"].Count>0) {
           tab = "BulkDelete";
         }else if (!undoQ.ContainsKey(tab)) return;
@@ -104,6 +108,8 @@ namespace vListData{
         UtilityFunctions.utilityFunctionsEvent("undo");
       }catch (Exception err){
         log.warn(log.eApp.VLIST,  " undo: "+err.Message);
+      }finally{
+        replaying = false;
       }
     }
 
@@ -114,6 +120,7 @@ namespace vListData{
     /// <param name="tab"></param>
     internal void redo(string tab){
       try{
+        replaying = true;
         if (redoQ.ContainsKey("BulkDelete") && redoQ["BulkDelete"].Count>0) {
           tab = "BulkDelete";
         }else if (!redoQ.ContainsKey(tab)) return;
@@ -143,6 +150,8 @@ namespace vListData{
         UtilityFunctions.utilityFunctionsEvent("redo");
       }catch (Exception err){
         log.warn(log.eApp.VLIST,  " REDO: "+err.Message);
+      }finally{
+        replaying = false;
       }
     }
 
