@@ -86,11 +86,14 @@ namespace vListData
                 return;
             // currently you can only update fittings in one piece at a time
             // so it is ok to update all the fittings that match onStart true/false.
+            string partGidStatement = "select gid from " + tableName + " where deleted_at is null and component_part_gid='" + escapeText(oldComponentPartGid) +
+                "' and make_on='" + escapeText(makeOn.Substring(0,1)) + "'; ";
+            string partGids = inClause(SqlUtils.read(partGidStatement).AsEnumerable().Select(p => p.Field<string>("gid")).ToList());
             string update = "update " + tableName + " set component_part_gid ='" + escapeText(newComponentPartGid) + "' " +
                 "where deleted_at is null and component_part_gid='" + escapeText(oldComponentPartGid) + 
                 "' and make_on='" + escapeText(makeOn.Substring(0,1)) + "'; ";
             string updateUndo = "update " + tableName + " set component_part_gid  = '" + escapeText(oldComponentPartGid) + "' " +
-                "where component_part_gid='" + escapeText(newComponentPartGid) + "'; ";
+                "where gid in " + partGids + "; ";
             UtilityFunctions.manager.insert("bulkChange", tableName, UnDo.CurrentTab, update, updateUndo, transactionId);
             SqlUtils.executeScalar(update);
         }
@@ -158,9 +161,6 @@ namespace vListData
                 string updateStringUndo = "update " + tableName +
                     " set component_gid='" + escapeText(oldValueStr) + "' , component_part_gid='" + escapeText(selectComponentPartGidOld) +
                     "' where gid='" + escapeText(lineGid) + "'; ";
-                updateStringUndo = "update " + tableName +
-                    " set component_part_gid='" + escapeText(selectComponentPartGidOld) +
-                    "' where component_part_gid='" + escapeText(selectComponentPartGidNew) + "'; ";
                 UtilityFunctions.manager.insert("bulkChange", tableName, UnDo.CurrentTab, updateString, updateStringUndo, transactionId);
                 SqlUtils.executeScalar(updateString);
                 countFittingsChanged++;
@@ -373,7 +373,7 @@ namespace vListData
         {
             if (oldValue == newValue)
                 return;
-            string gidStatement = "select gid from " + tableName + " where " + column + " like '" + oldValue?.Replace("'", "''") + "%'; ";
+            string gidStatement = "select gid from " + tableName + " where substr(" + column + ",1," + oldValue.Length.ToString() + ")='" + oldValue.Replace("'", "''") + "'; ";
             var gidData = SqlUtils.read(gidStatement).AsEnumerable();
             List<string> gidList = gidData.Select(p => p.Field<string>("gid")).ToList();
             string gids = inClause(gidList);
