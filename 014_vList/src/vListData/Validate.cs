@@ -256,7 +256,8 @@ namespace vListData
             {
                 log.fatal(log.eApp.vGIS, "validateWeldLine() error=" + ex.Message);
                 // Only the weld line path issues a rollback when an exception occurs.
-                SqlUtils.executeNonQuery($"rollback;");
+                if (clearLine)
+                    SqlUtils.executeNonQuery($"rollback;");
             }
 
         }
@@ -327,7 +328,7 @@ namespace vListData
                 // Fittings may sit only at run length 0 or on the last outlet.
                 if (index < outletCount && index > 1 && run_length != 0.0)
                     return logError(table.weldOutlet, row, "fitting", eNumber.eFittingNotLastOutlet);
-                if (index == 1 && outletCount == 0 && run_length != 0.0)
+                if (index == 1 && index < outletCount && run_length != 0.0)
                     return logError(table.weldOutlet, row, "fitting", eNumber.eFittingAtBeginning);
                 // Weld fittings (e_type 9) are checked only for position. All other fittings must
                 // have one of their four sizes equal to the pipe diameter.
@@ -693,9 +694,12 @@ namespace vListData
                     return 0;
                
                 // The stored length is brought into line with the run length of the last row. The
-                // checks below still use the length value read before this update.
+                // checks below use the updated length value.
                 if (length != run_length) 
+                {
                     SqlUtils.executeNonQuery("update " + tbl.TableName + " set length='" + run_length.ToString() + "' where gid='" + drp["gid"].ToString().Replace("'", "''") + "';"); 
+                    length = run_length;
+                }
                 
                 if (length > pipe_length)
                     return logError(tbl, lastRow, "run_length_str", eNumber.ePieceTooLong);
@@ -807,7 +811,11 @@ namespace vListData
                 // A hanger kit error stops the line before the piece checks. Among the pieces, the
                 // first error ends the loop.
                 if(processHangerKit(lineGid) != 0)
+                {
+                    if (clearLine)
+                        table.messages.checkforMessages();
                     return;
+                }
 
                 foreach (DataRow drp in table.hangers.getPieces(lineGid).Rows)
                 {
