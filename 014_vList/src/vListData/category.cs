@@ -336,18 +336,20 @@ namespace vListData
         }
 
         /// <summary>
-        /// Returns "done" or an empty string. When the name is rejected, write returns quietly, yet
-        /// "rename" is still raised and "done" is still returned.
+        /// Returns "done" or an empty string. When the name is rejected, "rename" is not raised and
+        /// an empty string is returned.
         /// </summary>
         public string rename(string gid, string newName)
         {
             read(gid);
             if (dt.Rows.Count == 0)
             {
-                MsgBox.Show(ZenbeRel.res.Str("The component could not be found?. component=") + Name);
+                MsgBox.Show(ZenbeRel.res.Str("The component could not be found?. component=") + gid);
                 return "";
             }
             write("name", newName);
+            if (Name != newName)
+                return "";
             categoryChangedEvent?.Invoke("rename", gid);
             return "done";
         }
