@@ -96,14 +96,14 @@ namespace vListData
         {
             // The first half lists catalogue parts joined by part_gid. The second lists rows tied
             // to a Revit family with no part_gid, with the line name taken from a weld line first,
-            // then a thread line. When showAll is false, both halves group by family and
-            // dimensions, and the line name is blanked for any group whose qty sum exceeds 1,
-            // since such a group can span several lines.
+            // then a thread line. When showAll is false, the first half groups by part_gid and the
+            // second by family and dimensions, and the line name is blanked for any group whose
+            // qty sum exceeds 1, since such a group can span several lines.
             string sql = 
-                "select '' as revit_family, lp.id, lp.gid,lp.part_gid," + (showAll? "lp.qty" : "count(lp.qty)") + " as qty  , " +
+                "select '' as revit_family, lp.id, lp.gid,lp.part_gid," + (showAll? "lp.qty" : "sum(lp.qty)") + " as qty  , " +
                 "IIF(lp.revit_family is null or lp.revit_family='', c.name, lp.revit_family) as name, lp.notes, lp.element_id,lp.column,lp.table_name,lp.line_gid, line_name " + configNameSpace.configCommon.loc_image + " from "
                 + TableName + " lp join " +
-                table.componentParts.TableName + " c on c.gid=lp.part_gid  where lp.part_gid!='' " + (showAll ? "" : "group by revit_family,dimensions") +
+                table.componentParts.TableName + " c on c.gid=lp.part_gid  where lp.part_gid!='' " + (showAll ? "" : "group by lp.part_gid") +
                 " union " +
                 "select revit_family , lp.id,'' as gid,'' as part_gid," + (showAll ? "lp.qty" : "count(lp.qty)") + " as qty , lp.revit_family || ' ' ||lp.dimensions  as name, " +
                 "lp.notes, lp.element_id ,lp.column,lp.table_name,lp.line_gid,iif(" + (showAll ? "lp.qty" : "sum(lp.qty)") + "> 1,'', " + 
