@@ -24,11 +24,13 @@ namespace vListData {
                 if (o != null)
                 {
                     string prevLineName = (string)o;
-                    // Drops the last character and finds the longest, then highest, name
+                    // Drops the trailing digits (or else the last character) and finds the longest, then highest, name
                     // containing that stem, e.g. "A-9" leads to searching "A-"; a blank previous
                     // name throws and falls to the catch.
+                    char prevLast = prevLineName[prevLineName.Length - 1];
+                    string stem = (prevLast >= '0' && prevLast <= '9') ? prevLineName.TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9') : prevLineName.Substring(0, prevLineName.Length - 1);
                     o = SqlUtils.executeScalar( "Select line_name from " + tableName +
-                        " where line_name like '%" + SqlUtils.fixText(prevLineName.Substring(0, prevLineName.Length - 1)) +
+                        " where line_name like '%" + SqlUtils.fixText(stem) +
                             "%' order by length(line_name) desc, line_name desc limit 1;",true);
                 }
 
@@ -131,6 +133,8 @@ namespace vListData {
                 }
                 else if (thirdtoLastchar == zzz)
                 {
+                    if (lastName.Length > 3 && lastName[lastName.Length - 4] >= aaa && lastName[lastName.Length - 4] <= zzz)
+                        return incrementLastCharacter(lastName.Substring(0, lastName.Length - 3)) + aaa.ToString() + aaa.ToString() + aaa;
                     return lastName.Substring(0, lastName.Length - 3) +
                             ((char)(aaa + 1)).ToString() + 
                             aaa.ToString() + 
