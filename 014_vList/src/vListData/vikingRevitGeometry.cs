@@ -150,8 +150,8 @@ namespace vListData
         public void bulkInsert(ConcurrentBag<ExtractedGeometry> extractedGeometries, ConcurrentBag<SimpleDuplicatedGeometry> simpleDuplicatedGeometries)
         {
             // The element, geometry and duplicate inserts all run inside this one transaction.
-            // Each group has its own try, and the commit below runs after both groups whether or
-            // not either one logged an error.
+            // Each group has its own try. An error in the first group rolls back the whole
+            // transaction; otherwise the commit below runs even if the duplicate group logged one.
             using (SQLiteTransaction sqlt = table.vListPojectSqlConnection.BeginTransaction())
             {
 
@@ -260,6 +260,8 @@ namespace vListData
                 catch (Exception error)
                 {
                     log.fatal(log.eApp.vList, $"vikingRevitGeometryElements insert error:{error.Message}", true);
+                    sqlt.Rollback();
+                    return;
                 }
 
                
@@ -340,8 +342,8 @@ namespace vListData
                 {
                     log.fatal(log.eApp.vList, $"vikingRevitGeometryDuplicates insert error:{error.Message}", true);
                 }
-                // Rows written by whichever group finished before an exception are committed here
-                // along with the rest.
+                // Rows the duplicate group wrote before an exception are committed here along with
+                // the rest.
                 sqlt.Commit();
             }
 
