@@ -96,11 +96,13 @@ namespace vListData
         {
             string whereClasue = "";
             string whereClasue2 = "";
+            string whereClasue3 = "";
             // An empty lineName applies no line filter and returns rows for all lines.
             if (lineName != "")
             {
                 whereClasue = " and l.line_name='" + sqlText(lineName) + "' ";
                 whereClasue2 = " and tl.line_name='" + sqlText(lineName) + "' ";
+                whereClasue3 = " and wl.line_name='" + sqlText(lineName) + "' ";
             }
             //The tags for pipes in the tag table is by elementId and not element_id5.  see vikingtag::createtag()
             //It is not possible to have two tags for the same element (pipe (sch40) or piece(weld tag)) in current project perspective, however
@@ -142,7 +144,7 @@ namespace vListData
                     from typicalTags tt
                     left join weldLines wl on wl.gid = tt.line_gid
                     where wl.gid is not null and tt.element_id > 0 and tt.deleted_at IS NULL 
-                    {whereClasue2};";
+                    {whereClasue3};";
             }
 
             return SqlUtils.read(sqlBase);
