@@ -96,10 +96,9 @@ namespace vListDockedPannels {
             config_vList.StockListTraceBreakOnPipeType = btnBreakOnPipeType.Selected;
             config_vList.StockListTraceBreakAboveSize = btnBreakAboveSize.Selected;
             config_vList.StockListTraceBreakBelowSize = btnBreakBelowSize.Selected;
-            // The cast throws if no size is selected in the box, because SelectedValue is then
-            // null and cannot unbox to double.
-            config_vList.StockListTraceBreakAboveSizeV = (double)cbxBreakAboveSize.SelectedValue;
-            config_vList.StockListTraceBreakBelowSizeV = (double)cbxBreakBelowSize.SelectedValue;
+            // If no size is selected in a box, SelectedValue is null and the saved size is kept.
+            config_vList.StockListTraceBreakAboveSizeV = cbxBreakAboveSize.SelectedValue as double? ?? config_vList.StockListTraceBreakAboveSizeV;
+            config_vList.StockListTraceBreakBelowSizeV = cbxBreakBelowSize.SelectedValue as double? ?? config_vList.StockListTraceBreakBelowSizeV;
 
             // Processing stays true only when the trace produces paths and the mappings succeed;
             // every early return clears it before going home.
