@@ -76,11 +76,15 @@ namespace vListDockedPannels
 
         private void MainWindow_messageChangedEvent(string newMessage, int level)
         {
-            // A negative level clears the message only when it is the one currently shown, so a
-            // stale clear cannot wipe a newer message.
-            if (level < 0 && newMessage == lblMessage.Text)
+            // Level -2 clears any message; -1 clears the message only when it is the one currently
+            // shown, so a stale clear cannot wipe a newer message.
+            if (level == -2 || (level < 0 && newMessage == lblMessage.Text))
             {
                 newMessage = "";
+            }
+            else if (level < 0)
+            {
+                return;
             }
 
             lblMessage.Text = newMessage;
