@@ -163,6 +163,18 @@ namespace vListLocationManager.tabs
 			// Loaded and Unloaded also toggle events, so the page stops listening when it leaves
 			// the visual tree.
 			eventsOn();
+			Window owner = Window.GetWindow(this);
+			if (owner != null)
+			{
+				owner.Closed -= ownerWindow_Closed;
+				owner.Closed += ownerWindow_Closed;
+			}
+		}
+		//------------------------------------------------
+		private void ownerWindow_Closed(object sender, EventArgs e)
+		{
+			LocationManager.activeChoiceChangedEvent -= LocationManager_activeChoiceChangedEvent;
+			eventsOff();
 		}
 		//------------------------------------------------
 		private void Page_Unloaded(object sender, RoutedEventArgs e)
@@ -213,7 +225,7 @@ namespace vListLocationManager.tabs
 					break;
 				case "FitCat":
 					vListData.table.config.SubFits = vListData.table.partNumbers.getPartSubCategories(vListData.table.config.FitCat);
-					vListData.table.config.FitCom = "All";
+					vListData.table.config.FitSub = vListData.table.config.FitCom = "All";
 					break;
 				case "FitSub":
 					vListData.table.config.ComFits = vListData.table.partNumbers.getPartsForSubCategory(table.config.FitSub);
