@@ -92,7 +92,7 @@ namespace vListLocationManager.tabs
 
             // The new wizard is published globally while open, so code reached from the pick page
             // finds this instance.
-            DalsaVia.appInfo.wizardWindow = (tempWizardWindow = new vWizard { Visibility = Visibility.Visible });
+            DalsaVia.appInfo.wizardWindow = (tempWizardWindow = new vWizard());
 
             tempWizardWindow._mainFrame.Navigate(new Page90_ChoosePipe(tempWizardWindow));
             // ShowDialog blocks until the pick finishes, so the choice can be read directly
