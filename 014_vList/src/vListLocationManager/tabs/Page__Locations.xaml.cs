@@ -53,6 +53,7 @@ namespace vListLocationManager.tabs
 
         private void DgvMappings_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction != DataGridEditAction.Commit) return;
             DataRow tr = ((DataRowView)e.Row.Item).Row;
 
             string fieldName = ((Binding)((DataGridBoundColumn)e.Column).Binding).Path.Path;
@@ -180,6 +181,7 @@ namespace vListLocationManager.tabs
 
         private void BtnDelete_MouseDown(object sender, MouseButtonEventArgs e)
         {
+            if (this.dgvMappings.CurrentItem == null) return;
             DataRow item = ((DataRowView)this.dgvMappings.CurrentItem).Row;
             if (MsgBox.Show("Are you sure you want to delete " + item["name"].ToString() + "?", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Information) != System.Windows.Forms.DialogResult.Yes)
                 return;
