@@ -109,7 +109,7 @@ namespace vListProgramConfiguration.tabs
         /// </summary>
         public void localize()
         {
-            lblPipeDetails.ToolTip = lblPipeDetails.ToolTip = "Show additional columns in grids";
+            lblPipeDetails.ToolTip = btnPipDetails.ToolTip = "Show additional columns in grids";
             lblPipeDetails.Text = ZenbeRel.res.Str("Show all columns");
             // The toggles are refreshed from config here, so every language change also resyncs
             // them with the stored settings.
