@@ -34,6 +34,8 @@ namespace vListWizard {
             reloadDataGrid();
             localize();
             eventsOn();
+            Loaded += (s, e) => eventsOn();
+            Unloaded += (s, e) => eventsOff();
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e) {
