@@ -95,9 +95,12 @@ namespace vListWizard
 		}
 		private void BtnNext_Click(object sender, EventArgs e)
 		{
-			selectedHangerKitGid = (string)cbxCom.SelectedValue;
-			// Stores the family and type against the chosen kit; with no subcategory chosen the
-			// value here is null.
+			string kitGid = (string)cbxCom.SelectedValue;
+			if (kitGid == null)
+				return;
+			selectedHangerKitGid = kitGid;
+			// Stores the family and type against the chosen kit; the page stays open until a kit
+			// is chosen.
 			table.mappings.insert(selectedHangerKitGid, familyName, typeName);
 
 			DalsaVia.appInfo.wizardWindow.close();
