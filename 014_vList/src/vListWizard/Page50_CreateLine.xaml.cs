@@ -19,6 +19,7 @@ namespace vListWizard
 		static double startupX = 0;
 		static double startupY = 0;
 		public static InterfacePaths currentPipeLine;
+		static Page50_CreateLine subscribedPage;
 
 		//  Constructors
 		public Page50_CreateLine(object extraData)
@@ -46,8 +47,11 @@ namespace vListWizard
 
 			// The handler is static-event based, so detach before attaching to avoid a second
 			// subscription from a rebuilt page.
+			if (subscribedPage != null)
+				vWizard.wizardEvent -= subscribedPage.VWizard_wizardEvent;
 			vWizard.wizardEvent -= VWizard_wizardEvent;
 			vWizard.wizardEvent += VWizard_wizardEvent;
+			subscribedPage = this;
 		}
 		//  Events
 
