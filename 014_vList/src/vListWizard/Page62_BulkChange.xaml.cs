@@ -145,6 +145,11 @@ namespace vListWizard
             }
             else if (cbx.Visibility == Visibility.Visible)
             {
+                if (cbx.SelectedValue == null)
+                {
+                    eventsOn();
+                    return;
+                }
                 bulkChangeInfo.newValue = cbx.Text;
                 bulkChangeInfo.newGid = cbx.SelectedValue.ToString();
             }
