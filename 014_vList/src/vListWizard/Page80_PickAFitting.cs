@@ -24,8 +24,7 @@ namespace vListWizard
         private readonly Args args;
         public Page80_PickAFitting(vWizard parent, object obj)
         {
-            // When parent is null a fallback window is stored in the field, but the size lines
-            // below still use the parameter.
+            // When parent is null the current wizard window is used instead.
             if (parent == null)
             {
                 this.parent = DalsaVia.appInfo.wizardWindow;
@@ -40,8 +39,8 @@ namespace vListWizard
                 // args.wizardType would throw.
                 args = (Args)obj;
             }
-            parent.Width = 250;
-            parent.Height = 210;
+            this.parent.Width = 250;
+            this.parent.Height = 210;
             InitializeComponent();
             isCanceled = true;
         }
@@ -130,12 +129,12 @@ namespace vListWizard
                     {
                         if (table.config.FitCat == "")
                         {
-                            table.config.FitCat = null;
+                            table.config.SubFits = null;
                         }
                         else
                         {
                             table.config.SubFits = table.componentHangerKits.getPartSubCategories(table.config.FitCat);
-                            table.config.FitCom = table.config.FitPart = "";
+                            table.config.FitSub = table.config.FitCom = table.config.FitPart = "";
                         }
                         break;
                     }
@@ -177,7 +176,7 @@ namespace vListWizard
                     {
                         if (table.config.FitCom == "")
                         {
-                            table.config.FitCom = null;
+                            table.config.PartFits = null;
                         }
                         else
                         {
