@@ -45,9 +45,9 @@ namespace vListWizard
 		//  Buttons
 		private void BtnNext_Click(object sender, EventArgs e)
 		{
-			// Resets the thread-pipe cache on confirm, while config changes reset the weld-pipe
+			// Resets the weld-pipe cache on confirm, as config changes also reset the weld-pipe
 			// cache.
-			table.componentKeyPad.cacheReset(SubCategory.eSubCategoryType.ThreadPipe);
+			table.componentKeyPad.cacheReset(SubCategory.eSubCategoryType.WeldPipe);
 			parent.close();
 		}
 
