@@ -136,6 +136,8 @@ namespace vListWizard {
                     else
                         {
                         vListData.table.config.SubFits = vListData.table.components.getGetCouplings(vListData.table.config.FitCat);
+                        vListData.table.config.ComFits = null;
+                        vListData.table.config.FitSub =
                         vListData.table.config.FitCom =
                         vListData.table.config.FitPart = "";
                         }
@@ -716,6 +718,7 @@ namespace vListWizard {
 
                     case "PipeCat":
                     vListData.table.config.hSubPipes = vListData.table.subCategory.getSubCategoryPipes(vListData.table.config.PipeCat);
+                    vListData.table.config.PipeSub =
                     vListData.table.config.PipeCom =
                     vListData.table.config.PipePart = "";
                         break;
