@@ -60,8 +60,8 @@ namespace vListWizard {
             btnClose.Click += btnClose_Click;
             this.Closed += XWizard_Closed;
             this.Closing += vWizard_Closing;
-            // This subscription to a static event is never removed here, so a closed wizard stays
-            // referenced by fileManager and will still receive project changes.
+            // This subscription to a static event is removed in the Closed handler, so a closed
+            // wizard is no longer referenced by fileManager.
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
 
 
@@ -99,6 +99,7 @@ namespace vListWizard {
         /// change, so the shared reference and the cursor get reset on each of them.
         /// </summary>
         private void XWizard_Closed(object sender, System.EventArgs e) {
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
             appInfo.wizardWindow = null;
             res.normalCursor();
 
@@ -115,7 +116,7 @@ namespace vListWizard {
             // matters.
             appInfo.wizardWindow?.Close();
 
-            appInfo.wizardWindow = new vWizard() { Visibility = Visibility.Visible };
+            appInfo.wizardWindow = new vWizard() { Visibility = modal ? Visibility.Collapsed : Visibility.Visible };
             appInfo.wizardWindow.Activate();
 
             appInfo.wizardWindow.Width = 400;
