@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Linq;
+using System.Text.RegularExpressions;
 using vListData;
 using BelsaVia;
 using static BelsaVia.log;
@@ -85,10 +86,14 @@ namespace vMerge
 
             columnNames = SqlUtils.columnNames("part_numbers_labor");
             // The create statement is "if not exists", so when the table already exists without
-            // cost, this call leaves it unchanged.
+            // cost, the missing columns are added instead.
             if (!columnNames.Contains("cost"))
             {
                 strSql = create_partnumberslabor;
+                if (columnNames.Count > 0)
+                {
+                    strSql = (columnNames.Contains("price") ? "" : "alter table part_numbers_labor add column price double DEFAULT 0.0;") + "alter table part_numbers_labor add column cost double DEFAULT 0.0;";
+                }
                 SqlUtils.executeNonQuery(strSql);
             }
             columnNames = SqlUtils.columnNames("part_numbers");
@@ -211,7 +216,7 @@ namespace vMerge
             columnNames = SqlUtils.columnNames("components_hanger_kits");
             if (!columnNames.Contains("takeout_a"))
             {
-                strSql = "begin transaction;alter table components_hanger_kits add column takeout_a double '0';alter table components_hanger_kits add column takeout_b double '0';commit;";
+                strSql = "begin transaction;alter table components_hanger_kits add column takeout_a double DEFAULT 0;alter table components_hanger_kits add column takeout_b double DEFAULT 0;commit;";
                 SqlUtils.executeNonQuery(strSql);
             }
             columnNames = SqlUtils.columnNames("components_parts");
@@ -269,8 +274,9 @@ namespace vMerge
         }
 
         /// <summary>
-        /// Rebuilds a table from its stored CREATE text, leaving out every line that contains ON
-        /// DELETE CASCADE. The data is copied back through a renamed _old table.
+        /// Rebuilds a table from its stored CREATE text, leaving out every constraint line that
+        /// contains ON DELETE CASCADE and removing the clause from column lines. The data is
+        /// copied back through a renamed _old table.
         /// </summary>
         private static void removeOnDeleteCascade(string tableName)
         {
@@ -286,10 +292,23 @@ namespace vMerge
                 if (s.ToUpper().Contains("ON DELETE CASCADE"))
                 {
                     changed = true;
-                    // Removes the last character already collected, which is expected to be the
-                    // trailing comma of the previous line. Otherwise a dropped final constraint
-                    // would leave a dangling comma before the closing parenthesis.
-                    strNew = strNew.Substring(0, strNew.Length - 1);
+                    string t = s.Trim().ToUpper();
+                    if (t.StartsWith("FOREIGN KEY") || t.StartsWith("CONSTRAINT"))
+                    {
+                        // When the dropped line has no trailing comma it was the last item, so the
+                        // trailing comma of the previous line is removed to avoid a dangling comma
+                        // before the closing parenthesis.
+                        if (!t.EndsWith(","))
+                        {
+                            strNew = strNew.TrimEnd();
+                            if (strNew.EndsWith(",")) { strNew = strNew.Substring(0, strNew.Length - 1); }
+                            strNew += " ";
+                        }
+                    }
+                    else
+                    {
+                        strNew += Regex.Replace(s, "ON DELETE CASCADE", "", RegexOptions.IgnoreCase);
+                    }
                 }
                 else
                 {
