@@ -36,7 +36,7 @@ namespace xUtiltiesLibrary.ProductSelector
             InitializeComponent();
             this.Closed += FamilySelector_Closed;
             // The static project event keeps a reference to this window, so a project close
-            // reaches it even after the window has closed.
+            // reaches it until the window has closed.
             vList.helpers.fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             string url = "https://productcatalog.example";
             // A null category opens the catalogue's home page instead of one category's product
@@ -51,6 +51,7 @@ namespace xUtiltiesLibrary.ProductSelector
             if (!xUtiltiesLibrary.Common.XWebViewHost.Start(this, ProcessMessage, "Viking Product Family", url, "VPF", "R", "vList"))
             {
                 BelsaVia.MsgBox.Show("Another web view is already open. Please close it first.", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                vList.helpers.fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
                 Close();
             }
         }
@@ -65,6 +66,7 @@ namespace xUtiltiesLibrary.ProductSelector
 
         private void FamilySelector_Closed(object sender, EventArgs e)
         {
+            vList.helpers.fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
             XWebViewHost.CloseProcess();
         }
 
