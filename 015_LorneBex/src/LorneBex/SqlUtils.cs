@@ -61,12 +61,24 @@ namespace LorneBex
         /// </summary>
         public static int execute(string strSql)
         {
-            // A null scalar counts as one error, but so does a statement that succeeds and returns
-            // no value.
-            if (executeScalar(strSql) == null)
-                return 1;
-            else
+            // A missing connection or a failed statement counts as one error.
+            try
+            {
+                if (table.alterSqlConnection == null)
+                    return 1;
+
+                using (SQLiteCommand command = new SQLiteCommand(table.alterSqlConnection))
+                {
+                    command.CommandText = strSql;
+                    command.ExecuteNonQuery();
+                }
                 return 0;
+            }
+            catch (Exception e)
+            {
+                log.fatal(log.eApp.MERGE, "execSql " + strSql + " error:" + e.Message, true);
+                return 1;
+            }
         }
 
 
