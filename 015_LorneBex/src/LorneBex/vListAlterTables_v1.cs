@@ -137,7 +137,7 @@ namespace LorneBex
                 {
                     // A column-free timestamp, for example 2024-03-05T14:07Z. It is the same for
                     // both columns, so created and saved match on upgraded rows.
-                    string strUtcDate = DateTimeOffset.Now.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm'Z'");
+                    string strUtcDate = DateTimeOffset.Now.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm'Z'", CultureInfo.InvariantCulture);
                     // Both columns are added together and the check looks only at saved_at_utc. A
                     // database with just one of the two would hit a duplicate-column error and
                     // roll back the whole batch.
