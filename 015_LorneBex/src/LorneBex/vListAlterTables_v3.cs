@@ -42,10 +42,8 @@ namespace LorneBex {
 
                 sqllist.Add($"UPDATE version SET schema_version = {this.targetSchemaVersion.ToString(CultureInfo.InvariantCulture)};");
 
-                // The test is for a user column, yet an owner column is what gets added. If map
-                // has no user column but already has owner, the ALTER fails and the step reports
-                // failure.
-                if (!GetColumns("map").Contains("user"))
+                // The owner column is added only when map does not already have one.
+                if (!GetColumns("map").Contains("owner"))
                 {
                     sqllist.Add(@"alter table map add column owner TEXT default 'V';");
                     // Replace INTO overwrites any rows that already have these gid keys, so
@@ -75,9 +73,9 @@ namespace LorneBex {
             {
                 var sqllist = new List<string>();
 
-                // A weight column is added to map_pipeType only when part_numbers already has one.
-                // The two tables are checked separately.
-                if (GetColumns("part_numbers").Contains("weight"))
+                // A weight column is added to map_pipeType only when part_numbers already has one
+                // and map_pipeType does not.
+                if (GetColumns("part_numbers").Contains("weight") && !GetColumns("map_pipeType").Contains("weight"))
                 {
                     sqllist.Add("alter table map_pipeType add column weight  double DEFAULT 0.0;");
                 }
