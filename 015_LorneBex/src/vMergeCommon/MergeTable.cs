@@ -57,6 +57,7 @@ namespace vMergeCommon
                 case 1:
                     // request apply / cancel and managers updates, if suppressed then proceed
                     MergeManager mergeManager = new MergeManager(this);
+                    MergeManager.bApply = false;
                     // Modal, so Apply below reads MergeManager.bApply only after the dialog
                     // closes.
                     mergeManager.ShowDialog();
