@@ -10,13 +10,16 @@ namespace vMergeCommon {
         public static List<MergeTreeNode> GetMergeChanges(string SourceDbPath, string DestDbPath) {
             var result = new List<MergeTreeNode>();
             var categoryTree = new Dictionary<string, CategoryNode>();
+            bool opened = false, attached = false;
 
             try {
                 // The destination is opened as the main database and the source is attached under
                 // the schema name "c". Every unqualified table in the queries below is the
                 // destination, and every "c."-prefixed table is the source.
                 table.open(DestDbPath);
+                opened = true;
                 MergeTable.attach(SourceDbPath);
+                attached = true;
 
                 // Process Categories
                 ProcessCategoryChanges(categoryTree);
@@ -43,8 +46,6 @@ namespace vMergeCommon {
                     });
                 }
 
-                MergeTable.detach();
-                table.close();
             } catch (Exception ex) {
                 // A failure is logged and turned into a visible node instead of being thrown. The
                 // caller therefore gets whatever nodes were added before the error, plus the error
@@ -54,6 +55,9 @@ namespace vMergeCommon {
                     DisplayName = "Error retrieving changes: " + ex.Message,
                     ChangeType = MergeChangeType.None
                 });
+            } finally {
+                if (attached) MergeTable.detach();
+                if (opened) table.close();
             }
 
             return result;
@@ -318,7 +322,7 @@ namespace vMergeCommon {
                     if (compNode.Details.Count > detailCountBefore) {
                         compNode.ChangeType = MergeChangeType.Changed;
                     }
-                } else {
+                } else if (compNode.ChangeType != MergeChangeType.Changed) {
                     // Component already has changes, still add EQL/curve details
                     AddEqlChanges(compNode, gid);
                     AddCurveChanges(compNode, gid);
