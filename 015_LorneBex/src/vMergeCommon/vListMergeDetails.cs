@@ -23,13 +23,17 @@ namespace vMergeCommon
             // Keyed by category gid so subcategory and component rows attach to the same node as
             // earlier rows for their category.
             var categoryTree = new Dictionary<string, CategoryNode>();
+            bool opened = false;
+            bool attached = false;
 
             // Any failure is returned as a single display node instead of being thrown, so the
             // form always gets a list.
             try
             {
                 table.open(DestDbPath);
+                opened = true;
                 MergeTable.attach(SourceDbPath);
+                attached = true;
 
                 // Process changes in hierarchical order: Categories -> SubCategories -> Components
                 ProcessCategoryChanges(categoryTree);
@@ -51,11 +55,6 @@ namespace vMergeCommon
                 {
                     rootNodes.Add(new MergeTreeNode { DisplayName = "No changes detected", ChangeType = MergeChangeType.None });
                 }
-
-                // Not reached when an exception is thrown, so on error the connection and
-                // attachment stay open until the next table.open closes them.
-                MergeTable.detach();
-                table.close();
             }
             catch (Exception ex)
             {
@@ -63,6 +62,13 @@ namespace vMergeCommon
                 // node.
                 log.fatal(log.eApp.MERGE, "GetMergeChanges error: " + ex.Message, true);
                 rootNodes.Add(new MergeTreeNode { DisplayName = "Error retrieving changes: " + ex.Message, ChangeType = MergeChangeType.None });
+            }
+            finally
+            {
+                if (attached)
+                    MergeTable.detach();
+                if (opened)
+                    table.close();
             }
 
             return rootNodes;
