@@ -20,6 +20,7 @@ namespace GalbeNo
     {        
         private readonly ExternalEvent externalEvent;        
         private readonly APIExternalEventHandler eventHandler = new APIExternalEventHandler();
+        private bool isUnloaded;
 
 
         public ZenvizoDockableDialog()
@@ -35,10 +36,11 @@ namespace GalbeNo
             DalsaVia.appInfo.isRevit = true;                        
 
             this.Unloaded += ZenvizoDockableDialog_Unloaded;
+            this.Loaded += ZenvizoDockableDialog_Loaded;
             ZenbeRel.res.localizationEvent += localize;
 
-            // The table is opened once per instance. The matching close is in the Unloaded
-            // handler.
+            // The table is opened here and reopened by the Loaded handler after each Unloaded.
+            // The matching close is in the Unloaded handler.
             vListData.table.open();
         }
 
@@ -56,6 +58,17 @@ namespace GalbeNo
         {
             ZenbeRel.res.localizationEvent -= localize;
             vListData.table.close();
+            isUnloaded = true;
+        }
+
+        private void ZenvizoDockableDialog_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (!isUnloaded)
+                return;
+            isUnloaded = false;
+            ZenbeRel.res.localizationEvent += localize;
+            vListData.table.open();
+            localize();
         }
 
         /// <summary>
