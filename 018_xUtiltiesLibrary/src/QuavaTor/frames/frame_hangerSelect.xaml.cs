@@ -151,14 +151,15 @@ namespace QuavaTor.frames
 
         private void fav_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            // Acts on the list's selected row, not necessarily the row whose icon was clicked.
-            if (dgvHangers.SelectedItem == null) return;
+            // Acts on the row whose icon was clicked.
+            DataRowView drv = ((sender as FrameworkElement)?.DataContext as DataRowView) ?? (dgvHangers.SelectedItem as DataRowView);
+            if (drv == null) return;
             // Favourites are kept as a JSON string array in config. An empty stored value
             // deserializes to null and falls back to an empty list.
             List<string> favorites = 
                 JsonConvert.DeserializeObject<List<string>>(config_vList.FavoriteHangers) ?? new List<string>();
 
-            string gid = (string)((DataRowView)dgvHangers.SelectedItem).Row["gid"];
+            string gid = (string)drv.Row["gid"];
             if (favorites.Contains(gid))
             {
                 favorites.Remove(gid);
