@@ -107,7 +107,7 @@ namespace RevitCmdNameSpace
                     // On any other error the last line is cleared along with stopping the loop,
                     // because the spacing state may no longer match the model.
                     HangerOptions.LastLine = null;
-                    if (transaction != null)
+                    if (transaction != null && transaction.IsValidObject)
                     {
                         transaction.RollBack();
                         transaction.Dispose();
@@ -580,6 +580,8 @@ namespace RevitCmdNameSpace
             var length = getRodLength(intersect);
             // set hanger family params - size?
             SubTransaction stsym = new SubTransaction(concatPipe);
+            try
+            {
             stsym.Start();
 
             var instance = AdaptiveComponentInstanceUtils.CreateAdaptiveComponentInstance(concatPipe, symbol);
@@ -740,6 +742,19 @@ namespace RevitCmdNameSpace
             }
             
             return hangerData;
+            }
+            catch
+            {
+                if (stsym.IsValidObject && stsym.HasStarted() && !stsym.HasEnded())
+                {
+                    stsym.RollBack();
+                }
+                throw;
+            }
+            finally
+            {
+                stsym.Dispose();
+            }
         }
 
         private static void createDimension(Document doc, FamilyInstance instance, XYZ intersect)
