@@ -78,9 +78,17 @@ namespace RevitCmdNameSpace
         public ProxyHangerOptions()
         {
             RefreshLevels();
-            // The static event holds a reference to this instance and is never unsubscribed, so
-            // every panel that is created stays subscribed.
-            HangerOptions.HangerChangedEvent += HangerOptions_HangerChangedEvent;
+            // The static event holds only a weak reference to this instance; the handler removes
+            // itself once the instance has been collected.
+            var weakSelf = new WeakReference<ProxyHangerOptions>(this);
+            HangerOptions.HangerEventDelegate handler = null;
+            handler = () =>
+            {
+                ProxyHangerOptions target;
+                if (weakSelf.TryGetTarget(out target)) target.HangerOptions_HangerChangedEvent();
+                else HangerOptions.HangerChangedEvent -= handler;
+            };
+            HangerOptions.HangerChangedEvent += handler;
         }
 
         private void HangerOptions_HangerChangedEvent()
