@@ -260,14 +260,15 @@ namespace RevitNameSpaceUT
             {
                 var cC = new ZaldeTia.UtilitiesLibrary.CutsNCouplings.CutsNCouplings();
                 var result = cC.process(options, revitInfo.uiapp);
-                // The window is shown again only on success. After an exception the error is
-                // logged and 1 is returned, but the window is not shown.
+                // The window is shown again on success. After an exception the error is
+                // logged, the window is shown and 1 is returned.
                 xWindow?.Show();
                 return result;
             }
             catch (Exception e)
             {
                 log.fatal(log.eApp.revit, "Cuts and couplings experienced an error: " + e.Message, true);
+                xWindow?.Show();
                 return (1);
             }
         }
