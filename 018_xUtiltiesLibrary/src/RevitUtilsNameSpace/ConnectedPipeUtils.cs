@@ -59,7 +59,8 @@ namespace RevitUtilsNameSpace
                         else if (ElementTypeUtils.isPipe(element))
                         {
                             Autodesk.Revit.DB.Plumbing.Pipe temp_pipe = ((Autodesk.Revit.DB.Plumbing.Pipe)element);
-                            final_pipes.Add(temp_pipe);
+                            if (!temp_pipe.Id.Equals(pipe.Id))
+                                final_pipes.Add(temp_pipe);
                             connector_iterator = ((Autodesk.Revit.DB.MEPCurve)temp_pipe).ConnectorManager.Connectors.ForwardIterator();
                         }
                         else
@@ -310,6 +311,7 @@ namespace RevitUtilsNameSpace
             List<Autodesk.Revit.DB.Connector> current_connectors = new List<Autodesk.Revit.DB.Connector> { c };
 
             Autodesk.Revit.DB.Plumbing.Pipe connected_pipe = null;
+            List<Autodesk.Revit.DB.ElementId> used_ids = new List<ElementId>();
             // If no pipe is reached, the loop runs out of connectors and null is returned.
             while (current_connectors.Count() > 0)
             {
@@ -326,10 +328,11 @@ namespace RevitUtilsNameSpace
                         {
                             return (Autodesk.Revit.DB.Plumbing.Pipe)next_conn.Owner;
                         }
-                        else
+                        else if (!used_ids.Contains(next_conn.Owner.Id))
                         {
                             // A non-pipe owner is crossed by continuing from its connectors into
                             // the next ring.
+                            used_ids.Add(next_conn.Owner.Id);
                             next_connectors.AddRange(ConnectorUtilities.getAllConnectedElementConnectors(next_conn.Owner, null));
                         }
                     }
