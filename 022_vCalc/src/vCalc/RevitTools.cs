@@ -197,9 +197,8 @@ namespace vCalc
             // The closing handler is empty, so this call currently does nothing. It is kept so
             // that opening a document runs the same reset as a close.
             ControlledApplication_DocumentClosing(null, null);
-            // Reads the document from appInfo.rt.doc, which OnViewActivated sets. If no view has
-            // been activated yet, doc can be null or belong to the previous document.
-            configCommon.revitDisplayUnit = appInfo.rt.doc.DisplayUnitSystem == DisplayUnit.IMPERIAL ? "Imperial" : "Metric";
+            // Reads the opened document from the event args.
+            configCommon.revitDisplayUnit = e.Document.DisplayUnitSystem == DisplayUnit.IMPERIAL ? "Imperial" : "Metric";
 
             panel.goToPage(panel.panelId.Panel_Default, null);
 
