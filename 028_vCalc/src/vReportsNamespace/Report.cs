@@ -97,6 +97,7 @@ namespace vReportsNamespace {
 					// Run an async Task that waits for vCalcReports to finish, to re-enable the main GUI
 					Task.Run(() => {
 						process.WaitForExit();
+						process.Dispose();
 						// WaitForExit runs off the UI thread, so re-enabling must go back through
 						// the window's dispatcher.
 						mw?.Dispatcher.Invoke(() => {
