@@ -255,7 +255,7 @@ namespace ElvoLix {
                     else {
                         // E.g. Blende 0.126 gives "D-0.126", which becomes "D-0126" once the dot
                         // is removed.
-                        pt += "D-" + Blende.ToString("N3");
+                        pt += "D-" + Blende.ToString("N3", System.Globalization.CultureInfo.InvariantCulture);
                         pt = pt.Replace(".", "");
                     }
                     return pt;
