@@ -142,6 +142,7 @@ namespace xWizard
             {
                 lblMsg1.Text = ZenbeRel.res.Str("You must define rooms (volume) before placing a container.");
                 lblMsg2.Text = ZenbeRel.res.Str("You can create rooms in the room tab or select a room using the room pick wizard.");
+                eventsOn();
                 return;
             }
 
@@ -153,6 +154,7 @@ namespace xWizard
                 {
                     lblMsg2.Text += "If you have specified 725psi, try 360psi" + Environment.NewLine + "If the agent quantity is less then 20 lbs, you can add extra agent to meet the minimum fill quantity.";
                 }
+                eventsOn();
                 return;
             }
 
@@ -160,6 +162,7 @@ namespace xWizard
             {
                 lblMsg1.Text = ZenbeRel.res.Str("Clean Agent Assistant does not support manifolds for 10 inch containers.");
                 lblMsg2.Text = ZenbeRel.res.Str("Please change to a 16 inch container.");
+                eventsOn();
                 return;
             }
 
@@ -170,6 +173,7 @@ namespace xWizard
                         xDesignManagerData.table.systemConfig.currentAgentInfo.Name, xDesignManagerData.table.plant.Flaschendruck_us, maxContainer) + Environment.NewLine + Environment.NewLine +
                         "You can try a different agent or container PSI." + Environment.NewLine + Environment.NewLine +
                         "You could also create multiple volumes from the one large space and install multple systems.";
+                eventsOn();
                 return;
             }
 
