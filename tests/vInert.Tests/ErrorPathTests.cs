@@ -29,6 +29,14 @@ namespace vInert.Tests
         }
 
         [Fact]
+        public void TheErrorsLeftByTheCalculationAreCounted()
+        {
+            Project.New();
+            Project.Execute("insert into ErrorList (Idx, ErrContext, ErrId, ErrText, ErrTyp) values (0, 4, 5, 'Pipe too long', 1)");
+            Assert.Equal("There are 1 errors", table.errorList.getErrorCount(false)[0L]);
+        }
+
+        [Fact]
         public void WithoutACylinderTheBillOfMaterialsStaysEmpty()
         {
             Project.WithRoom("rb1230", 10, 5, 3);
