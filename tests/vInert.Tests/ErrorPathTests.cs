@@ -37,6 +37,19 @@ namespace vInert.Tests
         }
 
         [Fact]
+        public void AShortSectionBetweenTwoTeesIsReported()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            // The supply, a tee at node 2 (up and down) and, 0.2 m above it, a tee at node 3 (left and right).
+            foreach (var (start, end, direction, length) in new[] { (0, 1, 6, "1"), (1, 2, 6, "1"), (2, 3, 8, "0.2"), (2, 4, 2, "1"), (3, 5, 4, "1"), (3, 6, 6, "1") })
+                Project.Execute($"insert into Rohrnetz (RP_ein, RP_aus, Nennweite, Laenge, Component, SystemPart) values ({start}, {end}, 25, {length}, 0, 903);" +
+                    $"insert into RohrnetzEx (RP_ein, RP_aus, Ausrichtung) values ({start}, {end}, {direction}); insert into Massenstrom (RP_ein, RP_aus) values ({start}, {end})");
+            table.pipe.read();
+            Assert.True(pipeValidate.validate());
+            Assert.Equal("Pipe section between tees is too short", table.pipe.dt.Select("RP_ein = 2 and RP_aus = 3")[0]["Error"]);
+        }
+
+        [Fact]
         public void WithoutACylinderTheBillOfMaterialsStaysEmpty()
         {
             Project.WithRoom("rb1230", 10, 5, 3);
