@@ -54,20 +54,19 @@ namespace LorneBex.Tests
         }
 
         [Fact]
-        public void A_failing_step_is_shown_to_the_user_and_the_project_keeps_the_steps_before_it()
+        public void A_project_that_has_columns_of_a_later_step_already_is_upgraded_without_a_message()
         {
-            string project = Databases.Create("failing.vlist", "components.sql", "project.sql");
-            // v3 adds map.owner when map has no user column: here it has owner already.
-            Databases.Execute(project, "alter table map add column owner TEXT default 'U';");
+            string project = Databases.Create("owner.vlist", "components.sql", "project.sql");
+            // v3 adds map.owner and map_pipeType.weight: here both are there already.
+            Databases.Execute(project, "alter table map add column owner TEXT default 'U';" +
+                "alter table map_pipeType add column weight double default 0.0;");
             int shown = Screen.Shown.Count;
 
             new vListMergeTable().open(project);
 
-            Assert.Contains(Screen.Shown.Skip(shown), text => text.Contains("duplicate column name: owner"));
-            Assert.Equal(2.0, Convert.ToDouble(Databases.Scalar(project, "select schema_version from version")));
-            Assert.Contains("code", Databases.Columns(project, "locations"));
-            Assert.DoesNotContain("labor_gid", Databases.Columns(project, "HangerParts"));
-            Assert.Equal(0L, Databases.Scalar(project, "select count(*) from map where type_name like 'PipeDefault%'"));
+            Assert.Equal(shown, Screen.Shown.Count);
+            Assert.Equal(4.1, Convert.ToDouble(Databases.Scalar(project, "select schema_version from version")));
+            Assert.Contains("labor_gid", Databases.Columns(project, "HangerParts"));
         }
     }
 }
