@@ -32,7 +32,7 @@ namespace vMerge
                 // One timestamp is used for both columns and every existing project, to minute
                 // precision in UTC, for example "2024-05-01T14:30Z".
                 var dateNow = System.DateTimeOffset.Now.ToUniversalTime();
-                string utc_now = dateNow.ToString("yyyy'-'MM'-'dd'T'HH':'mm'Z'");
+                string utc_now = dateNow.ToString("yyyy'-'MM'-'dd'T'HH':'mm'Z'", System.Globalization.CultureInfo.InvariantCulture);
                 strSql = "alter table project add column created_at_utc string default '';";
                 strSql += "alter table project add column saved_at_utc string default '';";
                 strSql += $"update project set created_at_utc='{utc_now}', saved_at_utc='{utc_now}'";
