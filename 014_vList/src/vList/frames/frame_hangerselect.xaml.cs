@@ -106,12 +106,14 @@ namespace vList.frames
 
         private void fav_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (dgvHangers.SelectedItem == null) { return; }
+            // Acts on the row whose icon was clicked.
+            DataRowView drv = ((sender as System.Windows.FrameworkElement)?.DataContext as DataRowView) ?? (dgvHangers.SelectedItem as DataRowView);
+            if (drv == null) { return; }
             // Favourites are stored as a JSON list of gids. A null result becomes an empty list.
             List<string> favs = JsonConvert.DeserializeObject<List<string>>(config_vList.FavoriteHangers);
             if (favs == null) { favs = new List<string>(); }
 
-            string gid = (string)((DataRowView)dgvHangers.SelectedItem).Row["gid"];
+            string gid = (string)drv.Row["gid"];
             if (favs.Contains(gid))
             {
                 favs.Remove(gid);
