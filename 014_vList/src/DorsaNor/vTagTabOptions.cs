@@ -85,9 +85,17 @@ namespace DorsaNor
         public ProxyHangerOptions()
         {
             RefreshLevels();
-            // The static event keeps a reference to this proxy, so it stays subscribed for the
-            // life of the process.
-            HangerOptions.HangerChangedEvent += HangerOptions_HangerChangedEvent;
+            // The static event holds only a weak reference to this proxy; the handler removes
+            // itself once the proxy has been collected.
+            var weakSelf = new System.WeakReference<ProxyHangerOptions>(this);
+            HangerOptions.HangerEventDelegate handler = null;
+            handler = () =>
+            {
+                ProxyHangerOptions target;
+                if (weakSelf.TryGetTarget(out target)) target.HangerOptions_HangerChangedEvent();
+                else HangerOptions.HangerChangedEvent -= handler;
+            };
+            HangerOptions.HangerChangedEvent += handler;
         }
 
         private void HangerOptions_HangerChangedEvent()
