@@ -105,7 +105,7 @@ namespace DorsaNor
                         // Stop the loop as we hit an issue that suggests we bailed place a hanger
                         BelsaVia.log.warn(BelsaVia.log.eApp.vLIST, e.Message);
                         HangerOptions.LastLine = null;
-                        if (trans != null)
+                        if (trans != null && trans.IsValidObject)
                         {
                             trans.RollBack();
                             trans.Dispose();
@@ -556,6 +556,7 @@ namespace DorsaNor
             // If unsuccessful do not add hangers
             if(refPt == null)
             {
+                subtrans.RollBack();
                 throw new HangerPlacementException(ZenbeRel.res.Str("Unable to find a valid adaptive point for hanger placement."));
             }
 
