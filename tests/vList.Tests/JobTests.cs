@@ -101,6 +101,22 @@ namespace vList.Tests
             Assert.Empty(ReNumber.GetWeldIssues());
         }
 
+        /// <summary>The weld pieces page's write of a fitting picked on the keypad, copied to run without the page, which WPF can't make here.</summary>
+        static string UpdateMultipleColumns(object page, System.Data.DataRow r1, string tableName, string field, string lineGid, string newValue, string transactionId) => throw new NotImplementedException("reverse patch");
+
+        [Fact]
+        public void ANewFittingOnAnOutletKeepsItsPositionAndNoFittingClearsIt()
+        {
+            HarmonyLib.Harmony.ReversePatch(HarmonyLib.AccessTools.Method(typeof(vList.frames.frameWeldPieces), "updateMultipleColumns"), new HarmonyLib.HarmonyMethod(typeof(JobTests), nameof(UpdateMultipleColumns)));
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0 }, (1, 60));
+            System.Data.DataRow row = SqlUtils.read("select component_gid, component_part_gid, '' as fitting_sizes, fitting_pos, '' as fitting_pos_key from WeldOutLets").Rows[0];
+            UpdateMultipleColumns(null, row, table.weldOutlet.TableNameOutlets, "component_gid", "O1", "T-Coupling", Guid.NewGuid().ToString());
+            Assert.Equal("T-Coupling::U", Scalar("select component_gid || ':' || component_part_gid || ':' || fitting_pos from WeldOutLets"));
+            UpdateMultipleColumns(null, row, table.weldOutlet.TableNameOutlets, "component_gid", "O1", configNameSpace.config_vList.OINoFitting, Guid.NewGuid().ToString());
+            Assert.Equal("0", Scalar("select fitting_pos from WeldOutLets"));
+        }
+
         [Fact]
         public void TheWeldCheckListsAnOutletEndingAPieceAndAnUnknownPipe()
         {
