@@ -215,7 +215,7 @@ namespace vList.helpers
 
             // Format and display the TimeSpan value.
             string elapsedTime = String.Format("DB open took {0:00}.{1:00} seconds ",
-                ts.Seconds, ts.Milliseconds / 10);
+                (int)ts.TotalSeconds, ts.Milliseconds / 10);
             log.info(log.eApp.vList, elapsedTime);
             return 0;
         }
