@@ -680,10 +680,9 @@ namespace vList.frames
                 object putInNewValue;
                 if (ValidateCell.cellValidatePieces(r1, sortMemberPath, vListData.table.threadPieces.TableName, newValue, out putInNewValue))
                 {
-                    // oldValue is an object and newValue a string, so != compares references and
-                    // is nearly always true. Length fields are passed through either way, so a
-                    // length is always handed to setLineFieldValue once it validates.
-                    if (oldValue != newValue || sortMemberPath.Contains("length"))
+                    // Length fields are passed through even when unchanged, so a length is always
+                    // handed to setLineFieldValue once it validates.
+                    if (Convert.ToString(oldValue) != newValue || sortMemberPath.Contains("length"))
                     {
                         if (table.threadPieces.setLineFieldValue(r1, sortMemberPath, putInNewValue))
                         {
