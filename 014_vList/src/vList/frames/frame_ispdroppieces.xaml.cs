@@ -469,9 +469,8 @@ namespace vList.frames {
                 string pieceGid = r1["gid"] + "";
                 object newValue;
                 if (ValidateCell.cellValidatePieces(r1, headerValue, table.ispDropPieces.TableName, value + "", out newValue)) {
-                    // This compares object references, so it is nearly always true; length fields
-                    // are always saved, even when unchanged.
-                    if (cellValue != value || headerValue.Contains("length")) {
+                    // Length fields are always saved, even when unchanged.
+                    if (Convert.ToString(cellValue) != (string)value || headerValue.Contains("length")) {
                         // The line is re-validated and listeners notified only when the store
                         // accepts the new value.
                         if (table.ispDropPieces.setLineFieldValue(r1, headerValue, newValue)) {
