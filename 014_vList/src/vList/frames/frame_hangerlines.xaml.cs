@@ -229,9 +229,8 @@ namespace vList.frames
         // The edited text is written to the store and the row only when validation accepts it.
         if (ValidateCell.cellValidatePieces(dr, cell_name, table.hangers.TableName,(string)valueEdited, out object value))
         {
-          // This compares object references, so in practice nearly any committed edit is written
-          // again.
-          if (valueCurrent != valueEdited)
+          // Only a changed value is written.
+          if (Convert.ToString(valueCurrent) != (string)valueEdited)
           {
             table.hangers.setLineFieldValue(gid, cell_name, valueEdited);
             dr[cell_name] = valueEdited;
