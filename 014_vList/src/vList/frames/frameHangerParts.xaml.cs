@@ -291,7 +291,7 @@ namespace vList.frames {
           return;
 
         // return if its a bogus call
-        if (oldValue == newValue && !columnName.Contains("length"))
+        if (Convert.ToString(oldValue) == (string)newValue && !columnName.Contains("length"))
           return;
 
         vListData.table.hangers.setLineFieldValueParts(row, id, columnName, validateOuput);
