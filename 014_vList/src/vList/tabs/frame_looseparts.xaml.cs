@@ -257,6 +257,8 @@ namespace vList.tabs
                     return;
                 if (e.Column.GetType().Name != "DataGridTextColumn")
                     return;
+                if (e.EditAction != DataGridEditAction.Commit)
+                    return;
 
                 if (row != null)
                 {
@@ -264,9 +266,7 @@ namespace vList.tabs
                     // in the XAML must match the column names the data layer accepts.
                     string strBindingName = ((System.Windows.Data.Binding)((DataGridBoundColumn)e.Column).Binding).Path.Path;
 
-                    // newVal is a string and oldVal is the boxed column value, so this comparison
-                    // checks references, not text; in practice every committed text edit is
-                    // written through.
+                    // Only a changed text is written.
                     object newVal = ((System.Windows.Controls.TextBox)e.EditingElement).Text;
                     var oldVal = ((DataRowView)e.Row.Item).Row[strBindingName];
 
@@ -275,7 +275,7 @@ namespace vList.tabs
                     // throws here and the edit is cancelled.
                     var gid = (string)row["gid"];
 
-                    if (oldVal != newVal)
+                    if (Convert.ToString(oldVal) != (string)newVal)
                         looseParts.setLineFieldValue(gid, strBindingName, (string)newVal);
                 }
 
