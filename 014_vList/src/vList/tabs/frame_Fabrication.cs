@@ -198,6 +198,8 @@ namespace vList.tabs
 
                 if (e.Column.GetType().Name != "DataGridTextColumn") return;
 
+                if (e.EditAction != DataGridEditAction.Commit) return;
+
                 if (dataRowView != null)
                 {
                     string columnName = ((Binding)((DataGridBoundColumn)e.Column).Binding).Path.Path;  // oooo, so smooth
@@ -209,9 +211,8 @@ namespace vList.tabs
 
                     string thisGid = (string)dataRowView["gid"];
 
-                    // This compares references, an object against a fresh string, so the write
-                    // happens for practically every commit.
-                    if (oldValue != newValue)
+                    // Only a changed text is written.
+                    if (Convert.ToString(oldValue) != (string)newValue)
                     {
                         table.looseParts.setLineFieldValue(thisGid, columnName, (string)newValue);
                     }
