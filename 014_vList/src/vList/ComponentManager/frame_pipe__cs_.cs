@@ -47,6 +47,7 @@ namespace vList.ComponentManager
 
         private void DgvPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel) { return; }
             var row = ((System.Data.DataRowView)e.Row.Item).Row;
             // The edited text is read from the TextBox editing element before the edit commits, so
             // it is passed on with the row being changed.
