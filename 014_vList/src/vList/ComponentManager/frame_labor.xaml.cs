@@ -113,6 +113,7 @@ namespace vList.ComponentManager
 		}
 		private void DgvPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
 		{
+			if (e.EditAction == DataGridEditAction.Cancel) return;
 			// The row is read before the column checks, so this cast runs for template columns
 			// too.
 			DataRow dr = ((DataRowView)e.Row.Item).Row;
