@@ -132,7 +132,7 @@ namespace vCalc
 
                         if (vCalcData.table.tags.allTags.Contains(id))
                         {
-                            Parameter pv = appInfo.rt.doc.GetElement(elementId).get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
+                            Parameter pv = e.GetDocument().GetElement(elementId)?.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
                             if (pv != null)
                             {
                                 string t = pv.AsString();
