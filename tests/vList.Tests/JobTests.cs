@@ -130,5 +130,18 @@ namespace vList.Tests
             Assert.Equal("ML-1.1.1:" + (int)Messages.eNumber.eOutletNotAtEndingOfLine + ",ML-1.2.2:" + (int)Messages.eNumber.eInvalidPipeDiameter,
                 Scalar("select group_concat(line_name || ':' || eid) from (select * from messages order by line_name)"));
         }
+
+        [Fact]
+        public void AHangerMatchListsAPartAddedByHand()
+        {
+            Projects.New();
+            SqlUtils.executeNonQuery("insert into HangerLines (gid, line_name) values ('H1', 'H-1');");
+            table.hangers.CurrentLineIdGid = "H1";
+            // A part added by hand is stored with no component.
+            table.hangers.insertSelectedPart("T-Coupling-2", false, false);
+            SqlUtils.executeNonQuery("update HangerParts set length = 12;");
+            var match = new vList.Dialogs.MatchGroup { MatchCount = 2, LineType = "Hanger", Lines = new() { new() { LineGid = "H1" } } };
+            Assert.Equal("2 matching Hanger lines (1'0 )", match.DisplayText);
+        }
     }
 }
