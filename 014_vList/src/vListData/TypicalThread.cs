@@ -239,7 +239,8 @@ namespace vListData
                 // The copies are inserted before the originals are soft-deleted. The pieces to
                 // copy were chosen when the script was built.
                 combineLines += CopyPieces(firstLineGid, newTypicalLineGid);
-                combineLines += $"UPDATE ThreadPieces SET deleted_at = datetime('now') WHERE line_gid IN ({lineGidFilter});\n";
+                string deletedStamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                combineLines += $"UPDATE ThreadPieces SET deleted_at = '{deletedStamp}' WHERE line_gid IN ({lineGidFilter}) AND deleted_at IS NULL;\n";
                 combineLines += $"UPDATE ThreadLines SET deleted_at = datetime('now') WHERE gid IN ({lineGidFilter});\n";
                 // Messages are hard-deleted, and undo does not restore them.
                 combineLines += $"DELETE FROM messages WHERE line_gid IN ({lineGidFilter});\n";
@@ -247,7 +248,7 @@ namespace vListData
                 // Build undo SQL
                 string combineLinesUndo = "";
                 combineLinesUndo += $"UPDATE ThreadLines SET deleted_at = NULL WHERE gid IN ({lineGidFilter});\n";
-                combineLinesUndo += $"UPDATE ThreadPieces SET deleted_at = NULL WHERE line_gid IN ({lineGidFilter});\n";
+                combineLinesUndo += $"UPDATE ThreadPieces SET deleted_at = NULL WHERE line_gid IN ({lineGidFilter}) AND deleted_at = '{deletedStamp}';\n";
                 // Only the rows copied onto the new gid are deleted; the originals are restored by
                 // the two updates above.
                 combineLinesUndo += $"DELETE FROM ThreadPieces WHERE line_gid = '{newTypicalLineGid}';\n";
