@@ -131,7 +131,8 @@ namespace vListData {
         // Only the first line's parts are copied. The others are assumed identical because their
         // fingerprints match.
         forwardSql += CopyParts(firstGid, newLineGid);
-        forwardSql += $"UPDATE HangerParts SET deleted_at = datetime('now') WHERE hanger_line_gid IN ({inList});\n";
+        string deletedStamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+        forwardSql += $"UPDATE HangerParts SET deleted_at = '{deletedStamp}' WHERE hanger_line_gid IN ({inList}) AND deleted_at IS NULL;\n";
         forwardSql += $"UPDATE HangerLines SET deleted_at = datetime('now') WHERE gid IN ({inList});\n";
         forwardSql += $"DELETE FROM messages WHERE line_gid IN ({inList});\n";
 
@@ -139,7 +140,7 @@ namespace vListData {
         // Undo restores the source lines and parts, then removes the new line's parts and then the
         // line.
         reverseSql += $"UPDATE HangerLines SET deleted_at = NULL WHERE gid IN ({inList});\n";
-        reverseSql += $"UPDATE HangerParts SET deleted_at = NULL WHERE hanger_line_gid IN ({inList});\n";
+        reverseSql += $"UPDATE HangerParts SET deleted_at = NULL WHERE hanger_line_gid IN ({inList}) AND deleted_at = '{deletedStamp}';\n";
         reverseSql += $"DELETE FROM HangerParts WHERE hanger_line_gid = '{newLineGid}';\n";
         reverseSql += $"DELETE FROM HangerLines WHERE gid = '{newLineGid}';\n";
 
