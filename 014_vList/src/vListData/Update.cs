@@ -282,31 +282,32 @@ namespace vListData
             }
             string gids = inClause(listGids);
             string where = "where gid in " + gids;
-            string updateString = "update " + tableName + " set deleted_at='" + DateTime.Now.ToString() + "' " + where + ";";
+            string stamp = DateTime.Now.ToString();
+            string updateString = "update " + tableName + " set deleted_at='" + stamp + "' " + where + ";";
             string updateStringUndo = "update " + tableName + " set deleted_at=null " + where + ";";
             switch (tableName)
             {
                 case "ThreadLines":
-                    updateString += processPiecesSubTableDo("ThreadPieces", gids);
-                    updateStringUndo += processPiecesSubTableUnDo("ThreadPieces", gids);
+                    updateString += processPiecesSubTableDo("ThreadPieces", gids, stamp);
+                    updateStringUndo += processPiecesSubTableUnDo("ThreadPieces", gids, stamp);
                     break;
                 case "WeldLines":
-                    updateString += processPiecesSubTableDo("WeldPieces", gids);
-                    updateStringUndo += processPiecesSubTableUnDo("WeldPieces", gids);
-                    updateString += processOutletsSubTableDo(gids);
-                    updateStringUndo += processOutletsSubTableUnDo(gids);
+                    updateString += processPiecesSubTableDo("WeldPieces", gids, stamp);
+                    updateStringUndo += processPiecesSubTableUnDo("WeldPieces", gids, stamp);
+                    updateString += processOutletsSubTableDo(gids, stamp);
+                    updateStringUndo += processOutletsSubTableUnDo(gids, stamp);
                     break;
                 case "WeldPieces":
-                    updateString += processOutletsSubTableDo(gids);
-                    updateStringUndo += processOutletsSubTableUnDo(gids);
+                    updateString += processOutletsSubTableDo(gids, stamp);
+                    updateStringUndo += processOutletsSubTableUnDo(gids, stamp);
                     break;
                 case "ISPDropLines":
-                    updateString += processPiecesSubTableDo("ISPDropPieces", gids);
-                    updateStringUndo += processPiecesSubTableUnDo("ISPDropPieces", gids);
+                    updateString += processPiecesSubTableDo("ISPDropPieces", gids, stamp);
+                    updateStringUndo += processPiecesSubTableUnDo("ISPDropPieces", gids, stamp);
                     break;
                 case "HangerLines":
-                    updateString += processPiecesSubTableDo("HangerParts", gids, "hanger_line_gid");
-                    updateStringUndo += processPiecesSubTableUnDo("HangerParts", gids, "hanger_line_gid");
+                    updateString += processPiecesSubTableDo("HangerParts", gids, stamp, "hanger_line_gid");
+                    updateStringUndo += processPiecesSubTableUnDo("HangerParts", gids, stamp, "hanger_line_gid");
                     break;
             }
             UtilityFunctions.manager.insert("delete", tableName, UnDo.CurrentTab, updateString, updateStringUndo, transactionId);
@@ -323,28 +324,28 @@ namespace vListData
                 propertyChangedEvent(tableName, "deleted_at", DateTime.Now.ToString());
         }
 
-        static string processOutletsSubTableDo(string gids)
+        static string processOutletsSubTableDo(string gids, string stamp)
         {
             string where = " where weld_piece_gid in (select gid from WeldPieces where ( line_gid in " + gids + " OR gid in " + gids + " ))";
-            return "update WeldOutLets set deleted_at='" + DateTime.Now.ToString() + "' " + where + ";";
+            return "update WeldOutLets set deleted_at='" + stamp + "' " + where + " and deleted_at is null;";
         }
 
-        static string processOutletsSubTableUnDo(string gids)
+        static string processOutletsSubTableUnDo(string gids, string stamp)
         {
             string where = " where weld_piece_gid in (select gid from WeldPieces where ( line_gid in " + gids + " OR gid in " + gids + " ))";
-            return "update WeldOutLets set deleted_at=null " + where + ";";
+            return "update WeldOutLets set deleted_at=null " + where + " and deleted_at='" + stamp + "';";
         }
 
-        static string processPiecesSubTableUnDo(string subTableName, string gids, string column = "line_gid")
+        static string processPiecesSubTableUnDo(string subTableName, string gids, string stamp, string column = "line_gid")
         {
             string where = " where " + column + " in " + gids + " ";
-            return "update '" + subTableName + "' set deleted_at=null " + where + ";";
+            return "update '" + subTableName + "' set deleted_at=null " + where + " and deleted_at='" + stamp + "';";
         }
 
-        static string processPiecesSubTableDo(string subTableName, string gids, string column = "line_gid")
+        static string processPiecesSubTableDo(string subTableName, string gids, string stamp, string column = "line_gid")
         {
             string where = " where  " + column + " in " + gids + " ";
-            return "update '" + subTableName + "' set deleted_at='" + DateTime.Now.ToString() + "' " + where + ";";
+            return "update '" + subTableName + "' set deleted_at='" + stamp + "' " + where + " and deleted_at is null;";
         }
 
         internal static void commitSoftDeletes()
