@@ -143,5 +143,18 @@ namespace vList.Tests
             var match = new vList.Dialogs.MatchGroup { MatchCount = 2, LineType = "Hanger", Lines = new() { new() { LineGid = "H1" } } };
             Assert.Equal("2 matching Hanger lines (1'0 )", match.DisplayText);
         }
+
+        [Fact]
+        public void DuplicatingAPieceOrAnOutletChangesOnlyItsOwnLine()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0, 120.0 }, (1, 60), (2, 60));
+            SqlUtils.executeNonQuery("insert into WeldLines (gid, line_name) values ('L2', 'ML-2');insert into WeldPieces (gid, line_gid, piece_id, diameter_id, length) values ('Q2', 'L2', 2, 7, 120);insert into WeldOutLets (gid, weld_piece_gid, piece_id, outlet_id, run_length) values ('R2', 'Q2', 2, 1, 60);");
+            table.weldOutlet.duplicate(SqlUtils.read("select * from WeldPieces where gid = 'P1'").Rows[0], "H");
+            Assert.Equal("O2:3,R2:2", Scalar("select group_concat(gid || ':' || piece_id) from (select * from WeldOutLets where gid in ('O2', 'R2') order by gid)"));
+            // The copy of an outlet is found under the id that is handed back.
+            string copy = table.weldOutlet.duplicateOutlet("P2", "O2", 2);
+            Assert.Equal(3L, Scalar($"select outlet_id from WeldOutLets where gid = '{copy}'"));
+        }
     }
 }
