@@ -156,5 +156,14 @@ namespace vList.Tests
             string copy = table.weldOutlet.duplicateOutlet("P2", "O2", 2);
             Assert.Equal(3L, Scalar($"select outlet_id from WeldOutLets where gid = '{copy}'"));
         }
+
+        [Fact]
+        public void ANewLineNameFollowsTheHighestNumberOfItsSeries()
+        {
+            Projects.New();
+            SqlUtils.executeNonQuery("insert into WeldLines (gid, line_name) values ('L1', 'ML-1'), ('L19', 'ML-19'), ('L20', 'ML-20');");
+            Assert.Equal("ML-21", utils.nextLineName("WeldLines", "L19"));
+            Assert.Equal("2000", utils.incrementLastCharacter("1999"));
+        }
     }
 }
