@@ -165,5 +165,19 @@ namespace vList.Tests
             Assert.Equal("ML-21", utils.nextLineName("WeldLines", "L19"));
             Assert.Equal("2000", utils.incrementLastCharacter("1999"));
         }
+
+        [Fact]
+        public void RedoAfterANewEditDoesNotBringBackTheUndoneEdit()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0 });
+            UnDo.CurrentTab = "Weld";
+            Update.saveNowProject("WeldLines", "notes", "first", " where gid='L1'");
+            UtilityFunctions.manager.undo("Weld");
+            Update.saveNowProject("WeldLines", "notes", "second", " where gid='L1'");
+            UtilityFunctions.manager.redo("Weld");
+            UnDo.CurrentTab = "";
+            Assert.Equal("second", Scalar("select notes from WeldLines"));
+        }
     }
 }
