@@ -152,6 +152,18 @@ namespace vListLocationManager.tabs
 		private void Page_Loaded(object sender, RoutedEventArgs e)
 		{
 			// do not do on load, now need to wait for the tab activation
+			Window owner = Window.GetWindow(this);
+			if (owner != null)
+			{
+				owner.Closed -= ownerWindow_Closed;
+				owner.Closed += ownerWindow_Closed;
+			}
+		}
+		//------------------------------------------------
+		private void ownerWindow_Closed(object sender, EventArgs e)
+		{
+			LocationManager.activeChoiceChangedEvent -= LocationManager_activeChoiceChangedEvent;
+			eventsOff();
 		}
 		//------------------------------------------------
 		private void Page_Unloaded(object sender, RoutedEventArgs e)
