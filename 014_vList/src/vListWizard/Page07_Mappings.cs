@@ -98,9 +98,7 @@ namespace vListWizard {
             // A click that selects no row does nothing.
             if (row == null) return;
 
-            vWizard mapper = new vWizard() {
-                Visibility = Visibility.Visible
-            };
+            vWizard mapper = new vWizard();
             mapper._mainFrame.Navigate(new Page90_ChoosePipe(mapper));
             mapper.ShowDialog();
 
