@@ -51,7 +51,7 @@ namespace vListMapManager.tabs
         {
             try
             {
-                vListWizard.vWizard dialog = new vListWizard.vWizard { Visibility = Visibility.Visible };
+                vListWizard.vWizard dialog = new vListWizard.vWizard();
                 dialog._mainFrame.Navigate(new vListWizard.Page80_PickAHangerKit(dialog));
                 dialog.ShowDialog();
                 if (vListWizard.Page80_PickAHangerKit.isCanceled == true)
