@@ -283,7 +283,7 @@ namespace vListMapManager.tabs
 
             if (hdr == "import_name")
             {
-                vListWizard.vWizard wizardWindow = new vListWizard.vWizard() { Visibility = Visibility.Visible };
+                vListWizard.vWizard wizardWindow = new vListWizard.vWizard();
                 wizardWindow._mainFrame.Navigate(new Page98_PickAHLFPart(wizardWindow, ""));
                 wizardWindow.ShowDialog();
 
