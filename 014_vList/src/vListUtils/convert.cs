@@ -140,7 +140,7 @@ namespace vListUtils {
             string fraction = "";
             if (fract > 0.0) {
                 if (allowEigths) {
-                    fraction = " " + fractionToInchesEights.FirstOrDefault(x => x.Value == fract).Key;
+                    fraction = " " + fractionToInchesEights.OrderBy(x => x.Value).FirstOrDefault(x => x.Value >= fract).Key;
                 } else {
                     fraction = " " + fractionToInches.FirstOrDefault(x => x.Value >= fract).Key;
                 }
@@ -149,6 +149,7 @@ namespace vListUtils {
             if (fraction.Contains("ONE")) {
                 inches++;
                 fraction = "";
+                if (inches == 12) { feet++; inches = 0; }
             }
             return feet.ToString("N0") + "'" + inches.ToString("N0") + fraction;
         }
@@ -168,6 +169,7 @@ namespace vListUtils {
             if (fraction.Contains("ONE")) {
                 inches++;
                 fraction = "";
+                if (inches == 12) { feet++; inches = 0; }
             }
             else if (fraction != "") {
                 fraction = oneToThree[fraction];
@@ -190,7 +192,11 @@ namespace vListUtils {
             int inch = (int)inches;
             double fract = inches - inch;
             string fraction = inch.ToString("N0");
-            if (fract > 0.0) fraction += " " + fractionToInches.FirstOrDefault(x => x.Value >= fract).Key;
+            if (fract > 0.0) {
+                string key = fractionToInches.FirstOrDefault(x => x.Value >= fract).Key;
+                if (key == "ONE") fraction = (inch + 1).ToString("N0");
+                else fraction += " " + key;
+            }
             return fraction;
         }
 
@@ -207,7 +213,8 @@ namespace vListUtils {
             else if (fract == 0.75) fraction += "¾";
             else if (fract > 0.0) {
                 string key = fractionToInches.FirstOrDefault(x => x.Value >= fract).Key;
-                fraction += " " + (ThreeToOne.TryGetValue(key, out string one) ? one : key);
+                if (key == "ONE") fraction = (inch + 1).ToString("N0");
+                else fraction += " " + (ThreeToOne.TryGetValue(key, out string one) ? one : key);
             }
             return fraction;
         }
