@@ -231,6 +231,11 @@ namespace vListUtils {
             // A leading separator makes the first part empty, so the text must start with a digit.
             if (parts.Length != 0 && parts[0] == "")
                 return Messages.eNumber.eInvalidChars;
+            // A trailing inch mark leaves an empty last part, so "3'4 1/2\"" is read as "3'4 1/2".
+            if (parts.Length == 4 && parts[3] == "" && value.Contains("\""))
+                Array.Resize(ref parts, 3);
+            if (parts.Length > 3)
+                return Messages.eNumber.eInvalidChars;
             // Three parts are feet, inches and fraction. For example, "3'4 1/2" gives 40.5.
             if (parts.Length == 3) {
                 if (int.TryParse(parts[0], out int num1) && (num1 > maxFeet))
@@ -259,9 +264,10 @@ namespace vListUtils {
                 else if (parts[1].Contains("/")) {
                     if (int.TryParse(parts[0], out int num2) && num2 > 11)
                         return Messages.eNumber.eInchesBad;
-                    if (!fractionToInches.ContainsKey(parts[1]))
+                    Dictionary<string, double> fractions = allowEigths ? fractionToInchesEights : fractionToInches;
+                    if (!fractions.ContainsKey(parts[1]))
                         return Messages.eNumber.eFractsBad;
-                    val = num2 + fractionToInches[parts[1]];
+                    val = num2 + fractions[parts[1]];
                 }
                 else {
                     if (int.TryParse(parts[0], out int num3) && (num3 > maxFeet))
