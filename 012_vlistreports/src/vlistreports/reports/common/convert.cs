@@ -109,8 +109,8 @@ namespace vListReports.reports.common
 
         /// <summary>
         /// Fractions round up to the next table entry: 0.3 gives ½, 0.8 gives ONE, which adds an
-        /// inch, so 12.8 gives "1'1". The result is "feet'inches" with no inch mark. Inches can
-        /// reach 12 after rounding up, for example 23.9 gives "1'12".
+        /// inch, so 12.8 gives "1'1". The result is "feet'inches" with no inch mark. An inch that
+        /// reaches 12 after rounding up carries into feet, for example 23.9 gives "2'0".
         /// </summary>
         public static string DoubleToFeetString(this double length)
         {
@@ -131,6 +131,7 @@ namespace vListReports.reports.common
                 // round up on quarter inch
                 inches++;
                 key = "";
+                if (inches == 12) { feet++; inches = 0; }
             }
 
             return feet.ToString("N0") + "'" + inches.ToString("N0") + key;
