@@ -221,13 +221,17 @@ namespace vReportsNamespace
 						process.Kill();
 					return -2;
 				}
+				return process.ExitCode ;
 			}
 			catch (Exception ex)
 			{
 				log.fatal(log.eApp.vListReports, "vListImportExport error=" + ex.ToString(), true);
 				return -1;
 			}
-			return process.ExitCode ;
+			finally
+			{
+				process?.Dispose();
+			}
 		}
 	}
 }
