@@ -238,8 +238,8 @@ namespace vMerge
             if (!lstColumnNames.Contains("takeout_a"))
             {
                 strSql = "begin transaction;";
-                strSql += "alter table components_hanger_kits add column takeout_a double '0';";
-                strSql += "alter table components_hanger_kits add column takeout_b double '0';";
+                strSql += "alter table components_hanger_kits add column takeout_a double DEFAULT 0;";
+                strSql += "alter table components_hanger_kits add column takeout_b double DEFAULT 0;";
                 strSql += "commit;";
                 SqlUtils.executeNonQuery(strSql);
             }
