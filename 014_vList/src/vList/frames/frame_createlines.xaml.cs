@@ -765,7 +765,7 @@ namespace vList.frames
             // restored after the modal dialog closes so this page keeps working with its own
             // window.
             vWizard prevWindow = DalsaVia.appInfo.wizardWindow;
-            vWizard wizard = new vWizard { Visibility = Visibility.Visible };
+            vWizard wizard = new vWizard();
             wizard._mainFrame.Navigate(new Page07_Mappings(wizard));
             wizard.ShowDialog();
 
