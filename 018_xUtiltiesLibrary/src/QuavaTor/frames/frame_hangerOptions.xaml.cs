@@ -60,12 +60,12 @@ namespace QuavaTor.frames
 
         private void Page_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
-            
+            eventsOn();
         }
 
         private void Page_Unloaded(object sender, System.Windows.RoutedEventArgs e)
         {
-            // Detaches the button and localization handlers attached in the constructor.
+            // Detaches the button and localization handlers attached in the constructor and on each Loaded.
             eventsOff();
         }
     }
