@@ -384,7 +384,7 @@ namespace vList.frames
 				row.BeginEdit();
 				object newSubValue;
 
-				if (ValidateCell.cellValidatePieces(row, colName, table.weldLines.TableName, (string)newVal, out newSubValue) && oldVal != newVal)
+				if (ValidateCell.cellValidatePieces(row, colName, table.weldLines.TableName, (string)newVal, out newSubValue) && Convert.ToString(oldVal) != (string)newVal)
 				{
 					// The edit is cancelled when the data layer rejects the value. Otherwise the
 					// row is updated to match.
