@@ -302,7 +302,7 @@ namespace vList.frames
                 object newValue;
                 if (ValidateCell.cellValidatePieces(row, sortmember, vListData.table.ispDropLines.TableName, (string)oldValue, out newValue))
                 {
-                    if (rowValue != oldValue)
+                    if (Convert.ToString(rowValue) != (string)oldValue)
                     {
                         // The edit is cancelled when the table refuses the new value.
                         e.Cancel = !vListData.table.ispDropLines.setLineFieldValue(gid, sortmember, oldValue);
