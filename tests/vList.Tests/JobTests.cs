@@ -89,6 +89,19 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void AutoSplitOfAThreadLineKeepsItsPiecesInOrder()
+        {
+            Projects.New();
+            // A note left empty, as the takeoff import leaves it, and a piece after the long one.
+            SqlUtils.executeNonQuery("insert into ThreadLines (gid, line_name) values ('T1', 'BL-1');" +
+                "insert into ThreadPieces (gid, line_gid, piece_id, diameter_id, end_prep, length, pipe_type_gid, notes) values ('TP1', 'T1', 1, 7, 'TT', 400, 'T-Pipe10', null), ('TP2', 'T1', 2, 7, 'TT', 100, 'T-Pipe10', '');");
+            Wizard.Answer = (page, args) => { table.config.FitSub = "T-Coup"; table.config.FitCom = "T-Coupling"; };
+            Assert.Equal(1, AutoSplitThread.Process(Guid.NewGuid().ToString()));
+            Wizard.Answer = null;
+            Assert.Equal("1:252.0,2:148.0,3:100.0", Scalar("select group_concat(piece_id || ':' || length) from (select * from ThreadPieces where deleted_at is null order by piece_id)"));
+        }
+
+        [Fact]
         public void RenumberClosesGapsInPieceNumbers()
         {
             Projects.New();
