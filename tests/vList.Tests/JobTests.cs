@@ -102,6 +102,22 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void CuttingAColourLeavesTheOtherLinesInTheProject()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0 });
+            SqlUtils.executeNonQuery("update WeldPieces set color_name = 'Red';insert into ThreadLines (gid, line_name) values ('T1', 'BL-1');");
+            string copy = Path.Combine(Databases.Folder, Guid.NewGuid().ToString("N") + " red.vlist");
+
+            CopyColor.split(new List<string> { "Red" }, true, copy);
+            Assert.Equal("ML-1", Databases.Scalar(copy, "select group_concat(line_name) from WeldLines"));
+            Assert.Equal(0L, Databases.Scalar(copy, "select count(*) from ThreadLines"));
+            // The cut takes the red line; the thread line, which has no pieces yet, stays.
+            Assert.Equal(0L, Scalar("select count(*) from WeldLines"));
+            Assert.Equal("BL-1", Scalar("select line_name from ThreadLines"));
+        }
+
+        [Fact]
         public void RenumberClosesGapsInPieceNumbers()
         {
             Projects.New();
