@@ -55,6 +55,15 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void ADuplicatedHangerKitRowKeepsItsLabourAndQuantity()
+        {
+            Projects.New();
+            SqlUtils.executeNonQuery("insert into components_hanger_kits (gid, component_gid, labor_gid, labor_where, qty, d_code, l_code) values ('K1', 'T-Kit', 'L-1', '', 3, 'D1', '');");
+            table.componentHangerKits.duplicate(table.componentHangerKits.read("T-Kit").Table.Rows[0]);
+            Assert.Equal("L-1:3,L-1:3", SqlUtils.executeScalar("select group_concat(labor_gid || ':' || qty) from components_hanger_kits where component_gid = 'T-Kit'", true));
+        }
+
+        [Fact]
         public void TheMergeDetailsListACategoryChange()
         {
             string project = Projects.New();
