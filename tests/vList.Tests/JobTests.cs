@@ -118,6 +118,15 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void APartMappingOfAnotherSizeIsAdded()
+        {
+            Projects.New();
+            table.mapParts.add("", "TEE", "1", "", "", "");
+            table.mapParts.add("", "TEE", "2", "", "", "");
+            Assert.Equal("1,2", Scalar("select group_concat(size) from (select size from map_parts where class_name = 'TEE' order by size)"));
+        }
+
+        [Fact]
         public void RenumberClosesGapsInPieceNumbers()
         {
             Projects.New();
