@@ -129,7 +129,7 @@ namespace vListData
             long pieceId = (long)piece["piece_id"];
             double totalLength = (double)piece["length"];
             double maxLength = (double)piece["max_length"];
-            string notes = (string)piece["notes"];
+            string notes = piece["notes"] as string;
             string endPrep = (string)piece["end_prep"];
             long diameterId = (long)piece["diameter_id"];
             string colorName = (string)piece["color_name"];
