@@ -127,6 +127,15 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void AnUnmappedPipeTypeIsOfferedAgainWithoutAnotherBlankMapping()
+        {
+            Projects.New();
+            Assert.True(table.map.addPipe("Sch99"));
+            Assert.True(table.map.addPipe("Sch99"));
+            Assert.Equal(1L, Scalar("select count(*) from map where type_name = 'Sch99'"));
+        }
+
+        [Fact]
         public void RenumberClosesGapsInPieceNumbers()
         {
             Projects.New();
