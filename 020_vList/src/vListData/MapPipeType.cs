@@ -94,7 +94,7 @@ namespace vListData
 				// UNION already removes identical rows, but the same pipe_type can still appear
 				// with different owners; the loop below keeps only the first.
 				sql =
-@" select  IIF(m.pipe_type is null,'?',m.pipe_type) as pipe_type, IIF(m.owner is null,'U',m.owner) as owner,
+@" select  IIF(w.pipe_type is null,'?',w.pipe_type) as pipe_type, IIF(m.owner is null,'U',m.owner) as owner,
   IIF(m.component_gid is NULL, '', m.component_gid) as component_gid,
   category.type || '- ' || components.name as pipe_name,
   '" + configNameSpace.configCommon.editPng + @"' as  edit_image
@@ -104,7 +104,7 @@ namespace vListData
   left join subCategory s on subcategory_gid = s.gid
   left join category on category.gid=s.category_gid
   union
-  select  IIF(m.pipe_type is null,'?',m.pipe_type) as pipe_type, IIF(m.owner is null,'U',m.owner) as owner,
+  select  IIF(w.pipe_type is null,'?',w.pipe_type) as pipe_type, IIF(m.owner is null,'U',m.owner) as owner,
   IIF(m.component_gid is NULL, '', m.component_gid) as component_gid,
   category.type || '- ' || components.name as pipe_name,
   '" + configNameSpace.configCommon.editPng + @"' as  edit_image
