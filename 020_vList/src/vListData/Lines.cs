@@ -271,7 +271,7 @@ namespace vListData
                     object o = SqlUtils.executeScalar("select gid from '" + TableNamePieces + "'  where deleted_at is null and line_gid='" + lineGid + "';");
                     if (o != null)
                         return o.ToString();
-                    o = SqlUtils.executeScalar("select gid from ThreadPieces where deleted_at is null order by ROWID LIMIT 1");
+                    o = SqlUtils.executeScalar("select gid from '" + TableNamePieces + "' where deleted_at is null and line_gid='" + lineGid + "' order by ROWID LIMIT 1");
                     if (o != null)
                         return o.ToString();
                     return "";
