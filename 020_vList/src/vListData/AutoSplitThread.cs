@@ -125,11 +125,11 @@ namespace vListData
             long pieceId = (long)piece["piece_id"];
             double totalLength = (double)piece["length"];
             double maxLength = (double)piece["max_length"];
-            string mainComponentPartGid = (string)piece["component_part_gid"];
-            string startComponentPartGid = (string)piece["component_part_gid_start"];
-            string secondComponentPartGid = (string)piece["component_part_gid_second"];
+            string mainComponentPartGid = piece["component_part_gid"] as string ?? "";
+            string startComponentPartGid = piece["component_part_gid_start"] as string ?? "";
+            string secondComponentPartGid = piece["component_part_gid_second"] as string ?? "";
             string makeonStart = (string)piece["makeon_start"];
-            string notes = (string)piece["notes"];
+            string notes = piece["notes"] as string;
             string endPrep = (string)piece["end_prep"];
 
             int couplingsAdded = 0;
