@@ -84,7 +84,12 @@ namespace vListData
         // cut.
         if (!matches.TryGetValue(disc, out var keptLines) || keptLines.Count == 0)
         {
-          if (keepSelected) exec($"delete from {prefix}{lines};");
+          if (keepSelected)
+          {
+            if (outlets != null) exec($"delete from {prefix}{outlets};");
+            exec($"delete from {prefix}{piecesT};");
+            exec($"delete from {prefix}{lines};");
+          }
           continue;
         }
 
