@@ -174,12 +174,13 @@ where sc.gid  ='" + SqlUtils.fixText(subcat_gid) + @"'; ";
                     // current part; otherwise nothing is changed.
                     sql = "select d1,d2,d3,d4 from components_parts  where gid='" + SqlUtils.fixText(destValue) + @"';";
                     var reader = SqlUtils.reader(sql);
-                    if (reader == null) {
+                    if (reader == null || !reader.Read()) {
+                        reader?.Close();
                         MsgBox.Show("No sizes for gid " + destValue, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                         return;
                     }
-                    reader.Read();
                     sql = "select gid from components_parts  where component_gid='" + SqlUtils.fixText(sourceGid) + "' and d1='" + ((long)reader[0]).ToString() + "' and d2='" + ((long)reader[1]).ToString() + "'  and d3='" + ((long)reader[2]).ToString() + "' and d4='" + ((long)reader[3]).ToString() + @"';";
+                    reader.Close();
                     object oDestValue = SqlUtils.executeScalar(sql, true);
                     if (oDestValue == null) {
                         MsgBox.Show("No matching sizes for " + table.components.getFittingName(sourceGid), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
@@ -239,12 +240,13 @@ where sc.gid  ='" + SqlUtils.fixText(subcat_gid) + @"'; ";
                     // chosen fitting.
                     sql = "select d1,d2,d3,d4 from components_parts  where gid='" + SqlUtils.fixText(sourceValue) + @"';";
                     var reader = SqlUtils.reader(sql);
-                    if (reader == null) {
+                    if (reader == null || !reader.Read()) {
+                        reader?.Close();
                         MsgBox.Show("No sizes for gid " + sourceValue, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                         return;
                     }
-                    reader.Read();
                     sql = "select gid from components_parts  where component_gid='" + SqlUtils.fixText(sourceGid) + "' and d1='" + ((long)reader[0]).ToString() + "' and d2='" + ((long)reader[1]).ToString() + "'  and d3='" + ((long)reader[2]).ToString() + "' and d4='" + ((long)reader[3]).ToString() + @"';";
+                    reader.Close();
                     object oDestValue = SqlUtils.executeScalar(sql, true);
                     if (oDestValue == null) {
                         MsgBox.Show("No matching parts for " + bulkChange.newValue, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
