@@ -113,21 +113,7 @@ namespace LorneBex
         /// </summary>
         public static void executeNonQuery(string strSql)
         {
-            try
-            {
-                if (table.alterSqlConnection == null)
-                    return;
-
-                using (SQLiteCommand command = new SQLiteCommand(table.alterSqlConnection))
-                {
-                    command.CommandText = strSql;
-                    command.ExecuteNonQuery();
-                }
-            }
-            catch (Exception e)
-            {
-                log.fatal(log.eApp.MERGE, "execSql " + strSql + " error:" + e.Message, true);
-            }
+            execute(strSql);
         }
 
 
