@@ -30,7 +30,7 @@ namespace xDesignManagerData
 
         public override string Ventil => table.plant.Behaelterventil;
         public override double Volumen => (double)row["Nennvolumen"];
-        public override double Volumen_us => Volumen / 28.3168;
+        public override double Volumen_us => ConvertMetricImperialCAA.convertMetricImperialCAA.lToFt3(Volumen, false, true);
         public override double FillVolume => (double)row["nomFuellmenge"];
         public override double Druck => (long)row["Druckstufe"];
         public override double Druck_us => ConvertMetricImperialCAA.convertMetricImperialCAA.barToPsi(Druck, true);
