@@ -327,9 +327,9 @@ namespace vListData
 
                     // On a cut, only the lines that hold the pieces about to be removed may become
                     // empty and go; they are read before the pieces are deleted.
-                    string lineScope = keepSelected ? "" : " and gid in (" + string.Join(",",
+                    string lineScope = keepSelected ? "" : " and gid in " + Update.inClause(
                         SqlUtils.read($"select distinct {d.PieceLineKey} from {prefix}{d.PieceTable}{strWhere};").AsEnumerable()
-                            .Select(r => "'" + SqlUtils.fixText(r[0].ToString()) + "'")) + ")";
+                            .Select(r => r[0].ToString()));
 
                     if (!string.IsNullOrEmpty(d.OutletTable) && SqlUtils.Exists(d.OutletTable))
                     {

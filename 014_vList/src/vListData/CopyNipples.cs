@@ -122,8 +122,8 @@ namespace vListData
             string selectedNipOut = $@"(select gid from {prefix}WeldOutLets where gid in ({outletGids}) union select gid from {prefix}WeldOutLets where weld_piece_gid in ({weldGids}))";
 
             // When cutting, only lines that held the removed pieces are candidates for removal.
-            string weldLineScope   = keepSelected ? "" : $" and gid in ({lineGidList($"select distinct line_gid from {prefix}WeldPieces where gid in {onSelectedPipe};")})";
-            string threadLineScope = keepSelected ? "" : $" and gid in ({lineGidList($"select distinct line_gid from {prefix}ThreadPieces where gid in ({threadGids});")})";
+            string weldLineScope   = keepSelected ? "" : $" and gid in {lineGidList($"select distinct line_gid from {prefix}WeldPieces where gid in {onSelectedPipe};")}";
+            string threadLineScope = keepSelected ? "" : $" and gid in {lineGidList($"select distinct line_gid from {prefix}ThreadPieces where gid in ({threadGids});")}";
 
             // Outlets go before their weld pieces so the outlet subqueries can still read
             // weld_piece_gid from pieces that are about to be removed.
@@ -173,11 +173,7 @@ namespace vListData
         private static string lineGidList(string strSql)
         {
 
-            List<string> gids = SqlUtils.read(strSql)
-               .AsEnumerable()
-               .Select(r => "'" + SqlUtils.fixText(r["line_gid"].ToString()) + "'")
-               .ToList();
-            return gids.Count == 0 ? "''" : string.Join(",", gids);
+            return Update.inClause(SqlUtils.read(strSql).AsEnumerable().Select(r => r["line_gid"].ToString()));
 
         } //lineGidList
 

@@ -418,7 +418,7 @@ namespace vListData
             return value?.Replace("'", "''");
         }
 
-        private static string inClause(IEnumerable<string> values)
+        internal static string inClause(IEnumerable<string> values)
         {
             return "('" + string.Join("','", values.Select(escapeText)) + "')";
         }
