@@ -170,7 +170,7 @@ namespace RevitUtilsNameSpace
                         }
                     }
                 }
-                catch { return fitting; }
+                catch { }
             }
             // Deleting the side pipe leaves the tee's branch open at break_xyz.
             if (del_sidepipe)
