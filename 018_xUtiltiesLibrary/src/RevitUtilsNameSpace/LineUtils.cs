@@ -40,7 +40,7 @@ namespace RevitUtilsNameSpace
             double d = a * e - b * b;
 
             // Ensuring that the lines are not parallel
-            if (d != 0)
+            if (d != 0 && !lc.Direction.IsAlmostEqualTo(lc2.Direction) && !lc.Direction.IsAlmostEqualTo(lc2.Direction.Negate()))
             {
                 XYZ r = lc.Origin - lc2.Origin;
                 double c = lc.Direction.DotProduct(r);
