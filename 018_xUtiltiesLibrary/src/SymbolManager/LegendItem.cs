@@ -126,6 +126,15 @@ namespace SymbolManager
                     catch (Exception ex)
                     {
                         log.warn(log.eApp.ARGUS, "LegendItem.read: failed to deserialize " + file + " | " + ex.GetType().Name + ": " + ex.Message);
+                        // Keep a copy of the unreadable file so the next save does not lose its rows.
+                        try
+                        {
+                            File.Copy(file, file + ".bak", true);
+                        }
+                        catch (Exception copyEx)
+                        {
+                            log.warn(log.eApp.ARGUS, "LegendItem.read: failed to copy " + file + " | " + copyEx.GetType().Name + ": " + copyEx.Message);
+                        }
                         Sprinklers = new Dictionary<string, LegendItem>();
                     }
                 }
