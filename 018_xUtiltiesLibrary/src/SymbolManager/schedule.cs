@@ -68,12 +68,15 @@ internal class schedule
             addField(doc, vs.Definition, "Count");
             ScheduleField field2 = vs.Definition.AddField(ScheduleFieldType.Instance, new ElementId(BuiltInParameter.SYMBOL_ID_PARAM));
             // This is null when the project has no parameter named "Orientation/Connection", and
-            // field3.FieldId below then throws.
+            // the schedule is then not sorted by it.
             ScheduleField field3 = addField(doc, vs.Definition, "Orientation/Connection");
             ScheduleSortGroupField sortGroupField = new ScheduleSortGroupField(field2.FieldId, ScheduleSortOrder.Ascending);
             vs.Definition.AddSortGroupField(sortGroupField);
-            sortGroupField = new ScheduleSortGroupField(field3.FieldId, ScheduleSortOrder.Ascending);
-            vs.Definition.AddSortGroupField(sortGroupField);
+            if (field3 != null)
+            {
+                sortGroupField = new ScheduleSortGroupField(field3.FieldId, ScheduleSortOrder.Ascending);
+                vs.Definition.AddSortGroupField(sortGroupField);
+            }
 
             tx.Commit();
             new msgBox(res.Str("The schedule \"Viking Sprinkler Legend\" was created."), MessageBoxButtons.OK, MessageBoxIcon.Information);
