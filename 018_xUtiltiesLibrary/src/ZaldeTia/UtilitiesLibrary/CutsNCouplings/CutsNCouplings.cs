@@ -1255,22 +1255,24 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
             tr.Start();
 
             // Delete the pipe
+            XYZ first_origin = first.Origin;
             doc.Delete(pipe.Id);
 
             // Calculate the new distance and extrapolate the
             // Isolated fitting location
-            XYZ delta = first.Origin.Subtract(end.Origin);
+            XYZ delta = first_origin.Subtract(end.Origin);
 
             // Check if this is a valid coupling
             if (ElementTypeUtils.isUnionOrFlange(sec.Owner) &&
                 ElementTypeUtils.isUnionOrFlange(end.Owner))
             {
-                Connector other_c = ConnectorUtilities.getNextConnector(getOppositeConnector(end, true, true));
-                if (!ElementTypeUtils.isUnionOrFlange(other_c.Owner))
+                Connector end_opposite = getOppositeConnector(end, true, true);
+                Connector other_c = end_opposite == null ? null : ConnectorUtilities.getNextConnector(end_opposite);
+                if (other_c != null && !ElementTypeUtils.isUnionOrFlange(other_c.Owner))
                 {
                     doc.Delete(end.Owner.Id);
 
-                    delta = first.Origin.Subtract(other_c.Origin);
+                    delta = first_origin.Subtract(other_c.Origin);
                     end = other_c;
                 }
                 else
@@ -2102,8 +2104,9 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                         {
                             throw;
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            log.fatal(log.eApp.VIKINGUTILSLIB, "Unable to create coupling at break point - " + ex.Message, true);
                         }
                     }
                 }
@@ -2232,8 +2235,9 @@ namespace ZaldeTia.UtilitiesLibrary.CutsNCouplings
                                 {
                                     throw;
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
+                                    log.fatal(log.eApp.VIKINGUTILSLIB, "Unable to create or place coupling on cut pipe - " + ex.Message, false);
                                     continue;
                                 }
                                 break;
