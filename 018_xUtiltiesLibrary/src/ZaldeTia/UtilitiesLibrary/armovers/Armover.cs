@@ -244,7 +244,7 @@ namespace ZaldeTia.UtilitiesLibrary.armovers
                     // adjust 0.25, gap 0.1 gives gaps of 0.35, then 0.6.
                     while (last_group.Origin.DistanceTo(point) < arm_opt.tee_margin || adjustStart.DistanceTo(point) < last_group.Origin.DistanceTo(point))
                     {
-                        point = point.Add(pipe_attr.pipe_direction.Multiply(arm_opt.tee_adjust));
+                        point = point.Add(pipe_attr.pipe_direction.Multiply(Math.Max(arm_opt.tee_adjust, 1.0 / 1024.0)));
                         point_adjusted = true;
                     }
 
