@@ -327,6 +327,7 @@ namespace ZaldeTia.UtilitiesLibrary.armovers
             {
                 Line axis = Line.CreateBound(main_origin, main_origin.Add(pipe_attr.flat_inter_flip.Multiply(10)));
                 ElementTransformUtils.RotateElement(doc, sprinkler.Id, axis, pipe_attr.angle);
+                doc.Regenerate();
                 spk_origin = ConnectorUtilities.getSprinklerConnectorOrigin(sprinkler);
             }
 
@@ -376,8 +377,9 @@ namespace ZaldeTia.UtilitiesLibrary.armovers
                 // With elbow_back, the route first runs along the plan perpendicular to the point
                 // level with the sprinkler's offset, then turns toward it. This adds one more
                 // elbow.
-                double distance = spk_origin.Subtract(main_origin).DotProduct(pipe_attr.flat_inter_flip);
-                XYZ pseudo_origin = main_origin.Add(pipe_attr.flat_inter_flip.Multiply(distance));
+                XYZ flat_flip = pipe_attr.flat_inter_flip.Normalize();
+                double distance = spk_origin.Subtract(main_origin).DotProduct(flat_flip);
+                XYZ pseudo_origin = main_origin.Add(flat_flip.Multiply(distance));
 
                 over_elbow = FittingUtilities.createPipe(doc, last_pipe.Id, main_origin, pseudo_origin);
                 elbow_run = FittingUtilities.createPipe(doc, last_pipe.Id, pseudo_origin, over_origin);
@@ -477,6 +479,7 @@ namespace ZaldeTia.UtilitiesLibrary.armovers
             {
                 Line axis = Line.CreateBound(main_origin, main_origin.Add(pipe_attr.flat_inter_flip.Multiply(10)));
                 ElementTransformUtils.RotateElement(doc, sprinkler.Id, axis, pipe_attr.angle);
+                doc.Regenerate();
                 spk_origin = ConnectorUtilities.getSprinklerConnectorOrigin(sprinkler);
             }
 
@@ -580,8 +583,9 @@ namespace ZaldeTia.UtilitiesLibrary.armovers
             Pipe elbow_run = null;
             if (elbow_back)
             {
-                double distance = spk_origin.Subtract(arm_origin).DotProduct(pipe_attr.flat_inter_flip);
-                XYZ pseudo_origin = arm_origin.Add(pipe_attr.flat_inter_flip.Multiply(distance));
+                XYZ flat_flip = pipe_attr.flat_inter_flip.Normalize();
+                double distance = spk_origin.Subtract(arm_origin).DotProduct(flat_flip);
+                XYZ pseudo_origin = arm_origin.Add(flat_flip.Multiply(distance));
 
                 back_elbow = FittingUtilities.createPipe(doc, last_pipe.Id, arm_origin, pseudo_origin);
                 elbow_run = FittingUtilities.createPipe(doc, last_pipe.Id, pseudo_origin, drop_z);
@@ -673,6 +677,7 @@ namespace ZaldeTia.UtilitiesLibrary.armovers
             {
                 Line axis = Line.CreateBound(main_origin, main_origin.Add(pipe_attr.flat_inter_flip.Multiply(10)));
                 ElementTransformUtils.RotateElement(doc, sprinkler.Id, axis, pipe_attr.angle);
+                doc.Regenerate();
                 spk_origin = ConnectorUtilities.getSprinklerConnectorOrigin(sprinkler);
             }
 
@@ -942,7 +947,11 @@ namespace ZaldeTia.UtilitiesLibrary.armovers
 
             XYZ route_offset = route_end.Subtract(route_start);
             if (route_offset.GetLength() < 0.0001)
+            {
+                if (vertical_pipe != null)
+                    doc.Delete(vertical_pipe.Id);
                 return null;
+            }
 
             Pipe route_pipe = FittingUtilities.createPipe(doc, last_pipe.Id, route_start, route_end);
             bool use_sprinkler_diameter_for_elbow = arm_opt.connect_sprinkler_to_elbow && arm_opt.SidewallHasVerticalOffset() && vertical_pipe != null;
