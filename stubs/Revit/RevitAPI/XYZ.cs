@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double GetLength() => Math.Sqrt(DotProduct(this));
         public double DistanceTo(XYZ o) => Subtract(o).GetLength();
+        public bool IsZeroLength() => GetLength() <= 1.0e-9;
 
         /// <summary>The unit vector; a zero vector stays zero.</summary>
         public XYZ Normalize()

@@ -49,7 +49,7 @@ namespace ZaldeTia.UtilitiesLibrary.armovers
 
             double denom = a * c - b * b;
 
-            if (denom != 0) // Not parallel
+            if (denom != 0 && !lc.Direction.CrossProduct(lc2.Direction).IsZeroLength()) // Not parallel
             {
                 XYZ originDiff = lc.Origin - lc2.Origin;
 
