@@ -32,11 +32,22 @@ namespace ZaldeTia.UtilitiesLibrary
 
             tn.Start();
 
-            // One transaction covers every sprinkler, so a single undo reverses the whole toggle.
-            toggleCoverage(doc, showCoverage);
+            try
+            {
+                // One transaction covers every sprinkler, so a single undo reverses the whole toggle.
+                toggleCoverage(doc, showCoverage);
 
-            tn.Commit();
-            tn.Dispose();
+                tn.Commit();
+            }
+            catch
+            {
+                if (tn.GetStatus() == TransactionStatus.Started) { tn.RollBack(); }
+                throw;
+            }
+            finally
+            {
+                tn.Dispose();
+            }
 
             return Autodesk.Revit.UI.Result.Succeeded;
         }
