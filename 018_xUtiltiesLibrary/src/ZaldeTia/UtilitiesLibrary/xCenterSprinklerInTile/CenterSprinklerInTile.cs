@@ -111,7 +111,7 @@ namespace ZaldeTia.UtilitiesLibrary.xCenterSprinklerInTile
                     }
 
 
-                    Transaction tr = new Transaction(doc, "Center Sprinklers");
+                    using (Transaction tr = new Transaction(doc, "Center Sprinklers"))
                     try
                     {
                         tr.Start();
