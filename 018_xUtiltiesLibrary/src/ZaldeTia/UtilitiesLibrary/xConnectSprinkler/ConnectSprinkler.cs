@@ -136,11 +136,10 @@ namespace ZaldeTia.UtilitiesLibrary.xConnectSprinkler
                 }
             }
 
-            // The second call is written before "|| sizedGeometry" so that it always runs; with
-            // the operands swapped, short-circuit evaluation would skip resizing the target
-            // whenever the mover was resized.
+            // The target is resized only when the mover could not be, so the two sizes are never
+            // swapped by resizing both sides against each other's old size.
             bool sizedGeometry = TryMatchFamilyConnectorSize(mover_element, mover_connector, target_connector);
-            sizedGeometry = TryMatchFamilyConnectorSize(target_element, target_connector, mover_connector) || sizedGeometry;
+            sizedGeometry = sizedGeometry || TryMatchFamilyConnectorSize(target_element, target_connector, mover_connector);
 
             if (sizedGeometry)
             {
@@ -818,7 +817,7 @@ namespace ZaldeTia.UtilitiesLibrary.xConnectSprinkler
                 Parameter targetBendLevel = newFlex.get_Parameter(BuiltInParameter.RBS_OFFSET_PARAM);
                 if (targetBendLevel != null && !targetBendLevel.IsReadOnly)
                 {
-                    targetBendLevel.Set(sourceBendLevel.AsInteger());
+                    targetBendLevel.Set(sourceBendLevel.AsDouble());
                 }
             }
 
