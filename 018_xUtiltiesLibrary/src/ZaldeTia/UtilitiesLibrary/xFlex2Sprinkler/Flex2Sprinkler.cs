@@ -202,9 +202,16 @@ namespace ZaldeTia.UtilitiesLibrary.xFlex2Sprinkler
                     pipeNormal = pipeCurve.ComputeDerivatives(pipeCurve.Project(intersect).Parameter, false).BasisX;
                 }
 
+                if (perpendicularFromPipeToSprinkler.CrossProduct(pipeNormal).GetLength() < 0.001)
+                {
+                    perpendicularFromPipeToSprinkler = pipeNormal.CrossProduct(XYZ.BasisZ);
+                    if (perpendicularFromPipeToSprinkler.GetLength() < 0.001)
+                        perpendicularFromPipeToSprinkler = pipeNormal.CrossProduct(XYZ.BasisX);
+                }
+
                 // (v × n) × n removes the part of v along the pipe axis and reverses it, so this
-                // points from the sprinkler side back toward the pipe, square to the pipe. It is
-                // NaN if the sprinkler sits straight above or below the pipe.
+                // points from the sprinkler side back toward the pipe, square to the pipe. If the
+                // sprinkler sits straight above or below the pipe, a side square to the pipe is used.
                 XYZ downDirection = perpendicularFromPipeToSprinkler.CrossProduct(pipeNormal).CrossProduct(pipeNormal).Normalize();
 
 
