@@ -83,6 +83,10 @@ namespace ZaldeTia.UtilitiesLibrary.xFlexManager
                 log.fatal(log.eApp.autoMEP, ex.Message, true);
                 trans.RollBack();
             }
+            finally
+            {
+                trans.Dispose();
+            }
         }
     }
 
