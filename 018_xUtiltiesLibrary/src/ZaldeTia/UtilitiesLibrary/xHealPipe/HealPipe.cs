@@ -161,7 +161,7 @@ namespace ZaldeTia.UtilitiesLibrary.xHealPipe
                 HashSet<string> joined_pipes = [];
 
                 // iterate through the pipes and their open connectors
-                Transaction t = new Transaction(doc, "Join Pipes");
+                using Transaction t = new Transaction(doc, "Join Pipes");
                 t.Start();
                 foreach (KeyValuePair< Pipe, List<Connector> > kvp1 in pipes_open_connectors)
                 {
@@ -206,7 +206,10 @@ namespace ZaldeTia.UtilitiesLibrary.xHealPipe
 
                                                         // Connector directions must be parallel or opposite,
                                                         // so only pipes in line are joined.
-                                                        if (connector_direction1.IsAlmostEqualTo(connector_direction2) || connector_direction1.IsAlmostEqualTo(connector_direction2.Negate()))
+                                                        if ((connector_direction1.IsAlmostEqualTo(connector_direction2) || connector_direction1.IsAlmostEqualTo(connector_direction2.Negate()))
+                                                            && (connector_origin1.IsAlmostEqualTo(connector_origin2)
+                                                                || connector_origin2.Subtract(connector_origin1).Normalize().IsAlmostEqualTo(connector_direction1)
+                                                                || connector_origin2.Subtract(connector_origin1).Normalize().IsAlmostEqualTo(connector_direction1.Negate())))
                                                         {
                                                             LocationCurve lc1 = pipe1.Location as LocationCurve;
                                                             LocationCurve lc2 = pipe2.Location as LocationCurve;
