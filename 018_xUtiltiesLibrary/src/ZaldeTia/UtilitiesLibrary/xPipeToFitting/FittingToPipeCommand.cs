@@ -185,6 +185,10 @@ namespace ZaldeTia.UtilitiesLibrary.xPipeToFitting {
                     return false;
                 }
 
+                if (elementInstance.MEPModel?.ConnectorManager == null) {
+                    return false;
+                }
+
                 // A fitting with no connections can be turned freely, so it is accepted whatever
                 // its direction.
                 if (allowUnconnectedForAnyDirection && elementInstance.MEPModel.ConnectorManager.Connectors.Size ==
