@@ -332,9 +332,17 @@ namespace ZaldeTia.UtilitiesLibrary.xSprinkler2Tee
             XYZ cross = current_basisZ.CrossProduct(target_basisZ);
             double q = cross.GetLength();
             // Near-parallel bases give a zero-length cross product and no usable axis, so nothing
-            // is rotated. Exactly opposite bases also land here and are left unturned.
+            // is rotated. Exactly opposite bases also land here and are turned half a circle
+            // about an axis perpendicular to the current basis.
             if (q <= 0.0001)
-                return;
+            {
+                if (current_basisZ.DotProduct(target_basisZ) >= 0)
+                    return;
+                cross = Math.Abs(current_basisZ.Z) < 0.9
+                    ? current_basisZ.CrossProduct(XYZ.BasisZ).CrossProduct(current_basisZ)
+                    : current_basisZ.CrossProduct(XYZ.BasisX);
+                q = 0;
+            }
             double p = current_basisZ.DotProduct(target_basisZ);
             // Atan2 of sine and cosine gives the angle from 0 to pi without the precision loss of
             // Acos near the ends.
