@@ -114,8 +114,8 @@ namespace ZaldeTia.UtilitiesLibrary.xTagPipeElevation {
 
                     // Check for existing tags
                     List<ElementId> depsTag = GetElementId.getDependentElements(selPipe);
-                    // A matching tag only raises a message; placement still continues, so a
-                    // duplicate is created.
+                    // A matching tag raises a message and this pick is skipped.
+                    bool alreadyTagged = false;
                     if (depsTag.Count > 0) {
                         foreach (ElementId eyedee in depsTag) {
                             SpotDimension tagelement = doc.GetElement(eyedee) as SpotDimension;
@@ -124,8 +124,15 @@ namespace ZaldeTia.UtilitiesLibrary.xTagPipeElevation {
                                 && tagelement.OwnerViewId == activeView.Id) {
                                 System.Windows.Forms.MessageBox.Show(
                                     ZenbeRel.res.Str("Pipe elevation already tagged at this location"));
+                                alreadyTagged = true;
+                                break;
                             }
                         }
+                    }
+
+                    if (alreadyTagged) {
+                        t.RollBack();
+                        continue;
                     }
 
                     // Create the spot elevation
