@@ -157,6 +157,7 @@ namespace ZaldeTia.UtilitiesLibrary.xTagSlope {
                 }
 
                 t.Commit();
+                t.Dispose();
                 // Loop back for another pick
             }
 
