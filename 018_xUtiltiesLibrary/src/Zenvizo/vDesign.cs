@@ -269,6 +269,7 @@ namespace Zenvizo
         /// </summary>
         public void ShowInformationLibrary()
         {
+            if (utiltiesWindow != null) utiltiesWindow.Close();
             utiltiesWindow = new InformationLibrary.xHelpAbout();
 
             utiltiesWindow.ShowDialog();
