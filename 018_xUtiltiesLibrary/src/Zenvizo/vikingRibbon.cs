@@ -75,7 +75,7 @@ namespace Zenvizo
 
             RibbonPanel waterMistPanel = application.CreateRibbonPanel(tabName, "Water Mist");
             waterMistPanel.Title = "Water Mist";
-            emeaPanel.Visible = false;
+            waterMistPanel.Visible = false;
 
             BuildVikingEMEALibraryPanel2(waterMistPanel);                                               // ************* EMEA LIBRARY PANEL
 
@@ -268,7 +268,7 @@ namespace Zenvizo
    "ProductLibrary.cmdOptions");
 
             PushButton btn = panel.AddItem(opt) as PushButton;
-            opt.ToolTip = "vDesign configuration options";
+            btn.ToolTip = "vDesign configuration options";
             btn.Image =
             btn.LargeImage = ZenbeRel.res.ribbonLargeImage("options");
 
