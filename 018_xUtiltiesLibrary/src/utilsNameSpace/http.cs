@@ -134,16 +134,19 @@ namespace utilsNameSpace
 
                         response.EnsureSuccessStatusCode();
 
-                        // The tag is written before the body; if the copy then fails, the next
-                        // call can send a tag for a partial file.
-                        if (response.Headers.ETag != null)
-                            File.WriteAllText(etagPath, response.Headers.ETag.ToString());
+                        // The old tag is removed before the body and the new tag is written after
+                        // it, so a failed copy leaves no tag for a partial file.
+                        if (File.Exists(etagPath))
+                            File.Delete(etagPath);
 
                         using (var stream = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
                         using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write))
                         {
                             stream.CopyTo(fs);
                         }
+
+                        if (response.Headers.ETag != null)
+                            File.WriteAllText(etagPath, response.Headers.ETag.ToString());
                     }
                 }
 
