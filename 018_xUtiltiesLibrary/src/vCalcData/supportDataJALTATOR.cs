@@ -61,6 +61,7 @@ namespace vCalcData
                 // Records whether a database existed before the update. The merge dialog is shown
                 // only when one did, not on a first install.
                 bool currentSourceInUse = false;
+                bool dbReplaced = false;
                 if (File.Exists(finalFile))
                 {
                     currentSourceInUse = true;
@@ -87,6 +88,7 @@ namespace vCalcData
                     }
 
                     File.Copy(downloadFileDB, finalFile, true);
+                    dbReplaced = true;
 
                     // empty.vdb is replaced from the package on every update. It is deleted first
                     // because File.Copy without overwrite throws when the target exists.
@@ -132,8 +134,8 @@ namespace vCalcData
                 string message = File.ReadAllText(downloadFileMessage);
 
 
-                // Success is judged only by the target file existing after the copy steps.
-                if (File.Exists(finalFile))
+                // Success is judged by the database copy completing and the target file existing.
+                if (dbReplaced && File.Exists(finalFile))
                 {
                     
                     if (currentSourceInUse)
