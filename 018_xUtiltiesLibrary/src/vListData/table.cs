@@ -69,6 +69,7 @@ namespace vListData
         {
             // Closes the previous user connection before the path is resolved again.
             vListUserComponentSqlConnection?.Close();
+            vListComponentSqlConnections?.Remove(vListUserComponentSqlConnection);
             log.info(log.eApp.TableDB, "Viking DB open openComponent");
 
             projectFileName = resolveProjectFileName();
@@ -81,14 +82,18 @@ namespace vListData
             catch (Exception e)
             {
                 log.fatal(log.eApp.TableDB, "Failed to open:" + projectFileName + System.Environment.NewLine + e.Message);
+                vListUserComponentSqlConnection?.Dispose();
+                vListUserComponentSqlConnection = null;
             }
 
             log.info(log.eApp.TableDB, "Viking DB open openComponent done");
 
             if (vListComponentSqlConnections == null) { vListComponentSqlConnections = new List<SQLiteConnection>(); }
 
-            // Appends to the shared list, which execute iterates; it is created on first use.
-            vListComponentSqlConnections.Add(vListUserComponentSqlConnection);
+            // Appends to the shared list, which execute iterates; it is created on first use. A
+            // connection that failed to open is left out, and the wrappers are still built.
+            if (vListUserComponentSqlConnection != null)
+                vListComponentSqlConnections.Add(vListUserComponentSqlConnection);
 
             initComponents();
 
