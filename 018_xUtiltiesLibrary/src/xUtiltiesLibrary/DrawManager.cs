@@ -84,11 +84,18 @@ namespace xUtiltiesLibrary
             transaction.Start();
             try
             {
-                // A failed delete is swallowed and stops the loop; the transaction still commits
+                // A failed delete is swallowed and the loop goes on; the transaction still commits
                 // and the list is cleared.
                 foreach (ElementId e in itemsAdded)
                 {
-                    doc.Delete(e);
+                    try
+                    {
+                        doc.Delete(e);
+                    }
+                    catch
+                    {
+
+                    }
                 }
             }
             catch
@@ -128,7 +135,7 @@ namespace xUtiltiesLibrary
                     drawOptions.layoutType == DrawOptions.eLayoutType.PickedRoomsLinked)
             {
                 // For room layouts p1 and p2 are rebuilt as the XY extent of all rooms with area;
-                // the space branch below does not reset them first.
+                // the space branch below does the same for spaces.
                 p1 = null;
                 p2 = null;
                 foreach (Room e in rooms)
@@ -164,6 +171,8 @@ namespace xUtiltiesLibrary
                     drawOptions.layoutType == DrawOptions.eLayoutType.PickedSpaces ||
                     drawOptions.layoutType == DrawOptions.eLayoutType.PickedSpacesLinked)
             {
+                p1 = null;
+                p2 = null;
                 foreach (Space e in spaces)
                 {
                     if (e.Area > 0)
