@@ -96,9 +96,8 @@ namespace xUtiltiesLibrary.Forms
                         // delete is ignored.
                         for (int v = 1; v < 9; v++)
                         {
-                            // Replace is case-sensitive and changes every ".rfa" in the path, so
-                            // an ".RFA" extension makes no backup name match.
-                            string oldFile = file.Replace(".rfa", ".000" + v.ToString() + ".rfa");
+                            // The backup name is built by replacing only the file's extension.
+                            string oldFile = System.IO.Path.ChangeExtension(file, ".000" + v.ToString() + ".rfa");
                             try
                             {
                                 System.IO.File.Delete(oldFile);
