@@ -176,7 +176,7 @@ namespace xUtiltiesLibrary {
 
                 // SPACE SPRINKLERS
                 // get the header spacing needs to be withing spacing requirements
-                double maxSpac = drawOptions.max_aoc / channel < drawOptions.max_aoc_spacing ? drawOptions.max_aoc / channel : drawOptions.max_aoc / drawOptions.max_aoc_spacing;
+                double maxSpac = drawOptions.max_aoc / channel < drawOptions.max_aoc_spacing ? drawOptions.max_aoc / channel : drawOptions.max_aoc_spacing;
                 // get div header spacing (make all sprinklers even spacing
                 divider = Math.Ceiling(MaxBranch / maxSpac);
                 spac = MaxBranch / divider;
@@ -432,7 +432,7 @@ namespace xUtiltiesLibrary {
 
                 // SPACE SPRINKLERS
                 // get the header spacing needs to be withing spacing requirements
-                double maxSpac = drawOptions.max_aoc / channel < drawOptions.max_aoc_spacing ? drawOptions.max_aoc / channel : drawOptions.max_aoc / drawOptions.max_aoc_spacing;
+                double maxSpac = drawOptions.max_aoc / channel < drawOptions.max_aoc_spacing ? drawOptions.max_aoc / channel : drawOptions.max_aoc_spacing;
                 // get div header spacing (make all sprinklers even spacing
                 divider = Math.Ceiling(MaxBranch / maxSpac);
                 boxShorter = MaxBranch / divider;
@@ -708,7 +708,7 @@ namespace xUtiltiesLibrary {
 
         class SpacePickFilter : ISelectionFilter {
             public bool AllowElement(Element e) {
-                return e.Category.Id.getElementId() == (int)BuiltInCategory.OST_MEPSpaces;
+                return e?.Category != null && e.Category.Id.getElementId() == (int)BuiltInCategory.OST_MEPSpaces;
             }
             public bool AllowReference(Reference r, XYZ p) {
                 return false;
