@@ -100,7 +100,7 @@ namespace xUtiltiesLibrary.xTagSize
             if (proxyTagSize.SelectedTag != null && proxyTagSize.Tags.Any(x => x.Id == proxyTagSize.SelectedTag.Id))
                 proxyTagSize.SelectedTag = proxyTagSize.Tags.First(x => x.Id == proxyTagSize.SelectedTag.Id);
             else
-                proxyTagSize.SelectedTag = proxyTagSize.Tags.First();
+                proxyTagSize.SelectedTag = proxyTagSize.Tags.FirstOrDefault();
         }
 
         public void localize()
@@ -128,6 +128,8 @@ namespace xUtiltiesLibrary.xTagSize
 
         private void BtnCreate_Click(object sender, System.EventArgs e)
         {
+            // A model without tag types leaves nothing selected, and there is nothing to resize.
+            if (ZaldeTia.UtilitiesLibrary.xTagSize.TagSizeOptions.TagFamily == null) return;
             // The window is hidden before the resize runs in Revit.
             Hide();
             Topmost = false;
