@@ -322,6 +322,7 @@ namespace xUtiltiesLibrary.xValveConfigurator
             // An empty filter gives zero terms, so every row matches and none is hidden.
             string[] codeFilter = this.txtCode.Value.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
 
+            if (this.dgProductLibrary.ItemsSource == null) return;
             foreach (DataRowView drv in this.dgProductLibrary.ItemsSource)
             {
                 string dr = drv.Row["typeName"].ToString();
