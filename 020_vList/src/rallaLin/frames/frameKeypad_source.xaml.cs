@@ -570,6 +570,7 @@ namespace rallaLin.frames
 
                   // Subscribed on every edit click; the handler removes itself on the first real
                   // pick, and later picks need a new key click.
+                  this.cbxSelectButton.SelectionChanged -= CbxSelectButton_SelectionChanged;
                   this.cbxSelectButton.SelectionChanged += CbxSelectButton_SelectionChanged;
             }
         }
