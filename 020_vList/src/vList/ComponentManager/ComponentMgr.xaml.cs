@@ -197,6 +197,7 @@ namespace vList.ComponentManager
                     lblMessage.Text = "";
                     return;
                 }
+                return;
             }
             if (level == 2) { lblMessage.Foreground = Brushes.DarkRed; }
             else if (level == 1) { lblMessage.Foreground = Brushes.DarkGoldenrod; }
@@ -372,6 +373,14 @@ namespace vList.ComponentManager
         private void ComponentMgr_Closed(object sender, EventArgs e)
         {
             appInfo.componentManagerWindow = null;
+            res.localizationEvent -= localize;
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            config_vList.configurationChangedEvent -= Config_vList_configurationChangedEvent;
+            Category.categoryChangedEvent -= Category_categoryChangedEvent;
+            SubCategory.subCategoryChangedEvent -= CategoryMember_categoryMemberChangedEvent;
+            Components.componentChangedEvent -= Components_componentChangedEvent;
+            MapHangers.mapSelectionEvent -= MapHangers_mapSelectionEvent;
+            MessageEvent.messageEvent -= MessageEvent_messageEvent;
         }
         /// <summary>
         /// Leaving the Parts tab with unsaved changes that the user refuses to leave sends the
@@ -548,7 +557,10 @@ namespace vList.ComponentManager
                 if (subTreeItem != null && subTreeItem.Items.Count > 0)
                 {
                     // we have a sublist
+                    bool bPrevSuppress = bSuppressSetTableFromShowSelected;
+                    bSuppressSetTableFromShowSelected = true;
                     subTreeItem.IsExpanded = true;
+                    bSuppressSetTableFromShowSelected = bPrevSuppress;
                     // Without a synchronous layout pass the children of a node that was just
                     // expanded have no containers yet, and the recursive call would find nothing.
                     subTreeItem.UpdateLayout();
@@ -850,7 +862,10 @@ namespace vList.ComponentManager
                     else { ret = ""; }
                 }
             }
-            catch { }//nop}
+            catch (Exception exc)
+            {
+                log.fatal(log.eApp.VIKINGREVIT, "Unexpected error in dupComponent() " + exc.Message, true);
+            }
         }
         #endregion
 
@@ -884,9 +899,10 @@ namespace vList.ComponentManager
             try
             {
                 DataRow dr = ((DataRowView)tree.SelectedItem).Row;
-                // Components are pasted into the subcategory that owns the selected row, so the
-                // selection has to be a component row with a subcategory_gid column.
-                table.components.paste((string)dr["subcategory_gid"]);
+                // Components are pasted into the selected subcategory, or into the subcategory
+                // that owns the selected component row.
+                string subGid = dr.Table.TableName == table.subCategory.TableName ? (string)dr["gid"] : (string)dr["subcategory_gid"];
+                table.components.paste(subGid);
             }
             catch { }
         }
@@ -1040,13 +1056,12 @@ namespace vList.ComponentManager
                     if (f.NewName.Length > 0)
                     {
                         // The dialog is shown again until rename returns a non-empty string.
-                        // Returning an empty name does not leave the loop, because Res stays
-                        // false.
+                        // An empty name from the dialog leaves the loop.
                         Res = (table.category.rename(gid, f.NewName) != "");
                     }
                     else
                     {
-                        Res = false;
+                        Res = true;
                     }
                 }
             }
@@ -1077,7 +1092,7 @@ namespace vList.ComponentManager
                     }
                     else
                     {
-                        Res = false;
+                        Res = true;
                     }
                 }
             }
@@ -1137,7 +1152,8 @@ namespace vList.ComponentManager
             cmfCopyS.Visibility = cmCopyS.Visibility = Visibility.Collapsed;
             cmfPasteC.Visibility = cmPasteC.Visibility = Visibility.Collapsed;
             cmfPasteS.Visibility = cmPasteS.Visibility = Visibility.Collapsed;
-            cmfPasteCP.Visibility = Visibility.Collapsed;
+            cmfPasteCP.Visibility = cmPasteCP.Visibility = Visibility.Collapsed;
+            FilterContextMenu.Visibility = TreeContextMenu.Visibility = iconToolBar.Visibility = Visibility.Visible;
 
 
             switch (root)
