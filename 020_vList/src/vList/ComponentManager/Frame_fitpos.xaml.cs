@@ -75,12 +75,15 @@ namespace vList.ComponentManager
             switch (activeChoice)
             {
                 case ComponentMgr.ActiveChoice.CategoryMember:
-                    // Other category member types leave Visibility as it was, so this page only
-                    // shows itself and never hides on this path.
+                    // Other category member types hide this page.
                     if (table.subCategory.TypeCode == SubCategory.eSubCategoryType.WeldFitPosition)
                     {
                         dgvFitPos.ItemsSource = table.componentsFitPos.readDv();
                         Visibility = Visibility.Visible;
+                    }
+                    else
+                    {
+                        Visibility = Visibility.Collapsed;
                     }
                     break;
                 case ComponentMgr.ActiveChoice.Category:
@@ -97,6 +100,8 @@ namespace vList.ComponentManager
             // Every cell is cast straight to a DataRowView, a bound column and a TextBox, so this
             // holds only while the grid is fed from a DataView and every column is a
             // DataGridTextColumn with a simple path binding.
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             System.Data.DataRowView rowView = (System.Data.DataRowView)e.Row.Item;
             System.Data.DataRow row = rowView.Row;
             // The binding path is used as the column name in the data table, so each XAML binding
