@@ -207,6 +207,7 @@ namespace vList.ComponentManager
             // Notes are always editable, whatever the permission result.
             txtNotes.IsEnabled = true;
             lblNippleGid.IsEnabled = cbxNippleGid.IsEnabled = corporateCheck;
+            lblMillGroove.IsEnabled = cbxMillGroove.IsEnabled = corporateCheck;
             if (vListData.table.components.row != null)
                 {
                 // Runs after the category rules, so for a loaded row the fitting-type picker shows
