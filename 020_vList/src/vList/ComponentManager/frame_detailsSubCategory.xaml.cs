@@ -89,10 +89,13 @@ namespace vList.ComponentManager
         }
 
         /// <summary>
-        /// No null guard is used here, so a null selection is written to Source as null.
+        /// Null comes through when the items source changes or holds no matching key; returning
+        /// leaves Source as it was.
         /// </summary>
         private void CbxDomImp_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (cbxDomImp.SelectedValue is null)
+                return;
             table.subCategory.Source = (string)cbxDomImp.SelectedValue;
         }
 
@@ -140,7 +143,7 @@ namespace vList.ComponentManager
             this.txtTypes.Text = "SubCategory type";
 
             this.cbxPipeSch.ToolTip = this.txtPipeSch.ToolTip = "Used to enforce fabrication ruls for pipe schedules";
-            this.txtPipeSch.Text = "SubCategory type";
+            this.txtPipeSch.Text = "Pipe Schedule";
 
             this.lblPrefix.Text = "Short Name";
             this.txtPrefix.ToolTip = this.lblPrefix.ToolTip = "Used when displaying a part name for example DCI-90 Elbow means domestic cast iron 90 elbow";
