@@ -171,7 +171,7 @@ namespace vList.ComponentManager
 				}
 				// Matches a reference such as "=D2.D3", which uses D2's D3 diameter. The first
 				// digit is 1 to 9 and the second is 1 to 4.
-				string pattern = "[=][D][1-9][.][D][1-4]";
+				string pattern = "^[=][D][1-9][.][D][1-4]$";
 				if (Regex.Match(value, pattern, RegexOptions.None).Success)
 				{
 					return true;
@@ -180,8 +180,8 @@ namespace vList.ComponentManager
 				return false;
 			case "takeout_a":
 			case "takeout_b":
-				// The takeout must be found within the tab-separated list "D1" to "D9".
-				if ("D1\tD2\tD3\tD4\tD5\tD6\tD7\tD8\tD9".Contains(value))
+				// The takeout must be blank or one of the entries in the tab-separated list "D1" to "D9".
+				if (value.Length == 0 || Array.IndexOf("D1\tD2\tD3\tD4\tD5\tD6\tD7\tD8\tD9".Split('\t'), value) >= 0)
 				{
 					return true;
 				}
