@@ -132,8 +132,9 @@ namespace vList.ComponentManager
                 DalsaVia.appInfo.cynotorCatalogWebWindow = new ProductSelector(null);
                 DalsaVia.appInfo.cynotorCatalogWebWindow.Show();
             }
-            catch
+            catch (Exception ex)
             {
+                log.warn(log.eApp.clistmanager, "frame parts kit BtnCYNOTOR_MouseUp() ex:" + ex.Message);
             }
         }
 
@@ -147,6 +148,8 @@ namespace vList.ComponentManager
         {
             // Both the view and its row are kept: the row goes to storage, the view updates the
             // displayed cell.
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             DataRowView rowv = (DataRowView)e.Row.Item;
             DataRow row = ((DataRowView)e.Row.Item).Row;
             if (row == null)
