@@ -62,6 +62,9 @@ namespace vList.ComponentManager
 
         private void DgvPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e) 
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
+
             DataRow line = ((DataRowView)e.Row.Item).Row;
             string value = ((TextBox)e.EditingElement).Text;
 
