@@ -325,9 +325,13 @@ namespace vList.Dialogs
 			try
 			{
 				// SendToBranch returns false on handled failures after showing its own message
-				// box, but that value is not checked here. The dialog closes with DialogResult
-				// true either way, and only an exception keeps it open.
-				SendToBranch(vListFile, isReview);
+				// box; the dialog then closes with DialogResult false. Only an exception keeps it open.
+				if (!SendToBranch(vListFile, isReview))
+				{
+					DialogResult = false;
+					Close();
+					return;
+				}
 
 				DialogResult = true;
 				Close();
@@ -398,9 +402,9 @@ namespace vList.Dialogs
 				// In manual entry mode, always show edit boxes
 				txtEmailReceived.Visibility = Visibility.Collapsed;
 				txtEmailReceivedEdit.Visibility = Visibility.Visible;
-				// The text uses a US month-first format, which the lost-focus handler parses back
-				// using the current culture.
-				txtEmailReceivedEdit.Text = (stats.dtEmailReceivedDate ?? DateTime.Now).ToString("MM/dd/yyyy h:mm:ss tt");
+				// The text uses the current culture's general format, which the lost-focus handler
+				// parses back using the same culture.
+				txtEmailReceivedEdit.Text = (stats.dtEmailReceivedDate ?? DateTime.Now).ToString("G");
 
 				txtEmailSubject.Visibility = Visibility.Collapsed;
 				txtEmailSubjectEdit.Visibility = Visibility.Visible;
@@ -638,7 +642,7 @@ namespace vList.Dialogs
 			}
 
 			// Any status other than 200 is a failure, including other 2xx codes. The method
-			// returns false, but the caller still closes the dialog with a true result.
+			// returns false, and the caller closes the dialog with a false result.
 			if (statusCode != HttpStatusCode.OK)
 			{
 				// List each validation message; fall back to the generic message otherwise.
