@@ -89,6 +89,7 @@ namespace vList.Dialogs
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e) {
+            eventsOff();
         }
         private void bindControls() {
             // binding
