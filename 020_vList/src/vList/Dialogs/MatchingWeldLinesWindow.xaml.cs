@@ -358,7 +358,7 @@ namespace vList.Dialogs
                     foreach (System.Data.DataRow row in dt.Rows)
                     {
                         double partLength = Convert.ToDouble(row["length"]);
-                        string partType = (string)row["part_name"];
+                        string partType = row["part_name"] as string ?? string.Empty;
 						
 						// Any part name containing "ATR" is shown simply as "ATR", so differently
 						// named variants of that part merge into one entry.
