@@ -281,9 +281,11 @@ namespace vList
         {
             setVisibility();
             lblRemote.Visibility = Visibility.Collapsed;
-            // After a close, table.project is not read, so the project label keeps its last text.
+            // After a close, table.project is not read, and the project label is cleared.
             if (action == "close")
             { 
+                lblProject.Text = "";
+                lblProject.ToolTip = null;
                 showTabsLayout(true);
                 return;
             }
@@ -400,22 +402,22 @@ namespace vList
                     d.ShowDialog();
                 }
             }
-            // Ctrl+Z is routed to redo and Ctrl+Y to undo, the reverse of the usual convention;
+            // Ctrl+Z is routed to undo and Ctrl+Y to redo, the usual convention;
             // both act on the selected tab by name.
-            if (e.Key.Equals(Key.Z)) // Edit/Redo
-            {
-                if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
-                {
-                    string myTab = ((TabItem)mainTabControl.SelectedItem).Name; //!! tab thang sort of table
-                    manager.redo(myTab);
-                }
-            }
-            if (e.Key.Equals(Key.Y)) // Edit/Undo
+            if (e.Key.Equals(Key.Z)) // Edit/Undo
             {
                 if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
                 {
                     string myTab = ((TabItem)mainTabControl.SelectedItem).Name; //!! tab thang sort of table
                     manager.undo(myTab);
+                }
+            }
+            if (e.Key.Equals(Key.Y)) // Edit/Redo
+            {
+                if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
+                {
+                    string myTab = ((TabItem)mainTabControl.SelectedItem).Name; //!! tab thang sort of table
+                    manager.redo(myTab);
                 }
             }
         }
