@@ -79,7 +79,7 @@ namespace vList.frames
             if (check)
             {
                 c.BorderBrush = new SolidColorBrush(Colors.Red);
-                c.ToolTip = Messages.MessageText[err];
+                c.ToolTip = Messages.MessageText[err].Msg;
                 MessageEvent.Send(Messages.MessageText[err].Msg, 2);
             }
             else
