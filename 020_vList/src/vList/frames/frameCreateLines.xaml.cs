@@ -401,19 +401,21 @@ namespace vList.frames
         private void getCountOfPipesOnCurrentPipeLine()
         {
             // For each pipe piece, looks up the component mapped to its Revit family type and
-            // stores it in PipeMap. While PipeMap is still empty the first mapped component also
-            // becomes the default pipe component for the line type.
+            // stores it in PipeMap. The first mapped component on the line also becomes the
+            // default pipe component for the line type.
             eventsOff();
 
             var trace = currentPipeLine; //short cut
+            bool pipeComSet = false;
 
             foreach (InterfacePipeLine piece in trace.Pieces)
             {
                 string revitFamilyName = piece.FamilyName;
                 string gidKit = table.map.getGidKitFromRevitFamilyType("Pipe", piece.FamilyName);
 
-                if (trace.PipeMap.Count == 0 && gidKit != "")
+                if (!pipeComSet && gidKit != "")
                 {
+                    pipeComSet = true;
                     if (trace.LineType == "T")
                     {
                         table.config.ThreadPipeCom = gidKit;
@@ -738,7 +740,7 @@ namespace vList.frames
             Validate.validateHangerLines();
             Validate.validateRevitImport();
             traceEvent?.Invoke("done");
-            table.weldLines.weldLineChangedEx("insert", vListData.table.weldOutlet.TableName, weldlineGid);
+            table.weldLines.weldLineChangedEx("insert", vListData.table.weldLines.TableName, weldlineGid);
             table.threadLines.weldLineChangedEx("insert", vListData.table.threadLines.TableName, threadlineGid);
             table.hangers.LineChangedEx("insert");
             normalCursor(true);
