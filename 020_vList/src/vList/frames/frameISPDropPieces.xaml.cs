@@ -267,10 +267,11 @@ namespace vList.frames
 			string tableName = "";
 			// r1 is used without a null check from here on; if no row matched above, the exception
 			// is caught and logged below.
-			string gidWPH = (string)r1["gid"];
+			string gidWPH = "";
 			string valueString = keyPad.desc;
 			try
 			{
+				gidWPH = (string)r1["gid"];
 				switch (eType)
 				{
 					case vListData.SubCategory.eSubCategoryType.WeldPipe:
@@ -282,7 +283,7 @@ namespace vList.frames
 						vListData.table.ispDropPieces.update(tableName, gidWPH, dbCol, keyPad.gid);
 						// The database stores the pipe type gid, while the row shows the
 						// description, so both are written.
-						r1["pipe_name"] = valueString;
+						dbCol = "pipe_name";
 						keyHandled = true; autoNext = true;
 						break;
 					case vListData.SubCategory.eSubCategoryType.Color:
@@ -472,7 +473,7 @@ namespace vList.frames
                     // Length columns are always saved, even when the value is unchanged, so that
                     // an appended fraction or a recalculation still goes through; other columns
                     // are saved only when the value differs.
-                    if (valueToVerify != valueAfterEdit || col.Contains("length"))
+                    if (valueToVerify?.ToString() != valueAfterEdit || col.Contains("length"))
                     {
                         // The line is revalidated and its event fired only when the stored value
                         // really changed.
