@@ -120,9 +120,9 @@ namespace vList.frames
                 // break is the row just after the current line: for rows A,B,C,D with B current,
                 // row0 ends as C. When the current line is the last row, nothing is kept and the
                 // method returns.
-                for (int i = dv.Table.Rows.Count-1; i != 0; i--)
+                for (int i = dv.Count-1; i != 0; i--)
                 {
-                    var r = dv.Table.Rows[i];
+                    var r = dv[i].Row;
                     if ((string)r["gid"] == weldLines.CurrentLineIdGid)
                         break;
                     row0 = r;
@@ -145,7 +145,7 @@ namespace vList.frames
                 System.Data.DataRow row0 = null;
                 // Walks forward, so row0 ends as the row just before the current line. When the
                 // current line is the first row, row0 stays null and nothing moves.
-                foreach (System.Data.DataRow r in dv.Table.Rows)
+                foreach (System.Data.DataRow r in dv.Cast<System.Data.DataRowView>().Select(v => v.Row))
                 {
                     if ((string)r["gid"] == weldLines.CurrentLineIdGid)
                         break;
@@ -361,7 +361,8 @@ namespace vList.frames
                         // When the store rejects the value, the cell edit is cancelled so the grid
                         // keeps its old text.
                         e.Cancel = !weldLines.setLineFieldValue(gid, fieldName, NewValue);
-                        dr[fieldName] = NewValue;
+                        if (!e.Cancel)
+                            dr[fieldName] = NewValue;
                 }
                 dr.EndEdit();
             }
