@@ -353,6 +353,7 @@ namespace vList.frames
             DataRow dr = ((DataRowView)((DataGrid)sender).CurrentItem).Row;
             // The selected cell's row becomes the current hanger for the rest of the application.
             vListData.table.hangers.CurrentLineIdGid = (string)dr["gid"];
+            currentRow = null;
 
             // SortMemberPath can be null or empty for a column without one. For hdrColor it is
             // "color_name".
@@ -472,7 +473,7 @@ namespace vList.frames
 
                                 foreach (DataRow drTemp in ((DataView)dgvLine.ItemsSource).Table.Rows)
                                 {
-                                    if ((string)drTemp["gid"] == vListData.table.threadLines.CurrentLineIdGid)
+                                    if ((string)drTemp["gid"] == vListData.table.hangers.CurrentLineIdGid)
                                     {
                                         dr = drTemp;
                                         break;
@@ -496,7 +497,7 @@ namespace vList.frames
                             if (currentValue != newGid)
                             {
                                
-                                    vListData.table.threadLines.setLineFieldValue(gid, fieldName, newGid);
+                                    vListData.table.hangers.setLineFieldValue(gid, fieldName, newGid);
                                    
                             }
 
