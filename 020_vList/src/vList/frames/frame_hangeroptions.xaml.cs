@@ -24,8 +24,7 @@ namespace vList.frames
 
             InitializeComponent();
             this.DataContext = this.options;
-            // Subscribes at construction but unsubscribes on Unload with no re-subscribe on Load,
-            // so a page shown again after unloading stops reacting to clicks and localization.
+            // Subscribes at construction, unsubscribes on Unload and re-subscribes on Load.
             this.eventsOn();
         }
 
@@ -60,6 +59,7 @@ namespace vList.frames
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            eventsOn();
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
