@@ -62,8 +62,8 @@ namespace vList.frames
                 if (this.cbxLocation.SelectedIndex == -1)
                 {
                     // Falls back to the default location when the stored gid is not in the list;
-                    // bindControls sets SelectedValue here instead of SelectedItem.
-                    this.cbxLocation.SelectedItem = config_vList.VikingLocation;
+                    // as in bindControls, SelectedValue is set here.
+                    this.cbxLocation.SelectedValue = config_vList.VikingLocation;
                 }
             }
 
@@ -104,10 +104,12 @@ namespace vList.frames
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            this.eventsOn();
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            this.eventsOff();
         }
 
         private void bindControls()
