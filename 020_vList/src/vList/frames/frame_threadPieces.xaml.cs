@@ -174,7 +174,7 @@ namespace vList.frames
 
             // SortMemberPath identifies which field the user is on; listeners of
             // pieceChangedChangedEvent use it to pick the matching keypad category.
-            string spm = dgvPieces.CurrentColumn.SortMemberPath?.ToString();
+            string spm = dgvPieces.CurrentColumn?.SortMemberPath?.ToString();
             pieceChangedChangedEvent?.Invoke(vListData.table.threadPieces.TableName, spm, dgvPieces.CurrentItem as DataRowView);
 
             dgvPieces.SelectedCellsChanged += DgvPieces_SelectedCellsChanged;
@@ -439,7 +439,9 @@ namespace vList.frames
         string colName = "";
         string table = "";
         string strNewValue = "";
-        // dr is assumed non-null from here; a null row throws before the try and so is not logged.
+        // With no working row there is nothing to update.
+        if (dr == null) { return; }
+        // dr is non-null from here.
         string gid = (string)dr["gid"];
 
         //new value from pad
@@ -459,9 +461,9 @@ namespace vList.frames
 
                 case SubCategory.eSubCategoryType.ThreadPipe:
                     // change the display
-                    colName = "pipe_type_gid";
+                    colName = "pipe_name";
                     table = "threadPieces";
-                    vListData.table.threadPieces.update(table, gid, colName, keyPad.gid, change_gid);
+                    vListData.table.threadPieces.update(table, gid, "pipe_type_gid", keyPad.gid, change_gid);
                     // Only the display name is written to the row; the stored value is the keypad
                     // gid in pipe_type_gid.
                     dr[("pipe_name")] = strNewValue;
@@ -653,8 +655,9 @@ namespace vList.frames
         reloadDataGrid(true);
         int rt = 0;
         DataView dv = (DataView)dgvPieces.ItemsSource;
-        foreach (System.Data.DataRow r in vListData.table.threadPieces.dtPieces.Rows)
+        foreach (System.Data.DataRowView rv in dv)
         {
+            System.Data.DataRow r = rv.Row;
             if ((string)r["gid"] == gid)
             {
                 this.currentRow = r;
