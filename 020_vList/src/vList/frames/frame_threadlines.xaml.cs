@@ -296,17 +296,18 @@ namespace vList.frames
 
                 if (vListData.ValidateCell.cellValidatePieces(bRow, colName, vListData.table.threadLines.TableName, (string)newValue, out objNewValue))
                 {
-                    // Compares object references, not text: the string from the editor and the
-                    // value in the row are normally different objects, so this is almost always
-                    // true.
-                    if (oldValue != newValue)
+                    // Compares the text of the value in the row with the text from the editor.
+                    if (Convert.ToString(oldValue) != (string)newValue)
                     {
-                        // The edit is cancelled when the data layer refuses the value, but the
-                        // value is still written to the row.
-                        e.Cancel = !threadLines.setLineFieldValue(gid, colName, newValue);
-                        bRow[colName] = newValue;
+                        // The edit is cancelled when the data layer refuses the value, and the
+                        // value is written to the row only when it is accepted.
+                        e.Cancel = !threadLines.setLineFieldValue(gid, colName, objNewValue);
+                        if (!e.Cancel)
+                            bRow[colName] = objNewValue;
                     }
                 }
+                else
+                    e.Cancel = true;
                 bRow.EndEdit();
             }
             catch
@@ -393,19 +394,18 @@ namespace vList.frames
 
                 var dv = (System.Data.DataView)this.dgvLine.ItemsSource;
                 DataRow foundRow = null;
-                // Walks the table's rows (not the sorted view) from the last row down to the
-                // current line; the row just after the current one is the last assigned before the
-                // break. Row 0 is never visited, so the first row is never chosen as the next
-                // line.
-                for (int i = dv.Table.Rows.Count - 1; i != 0; i--)
+                // Walks the rows in displayed order to the current line; the row just after the
+                // current one is the next line.
+                for (int i = 0; i < dv.Count - 1; i++)
                 {
-                    var row = dv.Table.Rows[i];
-                    if ((string)row["gid"] == threadLines.CurrentLineIdGid)
+                    if ((string)dv[i]["gid"] == threadLines.CurrentLineIdGid)
+                    {
+                        foundRow = dv[i + 1].Row;
                         break;
-                    foundRow = row;
+                    }
                 }
-                // Null when the current line is the last row or is not found at the top of the
-                // scan, so the selection stays put.
+                // Null when the current line is the last row or is not found, so the selection
+                // stays put.
                 if (foundRow == null)
                     return;
                 DataGridViewUtils.PositionToActual2(ref this.dgvLine, (string)foundRow["gid"], "line_name");
@@ -423,13 +423,15 @@ namespace vList.frames
 
                 var dv = (System.Data.DataView)this.dgvLine.ItemsSource;
                 DataRow foundRow = null;
-                // Scans in table order and keeps the row seen just before the current line; when
-                // the current line is the first row nothing is kept and the method returns.
-                foreach (DataRow row in dv.Table.Rows)
+                // Scans in displayed order and keeps the row just before the current line; when
+                // the current line is the first row or is not found the method returns.
+                for (int i = 1; i < dv.Count; i++)
                 {
-                    if ((string)row["gid"] == threadLines.CurrentLineIdGid)
+                    if ((string)dv[i]["gid"] == threadLines.CurrentLineIdGid)
+                    {
+                        foundRow = dv[i - 1].Row;
                         break;
-                    foundRow = row;
+                    }
                 }
                 if (foundRow == null)
                     return;
