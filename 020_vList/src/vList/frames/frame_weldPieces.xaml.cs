@@ -571,6 +571,7 @@ namespace vList.frames
         {
             lineGid = lineGid?.Replace("'", "''");
             Update.saveNowProject(tableName, field, newValue, $" where gid='{lineGid}'", transactionId);
+            string fittingGid = field == "component_gid" ? newValue : "";
             if (field == "make_on")
             {
                 field = "component_gid";
@@ -587,8 +588,9 @@ namespace vList.frames
                 r1[field] = "";//affects the dataGrid.
                 r1["fitting_sizes"] = "";
 
-                // This check reads component_part_gid after it was cleared just above.
-                if (config_vList.isNoFitting(r1["component_part_gid"].ToString()))
+                // This check reads the newly chosen fitting, or the fitting cleared by a make_on
+                // change, not the part gid cleared just above.
+                if (config_vList.isNoFitting(fittingGid))
                 {
 
                     field = "fitting_pos";
@@ -666,9 +668,10 @@ namespace vList.frames
             // find the new Outlet;
             int i = 0;
             DataView dv = (DataView)dgvPieces.ItemsSource;
-            // The position in dtPieces.Rows is used as the index into the view.
-            foreach (DataRow r in table.weldOutlet.dtPieces.Rows)
+            // The position in the view is used as the index into the view.
+            foreach (DataRowView rv in dv)
             {
+                DataRow r = rv.Row;
                 if ((string)r["gid"] == newGid)
                 {
                     currentRow = r;
@@ -753,8 +756,10 @@ namespace vList.frames
                 }
                 r1.EndEdit();
             }
-            catch
+            catch (Exception ex)
             {
+                log.warn(eApp.vList, "frame weldPieces.DgvPieces_CellEditEnding ex:" + ex.Message);
+                (e.Row.Item as DataRowView)?.Row.CancelEdit();
                 // Any failure cancels the edit, so the cell keeps its previous value.
                 e.Cancel = true;
             }
