@@ -46,8 +46,8 @@ namespace vList.frames
 
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			// True when the D Code is a formula starting with "="; a null value throws here.
-			return ((string)value).StartsWith("=");
+			// True when the D Code is a formula starting with "="; a null value returns false.
+			return ((value as string) ?? String.Empty).StartsWith("=");
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
