@@ -185,7 +185,7 @@ namespace vList.helpers
 		/// </summary>
 		private static void Config_vList_configurationChangedEvent(string config)
 		{
-			if (config == "CSRMode") showToolBar(); // quote button possibly changed
+			if (config == "CSRMode") setToolBar(); // quote button possibly changed
 		}
 
 		/// <summary>
