@@ -96,6 +96,7 @@ namespace vList.helpers
 
 		public static int newProject()
 		{
+			string currentNewProjectPath = newProjectPath;
 			newProjectPath = "";
 			// Probes new_0 to new_20 in the work folder and stops at the first slot that is absent
 			// or can be opened. A slot locked by another session throws on open and moves on to
@@ -133,7 +134,14 @@ namespace vList.helpers
 			// and clears prjFileName. The template is then copied over the chosen slot; File.Copy
 			// without overwrite would throw if the old slot file were still there, which is why it
 			// is deleted first.
-			close();
+			string probedPath = newProjectPath;
+			newProjectPath = currentNewProjectPath;
+			if (close() != 0)
+			{
+				ZenbeRel.res.normalCursor(false);
+				return 1;
+			}
+			newProjectPath = probedPath;
 
 			File.Delete(newProjectPath);
 			prjFileName = newProjectPath;
@@ -175,7 +183,7 @@ namespace vList.helpers
 		{
 			try
 			{
-				if (closeCurrent) close(false, false);
+				if (closeCurrent && close(false, false) != 0) return 1;
 
 				string vPath = null;
 				if (projectName != null)
@@ -528,11 +536,14 @@ namespace vList.helpers
 					// First save to local AppData with the new name
 					string localSaveAsPath = GetLocalFileName(vPath);
 
-					// Delete any existing file to avoid locking issues
-					File.Delete(localSaveAsPath);
+					if (!string.Equals(localSaveAsPath, prjFileName, StringComparison.OrdinalIgnoreCase))
+					{
+						// Delete any existing file to avoid locking issues
+						File.Delete(localSaveAsPath);
 
-					// Save current project to this new local location
-					File.Copy(prjFileName, localSaveAsPath);
+						// Save current project to this new local location
+						File.Copy(prjFileName, localSaveAsPath);
+					}
 
 					// Copy to network location
 					CopyToNetwork(localSaveAsPath, vPath);
