@@ -67,6 +67,7 @@ namespace vList.tabs
 
         private void Page_Unloaded(object sender, System.Windows.RoutedEventArgs e)
         {
+            eventsOff();
         }
 
         public void localize(string name = "")
