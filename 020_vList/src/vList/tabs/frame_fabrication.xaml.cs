@@ -126,9 +126,9 @@ namespace vList.tabs
             try
             {
                 System.Data.DataRow row = ((System.Data.DataRowView)dgvParts.CurrentItem).Row;
-                // Passes the whole row together with the grouping mode, so the delete can tell an
-                // individual row from a grouped row.
-                vListData.table.looseParts.delete(!bShowHide, row);
+                // Deletes the fabrication row by its gid; in the grouped view that is one row of
+                // the group.
+                vListData.table.fabrication.delete((string)row["gid"]);
             }
             catch (Exception ex)
             {
@@ -170,11 +170,11 @@ namespace vList.tabs
                     string gid = (string)row["gid"];
 
                     // go to generic editCellinLine
-                    if (rowValue != fieldValue)
+                    if (Convert.ToString(rowValue) != (string)fieldValue)
                     {
                         // Writes by gid, which must exist in the grouped view too, or the cast
                         // throws and the edit is cancelled.
-                        vListData.table.looseParts.setLineFieldValue(gid, fieldName, (string)fieldValue);
+                        vListData.table.fabrication.setLineFieldValue(gid, fieldName, (string)fieldValue);
                     }
                 }
 
