@@ -222,9 +222,8 @@ namespace vList.tabs
 			// the tree stays collapsed.
 			if (componentParts.dtFilteredList.Rows.Count > 0)
 			{
-				// The first filtered row is taken from components, not componentParts, so both
-				// lists are expected to line up.
-				componentParts.setRow(components.dtFilteredList.Rows[0]);
+				// The first filtered row is taken from componentParts, the list just filtered.
+				componentParts.setRow(componentParts.dtFilteredList.Rows[0]);
 				dgvFilter.ItemsSource = componentParts.dtFilteredList.DefaultView;
 				dgvFilter.Visibility = Visibility.Visible;
 
