@@ -294,7 +294,7 @@ namespace vList.tabs
 
                 // Parts are inserted only if the wizard was not cancelled. The kit to add is read
                 // from table.config.PartsKitCom.
-                if (Page80_PickAHangerKit.isCanceled == false)
+                if (Page80_PickAPartsKit.isCanceled == false)
                 {
                     var comp = table.config.PartsKitCom;
                     table.looseParts.insertFromKit(comp);
