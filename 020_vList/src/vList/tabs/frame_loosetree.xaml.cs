@@ -225,9 +225,9 @@ namespace vList.tabs
 
 			if (componentParts.dtFilteredList.Rows.Count > 0)
 			{
-				// Makes the first match the current row, read from components, before the grid
+				// Makes the first match the current row before the grid
 				// binds to the filtered view.
-				componentParts.setRow(components.dtFilteredList.Rows[0]);
+				componentParts.setRow(componentParts.dtFilteredList.Rows[0]);
                 dgvFilter.ItemsSource = componentParts.dtFilteredList.DefaultView;
 				dgvFilter.Visibility = Visibility.Visible;
 
