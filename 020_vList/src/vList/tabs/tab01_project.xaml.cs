@@ -117,6 +117,7 @@ namespace vList.tabs
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            eventsOff();
         }
 
 
@@ -158,7 +159,7 @@ namespace vList.tabs
 
             grpOptions.Header = ZenbeRel.res.Str("Options");
             lblIncludeCapsPlugs.Text = ZenbeRel.res.Str("Include caps & plugs for pipes");
-            lblIncludeCapsPlugs.ToolTip = lblIncludeCapsPlugs.ToolTip = ZenbeRel.res.Str("Include caps and plugs for pipes.");
+            lblIncludeCapsPlugs.ToolTip = btnIncludeCapsPlugs.ToolTip = ZenbeRel.res.Str("Include caps and plugs for pipes.");
             btnIncludeCapsPlugs.Selected = table.project.IncludeCapsPlugs == "Y";
             lblCapsMinLen.Text = ZenbeRel.res.Str("Caps Min Len");
             lblCapsMinLen.ToolTip = valCapsMinLen.ToolTip = ZenbeRel.res.Str("The minimum length in inches for caps.");
