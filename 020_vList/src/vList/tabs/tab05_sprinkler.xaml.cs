@@ -16,8 +16,8 @@ namespace vList.tabs
             // The constructor subscribes directly and not through eventsOn, so on Loaded eventsOn
             // removes one subscription and adds one back.
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
-            // The localization handler is attached here only; eventsOff never removes it, so it
-            // stays attached after the page unloads.
+            // The localization handler is attached here as well; eventsOff removes it when the
+            // page unloads.
             res.localizationEvent += localize;
 
             localize();
@@ -38,8 +38,13 @@ namespace vList.tabs
         {
             eventsOff();
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
+            res.localizationEvent += localize;
         }
-        private void eventsOff() => fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+        private void eventsOff()
+        {
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            res.localizationEvent -= localize;
+        }
         /// <summary>
         /// Nothing in this page subscribes this handler.
         /// </summary>
