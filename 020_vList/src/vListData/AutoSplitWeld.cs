@@ -145,10 +145,10 @@ namespace vListData
             // Group pieces by line for efficiency
             foreach (var lineGroup in dt.AsEnumerable().GroupBy(row => (string)row["line_gid"]).ToList())
             {
-                // Renumbering runs once per line, after all pieces in that line are split. The new
-                // pieces take piece_id values pieceId + i, which can equal ids already held by
-                // later pieces until then.
+                // The line is renumbered from 1 before its pieces are split, and each split moves
+                // later pieces up to make room, so the numbers given to new pieces stay final.
                 string lineGid = lineGroup.Key;
+                RenumberPieces(lineGid, masterTransactionId);
 
                 foreach (var pieceRow in lineGroup)
                 {
@@ -198,7 +198,9 @@ namespace vListData
             // string", so a null note becomes null and is written later as an empty string.
             string pieceGid = (string)piece["gid"];
             string lineGid = (string)piece["line_gid"];
-            long pieceId = (long)piece["piece_id"];
+            // Renumbering and earlier splits on the same line may have changed this piece's
+            // number, so its current value is read again.
+            long pieceId = Convert.ToInt64(SqlUtils.executeScalar($"SELECT piece_id FROM weldPieces WHERE gid = '{SqlUtils.fixText(pieceGid)}'", true));
             double totalLength = (double)piece["length"];
             double maxLength = (double)piece["max_length"];
             string notes = piece["notes"] as string;
@@ -283,11 +285,25 @@ namespace vListData
             // undo batch removes exactly the rows this call created.
             StringBuilder undoSqlBatch = new StringBuilder();
 
+            // Later pieces on the line, and their outlets, move up by the number of extra
+            // segments so the new piece_id values do not collide with them.
+            int extraPieces = millLengths.Count - 1;
+            insertSqlBatch.Append($@"
+                UPDATE weldOutlets SET piece_id = piece_id + {extraPieces}
+                WHERE weld_piece_gid IN (SELECT gid FROM weldPieces WHERE line_gid = '{SqlUtils.fixText(lineGid)}' AND piece_id > {pieceId} AND deleted_at IS NULL);
+                UPDATE weldPieces SET piece_id = piece_id + {extraPieces}
+                WHERE line_gid = '{SqlUtils.fixText(lineGid)}' AND piece_id > {pieceId} AND deleted_at IS NULL;");
+            undoSqlBatch.Append($@"
+                UPDATE weldOutlets SET piece_id = piece_id - {extraPieces}
+                WHERE weld_piece_gid IN (SELECT gid FROM weldPieces WHERE line_gid = '{SqlUtils.fixText(lineGid)}' AND piece_id > {pieceId + extraPieces} AND deleted_at IS NULL);
+                UPDATE weldPieces SET piece_id = piece_id - {extraPieces}
+                WHERE line_gid = '{SqlUtils.fixText(lineGid)}' AND piece_id > {pieceId + extraPieces} AND deleted_at IS NULL;");
+
             // Create new pieces and outlets
             for (int i = 0; i < millLengths.Count; i++)
             {
                 // Every new piece gets a new gid. Its piece_id starts at the original id and goes
-                // up by one per segment, and RenumberPieces later makes the line contiguous again.
+                // up by one per segment, into the room made above for the extra segments.
                 string newPieceGid = Guid.NewGuid().ToString();
                 double pieceLength = millLengths[i].Length;
                 bool isFirstPiece = i == 0;
@@ -621,7 +637,7 @@ namespace vListData
                     if (outletPos > segmentEnd)
                         break;
 
-                    if (outletPos > currentPos && outletPos <= segmentEnd)
+                    if (outletPos >= currentPos && outletPos <= segmentEnd)
                     {
                         // Calculate center length (distance from previous outlet)
                         double adjustedOutletPos = outletPos - currentPos;
@@ -650,7 +666,7 @@ namespace vListData
 
                         pieceOutlets.Add(newOutlet);
                         lastOutletPos = outletPos;
-                        // Only outlets placed on a piece move the pointer. An outlet at or before
+                        // Only outlets placed on a piece move the pointer. An outlet before
                         // currentPos, such as the skipped one at the pipe end, is never placed.
                         currentOutlet++;
                     }
@@ -883,7 +899,9 @@ namespace vListData
                 if (currentNumber != newNumber)
                 {
                     renumberSql.Append($"UPDATE weldPieces SET piece_id = {newNumber} WHERE gid = '{SqlUtils.fixText(gid)}';");
+                    renumberSql.Append($"UPDATE weldOutlets SET piece_id = {newNumber} WHERE weld_piece_gid = '{SqlUtils.fixText(gid)}';");
                     undoRenumberSql.Append($"UPDATE weldPieces SET piece_id = {currentNumber} WHERE gid = '{SqlUtils.fixText(gid)}';");
+                    undoRenumberSql.Append($"UPDATE weldOutlets SET piece_id = {currentNumber} WHERE weld_piece_gid = '{SqlUtils.fixText(gid)}';");
                 }
 
                 newNumber++;
