@@ -18,6 +18,11 @@ public partial class FilterType : Window
   private readonly CopyAdvancedFilter filter;
 
   /// <summary>
+  /// The types of these categories that were in the filter when the dialog opened, restored on Cancel.
+  /// </summary>
+  private readonly List<string> originalTypes = new List<string>();
+
+  /// <summary>
   /// To create the dialog for the Copy Advanced types filter.
   /// </summary>
   /// <param name="filter">The Copy Advanced filter for which to refine the types criterion.</param>
@@ -26,6 +31,8 @@ public partial class FilterType : Window
     InitializeComponent();
     Icon = ZenbeRel.res.imageSourceIcon("vList_icon");
     this.filter = filter;
+    foreach (string t in new[] { "maxFlow", "outdoorBox", "riser", "hoseLine" })
+      if (filter.Types.Contains(t)) originalTypes.Add(t);
     localize();
   }
   private void localize()
@@ -108,11 +115,16 @@ public partial class FilterType : Window
     DialogResult = true;
   }
   /// <summary>
-  /// Type clicks change the shared filter at once, so OK only confirms; Cancel returns false, yet
-  /// those changes stay in the filter even though the caller skips its refresh.
+  /// Type clicks change the shared filter at once, so OK only confirms; Cancel restores the types
+  /// the filter held when the dialog opened and returns false.
   /// </summary>
   private void ok_Click(object sender, EventArgs e) { DialogResult = true; }
 
-  private void cancel_Click(object sender, EventArgs e) { DialogResult = false; }
+  private void cancel_Click(object sender, EventArgs e)
+  {
+    clearAll();
+    foreach (string t in originalTypes) filter.Types.Add(t);
+    DialogResult = false;
+  }
   #endregion event handling
 }
