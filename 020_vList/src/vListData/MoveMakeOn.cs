@@ -52,6 +52,8 @@ namespace vListData
         // Build the SQL transaction starting with BEGIN
         strSQL = "begin transaction;";
         
+        System.Collections.Generic.List<Action> undoSteps = new System.Collections.Generic.List<Action>();
+        
         // Process each make-on fitting
         foreach (System.Data.DataRow dr in dt.Rows)
         {
@@ -94,10 +96,9 @@ namespace vListData
           string newRecordUndo = "delete from LooseParts where gid='" + partGid + "';";
           
           // An undo step is recorded for each statement under one transaction id, so one undo
-          // reverts the whole move. These steps are recorded before the batch runs, so they exist
-          // even if the batch fails.
-          UtilityFunctions.manager.insert("insert", "LooseParts", UnDo.CurrentTab, 
-            insertSQL, newRecordUndo, transactionId);
+          // reverts the whole move. These steps are recorded only after the batch has run.
+          undoSteps.Add(() => UtilityFunctions.manager.insert("insert", "LooseParts", UnDo.CurrentTab, 
+            insertSQL, newRecordUndo, transactionId));
           
           // Update the existing fitting to no fitting
           string oldRecordUndo = "update weldOutlets set component_gid = '" + componentGid + 
@@ -116,8 +117,8 @@ namespace vListData
             "notes = '" + vListData.SqlUtils.fixText("Make-on fitting moved to loose. " + originalNotes) + "' " +
             "where gid = '" + outletGid + "';";
           
-          UtilityFunctions.manager.insert("update", "weldOutlets", UnDo.CurrentTab, 
-            updateOutletSQL, oldRecordUndo, transactionId);
+          undoSteps.Add(() => UtilityFunctions.manager.insert("update", "weldOutlets", UnDo.CurrentTab, 
+            updateOutletSQL, oldRecordUndo, transactionId));
           
           strSQL += updateOutletSQL;
           // The returned count is a sum of line quantities, not of outlets. For example, two
@@ -130,6 +131,9 @@ namespace vListData
         
         // Execute the atomic transaction
         vListData.SqlUtils.executeNonQuery(strSQL);
+        
+        foreach (Action step in undoSteps)
+          step();
         
         // Validate affected lines
         Validate.validateWeldLines();
