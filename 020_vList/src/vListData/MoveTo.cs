@@ -252,14 +252,14 @@ namespace vListData
                     sql += "insert into WeldLines select null,gid,line_name,qty,notes,element_id,pipe_type,deleted_at  from ThreadLines where gid='" + moveToInfo.lineGid + "';";
                     sql += "update WeldLines set line_name ='" + moveToInfo.lineTo + "' where gid='" + moveToInfo.lineGid + "';";
 
+                    // The old outlets of the line's weld pieces are removed so the copied pieces
+                    // are not given a second set.
+                    sql += "delete from WeldOutlets where gid in ( select wo.gid from WeldOutlets as wo join WeldPieces as wl on wo.weld_piece_gid=wl.gid where line_gid ='" + moveToInfo.lineGid + "');";
                     sql += "delete from  WeldPieces  where line_gid ='" + moveToInfo.lineGid + "';";
                     // replace into overwrites any weld piece with the same gid, so repeating the
                     // copy leaves no duplicate piece.
                     sql += "replace into  WeldPieces ('gid','line_gid','piece_name','section_id','piece_id','diameter_id', 'color_name','end_prep','notes','length','make_on','element_id', 'pipe_type','pipe_type_gid','deleted_at')  select gid,line_gid,piece_name,section_id,piece_id,diameter_id,color_name,end_prep,notes,length,make_on,element_id,pipe_type,pipe_type_gid,deleted_at from " + table.threadPieces.TableName + " where line_gid ='" + moveToInfo.lineGid + "';";
 
-                    // The old outlets of the line's weld pieces are removed so the copied pieces
-                    // are not given a second set.
-                    sql += "delete from WeldOutlets where gid in ( select wo.gid from WeldOutlets as wo join WeldPieces as wl on wo.weld_piece_gid=wl.gid where line_gid ='" + moveToInfo.lineGid + "');";
                     sql += "insert into WeldOutlets ('gid','weld_piece_gid','piece_id','outlet_id','center_length','run_length','fitting_pos','diameter_id', 'notes','make_on','element_id', 'deleted_at')  select " + SqlUtils.SqlGid + ",  null,piece_id,'1',length,length,'-1',diameter_id,notes,make_on,element_id,deleted_at from ThreadPieces  where line_gid ='" + moveToInfo.lineGid + "';";
                     sql += "update WeldOutlets set component_gid=c.component_gid, component_part_gid=c.component_part_gid,weld_piece_gid=c.gid   from (select gid, component_gid,component_part_gid,line_gid,piece_id from ThreadPieces) as c  where weld_piece_gid is null and c.piece_id=WeldOutlets.piece_id and c.line_gid = '" + moveToInfo.lineGid + "';";
                     sql += "update WeldOutlets set component_gid ='" + config_vList.ODINoFitting + "', component_part_gid = '" + config_vList.ODINoFittingPart + "',fitting_pos='0'  where  component_part_gid='' and weld_piece_gid in (select gid from WeldPieces where line_gid = '" + moveToInfo.lineGid + "');";
