@@ -40,8 +40,8 @@ namespace vListData
 		{
 			get
 			{
-				// The same merged list, including "All", is used for the add dialog.
-				return dSchedule;
+				// The same merged list, without "All", is used for the add dialog.
+				return dSchedule.Where(kvp => kvp.Key != "All").ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
 			}
 		}
 		public Dictionary<long, string> dPipeDiameters
@@ -115,7 +115,7 @@ namespace vListData
 			string sql = "SELECT gid, category||' '||subcategory||' '||finish||' Sch '||schedule||'   '||imperial_desc||'\"' as full_name,\n" +
 				"imperial_desc as d1str, subcategory, schedule, finish, part_number,\n" +
 				"'0' as hideRow\n" + param_part_number + param_disable_row + del_image + add_image +
-				"FROM " + TableName + " join sizes2 on d1=sizes2.id " +
+				"FROM " + TableName + " cp join sizes2 on d1=sizes2.id " +
 				"WHERE category='" + SqlUtils.fixText(name) + "'\n" +
 				"Order by subcategory, schedule,finish,d1";
 			return SqlUtils.read(sql).DefaultView;
