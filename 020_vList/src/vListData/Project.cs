@@ -111,13 +111,17 @@ namespace vListData
         public string created_at_utc { get { return (string)row["created_at_utc"]; } set { write("created_at_utc", value); } }
         public string saved_at_utc { get { return (string)row["saved_at_utc"]; } set { write("saved_at_utc", value); } }
         public string TableName = "project";
+        private static Project subscribedProject;
 
         public Project()
         {
-            // Removes the handler before adding it so several Project instances or repeated
-            // construction do not stack duplicate handlers on the static event.
+            // Removes the previously subscribed instance's handler and this one's before adding it
+            // so several Project instances or repeated construction do not stack handlers on the
+            // static event.
+            if (subscribedProject != null) Update.propertyChangedEvent -= subscribedProject.Update_propertyChangedEvent;
             Update.propertyChangedEvent -= Update_propertyChangedEvent;
             Update.propertyChangedEvent += Update_propertyChangedEvent;
+            subscribedProject = this;
         }
 
         public void read()
