@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 namespace vListData {
@@ -41,7 +42,7 @@ namespace vListData {
                                 IFNULL(hl.color_name, ''),
                                 IFNULL(GROUP_CONCAT(pf.part_fingerprint, ';;;'), '')
                             ) AS line_fingerprint
-                        FROM part_fingerprints pf
+                        FROM (SELECT * FROM part_fingerprints ORDER BY hanger_line_gid, part_fingerprint) pf
                         LEFT JOIN HangerLines hl ON hl.gid = pf.hanger_line_gid
                         WHERE hl.deleted_at IS NULL
                         GROUP BY pf.hanger_line_gid
@@ -98,6 +99,7 @@ namespace vListData {
                 }
 
                 var transactionId = Guid.NewGuid().ToString();
+                string deletedStamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
                 // After cleaning, the first gid supplies every non-identity column of the new line
                 // and all of its parts.
@@ -138,7 +140,7 @@ namespace vListData {
                 query += CopyParts(sourceLineGid, newLineGid);
 
                 // Delete parts/lines under the old (combined) lines.
-                query += $"UPDATE HangerParts SET deleted_at = datetime('now') WHERE hanger_line_gid IN ({inClause});\n";
+                query += $"UPDATE HangerParts SET deleted_at = '{deletedStamp}' WHERE hanger_line_gid IN ({inClause}) AND deleted_at IS NULL;\n";
                 // The parts are soft-deleted in the statement just above, before their lines.
                 query += $"UPDATE HangerLines SET deleted_at = datetime('now') WHERE gid IN ({inClause});\n";
                 // Messages for the old lines are hard-deleted, and the undo step does not bring
@@ -148,7 +150,7 @@ namespace vListData {
                 // Undo: restore old lines, delete the new copy of parts/lines.
                 string undoQuery = "";
                 undoQuery += $"UPDATE HangerLines SET deleted_at = NULL WHERE gid IN ({inClause});\n";
-                undoQuery += $"UPDATE HangerParts SET deleted_at = NULL WHERE hanger_line_gid IN ({inClause});\n";
+                undoQuery += $"UPDATE HangerParts SET deleted_at = NULL WHERE hanger_line_gid IN ({inClause}) AND deleted_at = '{deletedStamp}';\n";
                 // Undo removes the new copies physically, not by soft delete, so no orphaned
                 // typical line is left behind.
                 undoQuery += $"DELETE FROM HangerParts WHERE hanger_line_gid = '{newLineGid}';\n";
