@@ -62,9 +62,8 @@ namespace vListData
 			foreach (DataRow r in dtTags.Rows)
 			{
 				string newGid = Guid.NewGuid().ToString();
-				// This throws if the origin line's name is null, and the caller's catch then
-				// aborts the whole combine.
-				string originLineName = (string)r["line_name"];
+				// A null origin line name is read as an empty string.
+				string originLineName = r["line_name"] != DBNull.Value ? (string)r["line_name"] : "";
 				string pieceName = r["piece_name"] != DBNull.Value ? (string)r["piece_name"] : "";
 				long elementId = (long)r["element_id"];
 				// Written as a raw SQL literal, so each inserted tag starts with no deletion time.
@@ -260,11 +259,14 @@ namespace vListData
 
 				// undo
 				string undo = "";
+				var livePieces = SqlUtils.read("SELECT gid FROM ThreadPieces WHERE line_gid IN (" + idList + ") AND deleted_at IS NULL;");
+				string livePieceList = string.Join(",", livePieces.Rows.Cast<DataRow>().Select(p => "'" + (string)p["gid"] + "'"));
 				// Undo restores the originals and then hard-deletes the new line and its pieces.
 				// The deleted_at values the redo set are cleared, not restored to their earlier
 				// values.
 				undo += "UPDATE ThreadLines SET deleted_at = NULL WHERE gid IN (" + idList + ");\n";
-				undo += "UPDATE ThreadPieces SET deleted_at = NULL WHERE line_gid IN (" + idList + ");\n";
+				if (livePieceList.Length > 0)
+					undo += "UPDATE ThreadPieces SET deleted_at = NULL WHERE gid IN (" + livePieceList + ");\n";
 				undo += "DELETE FROM ThreadPieces WHERE line_gid = '" + newTypicalLineGid + "';\n";
 				undo += "DELETE FROM ThreadLines WHERE gid = '" + newTypicalLineGid + "';\n";
 
