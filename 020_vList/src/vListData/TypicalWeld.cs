@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 namespace vListData {
@@ -204,18 +205,19 @@ ORDER BY d.match_count DESC, wl.line_name;");
                 query += CopyPiecesAndOutlets(sourceLineGid, newLineGid);
 
                 // Delete pieces/outlets/lines under the old (combined) lines.
-                query += $"UPDATE WeldPieces SET deleted_at = datetime('now') WHERE line_gid IN ({inClause});\n";
-                query += $"UPDATE WeldOutlets SET deleted_at = datetime('now') WHERE weld_piece_gid IN (SELECT gid FROM WeldPieces WHERE line_gid IN ({inClause}));\n";
+                string deletedAt = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                query += $"UPDATE WeldPieces SET deleted_at = '{deletedAt}' WHERE line_gid IN ({inClause}) AND deleted_at IS NULL;\n";
+                query += $"UPDATE WeldOutlets SET deleted_at = '{deletedAt}' WHERE weld_piece_gid IN (SELECT gid FROM WeldPieces WHERE line_gid IN ({inClause})) AND deleted_at IS NULL;\n";
                 query += $"UPDATE WeldLines SET deleted_at = datetime('now') WHERE gid IN ({inClause});\n";
                 query += $"DELETE FROM messages WHERE line_gid IN ({inClause});\n";
 
                 // Undo: restore pieces/outlets/lines, delete the new copies of pieces/outlets/lines.
                 string undoQuery = "";
                 undoQuery += $"UPDATE WeldLines SET deleted_at = NULL WHERE gid IN ({inClause});\n";
-                undoQuery += $"UPDATE WeldPieces SET deleted_at = NULL WHERE line_gid IN ({inClause});\n";
+                undoQuery += $"UPDATE WeldPieces SET deleted_at = NULL WHERE line_gid IN ({inClause}) AND deleted_at = '{deletedAt}';\n";
                 // Outlets are restored through the same line_gid subquery that was used when they
                 // were deleted.
-                undoQuery += $"UPDATE WeldOutlets SET deleted_at = NULL WHERE weld_piece_gid IN (SELECT gid FROM WeldPieces WHERE line_gid IN ({inClause}));\n";
+                undoQuery += $"UPDATE WeldOutlets SET deleted_at = NULL WHERE weld_piece_gid IN (SELECT gid FROM WeldPieces WHERE line_gid IN ({inClause})) AND deleted_at = '{deletedAt}';\n";
                 // The new outlets are removed before their pieces, because this subquery finds the
                 // outlets through the new pieces.
                 undoQuery += $"DELETE FROM WeldOutlets WHERE weld_piece_gid IN (SELECT gid FROM WeldPieces WHERE line_gid = '{newLineGid}');\n";
