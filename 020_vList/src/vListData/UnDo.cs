@@ -71,8 +71,9 @@ namespace vListData
 
 
             }
-             // A new change does not clear the redo stack, so an old redo can still be replayed
+             // A new change clears the redo stack for this tab, so an old redo cannot be replayed
              // after later edits.
+             redoQ[tab].Clear();
              undoQ [tab].Push(item);
         }
 
