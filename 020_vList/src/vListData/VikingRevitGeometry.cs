@@ -130,8 +130,8 @@ namespace vListData
         /// </summary>
         public void bulkInsert(ConcurrentBag<ExtractedGeometry> extractedGeometries, ConcurrentBag<SimpleDuplicatedGeometry> simpleDuplicatedGeometries)
         {
-            // Both try blocks log their errors without rethrowing, and Commit below runs after
-            // both of them.
+            // Both try blocks log their errors without rethrowing. A failure in the first one
+            // rolls the transaction back; otherwise Commit below runs after both of them.
             using (var trans = table.vListPojectSqlConnection.BeginTransaction())
             {
                 try
@@ -218,6 +218,8 @@ namespace vListData
                 catch (Exception ex)
                 {
                     log.fatal(log.eApp.vListDesign3d, "vikingRevitGeometryElements insert error:" + ex.Message);
+                    trans.Rollback();
+                    return;
                 }
 
                 try
@@ -226,8 +228,12 @@ namespace vListData
                     // above.
                     var insertEGs = new List<string>();
                     var dgValues = new List<string>();
+                    var dIds = new List<long>();
+                    var deIds = new List<long>();
                     foreach (var sdg in simpleDuplicatedGeometries)
                     {
+                        dIds.Add(sdg.dg.Id);
+                        deIds.Add(sdg.eg.Id);
                         var insertMesh = "('" + sdg.eg.Id.ToString() + "','" + sanitize(sdg.eg.FamilyName) + "','" + sanitize(sdg.eg.FamilyTypeName) + "','" + sdg.eg.FamilyType.ToString() + "','" + sdg.eg.FittingType.ToString() + "')";
                         insertEGs.Add(insertMesh);
 
@@ -241,6 +247,17 @@ namespace vListData
     + "','" + sdg.dg.Offset.X.ToString(CultureInfo.InvariantCulture) + "','" + sdg.dg.Offset.Y.ToString(CultureInfo.InvariantCulture) + "','" + sdg.dg.Offset.Z.ToString(CultureInfo.InvariantCulture) + "')";
 
                         dgValues.Add(dgval);
+                    }
+
+                    // Existing rows for the duplicate ids are removed before reinserting them.
+                    if (dIds.Count > 0)
+                    {
+                        using (var cmd = new SQLiteCommand(table.vListPojectSqlConnection))
+                        {
+                            cmd.CommandText = $"DELETE FROM vikingRevitGeometryDuplicates WHERE element_id IN ({string.Join(",", dIds)});";
+                            cmd.CommandText += $"DELETE FROM vikingRevitGeometryElements WHERE element_id IN ({string.Join(",", deIds)});";
+                            cmd.ExecuteNonQuery();
+                        }
                     }
 
                     if (dgValues.Count > 0)
