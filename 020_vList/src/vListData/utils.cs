@@ -93,13 +93,15 @@ internal static class utils {
         } else {
 
             if (lastName.Length < 3) {
-                return lastName.Substring(0, lastName.Length - 1) + (char)(aaa + 1) + aaa + aaa;
+                return lastName.Substring(0, lastName.Length - 2) + (char)(aaa + 1) + aaa + aaa;
             }
 
             char prev2 = lastName[lastName.Length - 3];
 
             if (prev2 >= aaa && prev2 < zzz) {
                 return lastName.Substring(0, lastName.Length - 3) + (char)(prev2 + 1) + aaa + aaa;
+            } else if (prev2 != zzz) {
+                return lastName.Substring(0, lastName.Length - 2) + (char)(aaa + 1) + aaa + aaa;
             }
 
             // Three or more wrapping characters only carry two places, e.g. "199" gives "1000".
