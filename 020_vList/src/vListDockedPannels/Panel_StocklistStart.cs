@@ -83,6 +83,8 @@ namespace vListDockedPannels{
         }
         
         private void eventsOn(){
+            btnOk.Click -= BtnOk_Click;
+            btnCancel.Click -= BtnCancel_Click;
             btnOk.Click += BtnOk_Click;
             btnCancel.Click += BtnCancel_Click;
         }
@@ -116,10 +118,12 @@ namespace vListDockedPannels{
             configNameSpace.config_vList.StockListTraceBreakOnPipeType = btnBreakOnPipeType.Selected;
             configNameSpace.config_vList.StockListTraceBreakAboveSize = btnBreakAboveSize.Selected;
             configNameSpace.config_vList.StockListTraceBreakBelowSize = btnBreakBelowSize.Selected;
-            // The casts need a selected size in each combo box; with no selection SelectedValue is
-            // null and the unboxing throws.
-            configNameSpace.config_vList.StockListTraceBreakAboveSizeV = (double)cbxBreakAboveSize.SelectedValue;
-            configNameSpace.config_vList.StockListTraceBreakBelowSizeV = (double)cbxBreakBelowSize.SelectedValue;
+            // The casts need a selected size in each combo box; with no selection the saved size
+            // is kept.
+            if (cbxBreakAboveSize.SelectedValue != null)
+                configNameSpace.config_vList.StockListTraceBreakAboveSizeV = (double)cbxBreakAboveSize.SelectedValue;
+            if (cbxBreakBelowSize.SelectedValue != null)
+                configNameSpace.config_vList.StockListTraceBreakBelowSizeV = (double)cbxBreakBelowSize.SelectedValue;
 
             // Marked as processing before the trace starts; every early exit below must reset it
             // to false.
