@@ -54,6 +54,8 @@ namespace vListLocationManager.tabs
       DataGridBoundColumn buc = (DataGridBoundColumn)e.Column;
       string targetName = ((Binding)buc.Binding).Path.Path;
 
+      if (e.EditAction == DataGridEditAction.Cancel) return;
+
       // Trimmed text is what gets stored, so "  Shop A " is saved as "Shop A".
       var targetUpdate = ((TextBox)e.EditingElement).Text.Trim();
 
@@ -179,8 +181,9 @@ namespace vListLocationManager.tabs
 
     private void BtnDelete_MouseDown(object sender, MouseButtonEventArgs e)
     {
-      // Unlike the copy handler, only the delete call is inside the try, so a missing current row
-      // throws out of this handler.
+      // Unlike the copy handler, only the delete call is inside the try; with no current row
+      // nothing is done.
+      if (!(dgvMappings.CurrentItem is DataRowView)) return;
       System.Data.DataRow drv = ((DataRowView)dgvMappings.CurrentItem).Row;
 
       if (MsgBox.Show("Are you sure you want to delete " + drv["name"].ToString() + "?", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Information) == System.Windows.Forms.DialogResult.Yes)
