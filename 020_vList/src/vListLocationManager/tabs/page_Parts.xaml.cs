@@ -78,8 +78,7 @@ namespace vListLocationManager.tabs
 
         private void Page_Parts_KeyDown(object sender, KeyEventArgs e)
         {
-            // Shift+F12 toggles bShowAll, but localize() here never reads it, so the Gid columns
-            // keep their markup visibility.
+            // Shift+F12 toggles bShowAll, and localize() shows or hides the Gid columns to match.
             if (e.Key == Key.F12)
                 if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
                 {
@@ -185,6 +184,8 @@ namespace vListLocationManager.tabs
 
             hdrComponentPartGid.Header = "Part Gid";
             hdrPartNumberGid.Header = "Part Number Gid";
+            hdrComponentPartGid.Visibility = bShowAll ? Visibility.Visible : Visibility.Collapsed;
+            hdrPartNumberGid.Visibility = bShowAll ? Visibility.Visible : Visibility.Collapsed;
 
             lblCat.Text = "Category";
             lblSub.Text = "Subcategory";
@@ -240,7 +241,8 @@ namespace vListLocationManager.tabs
         private void cmCopy_Click(object sender, RoutedEventArgs e)
         {
             // SortMemberPath is the bound column name and indexes the DataRow; with no current
-            // cell this throws.
+            // cell there is nothing to copy.
+            if (dgvMappings.CurrentColumn == null || !(dgvMappings.CurrentCell.Item is DataRowView)) return;
             var colName = dgvMappings.CurrentColumn.SortMemberPath;
             Clipboard.SetText(((DataRowView)dgvMappings.CurrentCell.Item).Row[colName].ToString());
         }
