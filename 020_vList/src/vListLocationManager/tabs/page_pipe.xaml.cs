@@ -90,8 +90,10 @@ public partial class Page_Pipe
             var valNew = ((TextBox)e.EditingElement).Text;
             var valOld = ((DataRowView)e.Row.Item).Row[columnName];
 
-            // The new text is written for every edit action, including a cancelled edit; any
-            // exception cancels the edit instead of reaching the grid.
+            // The new text is written only for a committed edit; any exception cancels the edit
+            // instead of reaching the grid.
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             partNumbers.setLineFieldValue(row, columnName, (string)valNew);
         }
         catch
@@ -188,7 +190,7 @@ public partial class Page_Pipe
         if (actionName == "FitCat")
         {
             table.config.SubFits = partNumbers.getPartSubCategories(table.config.FitCat);
-            table.config.FitCom = "All";
+            table.config.FitSub = table.config.FitCom = "All";
         }
 
         if (actionName == "FitSub")
@@ -229,7 +231,9 @@ public partial class Page_Pipe
 
     private void cmCopy_Click(object sender, RoutedEventArgs e)
     {
-        // SortMemberPath holds the bound column name. With no current cell this throws.
+        // SortMemberPath holds the bound column name. With no current cell nothing is copied.
+        if (dgvMappings.CurrentColumn == null)
+            return;
         var colName = dgvMappings.CurrentColumn.SortMemberPath;
         Clipboard.SetText(((DataRowView)dgvMappings.CurrentCell.Item).Row[colName].ToString());
     }
