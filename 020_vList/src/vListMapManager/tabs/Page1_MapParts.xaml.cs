@@ -112,6 +112,7 @@ public partial class Page1_MapParts : Page
 
     private void Page_Loaded(object sender, RoutedEventArgs e)
     {
+        eventsOn();
         localize();
         reloadDataGrid();
     }
@@ -119,6 +120,7 @@ public partial class Page1_MapParts : Page
 
     private void Page_Unloaded(object sender, RoutedEventArgs e)
     {
+        eventsOff();
     }
 
     #endregion
