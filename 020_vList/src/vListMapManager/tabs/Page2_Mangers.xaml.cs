@@ -17,8 +17,8 @@ namespace vListMapManager.tabs
   public partial class Page2_Mangers : Page
   {
     /// <summary>
-    /// Subscriptions are made here, not on Loaded, so they stay attached for the page's lifetime;
-    /// Page_Unloaded does not detach them.
+    /// Subscriptions are made here and again on Loaded;
+    /// Page_Unloaded detaches them so the static event does not hold the page.
     /// </summary>
     public Page2_Mangers()
     {
@@ -101,6 +101,7 @@ namespace vListMapManager.tabs
 
     private void Page_Loaded(object sender, RoutedEventArgs e)
     {
+      eventsOn();
       localize();
       reloadDataGrid();
 
@@ -110,6 +111,7 @@ namespace vListMapManager.tabs
 
     private void Page_Unloaded(object sender, RoutedEventArgs e)
     {
+      eventsOff();
     }
 
     public void localize()
