@@ -19,7 +19,8 @@ namespace vListProgramConfiguration.frames
         {
             InitializeComponent();
             localize();
-            eventsOn();
+            Loaded += (s, e) => eventsOn();
+            Unloaded += (s, e) => vList.helpers.fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
         }
         private void localize()
         {
@@ -45,6 +46,7 @@ namespace vListProgramConfiguration.frames
         }
         private void eventsOn()
         {
+            vList.helpers.fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
             vList.helpers.fileManager.projectChangedEvent += FileManager_projectChangedEvent;
         }
         /// <summary>
