@@ -21,6 +21,8 @@ namespace vListProgramConfiguration.frames
             InitializeComponent();
             localize();
             eventsOn();
+            Loaded += (s, e) => eventsOn();
+            Unloaded += (s, e) => vList.helpers.fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
         }
         private void localize()
         {
@@ -39,6 +41,7 @@ namespace vListProgramConfiguration.frames
         }
         private void eventsOn()
         {
+            vList.helpers.fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
             vList.helpers.fileManager.projectChangedEvent += FileManager_projectChangedEvent;
         }
         private static void BtnOpen_MouseUp(object sender, MouseButtonEventArgs e)
