@@ -95,7 +95,7 @@ public partial class Page1_Program : Page
 
     public void localize()
     {
-        lblPipeDetails.ToolTip = lblPipeDetails.ToolTip =
+        lblPipeDetails.ToolTip = btnPipDetails.ToolTip =
             "Show additional columns in grids";
         lblPipeDetails.Text = res.Str("Show all columns");
         btnPipDetails.Selected = configNameSpace.config_vList.showAllColumns;
