@@ -95,6 +95,8 @@ namespace vListWizard
 
         private void BtnNext_Click(object sender, EventArgs e)
         {
+            if (cbxCom.SelectedValue == null)
+                return;
             selectedHangerKitGid = (string)cbxCom.SelectedValue;
             // Saves the mapping for this family and type so the chosen kit can be found for them
             // later.
