@@ -37,8 +37,8 @@ namespace vListWizard
             }
             currentPipeLine = (InterfacePaths)extraData;
             frameCreateLines.Source = new Uri("../../frames/frame createLines.xaml", UriKind.Relative);
-            // The event is static, so removing before adding keeps each new page from stacking
-            // another handler.
+            // The event is static, so the handler is detached when the page unloads and
+            // attached again when it loads.
             vWizard.wizardEvent -= VWizard_wizardEvent;
             vWizard.wizardEvent += VWizard_wizardEvent;
         }
@@ -67,11 +67,13 @@ namespace vListWizard
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-
+            vWizard.wizardEvent -= VWizard_wizardEvent;
+            vWizard.wizardEvent += VWizard_wizardEvent;
         }
 
         private void Window_UnLoaded(object sender, RoutedEventArgs e)
         {
+            vWizard.wizardEvent -= VWizard_wizardEvent;
         }
     }
 }
