@@ -106,7 +106,7 @@ namespace vListWizard
                         vListData.table.config.SubFits = vListData.table.components.getGetCouplings(vListData.table.config.FitCat);
                         vListData.table.config.FitCom = vListData.table.config.FitPart = "";
                     }
-                    else vListData.table.config.FitCat = null;
+                    else vListData.table.config.SubFits = null;
                     break;
                 case "FitSub":
                     if (vListData.table.config.FitSub != "")
