@@ -51,7 +51,7 @@ namespace vListWizard
 
         private void btnNext_Click(object sender, EventArgs e)
         {
-            vListData.table.componentKeyPad.cacheReset(vListData.SubCategory.eSubCategoryType.ThreadPipe);
+            vListData.table.componentKeyPad.cacheReset(vListData.SubCategory.eSubCategoryType.WeldPipe);
 
             this.parent.close();
         }
