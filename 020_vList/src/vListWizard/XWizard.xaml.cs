@@ -100,6 +100,7 @@ namespace vListWizard
         private void XWizard_Closed(object sender, EventArgs e)
         {
             DalsaVia.appInfo.wizardWindow = null;
+            vList.helpers.fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
 
             res.normalCursor(true);
         }
@@ -115,7 +116,7 @@ namespace vListWizard
 
             DalsaVia.appInfo.wizardWindow = new vWizard
             {
-                Visibility = Visibility.Visible
+                Visibility = modal ? Visibility.Hidden : Visibility.Visible
             };
 
             // Activate runs before Show or ShowDialog below.
