@@ -142,6 +142,11 @@ namespace vListWizard
                 else
                 if (cbx.Visibility == Visibility.Visible)
             {
+                if (cbx.SelectedValue == null)
+                {
+                    this.eventsOn();
+                    return;
+                }
                 bulkChangeInfo.newValue = cbx.Text;
                 bulkChangeInfo.newGid = cbx.SelectedValue.ToString();
             }
