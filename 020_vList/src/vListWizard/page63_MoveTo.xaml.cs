@@ -43,7 +43,7 @@ namespace vListWizard
         }
         private void ValText_LostFocus(object sender, RoutedEventArgs e)
         {
-            BtnNext_Click(sender, null);
+            moveToInfo.lineTo = valTo.Text;
         }
         private void BtnNext_Click(object sender, EventArgs e) {
             // A blank target stops the copy only while the box is shown. For hanger parts the box
