@@ -201,10 +201,11 @@ namespace vListWizard
                             {
                                 var isBush = table.components.isBushing(table.config.FitCom);
                                 // The second fitting reads component_part_gid and make_on from the
-                                // caller's row; a missing row or column, or a value that is not a
-                                // string, throws here.
-                                var inPart = (string)args.dr["component_part_gid"];
-                                var make_on = (string)args.dr["make_on"];
+                                // caller's row; a database null is read as an empty string, and a
+                                // missing row or column, or another value that is not a string,
+                                // throws here.
+                                var inPart = args.dr["component_part_gid"] is DBNull ? "" : (string)args.dr["component_part_gid"];
+                                var make_on = args.dr["make_on"] is DBNull ? "" : (string)args.dr["make_on"];
                                 table.config.PartFits =
                                     table.componentHangerKits.getPartsForComponentBushing(
                                         table.config.FitCom,
