@@ -83,7 +83,7 @@ namespace vListWizard
                     table.config.hSubPipes = table.subCategory.getSubCategoryPipes (table.config.PipeCat);
                     // Each level clears every pick below it, so no part stays selected under a
                     // parent it does not belong to.
-                    table.config.PipeCom = table.config.PipePart = "";
+                    table.config.PipeSub = table.config.PipeCom = table.config.PipePart = "";
                     break;
 
                 case "PipeSub":
