@@ -53,6 +53,7 @@ namespace CefSharp
 
     public interface IBrowser
     {
+        bool IsPopup { get; }
         void CloseBrowser(bool forceClose);
     }
 

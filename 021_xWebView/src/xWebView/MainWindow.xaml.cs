@@ -199,7 +199,7 @@ namespace xWebView
 
             public void OnDownloadUpdated(IWebBrowser chromiumWebBrowser, IBrowser browser, DownloadItem downloadItem, IDownloadItemCallback callback)
             {
-                if(downloadItem.IsComplete || downloadItem.IsCancelled) browser.CloseBrowser(true);
+                if((downloadItem.IsComplete || downloadItem.IsCancelled) && browser.IsPopup) browser.CloseBrowser(true);
             }
         }
     }
