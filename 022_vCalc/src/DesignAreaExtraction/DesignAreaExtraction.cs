@@ -50,6 +50,10 @@ namespace DesignAreaExtraction
         public ExtractionResultSet getFromExistingElement()
         {
             FilledRegion filled_region = (FilledRegion)appInfo.rt.doc.GetElement(GetElementId.createElementId(vCalcData.table.designAreas.FilledRegionId));
+            if (filled_region == null)
+            {
+                return null;
+            }
             extractRegionData(filled_region);
             updateDesignArea();
 
@@ -209,6 +213,8 @@ namespace DesignAreaExtraction
         {
             Dictionary<long, sprinklerInfo> sprs = buildSprinklers();
 
+            if (sprs.Count == 0) return;
+
             // Detect sprinkler mixture
             SprinklerMixtureResult mixResult = SprinklerFilterHelper.DetectMixtures(sprs);
 
@@ -352,7 +358,7 @@ namespace DesignAreaExtraction
 
             PointInPoly.UVArray points = new PointInPoly.UVArray(pointList);
 
-            Autodesk.Revit.DB.ElementId lvlId1 = appInfo.rt.doc.ActiveView.GenLevel.Id;
+            Autodesk.Revit.DB.ElementId lvlId1 = appInfo.rt.doc.ActiveView.GenLevel != null ? appInfo.rt.doc.ActiveView.GenLevel.Id : Autodesk.Revit.DB.ElementId.InvalidElementId;
 
             ret.sprinklers = new List<Element>();
 
