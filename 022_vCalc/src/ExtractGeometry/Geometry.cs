@@ -172,13 +172,16 @@ namespace ExtractGeometry
                     foreach (ElementId curtainPanelId in ids)
                     {
                         Element panel = doc.GetElement(curtainPanelId);
-                        geometries.Add(panel.get_Geometry(opt));
+                        if (panel != null)
+                            geometries.Add(panel.get_Geometry(opt));
                     }
                 }
             }
 
             foreach (GeometryElement geo in geometries)
             {
+                if (geo == null)
+                    continue;
                 foreach (GeometryObject obj in geo)
                 {
                     List<Solid> solids = new List<Solid>();
