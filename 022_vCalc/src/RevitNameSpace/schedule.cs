@@ -166,7 +166,7 @@ namespace RevitNameSpace
             section.SetCellText(rowIndex, 0, Title);
 
             section.SetColumnWidth(rowIndex, pageWidth);
-            section.SetCellStyle(styleLeft);
+            section.SetCellStyle(rowIndex, 0, styleTitle);
         }
 
         private static void addRow(TableSectionData section, TableCellStyle style, string desc)
