@@ -1284,6 +1284,10 @@ namespace RevitTraceUtils
             foreach (Connector original_connector in current_process.connectors)
             {
                 Connector next_connector = getNextConnector(original_connector);
+                if (next_connector == null)
+                {
+                    continue;
+                }
                 // A transition directly on an outlet is skipped so that the element beyond it is
                 // classified.
                 if (next_connector.Owner.isTransition())
@@ -1448,7 +1452,7 @@ namespace RevitTraceUtils
         private bool processSingleEndConnector(ConnectionSet next_process)
         {
             Connector next_connector = getNextConnector(current_process.connectors[0]);
-            bool is_terminal = next_process.owner.isSprinkler();
+            bool is_terminal = next_process != null && next_process.owner.isSprinkler();
             bool is_first_pipe_element = current_process.type == SystemComponent.Main && this.pipe_type == null;
 
             // For flex, the first fitting with a positive flex length is written to the element's
@@ -1478,7 +1482,7 @@ namespace RevitTraceUtils
             // A break that is not a sprinkler and not the first pipe closes this section. A
             // significant fitting goes to whichever side is smaller: here when the next inlet is
             // larger, and otherwise to the new section.
-            if (!validPassthru(next_connector) && !is_terminal && !is_first_pipe_element)
+            if (next_process != null && !validPassthru(next_connector) && !is_terminal && !is_first_pipe_element)
             {
                 processEndElement();
                 
