@@ -461,8 +461,8 @@ namespace RevitUtilsNameSpace
 
         }
         /// <summary>
-        /// Deletes every recorded tag in the active view. Keys are matched by the separator plus
-        /// view id, so a view id that ends another view's id also matches.
+        /// Deletes every recorded tag in the active view. Keys are matched by ending with the
+        /// separator plus view id.
         /// </summary>
         internal static void removeTags()
         {
@@ -478,7 +478,7 @@ namespace RevitUtilsNameSpace
                     {
                         try
                         {
-                            if (!key.Contains(configHA.qtyIdxSeperator + GetElementId.getElementId(vAppInfo.appInfo.rt.doc.ActiveView.Id).ToString())) continue;
+                            if (!key.EndsWith(configHA.qtyIdxSeperator + GetElementId.getElementId(vAppInfo.appInfo.rt.doc.ActiveView.Id).ToString())) continue;
                             ElementId id = GetElementId.createElementId(Tags.dTags[key]);
                             removedKeys.Add(key);
                             vAppInfo.appInfo.rt.doc.Delete(id);
