@@ -77,7 +77,11 @@ namespace StartPage.frames {
                 this.Dispatcher.Invoke(() => {
                     gotNews();
                 }, System.Windows.Threading.DispatcherPriority.Normal);
-            } catch { }
+            } catch {
+                this.Dispatcher.BeginInvoke(new Action(() => {
+                    txtAllNews.Text = ZenbeRel.res.Str("To see more news click here");
+                }));
+            }
         }
         /// <summary>
         /// One handler serves all three slots and picks the item by the grid's name. A missing item
