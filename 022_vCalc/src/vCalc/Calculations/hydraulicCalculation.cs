@@ -194,19 +194,19 @@ namespace vCalc.Calculations
 					{
 						if (calcType == eCalcType.NoPeak) {
 
-							// Reports only the Seconds component, so a 75.3 s run prints as "15.30
+							// Reports whole elapsed seconds, so a 75.3 s run prints as "75.30
 							// seconds".
-							elapsedTime = string.Format("{0} iterations  {1:00}.{2:00} seconds ", ret, ts.Seconds, (ts.Milliseconds / 10));
+							elapsedTime = string.Format("{0} iterations  {1:00}.{2:00} seconds ", ret, (int)ts.TotalSeconds, (ts.Milliseconds / 10));
 						}
 						else if(calcType == eCalcType.OptimizationPressure || calcType == eCalcType.OptimizationVelocity) {
 							// Optimisation rewrites pipe sizes in the project file, so pipes are
 							// re-read; here ret is the count of changed pipes.
 							vCalcData.table.pipes.read();
-							elapsedTime = string.Format("Pipe system was optimized. {0} pipes changed. {1:00}.{2:00} seconds ", ret, ts.Seconds, (ts.Milliseconds / 10));
+							elapsedTime = string.Format("Pipe system was optimized. {0} pipes changed. {1:00}.{2:00} seconds ", ret, (int)ts.TotalSeconds, (ts.Milliseconds / 10));
 						}
 						else {
 
-							elapsedTime = string.Format("Peaked calculation {0} iterations  {1:00}.{2:00} seconds ", ret, ts.Seconds, (ts.Milliseconds / 10));
+							elapsedTime = string.Format("Peaked calculation {0} iterations  {1:00}.{2:00} seconds ", ret, (int)ts.TotalSeconds, (ts.Milliseconds / 10));
 						}
 						// Success from the solver can still be downgraded to warnings if sprinkler
 						// flow checks fail.
@@ -214,6 +214,7 @@ namespace vCalc.Calculations
 					}
 					else // failure
 					{
+						strMsg = "";
 						// log warnings received by the solver
 						if (ret <= -1000)
 						{
@@ -250,8 +251,8 @@ namespace vCalc.Calculations
 						{
 							vCalcData.table.messages.log(Messages.eNumber.eNoCalc);
 						}
-						// strMsg is static and only set for data errors, so other failures log the
-						// last data-error text, or an empty one.
+						// strMsg is cleared above and only set for data errors, so other failures
+						// log an empty one.
 						log.warn(log.eApp.calc, strMsg);
 						// set the state
 						calcStateValue = eCalcStatus.warnings;
