@@ -104,6 +104,7 @@ namespace vCalc.Dialogs
             Activated += PromptForScheule_Activated;
             MouseMove += PromptForScheule_MouseMove;
             res.localizationEvent += localize;
+            Closed += (s, e) => res.localizationEvent -= localize;
 
         }
 
