@@ -137,7 +137,7 @@ namespace vCalc.Dialogs
 			/*
 			 * Jump to the source wizard page
 			 */
-			btnDesignArea.Selected = false;
+			btnSource.Selected = false;
 			this.Close();
 			if (appInfo.wizardWindow == null) { appInfo.wizardWindow = new vWizard(); }
 			appInfo.wizardWindow.goToPage(vWizard.PageId.p10_Source);
@@ -170,6 +170,7 @@ namespace vCalc.Dialogs
 		}
 		private void Page_Unloaded(object sender, RoutedEventArgs e)
 		{
+			eventsOff();
 		}
 		private void bindControls()
 		{
