@@ -73,7 +73,7 @@ namespace vCalc
             {
                 if (System.Environment.GetCommandLineArgs()[1].ToUpper().StartsWith("TEST"))
                 {
-                    BelsaVia.log.info(BelsaVia.log.eApp.vCalc, "Run a test command line=" + System.Environment.GetCommandLineArgs()?.ToString() + "=");
+                    BelsaVia.log.info(BelsaVia.log.eApp.vCalc, "Run a test command line=" + string.Join(" ", System.Environment.GetCommandLineArgs()) + "=");
                     vCalc.Testing.Tests.run();
                     
                 }
@@ -119,7 +119,7 @@ namespace vCalc
 
         private void MainWindow_StateChanged(object? sender, EventArgs e)
         {
-            isMinimized = this.WindowState != WindowState.Minimized;
+            isMinimized = this.WindowState == WindowState.Minimized;
         }
 
         private void MainWindow_Drop(object sender, DragEventArgs e)
