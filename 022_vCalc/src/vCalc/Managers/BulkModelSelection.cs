@@ -198,9 +198,9 @@ namespace vCalc.Managers
 
                 }
             }
-            // If no selected pipe could be read, the previous ids string and shown values are left
-            // as they were.
-            if (list_pipe_ids.Count== 0) return;
+            // If no selected pipe could be read, the ids string is cleared and the shown values
+            // are left as they were.
+            if (list_pipe_ids.Count== 0) { selected_pipes = ""; return; }
             // Ids are joined with commas, e.g. pipes 12, 15 and 40 give "12,15,40"; the length,
             // delete and direction actions take this string rather than the dictionary.
             selected_pipes = string.Join(",", list_pipe_ids);
