@@ -353,6 +353,17 @@ namespace vCalc.Managers {
 			// Clears the shared window reference so the next open creates a new window.
 			this.Hide();
 			MainWindow.componentManagerWindow = null;
+			res.localizationEvent -= new res.localizationEventDelegate(localize);
+			fileManager.projectChangedEvent -= new fileManager.projectChangedDelegate(FileManager_projectChangedEvent);
+			Category.categoryChangedEvent -= new Category.categoryChangedEventChangedEventDelegate(Category_categoryChangedEvent);
+			CategoryMember.categoryMemberChangedEvent -= new CategoryMember.categoryMemberChangedEventChangedEventDelegate(CategoryMember_categoryMemberChangedEvent);
+			Components.componentChangedEvent -= new Components.componentChangedEventChangedEventDelegate(Components_componentChangedEvent);
+			Curves.curvesChangedEvent -= new Curves.curvesChangedEventChangedEventDelegate(Curves_curvesChangedEvent);
+			Map.mapChangedEvent -= new Map.mapChangedEventDelegate(Map_mapChangedEvent);
+			tabs.tab02_Pipe.tab02CellChanged -= new tabs.tab02_Pipe.tab02CellChangedEventDelegate(Tab02_Pipe_tab02CellChanged);
+			Page07_Mappings.Page07_MappingsCellChanged -= new Page07_Mappings.Page07_MappingsChangedEventDelegate(Page07_Mappings_Page07_MappingsCellChanged);
+			vMergeCommon.MergeTable.mergeApplyEvent -= new vMergeCommon.MergeTable.MergeApplyEventDelegate(MergeApply_mergeApplyEvent);
+			ConvertMetricImperial.massSystemChangedEvent -= new ConvertMetricImperial.massSystemChangedEventDelegate(ComponentMgr_massSystemChangedEvent);
 		}
 
 		private void Page_Loaded(object sender, RoutedEventArgs e) {
@@ -1174,7 +1185,7 @@ namespace vCalc.Managers {
 					cbxFittingId.Visibility = lblFittingId.Visibility = Visibility.Visible;
 					lblCheckValve.Visibility = btnCheckValve.Visibility = Visibility.Visible;
 					tabMap.Visibility = Visibility.Visible;
-					if (tabAll.SelectedIndex != 2 && tabAll.SelectedIndex != 6) { tabAll.SelectedIndex = 0; }
+					if (tabAll.SelectedIndex != 3 && tabAll.SelectedIndex != 6) { tabAll.SelectedIndex = 0; }
 					lblCFactor.Visibility = txtCFactor.Visibility = lblRough.Visibility = lblRoughUnits.Visibility = txtRough.Visibility = lblDryPipe.Visibility = btnDryPipe.Visibility = Visibility.Collapsed;
 					lblShortHand.Visibility = txtShortHand.Visibility = Visibility.Visible;
 
@@ -1219,7 +1230,7 @@ namespace vCalc.Managers {
 					tabMap.Visibility = Visibility.Visible;
 					cbxFittingId.Visibility = lblFittingId.Visibility = Visibility.Visible;
 					lblCheckValve.Visibility = btnCheckValve.Visibility = Visibility.Visible;
-					if (tabAll.SelectedIndex != 0 && tabAll.SelectedIndex != 6) { tabAll.SelectedIndex = 0; }
+					if (tabAll.SelectedIndex != 1 && tabAll.SelectedIndex != 6) { tabAll.SelectedIndex = 0; }
 					lblCFactor.Visibility = txtCFactor.Visibility = lblRough.Visibility = lblRoughUnits.Visibility = txtRough.Visibility = lblDryPipe.Visibility = btnDryPipe.Visibility = Visibility.Collapsed;
 					lblShortHand.Visibility = txtShortHand.Visibility = Visibility.Visible;
 					hdrEQL.Header = string.Format(res.Str("EQL [{0}]"), ConvertMetricImperial.strFeet);
@@ -1323,20 +1334,20 @@ namespace vCalc.Managers {
 				// Yes removes every existing point of the current eqlCurve before the new three
 				// are inserted. No keeps the old points and appends the new three.
 				table.curves.deleteChildrenOfEqlCurve(table.eqlCurve.GID);
-				// The pressure and flow values are used as the controls hold them, in whatever
-				// unit system the controls show.
-				double rPressurePsi = numPressure.Value;
-				double rFlowGpm = numFlow.Value;
-				double churn = numChurn.Value;
-
-				// The three points form the NFPA-style pump curve: churn pressure at zero flow,
-				// rated pressure at rated flow, and 65% of rated pressure at 150% of rated flow.
-				// For example, 100 psi rated, 200 gpm rated and 110% churn give (0, 110), (200,
-				// 100) and (300, 65).
-				table.curves.insert(table.eqlCurve.GID, 0, rPressurePsi * (churn / 100.0), true);
-				table.curves.insert(table.eqlCurve.GID, rFlowGpm, rPressurePsi, true);
-				table.curves.insert(table.eqlCurve.GID, (rFlowGpm * 1.5), rPressurePsi * 0.65, true);
 			}
+			// The pressure and flow values are used as the controls hold them, in whatever
+			// unit system the controls show.
+			double rPressurePsi = numPressure.Value;
+			double rFlowGpm = numFlow.Value;
+			double churn = numChurn.Value;
+
+			// The three points form the NFPA-style pump curve: churn pressure at zero flow,
+			// rated pressure at rated flow, and 65% of rated pressure at 150% of rated flow.
+			// For example, 100 psi rated, 200 gpm rated and 110% churn give (0, 110), (200,
+			// 100) and (300, 65).
+			table.curves.insert(table.eqlCurve.GID, 0, rPressurePsi * (churn / 100.0), true);
+			table.curves.insert(table.eqlCurve.GID, rFlowGpm, rPressurePsi, true);
+			table.curves.insert(table.eqlCurve.GID, (rFlowGpm * 1.5), rPressurePsi * 0.65, true);
 		}
 
 		void Curves_curvesChangedEvent(string actionName, string gid) {
@@ -1580,7 +1591,7 @@ namespace vCalc.Managers {
 				new LinearAxis {
 					Position = AxisPosition.Bottom,
 					Title = res.Str( "Flow (" + ConvertMetricImperial.strGpm + ")" ),
-					Minimum = lowX > 10.0 ? lowX * 0.9 : 0.0,
+					Minimum = lowX < 0.0 ? lowX * 1.1 : 0.0,
 					Maximum = highX * 1.1,
 					MajorStep = dXstep,
 					MinorTickSize = 0
@@ -1591,7 +1602,7 @@ namespace vCalc.Managers {
 				new LinearAxis {
 					Position = AxisPosition.Left,
 					Title = res.Str("Pressure (" + ConvertMetricImperial.strPsi + ")"),
-					Minimum = lowY > 10.0 ? lowY * 0.9 : 0.0,
+					Minimum = lowY < 0.0 ? lowY * 1.1 : 0.0,
 					Maximum = highY * 1.1,
 					MajorStep = dYstep,
 					MinorTickSize = 0
