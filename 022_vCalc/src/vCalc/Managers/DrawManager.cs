@@ -452,7 +452,7 @@ namespace vCalc.Managers
 
                 roofs.Children.Add(gm3d);
 
-                if (!update)
+                if (!update || !mainView.Children.Contains(roofs3d))
                 {
                     mainView.Children.Add(roofs3d);
                 }
@@ -479,7 +479,7 @@ namespace vCalc.Managers
 
                 walls.Children.Add(gm3d);
 
-                if (!update)
+                if (!update || !mainView.Children.Contains(walls3d))
                 {
                     mainView.Children.Add(walls3d);
                 }
@@ -506,7 +506,7 @@ namespace vCalc.Managers
 
                 ceilings.Children.Add(gm3d);
 
-                if (!update)
+                if (!update || !mainView.Children.Contains(ceilings3d))
                 {
                     mainView.Children.Add(ceilings3d);
                 }
@@ -533,7 +533,7 @@ namespace vCalc.Managers
 
                 floors.Children.Add(gm3d);
 
-                if (!update)
+                if (!update || !mainView.Children.Contains(floors3d))
                 {
                     mainView.Children.Add(floors3d);
                 }
@@ -560,7 +560,7 @@ namespace vCalc.Managers
 
                 windows.Children.Add(gm3d);
 
-                if (!update)
+                if (!update || !mainView.Children.Contains(windows3d))
                 {
                     mainView.Children.Add(windows3d);
                 }
@@ -650,7 +650,7 @@ namespace vCalc.Managers
 
             // The grid is centred at half its width on Y, so it starts at Y = 0 and extends toward
             // +Y.
-            grid.Center = new Point3D(0, grid.Width / 2, 0);
+            grid.Center = new Point3D((high_x + low_x) / 2, grid.Width / 2, 0);
         }
 
         /// <summary>
@@ -989,6 +989,15 @@ namespace vCalc.Managers
                             nodes[eId].setPressure((double)r["end_pressure"], absFlow);
                         }
                     }
+                }
+            }
+
+            foreach (var n in nodes)
+            {
+                if (n.Value.nt == DrawNode.NodeType.SPRINKLER)
+                {
+                    n.Value.setNodeType(DrawNode.NodeType.NODE);
+                    n.Value.setSprinklerFlow(-1);
                 }
             }
 
