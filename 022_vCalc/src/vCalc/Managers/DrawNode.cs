@@ -103,8 +103,8 @@ namespace vCalc.Managers
             updateLabel();
         }
         /// <summary>
-        /// The node is re-added only if it had a pressure before; on the first call it is still
-        /// attached from the constructor.
+        /// A flowing node is re-added only when it is not already attached; on the first call it is
+        /// still attached from the constructor.
         /// </summary>
         public void setPressure(double pressure, bool flowing)
         {
@@ -115,9 +115,10 @@ namespace vCalc.Managers
             {
                 modelGroup.Children.Remove(model);
                 Show = false;
-            } else if(this.has_pressure && flowing) {
+            } else if(flowing) {
                 this.Show = true;
-                this.modelGroup.Children.Add(model);
+                if (!this.modelGroup.Children.Contains(model))
+                    this.modelGroup.Children.Add(model);
             }
             // These are set after the visibility check, so that check still sees the state from
             // the previous call.
