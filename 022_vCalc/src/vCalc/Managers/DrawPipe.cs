@@ -194,7 +194,7 @@ namespace vCalc.Managers
             // A length mismatch takes precedence over flow colouring.
             if (checkLength())
             {
-                model.Material = DrawOptions.PipeThresholdMaterial;
+                model.Material = DrawOptions.InvalidPipeMaterial;
             }
             else
             {
