@@ -209,8 +209,8 @@ public partial class FittingGenerator : Window
                 }
                 
 
-                // processedDir skips a second branch in a direction already given a tee at this
-                // node.
+                // processedDir skips a second branch in a direction already given a tee or cross at
+                // this node.
                 List<string> processedDir = new();
 
                 foreach (DataRow tpp in tempList)
@@ -253,6 +253,7 @@ public partial class FittingGenerator : Window
                     }
                     else if (hasContiguousDirection(pDir, ref directionList))
                     {
+                        processedDir.Add(getOppositeDirection(dst));
                         table.pipes.setQtyIdx(1, fittingGid["C"]);
                     }
                     else
@@ -275,6 +276,7 @@ public partial class FittingGenerator : Window
                             if (!pipesCompleted.Contains(table.pipes.Id))
                             {
                                 pipesCompleted.Add(table.pipes.Id);
+                                processedDir.Add(getOppositeDirection(dst));
                                 table.pipes.setQtyIdx(1, fittingGid["T"]);
                             }
                         }
