@@ -275,8 +275,8 @@ namespace vCalc.Managers
                     long endId;
                     // Flow sign decides which end counts as upstream, so each pipe's upstream node
                     // gets the lower number.
-                    if ((double)row["flow"] < 0)
-                    { //backwards pipe
+                    if ((double)row["flow"] >= 0)
+                    { //forward pipe
                         startId = (long)row["start"];
                         endId = (long)row["end"];
                     }
