@@ -1364,7 +1364,7 @@ namespace vCalc.Managers
                     if (BranchNum == 1)
                     {
                         nodes["BL0"] = new SimpleDrawNode(next_node_id++, "BL0", new Point3D(0, b_offset + 1, main_r_z + 1 * (pgo.tMSLI / 12)), draw_options);
-                        addPipe(nodes[main_peak_node], nodes["BL0"], SimpleDrawPipe.PipeType.MAIN, SimpleDrawPipe.FittingType.NONE);
+                        addPipe(nodes[pipenumber], nodes["BL0"], SimpleDrawPipe.PipeType.MAIN, SimpleDrawPipe.FittingType.NONE);
                     }
 
                     if (BranchNum == pgo.BranchQty)
@@ -1745,7 +1745,7 @@ namespace vCalc.Managers
                 // the remainder starts.
                 long y = 1, z = 1, ne = 1;
 
-                while (y < total_sprig_on_same_branch)
+                while (y < total_sprig_on_same_branch && m_branch_a > 0)
                 {
                     for (int i = 0; i < m_branch_a; i++)
                     {
