@@ -70,9 +70,9 @@ public class ProxyNodeGeneratorOptions : INotifyPropertyChanged
             if (NodeGeneratorOptions.RenameSprinklers != value)
             {
                 NodeGeneratorOptions.RenameSprinklers = value;
-                // This raises a change for a name that no property here has, so bindings to
-                // RenameSprinklers itself are not told of the change.
-                OnPropertyChanged("UseSprinklerPrefix");
+                // This raises a change for RenameSprinklers itself, so bindings to it are told of
+                // the change.
+                OnPropertyChanged();
                 OnPropertyChanged(nameof(SprinklerVisibility));
             }
         }
