@@ -27,6 +27,13 @@ namespace vCalc.Managers
             bindControls();
         }
 
+        private void eventsOff()
+        {
+            res.localizationEvent -= localize;
+            vCalc.helpers.fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            vCalcData.Pipes.pipeChangedEvent -= Pipes_pipeChangedEvent;
+        }
+
         private void eventsOn()
         {
             res.localizationEvent += localize;
@@ -46,12 +53,15 @@ namespace vCalc.Managers
 
         private void Page_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
-
+            eventsOff();
+            eventsOn();
+            localize();
+            bindControls();
         }
 
         private void Page_Unloaded(object sender, System.Windows.RoutedEventArgs e)
         {
-
+            eventsOff();
         }
 
         public void localize(string name = "")
