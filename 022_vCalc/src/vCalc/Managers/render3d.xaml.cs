@@ -356,6 +356,8 @@ namespace vCalc.Managers
             this.Loaded += Render3D_Loaded;
             helpers.fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             vCalcData.DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
+            vCalcData.Pipes.pipeChangedEvent += Pipes_pipeChangedEvent;
+            vCalcData.Sprinklers.sprinklersChanged += Sprinklers_sprinklersChanged;
             BelsaVia.ConvertMetricImperial.massSystemChangedEvent += Render3D_massSystemChangedEvent;
 
             this.Closed += Render3D_Closed;
@@ -808,11 +810,16 @@ namespace vCalc.Managers
             btnCancelDA.Click -= BtnCancelDA_Click;
             btnCreateDA.Click -= BtnCreateDA_Click;
             vCalcData.Pipes.pipeFinishedReadingEvent -= Pipes_pipeFinishedReadingEvent;
+            vCalcData.Pipes.pipeZoomEvent -= Pipes_pipeZoomEvent;
+            vCalcData.NodeNames.bulkRenameEvent -= NodeNames_bulkRenameEvent;
+            vCalcData.NodeNames.nodeZoomEvent -= NodeNames_nodeZoomEvent;
+            helpers.Zoom.elementZoomEvent -= NodeNames_nodeZoomEvent;
             this.Loaded -= Render3D_Loaded;
             this.Closed -= Render3D_Closed;
             BelsaVia.ConvertMetricImperial.massSystemChangedEvent -= Render3D_massSystemChangedEvent;
      
             vCalc.Calculations.hydraulicCalculation.calculationStateChangedEvent -= HydraulicCalculation_calculationStateChangedEvent;
+            vCalcData.Messages.messagesChanged -= Messages_messagesChanged;
         }
         /// <summary>
         /// Any project change closes this view, whatever the flags or action, so it never shows the
@@ -1382,7 +1389,7 @@ namespace vCalc.Managers
             imgShowURL.Visibility = Visibility.Hidden;
             lblMessage.MouseUp -= imgShowMe_MouseUp;
             imgShowURL.MouseUp -= imgShowURL_MouseUp;
-            imgShowMe.MouseUp -= imgShowURL_MouseUp;
+            imgShowMe.MouseUp -= imgShowMe_MouseUp;
             //get and display any showme /video messages.
             if (msgGid != "")
             {
