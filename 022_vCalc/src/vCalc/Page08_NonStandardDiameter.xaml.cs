@@ -37,6 +37,7 @@ namespace vCalc
         /// Nothing in this file reads or writes this map.
         /// </summary>
         public Dictionary<double, long> diameterMapOnlyBad = new Dictionary<double, long>();
+        private bool changingCell;
 
         public Page08_NonStandardDiameter(object obj = null)
         {
@@ -44,6 +45,8 @@ namespace vCalc
             this.InitializeComponent();
             localize();
             eventsOn();
+            this.Loaded += (s, e) => { page08CellChanged -= page08CellChangedEvent; page08CellChanged += page08CellChangedEvent; };
+            this.Unloaded += (s, e) => { page08CellChanged -= page08CellChangedEvent; };
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -66,13 +69,13 @@ namespace vCalc
             res.localizationEvent += new res.localizationEventDelegate(localize);
             this.btnNext.Click += new System.EventHandler(this.BtnNext_Click);
 
-            // Only this subscription has no matching removal, so each constructed page stays
-            // subscribed to the static event.
+            // This subscription is removed when the page unloads and restored when it loads
+            // again.
             page08CellChanged += new page08CellChangedEventDelegate(page08CellChangedEvent);
         }
         private void page08CellChangedEvent()
         {
-            reloadDataGrid(false);
+            reloadDataGrid(!changingCell);
         }
         void localize(string name = "")
         {
@@ -168,7 +171,8 @@ namespace vCalc
 
                     dr["diameter_name"] = ((KeyValuePair<long, string>)gc.selection).Value;
                     // Raising the event lets every open instance of this page rebind its grid.
-                    page08CellChanged?.Invoke();
+                    changingCell = true;
+                    try { page08CellChanged?.Invoke(); } finally { changingCell = false; }
                 }
             }
             catch (Exception ex)
