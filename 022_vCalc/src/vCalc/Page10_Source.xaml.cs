@@ -58,6 +58,7 @@ namespace vCalc
         private void Page10_Unloaded(object sender, RoutedEventArgs e)
         {
             eventsOff();
+            Loaded += Page10_Loaded;
         }
 
         private void Page10_Loaded(object sender, RoutedEventArgs e)
