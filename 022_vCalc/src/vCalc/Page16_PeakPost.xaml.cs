@@ -34,7 +34,8 @@ namespace vCalc
             btnCancel.Click += BtnCancel_Click;
             // Re-runs localize when the language changes; the handler ignores the name it is
             // given.
-            res.localizationEvent += localize;
+            Loaded += (s, e) => res.localizationEvent += localize;
+            Unloaded += (s, e) => res.localizationEvent -= localize;
             cbxDesignArea.SelectionChanged += CbxDesignArea_SelectionChanged;
         }
 
