@@ -93,9 +93,10 @@ namespace vCalc
         {
             imgShowMe.Visibility = Visibility.Hidden;
             imgShowURL.Visibility = Visibility.Hidden;
-            // Only the label's handler is removed here; the icon's ShowMe handler is added with
-            // each message that has a gid and is never removed.
+            // Both the label's and the icon's ShowMe handlers are removed here before being
+            // added again for a message that has a gid.
             lblMessage.MouseUp -= ShowMe_MouseUp;
+            imgShowMe.MouseUp -= ShowMe_MouseUp;
             imgShowURL.MouseUp -= imgShowURL_MouseUp;
             // A non-empty gid means the message refers to an element that can be located.
             if (msgGid != "")
