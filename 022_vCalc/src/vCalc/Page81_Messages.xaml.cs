@@ -31,9 +31,15 @@ namespace vCalc
 		private void eventsOn()
 		{
             btnOk.Click += BtnOk_Click;
-            // A project change closes this page's host window. The handler is never unsubscribed,
-            // so the subscription stays after the window closes.
+            // A project change closes this page's host window. The handler is removed when the
+            // page unloads, so the subscription does not stay after the window closes.
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
+            Unloaded += Page_Unloaded;
+        }
+
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
         }
 
         private void FileManager_projectChangedEvent(bool bInitial, bool bNewProject, string action)
@@ -51,6 +57,8 @@ namespace vCalc
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
+			fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+			fileManager.projectChangedEvent += FileManager_projectChangedEvent;
 			localize();
 		}
 
