@@ -147,9 +147,10 @@ namespace vCalc.configuration {
 
         private void BtnReverseInput_Click(object sender, EventArgs e) {
             configNameSpace.configHA.reverseInput = btnReverseInput.Selected ? 1 : 0;
-            // The project's ReverseInput is updated at the same time, so the open table follows
-            // the saved default right away.
-            vCalcData.table.projectInformation.ReverseInput = configNameSpace.configHA.reverseInput;
+            // When a project is open, its ReverseInput is updated at the same time, so the open
+            // table follows the saved default right away.
+            if (vCalcData.table.projectInformation != null)
+                vCalcData.table.projectInformation.ReverseInput = configNameSpace.configHA.reverseInput;
         }
 
         private void BtnLastUsed_Click(object sender, EventArgs e) {
