@@ -99,7 +99,11 @@ namespace vCalc.frames
                 vCalcData.utils.saveNow("vikingScreenShots", (long)row["id"], "selected", (long)row["selected"]);
                 row.EndEdit();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MsgBox.Show(res.Str("The screenshot selection could not be saved. ") + ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                bindControls();
+            }
         }
     }
 }
