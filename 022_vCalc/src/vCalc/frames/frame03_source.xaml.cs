@@ -22,8 +22,8 @@ namespace vCalc.frames
         public frame03_Source()
         {
             InitializeComponent();
-            // Subscribed in the constructor and never removed in eventsOff, so these two stay
-            // attached for the life of the page instance, even while it is unloaded.
+            // Subscribed in the constructor and again in eventsOn; eventsOff removes these two
+            // when the page is unloaded.
             vCalc.tabs.frame_Messages.showMeError += new vCalc.tabs.frame_Messages.showMeErrorDelegate(Frame_Messages_showMeError);
             vCalcData.Messages.showMeError += new vCalcData.Messages.showMeErrorDelegate(Frame_Messages_showMeError);
         }
@@ -54,6 +54,8 @@ namespace vCalc.frames
                 DalsaVia.appInfo.wizardWindow.Closing -= new System.ComponentModel.CancelEventHandler(WizardWindow_Closing);
 
             vCalcData.Messages.messagesChanged -= new vCalcData.Messages.messagesChangedEventDelegate(Messages_messagesChanged);
+            vCalc.tabs.frame_Messages.showMeError -= new vCalc.tabs.frame_Messages.showMeErrorDelegate(Frame_Messages_showMeError);
+            vCalcData.Messages.showMeError -= new vCalcData.Messages.showMeErrorDelegate(Frame_Messages_showMeError);
         }
 
         private void eventsOn()
@@ -74,6 +76,8 @@ namespace vCalc.frames
             if (DalsaVia.appInfo.wizardWindow != null)
                 DalsaVia.appInfo.wizardWindow.Closing += new System.ComponentModel.CancelEventHandler(WizardWindow_Closing);
             vCalcData.Messages.messagesChanged += new vCalcData.Messages.messagesChangedEventDelegate(Messages_messagesChanged);
+            vCalc.tabs.frame_Messages.showMeError += new vCalc.tabs.frame_Messages.showMeErrorDelegate(Frame_Messages_showMeError);
+            vCalcData.Messages.showMeError += new vCalcData.Messages.showMeErrorDelegate(Frame_Messages_showMeError);
         }
         #endregion
         private void BtnNext_Click(object sender, EventArgs e)
