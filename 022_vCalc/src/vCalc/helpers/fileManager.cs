@@ -46,6 +46,14 @@ namespace vCalc.helpers
             // which close later offers to save under another name.
             newProjectPath = configHA.vCalcWorkFolder(Testing.Tests.isTesting) + "new.vdb";
          }
+         // Asks only when the current project is that same scratch file, since starting again
+         // would replace it.
+         if (prjFileName == newProjectPath && MsgBox.Show(res.Str("You should save the current project before starting a new one.") + Environment.NewLine +
+                             res.Str("Are you sure you want to start a new project?"),
+                             MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.No)
+         {
+            return 1;
+         }
          // Tries up to a few times to delete the old file; while it stays locked a number is added
          // before .vdb, e.g. new.vdb becomes new.0.vdb.
          while (true)
@@ -71,14 +79,6 @@ namespace vCalc.helpers
             break;
          }
 
-         // Asks only when the current project is that same scratch file, since starting again
-         // would replace it.
-         if (prjFileName == newProjectPath && MsgBox.Show(res.Str("You should save the current project before starting a new one.") + Environment.NewLine +
-                             res.Str("Are you sure you want to start a new project?"),
-                             MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.No)
-         {
-            return 1;
-         }
          try
          {
             table.close(); // close current project
@@ -92,9 +92,8 @@ namespace vCalc.helpers
             return 1;
          }
 
-         // Set before the template check and copy, so prjFileName already points to the new path
-         // if they fail.
-         prjFileName = newProjectPath;
+         // Cleared before the template check and copy, and set to the new path once they succeed.
+         prjFileName = "";
          if (!File.Exists(configHA.HAData + "emptyProject.vdb"))
          {
             log.fatal(log.eApp.file, "The file " + configHA.HAData + "emptyProject.vdb is missing. Your installation is invalid. Uninstall then install Examplesoft.msi", true);
@@ -110,6 +109,7 @@ namespace vCalc.helpers
             log.fatal(log.eApp.file, "newProject file copy failed with error:" + ex.Message, true);
             return 1;
          }
+         prjFileName = newProjectPath;
          // The new file is a copy of emptyProject.vdb from the install data, opened with
          // newProject true so project information is set up fresh.
          if (initProject(true) != 0)
@@ -171,10 +171,11 @@ namespace vCalc.helpers
             }
             // A non-zero result from the network drive warning or the database check stops the
             // open with 1.
-            if (BelsaVia.networkDriveWarning.ignore(configHA.title, prjFileName) != 0) return 1;
+            if (BelsaVia.networkDriveWarning.ignore(configHA.title, prjFileName) != 0) { prjFileName = ""; return 1; }
             if (!SqlUtils.DatabaseIsValid(prjFileName))
             {
                ZenbeRel.res.normalCursor(false);
+               prjFileName = "";
                return 1;
             }
             // Remembers the folder so the next open or save dialog starts there.
@@ -192,6 +193,7 @@ namespace vCalc.helpers
             }
             log.fatal(log.eApp.file, "openProject failed:" + ex.Message, true);
             newProject("");
+            return 1;
          }
 
          return 0;
@@ -229,6 +231,7 @@ namespace vCalc.helpers
             HACommands.activateAnalysisTab();
             log.info(log.eApp.file, "initProject finish");
             bFileLoading = false;
+            bInitial = false;
             BelsaVia.LastFilesUsed.set(configHA.title + "\\LastUsed", prjFileName);
             new Tracking(configHA.TID, DalsaVia.appInfo.isDesktop? "D":"R", "Open", newProject? "New" : "Existing",DalsaVia.appInfo.rt.getProjectPath());
             currentTest.postAction("merge findChanges done");
@@ -240,6 +243,12 @@ namespace vCalc.helpers
             bFileLoading = false;
             res.normalCursor(true);
             return 1;
+         }
+         catch (Exception)
+         {
+            bFileLoading = false;
+            res.normalCursor(true);
+            throw;
          }
          res.normalCursor(true);
          sw.Stop();
@@ -317,6 +326,7 @@ namespace vCalc.helpers
       /// <returns>0 for success and 1 for failure</returns>
       public static int saveAsProject(bool closingDown)
       {
+         bool bTableClosed = false;
          try
          {
             writeAll();
@@ -330,7 +340,7 @@ namespace vCalc.helpers
                }
                // Copying a file over itself would delete the source first, so the same name is
                // refused.
-               if (prjFileName == fileDlg.FileName)
+               if (string.Equals(prjFileName, fileDlg.FileName, StringComparison.OrdinalIgnoreCase))
                {
                   MsgBox.Show(res.Str("You are trying to save the current project under its existing name. Please select a different file name."),
                                                                         MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -340,6 +350,7 @@ namespace vCalc.helpers
                new Tracking(configHA.TID, DalsaVia.appInfo.isDesktop? "D":"R", "End", "" ,DalsaVia.appInfo.rt.getProjectPath());
                //close old project
                table.close();
+               bTableClosed = true;
                //copy the current project to the new file name.
                DalsaVia.appInfo.prjOpenFileName = fileDlg.FileName;
                // The table is closed first so the open file can be copied; any file already at the
@@ -351,6 +362,11 @@ namespace vCalc.helpers
          catch (Exception ex)
          {
             log.fatal(log.eApp.file, "save as project failed with error:" + ex.Message, true);
+            if (bTableClosed)
+            {
+               DalsaVia.appInfo.prjOpenFileName = null;
+               initProject(false);
+            }
             return 1;
          }
          if (!closingDown)
