@@ -33,10 +33,9 @@ namespace vCalc.helpers
          mw.txtTabFixedFlowPrv.Text = res.Str("Fixed Flow / PRV");
          mw.imgTabFixedFlowPrv.Source = null;
          mw.txtTabNodes.Text = res.Str("Nodes");
-         // This sets the field itself to null, not its Source, so later uses of imgTabNodes or
-         // imgBulkPipeEdit get null.
-         mw.imgTabNodes = null;
-         mw.imgBulkPipeEdit = null;
+         // This clears the Source of imgTabNodes and imgBulkPipeEdit, leaving the controls in place.
+         mw.imgTabNodes.Source = null;
+         mw.imgBulkPipeEdit.Source = null;
          mw.txtBulkPipeEdit.Text = res.Str("Bulk Edit");
          mw.txtMessages.Text = res.Str("Messages");
          mw.imgMessages.Source = res.imageSource("MX_Warning");
