@@ -71,6 +71,8 @@ namespace vCalc
                 return;
             }
 
+            res.localizationEvent -= localize;
+            res.localizationEvent += localize;
             localize();
 
             mainForm.Width = 1020;
@@ -97,6 +99,14 @@ namespace vCalc
             cbxFitting.SelectionChanged += CbxFitting_SelectionChanged;
 
             btnDiameters.Click += BtnDiameters_Click;
+
+            Unloaded -= Page_Unloaded;
+            Unloaded += Page_Unloaded;
+        }
+
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            res.localizationEvent -= localize;
         }
 
         private void BtnDiameters_Click(object sender, EventArgs e)
@@ -316,6 +326,7 @@ namespace vCalc
             }
             catch
             {
+                dataGrid.ItemsSource = null;
             }
         }
 
