@@ -62,6 +62,11 @@ namespace vCalc
             btnNext.Click += BtnNext_Click;
 
             this.Unloaded += Page06_ViewDesignArea_Unloaded;
+            this.Loaded += (s, e) =>
+            {
+                res.localizationEvent -= localize;
+                res.localizationEvent += localize;
+            };
         }
 
         /// <summary>
@@ -70,6 +75,7 @@ namespace vCalc
         /// </summary>
         private void Page06_ViewDesignArea_Unloaded(object sender, RoutedEventArgs e)
         {
+            res.localizationEvent -= localize;
             frame.Source = new Uri("../../frames/frame09 Results.xaml", UriKind.Relative);
         }
 
