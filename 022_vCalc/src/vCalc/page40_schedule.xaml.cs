@@ -44,8 +44,8 @@ namespace vCalc
 
         /// <summary>
         /// Unsubscribing before subscribing keeps localize and the Next click to one handler each
-        /// if this runs again. The static events below have no such guard and keep this page alive
-        /// after it is left.
+        /// if this runs again. The static events below are detached when the page is unloaded and
+        /// attached again when it is loaded.
         /// </summary>
         private void eventsOn()
         {
@@ -62,6 +62,35 @@ namespace vCalc
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
             ConvertMetricImperial.massSystemChangedEvent += Page30_SummarySheet_massSystemChangedEvent;
+
+            Unloaded -= Page_Unloaded;
+            Unloaded += Page_Unloaded;
+        }
+
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            DesignAreas.designAreaChanged -= DesignAreas_designAreaChanged;
+            ConvertMetricImperial.massSystemChangedEvent -= Page30_SummarySheet_massSystemChangedEvent;
+
+            Loaded -= Page_Loaded;
+            Loaded += Page_Loaded;
+        }
+
+        private void Page_Loaded(object sender, RoutedEventArgs e)
+        {
+            Loaded -= Page_Loaded;
+
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            DesignAreas.designAreaChanged -= DesignAreas_designAreaChanged;
+            ConvertMetricImperial.massSystemChangedEvent -= Page30_SummarySheet_massSystemChangedEvent;
+            fileManager.projectChangedEvent += FileManager_projectChangedEvent;
+            DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
+            ConvertMetricImperial.massSystemChangedEvent += Page30_SummarySheet_massSystemChangedEvent;
+
+            reloadCombo();
+            bindControls();
+            reloadDataGrid();
         }
 
         private void Page30_SummarySheet_massSystemChangedEvent(long newMassSystem)
