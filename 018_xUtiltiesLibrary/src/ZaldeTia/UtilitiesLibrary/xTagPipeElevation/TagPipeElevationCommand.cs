@@ -174,6 +174,7 @@ namespace ZaldeTia.UtilitiesLibrary.xTagPipeElevation {
                 }
 
                 t.Commit();
+                t.Dispose();
             }
 
             return 1;
