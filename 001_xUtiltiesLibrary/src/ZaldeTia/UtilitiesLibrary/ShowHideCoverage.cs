@@ -33,9 +33,20 @@ namespace ZaldeTia.UtilitiesLibrary
             doc = commandData.Application.ActiveUIDocument.Document;
             Transaction trans = new Transaction(doc, "Show / Hide Sprinkler Coverage");
             trans.Start();
-            toggleCoverage(doc, showCoverage);
-            trans.Commit();
-            trans.Dispose();
+            try
+            {
+                toggleCoverage(doc, showCoverage);
+                trans.Commit();
+            }
+            catch
+            {
+                if (trans.GetStatus() == TransactionStatus.Started) { trans.RollBack(); }
+                throw;
+            }
+            finally
+            {
+                trans.Dispose();
+            }
             return Autodesk.Revit.UI.Result.Succeeded;
         }
 
