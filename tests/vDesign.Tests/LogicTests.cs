@@ -186,6 +186,19 @@ pipe 12 type=3 system=2 from=12,0,10 to=20,0,10 diameter=0.1667
         }
 
         [Fact]
+        public void ParallelPipesOffsetSidewaysAreNotHealed()
+        {
+            HealPipeOptions.HealType = HealType.ALL;
+            HealPipeOptions.MaxDistance = 4;
+            UIApplication app = Documents.Open(Types + @"
+pipe 10 type=3 system=2 from=0,0,10 to=5,0,10 diameter=0.1667
+pipe 11 type=3 system=2 from=5.1,0.2,10 to=10,0.2,10 diameter=0.1667
+");
+            Assert.Equal(1, HealPipeCommand.Process(app));
+            Assert.Equal(new[] { "0,0,10>5,0,10", "5.1,0.2,10>10,0.2,10" }, Runs(app).OrderBy(r => r, StringComparer.Ordinal));
+        }
+
+        [Fact]
         public void DownstreamSelectionFollowsThePipeRunFromThePickedEnd()
         {
             DownstreamPipeOptions.AddToSelection = false;
