@@ -49,6 +49,21 @@ pick 10 at=5,0,10");
         }
 
         [Fact]
+        public void SidewallFacingAwayFromThePipeIsTurnedBackToItsTee()
+        {
+            UIApplication app = Documents.Open(Types + @"
+symbol 6 category=Sprinklers family=""VK Sidewall"" name=""K5.6""
+pipe 10 type=3 system=2 from=0,0,10 to=20,0,10 diameter=0.1667
+instance 30 symbol=6 at=5,2,10 ports=""5,2,10>0,1,0@0.0417""
+pick 30
+pick 10 at=5,0,10");
+            Assert.Equal(Result.Succeeded, Documents.Run(new UtilitiesLibrary.sprinkler2Tee(), app, out _));
+            Connector head = Ports(app.Get<Element>(30)).Single();
+            Assert.True(head.CoordinateSystem.BasisZ.IsAlmostEqualTo(new XYZ(0, -1, 0), 1e-6), head.CoordinateSystem.BasisZ.ToString());
+            Assert.True(head.IsConnected);
+        }
+
+        [Fact]
         public void ThisIsMovedOntoThatAndConnected()
         {
             UIApplication app = Documents.Open(Types + @"
