@@ -288,6 +288,24 @@ pick 10 at=1,0,10");
         }
 
         [Fact]
+        public void ArmoverWithNoTeeAdjustmentStillMovesATeeTooCloseToTheLast()
+        {
+            UIApplication app = Documents.Open(Types + @"
+symbol 6 category=Sprinklers family=""VK Pendent"" name=""K5.6""
+symbol 9 category=PipeFitting family=""VPF Coupling"" name=""Standard"" part=Union
+pipe 10 type=3 system=2 from=0,0,10 to=20,0,10 diameter=0.1667
+instance 30 symbol=6 at=5,3,9 ports=""5,3,9>0,0,1@0.0417""
+instance 31 symbol=6 at=5.2,3,9 ports=""5.2,3,9>0,0,1@0.0417""
+pick 30,31
+pick 10 at=1,0,10");
+            var options = new ArmoverUtilities.ArmoverOptions
+            { layoutType = ArmoverLayoutType.ARMOVER, sprinklerType = ArmoverSprinklerType.PENDENT, armover_offset = 1, arm_diam = 1.0 / 12, tee_adjust = 0 };
+            var run = Task.Run(() => new Armover().process(options, app));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(0, run.Result);
+        }
+
+        [Fact]
         public void LongRunIsCutIntoMaximumLengthsFromThePickedEnd()
         {
             // Measured from the start, then from the end of the pipe.
