@@ -173,8 +173,7 @@ namespace vList.ComponentManager
 
         /// <summary>
         /// A negative level clears the message line, but only when the message matches the one
-        /// shown or the line is already empty; otherwise a negative level falls through and shows
-        /// newMessage in black.
+        /// shown or the line is already empty; otherwise the line is left as it is.
         /// </summary>
         private void MessageEvent_messageEvent(string newMessage, int level)
         {
@@ -185,7 +184,7 @@ namespace vList.ComponentManager
                     lblMessage.Text = "";
                     return;
                 }
-
+                return;
             }
             // Level 2 is shown in dark red, level 1 in dark goldenrod, any other level in black.
             if (level==2)
@@ -891,9 +890,10 @@ namespace vList.ComponentManager
             try
             {
                 var dr = ((DataRowView)tree.SelectedItem).Row;
-                // The selected row must carry a subcategory_gid column, so this works only on a
-                // component row; on any other row the failure is swallowed silently.
-                table.components.paste((string)dr["subcategory_gid"]);
+                // Components are pasted into the selected subcategory, or into the subcategory
+                // that owns the selected component row.
+                string subGid = dr.Table.TableName == table.subCategory.TableName ? (string)dr["gid"] : (string)dr["subcategory_gid"];
+                table.components.paste(subGid);
             }
             catch
             {
@@ -1148,7 +1148,7 @@ namespace vList.ComponentManager
         private void setIconBar(ActiveChoice ac)
         {
             activeChoice = ac;
-            FilterContextMenu.Visibility = Visibility.Visible;
+            FilterContextMenu.Visibility = TreeContextMenu.Visibility = iconToolBar.Visibility = Visibility.Visible;
             // Collapses every copy and paste entry in both menus first; each case below then turns
             // back on the ones that apply to it.
             cmfCopyC.Visibility = cmCopyC.Visibility = cmfCopyC.Visibility = cmCopyC.Visibility = cmfPasteC.Visibility = cmPasteC.Visibility = cmfPasteC.Visibility = cmPasteC.Visibility = cmfCopyS.Visibility = cmCopyS.Visibility = cmfCopyS.Visibility = cmCopyS.Visibility = cmfPasteS.Visibility = cmPasteS.Visibility = cmfPasteS.Visibility = cmPasteS.Visibility = cmfPasteCP.Visibility = cmPasteCP.Visibility = Visibility.Collapsed;
@@ -1171,7 +1171,7 @@ namespace vList.ComponentManager
 
                 case ActiveChoice.CategoryMember:
                     // Weld fit-position subcategories hide the toolbar and both context menus
-                    // completely. The filter menu is made visible again at the start of every call.
+                    // completely. They are made visible again at the start of every call.
                     if (table.subCategory.TypeCode == SubCategory.eSubCategoryType.WeldFitPosition)
                     {
                         FilterContextMenu.Visibility = TreeContextMenu.Visibility = iconToolBar.Visibility = Visibility.Collapsed;
