@@ -196,7 +196,7 @@ namespace vList.ComponentManager
                 
             }
 
-            // One check locks the name, fitting type, length, type and nipple fields; notes stay
+            // One check locks the name, fitting type, length, type, nipple and mill groove fields; notes stay
             // editable for every entry.
             bool enabled = table.VikingCorporateCheck( table.components.TableName,  table.components.Owner, true);
 
@@ -208,6 +208,7 @@ namespace vList.ComponentManager
 
 
             lblNippleGid.IsEnabled = cbxNippleGid.IsEnabled = enabled;
+            lblMillGroove.IsEnabled = cbxMillGroove.IsEnabled = enabled;
 
             // Runs last so that, once a row is loaded, fitting-type visibility follows the
             // component type and overrides the category rule above.
