@@ -117,7 +117,7 @@ namespace vList.ComponentManager
             lblDetailName.Text = ZenbeRel.res.Str("Name");
             txtTypes.Text = "SubCategory type";
             txtTypes.ToolTip = cbxTypes.ToolTip = "Controls the tab that is displayed when viewing a component";
-            txtPipeSch.Text = "SubCategory type";
+            txtPipeSch.Text = "Pipe Schedule";
             txtPipeSch.ToolTip = cbxPipeSch.ToolTip = "Used to enforce fabrication ruls for pipe schedules";
             lblPrefix.Text = "Short Name";
             txtPrefix.ToolTip = lblPrefix.ToolTip = "Used when displaying a part name for example DCI-90 Elbow means domestic cast iron 90 elbow";
