@@ -180,10 +180,10 @@ namespace vList.ComponentManager
                         return true;
                     }
 
-                    // A match anywhere in the text passes, so "=D3.D2" and "x=D3.D2y" are both
-                    // accepted; the 2nd digit is limited to D1..D4 because it picks a part
-                    // diameter of the referenced line.
-                    string pattern = @"[=][D][1-9][.][D][1-4]";  // =D1.D2 will use the pipe size of 2nd pipe for hanger size
+                    // The whole text must match, so "=D3.D2" passes and "x=D3.D2y" does not; the
+                    // 2nd digit is limited to D1..D4 because it picks a part diameter of the
+                    // referenced line.
+                    string pattern = @"^[=][D][1-9][.][D][1-4]$";  // =D1.D2 will use the pipe size of 2nd pipe for hanger size
                     bool result = Regex.Match(value, pattern).Success;
                     if (result)
                     {
