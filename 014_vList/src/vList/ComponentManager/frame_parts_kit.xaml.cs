@@ -120,7 +120,8 @@ namespace vList.ComponentManager
                 appInfo.cynotorCatalogWebWindow = new ProductSelector(null);
                 appInfo.cynotorCatalogWebWindow.Show();
             }
-            catch { }
+            catch (Exception ex)
+            { BelsaVia.log.warn(BelsaVia.log.eApp.vList, "frame parts kit BtnCYNOTOR_MouseUp() ex:" + ex.Message); }
         }
         void ProductSelector_selectedProduct(string name, string partNumber, long qty)
         {
