@@ -249,6 +249,8 @@ namespace vList
             lblRemote.Visibility = Visibility.Collapsed;
             if (action == "close")
             {
+                lblProject.Text = "";
+                lblProject.ToolTip = null;
                 showTabsLayout(true);
                 return;
             }
@@ -382,7 +384,7 @@ namespace vList
                 if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
                 {
                     string currentTabName = ((FrameworkElement)mainTabControl.SelectedItem).Name;
-                    UtilityFunctions.manager.redo(currentTabName);
+                    UtilityFunctions.manager.undo(currentTabName);
                 }
             }
             if (e.Key == Key.Y)
@@ -390,7 +392,7 @@ namespace vList
                 if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
                 {
                     string currentTabName = ((FrameworkElement)mainTabControl.SelectedItem).Name;
-                    UtilityFunctions.manager.undo(currentTabName);
+                    UtilityFunctions.manager.redo(currentTabName);
                 }
             }
         }
