@@ -379,15 +379,17 @@ namespace vList.frames
         void getCountOfPipesOnCurrentPipeLine()
         {
             eventsOff();
+            bool pipeComSet = false;
 
             foreach (RevitTraceInterface.InterfacePipeLine ptr in currentPipeLine.Pieces)
             {
                 string strTypeName = ptr.FamilyName;
                 string gidKit = table.map.getGidKitFromRevitFamilyType("Pipe", ptr.FamilyName);
 
-                // Don't do anything if already in pipe map, unless match found
-                if (currentPipeLine.PipeMap.Count == 0 && gidKit != "")
+                // The first mapped component on the line becomes the default pipe component
+                if (!pipeComSet && gidKit != "")
                 {
+                    pipeComSet = true;
                     if (currentPipeLine.LineType == "T")
                     {
                         table.config.ThreadPipeCom = gidKit;
@@ -722,7 +724,7 @@ namespace vList.frames
             traceEvent?.Invoke("done");
 
             // The insert events make other views refresh for the lines just created.
-            table.weldLines.weldLineChangedEx("insert", table.weldOutlet.TableName, weldLineGid);
+            table.weldLines.weldLineChangedEx("insert", table.weldLines.TableName, weldLineGid);
             table.threadLines.weldLineChangedEx("insert", table.threadLines.TableName, threadLineGid);
 
             // Fake an insert because we're not inserting hangers, we're creating them
