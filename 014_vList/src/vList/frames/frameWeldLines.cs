@@ -133,9 +133,9 @@ namespace vList.frames
 			{
 				DataView dv = (DataView)dgvLine.ItemsSource;
 				DataRow prevRow = null;
-				for (int i = dv.Table.Rows.Count - 1; i != 0; i--)
+				for (int i = dv.Count - 1; i != 0; i--)
 				{
-					DataRow row = dv.Table.Rows[i];
+					DataRow row = dv[i].Row;
 					if ((string)row["gid"] == table.weldLines.CurrentLineIdGid)
 					{
 						break;
@@ -163,8 +163,9 @@ namespace vList.frames
 			{
 				DataView dv = (DataView)dgvLine.ItemsSource;
 				DataRow prevRow = null;
-				foreach (DataRow row in dv.Table.Rows)
+				foreach (DataRowView rowView in dv)
 				{
+					DataRow row = rowView.Row;
 					if ((string)row["gid"] == table.weldLines.CurrentLineIdGid)
 					{
 						break;
@@ -389,7 +390,8 @@ namespace vList.frames
 					// The edit is cancelled when the data layer rejects the value. Otherwise the
 					// row is updated to match.
 					e.Cancel = !table.weldLines.setLineFieldValue(keyGid, colName, newVal);
-					row[colName] = newVal;
+					if (!e.Cancel)
+						row[colName] = newVal;
 				}
 				row.EndEdit();
 			}
