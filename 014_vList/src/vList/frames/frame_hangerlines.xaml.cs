@@ -256,6 +256,7 @@ namespace vList.frames
 
       DataRow drView = ((DataRowView)((DataGrid)sender).CurrentItem).Row;
       table.hangers.CurrentLineIdGid = (string)drView["gid"];
+      currentRow = null;
 
       string sortMemberPath = ((DataGrid)sender).CurrentColumn.SortMemberPath?.ToString();
 
@@ -352,13 +353,12 @@ namespace vList.frames
           catch
           {
           }
-          // With no remembered row, searches the grid for the thread lines current gid, which may
-          // match no hanger row.
+          // With no remembered row, searches the grid for the current hanger gid.
           if (dr == null)
           {
             foreach (DataRow row in ((DataView)dgvLine.ItemsSource).Table.Rows)
             {
-              if ((string)row["gid"] == table.threadLines.CurrentLineIdGid)
+              if ((string)row["gid"] == table.hangers.CurrentLineIdGid)
               {
                 dr = row;
                 break;
@@ -376,7 +376,7 @@ namespace vList.frames
 
             // The store is written only on change, but the row always takes the new name and gid.
             if (fieldValue != value)
-              table.threadLines.setLineFieldValue(gid, fieldName, value);
+              table.hangers.setLineFieldValue(gid, fieldName, value);
             dr["pipe_name"] = valueDesc;
             dr[fieldName] = value;
 
