@@ -95,9 +95,11 @@ namespace vList.frames
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            eventsOn();
         }
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            eventsOff();
         }
 
         private void bindControls()
