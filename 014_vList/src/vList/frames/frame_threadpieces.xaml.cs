@@ -606,8 +606,9 @@ namespace vList.frames
             reloadDataGrid();
             int i = 0;
             DataView dv = (DataView)dgvPieces.ItemsSource;
-            foreach (DataRow r in vListData.table.threadPieces.dtPieces.Rows)
+            foreach (DataRowView rv in dv)
             {
+                DataRow r = rv.Row;
                 if ((string)r["gid"] == gid)
                 {
                     currentRow = r;
