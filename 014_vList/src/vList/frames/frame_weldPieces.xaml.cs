@@ -700,10 +700,10 @@ namespace vList.frames
 
             int i = 0;
             DataView dv = (DataView)dgvPieces.ItemsSource;
-            // This index walk assumes that the default view is in the same order as the table
-            // rows, with no sort or filter applied.
-            foreach (DataRow r2 in table.weldOutlet.dtPieces.Rows)
+            // The index is the row's place in the view, whatever its sort or filter.
+            foreach (DataRowView rv in dv)
             {
+                DataRow r2 = rv.Row;
                 if ((string)r2["gid"] == gid)
                 {
                     currentRow = r2;
