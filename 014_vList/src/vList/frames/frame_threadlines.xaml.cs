@@ -289,20 +289,23 @@ namespace vList.frames
 
                 string gid = (string)row["gid"];
 
-                // If validation fails, the row is left as it was. EndEdit still runs so the row
-                // leaves edit mode.
+                // If validation fails, the edit is cancelled and the row is left as it was. EndEdit
+                // still runs so the row leaves edit mode.
                 row.BeginEdit();
 
                 if (ValidateCell.cellValidatePieces(row, fieldName, table.threadLines.TableName, (string)orgingalValue, out _))
                 {
                     if (Convert.ToString(currentValue) != (string)orgingalValue)
                     {
-                        // The edit is cancelled when the store rejects the value. The row is
-                        // updated so the grid shows the new text.
+                        // The edit is cancelled when the store rejects the value. Otherwise the
+                        // row is updated so the grid shows the new text.
                         e.Cancel = !table.threadLines.setLineFieldValue(gid, fieldName, orgingalValue);
-                        row[fieldName] = orgingalValue;
+                        if (!e.Cancel)
+                            row[fieldName] = orgingalValue;
                     }
                 }
+                else
+                    e.Cancel = true;
 
                 row.EndEdit();
             }
@@ -382,12 +385,12 @@ namespace vList.frames
             {
                 DataView data = (DataView)dgvLine.ItemsSource;
                 DataRow prevRow = null;
-                // Walks the rows from last to first, remembering the row seen before the match,
+                // Walks the displayed rows from last to first, remembering the row seen before the match,
                 // which is the row after the current one. With rows A, B, C and B current, it
                 // moves to C. If the current line is last, nothing moves.
-                for (int i = data.Table.Rows.Count - 1; i != 0; --i)
+                for (int i = data.Count - 1; i != 0; --i)
                 {
-                    DataRow row = data.Table.Rows[i];
+                    DataRow row = data[i].Row;
                     if ((string)row["gid"] == table.threadLines.CurrentLineIdGid) break;
                     prevRow = row;
                 }
@@ -409,8 +412,9 @@ namespace vList.frames
                 // Remembers the row seen before the match, so with rows A, B, C and B current, it
                 // moves to A. If the current line is first, nothing moves. If the gid is not
                 // found, it ends on the last row.
-                foreach (DataRow row in data.Table.Rows)
+                foreach (DataRowView rowView in data)
                 {
+                    DataRow row = rowView.Row;
                     if ((string)row["gid"] == table.threadLines.CurrentLineIdGid) break;
                     prevRow = row;
                 }
