@@ -86,6 +86,7 @@ namespace vList.helpers
         /// <returns>0 for no error</returns>
         public static int newProject()
         {
+            string currentNewProjectPath = newProjectPath;
             newProjectPath = "";
             int iterationCnt = 0;
             while (true)
@@ -125,12 +126,16 @@ namespace vList.helpers
             bInitial = true;
 
             // The current project has to be closed before the delete so that the table no longer
-            // holds the file it is about to remove.
+            // holds the file it is about to remove. close() still sees the current new project's
+            // path, so an unsaved new project is offered a save first.
+            string probedPath = newProjectPath;
+            newProjectPath = currentNewProjectPath;
             if (close(true) != 0)
             {
                 res.normalCursor(false);
                 return 1;
             }
+            newProjectPath = probedPath;
 
             // Any earlier contents at this path are dropped so that empty.vdb can be copied fresh.
             // File.Copy without overwrite would throw if the file were still there.
