@@ -157,9 +157,9 @@ namespace vList.tabs
             {
                 DataRow thisRow = ((DataRowView)dgvParts.CurrentItem).Row;
 
-                // Rows are read from the fabrication table but deleted through looseParts, passing
-                // the whole row and the grouping flag.
-                table.looseParts.delete(!bShowHide, thisRow);
+                // Deletes the fabrication row by its gid; in the grouped view that is one row of
+                // the group.
+                table.fabrication.delete((string)thisRow["gid"]);
             }
             catch (Exception e1)
             {
@@ -214,7 +214,7 @@ namespace vList.tabs
                     // Only a changed text is written.
                     if (Convert.ToString(oldValue) != (string)newValue)
                     {
-                        table.looseParts.setLineFieldValue(thisGid, columnName, (string)newValue);
+                        table.fabrication.setLineFieldValue(thisGid, columnName, (string)newValue);
                     }
                 }
             }
