@@ -201,7 +201,7 @@ namespace vList.tabs
       {
         // because DataGrid allows changing cell data, then we need to do this to set master/child
 
-        vListData.table.componentParts.setRow( vListData.table.components.dtFilteredList.Rows[0] );
+        vListData.table.componentParts.setRow( vListData.table.componentParts.dtFilteredList.Rows[0] );
 
         // The grid always gets a fresh view of the filtered table, so each new search shows its
         // own results.
