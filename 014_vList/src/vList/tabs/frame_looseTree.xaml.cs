@@ -208,7 +208,7 @@ namespace vList.tabs
       {
         // because DataGrid allows changing cell data, then we need to do this to set master/child
 
-        vListData.table.componentParts.setRow( vListData.table.components.dtFilteredList.Rows[0] );
+        vListData.table.componentParts.setRow( vListData.table.componentParts.dtFilteredList.Rows[0] );
 
         dgvFilter.ItemsSource = vListData.table.componentParts.dtFilteredList.DefaultView;
 
