@@ -110,6 +110,7 @@ public partial class Tab01_Project : Page
   }
   private void Page_Unloaded(object sender, RoutedEventArgs e)
   {
+    eventsOff();
   }
   /// <summary>
   /// Sets group headers and option text from localized strings, fills the field labels from the
