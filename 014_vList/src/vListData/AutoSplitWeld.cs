@@ -88,6 +88,8 @@ namespace vListData
                 foreach(var lineGroup in piecesByLine)
                 {
                     string lineGid = lineGroup.Key;
+                    // Numbered 1, 2, 3 first, so each split below can give its pieces their final numbers.
+                    RenumberPieces(lineGid, masterTransactionId);
 
                     // Process each piece that needs splitting
                     foreach (DataRow piece in lineGroup)
@@ -126,7 +128,8 @@ namespace vListData
         {
             string pieceGid = (string)piece["gid"];
             string lineGid = (string)piece["line_gid"];
-            long pieceId = (long)piece["piece_id"];
+            // Read again, as the renumbering and earlier splits on the line may have moved it.
+            long pieceId = Convert.ToInt64(SqlUtils.executeScalar("SELECT piece_id FROM weldPieces WHERE gid = '" + SqlUtils.fixText(pieceGid) + "'", true));
             double totalLength = (double)piece["length"];
             double maxLength = (double)piece["max_length"];
             string notes = piece["notes"] as string;
@@ -192,6 +195,12 @@ namespace vListData
             var insertSqlBatch = new System.Text.StringBuilder();
             var undoSqlBatch = new System.Text.StringBuilder();
 
+            // Later pieces of the line, and their outlets, move up to make room for the new ones.
+            int extra = pieceLengths.Count - 1;
+            string later = "FROM weldPieces WHERE line_gid = '" + SqlUtils.fixText(lineGid) + "' AND deleted_at IS NULL AND piece_id > ";
+            insertSqlBatch.Append($"UPDATE weldOutlets SET piece_id = piece_id + {extra} WHERE weld_piece_gid IN (SELECT gid {later}{pieceId});UPDATE weldPieces SET piece_id = piece_id + {extra} WHERE gid IN (SELECT gid {later}{pieceId});");
+            undoSqlBatch.Append($"UPDATE weldOutlets SET piece_id = piece_id - {extra} WHERE weld_piece_gid IN (SELECT gid {later}{pieceId + extra});UPDATE weldPieces SET piece_id = piece_id - {extra} WHERE gid IN (SELECT gid {later}{pieceId + extra});");
+
             // Create new weld pieces with proper splits
             for (int i = 0; i < pieceLengths.Count; i++)
             {
@@ -230,7 +239,7 @@ namespace vListData
                     VALUES (
                         '{SqlUtils.fixText(newPieceGid)}',
                         '{SqlUtils.fixText(lineGid)}',
-                        {pieceId},
+                        {pieceId + i},
                         '',
                         {length},
                         {diameterId},
@@ -483,7 +492,7 @@ namespace vListData
                 // none is counted twice.
                 for (int i = outletIndex; i < outlets.Count && outlets[i].RunLength <= endPos; i++)
                 {
-                    if (outlets[i].RunLength > startPos)
+                    if (outlets[i].RunLength >= startPos)
                     {
                         double runLength = outlets[i].RunLength;                            
                         // Run lengths are rebased to this piece's start. Centre length is the gap
@@ -718,8 +727,8 @@ namespace vListData
                 // Only ids that change are written, so the undo entry holds only real changes.
                 if (oldPieceId != newPieceId)
                 {
-                    updateSqlBatch.Append($"UPDATE weldPieces SET piece_id = {newPieceId} WHERE gid = '{pieceGid}';");
-                    undoSqlBatch.Append($"UPDATE weldPieces SET piece_id = {oldPieceId} WHERE gid = '{pieceGid}';");
+                    updateSqlBatch.Append($"UPDATE weldPieces SET piece_id = {newPieceId} WHERE gid = '{pieceGid}';UPDATE weldOutlets SET piece_id = {newPieceId} WHERE weld_piece_gid = '{pieceGid}';");
+                    undoSqlBatch.Append($"UPDATE weldPieces SET piece_id = {oldPieceId} WHERE gid = '{pieceGid}';UPDATE weldOutlets SET piece_id = {oldPieceId} WHERE weld_piece_gid = '{pieceGid}';");
                 }
                 
                 newPieceId++;
