@@ -92,8 +92,8 @@ namespace vListData
                         totalCouplingsAdded += SplitPiece(piece, couplingComponentGid, couplingPartGid, masterTransactionId);
                     }
 
-                    // Runs after every piece of the line is split. New pieces take pieceId + i and
-                    // can collide with ids of later pieces, and this closes those gaps and
+                    // Runs after every piece of the line is split. New pieces take pieceId + i
+                    // after later pieces move up, and this closes any remaining gaps and
                     // duplicates.
                     RenumberPieces(lineGid, masterTransactionId);
                 }
@@ -107,7 +107,7 @@ namespace vListData
             catch (Exception ex)
             {
                 log.fatal(log.eApp.VLISTDATA, $"AutoSplit.Process error: {ex.Message}", true);
-                MsgBox.Show($"AutoSplit error: {ex.Message}", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MsgBox.Show($"AutoSplit error: {ex.Message}", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return -1;
             }
         }
@@ -122,7 +122,7 @@ namespace vListData
         {
             string pieceGid = (string)piece["gid"];
             string lineGid = (string)piece["line_gid"];
-            long pieceId = (long)piece["piece_id"];
+            long pieceId = Convert.ToInt64(SqlUtils.executeScalar($"SELECT piece_id FROM threadPieces WHERE gid = '{SqlUtils.fixText(pieceGid)}'", true));
             double totalLength = (double)piece["length"];
             double maxLength = (double)piece["max_length"];
             string mainComponentPartGid = piece["component_part_gid"] as string ?? "";
@@ -168,6 +168,8 @@ namespace vListData
             StringBuilder combinedSql = new StringBuilder();
             StringBuilder combinedUndoSql = new StringBuilder();
             bool hasMainMaterials = !string.IsNullOrEmpty(mainComponentPartGid);
+            int shift = pieceLengths.Count - 1;
+            combinedSql.Append($"UPDATE threadPieces SET piece_id = piece_id + {shift} WHERE line_gid = '{SqlUtils.fixText(lineGid)}' AND piece_id > {pieceId} AND deleted_at IS NULL;");
 
             for (int i = 0; i < pieceLengths.Count; i++)
             {
@@ -258,7 +260,7 @@ namespace vListData
                         '{SqlUtils.fixText(newGid)}',
                         line_gid,
                         {pieceId + i},
-                        {length},
+                        {length.ToString(System.Globalization.CultureInfo.InvariantCulture)},
                         diameter_id,
                         pipe_type_gid,
                         color_name,
@@ -292,10 +294,13 @@ namespace vListData
                 }
             }
 
+            combinedUndoSql.Append($"UPDATE threadPieces SET piece_id = piece_id - {shift} WHERE line_gid = '{SqlUtils.fixText(lineGid)}' AND piece_id > {pieceId + shift} AND deleted_at IS NULL;");
+
             if (combinedSql.Length > 0)
             {
                 // The undo entry is logged before the SQL is executed, and it deletes every new
-                // gid. The cascade delete is recorded separately under the same transaction id.
+                // gid and moves later pieces back. The cascade delete is recorded separately under
+                // the same transaction id.
                 manager.insert("AutoSplit pieces", "threadPieces", UnDo.CurrentTab, combinedSql.ToString(), combinedUndoSql.ToString(), masterTransactionId);
                 SqlUtils.executeNonQuery(combinedSql.ToString());
             }
