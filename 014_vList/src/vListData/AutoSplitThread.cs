@@ -104,7 +104,7 @@ namespace vListData
             catch (Exception ex)
             {
                 log.fatal(log.eApp.VIKINGVDC, "AutoSplit.Process error: " + ex.Message);
-                MsgBox.Show("AutoSplit error: " + ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+                MsgBox.Show("AutoSplit error: " + ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 return -1;  // Return error code
             }
         }
@@ -114,7 +114,8 @@ namespace vListData
         {
             var gid = (string)piece["gid"];
             var lineGid = (string)piece["line_gid"];
-            var pieceId = (long)piece["piece_id"];
+            // Read again, as an earlier split on the line may have moved it up.
+            var pieceId = Convert.ToInt64(SqlUtils.executeScalar($"SELECT piece_id FROM threadPieces WHERE gid = '{SqlUtils.fixText(gid)}'", true));
             var totalLength = (double)piece["length"];
             var maxLength = (double)piece["max_length"];
             var componentGid = piece["component_part_gid"] as string ?? "";
@@ -251,7 +252,7 @@ namespace vListData
                         '{SqlUtils.fixText(newGid)}',
                         line_gid,
                         {pieceId + i},
-                        {length},
+                        {length.ToString(System.Globalization.CultureInfo.InvariantCulture)},
                         diameter_id,
                         pipe_type_gid,
                         color_name,
