@@ -293,7 +293,7 @@ namespace vListData
                 if (o != null)
                     pieceGid = o.ToString();
 
-                DataTable dt = SqlUtils.read("select c.pipe_length, line_name || '.' || piece_id as pipe_name from " + TableName + " join '" + TableNamePieces + "' on weldLines.gid=" + TableNamePieces + ".line_gid join components c on c.gid=" + TableNamePieces + ".pipe_type_gid   where " + TableNamePieces + ".gid='" + pieceGid + "' or weldLines.gid='" + pieceGid + "' ;");
+                DataTable dt = SqlUtils.read("select c.pipe_length, line_name || '.' || piece_id as pipe_name from " + TableName + " join '" + TableNamePieces + "' on " + TableName + ".gid=" + TableNamePieces + ".line_gid join components c on c.gid=" + TableNamePieces + ".pipe_type_gid   where " + TableNamePieces + ".gid='" + pieceGid + "' or " + TableName + ".gid='" + pieceGid + "' ;");
                 if (dt.Rows.Count == 0)
                     return;
                 pipeLength = (double)dt.Rows[0]["pipe_length"];
@@ -338,7 +338,7 @@ namespace vListData
                         currentLineGid = sqlText((string)dt.Rows[0][0]);
                         pieceCount = (long)dt.Rows[0][1];
                     }
-                    else
+                    else if (currentLineGid == "")
                     {
                         currentLineGid = Guid.NewGuid().ToString();
                         sqlBatch += "insert into '" + TableName + "'  (gid,line_name,element_id) values ('" + currentLineGid + "','" + SqlUtils.fixText(lineName) + "','" + place.ElementId.ToString() + "' ); ";
@@ -485,7 +485,7 @@ namespace vListData
                         {
                             defaultMakeOn = e.Component == FabFittings.eFittings.Coupling || e.Component == FabFittings.eFittings.ReducingCoupling ? "B" : "Y";
                             string notes = "A fitting was not found for:" + table.sizes.getSizeString(e.Dimensions) + " " + e.FamilyName + " " + e.TypeName + ". The item will be added to loose.";
-                            sqlBatch += $"update {TableNameOutlet} set make_on='{defaultMakeOn}',notes='{SqlUtils.fixText(notes)}' where gid='{pipeGid}';";
+                            sqlBatch += $"update {TableNameOutlet} set make_on='{defaultMakeOn}',notes='{SqlUtils.fixText(notes)}' where gid='{sqlText(isWeld ? lastWeldGid : pipeGid)}';";
                             table.messages.log(Messages.eNumber.eFittingNotFound, linePieceId, notes, e.ElementId, currentLineGid, "fitting", TableNameOutlet);
                             table.looseParts.insertFromRevit(pipeGid, lineName, e.FamilyName, e.TypeName, e.ElementId, table.sizes.getSizeString(e.Dimensions), e.PartNumber);
                         }
