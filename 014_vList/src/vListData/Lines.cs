@@ -519,9 +519,9 @@ namespace vListData
                     + ", line_name || '.' || piece_id as pipe_name "
                     + " from " + TableName
                     + " join '" + TableNamePieces
-                    + "' on weldLines.gid=" + TableNamePieces + ".line_gid"
+                    + "' on " + TableName + ".gid=" + TableNamePieces + ".line_gid"
                     + " join components c on c.gid=" + TableNamePieces + ".pipe_type_gid "
-                    + "  where " + TableNamePieces + ".gid='" + pieceGid + "' or weldLines.gid='" + pieceGid + "' ;");
+                    + "  where " + TableNamePieces + ".gid='" + pieceGid + "' or " + TableName + ".gid='" + pieceGid + "' ;");
                 if (dt.Rows.Count == 0)
                 {
                     return;
