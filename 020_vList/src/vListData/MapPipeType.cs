@@ -276,7 +276,7 @@ namespace vListData
 		public void updatePipeTypes(DataRow dr, string pipeType)
 		{
 			//select gid from  pipeType
-			string sql = "select gid from  map_pipeType where component_gid='" + SqlUtils.fixText((string)dr["component_gid"]) + "' and owner='U'";
+			string sql = "select gid from  map_pipeType where component_gid='" + SqlUtils.fixText((string)dr["component_gid"]) + "' and owner='U' and import_type='lanvozo'";
 			List<string> aGid = SqlUtils.read(sql).AsEnumerable().Select(p => p.Field<string>("gid")).ToList();
 			if (aGid.Count > 0)
 			{
@@ -295,8 +295,7 @@ namespace vListData
 			}
 			//insert into
 			string guid = System.Guid.NewGuid().ToString();
-			// The new row has no import_type, so the import-type-filtered queries and apply
-			// methods in this class do not match it.
+			// The new row takes the column's default import type, lanvozo.
 			sql = SqlUtils.updateChangeSql() + "Insert into map_pipeType('gid', 'pipe_type', 'component_gid', 'owner') " +
 				"values('" + guid + "', '" + SqlUtils.fixText(pipeType) + "','" + SqlUtils.fixText((string)dr["component_gid"]) + "','U');";
 			SqlUtils.execute(sql);
