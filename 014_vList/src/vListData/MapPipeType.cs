@@ -299,12 +299,13 @@ namespace vListData
         }
 
         /// <summary>
-        /// Replaces every user ('U') mapping for this component with one new row. The deletions are
-        /// recorded in one transaction first. The insert sets no import_type.
+        /// Replaces the user's ('U') lanvozo mapping for this component with one new row. The
+        /// deletions are recorded in one transaction first. The insert leaves import_type to its
+        /// default, lanvozo.
         /// </summary>
         public void updatePipeTypes(DataRow dr, string pipeType)
         {
-            string sql = "select gid from  map_pipeType where component_gid='" + SqlUtils.fixText((string)dr["component_gid"]) + "' and owner='U'";
+            string sql = "select gid from  map_pipeType where component_gid='" + SqlUtils.fixText((string)dr["component_gid"]) + "' and owner='U' and import_type='lanvozo'";
             List<string> lGids = SqlUtils.read(sql).AsEnumerable().Select(p => p.Field<string>("gid")).ToList();
             if (lGids.Count > 0)
             {
