@@ -137,7 +137,9 @@ namespace vListData{
           " from ThreadLines where gid='" + moveToInfo.lineGid + "';";
         tmpSQL = tmpSQL + "update WeldLines set line_name ='" + moveToInfo.lineTo + "' where gid='" + moveToInfo.lineGid + "';";
 
-        //weld pieces
+        //weld pieces, after their old outlets
+        tmpSQL = tmpSQL + "delete from WeldOutlets where gid in ( select wo.gid from WeldOutlets as wo join WeldPieces as wl on "+ 
+          "wo.weld_piece_gid=wl.gid where line_gid ='" + moveToInfo.lineGid + "');";
         tmpSQL = tmpSQL + "delete from  WeldPieces  where line_gid ='" + moveToInfo.lineGid + "';";
         tmpSQL = tmpSQL + "replace into  WeldPieces ('gid','line_gid','piece_name','section_id','piece_id','diameter_id', 'color_name',"+ 
           "'end_prep','notes','length','make_on','element_id', 'pipe_type','pipe_type_gid','deleted_at')  "+ 
@@ -146,8 +148,6 @@ namespace vListData{
           table.threadPieces.TableName + " where line_gid ='" + moveToInfo.lineGid + "';";
 
         //outlets
-        tmpSQL = tmpSQL + "delete from WeldOutlets where gid in ( select wo.gid from WeldOutlets as wo join WeldPieces as wl on "+ 
-          "wo.weld_piece_gid=wl.gid where line_gid ='" + moveToInfo.lineGid + "');";
         tmpSQL = tmpSQL + "insert into WeldOutlets ('gid','weld_piece_gid','piece_id','outlet_id','center_length','run_length','fitting_pos','diameter_id',"+ 
           " 'notes','make_on','element_id', 'deleted_at')  "+
           "select " + SqlUtils.SqlGid +", "+ 
