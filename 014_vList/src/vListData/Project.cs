@@ -183,15 +183,17 @@ namespace vListData
 			set => write("saved_at_utc", value);
 		}
 		public string TableName = "project";
+		private static Project subscribedProject;
 
 		/// <summary>
-		/// Removing before adding keeps one subscription per handler, so creating a Project twice
-		/// never calls it twice for the same change.
+		/// The previous Project's handler is removed before this one's is added, so only the
+		/// current Project stays subscribed to the static event.
 		/// </summary>
 		public Project()
 		{
-			Update.propertyChangedEvent -= Update_propertyChangedEvent;
+			if (subscribedProject != null) Update.propertyChangedEvent -= subscribedProject.Update_propertyChangedEvent;
 			Update.propertyChangedEvent += Update_propertyChangedEvent;
+			subscribedProject = this;
 		}
 		/// <summary>
 		/// Read the single project table and write the results to the singular row. 
