@@ -319,6 +319,13 @@ namespace vListData
                     // same transaction, so the order does not change what gets committed.
                     if (insertDG.Count > 0)
                     {
+                        // Rows an earlier trace wrote for these ids are removed first.
+                        using (SQLiteCommand cmd = new SQLiteCommand(table.vListPojectSqlConnection))
+                        {
+                            cmd.CommandText = $"DELETE FROM vikingRevitGeometryDuplicates WHERE element_id IN ({string.Join(",", simpleDuplicatedGeometries.Select(d => d.dg.Id))});" +
+                                $"DELETE FROM vikingRevitGeometryElements WHERE element_id IN ({string.Join(",", simpleDuplicatedGeometries.Select(d => d.eg.Id))});";
+                            cmd.ExecuteNonQuery();
+                        }
 
                         using (SQLiteCommand cmd = new SQLiteCommand(table.vListPojectSqlConnection))
                         {
