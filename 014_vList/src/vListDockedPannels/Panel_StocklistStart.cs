@@ -68,6 +68,8 @@ namespace vListDockedPannels {
         }
         //***************************************************************
         private void eventsOn() {
+            btnOk.Click -= BtnOk_Click;
+            btnCancel.Click -= BtnCancel_Click;
             btnOk.Click += BtnOk_Click;
             btnCancel.Click += BtnCancel_Click;
         }
