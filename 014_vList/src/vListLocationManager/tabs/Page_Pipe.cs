@@ -96,6 +96,7 @@ namespace vListLocationManager.tabs
 				if (dRowView == null) return;      // this will cancel line deletion situations.
 				//Set column header to stop sending non-textbox columns.
 				if (e.Column.GetType().Name != "DataGridTextColumn") return;
+				if (e.EditAction == DataGridEditAction.Cancel) return;
 
 				//Get info we need to do the update.
 				string sColumnName = ((Binding)((DataGridBoundColumn)e.Column).Binding).Path.Path;
@@ -219,7 +220,7 @@ namespace vListLocationManager.tabs
 					break;
 				case "FitCat":
 					vListData.table.config.SubFits = vListData.table.partNumbers.getPartSubCategories(vListData.table.config.FitCat);
-					vListData.table.config.FitCom = "All";
+					vListData.table.config.FitSub = vListData.table.config.FitCom = "All";
 					break;
 				case "FitSub":
 					vListData.table.config.ComFits = vListData.table.partNumbers.getPartsForSubCategory(table.config.FitSub);
@@ -261,6 +262,7 @@ namespace vListLocationManager.tabs
 		}
 		private void cmCopy_Click(object sender, RoutedEventArgs e)
 		{
+			if (dgvMappings.CurrentColumn == null) return;
 			string sHeader = dgvMappings.CurrentColumn.SortMemberPath;
 			// The value is read from the underlying DataRow by the column's sort path, so it
 			// equals the bound column name only while SortMemberPath matches the binding.
