@@ -79,7 +79,7 @@ namespace vListLocationManager.tabs
 			{
 				if ((Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)))
 				{
-					// Toggled by Shift+F12; localize here does not apply it to any column.
+					// Toggled by Shift+F12; localize shows or hides the Gid columns to match.
 					bShowAll = !bShowAll;
 					localize();
 				}
@@ -205,6 +205,7 @@ namespace vListLocationManager.tabs
 			lblpartNumber.Text = "Part number filter";
 			hdrComponentPartGid.Header = "Part Gid";
 			hdrPartNumberGid.Header = "Part Number Gid";
+			hdrPartNumberGid.Visibility = hdrComponentPartGid.Visibility = bShowAll ? Visibility.Visible : Visibility.Collapsed;
 
 			lblCat.Text = "Category";
 			lblSub.Text = "Subcategory";
@@ -259,6 +260,7 @@ namespace vListLocationManager.tabs
 		//------------------------------------------------
 		private void cmCopy_Click(object sender, RoutedEventArgs e)
 		{
+			if (dgvMappings.CurrentColumn == null) return;
 			string sHeader = dgvMappings.CurrentColumn.SortMemberPath;
 			// The value is read from the underlying DataRow by the column's sort path, so it
 			// equals the bound column name only while SortMemberPath matches the binding.
