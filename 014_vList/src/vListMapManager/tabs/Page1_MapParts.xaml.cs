@@ -135,12 +135,14 @@ namespace vListMapManager.tabs
         /// <param name="e"></param>
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            eventsOn();
             localize();
             reloadDataGrid();
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            eventsOff();
         }
 
         /// <summary>
