@@ -90,6 +90,7 @@ namespace vListMapManager.tabs
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            eventsOn();
             localize();
             reloadDataGrid();
             bindControls();
@@ -97,6 +98,7 @@ namespace vListMapManager.tabs
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            eventsOff();
         }
 
         // localize assign language resource thast can be localized
