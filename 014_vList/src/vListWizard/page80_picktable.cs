@@ -129,10 +129,10 @@ namespace vListWizard {
                         break;
 
                     case "FitCat":
-                    // An empty category is turned into null so the combo shows no selection. The
-                    // subcategory list is then left as it is.
+                    // An empty category clears the subcategory list, so nothing from an earlier
+                    // category can be picked.
                     if (vListData.table.config.FitCat == "")
-                            vListData.table.config.FitCat = null;
+                            vListData.table.config.SubFits = null;
                     else
                         {
                         vListData.table.config.SubFits = vListData.table.components.getGetCouplings(vListData.table.config.FitCat);
