@@ -103,7 +103,7 @@ namespace vListWizard {
             appInfo.wizardWindow?.Close();
             appInfo.wizardWindow = new vWizard()
             {
-                Visibility = Visibility.Visible,
+                Visibility = modal ? Visibility.Hidden : Visibility.Visible,
                 Width = 400,
                 Height = 300
             };
