@@ -206,10 +206,11 @@ namespace vListWizard
                                     {
                                         var isBushing = table.components.isBushing(table.config.FitCom);
                                         // Second fittings need the source row's component_part_gid
-                                        // and make_on columns; the casts throw if those columns
-                                        // are missing or hold another type.
-                                        var gid = (string)args.dr["component_part_gid"];
-                                        var makeOn = (string)args.dr["make_on"];
+                                        // and make_on columns; a database null is read as an empty
+                                        // string, and the casts throw if those columns are missing
+                                        // or hold another type.
+                                        var gid = args.dr["component_part_gid"] is DBNull ? "" : (string)args.dr["component_part_gid"];
+                                        var makeOn = args.dr["make_on"] is DBNull ? "" : (string)args.dr["make_on"];
                                         table.config.PartFits = table.componentHangerKits.getPartsForComponentBushing(
                                             table.config.FitCom, args.d1, gid, makeOn, isBushing);
                                         lblFit.Visibility = cbxFit.Visibility = Visibility.Visible;
