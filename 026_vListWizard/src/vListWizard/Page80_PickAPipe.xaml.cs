@@ -87,7 +87,7 @@ namespace vListWizard
                     break;
                 case "PipeCat": //set the sub
                     table.config.hSubPipes = table.subCategory.getSubCategoryPipes(table.config.PipeCat);
-                    table.config.PipeCom = table.config.PipePart = "";
+                    table.config.PipeSub = table.config.PipeCom = table.config.PipePart = "";
                     break;
                 case "PipeSub": //set the com
                     table.config.hComPipes = table.components.getComponentsPipes(table.config.PipeSub);
