@@ -89,6 +89,17 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void AutoSplitKeepsAnOutletAtThePipeStartAndTheOutletsFollowTheirPieces()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 400.0, 100.0 }, (1, 0), (2, 60));
+            Wizard.Answer = (page, args) => { table.config.FitSub = "T-Coup"; table.config.FitCom = "T-Coupling"; };
+            Assert.Equal(1, AutoSplitWeld.Process(Guid.NewGuid().ToString()));
+            Wizard.Answer = null;
+            Assert.Equal("1:0.0,3:60.0", Scalar("select group_concat(piece_id || ':' || run_length) from (select * from WeldOutLets where deleted_at is null and component_gid = 'T-Tee' order by piece_id)"));
+        }
+
+        [Fact]
         public void AutoSplitOfAThreadLineKeepsItsPiecesInOrder()
         {
             Projects.New();
@@ -133,6 +144,17 @@ namespace vList.Tests
             Assert.True(table.map.addPipe("Sch99"));
             Assert.True(table.map.addPipe("Sch99"));
             Assert.Equal(1L, Scalar("select count(*) from map where type_name = 'Sch99'"));
+        }
+
+        [Fact]
+        public void MappingAPipeForTheExportKeepsItsImportMapping()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0 });
+            SqlUtils.executeNonQuery("insert into map_pipeType (gid, pipe_type, component_gid, owner, import_type) values ('S1', 'SCH10', 'T-Pipe10', 'U', 'slic');");
+            // As the export mapping page does: the listed row of the pipe gets the picked type.
+            table.mapPipeType.updatePipeTypes(table.mapPipeType.readPipeTypesExport().Rows[0], "Sch 10");
+            Assert.Equal("slic:SCH10,lanvozo:Sch 10", Scalar("select group_concat(import_type || ':' || pipe_type) from (select * from map_pipeType where owner = 'U' order by import_type desc)"));
         }
 
         [Fact]
