@@ -119,7 +119,7 @@ namespace vListData
             catch (Exception ex)
             {
                 BelsaVia.log.fatal(BelsaVia.log.eApp.Hyprison, "AutoSplitWeld.Process error: " + ex.Message, showMessage: false);
-                BelsaVia.MsgBox.Show("AutoSplit error: " + ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+                BelsaVia.MsgBox.Show("AutoSplit error: " + ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 return -1;
             }
         }

@@ -80,7 +80,7 @@ namespace vListData
             {
                 // The last argument is passed as true here and in the other log calls.
                 log.fatal(log.eApp.vList_revit, "AutoSplitWeld.Process error: " + ex.Message, true);
-                MsgBox.Show("AutoSplit error: " + ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                MsgBox.Show("AutoSplit error: " + ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 return -1;
             }
         }
