@@ -23,8 +23,8 @@ namespace utilsNameSpace
         public static int decimalPts_ft3 { get; set; } = 2;
         public static int decimalPts_lb { get; set; } = 2;
         /// <summary>
-        /// True means metric mode, where converters apply their factors. init sets it to true while
-        /// also selecting Imperial.
+        /// True means metric mode, where converters apply their factors. setImperialMetric and init
+        /// keep this equal to the negation of imperial.
         /// </summary>
         public static bool convert { get; set; } = true;
         public static long MassSystem { get; set; } = (long) MassSystemType.Imperial;
@@ -103,11 +103,11 @@ namespace utilsNameSpace
         };
 
         /// <summary>
-        /// Resets to Imperial with convert true and stores the rounding precision.
+        /// Resets to Imperial with convert false and stores the rounding precision.
         /// </summary>
         public static void init(int decimalPts_ft_, int decimalPts_ft3_, int decimalPts_lb_)
         {
-            convert = true;
+            convert = false;
             MassSystem = (long) MassSystemType.Imperial;
             decimalPts_ft = decimalPts_ft_;
             decimalPts_ft3 = decimalPts_ft3_;
