@@ -171,7 +171,8 @@ namespace gardaRex {
                 btnClose.Visible = false;
             }
 
-            if (this.btnHidden_Click != null)
+            // The hidden button exists only with the header.
+            if (this.btnHidden_Click != null && this.btnHidden != null)
             {
                 this.btnHidden.Click += new EventHandler(this.btnHidden_Click);
             }
@@ -195,15 +196,16 @@ namespace gardaRex {
         }
 
         /// <summary>
-        /// The window is placed so the grab point follows the cursor. With a start point of (10,5)
-        /// and a cursor mapped to screen (510,305), the form moves to (500,300).
+        /// The window is moved by the cursor's offset from the grab point, so the grab point follows
+        /// the cursor. With a start point of (10,5), a cursor at (15,8) and the form at (500,300),
+        /// the form moves to (505,303).
         /// </summary>
         private void Title_MouseMove(object sender, MouseEventArgs e)
         {
             if (drag)
             {
                 System.Drawing.Point q = new System.Drawing.Point(e.X, e.Y);
-                System.Drawing.Point tl = f.PointToScreen(q);
+                System.Drawing.Point tl = new System.Drawing.Point(f.Location.X + q.X, f.Location.Y + q.Y);
 
                 System.Drawing.Point location = new System.Drawing.Point(tl.X - startPoint.X, tl.Y - startPoint.Y);
                 f.Location = location;
