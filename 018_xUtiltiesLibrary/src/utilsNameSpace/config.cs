@@ -295,7 +295,7 @@ namespace utilsNameSpace {
             try {
                 // This ensures the product key exists before the optional subkey path beneath it
                 // is created.
-                Registry.CurrentUser.CreateSubKey(regKey);
+                Registry.CurrentUser.CreateSubKey(regKey)?.Dispose();
                 using (var rk = Registry.CurrentUser.CreateSubKey($@"{regKey}\{subKey}", true)) {
                     if (rk != null) {
                         rk.SetValue(key, o);
@@ -310,7 +310,7 @@ namespace utilsNameSpace {
 
         private static void setKeyLM(string key, object o, string subKey = "") {
             try {
-                Registry.LocalMachine.CreateSubKey(regKey);
+                Registry.LocalMachine.CreateSubKey(regKey)?.Dispose();
                 using (var rk = Registry.LocalMachine.CreateSubKey($@"{regKey}\{subKey}", true)) {
                     if (rk != null) {
                         rk.SetValue(key, o);
