@@ -36,7 +36,7 @@ namespace BelsaVia
             try
             {
                 // The parent is created first; CreateSubKey also makes any missing path segments.
-                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regKey);
+                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regKey)?.Dispose();
                 using (Microsoft.Win32.RegistryKey? rkey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regKey + @"\" + subKey, true))
                 {
                     if(rkey != null)
@@ -53,7 +53,7 @@ namespace BelsaVia
         {
             try
             {
-                Microsoft.Win32.Registry.LocalMachine.CreateSubKey(regKeyRoot + regKey);
+                Microsoft.Win32.Registry.LocalMachine.CreateSubKey(regKeyRoot + regKey)?.Dispose();
                 using (Microsoft.Win32.RegistryKey? rkey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(regKeyRoot + @"\" + regKey, true))
                 {
                     if (rkey != null)
