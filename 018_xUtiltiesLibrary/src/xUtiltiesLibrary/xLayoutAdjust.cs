@@ -109,14 +109,14 @@ namespace xUtiltiesLibrary
         }
 
         /// <summary>
-        /// Returns the position of the matching "FamilyName - TypeName" key, or 1 when spk is null
-        /// or absent; with only one option, 1 is past the end.
+        /// Returns the position of the matching "FamilyName - TypeName" key, or 0 when spk is null
+        /// or absent.
         /// </summary>
         private int getIndex(FamilySymbol? spk)
         {
             if (spk == null)
             {
-                return 1;
+                return 0;
             }
 
             string name = spk.FamilyName + " - " + spk.Name;
@@ -130,7 +130,7 @@ namespace xUtiltiesLibrary
                     return i;
                 }
             }
-            return 1;
+            return 0;
         }
 
         private void loadEvents()
@@ -156,7 +156,7 @@ namespace xUtiltiesLibrary
             DrawManager.drawOptions.fixed_coverage_height_raw = num_FC_DeflectorHeight.Value;
             DrawManager.drawOptions.fixed_coverage_width_raw = num_FC_overagewidth.Value;
             DrawManager.drawOptions.fixed_coverage_length_raw = num_FC_CoverageLength.Value;
-            // A hard cast; a null selection stores null and leaves getIndex falling back to 1 next
+            // A hard cast; a null selection stores null and leaves getIndex falling back to 0 next
             // time.
             DrawManager.drawOptions.fixed_coverage_spk = (FamilySymbol)cbx_FC_SprinklerFamily.SelectedValue;
 
