@@ -370,10 +370,9 @@ namespace xUtiltiesLibrary.xPipeManager
 
             foreach (string file in files)
             {
-                string data = File.ReadAllText(file);
-
                 try
                 {
+                    string data = File.ReadAllText(file);
                     //Deserialize
                     var pt = JsonConvert.DeserializeObject<UserPipeType>(data);
                     // The flag is set from the folder, not the file, so a user file cannot mark
