@@ -264,6 +264,28 @@ pick 1 at=30,25,0");
         }
 
         [Fact]
+        public void LayoutEstimateKeepsSprinklerSpacingWithinTheMaximumSpacing()
+        {
+            // 400 ft² per head over 15 ft rows would allow 26.7 ft along a row; 15 ft is the most.
+            utilsNameSpace.convertMetricImperial.setImperialMetric(true, true);
+            UIApplication app = Documents.Open(@"
+view 1 name=""Level 1"" active
+param 1 PLAN_VIEW_LEVEL=""Level 1""
+symbol 6 category=Sprinklers family=""VK Pendent"" name=""K5.6""
+pick 1 at=0,0,0
+pick 1 at=30,25,0");
+            DrawManager.init(app.ActiveUIDocument, app.Doc());
+            DrawManager.drawOptions.layoutType = DrawOptions.eLayoutType.Rectangle;
+            DrawManager.drawOptions.coverageType = DrawOptions.eType.MaxAreaCoverage;
+            DrawManager.drawOptions.max_aoc_spk = app.Get<FamilySymbol>(6);
+            (DrawManager.drawOptions.max_aoc_raw, DrawManager.drawOptions.max_aoc_spacing_raw, DrawManager.drawOptions.max_aoc_height_raw) = (400, 15, 9);
+
+            Assert.True(DrawManager.specifyProtectedLocation());
+            Assert.Equal(4, DrawManager.drawSprinklers());
+            Assert.Equal(12.5, DrawManager.commitChanges().Single().spk_spac);
+        }
+
+        [Fact]
         public void ArmoverRisesCrossesAndDropsToEachPendentBelowTheBranch()
         {
             // Sprinkler 32 hangs above the branch, where a pendent can't be reached: it is left out.
