@@ -195,9 +195,7 @@ namespace RevitNameSpace
             section.SetCellText(n, 0, Title);
             // The row index n is passed where SetColumnWidth expects a column index.
             section.SetColumnWidth(n, pageWidth);
-            // With no row or column given, this call styles the whole section; later addRow calls
-            // override it cell by cell.
-            section.SetCellStyle(styleLeft);  // applies to all rows and columns by default
+            section.SetCellStyle(n, 0, styleTitle);
         }
 
         /// <summary>
