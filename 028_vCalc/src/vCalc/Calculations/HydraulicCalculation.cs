@@ -226,11 +226,11 @@ namespace vCalc.Calculations
                     {
                         if (calcType == 0)
                         {
-                            // Only the Seconds component is shown, so a 65.43 s run reads as
-                            // "05.43 seconds"; Milliseconds / 10 gives hundredths.
+                            // Whole elapsed seconds are shown, so a 65.43 s run reads as
+                            // "65.43 seconds"; Milliseconds / 10 gives hundredths.
                             elapsedTime = String.Format("{0} iterations  {1:00}.{2:00} seconds ",
                                 ret,
-                                tSpan.Seconds,
+                                (int)tSpan.TotalSeconds,
                                 tSpan.Milliseconds / 10);
                         }
                         else if (calcType == eCalcType.OptimizationPressure || calcType == eCalcType.OptimizationVelocity)
@@ -238,13 +238,13 @@ namespace vCalc.Calculations
                             // Optimization changes pipe sizes in the database, so pipes are
                             // re-read to pick up the new sizes.
                             vCalcData.table.pipes.read();   // sizes changed since utm is a database
-                            elapsedTime = String.Format("Pipe system was optimized. {0} pipes changed. {1:00}.{2:00} seconds ", ret, tSpan.Seconds, tSpan.Milliseconds / 10);
+                            elapsedTime = String.Format("Pipe system was optimized. {0} pipes changed. {1:00}.{2:00} seconds ", ret, (int)tSpan.TotalSeconds, tSpan.Milliseconds / 10);
                         }
                         else
                         {
                             elapsedTime = String.Format("Peaked calculation {0} iterations  {1:00}.{2:00} seconds ",
                                 ret,
-                                tSpan.Seconds,
+                                (int)tSpan.TotalSeconds,
                                 tSpan.Milliseconds / 10);
 
                         }
@@ -253,6 +253,7 @@ namespace vCalc.Calculations
                     }
                     else
                     {
+                        strMsg = "";
                         // Codes of -1000 and below are data errors mapped by getDataErrorMessage;
                         // codes from -2 to -7 map to specific messages.
                         if (ret <= -1000)
@@ -291,8 +292,8 @@ namespace vCalc.Calculations
                         {
                             vCalcData.table.messages.log(vCalcData.Messages.eNumber.eNoCalc);
                         }
-                        // strMsg is only set on the data-error path, so other failure codes log
-                        // whatever text a previous data error left.
+                        // strMsg is cleared above and only set on the data-error path, so other
+                        // failure codes log an empty one.
                         BelsaVia.log.warn(BelsaVia.log.eApp.vCalcData, strMsg);
                         calcStateValue = eCalcStatus.warnings;
                     }
