@@ -83,6 +83,7 @@ namespace vCalc.Dialogs
       Activated += PromptForScheule_Activated;
       MouseMove += PromptForScheule_MouseMove;
       res.localizationEvent += new res.localizationEventDelegate(localize);
+      Closed += (s, e) => res.localizationEvent -= localize;
     }
     private void localize(string name = "")
     {
