@@ -116,7 +116,7 @@ namespace vCalc.Dialogs
     private void BtnSource_Click( object sender, EventArgs e )
       {
 
-      btnDesignArea.Selected = false;
+      btnSource.Selected = false;
       Close();
       if( appInfo.wizardWindow == null ) { appInfo.wizardWindow = new vWizard(); }
       appInfo.wizardWindow.goToPage( vWizard.PageId.p10_Source );
@@ -145,7 +145,7 @@ namespace vCalc.Dialogs
       }
     private void Page_Unloaded( object sender, RoutedEventArgs e )
       {
-
+      eventsOff();
       }
     private void bindControls()
       {
