@@ -257,6 +257,7 @@ namespace vCalc.Managers
                                         // incoming pipe when it is narrower.
                                         if (hasContiguousDirection(currDir, ref dirs))
                                         {
+                                            ndirs.Add(getOppositeDirection(ndir));
                                             vCalcData.table.pipes.setQtyIdx(1, dictComp["C"], false, true);
                                         }
                                         else
@@ -276,6 +277,7 @@ namespace vCalc.Managers
                                                 if (!upsized.Contains(vCalcData.table.pipes.Id))
                                                 {
                                                     upsized.Add(vCalcData.table.pipes.Id);
+                                                    ndirs.Add(getOppositeDirection(ndir));
                                                     vCalcData.table.pipes.setQtyIdx(1, dictComp["T"], false, true);
                                                 }
                                                 
