@@ -77,7 +77,7 @@ namespace vCalc
                     if ( NodeGeneratorOptions.RenameSprinklers != value)
                     {
                         NodeGeneratorOptions.RenameSprinklers = value;
-                        OnPropertyChanged("UseSprinklerPrefix");
+                        OnPropertyChanged("RenameSprinklers");
                         // The visibility is derived from RenameSprinklers, so it has to be
                         // re-notified whenever that flag changes.
                         OnPropertyChanged("SprinklerVisibility");
