@@ -384,6 +384,8 @@ namespace vCalc.Managers {
             Loaded += Render3D_Loaded;
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
+            Pipes.pipeChangedEvent += Pipes_pipeChangedEvent;
+            Sprinklers.sprinklersChanged += Sprinklers_sprinklersChanged;
             ConvertMetricImperial.massSystemChangedEvent += Render3D_massSystemChangedEvent;
             Closed += Render3D_Closed;
 
@@ -789,12 +791,17 @@ namespace vCalc.Managers {
             btnCreateDA.Click -= BtnCreateDA_Click;
 
             Pipes.pipeFinishedReadingEvent -= Pipes_pipeFinishedReadingEvent;
+            Pipes.pipeZoomEvent -= Pipes_pipeZoomEvent;
+            NodeNames.bulkRenameEvent -= NodeNames_bulkRenameEvent;
+            NodeNames.nodeZoomEvent -= NodeNames_nodeZoomEvent;
+            helpers.Zoom.elementZoomEvent -= NodeNames_nodeZoomEvent;
 
             Loaded -= Render3D_Loaded;
             Closed -= Render3D_Closed;
 
             ConvertMetricImperial.massSystemChangedEvent -= Render3D_massSystemChangedEvent;
             hydraulicCalculation.calculationStateChangedEvent -= HydraulicCalculation_calculationStateChangedEvent;
+            Messages.messagesChanged -= Messages_messagesChanged;
         }
 
         /// <summary>
