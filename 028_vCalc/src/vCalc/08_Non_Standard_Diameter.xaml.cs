@@ -26,12 +26,13 @@ namespace vCalc
         /// directly instead.
         /// </summary>
         public Dictionary<double, long> diameterMapOnlyBad = new Dictionary<double, long>();
+        private bool changingCell;
 
         public delegate void page08CellChangedEventDelegate();
 
         /// <summary>
-        /// Static event: every page instance subscribes in eventsOn and nothing unsubscribes, so a
-        /// change on one page refreshes the grid of every instance still attached.
+        /// Static event: every loaded page instance is subscribed, so a change on one page
+        /// refreshes the grid of every instance still attached.
         /// </summary>
         public static event page08CellChangedEventDelegate page08CellChanged;
 
@@ -45,6 +46,8 @@ namespace vCalc
 
             localize();
             eventsOn();
+            Loaded += (s, e) => { page08CellChanged -= Page08_NonStandardDiameter_page08CellChanged; page08CellChanged += Page08_NonStandardDiameter_page08CellChanged; };
+            Unloaded += (s, e) => { page08CellChanged -= Page08_NonStandardDiameter_page08CellChanged; };
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -67,16 +70,16 @@ namespace vCalc
             res.localizationEvent += localize;
             btnNext.Click += BtnNext_Click;
 
-            // Unlike the two handlers above, this one is not removed first, so each new page
-            // instance adds another subscriber to the static event.
+            // This subscription is removed when the page unloads and restored when it loads
+            // again.
             page08CellChanged += Page08_NonStandardDiameter_page08CellChanged;
         }
 
         private void Page08_NonStandardDiameter_page08CellChanged()
         {
-            // Passes false so the existing DataTable is rebound rather than rebuilt; the row
-            // edited in GridComboBox_valueChanged already holds the new name.
-            reloadDataGrid(false);
+            // The page that made the change rebinds its DataTable, whose edited row already holds
+            // the new name; other pages rebuild theirs from diameterMap.
+            reloadDataGrid(!changingCell);
         }
 
         private void localize(string name = "")
@@ -186,7 +189,8 @@ namespace vCalc
                     table.sizes.diameterMap[diameter].SizeId = newDiameterId;
                     dataRow["diameter_name"] = cb.selection.Value;
 
-                    page08CellChanged?.Invoke();
+                    changingCell = true;
+                    try { page08CellChanged?.Invoke(); } finally { changingCell = false; }
                 }
             }
             catch (Exception ex)
