@@ -40,6 +40,7 @@ namespace vCalc
             // Drop the static localization subscription when the page leaves the tree, so the page
             // is not kept alive.
             eventsOff();
+            Loaded += Page10_Loaded;
         }
 
         private void Page10_Loaded(object sender, System.Windows.RoutedEventArgs e)
@@ -49,7 +50,7 @@ namespace vCalc
             mainForm.Width = 275;
             mainForm.Height = 300;
 
-            // Reattach on each load, because Unloaded removed every handler including this one.
+            // Reattach on each load, because Unloaded removed every handler but this one.
             eventsOn();
         }
 
