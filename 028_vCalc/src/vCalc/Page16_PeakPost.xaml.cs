@@ -25,7 +25,8 @@ namespace vCalc
             btnApply.Click += BtnApply_Click;
             btnCancel.Click += BtnCancel_Click;
             // Re-run localize when the language changes so headers follow it.
-            ZenbeRel.res.localizationEvent += localize;
+            Loaded += (s, e) => ZenbeRel.res.localizationEvent += localize;
+            Unloaded += (s, e) => ZenbeRel.res.localizationEvent -= localize;
             cbxDesignArea.SelectionChanged += CbxDesignArea_SelectionChanged;
         }
 
