@@ -98,6 +98,7 @@ namespace vCalc
             imgShowMe.Visibility = Visibility.Hidden;
             imgShowURL.Visibility = Visibility.Hidden;
             lblMessage.MouseUp -= ShowMe_MouseUp;
+            imgShowMe.MouseUp -= ShowMe_MouseUp;
             imgShowURL.MouseUp -= imgShowURL_MouseUp;
 
             // A non-empty gid makes both the icon and the message text clickable to locate the
