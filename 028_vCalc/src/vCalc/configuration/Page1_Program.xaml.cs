@@ -152,8 +152,9 @@ namespace vCalc.configuration
         private void BtnReverseInput_Click(object sender, EventArgs e)
         {
             ASTM.reverseInput = btnReverseInput.Selected ? 1 : 0;
-            // Assumes a project is loaded; projectInformation is used here without a null check.
-            vCalcData.table.projectInformation.ReverseInput = ASTM.reverseInput;
+            // When a project is open, its ReverseInput follows the saved default right away.
+            if (vCalcData.table.projectInformation != null)
+                vCalcData.table.projectInformation.ReverseInput = ASTM.reverseInput;
         }
         private void BtnLastUsed_Click(object sender, EventArgs e)
         {
