@@ -23,8 +23,8 @@ namespace vCalc.frames
         public frame03_Source()
         {
             InitializeComponent();
-            // Subscribed once in the constructor, never in eventsOn, so these two handlers stay
-            // attached after the page unloads.
+            // Subscribed in the constructor and again in eventsOn; eventsOff removes these two
+            // when the page is unloaded.
             frame_Messages.showMeError += Frame_Messages_showMeError;
             vCalcData.Messages.showMeError += Frame_Messages_showMeError;
         }
@@ -59,6 +59,8 @@ namespace vCalc.frames
                 DalsaVia.appInfo.wizardWindow.Closing -= WizardWindow_Closing;
             }
             vCalcData.Messages.messagesChanged -= Messages_messagesChanged;
+            frame_Messages.showMeError -= Frame_Messages_showMeError;
+            vCalcData.Messages.showMeError -= Frame_Messages_showMeError;
         }
 
         private void eventsOn()
@@ -83,6 +85,8 @@ namespace vCalc.frames
                 DalsaVia.appInfo.wizardWindow.Closing += WizardWindow_Closing;
             }
             vCalcData.Messages.messagesChanged += Messages_messagesChanged;
+            frame_Messages.showMeError += Frame_Messages_showMeError;
+            vCalcData.Messages.showMeError += Frame_Messages_showMeError;
         }
 
         /// <summary>
