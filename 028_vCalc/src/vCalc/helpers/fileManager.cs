@@ -43,6 +43,10 @@ namespace vCalc.helpers
             {
                 newProjectPath = configHA.vCalcWorkFolder(Tests.isTesting) + "new.vdb";
             }
+            // Warns only when the open project is the unsaved scratch file that is about to be
+            // replaced.
+            if (fileManager.prjFileName == newProjectPath && MsgBox.Show(res.Str("You should save the current project before starting a new one.") + Environment.NewLine + res.Str("Are you sure you want to start a new project?"), MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) == DialogResult.No)
+                return 1;
             // Deletes any old file at the target path; if it is locked, tries a numbered name
             // instead, giving up after a few attempts.
             while (true)
@@ -64,10 +68,6 @@ namespace vCalc.helpers
                 }
                 break;
             }
-            // Warns only when the open project is the unsaved scratch file that is about to be
-            // replaced.
-            if (fileManager.prjFileName == newProjectPath && MsgBox.Show(res.Str("You should save the current project before starting a new one.") + Environment.NewLine + res.Str("Are you sure you want to start a new project?"), MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) == DialogResult.No)
-                return 1;
             try
             {
                 table.close();
@@ -79,9 +79,8 @@ namespace vCalc.helpers
                 log.fatal(log.eApp.vCalc, "table close failed with error:" + ex.Message, true);
                 return 1;
             }
-            // The name is set before the template copy, so a copy failure leaves prjFileName
-            // pointing at a missing file.
-            fileManager.prjFileName = newProjectPath;
+            // The name is cleared before the template copy and set once the copy succeeds.
+            fileManager.prjFileName = "";
             if (!System.IO.File.Exists(configHA.HAData + "emptyProject.vdb"))
             {
                 log.fatal(log.eApp.vCalc, "The file " + configHA.HAData + "emptyProject.vdb is missing. Your installation is invalid. Uninstall then install Viking.msi", true);
@@ -96,6 +95,7 @@ namespace vCalc.helpers
                 log.fatal(log.eApp.vCalc, "newProject file copy failed with error:" + ex.Message, true);
                 return 1;
             }
+            fileManager.prjFileName = newProjectPath;
             // The new project is a copy of the empty template, opened with the new-project flag.
             if (initProject(true) != 0)
                 return 1;
@@ -149,10 +149,14 @@ namespace vCalc.helpers
                 // Stops here if the network-drive warning is not accepted or the file is not a
                 // valid database.
                 if (networkDriveWarning.ignore(title, prjFileName) != 0)
+                {
+                    prjFileName = "";
                     return 1;
+                }
                 if (!SqlUtils.DatabaseIsValid(prjFileName))
                 {
                     res.normalCursor(false);
+                    prjFileName = "";
                     return 1;
                 }
                 configHA.projectPath = new System.IO.FileInfo(prjFileName).DirectoryName;
@@ -161,12 +165,12 @@ namespace vCalc.helpers
             }
             catch (Exception ex)
             {
-                // On any error the current project is closed and a fresh one started, and 0 is
-                // still returned.
+                // On any error the current project is closed, a fresh one started, and 1 returned.
                 if (closeCurrent)
                     fileManager.close(false);
                 log.fatal(log.eApp.vCalc, "openProject failed:" + ex.Message, true);
                 fileManager.newProject();
+                return 1;
             }
             return 0;
         }
@@ -203,6 +207,7 @@ namespace vCalc.helpers
                 HACommands.activateAnalysisTab();
                 log.info(log.eApp.vCalc, "initProject finish");
                 bFileLoading = false;
+                bInitial = false;
                 LastFilesUsed.set(configHA.title + "\\LastUsed", prjFileName);
                 new BelsaVia.Network.Tracking(configHA.TID, appInfo.isDesktop ? "D" : "R", "Open", newProject ? "New" : "Existing", appInfo.rt.getProjectPath());
                 vCalc.Testing.Tests.currentTest.postAction("merge findChanges done");
@@ -214,6 +219,12 @@ namespace vCalc.helpers
                 bFileLoading = false;
                 res.normalCursor();
                 return 1;
+            }
+            catch (Exception)
+            {
+                bFileLoading = false;
+                res.normalCursor();
+                throw;
             }
 
             res.normalCursor();
@@ -289,6 +300,7 @@ namespace vCalc.helpers
         /// </summary>
         public static int saveAsProject(bool closingDown)
         {
+            bool bTableClosed = false;
             try
             {
                 writeAll();
@@ -300,7 +312,7 @@ namespace vCalc.helpers
                         return 1;
                     // Saving onto the current file is refused, since the target is deleted before
                     // the copy.
-                    if (prjFileName == saveFileDialog.FileName)
+                    if (string.Equals(prjFileName, saveFileDialog.FileName, StringComparison.OrdinalIgnoreCase))
                     {
                         MsgBox.Show(res.Str("You are trying to save the current project under its existing name. Please select a different file name."), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                         return 1;
@@ -309,6 +321,7 @@ namespace vCalc.helpers
                         return 1;
                     new BelsaVia.Network.Tracking(configHA.TID, appInfo.isDesktop ? "D" : "R", "End", "", appInfo.rt.getProjectPath());
                     table.close();
+                    bTableClosed = true;
                     DalsaVia.appInfo.prjOpenFileName = saveFileDialog.FileName;
                     System.IO.File.Delete(DalsaVia.appInfo.prjOpenFileName);
                     System.IO.File.Copy(prjFileName, DalsaVia.appInfo.prjOpenFileName);
@@ -317,6 +330,13 @@ namespace vCalc.helpers
             catch (Exception ex)
             {
                 log.fatal(log.eApp.vCalc, "save as project failed with error:" + ex.Message, true);
+                // The current project is opened again when the copy failed after its tables were
+                // closed.
+                if (bTableClosed)
+                {
+                    DalsaVia.appInfo.prjOpenFileName = null;
+                    initProject(false);
+                }
                 return 1;
             }
             // While shutting down the copy is not reopened.
