@@ -26,10 +26,8 @@ namespace vCalc.helpers
 			mainWindow.txtTabFixedFlowPrv.Text = ZenbeRel.res.Str("Fixed Flow / PRV");
 			mainWindow.imgTabFixedFlowPrv.Source = null;
 			mainWindow.txtTabNodes.Text = ZenbeRel.res.Str("Nodes");
-			// These two lines null the image fields themselves, not their Source, unlike the other
-			// tabs.
-			mainWindow.imgTabNodes = null;
-			mainWindow.imgBulkPipeEdit = null;
+			mainWindow.imgTabNodes.Source = null;
+			mainWindow.imgBulkPipeEdit.Source = null;
 			mainWindow.txtBulkPipeEdit.Text = ZenbeRel.res.Str("Bulk Edit");
 			mainWindow.txtMessages.Text = ZenbeRel.res.Str("Messages");
 			// The Messages tab gets a warning icon that starts hidden, so it can be shown later
