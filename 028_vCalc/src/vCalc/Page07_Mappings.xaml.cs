@@ -45,6 +45,8 @@ namespace vCalc
                 return;
             }
 
+            res.localizationEvent -= localize;
+            res.localizationEvent += localize;
             localize();
             mainForm.Width = 1020;
             mainForm.Height = 400;
@@ -66,6 +68,14 @@ namespace vCalc
             cbxFitting.SelectionChanged += CbxFitting_SelectionChanged;
 
             btnDiameters.Click += BtnDiameters_Click;
+
+            Unloaded -= Page_Unloaded;
+            Unloaded += Page_Unloaded;
+        }
+
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            res.localizationEvent -= localize;
         }
 
         private void BtnDiameters_Click(object sender, EventArgs e)
@@ -233,7 +243,10 @@ namespace vCalc
                         break;
                 }
             }
-            catch { }
+            catch
+            {
+                dataGrid.ItemsSource = null;
+            }
         }
 
         private void GridComboBox_buttonClick(object sender, object button)
