@@ -57,11 +57,14 @@ namespace vCalc
         private void Page06_ViewDesignArea_Unloaded(object sender, System.Windows.RoutedEventArgs e)
         {
             // Reset the frame source on unload so the next load starts from the results frame.
+            ZenbeRel.res.localizationEvent -= localize;
             frame.Source = new Uri(@"../../frames/frame09 Results.xaml", UriKind.Relative);
         }
 
         private void Window_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
+            ZenbeRel.res.localizationEvent -= localize;
+            ZenbeRel.res.localizationEvent += localize;
             localize();
 
             mainForm.Width = 750;
