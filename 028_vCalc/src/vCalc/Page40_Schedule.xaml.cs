@@ -45,6 +45,18 @@ namespace vCalc
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             vCalcData.DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
             ConvertMetricImperial.massSystemChangedEvent += Page30_SummarySheet_massSystemChangedEvent;
+
+            Unloaded -= Page_Unloaded;
+            Unloaded += Page_Unloaded;
+        }
+
+        // The static events are detached when the page is unloaded and attached again when it is
+        // loaded.
+        private void Page_Unloaded(object sender, System.Windows.RoutedEventArgs e)
+        {
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            vCalcData.DesignAreas.designAreaChanged -= DesignAreas_designAreaChanged;
+            ConvertMetricImperial.massSystemChangedEvent -= Page30_SummarySheet_massSystemChangedEvent;
         }
 
         private void Page30_SummarySheet_massSystemChangedEvent(long newMassSystem)
@@ -123,6 +135,13 @@ namespace vCalc
         // Form load
         private void Window_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
+            Page_Unloaded(sender, e);
+            fileManager.projectChangedEvent += FileManager_projectChangedEvent;
+            vCalcData.DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
+            ConvertMetricImperial.massSystemChangedEvent += Page30_SummarySheet_massSystemChangedEvent;
+            reloadCombo();
+            bindControls();
+            reloadDataGrid();
             localize();
 
             mainForm.Width = 400;
