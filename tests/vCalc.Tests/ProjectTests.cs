@@ -70,6 +70,7 @@ namespace vCalc.Tests
             File.WriteAllText(path, "not a database");
 
             Assert.Equal(1, fileManager.openProject(true, path));
+            Assert.False(fileManager.projectIsOpen);
         }
 
         [Fact]
