@@ -64,6 +64,23 @@ namespace vCalc.Tests
         }
 
         [Fact]
+        public void NoToANewProjectKeepsTheScratchProject()
+        {
+            string scratch = Projects.New();
+            TestSupport.Screen.Answer = System.Windows.Forms.DialogResult.No;
+            try
+            {
+                Assert.Equal(1, fileManager.newProject());
+            }
+            finally
+            {
+                TestSupport.Screen.Answer = System.Windows.Forms.DialogResult.OK;
+            }
+            Assert.True(File.Exists(scratch));
+            Assert.Equal(scratch, fileManager.prjFileName);
+        }
+
+        [Fact]
         public void AFileThatIsNoProjectIsNotOpened()
         {
             string path = Projects.Folder + Guid.NewGuid().ToString("N") + ".vdb";
