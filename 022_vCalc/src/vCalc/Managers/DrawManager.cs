@@ -992,27 +992,7 @@ namespace vCalc.Managers
                 }
             }
 
-            foreach (var n in nodes)
-            {
-                if (n.Value.nt == DrawNode.NodeType.SPRINKLER)
-                {
-                    n.Value.setNodeType(DrawNode.NodeType.NODE);
-                    n.Value.setSprinklerFlow(-1);
-                }
-            }
-
-            vCalcData.table.sprinklers.read();
-
-            foreach (DataRow r in vCalcData.table.sprinklers.dt.Rows)
-            {
-                vCalcData.table.sprinklers.setRow(r);
-
-                if (nodes.ContainsKey(vCalcData.table.sprinklers.NodeId))
-                {
-                    nodes[vCalcData.table.sprinklers.NodeId].setNodeType(DrawNode.NodeType.SPRINKLER);
-                    nodes[vCalcData.table.sprinklers.NodeId].setSprinklerFlow(vCalcData.table.sprinklers.RealFlow);
-                }
-            }
+            updateSprinklerNodes();
 
             refreshLabels();
         }
