@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using PDFCommon;
 using Atalasoft.PdfDoc.Generating;
 using Atalasoft.PdfDoc.Geometry;
@@ -36,7 +38,7 @@ namespace PDFFieldRpt
       {
         // Starts a new page when the last wrapped line of the message would fall below 30 units
         // above the bottom.
-        if (currentY - yStepSize * (lineCount(row) - 1) < 30)
+        if (currentY - yStepSize * (wrappedLines(row).Count() - 1) < 30)
         {
           //Footer
           this.pageFooter(page);
@@ -65,23 +67,6 @@ namespace PDFFieldRpt
       return y-1;
     }
 
-    private int lineCount(DataRow row)
-    {
-      String txt = ZenbeRel.res.Str(row["message"].ToString());
-      int ii = txt.IndexOf("Choices");
-      if (ii > 0)
-        txt = txt.Substring(0, ii);
-      int lines = 0;
-      while (txt.Length > 0)
-      {
-        lines++;
-        if (txt.Length <= 75)
-          break;
-        txt = txt.Substring(txt.Substring(75).IndexOf(" ") + 75);
-      }
-      return lines;
-    }
-
     /// <summary>
     /// Prints one error, wrapped over as many lines as needed, and flips the shading for the next
     /// error.
@@ -92,14 +77,8 @@ namespace PDFFieldRpt
 
       Double x = this.LeftMargin * 2;
       Double wid = pageWidth - x;
-      String txt = ZenbeRel.res.Str(row["message"].ToString());
-      // Text from "Choices" onward is dropped. The cut happens only when the word comes after the
-      // first character (index > 0).
-      int ii = txt.IndexOf("Choices");
-      if (ii > 0)
-        txt = txt.Substring(0, ii);
       string txt2 = row["line_name"].ToString();
-      while (txt.Length > 0)
+      foreach (string T in wrappedLines(row))
       {
         y -= (yStepSize);
         if (this.colorRow)
@@ -107,6 +86,33 @@ namespace PDFFieldRpt
           var rect = new PdfRectangle(new PdfBounds(x - 4, y-1 , wid, yStepSize), this.colorWhiteSmoke);
           page.DrawingList.Add(rect);
         }
+
+        this.writeOutlets(x, y, txt2, T);
+        {
+          var rect = new PdfRectangle(new PdfBounds(x - 4, y - 1, wid, currentY - y), this.colorBlack, 0.5);
+          page.DrawingList.Add(rect);
+        }
+
+        // Only the first line of an error shows the piece name.
+        txt2 = "";
+      }
+      this.colorRow = !this.colorRow;
+      return y;
+    }
+
+    /// <summary>
+    /// The error's message as printed, one string a line; the page break counts them too.
+    /// </summary>
+    private IEnumerable<string> wrappedLines(DataRow row)
+    {
+      String txt = ZenbeRel.res.Str(row["message"].ToString());
+      // Text from "Choices" onward is dropped. The cut happens only when the word comes after the
+      // first character (index > 0).
+      int ii = txt.IndexOf("Choices");
+      if (ii > 0)
+        txt = txt.Substring(0, ii);
+      while (txt.Length > 0)
+      {
         string T = txt;
         int ns = 500;
         // Wraps at the first space at or after character 75. For example, if the space is 5
@@ -116,22 +122,13 @@ namespace PDFFieldRpt
           ns = T.Substring(75).IndexOf(" ");
           T = T.Substring(0, ns+75);
         }
-
-        this.writeOutlets(x, y, txt2, T);
-        {
-          var rect = new PdfRectangle(new PdfBounds(x - 4, y - 1, wid, currentY - y), this.colorBlack, 0.5);
-          page.DrawingList.Add(rect);
-        }
+        yield return T;
 
         // ns stays 500 on a short last piece, so this ends the loop.
         if (txt.Length < ns)
           break;
         txt = txt.Substring(ns+75);
-        // Only the first line of an error shows the piece name.
-        txt2 = "";
       }
-      this.colorRow = !this.colorRow;
-      return y;
     }
 
     private void writeOutlets(double x, double y, String v1, String v2 = "", String v3="", String v4="", String v5="")

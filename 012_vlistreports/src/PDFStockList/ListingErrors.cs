@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using Atalasoft.PdfDoc;
 using Atalasoft.PdfDoc.Generating;
 using Atalasoft.PdfDoc.Geometry;
@@ -36,7 +38,7 @@ namespace PDFStockList
             {
                 // After a page break only the page title is redrawn. The column header is not
                 // repeated.
-                if (currentY - 12 * (countLines(row) - 1) < 30)
+                if (currentY - 12 * (wrappedLines(row).Count() - 1) < 30)
                 {
                     pageFooter(page);
                     page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
@@ -67,6 +69,32 @@ namespace PDFStockList
             double y = currentY;
             double x = LeftMargin * 2;
             double x2 = (pageWidth - x);
+            string name = row["line_name"].ToString();
+            foreach (string piece2 in wrappedLines(row))
+            {
+                y = y - 12;
+                if (colorRow)
+                {
+                    PdfRectangle r1 = new PdfRectangle(new PdfBounds((x - 4), y - 1, x2, 12), colorWhiteSmoke);
+                    page.DrawingList.Add(r1);
+                }
+                writeOutlets(x, y, name, piece2);
+                PdfRectangle r2 = new PdfRectangle(new PdfBounds((x - 4), y - 1, x2, currentY - y), colorBlack, 0.5);
+                page.DrawingList.Add(r2);
+                // The name is blank on the continuation lines.
+                name = "";
+            }
+            // The stripe flips once per message, so all the wrapped lines of one message share the
+            // same shading.
+            colorRow = !colorRow;
+            return y;
+        }
+
+        /// <summary>
+        /// The message as printed, one string a line; the page break counts them too.
+        /// </summary>
+        private IEnumerable<string> wrappedLines(DataRow row)
+        {
             string piece = res.Str((string)row["message"]);
             // Anything from "Choices" onward is dropped. The check is i > 0, so a message that
             // starts with "Choices" is kept whole.
@@ -75,15 +103,8 @@ namespace PDFStockList
             {
                 piece = piece.Substring(0, i);
             }
-            string name = row["line_name"].ToString();
             while (piece.Length > 0)
             {
-                y = y - 12;
-                if (colorRow)
-                {
-                    PdfRectangle r1 = new PdfRectangle(new PdfBounds((x - 4), y - 1, x2, 12), colorWhiteSmoke);
-                    page.DrawingList.Add(r1);
-                }
                 string piece2 = piece;
                 // n = 500 marks a short line, so the length check below ends the loop after one
                 // pass.
@@ -96,48 +117,14 @@ namespace PDFStockList
                     n = piece2.Substring(100).IndexOf(" ");
                     piece2 = piece2.Substring(0, n + 100);
                 }
-                writeOutlets(x, y, name, piece2);
-                PdfRectangle r2 = new PdfRectangle(new PdfBounds((x - 4), y - 1, x2, currentY - y), colorBlack, 0.5);
-                page.DrawingList.Add(r2);
+                yield return piece2;
                 if (piece.Length < n)
                 {
                     break;
                 }
-                // Skip past the space that was cut at, then blank the name for the continuation
-                // lines.
-                piece = piece.Substring(n + 100);
-                name = "";
-            }
-            // The stripe flips once per message, so all the wrapped lines of one message share the
-            // same shading.
-            colorRow = !colorRow;
-            return y;
-        }
-
-        private int countLines(DataRow row)
-        {
-            string piece = res.Str((string)row["message"]);
-            int i = piece.IndexOf("Choices");
-            if (i > 0)
-            {
-                piece = piece.Substring(0, i);
-            }
-            int lines = 0;
-            while (piece.Length > 0)
-            {
-                lines++;
-                int n = 500;
-                if (piece.Length > 100)
-                {
-                    n = piece.Substring(100).IndexOf(" ");
-                }
-                if (piece.Length < n)
-                {
-                    break;
-                }
+                // Skip past the space that was cut at.
                 piece = piece.Substring(n + 100);
             }
-            return lines;
         }
 
         private void writeOutlets(double x, double y, string v1, string v2 = "", string v3 = "", string v4 = "", string v5 = "")
