@@ -170,7 +170,7 @@ namespace PDFShopRpt
 	[Serializable]
 	public class PipeSummary : PdfLayoutPage
 	{
-		readonly PdfGeneratedPage page;
+		PdfGeneratedPage page;
 		/// <summary>
 		/// Prints stock totals per pipe category and schedule: one detail row per size, then a
 		/// piece-count block for that group.
@@ -202,7 +202,6 @@ namespace PDFShopRpt
 			lineNo++;
 			currentY -= 1;  // print first line under header
 
-			DataRowCollection drc;
 			foreach (DataRow dr in tdrc)
 			{
 				// The schedule or category has just changed, so the piece counts for the group that ended are
@@ -211,34 +210,7 @@ namespace PDFShopRpt
 				if ((old_pipe_schedule != dr["pipe_schedule"].ToString() && old_pipe_schedule != "none")
 					|| (old_pipe_cat != dr["pipe_cat"].ToString() && old_pipe_cat != "none"))
 				{
-					drc = ReportData.readPipeSummary_pieces(old_pipe_cat, old_pipe_schedule, old_pipe_type, color_code).Rows;
-					if (drc.Count > 0 )
-					{
-						// Leaves a 50-point gap between the last detail row and the piece-count
-						// block.
-						currentY -= 50;
-						currentY = printPiecesHeader(currentY, lineNo);
-						foreach (DataRow drp in drc)
-						{
-							// Adding 4 before each row makes rows 19 points apart instead of the
-							// full 23 that printPieces subtracts.
-							if (lineNo >= 43)
-							{
-								lineNo = 1;
-								pageFooter(page);
-
-								page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
-								currentY = pageHeight - pageHeader(page, title + " (Continued)");
-								currentY -= 2;  // skinny bar below header
-
-								currentY = printPiecesHeader(currentY, lineNo);
-								lineNo++;
-							}
-							currentY += 4; // quarter line before piece detail lines
-							currentY = printPieces(currentY, drp, lineNo);
-							lineNo++;
-						}
-					}
+					printGroupPieces();
 				}
 
 				// Only a schedule or category change or a full page forces a break here; unlike the piece
@@ -271,32 +243,43 @@ namespace PDFShopRpt
 
 			// The last group never sees a schedule change inside the loop, so its piece counts are
 			// printed here after the loop ends.
-			drc = ReportData.readPipeSummary_pieces(old_pipe_cat, old_pipe_schedule, old_pipe_type, color_code).Rows;
-			if (drc.Count > 0)
-			{
-				currentY -= 50;
-				currentY = printPiecesHeader(currentY, lineNo);
-				foreach (DataRow drp in drc)
-				{
-					if (lineNo >= 43)
-					{
-						lineNo = 1;
-						pageFooter(page);
-
-						page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
-						currentY = pageHeight - pageHeader(page, title + " (Continued)");
-						currentY -= 2;  // skinny bar below header
-
-						currentY = printPiecesHeader(currentY, lineNo);
-						lineNo++;
-					}
-					currentY += 4; // quarter line before piece detail lines
-					currentY = printPieces(currentY, drp, lineNo);
-					lineNo++;
-				}
-			}
+			printGroupPieces();
 
 			pageFooter(page);
+
+			// Prints the piece counts of the group that ended, by the category, schedule and type
+			// saved from its last row.
+			void printGroupPieces()
+			{
+				DataRowCollection drc = ReportData.readPipeSummary_pieces(old_pipe_cat, old_pipe_schedule, old_pipe_type, color_code).Rows;
+				if (drc.Count > 0)
+				{
+					// Leaves a 50-point gap between the last detail row and the piece-count
+					// block.
+					currentY -= 50;
+					currentY = printPiecesHeader(currentY, lineNo);
+					foreach (DataRow drp in drc)
+					{
+						if (lineNo >= 43)
+						{
+							lineNo = 1;
+							pageFooter(page);
+
+							page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
+							currentY = pageHeight - pageHeader(page, title + " (Continued)");
+							currentY -= 2;  // skinny bar below header
+
+							currentY = printPiecesHeader(currentY, lineNo);
+							lineNo++;
+						}
+						// Adding 4 before each row makes rows 19 points apart instead of the
+						// full 23 that printPieces subtracts.
+						currentY += 4; // quarter line before piece detail lines
+						currentY = printPieces(currentY, drp, lineNo);
+						lineNo++;
+					}
+				}
+			}
 		}
 
 
