@@ -234,11 +234,12 @@ pick 10 at=8,0,10");
             Assert.Contains(20L, selected);
         }
 
-        [Fact]
-        public void LayoutEstimateSpacesSprinklersEvenlyOverThePickedRectangle()
+        /// <summary>
+        /// A max-coverage layout of a 30 by 25 rectangle, picked corner to corner in an imperial
+        /// document (as the add-in sets before any tool window), with 15 ft maximum spacing.
+        /// </summary>
+        static UIApplication LayoutRectangle(double maxAreaPerHead)
         {
-            // Imperial document, as the add-in sets before any tool window; the rectangle is
-            // picked corner to corner, then the next layout's pick is cancelled.
             utilsNameSpace.convertMetricImperial.setImperialMetric(true, true);
             UIApplication app = Documents.Open(@"
 view 1 name=""Level 1"" active
@@ -250,7 +251,15 @@ pick 1 at=30,25,0");
             DrawManager.drawOptions.layoutType = DrawOptions.eLayoutType.Rectangle;
             DrawManager.drawOptions.coverageType = DrawOptions.eType.MaxAreaCoverage;
             DrawManager.drawOptions.max_aoc_spk = app.Get<FamilySymbol>(6);
-            (DrawManager.drawOptions.max_aoc_raw, DrawManager.drawOptions.max_aoc_spacing_raw, DrawManager.drawOptions.max_aoc_height_raw) = (100, 15, 9);
+            (DrawManager.drawOptions.max_aoc_raw, DrawManager.drawOptions.max_aoc_spacing_raw, DrawManager.drawOptions.max_aoc_height_raw) = (maxAreaPerHead, 15, 9);
+            return app;
+        }
+
+        [Fact]
+        public void LayoutEstimateSpacesSprinklersEvenlyOverThePickedRectangle()
+        {
+            // The next layout's pick is cancelled.
+            UIApplication app = LayoutRectangle(100);
 
             Assert.True(DrawManager.specifyProtectedLocation());
             Assert.Equal(8, DrawManager.drawSprinklers());
@@ -267,18 +276,7 @@ pick 1 at=30,25,0");
         public void LayoutEstimateKeepsSprinklerSpacingWithinTheMaximumSpacing()
         {
             // 400 ft² per head over 15 ft rows would allow 26.7 ft along a row; 15 ft is the most.
-            utilsNameSpace.convertMetricImperial.setImperialMetric(true, true);
-            UIApplication app = Documents.Open(@"
-view 1 name=""Level 1"" active
-param 1 PLAN_VIEW_LEVEL=""Level 1""
-symbol 6 category=Sprinklers family=""VK Pendent"" name=""K5.6""
-pick 1 at=0,0,0
-pick 1 at=30,25,0");
-            DrawManager.init(app.ActiveUIDocument, app.Doc());
-            DrawManager.drawOptions.layoutType = DrawOptions.eLayoutType.Rectangle;
-            DrawManager.drawOptions.coverageType = DrawOptions.eType.MaxAreaCoverage;
-            DrawManager.drawOptions.max_aoc_spk = app.Get<FamilySymbol>(6);
-            (DrawManager.drawOptions.max_aoc_raw, DrawManager.drawOptions.max_aoc_spacing_raw, DrawManager.drawOptions.max_aoc_height_raw) = (400, 15, 9);
+            LayoutRectangle(400);
 
             Assert.True(DrawManager.specifyProtectedLocation());
             Assert.Equal(4, DrawManager.drawSprinklers());
