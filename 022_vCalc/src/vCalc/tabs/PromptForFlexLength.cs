@@ -39,6 +39,7 @@ public partial class PromptForFlexLength : Window
     private void eventsOn()
     {
         res.localizationEvent += localize;
+        Closed += (s, e) => res.localizationEvent -= localize;
         btnOk.Click += BtnOk_Click;
     }
 
