@@ -29,12 +29,12 @@ public partial class PromptForScheule : Window
         WindowStartupLocation = WindowStartupLocation.Manual;
         // Calculate the new top and left position
         var screens = System.Windows.Forms.Screen.AllScreens;
-        // Always the last screen in AllScreens, whichever screen the parent is on.
-        var screen = screens[^1];
+        // The screen that holds the parent window.
+        var screen = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(parent).Handle);
 
         var toolbarHeight2 = System.Windows.Forms.SystemInformation.ToolWindowCaptionHeight;
 
-        // Ratio of the last screen's working area to the primary screen's size, taking the larger
+        // Ratio of the parent screen's working area to the primary screen's size, taking the larger
         // of width and height. It converts pixel offsets into WPF units for that screen.
         var screenScale = Math.Max(screen.WorkingArea.Width / SystemParameters.PrimaryScreenWidth,
             screen.WorkingArea.Height / SystemParameters.PrimaryScreenHeight);
@@ -53,7 +53,7 @@ public partial class PromptForScheule : Window
             }
             else
             {
-                // Only with exactly two screens is the offset of the last screen's working area
+                // Only with exactly two screens is the offset of the parent screen's working area
                 // added; with three or more the dialog is centred on its owner instead.
                 if (screens.Length == 2)
                 {
@@ -86,6 +86,7 @@ public partial class PromptForScheule : Window
         Activated += PromptForScheule_Activated;
         MouseMove += PromptForScheule_MouseMove;
         res.localizationEvent += localize;
+        Closed += (s, e) => res.localizationEvent -= localize;
     }
 
     private void localize(string name = "")
