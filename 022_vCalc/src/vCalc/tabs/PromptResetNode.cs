@@ -81,6 +81,7 @@ public partial class PromptResetNode : Window
     private void eventsOn()
     {
         res.localizationEvent += localize;
+        Closed += (s, e) => res.localizationEvent -= localize;
         PreviewKeyDown += PromptResetNode_PreviewKeyDown;
         MouseUp += PromptResetNode_MouseUp;
         Activated += PromptResetNode_Activated;
