@@ -71,7 +71,7 @@ namespace vCalc.tabs
         #region ROW CONTROL
         /// <summary>
         /// Reads the row after the checkbox binding has updated it; enabled holds 0 or 1 as a long.
-        /// Any failure is swallowed, so the database and grid can fall out of step.
+        /// On failure the error is shown and the grid is rebound from stored data.
         /// </summary>
         private void CheckBox_Click(object sender, RoutedEventArgs e)
         {
@@ -83,7 +83,11 @@ namespace vCalc.tabs
                 vCalcData.table.vikingStopElements.setEnabled(id, include);
                 row.EndEdit();
             }
-            catch { }
+            catch (System.Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+                bindControls();
+            }
         }
         /// <summary>
         /// Uses the grid's current row. The click is assumed to have already made the clicked row
