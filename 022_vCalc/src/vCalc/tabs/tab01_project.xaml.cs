@@ -183,6 +183,7 @@ namespace vCalc.tabs
         /// </summary>
         void getOnOff()
         {
+            if (vCalcData.table.projectInformation == null) { return; }
             vCalcData.table.projectInformation.Velocitypressure = btnVelocity.Selected ? 1 : 0;
             vCalcData.table.projectInformation.Exclude_pump = btnExcludePump.Selected ? 1 : 0;
             vCalcData.table.projectInformation.Fixedflows = !btnFixedFlows.Selected ? 1 : 0;
