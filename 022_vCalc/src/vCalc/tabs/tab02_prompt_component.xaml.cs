@@ -106,6 +106,7 @@ namespace vCalc.tabs
         private void eventsOn()
         {
             ZenbeRel.res.localizationEvent += localize;
+            this.Closed += (s, args) => ZenbeRel.res.localizationEvent -= localize;
             this.PreviewKeyDown += PromptForComponent_PreviewKeyDown;
             this.MouseUp += PromptForComponent_MouseUP;
             this.Activated += PromptForComponent_Activated;
