@@ -411,7 +411,7 @@ namespace vCalc.tabs
             var dataGridCellInfo = ((DataGrid)e.Source).CurrentColumn;
 
             //  Enter in a text column moves on to the next cell.
-            if (dataGridCellInfo.GetType().Name == "DataGridTextColumn" && e.Key == Key.Enter)
+            if (dataGridCellInfo != null && dataGridCellInfo.GetType().Name == "DataGridTextColumn" && e.Key == Key.Enter)
             {
                 e.Handled = true;
                 // Enter is swallowed and replayed as Tab through the input manager, which commits
