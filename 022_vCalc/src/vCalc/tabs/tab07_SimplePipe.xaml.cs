@@ -115,6 +115,7 @@ namespace vCalc.tabs
             vCalc.helpers.fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
             vCalc.Calculations.hydraulicCalculation.urgentCalculationStateChangedEvent -= HydraulicCalculation_calculationStateChangedEvent;
             ZenbeRel.res.localizationEvent -= localize;
+            vCalcData.DesignAreas.designAreaChanged -= DesignAreas_designAreaChanged;
             BelsaVia.ConvertMetricImperial.massSystemChangedEvent -= Tab07_SimplePipe_massSystemChangedEvent;
 
             cbxDesignArea.SelectionChanged -= CbxDesignArea_SelectionChanged;
@@ -135,6 +136,7 @@ namespace vCalc.tabs
             vCalc.helpers.fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             vCalc.Calculations.hydraulicCalculation.urgentCalculationStateChangedEvent += HydraulicCalculation_calculationStateChangedEvent;
             ZenbeRel.res.localizationEvent += localize;
+            vCalcData.DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
 
             cbxDesignArea.SelectionChanged += CbxDesignArea_SelectionChanged;
 
