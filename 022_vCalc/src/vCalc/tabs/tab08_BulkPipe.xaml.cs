@@ -37,9 +37,9 @@ namespace vCalc.tabs
                 case "diameter_name":
                     {
                         long size_id = ((KeyValuePair<long, string>)gcb.selection).Key;
-                        // The name shown is read from table.pipes.SizeId, not from the size_id
-                        // just selected, and is written back to the combo box.
-                        string size_name = table.sizes.getName(table.pipes.SizeId);
+                        // The name shown is read from the size_id just selected and is written
+                        // back to the combo box.
+                        string size_name = table.sizes.getName(size_id);
                         gcb.selectedValue = size_name;
                         table.bulkPipes.setDiameter(size_id, size_name, currentDataRow.Row);
                         break;
@@ -164,6 +164,7 @@ namespace vCalc.tabs
         private void Pipes_massSystemChangedEvent(long newMassSystem)
         {
             // update the display for any changes in units
+            localize();
             reloadGrid();
         }
         private void DgvBulkPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
