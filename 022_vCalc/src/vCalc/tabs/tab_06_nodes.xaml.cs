@@ -42,6 +42,8 @@ namespace vCalc.tabs
             // do something after editing, i.e. set new data values
             try
             {
+                if (e.EditAction == DataGridEditAction.Cancel)
+                { return; }
                 // find row and exit edit
                 System.Data.DataRow dr = ((DataRowView)e.Row.Item).Row;
                 // The bound field name decides how the edited value is read, so every editable
@@ -71,7 +73,7 @@ namespace vCalc.tabs
                 // shows the stored value.
                 if (valueChanged == false)
                 {
-                    dr[name] = ((DataRowView)e.Row.Item).Row[name];
+                    ((TextBox)e.EditingElement).Text = Convert.ToString(dr[name]);
                 }
 
 
@@ -290,8 +292,7 @@ namespace vCalc.tabs
 
         /// <summary>
         /// Shows the grid only when the node table exists and holds rows; otherwise the grid is
-        /// hidden with no source and the add button is collapsed, so an empty project offers no add
-        /// from this screen.
+        /// hidden with no source and the add button is shown, so the first node can be added.
         /// </summary>
         private void reloadDataGrid()
         {
@@ -307,7 +308,7 @@ namespace vCalc.tabs
 
                 }
                 // Inside this branch the count is always above zero, so the add button always ends
-                // up hidden and the grid visible here.
+                // up hidden and the grid visible here; rows are added with the row's plus.
                 this.btnAdd.Visibility = vCalcData.table.nodeNames.dt.Rows.Count > 0 ? System.Windows.Visibility.Hidden : System.Windows.Visibility.Visible;
                 this.dgvNodeNames.Visibility = vCalcData.table.nodeNames.dt.Rows.Count == 0 ? System.Windows.Visibility.Hidden : System.Windows.Visibility.Visible;
 
@@ -315,7 +316,7 @@ namespace vCalc.tabs
             }
             this.dgvNodeNames.Visibility = System.Windows.Visibility.Hidden;
             dgvNodeNames.ItemsSource = null;
-            this.btnAdd.Visibility = System.Windows.Visibility.Collapsed;
+            this.btnAdd.Visibility = System.Windows.Visibility.Visible;
 
 
 
