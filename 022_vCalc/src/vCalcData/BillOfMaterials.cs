@@ -94,12 +94,12 @@ namespace vCalcData
                         Int64.TryParse(array1[0], out qty);
 
                     string size = dia + table.pipes.getFittingSize(table.pipes.EndId);
-                    // Assumes every entry has at least two tab-separated fields. A single-field
-                    // entry makes this index out of range.
-                    compId = array1[1] + "/t" + size; 
+                    // A single-field entry holds only the component id.
+                    string compGuid = array1.Length > 1 ? array1[1] : array1[0];
+                    compId = compGuid + "/t" + size; 
                     if(!bomComponents.ContainsKey(compId))
                     {
-                        bomComponents.Add(compId, new BomDetails(qty, 0, array1[1], compDesc, size));
+                        bomComponents.Add(compId, new BomDetails(qty, 0, compGuid, compDesc, size));
                     }
                     else
                     {
