@@ -104,12 +104,13 @@ namespace vCalcData
         /// </summary>
         public void setValues(DataRow r, string fieldName, string newVal)
         {
-            if (r[fieldName].Equals(newVal)) return;
+            if (r[fieldName].ToString().Equals(newVal)) return;
 
+            object oldVal = r[fieldName];
             r[fieldName] = newVal;
 
-            // A value that fails double.Parse is swallowed here. The grid row still holds the new
-            // text, but the database is left as it was.
+            // A value that fails double.Parse puts the previous value back in the grid row, and
+            // the database is left as it was.
             try
             {
                 switch (fieldName)
@@ -126,7 +127,11 @@ namespace vCalcData
 
                 }
             }
-            catch { }
+            catch
+            {
+                r[fieldName] = oldVal;
+                return;
+            }
 
             bulkChangedEvent();
             // Any geometry edit marks the hydraulic results as out of date.
@@ -583,6 +588,8 @@ namespace vCalcData
             {
                 foreach (DataRow r in dt.Rows)
                 {
+                    try
+                    {
                     // The properties read and write through this field, so it has to point at the
                     // current row before any of them are used.
                     row = r;
@@ -604,6 +611,8 @@ namespace vCalcData
 
                     StartElevation = BelsaVia.ConvertMetricImperial.FtoM(StartElevation);
                     EndElevation = BelsaVia.ConvertMetricImperial.FtoM(EndElevation);
+                    }
+                    catch { }
 
 
                 }
@@ -624,7 +633,7 @@ namespace vCalcData
                 {
                     command.CommandText = "DELETE FROM pipes WHERE id NOT IN (SELECT DISTINCT(pipes_id) FROM pipes_results WHERE ABS(real_flow) >= .005);";
 
-                    object rowsObj = command.ExecuteScalar();
+                    object rowsObj = (long)command.ExecuteNonQuery();
                     if (rowsObj == null)
                     {
                         bulkChangedEvent();
