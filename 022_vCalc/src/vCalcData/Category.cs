@@ -314,7 +314,7 @@ namespace vCalcData
             read(gid);
             if (dt.Rows.Count == 0)
             {
-                MsgBox.Show(res.Str("The component could not be found?. component=") + Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MsgBox.Show(res.Str("The component could not be found?. component=") + gid, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return "";
             }
             // there can only be one with gid
