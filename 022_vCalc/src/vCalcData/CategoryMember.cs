@@ -299,7 +299,7 @@ namespace vCalcData
               if (sql == table.vCalcUserComponentSqlConnection)
               {
                 s = @"select category_gid from category_members where gid=:member_gid;";
-                command.Parameters.Add("member_gid", DbType.String).Value = bUpdate ? categorygId : gid;
+                command.Parameters.Add("member_gid", DbType.String).Value = gid;
                 command.CommandText = s;
                 var parentGID = (string)command.ExecuteScalar();
                 if (!string.IsNullOrEmpty(parentGID))
@@ -345,6 +345,9 @@ namespace vCalcData
         {
           buildFittingMembersList();
           read();
+          foreach (DataRow r in dt.Rows)
+            if ((string)r[@"gid"] == gid)
+              row = r;
           categoryMemberChangedEvent(@"update", gid);
         }
         else
@@ -421,20 +424,20 @@ namespace vCalcData
     }
 
     /// <summary>
-    /// The duplicate check passes gid where a category gid is expected. The rename is stored with
+    /// The duplicate check uses the member's own category gid. The rename is stored with
     /// owner "U".
     /// </summary>
     public string RenameCategoryMember(string gid, string newName)
     {
-      if (!validName(gid, newName))
-        return "";
-
       read(gid);
       if (dt.Rows.Count == 0)
       {
         MsgBox.Show(res.Str("The Subcategory could not be found?. Subcategory=") + Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
         return "";
       }
+      if (!validName(CategoryGID, newName))
+        return "";
+
       Name = newName;
       Owner = @"U";
       return update();
