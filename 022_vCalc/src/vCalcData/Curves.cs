@@ -180,9 +180,8 @@ namespace vCalcData
     public void delete(string gid, bool bPump)
     {
       SqlUtils.execute($"delete from {TableName} where gid='{sqlText(gid)}'");
-      // The change record uses the current row's GID, which may differ from the gid that was
-      // deleted.
-      SqlUtils.updateChangeGid(TableName, GID);
+      // The change record uses the gid that was deleted.
+      SqlUtils.updateChangeGid(TableName, gid);
 
       curvesChangedEvent?.Invoke(bPump ? "deletepump" : "delete", table.curves.EqlCurveGID);
     }
