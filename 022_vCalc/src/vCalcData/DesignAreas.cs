@@ -327,7 +327,8 @@ namespace vCalcData
 
             long toId = insert(newName);
 
-            table.sprinklers.duplicate(fromId, toId);
+            if (toId != fromId)
+                table.sprinklers.duplicate(fromId, toId);
             Calculations.hydraulicCalculation.disableCalcs = false;
 
         }
