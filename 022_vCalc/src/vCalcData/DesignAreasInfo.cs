@@ -242,11 +242,14 @@ namespace vCalcData
             string sql = "select * from " + TableName + " where id=" + table.designAreas.Id.ToString();
             dt = SqlUtils.read(sql);
 
-            // If nothing matches, row keeps its previous value and is not cleared. Properties may
-            // then still show the previously loaded area.
+            // If nothing matches, row is cleared so no previously loaded area is used.
             if (dt != null && dt.Rows.Count > 0)
             {
                 row = dt.Rows[0];
+            }
+            else
+            {
+                row = null;
             }
         }
 
