@@ -133,8 +133,9 @@ namespace vCalcData
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
+                log.fatal(log.eApp.vCalc, TableName + " read() error:" + ex.Message, true);
             }
         }
         public void save(long idx)
