@@ -90,7 +90,7 @@ namespace vCalcData
         /// </summary>
         public int read()
         {
-            if (table.vCalcUserComponentSqlConnection == null) { throw new Exception("FlexLengths read error: component database connection is not open"); }
+            if (table.vCalcComponentSqlConnections == null || table.vCalcComponentSqlConnections[0] == null) { throw new Exception("FlexLengths read error: component database connection is not open"); }
             using (var cmd = new SQLiteCommand(table.vCalcComponentSqlConnections[0]))
             {
                 // Sorted by the value column of the current unit, so the order changes if the
