@@ -159,7 +159,7 @@ namespace vCalcData
                 cmd.CommandText = "select * from " + TableName + " where family_name=:family_name and type_name=:type_name " +
                     " and fitting_standard_member_gid=:fitting_standard_member_gid";
                 // Null names are stored and looked up as "unknown"; insert and update receive the
-                // original, unmapped value.
+                // same mapped value.
                 cmd.Parameters.Add("family_name", System.Data.DbType.String).Value = familyName == null ? "unknown" : familyName;
                 cmd.Parameters.Add("type_name", System.Data.DbType.String).Value = typeName == null ? "unknown" : typeName;
                 cmd.Parameters.Add("fitting_standard_member_gid", System.Data.DbType.String).Value =
@@ -173,9 +173,9 @@ namespace vCalcData
                 dt.Load(sqlite_datareader);
                 if (dt.Rows.Count == 0)
                 {
-                    insert(familyName, typeName, partName, partId, componentGid, componentName);
+                    insert(familyName ?? "unknown", typeName ?? "unknown", partName, partId, componentGid, componentName);
                 }
-                else { update(familyName, typeName, partName, partId, componentGid, componentName); }
+                else { update(familyName ?? "unknown", typeName ?? "unknown", partName, partId, componentGid, componentName); }
             }
         }
         public void delete(long id)
