@@ -300,12 +300,17 @@ namespace vCalcData
       try
       {
         using var cmd = new SQLiteCommand(table.vCalcProjectSqlConnection);
-        // This query only proves the table can be read; an empty result does not fail here.
+        // An empty result means no pipes came from Revit and fails validation.
         var s = "Select component_gid from " + TableName + " where family_name='Pipe' ";
         cmd.CommandText = s;
         var reader = cmd.ExecuteReader();
         var dtData = new DataTable();
         dtData.Load(reader);
+        if (dtData.Rows.Count == 0)
+        {
+          BelsaVia.log.fatal(BelsaVia.log.eApp.project, ZenbeRel.res.Str("There were no pipes found in the list from Revit. Relocate your source and try again."), true);
+          return false;
+        }
       }
       catch (Exception e)
       {
@@ -374,8 +379,8 @@ namespace vCalcData
         cmd.Parameters.Add("c" + i, DbType.String).Value = names[i];
       // Matching is on family name and type name joined with no separator, so "AB"+"C" and
       // "A"+"BC" count as the same entry. The doubled single quotes are turned back into one
-      // before comparing, but the delete below compares the raw join, so the two steps can pick
-      // out different rows.
+      // before comparing, in both the select and the delete below, so the two steps pick out
+      // the same rows.
       cmd.CommandText = "select 'No longer in trace: Family Name:' || family_name || ' Type:' || type_name from " + TableName + " where Replace(family_name||type_name,\"''\",\"'\") not in " + l;
       var dtMsgs = new DataTable();
       using (var reader = cmd.ExecuteReader())
@@ -387,7 +392,7 @@ namespace vCalcData
           BelsaVia.log.warn(BelsaVia.log.eApp.project, s);
         // Runs only when the select above found at least one row, so a trace that still covers
         // every entry never issues a delete.
-        cmd.CommandText = "Delete from " + TableName + " where family_name||type_name not in " + l;
+        cmd.CommandText = "Delete from " + TableName + " where Replace(family_name||type_name,\"''\",\"'\") not in " + l;
         cmd.ExecuteNonQuery();
       }
     }
