@@ -282,7 +282,7 @@ namespace vCalcData {
             try {
                 using (SQLiteCommand cmd = new SQLiteCommand(table.vCalcProjectSqlConnection)) {
                     cmd.CommandText = "SELECT node FROM node_names WHERE significant = 0";
-                    SQLiteDataReader rdr = cmd.ExecuteReader();
+                    using (SQLiteDataReader rdr = cmd.ExecuteReader())
                     while (rdr.Read()) {
                         retSigNodes.Add(rdr.GetInt64(0));
                     }
@@ -299,7 +299,7 @@ namespace vCalcData {
             try {
                 using (SQLiteCommand cmd = new SQLiteCommand(table.vCalcProjectSqlConnection)) {
                     cmd.CommandText = "SELECT node FROM node_names WHERE significant = 1";
-                    SQLiteDataReader rdr = cmd.ExecuteReader();
+                    using (SQLiteDataReader rdr = cmd.ExecuteReader())
                     while (rdr.Read()) {
                         retSigNodes.Add(rdr.GetInt64(0));
                     }
@@ -356,7 +356,7 @@ namespace vCalcData {
                         "elevation =:elevation where node=:node";
                     cmd.Parameters.Add("node", DbType.Int64).Value = nid;
                     cmd.Parameters.Add("node_name", DbType.String).Value = nodeName;
-                    cmd.Parameters.Add("elevation", DbType.Double).Value = elevation;
+                    cmd.Parameters.Add("elevation", DbType.Double).Value = ConvertMetricImperial.MtoF(elevation, true);
                     cmd.ExecuteNonQuery();
                     read();
                     nodenameChanged?.Invoke("update", nid);
