@@ -978,7 +978,11 @@ namespace vCalcData
                             if (!curveIds.Contains(sCurve))
                             {
                                 if ((sRet = table.curves.validate_CurveIds((long)dr["id"], sCurve)) != "")
+                                {
+                                    table.curves.setRow(r2);
+                                    table.eqlCurve.setRow(r1);
                                     return sRet;
+                                }
                                 curveIds.Add(sCurve);
                             }
                         }
@@ -2656,7 +2660,7 @@ namespace vCalcData
                             if (Math.Abs((double)drj["x"] - x) < 0.000001)
                             {
                                 string str = string.Format(Messages.MessageText[Messages.eNumber.eCurveDupPoint].Msg, (long)rec["id"], name, szname);
-                                return table.messages.log(Messages.eNumber.eCurveOnePoint, TableName, (long)rec["id"], "components", str, startNodeId);
+                                return table.messages.log(Messages.eNumber.eCurveDupPoint, TableName, (long)rec["id"], "components", str, startNodeId);
 
                             }
                         }
@@ -3440,8 +3444,8 @@ namespace vCalcData
                 }
                 utils.saveNow(TableName, pipeId, "start", end);
                 utils.saveNow(TableName, pipeId, "end", start);
-                utils.saveNow(TableName, pipeId, "start_elevation", end_elevation);
-                utils.saveNow(TableName, pipeId, "end_elevation", start_elevation);
+                utils.saveNow(TableName, pipeId, "start_elevation", ConvertMetricImperial.MtoF(end_elevation, true));
+                utils.saveNow(TableName, pipeId, "end_elevation", ConvertMetricImperial.MtoF(start_elevation, true));
             }
             catch (Exception ex)
             {
