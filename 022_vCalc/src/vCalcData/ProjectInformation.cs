@@ -883,8 +883,8 @@ namespace vCalcData
 
         }
         /// <summary>
-        /// Does nothing while deferred or clean; isDirty is cleared before the write, so a failed
-        /// write is logged but never retried.
+        /// Does nothing while deferred or clean; a failed write is logged and isDirty is set again,
+        /// so the next save() retries it.
         /// </summary>
         public void save()
         {
@@ -948,6 +948,7 @@ namespace vCalcData
             }
             catch (Exception ex)
             {
+                isDirty = true;
                 log.fatal(log.eApp.vCalc, "project save() error:" + ex.Message, true);
             }
         }
