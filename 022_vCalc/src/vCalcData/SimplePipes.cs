@@ -468,12 +468,11 @@ namespace vCalcData
                                     UNION ALL
                                     SELECT p.end as node, end_pressure as pressure FROM pipes_results pr JOIN pipes p on p.id = pr.pipes_id WHERE design_area_id = :design_area_id AND p.end IN(select node from fixed_flows))
                                     GROUP BY node,pressure ORDER BY pressure ASC;";
-                // A second parameter of the same name is added to the same command instead of
-                // replacing the first.
-                command.Parameters.Add("design_area_id", System.Data.DbType.Int64).Value = table.designAreas.Id;
+                // The existing parameter is reused with the requested design area.
+                command.Parameters["design_area_id"].Value = designAreaId;
                 rdr = command.ExecuteReader();
-                // Loading into sqlDt adds to the sprinkler rows it already holds, so those rows
-                // are passed through processRows again.
+                // A fresh table holds only the fixed flow nodes, so sprinkler rows are not traced again.
+                sqlDt = new DataTable();
                 sqlDt.Load(rdr);
                 if (sqlDt.Rows.Count == 0)
                 {
