@@ -202,11 +202,11 @@ namespace vCalcData
             catch (Exception ex)
             {
                 log.fatal(log.eApp.Engine, "readForPopup:No pipe sizes found for current schedule. ex:" + ex.Message, false);
+                dtNonZero = new DataTable();
                 MsgBox.Show(res.Str("readForPopup::No pipe sizes found for current schedule."), MessageBoxButtons.OK, MessageBoxIcon.Information); 
             }
 
-            // When the query throws before the assignment, this returns the view of the previous
-            // dtNonZero, or throws if none was ever loaded.
+            // When the query throws, this returns the view of an empty table.
             return dtNonZero.DefaultView; 
         }
         /// <summary>
@@ -248,10 +248,11 @@ namespace vCalcData
             catch (Exception ex)
             {
                 log.fatal(log.eApp.Engine, "readForPopupD:No pipe sizes found for current schedule. ex:" + ex.Message, false);
+                dtNonZero = new DataTable();
                 MsgBox.Show(res.Str("readForPopupD::No pipe sizes found for current schedule."), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
 
-            // Runs even after a caught failure, so it reads whatever dtNonZero held before.
+            // Runs even after a caught failure, when dtNonZero is an empty table.
             foreach(DataRow r in dtNonZero.Rows)
             {
                 string v = ConvertMetricImperial.isMetric ? (string)r["metric_desc"] : (string)r["imperial_desc"];
