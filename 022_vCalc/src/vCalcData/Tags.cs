@@ -63,6 +63,7 @@ namespace vCalcData
                     allTags.Add(id);
                 }
             }
+            dTags = keyTagId;
             return dt.Rows.Count;
         }
 
