@@ -55,7 +55,7 @@ namespace vCalcData
                     catch (Exception)
                     {
                         // A failure on the retry increments past the limit and is rethrown.
-                        if (attempt++ < 2)
+                        if (attempt++ < 1)
                         {
                             create();
                         }
