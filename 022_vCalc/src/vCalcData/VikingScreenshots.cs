@@ -49,8 +49,8 @@ namespace vCalcData
             {
                 try
                 {
-                    // Names must be unique within a design area; the check uses the same fixText
-                    // form that is stored.
+                    // Names must be unique within a design area; the check compares against the
+                    // name as it is stored.
                     command.CommandText = "select name from vikingScreenshots where designarea_id='" + table.designAreas.Id + "' and name='"+ SqlUtils.fixText(name) + "' ;";
                     
 
@@ -63,7 +63,7 @@ namespace vCalcData
                     // New screenshots always start unselected.
                     command.CommandText = "insert into vikingScreenshots ( designarea_id, name, image, selected) VALUES(:designarea_id, :name, :image, 0 )";
                     command.Parameters.Add("designarea_id", System.Data.DbType.Int64).Value = table.designAreas.Id;
-                    command.Parameters.Add("name", System.Data.DbType.String).Value = SqlUtils.fixText(name);
+                    command.Parameters.Add("name", System.Data.DbType.String).Value = name.Trim();
                     command.Parameters.Add("image", System.Data.DbType.String).Value = image;
                     command.ExecuteNonQuery();
                 }
