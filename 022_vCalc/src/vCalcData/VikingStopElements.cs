@@ -47,12 +47,14 @@ namespace vCalcData
                 try
                 {
                     command.CommandText = "select element_id from vikingStopElements";
-                    SQLiteDataReader rdr = command.ExecuteReader();
-                    while(rdr.Read())
+                    using (SQLiteDataReader rdr = command.ExecuteReader())
                     {
-                        // A HashSet gives each element id once even if it is stored more than
-                        // once.
-                        elements.Add( rdr.GetInt64(0));
+                        while(rdr.Read())
+                        {
+                            // A HashSet gives each element id once even if it is stored more than
+                            // once.
+                            elements.Add( rdr.GetInt64(0));
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -86,7 +88,7 @@ namespace vCalcData
                 {
                     command.CommandText = "insert into vikingStopElements ( element_id, name) VALUES(:element_id, :name)";
                     command.Parameters.Add("element_id", System.Data.DbType.Int64).Value = eid;
-                    command.Parameters.Add("name", System.Data.DbType.String).Value = SqlUtils.fixText(name);
+                    command.Parameters.Add("name", System.Data.DbType.String).Value = name;
                     command.ExecuteNonQuery();
                 }
                 catch (Exception ex)
