@@ -75,7 +75,7 @@ namespace vCalcData
             set
             {
                 if (validateShortHand(value))
-                    writeNow("short_name", value);
+                    writeNow("short_name", value.Trim());
             }
         }
 
@@ -186,9 +186,9 @@ namespace vCalcData
                 row[index] = newVal;
                 cacheReset();
                  saveNow(index, newVal);
-                // This call has no null check, so it throws if nothing has subscribed to
+                // The event is raised only when something has subscribed to
                 // componentChangedEvent.
-                componentChangedEvent(actionName: "update",GID);
+                componentChangedEvent?.Invoke(actionName: "update",GID);
             }
             else
             if (index == "flex_min_distance")
@@ -199,7 +199,7 @@ namespace vCalcData
                 cacheReset();
                 //we are saving in inches
                 saveNow(index, BelsaVia.ConvertMetricImperial.MmToInch((double)newVal));
-                componentChangedEvent(actionName: "update",GID);
+                componentChangedEvent?.Invoke(actionName: "update",GID);
                 // These branches return early so the generic write at the end does not save the
                 // millimetre value over the inch value just stored.
                 return;
@@ -213,7 +213,7 @@ namespace vCalcData
                 // A cfactor change raises pipeChanged instead of update, so listeners can
                 // recompute pipe results. The caches are cleared first so readPipe reads the new
                 // value.
-                componentChangedEvent(actionName: "pipeChanged",GID);
+                componentChangedEvent?.Invoke(actionName: "pipeChanged",GID);
             }
             else
             if (index == "roughness")
@@ -222,7 +222,7 @@ namespace vCalcData
                 cacheReset();
                 //we save in inches
                 saveNow(index, ConvertMetricImperial.MmToInch((double)newVal,fraction: false));
-                componentChangedEvent(actionName: "pipeChanged",GID);
+                componentChangedEvent?.Invoke(actionName: "pipeChanged",GID);
                 return;
             }
             // Any other column, and the check_valve, short_name and cfactor cases that fall
@@ -268,7 +268,7 @@ namespace vCalcData
 
         /// <summary>
         /// An empty gid selects the first row. Otherwise the rows are scanned by moving row along
-        /// them, so if nothing matches, row is left on the last row and that row's gid is re-read.
+        /// them, and if nothing matches, the first row is selected.
         /// </summary>
         public void setRow(string gid)
         {
@@ -287,9 +287,9 @@ namespace vCalcData
                     return;
                 }
             }
-            // When no row matches, this reloads dt with just the last row's record, which drops
-            // the other rows from dt.
-            read(GID);
+            // When no row matches, the first row is selected and dt keeps all its rows.
+            if (dt.Rows.Count > 0)
+                setRow(dt.Rows[0]);
         }
 
         public readonly string TableName = "components";
@@ -715,9 +715,8 @@ namespace vCalcData
 
                         cmd.CommandText = sql;
                         cmd.Parameters.Add("short_name", DbType.String).Value = newVal;
-                        // ExecuteReader is used for an update. The statement still runs, but the
-                        // reader is never disposed.
-                        cmd.ExecuteReader();
+                        // ExecuteNonQuery runs the update without leaving a reader open.
+                        cmd.ExecuteNonQuery();
                     }
                 }
                 catch (Exception ex)
@@ -781,6 +780,8 @@ namespace vCalcData
             if (shdt.Rows.Count > 0)
             {
                 DataRow r = shdt.Rows[0];
+                if ((string)r["gid"] == GID)
+                    return true;
                 // Taking the shorthand from another component needs confirmation. OK blanks it
                 // everywhere, and then the caller writes it to this one.
                 if (MsgBox.Show(ZenbeRel.res.Str("The shorthand is being used by "+(string)r["name"])+"\r\n\r\n"+ZenbeRel.res.Str("Tap Ok replace the shorthand. Tab Cancel let the short hand alone"), MessageBoxButtons.OKCancel, MessageBoxIcon.Information) == DialogResult.OK)
@@ -903,7 +904,7 @@ namespace vCalcData
                                 {BelsaVia.ConvertMetricImperial.MmToInch(roughness,fraction:false).ToString(CultureInfo.InvariantCulture)},{checkValve},{fittingId},2);"
             ) == 0)
             {
-                SqlUtils.updateChangeSql(TableName, gid);
+                SqlUtils.execute(SqlUtils.updateChangeSql(TableName, gid));
                 // Duplication passes false because it copies curves with duplicateEql instead of
                 // creating new ones. In that case no event is raised and dt is not re-read here.
                 if (addChildren)
@@ -923,7 +924,7 @@ namespace vCalcData
             if (!table.ZenvizoCorporateCheck(TableName, owner, false))
             {
                 read(gid);
-                componentChangedEvent(actionName: "update", gid);
+                componentChangedEvent?.Invoke(actionName: "update", gid);
 
                 return;
             }
@@ -1108,13 +1109,14 @@ namespace vCalcData
             dtFilteredList = dtAllList.Copy();
             if (strings.Length == 0)
                 return;
+            DataRow startRow = row;
             foreach (string s in strings)
             {
                 string lowercaseString = s.ToLower();
                 foreach (DataRow r in dtFilteredList.Rows)
                 {
                     // setRow moves the current row into the filtered copy, so after filtering row
-                    // points at a row of that copy.
+                    // points at a row of that copy, or at the earlier row when none is left.
                     setRow(r);
 
                     // Using lowercase strings.
@@ -1127,6 +1129,9 @@ namespace vCalcData
                 }
                 dtFilteredList.AcceptChanges();
             }
+            // A row removed by the filter is not kept as the current row.
+            if (row != null && row.RowState == DataRowState.Detached)
+                setRow(dtFilteredList.Rows.Count > 0 ? dtFilteredList.Rows[dtFilteredList.Rows.Count - 1] : startRow);
         }
 
         /// <summary>
@@ -1166,8 +1171,8 @@ namespace vCalcData
                 else //handle -- zeroing out the flex list
                 {
                     // A FlexGidLen shorter than 50 characters is treated as holding at most one
-                    // entry, so it is cleared outright instead of being parsed into pairs.
-                    if (table.pipes.FlexGidLen.Length < 50)
+                    // entry, so when it holds this gid it is cleared outright instead of being parsed into pairs.
+                    if (table.pipes.FlexGidLen.Length < 50 && table.pipes.FlexGidLen.Contains(gId))
                     {
                         table.pipes.FlexGidLen = "";
                     }
