@@ -147,7 +147,7 @@ namespace vCalcData
             if (!isDirty)
                 return;
 
-            // The flag is cleared before the try block, so a failed update is not retried.
+            // The flag is cleared before the try block and set again if the update fails, so a later save retries it.
             isDirty = false;
             
             try
@@ -169,6 +169,7 @@ namespace vCalcData
             }
             catch (Exception ex)
             {
+                isDirty = true;
                 log.fatal(log.eApp.SQLData, TableName + " save() error:" + ex.Message);
             }
         }
