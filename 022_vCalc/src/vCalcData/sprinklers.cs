@@ -203,6 +203,9 @@ namespace vCalcData
 							transaction.Commit();
 						}
 						hydraulicCalculation.disableCalcs = false;
+						if (sprinklersChanged != null)
+							sprinklersChanged("update");
+						hydraulicCalculation.calcState = eCalcStatus.outofDate;
 					}
                 }
 
@@ -542,7 +545,7 @@ namespace vCalcData
 					}
 					// With no cursor row there is no density or area to copy from, so the minimum
 					// flow starts at 0.
-					minFlow = row == null ? 0:CalculateMinFlow(Density, Area, kFactor, minPressure, minFlow, true);
+					minFlow = row == null ? 0:CalculateMinFlow(Density, Area, kFactor, MinPressure, minFlow, true);
 
 
 					string commandText = "Insert into " + TableName + "( node, kfactor, min_flow, real_flow, pressure," +
