@@ -307,13 +307,12 @@ namespace vCalcData
                                                            + "hose_allowance =:hose_allowance";
                     cmd.Parameters.Add("node", DbType.Int64).Value = NodeId;
                     cmd.Parameters.Add("supply_name", DbType.String).Value = SupplyName;
-                    // The getters return bar and l/min, but these values are stored with no
-                    // conversion back, so these columns end up in display units rather than psi
-                    // and gpm.
-                    cmd.Parameters.Add("static_pressure", DbType.Double).Value = StaticPressure;
-                    cmd.Parameters.Add("residual_pressure", DbType.Double).Value = ResidualPressure;
-                    cmd.Parameters.Add("residual_flow", DbType.Double).Value = ResidualFlow;
-                    cmd.Parameters.Add("hose_allowance", DbType.Double).Value = HoseAllowance;
+                    // The getters return bar and l/min, so these values are taken from the row as
+                    // stored, in psi and gpm.
+                    cmd.Parameters.Add("static_pressure", DbType.Double).Value = (double)row["static_pressure"];
+                    cmd.Parameters.Add("residual_pressure", DbType.Double).Value = (double)row["residual_pressure"];
+                    cmd.Parameters.Add("residual_flow", DbType.Double).Value = (double)row["residual_flow"];
+                    cmd.Parameters.Add("hose_allowance", DbType.Double).Value = (double)row["hose_allowance"];
                     cmd.ExecuteNonQuery();
 
                     if (supplyChangedEvent != null)
