@@ -32,6 +32,11 @@ namespace vCalcData
       string dataPath = configHA.vCalcProgramData + "data";
       string targetFile = dataPath + "\\" + configHA.componentsMarketDb + ".vdb";
 
+      if (File.Exists(unzippedFile))
+        File.Delete(unzippedFile);
+      if (File.Exists(localCopyFile))
+        File.Delete(localCopyFile);
+
       // The archive is expected to hold the database and the change notes text file.
       ZipFile.ExtractToDirectory(source, configCommon.vikingProgramDataTemp);
       if (!File.Exists(unzippedFile))
