@@ -139,7 +139,7 @@ namespace vCalcData
 		/// </summary>
 		public void read()
 		{
-            for ( var pass = 0; pass < 2; )
+            for ( var pass = 0; pass < 3; )
             {
                 using (SQLiteCommand cmd = new SQLiteCommand(table.vCalcProjectSqlConnection))
                 {
@@ -190,11 +190,11 @@ namespace vCalcData
 		{
 			try
 			{
-				create();
 				using (SQLiteCommand cmd = new SQLiteCommand(table.vCalcProjectSqlConnection))
 				{
 					using (SQLiteTransaction trans = table.vCalcProjectSqlConnection.BeginTransaction())
 					{
+						create();
 						if (dt != null)
 						{
 							foreach (DataRow r in dt.Rows)
