@@ -46,7 +46,7 @@ namespace vCalcData
 			{
 				try
 				{
-					cmd.CommandText = forceNew ? "DROP TABLE IF EXISTS vikingTagInformation" : "";
+					cmd.CommandText = forceNew ? "DROP TABLE IF EXISTS vikingTagInformation;" : "";
 					cmd.CommandText += "CREATE TABLE IF NOT EXISTS  vikingTagInformation('viewId' LONG,'tagggedElement' LONG);";
 					cmd.ExecuteReader();
 				}
