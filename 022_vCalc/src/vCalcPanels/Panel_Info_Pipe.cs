@@ -33,7 +33,7 @@ namespace vCalcPanels
             panelUtil.sete(e, BuiltInParameter.RBS_MATERIAL_MENU_NAME_PARAM, valMaterial, lblMaterial);
             panelUtil.sete(e, BuiltInParameter.RBS_PIPE_MANUFACTURER_PARAM, valManufacturer, lblManufacturer);
             panelUtil.sete(e, BuiltInParameter.CURVE_ELEM_LENGTH, valLen, lblLen);
-            panelUtil.sete(e, BuiltInParameter.RBS_PIPESEGMENT_DIAMETER_PARAM, valDiameter, lblDiameter);
+            panelUtil.sete(e, BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, valDiameter, lblDiameter);
             // The element id is shown so the pipe can be found in the model again.
             valElement.Text = e.Id.ToString();
         }
