@@ -83,6 +83,8 @@ namespace vList.tabs
 
         private void DgvPrv_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             try
             {
                 var element = e.EditingElement;
