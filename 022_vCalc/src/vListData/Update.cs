@@ -23,13 +23,13 @@ namespace vListData
       // event.
       object result = SqlUtils.executeScalar($"select {column} from {tableName} {where}");
 
-      // A null value with a stored non-null result still reaches the Equals call on null.
+      // A null value with a stored non-null result goes on to the write below.
       if (value == null && result == null)
         return;
 
       // Equals compares the boxed types too, so a value of a different type from the one SQLite
       // returns is written again even when it reads the same.
-      if (value.Equals(result))
+      if (Equals(value, result))
         return;
 
 
