@@ -90,7 +90,8 @@ namespace vReportsNamespace
                     // dispatcher because WPF controls belong to the UI thread.
                     Task.Run(() =>
                     {
-                        process.WaitForExit();
+                        using (process)
+                            process.WaitForExit();
 
                         var dispatcher = mw?.Dispatcher;
                         dispatcher?.Invoke(() =>
