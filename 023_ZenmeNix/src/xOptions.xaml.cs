@@ -83,9 +83,9 @@ namespace ZenmeNix {
 		}
 
 		void btnOK_Click(object sender, System.EventArgs e) {
-            // On OK the mass system is recomputed from the vCalc market, replacing any choice made
-            // in cbxUnits.
-            configNameSpace.configCommon.massSystem = configNameSpace.configCommon.vCalcMarket == 2 ? 2 : 1;
+            // On OK the mass system is taken from cbxUnits, falling back to the vCalc market when
+            // nothing is selected.
+            configNameSpace.configCommon.massSystem = cbxUnits.SelectedValue != null ? (int)cbxUnits.SelectedValue : (configNameSpace.configCommon.vCalcMarket == 2 ? 2 : 1);
 
 			BelsaVia.log.info(BelsaVia.log.eApp.setup, "Display Units=" + configNameSpace.configCommon.massSystem.ToString() + " market=" + configNameSpace.configCommon.Market.ToString() + "vCalc market=" + configNameSpace.configCommon.vCalcMarket.ToString());
             // Shortcuts are created only for licensed tools, even if a hidden checkbox is still
