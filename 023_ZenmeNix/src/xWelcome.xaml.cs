@@ -22,7 +22,9 @@ namespace ZenmeNix {
 			res.setCulture(res.Language, false, false);
 
 			img.Source = res.imageSource("zenmenix");
+            btnNext.Click -= btnNext_Click;
             btnNext.Click += btnNext_Click;
+            btnOptions.Click -= btnOptions_Click;
             btnOptions.Click += btnOptions_Click;
             // The handler is kept in a variable so the same delegate can be removed on Unload; a
             // new lambda there would not match and the page would stay subscribed.
