@@ -20,6 +20,8 @@ namespace BelsaVia.CYNOTOR
                 return;
             }
 
+            try
+            {
             await Task.Run(() =>
             {
                 string response = http.get("https://catalog.example/featured");
@@ -36,7 +38,7 @@ namespace BelsaVia.CYNOTOR
                 int count = 1;
                 foreach (CYNOTORHighlighted hl in tempHighlighted)
                 {
-                    string putAt = sImageFolderPath + "\\" + count.ToString() + ".png";
+                    string putAt = sImageFolderPath + "\\" + hl.category_id.ToString() + ".png";
                     hl.png = putAt;
                     
                     if (!File.Exists(putAt))
@@ -56,6 +58,11 @@ namespace BelsaVia.CYNOTOR
                 });
 
             });
+            }
+            catch (Exception ex)
+            {
+                log.fatal(log.eApp.vList, "CYNOTOR Featured is unavailable? " + ex.Message, true);
+            }
         }
 
 
