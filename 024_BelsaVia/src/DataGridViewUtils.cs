@@ -166,7 +166,7 @@ namespace BelsaVia
             int rowIdx = 0;
             var dataView = (DataView)dgv.ItemsSource;
             var found = false; ;
-            foreach (DataRow dr in dataView.Table.Rows)
+            foreach (DataRowView dr in dgv.Items.OfType<DataRowView>())
             {
                 if ((string)dr["gid"] == gid)
                 {
@@ -189,7 +189,7 @@ namespace BelsaVia
             }
             try
             {
-                var dataGridColIdx = dataGridColumn.DisplayIndex;
+                var dataGridColIdx = dgv.Columns.IndexOf(dataGridColumn);
 
                 ColorCellByIndexTip(dgv, rowIdx, dataGridColIdx, dColors[(int)errorLevel], message);
             }
@@ -229,7 +229,7 @@ namespace BelsaVia
             }
             try
             {
-                var dataGridColIdx = dataGridColumn.DisplayIndex;
+                var dataGridColIdx = dgv.Columns.IndexOf(dataGridColumn);
                 SelectCellByIndex(ref dgv, rowIdx, dataGridColIdx, true);
             }
             catch (Exception ex)
