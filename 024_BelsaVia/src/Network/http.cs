@@ -101,7 +101,7 @@ namespace BelsaVia.Network
                 var envPathUpper = envPath.ToUpper();
                 // Strip file:/// prefix if present (used for network/mapped paths)
                 var normalizedPath = envPathUpper.StartsWith("FILE:///") && envPathUpper.EndsWith("//")
-                                         ? envPath.Replace("file:///", "")
+                                         ? envPath.Substring("file:///".Length)
                                          : envPath;
 
                 // Normalize forward slashes to backslashes (Windows path format)
