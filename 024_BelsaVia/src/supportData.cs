@@ -17,6 +17,7 @@ namespace BelsaVia
                 }
                 catch (Exception ex)
                 {
+                    Regkey.setKeyLU("lastVersion_pipes", "", "Server");
                     log.fatal(log.eApp.BelsaVia, "Unable to update Viking Pipe Types - " + ex.Message, true);
                 }
             }
@@ -93,7 +94,10 @@ namespace BelsaVia
 
             if (rv == 0)
             {
-                return (processASC());
+                int ascRv = 1;
+                try { ascRv = processASC(); }
+                finally { if (ascRv != 0) Regkey.setKeyLU("lastVersion_" + data_ext, "", "Server"); }
+                return (ascRv);
             }
             return (2);
         }
