@@ -67,6 +67,11 @@ namespace xUtiltiesLibrary.Common
                     instanceMutex = null;
                 }
 
+                // A handle left from an earlier run, e.g. after the process exited on its own, is
+                // dropped so the name can be taken again.
+                instanceMutex?.Dispose();
+                instanceMutex = null;
+
                 // Try to acquire the mutex
                 instanceMutex = new Mutex(true, "Global\\XWebViewHost_SingleInstance"+ (configCommon.revitYear+ revitMutexId), out bool createdNew);
 
@@ -81,9 +86,9 @@ namespace xUtiltiesLibrary.Common
                     //try again
                     instanceMutex = new Mutex(true, "Global\\XWebViewHost_SingleInstance"+ (configCommon.revitYear + revitMutexId), out bool createdNew2);
 
-                    // createdNew is still false on this path and the Mutex constructor never
-                    // returns null, so this branch is always taken after a failed first attempt.
-                    if (createdNew || instanceMutex != null)
+                    // This branch is taken only when the second attempt also finds the name
+                    // already held.
+                    if (!createdNew2 && instanceMutex != null)
                     {
                         log.info(log.eApp.vDesign, "XWebViewHost 2nd attempt to instanceMutex.Dispose() failed;");
                         instanceMutex.Dispose();
@@ -96,6 +101,10 @@ namespace xUtiltiesLibrary.Common
                 }
 
                 // Set parent window and message handler
+                if (parentWindow != null)
+                {
+                    parentWindow.Closing -= ParentWindow_Closing;
+                }
                 XWebViewHost.parentWindow = owner;
                 // The owner and handler are set under the lock because MsgRecieved reads them from
                 // the pipe thread.
@@ -159,9 +168,17 @@ namespace xUtiltiesLibrary.Common
                 process.StartInfo.UseShellExecute = true;
 
                 log.info(log.eApp.vDesign, "Start  " + process.StartInfo.FileName + process.StartInfo.Arguments);
-                // Start throws if the exe is missing; nothing here catches it, so the lock is
-                // released by unwinding.
-                process.Start();
+                // Start throws if the exe is missing; the unstarted process is dropped and the
+                // exception is passed on, so the lock is released by unwinding.
+                try
+                {
+                    process.Start();
+                }
+                catch
+                {
+                    process = null;
+                    throw;
+                }
             }
         }
 
@@ -332,8 +349,8 @@ namespace xUtiltiesLibrary.Common
             {
                 lock (lockObject)
                 {
-                    // HasExited can throw if the process was never started, which can only happen
-                    // if Start failed inside LaunchProcess.
+                    // A process that failed to start is not kept, so HasExited is only read on a
+                    // started process.
                     return process is not null && !process.HasExited;
                 }
             }
