@@ -84,6 +84,10 @@ namespace ZenbeRel
 
         public static string getCulture()
         {
+            if (manager_ == null)
+            {
+                init();
+            }
             return culture_.Name;
         }
 
@@ -91,6 +95,10 @@ namespace ZenbeRel
         {
             // This compares against the neutral name only, so a specific culture such as "en-US"
             // is not reported as English.
+            if (manager_ == null)
+            {
+                init();
+            }
             return culture_.ToString() == "en";
         }
 
@@ -446,6 +454,8 @@ namespace ZenbeRel
             finally
             {
                 bitmap.UnlockBits(bitmapData);
+                bitmap.Dispose();
+                (obj as IDisposable)?.Dispose();
             }
         }
 
