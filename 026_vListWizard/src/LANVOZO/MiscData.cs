@@ -36,6 +36,11 @@ namespace LANVOZO
             }
             // Earlier imports from this source are removed so re-importing does not duplicate
             // parts.
+            foreach (DataRow checkRow in dt.Rows)
+            {
+                int.Parse(checkRow["Quan"].ToString());
+                int.Parse(checkRow["NumDups"].ToString());
+            }
             SqlUtils.executeNonQuery($"delete from looseParts where origin='LANVOZO';");
             foreach (DataRow itemRow in dt.Rows)
             {
