@@ -225,7 +225,7 @@ namespace LANVOZO
                     sql.ExecuteNonQuery();
                 }
             }
-            catch { }
+            catch { throw; }
         }
 
         internal void buildHangerLines()
@@ -252,6 +252,7 @@ namespace LANVOZO
             catch (Exception ex)
             {
                 log.fatal(log.eApp.TCMA, "buildHangerLines() error:" + ex.Message);
+                throw;
             }
         }
         #region "export"
@@ -338,7 +339,7 @@ namespace LANVOZO
                         lengthValue = LengthValueDictionary.TryGetValue(gid, out double lv) ? lv : 0;
                         string sLength = convert.DoubleToLANVOZOLengthString(lengthValue);
                         if (LengthValueDictionary.ContainsKey(gid) && (lengthValue == 0)) { table.messages.log(Messages.eNumber.eHangerLength, "length", "HangerParts", r); }
-                        if (diamDictionary.ContainsKey(gid) && (sSize == "")) { table.messages.log(Messages.eNumber.eHangerSize, "length", "HangerParts", r); }
+                        if (diamDictionary.ContainsKey(gid) && (sSize == "")) { table.messages.log(Messages.eNumber.eHangerSize, "diameter", "HangerParts", r); }
 
                         sql = @"insert into HangerData
                             ([SectionId],[RefNum],[Quan],[Code],[Size],[Dim],[DimType],[NumDups],[Note],[ColorCode])
