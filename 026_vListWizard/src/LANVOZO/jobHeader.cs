@@ -372,7 +372,7 @@ namespace LANVOZO
                     string CTMCount = "0";
                     // This value is what import later reads InputByCenter from, using the
                     // character at index 3.
-                    string NumberXProc = vListData.table.project.InputByCenter ==0 ? "0 11" : "0 10";
+                    string NumberXProc = vListData.table.project.InputByCenter ==0 ? "0 10" : "0 11";
                     string JobType = "1";
                     string KeyField = "QUOTE";
                     string Extra2 = "inches";
@@ -412,22 +412,22 @@ namespace LANVOZO
                     cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(vListData.table.project.ShipToCustomerName, 40));
                     cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(vListData.table.project.ShipToAddress, 40));
                     cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(vListData.table.project.ShipToCityStateZip, 40));
-                    // Both location columns receive the same specLocation value at the same width.
+                    // The two location columns receive consecutive 40-character parts of specLocation.
                     cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(specLocation, 40));
-                    cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(specLocation, 40));
+                    cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(specLocation.Substring(40), 40));
                     cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(vListData.table.project.ColorCode, 10));
-                    // Both packaging columns receive the same padded package value, each cut to
-                    // 30.
+                    // The two packaging columns receive consecutive 30-character parts of the
+                    // padded package value.
                     cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(package, 30));
-                    cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(package, 30));
+                    cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(package.Substring(30), 30));
                     cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(vListData.table.project.WarehouseCode, 2));
                     cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(vListData.table.project.BranchCode, 2));
-                    // Both office columns receive the same officeNotes value at 40 characters.
+                    // The two office columns receive consecutive 40-character parts of officeNotes.
                     cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(officeNotes, 40));
-                    cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(officeNotes, 40));
-                    // Both page note columns receive the same pageNotes value at 30 characters.
+                    cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(officeNotes.Substring(40), 40));
+                    // The two page note columns receive consecutive 30-character parts of pageNotes.
                     cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(pageNotes, 30));
-                    cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(pageNotes, 30));
+                    cmd.Parameters.AddWithValue("?", vListData.ComponentCommon.fixedLength(pageNotes.Substring(30), 30));
                     // The counts are always written as "0", whatever the imported file held.
                     cmd.Parameters.AddWithValue("?", diaInchWelds);
                     cmd.Parameters.AddWithValue("?", outletCount);
