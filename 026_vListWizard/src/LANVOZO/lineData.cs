@@ -69,7 +69,7 @@ namespace LANVOZO
                     // A RefNum that is not numeric parses as 0. The value is lowered by one here
                     // and raised by one again in insert, so piece_id equals the parsed RefNum.
                     int.TryParse((string)r["RefNum"], out n);
-                    insert(SectionId, n - 1, RefNum, BreakMark, Length, Fitting.Trim(), FitSizes.Trim(), MakeOn, Diameter, ColorCode, PipeType, EndPrep, NumDups, Extra1, Qty);
+                    insert(SectionId, n - 1, RefNum, BreakMark, Length, Fitting.Trim(), FitSizes.Trim(), MakeOn, Diameter, ColorCode, PipeType, EndPrep, NumDups, Extra1, Quantity);
                 }
                 transaction.Commit();
             }
@@ -236,6 +236,7 @@ namespace LANVOZO
                 string q2 = "";
                 foreach (string gid in remarkPipeWithFynnings)
                 {
+                    lineGid = ""; lineName = ""; firstPipeFitting = secondPipeFitting = "";
                     foreach (System.Data.DataRow dr in vListData.SqlUtils.read(" select * from ThreadPieces where line_gid='" + gid.Replace("'", "''") + "' ;").Rows)
                     {
 
@@ -244,6 +245,7 @@ namespace LANVOZO
                         // that pipe. The start and second slots reset here, so each pipe takes at
                         // most one start fitting and one bushing or plug.
                         if ((Double)dr["length"] > 0) { lineGid = (string)dr["gid"]; lineName = (string)dr["piece_name"]; firstPipeFitting = secondPipeFitting = ""; continue; }
+                        if (lineGid == "") continue;
                         string component_part_gid = (string)dr["component_part_gid"];
                         string component_gid=(string)dr["component_gid"];
                         // The first bushing or plug after a pipe fills the second slot, and its
@@ -422,7 +424,7 @@ namespace LANVOZO
                                             cmd.Parameters.AddWithValue("Fitting", ComponentCommon.fixedLength(new_fitting_class, 16));
                                             cmd.Parameters.AddWithValue("FitSizes", ComponentCommon.fixedLength(new_fitting, 25));
                                             cmd.Parameters.AddWithValue("MakeOn", ComponentCommon.fixedLength(make_on, 2));
-                                            cmd.Parameters.AddWithValue("ColorCode", ComponentCommon.fixedLength((string)r["color_name"], 8));
+                                            cmd.Parameters.AddWithValue("ColorCode", ComponentCommon.fixedLength(clr, 8));
                                             cmd.Parameters.AddWithValue("PipeType", ComponentCommon.fixedLength((string)r["pipe_type"], 8));
                                             cmd.Parameters.AddWithValue("EndPrep", ComponentCommon.fixedLength((string)r["end_prep"], 2));
                                             cmd.ExecuteNonQuery();
