@@ -458,7 +458,7 @@ namespace LANVOZO {
               prevCenterLength = runLen;
             }
             vListData.SqlUtils.executeNonQuery("update weldOutLets" +
-              " set run_length='" + runLen.ToString() + "', center_length='" + centerLength.ToString() + "' where gid='" + gid + "';"
+              " set run_length='" + runLen.ToString(System.Globalization.CultureInfo.InvariantCulture) + "', center_length='" + centerLength.ToString(System.Globalization.CultureInfo.InvariantCulture) + "' where gid='" + gid + "';"
               );
 
             // build drilled outlets
@@ -510,7 +510,9 @@ namespace LANVOZO {
       foreach ( System.Data.DataRow dR in dt.Rows ) {
         string name = dR[0].ToString();
         string d = getDiameter(name);
-        dict.Add(d, new GidGid(dR[1].ToString(), dR[2].ToString()));
+        if ( !dict.ContainsKey(d) ) {
+          dict.Add(d, new GidGid(dR[1].ToString(), dR[2].ToString()));
+        }
       }
       return dict;
     }
@@ -532,8 +534,10 @@ namespace LANVOZO {
       string s;
       if ( ex > 0 && ex < idx ) {
         s = tStr.Substring(ex + 1, idx - ex - 1);
+      } else if ( idx > 0 && tStr.Substring(idx + 5).Trim() == "" ) {
+        s = tStr.Substring(0, idx);
       } else {
-        // Assumes one character follows "DRILL"; a name ending in "DRILL" throws here.
+        // Assumes one character follows "DRILL" before the diameter.
         s = tStr.Substring(idx + 6);
       }
 
@@ -618,9 +622,9 @@ namespace LANVOZO {
                 // the last outlet of each piece gives the piece length
                 System.Data.DataRow lastOutletRow = ds.Rows[ds.Rows.Count - 1];
                 coupling = "NO FITTING";
-                // The coupling end is the last character of the end prep; an empty end prep throws
-                // and fails the export.
-                CoupEnd = endPrep.Substring(endPrep.Length - 1, 1);
+                // The coupling end is the last character of the end prep; an empty end prep gives
+                // an empty coupling end.
+                CoupEnd = endPrep.Length > 0 ? endPrep.Substring(endPrep.Length - 1, 1) : "";
                 string pieceLength = getLength((double)lastOutletRow["run_length"]);
                 sql = "";
                 bool firstOutlet = true;
@@ -628,7 +632,7 @@ namespace LANVOZO {
                 // for each weldOutlet
                 foreach ( System.Data.DataRow dsr in ds.Rows ) {
                   var fitGid = dsr["component_part_gid"].ToString();
-                  length = mainData.getLength((double)dsr[vListData.table.project.InputByCenter == 1 ? "center_length" : "run_length"]);
+                  length = mainData.getLength((double)dsr[vListData.table.project.InputByCenter == 1 ? "run_length" : "center_length"]);
 
                   fitPos = (string)dsr["fitting_pos"];
                   // Blank and -1 positions are written as "0" since the machine rejects them.
