@@ -13,7 +13,7 @@ namespace TYL
 
         public bool isEmpty()
         {
-            return vListData.SqlUtils.isEmpty(TableName);
+            return vListData.SqlUtils.isEmpty("tyl_piping_weld");
         }
 
         #endregion
@@ -100,7 +100,7 @@ iif(Round(RunDim,3)<=0,0.0,Round(RunDim*12,3)) as run_length,
 
                 sql += " update weldOutlets set make_on='N' where gid in (select wo.gid from weldOutlets wo join components c on c.gid=wo.component_gid join subcategory s on s.gid=c.subcategory_gid where s.type_code='" + (long)eSubCatType.eBolts + "');";
                 sql+= " update weldOutlets set make_on='N' where gid in (select wo.gid from weldOutlets wo join components c on c.gid=wo.component_gid join subcategory s on s.gid=c.subcategory_gid where s.type_code='" + (long)eSubCatType.eVictaulic_Couplings + "');";
-                sql += "update weldoutlets set fitting_pos=0 where component_part_gid= '" + OINoFitting + "';\n";
+                sql += "update weldoutlets set fitting_pos=0 where component_part_gid= '" + OINoFittingPart + "';\n";
                 vListData.SqlUtils.executeNonQuery(sql);
                 // A part whose D1 to D4 all differ from the outlet diameter is unlinked, and the
                 // size class goes into notes; 'Drill' classes are exempt. The unlinking has to
@@ -176,7 +176,7 @@ iif(Round(RunDim,3)<=0,0.0,Round(RunDim*12,3)) as run_length,
                         // message, with quotes doubled for SQL.
                         if (Math.Abs(centerNew - dif) > 0.01)
                         {
-                            sql += "update weldOutlets set center_length =" + dif + " where gid='" + (string)row["gid"] + "';";
+                            sql += "update weldOutlets set center_length =" + dif.ToString(System.Globalization.CultureInfo.InvariantCulture) + " where gid='" + (string)row["gid"] + "';";
                             message = $"Center length updated from {centerNew} to {dif} on line {row["section_id"]}.{counter}";
                             string messageSql = message.Replace("'", "''");
                             string lineNameSql = $"{row["section_id"]}.{counter}".Replace("'", "''");
@@ -187,7 +187,7 @@ iif(Round(RunDim,3)<=0,0.0,Round(RunDim*12,3)) as run_length,
                     else
                     {
                         // The end outlet always takes the remaining distance to the piece end.
-                        sql += "update weldOutlets set center_length =" + dif + " where gid='" + (string)row["gid"] + "';";
+                        sql += "update weldOutlets set center_length =" + dif.ToString(System.Globalization.CultureInfo.InvariantCulture) + " where gid='" + (string)row["gid"] + "';";
                     }
 
                     
