@@ -58,13 +58,19 @@ namespace vList
         }
 
         /// <summary>
-        /// The constructor guarantees args[1] exists, but args[2] is read with no check, so every
-        /// mode that reaches here needs a second argument.
+        /// The constructor guarantees args[1] exists; every mode that reaches here also needs a
+        /// second argument, and usage is shown when it is missing.
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             string[] args = Environment.GetCommandLineArgs();
             string mode = args[1];
+            if (args.Length < 3)
+            {
+                BelsaVia.MsgBox.Show("Command line \nArg 1- import,export,test import , test export\nArg 2- full path to file\nArg 3- (export only) destination path\nArg 4- (export only) network path", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                Application.Current.Shutdown(1);
+                return;
+            }
             string file = args[2];
             bool textOut = false;
             if (mode == "test")
