@@ -62,8 +62,8 @@ namespace vList.helpers
             get { return !isNotOpened; }
         }
         /// <summary>
-        /// True only while initProject is between table.open and config.init; an exception other
-        /// than InvalidOperationException leaves it true.
+        /// True only while initProject is between table.open and config.init; it is cleared again
+        /// however initProject exits.
         /// </summary>
         public static bool bFileLoading { get; private set; } = false;
 
@@ -152,6 +152,7 @@ namespace vList.helpers
                 // The cursor is restored on every exit path, because waitCursor was set above.
                 if (initProject() != 0)
                 {
+                    prjFileName = "";
                     res.normalCursor(false);
                     return 1;
                 }
@@ -323,7 +324,7 @@ namespace vList.helpers
                             return;
                         // Comparing against the current file name avoids File.Delete on the source
                         // below.
-                        if (prjFileName == saveFile.FileName)
+                        if (string.Equals(prjFileName, saveFile.FileName, StringComparison.OrdinalIgnoreCase))
                         {
                             MsgBox.Show("You are trying to \"save as \" to the current project. Please select a different file name.", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                             return;
@@ -343,6 +344,8 @@ namespace vList.helpers
                 // if the file exists.
                 File.Delete(MainWindow.prjOpenFileName);
                 File.Copy(prjFileName, MainWindow.prjOpenFileName);
+                prjFileNameNetwork = null;
+                isNetworkFile = false;
             }
             catch (Exception ex)
             {
