@@ -92,8 +92,8 @@ namespace vListData
             }
             BelsaVia.log.info(BelsaVia.log.eApp.vList, $"Project DB open start:{prjFilePath}");
 
-            // A failed open is logged as fatal but not rethrown, so execution continues to
-            // initProject with an unopened connection.
+            // A failed open is logged as fatal but not rethrown; the method then returns without
+            // listing the connection or running initProject.
             try
             {
                 vListPojectSqlConnection = new System.Data.SQLite.SQLiteConnection($"Data Source={prjFilePath};Version=3;foreign keys=true");
@@ -102,6 +102,7 @@ namespace vListData
             catch (Exception ex)
             {
                 BelsaVia.log.fatal(BelsaVia.log.eApp.vList, $"Failed to open :{prjFilePath}{Environment.NewLine}{ex.Message}",true);
+                return;
             }
             BelsaVia.log.info(BelsaVia.log.eApp.vList, $"Project DB open done");
 
@@ -139,6 +140,8 @@ namespace vListData
             catch (Exception ex)
             {
                 BelsaVia.log.fatal(BelsaVia.log.eApp.vList, $"Failed to open:{configNameSpace.config_vList.UserComponentPath}{Environment.NewLine}{ex.Message}",true);
+                vListUserComponentSqlConnection = null;
+                return;
             }
             BelsaVia.log.info(BelsaVia.log.eApp.vList, $"Viking DB open openComponent done");
 
