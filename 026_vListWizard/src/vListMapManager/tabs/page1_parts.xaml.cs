@@ -65,6 +65,7 @@ namespace vListMapManager.tabs
             {
                 DataRow r = ((DataRowView)e.Row.Item).Row as DataRow;
                 if (r == null) return;
+                if (e.EditAction == DataGridEditAction.Cancel) return;
                 string editColumnValue;
                 // The name is compared exactly, so a subclass of DataGridTextColumn is skipped
                 // too.
@@ -101,12 +102,14 @@ namespace vListMapManager.tabs
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            eventsOn();
             localize();
             reloadDataGrid();
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            eventsOff();
         }
         #endregion
 
