@@ -75,6 +75,7 @@ namespace vListMapManager.tabs
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            eventsOn();
             localize();
             reloadDataGrid();
             // bindControls runs after the first reload, so anything it sets is not reflected until
@@ -84,6 +85,7 @@ namespace vListMapManager.tabs
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            eventsOff();
         }
         #endregion
 
@@ -118,6 +120,7 @@ namespace vListMapManager.tabs
         {
             try
             {
+                if (e.EditAction == DataGridEditAction.Cancel) return;
                 DataRow r = ((DataRowView)e.Row.Item).Row as DataRow;
                 if (r == null) return;
                 string editColumnValue;
@@ -143,7 +146,9 @@ namespace vListMapManager.tabs
         /// </summary>
         private void BtnDelete_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            DataRow dRow = ((DataRowView)dgvMappings.CurrentItem).Row as DataRow;
+            DataRowView view = (sender as FrameworkElement)?.DataContext as DataRowView;
+            if (view == null) return;
+            DataRow dRow = view.Row;
             if (!vListData.table.VikingCorporateCheck(vListData.table.mapHangers.TableName, (string)dRow["owner"], false))
                 return;
             vListData.table.mapHangers.delete((string)dRow["gid"]);
