@@ -71,6 +71,22 @@ namespace vListWizard
 
             res.localizationEvent += localize;
             btnNext.Click += BtnNext_Click;
+
+            Loaded -= Page_Loaded;
+            Unloaded -= Page_Unloaded;
+            Loaded += Page_Loaded;
+            Unloaded += Page_Unloaded;
+        }
+
+        private void Page_Loaded(object sender, RoutedEventArgs e)
+        {
+            res.localizationEvent -= localize;
+            res.localizationEvent += localize;
+        }
+
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            res.localizationEvent -= localize;
         }
         #endregion
 
