@@ -12,8 +12,8 @@ namespace vListWizard
     public partial class Page11_MapImportParts : Page
     {
         /// <summary>
-        /// Set only when a non-null argument is passed; localize, reloadDataGrid and btnEditMouseUp
-        /// read pa without a null check.
+        /// Defaults to an export Args when no argument is passed; localize, reloadDataGrid and
+        /// btnEditMouseUp read pa without a null check.
         /// </summary>
         private readonly Args pa;
         public class Args
@@ -58,18 +58,29 @@ namespace vListWizard
             {
                 pa = (Args)args;
             }
+            else
+            {
+                pa = new Args(false, "lanvozo");
+            }
             InitializeComponent();
             localize();
             eventsOn();
+            Unloaded += Page_Unloaded;
+        }
+
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            eventsOff();
         }
         #endregion
 
         #region LOADED
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            localize();
+            eventsOn();
             appInfo.wizardWindow.Width = 600;
             appInfo.wizardWindow.Height = 400;
+            localize();
 
             reloadDataGrid();
             bind();
@@ -110,7 +121,8 @@ namespace vListWizard
             btnNext.Click -= BtnNext_Click;
 
             vListData.MapParts.mapChangedEvent -= MapParts_mapChangedEvent;
-            appInfo.wizardWindow.Closing -= WizardWindow_Closing;
+            // The wizard window is gone by the time a closed page unloads.
+            if (appInfo.wizardWindow != null) appInfo.wizardWindow.Closing -= WizardWindow_Closing;
             dgvMappings.MouseUp -= btnEditMouseUp;
         }
         private void WizardWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
