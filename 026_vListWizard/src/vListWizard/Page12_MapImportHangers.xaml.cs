@@ -31,6 +31,7 @@ namespace vListWizard
             InitializeComponent();
             localize();
             eventsOn();
+            Unloaded += Page_Unloaded;
             isCancelled = true;
             // Set after localize has already run, so the constructor's localize call always takes
             // the import branch; Window_Loaded calls localize again once the field is set.
@@ -41,6 +42,7 @@ namespace vListWizard
         #region LOADED
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            eventsOn();
             localize();
             // These sizes override the width that localize sets.
             appInfo.wizardWindow.Width = 350;
@@ -65,8 +67,8 @@ namespace vListWizard
             res.localizationEvent += localize;
             btnNext.Click += BtnNext_Click;
 
-            // eventsOff detaches this handler from MapParts rather than MapHangers, so a second
-            // eventsOn call leaves two MapHangers subscriptions.
+            // eventsOff detaches this handler from MapHangers, so a second eventsOn call leaves
+            // a single MapHangers subscription.
             vListData.MapHangers.mapChangedEvent += MapParts_mapChangedEvent;
             appInfo.wizardWindow.Closing += WizardWindow_Closing;
 
@@ -83,9 +85,15 @@ namespace vListWizard
             res.localizationEvent -= localize;
             btnNext.Click -= BtnNext_Click;
 
-            vListData.MapParts.mapChangedEvent -= MapParts_mapChangedEvent;
-            appInfo.wizardWindow.Closing -= WizardWindow_Closing;
+            vListData.MapHangers.mapChangedEvent -= MapParts_mapChangedEvent;
+            // The wizard window is gone by the time a closed page unloads.
+            if (appInfo.wizardWindow != null) appInfo.wizardWindow.Closing -= WizardWindow_Closing;
             dgvExport.CellEditEnding -= DgvExport_CellEditEnding;
+        }
+
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            eventsOff();
         }
 
         /// <summary>
@@ -270,6 +278,8 @@ namespace vListWizard
         {
             try
             {
+                if (e.EditAction == DataGridEditAction.Cancel) { return; }
+
                 DataRow dr = (e.Row.Item as DataRowView).Row;
 
                 if (dr == null)
