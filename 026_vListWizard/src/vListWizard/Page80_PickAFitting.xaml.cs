@@ -150,11 +150,11 @@ namespace vListWizard
                     table.config.FitSub = table.config.FitCom = table.config.FitPart = "";
                     break;
                 case "FitCat": //set the sub
-                    // Clearing the category stops the cascade here and leaves SubFits holding the
-                    // previous list.
+                    // Clearing the category stops the cascade here and empties the subcategory
+                    // list.
                     if (table.config.FitCat == "")
                     {
-                        table.config.FitCat = null;
+                        table.config.SubFits = null;
                         break;
                     }
                     table.config.SubFits = table.componentHangerKits.getPartSubCategories(table.config.FitCat);
@@ -185,7 +185,7 @@ namespace vListWizard
                 case "FitCom": //set the part
                     if (table.config.FitCom == "")
                     {
-                        table.config.FitCom = null;
+                        table.config.PartFits = null;
                         break;
                     }
                     switch (args.wizardType)
