@@ -91,8 +91,9 @@ namespace vListWizard
                     table.config.HangerKitSub = table.config.HangerKitCom = "";
                     break;
                 case "HangerKitSub": //set the com
-                    // The component choice is kept when the subcategory changes.
+                    // A new component list clears the chosen component.
                     table.config.hComHangerKit = table.components.getHangerKits(table.config.HangerKitSub);
+                    table.config.HangerKitCom = "";
                     break;
                 default: //do nothing
                     break;
