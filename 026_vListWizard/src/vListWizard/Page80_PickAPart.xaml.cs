@@ -95,8 +95,9 @@ namespace vListWizard
                     table.config.PartCom = table.config.PartPart = "";
                     break;
                 case "PartCom": //set the part
-                    // A component change loads its parts and keeps the current part value.
+                    // A component change loads its parts and clears the current part value.
                     table.config.PartParts = table.componentHangerKits.getPartsForComponent(table.config.PartCom);
+                    table.config.PartPart = "";
                     break;
                 default: //do nothing
                     break;
