@@ -34,6 +34,7 @@ namespace vListWizard
             InitializeComponent();
             localize();
             eventsOn();
+            Unloaded += (s, e) => eventsOff();
             // Reset on every new page, so a value left over from an earlier run of the wizard is
             // never read as this run's result.
             isCancelled = true;
@@ -41,6 +42,7 @@ namespace vListWizard
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            eventsOn();
             localize();
             reloadDataGrid();
             bind();
@@ -132,6 +134,7 @@ namespace vListWizard
 
             // The window is closed before the static fields are cleared. isCancelled becomes false
             // only after the save call has returned without throwing.
+            eventsOff();
             appInfo.wizardWindow.Close();
             appInfo.wizardWindow = null;
             isCancelled = false;
