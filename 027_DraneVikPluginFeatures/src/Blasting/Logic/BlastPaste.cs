@@ -267,9 +267,13 @@ public static class BlastPaste
         // before the separator rules run.
         var t = s.Trim().Replace(" ", "").Replace("\u00A0", "");
         // A lone comma is always a decimal point: "1234,5" reads 1234.5 and "1,234" reads 1.234.
-        // When both signs are present the comma is taken as a thousands separator and removed.
+        // When both signs are present the one that comes last is the decimal point and the other
+        // is taken as a thousands separator and removed.
         if (t.Contains(',') && !t.Contains('.')) t = t.Replace(',', '.'); // 0,35 → 0.35
-        else if (t.Contains(',') && t.Contains('.')) t = t.Replace(",", "");   // 1,234.5 → 1234.5
+        else if (t.Contains(',') && t.Contains('.'))
+            t = t.LastIndexOf(',') > t.LastIndexOf('.')
+                ? t.Replace(".", "").Replace(',', '.')   // 1.234,5 → 1234.5
+                : t.Replace(",", "");   // 1,234.5 → 1234.5
         // Float style under the invariant culture allows a sign, one point and an exponent but no
         // group separators, so "1.234.567" fails; NaN and infinity are refused as well.
         return double.TryParse(t, System.Globalization.NumberStyles.Float,
