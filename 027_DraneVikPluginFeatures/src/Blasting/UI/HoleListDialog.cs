@@ -341,14 +341,14 @@ namespace DraneVik.Plugin.Features.Blasting.UI
 
         private void Assign()
         {
-            // Selected holes are taken by their original names before Collect, so renamed rows are
-            // looked up under their old names.
-            var sel = _grid.SelectedItems.Cast<HoleRow>().Select(r => r.OrigName).ToList();
+            // Selected rows are taken before Collect and looked up by the names Collect saved for
+            // them, so renamed rows are found under their new names.
+            var sel = _grid.SelectedItems.Cast<HoleRow>().ToList();
             if (sel.Count == 0) { _status.Text = "Chọn các lỗ trong bảng trước (Ctrl / Shift để chọn nhiều)."; return; }
             if (!Collect()) return;
             if (_field.SelectedItem is not ComboBoxItem { Tag: HoleField col }) return;
             int n = 0;
-            foreach (string name in sel)
+            foreach (string name in sel.Select(r => r.OrigName).ToList())
             {
                 var h = _s.FindHole(name);
                 // Names that are no longer in the site are skipped and not counted in n.
@@ -381,9 +381,10 @@ namespace DraneVik.Plugin.Features.Blasting.UI
         /// <summary>Xóa lỗ chọn trong bảng cùng các đoạn đấu nối liên quan (<see cref="BlastSite.PruneLinks"/>).</summary>
         private void DeleteHoles()
         {
-            var sel = _grid.SelectedItems.Cast<HoleRow>().Select(r => r.OrigName).ToList();
-            if (sel.Count == 0) { _status.Text = "Chọn các lỗ cần xóa trong bảng."; return; }
+            var selRows = _grid.SelectedItems.Cast<HoleRow>().ToList();
+            if (selRows.Count == 0) { _status.Text = "Chọn các lỗ cần xóa trong bảng."; return; }
             if (!Collect()) return;
+            var sel = selRows.Select(r => r.OrigName).ToList();
             // Holes are matched to the selection ignoring case, and n is how many were removed.
             int n = _s.Holes.RemoveAll(h => sel.Contains(h.Name, StringComparer.OrdinalIgnoreCase));
             // PruneLinks returns how many connection segments were removed, shown in the status
