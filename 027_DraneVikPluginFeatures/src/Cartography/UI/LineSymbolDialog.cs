@@ -63,7 +63,7 @@ public sealed class LineSymbolDialog : Window
 			}
 		}
 		// Falls back to the first item with a Tag, which skips the group headers.
-		_list.SelectedItem = _list.Items.OfType<ListBoxItem>().FirstOrDefault(i => i.Tag == sel)
+		_list.SelectedItem = _list.Items.OfType<ListBoxItem>().FirstOrDefault(i => i.Tag != null && i.Tag == sel)
 			?? _list.Items.OfType<ListBoxItem>().FirstOrDefault(i => i.Tag != null);
 		_list.MouseDoubleClick += (_, _) => Done(CartoAction.Apply);
 		_size.Text = GridKit.S(s.Size);
