@@ -100,6 +100,7 @@ public static class FeedbackPackage
         using (var w = new StreamWriter(
             zip.CreateEntry(InfoEntry, CompressionLevel.Optimal).Open(), new UTF8Encoding(true)))
             w.Write(info);
+        zip.Dispose();
         return new FileInfo(zipPath).Length;
     }
 
