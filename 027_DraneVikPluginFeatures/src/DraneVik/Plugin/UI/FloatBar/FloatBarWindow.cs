@@ -622,7 +622,16 @@ public sealed class FloatBarWindow : Window
             _layerButton.IsChecked = false;
             return;
         }
-        _layers = LayerQuickService.Read(doc.Database);
+        try
+        {
+            _layers = LayerQuickService.Read(doc.Database);
+        }
+        catch (Exception ex)
+        {
+            Log.Info("Thanh nổi: không đọc được layer: " + ex.Message);
+            _layerButton.IsChecked = false;
+            return;
+        }
         // Clearing the filter starts each opening with the full list.
         _filter.Text = "";
         FillList();
