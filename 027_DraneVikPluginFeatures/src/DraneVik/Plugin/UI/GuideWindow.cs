@@ -270,7 +270,7 @@ public sealed class GuideWindow : Window
         _list.SelectedItem = items.Contains(keep) ? keep : items.FirstOrDefault();
         // The query changed while the topic did not, so the topic is rendered again to update the
         // highlights.
-        if (q.Length > 0 && keep != null && _list.SelectedItem == keep) ShowTopic(keep as GuideTopic); // cùng chủ đề → event không chạy lại
+        if (keep != null && _list.SelectedItem == keep) ShowTopic(keep as GuideTopic); // cùng chủ đề → event không chạy lại
         if (q.Length > 0 && items.Count == 0)
         {
             _content.Children.Clear();
