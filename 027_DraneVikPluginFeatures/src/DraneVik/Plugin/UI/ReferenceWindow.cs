@@ -2,9 +2,10 @@
  * Shows a modeless side panel of reference steps, formulas and citations next to whichever dialog
  * registers it through Attach, and keeps it beside that dialog. Attach hooks the dialog's Loaded,
  * F1 and Closed events and returns a toggle; the returned toggle can be wired to a header button
- * made by Button. Each show builds a fresh ReferenceWindow, which Place positions from the owner's
- * current bounds. A weak table maps each dialog to a getter for its latest panel, so HideWhile can
- * hide that panel and restore it when the returned object is disposed.
+ * made by Button. A show builds a fresh ReferenceWindow unless a hidden one is waiting, and Place
+ * positions it from the owner's current bounds. A weak table maps each dialog to a getter for its
+ * latest panel, so HideWhile can hide that panel and restore it when the returned object is
+ * disposed.
  */
 using System;
 using System.Runtime.CompilerServices;
@@ -95,8 +96,15 @@ public sealed class ReferenceWindow : Window
         Closing += (_, _) => _userClosed = true;
         // Each instance subscribes to the owner, so the panel keeps following the dialog as it
         // moves or resizes.
-        owner.LocationChanged += (_, _) => Place();
-        owner.SizeChanged += (_, _) => Place();
+        EventHandler moved = (_, _) => Place();
+        SizeChangedEventHandler sized = (_, _) => Place();
+        owner.LocationChanged += moved;
+        owner.SizeChanged += sized;
+        Closed += (_, _) =>
+        {
+            owner.LocationChanged -= moved;
+            owner.SizeChanged -= sized;
+        };
     }
 
     /// <summary>
@@ -108,12 +116,12 @@ public sealed class ReferenceWindow : Window
         // Shared by the local functions and handlers below; it always holds the most recently
         // created panel, or null before the first show.
         ReferenceWindow? win = null;
-        // A closed WPF window cannot be shown again, so a hidden or closed panel is replaced by a
-        // new instance rather than reused.
+        // A closed WPF window cannot be shown again, so a closed panel is replaced by a new
+        // instance, while a hidden one is shown again.
         void Ensure()
         {
             if (win != null && win.IsVisible) return;
-            win = new ReferenceWindow(dialog, topicKey);
+            if (win == null || win._userClosed) win = new ReferenceWindow(dialog, topicKey);
             win.Place();
             win.Show();
         }
