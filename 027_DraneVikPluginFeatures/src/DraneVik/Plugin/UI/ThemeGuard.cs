@@ -4,12 +4,14 @@
  * checkbox cell in a themed grid toggles on a single click. An element counts as themed when
  * resource lookup finds a Brush under the background key. Register must run before those windows
  * load. The handlers then fire for every instance, and each one filters by OriginalSource and by
- * theme. A UserControl inside a window is left to the window handler, so the two handlers never
+ * theme. A UserControl inside a themed window is left to the window handler, so the two handlers never
  * both set the brush.
  */
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 
 namespace DraneVik.Plugin.UI
@@ -125,10 +127,10 @@ namespace DraneVik.Plugin.UI
         static void OnUserControlLoaded(object sender, RoutedEventArgs e)
         {
             if (!(sender is UserControl uc) || e.OriginalSource != uc || !IsZaldelia(uc)) return;
-            // A Window ancestor means the window handler already set the inherited brush, so only
-            // free-standing panels, such as those hosted in a palette, get their own.
+            // A themed Window ancestor means the window handler already set the inherited brush, so only
+            // free-standing panels, such as those hosted in a palette or an unthemed window, get their own.
             for (var p = VisualTreeHelper.GetParent(uc); p != null; p = VisualTreeHelper.GetParent(p))
-                if (p is Window) return;                               // đã là con bên trong một cửa sổ xử lý ở trên
+                if (p is Window pw && IsZaldelia(pw)) return;          // đã là con bên trong một cửa sổ xử lý ở trên
             UseLightText(uc);                                          // bảng nhúng trong PaletteSet
         }
 
@@ -140,7 +142,7 @@ namespace DraneVik.Plugin.UI
         {
             // For example, a work area 1040 high gives maxH 1032; the extra 1 in the test means a
             // window 1033 high is left alone, while one 1034 high is shrunk.
-            var wa = SystemParameters.WorkArea;
+            var wa = WorkAreaOf(w);
             double maxH = wa.Height - 8, maxW = wa.Width - 8;
             bool tooTall = w.ActualHeight > maxH + 1;
             bool tooWide = w.ActualWidth > maxW + 1;
@@ -191,6 +193,36 @@ namespace DraneVik.Plugin.UI
             if (w.Top  < wa.Top)  w.Top  = wa.Top  + 4;
             if (w.Left + wd > wa.Right) w.Left = wa.Right - wd - 4;
             if (w.Left < wa.Left) w.Left = wa.Left + 4;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct RECT { public int Left, Top, Right, Bottom; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MONITORINFO { public int cbSize; public RECT rcMonitor, rcWork; public uint dwFlags; }
+
+        [DllImport("user32.dll")]
+        private static extern System.IntPtr MonitorFromWindow(System.IntPtr hwnd, uint dwFlags);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool GetMonitorInfo(System.IntPtr hMonitor, ref MONITORINFO lpmi);
+
+        /// <summary>
+        /// Work area of the monitor nearest to the window, in device-independent units; falls back
+        /// to the primary work area when the window has no handle or source yet.
+        /// </summary>
+        private static Rect WorkAreaOf(Window w)
+        {
+            var hwnd = new WindowInteropHelper(w).Handle;
+            var src = PresentationSource.FromVisual(w);
+            var mi = new MONITORINFO { cbSize = Marshal.SizeOf(typeof(MONITORINFO)) };
+            if (hwnd == System.IntPtr.Zero || src?.CompositionTarget == null
+                || !GetMonitorInfo(MonitorFromWindow(hwnd, 2 /* MONITOR_DEFAULTTONEAREST */), ref mi))
+                return SystemParameters.WorkArea;
+            var m = src.CompositionTarget.TransformFromDevice;
+            return new Rect(m.Transform(new Point(mi.rcWork.Left, mi.rcWork.Top)),
+                            m.Transform(new Point(mi.rcWork.Right, mi.rcWork.Bottom)));
         }
     }
 }
