@@ -93,7 +93,7 @@ public sealed class FaceLog
                 issues.Add($"Lớp gần dựng đứng trên gương (β = {app.Beta:0.#}°) — không đo được chiều dày theo phương đứng; chọn chiều dày thật (vuông góc mặt lớp).");
             // A NormalFactor below 0.02 means the bedding and face planes meet at less than about
             // 1.15°.
-            if (Mode == FaceThickness.Normal && !ManualApparent && FaceMath.NormalFactor(Dip, DipAzimuth, DriftAzimuth) < 0.02)
+            if (!ManualApparent && FaceMath.NormalFactor(Dip, DipAzimuth, DriftAzimuth) < 0.02)
                 issues.Add("Mặt lớp gần song song với mặt gương — cả gương nằm trong một lớp; các lớp nối tiếp nhau theo trục lò (dùng Cột địa tầng).");
         }
         foreach (var f in Faults)
