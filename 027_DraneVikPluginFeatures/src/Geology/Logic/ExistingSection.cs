@@ -49,7 +49,7 @@ public static class ExistingSection
 
     private static readonly Regex Roman = new(@"^[IVX]+A?$");
     private static readonly Regex ScaleRx = new(
-        @"t[ỷỉyi]\s*l[ệeê]\s*:?\s*1\s*[:/]\s*([\d.,\s]+)",
+        @"t[ỷỉyi]?\s*l[ệeê]?\s*:?\s*1\s*[:/]\s*([\d.,\s]+)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>Tên tuyến trong tiêu đề (auto ghi "Tuyến ...", đoạn cũ "TUYẾN ...").</summary>
