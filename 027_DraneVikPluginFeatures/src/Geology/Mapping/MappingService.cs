@@ -288,10 +288,14 @@ public static class MappingService
     public static void DrawSectionFault(Document doc, GeoSectionFrame f, List<(double X, double Y)> pts, string name, double h)
     {
         using var _ = doc.LockDocument();
-        // Nothing is cleared here. The new tag is numbered one past the faults already on this set
-        // and line, so with two existing faults the new one ends in "|3".
+        // Nothing is cleared here. The new tag takes the first unused number from one past the
+        // count of entities already tagged on this set and line (a fault's line and its label each
+        // count), skipping numbers still held after an earlier fault was erased.
         int existing = DrawHelper.Collect(doc.Database, t => t.StartsWith($"{FaultTag}MC|{f.Set}|{f.Line}|", StringComparison.Ordinal)).Count;
-        using var dh = new DrawHelper(doc.Database, $"{FaultTag}MC|{f.Set}|{f.Line}|{existing + 1}");
+        int num = existing + 1;
+        while (DrawHelper.Collect(doc.Database, t => string.Equals(t, $"{FaultTag}MC|{f.Set}|{f.Line}|{num}", StringComparison.Ordinal)).Count > 0)
+            num++;
+        using var dh = new DrawHelper(doc.Database, $"{FaultTag}MC|{f.Set}|{f.Line}|{num}");
         dh.Layer(SectionFaultLayer, 1, LineWeight.LineWeight035);
         // Points are drawn as given, in section drawing coordinates.
         dh.Poly(pts, SectionFaultLayer);
