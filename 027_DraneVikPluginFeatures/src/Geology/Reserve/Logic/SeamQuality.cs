@@ -169,11 +169,11 @@ public static class SeamQuality
     /// </summary>
     public static void SetManual(GeoProject p, string hole, string seam, double? thickness, double? ash, string note = "")
     {
-        // Stored seam names are canonicalised but the seam argument is compared as given, so
-        // replacement only matches when the caller passes the canonical name.
+        // Stored seam names and the seam argument are both canonicalised before comparing, so
+        // replacement matches whichever alias or spacing the caller passes.
         p.SeamValues.RemoveAll(v =>
             string.Equals(v.Hole.Trim(), hole.Trim(), StringComparison.OrdinalIgnoreCase)
-            && string.Equals(p.Canon(v.Seam), seam, StringComparison.OrdinalIgnoreCase));
+            && string.Equals(p.Canon(v.Seam), p.Canon(seam), StringComparison.OrdinalIgnoreCase));
         // With no numbers and a blank note the call only removes, which is how an entry is
         // cleared.
         if (thickness.HasValue || ash.HasValue || note.Trim().Length > 0)
