@@ -367,8 +367,8 @@ namespace DraneVik.Plugin.Features.Geology.Reserve
                 int c = 1;
                 ws.Cell(r, c++).Value = r - r0 + 1;
                 ws.Cell(r, c++).Value = row.Block.Name;
-                ws.Cell(r, c++).Value = row.Block.Seam;
-                ws.Cell(r, c++).Value = row.Block.Category;
+                ws.Cell(r, c++).Value = row.Block.Seam.Trim();
+                ws.Cell(r, c++).Value = row.Block.Category.Trim();
                 Num(ws.Cell(r, c++), row.PlanArea, "#,##0.00");
                 Num(ws.Cell(r, c++), row.DipUsed, "0.00");
                 // Worked example: E = 1000 and F = 60 give 1000 / cos 60° = 2000 m².
