@@ -174,7 +174,7 @@ namespace DraneVik.Plugin.Features.Layers
 				return existing;
 			}
 			// The table stays open for read unless a layer has to be added.
-			lt.UpgradeOpen();
+			if (!lt.IsWriteEnabled) lt.UpgradeOpen();
 			var ltr = new LayerTableRecord { Name = name, Color = Color.FromColorIndex(ColorMethod.ByAci, fallbackColor), LineWeight = fallbackWeight };
 			ObjectId id = lt.Add(ltr);
 			// The new record belongs to the caller's transaction, so it is committed or discarded
