@@ -91,11 +91,11 @@ public static class LayerSuggester
         // This form also splits letters from digits, so "KH2025Q2" becomes " KH 2025 Q 2 ". The
         // Generic list, the rules and Group all test this form.
         spacedGlued = " " + Regex.Replace(spacedGlued, @"[^A-Z0-9]+", " ").Trim() + " ";
-        // Only when DetectPeriod found nothing is a standalone 19xx or 20xx year taken from the
-        // split form, so "KH2025Q2" yields "2025" with no quarter.
-        if (period == null)
+        // When DetectPeriod found nothing or only a quarter, a standalone 19xx or 20xx year is taken
+        // from the split form and put before that quarter, so "KH2025Q2" yields "2025" with no quarter.
+        if (period == null || period.StartsWith("Q", StringComparison.Ordinal))
             period = Regex.Match(spacedGlued, @" ((?:19|20)\d{2}) ") is { Success: true } m0
-                ? m0.Groups[1].Value : null;
+                ? m0.Groups[1].Value + (period ?? "") : period;
 
         // Returns None before any rule or content share is consulted.
         if (Generic.FirstOrDefault(k => spacedGlued.Contains(" " + k + " ")) is { } g)
@@ -183,7 +183,7 @@ public static class LayerSuggester
             if (y2.Success) year = "20" + y2.Groups[1].Value;
             else
             {
-                var yn = Regex.Match(n, @" N(2\d)");         // PLAN-N20, PLAN-N26
+                var yn = Regex.Match(n, @" N(2\d)(?!\d)");   // PLAN-N20, PLAN-N26
                 if (yn.Success) year = "20" + yn.Groups[1].Value;
             }
         }
