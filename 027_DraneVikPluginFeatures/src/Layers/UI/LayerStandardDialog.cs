@@ -240,9 +240,13 @@ public partial class LayerStandardDialog : Window
         if (dlg.ShowDialog(this) != true) return;
         // Writes every well-formed row, ticked or not, into the store before export, so the file
         // includes this drawing's current choices.
-        LayerCatalog.SaveMapping(CurrentMapping(onlyTicked: false));
-        LayerCatalog.ExportMapping(dlg.FileName);
-        ErrorText.Text = "Đã lưu " + dlg.FileName;
+        try
+        {
+            LayerCatalog.SaveMapping(CurrentMapping(onlyTicked: false));
+            LayerCatalog.ExportMapping(dlg.FileName);
+            ErrorText.Text = "Đã lưu " + dlg.FileName;
+        }
+        catch (Exception ex) { ErrorText.Text = "Không ghi được file: " + ex.Message; }
     }
 
     /// <summary>Bảng ánh xạ tên cũ → tên chuẩn hợp lệ (chỉ các dòng đang tick nếu onlyTicked).</summary>
