@@ -328,7 +328,7 @@ public static class DemoTerrain
         var fracs = new[] { ("LK1", 0.30, 0.50), ("LK2", 0.45, 0.45), ("LK3", 0.60, 0.55),
             ("LK4", 0.45, 0.70), ("LK5", 0.50, 0.25), ("LK6", 0.75, 0.40) };
         // Seam levels are set from the lowest second-period height.
-        var acI = p2.Min(p => p.Z);
+        var acI = p2.Where(p => Math.Abs(p.Z) >= 0.01).Min(p => p.Z);
         var bores = new List<DemoBore>();
         foreach (var (name, fe, fn) in fracs)
         {
