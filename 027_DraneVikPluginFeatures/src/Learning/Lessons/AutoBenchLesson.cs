@@ -56,15 +56,16 @@ public sealed class AutoBenchLesson : ILessonRuntime, ILessonDemo, ILessonVerify
             ms.AppendEntity(g);
             tr.AddNewlyCreatedDBObject(g, true);
         }
-        // Vertices follow the order of the Bottom list, each tuple read as (x, y) with zero bulge
-        // and width. Closed joins the last vertex to the first, and Elevation puts the outline at
-        // −160, the level Verify later samples.
-        var pl = new Polyline { ConstantWidth = 0.6 };
+        // Vertices follow the order of the Bottom list, each tuple read as (x, y) with zero bulge;
+        // the constant width is applied once all vertices exist. Closed joins the last vertex to
+        // the first, and Elevation puts the outline at −160, the level Verify later samples.
+        var pl = new Polyline();
         var bottom = AutoBenchLessonDef.Bottom;
         for (var i = 0; i < bottom.Count; i++)
         {
             pl.AddVertexAt(i, new Point2d(bottom[i].Item1, bottom[i].Item2), 0, 0, 0);
         }
+        pl.ConstantWidth = 0.6;
         pl.Closed = true;
         pl.Elevation = -160;
         Add(pl);
