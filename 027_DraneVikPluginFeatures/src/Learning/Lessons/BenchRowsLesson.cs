@@ -496,8 +496,12 @@ public sealed class BenchRowsLesson : ILessonRuntime, ILessonDemo, ILessonVerify
         // Shares the transaction, model space and text style; text is placed at Z 0.
         void Text(string s, double x, double y, double h)
         {
-            var t = new DBText { Position = new Point3d(x, y, 0), Height = h, TextString = s, TextStyleId = style };
+            var t = new DBText();
             t.SetDatabaseDefaults(db);
+            t.Position = new Point3d(x, y, 0);
+            t.Height = h;
+            t.TextString = s;
+            t.TextStyleId = style;
             t.LayerId = notes;
             ms.AppendEntity(t);
             tr.AddNewlyCreatedDBObject(t, true);
