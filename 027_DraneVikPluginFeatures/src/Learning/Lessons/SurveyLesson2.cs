@@ -99,13 +99,13 @@ namespace DraneVik.Plugin.Features.Learning.Lessons
             r["baocao"] = ReportFile(db, since) != null;
 
             r["veluoi"] = p != null && NetworkDrawn(db, p.Name);
-            // Tests each axis on its own and ignores height. With N off by 0.020 and E off by
-            // 0.025, both are within 0.030 and the step passes, yet the planar distance of about
-            // 0.032 would fail Verify.
+            // Uses the planar distance and the height difference, with the same tolerances as
+            // Verify; a missing height fails the point.
             r["danhmuc"] = Truth.All(t =>
             {
                 ControlPoint c = catalog.FirstOrDefault(x => x.Name.Equals(t.Name, StringComparison.OrdinalIgnoreCase));
-                return c != null && Math.Abs(c.N - t.N) <= PlanTol && Math.Abs(c.E - t.E) <= PlanTol;
+                return c != null && Math.Sqrt((c.N - t.N) * (c.N - t.N) + (c.E - t.E) * (c.E - t.E)) <= PlanTol &&
+                       Math.Abs((c.H ?? double.NaN) - t.H.Value) <= HeightTol;
             });
             return r;
         }
@@ -379,7 +379,7 @@ namespace DraneVik.Plugin.Features.Learning.Lessons
             {
                 ControlPoint c = catalog.FirstOrDefault(x => x.Name.Equals(t.Name, StringComparison.OrdinalIgnoreCase));
                 if (c == null) { l.Add((false, t.Name + ": không có trong danh mục")); continue; }
-                // Uses the true planar distance, unlike Check's per-axis test.
+                // Uses the true planar distance, as Check does.
                 double dp = Math.Sqrt((c.N - t.N) * (c.N - t.N) + (c.E - t.E) * (c.E - t.E));
                 // A missing height turns into NaN. Since any comparison with NaN is false, that
                 // point always fails.
