@@ -77,7 +77,7 @@ public sealed partial class TrenchRoadLesson
             var err = trenchTin.TryGetZ(cx, cy, out var fz)
                 ? Math.Abs(fz - (pa.Z + (end.Z - pa.Z) * k))
                 : 99;
-            floorErr = floorErr >= 99 ? err : Math.Max(floorErr, err);
+            floorErr = k == 0.3 ? err : Math.Max(floorErr, err);
         }
 
         // All three volumes run with a null third argument. Verify expects TrenchCut plus RoadCut
