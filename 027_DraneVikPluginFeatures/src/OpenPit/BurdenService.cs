@@ -437,7 +437,7 @@ public static class BurdenService
             F(r.Hole.CollarZ, "0.00"),
             r.Front ? "x" : "",
             F(r.C, "0.0"),
-            F(r.Wct) + (p.Manual.ContainsKey(r.Hole.Name) ? " (đo tay)" : ""),
+            F(r.Wct) + (Manual(p, r.Hole.Name) is not null ? " (đo tay)" : ""),
             F(r.H), F(r.FaceAngle, "0"), F(r.WGeo),
             r.WFace is { } wf ? wf.ToString("0.0", Inv) + " / " + F(r.WFaceZ, "0.0") : "",
             r.Verdict,
