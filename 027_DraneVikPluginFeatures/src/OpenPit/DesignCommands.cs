@@ -561,7 +561,7 @@ public class DesignCommands
     private static double OutwardSign(Polyline pl)
     {
         double area = pl.Area;
-        var grown = Offset(pl, 1);
+        using var grown = Offset(pl, 1);
         return grown != null && grown.Area > area ? 1 : -1;
     }
 
