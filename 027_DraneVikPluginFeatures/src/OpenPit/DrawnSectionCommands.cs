@@ -91,11 +91,12 @@ namespace DraneVik.Plugin.Features.OpenPit
                         try { rep = DrawnSectionService.Compute(doc.Database, ids, s); }
                         catch (UserException ex)
                         {
-                            // If the recompute fails on OK, the command ends without the final
-                            // summary. For the other actions, the message is shown and the dialog
-                            // reopens with the new settings.
+                            // The message is shown in every case. If the recompute fails on OK,
+                            // the command then ends without the final summary; for the other
+                            // actions, the dialog reopens with the new settings.
+                            ed.WriteMessage("\n[ZALDELIA] Thông số mới không tính được: " + ex.Message);
                             if (act == UI.DrawnAction.Ok) return;
-                            ed.WriteMessage("\n[ZALDELIA] Thông số mới không tính được: " + ex.Message); continue;
+                            continue;
                         }
                         if (act != UI.DrawnAction.Ok) ed.WriteMessage("\n[ZALDELIA] Thông số đã đổi — đã tính lại theo thông số mới trước khi ghi.");
                     }
