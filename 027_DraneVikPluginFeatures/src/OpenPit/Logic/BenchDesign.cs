@@ -95,9 +95,9 @@ public static class BenchDesign
                     lines.Add(new BenchLine(n, BenchLineKind.StepCrest, crestStep, off));
                     off += p.StepWidth;                                        // step platform
                     // Example: StepWidth 4 and StepSlope 5 give a drop of 0.2; in Up the step toe
-                    // sits 0.2 below the step crest, and the sign is reversed before mirroring in
-                    // Down.
-                    double toeStep = down ? crestStep + drop : crestStep - drop;
+                    // sits 0.2 below the step crest, and Down uses the same sign so that after
+                    // mirroring the step crest still sits above the step toe.
+                    double toeStep = crestStep - drop;
                     lines.Add(new BenchLine(n, BenchLineKind.StepToe, toeStep, off));
                     // The upper face runs from the step toe to the full bench height, so it takes
                     // up the drop and the crest still lands exactly at z + Height.
