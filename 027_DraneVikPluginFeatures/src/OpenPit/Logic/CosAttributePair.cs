@@ -76,9 +76,9 @@ public static class CosAttributePair
             {
                 // Only the first attribute with each tag counts. Tags are trimmed and compared
                 // ignoring case, and a null value reads as empty.
-                if (w == null && string.Equals(tag?.Trim(), pair.Whole,
+                if (w == null && string.Equals(tag?.Trim(), pair.Whole?.Trim(),
                     StringComparison.OrdinalIgnoreCase)) { w = value ?? ""; continue; }
-                if (f == null && string.Equals(tag?.Trim(), pair.Fraction,
+                if (f == null && string.Equals(tag?.Trim(), pair.Fraction?.Trim(),
                     StringComparison.OrdinalIgnoreCase)) { f = value ?? ""; }
             }
             // Require a real integer mapping. An unrelated IF/DF block or a two-decimal scale
