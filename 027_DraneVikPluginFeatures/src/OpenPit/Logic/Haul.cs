@@ -62,7 +62,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
                         // t is the projection of v onto the segment's line, as a fraction from a
                         // to b. Example: a=(0,0), b=(10,0), v=(4,1) gives t=0.4 and the foot
                         // (4,0), one unit from v, so with tolerance 2 the segment is split at
-                        // (4,0).
+                        // v's position (4,1).
                         double t = ((v.X - a.X) * dx + (v.Y - a.Y) * dy) / len2;
                         // Feet at or next to a or b are ignored, because those positions are
                         // already vertices of the line.
@@ -71,10 +71,10 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
                         // Squared distances are compared, so no square root is needed.
                         if ((ex - v.X) * (ex - v.X) + (ey - v.Y) * (ey - v.Y) > tolerance * tolerance)
                             continue;
-                        // The inserted point is the foot on the segment, not the end vertex
-                        // itself; its Z is interpolated linearly between a and b. NodeOf later
-                        // merges foot and vertex, since they lie within tolerance.
-                        splits.Add((t, new P3(ex, ey, a.Z + t * (b.Z - a.Z))));
+                        // The inserted point takes the end vertex's planar position, so NodeOf
+                        // later merges it with that vertex; its Z is interpolated linearly
+                        // between a and b.
+                        splits.Add((t, new P3(v.X, v.Y, a.Z + t * (b.Z - a.Z))));
                     }
                     if (splits.Count == 0) continue;
                     // Sorting by t keeps the inserted points in their order along a→b, so the
