@@ -56,6 +56,7 @@ public static class HaulCalculator
             // the fallback choice and the access node read it.
             var reach = dTree.Select((_, k) => nets[k].Reach(b.X, b.Y, dTree[k].Item1, dTree[k].Item2, factors, slopeLength)).ToList();
             var dominant = 0.0;
+            var counted = new HashSet<int>();
             for (int m = 0; m < b.ByMaterial.Length; m++)
             {
                 var vol = b.ByMaterial[m];
@@ -75,7 +76,7 @@ public static class HaulCalculator
                 if (d < 0 || d >= dumps.Count || double.IsInfinity(reach[d].Item1)) continue;
                 double actual = reach[d].Item2 + dFree[d];
                 double equiv = reach[d].Item1 + dFree[d];
-                volume[d] += vol; sumActual[d] += vol * actual; sumEquiv[d] += vol * equiv; blockCount[d]++;
+                volume[d] += vol; sumActual[d] += vol * actual; sumEquiv[d] += vol * equiv; if (counted.Add(d)) blockCount[d]++;
                 // The block's own fields follow its largest material. For example, 30 m³ to dump 0
                 // and 70 m³ to dump 1 set Dump to 1, and on a tie the earlier material keeps it.
                 if (vol > dominant) { dominant = vol; b.Dump = d; b.Access = reach[d].Item3; b.Actual = actual; b.Equivalent = equiv; }
