@@ -401,7 +401,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
 					// cosHalf is the cosine of half the turn, and dividing by it keeps both edges
 					// at distance dist. The 0.25 floor caps the shift at 4·dist; a right angle
 					// gives cosHalf≈0.707 and a shift of about 1.41·dist.
-					double cosHalf = x * prev.x + y * prev.y;
+					double cosHalf = prev.x == 0 && prev.y == 0 ? x * next.x + y * next.y : x * prev.x + y * prev.y;
 					double scale = dist / Math.Max(cosHalf, 0.25);
 					(ox, oy) = (x * scale, y * scale);
 				}
