@@ -58,13 +58,13 @@ public static class SectionPick
             bool byNames = false;
             // E.g. S3-S12 has prefix S and numbers 3 and 12, so S5 is picked but T5 and S15 are
             // not; reversed ends give the same range because lo and hi are ordered.
-            if (Num(a) is { } pa && Num(b) is { } pb && pa.prefix == pb.prefix)
+            if (Num(a) is { } pa && Num(b) is { } pb && string.Equals(pa.prefix, pb.prefix, StringComparison.OrdinalIgnoreCase))
             {
                 byNames = true;
                 double lo = Math.Min(pa.num, pb.num), hi = Math.Max(pa.num, pb.num);
                 foreach (var l in lines)
                 {
-                    if (Num(l.Name) is { } pn && pn.prefix == pa.prefix && pn.num >= lo - 1e-9 && pn.num <= hi + 1e-9)
+                    if (Num(l.Name) is { } pn && string.Equals(pn.prefix, pa.prefix, StringComparison.OrdinalIgnoreCase) && pn.num >= lo - 1e-9 && pn.num <= hi + 1e-9)
                         pick.Add(l);
                 }
             }
