@@ -50,6 +50,26 @@ public static class VolumeRounding
     {
         var total = RoundToTotal(cut);
         var coal2 = RoundToTotal(coal);
+        // A coal unit above its row's total moves to the row with room whose coal fraction is
+        // largest, so no remainder is negative and the coal column keeps its sum.
+        for (int i = 0; i < total.Length; i++)
+        {
+            while (coal2[i] > total[i])
+            {
+                int j = Enumerable.Range(0, total.Length)
+                                  .Where(r => coal2[r] < total[r])
+                                  .OrderByDescending(r => coal[r] - Math.Floor(coal[r]))
+                                  .ThenBy(r => r)
+                                  .DefaultIfEmpty(-1)
+                                  .First();
+                if (j < 0)
+                {
+                    break;
+                }
+                coal2[i]--;
+                coal2[j]++;
+            }
+        }
         // Each column sums to its own rounded total, so the remainder column sums to their
         // difference.
         return (total, coal2, total.Select((v, i) => v - coal2[i]).ToArray());
