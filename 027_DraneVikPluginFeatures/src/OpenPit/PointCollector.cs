@@ -600,7 +600,7 @@ namespace DraneVik.Plugin.Features.OpenPit
                 LastSnapMoves = moved;
                 if (snapped > 0) Log.Info($"Bề mặt {def.Name}: {snapped} chữ cao độ nằm trong vòng tròn ký hiệu — lấy tâm vòng tròn làm vị trí điểm (không lấy điểm chèn chữ).");
             }
-            else LastSnappedTexts = 0;
+            else { LastSnappedTexts = 0; LastSnapMoves = new(); }
             // Breaklines of layers that carry their own survey points (another period) are dropped.
             var foreignDrop = foreign.Where(kv => kv.Value >= OtherPeriodPoints).Select(kv => kv.Key).ToList();
             // Lines are dropped only when the surface has point layers to measure against and the
@@ -733,7 +733,7 @@ namespace DraneVik.Plugin.Features.OpenPit
             point = default; how = "";
             // Each source is tried in turn, and AutoCAD or state errors from one source just move
             // on to the next. A source whose Z is zero is passed over.
-            try { if (TryExplodedPoint(e, out point)) { how = "phá hình"; return true; } }
+            try { if (TryExplodedPoint(e, out point) && Math.Abs(point.Z) > 1e-9) { how = "phá hình"; return true; } }
             catch (Autodesk.AutoCAD.Runtime.Exception) { } catch (InvalidOperationException) { }
             try { var grips = new Point3dCollection(); e.GetGripPoints(grips, new IntegerCollection(), new IntegerCollection());
                   if (grips.Count > 0 && Math.Abs(grips[0].Z) > 1e-9) { point = new P3(grips[0].X, grips[0].Y, grips[0].Z); how = "grip"; return true; } }
