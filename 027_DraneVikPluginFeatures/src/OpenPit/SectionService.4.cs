@@ -261,7 +261,7 @@ public static partial class SectionService
             d.Poly([(bx, bandTop), (bx, bandTop - bandH)], GridLayer, false, 8, 0);       // mép phải bảng
             // Ticks half a text height long mark each station strictly past s0 and inside the
             // frame.
-            foreach (var s in stations.Where(t => t - s0 > Geom.FsEps && f.InRange(t)))
+            foreach (var s in stations.Where(t => t - s0 > Geom.FsEps && t - s1 <= Geom.FsEps))
                 d.Poly([(ox + s, bandTop), (ox + s, bandTop - th * 0.5)], GridLayer, false, 8, 0);
         }
 
