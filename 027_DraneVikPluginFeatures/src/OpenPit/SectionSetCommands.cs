@@ -1281,15 +1281,16 @@ namespace DraneVik.Plugin.Features.OpenPit
         {
             // Polyline của người dùng không bị đụng tới — chỉ đảo tuyến do ZALDELIA vẽ.
             var plan = SectionService.PlanTag(set);
-            var skipped = new System.Collections.Generic.List<string>();
+            // A line whose polyline still exists and was not drawn for this set is
+            // skipped, and its points stay as they are.
+            var skipped = set.Lines.Where(x => names.Contains(x.Name)
+                    && DrawHelper.XyByHandle(doc.Database, x.Handle) != null && !IsPlan(doc.Database, x.Handle, plan))
+                .Select(x => x.Name).ToList();
             return EditLines(doc, ed, set, s =>
             {
                 foreach (var l in s.Lines.Where(x => names.Contains(x.Name)))
                 {
-                    // A line whose polyline still exists and was not drawn for this set is
-                    // skipped, and its points stay as they are.
-                    if (DrawHelper.XyByHandle(doc.Database, l.Handle) != null && !IsPlan(doc.Database, l.Handle, plan))
-                    { skipped.Add(l.Name); continue; }
+                    if (skipped.Contains(l.Name)) continue;
                     double len = 0;
                     for (int i = 1; i < l.Points.Count; i++)
                         len += Math.Sqrt(Math.Pow(l.Points[i][0] - l.Points[i - 1][0], 2) + Math.Pow(l.Points[i][1] - l.Points[i - 1][1], 2));
