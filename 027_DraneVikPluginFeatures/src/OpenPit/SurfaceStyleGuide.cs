@@ -61,7 +61,7 @@ namespace DraneVik.Plugin.Features.OpenPit
             new GuideTopic(D, "Đồng mức theo dải tuyến", "Chỉ vẽ đồng mức trong dải ±B quanh một polyline tuyến (đường, mương, tuyến mặt cắt).", new GuideBlock[] {
                 G.Step("Vẽ polyline tuyến trên bình đồ. Tab ZALDELIA Bản đồ → Bản đồ → mục Bề mặt & đồng mức → panel Hiển thị → nút xổ \"Đồng mức\" → \"Đồng mức theo tuyến\". Chọn bề mặt, chọn polyline tuyến, gõ bề rộng B mỗi bên.", "ZALDELIA_LT_DMTUYEN", "Đồng mức theo tuyến"),
                 G.P("ZALDELIA cắt đúng mép dải (khoảng cách tới tuyến = B), không lấy mẫu. Thiết lập lưu trong bề mặt: Đồng mức, Cập nhật bề mặt, Đồng mức để in đều giữ dải này; thông báo luôn ghi \"chỉ trong dải ±B m\"."),
-                G.Step("Bỏ dải (vẽ lại cả bề mặt): chạy lại lệnh, ở bước chọn tuyến bấm Enter.", "ZALDELIA_LT_DONGMUC", "Vẽ đồng mức"),
+                G.Step("Bỏ dải (vẽ lại cả bề mặt): chạy lại lệnh, ở bước chọn tuyến bấm Enter.", "ZALDELIA_LT_DMTUYEN", "Đồng mức theo tuyến"),
                 G.Tip("Xóa polyline tuyến thì đồng mức tự vẽ cả bề mặt (thông báo nhắc đặt lại).") }),
             new GuideTopic(D, "Đường mỏ — kết cấu áo đường, bóc hữu cơ", "Các lớp áo đường vẽ trên trắc ngang + khối lượng từng lớp; bóc hữu cơ trừ trước khi đào đắp, khối lượng bóc riêng.", new GuideBlock[] {
                 G.P("Số liệu lớp áo đường và chiều dày bóc lấy THEO HỒ SƠ THIẾT KẾ ĐƯỢC DUYỆT (TCVN 4054:2005 / 22TCN 211-06 nếu áp dụng) — ZALDELIA không đặt sẵn trị số."),
