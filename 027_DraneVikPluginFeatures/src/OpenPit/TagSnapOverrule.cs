@@ -77,13 +77,21 @@ public sealed class TagSnapOverrule : OsnapOverrule
     public override void GetObjectSnapPoints(Entity entity, ObjectSnapModes snapMode, nint gsSelectionMark,
         Point3d pickPoint, Point3d lastPoint, Matrix3d viewTransform,
         Point3dCollection snapPoints, IntegerCollection geometryIds)
-        => Snap(entity, snapMode, snapPoints, geometryIds, Matrix3d.Identity);
+    {
+        base.GetObjectSnapPoints(entity, snapMode, gsSelectionMark, pickPoint, lastPoint, viewTransform,
+            snapPoints, geometryIds);
+        Snap(entity, snapMode, snapPoints, geometryIds, Matrix3d.Identity);
+    }
 
     // Biến thể có ma trận chèn (đối tượng nằm trong khối).
     public override void GetObjectSnapPoints(Entity entity, ObjectSnapModes snapMode, nint gsSelectionMark,
         Point3d pickPoint, Point3d lastPoint, Matrix3d viewTransform,
         Point3dCollection snapPoints, IntegerCollection geometryIds, Matrix3d insertionMat)
-        => Snap(entity, snapMode, snapPoints, geometryIds, insertionMat);
+    {
+        base.GetObjectSnapPoints(entity, snapMode, gsSelectionMark, pickPoint, lastPoint, viewTransform,
+            snapPoints, geometryIds, insertionMat);
+        Snap(entity, snapMode, snapPoints, geometryIds, insertionMat);
+    }
 
     /// <summary>
     /// Any exception is logged rather than rethrown, so a bad entity does not interrupt the snap
@@ -95,8 +103,8 @@ public sealed class TagSnapOverrule : OsnapOverrule
         try
         {
             // Chỉ xử lý các chế độ END / MID / CEN / NODE.
-            if ((mode & (ObjectSnapModes.ModeEnd | ObjectSnapModes.ModeMid
-                         | ObjectSnapModes.ModeCenter | ObjectSnapModes.ModeNode)) == 0)
+            if (mode != ObjectSnapModes.ModeEnd && mode != ObjectSnapModes.ModeMid
+                && mode != ObjectSnapModes.ModeCenter && mode != ObjectSnapModes.ModeNode)
                 return;
             var p = SnapPointOf(entity);
             if (p == null) return;
