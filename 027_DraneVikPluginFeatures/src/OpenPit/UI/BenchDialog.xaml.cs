@@ -224,7 +224,7 @@ public partial class BenchDialog : Window
 
         // StopAtTerrain is true only when a non-blank surface is chosen. Groups are cloned again
         // so that the request and _more do not share lists.
-        _req.Params = new BenchParams
+        var p = new BenchParams
         {
             // các thông số đã ghi trên dialog
             BottomZ = bot, Height = hgt, FaceAngle = angle, Berm = berm,
@@ -237,13 +237,14 @@ public partial class BenchDialog : Window
             StepHeight = _more.StepHeight, StepWidth = _more.StepWidth, StepSlope = _more.StepSlope,
         };
         // Returns a message on failure or null on success.
-        string? err = BenchDesign.Validate(_req.Params);
+        string? err = BenchDesign.Validate(p);
         if (err is not null)
         {
             ErrorText.Text = err;
             return;
         }
 
+        _req.Params = p;
         _req.Terrain = TerrainBox.SelectedItem as string ?? "";
         _req.Period = period;
         _req.Taluy = TaluyBox.IsChecked == true;
