@@ -77,6 +77,7 @@ public partial class DesignEditDialog : Window
     private void Add_Click(object sender, RoutedEventArgs e)
     {
         RowsGrid.CommitEdit();
+        RowsGrid.CommitEdit();
         double s = 0, z = 0;
         // The new row goes 10 m past the last row at the same elevation, so 25/312.5 gives
         // 35/312.5. With no rows, or an unparsable last row, it starts at 0/0.
@@ -93,6 +94,8 @@ public partial class DesignEditDialog : Window
 
     private void Remove_Click(object sender, RoutedEventArgs e)
     {
+        RowsGrid.CommitEdit();
+        RowsGrid.CommitEdit();
         // The selection is copied first because removing rows changes SelectedItems during the
         // loop.
         foreach (var r in RowsGrid.SelectedItems.Cast<DesignRow>().ToList()) _rows.Remove(r);
