@@ -365,8 +365,8 @@ public sealed class ForecastDialog : Window
             else { r.Actual = r.ActualFill = fill; r.ActualSource = "Kỳ tính: " + v.Name; }
             n++;
         }
-        _status.Text = $"Đã điền {(planned ? "dự kiến" : "thực hiện")} {n} hạng mục từ kỳ tính \"{v.Name}\".";
         Recalc();
+        if (_status.Text.Length == 0) _status.Text = $"Đã điền {(planned ? "dự kiến" : "thực hiện")} {n} hạng mục từ kỳ tính \"{v.Name}\".";
     }
 
     /// <summary>
