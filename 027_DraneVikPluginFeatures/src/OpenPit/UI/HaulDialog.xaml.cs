@@ -102,11 +102,12 @@ public partial class HaulDialog : Window
         _dest.Clear();
         var options = new List<string> { "Điểm đổ gần nhất" };
         options.AddRange(_dumps.Select(d => d.Name));
+        var snap = _dumps.ToList();
         for (var i = 0; i < _materials.Count; i++)
         {
             var row = new DockPanel { Margin = new System.Windows.Thickness(0, 1, 0, 1) };
             var name = new TextBlock { Text = _materials[i].Name, Width = 140, Style = (Style)FindResource("Zaldelia.Label") };
-            var dump = new ComboBox { ItemsSource = options };
+            var dump = new ComboBox { ItemsSource = options, Tag = snap };
             // Combo index 0 means nearest dump and index k+1 means dump k. With 2 dumps, a stored
             // 1 selects index 2, while a stored 2 or -1, or a missing entry, selects index 0.
             var di = i < _req.DumpOfMaterial.Count ? _req.DumpOfMaterial[i] : -1;
@@ -141,9 +142,13 @@ public partial class HaulDialog : Window
         t.BlockSize = block;
         t.SlopeLength = SlopeBox.IsChecked == true;
         // Dump rows without a name are dropped.
-        t.Dumps = _dumps.Where(d => !string.IsNullOrWhiteSpace(d.Name)).ToList();
+        var dumps = _dumps.Where(d => !string.IsNullOrWhiteSpace(d.Name)).ToList();
+        t.Dumps = dumps;
         t.Factors = factors;
-        t.DumpOfMaterial = _dest.Select(c => c.SelectedIndex - 1).ToList();   // ComboBox idx - 1 = chỉ số điểm đổ, -1 = gần nhất
+        // Chỉ số điểm đổ trong danh sách đã lọc; -1 = gần nhất (hoặc điểm đổ đã bị xoá / không tên)
+        t.DumpOfMaterial = _dest.Select(c => c.SelectedIndex > 0 && c.Tag is List<DumpPoint> s && c.SelectedIndex - 1 < s.Count
+            ? dumps.FindIndex(d => ReferenceEquals(d, s[c.SelectedIndex - 1]))
+            : -1).ToList();
         return null;
     }
 
