@@ -356,6 +356,7 @@ public partial class SectionDialog : Window
                 _borePath.Text = dlg.FileName;
         };
         bore.Children.Add(pick);
+        _borePath.TextChanged += (_, _) => ShowBoreInfo();
         bore.Children.Add(_boreInfo);
         bore.Children.Add(DialogKit.Hint("Chỉ ĐỌC dự án lỗ khoan (Địa chất → Lỗ khoan), không sửa. Lỗ khoan có thân lỗ cách tuyến ≤ D được chiếu vuông góc lên mặt cắt: thân lỗ (layer MC-LO_KHOAN), vỉa gặp nét đậm + tên vỉa, chiều dày (MC-VIA_LK), tên lỗ + khoảng lệch tuyến ở miệng lỗ. Khung mặt cắt mở rộng tới trụ vỉa sâu nhất của các lỗ gần tuyến. D thường lấy bằng nửa khoảng cách tuyến."));
         BoreTab.Content = Scroll(bore);
