@@ -201,9 +201,9 @@ public sealed class SectionManagerDialog : Window
         // Any selection change rebuilds the line list, the two text panels and the enabled state
         // of the set-dependent buttons.
         _setGrid.SelectionChanged += (_, _) => ShowSet();
-        // The null check keeps a double-click on an empty area or a header from returning EditSet
-        // without a set.
-        _setGrid.MouseDoubleClick += (_, _) => { if (_setGrid.SelectedItem != null) Finish(ManagerAction.EditSet); };
+        // The null and row checks keep a double-click on an empty area, a header or the scrollbar
+        // from returning EditSet.
+        _setGrid.MouseDoubleClick += (_, e) => { if (_setGrid.SelectedItem != null && ItemsControl.ContainerFromElement(_setGrid, e.OriginalSource as DependencyObject) is DataGridRow) Finish(ManagerAction.EditSet); };
         left.Children.Add(_setGrid);
         DockPanel.SetDock(left, Dock.Left);
         dock.Children.Add(left);
