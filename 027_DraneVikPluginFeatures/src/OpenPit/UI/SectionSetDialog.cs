@@ -71,6 +71,7 @@ public sealed class SectionSetDialog : System.Windows.Window
     private readonly System.Windows.Controls.TextBlock _sample = Hint("");
     private readonly System.Windows.Controls.TextBlock _surfHint = Hint("");
     private readonly System.Windows.Controls.Button _repick;
+    private bool _filling;
 
     private SectionSetDialog(SectionSetDraft d)
     {
@@ -482,7 +483,7 @@ public sealed class SectionSetDialog : System.Windows.Window
 
     private void Refresh()
     {
-        if (_preview == null)
+        if (_preview == null || _filling)
         {
             return;
         }
@@ -593,7 +594,9 @@ public sealed class SectionSetDialog : System.Windows.Window
         _d.Set.Name = name;
         // Fill rewrites every control from the updated set; Refresh then rebuilds the hints and
         // preview from them.
-        Fill(_d.Set);
+        _filling = true;
+        try { Fill(_d.Set); }
+        finally { _filling = false; }
         Refresh();
         _status.Text = "Đã nạp mẫu \"" + preset.Name + "\".";
     }
