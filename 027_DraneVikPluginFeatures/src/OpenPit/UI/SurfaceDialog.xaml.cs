@@ -317,6 +317,7 @@ public partial class SurfaceDialog : Window
                 // the point list needs no rebuild because only UseLines changed.
                 LayersGrid.Items.Refresh();
                 lines = _layers.Where(l => l.UseLines).Select(l => l.Layer).ToList();
+                if (pts.Count + lines.Count == 0) { ErrorText.Text = "Tick ít nhất một layer điểm hoặc đường gãy."; return; }
             }
         }
 
