@@ -287,8 +287,14 @@ internal sealed class Viewer3DDxWindow : Window
         Content = grid;
 
         // Clearing _open lets Open, CloseIfOpen and any queued render-failure callback treat this
-        // window as gone; the viewport is disposed along with it.
-        Closed += (_, _) => { _open = null; _vp.Dispose(); };
+        // window as gone; the viewport and its effects manager are disposed along with it.
+        Closed += (_, _) =>
+        {
+            _open = null;
+            object? effects = _vp.EffectsManager;
+            _vp.Dispose();
+            (effects as IDisposable)?.Dispose();
+        };
         ZaldeliaPalette.ReturnFocusOnLeave(this);
     }
 
