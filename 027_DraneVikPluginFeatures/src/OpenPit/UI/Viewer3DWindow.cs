@@ -255,7 +255,7 @@ public sealed class Viewer3DWindow : Window
 
                 var scale = new ScaleTransform3D(1, 1, _exaggeration, 0, 0, _zMin);
                 var vis = new ModelVisual3D { Content = lines, Transform = scale };
-                _viewport.Children.Add(vis);
+                _viewport.Children.Insert(0, vis);
                 // Each group keeps its own visual and scale transform so its checkbox can add or
                 // remove it and the slider can stretch it.
                 _extraLayers.Add((g.Key, vis, scale));
@@ -390,9 +390,9 @@ public sealed class Viewer3DWindow : Window
         // model index then differs from layer index.
         _modelLayer.Add(index);
         var vis = new ModelVisual3D { Content = model, Transform = layer.Scale };
-        // Surfaces are inserted at the front of the child list, ahead of the line layers and the
-        // light visual.
-        _viewport.Children.Insert(0, vis);
+        // Surfaces are added at the end of the child list, after the line layers, so translucent
+        // surfaces are drawn last.
+        _viewport.Children.Add(vis);
         _surfaceVisuals.Add(vis);
         layer.Visual = vis;
     }
@@ -404,7 +404,7 @@ public sealed class Viewer3DWindow : Window
         // mesh and material.
         if (layer.Visual is not null)
         {
-            if (!_viewport.Children.Contains(layer.Visual)) _viewport.Children.Insert(0, layer.Visual);
+            if (!_viewport.Children.Contains(layer.Visual)) _viewport.Children.Add(layer.Visual);
             return;
         }
 
@@ -462,9 +462,9 @@ public sealed class Viewer3DWindow : Window
             {
                 var visual = layer.Visual;
                 var box = new CheckBox { Content = layer.Name, IsChecked = true };
-                // Re-adding goes to the end of the child list, so line layers always follow the
+                // Re-adding goes to the front of the child list, so line layers always precede the
                 // surfaces.
-                box.Checked += (_, _) => { if (!_viewport.Children.Contains(visual)) _viewport.Children.Add(visual); };
+                box.Checked += (_, _) => { if (!_viewport.Children.Contains(visual)) _viewport.Children.Insert(0, visual); };
                 box.Unchecked += (_, _) => _viewport.Children.Remove(visual);
                 panel.Children.Add(box);
             }
@@ -1016,7 +1016,7 @@ public sealed class Viewer3DWindow : Window
             // right is at 90 degrees to the horizontal view direction and up runs along it, both
             // flat, so panning never changes target height.
             var right = new Vector3D(-Math.Sin(yaw), Math.Cos(yaw), 0);
-            var up = new Vector3D(Math.Cos(yaw), Math.Sin(yaw), 0);
+            var up = new Vector3D(-Math.Cos(yaw), -Math.Sin(yaw), 0);
             // Pan speed grows with camera distance: at distance 1000 one pixel moves the target
             // 1.5 units.
             var scale = _distance * 0.0015;
