@@ -126,6 +126,7 @@ public sealed class VolumeCheckDialog : WpfWindow
         // Row commits, new rows and deleted rows also need a recalc, which cell edits alone do not
         // cover.
         _grid.RowEditEnding += (_, _) => Dispatcher.BeginInvoke(Recalc, System.Windows.Threading.DispatcherPriority.Background);
+        _rows.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(Recalc, System.Windows.Threading.DispatcherPriority.Background);
 
         foreach (VolumeCheckRow row in set.Rows)
             _rows.Add(ToRow(row));
