@@ -458,7 +458,7 @@ public partial class VolumeDialog : Window
         var dt = new DataTable();
         foreach (var h0 in header)
         {
-            var h = h0;
+            var h = h0.Replace(".", "·");
             while (dt.Columns.Contains(h)) h += " "; // nhãn loại trùng nhau → thêm dấu cách, vẫn hiện đủ
             dt.Columns.Add(h.Replace(".", "·"));
         }
