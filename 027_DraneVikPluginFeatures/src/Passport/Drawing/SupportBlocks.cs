@@ -227,9 +227,9 @@ public static class SupportBlocks
     public static string SideName(SupportProfile p, AssemblyState s) => SideName(p) + StateSuffix(s);
 
     /// <summary>Ensures the section + elevation shapes of one profile for a state: the silhouettes
-    /// when the bar model is off and the state is a single-member one, the bar assembly otherwise.</summary>
+    /// when the bar model is off, the bar assembly otherwise.</summary>
     public static (ObjectId Section, ObjectId Side) EnsureState(Database db, Transaction tr,
-        SupportProfile p, AssemblyState s) => !BarModel && s != AssemblyState.Du
+        SupportProfile p, AssemblyState s) => !BarModel
         ? (Section(db, tr, p), Side(db, tr, p))     // bar model off: two silhouettes
         : (SectionBars(db, tr, p, s), SideBars(db, tr, p, s));
 
