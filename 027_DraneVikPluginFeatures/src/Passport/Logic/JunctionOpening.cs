@@ -63,7 +63,7 @@ public static class JunctionOpening
                 .Reverse().ToArray(),
         }).Select((by, k) => new OpeningBeam(by, stormCenter - half, stormCenter + half,
             hookX.Select((x, i) => (x, (i + k) % 2 == 0 ? 1 : -1)).ToList())).ToList();
-        double top = ProfileGeometry.InnerHeightAt(po, Math.Abs(by));
+        double top = ProfileGeometry.InnerHeightAt(po, o.BeamCount == 1 ? 0.0 : Math.Abs(by));
         double holderY = -B + o.HolderInset;
         double hx0 = x0 + o.HolderEndGap, hx1 = x1 - o.HolderEndGap;
         var gongs = hx1 > hx0 ? xs.Where(x => x >= hx0 && x <= hx1).ToList() : new List<double>();
