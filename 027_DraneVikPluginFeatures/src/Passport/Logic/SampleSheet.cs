@@ -62,7 +62,7 @@ public static class ThuongSheetTexts
             // hit takes priority over the sheet-number check.
             if ((sh.SectionTag is null || decoded.Contains(sh.SectionTag))
                 && sh.Sections.TryGetValue(n, out var newNo))
-                return decoded.Replace(plain,
+                return ReplaceLast(decoded, plain,
                     newNo.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             // The template sheet number is replaced only when a new one is given.
@@ -149,4 +149,13 @@ public static class ThuongSheetTexts
     /// </summary>
     static readonly System.Globalization.CultureInfo Vi =
         System.Globalization.CultureInfo.GetCultureInfo("vi-VN");
+
+    /// <summary>
+    /// Replaces only the last occurrence, which is the plain content after any formatting codes.
+    /// </summary>
+    static string ReplaceLast(string text, string find, string with)
+    {
+        var i = text.LastIndexOf(find, System.StringComparison.Ordinal);
+        return i < 0 ? text : text.Remove(i, find.Length).Insert(i, with);
+    }
 }
