@@ -66,9 +66,9 @@ public static class SequenceTexts
         if (int.TryParse(plain, NumberStyles.Integer, CultureInfo.InvariantCulture, out int old))
         {
             if (Math.Abs(height - SheetNoHeight) < 5 && sheets.TryGetValue(old, out int n))
-                return s.Replace(plain, n.ToString(CultureInfo.InvariantCulture));
+                return ReplaceNumber(s, plain, n);
             if (Math.Abs(height - CutNoHeight) < 5 && sections.TryGetValue(old, out int m))
-                return s.Replace(plain, m.ToString(CultureInfo.InvariantCulture));
+                return ReplaceNumber(s, plain, m);
             return s;
         }
 
@@ -119,4 +119,9 @@ public static class SequenceTexts
     };
 
     private static readonly CultureInfo Vi = CultureInfo.GetCultureInfo("vi-VN");
+
+    /// <summary>Thay số hiển thị, bỏ qua các mã định dạng kết thúc bằng dấu chấm phẩy.</summary>
+    private static string ReplaceNumber(string s, string plain, int n) =>
+        Regex.Replace(s, @"\\[A-Za-z][^;\\{}]*;|" + Regex.Escape(plain),
+                      x => x.Value == plain ? n.ToString(CultureInfo.InvariantCulture) : x.Value);
 }
