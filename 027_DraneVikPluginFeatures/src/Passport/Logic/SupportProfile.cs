@@ -37,6 +37,7 @@ namespace DraneVik.Plugin.Features.Passport.Logic
         /// <summary>Mã, kèm diện tích Sđ nếu mã chưa chứa nó.</summary>
         [System.Text.Json.Serialization.JsonIgnore]
         public string Title => NominalArea > 0 && !Code.Contains(NominalArea.ToString("0.0", CultureInfo.InvariantCulture))
+            && !Code.Contains(NominalArea.ToString("0.0", Vi))
             ? Code + " · Sđ " + NominalArea.ToString("0.0", Vi) + " m²"
             : Code;
         /// <summary>Khóa block nội bộ.</summary>
@@ -56,8 +57,8 @@ namespace DraneVik.Plugin.Features.Passport.Logic
         public override string ToString() => Title;
 
         /// <summary>
-        /// Title prints the area with this culture's comma decimal, but checks Code for the
-        /// invariant form. Example: area 12.3 is left off for Code "X-12.3" but still appended to
+        /// Title prints the area with this culture's comma decimal, and checks Code for both that
+        /// and the invariant form. Example: area 12.3 is left off for Code "X-12.3" and for
         /// "X-12,3".
         /// </summary>
         static readonly CultureInfo Vi = CultureInfo.GetCultureInfo("vi-VN");
