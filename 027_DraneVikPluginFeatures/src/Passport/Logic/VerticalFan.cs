@@ -36,7 +36,7 @@ namespace DraneVik.Plugin.Features.Passport.Logic
                 // The far end, R+hl from the centre, moves sIn + 4·hl·sin(e/2) per step, so sOut
                 // needs sin(eMax/2) = dMin; sIn 1, sOut 3, hl 2 gives dMin 0.25, eMax ≈ 0.505 rad.
                 double dMin = (sOut - sIn) / (4.0 * hl);
-                double eMax = dMin >= 1 ? Math.PI / 2 : 2 * Math.Asin(dMin);
+                double eMax = dMin >= 1 ? Math.PI : 2 * Math.Asin(dMin);
                 // 1e-9 stops an exact multiple flooring one step short; OM 1.2 gives Ad 2, fo ≈
                 // 0.19.
                 int Ad = (int)Math.Floor(OM / eMax + 1e-9);
