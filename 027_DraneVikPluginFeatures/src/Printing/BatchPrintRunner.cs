@@ -136,10 +136,10 @@ public static class BatchPrintRunner
                 // Inputs that the merger reports as not Ok become notes of the form "file name:
                 // message" instead of failing the whole merge.
                 extraNotes.AddRange(report.Entries.Where(e => !e.Ok).Select(e => Path.GetFileName(e.Path) + ": " + e.Message));
-                // Per-drawing files are deleted only after the merge produced an output and the
-                // caller did not ask to keep them, so a failed merge never removes the only
-                // copies.
-                if (mergePath != null && !req.KeepEach)
+                // Per-drawing files are deleted only after the merge produced an output that took
+                // every input and the caller did not ask to keep them, so a failed or partial merge
+                // never removes the only copies.
+                if (mergePath != null && !req.KeepEach && report.Entries.All(e => e.Ok))
                 {
                     DeleteEachFiles(items, extraNotes);
                 }
