@@ -37,8 +37,9 @@ public static class FileListOps
         {
             // Blank paths and paths with the wrong extension are skipped silently and are not
             // counted.
-            if (string.IsNullOrWhiteSpace(path) || !HasExtension(path, extension)) continue;
+            if (string.IsNullOrWhiteSpace(path)) continue;
             var normalized = Normalize(path);
+            if (!HasExtension(normalized, extension)) continue;
             if (seen.Add(normalized))
             {
                 // The normalized form is stored, not the raw input, so a quoted path with spaces
