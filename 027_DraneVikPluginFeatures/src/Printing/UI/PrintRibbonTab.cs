@@ -199,9 +199,13 @@ public static class PrintRibbonTab
                 FromRibbon(() => Controller.ShowNumbers = _numbers.IsChecked);
         };
 
-        Controller.PropertyChanged += OnControllerChanged;
-        // A changed profile set refills every combo, not just the profile list.
-        Controller.ProfilesChanged += (_, _) => FillAll();
+        if (!_controllerWired)
+        {
+            _controllerWired = true;
+            Controller.PropertyChanged += OnControllerChanged;
+            // A changed profile set refills every combo, not just the profile list.
+            Controller.ProfilesChanged += (_, _) => FillAll();
+        }
     }
 
     /// <summary>
@@ -389,4 +393,10 @@ public static class PrintRibbonTab
     /// early while it is set.
     /// </summary>
     private static bool _syncing;
+
+    /// <summary>
+    /// True once the shared controller's handlers are attached; they read the static fields, so
+    /// one attachment serves every build.
+    /// </summary>
+    private static bool _controllerWired;
 }
