@@ -457,8 +457,11 @@ namespace DraneVik.Plugin.Features.Scene3D.Logic
                     return views.Count - 1;
                 }
 
-                w.WritePropertyName("meshes");
-                w.WriteStartArray();
+                if (plans.Count > 0)
+                {
+                    w.WritePropertyName("meshes");
+                    w.WriteStartArray();
+                }
                 // Accessor indices are handed out per mesh in the order position, normal, UV,
                 // index; the accessors array below must repeat exactly this order under the same
                 // conditions.
@@ -508,10 +511,13 @@ namespace DraneVik.Plugin.Features.Scene3D.Logic
                     w.WriteEndObject();
                 }
 
-                w.WriteEndArray();
+                if (plans.Count > 0)
+                {
+                    w.WriteEndArray();
 
-                w.WritePropertyName("accessors");
-                w.WriteStartArray();
+                    w.WritePropertyName("accessors");
+                    w.WriteStartArray();
+                }
                 foreach (var p in plans)
                 {
                     int vc = p.Mesh.VertexCount;
@@ -557,7 +563,8 @@ namespace DraneVik.Plugin.Features.Scene3D.Logic
                     w.WriteEndObject();
                 }
 
-                w.WriteEndArray();
+                if (plans.Count > 0)
+                    w.WriteEndArray();
 
                 // Không có mảng nào (cảnh rỗng) thì bỏ nốt bufferViews/buffers — glTF không cho
                 // mảng rỗng ở đó; thiếu hẳn là hợp lệ.
