@@ -362,7 +362,8 @@ namespace DraneVik.Plugin.Features.Scene3D.Logic
                             {
                                 if (!_alsoSrc.TryGetValue(keep, out var additional))
                                     _alsoSrc[keep] = additional = new List<int>();
-                                if (!additional.Contains(src[i])) additional.Add(src[i]);
+                                var extra = knd[i] < kind0[keep] && src0[keep] >= 0 ? src0[keep] : src[i];
+                                if (!additional.Contains(extra)) additional.Add(extra);
                             }
                             // a shared edge keeps the lowest kind and that wall as its source.
                             if (knd[i] < kind0[keep]) { kind0[keep] = knd[i]; src0[keep] = src[i]; }
