@@ -324,18 +324,18 @@ public static class StripMesher
     static void AddPiers(SceneMesh m, List<Sample> s, bool closed)
     {
         int n = s.Count;
-        // Pier stations are measured along S as filled by AddBox, which excludes a closed run's
-        // closing segment.
-        double length = s[n - 1].S;
+        // Pier stations are measured along S as filled by AddBox, plus a closed run's closing
+        // segment.
+        double length = s[n - 1].S + (closed ? System.Math.Sqrt((s[0].X - s[n - 1].X) * (s[0].X - s[n - 1].X) + (s[0].Y - s[n - 1].Y) * (s[0].Y - s[n - 1].Y)) : 0);
         List<double> stations = [];
         if (!closed) stations.Add(0);
         // Bays are length divided by spacing, rounded to even, with at least one. Length 30 gives
         // 2.5, which rounds to 2, so stations fall at 0, 15 and 30.
         int bays = System.Math.Max(1, (int)System.Math.Round(length / ConveyorPierSpacing));
         for (int i = 1; i < bays; i++) stations.Add(length * i / bays);
-        // An open run always gets piers at both ends. A closed run gets interior stations only, or
-        // just the end station when there is a single bay.
-        if (!closed || bays == 1) stations.Add(length);
+        // An open run always gets piers at both ends. A closed run gets one pier at the seam, where
+        // its end station meets its start.
+        stations.Add(length);
 
         double h = ConveyorPierSize / 2;
         int seg = 0;
@@ -344,6 +344,7 @@ public static class StripMesher
             while (seg < n - 2 && s[seg + 1].S < at) seg++;
             Sample a = s[seg], b = s[System.Math.Min(seg + 1, n - 1)];
             double span = b.S - a.S;
+            if (closed && at > s[n - 1].S) { a = s[n - 1]; b = s[0]; span = length - a.S; }
             // Interpolation parameter on the found segment, clamped to [0, 1]. It is 0 on a
             // zero-length segment.
             double t = span > 0 ? System.Math.Max(0, System.Math.Min(1, (at - a.S) / span)) : 0;
@@ -455,7 +456,7 @@ public static class StripMesher
             // Drop consecutive duplicates and close an unclosed ring's seam.
             List<(double X, double Y)> verts = [];
             foreach (P3 p in line.Points)
-                if (verts.Count == 0 || Dist(verts[^1], (p.X, p.Y)) > 1e-6) verts.Add((p.X, p.Y));
+                if (!double.IsNaN(p.X) && !double.IsNaN(p.Y) && (verts.Count == 0 || Dist(verts[^1], (p.X, p.Y)) > 1e-6)) verts.Add((p.X, p.Y));
             // A closed polyline gets its first vertex appended so the closing span is drawn.
             if (line.Closed && verts.Count > 2 && Dist(verts[^1], verts[0]) > 1e-6) verts.Add(verts[0]);
             if (verts.Count < 2) continue;
