@@ -227,6 +227,7 @@ public static class AreaFrameService
         try
         {
             var parts = new List<string>();
+            var names = new List<string>();
             using (var progress = new PlotProgress(jobs.Count))
             {
                 // The loop stops once progress reports cancellation. Parts already plotted are
@@ -239,15 +240,15 @@ public static class AreaFrameService
                     PlotService.PlotDocument(doc, new[] { jobs[i] }, cfg with { Device = devices[i] }, onePdf, skipped, progress);
                     // A job that leaves no file is dropped. PlotDocument receives skipped and may
                     // add warnings to it.
-                    if (File.Exists(onePdf)) parts.Add(onePdf);
+                    if (File.Exists(onePdf)) { parts.Add(onePdf); names.Add(jobs[i].FileBase); }
                 }
                 if (parts.Count == 0) return skipped;
                 // A single part is copied over the target, overwriting it. Merge is used only for
                 // two or more parts.
                 if (parts.Count == 1) { File.Copy(parts[0], pdf, true); return skipped; }
-                // Passes the FileBase names of the first parts.Count jobs, in order, alongside the
-                // parts.
-                PdfTools.Merge(parts, pdf, jobs.Take(parts.Count).Select(j => j.FileBase).ToList());
+                // Passes the FileBase names of the jobs that produced the parts, in order, alongside
+                // the parts.
+                PdfTools.Merge(parts, pdf, names);
             }
         }
         finally
