@@ -67,7 +67,7 @@ public static class CodeDrawService
             var m = MapSymbols.Find(c.Symbol);
             if (m is not null)
                 SymbolDrawer.Draw(h, m, new NE(p.N, p.E), size,
-                    c.Layer, c.Color);
+                    c.Layer.Length > 0 ? c.Layer : UnknownLayer, c.Color);
             Label(p, c.Label);
         }
         foreach (var ln in r.Lines)
