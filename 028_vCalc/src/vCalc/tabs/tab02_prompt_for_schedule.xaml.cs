@@ -38,9 +38,8 @@ namespace vCalc.tabs
 
             WindowStartupLocation = WindowStartupLocation.Manual;
             WinForms.Screen[] screens = WinForms.Screen.AllScreens;
-            // The last entry of AllScreens is taken as the secondary screen; with one monitor it
-            // is the primary itself.
-            WinForms.Screen secondaryScreen = screens[screens.Length - 1];
+            // The screen that holds the parent window.
+            WinForms.Screen secondaryScreen = WinForms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(parent).Handle);
 
             double caption = WinForms.SystemInformation.ToolWindowCaptionHeight;
             // The ratio of that screen's working area to the primary size converts pixel values to
@@ -62,7 +61,7 @@ namespace vCalc.tabs
                 }
                 else
                 {
-                    // Offsetting by the secondary working area is only done for exactly two
+                    // Offsetting by the parent screen's working area is only done for exactly two
                     // screens; with more, the dialog centres on its owner.
                     if (screens.Length == 2)
                     {
@@ -97,6 +96,7 @@ namespace vCalc.tabs
             this.Activated += PromptForScheule_Activated;
             this.MouseMove += PromptForScheule_MouseMove;
             res.localizationEvent += new res.localizationEventDelegate(localize);
+            this.Closed += (s, e) => res.localizationEvent -= localize;
         }
 
         #endregion
