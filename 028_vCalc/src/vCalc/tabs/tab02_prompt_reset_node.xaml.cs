@@ -37,9 +37,9 @@ namespace vCalc.tabs
 
             WindowStartupLocation = WindowStartupLocation.Manual;
             WinForms.Screen[] screens = WinForms.Screen.AllScreens;
-            // Same placement logic as the schedule prompt: the last screen is treated as secondary
-            // and its size relative to the primary scales the caption height.
-            WinForms.Screen secondaryScreen = screens[screens.Length - 1];
+            // Same placement logic as the schedule prompt: the screen that holds the parent, whose
+            // size relative to the primary scales the caption height.
+            WinForms.Screen secondaryScreen = WinForms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(parent).Handle);
 
             double caption = WinForms.SystemInformation.ToolWindowCaptionHeight;
             double factor = Math.Max(secondaryScreen.WorkingArea.Width / SystemParameters.PrimaryScreenWidth, secondaryScreen.WorkingArea.Height / SystemParameters.PrimaryScreenHeight);
@@ -85,6 +85,7 @@ namespace vCalc.tabs
         private void eventsOn()
         {
             res.localizationEvent += new res.localizationEventDelegate(localize);
+            this.Closed += (s, e) => res.localizationEvent -= localize;
             // new event for keyboard
             this.PreviewKeyDown += PromptResetNode_PreviewKeyDown;
             this.MouseUp += PromptResetNode_MouseUp;
