@@ -33,9 +33,9 @@ public partial class PromptResetNode : Window
         WindowStartupLocation = WindowStartupLocation.Manual;
         // Calculate the new top and left position
         var screens = System.Windows.Forms.Screen.AllScreens;
-        // Positioning matches PromptForScheule: the last screen, scaled by the larger working-area
-        // ratio.
-        var screen = screens[^1];
+        // Positioning matches PromptForScheule: the screen that holds the parent, scaled by the
+        // larger working-area ratio.
+        var screen = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(parent).Handle);
 
         var toolbarHeight2 = System.Windows.Forms.SystemInformation.ToolWindowCaptionHeight;
 
