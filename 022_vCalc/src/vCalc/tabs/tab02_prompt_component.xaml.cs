@@ -37,9 +37,9 @@ namespace vCalc.tabs
             this.bShowClearButton = bShowClearButton;
 
             var screens = System.Windows.Forms.Screen.AllScreens;
-            // The last entry of AllScreens is used only for its scale factor and, with exactly two
+            // The screen that holds the parent is used for its scale factor and, with exactly two
             // screens, for the offset of its working area.
-            var screen = screens[screens.Length - 1]; // Get the last screen (usually the secondary monitor)
+            var screen = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(parent).Handle);
             double titleBarHeight = System.Windows.Forms.SystemInformation.ToolWindowCaptionHeight;
             // The ratio of that screen's working area to the primary size gives its scale; the
             // caption height in pixels is divided by it to get device-independent units. Example:
