@@ -52,6 +52,7 @@ namespace vCalc.tabs
         private void eventsOn()
         {
             ZenbeRel.res.localizationEvent += new ZenbeRel.res.localizationEventDelegate(localize);
+            this.Closed += (s, e) => ZenbeRel.res.localizationEvent -= localize;
             btnOk.Click += BtnOk_Click;
         }
 
