@@ -44,8 +44,8 @@ namespace vCalc.tabs
             this.bShowClearButton = bShowClearButton;
 
             var allScreens = System.Windows.Forms.Screen.AllScreens;
-            // The last screen in AllScreens is used as the secondary screen for scaling.
-            var secondScreen = allScreens[allScreens.Length - 1];
+            // The screen that holds the parent is used for scaling.
+            var secondScreen = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(parent).Handle);
 
             double titleBarHeightPixels = System.Windows.Forms.SystemInformation.ToolWindowCaptionHeight;
             // The ratio of the working area to the primary screen size in device-independent units
@@ -67,7 +67,7 @@ namespace vCalc.tabs
                 {
                     if (allScreens.Length == 2)
                     {
-                        // With exactly two screens the point is shifted by the second screen's
+                        // With exactly two screens the point is shifted by the parent screen's
                         // origin. With more than two, the window falls back to centring on its
                         // owner.
                         Left = point.X + secondScreen.WorkingArea.Left / scaleFactor;
@@ -125,6 +125,7 @@ namespace vCalc.tabs
         private void eventsOn()
         {
             res.localizationEvent += localize;
+            this.Closed += (s, args) => res.localizationEvent -= localize;
             this.PreviewKeyDown += new KeyEventHandler(PromptForComponent_PreviewKeyDown);
             this.MouseUp += new MouseButtonEventHandler(PromptForComponent_MouseUP);
             Activated += new EventHandler(PromptForComponent_Activated);
