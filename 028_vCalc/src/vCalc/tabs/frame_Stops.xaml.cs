@@ -66,8 +66,8 @@ namespace vCalc.tabs {
         /// <summary>checkBox_Click </summary>
         private void CheckBox_Click(object sender, RoutedEventArgs e) {
             try {
-                // The row is read from CurrentItem, the row the grid has selected. Any failure
-                // while reading or saving is swallowed, and the checkbox is left as it is.
+                // The row is read from CurrentItem, the row the grid has selected. On failure
+                // the error is shown and the grid is rebound from stored data.
                 DataRowView drv = (DataRowView)dgvStops.CurrentItem;
                 long elementId = (long)drv["element_id"];
                 // The enabled column is stored as a long, and only the value 1 counts as enabled.
@@ -75,8 +75,9 @@ namespace vCalc.tabs {
                 table.vikingStopElements.setEnabled(elementId, enabled);
                 drv.EndEdit();
             }
-            catch {
-
+            catch (System.Exception ex) {
+                MessageBox.Show(ex.Message);
+                bindControls();
             }
         }
 
