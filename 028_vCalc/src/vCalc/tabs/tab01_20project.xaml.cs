@@ -155,11 +155,14 @@ namespace vCalc.tabs
         }
 
         /// <summary>
-        /// Has no null check; it only runs from a switch click, which needs the page to be loaded
-        /// with a project.
+        /// Runs from a switch click; the Revit pane can show the page before a project is open.
         /// </summary>
         private void getOnOff()
         {
+            if (vCalcData.table.projectInformation == null)
+            {
+                return;
+            }
             vCalcData.table.projectInformation.Velocitypressure = (btnVelocity.Selected) ? 1 : 0;
             vCalcData.table.projectInformation.Exclude_pump = (btnExcludePump.Selected) ? 1 : 0;
             // Writes the inverse of the switch, matching the inverted read in setOnOff; changing
