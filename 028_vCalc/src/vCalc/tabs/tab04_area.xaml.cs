@@ -41,6 +41,8 @@ namespace vCalc.tabs
 
         private void dgvArea_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             try
             {
                 DataRow dataRow = ((DataRowView)e.Row.Item).Row;
@@ -418,7 +420,7 @@ namespace vCalc.tabs
         {
             // Enter in a text column is replaced by a Tab, so the cursor moves to the next cell
             // across the row instead of down to the next row.
-            if (((DataGrid)e.Source).CurrentColumn.GetType().Name ==
+            if (((DataGrid)e.Source).CurrentColumn?.GetType().Name ==
                     "DataGridTextColumn" && e.Key == Key.Return)
             {
                 e.Handled = true;
