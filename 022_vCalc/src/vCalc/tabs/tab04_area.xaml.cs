@@ -49,6 +49,8 @@ namespace vCalc.tabs
         /// </summary>
         private void dgvArea_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             try
             {
                 FrameworkElement t = e.EditingElement;
