@@ -140,6 +140,7 @@ namespace vCalc.tabs
             fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
             hydraulicCalculation.urgentCalculationStateChangedEvent -= HydraulicCalculation_calculationStateChangedEvent;
             res.localizationEvent -= localize;
+            vCalcData.DesignAreas.designAreaChanged -= DesignAreas_designAreaChanged;
             ConvertMetricImperial.massSystemChangedEvent -= Tab07_SimplePipe_massSystemChangedEvent;
             cbxDesignArea.SelectionChanged -= CbxDesignArea_SelectionChanged;
             dgvSimplePipe.CellEditEnding -= DgvSimplePipe_CellEditEnding;
@@ -155,6 +156,7 @@ namespace vCalc.tabs
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             hydraulicCalculation.urgentCalculationStateChangedEvent += HydraulicCalculation_calculationStateChangedEvent;
             res.localizationEvent += localize;
+            vCalcData.DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
             cbxDesignArea.SelectionChanged += CbxDesignArea_SelectionChanged;
             dgvSimplePipe.CellEditEnding += DgvSimplePipe_CellEditEnding;
         }
