@@ -42,10 +42,9 @@ namespace vCalc.tabs
                     break;
                 case "diameter_name":
                     long lId = ((KeyValuePair<long, string>)obj.selection).Key;
-                    // The selected diameter id comes from the popup, but the displayed name is
-                    // taken from table.pipes.SizeId rather than from the selection, and it is
-                    // written back to the cell before the bulk update.
-                    string sDiameter = table.sizes.getName(table.pipes.SizeId);
+                    // The selected diameter id comes from the popup, and its name is written back
+                    // to the cell before the bulk update.
+                    string sDiameter = table.sizes.getName(lId);
                     obj.selectedValue = sDiameter;
                     table.bulkPipes.setDiameter(lId, sDiameter, rowView.Row);
                     break;
@@ -181,6 +180,7 @@ namespace vCalc.tabs
 
         private void Pipes_massSystemChangedEvent(long newMassSystem)
         {
+            localize();
             reloadGrid();
         }
 
@@ -189,6 +189,8 @@ namespace vCalc.tabs
         /// </summary>
         private void DgvBulkPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             try
             {
                 // retrieve the current edited row, bound to each cell
