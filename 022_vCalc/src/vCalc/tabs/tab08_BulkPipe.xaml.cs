@@ -169,6 +169,8 @@ namespace vCalc.tabs
         }
         private void DgvBulkPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             try
             {
                 // Only text columns reach the value update; a non-TextBox editor or a column
