@@ -30,6 +30,9 @@ namespace vCalc.tabs {
 		private void DgvArea_BeginningEdit(object sender, DataGridBeginningEditEventArgs e) {}
 
 		private void dgvArea_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e) {
+			if (e.EditAction == DataGridEditAction.Cancel) {
+				return;
+			}
 			try {
 				// The row's edit is committed first, then made current in nodeNames, so
 				// setFieldValue works on this row.
@@ -47,10 +50,10 @@ namespace vCalc.tabs {
 				} else if (text == "is_significant") {
 					vCalcData.table.nodeNames.setFieldValue(text, ((ToggleButton) e.EditingElement).IsChecked);
 				} else {
-					// When setFieldValue rejects the text, the cell is written back from the row's
+					// When setFieldValue rejects the text, the cell is set back from the row's
 					// own value; any cast or lookup failure cancels the edit.
 					if (!vCalcData.table.nodeNames.setFieldValue(text, ((TextBox) e.EditingElement).Text)) {
-						currRow[text] = ((DataRowView) e.Row.Item).Row[text];
+						((TextBox) e.EditingElement).Text = Convert.ToString(currRow[text]);
 					}
 				}
 			} catch {
