@@ -59,6 +59,8 @@ namespace vCalc.tabs
         /// </summary>
         private void DgvPipe_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             try
             {
                 System.Windows.FrameworkElement element = e.EditingElement;
