@@ -99,6 +99,8 @@ namespace vList.tabs
         /// </summary>
         private void DgvFixedFlow_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             try
             {
                 TextBox et = e.EditingElement as TextBox;
