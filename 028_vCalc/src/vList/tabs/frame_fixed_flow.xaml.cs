@@ -100,6 +100,8 @@ namespace vList.tabs
 
         private void DgvFixedFlow_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             try
             {
                 //only pay attention if they actually changed something
