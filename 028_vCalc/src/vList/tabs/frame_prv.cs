@@ -114,6 +114,8 @@ namespace vList.tabs
         /// </summary>
         void DgvPrv_CellEditEnding(object sender, System.Windows.Controls.DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == System.Windows.Controls.DataGridEditAction.Cancel)
+                return;
             try
             {
                 var tb = e.EditingElement;
