@@ -38,8 +38,8 @@ namespace vCalc.Dialogs
             // the window is placed on the screen of the Revit page
             WindowStartupLocation = WindowStartupLocation.Manual;
             var screens = System.Windows.Forms.Screen.AllScreens;
-            // The last screen in the list is taken as the one showing Revit.
-            var revitScreen = screens.Last();
+            // The screen that holds the parent window.
+            var revitScreen = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(parent).Handle);
             var barY = System.Windows.Forms.SystemInformation.ToolWindowCaptionHeight;
            
 
