@@ -35,9 +35,10 @@ namespace vCalc.Dialogs
       InitializeComponent();
       WindowStartupLocation = WindowStartupLocation.Manual;
       var screens = System.Windows.Forms.Screen.AllScreens;
-      var lastScreen = screens[screens.Length - 1];
+      // The screen that holds the parent window.
+      var lastScreen = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(parent).Handle);
       double CaptionHeight = System.Windows.Forms.SystemInformation.ToolWindowCaptionHeight;
-      // Ratio of the last screen's working area to the primary screen size, used to turn pixel
+      // Ratio of the parent screen's working area to the primary screen size, used to turn pixel
       // values into WPF units; e.g. 3840 over 1920 gives 2, halving the caption height.
       var scale = Math.Max(lastScreen.WorkingArea.Width / SystemParameters.PrimaryScreenWidth, lastScreen.WorkingArea.Height / SystemParameters.PrimaryScreenHeight);
       double scaledCaptionheight = CaptionHeight / scale;
@@ -52,7 +53,7 @@ namespace vCalc.Dialogs
         }
         else // maximized on secondary screen
         {
-          // With exactly two screens the last screen is the secondary, so its working-area origin
+          // With exactly two screens the parent screen's working-area origin
           // is added; with more screens the window is centred on its owner instead.
           if (screens.Length == 2)
           {
