@@ -129,9 +129,10 @@ namespace vCalcData
                     MsgBox.Show(res.Str("No flex pipe lengths were found with a EQL length."), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                MsgBox.Show(res.Str("No flex pipe lengths were found with a EQL length."), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                log.fatal(log.eApp.vCalc, "eqlcurve.readForPopup() error:" + ex.Message, true);
+                result.Clear();
             }
             return result;
         }
@@ -292,8 +293,9 @@ namespace vCalcData
 
             if (dt.Rows.Count != 1)
             {
-                // When more than one row matches, the size text and value are set to "Unknown" and
-                // 0 on whatever row is current, before setRow is called.
+                // When more than one row matches, the first matching row becomes current and its
+                // size text and value are set to "Unknown" and 0.
+                setRow(dt.Rows[0]);
                 SizeText = res.Str("Unknown");
                 SizeValue = 0;
                 return;
