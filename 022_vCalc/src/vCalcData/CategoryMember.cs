@@ -432,7 +432,7 @@ namespace vCalcData
       read(gid);
       if (dt.Rows.Count == 0)
       {
-        MsgBox.Show(res.Str("The Subcategory could not be found?. Subcategory=") + Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        MsgBox.Show(res.Str("The Subcategory could not be found?. Subcategory=") + gid, MessageBoxButtons.OK, MessageBoxIcon.Information);
         return "";
       }
       if (!validName(CategoryGID, newName))
