@@ -339,7 +339,7 @@ namespace vCalcData
             read(gid);
             if (dt.Rows.Count == 0)
             {
-                BelsaVia.MsgBox.Show(ZenbeRel.res.Str("The component could not be found?. component=")+Name, System.Windows.Forms.MessageBoxButtons.OK,
+                BelsaVia.MsgBox.Show(ZenbeRel.res.Str("The component could not be found?. component=")+gid, System.Windows.Forms.MessageBoxButtons.OK,
                     System.Windows.Forms.MessageBoxIcon.Asterisk);
                 return "";
             }
