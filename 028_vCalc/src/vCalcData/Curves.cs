@@ -187,7 +187,7 @@ namespace vCalcData
         {
 
             SqlUtils.execute($"delete from {TableName} where gid='{sqlText(gid)}'");
-            SqlUtils.updateChangeGid(this.TableName, this.GID);
+            SqlUtils.updateChangeGid(this.TableName, gid);
             if (null != curvesChangedEvent) curvesChangedEvent(bPump ? "deletepump" : "delete", table.curves.EqlCurveGID);
         }
 
