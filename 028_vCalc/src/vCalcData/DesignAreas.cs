@@ -383,7 +383,9 @@ namespace vCalcData
             long srcDesignAreaId = this.Id;
             hydraulicCalculation.disableCalcs = true;
             long dstDesignAreaId = this.insert(newName, 0);
-            table.sprinklers.duplicate(srcDesignAreaId, dstDesignAreaId);
+            // A failed insert hands back the source area's id; its sprinklers are not copied onto itself.
+            if (dstDesignAreaId != srcDesignAreaId)
+                table.sprinklers.duplicate(srcDesignAreaId, dstDesignAreaId);
             hydraulicCalculation.disableCalcs = false;
         }
     }
