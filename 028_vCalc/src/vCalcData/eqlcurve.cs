@@ -114,9 +114,10 @@ namespace vCalcData
                 if (dtFlexLen.Rows.Count == 0)
                     MsgBox.Show(res.Str("No flex pipe lengths were found with a EQL length."), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
             }
-            catch 
+            catch (Exception e)
             {
-                MsgBox.Show(res.Str("No flex pipe lengths were found with a EQL length."), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+                log.fatal(log.eApp.Unknown, "eqlcurve.readForPopup() error:" + e.Message, true);
+                rval.Clear();
             }
             return rval;
         }
@@ -299,10 +300,11 @@ namespace vCalcData
             }
             if (dt.Rows.Count == 0)
                 return;
-            // More than one row for a component and size pair is treated as invalid: the size is
-            // labelled unknown and row is not moved.
+            // More than one row for a component and size pair is treated as invalid: the first of
+            // them becomes current and its size is labelled unknown.
             if (dt.Rows.Count != 1)
             {
+                setRow(dt.Rows[0]);
                 SizeText = res.Str("Unknown");
                 SizeValue = 0.0;
                 return;
