@@ -223,7 +223,7 @@ namespace vCalcDataReports
             try
             {
                 // The first connection is the component database. A failed query falls to the
-                // catch and shows the same message as the empty case.
+                // catch, which shows the error and returns no lengths.
                 using (SQLiteCommand cmd = new SQLiteCommand(table.vCalcComponentSqlConnections[0]))
                 {
                     cmd.CommandText = "select * from eqlcurve join flex_lengths on eqlcurve.size_id = flex_lengths.id where component_gid = :component_gid and eql>0 and "
@@ -256,10 +256,10 @@ namespace vCalcDataReports
 
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                MsgBox.Show(res.Str("No flex pipe lengths were found with a EQL length."),
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
+                log.fatal(log.eApp.PipeSizing, "eqlcurve.readForPopup() error:" + ex.Message, true);
+                eqLs.Clear();
             }
             return eqLs;
 
@@ -487,10 +487,11 @@ namespace vCalcDataReports
                 return;
 
 
-            // Several matches are treated as ambiguous. The size is reported as unknown with value
-            // 0, and the row is left unchanged.
+            // Several matches are treated as ambiguous. The first of them becomes current and its
+            // size is reported as unknown with value 0.
             if (dt.Rows.Count != 1)
             {
+                setRow(dt.Rows[0]);
                 SizeText = res.Str("Unknown");
                 SizeValue = 0.0;
                 return;
