@@ -182,9 +182,9 @@ namespace vCalcData
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
-
+                log.fatal(log.eApp.vCalc, TableName + " read() error:" + e.Message, true);
             }
         }
         public void save(Int64 idx)
