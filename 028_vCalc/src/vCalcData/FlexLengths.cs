@@ -131,7 +131,7 @@ namespace vCalcData
         /// </summary>
         public int read()
         {
-            if (table.vCalcUserComponentSqlConnection == null)
+            if (table.vCalcComponentSqlConnections == null || table.vCalcComponentSqlConnections[0] == null)
             {
                 throw new Exception("FlexLengths read error: component database connection is not open");
             }
