@@ -136,7 +136,8 @@ namespace vCalcData
         }
         /// <summary>
         /// Existence is checked only on the first connection, with null names looked up as
-        /// "unknown". That result decides between insert and update for all connections.
+        /// "unknown", and stored as "unknown". That result decides between insert and update for all
+        /// connections.
         /// </summary>
         public void insertOrUpdate(string familyName, string typeName, string partName, long partId, string componentGid,string  componentName)
         {
@@ -152,11 +153,11 @@ namespace vCalcData
                 dt.Load(rdr);
                 if (dt.Rows.Count == 0)
                 {
-                    insert(familyName, typeName, partName, partId, componentGid,componentName);
+                    insert(familyName ?? "unknown", typeName ?? "unknown", partName, partId, componentGid,componentName);
                 }
                 else
                 {
-                    update(familyName, typeName, partName, partId, componentGid,componentName);
+                    update(familyName ?? "unknown", typeName ?? "unknown", partName, partId, componentGid,componentName);
                 }
             }
         }
