@@ -334,13 +334,17 @@ namespace vCalcData
                 // check that the pipes can be read
                 using (SQLiteCommand cmd = new SQLiteCommand(table.vCalcProjectSqlConnection))
                 {
-                    // This step proves only that the query runs; an empty result is not treated as
-                    // an error here.
+                    // An empty result means no pipes came from Revit and fails validation.
                     string selectTxt = "Select component_gid from " + TableName + " where family_name='Pipe' ";
                     cmd.CommandText = selectTxt;
                     var reader = cmd.ExecuteReader();
                     DataTable dt = new DataTable();
                     dt.Load(reader);
+                    if (dt.Rows.Count == 0)
+                    {
+                        log.fatal(log.eApp.vCalc, res.Str("There were no pipes found in the list from Revit. Relocate your source and try again."), true);
+                        return false;
+                    }
                 }
             }
             catch (Exception ex)
@@ -444,7 +448,7 @@ namespace vCalcData
                         {
                             BelsaVia.log.warn(BelsaVia.log.eApp.vCalc, s);
                         }
-                        cmd.CommandText = "Delete from " + this.TableName + " where family_name||type_name not in " + familyAndType;
+                        cmd.CommandText = "Delete from " + this.TableName + " where Replace(family_name||type_name,\"''\",\"'\") not in " + familyAndType;
                         cmd.ExecuteNonQuery();
                     }
                 }
