@@ -278,7 +278,7 @@ namespace vCalcData
                using (SQLiteCommand cmd = new SQLiteCommand(table.vCalcProjectSqlConnection))
                {
                     cmd.CommandText = @"SELECT node FROM node_names WHERE significant = 0";
-                    SQLiteDataReader r = cmd.ExecuteReader();
+                    using SQLiteDataReader r = cmd.ExecuteReader();
                     while (r.Read())
                     {
                         insignificantNodes.Add(r.GetInt64(0));
@@ -299,7 +299,7 @@ namespace vCalcData
                 using (SQLiteCommand cmd = new SQLiteCommand(table.vCalcProjectSqlConnection))
                 {
                     cmd.CommandText = @"SELECT node FROM node_names WHERE significant = 1";
-                    SQLiteDataReader r = cmd.ExecuteReader();
+                    using SQLiteDataReader r = cmd.ExecuteReader();
                     while (r.Read())
                     {
                         significantNodes.Add(r.GetInt64(0));
@@ -357,7 +357,7 @@ namespace vCalcData
                     cmd.CommandText = "update " + table.nodeNames.TableName + " set node_name =:node_name,elevation =:elevation where node=:node";
                     cmd.Parameters.Add("node", DbType.Int32).Value = nid;
                     cmd.Parameters.Add("node_name", DbType.String).Value = nodeName;
-                    cmd.Parameters.Add("elevation", DbType.Double).Value = elevation;
+                    cmd.Parameters.Add("elevation", DbType.Double).Value = ConvertMetricImperial.MtoF(elevation);
 
                     cmd.ExecuteNonQuery();
                     read();
