@@ -940,6 +940,8 @@ namespace vCalcData
 
                             if ((ret = table.curves.validate_CurveIds((long)rRow["id"], lookUp)) != "")
                             {
+                                table.curves.setRow(curveRow);
+                                table.eqlCurve.setRow(curDataRow);
                                 return ret;
                             }
 
@@ -2633,7 +2635,7 @@ namespace vCalcData
                         if (Math.Abs((double)next["x"] - currentX) < 0.000001)
                         {
                             string txt2 = string.Format(Messages.MessageText[Messages.eNumber.eCurveDupPoint].Msg, (long)row["id"], curveName, diameterName);
-                            return table.messages.log(Messages.eNumber.eCurveOnePoint, TableName, (long)row["id"], "components", txt2, startNode);
+                            return table.messages.log(Messages.eNumber.eCurveDupPoint, TableName, (long)row["id"], "components", txt2, startNode);
                         }
                     }
 
@@ -3413,8 +3415,8 @@ namespace vCalcData
                 }
                 utils.saveNow(TableName, idr, "start", endr);
                 utils.saveNow(TableName, idr, "end", startr);
-                utils.saveNow(TableName, idr, "start_elevation", endElevationr);//reversed
-                utils.saveNow(TableName, idr, "end_elevation", startElevationr);//reversed
+                utils.saveNow(TableName, idr, "start_elevation", ConvertMetricImperial.MtoF(endElevationr, true));//reversed
+                utils.saveNow(TableName, idr, "end_elevation", ConvertMetricImperial.MtoF(startElevationr, true));//reversed
             }
             catch (Exception e)
             {
