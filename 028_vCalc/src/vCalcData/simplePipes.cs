@@ -281,8 +281,8 @@ namespace vCalcData
             {
                 designAreaId = table.designAreas.Id;
             }
-            // The second query loads into this same table, so the sprinkler rows stay and are
-            // traced again after the fixed-flow rows.
+            // The second query loads into a fresh table, so only the fixed-flow rows are traced
+            // by it.
             DataTable tmp = new DataTable();
 
             buildMap();
@@ -308,13 +308,10 @@ namespace vCalcData
                                     UNION ALL
                                     SELECT p.end as node, end_pressure as pressure FROM pipes_results pr JOIN pipes p on p.id = pr.pipes_id WHERE design_area_id = :design_area_id AND p.end IN(select node from fixed_flows))
                                     GROUP BY node,pressure ORDER BY pressure ASC;";
-                // A parameter of this name is added a second time; the value used is the current
-                // design area, not the designAreaId argument.
-                m_idParam = cmd.Parameters.Add("design_area_id", DbType.Int32);
-                m_idParam.Value = table.designAreas.Id;
-
+                // The parameter above still holds the designAreaId argument.
                 reader = cmd.ExecuteReader();
 
+                tmp = new DataTable();
                 tmp.Load(reader);
                 if (tmp.Rows.Count == 0)
                 {
