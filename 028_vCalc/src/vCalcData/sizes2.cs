@@ -180,9 +180,10 @@ namespace vCalcData
             catch (Exception ex)
             {
                 log.fatal(log.eApp.vcalc, "readForPopup:No pipe sizes found for current schedule. ex:" + ex.Message, false);
+                dtNonZero = new DataTable();
                 MsgBox.Show(res.Str("readForPopup::No pipe sizes found for current schedule."), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
-            // If the query throws before dtNonZero was ever set, this line throws.
+            // If the query throws, this returns the view of an empty table.
             return (dtNonZero.DefaultView);
         }
 
@@ -219,6 +220,7 @@ namespace vCalcData
             catch (Exception ex)
             {
                 log.fatal(log.eApp.vcalc, "readForPopupD:No pipe sizes found for current schedule. ex:" + ex.Message, false);
+                dtNonZero = new DataTable();
                 MsgBox.Show(res.Str("readForPopupD::No pipe sizes found for current schedule."), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
             // Later rows overwrite earlier ones with the same size_id, so with no component filter
