@@ -313,9 +313,9 @@ namespace vCalcData
                 setRow(r);
                 if (GID == gid) return;
             }
-            // This is reached only when no row matched. It reads by the GID of the last row tried,
-            // not by the gid passed in.
-            read(GID);
+            // This is reached only when no row matched; the first row is selected and dt keeps all
+            // its rows.
+            if (dt.Rows.Count > 0) setRow(dt.Rows[0]);
         }
         public int read()
         {
@@ -843,7 +843,7 @@ namespace vCalcData
             // only when addChildren is true.
             if (SqlUtils.execute(SqlInsert) == 0)
             {
-                SqlUtils.updateChangeSql(TableName, gid);
+                SqlUtils.execute(SqlUtils.updateChangeSql(TableName, gid));
                 if (addChildren)
                 {
                     table.eqlCurve.insert(gid, componentType);
@@ -861,7 +861,7 @@ namespace vCalcData
                 // When the owner check fails, the row is reloaded and listeners are notified, so
                 // the UI shows the unchanged name again.
                 read(gid);
-                componentChangedEvent("update", gid);
+                componentChangedEvent?.Invoke("update", gid);
                 return;
             }
             // Duplicates are checked in the member of the current row. Callers must have the
@@ -1089,9 +1089,9 @@ namespace vCalcData
                 }
                 else
                 {
-                    // A FlexGidLen shorter than 50 characters is cleared outright instead of being
-                    // parsed.
-                    if (table.pipes.FlexGidLen.Length < 50) table.pipes.FlexGidLen = "";
+                    // A FlexGidLen shorter than 50 characters that holds this gid is cleared outright
+                    // instead of being parsed.
+                    if (table.pipes.FlexGidLen.Length < 50 && table.pipes.FlexGidLen.Contains(pipeGID)) table.pipes.FlexGidLen = "";
                     else
                     {
                         qty = 0;
