@@ -382,6 +382,9 @@ namespace vCalcData
                             trans.Commit();
                         }
                         hydraulicCalculation.disableCalcs = false;    // some of this order is critical
+                        if (sprinklersChanged != null)
+                            sprinklersChanged("update");
+                        hydraulicCalculation.calcState = eCalcStatus.outofDate;
                     }
 
                 }
@@ -723,7 +726,7 @@ namespace vCalcData
                         }
                     }
 
-                    minFlow = row == null ? 0 : CalculateMinFlow(Density, Area, kFactor, minPressure, minFlow);
+                    minFlow = row == null ? 0 : CalculateMinFlow(Density, Area, kFactor, MinPressure, minFlow);
                     string sql = "Insert into " + TableName + "( node, kfactor, min_flow, real_flow, pressure,design_area_id,density,area,min_pressure) values (:node,:kfactor,:min_flow,:real_flow,:pressure,:design_area_id,:density,:area,:min_pressure) ";
 
                     cmd.CommandText = sql;
