@@ -40,7 +40,9 @@ namespace vCalcData
             var masterDbFolder = configHA.vCalcProgramData + @"data";
             var masterDbName = masterDbFolder + @"\" + configHA.componentsMarketDb + ".vdb";
 
-            // unzip the downloaded db 
+            // unzip the downloaded db, over the files an earlier update left
+            if (File.Exists(unzippedDb)) File.Delete(unzippedDb);
+            if (File.Exists(changesText)) File.Delete(changesText);
             ZipFile.ExtractToDirectory(zippedDb, configCommon.vikingProgramDataTemp);
 
             if (File.Exists(unzippedDb)) {   // if it unzipped correctly 
