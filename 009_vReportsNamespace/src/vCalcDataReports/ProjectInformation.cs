@@ -661,8 +661,8 @@ namespace vCalcDataReports
         }
 
         /// <summary>
-        /// Skipped while saves are deferred or nothing is marked dirty. The dirty flag is cleared
-        /// before the write, so a failed update is logged and not retried.
+        /// Skipped while saves are deferred or nothing is marked dirty. A failed update is logged and
+        /// isDirty is set again, so the next save retries it.
         /// </summary>
         public void save()
         {
@@ -743,6 +743,7 @@ namespace vCalcDataReports
             }
             catch (Exception ex)
             {
+                isDirty = true;
                 log.fatal(log.eApp.vCalc, "project save() error:" + ex.Message, true);
             }
 
