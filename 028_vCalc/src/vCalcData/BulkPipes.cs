@@ -177,7 +177,7 @@ namespace vCalcData
         /// </summary>
         public void setValues(DataRow r, string fieldName, string newVal)
         {
-            if (r[fieldName].Equals(newVal))
+            if (r[fieldName].ToString().Equals(newVal))
             {
                 return;
             }
@@ -615,6 +615,8 @@ namespace vCalcData
             {
                 foreach (DataRow r in this.dt.Rows)
                 {
+                    try
+                    {
                     this.row = r;
                     // The property setters write through this.row, so it must point at the current
                     // row before they are used.
@@ -631,6 +633,8 @@ namespace vCalcData
                     this.Length = ConvertMetricImperial.FtoM(this.Length);
                     this.StartElevation = ConvertMetricImperial.FtoM(this.StartElevation);
                     this.EndElevation = ConvertMetricImperial.FtoM(this.EndElevation);
+                    }
+                    catch { }
                 }
             }
             catch
@@ -649,7 +653,7 @@ namespace vCalcData
                     // at least 0.005. All other pipes are removed, including pipes with no result
                     // rows at all.
                     c.CommandText = "DELETE FROM pipes WHERE id NOT IN (SELECT DISTINCT(pipes_id) FROM pipes_results WHERE ABS(real_flow) >= .005);";
-                    var value = c.ExecuteScalar();
+                    object value = (long)c.ExecuteNonQuery();
                     if(value == null)
                     {
                         bulkChangedEvent();
