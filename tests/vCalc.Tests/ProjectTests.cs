@@ -167,6 +167,18 @@ namespace vCalc.Tests
             Assert.StartsWith("Could not find vCalcReports.exe", TestSupport.Screen.Shown.Last());
         }
 
+        // The tags placed in Revit stay in the project when the tag list is read and saved again.
+        [Fact]
+        public void StoredTagsAreKeptByASaveAfterARead()
+        {
+            string path = Projects.Open("insert into tags (key, tag_id) values ('40' || char(9) || '7', 40)");
+
+            table.tags.read();
+            table.tags.save();
+
+            Assert.Equal(1L, Projects.Scalar(path, "select count(*) from tags where tag_id=40"));
+        }
+
         [Fact]
         public void BehindTheLicenceTheSolverStandInReportsThatNoSolverIsPresent()
         {
