@@ -179,6 +179,30 @@ namespace vCalc.Tests
             Assert.Equal(1L, Projects.Scalar(path, "select count(*) from tags where tag_id=40"));
         }
 
+        // A metric project shows elevations in metres and stores them in feet: reversing a pipe
+        // swaps its stored ends, 0 and 10 ft.
+        [Fact]
+        public void ReversingAPipeInAMetricProjectStoresItsElevationsInFeet()
+        {
+            string path = Projects.Open(Projects.Network, "update pipes set end_elevation=10 where id=3");
+            // The calculation that a change starts ends in a window of messages: calculations are
+            // switched off, as the program's own setting does.
+            hydraulicCalculation.setDisableCalcsNoEvent(true);
+            BelsaVia.ConvertMetricImperial.setImperialMetric(false);
+            try
+            {
+                table.pipes.flipColumns(false);
+
+                Assert.Equal(10.0, Projects.Scalar(path, "select start_elevation from pipes where id=3"));
+                Assert.Equal(0.0, Projects.Scalar(path, "select end_elevation from pipes where id=3"));
+            }
+            finally
+            {
+                BelsaVia.ConvertMetricImperial.setImperialMetric(true);
+                hydraulicCalculation.setDisableCalcsNoEvent(false);
+            }
+        }
+
         [Fact]
         public void BehindTheLicenceTheSolverStandInReportsThatNoSolverIsPresent()
         {
