@@ -203,6 +203,17 @@ namespace vCalc.Tests
             }
         }
 
+        // A subcategory can't take a name that its category already holds.
+        [Fact]
+        public void RenamingASubcategoryToANameItsCategoryHoldsIsRefused()
+        {
+            string path = Projects.Open("insert into category_members (gid, category_gid, name, owner) values ('m1', 'c1', 'Steel', 'U'), ('m2', 'c1', 'Copper', 'U')");
+
+            Assert.Equal("", table.categoryMember.RenameCategoryMember("m2", "Steel"));
+            Assert.Equal("Copper", Projects.Scalar(path, "select name from category_members where gid='m2'"));
+            Assert.StartsWith("The category already exists.", TestSupport.Screen.Shown.Last());
+        }
+
         [Fact]
         public void BehindTheLicenceTheSolverStandInReportsThatNoSolverIsPresent()
         {
