@@ -420,7 +420,7 @@ namespace vCalcData
             {
                 cmd.CommandText = "insert into node_names ( node,node_name,sprinkler,elevation) VALUES(:node,:node_name,:sprinkler,:elevation)";
                 cmd.Parameters.Add("node", DbType.Int32).Value = nodeId;
-                cmd.Parameters.Add("node_name", DbType.String).Value = SqlUtils.fixText(nodename);
+                cmd.Parameters.Add("node_name", DbType.String).Value = nodename;
                 cmd.Parameters.Add("sprinkler", DbType.Int32).Value = sprinkler;
                 cmd.Parameters.Add("elevation", DbType.Double).Value = ConvertMetricImperial.MtoF(elevation);
 
