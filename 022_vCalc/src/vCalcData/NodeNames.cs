@@ -417,7 +417,7 @@ namespace vCalcData {
                 cmd.Parameters.Add("node", DbType.Int64).Value = nid;
                 // The name is passed through fixText even though it is a bound parameter, so what
                 // is stored is the fixText result, not the raw text.
-                cmd.Parameters.Add("node_name", DbType.String).Value = SqlUtils.fixText(nodename);
+                cmd.Parameters.Add("node_name", DbType.String).Value = nodename;
                 cmd.Parameters.Add("sprinkler", DbType.Int64).Value = sprinkler;
                 // Elevation comes in metres and is stored in feet. read() converts it back to
                 // metres for the cache.
