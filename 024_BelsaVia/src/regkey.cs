@@ -122,7 +122,7 @@ namespace BelsaVia
         {
             try
             {
-                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regKeyRoot);
+                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regKeyRoot)?.Dispose();
                 using (Microsoft.Win32.RegistryKey? rkey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(regKeyRoot + @"\" + subKey, true))
                 {
                     if (rkey != null)
