@@ -26,9 +26,9 @@ namespace ZenmeNix {
 			runH.Text =  res.Str("If you need an activation code register at") + " ";
 			btnNext.Text = res.Str("Next");
 			btnBack.Text = res.Str("Back");
-			// localize runs on every Loaded event, and each run adds another Click handler to both
-			// buttons.
+			btnBack.Click -= btnBack_Click;
 			btnBack.Click += btnBack_Click;
+			btnNext.Click -= btnNext_Click;
 			btnNext.Click += btnNext_Click;
 			txtCode.Value = "";
 		}
