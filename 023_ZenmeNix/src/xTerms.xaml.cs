@@ -32,7 +32,9 @@ namespace ZenmeNix
                     fileStream.Close();
                 }
             }
+            btnView.Click -= btnView_Click;
             btnView.Click += btnView_Click;
+            btnNext.Click -= btnNext_Click;
             btnNext.Click += btnNext_Click;
         }
         void btnNext_Click(object sender, System.EventArgs e) {
