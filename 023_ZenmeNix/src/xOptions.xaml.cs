@@ -28,6 +28,7 @@ namespace ZenmeNix {
 
 			lblUnits.Text = res.Str("Display units");
 
+            btnOK.Click -= btnOK_Click;
             btnOK.Click += btnOK_Click;
 
             // Each product group shows only when its licence is valid, so its checkboxes are
