@@ -24,6 +24,7 @@ namespace ZenmeNix {
             runH.Text = res.Str("Please contact us anytime using") + " ";
             runHLink.Text = res.Str("contact us");
             btnOK.Text = res.Str("Ok");
+            btnOK.Click -= btnOK_Click;
             btnOK.Click += btnOK_Click;
         }
         void btnOK_Click(object sender, EventArgs e) {
