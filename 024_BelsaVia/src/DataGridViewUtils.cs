@@ -273,7 +273,7 @@ namespace BelsaVia
             }
             try
             {
-                var dataGridColIdx = dataGridColumn.DisplayIndex;
+                var dataGridColIdx = dgv.Columns.IndexOf(dataGridColumn);
                 SelectCellByIndex(ref dgv, rowIdx, dataGridColIdx, true);
             }
             catch (Exception ex)
@@ -325,7 +325,7 @@ namespace BelsaVia
             }
             try
             {
-                var dataGridColIdx = dataGridColumn.DisplayIndex;
+                var dataGridColIdx = dgv.Columns.IndexOf(dataGridColumn);
                 SelectCellByIndex(ref dgv, rowIdx, dataGridColIdx, true);
             }
             catch (Exception ex)
