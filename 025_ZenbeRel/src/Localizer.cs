@@ -400,7 +400,10 @@ namespace ZenbeRel
                 return null;
             }
             // The icon's own size is used, since an empty rect means the full image.
-            return Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            using (icon)
+            {
+                return Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            }
         }
 
         public static System.Windows.Media.ImageSource imageSource(string key)
