@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using System.Runtime.Loader;
 using Xunit;
 using ZenbeRel;
 
@@ -41,6 +42,22 @@ namespace ZenbeRel.Tests
         public void Str_gives_back_the_callers_text_when_no_resource_matches()
         {
             Assert.Equal("No such text, anywhere", res.Str("No such text, anywhere"));
+        }
+
+        [Fact]
+        public void getCulture_gives_the_saved_language_before_any_text_is_looked_up()
+        {
+            // A fresh copy of ZenbeRel, in which nothing has looked a text up or set a culture yet.
+            var context = new AssemblyLoadContext("fresh", true);
+            try
+            {
+                var fresh = context.LoadFromAssemblyPath(typeof(res).Assembly.Location).GetType("ZenbeRel.res");
+                Assert.Equal("en", fresh.GetMethod("getCulture").Invoke(null, null));
+            }
+            finally
+            {
+                context.Unload();
+            }
         }
 
         [Fact]
