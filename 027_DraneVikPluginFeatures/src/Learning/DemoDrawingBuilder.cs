@@ -35,7 +35,7 @@ namespace DraneVik.Plugin.Features.Learning
         {
             var table = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
             if (table.Has(name)) return table[name];
-            table.UpgradeOpen();
+            if (!table.IsWriteEnabled) table.UpgradeOpen();
             var layer = new LayerTableRecord { Name = name, Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, (short)colorIndex) };
             ObjectId id = table.Add(layer);
             tr.AddNewlyCreatedDBObject(layer, true);
