@@ -439,8 +439,9 @@ namespace DraneVik.Plugin.Features.Learning.Lessons
                 }
                 // The axis is drawn on its own layer, which the `hetuyen` help step reads back as
                 // the section axis before falling back to the stored coordinates.
-                Polyline axis = new Polyline { ConstantWidth = 1 };
+                Polyline axis = new Polyline();
                 for (int i = 0; i < BenchEdgeLessonDef.Axis.Count; i++) axis.AddVertexAt(i, new AcBr.Point2d(BenchEdgeLessonDef.Axis[i].x, BenchEdgeLessonDef.Axis[i].y), 0, 0, 0);
+                axis.ConstantWidth = 1;
                 Add(axis, layerTruc);
                 var an = BenchEdgeLessonDef.Axis[0];
                 Add(new DBText { Position = new AcBr.Point3d(an.x + 3, an.y + 2, 0), Height = 3, TextStyleId = ts, TextString = "Trục mặt cắt TK3" }, layerText);
