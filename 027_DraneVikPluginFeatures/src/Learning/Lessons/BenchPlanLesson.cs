@@ -61,8 +61,12 @@ public sealed class BenchPlanLesson : ILessonRuntime, ILessonDemo, ILessonVerify
         // transaction above is open.
         void AddText(string s, double x, double y, double h)
         {
-            var t = new DBText { Position = new Point3d(x, y, 0), Height = h, TextString = s, TextStyleId = style };
+            var t = new DBText();
             t.SetDatabaseDefaults(db);
+            t.Position = new Point3d(x, y, 0);
+            t.Height = h;
+            t.TextString = s;
+            t.TextStyleId = style;
             t.LayerId = layer;
             ms.AppendEntity(t);
             tr.AddNewlyCreatedDBObject(t, true);
