@@ -191,7 +191,7 @@ public sealed class ReferenceWindow : Window
         if (_owner.WindowState == WindowState.Minimized) return;
         var w = _owner.ActualWidth > 0 ? _owner.ActualWidth : _owner.Width;
         var h = _owner.ActualHeight > 0 ? _owner.ActualHeight : _owner.Height;
-        var area = SystemParameters.WorkArea;   // DIPs
+        var area = ThemeGuard.WorkAreaOf(_owner);   // DIPs
         // Example: owner Left 1400, width 500, work area 0 to 1920 gives 1902; 1902 + 430 exceeds
         // 1920, so the panel moves left to max(0, 1400 − 432) = 968.
         var left = _owner.Left + w + 2;

@@ -212,7 +212,7 @@ namespace DraneVik.Plugin.UI
         /// Work area of the monitor nearest to the window, in device-independent units; falls back
         /// to the primary work area when the window has no handle or source yet.
         /// </summary>
-        private static Rect WorkAreaOf(Window w)
+        internal static Rect WorkAreaOf(Window w)
         {
             var hwnd = new WindowInteropHelper(w).Handle;
             var src = PresentationSource.FromVisual(w);
