@@ -147,9 +147,10 @@ public sealed class GuideWindow : Window
             // Example: a 1600-wide work area gives wide = 1320; if the window rendered at 1000
             // wide, Left moves 160 to the left (clamped to the work area's left edge) and Width
             // becomes 1320. A 1200-wide work area gives wide = 1160.
-            double wide = Math.Min(1320, SystemParameters.WorkArea.Width - 40);
+            var area = ThemeGuard.WorkAreaOf(this);
+            double wide = Math.Min(1320, area.Width - 40);
             if (ActualWidth >= wide - 1) return;
-            Left = Math.Max(SystemParameters.WorkArea.Left, Left - (wide - ActualWidth) / 2);
+            Left = Math.Max(area.Left, Left - (wide - ActualWidth) / 2);
             Width = wide;
         };
         ZaldeliaPalette.ReturnFocusOnLeave(this);
