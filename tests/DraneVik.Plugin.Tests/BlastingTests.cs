@@ -61,4 +61,15 @@ public class BlastingTests
         Assert.Equal(120 + 3 * 160, r.TotalVolume, 9);
         Assert.Contains(r.Notes, n => n.StartsWith("1 lỗ không đủ chỗ"));
     }
+
+    [Fact]
+    public void PastedSheetRowsAddHolesWithTheirGroupedNumbers()
+    {
+        // Excel in the Vietnamese locale: semicolons, dot thousands and a decimal comma (N, E, Z).
+        var r = BlastPaste.Parse("L7;2.345.678,25;456.789,5;12,5");
+        var s = new BlastSite();
+        Assert.Equal(1, BlastPaste.Merge(s, r).added);
+        var h = s.Holes.Single();
+        Assert.Equal(("L7", 2345678.25, 456789.5, 12.5), (h.Name, h.Y, h.X, h.Z!.Value));
+    }
 }
