@@ -153,4 +153,17 @@ public class LayerPrintToolJobTests
         var table = Job.Read<Table>(MaterialService.InsertTable(db, Point3d.Origin, "VẬT TƯ", rows, 2.5));
         Assert.Equal((5, 5), (table.Rows.Count, table.Columns.Count));
     }
+
+    [Fact]
+    public void NonStandardLayersAreSuggestedWithTheYearTheirNamesCarry()
+    {
+        var doc = Job.New();
+        var db = doc.Database;
+        Job.Add(db, new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), "TALUY N2025");
+        Job.Add(db, new Line(new Point3d(0, 5, 0), new Point3d(10, 5, 0)), "KH2025 TALUY Q2");
+        var line = Job.Run(doc, new LayerCommands().Check);
+        // "N2025" is the year 2025, not "N20"; a year glued to letters goes before a quarter written apart.
+        Assert.Contains("→ KH-TALUY-2025\n", line);
+        Assert.Contains("→ KH-TALUY-2025Q2\n", line);
+    }
 }
