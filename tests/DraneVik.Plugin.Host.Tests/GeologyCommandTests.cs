@@ -244,6 +244,12 @@ public class GeologyCommandTests
 
         Assert.Equal(new[] { "LK1" }, row.Holes.Select(h => h.Hole));
         Assert.Equal(40 * 40 * 2.5 * 1.4, row.Tonnes!.Value, 6);
+        // A seam typed with a trailing space still sums into its seam's subtotal in the workbook.
+        s.Blocks[0].Seam = "V11 ";
+        var xlsx = Path.Combine(Profile.Folder, "tru-luong.xlsx");
+        ReserveBlockService.WriteExcel(xlsx, ReserveBlockService.Compute(doc, p, rocks, s), [], "Trữ lượng");
+        using (var wb = new ClosedXML.Excel.XLWorkbook(xlsx))
+            Assert.Equal(row.Tonnes!.Value, wb.Worksheet(1).CellsUsed().Single(c => c.GetString() == "Cộng vỉa").CellRight(4).Value.GetNumber(), 6);
         Assert.Single(ReserveBlockService.Sync(doc.Database, new ReserveSettings { Blocks = { new ReserveBlock { Handle = "FFFF" } } }, "V11"));
     }
 }
