@@ -6,6 +6,7 @@ using DraneVik.Plugin.Features.Cartography;
 using DraneVik.Plugin.Features.Cartography.Logic;
 using DraneVik.Plugin.Features.Geology;
 using DraneVik.Plugin.Features.Geology.Logic;
+using DraneVik.Plugin.Features.Geology.Mapping;
 using DraneVik.Plugin.Features.Geology.Reserve;
 using DraneVik.Plugin.Features.Geology.Reserve.Logic;
 using DraneVik.Plugin.Features.Layers;
@@ -251,5 +252,18 @@ public class GeologyCommandTests
         using (var wb = new ClosedXML.Excel.XLWorkbook(xlsx))
             Assert.Equal(row.Tonnes!.Value, wb.Worksheet(1).CellsUsed().Single(c => c.GetString() == "Cộng vỉa").CellRight(4).Value.GetNumber(), 6);
         Assert.Single(ReserveBlockService.Sync(doc.Database, new ReserveSettings { Blocks = { new ReserveBlock { Handle = "FFFF" } } }, "V11"));
+    }
+
+    [Fact]
+    public void FaultsDrawnOnASectionKeepTheirOwnNumbersAfterAnEarlierOneIsErased()
+    {
+        var doc = CoreApp.DocumentManager.Add("");
+        var f = new GeoSectionFrame { Set = "MC", Line = "T1" };
+        string Tag(int n) => $"{MappingService.FaultTag}MC|MC|T1|{n}";
+        MappingService.DrawSectionFault(doc, f, [(0, 0), (10, -20)], "", 2);
+        MappingService.DrawSectionFault(doc, f, [(30, 0), (40, -20)], "", 2);
+        DrawHelper.Clear(doc.Database, Tag(1));
+        MappingService.DrawSectionFault(doc, f, [(60, 0), (70, -20)], "", 2);
+        Assert.Equal((1, 1), (DrawHelper.Collect(doc.Database, t => t == Tag(2)).Count, DrawHelper.Collect(doc.Database, t => t == Tag(3)).Count));
     }
 }
