@@ -84,4 +84,11 @@ public class GeologyTests
         Assert.Equal(47250, totals.Single(t => t.Seam == "Tổng").Tonnes, 6);
         Assert.Equal(1, totals.Single(t => t.Seam == "Tổng").Blocks);
     }
+
+    [Fact]
+    public void SectionScaleIsReadFromTheShortLabel()
+    {
+        // "TL 1:…" is the short form of "TỶ LỆ 1:…" on drawn sections.
+        Assert.Equal(2000, ExistingSection.Scale("TL 1:2000"));
+    }
 }
