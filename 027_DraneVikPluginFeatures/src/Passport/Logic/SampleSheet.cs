@@ -67,7 +67,7 @@ public static class ThuongSheetTexts
 
             // The template sheet number is replaced only when a new one is given.
             if (plain == sh.SampleSheetNo && sheetNo.Trim().Length > 0)
-                return decoded.Replace(plain, sheetNo.Trim());
+                return ReplaceLast(decoded, plain, sheetNo.Trim());
 
             // Numeric texts never get name or code replacement.
             return decoded;
