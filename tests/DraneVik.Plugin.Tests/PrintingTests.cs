@@ -37,6 +37,14 @@ public class PrintingTests
         Assert.Equal("594x297", plan.PaperName);
     }
 
+    [Fact]
+    public void QuotedPastedPathIsAdded()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "Bản vẽ 1.dwg");
+        var (files, added) = FileListOps.AddUnique([], ["\"" + path + "\""], ".dwg");
+        Assert.Equal((path, 1), (Assert.Single(files), added));
+    }
+
     static string Pdf(string dir, string name, params (double W, double H)[] pages)
     {
         using var d = new PdfDocument();
