@@ -145,4 +145,12 @@ public class SurveyTests
 
         Assert.Throws<ArgumentException>(() => BatchIntersection.ParseAll("A, 0, 0\nP1, 1, 2"));
     }
+
+    [Fact]
+    public void MalformedFirstRowAfterTheHeadingIsReported()
+    {
+        var r = ControlPointFile.Parse("Ten\tX\tY\nM1\t2324000,5x\t434000\nM2\t2324100\t434100");
+        Assert.Equal("M2", Assert.Single(r.Points).Name);
+        Assert.StartsWith("Dòng 2: không đọc được toạ độ", Assert.Single(r.Errors));
+    }
 }
