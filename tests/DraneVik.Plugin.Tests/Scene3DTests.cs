@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using DraneVik.Plugin.Features.OpenPit.Logic;
 using DraneVik.Plugin.Features.Scene3D.Logic;
 using Xunit;
 
@@ -49,6 +50,32 @@ public class Scene3DTests
         var view = json.GetProperty("bufferViews")[pos.GetProperty("bufferView").GetInt32()];
         int at = bin + (view.TryGetProperty("byteOffset", out var o) ? o.GetInt32() : 0) + 2 * 12;
         Assert.Equal([0f, 5f, -10f], Enumerable.Range(0, 3).Select(k => BitConverter.ToSingle(b, at + 4 * k)));
+    }
+
+    [Fact]
+    public void EmptySceneWritesNoEmptyArrays()
+    {
+        var ms = new MemoryStream();
+        GltfWriter.Write(new SceneDoc(), ms);
+        var b = ms.ToArray();
+        var json = JsonDocument.Parse(Encoding.UTF8.GetString(b, 20, BitConverter.ToInt32(b, 12))).RootElement;
+        // glTF forbids empty meshes and accessors arrays: they are left out.
+        Assert.False(json.TryGetProperty("meshes", out _));
+        Assert.False(json.TryGetProperty("accessors", out _));
+    }
+
+    [Fact]
+    public void ClosedConveyorRingGetsEvenlySpacedPiersAllRound()
+    {
+        var d = new SurfaceData();
+        d.Points.AddRange([new(0, 0, 0), new(100, 0, 0), new(100, 100, 0), new(0, 100, 0)]);
+        var tin = TinBuilder.Build(d).Tin;
+        // A 192 m ring on flat ground: 16 bays of 12 m, so 16 piers, one of them at the seam.
+        var ring = new RawLine("bang", SceneRole.Conveyor, [new(20, 20, 0), new(68, 20, 0), new(68, 68, 0), new(20, 68, 0)], true, false, "1");
+        var m = Assert.Single(StripMesher.Conveyor([ring], tin, new SceneOrigin(0, 0), 3, 1));
+        var feet = Enumerable.Range(0, m.VertexCount).Where(i => Math.Abs(m.Positions[3 * i + 2] + StripMesher.FootDepth) < 1e-4)
+            .Select(i => (Math.Round(m.Positions[3 * i], 3), Math.Round(m.Positions[3 * i + 1], 3))).Distinct().Count();
+        Assert.Equal(16 * 4, feet);
     }
 
     [Fact]
