@@ -183,4 +183,12 @@ public class PassportCommandTests
         }
         finally { File.Delete(SettingsStore.PathOf("tinh-nang")); }
     }
+
+    [Fact]
+    public void RenumberedTextsKeepTheirFormattingCodes()
+    {
+        // Only the plain number changes, not the same digits inside the codes before it.
+        Assert.Equal(@"{\T1.1;3}", ThuongSheetTexts.Apply(ThuongSheetTexts.Ngam, @"{\T1.1;1}", "", "", "", ""));
+        Assert.Equal(@"{\H122;5}", SequenceTexts.Apply(@"{\H122;12}", SequenceTexts.SheetNoHeight, new SequenceSettings(), new(), new() { [12] = 5 }));
+    }
 }
