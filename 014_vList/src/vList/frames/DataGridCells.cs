@@ -58,7 +58,7 @@ namespace vList.frames
                         DataGridColumn dc = dgv.Columns.FirstOrDefault(c => c.SortMemberPath == (string)dr["error_column_name"] && c.Visibility == Visibility.Visible);
                         if (dc != null)
                         {
-                            DataGridCell cell = DataGridViewUtils.GetCell(dgv, row, dc.DisplayIndex);
+                            DataGridCell cell = DataGridViewUtils.GetCell(dgv, row, dgv.Columns.IndexOf(dc));
                             if (cell != null)
                             {
                                 cell.BorderBrush = new SolidColorBrush(Colors.LightPink);
