@@ -618,7 +618,7 @@ namespace vList.frames
                     }
 
                     if (nextColumn == null) return;
-                    BelsaVia.DataGridViewUtils.SelectCellByIndex(ref dg, rowIndex, nextColumn.DisplayIndex);
+                    BelsaVia.DataGridViewUtils.SelectCellByIndex(ref dg, rowIndex, dg.Columns.IndexOf(nextColumn));
                 }));
         }
 
