@@ -239,8 +239,8 @@ public sealed class SectionManagerDialog : Window
         AddCol(_lineGrid, "KẾ HOẠCH", "Plan", 70);
         AddCol(_lineGrid, "NGUỒN", "Source", 0);
         // Double-clicking a line returns ZoomLine; the selected line is then available through
-        // LineNames.
-        _lineGrid.MouseDoubleClick += (_, _) => { if (_lineGrid.SelectedItem != null) Finish(ManagerAction.ZoomLine); };
+        // LineNames. As for the sets, a double-click on a header or the scrollbar returns nothing.
+        _lineGrid.MouseDoubleClick += (_, e) => { if (_lineGrid.SelectedItem != null && ItemsControl.ContainerFromElement(_lineGrid, e.OriginalSource as DependencyObject) is DataGridRow) Finish(ManagerAction.ZoomLine); };
         linesTab.Children.Add(_lineGrid);
         _tabs.Items.Add(new TabItem { Header = "Tuyến", Content = linesTab });
 
