@@ -147,5 +147,51 @@ public class OpenPitTests
 
         p.FaceAngle = 90;
         Assert.Throws<ArgumentException>(() => BenchDesign.Sequence(p));
+
+        // Down from crest 100, with a 3 m step 4 m wide whose platform falls 5 % (0.2 m) toward
+        // the wall, as in Up: the step crest stays above the step toe.
+        var down = BenchDesign.Sequence(new BenchParams { BottomZ = 100, Height = 10, FaceAngle = 45, MaxBenches = 1,
+            Direction = BenchDirection.Down, StepHeight = 3, StepWidth = 4, StepSlope = 5 });
+        Assert.Equal([(BenchLineKind.Crest, 100d, 0d), (BenchLineKind.StepToe, 93d, -7d), (BenchLineKind.StepCrest, 93.2, -11d), (BenchLineKind.Toe, 90d, -14.2)],
+            down.Select(l => (l.Kind, Math.Round(l.Z, 9), Math.Round(l.Offset, 9))));
+    }
+
+    [Fact]
+    public void VolumeRowsRoundToTheirTotalWithNoNegativeRemainder()
+    {
+        // Cut 1.45 + 1.45 rounds to 2 + 1 and coal 1.44 + 1.46 to 1 + 2 on their own; the coal
+        // unit above the second row's cut moves to the first row.
+        var (total, coal, rest) = VolumeRounding.RoundCutCoal([1.45, 1.45], [1.44, 1.46]);
+        Assert.Equal([2L, 1L], total);
+        Assert.Equal([2L, 1L], coal);
+        Assert.Equal([0L, 0L], rest);
+    }
+
+    [Fact]
+    public void HaulRunsThroughAJunctionAndCountsEachBlockOnce()
+    {
+        // Road B ends 1.9 m off road A, 1.5 m along it from A's start: B's end joins A there,
+        // though the foot on A lies within tolerance of A's start and B's end does not.
+        var net = RoadNetwork.Build([[new(0, 0, 0), new(100, 0, 0)], [new(1.5, 1.9, 0), new(1.5, 50, 0)]]);
+        var blocks = new BlockAccumulator(0, 0, 10, 2);
+        blocks.Add(1.5, 50, 30, 0, 0);
+        blocks.Add(1.5, 50, 70, 0, 1);
+        var s = HaulCalculator.Compute(net, [new DumpPoint { Name = "Bãi", X = 100, Y = 0 }], blocks.Blocks.Values,
+            [0, 0], [], false, out var legs);
+        // Both materials of the one block go to the dump along B and then A.
+        Assert.Equal(("Bãi", 100d, 1), (s.Single().Dump, s[0].Volume, s[0].Blocks));
+        Assert.Equal(48.1 + Math.Sqrt(98.5 * 98.5 + 1.9 * 1.9), s[0].AvgActual, 9);
+        Assert.Equal(2, legs.Count);
+    }
+
+    [Fact]
+    public void LinesAreOffsetAndSectionsPickedByName()
+    {
+        // A repeated vertex moves by the offset, not by four times it.
+        var off = MapTools.Offset3D([new(0, 0, 0), new(10, 0, 0), new(10, 0, 0), new(20, 0, 0)], 1);
+        Assert.All(off, q => Assert.Equal(1, q.Y, 9));
+
+        var lines = new[] { "S1", "S2", "S3", "S4" }.Select((n, i) => new SectionLine { Name = n, Station = 10 * i }).ToList();
+        Assert.Equal(["S2", "S3"], SectionPick.Filter(lines, "s2-s3").Select(l => l.Name));
     }
 }
