@@ -165,4 +165,23 @@ public class OpenPitJobTests
         dot.AddVertexAt(0, new Point2d(50, 50), 0, 0, 0);
         Assert.Contains("Trục không hợp lệ.", Job.Run(doc, new SectionCommands().CreateSet, Job.Pick(Job.Add(doc.Database, dot))));
     }
+
+    [Fact]
+    public void SectionsAreDrawnWithABandTickAtEveryStation()
+    {
+        var doc = Surveyed();
+        var axis = Job.Poly(doc.Database, "0", false, (0, 50), (100, 50));
+        Job.Run(doc, new SectionCommands().CreateSet, Job.Pick(axis), "50", "40", "");
+        var set = Assert.Single(SectionService.ListRaw(doc.Database));
+        set.Before = "BM"; set.Origin = [0, -300];
+        var tin = SurfaceService.GetOrBuild(doc, Assert.Single(SurfaceStore.List(doc.Database))).Tin;
+        var res = SectionService.Draw(doc, set, new Dictionary<string, TinModel> { ["BM"] = tin }, null);
+        Assert.Equal(3, res.Count(r => r.Line.Frame != null));
+        // The first section's stations run from −8.4 to 88.4 m, below its frame's heights (90 … 120 m):
+        // each one past the frame's start still gets its tick under the data band.
+        var g = SectionService.Measure(set, res[0]);
+        var ticks = Job.All<Polyline>(doc.Database).Where(p => p.Layer == SectionService.GridLayer && p.NumberOfVertices == 2
+            && p.GetPoint2dAt(0).X == p.GetPoint2dAt(1).X && Math.Abs(p.Length - set.TextHeight * 0.5) < 1e-9).Select(p => p.GetPoint2dAt(0).X);
+        Assert.All(g.Stations.Where(t => t > g.Span.S0), t => Assert.Contains(ticks, x => Math.Abs(x - res[0].Line.Frame!.Ox - t) < 1e-6));
+    }
 }
