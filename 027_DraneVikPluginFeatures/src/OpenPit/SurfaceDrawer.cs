@@ -35,7 +35,7 @@ public static class SurfaceDrawer
     {
         var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
         if (lt.Has(name)) return lt[name];
-        lt.UpgradeOpen();
+        if (!lt.IsWriteEnabled) lt.UpgradeOpen();
         var rec = new LayerTableRecord { Name = name, Color = Color.FromColorIndex(ColorMethod.ByAci, color) };
         var id = lt.Add(rec);
         tr.AddNewlyCreatedDBObject(rec, true);
