@@ -299,7 +299,7 @@ public static class ThinService
         if (lt.Has(name)) hid = lt[name];
         else
         {
-            lt.UpgradeOpen();
+            if (!lt.IsWriteEnabled) lt.UpgradeOpen();
             var rec = new LayerTableRecord { Name = name, Color = src.Color, LinetypeObjectId = src.LinetypeObjectId, LineWeight = src.LineWeight,
                 IsOff = true, Description = "ZALDELIA CAD: điểm cos bị lọc (quá gần điểm khác) từ layer " + src.Name };
             hid = lt.Add(rec);
@@ -440,7 +440,7 @@ public static class ThinService
             var id = lt[orig];
             return ((LayerTableRecord)tr.GetObject(id, OpenMode.ForRead)).IsLocked ? ObjectId.Null : id;
         }
-        lt.UpgradeOpen();
+        if (!lt.IsWriteEnabled) lt.UpgradeOpen();
         // A recreated source layer copies colour, linetype and lineweight from the hidden layer
         // but not its off state, so it comes back switched on.
         var rec = new LayerTableRecord { Name = orig, Color = hidden.Color, LinetypeObjectId = hidden.LinetypeObjectId, LineWeight = hidden.LineWeight };
