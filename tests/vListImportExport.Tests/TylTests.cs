@@ -49,8 +49,9 @@ namespace vListImportExport.Tests
         {
             Import(out string project);
             // Outlet, valve and the piece's end, by run length: a centre length that disagrees with
-            // the runs is corrected and noted; the valve is left unmade at position W.
-            Assert.Equal("1:24.0:24.0:1:Y:T-Outlet-2x1,2:72.0:48.0:W:N:T-Valve-2,3:120.0:48.0::N:" + configNameSpace.config_vList.OINoFittingPart,
+            // the runs is corrected and noted; the valve is left unmade at position W, the end without a
+            // fitting at position 0.
+            Assert.Equal("1:24.0:24.0:1:Y:T-Outlet-2x1,2:72.0:48.0:W:N:T-Valve-2,3:120.0:48.0:0:N:" + configNameSpace.config_vList.OINoFittingPart,
                 Scalar(project, "select group_concat(outlet_id||':'||run_length||':'||center_length||':'||fitting_pos||':'||make_on||':'||component_part_gid) from (select o.* from WeldOutLets o join WeldPieces p on p.gid=o.weld_piece_gid where p.piece_id=1 order by outlet_id)"));
             Assert.Equal("Center length updated from 30 to 24 on line ML-1.1", Scalar(project, "select message from messages where \"column\"='center_length'"));
         }
