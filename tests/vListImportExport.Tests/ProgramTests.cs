@@ -28,6 +28,7 @@ namespace vListImportExport.Tests
         [Theory]
         [InlineData(1, Usage)]
         [InlineData(1, Usage, "view", "job.vlist")]
+        [InlineData(1, Usage, "tyl")]
         [InlineData(0, null, "datacheck")]
         // The self test's suite (the "tests" folder beside the program) is not installed here.
         [InlineData(-10, null, "test")]
