@@ -291,16 +291,18 @@ namespace vList.helpers
                         }
                     }
                 }
-                // A file that is not a valid database returns 1 with prjFileName already set,
-                // because the earlier close has already run.
+                // A file that is not a valid database returns 1 with no project open; the earlier
+                // close has already run.
                 if (!SqlUtils.DatabaseIsValid(prjFileName))
                 {
+                    prjFileName = "";
                     res.normalCursor(false);
                     return 1;
                 }
 
                 if (initProject() != 0)
                 {
+                    prjFileName = "";
                     res.normalCursor(false);
                     return 1;
                 }
@@ -543,7 +545,7 @@ namespace vList.helpers
                         }
 
                         // Check if saving to current project
-                        if (prjFileName == sfd.FileName || (isNetworkFile && prjFileNameNetwork == sfd.FileName))
+                        if (string.Equals(prjFileName, sfd.FileName, StringComparison.OrdinalIgnoreCase) || (isNetworkFile && string.Equals(prjFileNameNetwork, sfd.FileName, StringComparison.OrdinalIgnoreCase)))
                         {
                             // Alert the user if saving as the current project
                             MsgBox.Show("You are trying to \"save as \" to the current project. Please select a different file name.", MessageBoxButtons.OK, MessageBoxIcon.Information);
