@@ -81,6 +81,8 @@ namespace vListMapManager.tabs
                 // in any other column are ignored.
                 if (row == null)
                     return;
+                if (e.EditAction == DataGridEditAction.Cancel)
+                    return;
                 // Compares the runtime type name, so derived column types are skipped.
                 if (e.Column.GetType().Name != "DataGridTextColumn")
                     return;
