@@ -141,6 +141,7 @@ namespace vListMapManager.tabs
             {
                 DataRow item = ((DataRowView)e.Row.Item).Row;
                 if (item == null) return;
+                if (e.EditAction == DataGridEditAction.Cancel) return;
 
                 // only text columns are saved
                 if (e.Column.GetType().Name != "DataGridTextColumn") return;
