@@ -616,6 +616,7 @@ namespace vListWizard {
                         break;
                     case "HangerKitSub":
                     vListData.table.config.hComHangerKit = vListData.table.components.getHangerKits(vListData.table.config.HangerKitSub);
+                    vListData.table.config.HangerKitCom = "";
                         break;
                     }
             eventsOn();
