@@ -80,9 +80,10 @@ namespace vListWizard
                     vListData.table.config.HangerKitSub = vListData.table.config.HangerKitCom = "";
                     break;
                 case "HangerKitSub":
-                    // A subcategory change refills the component list without clearing any
-                    // selection.
+                    // A subcategory change refills the component list and clears the chosen
+                    // component.
                     vListData.table.config.hComHangerKit = vListData.table.components.getHangerKits(vListData.table.config.HangerKitSub);
+                    vListData.table.config.HangerKitCom = "";
                     break;
             }
             eventsOn();
