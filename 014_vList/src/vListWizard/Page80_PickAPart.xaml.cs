@@ -80,6 +80,7 @@ namespace vListWizard
 					break;
 				case "PartCom":
 					table.config.PartParts = table.componentHangerKits.getPartsForComponent(table.config.PartCom);
+					table.config.PartPart = "";
 					break;
 			}
 			eventsOn();
