@@ -81,6 +81,7 @@ namespace vListWizard
                     break;
                 case "PartCom":
                     vListData.table.config.PartParts = vListData.table.componentHangerKits.getPartsForComponent(vListData.table.config.PartCom, -1, false);
+                    vListData.table.config.PartPart = "";
                     break;
             }
             eventsOn();
