@@ -117,10 +117,10 @@ namespace vListWizard
                     break;
 
                 case "FitCat":
-                    // An empty category is set to null, so nothing below it is loaded or cleared.
+                    // An empty category empties the subcategory list.
                     if (table.config.FitCat == "")
                     {
-                        table.config.FitCat = null;
+                        table.config.SubFits = null;
                     }
                     else
                     {
@@ -167,10 +167,10 @@ namespace vListWizard
                     break;
 
                 case "FitCom":
-                    // An empty component is set to null, so no parts are loaded.
+                    // An empty component empties the part list.
                     if (table.config.FitCom == "")
                     {
-                        table.config.FitCom = null;
+                        table.config.PartFits = null;
                     }
                     else
                     {
