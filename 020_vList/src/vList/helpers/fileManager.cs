@@ -294,12 +294,14 @@ namespace vList.helpers
 				// Validate database before initializing project
 				if (!vListData.SqlUtils.DatabaseIsValid(prjFileName))
 				{
+					prjFileName = "";
 					ZenbeRel.res.normalCursor(false);
 					return 1;
 				}
 
 				if (initProject() != 0)
 				{
+					prjFileName = "";
 					ZenbeRel.res.normalCursor(false);
 					return 1;
 				}
@@ -334,8 +336,7 @@ namespace vList.helpers
 
 		/// <summary>
 		/// Returns 0 on success and 1 after showing an error. Only InvalidOperationException is
-		/// caught; any other exception leaves bFileLoading set to true and propagates to the
-		/// caller.
+		/// caught; any other exception propagates to the caller, with bFileLoading cleared.
 		/// </summary>
 		public static int initProject(bool newProject = false)
 		{
@@ -363,6 +364,10 @@ namespace vList.helpers
 				MsgBox.Show($"Initialization error:{ex.Message}", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				bFileLoading = false;
 				return 1;
+			}
+			finally
+			{
+				bFileLoading = false;
 			}
 			stopWatch.Stop();
 			var ts = stopWatch.Elapsed;
@@ -493,7 +498,7 @@ namespace vList.helpers
 						{
 							// Compares against both the local copy and the network path, because
 							// either can name the current project.
-							if (prjFileName == saveFileDialog.FileName || (isNetworkFile && prjFileNameNetwork == saveFileDialog.FileName))
+							if (string.Equals(prjFileName, saveFileDialog.FileName, StringComparison.OrdinalIgnoreCase) || (isNetworkFile && string.Equals(prjFileNameNetwork, saveFileDialog.FileName, StringComparison.OrdinalIgnoreCase)))
 							{
 								MsgBox.Show("You are trying to \"save as \" to the current project. Please select a different file name.", MessageBoxButtons.OK, MessageBoxIcon.Information);
 								return;
