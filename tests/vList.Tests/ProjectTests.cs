@@ -47,6 +47,8 @@ namespace vList.Tests
             Screen.Shown.Clear();
             Assert.Equal(1, fileManager.openProject(true, notes));
             Assert.Contains(Screen.Shown, text => text.Contains("not a database"));
+            // Nothing is left open that a later close or save would act on.
+            Assert.False(fileManager.projectIsOpen);
         }
 
         [Fact]
