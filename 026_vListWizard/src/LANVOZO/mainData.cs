@@ -199,8 +199,8 @@ namespace LANVOZO {
       read(conn);
       Dictionary<string, int> sectionList = new Dictionary<string, int>();
       Dictionary<string, int> pieceList = new Dictionary<string, int>();
-      // All rows go in one transaction on the project connection; an insert that throws is
-      // swallowed inside insert, so the commit still happens with that row skipped.
+      // All rows go in one transaction on the project connection; an insert that throws ends
+      // the import with nothing committed.
       using ( var transaction = vListData.table.vListPojectSqlConnection.BeginTransaction() ) {
         foreach ( System.Data.DataRow dr in dt.Rows ) {
           setRow(dr);
@@ -258,8 +258,7 @@ namespace LANVOZO {
     }
 
     /// <summary>
-    /// Writes one source row into lanvozo_mainData; any failure is caught and the row is silently
-    /// dropped.
+    /// Writes one source row into lanvozo_mainData; a failure is passed on to the import.
     /// </summary>
     internal void insert(string sectionId, int piece_id, int outlet_id, string refNum, string breakMark, string length, string fitting, string fitSizes, string fitPos, string diameter, string colorCode, string pipeType, string endPrep, string coupling, string couplingEnd, string numDups, string extra1) {
       try {
@@ -323,6 +322,7 @@ namespace LANVOZO {
           cmd.ExecuteNonQuery();
         }
       } catch {
+        throw;
       }
     }
 
