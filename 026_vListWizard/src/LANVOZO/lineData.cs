@@ -55,7 +55,7 @@ namespace LANVOZO
 
         /// <summary>
         /// Copies every exchange row into lanvozo_lineData inside one transaction. A row that fails
-        /// is logged by insert and skipped, so the commit still goes ahead.
+        /// is logged by insert and ends the import with nothing committed.
         /// </summary>
         public int import(OleDbConnection conn)
         {
@@ -156,6 +156,7 @@ namespace LANVOZO
             catch (Exception err)
             {
                 log.fatal(log.eApp.LANVOZO, "Pipe thread insert() error:" + err.Message);
+                throw;
             }
         }
         internal void buildThreadLines()
