@@ -341,6 +341,7 @@ namespace LANVOZO {
         );
       } catch ( Exception ex ) {
         BelsaVia.log.fatal(BelsaVia.log.eApp.Pipe, "Pipe buildWeldLines() error:" + ex.Message);
+        throw;
       }
     }
 
@@ -369,6 +370,7 @@ namespace LANVOZO {
         );
       } catch ( Exception ex ) {
         BelsaVia.log.fatal(BelsaVia.log.eApp.Pipe, "Pipe buildWeldPieces() error:" + ex.Message);
+        throw;
       }
     }
 
@@ -490,6 +492,7 @@ namespace LANVOZO {
 
       } catch ( Exception ex ) {
         BelsaVia.log.fatal(BelsaVia.log.eApp.Pipe, "Pipe buildWeldOutlets() error:" + ex.Message);
+        throw;
       }
     }
 
