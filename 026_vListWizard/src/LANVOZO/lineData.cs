@@ -178,6 +178,7 @@ namespace LANVOZO
             catch (Exception err)
             {
                 log.fatal(log.eApp.LANVOZO, "Pipe weld buildWeldLines() error:" + err.Message);
+                throw;
             }
         }
         internal void buildThreadPieces()
@@ -287,6 +288,7 @@ namespace LANVOZO
             catch (Exception err)
             {
                 log.fatal(log.eApp.LANVOZO, "Pipe weld buildThreadPieces() error:" + err.Message);
+                throw;
             }
 
         }
