@@ -14,10 +14,12 @@ namespace vListImportExport.Tests
     {
         static readonly vWizard.eWizardPage[] mappingPages = { vWizard.eWizardPage.p12_MapImportHangers, vWizard.eWizardPage.p10_MapImportPipe, vWizard.eWizardPage.p11_MapImportParts };
 
-        /// <summary>Imports the takeoff, the pages answered with this answer (accepted by default); returns the exit code.</summary>
-        static int Import(out string project, Action<vWizard.eWizardPage> answer = null, string file = "job.tyl")
+        /// <summary>Imports the takeoff, changed by change, the pages answered with this answer (accepted by default); returns the exit code.</summary>
+        static int Import(out string project, Action<vWizard.eWizardPage> answer = null, string file = "job.tyl", Func<string, string> change = null)
         {
             string tyl = Setup.Copy(file);
+            if (change != null)
+                File.WriteAllText(tyl, change(File.ReadAllText(tyl)));
             project = Path.ChangeExtension(tyl, ".vlist");
             Wizard.Opened.Clear();
             Screen.Shown.Clear();
@@ -54,6 +56,23 @@ namespace vListImportExport.Tests
             Assert.Equal("1:24.0:24.0:1:Y:T-Outlet-2x1,2:72.0:48.0:W:N:T-Valve-2,3:120.0:48.0:0:N:" + configNameSpace.config_vList.OINoFittingPart,
                 Scalar(project, "select group_concat(outlet_id||':'||run_length||':'||center_length||':'||fitting_pos||':'||make_on||':'||component_part_gid) from (select o.* from WeldOutLets o join WeldPieces p on p.gid=o.weld_piece_gid where p.piece_id=1 order by outlet_id)"));
             Assert.Equal("Center length updated from 30 to 24 on line ML-1.1", Scalar(project, "select message from messages where \"column\"='center_length'"));
+        }
+
+        [Fact]
+        public void CorrectedCentreLengthsReachTheProjectWhereTheDecimalSeparatorIsAComma()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                // The outlet at 2.1 ft: its centre and the next outlet's become fractions of an inch.
+                Import(out string project, change: tyl => tyl.Replace("\"1\"|\"1\"|\"2\"|", "\"1\"|\"1\"|\"2.1\"|"));
+                Assert.Equal("1:25.2,2:46.8,3:48.0", Scalar(project, "select group_concat(outlet_id||':'||center_length) from (select o.* from WeldOutLets o join WeldPieces p on p.gid=o.weld_piece_gid where p.piece_id=1 order by run_length)"));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
