@@ -21,7 +21,7 @@ namespace TYL
 
         /// <summary>
         /// Rebuilds weldLines, weldPieces and WeldOutLets, then renumbers pieces and outlets and
-        /// corrects center lengths. Always returns 0, and any error is only logged.
+        /// corrects center lengths. Returns 0, or 1 after an error, which is shown.
         /// </summary>
         internal int processWeld()
         {
@@ -199,7 +199,7 @@ iif(Round(RunDim,3)<=0,0.0,Round(RunDim*12,3)) as run_length,
             }
             catch (Exception e)
             {   log.fatal(log.eApp.vList, "ThreadedPiping.Process error:" + e.Message,true);
-               
+                return 1;
             }
 
             return 0;
