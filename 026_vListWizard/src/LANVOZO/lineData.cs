@@ -445,6 +445,7 @@ namespace LANVOZO
             catch (Exception err)
             {
                 log.fatal(log.eApp.LANVOZO, "Failed export table:" + TableName +" error="+err.Message);
+                return 1;
             }
             log.info(log.eApp.LANVOZO, "End  export table:" + TableName);
             return 0;
