@@ -904,7 +904,7 @@ namespace vCalcData
                                 {BelsaVia.ConvertMetricImperial.MmToInch(roughness,fraction:false).ToString(CultureInfo.InvariantCulture)},{checkValve},{fittingId},2);"
             ) == 0)
             {
-                SqlUtils.execute(SqlUtils.updateChangeSql(TableName, gid));
+                SqlUtils.updateChangeGid(TableName, gid);
                 // Duplication passes false because it copies curves with duplicateEql instead of
                 // creating new ones. In that case no event is raised and dt is not re-read here.
                 if (addChildren)

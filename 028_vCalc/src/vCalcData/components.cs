@@ -843,7 +843,7 @@ namespace vCalcData
             // only when addChildren is true.
             if (SqlUtils.execute(SqlInsert) == 0)
             {
-                SqlUtils.execute(SqlUtils.updateChangeSql(TableName, gid));
+                SqlUtils.updateChangeGid(TableName, gid);
                 if (addChildren)
                 {
                     table.eqlCurve.insert(gid, componentType);
