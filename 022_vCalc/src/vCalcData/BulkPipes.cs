@@ -633,20 +633,7 @@ namespace vCalcData
                 {
                     command.CommandText = "DELETE FROM pipes WHERE id NOT IN (SELECT DISTINCT(pipes_id) FROM pipes_results WHERE ABS(real_flow) >= .005);";
 
-                    object rowsObj = (long)command.ExecuteNonQuery();
-                    if (rowsObj == null)
-                    {
-                        bulkChangedEvent();
-                        vCalc.Calculations.hydraulicCalculation.calcState = vCalc.Calculations.eCalcStatus.outofDate;
-                        return rows;
-                    }
-
-                    // A null result has already returned above, so only DBNull is screened out
-                    // here.
-                    if (rowsObj.GetType() != typeof(DBNull) && rowsObj != null)
-                    {
-                        rows = (long)rowsObj;
-                    }
+                    rows = command.ExecuteNonQuery();
                 }
             }
             catch

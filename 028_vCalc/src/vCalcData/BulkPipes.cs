@@ -653,17 +653,7 @@ namespace vCalcData
                     // at least 0.005. All other pipes are removed, including pipes with no result
                     // rows at all.
                     c.CommandText = "DELETE FROM pipes WHERE id NOT IN (SELECT DISTINCT(pipes_id) FROM pipes_results WHERE ABS(real_flow) >= .005);";
-                    object value = (long)c.ExecuteNonQuery();
-                    if(value == null)
-                    {
-                        bulkChangedEvent();
-                        hydraulicCalculation.calcState = eCalcStatus.outofDate;
-                        return count;
-                    }
-                    else if(value.GetType() != typeof(System.DBNull))
-                    {
-                        count = (long)value;
-                    }
+                    count = c.ExecuteNonQuery();
                 }
             }
             catch
