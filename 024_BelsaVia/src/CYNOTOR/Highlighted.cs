@@ -35,7 +35,6 @@ namespace BelsaVia.CYNOTOR
 
                 string sImageFolderPath = configNameSpace.configCommon.ImagesDownloadedCYNOTOR();
 
-                int count = 1;
                 foreach (CYNOTORHighlighted hl in tempHighlighted)
                 {
                     string putAt = sImageFolderPath + "\\" + hl.category_id.ToString() + ".png";
@@ -46,7 +45,6 @@ namespace BelsaVia.CYNOTOR
                         http.getFile(hl.category.img, putAt); // cache
                     }
                     hl.name = hl.category.name;
-                    count = count + 1;
                 }
 
                 dispatcher.Invoke(() =>
