@@ -50,6 +50,8 @@ namespace vListWizard
         #region LOADED
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            res.localizationEvent -= localize;
+            res.localizationEvent += localize;
             localize();
             reloadDataGrid();
             bind();
@@ -72,16 +74,8 @@ namespace vListWizard
             res.localizationEvent += localize;
             btnNext.Click += BtnNext_Click;
 
-            Loaded -= Page_Loaded;
             Unloaded -= Page_Unloaded;
-            Loaded += Page_Loaded;
             Unloaded += Page_Unloaded;
-        }
-
-        private void Page_Loaded(object sender, RoutedEventArgs e)
-        {
-            res.localizationEvent -= localize;
-            res.localizationEvent += localize;
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
