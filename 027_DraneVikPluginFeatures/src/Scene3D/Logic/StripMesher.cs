@@ -326,7 +326,7 @@ public static class StripMesher
         int n = s.Count;
         // Pier stations are measured along S as filled by AddBox, plus a closed run's closing
         // segment.
-        double length = s[n - 1].S + (closed ? System.Math.Sqrt((s[0].X - s[n - 1].X) * (s[0].X - s[n - 1].X) + (s[0].Y - s[n - 1].Y) * (s[0].Y - s[n - 1].Y)) : 0);
+        double length = s[n - 1].S + (closed ? Dist((s[0].X, s[0].Y), (s[n - 1].X, s[n - 1].Y)) : 0);
         List<double> stations = [];
         if (!closed) stations.Add(0);
         // Bays are length divided by spacing, rounded to even, with at least one. Length 30 gives
