@@ -291,9 +291,15 @@ public static class MappingService
         // Nothing is cleared here. The new tag takes the first unused number from one past the
         // count of entities already tagged on this set and line (a fault's line and its label each
         // count), skipping numbers still held after an earlier fault was erased.
-        int existing = DrawHelper.Collect(doc.Database, t => t.StartsWith($"{FaultTag}MC|{f.Set}|{f.Line}|", StringComparison.Ordinal)).Count;
+        var held = new HashSet<string>();
+        int existing = DrawHelper.Collect(doc.Database, t =>
+        {
+            if (!t.StartsWith($"{FaultTag}MC|{f.Set}|{f.Line}|", StringComparison.Ordinal)) return false;
+            held.Add(t);
+            return true;
+        }).Count;
         int num = existing + 1;
-        while (DrawHelper.Collect(doc.Database, t => string.Equals(t, $"{FaultTag}MC|{f.Set}|{f.Line}|{num}", StringComparison.Ordinal)).Count > 0)
+        while (held.Contains($"{FaultTag}MC|{f.Set}|{f.Line}|{num}"))
             num++;
         using var dh = new DrawHelper(doc.Database, $"{FaultTag}MC|{f.Set}|{f.Line}|{num}");
         dh.Layer(SectionFaultLayer, 1, LineWeight.LineWeight035);
