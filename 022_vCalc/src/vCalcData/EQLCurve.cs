@@ -634,7 +634,8 @@ namespace vCalcData
                 {
                     // flex_min_distance is turned into millimetres by InchtoMm. The variable is
                     // named lenInches but holds this converted value.
-                    double flexLenInches = ConvertMetricImperial.InchtoMm(getLenInInches(componentgId));
+                    double flexMinInches = getLenInInches(componentgId);
+                    double flexLenInches = ConvertMetricImperial.InchtoMm(flexMinInches);
                     string lenInches = flexLenInches.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     // len is taken to be in feet: multiplying by 12 gives inches, which are then
                     // converted to millimetres. For example, a len of 2 gives 24 inches, or about
@@ -652,7 +653,7 @@ namespace vCalcData
                     }
                     else
                     {
-                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + getLenInInches(componentgId).ToString(System.Globalization.CultureInfo.InvariantCulture) + "  > " + (len * 12).ToString(System.Globalization.CultureInfo.InvariantCulture) + "  order by imperial_val";
+                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + flexMinInches.ToString(System.Globalization.CultureInfo.InvariantCulture) + "  > " + (len * 12).ToString(System.Globalization.CultureInfo.InvariantCulture) + "  order by imperial_val";
                     }
                     cmd.Parameters.Add("component_gid", DbType.String).Value = componentgId;
                     var dr = cmd.ExecuteReader();

@@ -651,7 +651,8 @@ namespace vCalcData
                     // The component's flex_min_distance, treated as inches, is converted to mm;
                     // the entered length is taken as feet, so it is multiplied by 12 and then
                     // converted.
-                    double len1 = ConvertMetricImperial.InchtoMm(getLenInInches(componentgId));
+                    double flexMinInches = getLenInInches(componentgId);
+                    double len1 = ConvertMetricImperial.InchtoMm(flexMinInches);
                     string len1s = len1.ToString(CultureInfo.InvariantCulture);
                     double len2 = ConvertMetricImperial.InchtoMm(len *12.0);
                     string len2s = len2.ToString(CultureInfo.InvariantCulture);
@@ -666,7 +667,7 @@ namespace vCalcData
                     }
                     else
                     {
-                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + getLenInInches(componentgId).ToString(CultureInfo.InvariantCulture) + "  > " + (len * 12.0).ToString(CultureInfo.InvariantCulture) + "  order by imperial_val";
+                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + flexMinInches.ToString(CultureInfo.InvariantCulture) + "  > " + (len * 12.0).ToString(CultureInfo.InvariantCulture) + "  order by imperial_val";
                     }
                     /* 
                        the entered length of the flex pipe needs to be smaller then the flex_min_distance + difference betten EQL curve 
