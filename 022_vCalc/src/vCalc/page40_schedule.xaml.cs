@@ -81,9 +81,6 @@ namespace vCalc
         {
             Loaded -= Page_Loaded;
 
-            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
-            DesignAreas.designAreaChanged -= DesignAreas_designAreaChanged;
-            ConvertMetricImperial.massSystemChangedEvent -= Page30_SummarySheet_massSystemChangedEvent;
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
             ConvertMetricImperial.massSystemChangedEvent += Page30_SummarySheet_massSystemChangedEvent;
