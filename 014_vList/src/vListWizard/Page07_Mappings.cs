@@ -34,13 +34,13 @@ namespace vListWizard {
             reloadDataGrid();
             localize();
             eventsOn();
-            Loaded += (s, e) => eventsOn();
             Unloaded += (s, e) => eventsOff();
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e) {
             localize();
             bind();
+            eventsOn();
         }
 
         #region general methods

@@ -45,7 +45,6 @@ namespace vCalc
             this.InitializeComponent();
             localize();
             eventsOn();
-            this.Loaded += (s, e) => { page08CellChanged -= page08CellChangedEvent; page08CellChanged += page08CellChangedEvent; };
             this.Unloaded += (s, e) => { page08CellChanged -= page08CellChangedEvent; };
         }
 
@@ -56,6 +55,8 @@ namespace vCalc
             mainForm.Height = 400;
             reloadDataGrid(true);
             bind();
+            page08CellChanged -= page08CellChangedEvent;
+            page08CellChanged += page08CellChangedEvent;
         }
         /// <summary>
         /// Removing before adding keeps the localization and button handlers single if this runs

@@ -32,9 +32,6 @@ namespace vCalc
         {
             btnApply.Click += BtnApply_Click;
             btnCancel.Click += BtnCancel_Click;
-            // Re-runs localize when the language changes; the handler ignores the name it is
-            // given.
-            Loaded += (s, e) => res.localizationEvent += localize;
             Unloaded += (s, e) => res.localizationEvent -= localize;
             cbxDesignArea.SelectionChanged += CbxDesignArea_SelectionChanged;
         }
@@ -55,7 +52,9 @@ namespace vCalc
 
             mainForm.Width = 450;
             mainForm.Height = 300;
-
+            // Re-runs localize when the language changes; the handler ignores the name it is
+            // given.
+            res.localizationEvent += localize;
         }
 
         private void localize(string name = "")

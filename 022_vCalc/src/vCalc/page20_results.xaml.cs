@@ -62,11 +62,6 @@ namespace vCalc
             btnNext.Click += BtnNext_Click;
 
             this.Unloaded += Page06_ViewDesignArea_Unloaded;
-            this.Loaded += (s, e) =>
-            {
-                res.localizationEvent -= localize;
-                res.localizationEvent += localize;
-            };
         }
 
         /// <summary>
@@ -91,6 +86,8 @@ namespace vCalc
             // Announces "wizardLoaded" only once the page is on screen and the window has been
             // resized.
             table.designAreas.send("wizardLoaded");
+            res.localizationEvent -= localize;
+            res.localizationEvent += localize;
         }
 
         public void localize(string name = "")

@@ -46,7 +46,6 @@ namespace vCalc
 
             localize();
             eventsOn();
-            Loaded += (s, e) => { page08CellChanged -= Page08_NonStandardDiameter_page08CellChanged; page08CellChanged += Page08_NonStandardDiameter_page08CellChanged; };
             Unloaded += (s, e) => { page08CellChanged -= Page08_NonStandardDiameter_page08CellChanged; };
         }
 
@@ -60,6 +59,8 @@ namespace vCalc
             reloadDataGrid();
 
             bind();
+            page08CellChanged -= Page08_NonStandardDiameter_page08CellChanged;
+            page08CellChanged += Page08_NonStandardDiameter_page08CellChanged;
         }
 
         private void eventsOn()

@@ -24,8 +24,6 @@ namespace vCalc
         {
             btnApply.Click += BtnApply_Click;
             btnCancel.Click += BtnCancel_Click;
-            // Re-run localize when the language changes so headers follow it.
-            Loaded += (s, e) => ZenbeRel.res.localizationEvent += localize;
             Unloaded += (s, e) => ZenbeRel.res.localizationEvent -= localize;
             cbxDesignArea.SelectionChanged += CbxDesignArea_SelectionChanged;
         }
@@ -45,6 +43,8 @@ namespace vCalc
 
             mainForm.Width = 450;
             mainForm.Height = 300;
+            // Re-run localize when the language changes so headers follow it.
+            ZenbeRel.res.localizationEvent += localize;
         }
 
         private void localize(string name = "")
