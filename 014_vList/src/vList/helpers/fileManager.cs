@@ -371,13 +371,11 @@ namespace vList.helpers
 
                 vListData.table.config.init();
 
-                bFileLoading = false;
             }
             catch (InvalidOperationException e)
             {
                 log.fatal(log.eApp.vList, "initProject error:" + e.Message, false);
                 MsgBox.Show("Initialization error:" + e.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
-                bFileLoading = false;
                 return 1;
             }
             finally

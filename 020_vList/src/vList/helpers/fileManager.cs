@@ -356,13 +356,11 @@ namespace vList.helpers
 				if (newProject) table.geometry.create();
 				log.info(BelsaVia.log.eApp.vListRevit, "initProject finish");
 				table.config.init();
-				bFileLoading = false;
 			}
 			catch (System.InvalidOperationException ex)
 			{
 				log.fatal(BelsaVia.log.eApp.vListRevit, $"initProject error:{ex.Message}", false);
 				MsgBox.Show($"Initialization error:{ex.Message}", MessageBoxButtons.OK, MessageBoxIcon.Error);
-				bFileLoading = false;
 				return 1;
 			}
 			finally

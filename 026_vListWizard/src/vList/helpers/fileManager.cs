@@ -197,13 +197,11 @@ namespace vList.helpers
                 table.project.read();
                 log.info(log.eApp.vList, "initProject finish");
                 table.config.init();
-                bFileLoading = false;
             }
             catch (System.InvalidOperationException ex)
             {
                 log.fatal(log.eApp.vList, "initProject error:" + ex.Message, false);
                 MsgBox.Show("Initialization error:" + ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-                bFileLoading = false;
                 return 1;
             }
             finally

@@ -107,7 +107,6 @@ namespace vListReports.reports.common
         table.project.read();
 
         log.info(log.eApp.vMergeConsole, "initProject finish");
-        bFileLoading = false;
       }
       catch (InvalidOperationException iex)
       {
@@ -116,7 +115,6 @@ namespace vListReports.reports.common
         {
           MsgBox.Show("Initialization error:" + iex.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
-        bFileLoading = false;
         return 1;
       }
       finally
