@@ -86,7 +86,6 @@ namespace vCalc.helpers
             {
                 BelsaVia.log.fatal(BelsaVia.log.eApp.vCalc, "initProject error:" + ex.Message, false);
                 MsgBox.Show(res.Str("Initialization error:") + ex.Message, MsgBox.msgButtons.OK, MsgBox.msgImage.Error);
-                res.normalCursor();
                 return 1;
             }
             finally
@@ -94,7 +93,6 @@ namespace vCalc.helpers
                 res.normalCursor();
             }
 
-            res.normalCursor();
 			return 0;
 		}
 
