@@ -723,7 +723,8 @@ namespace vCalcDataReports
                 {
                     // flex_min_distance is held in inches and is converted to mm before being
                     // placed into the SQL text.
-                    double minFx = ConvertMetricImperial.InchtoMm(getLenInInches(componentgId));
+                    double minInches = getLenInInches(componentgId);
+                    double minFx = ConvertMetricImperial.InchtoMm(minInches);
                     string metric1 = minFx.ToString(CultureInfo.InvariantCulture);
 
                     // len is taken to be in feet: times 12 gives inches, then mm. For example, 2
@@ -740,7 +741,7 @@ namespace vCalcDataReports
                     }
                     else
                     {
-                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + getLenInInches(componentgId).ToString(CultureInfo.InvariantCulture) + "  > " + (len * 12.0).ToString(CultureInfo.InvariantCulture) + "  order by imperial_val";
+                        cmd.CommandText += " imperial_val > 0 and   imperial_val -" + minInches.ToString(CultureInfo.InvariantCulture) + "  > " + (len * 12.0).ToString(CultureInfo.InvariantCulture) + "  order by imperial_val";
                     }
 
                     cmd.Parameters.Add("component_gid", DbType.String).Value = componentgId;
