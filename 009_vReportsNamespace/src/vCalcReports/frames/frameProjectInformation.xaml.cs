@@ -17,7 +17,6 @@ namespace vCalcReports.frames {
             InitializeComponent();
             // Subscribing here means every language change reapplies all captions.
             res.localizationEvent += Localize;
-            Loaded += (s, e) => { res.localizationEvent -= Localize; res.localizationEvent += Localize; };
             Unloaded += (s, e) => { res.localizationEvent -= Localize; };
 
         }
@@ -60,7 +59,8 @@ namespace vCalcReports.frames {
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e) {
-
+            res.localizationEvent -= Localize;
+            res.localizationEvent += Localize;
         }
         #endregion *** methods ***
     }
