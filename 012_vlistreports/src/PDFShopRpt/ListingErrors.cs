@@ -1,6 +1,8 @@
 namespace PDFShopRpt {
     using System;
+    using System.Collections.Generic;
     using System.Data;
+    using System.Linq;
     using Atalasoft.PdfDoc.Generating;
     using Atalasoft.PdfDoc.Generating.Rendering;
     using Atalasoft.PdfDoc.Generating.Shapes;
@@ -27,7 +29,7 @@ namespace PDFShopRpt {
             foreach (DataRow row in rows) {
                 // Only the first page gets the column heading line, so continued pages start
                 // straight with rows.
-                if (currentY - 12 * (lineCount(row) - 1) < 30)  // end of page (allows 30 pts for footer)
+                if (currentY - 12 * (wrappedLines(row).Count() - 1) < 30)  // end of page (allows 30 pts for footer)
                 {
                     pageFooter(page);
                     page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
@@ -48,20 +50,6 @@ namespace PDFShopRpt {
             return y - 1;
         }
         private bool colorRow = false;
-        private int lineCount(DataRow row) {
-            string note = res.Str(row["message"].ToString());
-            int idx = note.IndexOf("Choices");
-            if (idx > 0)
-                note = note.Substring(0, idx);
-            int lines = 0;
-            while (note.Length > 0) {
-                lines++;
-                if (note.Length <= 75)
-                    break;
-                note = note.Substring(note.Substring(75).IndexOf(" ") + 75);
-            }
-            return lines;
-        }
         /// <summary>
         /// Prints one error, wrapping the message into lines of about 75 characters broken at a
         /// space; the piece name appears only on the first line.
@@ -70,19 +58,36 @@ namespace PDFShopRpt {
             double y = currentY;
             double pageLeft = LeftMargin * 2;
             double pageRight = pageWidth - pageLeft;
+            string part = row["line_name"].ToString();
+            foreach (string val1 in wrappedLines(row)) {
+                y -= 12;
+
+                if (colorRow)
+                    page.DrawingList.Add(new PdfRectangle(new PdfBounds(pageLeft - 4, y - 1, pageRight, 12), colorWhiteSmoke));
+
+                writeOutlets(pageLeft, y, part, val1, "", "", "");
+
+                // The outline height is currentY - y, so it grows to wrap every line printed so
+                // far for this error.
+                page.DrawingList.Add(new PdfRectangle(new PdfBounds(pageLeft - 4, y - 1, pageRight, currentY - y), colorBlack, 0.5));
+
+                part = "";
+            }
+            // Shading alternates per error, not per wrapped line.
+            colorRow = !colorRow;
+            return y;
+        }
+        /// <summary>
+        /// The error's message as printed, one string a line; the page break counts them too.
+        /// </summary>
+        private IEnumerable<string> wrappedLines(DataRow row) {
             string note = res.Str(row["message"].ToString());
             // Anything from "Choices" onward is dropped, unless the word is at the very start
             // (index 0), in which case the message is kept whole.
             int idx = note.IndexOf("Choices");
             if (idx > 0)
                 note = note.Substring(0, idx);
-            string part = row["line_name"].ToString();
             while (note.Length > 0) {
-                y -= 12;
-
-                if (colorRow)
-                    page.DrawingList.Add(new PdfRectangle(new PdfBounds(pageLeft - 4, y - 1, pageRight, 12), colorWhiteSmoke));
-
                 string val1 = note;
                 int NoteMax = 500;
                 // Cut at the first space at or after character 75; for example a space at offset 8
@@ -91,11 +96,7 @@ namespace PDFShopRpt {
                     NoteMax = val1.Substring(75).IndexOf(" ");
                     val1 = val1.Substring(0, NoteMax + 75);
                 }
-                writeOutlets(pageLeft, y, part, val1, "", "", "");
-
-                // The outline height is currentY - y, so it grows to wrap every line printed so
-                // far for this error.
-                page.DrawingList.Add(new PdfRectangle(new PdfBounds(pageLeft - 4, y - 1, pageRight, currentY - y), colorBlack, 0.5));
+                yield return val1;
 
                 // Messages of 75 characters or fewer keep NoteMax at 500, so this ends the loop
                 // after one line.
@@ -103,11 +104,7 @@ namespace PDFShopRpt {
                     break;
 
                 note = note.Substring(NoteMax + 75);
-                part = "";
             }
-            // Shading alternates per error, not per wrapped line.
-            colorRow = !colorRow;
-            return y;
         }
         private void writeOutlets(double x, double y, string v1, string v2 = "", string v3 = "", string v4 = "", string v5 = "") {
             // Text is drawn one point above the row's lower edge.
