@@ -207,16 +207,16 @@ namespace PDFShopRpt
 				// The schedule or category has just changed, so the piece counts for the group that ended are
 				// printed first, using the category, schedule and type saved from its last row,
 				// before the page break below.
-				if ((old_pipe_schedule != dr["pipe_schedule"].ToString() && old_pipe_schedule != "none")
-					|| (old_pipe_cat != dr["pipe_cat"].ToString() && old_pipe_cat != "none"))
+				bool groupEnded = (old_pipe_schedule != dr["pipe_schedule"].ToString() && old_pipe_schedule != "none")
+					|| (old_pipe_cat != dr["pipe_cat"].ToString() && old_pipe_cat != "none");
+				if (groupEnded)
 				{
 					printGroupPieces();
 				}
 
 				// Only a schedule or category change or a full page forces a break here; unlike the piece
 				// list, a change of type alone stays on the same page.
-				if (lineNo >= 43 || (old_pipe_schedule != dr["pipe_schedule"].ToString() && old_pipe_schedule != "none")
-					|| (old_pipe_cat != dr["pipe_cat"].ToString() && old_pipe_cat != "none"))
+				if (lineNo >= 43 || groupEnded)
 				{
 					lineNo = 1;
 					pageFooter(page);
