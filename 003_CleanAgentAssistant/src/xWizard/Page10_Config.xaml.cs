@@ -90,11 +90,8 @@ namespace xWizard
             // turn off events
             PlantData.changeSelectedContainerEvent -= new PlantData.changeSelectedContainerDelegate(Plant_changeSelectedContainerEvent);
 
+            // resume events: bindControls ends with eventsOn, which attaches this handler again
             bindControls();
-
-            // resume events
-            PlantData.changeSelectedContainerEvent -= new PlantData.changeSelectedContainerDelegate(Plant_changeSelectedContainerEvent);
-            PlantData.changeSelectedContainerEvent += new PlantData.changeSelectedContainerDelegate(Plant_changeSelectedContainerEvent);
         }
 
         /// <param name="agent"></param>
@@ -115,10 +112,6 @@ namespace xWizard
             bindControls();
 
             localize();
-
-            // resume events
-            ConfigData.configChangedEvent -= new ConfigData.configChangedEventDelegate(ConfigData_configChangedEvent);
-            ConfigData.configChangedEvent += new ConfigData.configChangedEventDelegate(ConfigData_configChangedEvent);
         }
 
         /// <summary>

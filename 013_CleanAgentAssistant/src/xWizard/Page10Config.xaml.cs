@@ -63,8 +63,6 @@ namespace xWizard
       // eventsOn, and writes made during binding must not re-enter this handler.
       PlantData.changeSelectedContainerEvent -= Plant_changeSelectedContainerEvent;
       bindControls();
-      PlantData.changeSelectedContainerEvent -= Plant_changeSelectedContainerEvent;
-      PlantData.changeSelectedContainerEvent += Plant_changeSelectedContainerEvent;
     }
     private void agentChanged(long agent)
     {
@@ -78,8 +76,6 @@ namespace xWizard
       ConfigData.configChangedEvent -= ConfigData_configChangedEvent;
       bindControls();
       localize();
-      ConfigData.configChangedEvent -= ConfigData_configChangedEvent;
-      ConfigData.configChangedEvent += ConfigData_configChangedEvent;
     }
 
     public void localize(string name = "")
