@@ -109,12 +109,10 @@ namespace vCalc.CleanAgentAssistant2.managers.Design3d {
             buildStartMap();
             // Without a pipe starting at node 0 there is no root to place nodes from, so nothing
             // is drawn.
-            if (!Nodes.ContainsKey(0)) {
-                Labels.Geometry = BitmapExtensions.ToBillboardImage3D(LabelsText, parent.EffectsManager, 2048, 2048, true);
-                return;
+            if (Nodes.ContainsKey(0)) {
+                followPipeNetwork();
+                setNozzles();
             }
-            followPipeNetwork();
-            setNozzles();
 
             Labels.Geometry = BitmapExtensions.ToBillboardImage3D(LabelsText, parent.EffectsManager, 2048, 2048, true);
         }
