@@ -1106,7 +1106,7 @@ namespace RevitCmdNameSpace
                             xDesignManagerData.table.vikingRevitElements.EndNode = nextNode;
                             if (additionalPipes != null)
                             {
-                                additionalPipes = additionalPipes.Select(p => new xPipe2(p.xyz, (Element)p.owner, nextNode, p.redraw)).ToList();
+                                additionalPipes.ForEach(p => p.startNode = nextNode);
                             }
                             nextNode++;
                         }
