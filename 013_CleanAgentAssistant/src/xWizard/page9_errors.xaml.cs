@@ -106,7 +106,7 @@ namespace xWizard
                 this.cbxZones.SelectedIndex = 0;
             }
             xDesignManagerData.table.selneRix.CurrentZoneId = (long)this.cbxZones.SelectedValue;
-            xDesignManagerData.table.selneRix.CurrentZoneName = System.Convert.ToString(this.cbxZones.SelectedItem.GetType().GetProperty("Value").GetValue(this.cbxZones.SelectedItem));
+            xDesignManagerData.table.selneRix.CurrentZoneName = ((System.Collections.Generic.KeyValuePair<long, string>)this.cbxZones.SelectedItem).Value ?? "";
 
             // The error list is re-read for the zone just stored in CurrentZoneId, so that id must
             // be set before this call.
