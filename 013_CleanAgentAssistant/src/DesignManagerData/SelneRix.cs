@@ -340,9 +340,7 @@ namespace DesignManagerData
                     if (table.systemConfig.currentAgentInfo.SystemType != eSystemType.OXEOPRO)
                     {
                         cmd.CommandText = "update Rohrnetz set NomPressure=60;";
-                        // ExecuteReader still runs the update statement; its result set is not
-                        // read.
-                        cmd.ExecuteReader().Close();
+                        cmd.ExecuteNonQuery();
                         zoneChangedPipeEvent?.Invoke("fixPressure");
 
                         return;
