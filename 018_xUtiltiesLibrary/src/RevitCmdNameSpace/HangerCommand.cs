@@ -745,7 +745,7 @@ namespace RevitCmdNameSpace
             }
             catch
             {
-                if (stsym.IsValidObject && stsym.HasStarted() && !stsym.HasEnded())
+                if (stsym.GetStatus() == TransactionStatus.Started)
                 {
                     stsym.RollBack();
                 }

@@ -112,9 +112,6 @@ namespace Autodesk.Revit.DB
         public TransactionStatus RollBack() => status = TransactionStatus.RolledBack;
 
         public TransactionStatus GetStatus() => status;
-        public bool IsValidObject => true;
-        public bool HasStarted() => status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
         public void Dispose() { }
     }
 
