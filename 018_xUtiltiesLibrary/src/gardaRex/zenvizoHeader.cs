@@ -40,7 +40,7 @@ namespace gardaRex {
         /// Walks up four parents: button, button panel, title bar panel, host panel, form. This
         /// only holds while the host panel sits directly on the form.
         /// </summary>
-        void btnClose_ClickCommon(object sender, System.EventArgs e)
+        static void btnClose_ClickCommon(object sender, System.EventArgs e)
         {
             ((Form)((Control)sender).Parent.Parent.Parent.Parent).Close();
         }
@@ -49,7 +49,7 @@ namespace gardaRex {
         /// Uses the same four-parent chain as the close handler, so the host panel must sit
         /// directly on the form.
         /// </summary>
-        void btnMin_ClickCommon(object sender, System.EventArgs e)
+        static void btnMin_ClickCommon(object sender, System.EventArgs e)
         {
             ((Form)((Control)sender).Parent.Parent.Parent.Parent).WindowState = FormWindowState.Minimized;
         }
@@ -59,28 +59,16 @@ namespace gardaRex {
             help.showHelp("https://www.google.com/search?q=" + Uri.EscapeDataString(title ?? ""), false);
         }
 
-        void wireCommon(Button b, Action<object, EventArgs> a)
+        public zenvizoHeader(Form f, Panel pan, string title) : this(f, pan, null, title, false, btnClose_ClickCommon, null, btnMin_ClickCommon)
         {
-            b.Click += new EventHandler(a);
-            b.Visible = true;
-        }
-
-        public zenvizoHeader(Form f, Panel pan, string title) : this(f, pan, null, title)
-        {
-            btnClose_Click = btnClose_ClickCommon;
+            // The help handler reads this header's title, so it is wired once the header exists.
             btnHelp_Click = btnHelp_ClickCommon;
-            btnMin_Click = btnMin_ClickCommon;
-            wireCommon(btnClose, btnClose_Click);
-            wireCommon(btnHelp, btnHelp_Click);
-            wireCommon(btnMin, btnMin_Click);
+            btnHelp.Click += new EventHandler(btnHelp_Click);
+            btnHelp.Visible = true;
         }
 
-        public zenvizoHeader(Form f, Panel pan, string title, Action<object, EventArgs> btnHelp_Click) : this(f, pan, null, title, false, null, btnHelp_Click)
+        public zenvizoHeader(Form f, Panel pan, string title, Action<object, EventArgs> btnHelp_Click) : this(f, pan, null, title, false, btnClose_ClickCommon, btnHelp_Click, btnMin_ClickCommon)
         {
-            btnClose_Click = btnClose_ClickCommon;
-            btnMin_Click = btnMin_ClickCommon;
-            wireCommon(btnClose, btnClose_Click);
-            wireCommon(btnMin, btnMin_Click);
         }
 
         /// <summary>
