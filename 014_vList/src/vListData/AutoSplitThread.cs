@@ -114,8 +114,8 @@ namespace vListData
         {
             var gid = (string)piece["gid"];
             var lineGid = (string)piece["line_gid"];
-            // Read again, as an earlier split on the line may have moved it up.
-            var pieceId = Convert.ToInt64(SqlUtils.executeScalar($"SELECT piece_id FROM threadPieces WHERE gid = '{SqlUtils.fixText(gid)}'", true));
+            // The line's pieces run from the last, so no earlier split has moved this one.
+            var pieceId = (long)piece["piece_id"];
             var totalLength = (double)piece["length"];
             var maxLength = (double)piece["max_length"];
             var componentGid = piece["component_part_gid"] as string ?? "";
