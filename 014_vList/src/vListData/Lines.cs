@@ -545,7 +545,6 @@ namespace vListData
 
 
             string q = "";
-            string oldGidComponent = "";
             string lineGid_ = "";
             long pieceId = 0;
             bool isWeldLine = TableName == weldLines.TableName;
@@ -575,10 +574,10 @@ namespace vListData
             //  read the Revit and add all pieces as pipe components
             foreach (var w in p.Pieces)
             {
-                // The line is looked up once a trace, when the pipe component first changes. A line
+                // The line is looked up once a trace, at the first pipe with a component. A line
                 // that already has this name is appended to, and numbering continues from its
                 // highest piece_id. For example, a max of 4 means the next piece is 5.
-                if (w.ComponentGid != oldGidComponent && lineGid_ == "")
+                if (w.ComponentGid != "" && lineGid_ == "")
                 {
 
                     DataTable dtLine = SqlUtils.read(
@@ -603,7 +602,6 @@ namespace vListData
                               "('" + lineGid_ + "','" + SqlUtils.fixText(lineName) + "','" + w.ElementId.ToString() + "' ); ";
                     }
 
-                    oldGidComponent = w.ComponentGid;
                     CurrentLineIdGid = lineGid_;
 
                 }
