@@ -1177,7 +1177,6 @@ namespace vList.ComponentManager
                         FilterContextMenu.Visibility = TreeContextMenu.Visibility = iconToolBar.Visibility = Visibility.Collapsed;
                         break;
                     }
-                    FilterContextMenu.Visibility= TreeContextMenu.Visibility = iconToolBar.Visibility = Visibility.Visible;
 
                     cmfAdd.Header = cmAdd.Header = btnAdd.ToolTip = res.Str("Add Subcategory ");
                     cmfDel.Header = cmDel.Header = btnDelete.ToolTip = res.Str("Delete Selected Subcategory ");
