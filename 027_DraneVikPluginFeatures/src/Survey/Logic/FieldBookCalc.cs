@@ -252,7 +252,7 @@ public static class FieldBookCalc
         if (differs.Count > 0)
             res.Warnings.Add($"{differs.Count} điểm lệch trên 1 m so với toạ độ cùng tên đã có trong tệp — nhiều khả năng trùng tên với điểm khác " +
                              $"(vd trạm đặt sau), kiểm lại tên: {string.Join(", ", differs.Select(d => d.Name).Distinct().Take(10))}" +
-                             (differs.Count > 10 ? "…" : "") + ".");
+                             (differs.Select(d => d.Name).Distinct().Count() > 10 ? "…" : "") + ".");
         return res;
     }
 
