@@ -337,8 +337,8 @@ namespace DraneVik.Plugin.Features.Survey.Logic
 
         public static List<SheetBlock> TrigSheet(TrigResult r)
         {
-            var legRows = r.Legs.Select(x => new[] { x.From + " → " + x.To, F(x.HorizF), F(x.Hf, 4), x.Hb is double hb ? F(hb, 4) : "",
-                x.DiffMm is double df ? $"{df:+0.0;-0.0}" : "", F(x.H, 4), r.Heights.FirstOrDefault(h => h.To == x.To).To is { } ? F(r.Heights.First(h => h.To == x.To).H) : "" }).ToList();
+            var legRows = r.Legs.Select((x, i) => new[] { x.From + " → " + x.To, F(x.HorizF), F(x.Hf, 4), x.Hb is double hb ? F(hb, 4) : "",
+                x.DiffMm is double df ? $"{df:+0.0;-0.0}" : "", F(x.H, 4), r.Heights.Count > i + 1 ? F(r.Heights[i + 1].H) : "" }).ToList();
 
             var rows = new List<string[]>
             {
