@@ -375,9 +375,9 @@ public static class MapFrame
                 // centred in the band.
                 string rot = two ? km + " " + m : m;
                 double rw = Width(rot, textH);
-                // The label's centre is half its width above the line, unless that would pass n1 −
-                // tick; then it moves below the line.
-                double ry = n + tick + rw / 2 > n1 - tick ? n - tick - rw / 2 : n + tick + rw / 2;
+                // The label's centre is half its width above the line, unless its upper end would
+                // pass n1 − tick; then it moves below the line.
+                double ry = n + tick + rw > n1 - tick ? n - tick - rw / 2 : n + tick + rw / 2;
                 Lbl(rot, e0 - band / 2, ry, textH, FrameAlign.Center, true, Math.PI / 2);
                 if (s.AllSides)
                     Lbl(rot, e1 + band / 2, ry, textH, FrameAlign.Center, true, Math.PI / 2);
