@@ -44,7 +44,10 @@ public static partial class PlanAdjust
                 // Near sits at the origin and far lies h metres north. The local pass reads mask
                 // bits after the amb already used globally.
                 var local = new Dictionary<string, NE> { [near] = new(0, 0), [far] = new(h, 0) }; int used = 0;
-                Propagate(local, obs, dist, ref used, mask >> amb);
+                Propagate(local, obs.Where(o => o.Kind != ObsKind.Azimuth).ToList(), dist, ref used, mask >> amb);
+                // Azimuths hold only in the grid frame, so they join the local pass only when it
+                // cannot reach two known points without them.
+                if (local.Count(kv => known.ContainsKey(kv.Key)) < 2) Propagate(local, obs, dist, ref used, mask >> amb);
                 var shared = local.Where(kv => known.ContainsKey(kv.Key)).Select(kv => new CommonPoint(kv.Key, kv.Value, known[kv.Key], true)).ToList();
                 // Helmert2D needs at least two points shared by both frames.
                 if (shared.Count < 2) continue;
