@@ -261,14 +261,26 @@ public static class RailProfile
             if (line.Trim().Length == 0 || t.StartsWith("#") || t.StartsWith("//") ||
                 line.StartsWith("sep=")) continue;
             // Each line picks its own delimiter in the order tab, semicolon, comma, then runs of
-            // spaces, so a line with any tab splits only on tabs.
+            // spaces, so a line with any tab splits only on tabs. Commas that only sit between
+            // digits inside space-separated cells are decimal marks, so such a line splits on spaces.
             string[] c = line.Contains('\t') ? TextSplit.SplitTrim(line, '\t', false)
                        : line.Contains(';') ? TextSplit.SplitTrim(line, ';', false)
-                       : line.Contains(',') ? TextSplit.SplitTrim(line, ',', false)
+                       : line.Contains(',') && !DecimalCommas(line) ? TextSplit.SplitTrim(line, ',', false)
                        : line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             rows.Add(c);
         }
         return rows;
+    }
+
+    private static bool DecimalCommas(string line)
+    {
+        var parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        return parts.Length > 1 && parts.All(p =>
+        {
+            int k = p.IndexOf(',');
+            return k < 0 || (p.LastIndexOf(',') == k && k > 0 && k < p.Length - 1 &&
+                             char.IsDigit(p[k - 1]) && char.IsDigit(p[k + 1]));
+        });
     }
 
     /// <summary>Đọc các dòng ô thành danh sách cọc; <paramref name="err"/> nhận các dòng
