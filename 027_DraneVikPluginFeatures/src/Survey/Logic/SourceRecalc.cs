@@ -363,10 +363,15 @@ public static class SourceRecalc
     public static HashSet<string> Produced(string bookName,
         IEnumerable<(string Name, string DocComment)> catalog)
     {
-        // Matches a case-insensitive prefix of the trimmed comment.
+        // Matches a case-insensitive prefix of the trimmed comment that ends at a word boundary.
         string mark = "Sổ đo " + bookName.Trim();
         return new HashSet<string>(catalog
-            .Where(c => c.DocComment.Trim().StartsWith(mark, StringComparison.OrdinalIgnoreCase))
+            .Where(c =>
+            {
+                string d = c.DocComment.Trim();
+                return d.StartsWith(mark, StringComparison.OrdinalIgnoreCase)
+                    && (d.Length == mark.Length || !char.IsLetterOrDigit(d[mark.Length]));
+            })
             .Select(c => c.Name), StringComparer.OrdinalIgnoreCase);
     }
 
