@@ -146,8 +146,8 @@ public static class TunnelDrive
                 double off = (d.N * (p.E - a.E) - d.E * (p.N - a.N)) / len;
                 // The chainage uses the clamped fraction, so a point beyond the extended first or
                 // last leg gets a negative chainage or one greater than the axis length. Inside is
-                // false only when the unclamped fraction of an end leg falls outside [0, 1].
-                best = new AxisProjection(c[i] + fClamped * len, off, i, foot, SurveyMath.Azimuth(a, b), f0 >= -1e-9 && f0 <= 1 + 1e-9 || (i != 0 && i + 2 != axis.Count));
+                // false only when the unclamped fraction of an end leg falls beyond that end of the axis.
+                best = new AxisProjection(c[i] + fClamped * len, off, i, foot, SurveyMath.Azimuth(a, b), !(i == 0 && f0 < -1e-9 || i + 2 == axis.Count && f0 > 1 + 1e-9));
             }
         }
         return best ?? throw new ArgumentException("Trục thiết kế suy biến (các đỉnh trùng nhau).");
