@@ -46,10 +46,10 @@ namespace DraneVik.Plugin.Features.Survey
                     else if (e is Polyline || e is Polyline2d || e is Polyline3d)
                     {
                         var verts = SurfaceToolCommands.Vertices(tr, e).Item1;
-                        // Length is measured in XY only, so a vertical polyline also counts as
-                        // zero length. For example, (0,0,0)→(0,0,5) with tol 0.01 sums to 0. A
+                        // Length is measured in 3D, as for lines, so a vertical polyline keeps
+                        // its length. For example, (0,0,0)→(0,0,5) with tol 0.01 sums to 5. A
                         // path with fewer than two vertices is always treated as zero length.
-                        if (verts.Count < 2 || verts.Zip(verts.Skip(1), (p, q) => Math.Sqrt((p.X - q.X) * (p.X - q.X) + (p.Y - q.Y) * (p.Y - q.Y))).Sum() <= tol) { zeroLen.Add(id); continue; }
+                        if (verts.Count < 2 || verts.Zip(verts.Skip(1), (p, q) => Math.Sqrt((p.X - q.X) * (p.X - q.X) + (p.Y - q.Y) * (p.Y - q.Y) + (p.Z - q.Z) * (p.Z - q.Z))).Sum() <= tol) { zeroLen.Add(id); continue; }
                         // map-safe: không bulge, đếm đỉnh bị gỡ
                         var nv = verts.ToList();
                         // Works on a copy, so verts stays intact, and only the removed count is
@@ -228,13 +228,15 @@ namespace DraneVik.Plugin.Features.Survey
                 var (pts, closed) = SurfaceToolCommands.Vertices(tr, ent);
                 // Rejects paths too short to define a direction.
                 if (pts.Count < 2) throw new UserException("Đường cần ít nhất 2 đỉnh.");
-                // Finds the segment whose XY midpoint is nearest the picked point. For example,
+                // Finds the segment nearest the picked point in XY. For example,
                 // with (0,0),(10,0),(10,10) and a click at (5,3), the squared distances are 9 and
-                // 29, so from=0.
+                // 25, so from=0.
                 int from = 0; double best = double.MaxValue;
                 for (int i = 0; i + 1 < pts.Count; i++)
                 {
-                    double mx = (pts[i].X + pts[i + 1].X) / 2, my = (pts[i].Y + pts[i + 1].Y) / 2;
+                    double ex = pts[i + 1].X - pts[i].X, ey = pts[i + 1].Y - pts[i].Y, l2 = ex * ex + ey * ey;
+                    double t = l2 > 0 ? Math.Max(0, Math.Min(1, ((side.Item1 - pts[i].X) * ex + (side.Item2 - pts[i].Y) * ey) / l2)) : 0;
+                    double mx = pts[i].X + t * ex, my = pts[i].Y + t * ey;
                     double dd = (mx - side.Item1) * (mx - side.Item1) + (my - side.Item2) * (my - side.Item2);
                     if (dd < best) { best = dd; from = i; }
                 }
