@@ -234,7 +234,7 @@ namespace DraneVik.Plugin.Features.Survey
                 foreach (var e in epochs)
                 {
                     var o2 = e.Obs.FirstOrDefault(o => string.Equals(o.Point, g.Key, StringComparison.OrdinalIgnoreCase));
-                    if (o2 == null || e.Date <= epochs[0].Date) continue;
+                    if (o2 == null || ReferenceEquals(o2, first)) continue;
                     // Offsets from the origin are scaled by the exaggeration. With origin E =
                     // 1000, a later E = 1000.012 and exaggeration 500, the vertex lands at E =
                     // 1006.
