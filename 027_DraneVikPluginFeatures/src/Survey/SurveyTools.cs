@@ -225,6 +225,8 @@ public static class SurveyTools
         // Counts the suffix last used per read name, case-insensitively, so "a1" and "A1" count as
         // repeats.
         var used = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        // Names already given in this read, so a suffixed name cannot repeat a later label.
+        var assigned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var toAdd = new List<ControlPoint>();
         int renamed = 0, kept = 0;
         foreach (var f in found)
@@ -235,12 +237,14 @@ public static class SurveyTools
             // Example: reads A1, A1, A1 with A1_2 already catalogued: the first stays A1 (count
             // 1), the second tries A1_2, finds it taken and becomes A1_3, and the third continues
             // from 3 to A1_4.
-            if (used.TryGetValue(name, out var n))
+            var n = used.TryGetValue(name, out var c) ? c : assigned.Contains(name) ? 1 : 0;
+            if (n > 0)
             {
-                do name = $"{f.Name}_{++n}"; while (taken.Contains(name));
+                do name = $"{f.Name}_{++n}"; while (taken.Contains(name) || assigned.Contains(name));
                 used[f.Name] = n; renamed++;
             }
             else used[name] = 1;
+            assigned.Add(name);
             toAdd.Add(new ControlPoint
             {
                 Name = name, N = f.N, E = f.E, H = f.H,
