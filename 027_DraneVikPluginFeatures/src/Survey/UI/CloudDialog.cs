@@ -87,6 +87,10 @@ public sealed class CloudDialog : Window
         _spike.Text = GridKit.S(s.Spike);
         _every.Text = s.Every.ToString();
         _ground.IsChecked = s.GroundOnly;
+        foreach (var tb in new[] { _cell, _zmin, _zmax, _spike, _every }) tb.TextChanged += (_, _) => Result = null;
+        _mode.SelectionChanged += (_, _) => Result = null;
+        _ground.Checked += (_, _) => Result = null;
+        _ground.Unchecked += (_, _) => Result = null;
         var source = new StackPanel { Margin = new Thickness(0, 0, 0, 6) };
         source.Children.Add(DialogKit.Hint(
             "Đọc LAS 1.0 – 1.4 và XYZ / TXT / CSV (X = Đông, Y = Bắc, Z). LAZ (nén) và E57 chưa đọc — giải nén / xuất sang LAS bằng phần mềm miễn phí. Đọc theo khối, không nạp cả tệp vào bộ nhớ. Mỗi ô lưới giữ 1 điểm; \"thấp nhất\" + lọc nhô cho bề mặt đất (bỏ cây, thiết bị). Kết quả: POINT trên layer TD-SCAN_<tên> + bề mặt Lộ thiên cùng tên (dùng ngay cho mặt cắt, khối lượng)."));
@@ -97,7 +101,7 @@ public sealed class CloudDialog : Window
             DialogKit.Label("   Lọc nhô > "), _spike, DialogKit.Label(" m (trống = không lọc)"), _ground));
         source.Children.Add(GridKit.Wrap(
             GridKit.Btn("Chọn ranh giới (polyline)…", () => { if (Collect()) Done(CloudAction.PickBoundary); }),
-            GridKit.Btn("Bỏ ranh giới", () => { s.Boundary = new(); _info.Text = "Đã bỏ ranh giới."; })));
+            GridKit.Btn("Bỏ ranh giới", () => { s.Boundary = new(); Result = null; _info.Text = "Đã bỏ ranh giới."; })));
         source.Children.Add(_info);
         var (undo, foot, status) = Td4Kit.Foot(this, "td.dammay");
         _status = status;
