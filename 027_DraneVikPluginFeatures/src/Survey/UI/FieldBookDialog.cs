@@ -792,9 +792,9 @@ public sealed class FieldBookDialog : Window
             ControlPointFile.Write(dlg.FileName, pts);
             Say($"Đã xuất {_res.Details.Count} điểm → {IOPath.GetFileName(dlg.FileName)}.");
         }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            // Only IOException is caught here; any other exception propagates.
+            // Only IOException and UnauthorizedAccessException are caught here; any other exception propagates.
             Say("Không ghi được: " + e.Message);
         }
     }
