@@ -114,6 +114,7 @@ internal static class GridKit
                 g.CommitEdit(DataGridEditingUnit.Row, true);
                 // DisplayIndex can be -1, so it is clamped to the first column.
                 int start = Math.Max(0, g.CurrentCell.Column?.DisplayIndex ?? 0);
+                var cols = g.Columns.OrderBy(x => x.DisplayIndex).ToList();
                 // Starting on the placeholder or on an unknown item makes the paste begin at the
                 // end, appending rows.
                 int r0 = g.CurrentCell.Item is T a ? rows.IndexOf(a) : rows.Count;
@@ -125,14 +126,14 @@ internal static class GridKit
                 for (int li = 0; li < lines.Count; li++)
                 {
                     // Appending relies on T having a parameterless constructor.
-                    if (r0 + li >= rows.Count) rows.Add(Activator.CreateInstance<T>());
+                    if (r0 + li >= rows.Count) { if (!g.CanUserAddRows) break; rows.Add(Activator.CreateInstance<T>()); }
                     var row = rows[r0 + li];
                     var vals = lines[li].Split('\t');
                     // Only writable string properties behind editable text columns receive values.
                     // The read-only check runs at paste time, so columns made read-only after
                     // Table returns are skipped too.
                     for (int c = 0; c < vals.Length && start + c < g.Columns.Count; c++)
-                        if (g.Columns[start + c] is DataGridTextColumn tc && !tc.IsReadOnly && tc.Binding is Binding b
+                        if (cols[start + c] is DataGridTextColumn tc && !tc.IsReadOnly && tc.Binding is Binding b
                             && typeof(T).GetProperty(b.Path.Path) is { } p && p.CanWrite && p.PropertyType == typeof(string))
                             p.SetValue(row, vals[c].Trim());
                 }
