@@ -506,6 +506,7 @@ public sealed class LongwallDialog : Window
         if (MessageBox.Show(this, $"Xóa lần đo ngày {_survey.Date} của lò chợ \"{_face.Name}\"? " +
                 "(hình đã vẽ của lần đo này cũng bị xóa khi bấm Lưu / Vẽ)",
                 "ZALDELIA CAD", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+        Commit();
         _face.Surveys.Remove(_survey);
         if (_face.Surveys.Count == 0) _face.Surveys.Add(new LongwallSurvey());
         _survey = _face.Surveys.OrderByDescending(s => s.Saved).First();
