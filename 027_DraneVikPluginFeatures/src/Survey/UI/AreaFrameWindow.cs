@@ -831,7 +831,7 @@ public sealed class AreaFrameWindow : Window
         {
             AreaFramePresets.Put(name, s);
         }
-        catch (ArgumentException ex)
+        catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {
             _status.Text = ex.Message;
             return;
@@ -849,9 +849,17 @@ public sealed class AreaFrameWindow : Window
             return;
         // Remove returns false for any name missing from the user file, which covers every
         // built-in.
-        _status.Text = AreaFramePresets.Remove(preset.Name)
-            ? "Đã xóa mẫu \"" + preset.Name + "\"."
-            : "Mẫu có sẵn không xóa được.";
+        try
+        {
+            _status.Text = AreaFramePresets.Remove(preset.Name)
+                ? "Đã xóa mẫu \"" + preset.Name + "\"."
+                : "Mẫu có sẵn không xóa được.";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            _status.Text = ex.Message;
+            return;
+        }
         _presetsLoad();
     }
 

@@ -164,7 +164,7 @@ public static class AreaFramePresets
                     ?.ToList() ?? [];
         }
         catch (Exception ex) when
-            (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or TypeInitializationException)
+            (ex is FileNotFoundException or DirectoryNotFoundException)
         {
             return [];
         }
