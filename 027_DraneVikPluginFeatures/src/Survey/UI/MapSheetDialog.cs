@@ -136,8 +136,9 @@ public sealed class MapSheetDialog : Window
         feet.Children.Add(Td4Kit.Primary("Vẽ khung các mảnh đã chọn", () =>
         {
             // Draw closes the dialog only when at least one row is ticked.
-            if (Collect() && Chosen.Count > 0) Done(SheetAction.Draw);
-            else if (Chosen.Count == 0) _status.Text = "Chưa chọn mảnh nào.";
+            if (!Collect()) return;
+            if (Chosen.Count > 0) Done(SheetAction.Draw);
+            else _status.Text = "Chưa chọn mảnh nào.";
         }));
         feet.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
 
@@ -191,7 +192,7 @@ public sealed class MapSheetDialog : Window
     {
         var b = new List<string>();
         double size = GridKit.Num(_size.Text, "Cạnh mảnh", b) ?? 500;
-        if (b.Count > 0) { _status.Text = string.Join("; ", b); return false; }
+        if (b.Count > 0 || size <= 0) { _status.Text = b.Count > 0 ? string.Join("; ", b) : "Cạnh mảnh không hợp lệ."; return false; }
         _s.Scale = _scale.SelectedItem is string t ? int.Parse(t.Substring(2)) : 1000;
         _s.Size = size; _s.Grid = _grid.IsChecked == true; _s.Index = _index.IsChecked == true;
         // Off is replaced as a whole, so unticked names from an earlier area are dropped.
