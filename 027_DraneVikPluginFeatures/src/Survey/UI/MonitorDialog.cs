@@ -15,6 +15,7 @@ using DraneVik.Plugin.Features.OpenPit.Logic;
 using DraneVik.Plugin.Features.Survey.Logic;
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -159,7 +160,13 @@ public sealed class MonitorDialog : Window
     private void Done(MonitorAction a) { _action = a; DialogResult = true; }
 
     /// <summary>Dòng đọc của bảng chu kỳ.</summary>
-    public sealed class EpochRow { public string Date { get; set; } = ""; public string Note { get; set; } = ""; public string Count { get; set; } = ""; }
+    public sealed class EpochRow : INotifyPropertyChanged
+    {
+        private string _count = "";
+        public string Date { get; set; } = ""; public string Note { get; set; } = "";
+        public string Count { get => _count; set { _count = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Count))); } }
+        public event PropertyChangedEventHandler? PropertyChanged;
+    }
 
     /// <summary>Dòng bảng dịch chuyển.</summary>
     public sealed record DispRow(string Point, string Date, string Xi, string Eta, string B, string Az, string Dip, string V, string TotalB, string Level);
@@ -207,8 +214,8 @@ public sealed class MonitorDialog : Window
         // Re-selecting the same row must not reload the grid, which would discard unsaved edits.
         if (i == _cur) return;
         // When the current grid has bad numbers, the switch is refused, _cur and _obs keep the old
-        // epoch, and the status shows the errors.
-        if (!CommitObs()) return;
+        // epoch, the grid selection returns to that epoch, and the status shows the errors.
+        if (!CommitObs()) { _epGrid.SelectedIndex = _cur; return; }
         _cur = i;
         _obs.Clear();
         if (i < 0 || i >= _p.Epochs.Count) return;
