@@ -242,7 +242,6 @@ public sealed class SourceDialog : Window
         var recalc = Btn("Tính lại / xem trước", Recompute, "Tính lại toạ độ, cao độ điểm cos theo sổ + các sửa + danh mục mốc hiện tại; chưa đổi bản vẽ.");
         var excel = Btn("Xuất Excel…", ExportExcel, "Bảng tính lại (cũ → mới, Δ, ghi chú), trạm, nhật ký, căn cứ.");
         var close = new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(6, 0, 0, 0) };
-        close.Click += (_, _) => Close();
         // Inserting at 0, 1 and 2 puts the reference, recompute and export buttons before Apply;
         // Close goes at the end.
         okRow.Children.Insert(0, ReferenceWindow.Button(ReferenceWindow.Attach(this, "td.nguondo")));
@@ -988,7 +987,8 @@ public sealed class SourceDialog : Window
     {
         if (_cur is null) return;
         var n = _links.Count(l => l.Link.BookId == _cur.Id);
-        if (!Dialogs.Ask($"Xóa sổ \"{_cur.Name}\" khỏi bản vẽ?\n\n{n} điểm cos của sổ giữ nguyên vị trí và cao độ, thành điểm không có nguồn đo (không tính lại được nữa)."))
+        if (!Dialogs.Ask($"Xóa sổ \"{_cur.Name}\" khỏi bản vẽ?\n\n{n} điểm cos của sổ giữ nguyên vị trí và cao độ, thành điểm không có nguồn đo (không tính lại được nữa)."
+            + (Pending() ? "\n\nCó sửa chưa áp dụng (mọi sổ, toạ độ trạm) — các sửa này sẽ bị bỏ." : "")))
             return;
         var db = _doc.Database;
         using (_doc.LockDocument())
