@@ -439,6 +439,8 @@ namespace DraneVik.Plugin.Features.Tables.Logic
             private readonly string s;
             private readonly Func<int, int, CellValue> _cell;
             private int _i;
+            /// <summary>True while parsing an IF branch that is not chosen: it is read but not evaluated.</summary>
+            private bool _dry;
             public Parser(string text, Func<int, int, CellValue> cell) { s = text; _cell = cell; }
 
             /// <summary>
@@ -510,7 +512,7 @@ namespace DraneVik.Plugin.Features.Tables.Logic
                     {
                         var d = Power();
                         // Any divisor smaller than 1e-300 in magnitude counts as zero.
-                        if (Math.Abs(d) < 1e-300) throw new FormulaException("#DIV/0!", "chia cho 0");
+                        if (!_dry && Math.Abs(d) < 1e-300) throw new FormulaException("#DIV/0!", "chia cho 0");
                         v /= d;
                     }
                     else return v;
@@ -588,6 +590,7 @@ namespace DraneVik.Plugin.Features.Tables.Logic
                         // are read only inside Arg.
                         if (PeekRange())
                             throw new FormulaException("#VALUE!", "vùng " + word + ":… chỉ dùng trong hàm (vd SUM)");
+                        if (_dry) return 0;
                         var v = _cell(r, col);
                         if (v.IsText) throw new FormulaException("#VALUE!", "ô " + word.Replace("$", "") + " là chữ, không phải số");
                         // A blank cell yields 0 as a single operand.
@@ -653,6 +656,7 @@ namespace DraneVik.Plugin.Features.Tables.Logic
                     for (int r = Math.Min(r1, r2); r <= Math.Max(r1, r2); r++)
                         for (int c = Math.Min(c1, c2); c <= Math.Max(c1, c2); c++)
                         {
+                            if (_dry) continue;
                             var v = _cell(r, c);
                             // Unlike a single operand, a text cell inside a range does not raise
                             // an error; it is skipped like a blank.
@@ -687,6 +691,7 @@ namespace DraneVik.Plugin.Features.Tables.Logic
                 // values rather than flattened lists.
                 if (name == "IF") return If();
                 var args = Args();
+                if (_dry && Functions.Contains(name)) return 0;
                 // All arguments are flattened into one list: SUM(A1:A3, 5) adds the numeric cells
                 // and 5.
                 var all = args.SelectMany(a => a).ToList();
@@ -751,15 +756,18 @@ namespace DraneVik.Plugin.Features.Tables.Logic
                 // condition.
                 var cond = Compare();
                 if (!Eat(",") && !Eat(";")) throw new FormulaException("#VALUE!", "IF thiếu đối số");
+                bool take = Math.Abs(cond) > 1e-12;
+                var outer = _dry;
+                _dry = outer || !take;
                 var thenV = Compare();
+                _dry = outer;
                 double elseV = 0;
                 // A missing else branch gives 0.
-                if (Eat(",") || Eat(";")) elseV = Compare();
+                if (Eat(",") || Eat(";")) { _dry = outer || take; elseV = Compare(); _dry = outer; }
                 if (!Eat(")")) throw new FormulaException("#VALUE!", "IF thiếu dấu đóng ngoặc");
-                // Any value further than 1e-12 from zero counts as true. Both branches are parsed
-                // and therefore evaluated before the choice, so an error in either one ends the
-                // whole formula.
-                return Math.Abs(cond) > 1e-12 ? thenV : elseV;
+                // Any value further than 1e-12 from zero counts as true. Both branches are parsed,
+                // but only the chosen one is evaluated, so a value error in the other is ignored.
+                return take ? thenV : elseV;
             }
         }
     }
