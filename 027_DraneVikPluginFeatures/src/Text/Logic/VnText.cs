@@ -350,6 +350,8 @@ namespace DraneVik.Plugin.Features.Text.Logic
         private static char StripMark(char c)
         {
             if (c < 128) return c;
+            // Half of a surrogate pair cannot be normalized alone and is returned as it is.
+            if (char.IsSurrogate(c)) return c;
             // đ and Đ are handled separately because they have no canonical decomposition.
             if (c == 'đ') return 'd';
             if (c == 'Đ') return 'D';
