@@ -402,7 +402,7 @@ namespace DraneVik.Plugin.Features.Text
                 ObliquingAngle = src.ObliquingAngle, FlagBits = src.FlagBits,
                 Font = src.Font, Annotative = src.Annotative
             };
-            table.UpgradeOpen();
+            if (!table.IsWriteEnabled) table.UpgradeOpen();
             var id = table.Add(ts);
             tr.AddNewlyCreatedDBObject(ts, true);
             SetFont(ts, sc);
