@@ -80,9 +80,10 @@ internal static class CurveToolService
                 tr.AddNewlyCreatedDBObject(produced, true);
                 if (s.DeleteSource)
                 {
-                    // The source was opened for read, so it must be upgraded before Erase.
-                    crv.UpgradeOpen();
-                    crv.Erase();
+                    // The source was opened for read, so it is reopened for write, on a locked layer
+                    // too, before Erase.
+                    var srcW = tr.GetObject(crv.ObjectId, OpenMode.ForWrite, false, true);
+                    srcW.Erase();
                 }
 
                 n++;
