@@ -131,13 +131,15 @@ public static class DuplicateService
                     break;
                 case Polyline pl:
                     kind = "đường";
-                    // Bulges are kept next to vertices. Widths are folded into one total, e.g. a
-                    // vertex with start and end width 0.5 and another with 0 and 0 give wid = 1.0.
+                    // Bulges are kept next to vertices. Widths are added per vertex and also folded
+                    // into one total, e.g. a vertex with start and end width 0.5 and another with 0
+                    // and 0 give wid = 1.0.
                     var v = new List<P3>(pl.NumberOfVertices); var b = new List<double>(pl.NumberOfVertices);
                     var wid = 0.0;
                     for (var i = 0; i < pl.NumberOfVertices; i++)
                     {
                         v.Add(P(pl.GetPoint3dAt(i))); b.Add(pl.GetBulgeAt(i)); wid += pl.GetStartWidthAt(i) + pl.GetEndWidthAt(i);
+                        c.L(pl.GetStartWidthAt(i)).L(pl.GetEndWidthAt(i));
                     }
                     // bề rộng + plinegen là nét nhìn thấy; trùng tọa độ mà khác thì không xóa
                     c.V(pl.Normal.X, pl.Normal.Y, pl.Normal.Z).L(wid).L(pl.Thickness).S(pl.Plinegen.ToString()).Poly(v, b, pl.Closed);
@@ -152,6 +154,7 @@ public static class DuplicateService
                         // reports the polyline as unreadable.
                         var vx = (Vertex2d)tr.GetObject(vid, OpenMode.ForRead);
                         v2.Add(P(vx.Position)); b2.Add(vx.Bulge); w2 += vx.StartWidth + vx.EndWidth;
+                        c.L(vx.StartWidth).L(vx.EndWidth);
                     }
                     c.S(p2.PolyType.ToString()).V(p2.Normal.X, p2.Normal.Y, p2.Normal.Z).L(w2).L(p2.Thickness)
                      .Poly(v2, b2, p2.Closed);
