@@ -113,7 +113,7 @@ internal static class LineLabelService
         // An empty or whitespace layer setting falls back to the default label layer.
         string layer = string.IsNullOrWhiteSpace(s.Layer) ? "GC-NHAN_DUONG" : s.Layer.Trim();
 
-        if (s.Mask == LabelMask.None)
+        if (s.Mask != LabelMask.None)
         {
             // MTEXT: co giãn chiều ngang bằng mã \W khi tỉ lệ khác 1
             bool halfHoriz = Math.Abs(width - 1.0) > 1e-6 && width > 0.1 && width < 5.0;
