@@ -144,14 +144,26 @@ namespace DraneVik.Plugin.Features.Utilities.Logic
         public static void Remember(IEnumerable<MaterialRow> rows,
             IDictionary<string, MaterialAlias> aliases, string defaultUnit)
         {
+            // The rows show the aliases as they were before this call, so the bare-block alias is
+            // read from a copy that the loop below does not change.
+            var shown = new Dictionary<string, MaterialAlias>(aliases, StringComparer.OrdinalIgnoreCase);
             foreach (MaterialRow r in rows)
             {
-                // A row is remembered only when its trimmed name differs from the generated one or
-                // its trimmed unit differs from defaultUnit. The unchanged part is stored empty,
-                // so Group falls back for that field separately.
+                // A row is remembered only when its trimmed name or unit differs from what Group
+                // would show without it: the bare-block alias's when there is one, else the
+                // generated name and defaultUnit. The unchanged part is stored empty, so Group falls
+                // back for that field separately.
                 string auto = AutoDisplay(r.Block, r.Key);
+                string autoUnit = defaultUnit;
+                if (r.Key.Length > 0 && shown.TryGetValue(r.Block, out MaterialAlias bare))
+                {
+                    if (bare is { Display.Length: > 0 })
+                        auto = bare.Display + " - " + r.Key;
+                    if (bare is { Unit.Length: > 0 })
+                        autoUnit = bare.Unit;
+                }
                 bool display = r.Display.Trim().Length > 0 && r.Display.Trim() != auto;
-                bool unit = r.Unit.Trim().Length > 0 && r.Unit.Trim() != defaultUnit;
+                bool unit = r.Unit.Trim().Length > 0 && r.Unit.Trim() != autoUnit;
                 string k = AliasKey(r.Block, r.Key);
                 // Rows that match the defaults leave any existing entry for their key as it is;
                 // nothing is removed here.
