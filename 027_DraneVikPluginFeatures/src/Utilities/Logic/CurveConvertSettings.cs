@@ -27,9 +27,9 @@ namespace DraneVik.Plugin.Features.Utilities.Logic
                 return "Sai số phải dương.";
             if ((Mode == CurveConvertMode.ArcToSegments || Mode == CurveConvertMode.Poly2dTo3d) && !(ArcValue > 0))
                 return "Thông số chia cung phải dương.";
-            // The segment limit applies in every Mode, so ArcValue 20000 with ArcMode Count fails
-            // even in ThroughPoints mode.
-            if (ArcMode == ArcSplitMode.Count && ArcValue > 10000)
+            // The segment limit applies only in the Modes that use ArcValue.
+            if ((Mode == CurveConvertMode.ArcToSegments || Mode == CurveConvertMode.Poly2dTo3d)
+                && ArcMode == ArcSplitMode.Count && ArcValue > 10000)
                 return "Số đoạn mỗi cung tối đa 10 000.";
             // SmoothSegments is range-checked only in ThroughPoints mode.
             if (Mode == CurveConvertMode.ThroughPoints
