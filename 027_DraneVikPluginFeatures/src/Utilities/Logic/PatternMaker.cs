@@ -100,8 +100,10 @@ public static class PatternMaker
     // Trả (0,0) nếu không tìm được.
     public static (int a, int b) Ratio(double fx, double fy, double tolDeg, double angle, double w, double h)
     {
-        if (Math.Abs(fy) < 1e-12) return (1, 0);
-        if (Math.Abs(fx) < 1e-12) return (0, 1);
+        double tolRad = tolDeg * Math.PI / 180.0;
+        if (Math.Abs(fy) < 1e-12 || Math.Abs(angle) <= tolRad) return (1, 0);
+        if (Math.Abs(Math.PI - angle) <= tolRad) return (-1, 0);
+        if (Math.Abs(fx) < 1e-12 || Math.Abs(angle - Math.PI / 2) <= tolRad) return (0, 1);
         // Only the sign of fx matters here. The axis-aligned cases have already returned, so pa
         // and pb both start at 1.
         int sgn = fx > 0 ? 1 : -1;
@@ -301,7 +303,7 @@ public static class PatternMaker
             {
                 // Since |h + u| = 2·cos(θ/2), d / (q2/2) is the mitre distance. The path
                 // (0,0)→(1,0)→(1,1) with d = 0.1 gives q2 = √2 and the corner (0.9, 0.1).
-                double len = d / (q2 / 2.0);
+                double len = (h.x == 0 && h.y == 0) || (u.x == 0 && u.y == 0) ? d : d / (q2 / 2.0);
                 res.Add((p.Item1 + sx / q2 * len, p.Item2 + sy / q2 * len));
             }
         }
