@@ -146,7 +146,7 @@ internal static class NumberingService
         using var tr = db.TransactionManager.StartTransaction();
         // The object is opened for write even on a locked layer. An object that has since been
         // erased is skipped, so undoing twice does nothing.
-        DBObject o = tr.GetObject(d.Id, OpenMode.ForWrite, false, true);
+        DBObject o = tr.GetObject(d.Id, OpenMode.ForWrite, true, true);
         if (o is not null && !o.IsErased)
         {
             if (d.Created) o.Erase();
@@ -305,7 +305,7 @@ internal static class NumberingService
         foreach (NumberMark m in marks)
         {
             Point3d? at = m.At;
-            if (at is null && tr.GetObject(m.Text, OpenMode.ForRead, false, true) is Entity te
+            if (at is null && tr.GetObject(m.Text, OpenMode.ForRead, true, true) is Entity te
                 && !te.IsErased)
             {
                 // A DBText uses Position only for BaseLeft justification and AlignmentPoint for
