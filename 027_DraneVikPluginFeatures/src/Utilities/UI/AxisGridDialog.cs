@@ -131,10 +131,10 @@ public sealed class AxisGridDialog : Window
 
     private void Preview()
     {
-        // If any size field is invalid, Read returns null and the preview falls back to Result, so
-        // labels still update mid-edit. The lines below then write the current text into that
-        // object.
-        var s = Read(null) ?? Result;
+        // If any size field is invalid, Read returns null and the preview falls back to a new
+        // settings object, so labels still update mid-edit. The lines below then write the current
+        // text into that object.
+        var s = Read(null) ?? new AxisGridSettings();
         // Untrimmed text is used here, unlike Read, so the preview follows exactly what is typed.
         s.SpacingX = _sx.Text; s.SpacingY = _sy.Text;
         s.FirstNumber = _first1.Text; s.FirstLetter = _firstA.Text;
