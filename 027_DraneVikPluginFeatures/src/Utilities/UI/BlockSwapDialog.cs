@@ -23,8 +23,8 @@ public sealed class BlockSwapDialog : Window
 {
     public BlockSwapSettings Result { get; private set; } = null!;
     /// <summary>
-    /// Assigned only by the browse handler and never cleared inside the dialog. While it is
-    /// non-null, Ok skips the check that the new block already exists.
+    /// Assigned by the browse handler and cleared by Ok when the new block name no longer matches
+    /// the file name. While it is non-null, Ok skips the check that the new block already exists.
     /// </summary>
     public string? ImportPath { get; private set; }
 
@@ -105,6 +105,10 @@ public sealed class BlockSwapDialog : Window
         if (targets.Count == 0) { status.Text = "Chọn block cần thay (hoặc gõ mẫu tên)."; return false; }
         string newBlock = _new.Text.Trim();
         if (newBlock.Length == 0) { status.Text = "Chọn block mới."; return false; }
+        if (ImportPath is not null && !string.Equals(Path.GetFileNameWithoutExtension(ImportPath), newBlock, StringComparison.OrdinalIgnoreCase))
+        {
+            ImportPath = null;
+        }
         // Without an imported file, the new name must match a block in the list, ignoring case.
         if (ImportPath is null && !_names.Contains(newBlock, StringComparer.OrdinalIgnoreCase))
         {
