@@ -167,13 +167,14 @@ namespace DraneVik.Plugin.Features.Utilities.UI
             // Handlers are attached only after the controls have been filled from the settings, so
             // that loading triggered none of them. This is why Sync and Preview are called once by
             // hand below.
-            foreach (var box in new[] { _prefix, _suffix, _start, _step })
+            foreach (var box in new[] { _prefix, _suffix, _start, _step, _height })
                 box.TextChanged += (_, _) => Preview();
             _digits.SelectionChanged += (_, _) => Preview();
+            _tag.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => Preview()));
             // Only Checked is needed: checking one radio in the group unchecks the others, and the
             // newly checked one always raises Checked.
             foreach (var r in new[] { _new, _edit, _attr })
-                r.Checked += (_, _) => Sync();
+                r.Checked += (_, _) => { Sync(); Preview(); };
             Sync();
             Preview();
             UKit.Frame(this, body, "Bắt đầu", Ok);
