@@ -122,7 +122,7 @@ namespace vCalc
 
         private void MainWindow_StateChanged(object sender, EventArgs e)
         {
-            isMinimized = this.WindowState != WindowState.Minimized;
+            isMinimized = this.WindowState == WindowState.Minimized;
         }
 
         private void MainWindow_Drop(object sender, DragEventArgs e)
@@ -198,6 +198,7 @@ namespace vCalc
         {
             imgShowMe.Visibility = Visibility.Collapsed;
             imgShowURL.Visibility = Visibility.Collapsed;
+            imgShowMe.MouseUp -= new MouseButtonEventHandler(ShowMe_MouseUp);
             lblMessage.MouseUp -= new MouseButtonEventHandler(ShowMe_MouseUp);
             imgShowURL.MouseUp -= imgShowURL_MouseUp;
             // Handlers are detached above before being attached here, so repeated messages do not
