@@ -199,7 +199,7 @@ namespace vCalc.Managers
 
         private void MergeApply_mergeApplyEvent(string actionName)
         {
-            Category_categoryChangedEvent(actionName, "delete");
+            Category_categoryChangedEvent("delete", actionName);
         }
 
         private void BtnMerge_Click(object sender, EventArgs e)
@@ -452,6 +452,18 @@ namespace vCalc.Managers
         {
             Hide();
             MainWindow.componentManagerWindow = null;
+
+            res.localizationEvent -= localize;
+            fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
+            Category.categoryChangedEvent -= Category_categoryChangedEvent;
+            CategoryMember.categoryMemberChangedEvent -= CategoryMember_categoryMemberChangedEvent;
+            Components.componentChangedEvent -= Components_componentChangedEvent;
+            Curves.curvesChangedEvent -= Curves_curvesChangedEvent;
+            Map.mapChangedEvent -= Map_mapChangedEvent;
+            tab02_Pipe.tab02CellChanged -= Tab02_Pipe_tab02CellChanged;
+            Page07_Mappings.Page07_MappingsCellChanged -= Page07_Mappings_Page07_MappingsCellChanged;
+            vMergeCommon.MergeTable.mergeApplyEvent -= MergeApply_mergeApplyEvent;
+            ConvertMetricImperial.massSystemChangedEvent -= ComponentMgr_massSystemChangedEvent;
         }
 
         private void Page_Loaded(object sender, System.Windows.RoutedEventArgs e)
@@ -562,7 +574,7 @@ namespace vCalc.Managers
 
             numFlow.MinValue = 0;
             numFlow.MaxValue = ConvertMetricImperial.isMetric ?  38000 : 10000;
-            numFlow.Value = ConvertMetricImperial.gpmToLpm(200, bForceMetric:true);
+            numFlow.Value = ConvertMetricImperial.gpmToLpm(200);
             numFlow.Increment = 1;
             numFlow.DecimalPlaces = 1;
             numFlow.Units = ConvertMetricImperial.strGpm;
@@ -1629,7 +1641,7 @@ namespace vCalc.Managers
 
 
                         lblCheckValve.Visibility = btnCheckValve.Visibility = lblFittingId.Visibility = cbxFittingId.Visibility = Visibility.Visible;
-                        if (tabAll.SelectedIndex != 2 && tabAll.SelectedIndex != 6)
+                        if (tabAll.SelectedIndex != 3 && tabAll.SelectedIndex != 6)
                         {
                             tabAll.SelectedIndex = 0;
                         }
@@ -1684,7 +1696,7 @@ namespace vCalc.Managers
                         cbxFittingId.Visibility = lblFittingId.Visibility =
                             lblCheckValve.Visibility = btnCheckValve.Visibility = Visibility.Visible;
 
-                        if (tabAll.SelectedIndex != 0 && tabAll.SelectedIndex != 6)
+                        if (tabAll.SelectedIndex != 1 && tabAll.SelectedIndex != 6)
                         {
                             tabAll.SelectedIndex = 0;
                         }
@@ -1804,7 +1816,7 @@ namespace vCalc.Managers
 
             double numeric;
             if (double.TryParse(((System.Windows.Controls.TextBox)e.EditingElement).Text,
-                          System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out numeric))
+                          System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out numeric))
             {
                 string compGid = dr["component_gid"].ToString();
                 string gid = dr["gid"].ToString();
