@@ -696,7 +696,7 @@ namespace vCalc.Managers
                     // reducing the value just entered.
                     if(branch_qty * sprinkler_qty > 700)
                     {
-                        branch_qty = (int)Math.Ceiling(700.0 / sprinkler_qty);
+                        branch_qty = (int)Math.Floor(700.0 / sprinkler_qty);
                     }
                     pm.draw();
                 }
@@ -724,7 +724,7 @@ namespace vCalc.Managers
                     sprinkler_qty = value;
                     if (branch_qty * sprinkler_qty > 700)
                     {
-                        sprinkler_qty = (int)Math.Ceiling(700.0 / branch_qty);
+                        sprinkler_qty = (int)Math.Floor(700.0 / branch_qty);
                     }
                     validateOutriggerQuantity();
                     pm.draw();
@@ -831,9 +831,9 @@ namespace vCalc.Managers
                 else if(layout_type == LayoutType.GRID && outrigger_qty * 2 >= sprinkler_qty)
                 {
                     // Grid takes outriggers on both sides, so twice the count must stay below the
-                    // sprinkler count. Example: 10 sprinklers and 5 outriggers becomes (10 − 2) /
+                    // sprinkler count. Example: 10 sprinklers and 5 outriggers becomes (10 − 1) /
                     // 2 = 4. Loop layouts are not clamped.
-                    outrigger_qty = (sprinkler_qty - 2) / 2;
+                    outrigger_qty = (sprinkler_qty - 1) / 2;
                 }
         }
 
