@@ -417,6 +417,7 @@ namespace vCalc.Managers {
             }
             viewModel.LookAtNode(node);
             viewModel.selection.selectNode(node);
+            updateSelectionBind();
         }
 
         /// <summary>
@@ -438,6 +439,7 @@ namespace vCalc.Managers {
 
             viewModel.LookAtPipe(pipe);
             pickSinglePipe(pipe);
+            updateSelectionBind();
         }
 
         /// <summary>
@@ -710,6 +712,10 @@ namespace vCalc.Managers {
                 dlg.lblNew.Text = res.Str("Enter a name for the picture");
                 dlg.Title = res.Str("Picture Name");
                 dlg.ShowDialog();
+                // Cancel leaves the name empty, and then no picture is taken.
+                if (dlg.NewName == "") {
+                    return;
+                }
 
                 //We need to save the whole design no matter what...
                 viewModel.draw();
@@ -1183,7 +1189,7 @@ namespace vCalc.Managers {
 
         /// <summary>
         /// Every path closes the popup except Help, which leaves it open and shows a topmost help
-        /// window. Exceptions are swallowed.
+        /// window. Exceptions are logged as warnings.
         /// </summary>
         private void GridComboBoxComponent_buttonClick(object sender, object button, DataTable dataTable, DataRow dataRow) {
             try {
@@ -1219,7 +1225,8 @@ namespace vCalc.Managers {
                         break;
                 }
             }
-            catch {
+            catch (Exception ex) {
+                log.warn(log.eApp.desktop, "Render3D GridComboBoxComponent_buttonClick " + ex.Message);
             }
         }
 
