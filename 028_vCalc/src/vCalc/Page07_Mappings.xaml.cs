@@ -180,6 +180,8 @@ namespace vCalc
         private void GridComboBox_valueChanged(object sender)
         {
             GridComboBox gridComboBox = (GridComboBox)sender;
+            if (gridComboBox.callingDataRow == null) return;
+            vCalcData.table.mappings.setRow(gridComboBox.callingDataRow.Row);
             if (gridComboBox.selectionType == "fitting")
             {
                 vCalcData.table.mappings.ComponentGid = ((KeyValuePair<string, string>)gridComboBox.selection).Key;
@@ -199,8 +201,9 @@ namespace vCalc
             try
             {
                 GridComboBox gridComboBox = (GridComboBox)sender;
+                gridComboBox.callingDataRow = null;
                 // The popup can open before a cell is current. In that case no row is set, and the
-                // selection would apply to whichever row mappings last pointed at.
+                // selection is ignored.
                 if (!dgvMappings.CurrentCell.IsValid) return;
                 if (dgvMappings.CurrentCell.Column == null) return;
 
