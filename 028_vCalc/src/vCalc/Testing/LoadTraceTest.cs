@@ -41,12 +41,13 @@ namespace vCalc.Testing {
             // The trace fixture is copied over the work folder's trace.json each run, so the test
             // always traces the same input.
             string traceFilePath = configHA.vCalcWorkFolder(Tests.isTesting) + "trace.json";
-            File.Copy(@".\vCalc\testing\testfiles\trace1.json", traceFilePath, true);
+            string traceSourcePath = @".\vCalc\testing\testfiles\trace1.json";
             // check if its exists
-            if (!File.Exists(traceFilePath)) {
-                MsgBox.Show("trace1.json file not found at: " + traceFilePath);
+            if (!File.Exists(traceSourcePath)) {
+                MsgBox.Show("trace1.json file not found at: " + traceSourcePath);
                 return;
             }
+            File.Copy(traceSourcePath, traceFilePath, true);
             try {
                 // The order matters. The pipe is traced, then components are mapped, then pipes
                 // are created from those mappings, and the design area goes in last, once the
