@@ -50,6 +50,7 @@ namespace vCalc.Testing {
                 json = JsonConvert.SerializeObject(table.pipes.dt, Formatting.Indented);
                 File.AppendAllText(reportPath, json);
                 json = JsonConvert.SerializeObject(table.pipes.dtResults, Formatting.Indented);
+                File.AppendAllText(reportPath, json);
 
                 if (!File.Exists(reportPathBase)) {
                     File.Copy(reportPath, reportPathBase);
