@@ -144,6 +144,7 @@ namespace vCalc.frames
       {
       cbxDesignArea.SelectionChanged -= CbxDesignArea_SelectionChanged;
       reloadCombo();
+      cbxDesignArea.SelectionChanged -= CbxDesignArea_SelectionChanged;
 
       // The list shows the "name" column and selects by the "id" column.
       // CbxDesignArea_SelectionChanged unboxes that id as a long.
