@@ -82,7 +82,7 @@ namespace vCalc.tabs {
         }
 
         private void BtnLoc_MouseDown(object sender, MouseButtonEventArgs e) {
-            DataRowView drv = (DataRowView)dgvStops.CurrentItem;
+            DataRowView drv = (DataRowView)((FrameworkElement)sender).DataContext;
             long elementId = (long)drv["element_id"];
             Zoom.to(elementId);
         }
@@ -91,7 +91,7 @@ namespace vCalc.tabs {
         /// Deletes the stop from the table, but the grid is not rebound here.
         /// </summary>
         private void BtnDelete_MouseDown(object sender, MouseButtonEventArgs e) {
-            DataRowView drv = (DataRowView)dgvStops.CurrentItem;
+            DataRowView drv = (DataRowView)((FrameworkElement)sender).DataContext;
             long elementId = (long)drv["element_id"];
             table.vikingStopElements.deleteElement(elementId);
         }
