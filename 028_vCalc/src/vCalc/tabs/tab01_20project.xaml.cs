@@ -74,6 +74,10 @@ namespace vCalc.tabs
         }
         private void Tab01_Project_massSystemChangedEvent(long newMassSystem)
         {
+            if (vCalcData.table.projectInformation == null)
+            {
+                return;
+            }
             bindControls();
         }
         /// <summary>
@@ -84,9 +88,9 @@ namespace vCalc.tabs
             double windowWidth;
             try
             {
-                // WindowWidth throws when the page is not hosted in a window; 0 then selects the
-                // narrow layout.
-                windowWidth = WindowWidth;
+                // The page's own new width decides the layout, wherever the page is hosted; 0 then
+                // selects the narrow layout.
+                windowWidth = e.NewSize.Width;
             }
             catch
             {
