@@ -1480,7 +1480,10 @@ namespace vCalc.tabs
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                BelsaVia.log.fatal(BelsaVia.log.eApp.VIKINGCALC, "DgvPipe_MouseRightButtonDown failed: " + ex.Message, true);
+            }
         }
 
         private void MenuItemMoveTo_Click(object sender, RoutedEventArgs e)
@@ -1840,8 +1843,9 @@ namespace vCalc.tabs
                         break;
                 }                
             }
-            catch
+            catch (Exception ex)
             {
+                BelsaVia.log.fatal(BelsaVia.log.eApp.VIKINGCALC, "GridComboBoxComponent_buttonClick failed: " + ex.Message, true);
             }
         }
 
