@@ -361,11 +361,14 @@ namespace vCalc.tabs
                     table.nodeNames.ResetSignificant();
 
                     table.nodeNames.SyncWithSimplePipes();
-                    res.normalCursor();
                 }
                 catch (Exception ex)
                 {
                     log.fatal(log.eApp.uiElement, "SyncSignificant encountered an error: " + ex.Message, true);
+                }
+                finally
+                {
+                    res.normalCursor();
                 }
             }
             else if (yno == System.Windows.Forms.DialogResult.Cancel)
@@ -378,11 +381,14 @@ namespace vCalc.tabs
                 {
                     res.waitCursor();
                     table.nodeNames.SyncWithSimplePipes();
-                    res.normalCursor();
                 }
                 catch (Exception ex)
                 {
                     log.fatal(log.eApp.uiElement, "SyncSignificant encountered an error: " + ex.Message, true);
+                }
+                finally
+                {
+                    res.normalCursor();
                 }
             }
             else
