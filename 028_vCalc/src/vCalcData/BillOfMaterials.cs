@@ -26,9 +26,9 @@ namespace vCalcData
         // Pipe length in feet
         public double Length { get; set; }
         /// <summary>
-        /// Passes CalcQty through the feet-to-metres conversion.
+        /// Returns CalcQty; a count of pieces needs no unit conversion.
         /// </summary>
-        public double CalcQtyDU { get { return (ConvertMetricImperial.FtoM(CalcQty,false)); } }
+        public double CalcQtyDU { get { return (CalcQty); } }
 
         /// <summary>
         /// Moves the shared components table cursor to this component as a side effect of reading
