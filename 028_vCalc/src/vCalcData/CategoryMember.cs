@@ -306,7 +306,7 @@ namespace vCalcData
                         command.Parameters.Add("gid", System.Data.DbType.String).Value = gid;
                         command.Parameters.Add("name", System.Data.DbType.String).Value = name;
                         command.Parameters.Add("category_gid", System.Data.DbType.String).Value = categorygId;
-                        command.Parameters.Add("owner", System.Data.DbType.String).Value = configNameSpace.configHA.CurrentOwner;
+                        command.Parameters.Add("owner", System.Data.DbType.String).Value = owner;
                         command.Parameters.Add("notes", System.Data.DbType.String).Value = bUpdate ? Notes : "";
 
                         command.ExecuteNonQuery();
@@ -320,7 +320,7 @@ namespace vCalcData
                             {
                                 sql = "select category_gid from category_members where gid=:lookup_gid;";
                                 command.CommandText = sql;
-                                command.Parameters.Add("lookup_gid", System.Data.DbType.String).Value = bUpdate ? categorygId : gid;
+                                command.Parameters.Add("lookup_gid", System.Data.DbType.String).Value = gid;
                                 string category_gid = (string)command.ExecuteScalar();
                                 if (string.IsNullOrEmpty(category_gid) == false)
                                 {
@@ -366,6 +366,9 @@ namespace vCalcData
                 {               
                     buildFittingMembersList();      //  update fitting member list
                     read();
+                    if (dt != null)
+                        foreach (DataRow r in dt.Rows)
+                            if ((string)r["gid"] == gid) row = r;
                     categoryMemberChangedEvent("update", gid);                    
                 }
                 else
