@@ -239,9 +239,9 @@ namespace vCalcData
         /// </summary>
         public long insert(string name, long filledRegionId = 0)
         {
+            long id = 0;
             try
             {
-                long id = 0;
                 string safeName = name?.Replace("'", "''");
                 string SQl = $"Insert into {TableName}( name,filled_region_id) values ('{safeName}', '{filledRegionId}');" +
                 $"Insert into design_area_info  DEFAULT VALUES;";
@@ -259,8 +259,8 @@ namespace vCalcData
             {
                 log.fatal(log.eApp.vCalc, TableName + " insert() error:" + e.Message);
             }
-            // If the insert throws, this returns the id of whatever row is still current.
-            return Id;
+            // If the insert throws before the new id is known, this returns 0.
+            return id;
         }
 
         public void send(string action)
@@ -383,8 +383,8 @@ namespace vCalcData
             long srcDesignAreaId = this.Id;
             hydraulicCalculation.disableCalcs = true;
             long dstDesignAreaId = this.insert(newName, 0);
-            // A failed insert hands back the source area's id; its sprinklers are not copied onto itself.
-            if (dstDesignAreaId != srcDesignAreaId)
+            // A failed insert hands back 0; no sprinklers are copied then.
+            if (dstDesignAreaId > 0)
                 table.sprinklers.duplicate(srcDesignAreaId, dstDesignAreaId);
             hydraulicCalculation.disableCalcs = false;
         }
