@@ -37,7 +37,7 @@ namespace vCalcData
             return $@"replace into deleted_gids ('gid','table_name','owner','description','date_time') values ( 
                 '{gid}',
                 '{table}',
-                '{owner}',
+                '{SqlUtils.fixText(owner)}',
                 '{SqlUtils.fixText(description)}',
                 '{DateTime.Now.ToString("s")}');{SqlUtils.updateChangeSql(table, gid)};";
         }
@@ -63,8 +63,8 @@ namespace vCalcData
                         //no error message needed, this just means db is nto ther 
                     } else {
                         BelsaVia.log.fatal(BelsaVia.log.eApp.vCalcData, "execSql " + strSql + " error:" + ex.Message);
+                        return 1;
                     }
-                    return 1;
                 }
             }
 
