@@ -84,9 +84,9 @@ namespace vCalcData
         /// </summary>
         public bool setRow(long id)
         {
-            // Reading Id needs a current row; before read() or setRow(DataRow) has set one, this
-            // throws.
-            if (id == Id)
+            // Reading Id needs a current row; before read() or setRow(DataRow) has set one, the
+            // fast path is skipped.
+            if (row != null && id == Id)
             {
                 return true; // if the id is the same as the row we are already using enjoy a fast path
             }
