@@ -75,9 +75,9 @@ namespace vCalcData
                     m_idParam.Value = table.designAreas.Id;
 
                     m_idParam = cmd.Parameters.Add("name", DbType.String);
-                    // The name is stored after fixText so it matches the lookup above, which also
-                    // uses fixText.
-                    m_idParam.Value = SqlUtils.fixText(name);
+                    // The name is stored as given; the lookup above escapes it only for the SQL
+                    // literal, so both refer to the same stored value.
+                    m_idParam.Value = name;
 
                     m_idParam = cmd.Parameters.Add("image", DbType.String);
                     m_idParam.Value = image;
