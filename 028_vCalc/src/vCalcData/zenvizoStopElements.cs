@@ -55,10 +55,12 @@ namespace vCalcData
                 {
                     cmd.CommandText = "select element_id from zenvizoStopElements";
 
-                    SQLiteDataReader reader = cmd.ExecuteReader();
-                    while (reader.Read())
+                    using (SQLiteDataReader reader = cmd.ExecuteReader())
                     {
-                        ids.Add(reader.GetInt64(0));
+                        while (reader.Read())
+                        {
+                            ids.Add(reader.GetInt64(0));
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -97,8 +99,8 @@ namespace vCalcData
                 {
 
                     cmd.CommandText = "insert into zenvizoStopElements ( element_id, name) VALUES(:element_id, :name)";
-                    // The element id is bound as Int32 though it is held as a long.
-                    SQLiteParameter m_idParam = cmd.Parameters.Add("element_id", DbType.Int32);
+                    // The element id is bound as Int64, matching the long it is held as.
+                    SQLiteParameter m_idParam = cmd.Parameters.Add("element_id", DbType.Int64);
                     m_idParam.Value = eid;
 
                     m_idParam = cmd.Parameters.Add("name", DbType.String);
