@@ -105,7 +105,7 @@ namespace vCalcPanels
             imgShowMe.Visibility = Visibility.Collapsed;
             imgShowURL.Visibility = Visibility.Collapsed;
 
-            stkShowMeMessage.MouseUp -= ShowMe_MouseUp;
+            imgShowMe.MouseUp -= ShowMe_MouseUp;
             lblMessage.MouseUp -= ShowMe_MouseUp;
             imgShowURL.MouseUp -= imgShowURL_MouseUp;
 
