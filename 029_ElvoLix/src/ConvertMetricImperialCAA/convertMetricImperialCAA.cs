@@ -566,7 +566,7 @@ namespace ConvertMetricImperialCAA
 
         public static double ft3ToL(double c)
         {
-            return convert ? c / 28.3168 : c;
+            return convert ? c * 28.3168 : c;
         }
 
         public static double LbF3ToKgM3(double c)
