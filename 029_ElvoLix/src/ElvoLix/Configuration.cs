@@ -212,6 +212,7 @@ namespace ElvoLix
                 }
             }
 
+            CagentInfo = null;
             foreach (AgentInfo ai in dAgentInfo.Values)
             {
                 if (ai.Agent == agent && ai.SystemType == picASystemType)
