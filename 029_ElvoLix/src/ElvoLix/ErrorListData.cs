@@ -145,9 +145,8 @@ namespace ElvoLix
                     combinedRow["Issue Id"] = ErrId;
                     string item = ErrText;
                     int x = item.IndexOf(id);
-                    // Strips the "(id)" marker from the text; a marker at position 0 is left in
-                    // place because the check requires x > 0.
-                    if (x > 0) item = item.Remove(x, id.Length) as string;
+                    // Strips the "(id)" marker from the text, including a marker at position 0.
+                    if (x >= 0) item = item.Remove(x, id.Length) as string;
                     combinedRow["Issue"] = item;
                     sendingBuffer.Rows.Add(combinedRow);
                     lastErrContext = ErrContext;
