@@ -32,7 +32,7 @@ namespace ElvoLix
                 // The first match in allPipeTypes wins, so the order of that list decides ties.
                 if (pi.Bar== bar && pi.Standard == quality) return  pi.Name;
             }
-            return quality + " " + Math.Round(ConvertMetricImperialCAA.convertMetricImperialCAA.barToPsi(bar, true) + 0.5, 0).ToString();
+            return quality + " " + Math.Floor(ConvertMetricImperialCAA.convertMetricImperialCAA.barToPsi(bar, true) + 0.5).ToString();
         }
 
         /// <summary>
