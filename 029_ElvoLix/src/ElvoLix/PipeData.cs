@@ -49,8 +49,8 @@ namespace ElvoLix
 
             // Localised fitting names, keyed by the Comp* constants. The -2 entry gives "no
             // fitting" an empty name. These constants do not all equal the eComponent values of
-            // the same name (Manifold, PressureReducer and PressureRegulator differ), so lookups
-            // by eComponent can miss and fall back.
+            // the same name (Union, Transition, Adapter, PressureReducer, PressureRegulator,
+            // ThruBranch and SideBranch differ), so lookups by eComponent can miss and fall back.
             dComponentStr = new() {
         { -2, "" },
         { CompCont, res.Str("Container") },
@@ -512,7 +512,7 @@ namespace ElvoLix
             SideTee = 0x3ec,
             Tee = 0x3ed,
             BullTee = 0x3f4,
-            Manifold = 0x3f5,
+            Manifold = 1021,
             Union = 0x7d2,
             Transition = 0x7d3,
             Adapter = 0x452,
@@ -521,8 +521,8 @@ namespace ElvoLix
             ThruBranch = 1045,
             SideBranch = 1046,
             SelectorValve = 1013,
-            Cap = 0x232a,
-            Nozzle = 0x232b
+            Cap = 0x2329,
+            Nozzle = 0x232a
         }
 
 
@@ -889,7 +889,7 @@ namespace ElvoLix
                     "                    LEFT JOIN RohrnetzEx re\r\n" +
                     "                        ON re.RP_ein = rn.RP_ein AND re.RP_aus = rn.RP_aus\r\n" +
                     "                    LEFT JOIN Massenstrom ms_in\r\n" +
-                    "                        ON ms_in.RP_ein = rn.RP_ein AND ms_in.RP_aus = rn.RP_aus\r\n" +
+                    "                        ON ms_in.RP_aus = rn.RP_ein\r\n" +
                     "                    LEFT JOIN Massenstrom ms_out\r\n" +
                     "                        ON ms_out.RP_aus = rn.RP_aus\r\n" +
                     "                    " + fixedWhere;
