@@ -208,8 +208,8 @@ namespace ElvoLix
                 }
                 catch (Exception)
                 {
-                    // The fallback is the imperial value even when the unit system is metric.
-                    return 70;
+                    // The fallback is the standard room temperature in the current unit system.
+                    return normalTemp;
                 }
             }
         }
