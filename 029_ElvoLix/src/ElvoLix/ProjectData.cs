@@ -9,7 +9,8 @@ namespace ElvoLix
 {
     /// <summary>
     /// Project header from the first row of the projekt table. With no row, text getters return ""
-    /// and numeric ones return 0. A database null in an existing row makes the cast throw.
+    /// and numeric ones return 0, except System, which returns the value last set. A database
+    /// null in an existing row makes the cast throw.
     /// </summary>
     public class ProjectData
     {
@@ -190,7 +191,7 @@ namespace ElvoLix
                 }
                 else
                 {
-                    return 0;
+                    return _system;
                 }
             }
             set
