@@ -141,10 +141,10 @@ namespace ElvoLix
         {
             try
             {
-                // A bare file name gives an empty directory here, and Directory.CreateDirectory
-                // rejects an empty path, which then lands in the catch below.
+                // A bare file name gives an empty directory here, meaning the current directory,
+                // so no directory is created for it.
                 string directory = Path.GetDirectoryName(filePath);
-                if (!Directory.Exists(directory))
+                if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
