@@ -34,7 +34,7 @@ namespace ElvoLix
         public string strAgentQty
             => string.Format(res.Str("Required{0}Quantity{0} [{1}]"), Environment.NewLine, ConvertMetricImperialCAA.convertMetricImperialCAA.strLb);
         public string strCalcContainers
-            => string.Format(res.Str("strLb{0}Containers"), Environment.NewLine);
+            => string.Format(res.Str("Required{0}Containers"), Environment.NewLine);
         public string strReqContainers
             => string.Format(res.Str("Requested{0}Containers"), Environment.NewLine);
         public string strCalcQty
