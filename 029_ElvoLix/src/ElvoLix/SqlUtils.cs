@@ -140,7 +140,7 @@ namespace ElvoLix
 
 		public static string getCreateTable(string tableName)
 		{
-			return executeScalar("SELECT sql FROM sqlite_master WHERE type = 'table' AND name ='" + tableName?.Replace("'", "''") + "';").ToString();
+			return executeScalar("SELECT sql FROM sqlite_master WHERE type = 'table' AND name ='" + tableName?.Replace("'", "''") + "';")?.ToString();
 		}
 
 		public static List<string> tableNames()
