@@ -140,6 +140,7 @@ namespace ElvoLix
 				qty = null;
 				vikingScreenshots = null;
 				systemConfig = null;
+				config = null;
 				room = null;
 				pipeFlow = null;
 				nozzle = null;
@@ -152,6 +153,7 @@ namespace ElvoLix
 				vikingBOM = null;
 				flask = null;
 				containerCalculation = null;
+				nozzleType = null;
 			}
 		}
 	}
