@@ -38,7 +38,7 @@ namespace ElvoLix
                         return 70;                      // rounds to next convenient number
                     return (long)c;
                 }
-                catch { return 70; }                    // = 21°C
+                catch { return convertMetricImperialCAA.isImperial ? 70 : 21; }   // = 21°C
             }
         }
 
