@@ -43,7 +43,7 @@ namespace ElvoLix
         /// </summary>
         public void read()
         {
-            // The inner JOIN on selneRix drops room parts whose room has no zone, even though
+            // The LEFT JOIN on selneRix keeps room parts whose room has no zone, just as
             // raeume is LEFT JOINed.
             try
             {
@@ -55,7 +55,7 @@ namespace ElvoLix
                     selneRix.id AS zone_id, selneRix.name AS zone_name
                     FROM Raumteile
                     LEFT JOIN raeume ON raeume.raum = Raumteile.raum
-                    JOIN selneRix ON raeume.zone_id = selneRix.id";
+                    LEFT JOIN selneRix ON raeume.zone_id = selneRix.id";
                 dt = SqlUtils.read(cmd);
             }
             catch (Exception ex)
@@ -192,7 +192,7 @@ namespace ElvoLix
                 return dt.AsEnumerable()
                          .ToDictionary<DataRow, string, double>(
                              row => row.Field<string>(0),
-                             row => row.Field<double>(1));
+                             row => row.Field<double?>(1) ?? 0.0);
             }
             catch (Exception ex)
             {
