@@ -199,25 +199,29 @@ namespace ElvoLix
         public void read()
         {
             bool tableCreated = false;
-            // Any read failure, including an empty table (Rows[0]), recreates the table and
-            // retries. If create also keeps failing, the loop never ends.
+            // A missing or empty table (Rows[0]) is recreated and read again; other read failures
+            // are passed on. If create also keeps failing, the loop never ends.
             while (!tableCreated)
                 using (SQLiteCommand cmd = new SQLiteCommand(table.SqlConnection))
                 {
                     // The reader is never disposed here. dt.Load consumes it.
                     cmd.CommandText = $@"select * from viking";
+                    bool tableEmpty = false;
                     try
                     {
                         SQLiteDataReader dr = cmd.ExecuteReader();
                         dt = new DataTable();
                         dt.Load(dr);
+                        tableEmpty = dt.Rows.Count == 0;
                         row = dt.Rows[0];
                         tableCreated = true;
                     }
                     catch
                     {
-                        // This drops the existing table, so every stored option is reset to its
-                        // default.
+                        if (!tableEmpty && tableExists())
+                            throw;
+                        // This drops the missing or empty table and rebuilds it with default
+                        // options.
                         create();
                     }
                 }
@@ -230,12 +234,21 @@ namespace ElvoLix
             eLockoutValve = 2
         }
 
+        private bool tableExists()
+        {
+            using (SQLiteCommand cmd = new SQLiteCommand(table.SqlConnection))
+            {
+                cmd.CommandText = "SELECT count(*) FROM sqlite_master WHERE type='table' AND name=:name";
+                cmd.Parameters.Add("name", DbType.String).Value = TableName;
+                return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
+            }
+        }
+
         private void create()
         {
             using (SQLiteCommand cmd = new SQLiteCommand(table.SqlConnection))
             {
-                // includeRefillAdapter is not among the created columns, so the
-                // IncludeRefillAdapter getter throws on a table built here.
+                // includeRefillAdapter is among the created columns.
                 cmd.CommandText = $@"DROP TABLE IF EXISTS viking;" +
                     $"CREATE TABLE viking (" +
                     $"Projekt_Id INTEGER," +
@@ -249,6 +262,7 @@ namespace ElvoLix
                     $"signs_fra INTEGER DEFAULT 0," +
                     $"signs_esp INTEGER DEFAULT 0," +
                     $"no_rack INTEGER DEFAULT 0," +
+                    $"includeRefillAdapter INTEGER DEFAULT 0," +
                     $"PRIMARY KEY(Projekt_Id));" +
                     $"INSERT INTO {TableName} (Projekt_Id) VALUES (0);";
                 // The insert adds the single row with Projekt_Id 0 that write() updates.
@@ -265,9 +279,7 @@ namespace ElvoLix
             if (row[column].Equals(newVal))
                 return;
 
-            // The cached row is updated before the database. If the update fails, the row and the
-            // database differ.
-            row[column] = newVal;
+            // The cached row is updated only after the database update succeeds.
             try
             {
                 using (SQLiteCommand cmd = new SQLiteCommand(table.SqlConnection))
@@ -281,6 +293,7 @@ namespace ElvoLix
                     cmd.Parameters.Add("val", DbType.Object).Value = newVal;
 
                     cmd.ExecuteNonQuery();
+                    row[column] = newVal;
                 }
             }
             catch (Exception ex)
