@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
+using System.Globalization;
 using System.Linq;
 using BelsaVia;
 using ElvoLix;
@@ -410,7 +411,7 @@ namespace EvraRen
                         // Example: 0.125" gives the suffix "D-0125"; no orifice gives "D-0000".
                         partNumber = blendeInch == 0
                             ? piFullPN + "D-0000"
-                            : piFullPN + "D-" + blendeInch.ToString("N3").Replace(".", "");
+                            : piFullPN + "D-" + blendeInch.ToString("N3", CultureInfo.InvariantCulture).Replace(".", "");
                     }
                     else if (SystemConfiguration.Nozzle.isDCMNozzle)
                     {
