@@ -65,6 +65,11 @@ static class fileManager
             res.normalCursor(true);
             return 1;
         }
+        catch (Exception)
+        {
+            res.normalCursor(true);
+            throw;
+        }
         res.normalCursor(true);
         return 0;
     }
