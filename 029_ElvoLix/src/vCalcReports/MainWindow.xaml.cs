@@ -132,7 +132,7 @@ namespace vCalcReports {
 
             // Print is shown only when the total agent quantity is above 2. It is re-checked on
             // every localization event.
-            if (ElvoLix.table.room.TotalAgentQty > 2) btnPDF.Visibility = Visibility.Visible;
+            if (ElvoLix.table.room != null && ElvoLix.table.room.TotalAgentQty > 2) btnPDF.Visibility = Visibility.Visible;
             else btnPDF.Visibility = Visibility.Collapsed;
         }
         #endregion
