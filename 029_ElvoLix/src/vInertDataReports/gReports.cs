@@ -32,11 +32,11 @@ namespace vInertDataReports
         }
 
         [JsonIgnore]
-        public byte R { get { return Color.R; } set { var c = Color; Color = Color.FromRgb(value, c.G, c.B); } }
+        public byte R { get { return Color.R; } set { var c = Color; Color = Color.FromArgb(c.A, value, c.G, c.B); } }
         [JsonIgnore]
-        public byte G { get { return Color.G; } set { var c = Color; Color = Color.FromRgb(c.R, value, c.B); } }
+        public byte G { get { return Color.G; } set { var c = Color; Color = Color.FromArgb(c.A, c.R, value, c.B); } }
         [JsonIgnore]
-        public byte B { get { return Color.B; } set { var c = Color; Color = Color.FromRgb(c.R, c.G, value); } }
+        public byte B { get { return Color.B; } set { var c = Color; Color = Color.FromArgb(c.A, c.R, c.G, value); } }
     }
 
     public class ReportLayoutOptions
@@ -105,9 +105,8 @@ namespace vInertDataReports
             try
             {
                 string directory = Path.GetDirectoryName(filePath);
-                // A bare file name gives an empty directory, and creating that throws, which ends
-                // up in the catch.
-                if (!Directory.Exists(directory))
+                // A bare file name gives an empty directory, which needs no creating.
+                if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                     Directory.CreateDirectory(directory);
                 string json = JsonConvert.SerializeObject(Current, Formatting.Indented);
                 File.WriteAllText(filePath, json);
