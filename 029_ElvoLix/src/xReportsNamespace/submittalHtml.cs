@@ -450,13 +450,13 @@ namespace xReportsNamespace
                     TotalZusatzmenge += table.room.Zusatzmenge;
                 }
                 t.EndBody();
-                t.StartFoot();
-                h = t.AddRow();
                 // The footer is only written for single-zone projects. Its cells line up with the
                 // single-zone column set, without a zone column. The effective volume and total
                 // agent columns use the stored room totals rather than the sums built in the loop.
                 if (!table.selneRix.isMultiZone)
                 {
+                    t.StartFoot();
+                    h = t.AddRow();
                     h.AddCell(res.Str("Total"));
                     h.AddCell("");
                     h.AddCell("");
@@ -471,7 +471,6 @@ namespace xReportsNamespace
                     h.AddCell(table.room.TotalAgentQty.ToString("###,###.##"));
                     t.EndFoot();
                 }
-                t.EndBody();
             }
             // This note is written in the report as fixed English text, not through res.Str.
             ff = "<f2> If the room is non - rectangular, the Length and Width displayed in the table above are that of a representative square.<br>This allows us to represent non-rectangular rooms in a consistent manner.<br>The Length *Width is an accurate representation of the volume’s floor area.In the event of a sloped ceiling, the height is a representative height throughout the volume, and the total volume is accurate.</f2>";
