@@ -502,6 +502,7 @@ namespace xReportsNamespace
             // The first address baseline sits one font size below the top, so the address and the
             // logo share the same top edge.
             double cy = topY - fontSize;
+            int drawn = 0;
 
             for (int i = 0; i < lines.Count; i++)
             {
@@ -510,14 +511,14 @@ namespace xReportsNamespace
                 {
                     _page.DrawingList.Add(new PdfTextLine(_fontNormal,
                         fontSize, wrapped[j],
-                        new PdfPoint(addressX, cy - (i * lineH) - (j * lineH)))
+                        new PdfPoint(addressX, cy - (drawn++ * lineH)))
                     { Alignment = PdfTextAlignment.Left, FillColor = _colNormal });
                 }
             }
 
             // Height of the address block: for 4 lines at 10 pt this is 10 + 4 * 12 = 58. Wrapped
-            // continuation lines are not included in the count.
-            double addressBottom = fontSize + (lines.Count * lineH);
+            // continuation lines are included in the count.
+            double addressBottom = fontSize + (drawn * lineH);
             return Math.Max(logoBottom, addressBottom);
         }
 
