@@ -32,7 +32,9 @@ namespace ElvoLix {
                 // Rounds Blende up to the next 0.004 step counted from 0.118; e.g. 0.125 gives
                 // remainder 0.001 and returns 0.126. Rounding to 3 places keeps float noise from
                 // missing the equality test below.
-                double remainder = Math.Round(step - (Blende - 0.118) % step, 3);
+                if (Blende == 0)
+                    return 0;
+                double remainder = Math.Round(step - ((Blende - 0.118) % step + step) % step, 3);
                 // A remainder equal to step means Blende already sits on the grid, so it is
                 // returned unchanged.
                 if (remainder != step)
@@ -158,7 +160,7 @@ namespace ElvoLix {
                         amt = (zoneDict.ContainsKey(room) ? zoneDict[room] : 0.0) * (austrag / 100.0);
                         // All updates are batched into one SQL string run by a single execute
                         // call.
-                        sb.Append("update Duesen set AustragAmt=" + Math.Round(amt, 3).ToString() + " where RP_ein =" + rp_ein.ToString() + ";");
+                        sb.Append("update Duesen set AustragAmt=" + Math.Round(amt, 3).ToString(System.Globalization.CultureInfo.InvariantCulture) + " where RP_ein =" + rp_ein.ToString() + ";");
                     }
                     if (sb.Length > 0)
                         SqlUtils.execute(sb.ToString());
