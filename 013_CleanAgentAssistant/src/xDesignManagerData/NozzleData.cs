@@ -251,7 +251,9 @@ namespace xDesignManagerData
                 // already on a step gives a remainder of 0.004 and is kept as is. Example: Blende
                 // 0.125 has (0.125 - 0.118) % 0.004 = 0.003, so rem is 0.001 and the result is
                 // 0.126.
-                double rem = Math.Round((0.004 - (Blende - 0.118) % 0.004), 3);
+                if (Blende == 0)
+                    return 0;
+                double rem = Math.Round((0.004 - ((Blende - 0.118) % 0.004 + 0.004) % 0.004), 3);
                 // Rounding rem to three places lets an on-step Blende compare equal to 0.004 even
                 // when the floating-point modulo leaves a tiny error.
                 if(rem != 0.004)
