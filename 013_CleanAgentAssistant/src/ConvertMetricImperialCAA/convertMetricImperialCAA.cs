@@ -580,7 +580,7 @@ namespace ConvertMetricImperialCAA
 
         public static double ft3ToL(double x)
         {
-            return convert ? x / 28.3168 : x;
+            return convert ? x * 28.3168 : x;
         }
         public static double LbF3ToKgM3(double x)
         {
