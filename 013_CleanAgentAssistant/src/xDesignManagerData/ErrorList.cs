@@ -263,8 +263,8 @@ namespace xDesignManagerData
 					issueRow["Issue Id"] = ErrId;
 					int position = ErrText.IndexOf(idTag);
 					string issueText = ErrText;
-					// Strips the "(id)" tag only when it is not at the very start of the text.
-					if (position > 0)
+					// Strips the "(id)" tag, also at the very start of the text.
+					if (position >= 0)
 					{
 						issueText = ErrText.Remove(position, idTag.Length);
 					}
