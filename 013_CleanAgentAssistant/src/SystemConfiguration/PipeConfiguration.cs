@@ -16,8 +16,8 @@ namespace SystemConfiguration {
 					return pipe.Name;
 				}
 			}
-			// Adding 0.5 before rounding to whole numbers rounds the value up in most cases.
-			return quality + " " + Math.Round(ConvertMetricImperialCAA.convertMetricImperialCAA.barToPsi(bar, true) + 0.5, 0).ToString();
+			// Adding 0.5 before taking the whole part rounds half up.
+			return quality + " " + Math.Floor(ConvertMetricImperialCAA.convertMetricImperialCAA.barToPsi(bar, true) + 0.5).ToString();
 		}
 
 		public static string getPipeTypeBOM(long bar, string quality) {
