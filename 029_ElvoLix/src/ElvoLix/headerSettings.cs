@@ -35,8 +35,7 @@ namespace ElvoLix {
             }
             set {
                 var c = Color;
-                // FromRgb sets alpha to 255, so setting any channel drops a stored transparency.
-                Color = Color.FromRgb(value, c.G, c.B);
+                Color = Color.FromArgb(c.A, value, c.G, c.B);
             }
         }
 
@@ -47,7 +46,7 @@ namespace ElvoLix {
             }
             set {
                 var c = Color;
-                Color = Color.FromRgb(c.R, value, c.B);
+                Color = Color.FromArgb(c.A, c.R, value, c.B);
             }
         }
 
@@ -58,7 +57,7 @@ namespace ElvoLix {
             }
             set {
                 var c = Color;
-                Color = Color.FromRgb(c.R, c.G, value);
+                Color = Color.FromArgb(c.A, c.R, c.G, value);
             }
         }
     }
