@@ -28,11 +28,11 @@ namespace vCalcDataReports
         public byte R
         {
             get => Color.R;
-            // Each channel setter rebuilds the color with FromRgb, which forces alpha to 255.
+            // Each channel setter rebuilds the color with FromArgb, keeping its alpha.
             set
             {
                 var c = Color;
-                Color = Color.FromRgb(value, c.G, c.B);
+                Color = Color.FromArgb(c.A, value, c.G, c.B);
             }
         }
         [JsonIgnore]
@@ -42,7 +42,7 @@ namespace vCalcDataReports
             set
             {
                 var c = Color;
-                Color = Color.FromRgb(c.R, value, c.B);
+                Color = Color.FromArgb(c.A, c.R, value, c.B);
             }
         }
         [JsonIgnore]
@@ -52,7 +52,7 @@ namespace vCalcDataReports
             set
             {
                 var c = Color;
-                Color = Color.FromRgb(c.R, c.G, value);
+                Color = Color.FromArgb(c.A, c.R, c.G, value);
             }
         }
 
