@@ -363,7 +363,7 @@ namespace xDesignManagerData
         /// </summary>
         public Dictionary<string, double> allSpacesAgentQty(bool qsp = true) =>
             query("select Raum||'|'||Bezeichnung as part, " + (qsp ? "qsp" : "Q") + " as q from Raumteile where Vol>0")
-                .AsEnumerable().ToDictionary(r => (string)r["part"], r => (double)r["q"]);
+                .AsEnumerable().ToDictionary(r => (string)r["part"], r => r["q"] as double? ?? 0.0);
 
         /// <summary>
         /// The "Main" space of each room, keyed by room name (sizes in m).
