@@ -63,6 +63,18 @@ namespace rendaDex.Tests
         }
 
         [Fact]
+        public void The_HTML_submittal_names_a_pipe_end_without_a_nozzle_a_cap()
+        {
+            string path = Project.Open("INSERT INTO Rohrnetz VALUES (2, 4, 25, 1.0, 903, 1003, 0, 2.0, 'Sch40', 0, 60.0, 0.0005);" +
+                "INSERT INTO RohrnetzEx VALUES (2, 4, 6);");
+
+            submittalHtml.create(path, false);
+
+            string html = File.ReadAllText(Path.ChangeExtension(path, ".html"));
+            Assert.Matches("<tr><td>2</td><td>4</td>(<td>[^<]*</td>){4}<td>Cap</td>", html);
+        }
+
+        [Fact]
         public void Without_its_template_the_HTML_submittal_is_not_written_and_the_user_is_told()
         {
             string path = Project.Open();
