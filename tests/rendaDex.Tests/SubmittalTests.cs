@@ -75,6 +75,18 @@ namespace rendaDex.Tests
         }
 
         [Fact]
+        public void The_HTML_submittal_lists_a_room_that_no_zone_holds()
+        {
+            string path = Project.Open("INSERT INTO Raeume VALUES (2, 'Store', 40.0, NULL);" +
+                "INSERT INTO Raumteile VALUES (2, 'Store', 'Main space', 5.0, 4.0, 2.0, 40.0, 0.0, 0.0, 0.0, 0.0, 40.0);" +
+                "INSERT INTO Druckausgleich VALUES ('Store', 10, 500.0, 500.0, 40.0, 50.0, 60.0, 70.0, 0.6, 12.0, 58.5, 30.0);");
+
+            submittalHtml.create(path, false);
+
+            Assert.Contains("<tr><td>Store | Main space</td>", File.ReadAllText(Path.ChangeExtension(path, ".html")));
+        }
+
+        [Fact]
         public void Without_its_template_the_HTML_submittal_is_not_written_and_the_user_is_told()
         {
             string path = Project.Open();
