@@ -165,7 +165,7 @@ namespace vCalc.Managers {
 		private void MergeApply_mergeApplyEvent(string actionName) {
 			// A merge is handled like a category delete, so the tree is rebuilt and the first
 			// category selected.
-			Category_categoryChangedEvent(actionName, "delete");
+			Category_categoryChangedEvent("delete", actionName);
 		}
 
 		private void BtnMerge_Click(object sender, EventArgs e) {
@@ -1306,7 +1306,7 @@ namespace vCalc.Managers {
 			string editText = ((TextBox)e.EditingElement).Text;
 			// Invariant culture is used, so a dot is always the decimal separator whatever the
 			// Windows locale.
-			bool parsed = double.TryParse(editText, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
+			bool parsed = double.TryParse(editText, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
 
 			if (!parsed) { return; }
 
