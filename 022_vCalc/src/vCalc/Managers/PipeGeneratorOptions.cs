@@ -523,12 +523,11 @@ namespace vCalc.Managers
                 if (value > 0)
                 {
                     PipeGeneratorOptions.branch_qty = value;
-                    // The product of branches and sprinklers per branch is capped near 700.
-                    // Because of the rounding up the result can land a little above 700. Example:
-                    // 80 sprinklers and 10 branches give 800, so branches become ceil(700/80) = 9,
-                    // which makes 720.
+                    // The product of branches and sprinklers per branch is capped at 700. Example:
+                    // 80 sprinklers and 10 branches give 800, so branches become floor(700/80) = 8,
+                    // which makes 640.
                     if (PipeGeneratorOptions.branch_qty * PipeGeneratorOptions.sprinkler_qty > 700)
-                        PipeGeneratorOptions.branch_qty = (int)System.Math.Ceiling(700.0 / PipeGeneratorOptions.sprinkler_qty);
+                        PipeGeneratorOptions.branch_qty = (int)System.Math.Floor(700.0 / PipeGeneratorOptions.sprinkler_qty);
                     pm.draw();
                 }
             }
@@ -555,7 +554,7 @@ namespace vCalc.Managers
                 {
                     PipeGeneratorOptions.sprinkler_qty = value;
                     if (PipeGeneratorOptions.branch_qty * PipeGeneratorOptions.sprinkler_qty > 700)
-                        PipeGeneratorOptions.sprinkler_qty = (int)System.Math.Ceiling(700.0 / PipeGeneratorOptions.branch_qty);
+                        PipeGeneratorOptions.sprinkler_qty = (int)System.Math.Floor(700.0 / PipeGeneratorOptions.branch_qty);
 
                     // Runs after the cap, so the outrigger limit is checked against the final
                     // sprinkler count.
@@ -673,7 +672,7 @@ namespace vCalc.Managers
             if(LayoutMethod == LayoutType.TREE && outrigger_qty >= sprinkler_qty)//outrigger count is exclusive for tree
                 outrigger_qty = sprinkler_qty - 1;
             else if(LayoutMethod == LayoutType.GRID && outrigger_qty * 2 >= sprinkler_qty)//outrigger count is inclusive for grid
-                outrigger_qty = (int)((sprinkler_qty - 2) / 2);
+                outrigger_qty = (int)((sprinkler_qty - 1) / 2);
         }
 
 
