@@ -399,6 +399,7 @@ namespace vCalc.Managers
 
             viewModel.LookAtNode(newNode);
             viewModel.selection.selectNode(newNode);
+            updateSelectionBind();
         }
 
         /// <summary>
@@ -429,6 +430,7 @@ namespace vCalc.Managers
             // is rebuilt when the schedule differs.
             viewModel.LookAtPipe(pipe);
             pickSinglePipe(pipe);
+            updateSelectionBind();
         }
 
         /// <summary>
@@ -736,6 +738,11 @@ namespace vCalc.Managers
                 promptForName.lblNew.Text = ZenbeRel.res.Str("Enter a name for the picture");
                 promptForName.Title = ZenbeRel.res.Str("Picture Name");
                 promptForName.ShowDialog();
+                // Cancel leaves the name empty, and then no picture is taken.
+                if (promptForName.NewName == "")
+                {
+                    return;
+                }
                 // The model is redrawn first so the captured image reflects the current state.
                 viewModel.draw();
                 // The save is queued on the dispatcher at Render priority, so it runs after
@@ -1268,9 +1275,9 @@ namespace vCalc.Managers
                         }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-          
+                log.warn(log.eApp.vCalcRevit, "Render3D GridComboBoxComponent_buttonClick " + ex.Message);
             }
         }
         private void BtnCreateNewPipe_Click(object sender, RoutedEventArgs e)
