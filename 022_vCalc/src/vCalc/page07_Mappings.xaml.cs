@@ -248,6 +248,8 @@ namespace vCalc
         private void GridComboBox_valueChanged(object sender)
         {
             GridComboBox gridComboBox = (GridComboBox)sender;
+            if (gridComboBox.callingDataRow == null) return;
+            table.mappings.setRow(gridComboBox.callingDataRow.Row);
 
             if (gridComboBox.selectionType == "fitting")
             {
@@ -270,8 +272,9 @@ namespace vCalc
             try
             {
                 GridComboBox gridComboBox = (GridComboBox)sender;
+                gridComboBox.callingDataRow = null;
                 // When the popup opens before the grid has a current cell there is no row to map,
-                // so the list is left unchanged.
+                // so the list is left unchanged and a selection is ignored.
                 if (dgvMappings.CurrentCell.IsValid == false)
                     return;
                 if (dgvMappings.CurrentCell.Column == null)
