@@ -149,6 +149,7 @@ namespace vCalc.frames
 		{
 			cbxDesignArea.SelectionChanged -= this.CbxDesignArea_SelectionChanged;
 			reloadCombo();
+			cbxDesignArea.SelectionChanged -= this.CbxDesignArea_SelectionChanged;
 			cbxDesignArea.DisplayMemberPath = "name";
 			cbxDesignArea.SelectedValuePath = "id";
 			// An empty or unread design area table leaves the combo without a selection.
