@@ -90,12 +90,11 @@ namespace vCalc.tabs
             }
         }
         /// <summary>
-        /// Uses the grid's current row. The click is assumed to have already made the clicked row
-        /// current.
+        /// Uses the row of the clicked icon, which need not be the grid's current row.
         /// </summary>
         private void BtnLoc_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Zoom.to((long)((DataRowView)dgvStops.CurrentItem)["element_id"]);
+            Zoom.to((long)((DataRowView)((FrameworkElement)sender).DataContext)["element_id"]);
         }
         /// <summary>
         /// Deletes in the table only; the grid is not rebound here, so the row stays visible until
@@ -103,7 +102,7 @@ namespace vCalc.tabs
         /// </summary>
         private void BtnDelete_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            long elementId = (long)((DataRowView)dgvStops.CurrentItem)["element_id"];
+            long elementId = (long)((DataRowView)((FrameworkElement)sender).DataContext)["element_id"];
             vCalcData.table.vikingStopElements.deleteElement(elementId);
         }
         private void BtnURL_MouseUp(object sender, MouseButtonEventArgs e)
