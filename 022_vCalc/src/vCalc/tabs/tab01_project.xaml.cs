@@ -110,18 +110,20 @@ namespace vCalc.tabs
 
         private void Tab01_Project_massSystemChangedEvent(long newMassSystem)
         {
+            if (vCalcData.table.projectInformation == null)
+                return;
             this.bindControls();
         }
 
         /// <summary>
-        /// If WindowWidth throws, the width is taken as 0, so the narrow layout is used.
+        /// The page's own new width decides the layout, wherever the page is hosted.
         /// </summary>
         private void Tab01_Project_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             double w;
             try
             {
-                w = WindowWidth;
+                w = e.NewSize.Width;
             }
             catch {
                 w = 0;
