@@ -328,14 +328,14 @@ namespace vCalc.tabs
                         // them.
                         vCalcData.table.nodeNames.ResetSignificant(resetAll: true);
                         vCalcData.table.nodeNames.SyncWithSimplePipes();
-
-                        // If the sync throws, this line is skipped and the wait cursor is not
-                        // reset here.
-                        ZenbeRel.res.normalCursor(false);
                     }
                     catch (Exception ex)
                     {
                         BelsaVia.log.fatal(BelsaVia.log.eApp.Simple_Sections, "SyncSignificant encountered an error: " + ex.Message, true);
+                    }
+                    finally
+                    {
+                        ZenbeRel.res.normalCursor(false);
                     }
 
                     break;
@@ -345,12 +345,14 @@ namespace vCalc.tabs
                         ZenbeRel.res.waitCursor();
 
                         vCalcData.table.nodeNames.SyncWithSimplePipes();
-
-                        ZenbeRel.res.normalCursor(false);
                     }
                     catch (Exception ex)
                     {
                         BelsaVia.log.fatal(BelsaVia.log.eApp.Simple_Sections, "SyncSignificant encountered an error: " + ex.Message, true);
+                    }
+                    finally
+                    {
+                        ZenbeRel.res.normalCursor(false);
                     }
                     break;
                 case System.Windows.Forms.DialogResult.Cancel:
