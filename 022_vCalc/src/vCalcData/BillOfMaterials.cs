@@ -13,7 +13,7 @@ namespace vCalcData
     {
         public double CalcQty { get; set; }
         public double UserQty { get; set; }
-        public double CalcQtyDU { get { return BelsaVia.ConvertMetricImperial.FtoM(CalcQty, false); } }
+        public double CalcQtyDU { get { return CalcQty; } }
         public double Length { get; set; }
         public string ComponentGuid { get; set; } = "";
         /// <summary>
