@@ -250,9 +250,8 @@ namespace vCalcData
     public static event categoryMemberChangedEventChangedEventDelegate categoryMemberChangedEvent;
 
     /// <summary>
-    /// Writes the same row to every component connection. On update the owner check uses the row's
-    /// Owner, while the stored owner is always CurrentOwner. On insert a fresh Guid becomes the
-    /// gid.
+    /// Writes the same row to every component connection. On update the row's Owner is both checked
+    /// and stored; on insert the current owner is stored and a fresh Guid becomes the gid.
     /// </summary>
     private string insertUpdate(string name, string categorygId, bool bUpdate = true)
     {
@@ -287,7 +286,7 @@ namespace vCalcData
             command.Parameters.Add("gid", DbType.String).Value = gid;
             command.Parameters.Add("name", DbType.String).Value = name;
             command.Parameters.Add("category_gid", DbType.String).Value = categorygId;
-            command.Parameters.Add("owner", DbType.String).Value = configHA.CurrentOwner;
+            command.Parameters.Add("owner", DbType.String).Value = owner;
             command.Parameters.Add("notes", DbType.String).Value = (bUpdate ? Notes : "");
             command.ExecuteNonQuery();
 
