@@ -192,6 +192,7 @@ namespace vCalcData
         public long insert(string name, long filledRegionId = 0)
         {
             //create a new row
+            long l = 0;
             try
             {
                 string safeName = name?.Replace("'", "''");
@@ -203,7 +204,7 @@ namespace vCalcData
 
                 // Taken right after the batch, so this is the id of the design_area_info row,
                 // which matches the new design_areas row.
-                long l = table.lastInsertedProjectId();
+                l = table.lastInsertedProjectId();
                 read();
                 setRow(l);
                 designAreaChanged?.Invoke("insert");
@@ -214,8 +215,8 @@ namespace vCalcData
             {
                 log.fatal(log.eApp.VikingRevit, TableName + " insert() error:" + ex.Message,true);
             }
-            // On failure this is the id of whatever row is current, not the new one.
-            return Id;
+            // On failure before the new id is known this is 0.
+            return l;
         }
         public void send(string action)
         {
@@ -327,7 +328,7 @@ namespace vCalcData
 
             long toId = insert(newName);
 
-            if (toId != fromId)
+            if (toId > 0)
                 table.sprinklers.duplicate(fromId, toId);
             Calculations.hydraulicCalculation.disableCalcs = false;
 
