@@ -53,7 +53,7 @@ namespace vCalcData
     {
       // The deletion record and the version change go out as one batch; replace keeps a single row
       // for each gid.
-      return $"replace into deleted_gids ('gid','table_name','owner','description','date_time') values ( \r\n                '{gid}',\r\n                '{table}',\r\n                '{owner}',\r\n                '{fixText(description)}',\r\n                '{DateTime.Now.ToString("s")}');{updateChangeSql(table, gid)};";
+      return $"replace into deleted_gids ('gid','table_name','owner','description','date_time') values ( \r\n                '{gid}',\r\n                '{table}',\r\n                '{fixText(owner)}',\r\n                '{fixText(description)}',\r\n                '{DateTime.Now.ToString("s")}');{updateChangeSql(table, gid)};";
     }
 
     /// <summary>
@@ -80,10 +80,10 @@ namespace vCalcData
         }
         catch (Exception ex)
         {
-          // With two connections, a failure on the user component connection returns 1 without
+          // With two connections, a failure on the user component connection is ignored without
           // logging.
           if (table.vCalcComponentSqlConnections.Count == 2 && conn == table.vCalcUserComponentSqlConnection)
-            return 1;
+            continue;
           // Any other failure is logged and stops the loop, so later connections never get the
           // statement.
           log.fatal(eApp.Revit, "execSql " + strSql + " error:" + ex.Message);
