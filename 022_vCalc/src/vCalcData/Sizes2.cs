@@ -105,11 +105,11 @@ namespace vCalcData
 
         /// <summary>
         /// Returns false and leaves the current row unchanged when the id is not in sizeMap. Id
-        /// reads the current row, so this needs a row already set, for example by read().
+        /// reads the current row, so the fast path is skipped while no row is set.
         /// </summary>
         public bool setRow(long id)
         {
-            if (id == Id) return true; 
+            if (row != null && id == Id) return true; 
 
             if(sizeMap.ContainsKey(id))
             {
