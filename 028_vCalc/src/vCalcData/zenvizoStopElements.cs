@@ -104,7 +104,7 @@ namespace vCalcData
                     m_idParam.Value = eid;
 
                     m_idParam = cmd.Parameters.Add("name", DbType.String);
-                    m_idParam.Value = SqlUtils.fixText(name);
+                    m_idParam.Value = name;
 
                     cmd.ExecuteNonQuery();
                 }
