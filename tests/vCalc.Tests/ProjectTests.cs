@@ -214,6 +214,21 @@ namespace vCalc.Tests
             Assert.StartsWith("The category already exists.", TestSupport.Screen.Shown.Last());
         }
 
+        // With the user's component database not there, only the project's parts change; the
+        // deletion is still recorded for a later merge.
+        [Fact]
+        public void ASubcategoryDeletedWithoutTheUsersComponentsIsStillRecorded()
+        {
+            string path = Projects.Open("insert into category_members (gid, category_gid, name, owner) values ('m1', 'c1', 'Steel', 'U')");
+            table.vCalcUserComponentSqlConnection.Close();
+
+            table.categoryMember.read("m1");
+            table.categoryMember.delete("m1");
+
+            Assert.Null(Projects.Scalar(path, "select gid from category_members where gid='m1'"));
+            Assert.Equal("category_members", Projects.Scalar(path, "select table_name from deleted_gids where gid='m1'"));
+        }
+
         [Fact]
         public void BehindTheLicenceTheSolverStandInReportsThatNoSolverIsPresent()
         {
