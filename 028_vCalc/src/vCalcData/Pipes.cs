@@ -1787,6 +1787,8 @@ namespace vCalcData
                     command.CommandText = str1;
 
                     long startNodeNumber = -1, endNodeNumber = -1;
+                    double newStartElevation = (row == null || dt.Rows.Count == 0) ? 0 : StartElevation;
+                    double newEndElevation = (row == null || dt.Rows.Count == 0) ? 0 : EndElevation;
                     if (bAssignNodes)
                     {
                         if (dt.Rows.Count > 0)
@@ -1794,13 +1796,13 @@ namespace vCalcData
                             if (table.projectInformation.isReverseInput)
                             {
                                 endNodeNumber = StartId;
-                                EndElevationNW = StartElevation;
+                                newEndElevation = StartElevation;
 
                             }
                             else
                             {
                                 startNodeNumber = EndId;
-                                StartElevationNW = EndElevation;
+                                newStartElevation = EndElevation;
                             }
                         }
                         else //no pipe exists yes, so source node is -1 until we assign a supply
@@ -1831,23 +1833,23 @@ namespace vCalcData
                             {
                                 startNodeNumber = table.nodeNames.nextFreeId();
                                 if (this.Direction == "+Z")
-                                    StartElevationNW -= PipeLength;
+                                    newStartElevation = Math.Round(newStartElevation - PipeLength, ConvertMetricImperial.decimalPts_ft);
                                 else if (this.Direction == "-Z")
-                                    StartElevationNW += PipeLength;
+                                    newStartElevation = Math.Round(newStartElevation + PipeLength, ConvertMetricImperial.decimalPts_ft);
 
                                 table.nodeNames.insert(startNodeNumber, table.nodeNames.findNextFreeNodeName(),
-                                    0, (dt.Rows.Count > 0) ? StartElevation : 0);
+                                    0, (dt.Rows.Count > 0) ? newStartElevation : 0);
                             }
                             else
                             {
                                 endNodeNumber = table.nodeNames.nextFreeId();
                                 if (this.Direction == "+Z")
-                                    EndElevationNW += PipeLength;
+                                    newEndElevation = Math.Round(newEndElevation + PipeLength, ConvertMetricImperial.decimalPts_ft);
                                 else if (this.Direction == "-Z")
-                                    EndElevationNW -= PipeLength;
+                                    newEndElevation = Math.Round(newEndElevation - PipeLength, ConvertMetricImperial.decimalPts_ft);
 
                                 table.nodeNames.insert(endNodeNumber, table.nodeNames.findNextFreeNodeName(),
-                                    0, (dt.Rows.Count > 0) ? EndElevation : 0);
+                                    0, (dt.Rows.Count > 0) ? newEndElevation : 0);
                             }
                         }
                     }
@@ -1868,8 +1870,8 @@ namespace vCalcData
                     command.Parameters.Add("eql", DbType.Double).Value = (row == null) ? 0 : ConvertMetricImperial.MtoF(EQL);
                     command.Parameters.Add("length", DbType.Double).Value = (row == null) ? 0 : ConvertMetricImperial.MtoF(Length);
                     command.Parameters.Add("diameter", DbType.Double).Value = (row == null) ? 0 : Diameter;
-                    command.Parameters.Add("start_elevation", DbType.Double).Value = (row == null) ? 0 : ConvertMetricImperial.MtoF(StartElevation);
-                    command.Parameters.Add("end_elevation", DbType.Double).Value = (row == null) ? 0 : ConvertMetricImperial.MtoF(EndElevation);
+                    command.Parameters.Add("start_elevation", DbType.Double).Value = (row == null) ? 0 : ConvertMetricImperial.MtoF(newStartElevation);
+                    command.Parameters.Add("end_elevation", DbType.Double).Value = (row == null) ? 0 : ConvertMetricImperial.MtoF(newEndElevation);
                     command.Parameters.Add("curves", DbType.String).Value = (row == null) ? "" : Curves;
                     command.Parameters.Add("pipetype", DbType.Int32).Value = 0;
                     command.Parameters.Add("cfactor", DbType.Int32).Value = (row == null) ? 0 : Cfactor;
