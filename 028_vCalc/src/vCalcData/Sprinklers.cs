@@ -263,15 +263,17 @@ namespace vCalcData
         /// </summary>
         public bool isDirty { get; internal set; }   // easier to see where and how this got set or cleared
         /// <summary>
-        /// Routes property writes by column. Only "nodeName" and "kfactor" save here. "node" and
-        /// the double columns skip unchanged values and update the row without saving. "min_flow"
-        /// is always written, even if unchanged, and never marks the row dirty.
+        /// Routes property writes by column. Only "nodeName" and "kfactor" save here. "node",
+        /// "design_area_id" and the double columns skip unchanged values and update the row
+        /// without saving. "min_flow" is always written, even if unchanged, and never marks the row
+        /// dirty.
         /// </summary>
         private void write(string index, object newVal)
         {
             switch (index)
             {
                 case "node":
+                case "design_area_id":
                     // Unboxing casts require the stored value and the new value to be long here
                     // and double in the default branch. Any other boxed type throws.
                     if ((long)row[index] == (long)newVal)
