@@ -79,10 +79,10 @@ namespace vCalcData
 		public static event sprinklersChangedEventDelegate sprinklersChanged;
         public bool isDirty { get; internal set; }
         /// <summary>
-        /// Decides per column whether a change is persisted at once. node falls through to the
-        /// final assignment only when the value differs. nodeName and a changed kfactor save
-        /// straight away. min_flow and the other columns only change the row and wait for a later
-        /// save.
+        /// Decides per column whether a change is persisted at once. node and design_area_id fall
+        /// through to the final assignment only when the value differs. nodeName and a changed
+        /// kfactor save straight away. min_flow and the other columns only change the row and wait
+        /// for a later save.
         /// </summary>
         private void write(string index, object newVal)
 		{
@@ -92,6 +92,7 @@ namespace vCalcData
 				// SQLite returns integers as Int64, so both sides are cast to long before
 				// comparing.
 				case "node":
+				case "design_area_id":
 					// Since in SQLite, there isn't a type for int 64, checking the long requires us to parse the obj to a long
                     if ((long)row[index] == (long)newVal)
 						return;
