@@ -298,8 +298,8 @@ namespace vCalcData
         }
 
         /// <summary>
-        /// An empty gid selects the first row, if there is one. Otherwise the loop leaves row on
-        /// the last row when no gid matches, then reloads by that last row's GID.
+        /// An empty gid selects the first row, if there is one. Otherwise, when no gid matches, the
+        /// first row is selected and the full list is kept.
         /// </summary>
         public void setRow(string gid)
         {
@@ -870,6 +870,7 @@ namespace vCalcData
             string SqlUpdate = $"Update {TableName}  set name ='{SqlUtils.fixText(name)}' where gid ='{SqlUtils.fixText(gid)}';";
             if (SqlUtils.execute(SqlUpdate) == 0)
             { SqlUtils.updateChangeGid(TableName, gid); }
+            cacheReset();
             if (componentChangedEvent != null)
             {
                 read();
