@@ -940,6 +940,7 @@ namespace vCalcData
             {
                 SqlUtils.updateChangeGid(TableName, gid);            
             }
+            cacheReset();
             // The re-read and the event only happen when there is a subscriber.
             if (componentChangedEvent != null)
             {
