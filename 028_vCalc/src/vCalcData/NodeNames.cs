@@ -816,6 +816,7 @@ namespace vCalcData
                     cmd.CommandText = "delete from " + TableName + " where node=:node";
                     cmd.Parameters.Add("node", DbType.Int32).Value = node;
                     cmd.ExecuteNonQuery();
+                    read();
 
                 }
             }
