@@ -769,6 +769,7 @@ namespace vCalcData {
                     cmd.CommandText = "delete from " + TableName + " where node=:node";
                     cmd.Parameters.Add("node", System.Data.DbType.Int64).Value = node;
                     cmd.ExecuteNonQuery();
+                    read();
                 }
 
             }
