@@ -203,6 +203,28 @@ namespace vCalc.Tests
             }
         }
 
+        // A deleted node's name is free again: given to a fixed flow or PRV, it names a new node
+        // that the project holds.
+        [Fact]
+        public void ANameGivenAfterItsNodeWasDeletedNamesANewNode()
+        {
+            string path = Projects.Open(Projects.Network);
+            hydraulicCalculation.setDisableCalcsNoEvent(true);
+            try
+            {
+                table.nodeNames.delete(31);
+
+                long node = table.nodeNames.setNodeName("S2");
+
+                Assert.NotEqual(31, node);
+                Assert.Equal(node, Projects.Scalar(path, "select node from node_names where node_name='S2'"));
+            }
+            finally
+            {
+                hydraulicCalculation.setDisableCalcsNoEvent(false);
+            }
+        }
+
         // A subcategory can't take a name that its category already holds.
         [Fact]
         public void RenamingASubcategoryToANameItsCategoryHoldsIsRefused()
