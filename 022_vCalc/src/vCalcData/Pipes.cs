@@ -1804,6 +1804,8 @@ namespace vCalcData
 
                     long startId = -1;
                     long endId = -1;
+                    double newStartElevation = (row == null || dt.Rows.Count == 0) ? 0 : StartElevation;
+                    double newEndElevation = (row == null || dt.Rows.Count == 0) ? 0 : EndElevation;
                     if (bAssignNodes)
                     {
 
@@ -1813,12 +1815,12 @@ namespace vCalcData
                             if (table.projectInformation.isReverseInput)
                             {
                                 endId = StartId;
-                                EndElevationNW = StartElevation;
+                                newEndElevation = StartElevation;
                             }
                             else
                             {
                                 startId = EndId;
-                                StartElevationNW = EndElevation;
+                                newStartElevation = EndElevation;
                             }
                         }
                         else // if no nodes in list, create new ones
@@ -1854,28 +1856,26 @@ namespace vCalcData
                                 // 13.
                                 if (Direction == "+Z")
                                 {
-                                    // This changes the cursor row in memory. The new pipe's
-                                    // start_elevation is read from it below.
-                                    StartElevationNW -= PipeLength;
+                                    newStartElevation = Math.Round(newStartElevation - PipeLength, ConvertMetricImperial.decimalPts_ft);
                                 }
                                 else if (Direction == "-Z")
                                 {
-                                    StartElevationNW += PipeLength;
+                                    newStartElevation = Math.Round(newStartElevation + PipeLength, ConvertMetricImperial.decimalPts_ft);
                                 }
-                                table.nodeNames.insert(startId, table.nodeNames.findNextFreeNodeName(), 0, dt.Rows.Count > 0 ? StartElevation : 0);
+                                table.nodeNames.insert(startId, table.nodeNames.findNextFreeNodeName(), 0, dt.Rows.Count > 0 ? newStartElevation : 0);
                             }
                             else
                             {
                                 endId = table.nodeNames.nextFreeId();
                                 if (Direction == "+Z")
                                 {
-                                    EndElevationNW += PipeLength;
+                                    newEndElevation = Math.Round(newEndElevation + PipeLength, ConvertMetricImperial.decimalPts_ft);
                                 }
                                 else if (Direction == "-Z")
                                 {
-                                    EndElevationNW -= PipeLength;
+                                    newEndElevation = Math.Round(newEndElevation - PipeLength, ConvertMetricImperial.decimalPts_ft);
                                 }
-                                table.nodeNames.insert(endId, table.nodeNames.findNextFreeNodeName(), 0, dt.Rows.Count > 0 ? EndElevation : 0);
+                                table.nodeNames.insert(endId, table.nodeNames.findNextFreeNodeName(), 0, dt.Rows.Count > 0 ? newEndElevation : 0);
                             }
                         }
                     }
@@ -1898,8 +1898,8 @@ namespace vCalcData
                     objCommand.Parameters.Add("eql", DbType.Double).Value = row == null ? 0 : ConvertMetricImperial.MtoF(EQL);
                     objCommand.Parameters.Add("length", DbType.Double).Value = row == null ? 0 : ConvertMetricImperial.MtoF(Length);
                     objCommand.Parameters.Add("diameter", DbType.Double).Value = row == null ? 0 : Diameter;
-                    objCommand.Parameters.Add("start_elevation", DbType.Double).Value = row == null ? 0 : ConvertMetricImperial.MtoF(StartElevation);
-                    objCommand.Parameters.Add("end_elevation", DbType.Double).Value = row == null ? 0 : ConvertMetricImperial.MtoF(EndElevation);
+                    objCommand.Parameters.Add("start_elevation", DbType.Double).Value = row == null ? 0 : ConvertMetricImperial.MtoF(newStartElevation);
+                    objCommand.Parameters.Add("end_elevation", DbType.Double).Value = row == null ? 0 : ConvertMetricImperial.MtoF(newEndElevation);
                     objCommand.Parameters.Add("curves", DbType.String).Value = row == null ? "" : Curves;
                     objCommand.Parameters.Add("pipetype", DbType.Int32).Value = 0;
                     objCommand.Parameters.Add("cfactor", DbType.Int32).Value = row == null ? 0 : Cfactor;
