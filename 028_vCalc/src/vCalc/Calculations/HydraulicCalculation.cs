@@ -253,7 +253,7 @@ namespace vCalc.Calculations
                     }
                     else
                     {
-                        strMsg = "";
+                        strMsg = "Calculation failed with status code " + ret;
                         // Codes of -1000 and below are data errors mapped by getDataErrorMessage;
                         // codes from -2 to -7 map to specific messages.
                         if (ret <= -1000)
@@ -292,8 +292,7 @@ namespace vCalc.Calculations
                         {
                             vCalcData.table.messages.log(vCalcData.Messages.eNumber.eNoCalc);
                         }
-                        // strMsg is cleared above and only set on the data-error path, so other
-                        // failure codes log an empty one.
+                        // strMsg holds the data-error text, or else the status code.
                         BelsaVia.log.warn(BelsaVia.log.eApp.vCalcData, strMsg);
                         calcStateValue = eCalcStatus.warnings;
                     }
