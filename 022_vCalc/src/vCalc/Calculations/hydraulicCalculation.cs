@@ -214,7 +214,7 @@ namespace vCalc.Calculations
 					}
 					else // failure
 					{
-						strMsg = "";
+						strMsg = "Calculation failed with status code " + ret;
 						// log warnings received by the solver
 						if (ret <= -1000)
 						{
@@ -251,8 +251,7 @@ namespace vCalc.Calculations
 						{
 							vCalcData.table.messages.log(Messages.eNumber.eNoCalc);
 						}
-						// strMsg is cleared above and only set for data errors, so other failures
-						// log an empty one.
+						// strMsg holds the data-error text, or else the status code.
 						log.warn(log.eApp.calc, strMsg);
 						// set the state
 						calcStateValue = eCalcStatus.warnings;
