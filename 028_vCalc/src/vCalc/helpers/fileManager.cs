@@ -138,8 +138,8 @@ namespace vCalc.helpers
                         openFileDialog.RestoreDirectory = true;
                         if (openFileDialog.ShowDialog() == DialogResult.OK)
                         {
-                            if (closeCurrent)
-                                fileManager.close(false);
+                            if (closeCurrent && fileManager.close(false) != 0)
+                                return 1;
                             prjFileName = openFileDialog.FileName;
                         }
                         else
@@ -373,9 +373,8 @@ namespace vCalc.helpers
             else
             {
                 System.IO.FileInfo fileInfo = new System.IO.FileInfo(projectPath);
-                // Replace swaps every occurrence of the extension text, not only the ending, e.g.
-                // a folder named x.rvt in the path would change too.
-                var psd = projectPath.Replace(fileInfo.Extension, ".vdb");
+                // Only the extension at the end of the path is swapped.
+                var psd = System.IO.Path.ChangeExtension(projectPath, ".vdb");
                 if (!System.IO.File.Exists(psd))
                 {
                     fileManager.newProject(psd);
