@@ -157,9 +157,9 @@ namespace vCalc.helpers
                   fileDlg.RestoreDirectory = true;
                   if (DialogResult.OK == fileDlg.ShowDialog())
                   {
-                     if (closeCurrent)
+                     if (closeCurrent && close(false) != 0)
                      {
-                        close(false);
+                        return 1;
                      }
                      prjFileName = fileDlg.FileName;
                   }
@@ -398,8 +398,8 @@ namespace vCalc.helpers
             return;
          }
          FileInfo fileInfo = new FileInfo(projectPath);
-         // Replace changes every match of the extension in the path, not only the last one.
-         string viPath = projectPath.Replace(fileInfo.Extension,".vdb");
+         // Only the extension at the end of the path is changed.
+         string viPath = System.IO.Path.ChangeExtension(projectPath, ".vdb");
          if (!File.Exists(viPath))
          {
             // This document was not under vCalc control so create a new project for it rather than treading older data
