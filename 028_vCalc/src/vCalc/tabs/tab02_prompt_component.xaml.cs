@@ -212,8 +212,9 @@ namespace vCalc.tabs
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
+                BelsaVia.log.fatal(BelsaVia.log.eApp.vCalc, "PromptForComponent failed: " + ex.Message, true);
                 Close();
             }
         }
