@@ -192,10 +192,10 @@ namespace vCalc.tabs
                     this.Close();
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // Any error while applying the choice, including a click outside a grid cell, just
-                // closes the pop-up without a selection.
+                // An error while applying the choice is shown, then the pop-up closes.
+                BelsaVia.log.fatal(BelsaVia.log.eApp.vCalc, "PromptForComponent failed: " + ex.Message, true);
                 this.Close();
             }
         }
