@@ -64,6 +64,25 @@ namespace vCalc.Tests
         }
 
         [Fact]
+        public void CancelAtTheScratchProjectsPromptStopsOpeningAnotherFile()
+        {
+            string scratch = Projects.New();
+            string other = Projects.Folder + Guid.NewGuid().ToString("N") + ".vdb";
+            File.Copy(configNameSpace.configHA.HAData + "emptyProject.vdb", other);
+            Projects.SaveAs = other;
+            TestSupport.Screen.Answer = System.Windows.Forms.DialogResult.Cancel;
+            try
+            {
+                Assert.Equal(1, fileManager.openProject());
+            }
+            finally
+            {
+                TestSupport.Screen.Answer = System.Windows.Forms.DialogResult.OK;
+            }
+            Assert.Equal(scratch, fileManager.prjFileName);
+        }
+
+        [Fact]
         public void NoToANewProjectKeepsTheScratchProject()
         {
             string scratch = Projects.New();
