@@ -102,7 +102,7 @@ internal static class GridKit
                 // data row. Tab on the final row then has nowhere to go, but the key is still
                 // swallowed.
                 if (i < 0 && cur == CollectionView.NewItemPlaceholder) i = g.Items.Count - 2;
-                if (i >= 0 && i + 1 < g.Items.Count) Goto(g.Items[i + 1], 0);
+                if (i >= 0 && i + 1 < g.Items.Count) Goto(g.Items[i + 1], g.Columns.IndexOf(g.ColumnFromDisplayIndex(0)));
                 e.Handled = true; return;
             }
             if (e.Key == Key.V && mods == ModifierKeys.Control && Clipboard.ContainsText())
