@@ -1275,7 +1275,7 @@ public sealed class AdjustDialog : Window
                 File.WriteAllText(dlg.FileName, AdjustFile.FormatBlock(p, dlg.FilterIndex == 3), new UTF8Encoding(true));
             Say($"Đã lưu {Path.GetFileName(dlg.FileName)}.");
         }
-        catch (IOException ex) { Say("Không ghi được tệp: " + ex.Message); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Say("Không ghi được tệp: " + ex.Message); }
     }
 
     /// <summary>Tạo file Excel mẫu để nhập số liệu — đúng form bảng nhập trong chương trình, người dùng điền vào rồi mở lại.</summary>
