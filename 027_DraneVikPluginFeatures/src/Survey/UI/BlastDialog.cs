@@ -236,7 +236,7 @@ public sealed class BlastDialog : Window
                 "Bố trí lỗ khoan theo thông số bãi nổ", Sheet, VolumeCheckService.LoadSigners());
             _status.Text = "Đã lưu " + path;
         }
-        catch (IOException ex) { _status.Text = "Không lưu được (file đang mở?): " + ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không lưu được (file đang mở?): " + ex.Message; }
     }
     void Csv()
     {
@@ -244,7 +244,7 @@ public sealed class BlastDialog : Window
         // Each hole is written with its name, position, collar elevation (possibly null) and the
         // fixed code "LN".
         try { Td4Kit.WriteCsv(path, _list.Select(h => (h.Name, h.Pos, h.CollarZ, "LN"))); _status.Text = "Đã lưu " + path; }
-        catch (IOException ex) { _status.Text = "Không lưu được: " + ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không lưu được: " + ex.Message; }
     }
 
     void Actual()
