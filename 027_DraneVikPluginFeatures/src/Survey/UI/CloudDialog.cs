@@ -236,7 +236,7 @@ public sealed class CloudDialog : Window
                 w.WriteLine(FormattableString.Invariant($"{p.X:0.000} {p.Y:0.000} {p.Z:0.000}"));
             _status.Text = $"Đã ghi {Result.Points.Count:N0} điểm → {System.IO.Path.GetFileName(path)}";
         }
-        catch (IOException ex) { _status.Text = "Không ghi được: " + ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không ghi được: " + ex.Message; }
     }
 
     /// <summary>
