@@ -367,7 +367,7 @@ public sealed class CodeDrawDialog : Window
             }));
             _status.Text = "Đã xuất " + Path.GetFileName(dlg.FileName);
         }
-        catch (IOException ex) { _status.Text = "Không ghi được: " + ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không ghi được: " + ex.Message; }
     }
 
     /// <summary>
