@@ -353,6 +353,6 @@ public sealed class MonitorDialog : Window
                 "Căn cứ: TCVN 10673:2015 điều 12.2", Sheet, DraneVik.Plugin.Features.OpenPit.VolumeCheckService.LoadSigners());
             _status.Text = "Đã lưu " + path;
         }
-        catch (IOException ex) { _status.Text = "Không lưu được (file đang mở?): " + ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không lưu được (file đang mở?): " + ex.Message; }
     }
 }
