@@ -1069,7 +1069,7 @@ public sealed class OrientDialog : Window
             SheetWriter.WriteExcel(dlg.FileName, Title2, "Căn cứ: TCVN 10673:2015 Trắc địa mỏ, chương 9 (định hướng), 6.4.5 – 6.4.7", Sheet, Signers);
             _status.Text = "Đã lưu " + dlg.FileName;
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             _status.Text = "Không lưu được (file đang mở trong Excel?): " + ex.Message;
         }
