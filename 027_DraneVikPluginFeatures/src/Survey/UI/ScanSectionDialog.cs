@@ -309,10 +309,10 @@ public sealed class ScanSectionDialog : Window
             // VolumeCheckService for the sheet.
             SheetWriter.WriteExcel(file, $"MẶT CẮT LÒ TỪ SCAN · NGÀY {DateTime.Today:dd.MM.yyyy}",
                 "Mặt cắt theo trục lò, so thiết kế, hội tụ giữa 2 lần quét", [block], VolumeCheckService.LoadSigners());
-            // Only IOException is caught; the message suggests the target file may be open
-            // elsewhere.
+            // Only IOException and UnauthorizedAccessException are caught; the message suggests the
+            // target file may be open elsewhere.
             _status.Text = "Đã lưu " + file;
         }
-        catch (IOException ex) { _status.Text = "Không lưu được (file đang mở?): " + ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không lưu được (file đang mở?): " + ex.Message; }
     }
 }
