@@ -175,7 +175,7 @@ public sealed class StakeDialog : Window
         // today's date as dd.MM.yyyy.
         if (!Compute() || Td4Kit.SaveFile(this, "Xuất yếu tố cắm mốc", "Cam moc " + State.Station, "Excel (*.xlsx)|*.xlsx") is not { } p) return;
         try { SheetWriter.WriteExcel(p, "YẾU TỐ CẮM MỐC · NGÀY " + DateTime.Today.ToString("dd.MM.yyyy"), "Bố trí điểm từ trạm máy", Sheet, VolumeCheckService.LoadSigners()); _status.Text = "Đã lưu " + p; }
-        catch (IOException ex) { _status.Text = "Không lưu được (file đang mở?): " + ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không lưu được (file đang mở?): " + ex.Message; }
     }
 
     private void Csv()
@@ -184,7 +184,7 @@ public sealed class StakeDialog : Window
         // Each CSV record holds the name, target coordinates, H and code taken from the computed
         // rows.
         try { Td4Kit.WriteCsv(p, _rows.Select(r => (r.Name, r.Target, r.H, r.Code))); _status.Text = "Đã lưu " + p; }
-        catch (IOException ex) { _status.Text = "Không lưu được: " + ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không lưu được: " + ex.Message; }
     }
 
     /// <summary>Một dòng bảng yếu tố bố trí.</summary>
