@@ -294,7 +294,7 @@ public sealed class ToleranceDialog : Window
                 new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
             _error.Text = $"Đã xuất {Path.GetFileName(dlg.FileName)}";
         }
-        catch (IOException ex) { _error.Text = "Không ghi được: " + ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _error.Text = "Không ghi được: " + ex.Message; }
     }
 
     void Import()
