@@ -4,6 +4,7 @@ using DraneVik.Plugin.Features.Cartography.Logic;
 using DraneVik.Plugin.Features.OpenPit;
 using DraneVik.Plugin.Features.Survey;
 using DraneVik.Plugin.Features.Survey.Logic;
+using DraneVik.Plugin.Features.Survey.UI;
 using Xunit;
 using CoreApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -121,6 +122,16 @@ public class SurveyCommandTests
         // The frame polyline and the grid block that the refresh drew in Model carry the frame's tag.
         Assert.Equal(2, DrawHelper.Collect(doc.Database, t => t == MapFrameCommands.Tag("Tờ 1")).Count);
         Assert.Null(MapFrameCommands.CheckPaper((0, 0, 3000, 4000), 500, new FrameStyle(), new("A3", false, "", "")).Paper);
+    }
+
+    [Fact]
+    public void AreaFramePresetIsSavedAndAnUnreadablePresetFileIsNotOverwritten()
+    {
+        AreaFramePresets.Put("Mỏ A", new AreaFrameSettings { Scale = 500 });
+        Assert.Equal(500, AreaFramePresets.All().Single(p => p.Name == "Mỏ A").Settings.Scale);
+        File.WriteAllText(AreaFramePresets.Path, "[{\"Name\": \"Mỏ A\",");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => AreaFramePresets.Put("Mỏ B", new AreaFrameSettings()));
+        Assert.Equal("[{\"Name\": \"Mỏ A\",", File.ReadAllText(AreaFramePresets.Path));
     }
 
     [Fact]
