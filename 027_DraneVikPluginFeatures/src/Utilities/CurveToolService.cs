@@ -626,7 +626,7 @@ internal static class CurveToolService
                     processed++;
                     if (deleteSource)
                     {
-                        src.UpgradeOpen();
+                        tr.GetObject(src.ObjectId, OpenMode.ForWrite, false, true);
                         src.Erase();
                     }
                 }
