@@ -77,8 +77,8 @@ internal sealed class UtilDraw
             if (_tr.GetObject(id, OpenMode.ForRead, false, true) is not Entity e) continue;
             var tag = DrawHelper.TagOf(e);
             if (tag is null || !match(tag)) continue;
-            // Only matching entities are opened for write.
-            e.UpgradeOpen();
+            // Only matching entities are opened for write, on a locked layer too.
+            _tr.GetObject(id, OpenMode.ForWrite, false, true);
             e.Erase(); n++;
         }
         return n;
