@@ -59,7 +59,7 @@ namespace DraneVik.Plugin.Core.Drafting
             var tst = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);
             // An existing style is returned without resetting its font.
             if (tst.Has(name)) return tst[name];
-            tst.UpgradeOpen();
+            if (!tst.IsWriteEnabled) tst.UpgradeOpen();
             var rec = new TextStyleTableRecord
             {
                 Name = name, Font = new FontDescriptor("Times New Roman", bold, false, 0, 0),
