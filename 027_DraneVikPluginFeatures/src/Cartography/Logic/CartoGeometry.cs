@@ -128,7 +128,8 @@ public static class CartoGeometry
             if (ml < Eps) { r.Add((p[i].X + nNext.X * d, p[i].Y + nNext.Y * d)); continue; }
             mx /= ml; my /= ml;
             // The mitre keeps both offset edges at distance d; very sharp corners are capped at 4·d.
-            double w = d / Math.Max(0.25, mx * nNext.X + my * nNext.Y);
+            // A zero-length edge has no normal: the other edge's offset d is kept.
+            double w = nPrev == (0, 0) || nNext == (0, 0) ? d : d / Math.Max(0.25, mx * nNext.X + my * nNext.Y);
             r.Add((p[i].X + mx * w, p[i].Y + my * w));
         }
         return r;
