@@ -32,6 +32,15 @@ public class TablesTests
     }
 
     [Fact]
+    public void IfEvaluatesOnlyTheBranchItTakes()
+    {
+        // A1 = 4, B1 blank: the guarded division gives the guard's value; the branch taken still fails.
+        CellValue Cell(int r, int c) => c == 0 ? CellValue.Of(4) : CellValue.Empty;
+        Assert.Equal(0, TableFormula.Evaluate("=IF(B1=0,0,A1/B1)", Cell));
+        Assert.Equal("#DIV/0!", Assert.Throws<TableFormula.FormulaException>(() => TableFormula.Evaluate("=IF(B1=0,A1/B1,0)", Cell)).Code);
+    }
+
+    [Fact]
     public void ShiftAndTypedNumbers()
     {
         // Block from B3, 10 rows × 4 columns: C5 → B3, $C$7 → B5; A5 lies outside.
