@@ -121,6 +121,37 @@ public class LayerPrintToolJobTests
     }
 
     [Fact]
+    public void PolylinesWhoseWidthsSitOnOtherSegmentsAreNotRepeats()
+    {
+        var doc = Job.New();
+        var db = doc.Database;
+        foreach (var wide in new[] { 0, 1 })
+        {
+            var pl = new Polyline();
+            for (int i = 0; i < 3; i++) pl.AddVertexAt(i, new Point2d(10 * i, 0), 0, 0, 0);
+            pl.SetStartWidthAt(wide, 1);
+            pl.SetEndWidthAt(wide, 1);
+            Job.Add(db, pl);
+        }
+        Assert.Contains("Kiểm 2 đối tượng: không có đối tượng trùng.", Job.Run(doc, new ToolCommands().DeleteDuplicates, ""));
+    }
+
+    [Fact]
+    public void LineLabelsAreMaskedOnlyWhenAMaskIsChosen()
+    {
+        // The command's dialog needs WPF: its settings are handed to the service as the command does.
+        var db = Job.New().Database;
+        var id = Job.Level(db, "0", 125, (0, 0), (300, 0));
+        LineLabelService.LabelAlong(db, [id], new LineLabelSettings { Mask = LabelMask.None });
+        Assert.NotEmpty(Job.All<DBText>(db));
+        Assert.Empty(Job.All<MText>(db));
+        LineLabelService.LabelAlong(db, [id], new LineLabelSettings { Mask = LabelMask.Matte });
+        Assert.Empty(Job.All<DBText>(db));
+        Assert.NotEmpty(Job.All<MText>(db));
+        Assert.All(Job.All<MText>(db), m => Assert.True(m.BackgroundFill));
+    }
+
+    [Fact]
     public void BlocksAreCountedByNameAndAttributeIntoTheMaterialTable()
     {
         // The command's dialog needs WPF, which the test host lacks: its steps run here as it joins them.
