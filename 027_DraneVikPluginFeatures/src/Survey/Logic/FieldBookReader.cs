@@ -557,7 +557,7 @@ namespace DraneVik.Plugin.Features.Survey.Logic
             foreach (var s in noBs) s.HzIsAzimuth = true;
             if (noBs.Count > 0)
                 fb.Warnings.Add($"{noBs.Count} trạm không ghi điểm định hướng (bản ghi 07): coi số đọc Hz là phương vị (máy đã định hướng Bắc) — "
-                    + string.Join(", ", noBs.Select(s => s.Name).Distinct().Take(10)) + (noBs.Count > 10 ? "…" : "") + ".");
+                    + string.Join(", ", noBs.Select(s => s.Name).Distinct().Take(10)) + (noBs.Select(s => s.Name).Distinct().Count() > 10 ? "…" : "") + ".");
             // liên kết tọa độ điểm đã biết theo tên điểm ngắm
             foreach (var s in fb.Stations)
                 foreach (var sh in s.Shots)
