@@ -422,10 +422,11 @@ public static class Longwall
         if (colon > 0 && MetaOf(t.Substring(0, colon)) != Meta.None)
             return new[] { t.Substring(0, colon).Trim(), t.Substring(colon + 1).Trim() };
         // The first separator present wins, in the order tab, semicolon, comma, so a comma inside
-        // a tab-separated line stays in its cell.
+        // a tab-separated line stays in its cell. Commas that only sit between digits inside
+        // space-separated cells are decimal marks, so such a line splits on spaces.
         if (t.Contains('\t')) return t.Split('\t');
         if (t.Contains(';')) return t.Split(';');
-        if (t.Contains(',')) return t.Split(',');
+        if (t.Contains(',') && !RailProfile.DecimalCommas(t)) return t.Split(',');
         string[] ws = t.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         // A space-separated header becomes a comment, so space-separated data keeps the default
         // column order.

@@ -272,7 +272,7 @@ public static class RailProfile
         return rows;
     }
 
-    private static bool DecimalCommas(string line)
+    internal static bool DecimalCommas(string line)
     {
         var parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         return parts.Length > 1 && parts.All(p =>
