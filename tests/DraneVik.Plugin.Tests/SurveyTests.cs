@@ -153,4 +153,41 @@ public class SurveyTests
         Assert.Equal("M2", Assert.Single(r.Points).Name);
         Assert.StartsWith("Dòng 2: không đọc được toạ độ", Assert.Single(r.Errors));
     }
+
+    [Fact]
+    public void TrigLegTableShowsTheHeightReachedOnEachLeg()
+    {
+        // A → B → C → B, each leg 50 m up: B's second row shows 250, not the 150 of its first pass.
+        TrigLeg Leg(string from, string to) => new() { From = from, To = to, SlopeF = 100, VertF = 30 };
+        var r = HeightTransfer.Trigonometric([Leg("A", "B"), Leg("B", "C"), Leg("C", "B")], false, 100, null, [], null, new ShaftLimits());
+        Assert.Equal(["150.000", "200.000", "250.000"], HeightTransfer.TrigSheet(r)[1].Rows.Select(x => x[6]));
+    }
+
+    [Fact]
+    public void StationBesideTheFirstBendProjectsInsideTheAxis()
+    {
+        // Axis 100 m north, then east; A lies 10 m past the bend and 10 m west, beside the axis.
+        AxisVertex V(double n, double e) => new() { N = n, E = e };
+        var axis = new[] { V(0, 0), V(100, 0), V(100, 100) };
+        var r = TunnelDrive.Setup(axis, new NE(110, -10), new NE(110, 50), new DirectionOptions());
+        Assert.DoesNotContain(r.Warnings, w => w.Contains("ngoài trục"));
+        r = TunnelDrive.Setup(axis, new NE(-10, 5), new NE(50, 5), new DirectionOptions());
+        Assert.Contains(r.Warnings, w => w.Contains("ngoài trục"));
+    }
+
+    [Fact]
+    public void SpaceSeparatedRowsReadDecimalCommas()
+    {
+        var err = new List<string>();
+        var pegs = RailProfile.Parse("C1 12,5 20 101,25\nC2,30,5,102", err);
+        Assert.Empty(err);
+        Assert.Equal(new double?[] { 12.5, 20, 101.25, 30, 5, 102 }, pegs.SelectMany(p => new[] { p.Chain, p.Step, p.Rail }));
+        Assert.Equal(["P1", "2324000,5", "434000,2"], Longwall.SplitLine("P1 2324000,5 434000,2"));
+    }
+
+    [Fact]
+    public void BookMarksAreNotTakenForABookWhoseNameTheyStart()
+    {
+        Assert.Equal(["M1"], SourceRecalc.Produced("1", [("M1", "Sổ đo 1"), ("M12", "Sổ đo 12")]));
+    }
 }
