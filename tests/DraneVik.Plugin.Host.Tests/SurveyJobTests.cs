@@ -119,6 +119,29 @@ public class SurveyJobTests
     }
 
     [Fact]
+    public void MapCleanupKeepsAVerticalPolylineAndOffsetTakesTheSideOfTheNearestSegment()
+    {
+        var doc = Job.New();
+        var db = doc.Database;
+        Job.Poly3d(db, "0", (0, 0, 0), (0, 0, 5));
+        Assert.Contains("Bản đồ sạch", Job.Run(doc, new MapLayoutCommands().CleanMap, "all", "", ""));
+
+        // A click south of the long leg's far end, nearer the short leg's midpoint than the long one's.
+        var pl = Job.Poly(db, "0", false, (0, 0), (100, 0), (100, 2));
+        Job.Run(doc, new MapLayoutCommands().Offset3D, "2", "0", Job.Pick(pl), "95,-1");
+        Assert.Equal(new Point3d(0, -2, 0), Job.All<Polyline3d>(db).Last().StartPoint);
+    }
+
+    [Fact]
+    public void PointsReadFromTheDrawingGetNamesNotRepeatedInTheRead()
+    {
+        SurveyTools.Found F(string name) => new(name, 0, 0, null, false, "0");
+        var (add, renamed, kept) = SurveyTools.ToCatalog(WithMark().Database, [F("A1"), F("A1_2"), F("A1"), F("T1")], null);
+        Assert.Equal(["A1", "A1_2", "A1_3"], add.Select(p => p.Name));
+        Assert.Equal((1, 1), (renamed, kept));
+    }
+
+    [Fact]
     public void SlopeLineRisesByTheSlopeOfEachSegmentAndAnUnreadableSlopeIsAskedAgain()
     {
         var doc = Job.New();
