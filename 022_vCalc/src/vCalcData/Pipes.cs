@@ -978,11 +978,7 @@ namespace vCalcData
                             if (!curveIds.Contains(sCurve))
                             {
                                 if ((sRet = table.curves.validate_CurveIds((long)dr["id"], sCurve)) != "")
-                                {
-                                    table.curves.setRow(r2);
-                                    table.eqlCurve.setRow(r1);
                                     return sRet;
-                                }
                                 curveIds.Add(sCurve);
                             }
                         }
@@ -993,8 +989,11 @@ namespace vCalcData
                 {
                     log.fatal(eApp.vCalc, "validate_curves unexpected error:" + ex.Message);
                 }
-                table.curves.setRow(r2);
-                table.eqlCurve.setRow(r1);
+                finally
+                {
+                    table.curves.setRow(r2);
+                    table.eqlCurve.setRow(r1);
+                }
 
             }
 

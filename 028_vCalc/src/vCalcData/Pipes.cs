@@ -940,8 +940,6 @@ namespace vCalcData
 
                             if ((ret = table.curves.validate_CurveIds((long)rRow["id"], lookUp)) != "")
                             {
-                                table.curves.setRow(curveRow);
-                                table.eqlCurve.setRow(curDataRow);
                                 return ret;
                             }
 
@@ -953,9 +951,12 @@ namespace vCalcData
                 {
                     log.fatal(log.eApp.RevitAddin, "validate_curves unexpected error:" + ex.Message, true);
                 }
-                //restore state of editing forms.
-                table.curves.setRow(curveRow);
-                table.eqlCurve.setRow(curDataRow);
+                finally
+                {
+                    //restore state of editing forms.
+                    table.curves.setRow(curveRow);
+                    table.eqlCurve.setRow(curDataRow);
+                }
             }
 
 
