@@ -468,8 +468,7 @@ namespace vCalcData
                                     UNION ALL
                                     SELECT p.end as node, end_pressure as pressure FROM pipes_results pr JOIN pipes p on p.id = pr.pipes_id WHERE design_area_id = :design_area_id AND p.end IN(select node from fixed_flows))
                                     GROUP BY node,pressure ORDER BY pressure ASC;";
-                // The existing parameter is reused with the requested design area.
-                command.Parameters["design_area_id"].Value = designAreaId;
+                // The parameter above still holds the requested design area.
                 rdr = command.ExecuteReader();
                 // A fresh table holds only the fixed flow nodes, so sprinkler rows are not traced again.
                 sqlDt = new DataTable();
