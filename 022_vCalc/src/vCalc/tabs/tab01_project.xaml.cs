@@ -120,14 +120,7 @@ namespace vCalc.tabs
         /// </summary>
         private void Tab01_Project_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            double w;
-            try
-            {
-                w = e.NewSize.Width;
-            }
-            catch {
-                w = 0;
-            }
+            double w = e.NewSize.Width;
             try
             {
                 // Above 300 wide, the date sits beside the drawing number (row 2, columns 2 and

@@ -85,17 +85,8 @@ namespace vCalc.tabs
         /// </summary>
         private void Tab01_Project_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            double windowWidth;
-            try
-            {
-                // The page's own new width decides the layout, wherever the page is hosted; 0 then
-                // selects the narrow layout.
-                windowWidth = e.NewSize.Width;
-            }
-            catch
-            {
-                windowWidth = 0;
-            }
+            // The page's own new width decides the layout, wherever the page is hosted.
+            double windowWidth = e.NewSize.Width;
 
             try
             {
