@@ -43,7 +43,7 @@ namespace vList
                     return;
                 }
                 else
-                if (Environment.GetCommandLineArgs().Length > 1)
+                if (args.Length > 2)
                 {
                     InitializeComponent();
                     return;
@@ -58,19 +58,12 @@ namespace vList
         }
 
         /// <summary>
-        /// The constructor guarantees args[1] exists; every mode that reaches here also needs a
-        /// second argument, and usage is shown when it is missing.
+        /// The constructor guarantees args[1] and args[2] exist.
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             string[] args = Environment.GetCommandLineArgs();
             string mode = args[1];
-            if (args.Length < 3)
-            {
-                BelsaVia.MsgBox.Show("Command line \nArg 1- import,export,test import , test export\nArg 2- full path to file\nArg 3- (export only) destination path\nArg 4- (export only) network path", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
-                Application.Current.Shutdown(1);
-                return;
-            }
             string file = args[2];
             bool textOut = false;
             if (mode == "test")
