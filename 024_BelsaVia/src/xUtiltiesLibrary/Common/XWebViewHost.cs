@@ -60,15 +60,11 @@ namespace xUtiltiesLibrary.Common
                     // the name can be taken again by this call.
                     process.Kill();
                     process.WaitForExit();
-                    // Clean up mutex
-                    instanceMutex?.Dispose();
-                    // The old mutex must be dropped here; otherwise the new Mutex below would be a
-                    // second handle in this process.
-                    instanceMutex = null;
                 }
 
-                // A handle left from an earlier run, e.g. after the process exited on its own, is
-                // dropped so the name can be taken again.
+                // The old mutex is dropped here, whether or not the process was still running (it
+                // may have exited on its own); otherwise the new Mutex below would be a second
+                // handle in this process.
                 instanceMutex?.Dispose();
                 instanceMutex = null;
 
