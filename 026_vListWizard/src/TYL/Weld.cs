@@ -13,7 +13,7 @@ namespace TYL
 
         public bool isEmpty()
         {
-            return vListData.SqlUtils.isEmpty("tyl_piping_weld");
+            return vListData.SqlUtils.isEmpty(TableName);
         }
 
         #endregion
@@ -209,7 +209,7 @@ iif(Round(RunDim,3)<=0,0.0,Round(RunDim*12,3)) as run_length,
 
         #region fields
 
-        readonly string TableName = "tyl_threadedpiping";
+        readonly string TableName = "tyl_piping_weld";
         #endregion
     }
 }
