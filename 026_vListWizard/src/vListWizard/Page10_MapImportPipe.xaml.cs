@@ -50,8 +50,7 @@ namespace vListWizard
         #region LOADED
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            res.localizationEvent -= localize;
-            res.localizationEvent += localize;
+            eventsOn();
             localize();
             reloadDataGrid();
             bind();
