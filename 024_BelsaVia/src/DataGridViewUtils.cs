@@ -164,7 +164,6 @@ namespace BelsaVia
         public static void CellMessageActual(DataGrid dgv, string gid, string sortMemberPath, CellMessageLevel errorLevel, string message)
         {
             int rowIdx = 0;
-            var dataView = (DataView)dgv.ItemsSource;
             var found = false; ;
             foreach (DataRowView dr in dgv.Items.OfType<DataRowView>())
             {
