@@ -34,13 +34,13 @@ namespace LANVOZO
                 }
                 row = dt.Rows[0];
             }
-            // Earlier imports from this source are removed so re-importing does not duplicate
-            // parts.
             foreach (DataRow checkRow in dt.Rows)
             {
                 int.Parse(checkRow["Quan"].ToString());
                 int.Parse(checkRow["NumDups"].ToString());
             }
+            // Earlier imports from this source are removed so re-importing does not duplicate
+            // parts.
             SqlUtils.executeNonQuery($"delete from looseParts where origin='LANVOZO';");
             foreach (DataRow itemRow in dt.Rows)
             {
