@@ -218,7 +218,7 @@ namespace ElvoLix
                     }
                     catch
                     {
-                        if (!tableEmpty && tableExists())
+                        if (!tableEmpty && SqlUtils.Exists(TableName))
                             throw;
                         // This drops the missing or empty table and rebuilds it with default
                         // options.
@@ -232,16 +232,6 @@ namespace ElvoLix
             eNone = 0,
             ePilotLineLockout = 1,
             eLockoutValve = 2
-        }
-
-        private bool tableExists()
-        {
-            using (SQLiteCommand cmd = new SQLiteCommand(table.SqlConnection))
-            {
-                cmd.CommandText = "SELECT count(*) FROM sqlite_master WHERE type='table' AND name=:name";
-                cmd.Parameters.Add("name", DbType.String).Value = TableName;
-                return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
-            }
         }
 
         private void create()
