@@ -61,16 +61,13 @@ static class fileManager
                 string.Format(res.Str("Initialization error:{0}"), exception.Message),
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Error);
-            // The error path must also restore the wait cursor set above.
-            res.normalCursor(true);
             return 1;
         }
-        catch (Exception)
+        finally
         {
+            // Every way out, the error paths too, restores the wait cursor set above.
             res.normalCursor(true);
-            throw;
         }
-        res.normalCursor(true);
         return 0;
     }
 
