@@ -487,18 +487,16 @@ namespace vCalcDataReports
                 return;
 
 
-            // Several matches are treated as ambiguous. The first of them becomes current and its
+            // The first match becomes current. Several matches are treated as ambiguous: the
             // size is reported as unknown with value 0.
+            setRow(dt.Rows[0]);
             if (dt.Rows.Count != 1)
             {
-                setRow(dt.Rows[0]);
                 SizeText = res.Str("Unknown");
                 SizeValue = 0.0;
                 return;
 
             }
-
-            setRow(dt.Rows[0]);
 
             // Takes the size text from table.sizes, not from flex_lengths as readFlex does.
             SizeText = table.sizes.getName(SizeId);

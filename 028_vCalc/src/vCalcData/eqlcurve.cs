@@ -300,16 +300,15 @@ namespace vCalcData
             }
             if (dt.Rows.Count == 0)
                 return;
-            // More than one row for a component and size pair is treated as invalid: the first of
-            // them becomes current and its size is labelled unknown.
+            // The first row becomes current. More than one row for a component and size pair is
+            // treated as invalid: its size is labelled unknown.
+            setRow(dt.Rows[0]);
             if (dt.Rows.Count != 1)
             {
-                setRow(dt.Rows[0]);
                 SizeText = res.Str("Unknown");
                 SizeValue = 0.0;
                 return;
             }
-                setRow(dt.Rows[0]);
             //size_text not valid just set id and read.
             this.SizeText = table.sizes.getName(SizeId);
             this.SizeValue = table.sizes.getValue(SizeId);
