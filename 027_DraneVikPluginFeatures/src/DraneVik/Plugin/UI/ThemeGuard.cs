@@ -7,7 +7,6 @@
  * theme. A UserControl inside a themed window is left to the window handler, so the two handlers never
  * both set the brush.
  */
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -195,19 +194,6 @@ namespace DraneVik.Plugin.UI
             if (w.Left < wa.Left) w.Left = wa.Left + 4;
         }
 
-        [StructLayout(LayoutKind.Sequential)]
-        private struct RECT { public int Left, Top, Right, Bottom; }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct MONITORINFO { public int cbSize; public RECT rcMonitor, rcWork; public uint dwFlags; }
-
-        [DllImport("user32.dll")]
-        private static extern System.IntPtr MonitorFromWindow(System.IntPtr hwnd, uint dwFlags);
-
-        [DllImport("user32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool GetMonitorInfo(System.IntPtr hMonitor, ref MONITORINFO lpmi);
-
         /// <summary>
         /// Work area of the monitor nearest to the window, in device-independent units; falls back
         /// to the primary work area when the window has no handle or source yet.
@@ -216,13 +202,12 @@ namespace DraneVik.Plugin.UI
         {
             var hwnd = new WindowInteropHelper(w).Handle;
             var src = PresentationSource.FromVisual(w);
-            var mi = new MONITORINFO { cbSize = Marshal.SizeOf(typeof(MONITORINFO)) };
-            if (hwnd == System.IntPtr.Zero || src?.CompositionTarget == null
-                || !GetMonitorInfo(MonitorFromWindow(hwnd, 2 /* MONITOR_DEFAULTTONEAREST */), ref mi))
+            if (hwnd == System.IntPtr.Zero || src?.CompositionTarget == null)
                 return SystemParameters.WorkArea;
+            var r = System.Windows.Forms.Screen.FromHandle(hwnd).WorkingArea;
             var m = src.CompositionTarget.TransformFromDevice;
-            return new Rect(m.Transform(new Point(mi.rcWork.Left, mi.rcWork.Top)),
-                            m.Transform(new Point(mi.rcWork.Right, mi.rcWork.Bottom)));
+            return new Rect(m.Transform(new Point(r.Left, r.Top)),
+                            m.Transform(new Point(r.Right, r.Bottom)));
         }
     }
 }
