@@ -229,15 +229,12 @@ namespace DraneVik.Plugin.Features.Survey
                 // Rejects paths too short to define a direction.
                 if (pts.Count < 2) throw new UserException("Đường cần ít nhất 2 đỉnh.");
                 // Finds the segment nearest the picked point in XY. For example,
-                // with (0,0),(10,0),(10,10) and a click at (5,3), the squared distances are 9 and
-                // 25, so from=0.
+                // with (0,0),(10,0),(10,10) and a click at (5,3), the distances are 3 and 5, so
+                // from=0.
                 int from = 0; double best = double.MaxValue;
                 for (int i = 0; i + 1 < pts.Count; i++)
                 {
-                    double ex = pts[i + 1].X - pts[i].X, ey = pts[i + 1].Y - pts[i].Y, l2 = ex * ex + ey * ey;
-                    double t = l2 > 0 ? Math.Max(0, Math.Min(1, ((side.Item1 - pts[i].X) * ex + (side.Item2 - pts[i].Y) * ey) / l2)) : 0;
-                    double mx = pts[i].X + t * ex, my = pts[i].Y + t * ey;
-                    double dd = (mx - side.Item1) * (mx - side.Item1) + (my - side.Item2) * (my - side.Item2);
+                    double dd = DraneVik.Plugin.Core.Geometry.Polygon2D.DistanceToSegment(side.Item1, side.Item2, pts[i].X, pts[i].Y, pts[i + 1].X, pts[i + 1].Y);
                     if (dd < best) { best = dd; from = i; }
                 }
                 // The 2D cross product of the segment direction with the vector to the click. In
