@@ -62,12 +62,12 @@ public static class ThuongSheetTexts
             // hit takes priority over the sheet-number check.
             if ((sh.SectionTag is null || decoded.Contains(sh.SectionTag))
                 && sh.Sections.TryGetValue(n, out var newNo))
-                return ReplaceLast(decoded, plain,
+                return SequenceTexts.ReplaceNumber(decoded, plain,
                     newNo.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             // The template sheet number is replaced only when a new one is given.
             if (plain == sh.SampleSheetNo && sheetNo.Trim().Length > 0)
-                return ReplaceLast(decoded, plain, sheetNo.Trim());
+                return SequenceTexts.ReplaceNumber(decoded, plain, sheetNo.Trim());
 
             // Numeric texts never get name or code replacement.
             return decoded;
@@ -149,13 +149,4 @@ public static class ThuongSheetTexts
     /// </summary>
     static readonly System.Globalization.CultureInfo Vi =
         System.Globalization.CultureInfo.GetCultureInfo("vi-VN");
-
-    /// <summary>
-    /// Replaces only the last occurrence, which is the plain content after any formatting codes.
-    /// </summary>
-    static string ReplaceLast(string text, string find, string with)
-    {
-        var i = text.LastIndexOf(find, System.StringComparison.Ordinal);
-        return i < 0 ? text : text.Remove(i, find.Length).Insert(i, with);
-    }
 }

@@ -66,9 +66,9 @@ public static class SequenceTexts
         if (int.TryParse(plain, NumberStyles.Integer, CultureInfo.InvariantCulture, out int old))
         {
             if (Math.Abs(height - SheetNoHeight) < 5 && sheets.TryGetValue(old, out int n))
-                return ReplaceNumber(s, plain, n);
+                return ReplaceNumber(s, plain, n.ToString(CultureInfo.InvariantCulture));
             if (Math.Abs(height - CutNoHeight) < 5 && sections.TryGetValue(old, out int m))
-                return ReplaceNumber(s, plain, m);
+                return ReplaceNumber(s, plain, m.ToString(CultureInfo.InvariantCulture));
             return s;
         }
 
@@ -121,7 +121,7 @@ public static class SequenceTexts
     private static readonly CultureInfo Vi = CultureInfo.GetCultureInfo("vi-VN");
 
     /// <summary>Thay số hiển thị, bỏ qua các mã định dạng kết thúc bằng dấu chấm phẩy.</summary>
-    private static string ReplaceNumber(string s, string plain, int n) =>
+    internal static string ReplaceNumber(string s, string plain, string with) =>
         Regex.Replace(s, @"\\[A-Za-z][^;\\{}]*;|" + Regex.Escape(plain),
-                      x => x.Value == plain ? n.ToString(CultureInfo.InvariantCulture) : x.Value);
+                      x => x.Value == plain ? with : x.Value);
 }
