@@ -126,10 +126,11 @@ public sealed class VolumeCheckDialog : WpfWindow
         // Row commits, new rows and deleted rows also need a recalc, which cell edits alone do not
         // cover.
         _grid.RowEditEnding += (_, _) => Dispatcher.BeginInvoke(Recalc, System.Windows.Threading.DispatcherPriority.Background);
-        _rows.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(Recalc, System.Windows.Threading.DispatcherPriority.Background);
 
         foreach (VolumeCheckRow row in set.Rows)
             _rows.Add(ToRow(row));
+        // Attached after the stored rows are loaded; the Recalc at the end covers those.
+        _rows.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(Recalc, System.Windows.Threading.DispatcherPriority.Background);
         _title.Text = set.Title; _calc.Text = set.Signers.Calculator; _check.Text = set.Signers.Checker; _chief.Text = set.Signers.Chief;
         // Signer changes recalc at once so the status warning and the published signature line
         // follow typing.
