@@ -460,7 +460,7 @@ public partial class VolumeDialog : Window
         {
             var h = h0.Replace(".", "·");
             while (dt.Columns.Contains(h)) h += " "; // nhãn loại trùng nhau → thêm dấu cách, vẫn hiện đủ
-            dt.Columns.Add(h.Replace(".", "·"));
+            dt.Columns.Add(h);
         }
         // Each row is cut to the header length, so extra trailing cells are dropped.
         foreach (var r in rows) dt.Rows.Add(r.Cast<object>().Take(header.Length).ToArray());
