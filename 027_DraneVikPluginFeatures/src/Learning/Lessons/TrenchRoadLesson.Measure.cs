@@ -56,7 +56,7 @@ public sealed partial class TrenchRoadLesson
         }
 
         // Đáy hào giữa lòng tại 30 / 50 / 70 % chiều dài phải bằng cos nội suy giữa hai đầu.
-        double floorErr = 99;
+        double floorErr = 0;
         var pa = TrenchRoadLessonDef.Trench[0];
         var end = TrenchRoadLessonDef.Trench[^1];
         // Floor centres lie on the straight chord between the trench end vertices, offset half the
@@ -77,7 +77,7 @@ public sealed partial class TrenchRoadLesson
             var err = trenchTin.TryGetZ(cx, cy, out var fz)
                 ? Math.Abs(fz - (pa.Z + (end.Z - pa.Z) * k))
                 : 99;
-            floorErr = k == 0.3 ? err : Math.Max(floorErr, err);
+            floorErr = Math.Max(floorErr, err);
         }
 
         // All three volumes run with a null third argument. Verify expects TrenchCut plus RoadCut
