@@ -78,7 +78,7 @@ public static class ControlPointFile
                 // Before any data, error or heading, a line with neither coordinate numeric is taken as the heading row.
                 if (rows.Count > 0 || errors.Count > 0 || headerMap is not null || Num(f[1], out _) || Num(f[2], out _))
                     errors.Add($"Dòng {i + 1}: không đọc được toạ độ — \"{raw}\"");
-                else if (headerMap is null)
+                else
                     headerMap = ColumnHeaders.Classify(HeaderFields(raw));
             }
             else
