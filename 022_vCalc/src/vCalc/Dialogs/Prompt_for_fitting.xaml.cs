@@ -56,7 +56,7 @@ namespace vCalc.Dialogs
             // parent offset is not added.
             if (System.Windows.Application.Current != null && System.Windows.Application.Current.MainWindow.WindowState == WindowState.Maximized) 
             {
-                if (System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(parent).Handle).Primary)
+                if (revitScreen.Primary)
                 {
               
                     Left = pos.X;

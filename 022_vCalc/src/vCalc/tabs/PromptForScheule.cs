@@ -45,7 +45,7 @@ public partial class PromptForScheule : Window
         // is. Otherwise the parent's own Left and Top are added to it.
         if (Application.Current != null && Application.Current.MainWindow.WindowState == WindowState.Maximized)
         {
-            if (System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(parent).Handle).Primary)
+            if (screen.Primary)
             {
                 Left = screenPos.X;
                 Top = screenPos.Y + toolbarHeight;

@@ -46,7 +46,7 @@ public partial class PromptResetNode : Window
 
         if (Application.Current != null && Application.Current.MainWindow.WindowState == WindowState.Maximized)
         {
-            if (System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(parent).Handle).Primary)
+            if (screen.Primary)
             {
                 Left = screenPos.X;
                 Top = screenPos.Y + toolbarHeight;

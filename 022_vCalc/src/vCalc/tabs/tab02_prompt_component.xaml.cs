@@ -52,7 +52,7 @@ namespace vCalc.tabs
                 // When the main window is maximized on the primary screen, the mouse point is
                 // already in screen coordinates; on a second screen its working-area origin is
                 // added; with three or more screens the window is centred on its owner.
-                if (System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(parent).Handle).Primary)
+                if (screen.Primary)
                 {
                     this.Left = p.X;
                     this.Top = p.Y + titleBarHeightSec;
