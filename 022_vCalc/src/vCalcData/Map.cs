@@ -154,14 +154,15 @@ namespace vCalcData
       /// </summary>
       public void insertOrUpdate(string familyName, string typeName, string partName, long partId, string componentGid,string componentName)
         {
+            familyName ??= "unknown";
+            typeName ??= "unknown";
             using (var cmd = new SQLiteCommand(table.vCalcComponentSqlConnections[0]))
             {
                 cmd.CommandText = "select * from " + TableName + " where family_name=:family_name and type_name=:type_name " +
                     " and fitting_standard_member_gid=:fitting_standard_member_gid";
-                // Null names are stored and looked up as "unknown"; insert and update receive the
-                // same mapped value.
-                cmd.Parameters.Add("family_name", System.Data.DbType.String).Value = familyName == null ? "unknown" : familyName;
-                cmd.Parameters.Add("type_name", System.Data.DbType.String).Value = typeName == null ? "unknown" : typeName;
+                // Null names were mapped to "unknown" above, for the lookup and for insert and update.
+                cmd.Parameters.Add("family_name", System.Data.DbType.String).Value = familyName;
+                cmd.Parameters.Add("type_name", System.Data.DbType.String).Value = typeName;
                 cmd.Parameters.Add("fitting_standard_member_gid", System.Data.DbType.String).Value =
                     Fittings.isStandardFitting(partId) ?
                     table.projectInformation.FittingStandard :
@@ -173,9 +174,9 @@ namespace vCalcData
                 dt.Load(sqlite_datareader);
                 if (dt.Rows.Count == 0)
                 {
-                    insert(familyName ?? "unknown", typeName ?? "unknown", partName, partId, componentGid, componentName);
+                    insert(familyName, typeName, partName, partId, componentGid, componentName);
                 }
-                else { update(familyName ?? "unknown", typeName ?? "unknown", partName, partId, componentGid, componentName); }
+                else { update(familyName, typeName, partName, partId, componentGid, componentName); }
             }
         }
         public void delete(long id)

@@ -141,23 +141,25 @@ namespace vCalcData
         /// </summary>
         public void insertOrUpdate(string familyName, string typeName, string partName, long partId, string componentGid,string  componentName)
         {
+            familyName ??= "unknown";
+            typeName ??= "unknown";
             using (var command = new SQLiteCommand(table.vCalcComponentSqlConnections[0]))
             {
                 string sql = "select * from " + TableName + " where family_name=:family_name and type_name=:type_name  and fitting_standard_member_gid=:fitting_standard_member_gid";
                 command.CommandText = sql;
-                command.Parameters.Add("family_name", DbType.String).Value = familyName==null ? "unknown" : familyName;
-                command.Parameters.Add("type_name", DbType.String).Value = typeName == null ? "unknown" : typeName;
+                command.Parameters.Add("family_name", DbType.String).Value = familyName;
+                command.Parameters.Add("type_name", DbType.String).Value = typeName;
                 command.Parameters.Add("fitting_standard_member_gid", DbType.String).Value = BelsaVia.Fittings.isStandardFitting(partId) ? table.projectInformation.FittingStandard : BelsaVia.Fittings.dSystemComponent[(int)partId];
                 var rdr = command.ExecuteReader();
                 dt = new DataTable();
                 dt.Load(rdr);
                 if (dt.Rows.Count == 0)
                 {
-                    insert(familyName ?? "unknown", typeName ?? "unknown", partName, partId, componentGid,componentName);
+                    insert(familyName, typeName, partName, partId, componentGid,componentName);
                 }
                 else
                 {
-                    update(familyName ?? "unknown", typeName ?? "unknown", partName, partId, componentGid,componentName);
+                    update(familyName, typeName, partName, partId, componentGid,componentName);
                 }
             }
         }
