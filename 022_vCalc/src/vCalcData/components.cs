@@ -1110,16 +1110,11 @@ namespace vCalcData
             dtFilteredList = dtAllList.Copy();
             if (strings.Length == 0)
                 return;
-            DataRow startRow = row;
             foreach (string s in strings)
             {
                 string lowercaseString = s.ToLower();
                 foreach (DataRow r in dtFilteredList.Rows)
                 {
-                    // setRow moves the current row into the filtered copy, so after filtering row
-                    // points at a row of that copy, or at the earlier row when none is left.
-                    setRow(r);
-
                     // Using lowercase strings.
                     if (!((string)r["search"]).ToLower().Contains(lowercaseString))
                     {
@@ -1130,9 +1125,10 @@ namespace vCalcData
                 }
                 dtFilteredList.AcceptChanges();
             }
-            // A row removed by the filter is not kept as the current row.
-            if (row != null && row.RowState == DataRowState.Detached)
-                setRow(dtFilteredList.Rows.Count > 0 ? dtFilteredList.Rows[dtFilteredList.Rows.Count - 1] : startRow);
+            // The last row left by the filter becomes the current row; with none left, the current
+            // row stays as it was.
+            if (dtFilteredList.Rows.Count > 0)
+                setRow(dtFilteredList.Rows[dtFilteredList.Rows.Count - 1]);
         }
 
         /// <summary>
