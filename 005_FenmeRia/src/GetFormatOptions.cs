@@ -67,16 +67,14 @@ namespace FenmeRia
         {
             // Fixed imperial units are used here, so the output ignores the document's own unit
             // settings.
-            Units u_0 = new Units(UnitSystem.Imperial);
+            Units imperialUnits = new Units(UnitSystem.Imperial);
             // need this for some reason
-            FormatValueOptions o_0 = new FormatValueOptions();
-            FormatOptions formatOptions_0 = new FormatOptions(UnitTypeId.FeetFractionalInches);
-            formatOptions_0.Accuracy = accuracy / 12;
-            o_0.SetFormatOptions(formatOptions_0);
+            FormatValueOptions valueOptions = new FormatValueOptions();
+            FormatOptions formatOptions = new FormatOptions(UnitTypeId.FeetFractionalInches);
+            formatOptions.Accuracy = accuracy / 12;
+            valueOptions.SetFormatOptions(formatOptions);
 
-            string string_0 = UnitFormatUtils.Format(u_0, SpecTypeId.Length, value, true, o_0);
-
-            return string_0;
+            return UnitFormatUtils.Format(imperialUnits, SpecTypeId.Length, value, true, valueOptions);
         }
 
         /// <summary>
@@ -85,11 +83,10 @@ namespace FenmeRia
         /// </summary>
         public static double getRevitLength(Document doc, string value)
         {
-            Units u_0 = new Units(UnitSystem.Imperial);
-            ForgeTypeId units = SpecTypeId.Length;
+            Units imperialUnits = new Units(UnitSystem.Imperial);
             double result;
             string errorMsg;
-            UnitFormatUtils.TryParse(u_0, units, value, out result, out errorMsg);
+            UnitFormatUtils.TryParse(imperialUnits, SpecTypeId.Length, value, out result, out errorMsg);
 
             return result;
         }
