@@ -948,7 +948,7 @@ namespace FenmeRia
                     {
                         // Without a previous element, the single end's diameter is recorded but no
                         // inlet is set.
-                        this.FittingInfo.Diameters[DiameterData.D1] = ((Connector)this.end_connector_diameters.First().Value.First()).Radius * 2;
+                        this.FittingInfo.Diameters[DiameterData.D1] = this.end_connector_diameters.First().Value.First().Radius * 2;
                         return;
                     }
                     this.FittingInfo.Diameters[DiameterData.D1] = last.Radius * 2;
@@ -1359,8 +1359,8 @@ namespace FenmeRia
                         while (csi_ref.MoveNext())
                         {
                             Connector cc = csi_ref.Current as Connector;
-                            long otheId = GetElementId.getElementId(cc.Owner.Id);
-                            if (found.Contains(otheId))
+                            long otherId = GetElementId.getElementId(cc.Owner.Id);
+                            if (found.Contains(otherId))
                             {
                                 continue;
                             }
@@ -1697,10 +1697,10 @@ namespace FenmeRia
                 List<Pathway> nextPath = new List<Pathway>();
                 foreach (Pathway p in paths)
                 {
-                    long lasteId = p.Last();
+                    long lastId = p.Last();
                     // connected_elements is read from Resolved, which relies on Add having built
                     // the group for the last element.
-                    foreach (Element e in resolved[lasteId].connected_elements)
+                    foreach (Element e in resolved[lastId].connected_elements)
                     {
                         long eid = GetElementId.getElementId(e.Id);
                         if (p.Contains(e))
@@ -1788,9 +1788,9 @@ namespace FenmeRia
             return dims;
         }
 
-        public static double getPipeDiameters(Element eId)
+        public static double getPipeDiameters(Element element)
         {
-            ConnectorSetIterator cSetIter = ConnectorUtilities.getConnectorSetIterator(eId, false);
+            ConnectorSetIterator cSetIter = ConnectorUtilities.getConnectorSetIterator(element, false);
             if (cSetIter != null)
             {
                 while (cSetIter.MoveNext())

@@ -400,13 +400,13 @@ namespace FenmeRia {
                     // clean-agent complex one, applies to all sizes. Otherwise it applies only
                     // from min to max, so threaded and grooved fittings of one type can split the
                     // size range between them.
-                    var criteio = value.min == 0 && value.max == 0 ? PrimarySizeCriterion.All() : new PrimarySizeCriterion(value.min, value.max);
+                    var criterion = value.min == 0 && value.max == 0 ? PrimarySizeCriterion.All() : new PrimarySizeCriterion(value.min, value.max);
                     // Widens the segment's size range so it covers every fitting range. A zero min
                     // from an unrestricted rule pulls the lower bound down to zero, while a zero
                     // max never lowers the upper bound.
                     pipeMinSize = Math.Min(pipeMinSize, value.min);
                     pipeMaxSize = Math.Max(pipeMaxSize, value.max);
-                    ruleElbow.AddCriterion(criteio);
+                    ruleElbow.AddCriterion(criterion);
                     rpm.AddRule(value.typ, ruleElbow);
                 }
             }
@@ -414,8 +414,8 @@ namespace FenmeRia {
             // The segment rule is added last, after the loop has widened pipeMinSize and
             // pipeMaxSize, so it uses the final range.
             var ruleSteel = new RoutingPreferenceRule(pipeMaterial.Id, "Steel pipe");
-            var steelCriteio = new PrimarySizeCriterion(pipeMinSize, pipeMaxSize);
-            ruleSteel.AddCriterion(steelCriteio);
+            var steelCriterion = new PrimarySizeCriterion(pipeMinSize, pipeMaxSize);
+            ruleSteel.AddCriterion(steelCriterion);
             rpm.AddRule(RoutingPreferenceRuleGroupType.Segments, ruleSteel);
 
             // Commit is the only way the transaction ends here. An exception thrown after Start

@@ -44,10 +44,10 @@ namespace FenmeRia
                 // 10 length rising 5 gives asin(0.5), stored as -pi/6 since Z increases.
                 if (Math.Abs(pipe_end.Z - pipe_origin.Z) > 0.01)
                 {
-                    double hypoteneuse = pipe_origin.DistanceTo(pipe_end);
+                    double hypotenuse = pipe_origin.DistanceTo(pipe_end);
                     double offset_z = pipe_end.Z - pipe_origin.Z;
 
-                    angle = Math.Asin(Math.Abs(offset_z) / hypoteneuse);
+                    angle = Math.Asin(Math.Abs(offset_z) / hypotenuse);
                     if (offset_z > 0)
                     {
                         angle = angle * -1.0;
