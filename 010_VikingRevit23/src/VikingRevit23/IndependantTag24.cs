@@ -9,19 +9,19 @@ namespace VikingRevit23
         public static List<ElementId> get_TaggedElementIds(IndependentTag t)
         {
             List<ElementId> list = new List<ElementId>();
-            foreach (ElementId item in t.GetTaggedLocalElementIds())
+            foreach (ElementId id in t.GetTaggedLocalElementIds())
             {
-                if (item != null && item.Value >= 0)
-                    list.Add(item);
+                if (id != null && id.Value >= 0)
+                    list.Add(id);
             }
             // Host and linked parts of each reference are added separately, and only when strictly
             // positive.
-            foreach (LinkElementId item2 in t.GetTaggedElementIds())
+            foreach (LinkElementId linkId in t.GetTaggedElementIds())
             {
-                if (item2.HostElementId.Value > 0)
-                    list.Add(item2.HostElementId);
-                if (item2.LinkedElementId.Value > 0)
-                    list.Add(item2.LinkedElementId);
+                if (linkId.HostElementId.Value > 0)
+                    list.Add(linkId.HostElementId);
+                if (linkId.LinkedElementId.Value > 0)
+                    list.Add(linkId.LinkedElementId);
             }
             // A local element can also come back through the link list, so duplicates are dropped
             // before returning.
