@@ -233,8 +233,8 @@ namespace ControlLib {
 			// means unpinned, so it becomes pinned with fav "Y"; anything else becomes unpinned
 			// with "N". The image is swapped directly rather than waiting for the fav DataTrigger.
 			Row = ((DataRowView)((FrameworkElement)sender).DataContext).Row;
-			var img = (Image)((Panel)(Grid)sender).Children[0];
-			var nextStr = ((ImageSource)img.Source).ToString();
+			var img = (Image)((Grid)sender).Children[0];
+			var nextStr = img.Source.ToString();
 			var pinStr = nextStr.Contains("un") ? pinPng : unPinPng;
 			this.Fav = nextStr.Contains("un") ? "Y" : "N";
 			ImageSource imageSource = new BitmapImage(new Uri(pinStr));

@@ -49,16 +49,16 @@ namespace ControlLib
 
         private static void OnSetTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            TextBoxComboBox textInvestPoint = d as TextBoxComboBox;
+            TextBoxComboBox control = d as TextBoxComboBox;
             // Changes made while the control is not visible are deferred and applied to the text
             // block or combo once the control becomes visible.
-            if (textInvestPoint.IsVisible)
+            if (control.IsVisible)
             {
-                textInvestPoint.OnSetTextChanged(e);
+                control.OnSetTextChanged(e);
             }
             else
             {
-                textInvestPoint.dataPending = true;
+                control.dataPending = true;
             }
         }
 
