@@ -4,7 +4,7 @@ namespace BelsaVia
 {
     public static class Regkey
     {
-        public static string regKeyRoot {get {return (@"Software\Viking\")??"";} }
+        public static string regKeyRoot {get {return @"Software\Viking\";} }
 
         // read
         public static Object? getKey(string regKey, string key, object? defaultValue, string subKey="")
@@ -15,10 +15,10 @@ namespace BelsaVia
                 {
                     if (rkey != null)
                     {
-                        object? defVal = rkey.GetValue(key);
-                        if (defVal != null)
+                        object? value = rkey.GetValue(key);
+                        if (value != null)
                         {
-                            return defVal;
+                            return value;
                         }
                     }
                 }
@@ -75,10 +75,10 @@ namespace BelsaVia
                 {
                     if (rkey != null)
                     {
-                        object? defVal = rkey.GetValue(key);
-                        if (defVal != null)
+                        object? value = rkey.GetValue(key);
+                        if (value != null)
                         {
-                            return defVal;
+                            return value;
                         }
                     }
                 }
@@ -103,10 +103,10 @@ namespace BelsaVia
                 {
                     if (rkey != null)
                     {
-                        object? defVal = rkey.GetValue(key);
-                        if (defVal != null)
+                        object? value = rkey.GetValue(key);
+                        if (value != null)
                         {
-                            return defVal;
+                            return value;
                         }
                     }
                 }

@@ -12,14 +12,14 @@ namespace BelsaVia.Network
  
         public static string enCrypt(this string text)
         {
-            ICryptoTransform des = ((SymmetricAlgorithm)DES.Create()).CreateEncryptor(key, iv);
+            ICryptoTransform des = DES.Create().CreateEncryptor(key, iv);
             var bytes = Encoding.Unicode.GetBytes(text);
             return Convert.ToBase64String(des.TransformFinalBlock(bytes, 0, bytes.Length));
         }
  
         public static string Decrypt(this string text)
         {
-            ICryptoTransform des = ((SymmetricAlgorithm)DES.Create()).CreateDecryptor(key, iv);
+            ICryptoTransform des = DES.Create().CreateDecryptor(key, iv);
             var bytes = Convert.FromBase64String(text);
             bytes = des.TransformFinalBlock(bytes,0,bytes.Length);
             return Encoding.Unicode.GetString(bytes);

@@ -158,7 +158,7 @@ namespace BelsaVia.Network
         {
             new Thread(() =>
                 {
-                    new NetworkA(uri,
+                    new BackgroundPost(uri,
                                  payload);
                     return;
                 })
@@ -167,9 +167,9 @@ namespace BelsaVia.Network
     }
 
     // simple launcher for background post
-    public class NetworkA
+    public class BackgroundPost
     {
-        public NetworkA(string  uri,
+        public BackgroundPost(string  uri,
                  string  payload)
         {
             if (Environment.MachineName.Contains("BUILD"))

@@ -18,11 +18,9 @@ namespace BelsaVia.Network
     {
         public static List<NewsResponse> getNews()
         {
-            var jsonResponse = new List<NewsResponse>();
             var body         = http.get("https://api.vendor.example/news/get");
             if (body is null) return null;
-            jsonResponse = JsonConvert.DeserializeObject<List<NewsResponse>>(body);
-            return jsonResponse;
+            return JsonConvert.DeserializeObject<List<NewsResponse>>(body);
         }
     }
 }

@@ -168,7 +168,7 @@ namespace configNameSpace
                     string? s = (string?)BelsaVia.Regkey.getKeyLU("Check", "", "User");
                     // A missing, empty or unparsable value falls to the catch and yields
                     // DateTime.MinValue, which reads as never checked.
-                    return DateTime.Parse((string)s);
+                    return DateTime.Parse(s);
                 }
                 catch
                 {
