@@ -58,7 +58,7 @@ namespace BelsaVia
         public static void sendEvent()
         {
             // Safely invoke an event
-            massSystemChangedEvent?.Invoke((long)MassSystem);
+            massSystemChangedEvent?.Invoke(MassSystem);
         }
         public static string strInch => isImperial ? "in" : "mm";
         public static string strFeetMM => isImperial  ? "ft" : "mm";

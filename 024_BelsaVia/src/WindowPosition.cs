@@ -8,8 +8,6 @@ namespace BelsaVia
     {
         public static void save(Window window, string formName)
         {
-            string pName = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
-
             if (window.WindowState == WindowState.Minimized)
                 return;
             Regkey.setKeyLU("Top", window.Top, "pos\\" + formName);
