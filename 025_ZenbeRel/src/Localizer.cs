@@ -534,7 +534,7 @@ namespace ZenbeRel
 
             // Using the smaller ratio keeps the aspect ratio and centers the image. For example,
             // 64x32 scales by 0.5 to 32x16, drawn at top 8.
-            double scale = Math.Min((double)width / pixelWidth, (double)height / pixelHeight);
+            double scale = Math.Min(width / pixelWidth, height / pixelHeight);
             double drawWidth = pixelWidth * scale;
             double drawHeight = pixelHeight * scale;
             double left = (width - drawWidth) / 2.0;
