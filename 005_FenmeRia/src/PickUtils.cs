@@ -1,7 +1,6 @@
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
-using obj = Autodesk.Revit.DB.Element;
 using System;
 using Autodesk.Revit.DB.Structure;
 using System.Collections.Generic;
@@ -18,7 +17,7 @@ namespace FenmeRia {
 
 			public bool AllowElement(Element e) {
 
-				if ( e as FamilyInstance is FamilyInstance fi ) {
+				if ( e is FamilyInstance fi ) {
 
 					// The family name prefix is case-sensitive.
 					if ( !fi.Symbol.Family.Name.StartsWith("VK Hgr") )
@@ -280,7 +279,7 @@ namespace FenmeRia {
 		/// When same_element is given, only that pipe can be picked again. The returned point is
 		/// where the user clicked on it.
 		/// </summary>
-		public static PointPickElement PickPipePoint(UIDocument uidoc, obj same_element = null) {
+		public static PointPickElement PickPipePoint(UIDocument uidoc, Element same_element = null) {
 
 			PipePickFilter filter;
 
@@ -293,14 +292,14 @@ namespace FenmeRia {
 			return new PointPickElement { element = uidoc.Document.GetElement(pick), pick_point = pick.GlobalPoint };
 		}
 
-		public static obj PickPipe(UIDocument uidoc) {
+		public static Element PickPipe(UIDocument uidoc) {
 
 			PipePickFilter filter = new PipePickFilter();
 
 			var pick = uidoc.Selection.PickObject(ObjectType.Element, filter, "Select a pipe");
 			return uidoc.Document.GetElement(pick);
 		}
-		public static obj PickReachablePipe(UIDocument uidoc, List<ElementId> reachable) {
+		public static Element PickReachablePipe(UIDocument uidoc, List<ElementId> reachable) {
 
 			ReachablePipePickFilter filter = new ReachablePipePickFilter(reachable);
 
@@ -309,7 +308,7 @@ namespace FenmeRia {
 		}
 
 
-		public static obj PickFittingOrEquipment(UIDocument uidoc) {
+		public static Element PickFittingOrEquipment(UIDocument uidoc) {
 
 			FittingAndEquipmentPickFilter filter = new FittingAndEquipmentPickFilter();
 
@@ -318,7 +317,7 @@ namespace FenmeRia {
 			return uidoc.Document.GetElement(pick);
 		}
 
-		public static IList<obj> PickUnconnectedSprinklersRectangle(UIDocument uidoc) {
+		public static IList<Element> PickUnconnectedSprinklersRectangle(UIDocument uidoc) {
 
 			// Returns only the elements the filter accepted inside the rectangle.
 			return uidoc.Selection.PickElementsByRectangle(new UnconnectedSprinklerFilter(), "Choose Sprinklers to connect");

@@ -58,11 +58,7 @@ namespace FenmeRia
             }
          }
 
-         //...use a temporary one since "cords" var can not be a parameter
-         System.Collections.Generic.IList<XYZ> tmpCords = theview.GetZoomCorners();
-
-         //...update the actual "cords"
-         zi.cords = tmpCords;
+         zi.cords = theview.GetZoomCorners();
 
          return;
       }
