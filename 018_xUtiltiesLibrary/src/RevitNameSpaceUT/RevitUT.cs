@@ -742,20 +742,20 @@ namespace RevitNameSpaceUT
         /// </summary>
         static object ogs = null;
 
-        public static void showMeActual(string reqName, double obj1, double obj2)
+        public static void showMeActual(string reqName, double eId, double state)
         {
             try
             {
                 // Mode 0 highlights from scratch, passing true. Mode 2 passes false and then drops
                 // the stored value. Any other mode reuses the stored value and passes true.
-                var mode = (int)obj2;
+                var mode = (int)state;
                 if (mode == 0 || mode == 2)
                 {
-                    ogs = RevitUtilsNameSpace.showElement.highlightElement(revitInfo.doc, revitInfo.uidoc, (long)obj1, null, mode == 0);
+                    ogs = RevitUtilsNameSpace.showElement.highlightElement(revitInfo.doc, revitInfo.uidoc, (long)eId, null, mode == 0);
                 }
                 else
                 {
-                    ogs = RevitUtilsNameSpace.showElement.highlightElement(revitInfo.doc, revitInfo.uidoc, (long)obj1, ogs, true);
+                    ogs = RevitUtilsNameSpace.showElement.highlightElement(revitInfo.doc, revitInfo.uidoc, (long)eId, ogs, true);
                 }
                 if (mode == 2) ogs = null;
             }
@@ -785,16 +785,8 @@ namespace RevitNameSpaceUT
             MakeRequest(RequestId.placeHanger, "placeHanger", gid, familyName, typeName);
         }
 
-        /// <summary>
-        /// The arguments arrive untyped, as processHangerPlacement gave them, and must be strings,
-        /// or the casts throw.
-        /// </summary>
-        public static void processHangerPlacementActual(object obj1, object obj2, object obj3)
+        public static void processHangerPlacementActual(string gid, string familyName, string typeName)
         {
-            var gid = (string)obj1;
-            var familyName = (string)obj2;
-            var typeName = (string)obj3;
-
             new BelsaVia.Network.Tracking("util", "R", "insertHangers", familyName, DalsaVia.appInfo.rt.getProjectPath());
             RevitCmdNameSpace.HangerCommand.InsertHangerCommand(gid, familyName, typeName);
 
