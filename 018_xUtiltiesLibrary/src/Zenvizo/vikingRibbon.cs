@@ -603,8 +603,8 @@ namespace Zenvizo
             }
 
             // pipe fittings
-            PulldownButtonData i81 = new PulldownButtonData("VUP", "Pipe and\n fittings");
-            PulldownButton pulldown = panel.AddItem(i81) as PulldownButton;
+            PulldownButtonData pipeFittingsData = new PulldownButtonData("VUP", "Pipe and\n fittings");
+            PulldownButton pulldown = panel.AddItem(pipeFittingsData) as PulldownButton;
             pulldown.LargeImage =
             pulldown.Image = ZenbeRel.res.ribbonLargeImage("pipeUtiltiesRibbon");
             String resye = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.ePipeAndFittings);
@@ -612,7 +612,7 @@ namespace Zenvizo
             {
                 ContextualHelp contextHelp = new ContextualHelp(ContextualHelpType.Url, resye);
                 pulldown.SetContextualHelp(contextHelp);
-                i81.SetContextualHelp(contextHelp);
+                pipeFittingsData.SetContextualHelp(contextHelp);
             }
 
             // pipe

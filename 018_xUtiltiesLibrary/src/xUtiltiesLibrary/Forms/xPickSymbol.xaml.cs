@@ -48,9 +48,9 @@ namespace xUtiltiesLibrary.Forms
             // Only .png files in the library folder are listed; the name shown is the file name
             // without its extension.
             string[] files = Directory.GetFiles(utilsNameSpace.config.annotationLibraryFolder, "*.png");
-            foreach (var item1 in files)
+            foreach (var file in files)
             {
-                items items = new items(Path.GetFileNameWithoutExtension(item1), item1);
+                items items = new items(Path.GetFileNameWithoutExtension(file), file);
                 item.Add(items);
             }
             dg.ItemsSource = item;
