@@ -268,13 +268,13 @@ namespace utilsNameSpace
                     path.Add(programData);
                 }
             }
-            foreach (var apaths in path)
+            foreach (var programDataRoot in path)
             {
                 // Only the add-in folder is checked, so an empty leftover folder from an
                 // uninstalled Revit still counts as present.
                 foreach (var ver in configNameSpace.configCommon.supportedRevitVersions)
                 {
-                    if (System.IO.Directory.Exists($@"{apaths}\Autodesk\Revit\Addins\{ver}"))
+                    if (System.IO.Directory.Exists($@"{programDataRoot}\Autodesk\Revit\Addins\{ver}"))
                     {
                         return true;
                     }
