@@ -216,7 +216,7 @@ namespace ZenmeNix
                     "Zenvizo", "net");
 
                 // Every addin file name that could be in an addin folder. Cleanup
-                // (Check 31) deletes all of these for every supported version so that
+                // deletes all of these for every supported version so that
                 // switching a year between the .NET Framework and .NET 8 worlds cannot
                 // leave a stale addin behind.
                 string[] addinFiles = new string[]
@@ -326,7 +326,7 @@ namespace ZenmeNix
 
                     if (uninstall)
                     {
-                        // Check 31 - uninstall: clean every candidate addin folder of this year.
+                        // Uninstall: clean every candidate addin folder of this year.
                         foreach (string folder in RevitVersionHelper.GetAllAddinFolders(year, programDataDirs))
                         {
                             DeleteAddinFiles(folder, addinFiles);
@@ -341,7 +341,7 @@ namespace ZenmeNix
                         continue;
                     }
 
-                    // Check 30 - decide the addin target. Revit 2027 and later, and
+                    // Decide the addin target. Revit 2027 and later, and
                     // Revit 2025/2026 with minor version 5 or higher, get the core addin.
                     bool useCoreAddin = y >= 2027 || (y == 2025 || y == 2026) && RevitVersionHelper.GetRevitMinorVersion(revitInstallDir) >= 5;
                     List<string> addinFolders = new List<string>();
@@ -423,7 +423,7 @@ namespace ZenmeNix
             Current?.Shutdown();
         }
 
-        /// <summary>Deletes every known Zenvizo addin file from an addin folder (check 31).</summary>
+        /// <summary>Deletes every known Zenvizo addin file from an addin folder.</summary>
         private static void DeleteAddinFiles(string folder, string[] names)
         {
             // GetAllAddinFolders also lists locations that are only created on
