@@ -879,8 +879,7 @@ namespace RevitCmdNameSpace
         /// <returns>The reference centerline of the pipe</returns>
         private static Line GetEdge(Element pipe, Document document)
         {
-            var result = FenmeRia.PipeUtils.GetReferenceCenterline(pipe);
-            return result;
+            return FenmeRia.PipeUtils.GetReferenceCenterline(pipe);
         }
         
         public static void UpdateHangerFromRevit(ElementId eid)

@@ -69,8 +69,7 @@ namespace RevitUtilsNameSpace
 
         public static FamilyInstance createTap(Document doc, Pipe p1, Connector c)
         {
-            FamilyInstance tap = doc.Create.NewTakeoffFitting(c, p1) as FamilyInstance;
-            return tap;
+            return doc.Create.NewTakeoffFitting(c, p1);
         }
 
         /// <summary>

@@ -313,8 +313,7 @@ namespace RevitUtilsNameSpace
         public static IList<Element> PickUnconnectedSprinklersRectangle(UIDocument uidoc )
         {
             UnconnectedSprinklerFilter u = new UnconnectedSprinklerFilter();
-            IList<Element> out_pick = uidoc.Selection.PickElementsByRectangle(u, "Choose Sprinklers to connect");
-            return out_pick;
+            return uidoc.Selection.PickElementsByRectangle(u, "Choose Sprinklers to connect");
         }
 
         internal class FilledRegionFilter : ISelectionFilter

@@ -273,9 +273,7 @@ namespace configNameSpace
                 }
                 string installerPath = $@"{folder}/vlistQuoteManager.dll";
 
-                // File.Exists returns true if the file exists.
-                var fileExists = File.Exists(installerPath);
-                return fileExists;
+                return File.Exists(installerPath);
             }
         }
 

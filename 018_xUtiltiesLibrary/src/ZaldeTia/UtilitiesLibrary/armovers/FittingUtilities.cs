@@ -57,9 +57,7 @@ namespace ZaldeTia.UtilitiesLibrary.armovers
         public static Pipe splitPipe(Document doc, ElementId break_id, XYZ break_xyz)
         {
             ElementId newPipe_id = PlumbingUtils.BreakCurve(doc, break_id, break_xyz);
-            Element element = doc.GetElement(newPipe_id);
-            Pipe newPipe = (Pipe)element;
-            return newPipe;
+            return (Pipe)doc.GetElement(newPipe_id);
         }
 
         #endregion
@@ -70,8 +68,7 @@ namespace ZaldeTia.UtilitiesLibrary.armovers
         // Creates a tap, between a pipe and a fitting connector.
         public static FamilyInstance createTap(Document doc, Pipe p1, Connector c)
         {
-            FamilyInstance tap = doc.Create.NewTakeoffFitting(c, p1);
-            return tap;
+            return doc.Create.NewTakeoffFitting(c, p1);
         }
 
         // Creates an Elbow, connecting two pipes at their ends.
