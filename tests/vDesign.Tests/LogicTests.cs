@@ -64,7 +64,7 @@ pick 10 at=5,0,10");
         }
 
         [Fact]
-        public void ThisIsMovedOntoThatAndConnected()
+        public void SprinklerIsMovedOntoTheOpenPipeEndAndConnected()
         {
             UIApplication app = Documents.Open(Types + @"
 symbol 6 category=Sprinklers family=""VK Sidewall"" name=""K5.6""
