@@ -343,7 +343,7 @@ namespace ZenmeNix
 
                     // Decide the addin target. Revit 2027 and later, and
                     // Revit 2025/2026 with minor version 5 or higher, get the core addin.
-                    bool useCoreAddin = y >= 2027 || (y == 2025 || y == 2026) && RevitVersionHelper.GetRevitMinorVersion(revitInstallDir) >= 5;
+                    bool useCoreAddin = y >= 2027 || (y == 2025 || y == 2026) && RevitVersionHelper.GetRevitMinorVersion(revitInstallDir) >= RevitVersionHelper.coreMinorVersion;
                     List<string> addinFolders = new List<string>();
                     // For 2027 and later the folder sits next to the install folder, e.g.
                     // "D:\Program Files\Autodesk\Revit 2027" gives "D:\Program

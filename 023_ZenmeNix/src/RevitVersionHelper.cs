@@ -13,7 +13,7 @@ namespace ZenmeNix
     public static class RevitVersionHelper
     {
         /// <summary>Lowest Revit minor version that gets the core addin.</summary>
-        private const int coreMinorVersion = 5;
+        internal const int coreMinorVersion = 5;
 
         /// <summary>
         /// Years that need a minor version check; later years qualify by year alone in
