@@ -173,11 +173,11 @@ namespace Zenvizo
         {
 
             List<RibbonPanel> panels = myApp.GetRibbonPanels(utilsNameSpace.config.title);
-            bool us = CheckForUpdate.isAvailable;
+            bool updateAvailable = CheckForUpdate.isAvailable;
 
             // Market 1 shows Families, Applications and the pipe manager and hides the Sprinkler &
             // Deluge and Water Mist panels. Any other value gives the reverse.
-            var isMarket = configCommon.Market == 1;
+            var isAmericasMarket = configCommon.Market == 1;
 
             foreach (var rp in panels)
             {
@@ -192,7 +192,7 @@ namespace Zenvizo
                             if (r.Name.Contains("hide")) { r.Visible = false; }
                             if (r.Name.Contains("cmdRPAnvil")) { r.Visible = false; }
                         }
-                        rp.Visible = !isMarket;
+                        rp.Visible = !isAmericasMarket;
                         break;
                     case "Families":
                         foreach (RibbonItem r in rp.GetItems())
@@ -200,10 +200,10 @@ namespace Zenvizo
                             if (r.Name.Contains("hide")) { r.Visible = false; }
                             if (r.Name.Contains("cmdRPAnvil")) { r.Visible = true; }
                         }
-                        rp.Visible = isMarket;
+                        rp.Visible = isAmericasMarket;
                         break;
                     case "Applications":
-                        rp.Visible = isMarket;
+                        rp.Visible = isAmericasMarket;
                         break;
                     case "Information":
                         foreach (RibbonItem r in rp.GetItems())
@@ -211,24 +211,24 @@ namespace Zenvizo
                             // The update button follows the result of CheckForUpdate, which was
                             // started at startup. It stays hidden until a later configureRibbon
                             // call sees isAvailable true.
-                            if (r.Name == "UpdateAvailable") { r.Visible = us; }
+                            if (r.Name == "UpdateAvailable") { r.Visible = updateAvailable; }
                         }
                         break;
                     case "Utilities2":
                         foreach (RibbonItem r in rp.GetItems())
                         {
-                            if (isMarket && r.Name == "cmdPipeManager" ) { r.Visible = true; }
-                            else if (!isMarket && r.Name == "cmdPipeManager") { r.Visible = false; }
+                            if (isAmericasMarket && r.Name == "cmdPipeManager" ) { r.Visible = true; }
+                            else if (!isAmericasMarket && r.Name == "cmdPipeManager") { r.Visible = false; }
 
                             // VUP is shown only in market 1, and there only when
                             // ShowLegacyPipeTypes is 1. That is why a change to that option
                             // triggers configureRibbon.
-                            if (isMarket && r.Name == "VUP") { r.Visible = configCommon.ShowLegacyPipeTypes == 1; }
-                            else if (!isMarket && r.Name == "VUP") { r.Visible = false; }
+                            if (isAmericasMarket && r.Name == "VUP") { r.Visible = configCommon.ShowLegacyPipeTypes == 1; }
+                            else if (!isAmericasMarket && r.Name == "VUP") { r.Visible = false; }
 
 
-                            if (isMarket && r.Name == "EMEAP") { r.Visible = false; }
-                            else if (!isMarket && r.Name == "EMEAP") { r.Visible = true; }
+                            if (isAmericasMarket && r.Name == "EMEAP") { r.Visible = false; }
+                            else if (!isAmericasMarket && r.Name == "EMEAP") { r.Visible = true; }
                         }
                         break;
 
