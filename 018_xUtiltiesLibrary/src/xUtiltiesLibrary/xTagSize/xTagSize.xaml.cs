@@ -13,7 +13,7 @@ using FenmeRia;
 namespace xUtiltiesLibrary.xTagSize
 {
     /// <summary>
-    /// Interaction logic for TagPipeSize.xaml
+    /// Interaction logic for xTagSize.xaml
     /// </summary>
     public partial class xTagSize : Window
     {
