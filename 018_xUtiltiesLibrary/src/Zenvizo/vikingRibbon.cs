@@ -154,10 +154,10 @@ namespace Zenvizo
                 // The chained assignment gives Image and LargeImage the same large image.
                 btnSelector.Image =
                 btnSelector.LargeImage = ZenbeRel.res.ribbonLargeImage("SprinklerSelectorRibbon");
-                String eeso = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.eSprinklerSelector);
-                if (eeso != null)
+                String videoUrl = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.eSprinklerSelector);
+                if (videoUrl != null)
                 {
-                    ContextualHelp contextHelpsd = new ContextualHelp(ContextualHelpType.Url, eeso);
+                    ContextualHelp contextHelpsd = new ContextualHelp(ContextualHelpType.Url, videoUrl);
                     btnSelector.SetContextualHelp(contextHelpsd);
                 }
             }
@@ -170,10 +170,10 @@ namespace Zenvizo
                 btnValveConfigurator.ToolTip = "Configure a valve then load into Revit";
                 btnValveConfigurator.Image =
                     btnValveConfigurator.LargeImage = ZenbeRel.res.ribbonLargeImage("ValveConfigurator");
-                String eep = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.eValveConfigurator);
-                if (eep != null)
+                String videoUrl = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.eValveConfigurator);
+                if (videoUrl != null)
                 {
-                    ContextualHelp contextHelpAss = new ContextualHelp(ContextualHelpType.Url, eep);
+                    ContextualHelp contextHelpAss = new ContextualHelp(ContextualHelpType.Url, videoUrl);
                     btnValveConfigurator.SetContextualHelp(contextHelpAss);
                 }
             }
@@ -248,15 +248,15 @@ namespace Zenvizo
 
             PushButtonData stackData2 = new PushButtonData("hide2", ".", _path, "cmdRPAnvil");
 
-            IList<Autodesk.Revit.UI.RibbonItem> flexp = panel.AddStackedItems(aSC, opt);
-            PushButton flexM = flexp[0] as PushButton;
-            flexM.ToolTip = "Northwind Fire Solutions";
-            flexM.Image = ZenbeRel.res.imageSource("ASC_logo32x32");
+            IList<Autodesk.Revit.UI.RibbonItem> stackedItems = panel.AddStackedItems(aSC, opt);
+            PushButton anvilButton = stackedItems[0] as PushButton;
+            anvilButton.ToolTip = "Northwind Fire Solutions";
+            anvilButton.Image = ZenbeRel.res.imageSource("ASC_logo32x32");
 
             // Index 1 is the second item passed to AddStackedItems, the options button.
-            PushButton flexG = flexp[1] as PushButton;
-            flexG.ToolTip = "vDesign configuration options";
-            flexG.Image = ZenbeRel.res.imageSource("Config_Icon");
+            PushButton optionsButton = stackedItems[1] as PushButton;
+            optionsButton.ToolTip = "vDesign configuration options";
+            optionsButton.Image = ZenbeRel.res.imageSource("Config_Icon");
         }
 
 
@@ -279,14 +279,14 @@ namespace Zenvizo
         private static void BuildVikingLibraryPanel(RibbonPanel panel)
         {
 
-            String eeso = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.eProductLibrary);
+            String videoUrl = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.eProductLibrary);
             // One help object is shared by every button on this panel, so all of them open the
             // same product-library video. It stays null when no URL is configured, and then no
             // button gets help.
             ContextualHelp contextHelp = null;
-            if (eeso != null)
+            if (videoUrl != null)
             {
-                contextHelp = new ContextualHelp(ContextualHelpType.Url, eeso);
+                contextHelp = new ContextualHelp(ContextualHelpType.Url, videoUrl);
             }
 
             PushButtonData btnSprinkler = new PushButtonData("plSprinklers", "Sprinklers", _path,
@@ -521,18 +521,18 @@ namespace Zenvizo
 
                 // The internal name is the key plus "|2". FixButtons looks for exactly this
                 // suffix.
-                PushButtonData btnTesting = new PushButtonData(key + "|2", value.shortName,
+                PushButtonData firstButton = new PushButtonData(key + "|2", value.shortName,
     _path, "UtilitiesLibrary." + key)
                 {
                     ToolTip = value.toolTip,
                     Image = ZenbeRel.res.imageSource(value.pngName),
                     LargeImage = ZenbeRel.res.imageSource(value.pngName),
                 };
-                String resytt = vDesignData.Messages.getVideo(value.eid);
-                if (resytt != null)
+                String videoUrl = vDesignData.Messages.getVideo(value.eid);
+                if (videoUrl != null)
                 {
-                    ContextualHelp contextHelpre = new ContextualHelp(ContextualHelpType.Url, resytt);
-                    btnTesting.SetContextualHelp(contextHelpre);
+                    ContextualHelp contextHelpre = new ContextualHelp(ContextualHelpType.Url, videoUrl);
+                    firstButton.SetContextualHelp(contextHelpre);
                 }
 
                 // Moves on to the second member of the pair. The loop header then steps past it.
@@ -542,24 +542,24 @@ namespace Zenvizo
                     item = utilsNameSpace.config.utSprinkler.ElementAt(i);
                     key = item.Key;
                     value = item.Value;
-                    PushButtonData testing2 = new PushButtonData(key + "|2", value.shortName,
+                    PushButtonData secondButton = new PushButtonData(key + "|2", value.shortName,
             _path, "UtilitiesLibrary." + key)
                     {
                         ToolTip = value.toolTip,
                         Image = ZenbeRel.res.imageSource(value.pngName),
                         LargeImage = ZenbeRel.res.imageSource(value.pngName),
                     };
-                    String resyt = vDesignData.Messages.getVideo(value.eid);
-                    if (resyt != null)
+                    String secondVideoUrl = vDesignData.Messages.getVideo(value.eid);
+                    if (secondVideoUrl != null)
                     {
-                        ContextualHelp contextHelpdde = new ContextualHelp(ContextualHelpType.Url, resyt);
-                        testing2.SetContextualHelp(contextHelpdde);
+                        ContextualHelp contextHelpdde = new ContextualHelp(ContextualHelpType.Url, secondVideoUrl);
+                        secondButton.SetContextualHelp(contextHelpdde);
                     }
 
 
                     // AddStackedItems is only reached when a second entry exists. Nothing is added
                     // to the panel before this call.
-                    IList<Autodesk.Revit.UI.RibbonItem> flexp = panel.AddStackedItems(btnTesting, testing2);
+                    panel.AddStackedItems(firstButton, secondButton);
 
                 }
 
@@ -582,10 +582,10 @@ namespace Zenvizo
             btnPipeLoader.ToolTip = "Load or create pipe types";
             btnPipeLoader.LargeImage =
                 btnPipeLoader.Image = ZenbeRel.res.ribbonLargeImage("PipeManager");
-            String resy = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.ePipeManager);
-            if (resy != null)
+            String pipeManagerVideoUrl = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.ePipeManager);
+            if (pipeManagerVideoUrl != null)
             {
-                ContextualHelp contextHelpPipeLoader = new ContextualHelp(ContextualHelpType.Url, resy);
+                ContextualHelp contextHelpPipeLoader = new ContextualHelp(ContextualHelpType.Url, pipeManagerVideoUrl);
                 btnPipeLoader.SetContextualHelp(contextHelpPipeLoader);
             }
 
@@ -595,10 +595,10 @@ namespace Zenvizo
             btnFlexLoader.ToolTip = "Create Flex Pipe configurations";
             btnFlexLoader.LargeImage =
             btnFlexLoader.Image = ZenbeRel.res.ribbonLargeImage("FlexPipeManager");
-            String resySmallLoaders = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.eFlexManager);
-            if (resySmallLoaders != null)
+            String flexManagerVideoUrl = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.eFlexManager);
+            if (flexManagerVideoUrl != null)
             {
-                ContextualHelp contextHelpSmallLoader = new ContextualHelp(ContextualHelpType.Url, resySmallLoaders);
+                ContextualHelp contextHelpSmallLoader = new ContextualHelp(ContextualHelpType.Url, flexManagerVideoUrl);
                 btnFlexLoader.SetContextualHelp(contextHelpSmallLoader);
             }
 
@@ -607,10 +607,10 @@ namespace Zenvizo
             PulldownButton pulldown = panel.AddItem(pipeFittingsData) as PulldownButton;
             pulldown.LargeImage =
             pulldown.Image = ZenbeRel.res.ribbonLargeImage("pipeUtiltiesRibbon");
-            String resye = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.ePipeAndFittings);
-            if (resye != null)
+            String pipeAndFittingsVideoUrl = vDesignData.Messages.getVideo(vDesignData.Messages.eNumber.ePipeAndFittings);
+            if (pipeAndFittingsVideoUrl != null)
             {
-                ContextualHelp contextHelp = new ContextualHelp(ContextualHelpType.Url, resye);
+                ContextualHelp contextHelp = new ContextualHelp(ContextualHelpType.Url, pipeAndFittingsVideoUrl);
                 pulldown.SetContextualHelp(contextHelp);
                 pipeFittingsData.SetContextualHelp(contextHelp);
             }
