@@ -125,7 +125,7 @@ namespace vListData
                 long d2 =(long)row["d2"];
                 long d3 = (long)row["d3"];
                 long d4 = (long)row["d4"];
-                if ((long)row["component_type"] == 13)
+                if ((long)row["component_type"] == (long)Components.eComponentType.MechTee)
                 {
                     d3 = 0;
                 }

@@ -290,7 +290,7 @@ namespace vListData
             // code 15.
             if (run_length != 0.0 && index < outletCount)
             {
-                if ((string)row["make_on"] != "N" && comp_type == 1L)
+                if ((string)row["make_on"] != "N" && comp_type == (long)Components.eComponentType.Fitting)
                     return logError(tbl, row, "fitting", eNumber.eMakeOnInMiddle);
                 if (row["type_code"] != DBNull.Value && (long)row["type_code"] == 15L)
                     return logError(tbl, row, "fitting", eNumber.eMakeOnInMiddle);
@@ -323,7 +323,7 @@ namespace vListData
             if ((string)row["make_on"] != "N" && fitting_pos == "W")
                 return logError(tbl, row, "fitting_pos", eNumber.eThreadFitPos);
             long e_type = (long)row["e_type"];
-            if (comp_type == 1L) //fitting type
+            if (comp_type == (long)Components.eComponentType.Fitting)
             {
                 // Fittings may sit only at run length 0 or on the last outlet.
                 if (index < outletCount && index > 1 && run_length != 0.0)
@@ -342,22 +342,22 @@ namespace vListData
                 else if (pdgid != (long)row["fitting_d1"] && pdgid != (long)row["fitting_d2"] && pdgid != (long)row["fitting_d3"] && pdgid != (long)row["fitting_d4"])
                     return logError(tbl, row, "fitting_sizes", eNumber.eFittingD1NotPipeDiameter);
             }
-            if (comp_type == 3L && fitting_pos != "W")
+            if (comp_type == (long)Components.eComponentType.ATR && fitting_pos != "W")
                 return logError(tbl, row, "fitting_pos", eNumber.eWeldATRFitPos);
-            if ((long)row["component_type"] == 4L)
+            if ((long)row["component_type"] == (long)Components.eComponentType.DrillHole)
             {
                 // A blank or single-space position is rejected before the first character is read.
                 if (fitting_pos == "" || fitting_pos == " ")
                    return logError(table.weldOutlet, row, "fitting_pos", eNumber.eNoFittingPosition);
-                char char1 = char.ToUpperInvariant(fitting_pos[0]);
-                if (char1 < '0' || char1 > '8')
+                char fitPosition = char.ToUpperInvariant(fitting_pos[0]);
+                if (fitPosition < '0' || fitPosition > '8')
                     return logError(table.weldOutlet, row, "fitting_pos", eNumber.eDrillHoleFitPos);
             }
             // The same schedule rule is checked in processFirstRow and processLastRow. It ignores
             // component types 4 and 13 and no-fitting rows.
-            if (System.Convert.ToInt64(row["pipe_code"]) == 8L && e_type == 9L && !noFitting && comp_type != 4L && comp_type != 13L)
+            if (System.Convert.ToInt64(row["pipe_code"]) == 8L && e_type == 9L && !noFitting && comp_type != (long)Components.eComponentType.DrillHole && comp_type != (long)Components.eComponentType.MechTee)
                 return logError(table.weldOutlet, drp, "pipe_name", eNumber.eNoWeldSch80);
-            if (comp_type == 2L) // OutLet comp type
+            if (comp_type == (long)Components.eComponentType.Outlet)
             {
                 if (!noFitting)
                 {
@@ -372,17 +372,17 @@ namespace vListData
                     if (lastRow != null)
                     {
                         double fd2 = (double)lastRow["fitting_d2_diameter"];
-                        double num2 = (double)row["fitting_d2_diameter"];
+                        double branchDiameter = (double)row["fitting_d2_diameter"];
                         string lastFittingpos = (string)lastRow["fitting_pos"];
                         // Two outlets at the same position need at least half of each branch
                         // diameter plus 3 between centers. For example, branch diameters of 4 and
                         // 2 give 2 + 1 + 3 = 6, so a center length of 5.5 is rejected.
-                        double num3 = fd2 / 2.0 + num2 / 2.0 + 3.0;
-                        if (centerLength < num3 && lastFittingpos == fitting_pos)
+                        double minCenterLength = fd2 / 2.0 + branchDiameter / 2.0 + 3.0;
+                        if (centerLength < minCenterLength && lastFittingpos == fitting_pos)
                             return logError(tbl, row, "run_length_str", eNumber.eMinDistanceBetweenOutlets);
                     }
-                    char char2 = char.ToUpperInvariant(fitting_pos[0]);
-                    if (char2 < '0' || char2 > '8')
+                    char fitPosition = char.ToUpperInvariant(fitting_pos[0]);
+                    if (fitPosition < '0' || fitPosition > '8')
                         return logError(tbl, row, "fitting_pos", eNumber.eWeldOutLetFitPos);
                 }
                 else if (outletCount != index)
@@ -405,10 +405,10 @@ namespace vListData
                 string c_gid = (string)drp["component_gid"];
                 // A make_on value containing "N" in any case means nothing is made on, so the
                 // fitting checks are skipped.
-                bool flag = !((string)drp["make_on"]).ToUpper().Contains("N");
+                bool hasMakeOn = !((string)drp["make_on"]).ToUpper().Contains("N");
                 long diameter_id = (long)drp["diameter_id"];
                 string compPartgid = (string)drp["component_part_gid"];
-                if (flag)
+                if (hasMakeOn)
                 {
                     if (c_gid == "")
                         return logError(tbl, drp, "fitting", eNumber.eNoFitting);
@@ -489,7 +489,7 @@ namespace vListData
             long pipeCode = System.Convert.ToInt64(dataRow1["pipe_code"]);
             long etype = (long)dataRow1["e_type"];
             long component_type = (long)dataRow1["component_type"];
-            if (pipeCode == 8L && etype == 9L && !noFitting && component_type != 4L && component_type != 13L)
+            if (pipeCode == 8L && etype == 9L && !noFitting && component_type != (long)Components.eComponentType.DrillHole && component_type != (long)Components.eComponentType.MechTee)
                 return logError(table.weldOutlet, dataRow1, "pipe_name", eNumber.eNoWeldSch80);
             // Pipe stock prep "GG" triggers the mill-grooved length check before the fitting
             // checks.
@@ -501,7 +501,7 @@ namespace vListData
             }
             // Outlet-like types 2, 13 and 4 skip the end-prep check. For those types, a real
             // fitting on the last row is reported instead.
-            if (comp_type != 2L && comp_type != 13L && comp_type != 4L)
+            if (comp_type != (long)Components.eComponentType.Outlet && comp_type != (long)Components.eComponentType.MechTee && comp_type != (long)Components.eComponentType.DrillHole)
             {
                 int prep = checkEndPrep(dataRow2, dataRowPiece, false);
                 if (prep != 0)
@@ -515,18 +515,18 @@ namespace vListData
                 }
 
             }
-            if (comp_type == 2L || comp_type == 13L || comp_type == 4L)
+            if (comp_type == (long)Components.eComponentType.Outlet || comp_type == (long)Components.eComponentType.MechTee || comp_type == (long)Components.eComponentType.DrillHole)
             {
                 if (!noFitting && logError(table.weldOutlet, dataRow2, "fitting", eNumber.eOutletNotAtEndingOfLine) != 0)
                     return 1;
             }
-            if (component_type == 2L || component_type == 13L || component_type == 4L)
+            if (component_type == (long)Components.eComponentType.Outlet || component_type == (long)Components.eComponentType.MechTee || component_type == (long)Components.eComponentType.DrillHole)
             {
                 // The last outlet must sit at least half its branch diameter plus 3 from the piece
                 // end. For example, a branch diameter of 4 requires a center length of at least 5.
                 // This is skipped when there is only one row.
-                double num = (double)dataRow1["fitting_d2_diameter"] / 2.0 + 3.0;
-                if ((double)dataRow2["center_length"] < num && index != 1)
+                double minCenterLength = (double)dataRow1["fitting_d2_diameter"] / 2.0 + 3.0;
+                if ((double)dataRow2["center_length"] < minCenterLength && index != 1)
                     return logError(table.weldOutlet, dataRow1, "run_length_str", eNumber.eMinDistanceBetweenOutletAndEndOfPiece);
             }
             return 0;
@@ -538,7 +538,7 @@ namespace vListData
             string end_prep = (string)dataRowPiece["end_prep"];
             double run_length = (double)rowL["run_length"];
             double pipe_length1 = (double)row["pipe_length"];
-            double num1 = 0.0;
+            double allowance = 0.0;
             if (end_prep == "GG")
             {
                 // For a grooved-grooved cut from grooved pipe, a run that is shorter than the pipe
@@ -546,8 +546,8 @@ namespace vListData
                 // 239.5 fails and 239 passes.
                 if (run_length < pipe_length1)
                 {
-                    num1 = 1.0;
-                    if (run_length >= pipe_length1 - num1)
+                    allowance = 1.0;
+                    if (run_length >= pipe_length1 - allowance)
                         return logError(table.weldOutlet, rowL, "run_length_str", eNumber.eMillGroovedLength);
                 }
             }
@@ -556,10 +556,10 @@ namespace vListData
                 // Each end that is not grooved adds 1 of allowance. For example, "PP" on 240 pipe
                 // rejects any run of 238 or more.
                 if (!end_prep.StartsWith("G"))
-                    num1 += 1.0;
+                    allowance += 1.0;
                 if (!end_prep.EndsWith("G"))
-                    num1 += 1.0;
-                if (run_length >= pipe_length1 - num1)
+                    allowance += 1.0;
+                if (run_length >= pipe_length1 - allowance)
                     return logError(table.weldOutlet, rowL, "run_length_str", eNumber.eMillGroovedLength);
             }
             return 0;
@@ -622,11 +622,11 @@ namespace vListData
             long pipeCode = System.Convert.ToInt64(row["pipe_code"]);
             long etype = (long)row["e_type"];
             bool noFitting = fitting.Contains(NoFitting);
-            if (pipeCode == 8L && etype == 9L && !noFitting && ctype != 4L && ctype != 13L)
+            if (pipeCode == 8L && etype == 9L && !noFitting && ctype != (long)Components.eComponentType.DrillHole && ctype != (long)Components.eComponentType.MechTee)
                 return logError(table.weldOutlet, row, "fitting", eNumber.eNoWeldSch80);
 
 
-            if (ctype != 2L && ctype != 13L && ctype != 4L)
+            if (ctype != (long)Components.eComponentType.Outlet && ctype != (long)Components.eComponentType.MechTee && ctype != (long)Components.eComponentType.DrillHole)
             {
                 // End prep is checked only when the piece has more than one outlet.
                 if (count > 1)
@@ -645,8 +645,8 @@ namespace vListData
                 return 0;
             // The same end-distance rule applies to the first outlet. For example, a branch
             // diameter of 6 requires a center length of at least 6.
-            double num = (double)row["fitting_d2_diameter"] / 2.0 + 3.0;
-            if ((double)row["center_length"] < num)
+            double minCenterLength = (double)row["fitting_d2_diameter"] / 2.0 + 3.0;
+            if ((double)row["center_length"] < minCenterLength)
                 return logError(table.weldOutlet, row, "run_length_str", eNumber.eMinDistanceBetweenOutletAndEndOfPiece);
             return 0;
         }
@@ -741,26 +741,26 @@ namespace vListData
                         return endPrep;
                     if (pipeEndPrephprep == "GG") // actual pipe is a grooved pipe
                     {
-                        double num = (double)lastRow["run_length"]; // length of last row
-                        double num2 = 0;
+                        double lastRowRunLength = (double)lastRow["run_length"]; // length of last row
+                        double allowance = 0;
                         // This is the same mill-grooved length rule as validateMillGroovedLength,
                         // applied here to thread pieces on grooved stock.
                         if (end_prep == "GG")
                         {
-                            if (num != pipe_length)
+                            if (lastRowRunLength != pipe_length)
                             {
-                                num2 = 1.0;
-                                if (num >= pipe_length - num2)
+                                allowance = 1.0;
+                                if (lastRowRunLength >= pipe_length - allowance)
                                     return logError(tbl, drp, "run_length_str", eNumber.eMillGroovedLength);
                             }
                         }
                         else
                         {
                             if (!end_prep.StartsWith("G"))
-                                num2 += 1.0;
+                                allowance += 1.0;
                             if (!end_prep.EndsWith("G"))
-                                num2 += 1.0;
-                            if (num >= pipe_length - num2)
+                                allowance += 1.0;
+                            if (lastRowRunLength >= pipe_length - allowance)
                                 return logError(tbl, drp, "run_length_str", eNumber.eMillGroovedLength);
                         }
                     }
