@@ -485,9 +485,9 @@ namespace vListData
                 // Every row belongs to the same line, so LineId ends up as that line's name.
                 LineId = (string)row["line_name"];
                 rowMap[(string)row["gid"]] = row;
-                string ssss = convert.DoubleToFeetString((double)row["length"]);
+                string lengthStr = convert.DoubleToFeetString((double)row["length"]);
                 // A zero length shows as blank instead of 0'0.
-                row["length_str"] = (ssss == "0'0") ? "" : ssss;
+                row["length_str"] = (lengthStr == "0'0") ? "" : lengthStr;
             }
 
 
@@ -627,34 +627,34 @@ namespace vListData
             if (fromRevit)
             {
                 int n = 1;
-                string ssx = " select cp.gid,cp.length,cp.length2 from components_parts cp " +
+                string takeoutSql = " select cp.gid,cp.length,cp.length2 from components_parts cp " +
                     "join hangerParts hp on hp.part_gid=cp.gid " +
                     "where hanger_line_gid ='" + lineGid + "' and d_code ='D" + (n).ToString() + "' and" +
                     " (cp.length>0 );";
-                var ddd = SqlUtils.read(ssx);
-                foreach (DataRow row in ddd.Rows)
+                var takeoutParts = SqlUtils.read(takeoutSql);
+                foreach (DataRow row in takeoutParts.Rows)
                 {
                     try
                     {
                         if (!tightToPipe)
                         {
-                            double ss2 = (double)row["length"];
-                            if (length - ss2 > 0)
+                            double takeout = (double)row["length"];
+                            if (length - takeout > 0)
                             {
-                                ssx = "update hangerParts set length='" + (length - ss2).ToString("N2") + "' " +
+                                takeoutSql = "update hangerParts set length='" + (length - takeout).ToString("N2") + "' " +
                                     "where hanger_line_gid ='" + lineGid + "' and takeout_a='D" + (n).ToString() + "';";
-                                SqlUtils.executeNonQuery(ssx);
+                                SqlUtils.executeNonQuery(takeoutSql);
                             }
 
                         }
                         else
                         {
-                            double ss2 = (double)row["length2"];
-                            if (length - ss2 > 0)
+                            double takeout = (double)row["length2"];
+                            if (length - takeout > 0)
                             {
-                                ssx = "update hangerParts set length='" + (length - ss2).ToString("N2") + "' " +
+                                takeoutSql = "update hangerParts set length='" + (length - takeout).ToString("N2") + "' " +
                                     "where hanger_line_gid ='" + lineGid + "' and takeout_b='D" + (n).ToString() + "';";
-                                SqlUtils.executeNonQuery(ssx);
+                                SqlUtils.executeNonQuery(takeoutSql);
                             }
                         }
                         // Only the first matching row is used, and any error ends the method
@@ -685,19 +685,19 @@ namespace vListData
                 {
                     long d2 = (long)row["d2"];
 
-                    string sss = " select cp.d2,qty from hangerParts " +
+                    string d1Sql = " select cp.d2,qty from hangerParts " +
                         "join components_parts  cp on cp.gid=part_gid " +
                         "where hanger_line_gid ='" + sqlText(hangerLineGid) + "' and d_code='D1' ;";
-                    DataTable dt2 = SqlUtils.read(sss);
+                    DataTable dt2 = SqlUtils.read(d1Sql);
                     // If the line has no D1 part, or more than one, the row is left unchanged.
                     if (dt2.Rows.Count == 1)    //just in case
                     {
                         {
                             DataRow row2 = dt2.Rows[0];
-                            long d2x = (long)row2["qty"];
-                            long d2y = (long)row2["d2"];
-                            var ndd = d2 == d2y ? d2x : 0;
-                            Update.saveNowProject(TableNameParts, "qty", ndd, " where gid='" + sqlText((string)row["gid"]) + "'");
+                            long d1Qty = (long)row2["qty"];
+                            long d1D2 = (long)row2["d2"];
+                            var qty = d2 == d1D2 ? d1Qty : 0;
+                            Update.saveNowProject(TableNameParts, "qty", qty, " where gid='" + sqlText((string)row["gid"]) + "'");
                         }
                     }
                 }

@@ -78,11 +78,11 @@ namespace vListData
                     partsDic.Add(NewKey, new SizeClassName("", ""));
                 }
             }
-            string xx = "'" + string.Join("','", partsDic.Keys.Select(s => s.Replace("'", "''"))) + "'";
+            string quotedNames = "'" + string.Join("','", partsDic.Keys.Select(s => s.Replace("'", "''"))) + "'";
 
             List<string> partInDB = SqlUtils.read("select component_part_gid,size||' '||class_name from part_numbers " +
             "  join components_parts cp on cp.gid=component_part_gid " +
-            " where size||' '||class_name  in (" + xx + ") group by component_part_gid;")
+            " where size||' '||class_name  in (" + quotedNames + ") group by component_part_gid;")
             .AsEnumerable().ToDictionary(row => row.Field<string>(0), row => row.Field<string>(1)).Values.ToList();
 
 
@@ -94,7 +94,7 @@ namespace vListData
            " join components_parts cp on cp.gid=pn.component_part_gid " +
            " join components c on cp.component_gid=c.gid " +
            " left join subcategory s on c.subcategory_gid=s.gid " +
-           " where size||' '||class_name  in  (" + xx + ") order by pn.owner,size,class_name ;");
+           " where size||' '||class_name  in  (" + quotedNames + ") order by pn.owner,size,class_name ;");
 
 
             List<string> names = new List<string>();
@@ -165,11 +165,11 @@ namespace vListData
                 ).
                 AsEnumerable().Select(p => p.Field<string>(0)).ToList();
 
-            string xx = "'" + string.Join("','", partsList.Select(s => s.Replace("'", "''"))) + "'";
+            string quotedNames = "'" + string.Join("','", partsList.Select(s => s.Replace("'", "''"))) + "'";
 
             List<string> partInDB = SqlUtils.read("select component_part_gid,tyl_desc from map_parts " +
                     "  join components_parts cp on cp.gid=component_part_gid " +
-                    " where tyl_desc   in (" + xx + ") group by component_part_gid;"
+                    " where tyl_desc   in (" + quotedNames + ") group by component_part_gid;"
                 )
                 .AsEnumerable().ToDictionary(row => row.Field<string>(0), row => row.Field<string>(1)).Values.ToList();
 
@@ -184,7 +184,7 @@ namespace vListData
                     " join components_parts cp on cp.gid=pn.component_part_gid " +
                     " join components c on cp.component_gid=c.gid " +
                     " left join subcategory s on c.subcategory_gid=s.gid " +
-                    " where tyl_desc  in  (" + xx + ") order by pn.owner,tyl_desc;");
+                    " where tyl_desc  in  (" + quotedNames + ") order by pn.owner,tyl_desc;");
 
 
             List<string> names = new List<string>();
@@ -707,11 +707,11 @@ namespace vListData
                 return new DataTable();
             }
 
-            string xx = "'" + string.Join("','", partsList.Select(s => ComponentCommon.fixText(s))) + "'";
+            string quotedNames = "'" + string.Join("','", partsList.Select(s => ComponentCommon.fixText(s))) + "'";
 
             List<string> partInDB = SqlUtils.read("select component_part_gid, tyl_desc from map_parts " +
                     "join components_parts cp on cp.gid = component_part_gid " +
-                    "where tyl_desc in (" + xx + ") group by component_part_gid;"
+                    "where tyl_desc in (" + quotedNames + ") group by component_part_gid;"
                 )
                 .AsEnumerable().ToDictionary(row => row.Field<string>(0), row => row.Field<string>(1)).Values.ToList();
 
@@ -726,7 +726,7 @@ namespace vListData
                 "join components_parts cp on cp.gid = pn.component_part_gid " +
                 "join components c on c.gid = cp.component_gid " +
                 "left join subcategory s on c.subcategory_gid = s.gid " +
-                "where tyl_desc in (" + xx + ") order by pn.owner, tyl_desc;"
+                "where tyl_desc in (" + quotedNames + ") order by pn.owner, tyl_desc;"
             );
 
             List<string> names = new List<string>();
@@ -836,11 +836,11 @@ namespace vListData
                 return new DataTable();
             }
 
-            string xx = "'" + string.Join("','", partsList.Select(s => ComponentCommon.fixText(s))) + "'";
+            string quotedNames = "'" + string.Join("','", partsList.Select(s => ComponentCommon.fixText(s))) + "'";
 
             List<string> partInDB = SqlUtils.read("select component_part_gid, tyl_desc from map_parts " +
                     "join components_parts cp on cp.gid = component_part_gid " +
-                    "where tyl_desc in (" + xx + ") group by component_part_gid;"
+                    "where tyl_desc in (" + quotedNames + ") group by component_part_gid;"
                 )
                 .AsEnumerable().ToDictionary(row => row.Field<string>(0), row => row.Field<string>(1)).Values.ToList();
 
@@ -854,7 +854,7 @@ namespace vListData
                 "join components_parts cp on cp.gid = pn.component_part_gid " +
                 "join components c on c.gid = cp.component_gid " +
                 "left join subcategory s on c.subcategory_gid = s.gid " +
-                "where tyl_desc in (" + xx + ") order by pn.owner, tyl_desc;"
+                "where tyl_desc in (" + quotedNames + ") order by pn.owner, tyl_desc;"
             );
 
             List<string> names = new List<string>();

@@ -175,8 +175,8 @@ namespace vListData
                 // own.
                 if (((string)dr[col_piece_type]) != "H")
                 {
-                    dr[col_center_length_str] = (object)convert.DoubleToFeetString((double)dr[col_center_length],false);
-                    dr[col_run_length_str] = (object)convert.DoubleToFeetString((double)dr[col_run_length],false);
+                    dr[col_center_length_str] = convert.DoubleToFeetString((double)dr[col_center_length],false);
+                    dr[col_run_length_str] = convert.DoubleToFeetString((double)dr[col_run_length],false);
                 }
             }
         }
@@ -509,19 +509,19 @@ namespace vListData
         foreach (DataRow dr in dt.Rows)
         {
 
-                dr["center_length_str"] = (object)convert.DoubleToFeetString((double)dr["center_length"],false);
-                dr["run_length_str"] = (object)convert.DoubleToFeetString((double)dr["run_length"],false);
+                dr["center_length_str"] = convert.DoubleToFeetString((double)dr["center_length"],false);
+                dr["run_length_str"] = convert.DoubleToFeetString((double)dr["run_length"],false);
 
                 // DBNull fitting and position values are replaced by "" so later string casts on
                 // these columns do not throw.
                 if (dr["fitting"].GetType().Name == "DBNull" )
                 {
-                    dr["fitting"] = (object)("");
-                    dr["fitting_sizes"] = (object)("");
+                    dr["fitting"] = "";
+                    dr["fitting_sizes"] = "";
                 }
                 if (dr["fitting_pos"].GetType().Name == "DBNull")
                 {
-                    dr["fitting_pos"] = (object)("");
+                    dr["fitting_pos"] = "";
                 }
             }
             return dt;
@@ -542,7 +542,7 @@ namespace vListData
                 // The displayed piece length comes from the outlets' run lengths rather than the
                 // stored length column.
                 double maxRunLength = table.weldOutlet.getPieceLength((string)dr["gid"]);
-                dr["length_str"]=(object)convert.DoubleToFeetString(maxRunLength,false);
+                dr["length_str"]=convert.DoubleToFeetString(maxRunLength,false);
             }
 
             return dt;
@@ -605,8 +605,8 @@ namespace vListData
                         fitSizes = (string)dt.Rows[0][0];
                         gidPart = (string)dt.Rows[0][1];
                     }
-                    dr["fitting_sizes"] = (object)fitSizes;
-                    dr["component_part_gid"] = (object)gidPart;
+                    dr["fitting_sizes"] = fitSizes;
+                    dr["component_part_gid"] = gidPart;
                     childSql += "update weldOutlets set component_part_gid='" + SqlText(gidPart) + "' where gid='" +
                         SqlText((string)dr["gid"]) + "';";
                 }
@@ -687,7 +687,6 @@ namespace vListData
             {
                 string currentCpGid = (string)dr["component_part_gid"];
                 string weldOutlet_gid = (string)dr["gid"];
-                string hmm_oldCompPartGid = (string)dr["component_part_gid"];
 
                 DataRow drInner;
                 if (innerDir.TryGetValue(currentCpGid, out drInner))
@@ -755,9 +754,9 @@ namespace vListData
                     }
 
                     // new_fit_name
-                    dr["fitting_sizes"] = (object)newCompName;
+                    dr["fitting_sizes"] = newCompName;
                     // new_comp_gid
-                    dr["component_part_gid"] = (object)newCompGid;               
+                    dr["component_part_gid"] = newCompGid;               
                 }
             }
 

@@ -66,7 +66,7 @@ namespace vListWizard
 					return;
 				}
 
-				MoveMakeOn ooMove = new MoveMakeOn();
+				MoveMakeOn moveMakeOn = new MoveMakeOn();
 				//call each process
 				int weldLinesProcessed = 0;
 				int threadLinesProcessed = 0;

@@ -66,7 +66,7 @@ namespace vListWizard
 					return;
 				}
 
-				MoveMakeOn ooMove = new MoveMakeOn();
+				MoveMakeOn moveMakeOn = new MoveMakeOn();
 				//call each process
 				int weldProcessed = 0;
 				int threadProcessed = 0;
@@ -77,13 +77,13 @@ namespace vListWizard
 				if (this.chkWeld.IsChecked.GetValueOrDefault()) {
 					// The weld and thread moves share one undoLabel, so they undo as a single
 					// step.
-					weldProcessed = ooMove.CopyMakeOnToLooseAndReplace(undoLabel);
+					weldProcessed = moveMakeOn.CopyMakeOnToLooseAndReplace(undoLabel);
 				}
 
 				if (this.chkThread.IsChecked.GetValueOrDefault()) {
 					// If this step throws, any weld moves already made stay applied and the catch
 					// reports the error.
-					threadProcessed = ooMove.CopyThreadMakeOnToLooseAndReplace(undoLabel);
+					threadProcessed = moveMakeOn.CopyThreadMakeOnToLooseAndReplace(undoLabel);
 				}
 
 				int total = weldProcessed + threadProcessed;
