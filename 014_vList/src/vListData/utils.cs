@@ -94,67 +94,67 @@ namespace vListData {
         }
 
         //
-        private static string incrementString(string lastName,char aaa,char zzz)
+        private static string incrementString(string lastName,char lowest,char highest)
         {
             // Carry over the 9, Z and z run: e.g. "9" gives "10", "A9" gives "B0", "Z" gives "BA",
             // "AZZ" gives "BAA", "ZZZ" gives "BAAA".
             if (lastName.Length < 2)
             {
                 return lastName.Substring(0, lastName.Length - 1) + 
-                        ((char)(aaa + 1)).ToString() + 
-                        aaa;
+                        ((char)(lowest + 1)).ToString() + 
+                        lowest;
             }
             char secondToLastchar = lastName[lastName.Length - 2];
-            if (secondToLastchar >= aaa && secondToLastchar < zzz)
+            if (secondToLastchar >= lowest && secondToLastchar < highest)
             {
                 return lastName.Substring(0, lastName.Length - 2) + 
                         ((char)(secondToLastchar + 1)).ToString() + 
-                        aaa;
+                        lowest;
             }
-            else if (secondToLastchar == zzz)
+            else if (secondToLastchar == highest)
             {
                 if (lastName.Length < 3)
                 {
                     return lastName.Substring(0, lastName.Length - 2) +
-                                    ((char)(aaa + 1)).ToString() +
-                                    aaa.ToString()+
-                                    aaa;
+                                    ((char)(lowest + 1)).ToString() +
+                                    lowest.ToString()+
+                                    lowest;
 
                 }
 
                 char thirdtoLastchar = lastName[lastName.Length - 3];
-                if (thirdtoLastchar >= aaa && thirdtoLastchar < zzz)
+                if (thirdtoLastchar >= lowest && thirdtoLastchar < highest)
                 {
 
                     return lastName.Substring(0, lastName.Length - 3) + 
                             ((char)(thirdtoLastchar + 1)).ToString() + 
-                            aaa.ToString()+ 
-                            aaa;
+                            lowest.ToString()+ 
+                            lowest;
                 }
-                else if (thirdtoLastchar == zzz)
+                else if (thirdtoLastchar == highest)
                 {
-                    if (lastName.Length > 3 && lastName[lastName.Length - 4] >= aaa && lastName[lastName.Length - 4] <= zzz)
-                        return incrementLastCharacter(lastName.Substring(0, lastName.Length - 3)) + aaa.ToString() + aaa.ToString() + aaa;
+                    if (lastName.Length > 3 && lastName[lastName.Length - 4] >= lowest && lastName[lastName.Length - 4] <= highest)
+                        return incrementLastCharacter(lastName.Substring(0, lastName.Length - 3)) + lowest.ToString() + lowest.ToString() + lowest;
                     return lastName.Substring(0, lastName.Length - 3) +
-                            ((char)(aaa + 1)).ToString() + 
-                            aaa.ToString() + 
-                            aaa.ToString() + 
-                            aaa;
+                            ((char)(lowest + 1)).ToString() + 
+                            lowest.ToString() + 
+                            lowest.ToString() + 
+                            lowest;
                 }
                 else
                 {
                     // A third character outside the range keeps it and grows the tail, e.g. "-ZZ"
                     // gives "-BAA".
                     return lastName.Substring(0, lastName.Length - 2) +
-                            ((char)(aaa + 1)).ToString() +
-                            aaa.ToString() +
-                            aaa;
+                            ((char)(lowest + 1)).ToString() +
+                            lowest.ToString() +
+                            lowest;
                 }
 
             }
             return lastName.Substring(0, lastName.Length - 1) +
-                    ((char)(aaa + 1)).ToString() + 
-                    aaa;
+                    ((char)(lowest + 1)).ToString() + 
+                    lowest;
         }
         // end incrementLastCharacter
 

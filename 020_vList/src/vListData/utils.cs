@@ -74,38 +74,38 @@ internal static class utils {
     /// <summary>
     /// Handles a wrap past 9, Z or z, e.g. "W-19" gives "W-20" and "W-9" gives "W-10".
     /// </summary>
-    private static string incrementString(string lastName, char aaa, char zzz) {
+    private static string incrementString(string lastName, char lowest, char highest) {
         char prev;
 
 
         if (lastName.Length < 2) { // This is just a safety measure, not sure is going to happen
-            return lastName.Substring(0, lastName.Length - 1) + (char)(aaa + 1) + aaa;
+            return lastName.Substring(0, lastName.Length - 1) + (char)(lowest + 1) + lowest;
         }
 
         prev = lastName[lastName.Length - 2];
 
-        if (prev >= aaa && prev < zzz) {
-            return lastName.Substring(0, lastName.Length - 2) + (char)(prev + 1) + aaa;
-        } else if (prev != zzz) {
+        if (prev >= lowest && prev < highest) {
+            return lastName.Substring(0, lastName.Length - 2) + (char)(prev + 1) + lowest;
+        } else if (prev != highest) {
             // A previous character outside the range is kept and the name grows, e.g. "W-Z" gives
             // "W-BA".
-            return lastName.Substring(0, lastName.Length - 1) + (char)(aaa + 1) + aaa;
+            return lastName.Substring(0, lastName.Length - 1) + (char)(lowest + 1) + lowest;
         } else {
 
             if (lastName.Length < 3) {
-                return lastName.Substring(0, lastName.Length - 2) + (char)(aaa + 1) + aaa + aaa;
+                return lastName.Substring(0, lastName.Length - 2) + (char)(lowest + 1) + lowest + lowest;
             }
 
             char prev2 = lastName[lastName.Length - 3];
 
-            if (prev2 >= aaa && prev2 < zzz) {
-                return lastName.Substring(0, lastName.Length - 3) + (char)(prev2 + 1) + aaa + aaa;
-            } else if (prev2 != zzz) {
-                return lastName.Substring(0, lastName.Length - 2) + (char)(aaa + 1) + aaa + aaa;
+            if (prev2 >= lowest && prev2 < highest) {
+                return lastName.Substring(0, lastName.Length - 3) + (char)(prev2 + 1) + lowest + lowest;
+            } else if (prev2 != highest) {
+                return lastName.Substring(0, lastName.Length - 2) + (char)(lowest + 1) + lowest + lowest;
             }
 
             // Three or more wrapping characters only carry two places, e.g. "199" gives "1000".
-            return lastName.Substring(0, lastName.Length - 3) + (char)(aaa + 1) + aaa + aaa + aaa;
+            return lastName.Substring(0, lastName.Length - 3) + (char)(lowest + 1) + lowest + lowest + lowest;
         }
     }
 

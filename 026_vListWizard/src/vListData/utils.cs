@@ -80,45 +80,45 @@ namespace vListData
 
         /// <summary>
         /// Carries across up to three characters of the same range, e.g. "A-19" gives "A-20",
-        /// "A-99" gives "A-100"; aaa and zzz are the lowest and highest characters of the range.
+        /// "A-99" gives "A-100"; lowest and highest bound the range of characters.
         /// </summary>
-        private static string incrementString(string lastName, char aaa, char zzz)
+        private static string incrementString(string lastName, char lowest, char highest)
         {
             char secondLastChar;
             char thirdLastChar;
             if (lastName.Length < 2)
             {
                 // makes name = 10
-                return lastName.Substring(0, lastName.Length - 1) + (char)(aaa + 1) + aaa;
+                return lastName.Substring(0, lastName.Length - 1) + (char)(lowest + 1) + lowest;
             }
             //get the next character to the left
             secondLastChar = lastName[lastName.Length - 2];
-            if (secondLastChar >= aaa && secondLastChar < zzz)
+            if (secondLastChar >= lowest && secondLastChar < highest)
             {
-                return lastName.Substring(0, lastName.Length - 2) + (char)(secondLastChar + 1) + aaa;
+                return lastName.Substring(0, lastName.Length - 2) + (char)(secondLastChar + 1) + lowest;
             }
-            else if (secondLastChar == zzz)
+            else if (secondLastChar == highest)
             {
                 if (lastName.Length < 3)
                 {
                     //makes name 100
-                    return lastName.Substring(0, lastName.Length - 2) + (char)(aaa + 1) + aaa + aaa;
+                    return lastName.Substring(0, lastName.Length - 2) + (char)(lowest + 1) + lowest + lowest;
                 }
                 //get the second next character to the left
                 thirdLastChar = lastName[lastName.Length - 3];
-                if (thirdLastChar >= aaa && thirdLastChar < zzz)
+                if (thirdLastChar >= lowest && thirdLastChar < highest)
                 {
-                    return lastName.Substring(0, lastName.Length - 3) + (char)(thirdLastChar + 1) + aaa + aaa;
+                    return lastName.Substring(0, lastName.Length - 3) + (char)(thirdLastChar + 1) + lowest + lowest;
                 }
                 else
                 {
-                    return lastName.Substring(0, lastName.Length - 3) + (char)(aaa + 1) + aaa + aaa + aaa;
+                    return lastName.Substring(0, lastName.Length - 3) + (char)(lowest + 1) + lowest + lowest + lowest;
                 }
             }
 
             // Reached when the second-last character is outside the range, so a new digit is
             // inserted, e.g. "A-9" gives "A-10".
-            return lastName.Substring(0, lastName.Length - 1) + (char)(aaa + 1) + aaa;
+            return lastName.Substring(0, lastName.Length - 1) + (char)(lowest + 1) + lowest;
         }
 
     }
