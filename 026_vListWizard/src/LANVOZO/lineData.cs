@@ -309,10 +309,10 @@ namespace LANVOZO
             try
             {
 
-                string piece_qq = @"select line_name,l.qty as line_qty,p.qty as piece_qty,ifnull(imperial_desc,'')  as diameter ,p.length ,  make_on,color_name,end_prep,  p.pipe_type,sc.export_class,iif(c.component_type is null,0,c.component_type) as component_type,   p.component_part_gid,p.component_gid, p.component_part_gid_start,p.component_part_gid_second, line_gid,'threadPieces' as table_name, IIF(cp.d1 is null,0,cp.d1) as d1, IIF(cp.d2 is null,0,cp.d2) as d2, IIF(cp.d3 is null,0,cp.d3) as d3, IIF(cp.d4 is null,0,cp.d4) as d4  from ThreadPieces p   join ThreadLines l on l.gid=p.line_gid  left join components_parts cp on p.component_part_gid=cp.gid left join components c on c.gid=cp.component_gid  left join subcategory sc on sc.gid=c.subcategory_gid  left join sizes2 on sizes2.id=diameter_id   order by l.line_name,l.rowid,p.piece_id";
+                string sql = @"select line_name,l.qty as line_qty,p.qty as piece_qty,ifnull(imperial_desc,'')  as diameter ,p.length ,  make_on,color_name,end_prep,  p.pipe_type,sc.export_class,iif(c.component_type is null,0,c.component_type) as component_type,   p.component_part_gid,p.component_gid, p.component_part_gid_start,p.component_part_gid_second, line_gid,'threadPieces' as table_name, IIF(cp.d1 is null,0,cp.d1) as d1, IIF(cp.d2 is null,0,cp.d2) as d2, IIF(cp.d3 is null,0,cp.d3) as d3, IIF(cp.d4 is null,0,cp.d4) as d4  from ThreadPieces p   join ThreadLines l on l.gid=p.line_gid  left join components_parts cp on p.component_part_gid=cp.gid left join components c on c.gid=cp.component_gid  left join subcategory sc on sc.gid=c.subcategory_gid  left join sizes2 on sizes2.id=diameter_id   order by l.line_name,l.rowid,p.piece_id";
 
                 string q;
-                DataTable dt = vListData.SqlUtils.read( piece_qq);
+                DataTable dt = vListData.SqlUtils.read( sql);
 
                 using (OleDbCommand cmd = new OleDbCommand())
                 {
