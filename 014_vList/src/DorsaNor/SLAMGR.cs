@@ -299,7 +299,7 @@ namespace DorsaNor
                                             // Only the element past the straight-through connector
                                             // is queued, so the trace never follows the side
                                             // branch of a tee or cross.
-                                            found[edEl.Id()] = new List<Element>() { edEl.connector_to_next_connector_map[(long)c_id].Owner };
+                                            found[edEl.Id()] = new List<Element>() { edEl.connector_to_next_connector_map[c_id].Owner };
                                             line.Add(edEl);
                                         }
                                     }

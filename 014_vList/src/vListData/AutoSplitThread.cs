@@ -588,7 +588,7 @@ namespace vListData
             foreach (DataRow row in remainingPieces.Rows)
             {
                 var gid = row["gid"] as string;
-                var currentPieceId = (long)(long)row["piece_id"];
+                var currentPieceId = (long)row["piece_id"];
 
                 // Generate UnDo entries ONLY if the piece_id changes
                 if (currentPieceId != newId)

@@ -434,7 +434,7 @@ namespace vListData
             eHelpHangersInRevit = 1002,
             eHelpCreatePipeStand = 1003,
 
-            eUnKnownError = (int)9999,
+            eUnKnownError = 9999,
         }
 
         /// <summary>

@@ -169,7 +169,7 @@ namespace vListData
             }
             set
             {
-                this.write("category_gid", (object)value);
+                this.write("category_gid", value);
             }
         }
 
@@ -181,7 +181,7 @@ namespace vListData
             }
             set
             {
-                this.write("name", (object)value);
+                this.write("name", value);
             }
         }
 
@@ -193,7 +193,7 @@ namespace vListData
             }
             set
             {
-                this.write("owner", (object)value);
+                this.write("owner", value);
             }
         }
 
@@ -205,7 +205,7 @@ namespace vListData
             }
             set
             {
-                this.write("notes", (object)value);
+                this.write("notes", value);
             }
         }
 
@@ -217,7 +217,7 @@ namespace vListData
             }
             set
             {
-                this.write("sort_order", (object)value);
+                this.write("sort_order", value);
             }
         }
 
@@ -229,7 +229,7 @@ namespace vListData
             }
             set
             {
-                this.write("image", (object)value);
+                this.write("image", value);
             }
         }
 
@@ -241,7 +241,7 @@ namespace vListData
             }
             set
             {
-                this.write("short_name", (object)value);
+                this.write("short_name", value);
             }
         }
 
@@ -253,7 +253,7 @@ namespace vListData
             }
             set
             {
-                this.write("source", (object)value);
+                this.write("source", value);
             }
         }
 
@@ -265,7 +265,7 @@ namespace vListData
             }
             set
             {
-                this.write("pressure_rating", (object)value);
+                this.write("pressure_rating", value);
             }
         }
 
@@ -277,7 +277,7 @@ namespace vListData
             }
             set
             {
-                this.write("pipe_code", (object)value);
+                this.write("pipe_code", value);
             }
         }
 
@@ -291,7 +291,7 @@ namespace vListData
             // type_code comes back from SQLite as a 64-bit integer, so it is unboxed as long first
             // and then narrowed to the enum's int base. Unboxing straight to int would throw.
             get { return (eSubCategoryType)(int)(long)this.row["type_code"]; }
-            set { this.write("type_code", (object)value); }
+            set { this.write("type_code", value); }
         }
 
         public IEnumerable<KeyValuePair<string, string>> dsPipeSchedule { get; internal set; }
@@ -317,7 +317,7 @@ namespace vListData
             if (!table.VikingCorporateCheck(this.TableName, (string)this.row["gid"], false)) return;
             // The DataRow is updated before the save, so readers of this object see the new value
             // even if the save that follows does not take.
-            this.row[index] = (object)newVal;
+            this.row[index] = newVal;
             // Every property set is saved at once, one column per statement, keyed on the row's
             // gid.
             Update.saveNowComponent(this.TableName, index, newVal, " where gid='" + (string)this.row["gid"] + "'", true);
@@ -344,7 +344,7 @@ namespace vListData
             }
             set
             {
-                this.write("encoded_part_number", (object)value);
+                this.write("encoded_part_number", value);
             }
         }
         public string ExportClass
@@ -355,7 +355,7 @@ namespace vListData
             }
             set
             {
-                this.write("export_class", (object)value);
+                this.write("export_class", value);
             }
         }
 
@@ -514,7 +514,7 @@ namespace vListData
                 return "";
             }
             if (!this.validName(this.CategoryGID, newName)) return "";
-            this.write("name", (object)newName);
+            this.write("name", newName);
             return "done";
         }
 

@@ -133,7 +133,7 @@ namespace vListUtils {
         /// </summary>
         public static string DoubleToFeetString(double length, bool allowEigths = false) {
             int inchesTotal = (int)length;
-            int feet = (int)((double)inchesTotal / 12.0);
+            int feet = (int)(inchesTotal / 12.0);
             int inches = inchesTotal - feet * 12;
             double fract = length - (int)length;
             fract = (int)(fract * 10000.0) / 10000.0;
@@ -160,7 +160,7 @@ namespace vListUtils {
         /// </summary>
         public static string DoubleToLANVOZOLengthString(double length) {
             int inchesTotal = (int)length;
-            int feet = (int)((double)inchesTotal / 12.0);
+            int feet = (int)(inchesTotal / 12.0);
             int inches = inchesTotal - feet * 12;
             double fract = length - (int)length;
             fract = (int)(fract * 10000.0) / 10000.0;

@@ -360,16 +360,16 @@ namespace vList.ComponentManager
 			// The combo's Name must match a column of the row view. d1str to d4str are only
 			// written to the view, while subcategory, schedule and finish are also written to
 			// part_numbers_labor at once.
-			drv[((FrameworkElement)gcb).Name] = value;
+			drv[gcb.Name] = value;
 
-			switch (((FrameworkElement)gcb).Name)
+			switch (gcb.Name)
 			{
 				case "subcategory":
 				case "schedule":
 				case "finish":
 					// Values go through fixText before being joined into SQL. The row is found by
 					// its gid.
-					vListData.SqlUtils.execute("UPDATE part_numbers_labor SET " + ((FrameworkElement)gcb).Name
+					vListData.SqlUtils.execute("UPDATE part_numbers_labor SET " + gcb.Name
 						+ "='" + vListData.SqlUtils.fixText(value) + "' WHERE gid='" + vListData.SqlUtils.fixText(drv["gid"].ToString()) + "'");
 					break;
 			}

@@ -214,7 +214,7 @@ namespace vList.ComponentManager
             btnAddPart.Visibility = btnAddFitting.Visibility = btnAddPipe.Visibility = btnAddSomething.Visibility =
                     btnCYNOTOR.Visibility = 
                      (table.VikingCorporateCheck(
-                     (string)table.components.TableName, (string)table.components.Owner, true)) ? Visibility.Visible : Visibility.Collapsed;
+                     table.components.TableName, table.components.Owner, true)) ? Visibility.Visible : Visibility.Collapsed;
 
             hdrDescription.Header = "Description";
             hdrLen.Header = "Length";

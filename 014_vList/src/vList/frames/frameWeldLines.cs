@@ -549,7 +549,7 @@ namespace vList.frames
 		{
 			try
 			{
-				if ((DataGridColumn)this.dgvLine.CurrentColumn == null)
+				if (this.dgvLine.CurrentColumn == null)
 					return;
 
 				// The column's sort path is passed as the field to bulk-change. The wizard opens
@@ -571,7 +571,7 @@ namespace vList.frames
 		{
 			try
 			{
-				if ((DataGridColumn)this.dgvLine.CurrentColumn == null)
+				if (this.dgvLine.CurrentColumn == null)
 					return;
 
 				DataRow row = ((DataRowView)this.dgvLine.CurrentCell.Item).Row;

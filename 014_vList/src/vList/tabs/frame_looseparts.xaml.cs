@@ -196,8 +196,8 @@ namespace vList.tabs
                 // CurrentItem is the row the clicked X belongs to only because the click also
                 // makes that row current; if CurrentItem is null or not a DataRowView the cast
                 // throws and the outer catch only logs a warning.
-                var selectedRow = ((DataRowView)dgvParts.CurrentItem).Row as DataRow;
-                var groupBy = config_vList.GroupBySelection as string;
+                var selectedRow = ((DataRowView)dgvParts.CurrentItem).Row;
+                var groupBy = config_vList.GroupBySelection;
                 var bGrouped = groupBy != "none";
 
                 System.Windows.Forms.DialogResult result;
@@ -229,7 +229,7 @@ namespace vList.tabs
                         {
                             // In grouped mode one grid row stands for a whole group, so the
                             // current grouping key is passed along to decide which rows go.
-                            looseParts.deleteGrouped(selectedRow as DataRow, groupBy);
+                            looseParts.deleteGrouped(selectedRow, groupBy);
                         }
                         else
                         {

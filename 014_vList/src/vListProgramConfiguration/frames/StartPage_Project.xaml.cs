@@ -64,7 +64,7 @@ namespace vListProgramConfiguration.frames
         {
             // The cast assumes the stored value is a List<string>; a null result would throw on
             // Count.
-            List<string> lastusedfiles = (List<string>)BelsaVia.LastFilesUsed.get(configNameSpace.config_vList.title + "\\LastUsed");
+            List<string> lastusedfiles = BelsaVia.LastFilesUsed.get(configNameSpace.config_vList.title + "\\LastUsed");
             List<ActionButton2> btns = new List<ActionButton2>() {btnR0, btnR1 , btnR2 , btnR3 , btnR4 };
             foreach (ActionButton2 btn in btns)
                 btn.Visibility = Visibility.Hidden;
