@@ -86,7 +86,7 @@ namespace ReachablePipes
 		public static void ColorReachable(Color color, bool halftone)
 		{
 			Document doc = DalsaVia.appInfo.rt.doc;
-			ElementId[] array = (from id in Lines.getAllElementIds()
+			ElementId[] listedElementIds = (from id in Lines.getAllElementIds()
 				select GetElementId.createElementId(id)).ToArray();
 			Transaction transaction = new Transaction(doc);
 			transaction.Start("ChangeColor");
@@ -97,8 +97,7 @@ namespace ReachablePipes
 			{
 				settings.SetHalftone(true);
 			}
-			ElementId[] array2 = array;
-			foreach (ElementId item in array2)
+			foreach (ElementId item in listedElementIds)
 			{
 				doc.ActiveView.SetElementOverrides(item, settings);
 			}
@@ -108,15 +107,14 @@ namespace ReachablePipes
 		public static void RemoveColorReachable()
 		{
 			Document doc = DalsaVia.appInfo.rt.doc;
-			ElementId[] array = (from id in Lines.getAllElementIds()
+			ElementId[] listedElementIds = (from id in Lines.getAllElementIds()
 				select GetElementId.createElementId(id)).ToArray();
 			Transaction transaction = new Transaction(doc);
 			transaction.Start("ChangeColor");
 			// An empty OverrideGraphicSettings clears every per-element override in the active
 			// view, including any set by other commands.
 			OverrideGraphicSettings settings = new OverrideGraphicSettings();
-			ElementId[] array2 = array;
-			foreach (ElementId item in array2)
+			foreach (ElementId item in listedElementIds)
 			{
 				doc.ActiveView.SetElementOverrides(item, settings);
 			}
@@ -126,9 +124,9 @@ namespace ReachablePipes
 		public static void ColorUnreachable(Color color, bool halftone)
 		{
 			Document doc = DalsaVia.appInfo.rt.doc;
-			ElementId[] array = (from id in Lines.getAllElementIds()
+			ElementId[] listedElementIds = (from id in Lines.getAllElementIds()
 				select GetElementId.createElementId(id)).ToArray();
-			List<ElementId> reachableElementIds = array.ToList();
+			List<ElementId> reachableElementIds = listedElementIds.ToList();
 			List<BuiltInCategory> cats = new List<BuiltInCategory> { BuiltInCategory.OST_PipeCurves };
 			Transaction transaction = new Transaction(doc);
 			// Settings are built before Start; they are a value object and need no open
