@@ -132,7 +132,7 @@ namespace vListData
             // A part number is taken from the fabrication location first, then from the home
             // location, then ''. A row is listed only if it is owned by 'V' or already has a part
             // number at the fabrication location.
-            DataTable ztable = SqlUtils.read(" select '" + config_vList.CurrentOwner + "' as current_user, '' as length_str, '' as length_str2,\n COALESCE(pn.gid, pnv.gid) as part_number_gid,\n cp.gid as component_part_gid,\n COALESCE(pn.owner, pnv.owner, cp.owner) as owner,\ncp.*,\n COALESCE(pn.part_number, pnv.part_number, '') as part_number,\n IFNULL(s1.imperial_desc, '') as d1str, \n IFNULL(s2.imperial_desc, '') as d2str, \n IFNULL(s3.imperial_desc, '') as d3str, \n IFNULL(s4.imperial_desc, '') as d4str, \n cp.gid as cp_gid,\n sc.short_name||' '||c.name||' '||cp.name as full_name,\n'0' as hideRow \n" +
+            DataTable parts = SqlUtils.read(" select '" + config_vList.CurrentOwner + "' as current_user, '' as length_str, '' as length_str2,\n COALESCE(pn.gid, pnv.gid) as part_number_gid,\n cp.gid as component_part_gid,\n COALESCE(pn.owner, pnv.owner, cp.owner) as owner,\ncp.*,\n COALESCE(pn.part_number, pnv.part_number, '') as part_number,\n IFNULL(s1.imperial_desc, '') as d1str, \n IFNULL(s2.imperial_desc, '') as d2str, \n IFNULL(s3.imperial_desc, '') as d3str, \n IFNULL(s4.imperial_desc, '') as d4str, \n cp.gid as cp_gid,\n sc.short_name||' '||c.name||' '||cp.name as full_name,\n'0' as hideRow \n" +
                 sDisable_part_number +
                 showHideRows +
                 sDeleteIcon +
@@ -155,13 +155,13 @@ namespace vListData
             // The length columns are filled in after the query as feet strings, because SQL
             // returns them as empty placeholders. This cast expects length and length2 to be
             // non-null doubles.
-            foreach (DataRow r in ztable.Rows)
+            foreach (DataRow r in parts.Rows)
                 {
                 r["length_str"] = convert.DoubleToFeetString((double)r["length"], false);
                 r["length_str2"] = convert.DoubleToFeetString((double)r["length2"], false);
                 }
 
-            return ztable;
+            return parts;
             }
         internal  bool setLineFieldValue(DataRow dr, string fieldName, string value)
             {
@@ -269,14 +269,14 @@ namespace vListData
                 {
                 sSQL +="  and d1='" + diameter.ToString() + "';";
                 }
-            DataTable ztable = SqlUtils.read(sSQL);
-            if (ztable.Rows.Count == 0)
+            DataTable parts = SqlUtils.read(sSQL);
+            if (parts.Rows.Count == 0)
                 {
                 return "";
                 }
 
-            partName = (string)ztable.Rows[0][1];
-            return  (string)ztable.Rows[0][0];
+            partName = (string)parts.Rows[0][1];
+            return  (string)parts.Rows[0][0];
            
             }
         internal  string getName(string componentGid)

@@ -884,9 +884,9 @@ namespace vListData
             //  coupling in the same group "size+size" is totaled 
             const string grooved_coupling_family_name = "Grooved Coupling";
 
-            string  mk = familyName.ToUpper();
+            string  upperFamilyName = familyName.ToUpper();
 
-            if (!mk.Contains("VPF") || !mk.Contains("GROOVED") || mk.Contains("COUPLING"))
+            if (!upperFamilyName.Contains("VPF") || !upperFamilyName.Contains("GROOVED") || upperFamilyName.Contains("COUPLING"))
                 return;
 
             //  copy list as the problem sizes will be 0
@@ -897,9 +897,9 @@ namespace vListData
 
             // These fitting kinds have one end that takes no coupling. That size is zeroed here
             // and skipped below.
-            if (mk.Contains("ADACAP") && l.Count == 2)
+            if (upperFamilyName.Contains("ADACAP") && l.Count == 2)
                 l[1] = 0;
-            if (mk.Contains("TEE MPT BRANCH") && l.Count == 3)
+            if (upperFamilyName.Contains("TEE MPT BRANCH") && l.Count == 3)
                 l[1] = 0;
 
             // Create a list to store distinct sizes and their counts
