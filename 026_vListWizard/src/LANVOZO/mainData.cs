@@ -645,7 +645,7 @@ namespace LANVOZO {
                   getFittings(dsr, diameter, out fitSizes, out fitting);
 
                   if ( fitting == "" || fitSizes == "" ) { // can not build fitting without material and/or size then 
-                    vListData.table.messages.log(vListData.Messages.eNumber.eNoFittingExport, "fitting", ((string)dr.Table.ToString() == "weldlines" ? "weldPieces" : "threadPieces"), dr);
+                    vListData.table.messages.log(vListData.Messages.eNumber.eNoFittingExport, "fitting", (dr.Table.ToString() == "weldlines" ? "weldPieces" : "threadPieces"), dr);
                   }
 
                   if ( firstOutlet ) { // the piece row is written before its first outlet
