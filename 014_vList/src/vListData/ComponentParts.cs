@@ -181,7 +181,7 @@ namespace vListData
                     rc = convert.checkString(value, out d);
                     // A non-zero code from checkString means the text was rejected. The user is
                     // told why, and false is returned with nothing saved.
-                    if (rc != 0)
+                    if (rc != Messages.eNumber.eNone)
                         {
                         MsgBox.Show(Messages.MessageText[rc].Msg, MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return false;
@@ -202,7 +202,7 @@ namespace vListData
                     Messages.eNumber rc;
                     double d;
                     rc = convert.checkString(value, out d);
-                    if (rc != 0)
+                    if (rc != Messages.eNumber.eNone)
                         {
                         MsgBox.Show(Messages.MessageText[rc].Msg, MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return false;

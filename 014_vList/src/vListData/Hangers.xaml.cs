@@ -209,9 +209,9 @@ namespace vListData
                     continue;
                 // A purely numeric l_code is a fixed length; for example "6" stores length 6 on
                 // that part. Zero or unparsable codes are left at 0.
-                if (convert.checkString(l_code, out double num) == 0 && num > 0)
+                if (convert.checkString(l_code, out double length) == Messages.eNumber.eNone && length > 0)
                 {
-                    Update.saveNowProject(TableNameParts, "length", num, " where gid='" + sqlText(gid) + "'");
+                    Update.saveNowProject(TableNameParts, "length", length, " where gid='" + sqlText(gid) + "'");
                 }
             }
 

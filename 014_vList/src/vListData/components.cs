@@ -151,7 +151,7 @@ namespace vListData
                 // pipe_length_str is a display column only. The text is parsed to a double, the
                 // display column is rewritten in the normalised feet form, and the write then goes
                 // to pipe_length as a number. Text that does not parse changes nothing.
-                if (convert.checkString((string)newVal, out double d, true) != 0)
+                if (convert.checkString((string)newVal, out double d, true) != Messages.eNumber.eNone)
                 {
                     return;
                 }

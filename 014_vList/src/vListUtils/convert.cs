@@ -112,13 +112,13 @@ namespace vListUtils {
                 }
             }
             length = length.Replace(" ", "").Replace("-", "");
-            int num1;
+            int apostropheIndex;
             // Text before the apostrophe is feet. Without an apostrophe the whole number is
             // inches.
-            if ((num1 = length.IndexOf("'")) > 0) {
-                int.TryParse(length.Substring(0, num1), out int feet);
+            if ((apostropheIndex = length.IndexOf("'")) > 0) {
+                int.TryParse(length.Substring(0, apostropheIndex), out int feet);
                 result += feet * 12;
-                length = length.Substring(num1 + 1);
+                length = length.Substring(apostropheIndex + 1);
             }
             int.TryParse(length, out int inches);
             result += inches;
@@ -238,50 +238,50 @@ namespace vListUtils {
                 return Messages.eNumber.eInvalidChars;
             // Three parts are feet, inches and fraction. For example, "3'4 1/2" gives 40.5.
             if (parts.Length == 3) {
-                if (int.TryParse(parts[0], out int num1) && (num1 > maxFeet))
+                if (int.TryParse(parts[0], out int feet) && (feet > maxFeet))
                     return Messages.eNumber.eFeetBad;
-                if (int.TryParse(parts[1], out int num2) && num2 > 11)
+                if (int.TryParse(parts[1], out int inches) && inches > 11)
                     return Messages.eNumber.eInchesBad;
                 if (allowEigths) {
                     if (!fractionToInchesEights.ContainsKey(parts[2]))
                         return Messages.eNumber.eFractsBad;
-                    val = (num1 * 12) + num2 + fractionToInchesEights[parts[2]];
+                    val = (feet * 12) + inches + fractionToInchesEights[parts[2]];
 
                 }
                 else {
                     if (!fractionToInches.ContainsKey(parts[2]))
                         return Messages.eNumber.eFractsBad;
-                    val = (num1 * 12) + num2 + fractionToInches[parts[2]];
+                    val = (feet * 12) + inches + fractionToInches[parts[2]];
                 }
             }
             if (parts.Length == 2) {
                 // A trailing inch mark leaves an empty last part, so "4\"" is read as 4 inches.
                 if (value.Contains("\"") && parts[1] == "") {
-                    if (int.TryParse(parts[0], out int num) && num > 11)
+                    if (int.TryParse(parts[0], out int inches) && inches > 11)
                         return Messages.eNumber.eInchesBad;
-                    val = num;
+                    val = inches;
                 }
                 else if (parts[1].Contains("/")) {
-                    if (int.TryParse(parts[0], out int num2) && num2 > 11)
+                    if (int.TryParse(parts[0], out int inches) && inches > 11)
                         return Messages.eNumber.eInchesBad;
                     Dictionary<string, double> fractions = allowEigths ? fractionToInchesEights : fractionToInches;
                     if (!fractions.ContainsKey(parts[1]))
                         return Messages.eNumber.eFractsBad;
-                    val = num2 + fractions[parts[1]];
+                    val = inches + fractions[parts[1]];
                 }
                 else {
-                    if (int.TryParse(parts[0], out int num3) && (num3 > maxFeet))
+                    if (int.TryParse(parts[0], out int feet) && (feet > maxFeet))
                        return Messages.eNumber.eFeetBad;
-                    if (int.TryParse(parts[1], out int num4) && num4 > 11)
+                    if (int.TryParse(parts[1], out int inches) && inches > 11)
                         return Messages.eNumber.eInchesBad;
-                    val = (num3 * 12) + num4;
+                    val = (feet * 12) + inches;
                 }
             }
             // A single number is inches. A fraction alone is rejected.
             if (parts.Length == 1) {
                 if (parts[0].Contains("/")) return Messages.eNumber.eNoFractBad;
-                if (int.TryParse(parts[0], out int num) && num > 11) return Messages.eNumber.eInchesBad;
-                val = num;
+                if (int.TryParse(parts[0], out int inches) && inches > 11) return Messages.eNumber.eInchesBad;
+                val = inches;
             }
             return Messages.eNumber.eNone;
         }

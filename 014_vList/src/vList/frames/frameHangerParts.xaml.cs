@@ -429,7 +429,7 @@ namespace vList.frames {
 
   /// <summary>
   /// This returns true when the L code is empty, false for the listed letter codes, and otherwise
-  /// true only if checkString returns 0 and the parsed number is above zero. For example "12" gives
+  /// true only if checkString returns eNone and the parsed number is above zero. For example "12" gives
   /// true, while "0" and "L1" give false.
   /// </summary>
   public class lCodeCheck : System.Windows.Data.IValueConverter {
@@ -443,9 +443,9 @@ namespace vList.frames {
           return (false);
       }
 
-      double dummy;
+      double length;
       return (
-        ((int)vListUtils.convert.checkString(strValue, out dummy) == 0 && dummy > 0.0));
+        (vListUtils.convert.checkString(strValue, out length) == vListData.Messages.eNumber.eNone && length > 0.0));
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
