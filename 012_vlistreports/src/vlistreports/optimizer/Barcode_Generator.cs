@@ -84,17 +84,17 @@ namespace vListReports.optimizer
             {
                 if (pipe_length_dbl != 0.0)
                 {
-                    int temp1 = (int)pipe_length_dbl / 12;
-                    double temp2 = pipe_length_dbl - (temp1 * 12);
-                    int temp3 = (int)temp2;
-                    int temp4 = (int)(((temp2 - temp3) * 4));
+                    int feet = (int)pipe_length_dbl / 12;
+                    double remainingInches = pipe_length_dbl - (feet * 12);
+                    int inches = (int)remainingInches;
+                    int quarters = (int)(((remainingInches - inches) * 4));
                     // Digits are zero-padded on the left, so 4 feet becomes "04" and 2 inches
                     // becomes "02". Three-digit feet lose their last digit.
-                    pipe_length_feet[0] = temp1.ToString("00")[0];
-                    pipe_length_feet[1] = temp1.ToString("00")[1];
-                    pipe_length_inches[0] = temp3.ToString("00")[0];
-                    pipe_length_inches[1] = temp3.ToString("00")[1];
-                    pipe_length_quarters[0] = temp4.ToString()[0];
+                    pipe_length_feet[0] = feet.ToString("00")[0];
+                    pipe_length_feet[1] = feet.ToString("00")[1];
+                    pipe_length_inches[0] = inches.ToString("00")[0];
+                    pipe_length_inches[1] = inches.ToString("00")[1];
+                    pipe_length_quarters[0] = quarters.ToString()[0];
                 }
                 return 0;
             }
@@ -164,31 +164,31 @@ namespace vListReports.optimizer
             {
                 if (location_inches_dbl != 0.0)
                 {
-                    int temp1 = (int)(location_inches_dbl / 12);
-                    if (temp1 < 10)
+                    int feet = (int)(location_inches_dbl / 12);
+                    if (feet < 10)
                     {
                         location_feet[0] = '0';
-                        location_feet[1] = temp1.ToString()[0];
+                        location_feet[1] = feet.ToString()[0];
                     }
                     else
                     {
-                        location_feet[0] = temp1.ToString()[0];
-                        location_feet[1] = temp1.ToString()[1];
+                        location_feet[0] = feet.ToString()[0];
+                        location_feet[1] = feet.ToString()[1];
                     }
-                    int temp2 = (int)(location_inches_dbl - (temp1 * 12));
-                    if (temp2 < 10)
+                    int inches = (int)(location_inches_dbl - (feet * 12));
+                    if (inches < 10)
                     {
                         location_inches[0] = '0';
-                        location_inches[1] = temp2.ToString()[0];
+                        location_inches[1] = inches.ToString()[0];
                     }
                     else
                     {
-                        location_inches[0] = temp2.ToString()[0];
-                        location_inches[1] = temp2.ToString()[1];
+                        location_inches[0] = inches.ToString()[0];
+                        location_inches[1] = inches.ToString()[1];
                     }
                     // Quarters are truncated: a remainder of 0.3 inch gives 1 and 0.74 gives 2.
-                    int temp3 = (int)(((location_inches_dbl - (temp1 * 12)) - temp2) * 4);
-                    location_quarters[0] = temp3.ToString()[0];
+                    int quarters = (int)(((location_inches_dbl - (feet * 12)) - inches) * 4);
+                    location_quarters[0] = quarters.ToString()[0];
                 }
                 return 0;
             }
@@ -337,30 +337,30 @@ namespace vListReports.optimizer
             {
                 if(location_dbl != 0.0)
                 {
-                    int temp1 = (int)(location_dbl / 12);
-                    if (temp1 < 10)
+                    int feet = (int)(location_dbl / 12);
+                    if (feet < 10)
                     {
                         location_feet[0] = '0';
-                        location_feet[1] = temp1.ToString()[0];
+                        location_feet[1] = feet.ToString()[0];
                     }
                     else
                     {
-                        location_feet[0] = temp1.ToString()[0];
-                        location_feet[1] = temp1.ToString()[1];
+                        location_feet[0] = feet.ToString()[0];
+                        location_feet[1] = feet.ToString()[1];
                     }
-                    int temp2 = (int)(location_dbl - (temp1 * 12));
-                    if (temp2 < 10)
+                    int inches = (int)(location_dbl - (feet * 12));
+                    if (inches < 10)
                     {
                         location_inches[0] = '0';
-                        location_inches[1] = temp2.ToString()[0];
+                        location_inches[1] = inches.ToString()[0];
                     }
                     else
                     {
-                        location_inches[0] = temp2.ToString()[0];
-                        location_inches[1] = temp2.ToString()[1];
+                        location_inches[0] = inches.ToString()[0];
+                        location_inches[1] = inches.ToString()[1];
                     }
-                    int temp3 = (int)(((location_dbl - (temp1 * 12)) - temp2) * 4);
-                    location_quarters[0] = temp3.ToString()[0];
+                    int quarters = (int)(((location_dbl - (feet * 12)) - inches) * 4);
+                    location_quarters[0] = quarters.ToString()[0];
                 }
                 return 0;
             }
