@@ -43,10 +43,10 @@ namespace PDFFieldRpt
             long count = ReportData.readWeldOutlets(line_name, piece_id).Rows.Count;
             // Estimated block height is 84 points plus 12 per outlet row, so 3 outlets need 84 +
             // 36 = 120 points.
-            var num = 84L + (count * 12);
+            var firstBlockHeight = 84L + (count * 12);
             // A block that would end within 50 points of the bottom is moved to a fresh
             // "(Continued)" page.
-            if ((endOfHeaderYPos_field - num) < 50)
+            if ((endOfHeaderYPos_field - firstBlockHeight) < 50)
             {
                 this.pageFooter(page);
                 this.page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
@@ -61,11 +61,11 @@ namespace PDFFieldRpt
                 line_name = row["line_name"].ToString();
                 piece_id = int.Parse(row["piece_id"].ToString());
                 DataRowCollection weldOutlets = ReportData.readWeldOutlets(line_name, piece_id).Rows;
-                long num2 = weldOutlets.Count;
-                var num3 = 84L + (num2 * 12);
+                long outletCount = weldOutlets.Count;
+                var blockHeight = 84L + (outletCount * 12);
 
                 //Makes sure at least one weld is on a page
-                if ((endOfHeaderYPos_field - num3) < 50)
+                if ((endOfHeaderYPos_field - blockHeight) < 50)
                 {
                     this.pageFooter(page);
                     this.page = pdfDocumentLayout.CreatePageAndSetAsCurrent();
@@ -95,8 +95,8 @@ namespace PDFFieldRpt
         /// </summary>
         private double printPiece(double currentY, DataRow pr)
         {
-            double num = 16;
-            currentY -= num;
+            double rowHeight = 16;
+            currentY -= rowHeight;
 
             PdfTextLine pdfTxtLine;
             var x = this.LeftMargin + this.LeftMargin;
@@ -138,7 +138,7 @@ namespace PDFFieldRpt
             // the right.
             if (str != "")
             {
-                currentY -= num;
+                currentY -= rowHeight;
                 var textBox = new PdfTextBox(new PdfBounds(this.LeftMargin + 20.0, currentY - 8.0, this.pageWidth - 20, 25.0), docLayout.FontNormal, 12, str);
                 textBox.FillColor = this.colorRed;
                 page.DrawingList.Add(textBox);
@@ -156,13 +156,13 @@ namespace PDFFieldRpt
         /// </summary>
         private double printPieceHeader(double currentY, DataRow pr)
         {
-            double num = 23;
-            currentY -= num;
+            double rowHeight = 23;
+            currentY -= rowHeight;
 
             PdfTextLine pdfTxtLine;
             var rx = LeftMargin;
             // The bar height is 23 - 9 = 14 points, set 2 points below the text baseline.
-            var indentRc = new PdfRectangle(new PdfBounds(rx, currentY - 2.0, (this.pageWidth), num - 9.0), this.colorGrey);
+            var indentRc = new PdfRectangle(new PdfBounds(rx, currentY - 2.0, (this.pageWidth), rowHeight - 9.0), this.colorGrey);
             page.DrawingList.Add(indentRc);
 
             pdfTxtLine = new PdfTextLine(docLayout.FontBold, 12, res.Str("Line"), new PdfPoint(rx, currentY));
@@ -361,11 +361,11 @@ namespace PDFFieldRpt
         /// </summary>
         private double printWeldCount(double currentY, DataRow hr)
         {
-            var num = 23;
-            currentY -= num;
+            var rowHeight = 23;
+            currentY -= rowHeight;
 
             PdfTextLine pdfTxtLine;
-            var indentRc = new PdfRectangle(new PdfBounds(this.LeftMargin, currentY - 2.0, (this.pageWidth), num - 9.0), this.colorWhite);
+            var indentRc = new PdfRectangle(new PdfBounds(this.LeftMargin, currentY - 2.0, (this.pageWidth), rowHeight - 9.0), this.colorWhite);
             page.DrawingList.Add(indentRc);
 
             pdfTxtLine = new PdfTextLine(docLayout.FontNormal, 12, res.Str("Total Number of Welds: ") + hr["outlet_count"].ToString(), new PdfPoint((this.pageWidth) / 2, currentY));
@@ -378,13 +378,13 @@ namespace PDFFieldRpt
 
         private double printLine(double currentY, DataRow hr)
         {
-            var num = 23;
-            currentY -= num;
+            var rowHeight = 23;
+            currentY -= rowHeight;
 
             PdfTextLine pdfTxtLine;
             var rx = LeftMargin;
 
-            var indentRc = new PdfRectangle(new PdfBounds(rx, currentY - 2.0, (this.pageWidth), num - 9.0), this.colorGrey);
+            var indentRc = new PdfRectangle(new PdfBounds(rx, currentY - 2.0, (this.pageWidth), rowHeight - 9.0), this.colorGrey);
             page.DrawingList.Add(indentRc);
 
             pdfTxtLine = new PdfTextLine(docLayout.FontBold, 12, "  " + hr["line_name"].ToString(), new PdfPoint(rx, currentY));
@@ -400,7 +400,7 @@ namespace PDFFieldRpt
             page.DrawingList.Add(pdfTxtLine);
 
             // Returns the constant 18, not a Y position below the drawn line.
-            return (num - 5);
+            return (rowHeight - 5);
         }
 
 

@@ -50,8 +50,8 @@ namespace PDFStockList
                 foreach (DataRow pr in drWlps)
                 {
                     DataRowCollection drWlos = ReportData.readWeldOutlets(pr["gid"].ToString()).Rows;
-                    var num = drWlos.Count;
-                    var reqSpace = 84 + num * 12;
+                    var outletCount = drWlos.Count;
+                    var reqSpace = 84 + outletCount * 12;
                     // A piece needs 84 points plus 12 per outlet row. If that does not fit above
                     // the 50-point floor, a new page starts and the line header is drawn again
                     // before the piece.
