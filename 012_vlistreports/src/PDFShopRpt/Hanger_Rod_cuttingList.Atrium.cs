@@ -114,28 +114,24 @@ namespace PDFShopRpt
             // qty
             var qtylbl = new PdfTextLine(docLayout.FontBold, 12, res.Str("Qty"), new PdfPoint(pdfX + LeftMargin + 2, currentY)) {FillColor = colorBlack};
             qtylbl.Alignment = PdfTextAlignment.Left;
-            var myShape = qtylbl;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(qtylbl);
 
             // length
             pdfX = 120;
             var len = new PdfTextLine(docLayout.FontBold, 12, res.Str("Length"), new PdfPoint(pdfX, currentY));
             len.Alignment = PdfTextAlignment.Left;
-            myShape = len;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(len);
 
             // description
             pdfX += 120;
             var desc = new PdfTextLine(docLayout.FontBold, 12, res.Str("Description"), new PdfPoint(pdfX, currentY));
             desc.Alignment = PdfTextAlignment.Left;
-            myShape = desc;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(desc);
 
             pdfX += 120;
             var color = new PdfTextLine(docLayout.FontBold, 12, res.Str("Color"), new PdfPoint(pdfX, currentY));
             color.Alignment = PdfTextAlignment.Left;
-            myShape = color;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(color);
             #endregion
 
 
@@ -167,29 +163,25 @@ namespace PDFShopRpt
             // qty
             var qtylbl = new PdfTextLine(docLayout.FontNormal, 12, dr["qty"].ToString(), new PdfPoint(pdfX + LeftMargin + 2, currentY)) {FillColor = colorBlack};
             qtylbl.Alignment = PdfTextAlignment.Left;
-            var myShape = qtylbl;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(qtylbl);
 
             // length
             pdfX = 120;
             var length = new PdfTextLine(docLayout.FontNormal, 12, dr["len"].ToString(), new PdfPoint(pdfX, currentY));
             length.Alignment = PdfTextAlignment.Left;
-            myShape = length;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(length);
 
             // description
             pdfX += 120;
             var desc = new PdfTextLine(docLayout.FontNormal, 12, dr["descr"].ToString(), new PdfPoint(pdfX, currentY));
             desc.Alignment = PdfTextAlignment.Left;
-            myShape = desc;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(desc);
 
             // color
             pdfX += 120;
             var color = new PdfTextLine(docLayout.FontNormal, 12, dr["color_code"].ToString(), new PdfPoint(pdfX, currentY));
             color.Alignment = PdfTextAlignment.Left;
-            myShape = color;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(color);
             #endregion
 
             return currentY;
@@ -219,15 +211,13 @@ namespace PDFShopRpt
             // qty
             var qtylbl = new PdfTextLine(docLayout.FontNormal, 12, qty.ToString(), new PdfPoint(pdfX + LeftMargin + 2, currentY)) {FillColor = colorBlack};
             qtylbl.Alignment = PdfTextAlignment.Left;
-            var myShape = qtylbl;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(qtylbl);
 
             // label
             pdfX = 240;
             var length = new PdfTextLine(docLayout.FontNormal, 12, res.Str("Cut Pieces"), new PdfPoint(pdfX, currentY));
             length.Alignment = PdfTextAlignment.Left;
-            myShape = length;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(length);
 
             #endregion
 
@@ -340,8 +330,7 @@ namespace PDFShopRpt
             // group name
             var name = dr["common_name"].ToString();
             var lbl = new PdfTextLine(docLayout.FontBold, 14, name, new PdfPoint(pdfX, currentY)) { FillColor = colorBlack };
-            var myShape = lbl;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(lbl);
 
 
             pdfX = LeftMargin + LeftMargin;
@@ -354,34 +343,29 @@ namespace PDFShopRpt
             // size
             var size = new PdfTextLine(docLayout.FontBold, 12, res.Str("Size"), new PdfPoint(pdfX + LeftMargin + 2, currentY)) {FillColor = colorBlack};
             size.Alignment = PdfTextAlignment.Left;
-            myShape = size;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(size);
 
             // cuts
             pdfX = 75;
             var cuts = new PdfTextLine(docLayout.FontBold, 12, res.Str("Cuts"), new PdfPoint(pdfX, currentY));
             cuts.Alignment = PdfTextAlignment.Left;
-            myShape = cuts;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(cuts);
 
             // qty
             pdfX += 100;
             var qty = new PdfTextLine(docLayout.FontBold, 12, res.Str("Qty @ Length"), new PdfPoint(pdfX, currentY));
             qty.Alignment = PdfTextAlignment.Left;
-            myShape = qty;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(qty);
 
             pdfX += 120;
             var req = new PdfTextLine(docLayout.FontBold, 12, res.Str("Total Length (Ft)"), new PdfPoint(pdfX, currentY));
             req.Alignment = PdfTextAlignment.Left;
-            myShape = req;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(req);
 
             pdfX += 120;
             var used = new PdfTextLine(docLayout.FontBold, 12, res.Str("Used (Ft)"), new PdfPoint(pdfX, currentY));
             used.Alignment = PdfTextAlignment.Left;
-            myShape = used;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(used);
 
             pdfX += 100;
             // Scrap is anchored 75 points in from pageWidth, not placed from pdfX. This keeps it
@@ -389,8 +373,7 @@ namespace PDFShopRpt
             // effect on it.
             var scrap = new PdfTextLine(docLayout.FontBold, 12, res.Str("Scrap (Ft)"), new PdfPoint(pageWidth - 75, currentY));
             scrap.Alignment = PdfTextAlignment.Left;
-            myShape = scrap;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(scrap);
 
             #endregion
 
@@ -417,15 +400,13 @@ namespace PDFShopRpt
             // size
             var dia = new PdfTextLine(docLayout.FontNormal, 12, dr["diameter_str"].ToString(), new PdfPoint(pdfX + LeftMargin + 2, currentY)) {FillColor = colorBlack};
             dia.Alignment = PdfTextAlignment.Left;
-            var myShape = dia;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(dia);
 
             // cuts
             pdfX = 75;
             var cuts = new PdfTextLine(docLayout.FontNormal, 12, dr["cuts"].ToString(), new PdfPoint(pdfX, currentY));
             cuts.Alignment = PdfTextAlignment.Left;
-            myShape = cuts;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(cuts);
 
             // qty
             pdfX += 100;
@@ -434,8 +415,7 @@ namespace PDFShopRpt
             var str = dr["qty"].ToString() + " @ " + dr["stock_len"];
             var qty = new PdfTextLine(docLayout.FontNormal, 12, str, new PdfPoint(pdfX, currentY));
             qty.Alignment = PdfTextAlignment.Left;
-            myShape = qty;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(qty);
 
             pdfX += 120;
             // The column under "Total Length (Ft)" prints the "used" field. decimal.Parse uses the
@@ -445,8 +425,7 @@ namespace PDFShopRpt
             var lenstr = used3.ToString("0.00");
             var req = new PdfTextLine(docLayout.FontNormal, 12, lenstr, new PdfPoint(pdfX, currentY));
             req.Alignment = PdfTextAlignment.Left;
-            myShape = req;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(req);
 
             pdfX += 120;
             // The column under "Used (Ft)" prints the "required" field, with the same parse and
@@ -455,8 +434,7 @@ namespace PDFShopRpt
             var length = required3.ToString("0.00");
             var used = new PdfTextLine(docLayout.FontNormal, 12, length, new PdfPoint(pdfX, currentY));
             used.Alignment = PdfTextAlignment.Left;
-            myShape = used;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(used);
 
             pdfX += 100;
             // Same parse and format rule as above. A value of 0 prints as 0.00.
@@ -464,8 +442,7 @@ namespace PDFShopRpt
             var scrap2 = scrap3.ToString("0.00");
             var scrap = new PdfTextLine(docLayout.FontNormal, 12, scrap2, new PdfPoint(pageWidth - 75, currentY));
             scrap.Alignment = PdfTextAlignment.Left;
-            myShape = scrap;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(scrap);
 
             #endregion
 
@@ -498,15 +475,13 @@ namespace PDFShopRpt
             // size
             var qtylbl = new PdfTextLine(docLayout.FontBold, 12, res.Str("Size"), new PdfPoint(pdfX + LeftMargin + 2, currentY)) {FillColor = colorBlack};
             qtylbl.Alignment = PdfTextAlignment.Left;
-            var myShape = qtylbl;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(qtylbl);
 
             // total pieces
             pdfX = 95;
             var len = new PdfTextLine(docLayout.FontBold, 12, res.Str("Total Pieces"), new PdfPoint(pdfX, currentY));
             len.Alignment = PdfTextAlignment.Left;
-            myShape = len;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(len);
 
             pdfX += 100;
             #endregion
@@ -538,15 +513,13 @@ namespace PDFShopRpt
             // size
             var dia = new PdfTextLine(docLayout.FontNormal, 12, dr["diameter_str"].ToString(), new PdfPoint(pdfX + LeftMargin + 2, currentY)) {FillColor = colorBlack};
             dia.Alignment = PdfTextAlignment.Left;
-            var myShape = dia;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(dia);
 
             // pieces
             pdfX = 95;
             var cuts = new PdfTextLine(docLayout.FontNormal, 12, dr["pcs"].ToString(), new PdfPoint(pdfX, currentY));
             cuts.Alignment = PdfTextAlignment.Left;
-            myShape = cuts;
-            page.DrawingList.Add(myShape);
+            page.DrawingList.Add(cuts);
 
             pdfX += 100;
             #endregion

@@ -132,10 +132,9 @@ namespace PDFShopRpt {
             double pageRight = currentX;
             if (note.Trim().Length > 0) {
                 PdfTextLine note1;
-                string noteVal = note;
                 // The note is centred on x = pageLeft + 20, and a "<<" marker is added at the
                 // right edge.
-                note1 = new PdfTextLine(docLayout.FontNormal, 12, noteVal, new PdfPoint(pageRight, y));
+                note1 = new PdfTextLine(docLayout.FontNormal, 12, note, new PdfPoint(pageRight, y));
                 note1.FillColor = colorRed;
                 note1.Alignment = PdfTextAlignment.Center;
                 page.DrawingList.Add(note1);

@@ -153,8 +153,7 @@ namespace PDFStockList
             double x = currentX;
             if (note.Trim().Length > 0)
             {
-                string note1 = note;
-                PdfTextLine dt1 = new PdfTextLine(docLayout.FontNormal, 12.0, note1, new PdfPoint(x, y));
+                PdfTextLine dt1 = new PdfTextLine(docLayout.FontNormal, 12.0, note, new PdfPoint(x, y));
                 dt1.FillColor = colorRed;
                 dt1.Alignment = PdfTextAlignment.Left;
                 page.DrawingList.Add(dt1);

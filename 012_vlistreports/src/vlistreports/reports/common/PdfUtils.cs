@@ -61,23 +61,22 @@ namespace vListReports.reports.common
       return resourceName;
     }
 
-    internal static void SetHanger(PdfGeneratedDocument pdf, string v)
+    internal static void SetHanger(PdfGeneratedDocument pdf, string pngPath)
     {
       try
       {
         if (pdf == null) return;
-        if (string.IsNullOrEmpty(v)) return;
-        if (!File.Exists(v)) return;
+        if (string.IsNullOrEmpty(pngPath)) return;
+        if (!File.Exists(pngPath)) return;
         // The file path itself is the image key, so each image is added once per document.
-        var key = v;
-        if (pdf.Resources.Images.Contains(key))
+        if (pdf.Resources.Images.Contains(pngPath))
         {
           return;
         }
-        System.Drawing.Image image = System.Drawing.Image.FromFile(v);
+        System.Drawing.Image image = System.Drawing.Image.FromFile(pngPath);
         if (image != null)
         {
-          pdf.Resources.Images.AddImage(key, image);
+          pdf.Resources.Images.AddImage(pngPath, image);
         }
       }
       catch
