@@ -169,23 +169,19 @@ namespace PDFFieldRpt
 
             PdfTextLine txt1 = new PdfTextLine(docLayout.FontNormal, 11, v1, new PdfPoint(x, y));
             txt1.FillColor = colorBlack;
-            PdfTextLine spr1 = txt1;
-            page.DrawingList.Add(spr1);
+            page.DrawingList.Add(txt1);
             x = x + 25;
 
             PdfTextLine txt2 = new PdfTextLine(docLayout.FontNormal, 11, v2, new PdfPoint(x, y));
-            PdfTextLine spr2 = txt2;
-            page.DrawingList.Add(spr2);
+            page.DrawingList.Add(txt2);
             x = x + 200;
 
             PdfTextLine txt3 = new PdfTextLine(docLayout.FontNormal, 11, v3, new PdfPoint(x, y));
-            PdfTextLine spr3 = txt3;
-            page.DrawingList.Add(spr3);
+            page.DrawingList.Add(txt3);
 
             x = x + 50;
             PdfTextLine txt4 = new PdfTextLine(docLayout.FontNormal, 11, v4, new PdfPoint(x, y));
-            PdfTextLine spr4 = txt4;
-            page.DrawingList.Add(spr4);
+            page.DrawingList.Add(txt4);
         }
         /// <summary>
         /// Draws the hanger header bar 23 points below currentY, with the line name, a
@@ -310,27 +306,27 @@ namespace PDFFieldRpt
                                      
             }
             // Unparsable or null length and qty fall back to 0 instead of stopping the report.
-            double leange = 0;
-            int qtyge = 0;
+            double length = 0;
+            int qty = 0;
             try
             {
-                leange = Convert.ToDouble(row["length"]);
+                length = Convert.ToDouble(row["length"]);
             }
             catch
             {
-                leange = 0;
+                length = 0;
             }
             try
             {
-                qtyge = Convert.ToInt32(row["qty"]);
+                qty = Convert.ToInt32(row["qty"]);
             }
             catch
             {
-                qtyge = 0;
+                qty = 0;
             }
 
-            this.writeDetailRow(x, y, qtyge.ToString(),
-                leange, row["diameter_str"].ToString(), row["length_str"].ToString(),
+            this.writeDetailRow(x, y, qty.ToString(),
+                length, row["diameter_str"].ToString(), row["length_str"].ToString(),
                 row["common_name"].ToString(), "");
 
             // The stripe alternates per row across pages, because colorRow is not reset at page

@@ -130,14 +130,14 @@ namespace PDFShopRpt
                 bool use_it = true;
                 // barcode_output_sets is reset to 1 by printOutlets and grows by one for every
                 // fitting that lands in the second or third group. It can therefore exceed 3.
-                // Passes with flag above 2 print nothing.
-                for (int flag = 0; flag < barcode_output_sets; flag++)
+                // Passes above 2 print nothing.
+                for (int outputSet = 0; outputSet < barcode_output_sets; outputSet++)
                 {
                     // print barcodes 
                     string nap_text = string.Empty;  
                     string robot_text = string.Empty;
                     use_it = true;
-                    if (flag == 0)
+                    if (outputSet == 0)
                     {
                         nap_text = nap_outlet_bar_code_label_1;
                         robot_text = robot_outlet_bar_code_label_1;
@@ -146,7 +146,7 @@ namespace PDFShopRpt
                         else
                             use_it = false;
                     }
-                    else if (flag == 1)
+                    else if (outputSet == 1)
                     {
                         nap_text = nap_outlet_bar_code_label_2;
                         robot_text = robot_outlet_bar_code_label_2;
@@ -155,7 +155,7 @@ namespace PDFShopRpt
                         else
                             use_it = false;
                     }
-                    else if (flag == 2)
+                    else if (outputSet == 2)
                     {
                         nap_text = nap_outlet_bar_code_label_3;
                         robot_text = robot_outlet_bar_code_label_3;
@@ -368,11 +368,11 @@ namespace PDFShopRpt
 
                 // end_prep holds two characters, one for each pipe end; a missing character is
                 // drawn as empty.
-                string text1 = end_preps.Length > 0 ? end_preps.Substring(0, 1) : "";
-                string text2 = end_preps.Length > 1 ? end_preps.Substring(1, 1) : "";
-                var start_end = new PdfTextLine(docLayout.FontNormal, 12, text1, new PdfPoint(startX - 12, currentY - 4));
+                string startPrep = end_preps.Length > 0 ? end_preps.Substring(0, 1) : "";
+                string endPrep = end_preps.Length > 1 ? end_preps.Substring(1, 1) : "";
+                var start_end = new PdfTextLine(docLayout.FontNormal, 12, startPrep, new PdfPoint(startX - 12, currentY - 4));
                 page.DrawingList.Add(start_end);
-                start_end = new PdfTextLine(docLayout.FontNormal, 12, text2, new PdfPoint(lastX + 5, currentY - 4));
+                start_end = new PdfTextLine(docLayout.FontNormal, 12, endPrep, new PdfPoint(lastX + 5, currentY - 4));
                 page.DrawingList.Add(start_end);
 
                 currentY -= (30 + nearby);

@@ -18,13 +18,13 @@ namespace vListReports.optimizer
             string fileNameWelded = projOptimizer.output_folder + projOptimizer.project_name + "_NICE_W.XML";
             // For vfab projects the file is named by project gid instead of project name.
             string fileNameWeldedPath = projOptimizer.output_folder + projOptimizer.vfm_project_gid.ToString() + "_NICE_W.XML";
-            string fileNameWeldedSeldect = fileNameWelded;
+            string fileNameWeldedSelect = fileNameWelded;
 
             if (projOptimizer.is_vfab)
             {
                 // print_nice_labels always uses the project-name
                 // path, so it does not see the gid-named file written here.
-                fileNameWeldedSeldect = fileNameWeldedPath;
+                fileNameWeldedSelect = fileNameWeldedPath;
             }
 
 
@@ -38,7 +38,7 @@ namespace vListReports.optimizer
             {
 
                 // A failed delete throws and returns -1 before any file is written.
-                if (File.Exists(fileNameWeldedSeldect)) { File.Delete(fileNameWeldedSeldect); }
+                if (File.Exists(fileNameWeldedSelect)) { File.Delete(fileNameWeldedSelect); }
 
                 if (NiceLabelJob.doWeldLabels)
                 {
@@ -121,7 +121,7 @@ namespace vListReports.optimizer
 
 
                             //write file
-                            System.IO.File.WriteAllLines(fileNameWeldedSeldect, fileLines.ToArray());
+                            System.IO.File.WriteAllLines(fileNameWeldedSelect, fileLines.ToArray());
 
                         }
                         catch
