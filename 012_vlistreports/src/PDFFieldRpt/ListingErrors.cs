@@ -77,8 +77,8 @@ namespace PDFFieldRpt
 
       Double x = this.LeftMargin * 2;
       Double wid = pageWidth - x;
-      string txt2 = row["line_name"].ToString();
-      foreach (string T in wrappedLines(row))
+      string lineName = row["line_name"].ToString();
+      foreach (string line in wrappedLines(row))
       {
         y -= (yStepSize);
         if (this.colorRow)
@@ -87,14 +87,14 @@ namespace PDFFieldRpt
           page.DrawingList.Add(rect);
         }
 
-        this.writeOutlets(x, y, txt2, T);
+        this.writeOutlets(x, y, lineName, line);
         {
           var rect = new PdfRectangle(new PdfBounds(x - 4, y - 1, wid, currentY - y), this.colorBlack, 0.5);
           page.DrawingList.Add(rect);
         }
 
         // Only the first line of an error shows the piece name.
-        txt2 = "";
+        lineName = "";
       }
       this.colorRow = !this.colorRow;
       return y;
@@ -113,21 +113,21 @@ namespace PDFFieldRpt
         txt = txt.Substring(0, ii);
       while (txt.Length > 0)
       {
-        string T = txt;
-        int ns = 500;
+        string line = txt;
+        int spaceOffset = 500;
         // Wraps at the first space at or after character 75. For example, if the space is 5
         // characters past 75, the line holds 80 characters.
-        if (T.Length > 75)
+        if (line.Length > 75)
         {
-          ns = T.Substring(75).IndexOf(" ");
-          T = T.Substring(0, ns+75);
+          spaceOffset = line.Substring(75).IndexOf(" ");
+          line = line.Substring(0, spaceOffset+75);
         }
-        yield return T;
+        yield return line;
 
-        // ns stays 500 on a short last piece, so this ends the loop.
-        if (txt.Length < ns)
+        // spaceOffset stays 500 on a short last piece, so this ends the loop.
+        if (txt.Length < spaceOffset)
           break;
-        txt = txt.Substring(ns+75);
+        txt = txt.Substring(spaceOffset+75);
       }
     }
 

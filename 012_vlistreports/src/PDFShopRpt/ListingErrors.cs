@@ -59,13 +59,13 @@ namespace PDFShopRpt {
             double pageLeft = LeftMargin * 2;
             double pageRight = pageWidth - pageLeft;
             string part = row["line_name"].ToString();
-            foreach (string val1 in wrappedLines(row)) {
+            foreach (string line in wrappedLines(row)) {
                 y -= 12;
 
                 if (colorRow)
                     page.DrawingList.Add(new PdfRectangle(new PdfBounds(pageLeft - 4, y - 1, pageRight, 12), colorWhiteSmoke));
 
-                writeOutlets(pageLeft, y, part, val1, "", "", "");
+                writeOutlets(pageLeft, y, part, line, "", "", "");
 
                 // The outline height is currentY - y, so it grows to wrap every line printed so
                 // far for this error.
@@ -88,22 +88,22 @@ namespace PDFShopRpt {
             if (idx > 0)
                 note = note.Substring(0, idx);
             while (note.Length > 0) {
-                string val1 = note;
-                int NoteMax = 500;
+                string line = note;
+                int spaceOffset = 500;
                 // Cut at the first space at or after character 75; for example a space at offset 8
                 // past it keeps 83 characters.
-                if (val1.Length > 75) {
-                    NoteMax = val1.Substring(75).IndexOf(" ");
-                    val1 = val1.Substring(0, NoteMax + 75);
+                if (line.Length > 75) {
+                    spaceOffset = line.Substring(75).IndexOf(" ");
+                    line = line.Substring(0, spaceOffset + 75);
                 }
-                yield return val1;
+                yield return line;
 
-                // Messages of 75 characters or fewer keep NoteMax at 500, so this ends the loop
+                // Messages of 75 characters or fewer keep spaceOffset at 500, so this ends the loop
                 // after one line.
-                if (note.Length < NoteMax)
+                if (note.Length < spaceOffset)
                     break;
 
-                note = note.Substring(NoteMax + 75);
+                note = note.Substring(spaceOffset + 75);
             }
         }
         private void writeOutlets(double x, double y, string v1, string v2 = "", string v3 = "", string v4 = "", string v5 = "") {

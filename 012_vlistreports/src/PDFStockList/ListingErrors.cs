@@ -70,7 +70,7 @@ namespace PDFStockList
             double x = LeftMargin * 2;
             double x2 = (pageWidth - x);
             string name = row["line_name"].ToString();
-            foreach (string piece2 in wrappedLines(row))
+            foreach (string line in wrappedLines(row))
             {
                 y = y - 12;
                 if (colorRow)
@@ -78,7 +78,7 @@ namespace PDFStockList
                     PdfRectangle r1 = new PdfRectangle(new PdfBounds((x - 4), y - 1, x2, 12), colorWhiteSmoke);
                     page.DrawingList.Add(r1);
                 }
-                writeOutlets(x, y, name, piece2);
+                writeOutlets(x, y, name, line);
                 PdfRectangle r2 = new PdfRectangle(new PdfBounds((x - 4), y - 1, x2, currentY - y), colorBlack, 0.5);
                 page.DrawingList.Add(r2);
                 // The name is blank on the continuation lines.
@@ -95,35 +95,35 @@ namespace PDFStockList
         /// </summary>
         private IEnumerable<string> wrappedLines(DataRow row)
         {
-            string piece = res.Str((string)row["message"]);
+            string message = res.Str((string)row["message"]);
             // Anything from "Choices" onward is dropped. The check is i > 0, so a message that
             // starts with "Choices" is kept whole.
-            int i = piece.IndexOf("Choices");
+            int i = message.IndexOf("Choices");
             if (i > 0)
             {
-                piece = piece.Substring(0, i);
+                message = message.Substring(0, i);
             }
-            while (piece.Length > 0)
+            while (message.Length > 0)
             {
-                string piece2 = piece;
-                // n = 500 marks a short line, so the length check below ends the loop after one
-                // pass.
-                int n = 500;
+                string line = message;
+                // spaceOffset = 500 marks a short line, so the length check below ends the loop
+                // after one pass.
+                int spaceOffset = 500;
                 // Text longer than 100 characters is cut at the first space at or after index 100.
                 // For example, a 130-character text with its first such space at index 112 prints
                 // 112 characters, and the next line starts at index 113.
-                if (piece2.Length > 100)
+                if (line.Length > 100)
                 {
-                    n = piece2.Substring(100).IndexOf(" ");
-                    piece2 = piece2.Substring(0, n + 100);
+                    spaceOffset = line.Substring(100).IndexOf(" ");
+                    line = line.Substring(0, spaceOffset + 100);
                 }
-                yield return piece2;
-                if (piece.Length < n)
+                yield return line;
+                if (message.Length < spaceOffset)
                 {
                     break;
                 }
                 // Skip past the space that was cut at.
-                piece = piece.Substring(n + 100);
+                message = message.Substring(spaceOffset + 100);
             }
         }
 
