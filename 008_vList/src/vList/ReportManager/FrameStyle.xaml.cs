@@ -21,8 +21,8 @@ namespace vList.ReportManager {
             // The title travels as the query part of the source URI. For example,
             // "FrameStyle.xaml?Field Reports Print Options" gives the title "Field Reports Print
             // Options". Without a '?', the title is left unchanged.
-            string[] temp = this.NavigationService!.CurrentSource.ToString().Replace("%20", " ").Split(new char[] { '?' });
-            if (temp.Length > 1) { lblTitle.Text = temp[1]; }
+            string[] sourceParts = this.NavigationService!.CurrentSource.ToString().Replace("%20", " ").Split(new char[] { '?' });
+            if (sourceParts.Length > 1) { lblTitle.Text = sourceParts[1]; }
         }
         //---------------------------------------------------------------------------------------------
         private void btnCancel_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
