@@ -103,14 +103,14 @@ namespace vListReports.optimizer
                         // outlet count divided by five, rounded up. For example, 12 outlets give 3
                         // labels and 5 outlets give 1. Up to 5 outlets, or none, the single
                         // default label is kept.
-                        double d = Math.Ceiling((double)outletCount / 5d);
+                        double d = Math.Ceiling(outletCount / 5d);
                         addional_labels = (int)d;
                     }
 
                     // Outlets are ordered by run dimension so that each page lists a consecutive
                     // stretch along the pipe. Page l then takes outlets l*5+1 through l*5+5 of
                     // this order.
-                    List<WeldedFabPipeOutlet> sortedOutlets = outlets.OrderBy(oo => (double)oo.run_dim_dbl).ToList();
+                    List<WeldedFabPipeOutlet> sortedOutlets = outlets.OrderBy(oo => oo.run_dim_dbl).ToList();
 
                     for (int l = 0; l < addional_labels; l++)
                     {
@@ -304,10 +304,10 @@ namespace vListReports.optimizer
                     int addional_labels = 1;
                     if (outletCount > 5)
                     {
-                        addional_labels = (int)Math.Ceiling((double)outletCount / 5d);
+                        addional_labels = (int)Math.Ceiling(outletCount / 5d);
                     }
 
-                    List<WeldedFabPipeOutlet> sortedOutlets = outlets.OrderBy(oo => (double)oo.run_dim_dbl).ToList();
+                    List<WeldedFabPipeOutlet> sortedOutlets = outlets.OrderBy(oo => oo.run_dim_dbl).ToList();
 
                     for (int l = 0; l < addional_labels; l++)
                     {
@@ -665,8 +665,8 @@ namespace vListReports.optimizer
 
                     if (run_dim_dbl > 0)
                     {
-                        double a = (double)run_dim_dbl / 12d;
-                        double ft = (double)Math.Floor(a);
+                        double a = run_dim_dbl / 12d;
+                        double ft = Math.Floor(a);
                         if (a == ft)
                         {
                             barcode_pos_ft = ft.ToString();
@@ -747,8 +747,8 @@ namespace vListReports.optimizer
 
                     if (center_dim_dbl > 0)
                     {
-                        double a = (double)center_dim_dbl / 12d;
-                        double ft = (double)Math.Floor(a);
+                        double a = center_dim_dbl / 12d;
+                        double ft = Math.Floor(a);
                         if (a == ft)
                         {
                             barcode_pos_ft = ft.ToString();
