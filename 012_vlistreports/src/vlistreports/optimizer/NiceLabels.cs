@@ -103,8 +103,7 @@ namespace vListReports.optimizer
 
                                         // Each variable becomes one XML line. Values have "&", "<"
                                         // and ">" escaped.
-                                        string nice_label_line = v.variable_file_line;
-                                        fileLines.Add(nice_label_line);
+                                        fileLines.Add(v.variable_file_line);
 
                                     }
                                     fileLines.Add("</IT_LABEL_DATA>");
@@ -253,8 +252,7 @@ namespace vListReports.optimizer
                                     foreach (nice_label_variable v in label.variables)
                                     {
 
-                                        string nice_label_line = v.variable_file_line;
-                                        fileLines.Add(nice_label_line);
+                                        fileLines.Add(v.variable_file_line);
 
                                     }
                                     fileLines.Add("</IT_LABEL_DATA>");

@@ -978,42 +978,34 @@ namespace vListReports.optimizer
 
             using (StreamWriter w = new StreamWriter(file_name, true))
             {
-                string rp = "<meta charset=\"utf-8\" />";
-                w.WriteLine(rp);
+                w.WriteLine("<meta charset=\"utf-8\" />");
                 w.WriteLine("<title>Fabrication Report</title>");
 
-                string rpt = "<table border=\"0\" style=\"font-family:calibri, sans-serif; font-size:14px;\" width=\"50%\" cellspacing=\"0\">";
                 // ToUpper is applied to the whole string, so the tag and attribute names are
                 // uppercased too. HTML does not care about case in those.
-                w.WriteLine(rpt.ToUpper());
+                w.WriteLine("<table border=\"0\" style=\"font-family:calibri, sans-serif; font-size:14px;\" width=\"50%\" cellspacing=\"0\">".ToUpper());
                 if (optimization_type == eOptimizationType.Standard) // standard
                 {
-                    string rpt1 = "<tr><td>Standard (Best Cut)</td></tr>";
-                    w.WriteLine(rpt1);
+                    w.WriteLine("<tr><td>Standard (Best Cut)</td></tr>");
                 }
                 else if (optimization_type == eOptimizationType.ById)  // by spec
                 {
-                    string rpt2 = "<tr><td>By Id</td></tr>";
-                    w.WriteLine(rpt2);
+                    w.WriteLine("<tr><td>By Id</td></tr>");
                 }
                 else if (optimization_type == eOptimizationType.ByColor)   // by color
                 {
-                    string rpt3 = "<tr><td>By Color</td></tr>";
-                    w.WriteLine(rpt3);
+                    w.WriteLine("<tr><td>By Color</td></tr>");
                 }
                 else if (optimization_type == eOptimizationType.ByColorById)   // by color by ID
                 {
-                    string rpt4 = "<tr><td>By Color by ID</td></tr>";
-                    w.WriteLine(rpt4);
+                    w.WriteLine("<tr><td>By Color by ID</td></tr>");
                 }
                 else
                 {
-                    string rpt5 = "<tr><td>Unknown?!?</td></tr>";
-                    w.WriteLine(rpt5);
+                    w.WriteLine("<tr><td>Unknown?!?</td></tr>");
                 }
                 // The h and tt in this format string give 12-hour time with an AM/PM marker.
-                string rpt6 = "<tr><td>" + DateTime.Now.ToString("yyyy-MM-dd h:mm:ss tt") + "</td></tr>";
-                w.WriteLine(rpt6);
+                w.WriteLine("<tr><td>" + DateTime.Now.ToString("yyyy-MM-dd h:mm:ss tt") + "</td></tr>");
             }
 
             if (Welded.weldedFabricationList != null && Welded.weldedFabricationList.Count() > 0) // welded
@@ -1212,15 +1204,13 @@ namespace vListReports.optimizer
 
             using (StreamWriter w = new StreamWriter(file_name, true)) // close the table
             {
-                string rpt_close = "</table>";
-                w.WriteLine(rpt_close.ToUpper());
+                w.WriteLine("</table>".ToUpper());
             }
             using (StreamWriter w = new StreamWriter(file_name, true)) // add refresh 
             {
                 // The page reloads itself every 300000 ms, which is 5 minutes, so an open report
                 // picks up a file rewritten by a later run.
-                string htmlRefresh = "<script>\r\n    window.setTimeout( function() {\r\n  window.location.reload();\r\n}, 300000);\r\n</script>";
-                w.WriteLine(htmlRefresh);
+                w.WriteLine("<script>\r\n    window.setTimeout( function() {\r\n  window.location.reload();\r\n}, 300000);\r\n</script>");
             }
             return 0;
         }
@@ -1244,39 +1234,31 @@ namespace vListReports.optimizer
             }
             using (StreamWriter w = new StreamWriter(file_name, true))
             {
-                string rpt = "<meta charset=\"utf-8\" />";
-                w.WriteLine(rpt);
+                w.WriteLine("<meta charset=\"utf-8\" />");
                 w.WriteLine("<title>Weld Report</title>");
 
-                string rpt2 = "<table border=\"1\" style=\"font-family:calibri, sans-serif; font-size:14px;\" width=\"50%\" cellspacing=\"0\">";
-                w.WriteLine(rpt2.ToUpper());
+                w.WriteLine("<table border=\"1\" style=\"font-family:calibri, sans-serif; font-size:14px;\" width=\"50%\" cellspacing=\"0\">".ToUpper());
                 if (opt_type == 1) // standard
                 {
-                    string rpt3 = "<tr><td>Standard Optimization</td></tr>";
-                    w.WriteLine(rpt3);
+                    w.WriteLine("<tr><td>Standard Optimization</td></tr>");
                 }
                 else if (opt_type == 2)  // by spec
                 {
-                    string rpt4 = "<tr><td>By Id</td></tr>";
-                    w.WriteLine(rpt4);
+                    w.WriteLine("<tr><td>By Id</td></tr>");
                 }
                 else if (opt_type == 3)   // by color
                 {
-                    string rpt5 = "<tr><td>By Color</td></tr>";
-                    w.WriteLine(rpt5);
+                    w.WriteLine("<tr><td>By Color</td></tr>");
                 }
                 else if (opt_type == 4)   // by color by ID
                 {
-                    string rpt6 = "<tr><td>By Color by ID</td></tr>";
-                    w.WriteLine(rpt6);
+                    w.WriteLine("<tr><td>By Color by ID</td></tr>");
                 }
                 else
                 {
-                    string rpt7 = "<tr><td>Unknown?!?</td></tr>";
-                    w.WriteLine(rpt7);
+                    w.WriteLine("<tr><td>Unknown?!?</td></tr>");
                 }
-                string rpt8 = "<tr><td>" + DateTime.Now.ToString("yyyy-MM-dd h:mm:ss tt") + "</td></tr>";
-                w.WriteLine(rpt8);
+                w.WriteLine("<tr><td>" + DateTime.Now.ToString("yyyy-MM-dd h:mm:ss tt") + "</td></tr>");
             }
 
             if (Welded.weldedFabricationList != null && Welded.weldedFabricationList.Count() > 0) // welded
@@ -1313,13 +1295,11 @@ namespace vListReports.optimizer
             }  // end welded
             using (StreamWriter w = new StreamWriter(file_name, true)) // close the table
             {
-                string rpt = "</table>";
-                w.WriteLine(rpt.ToUpper());
+                w.WriteLine("</table>".ToUpper());
             }
             using (StreamWriter w = new StreamWriter(file_name, true)) // add refresh 
             {
-                string htmlRefresh = "<script>\r\n    window.setTimeout( function() {\r\n  window.location.reload();\r\n}, 300000);\r\n</script>";
-                w.WriteLine(htmlRefresh);
+                w.WriteLine("<script>\r\n    window.setTimeout( function() {\r\n  window.location.reload();\r\n}, 300000);\r\n</script>");
             }
             return 0;
         }
