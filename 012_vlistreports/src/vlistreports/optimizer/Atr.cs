@@ -630,7 +630,7 @@ order by hanger_len desc;
                     if (hanger_rod.is_fabricated) continue;
 
                     // Try to use studs first
-                    if (projOptimizer.doStuds && hanger_rod.component_type == 3)
+                    if (projOptimizer.doStuds && hanger_rod.component_type == (int)Components.eComponentType.ATR)
                     {
                         if (TryUseStud(hanger_rod))
                             continue;

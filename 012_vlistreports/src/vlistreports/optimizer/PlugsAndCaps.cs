@@ -143,7 +143,7 @@ namespace vListReports.optimizer
                             // Matching on both type and size keeps a plug and a cap of the same
                             // size as separate entries. For example, plug 10 and cap 10 stay two
                             // lines.
-                            if (p.component_type == 6 && p.size_id == size_id)
+                            if (p.component_type == (int)Components.eComponentType.Plug && p.size_id == size_id)
                             {
                                 p.qty += qty;
                                 return 0;
@@ -201,7 +201,7 @@ namespace vListReports.optimizer
                     {
                         foreach (PlugsAndCaps.PNC_Part p in plugs_and_caps_loose)
                         {
-                            if (p.component_type == 6 && p.size_id == size_id)
+                            if (p.component_type == (int)Components.eComponentType.Plug && p.size_id == size_id)
                             {
                                 p.qty += qty;
                                 return 0;
@@ -259,7 +259,7 @@ namespace vListReports.optimizer
                     {
                         foreach (PlugsAndCaps.PNC_Part p in plugs_and_caps_loose)
                         {
-                            if (p.component_type == 5 && p.size_id == size_id)
+                            if (p.component_type == (int)Components.eComponentType.Cap && p.size_id == size_id)
                             {
                                 p.qty += qty;
                                 return 0;
@@ -314,7 +314,7 @@ namespace vListReports.optimizer
                     {
                         foreach (PlugsAndCaps.PNC_Part p in plugs_and_caps_loose)
                         {
-                            if (p.component_type == 5 && p.size_id == size_id)
+                            if (p.component_type == (int)Components.eComponentType.Cap && p.size_id == size_id)
                             {
                                 p.qty += qty;
                                 return 0;
@@ -448,7 +448,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
         {
             foreach (PlugsAndCaps.PNC_Part pc in PlugsAndCaps.PNCPartList)
             {
-                if (pc.component_type == 6 && pc.size_id == size_id)
+                if (pc.component_type == (int)Components.eComponentType.Plug && pc.size_id == size_id)
                 {
                     return pc;
                 }
@@ -463,7 +463,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
         {
             foreach (PlugsAndCaps.PNC_Part pc in PlugsAndCaps.PNCPartList)
             {
-                if (pc.component_type == 5 && pc.size_id == size_id)
+                if (pc.component_type == (int)Components.eComponentType.Cap && pc.size_id == size_id)
                 {
                     return pc;
                 }
