@@ -115,7 +115,7 @@ namespace ALNENEX
                 "                left join part_numbers_labor plV on plV.schedule = sch and plV.d1 = opp.diameter_id and plV.finish = fin\r\n" +
                 "                    and plV.category = 'Cut' and plV.subcategory = 'Pipe'\r\n" +
                 "                    and plV.location_gid = '"+config_vList.VikingLocation+"'\r\n" +
-                "                where opp.component_type = " + ((int)vlistreports.reports.common.Subcategory.eSubCategoryType.UnKnown).ToString() + " group by opp.diameter_id, sch, fin");
+                "                where opp.component_type = " + ((int)Subcategory.eSubCategoryType.UnKnown).ToString() + " group by opp.diameter_id, sch, fin");
 
             // One row per diameter, schedule and finish group of hanger pipe pieces. qty counts
             // distinct opt_atr_pieces ids, so a piece joined to several HangerParts is still

@@ -1,4 +1,4 @@
-namespace vlistreports.reports.common
+namespace vListReports.reports.common
 {
     /// <summary>
     /// Subcategory type codes. The numbers are stored values compared against component_type in
