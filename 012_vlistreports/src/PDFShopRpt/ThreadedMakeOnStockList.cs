@@ -226,7 +226,7 @@ namespace PDFShopRpt
          string qty, vid, size, length, endPrep;
          string flag = "";
          string fit;
-         string tmp = dr["make_on"].ToString();
+         string makeOn = dr["make_on"].ToString();
          fit = dr["fitting_sizes"].ToString() + "  " + dr["fitting"].ToString();
 
          // With no fittings the MO flag is "-"; otherwise it is built from make_on and the row
@@ -237,33 +237,33 @@ namespace PDFShopRpt
             // values other than normal, second and start leave the flag empty.
             if (dr["make_on"].ToString().ToLower().Contains("bh"))
             {
-               tmp = "Yes";
+               makeOn = "Yes";
                if (dr["type"].ToString() == "normal")
                {
-                  flag = tmp + "-BH";
+                  flag = makeOn + "-BH";
                }
                else if (dr["type"].ToString() == "second")
                {
-                  flag = tmp + "-End";
+                  flag = makeOn + "-End";
                }
                else if (dr["type"].ToString() == "start")
                {
-                  flag = tmp + "-Start";
+                  flag = makeOn + "-Start";
                }
             }
             else
             {
                if (dr["type"].ToString() == "normal")
                {
-                  flag = tmp;
+                  flag = makeOn;
                }
                else if (dr["type"].ToString() == "second")
                {
-                  flag = tmp + "-End";
+                  flag = makeOn + "-End";
                }
                else if (dr["type"].ToString() == "start")
                {
-                  flag = tmp + "-Start";
+                  flag = makeOn + "-Start";
                }
             }
          }
