@@ -309,9 +309,9 @@ namespace PDFFieldRpt
 
             double right = LeftMargin * 4;
 
-            double plenght = right + 450;
+            double rowWidth = right + 450;
 
-            PdfRectangle grid = new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, currentY - 24, plenght, 22), colorGrey);
+            PdfRectangle grid = new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, currentY - 24, rowWidth, 22), colorGrey);
             page.DrawingList.Add(grid);
 
             // The two header lines form one grey band, 10 units apart.
@@ -327,7 +327,7 @@ namespace PDFFieldRpt
                 y -= 12;
 
                 // Rows alternate shading, and the first data row is left unshaded.
-                if (gray) page.DrawingList.Add(new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, y, plenght, 12), colorWhiteSmoke));
+                if (gray) page.DrawingList.Add(new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, y, rowWidth, 12), colorWhiteSmoke));
 
                 string fd = pd["rpt_fit_desc"].ToString();
                 // Any description containing "No Fitting" is shortened to just that text.
@@ -346,7 +346,7 @@ namespace PDFFieldRpt
 
             // The border's height runs from the header top down to the last row, so it grows with
             // the row count.
-            page.DrawingList.Add(new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, y - 2, plenght, (currentY - y)), colorBlack, 0.5));
+            page.DrawingList.Add(new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, y - 2, rowWidth, (currentY - y)), colorBlack, 0.5));
 
             return y - 12  - 8;
         }
@@ -446,9 +446,9 @@ namespace PDFFieldRpt
 
             double right = LeftMargin * 4;
 
-            double plenght = right + 450;
+            double rowWidth = right + 450;
 
-            PdfRectangle grid = new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, currentY - 24, plenght, 22), colorGrey);
+            PdfRectangle grid = new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, currentY - 24, rowWidth, 22), colorGrey);
             page.DrawingList.Add(grid);
 
             writeOutlets(right, y, "  Run", "Center ", "Fitting", "Fitting ", "Fitting ");
@@ -462,7 +462,7 @@ namespace PDFFieldRpt
             {
                 y -= 12;
 
-                if (gray) page.DrawingList.Add(new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, y, plenght, 12), colorWhiteSmoke));
+                if (gray) page.DrawingList.Add(new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, y, rowWidth, 12), colorWhiteSmoke));
 
                 string fd = pd["rpt_fit_desc"].ToString();
                 if (fd.Contains("No Fitting")) fd = "No Fitting";
@@ -478,7 +478,7 @@ namespace PDFFieldRpt
 
             }
 
-            page.DrawingList.Add(new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, y - 2, plenght, (currentY - y)), colorBlack, 0.5));
+            page.DrawingList.Add(new PdfRectangle(new Atalasoft.PdfDoc.Geometry.PdfBounds(right - 4, y - 2, rowWidth, (currentY - y)), colorBlack, 0.5));
 
             return y - 10;
         }

@@ -336,10 +336,10 @@ namespace PDFShopRpt
             double y = currentY - 12;
 
             x = (LeftMargin * 4);
-            double rght = x + 450;
+            double rowWidth = x + 450;
 
             // The grey band covers both header lines, which sit 12 and 22 points below currentY.
-            PdfRectangle rect = new PdfRectangle(new PdfBounds(x - 4, currentY - 24, rght, 22), colorGrey);
+            PdfRectangle rect = new PdfRectangle(new PdfBounds(x - 4, currentY - 24, rowWidth, 22), colorGrey);
 
             page.DrawingList.Add(rect);
 
@@ -359,12 +359,12 @@ namespace PDFShopRpt
                 // Every second data row gets a white-smoke band, starting with the second row.
                 if (colored)
                 {
-                    PdfRectangle pc = new PdfRectangle(new PdfBounds(x - 4, y, rght, 12), colorWhiteSmoke);
+                    PdfRectangle pc = new PdfRectangle(new PdfBounds(x - 4, y, rowWidth, 12), colorWhiteSmoke);
                     page.DrawingList.Add(pc);
                 }
 
                 double sx = x;
-                x = rght - 4;
+                x = rowWidth - 4;
                 string rptDesc = pl["rpt_fit_desc"].ToString();
 
                 // Any description mentioning "No Fitting" is shortened to just that text so it
@@ -381,7 +381,7 @@ namespace PDFShopRpt
 
             // The outline runs from the header top down to 2 points below the last row, so its
             // height grows with the number of outlets.
-            PdfRectangle hb = new PdfRectangle(new PdfBounds(x - 4, y - 2, rght, currentY - y), colorBlack, 0.5);
+            PdfRectangle hb = new PdfRectangle(new PdfBounds(x - 4, y - 2, rowWidth, currentY - y), colorBlack, 0.5);
             page.DrawingList.Add(hb);
 
             return y - 20;
@@ -491,9 +491,9 @@ namespace PDFShopRpt
             double y = currentY - 12;
 
             x = (LeftMargin * 4);
-            double rght = x + 450;
+            double rowWidth = x + 450;
 
-            PdfRectangle rect = new PdfRectangle(new PdfBounds(x - 4, currentY - 24, rght, 22), colorGrey);
+            PdfRectangle rect = new PdfRectangle(new PdfBounds(x - 4, currentY - 24, rowWidth, 22), colorGrey);
 
             page.DrawingList.Add(rect);
 
@@ -512,12 +512,12 @@ namespace PDFShopRpt
 
                 if (colored)
                 {
-                    PdfRectangle pc = new PdfRectangle(new PdfBounds(x - 4, y, rght, 12), colorWhiteSmoke);
+                    PdfRectangle pc = new PdfRectangle(new PdfBounds(x - 4, y, rowWidth, 12), colorWhiteSmoke);
                     page.DrawingList.Add(pc);
                 }
 
                 double sx = x;
-                x = rght - 4;
+                x = rowWidth - 4;
                 string rptDesc = pl["rpt_fit_desc"].ToString();
 
                 if (rptDesc.Contains("No Fitting"))
@@ -530,7 +530,7 @@ namespace PDFShopRpt
                 colored = !colored;
             }
 
-            PdfRectangle hb = new PdfRectangle(new PdfBounds(x - 4, y - 2, rght, currentY - y), colorBlack, 0.5);
+            PdfRectangle hb = new PdfRectangle(new PdfBounds(x - 4, y - 2, rowWidth, currentY - y), colorBlack, 0.5);
             page.DrawingList.Add(hb);
 
             return y - 10;

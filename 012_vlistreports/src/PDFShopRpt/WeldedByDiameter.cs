@@ -37,8 +37,8 @@ namespace PDFShopRpt
 
       // The first row seeds the comparison, so it does not force an extra page before anything is
       // printed.
-      string spefic_diam = dr[ 0 ][ "diameter_str" ].ToString();
-      string spefic_sched = dr[ 0 ][ "sched" ].ToString();
+      string specific_diam = dr[ 0 ][ "diameter_str" ].ToString();
+      string specific_sched = dr[ 0 ][ "sched" ].ToString();
 
       this.init( pdfDocumentLayout );
 
@@ -78,7 +78,7 @@ namespace PDFShopRpt
         // from the previous row. The header takes number 1, so rows take 2 to 42, which is 41
         // pieces per page. Rows must arrive sorted by diameter and schedule, or one size group is
         // split across several pages.
-        if( 43 <= lineNo || pr[ "sched" ].ToString() != spefic_sched || spefic_diam != pr[ "diameter_str" ].ToString() )
+        if( 43 <= lineNo || pr[ "sched" ].ToString() != specific_sched || specific_diam != pr[ "diameter_str" ].ToString() )
         {
           lineNo = 1;
           this.pageFooter( page );
@@ -93,8 +93,8 @@ namespace PDFShopRpt
         currentY = printPiece( currentY, pr, lineNo++ );
 
         // The size is recorded after the row prints, so the next row is compared with this one.
-        spefic_diam = pr[ "diameter_str" ].ToString();
-        spefic_sched = pr[ "sched" ].ToString();
+        specific_diam = pr[ "diameter_str" ].ToString();
+        specific_sched = pr[ "sched" ].ToString();
       }
 
       this.pageFooter( page );
@@ -191,10 +191,10 @@ namespace PDFShopRpt
     /// <returns>next y-level</returns>
     private double printOutlets( double currentY, DataRow pr, DataRowCollection pdo, double totalPipeLen, bool showImages = true )
     { 
-      double widthAvisable = this.pageWidth - ( 4 * this.LeftMargin ) - ( 2 * this.RightMargin );
+      double widthAvailable = this.pageWidth - ( 4 * this.LeftMargin ) - ( 2 * this.RightMargin );
       // Drawing units per unit of pipe length. For example, a usable width of 500 and a total
       // length of 250 give 2 units per unit, so a run length of 40 is drawn 80 units from x.
-      double runFitGap = widthAvisable / totalPipeLen;
+      double runFitGap = widthAvailable / totalPipeLen;
 
       double y1 = 0;
       double x = ( 4 * this.LeftMargin );
@@ -222,7 +222,7 @@ namespace PDFShopRpt
 
         double lastLenX = x;
 
-        double stairStpe = 0;
+        double stairStep = 0;
 
         double branchY = 0;
 
@@ -242,7 +242,7 @@ namespace PDFShopRpt
           if (lastLenX + 20 > pass)
           {
             // Once set, the step stays 10 for the rest of the diagram and adds space below it.
-            stairStpe = 10;
+            stairStep = 10;
             branchY -= 10;
           }
 
@@ -281,7 +281,7 @@ namespace PDFShopRpt
           textLine = new PdfTextLine(this.docLayout.FontNormal, 12, s2, new PdfPoint(lastLenX + 5, currentY - 4));
           page.DrawingList.Add(textLine);
 
-          currentY -= 30 + stairStpe;
+          currentY -= 30 + stairStep;
         }
       }
 
@@ -421,8 +421,8 @@ namespace PDFShopRpt
     private double printOutletsNoImages( double currentY, DataRow pr, DataRowCollection pdo, double totalPipeLen )
     {
       // These scale values only matter to the diagram; this table-only layout draws no pipe.
-      double widthAvisable = this.pageWidth - ( 4 * this.LeftMargin ) - ( 2 * this.RightMargin );
-      double runFitGap = widthAvisable / totalPipeLen;
+      double widthAvailable = this.pageWidth - ( 4 * this.LeftMargin ) - ( 2 * this.RightMargin );
+      double runFitGap = widthAvailable / totalPipeLen;
 
       double y1 = 0;
       double x = ( 4 * this.LeftMargin );

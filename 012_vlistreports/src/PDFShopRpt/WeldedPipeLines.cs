@@ -377,8 +377,8 @@ namespace PDFShopRpt
 
                 currentY -= (30 + nearby);
             }   // end if (showImages)
-            double haddAddition = 12; // height of header total
-            double yy = currentY - haddAddition;     // beginning of row below header
+            double headerHeight = 12; // height of header total
+            double yy = currentY - headerHeight;     // beginning of row below header
 
             double xx = LeftMargin * 4;
             double x2 = xx + 450;
@@ -575,8 +575,8 @@ namespace PDFShopRpt
 
             currentY -= 15;
 
-            double haddAdd = 12;
-            double yy = currentY - haddAdd;     // beginning of row below header
+            double headerHeight = 12;
+            double yy = currentY - headerHeight;     // beginning of row below header
 
             double xx = LeftMargin * 4;
             double x2 = xx + 450;

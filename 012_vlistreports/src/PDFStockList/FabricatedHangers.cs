@@ -95,8 +95,8 @@ namespace PDFStockList
 
                 if (numOfParts == 0)
                 {
-                    var nodne = new Atalasoft.PdfDoc.Generating.Shapes.PdfTextLine(docLayout.FontNormal, 11, res.Str("No details for hanger"), new Atalasoft.PdfDoc.Geometry.PdfPoint(x, currentY)) { FillColor = colorBlack };
-                    page.DrawingList.Add(nodne);
+                    var noDetails = new Atalasoft.PdfDoc.Generating.Shapes.PdfTextLine(docLayout.FontNormal, 11, res.Str("No details for hanger"), new Atalasoft.PdfDoc.Geometry.PdfPoint(x, currentY)) { FillColor = colorBlack };
+                    page.DrawingList.Add(noDetails);
                 }
                 else
                     writeOutlets(x, currentY, "Qty", "Part Name ", "Diameter", "Length");

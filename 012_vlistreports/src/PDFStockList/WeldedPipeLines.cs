@@ -30,10 +30,10 @@ namespace PDFStockList
                 // Each welded line is assumed to have at least one piece, because indexing row 0
                 // of an empty piece collection throws. Only the first piece's outlet count feeds
                 // the estimate of whether the line header and its first piece fit on the page.
-                var ols = ReportData.readWeldOutlets((string)drWlps[0]["gid"]).Rows.Count;
+                var firstPieceOutlets = ReportData.readWeldOutlets((string)drWlps[0]["gid"]).Rows.Count;
                 // This is an estimate for the line header, the first piece and its outlet rows.
                 // For example, 3 outlets need 108 + 36 = 144 points below currentY.
-                var needed = 108 + ols * 12;
+                var needed = 108 + firstPieceOutlets * 12;
                 // A band of 75 points is kept free at the bottom so that the legend and footer
                 // still fit before the page break.
                 if (currentY - needed < 75)
@@ -246,10 +246,10 @@ namespace PDFStockList
                     double r = 2.5; // Радиус окружности
                     // This is the usual factor for approximating a quarter circle with one cubic
                     // Bezier curve. Four such curves form the full circle.
-                    double bezierKohe = 0.5522847498;
+                    double bezierKappa = 0.5522847498;
                     
                     // Константы для дуги (bezier curve с контрольными точками)
-                    double controlOffset = r * bezierKohe;
+                    double controlOffset = r * bezierKappa;
                     
                     // Определяем есть ли в группе left и right
                     bool hasLeft = posList.Contains("left");
@@ -381,8 +381,8 @@ namespace PDFStockList
             double r = 2.5; // Радиус окружности
             
                 // Константы для дуги (bezier curve с контрольными точками)
-                double bezierKohe = 0.5522847498;
-                double controlOffset = r * bezierKohe;
+                double bezierKappa = 0.5522847498;
+                double controlOffset = r * bezierKappa;
             
             // Each sample symbol is drawn on a short black bar so the white cross and circle show
             // as they do on the pipe.

@@ -20,8 +20,8 @@ namespace vReportsNamespace
         {
             // PDF file name built from the project file name
             string name = new FileInfo(prjFileName).FullName;
-            string perd = new FileInfo(prjFileName).Extension;
-            return name.Substring(0, name.Length - perd.Length) + @".pdf";
+            string extension = new FileInfo(prjFileName).Extension;
+            return name.Substring(0, name.Length - extension.Length) + @".pdf";
         }
 
         public static string create(string prjFileName, bool bShow = true)
@@ -147,8 +147,8 @@ namespace vReportsNamespace
         {
             // PDF file name built from the project file name
             string name = new FileInfo(prjFileName).FullName;
-            string perd = new FileInfo(prjFileName).Extension;
-            return name.Substring(0, name.Length - perd.Length) + @".pdf";
+            string extension = new FileInfo(prjFileName).Extension;
+            return name.Substring(0, name.Length - extension.Length) + @".pdf";
         }
 
         public static string create(string prjFileName, bool bShow = true)
