@@ -785,7 +785,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                     //set up data for each pass over 3 fitting sections(primary, start outlet, second outlet)
                                     int nfd1 = 0, nfd2 = 0, nfd3 = 0, nfd4 = 0, nfd5 = 0;
                                     string fit_global_lower = "", fit_sizes = "", fit_diams = "";
-                                    bool lether = false, oulet = false, stulet = false;
+                                    bool primaryPass = false, startPass = false, secondPass = false;
                                     if (jloop == 0)  //primary outlet
                                     {
                                         nfd1 = g.fit_d1;
@@ -799,9 +799,9 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         fit_global_lower = fit_global?.ToLower() ?? "";
                                         fit_sizes = g.fit_sizes;
                                         fit_diams = fit_global + " " + fit_sizes;
-                                        lether = true;
-                                        oulet = false;
-                                        stulet = false;
+                                        primaryPass = true;
+                                        startPass = false;
+                                        secondPass = false;
                                     }
                                     else if (jloop == 1) //start outlet
                                     {
@@ -812,9 +812,9 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         fit_global_lower = fit_global_start?.ToLower() ?? "";
                                         fit_sizes = g.fit_start_sizes;
                                         fit_diams = fit_global_start + " " + fit_sizes;
-                                        lether = false;
-                                        oulet = true;
-                                        stulet = false;
+                                        primaryPass = false;
+                                        startPass = true;
+                                        secondPass = false;
                                     }
                                     else if (jloop == 2)
                                     {
@@ -825,9 +825,9 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         fit_global_lower = fit_global_second?.ToLower() ?? "";
                                         fit_sizes = g.fit_second_sizes;
                                         fit_diams = fit_global_second + " " + fit_sizes;
-                                        lether = false;
-                                        oulet = false;
-                                        stulet = true;
+                                        primaryPass = false;
+                                        startPass = false;
+                                        secondPass = true;
                                     }
                                     if (fit_global_lower.Contains("elbow") || fit_global_lower.Contains("companion") || fit_global_lower.Contains("flange") || fit_global_lower.Contains("flng"))
                                     {
@@ -835,7 +835,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         // Elbows and flanges plug d2 only on the start fitting, or
                                         // on the end fitting when no second fitting follows it.
                                         // The second fitting itself never gets an elbow plug here.
-                                        if ((lether && !want_tsec) || oulet)  //always use the 2nd fitting diameter if it is there
+                                        if ((primaryPass && !want_tsec) || startPass)  //always use the 2nd fitting diameter if it is there
                                         {
                                             this.insert_plug_t(nfd2, 1);
                                             this.doDebugLog(pipe_section_id, "Plug", 1, nfd2, "PIPE-ELL/Flange", fit_diams);
@@ -845,7 +845,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                     {
                                         // Unlike elbows, bushings and couplings also plug d2 on
                                         // the second-fitting pass.
-                                        if ((lether && !want_tsec) || oulet || stulet)  //always use the 2nd fitting diameter if it is there
+                                        if ((primaryPass && !want_tsec) || startPass || secondPass)  //always use the 2nd fitting diameter if it is there
                                         {
                                             this.insert_plug_t(nfd2, 1);
                                             this.doDebugLog(pipe_section_id, "Plug", 1, nfd2, "PIPE-BUSH/COUP/UNION", fit_diams);
@@ -856,11 +856,11 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         // The make_on of the fitting being examined decides the
                                         // tee rule. B plugs d1 plus, where allowed, d2; otherwise
                                         // the tee plugs d2 plus, where allowed, d3.
-                                        if ((oulet ? outlet_make_one_2 : stulet ? outlet_make_one_3 : outlet_make_one_1) == "B") //if boss on main pipe, its one plug, if boss on tee, its 2 plugs
+                                        if ((startPass ? outlet_make_one_2 : secondPass ? outlet_make_one_3 : outlet_make_one_1) == "B") //if boss on main pipe, its one plug, if boss on tee, its 2 plugs
                                         {
                                             this.insert_plug_t(nfd1, 1);
                                             this.doDebugLog(pipe_section_id, "Plug", 1, nfd1, "PIPE-TEE", fit_diams);
-                                            if ((lether && !want_tsec) || oulet)  //always use the 2nd fitting diameter if it is there
+                                            if ((primaryPass && !want_tsec) || startPass)  //always use the 2nd fitting diameter if it is there
                                             {
                                                 this.insert_plug_t(nfd2, 1);
                                                 this.doDebugLog(pipe_section_id, "Plug", 1, nfd2, "PIPE-TEE", fit_diams);
@@ -870,7 +870,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         {
                                             this.insert_plug_t(nfd2, 1);
                                             this.doDebugLog(pipe_section_id, "Plug", 1, nfd2, "PIPE-TEE", fit_diams);
-                                            if ((lether && !want_tsec) || oulet)  //always use the 2nd fitting diameter if it is there
+                                            if ((primaryPass && !want_tsec) || startPass)  //always use the 2nd fitting diameter if it is there
                                             {
                                                 this.insert_plug_t(nfd3, 1); //base of tee to side of pipe piece
                                                 this.doDebugLog(pipe_section_id, "Plug", 1, nfd3, "PIPE-TEE", fit_diams);
@@ -883,7 +883,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                     {
                                         if (nfd1 == pipe_diameter_id)
                                         {
-                                            if ((lether && !want_tsec) || oulet)  //always use the 2nd fitting diameter if it is there
+                                            if ((primaryPass && !want_tsec) || startPass)  //always use the 2nd fitting diameter if it is there
                                             {
                                                 this.insert_plug_t(nfd2, 1);
                                                 this.insert_plug_t(nfd3, 1);
@@ -916,7 +916,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         }
                                         else if (nfd2 == pipe_diameter_id)
                                         {
-                                            if ((lether && !want_tsec) || oulet)  //always use the 2nd fitting diameter if it is there
+                                            if ((primaryPass && !want_tsec) || startPass)  //always use the 2nd fitting diameter if it is there
                                             {
                                                 this.insert_plug_t(nfd1, 1);
                                                 this.insert_plug_t(nfd3, 1);
@@ -949,7 +949,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         }
                                         else if (nfd3 == pipe_diameter_id)
                                         {
-                                            if ((lether && !want_tsec) || oulet)  //always use the 2nd fitting diameter if it is there
+                                            if ((primaryPass && !want_tsec) || startPass)  //always use the 2nd fitting diameter if it is there
                                             {
                                                 this.insert_plug_t(nfd1, 1);
                                                 this.insert_plug_t(nfd2, 1);
@@ -988,7 +988,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         }
                                         else if (nfd4 == pipe_diameter_id)
                                         {
-                                            if ((lether && !want_tsec) || oulet)  //always use the 2nd fitting diameter if it is there
+                                            if ((primaryPass && !want_tsec) || startPass)  //always use the 2nd fitting diameter if it is there
                                             {
                                                 this.insert_plug_t(nfd1, 1);
                                                 this.insert_plug_t(nfd2, 1);
@@ -1129,7 +1129,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                     for (int friter = 0; friter < maxfits; friter++)  //0 head fitting, 1 tail fitting...but not if cp published
                                     {
                                         int rfd1 = 0, rfd2 = 0, rfd3 = 0, rfd4 = 0, rfd5 = 0;
-                                        string fittt_name = "";
+                                        string fittingName = "";
                                         string fit_sizes = "";
                                         string fit_diameters = "";
                                         if (friter == 0)
@@ -1139,7 +1139,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                             rfd3 = g.fit_d3;
                                             rfd4 = g.fit_d4;
                                             rfd5 = g.fit_second_d1;
-                                            fittt_name = fit_global?.ToLower() ?? "";
+                                            fittingName = fit_global?.ToLower() ?? "";
                                             fit_sizes = g.fit_sizes;
                                             fit_diameters = fit_global + " " + fit_sizes;
                                             // drillholes marks the end-fitting pass,
@@ -1156,7 +1156,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                             rfd2 = g.fit_start_d2;
                                             rfd3 = g.fit_start_d3;
                                             rfd4 = g.fit_start_d4;
-                                            fittt_name = fit_global_start?.ToLower() ?? "";
+                                            fittingName = fit_global_start?.ToLower() ?? "";
                                             fit_sizes = g.fit_start_sizes;
                                             fit_diameters = fit_global_start + " " + fit_sizes;
                                             drillholes = false;
@@ -1169,7 +1169,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                             rfd2 = g.fit_second_d2;
                                             rfd3 = g.fit_second_d3;
                                             rfd4 = g.fit_second_d4;
-                                            fittt_name = fit_global_second?.ToLower() ?? "";
+                                            fittingName = fit_global_second?.ToLower() ?? "";
                                             fit_sizes = g.fit_second_sizes;
                                             fit_diameters = fit_global_second + " " + fit_sizes;
                                             drillholes = false;
@@ -1180,7 +1180,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                         // pass, or on the end pass when there is no second
                                         // fitting. Unlike the threaded pipe rule, "flng" is not
                                         // matched here.
-                                        if (fittt_name.Contains("elbow") || fittt_name.Contains("companion") || fittt_name.Contains("flange"))
+                                        if (fittingName.Contains("elbow") || fittingName.Contains("companion") || fittingName.Contains("flange"))
                                         {
                                             if ((drillholes && !need_second_fit) || easiertoburyacap) //only look at the drilled holes fittings if not cut, or we are easier to bury it
                                             {
@@ -1188,7 +1188,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                                 this.doDebugLog(pipe_section_id, "Plug", 1, rfd2, "NIP-ELL", fit_diameters);
                                             }
                                         }
-                                        else if (fittt_name.Contains("bush") || fittt_name.Contains("coup") || fittt_name.Contains("union") || fittt_name.Contains("reducer"))
+                                        else if (fittingName.Contains("bush") || fittingName.Contains("coup") || fittingName.Contains("union") || fittingName.Contains("reducer"))
                                         {
                                             if ((drillholes && !need_second_fit) || easiertoburyacap || easiertocutacap) //only look at the drilled holes fittings if not cut, or we are easier to bury it
                                             {
@@ -1196,7 +1196,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                                 this.doDebugLog(pipe_section_id, "Plug", 1, rfd2, "NIP-BUSH/COUP/UNION", fit_diameters);
                                             }
                                         }
-                                        else if (fittt_name.Contains("tee"))
+                                        else if (fittingName.Contains("tee"))
                                         {
                                             // For nipples the tee rule looks only at the end
                                             // fitting's make_on, whichever pass is running.
@@ -1221,7 +1221,7 @@ where c.gid in('d26faf2e-3f85-499d-b3eb-5d4a2c7ba42a','c2fd3de8-1587-4e13-9f94-e
                                                 }
                                             }
                                         }
-                                        else if (fittt_name.Contains("cross"))
+                                        else if (fittingName.Contains("cross"))
                                         {
                                             if (rfd1 == pipe_diameter_id)
                                             {

@@ -95,7 +95,7 @@ namespace vListReports.optimizer
             {
                 get
                 {
-                    int addional_labels = 1;
+                    int additional_labels = 1;
                     bool is_zenvizo_machine = configNameSpace.configCommon.isZenvizoMachine ? true : false;
                     if (outletCount > 5)
                     {
@@ -104,7 +104,7 @@ namespace vListReports.optimizer
                         // labels and 5 outlets give 1. Up to 5 outlets, or none, the single
                         // default label is kept.
                         double d = Math.Ceiling(outletCount / 5d);
-                        addional_labels = (int)d;
+                        additional_labels = (int)d;
                     }
 
                     // Outlets are ordered by run dimension so that each page lists a consecutive
@@ -112,7 +112,7 @@ namespace vListReports.optimizer
                     // this order.
                     List<WeldedFabPipeOutlet> sortedOutlets = outlets.OrderBy(oo => oo.run_dim_dbl).ToList();
 
-                    for (int l = 0; l < addional_labels; l++)
+                    for (int l = 0; l < additional_labels; l++)
                     {
                         // Page 0 takes outlets 1–5 and page 1 takes outlets 6–10. The last page
                         // may hold fewer than five.
@@ -301,15 +301,15 @@ namespace vListReports.optimizer
             {
                 get
                 {
-                    int addional_labels = 1;
+                    int additional_labels = 1;
                     if (outletCount > 5)
                     {
-                        addional_labels = (int)Math.Ceiling(outletCount / 5d);
+                        additional_labels = (int)Math.Ceiling(outletCount / 5d);
                     }
 
                     List<WeldedFabPipeOutlet> sortedOutlets = outlets.OrderBy(oo => oo.run_dim_dbl).ToList();
 
-                    for (int l = 0; l < addional_labels; l++)
+                    for (int l = 0; l < additional_labels; l++)
                     {
                         WeldedPreviewLabel prev = new WeldedPreviewLabel();
                         prev.sort_order = sort_order;
@@ -543,7 +543,7 @@ namespace vListReports.optimizer
             {
                 get
                 {
-                    int addional_labels = 1;
+                    int additional_labels = 1;
 
                     NiceLabels.threaded_nice_label nl = new NiceLabels.threaded_nice_label();
                     nl.init();
@@ -552,7 +552,7 @@ namespace vListReports.optimizer
 
                     // The loop runs exactly once, so a threaded pipe always makes one label. The
                     // single NiceLabel entry created above is filled and queued inside it.
-                    for (int i = 0; i < addional_labels; i++)
+                    for (int i = 0; i < additional_labels; i++)
                     {
                         ThreadedPreviewLabel prev = new ThreadedPreviewLabel();
                         prev.sort_order = sort_order;
