@@ -122,7 +122,7 @@ namespace PDFShopRpt
       // Column anchors are absolute page positions that match the header. Qty, Length and EP are
       // right-aligned at their anchors, and the description is left-aligned.
       x = 100;
-      textLine = new PdfTextLine( this.docLayout.FontNormal, 12, pr[ "qty" ].ToString().ToString(), new PdfPoint( x, currentY ) ) { Alignment = PdfTextAlignment.Right };
+      textLine = new PdfTextLine( this.docLayout.FontNormal, 12, pr[ "qty" ].ToString(), new PdfPoint( x, currentY ) ) { Alignment = PdfTextAlignment.Right };
       page.DrawingList.Add( textLine );
       
       x = x + 50;
