@@ -1,5 +1,0 @@
-namespace DraneVik.Plugin.Features.Geology;
-
-public static partial class GeologySectionService
-{
-}
