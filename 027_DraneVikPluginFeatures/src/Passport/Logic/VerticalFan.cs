@@ -31,7 +31,7 @@ namespace DraneVik.Plugin.Features.Passport.Logic
             turnCount = 0;
             double OM = Math.Abs(slopeRad);     // moduł odchyły (bez znaku)
             int sg = Math.Sign(slopeRad);
-            if (OM >= 0.5 * Teltalin.Calculations.Constants.csDToRadian && sOut > sIn) {
+            if (OM >= Incline.Rad(0.5) && sOut > sIn) {
 
                 // The far end, R+hl from the centre, moves sIn + 4·hl·sin(e/2) per step, so sOut
                 // needs sin(eMax/2) = dMin; sIn 1, sOut 3, hl 2 gives dMin 0.25, eMax ≈ 0.505 rad.
@@ -41,7 +41,7 @@ namespace DraneVik.Plugin.Features.Passport.Logic
                 // 0.19.
                 int Ad = (int)Math.Floor(OM / eMax + 1e-9);
                 double fo = OM - Ad * eMax;
-                if (fo < 0.05 * Teltalin.Calculations.Constants.csDToRadian) fo = 0;
+                if (fo < Incline.Rad(0.05)) fo = 0;
 
                 for (int i = 0; i < Ad; i++) {
                     // Radius makes the end nearest the centre move exactly sIn per step.
