@@ -268,8 +268,7 @@ namespace DraneVik.Plugin.Features.OpenPit
                             if (d.Ready && d.Axis != null && d.Editing == null)
                             {
                                 d.Ready = false;
-                                var madeNow = Create(doc, ed, d);
-                                return madeNow;
+                                return Create(doc, ed, d);
                             }
                             break;
 

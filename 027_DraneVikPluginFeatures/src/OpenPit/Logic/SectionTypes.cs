@@ -200,8 +200,7 @@ public sealed class SectionSet
         // Before and After join the plotted surfaces so the volume surfaces are always drawn.
         // Empty names drop out and Distinct keeps first occurrences, so Surfaces [A, B] with
         // Before B and After empty gives [A, B].
-        var list = Surfaces.Concat([Before, After]).Where(n => n.Length > 0).Distinct().ToList();
-        return list;
+        return Surfaces.Concat([Before, After]).Where(n => n.Length > 0).Distinct().ToList();
     }
     public string Before { get; set; } = "";
     public string After { get; set; } = "";
