@@ -27,23 +27,23 @@ namespace DraneVik.Plugin.Features.Passport.Logic
                 => res.Add(new SidePose(a - Nrm(phi) * hl, phi));
             emit();
 
-            /* łuk odchyły */
+            /* the turning arc */
             turnCount = 0;
-            double OM = Math.Abs(slopeRad);     // moduł odchyły (bez znaku)
+            double turnAngle = Math.Abs(slopeRad);     // size of the turn (unsigned)
             int sg = Math.Sign(slopeRad);
-            if (OM >= Incline.Rad(0.5) && sOut > sIn) {
+            if (turnAngle >= Incline.Rad(0.5) && sOut > sIn) {
 
                 // The far end, R+hl from the centre, moves sIn + 4·hl·sin(e/2) per step, so sOut
                 // needs sin(eMax/2) = dMin; sIn 1, sOut 3, hl 2 gives dMin 0.25, eMax ≈ 0.505 rad.
                 double dMin = (sOut - sIn) / (4.0 * hl);
                 double eMax = dMin >= 1 ? Math.PI : 2 * Math.Asin(dMin);
-                // 1e-9 stops an exact multiple flooring one step short; OM 1.2 gives Ad 2, fo ≈
-                // 0.19.
-                int Ad = (int)Math.Floor(OM / eMax + 1e-9);
-                double fo = OM - Ad * eMax;
-                if (fo < Incline.Rad(0.05)) fo = 0;
+                // 1e-9 stops an exact multiple flooring one step short; turnAngle 1.2 gives fullSteps 2,
+                // remainder ≈ 0.19.
+                int fullSteps = (int)Math.Floor(turnAngle / eMax + 1e-9);
+                double remainder = turnAngle - fullSteps * eMax;
+                if (remainder < Incline.Rad(0.05)) remainder = 0;
 
-                for (int i = 0; i < Ad; i++) {
+                for (int i = 0; i < fullSteps; i++) {
                     // Radius makes the end nearest the centre move exactly sIn per step.
                     double R = sIn / (2 * Math.Sin(eMax / 2)) + hl;
                     V2 ce = a + Nrm(phi) * (sg * R);
@@ -51,24 +51,24 @@ namespace DraneVik.Plugin.Features.Passport.Logic
                     phi += sg * eMax;
                     emit();
                 }
-                if (fo > 0.0) {
+                if (remainder > 0.0) {
                     // Here the far end moves exactly sOut and the near end less.
-                    double R = sOut / (2 * Math.Sin(fo / 2)) - hl;
+                    double R = sOut / (2 * Math.Sin(remainder / 2)) - hl;
                     V2 ce = a + Nrm(phi) * (sg * R);
-                    a = ce + (a - ce).Rotate(sg * fo);
-                    phi += sg * fo;
+                    a = ce + (a - ce).Rotate(sg * remainder);
+                    phi += sg * remainder;
                     emit();
                 }
-                turnCount = Ad + (fo > 0.0 ? 1 : 0);
+                turnCount = fullSteps + (remainder > 0.0 ? 1 : 0);
             }
 
-            /* prosta nachylona dalej w bok */
+            /* the sloping straight beyond it */
             for (int i = 0; i < straight; i++) { a = a + T(phi) * step; emit(); }
 
             return res;
         }
 
-        internal static V2 Nrm(double p) => new V2(-Math.Sin(p), Math.Cos(p)); // prostopadły do osi (+90°)
+        internal static V2 Nrm(double p) => new V2(-Math.Sin(p), Math.Cos(p)); // perpendicular to the axis (+90°)
 
     }
 }
