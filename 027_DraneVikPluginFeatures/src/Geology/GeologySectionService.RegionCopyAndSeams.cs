@@ -22,7 +22,7 @@ using DraneVik.Plugin.Features.OpenPit.Logic;
 namespace DraneVik.Plugin.Features.Geology
 {
     /// <summary>
-    /// Mặt cắt địa chất (T1.14–T1.19): dựng khung, hatch đá từ lỗ, nhập lỗ từ CSV, kiểm tra, điểm dữ liệu,
+    /// Mặt cắt địa chất: dựng khung, hatch đá từ lỗ, nhập lỗ từ CSV, kiểm tra, điểm dữ liệu,
     /// đóng gói và biên bản nghiệm thu.
     /// </summary>
     public static partial class GeologySectionService
