@@ -29,24 +29,24 @@ public static class TinBuilder
 	{
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		// Defaults used when the caller passes no options.
-		if ((object)options == null)
+		if (options == null)
 		{
 			options = new TinBuildOptions(0.0, 0.001, EdgeMode.KeepPoints);
 		}
 		// Copied, so new warnings are appended without changing data.Warnings.
-		List<string> list = new List<string>(data.Warnings);
+		List<string> warnings = new List<string>(data.Warnings);
 		// Counts every input point before merging, in the same order used for insertion below:
 		// breakline points first, then survey points.
-		List<P3> list2 = data.Breaklines.SelectMany((Breakline b) => b.Points)
+		List<P3> inputPoints = data.Breaklines.SelectMany((Breakline b) => b.Points)
 			.Concat(data.Points).ToList();
-		if (list2.Count < 3)
+		if (inputPoints.Count < 3)
 		{
 			throw new InvalidOperationException("Cần ít nhất 3 điểm để dựng bề mặt.");
 		}
 		// The origin is floored so that shifted coordinates are small and non-negative. For
 		// example, a minimum X of 512345.7 gives ox 512345, and that point becomes X 0.7.
-		double ox = Math.Floor(list2.Min((P3 p) => p.X));
-		double oy = Math.Floor(list2.Min((P3 p) => p.Y));
+		double ox = Math.Floor(inputPoints.Min((P3 p) => p.X));
+		double oy = Math.Floor(inputPoints.Min((P3 p) => p.Y));
 		List<double> xs = new List<double>();
 		List<double> ys = new List<double>();
 		List<double> zs = new List<double>();
@@ -67,9 +67,9 @@ public static class TinBuilder
 		// 10000 and 10001 and stay apart.
 		int AddVertex(P3 p)
 		{
-			double num = p.X - ox;
-			double num2 = p.Y - oy;
-			(long, long) key = ((long)Math.Round(num / tol), (long)Math.Round(num2 / tol));
+			double sx = p.X - ox;
+			double sy = p.Y - oy;
+			(long, long) key = ((long)Math.Round(sx / tol), (long)Math.Round(sy / tol));
 			if (index.TryGetValue(key, out var value))
 			{
 				merged++;
@@ -80,10 +80,10 @@ public static class TinBuilder
 					conflict++;
 					// conflictAt ends up holding the first conflicting incoming point, which the
 					// warning uses as the location.
-					P3 p2 = conflictAt ?? p;
+					P3 firstConflict = conflictAt ?? p;
 					if (!conflictAt.HasValue)
 					{
-						conflictAt = p2;
+						conflictAt = firstConflict;
 					}
 					// A conflict is listed only when the incoming point is on a breakline or hits
 					// a breakline vertex. Survey point against survey point conflicts are counted
@@ -99,37 +99,37 @@ public static class TinBuilder
 				return value;
 			}
 			index[key] = xs.Count;
-			xs.Add(num);
-			ys.Add(num2);
+			xs.Add(sx);
+			ys.Add(sy);
 			zs.Add(p.Z);
 			return xs.Count - 1;
 		}
 		// One entry per breakline that yields at least one edge: its index in data.Breaklines, and
 		// its edges in merged vertex indices.
-		List<(int, List<Edge>)> list3 = new List<(int, List<Edge>)>();
+		List<(int, List<Edge>)> lineEdges = new List<(int, List<Edge>)>();
 		for (int k = 0; k < data.Breaklines.Count; k++)
 		{
 			Breakline breakline = data.Breaklines[k];
-			List<int> list4 = breakline.Points.Select(AddVertex).ToList();
-			List<Edge> list5 = new List<Edge>();
-			for (int l = 0; l + 1 < list4.Count; l++)
+			List<int> vertexIds = breakline.Points.Select(AddVertex).ToList();
+			List<Edge> edges = new List<Edge>();
+			for (int l = 0; l + 1 < vertexIds.Count; l++)
 			{
 				// Consecutive points that merged into one vertex would form a zero-length edge, so
 				// they are skipped.
-				if (list4[l] != list4[l + 1])
+				if (vertexIds[l] != vertexIds[l + 1])
 				{
-					list5.Add(new Edge(list4[l], list4[l + 1]));
+					edges.Add(new Edge(vertexIds[l], vertexIds[l + 1]));
 				}
 			}
 			// The closing edge is added only for three or more points whose ends differ, so a ring
 			// that already returns to its start is not doubled.
-			if (breakline.Closed && list4.Count > 2 && list4[0] != list4[list4.Count - 1])
+			if (breakline.Closed && vertexIds.Count > 2 && vertexIds[0] != vertexIds[vertexIds.Count - 1])
 			{
-				list5.Add(new Edge(list4[list4.Count - 1], list4[0]));
+				edges.Add(new Edge(vertexIds[vertexIds.Count - 1], vertexIds[0]));
 			}
-			if (list5.Count > 0)
+			if (edges.Count > 0)
 			{
-				list3.Add((k, list5));
+				lineEdges.Add((k, edges));
 			}
 		}
 		// Indices below lineVerts are breakline vertices, and lineVerts up to original are
@@ -149,29 +149,29 @@ public static class TinBuilder
 		}
 		if (conflict > 0 && conflictAt.HasValue)
 		{
-			P3 value2 = conflictAt.Value;
-			list.Add($"{conflict} điểm trùng vị trí (≤ {tol * 1000.0:0.#} mm) mà khác cao độ — bề mặt chỉ giữ một (gần X {value2.X:0.##} Y {value2.Y:0.##}). Xem Kiểm tra số liệu → Trùng vị trí.");
+			P3 conflictPoint = conflictAt.Value;
+			warnings.Add($"{conflict} điểm trùng vị trí (≤ {tol * 1000.0:0.#} mm) mà khác cao độ — bề mặt chỉ giữ một (gần X {conflictPoint.X:0.##} Y {conflictPoint.Y:0.##}). Xem Kiểm tra số liệu → Trùng vị trí.");
 		}
 		long elapsedMilliseconds = stopwatch.ElapsedMilliseconds;
 		// Mesh vertices below original are read below as the inserted vertices, in the same order.
-		CDT.Triangulation triangulation = Triangulate(xs, ys, list3, out var rejected);
-		long num3 = stopwatch.ElapsedMilliseconds - elapsedMilliseconds;
+		CDT.Triangulation triangulation = Triangulate(xs, ys, lineEdges, out var rejected);
+		long cdtMs = stopwatch.ElapsedMilliseconds - elapsedMilliseconds;
 		if (rejected.Count > 0)
 		{
 			// Names up to three rejected breaklines by their unshifted first point.
 			string arg = string.Join("; ", from p in rejected.Take(3).Select((int k) => data.Breaklines[k].Points[0])
 				select $"X {p.X:0.##} Y {p.Y:0.##}");
-			list.Add(string.Format("{0}/{1} đường gãy chồng chéo không xử lý được (gần {2}{3}) — ", rejected.Count, list3.Count, arg, (rejected.Count > 3) ? "; …" : "") + "các đường này chỉ dùng đỉnh làm điểm cao độ, không làm cạnh bắt buộc. Sửa chỗ chồng / trùng nhau rồi Cập nhật.");
+			warnings.Add(string.Format("{0}/{1} đường gãy chồng chéo không xử lý được (gần {2}{3}) — ", rejected.Count, lineEdges.Count, arg, (rejected.Count > 3) ? "; …" : "") + "các đường này chỉ dùng đỉnh làm điểm cao độ, không làm cạnh bắt buộc. Sửa chỗ chồng / trùng nhau rồi Cập nhật.");
 		}
-		ReadOnlySpan<V2d> readOnlySpan = triangulation.Vertices.Span;
-		int num4 = readOnlySpan.Length;
-		double[] x = new double[num4];
-		double[] y = new double[num4];
-		double[] z = new double[num4];
-		bool[] known = new bool[num4];
-		for (int i = 0; i < num4; i++)
+		ReadOnlySpan<V2d> vertices = triangulation.Vertices.Span;
+		int vertexCount = vertices.Length;
+		double[] x = new double[vertexCount];
+		double[] y = new double[vertexCount];
+		double[] z = new double[vertexCount];
+		bool[] known = new bool[vertexCount];
+		for (int i = 0; i < vertexCount; i++)
 		{
-			V2d v2d = readOnlySpan[i];
+			V2d v2d = vertices[i];
 			x[i] = v2d.X;
 			y[i] = v2d.Y;
 			// Only inserted vertices have a known height here; vertices the triangulation added
@@ -182,171 +182,169 @@ public static class TinBuilder
 				known[i] = true;
 			}
 		}
-		ReadOnlySpan<Triangle> readOnlySpan2 = triangulation.Triangles.Span;
-		List<int> list6 = new List<int>(readOnlySpan2.Length * 3);
-		ReadOnlySpan<Triangle> readOnlySpan3 = readOnlySpan2;
-		for (int i = 0; i < readOnlySpan3.Length; i++)
+		ReadOnlySpan<Triangle> cdtTriangles = triangulation.Triangles.Span;
+		List<int> triangles = new List<int>(cdtTriangles.Length * 3);
+		for (int i = 0; i < cdtTriangles.Length; i++)
 		{
-			Triangle triangle = readOnlySpan3[i];
-			list6.Add(triangle.V0);
-			list6.Add(triangle.V1);
-			list6.Add(triangle.V2);
+			Triangle triangle = cdtTriangles[i];
+			triangles.Add(triangle.V0);
+			triangles.Add(triangle.V1);
+			triangles.Add(triangle.V2);
 		}
 		// Vertices past original were added by the triangulation. Each one takes the mean height
 		// interpolated along every constraint edge it lies on. For example, a vertex at t 0.25 on
 		// an edge from Z 10 to Z 20 gets 12.5.
-		if (num4 > original)
+		if (vertexCount > original)
 		{
-			List<Edge> list7 = list3.SelectMany(((int, List<Edge>) l) => l.Item2).ToList();
-			for (int num5 = original; num5 < num4; num5++)
+			List<Edge> constraintEdges = lineEdges.SelectMany(((int, List<Edge>) l) => l.Item2).ToList();
+			for (int vertex = original; vertex < vertexCount; vertex++)
 			{
-				double num6 = 0.0;
-				int num7 = 0;
-				foreach (Edge item in list7)
+				double zSum = 0.0;
+				int hits = 0;
+				foreach (Edge edge in constraintEdges)
 				{
-					int v = item.V1;
-					int num8 = item.V2;
-					double num9 = xs[v];
-					double num10 = ys[v];
-					double num11 = xs[num8];
-					double num12 = ys[num8];
-					double num13 = num11 - num9;
-					double num14 = num12 - num10;
-					double num15 = num13 * num13 + num14 * num14;
+					int a = edge.V1;
+					int b = edge.V2;
+					double ax = xs[a];
+					double ay = ys[a];
+					double bx = xs[b];
+					double by = ys[b];
+					double dx = bx - ax;
+					double dy = by - ay;
+					double lengthSq = dx * dx + dy * dy;
 					// Skips degenerate edges and edges whose bounding box, widened by 1e-6, does
 					// not contain the vertex.
-					if (!(num15 < 1E-12) && !(x[num5] < Math.Min(num9, num11) - 1E-06) && !(x[num5] > Math.Max(num9, num11) + 1E-06) && !(y[num5] < Math.Min(num10, num12) - 1E-06) && !(y[num5] > Math.Max(num10, num12) + 1E-06))
+					if (!(lengthSq < 1E-12) && !(x[vertex] < Math.Min(ax, bx) - 1E-06) && !(x[vertex] > Math.Max(ax, bx) + 1E-06) && !(y[vertex] < Math.Min(ay, by) - 1E-06) && !(y[vertex] > Math.Max(ay, by) + 1E-06))
 					{
-						// num16 is the projection parameter along the edge, and (num17, num18) is
+						// t is the projection parameter along the edge, and (offX, offY) is
 						// the offset from the projected point to the vertex. The vertex must lie
 						// within t 0 to 1 and within a distance of 1e-4, whose square is 1e-8.
-						double num16 = ((x[num5] - num9) * num13 + (y[num5] - num10) * num14) / num15;
-						double num17 = num9 + num16 * num13 - x[num5];
-						double num18 = num10 + num16 * num14 - y[num5];
-						if (!(num16 < -1E-09) && !(num16 > 1.000000001) && !(num17 * num17 + num18 * num18 > 1E-08))
+						double t = ((x[vertex] - ax) * dx + (y[vertex] - ay) * dy) / lengthSq;
+						double offX = ax + t * dx - x[vertex];
+						double offY = ay + t * dy - y[vertex];
+						if (!(t < -1E-09) && !(t > 1.000000001) && !(offX * offX + offY * offY > 1E-08))
 						{
-							num6 += zs[v] + num16 * (zs[num8] - zs[v]);
-							num7++;
+							zSum += zs[a] + t * (zs[b] - zs[a]);
+							hits++;
 						}
 					}
 				}
-				if (num7 != 0)
+				if (hits != 0)
 				{
-					z[num5] = num6 / (double)num7;
-					known[num5] = true;
+					z[vertex] = zSum / hits;
+					known[vertex] = true;
 				}
 			}
 			// Added vertices that lie on no edge borrow their height from mesh neighbours.
-			FillUnknownZ(num4, list6, z, known);
+			FillUnknownZ(vertexCount, triangles, z, known);
 		}
-		bool flag = options.MaxEdgeLength <= 0.0;
+		bool autoEdge = options.MaxEdgeLength <= 0.0;
 		// With EdgeMode.ByPoints, the belt median covers edges that touch survey-only points. In
 		// the other modes the range lineVerts to lineVerts is empty, so only the overall median
 		// counts.
-		double maxEdge = ((!flag) ? options.MaxEdgeLength : AutoMaxEdge(x, y, list6, lineVerts, (options.Edge == EdgeMode.ByPoints) ? original : lineVerts));
-		int num19 = list6.Count / 3;
-		Func<int, bool> func = null;
+		double maxEdge = ((!autoEdge) ? options.MaxEdgeLength : AutoMaxEdge(x, y, triangles, lineVerts, (options.Edge == EdgeMode.ByPoints) ? original : lineVerts));
+		int trianglesBefore = triangles.Count / 3;
+		Func<int, bool> keepPoint = null;
 		// In automatic KeepPoints mode, peeling never takes the last triangle from a survey-only
 		// point.
-		if (flag && options.Edge == EdgeMode.KeepPoints)
+		if (autoEdge && options.Edge == EdgeMode.KeepPoints)
 		{
-			func = (int v) => v >= lineVerts && v < original;
+			keepPoint = (int v) => v >= lineVerts && v < original;
 		}
-		list6 = PeelLongBoundaryTriangles(x, y, list6, maxEdge, func);
-		List<P3> list8 = new List<P3>();
+		triangles = PeelLongBoundaryTriangles(x, y, triangles, maxEdge, keepPoint);
+		List<P3> outside = new List<P3>();
 		// Marks the vertices still used after peeling. Survey-only points left unused are reported
 		// in unshifted coordinates.
-		bool[] array = new bool[num4];
-		foreach (int item2 in list6)
+		bool[] used = new bool[vertexCount];
+		foreach (int corner in triangles)
 		{
-			array[item2] = true;
+			used[corner] = true;
 		}
 		for (int j = lineVerts; j < original; j++)
 		{
-			if (!array[j])
+			if (!used[j])
 			{
-				list8.Add(new P3(x[j] + ox, y[j] + oy, z[j]));
+				outside.Add(new P3(x[j] + ox, y[j] + oy, z[j]));
 			}
 		}
 		IReadOnlyList<(double, double)>? boundary = data.Boundary;
-		// list8 is in unshifted coordinates, which match the unshifted boundary, so only unused
+		// outside is in unshifted coordinates, which match the unshifted boundary, so only unused
 		// points inside the boundary are reported.
 		if (boundary != null && boundary.Count >= 3)
 		{
-			list8 = (from p in list8
+			outside = (from p in outside
 				where PointInPolygon(p.X, p.Y, boundary)
 				select p).ToList();
 		}
-		if (list8.Count > 0)
+		if (outside.Count > 0)
 		{
-			list.Add(string.Concat($"{list8.Count} điểm đo nằm ngoài bề mặt: tam giác nối tới chúng có cạnh mép dài hơn cạnh tối đa {maxEdge:0.#} m nên bị bóc ", "(điểm thưa ở rìa / vùng lõm). Muốn đưa vào: tăng \"Cạnh tối đa\" trong Sửa bề mặt hoặc đặt Ranh giới; Kiểm tra số liệu khoanh vị trí các điểm này."));
+			warnings.Add(string.Concat($"{outside.Count} điểm đo nằm ngoài bề mặt: tam giác nối tới chúng có cạnh mép dài hơn cạnh tối đa {maxEdge:0.#} m nên bị bóc ", "(điểm thưa ở rìa / vùng lõm). Muốn đưa vào: tăng \"Cạnh tối đa\" trong Sửa bề mặt hoặc đặt Ranh giới; Kiểm tra số liệu khoanh vị trí các điểm này."));
 		}
-		IReadOnlyList<(double, double)>? boundary2 = data.Boundary;
-		if (boundary2 != null && boundary2.Count >= 3)
+		if (boundary != null && boundary.Count >= 3)
 		{
 			// The boundary is shifted into mesh coordinates, and a triangle is kept when its
 			// centroid lies inside it.
 			PolygonIndex poly = new PolygonIndex(data.Boundary.Select(((double X, double Y) p) => (p.X - ox, p.Y - oy)).ToList());
-			List<int> list9 = new List<int>(list6.Count);
-			for (int m = 0; m < list6.Count; m += 3)
+			List<int> inside = new List<int>(triangles.Count);
+			for (int m = 0; m < triangles.Count; m += 3)
 			{
-				double x2 = (x[list6[m]] + x[list6[m + 1]] + x[list6[m + 2]]) / 3.0;
-				double y2 = (y[list6[m]] + y[list6[m + 1]] + y[list6[m + 2]]) / 3.0;
-				if (poly.Contains(x2, y2))
+				double cx = (x[triangles[m]] + x[triangles[m + 1]] + x[triangles[m + 2]]) / 3.0;
+				double cy = (y[triangles[m]] + y[triangles[m + 1]] + y[triangles[m + 2]]) / 3.0;
+				if (poly.Contains(cx, cy))
 				{
-					list9.AddRange(new int[3] { list6[m], list6[m + 1], list6[m + 2] });
+					inside.AddRange(new int[3] { triangles[m], triangles[m + 1], triangles[m + 2] });
 				}
 			}
-			list6 = list9;
+			triangles = inside;
 		}
 		if (data.Holes.Count > 0)
 		{
 			// Hole rings are shifted into mesh coordinates before removal.
 			List<IReadOnlyList<(double, double)>> holes = data.Holes.Select((IReadOnlyList<(double X, double Y)> h) => (IReadOnlyList<(double, double)>)h.Select(((double X, double Y) p) => (p.X - ox, p.Y - oy)).ToList()).ToList();
-			list6 = TinEdit.RemoveHoles(x, y, list6, holes);
+			triangles = TinEdit.RemoveHoles(x, y, triangles, holes);
 		}
 		// Counts the triangles dropped by peeling, the boundary and holes. It is taken before
 		// flips and exclusions.
-		int num20 = num19 - list6.Count / 3;
+		int clipped = trianglesBefore - triangles.Count / 3;
 		if (data.Flips.Count > 0)
 		{
 			// Each flip is a pair of edge endpoint coordinates, shifted into mesh coordinates.
 			// missing counts the flips that matched no edge.
-			int ok2 = TinEdit.ApplyFlips(x, y, list6, data.Flips.Select(f => ((f.Item1.Item1 - ox, f.Item1.Item2 - oy), (f.Item2.Item1 - ox, f.Item2.Item2 - oy))).ToList(), out var missing);
+			int flipped = TinEdit.ApplyFlips(x, y, triangles, data.Flips.Select(f => ((f.Item1.Item1 - ox, f.Item1.Item2 - oy), (f.Item2.Item1 - ox, f.Item2.Item2 - oy))).ToList(), out var missing);
 			if (missing > 0)
 			{
-				list.Add($"{missing} cạnh lật bằng tay không còn khớp tam giác (số liệu đã đổi) — bỏ qua; {ok2} cạnh lật được.");
+				warnings.Add($"{missing} cạnh lật bằng tay không còn khớp tam giác (số liệu đã đổi) — bỏ qua; {flipped} cạnh lật được.");
 			}
 		}
 		if (data.Excluded.Count > 0)
 		{
 			// Excluded triangles are given by corner coordinates and shifted the same way.
 			List<(double, double)[]> tris = data.Excluded.Select(((double X, double Y)[] t) => t.Select(((double X, double Y) p) => (p.X - ox, p.Y - oy)).ToArray()).ToList();
-			int num21 = TinEdit.RemoveTriangles(x, y, list6, tris, out var missing2);
+			int removed = TinEdit.RemoveTriangles(x, y, triangles, tris, out var missing2);
 			if (missing2 > 0)
 			{
-				list.Add($"{missing2} tam giác loại bằng tay không còn khớp (số liệu đã đổi) — bỏ qua; {num21} tam giác loại được.");
+				warnings.Add($"{missing2} tam giác loại bằng tay không còn khớp (số liệu đã đổi) — bỏ qua; {removed} tam giác loại được.");
 			}
 		}
-		if (list6.Count == 0)
+		if (triangles.Count == 0)
 		{
 			throw new InvalidOperationException("Không còn tam giác nào sau khi cắt mép/ranh giới. Kiểm tra lại ranh giới hoặc cạnh tối đa.");
 		}
-		TinModel tin = new TinModel(ox, oy, x, y, z, list6.ToArray());
+		TinModel tin = new TinModel(ox, oy, x, y, z, triangles.ToArray());
 		// The stray-point threshold is the larger of StrayPoints.Threshold(tin, 200.0) and twice
 		// the max edge. When maxEdge is at least a quarter of double.MaxValue, such as the value
 		// AutoMaxEdge returns for an edgeless mesh, the doubled term is 0, so it never becomes
 		// infinity.
-		string text = StrayPoints.Message(StrayPoints.Find(tin, Math.Max(StrayPoints.Threshold(tin, 200.0), (maxEdge < double.MaxValue / 4.0) ? (2.0 * maxEdge) : 0.0)), "");
+		string strayWarning = StrayPoints.Message(StrayPoints.Find(tin, Math.Max(StrayPoints.Threshold(tin, 200.0), (maxEdge < double.MaxValue / 4.0) ? (2.0 * maxEdge) : 0.0)), "");
 		// A null message adds no warning.
-		if (text != null)
+		if (strayWarning != null)
 		{
-			list.Add(text);
+			warnings.Add(strayWarning);
 		}
-		LastTiming = $"CDT {num3} ({list3.Count} đường, bỏ {rejected.Count}) · cả {stopwatch.ElapsedMilliseconds}";
-		return new TinBuildResult(tin, merged, num20, maxEdge, list)
+		LastTiming = $"CDT {cdtMs} ({lineEdges.Count} đường, bỏ {rejected.Count}) · cả {stopwatch.ElapsedMilliseconds}";
+		return new TinBuildResult(tin, merged, clipped, maxEdge, warnings)
 		{
-			Outside = list8,
+			Outside = outside,
 			Conflicts = conflicts,
 			RejectedBreaklines = rejected
 		};
@@ -427,10 +425,10 @@ public static class TinBuilder
 				}
 				return;
 			}
-			List<Edge> accepted2 = accepted.Concat(group.SelectMany(((int, List<Edge>) g) => g.Item2)).Distinct().ToList();
-			if (tryCdt(accepted2) != null)
+			List<Edge> candidate = accepted.Concat(group.SelectMany(((int, List<Edge>) g) => g.Item2)).Distinct().ToList();
+			if (tryCdt(candidate) != null)
 			{
-				accepted = accepted2;
+				accepted = candidate;
 			}
 			else if (group.Count == 1)
 			{
@@ -438,9 +436,9 @@ public static class TinBuilder
 			}
 			else
 			{
-				int count = group.Count / 2;
-				Add(group.GetRange(0, count));
-				Add(group.GetRange(count, group.Count - count));
+				int half = group.Count / 2;
+				Add(group.GetRange(0, half));
+				Add(group.GetRange(half, group.Count - half));
 			}
 		}
 		Add(lines);
@@ -463,21 +461,21 @@ public static class TinBuilder
 		var box = new (double X0, double Y0, double X1, double Y1)[count];
 		for (int i = 0; i < count; i++)
 		{
-			double num = double.MaxValue;
-			double num2 = double.MaxValue;
-			double num3 = double.MinValue;
-			double num4 = double.MinValue;
-			foreach (Edge item in lines[i].Edges)
+			double minX = double.MaxValue;
+			double minY = double.MaxValue;
+			double maxX = double.MinValue;
+			double maxY = double.MinValue;
+			foreach (Edge edge in lines[i].Edges)
 			{
-				foreach (int index in new int[2] { item.V1, item.V2 })
+				foreach (int index in new int[2] { edge.V1, edge.V2 })
 				{
-					num = Math.Min(num, xs[index]);
-					num3 = Math.Max(num3, xs[index]);
-					num2 = Math.Min(num2, ys[index]);
-					num4 = Math.Max(num4, ys[index]);
+					minX = Math.Min(minX, xs[index]);
+					maxX = Math.Max(maxX, xs[index]);
+					minY = Math.Min(minY, ys[index]);
+					maxY = Math.Max(maxY, ys[index]);
 				}
 			}
-			box[i] = (num, num2, num3, num4);
+			box[i] = (minX, minY, maxX, maxY);
 		}
 		double gx0 = box.Min(((double X0, double Y0, double X1, double Y1) b) => b.X0);
 		double gy0 = box.Min(((double X0, double Y0, double X1, double Y1) b) => b.Y0);
@@ -492,23 +490,23 @@ public static class TinBuilder
 		// extent between ranks n/50 and n-1-n/50, the trimmed extent is used; for 1000 vertices
 		// those are sorted positions 20 and 979. This stops a few far outliers from making the
 		// cells huge.
-		double num5 = Math.Max(Math.Max(xs.Max() - vx0, ys.Max() - vy0), 1E-09);
+		double extent = Math.Max(Math.Max(xs.Max() - vx0, ys.Max() - vy0), 1E-09);
 		if (xs.Count >= 50)
 		{
-			List<double> list = xs.OrderBy((double v) => v).ToList();
-			List<double> list2 = ys.OrderBy((double v) => v).ToList();
-			int num6 = xs.Count / 50;
-			double num7 = Math.Max(Math.Max(list[xs.Count - 1 - num6] - list[num6], list2[xs.Count - 1 - num6] - list2[num6]), 1E-09);
-			if (num5 > 4.0 * num7)
+			List<double> sortedX = xs.OrderBy((double v) => v).ToList();
+			List<double> sortedY = ys.OrderBy((double v) => v).ToList();
+			int trim = xs.Count / 50;
+			double trimmedExtent = Math.Max(Math.Max(sortedX[xs.Count - 1 - trim] - sortedX[trim], sortedY[xs.Count - 1 - trim] - sortedY[trim]), 1E-09);
+			if (extent > 4.0 * trimmedExtent)
 			{
-				num5 = num7;
+				extent = trimmedExtent;
 			}
 		}
-		// Aims for about 8 vertices per cell over num8 by num8 cells. For example, 8000 vertices
-		// give num8 31, and cell is the extent divided by 31. Outliers simply get keys outside
-		// that range.
-		int num8 = Math.Max(1, (int)Math.Sqrt((double)xs.Count / 8.0));
-		double cell = num5 / (double)num8;
+		// Aims for about 8 vertices per cell over cellsPerSide by cellsPerSide cells. For example,
+		// 8000 vertices give cellsPerSide 31, and cell is the extent divided by 31. Outliers simply
+		// get keys outside that range.
+		int cellsPerSide = Math.Max(1, (int)Math.Sqrt(xs.Count / 8.0));
+		double cell = extent / cellsPerSide;
 		Dictionary<(long, long), List<int>> grid = new Dictionary<(long, long), List<int>>();
 		for (int j = 0; j < xs.Count; j++)
 		{
@@ -533,10 +531,8 @@ public static class TinBuilder
 			{
 				return;
 			}
-			int num9 = attempts + 1;
-			attempts = num9;
 			// Past 800 attempts, gaveUp stops all further work.
-			if (num9 > 800)
+			if (++attempts > 800)
 			{
 				gaveUp = true;
 			}
@@ -557,9 +553,9 @@ public static class TinBuilder
 			}
 			else
 			{
-				int num10 = group.Length / 2;
-				Add(group.Take(num10).ToArray());
-				Add(group.Skip(num10).ToArray());
+				int half = group.Length / 2;
+				Add(group.Take(half).ToArray());
+				Add(group.Skip(half).ToArray());
 			}
 		}
 		// The window is the union of the group's boxes, padded by the larger of 5% of its longer
@@ -569,12 +565,12 @@ public static class TinBuilder
 			double x0 = group.Min<int>((int k) => box[k].X0);
 			double y0 = group.Min<int>((int k) => box[k].Y0);
 			double x1 = group.Max<int>((int k) => box[k].X1);
-			double y2 = group.Max<int>((int k) => box[k].Y1);
-			double num10 = Math.Max(Math.Max(x1 - x0, y2 - y0) * 0.05, cell);
-			x0 -= num10;
-			y0 -= num10;
-			x1 += num10;
-			y2 += num10;
+			double y1 = group.Max<int>((int k) => box[k].Y1);
+			double pad = Math.Max(Math.Max(x1 - x0, y1 - y0) * 0.05, cell);
+			x0 -= pad;
+			y0 -= pad;
+			x1 += pad;
+			y1 += pad;
 			Dictionary<int, int> local = new Dictionary<int, int>();
 			List<V2d> lv = new List<V2d>();
 			// Assigns local indices in first-use order, so each global vertex maps to exactly one
@@ -590,67 +586,67 @@ public static class TinBuilder
 			}
 			bool Inside(int v)
 			{
-				return xs[v] >= x0 && xs[v] <= x1 && ys[v] >= y0 && ys[v] <= y2;
+				return xs[v] >= x0 && xs[v] <= x1 && ys[v] >= y0 && ys[v] <= y1;
 			}
 			var (cx, cy) = ((long)Math.Floor((x0 - vx0) / cell), (long)Math.Floor((y0 - vy0) / cell));
-			var (cx2, cy2) = ((long)Math.Floor((x1 - vx0) / cell), (long)Math.Floor((y2 - vy0) / cell));
+			var (cx2, cy2) = ((long)Math.Floor((x1 - vx0) / cell), (long)Math.Floor((y1 - vy0) / cell));
 			// When the window covers more cells than the grid holds, the stored cells are scanned
 			// instead. They are sorted by key so that the local vertex order is the same on each
 			// run.
 			if ((double)(cx2 - cx + 1) * (double)(cy2 - cy + 1) > grid.Count)
 			{
-				foreach (var item in grid.Where<KeyValuePair<(long, long), List<int>>>(kv => kv.Key.Item1 >= cx && kv.Key.Item1 <= cx2 && kv.Key.Item2 >= cy && kv.Key.Item2 <= cy2).OrderBy<KeyValuePair<(long, long), List<int>>, long>((KeyValuePair<(long, long), List<int>> kv) => kv.Key.Item1).ThenBy<KeyValuePair<(long, long), List<int>>, long>((KeyValuePair<(long, long), List<int>> kv) => kv.Key.Item2))
+				foreach (var cellEntry in grid.Where<KeyValuePair<(long, long), List<int>>>(kv => kv.Key.Item1 >= cx && kv.Key.Item1 <= cx2 && kv.Key.Item2 >= cy && kv.Key.Item2 <= cy2).OrderBy<KeyValuePair<(long, long), List<int>>, long>((KeyValuePair<(long, long), List<int>> kv) => kv.Key.Item1).ThenBy<KeyValuePair<(long, long), List<int>>, long>((KeyValuePair<(long, long), List<int>> kv) => kv.Key.Item2))
 				{
-					foreach (int item2 in item.Value)
+					foreach (int vertex in cellEntry.Value)
 					{
-						if (Inside(item2))
+						if (Inside(vertex))
 						{
-							Map(item2);
+							Map(vertex);
 						}
 					}
 				}
 			}
 			else
 			{
-				for (long num11 = cx; num11 <= cx2; num11++)
+				for (long gx = cx; gx <= cx2; gx++)
 				{
-					for (long num12 = cy; num12 <= cy2; num12++)
+					for (long gy = cy; gy <= cy2; gy++)
 					{
-						if (!grid.TryGetValue((num11, num12), out var value))
+						if (!grid.TryGetValue((gx, gy), out var value))
 						{
 							continue;
 						}
-						foreach (int item3 in value)
+						foreach (int vertex in value)
 						{
-							if (Inside(item3))
+							if (Inside(vertex))
 							{
-								Map(item3);
+								Map(vertex);
 							}
 						}
 					}
 				}
 			}
-			List<Edge> list3 = new List<Edge>();
+			List<Edge> edges = new List<Edge>();
 			// Group edges are mapped whole, including endpoints outside the window.
-			foreach (int num13 in group)
+			foreach (int line in group)
 			{
-				foreach (Edge edge in lines[num13].Item2)
+				foreach (Edge edge in lines[line].Item2)
 				{
-					list3.Add(new Edge(Map(edge.V1), Map(edge.V2)));
+					edges.Add(new Edge(Map(edge.V1), Map(edge.V2)));
 				}
 			}
 			// Accepted lines whose box overlaps the window add their edges that touch the window,
 			// so the group is tested against constraints already kept.
-			foreach (int num14 in accepted)
+			foreach (int line in accepted)
 			{
-				(double, double, double, double) tuple = box[num14];
-				if (!(tuple.Item3 < x0) && !(tuple.Item1 > x1) && !(tuple.Item4 < y0) && !(tuple.Item2 > y2))
+				(double, double, double, double) lineBox = box[line];
+				if (!(lineBox.Item3 < x0) && !(lineBox.Item1 > x1) && !(lineBox.Item4 < y0) && !(lineBox.Item2 > y1))
 				{
-					foreach (Edge edge2 in lines[num14].Item2)
+					foreach (Edge edge2 in lines[line].Item2)
 					{
 						if (Inside(edge2.V1) || Inside(edge2.V2))
 						{
-							list3.Add(new Edge(Map(edge2.V1), Map(edge2.V2)));
+							edges.Add(new Edge(Map(edge2.V1), Map(edge2.V2)));
 						}
 					}
 				}
@@ -660,7 +656,7 @@ public static class TinBuilder
 			{
 				return true;
 			}
-			return TryCdt(lv, list3.Distinct().ToList()) != null;
+			return TryCdt(lv, edges.Distinct().ToList()) != null;
 		}
 		Add(items);
 		if (gaveUp)
@@ -685,15 +681,15 @@ public static class TinBuilder
 	/// </summary>
 	private static ulong Morton(double x, double y, double span)
 	{
-		uint num = (uint)Math.Max(0.0, Math.Min(65535.0, x / span * 65535.0));
-		uint num2 = (uint)Math.Max(0.0, Math.Min(65535.0, y / span * 65535.0));
-		ulong num3 = 0uL;
+		uint ix = (uint)Math.Max(0.0, Math.Min(65535.0, x / span * 65535.0));
+		uint iy = (uint)Math.Max(0.0, Math.Min(65535.0, y / span * 65535.0));
+		ulong key = 0uL;
 		for (int i = 0; i < 16; i++)
 		{
-			num3 |= (ulong)((num >> i) & 1) << 2 * i;
-			num3 |= (ulong)((num2 >> i) & 1) << 2 * i + 1;
+			key |= (ulong)((ix >> i) & 1) << 2 * i;
+			key |= (ulong)((iy >> i) & 1) << 2 * i + 1;
 		}
-		return num3;
+		return key;
 	}
 
 	/// <summary>
@@ -710,8 +706,8 @@ public static class TinBuilder
 			for (int e = 0; e < 3; e++)
 			{
 				int idx = tris[ti + e];
-				List<int> list = adj[idx] ?? (adj[idx] = new List<int>());
-				list.Add(tris[ti + (e + 1) % 3]);
+				List<int> neighbours = adj[idx] ?? (adj[idx] = new List<int>());
+				neighbours.Add(tris[ti + (e + 1) % 3]);
 				adj[idx].Add(tris[ti + (e + 2) % 3]);
 			}
 		}
@@ -721,10 +717,10 @@ public static class TinBuilder
 			{
 				if (!known[i] && adj[i] != null)
 				{
-					List<int> list2 = adj[i].Where((int u) => known[u]).ToList();
-					if (list2.Count != 0)
+					List<int> knownNeighbours = adj[i].Where((int u) => known[u]).ToList();
+					if (knownNeighbours.Count != 0)
 					{
-						z[i] = list2.Average<int>((int u) => z[u]);
+						z[i] = knownNeighbours.Average<int>((int u) => z[u]);
 						known[i] = true;
 					}
 				}
@@ -747,15 +743,15 @@ public static class TinBuilder
 		{
 			for (int e = 0; e < 3; e++)
 			{
-				int num = tris[i + e];
-				int num2 = tris[i + (e + 1) % 3];
-				if (num < num2)
+				int a = tris[i + e];
+				int b = tris[i + (e + 1) % 3];
+				if (a < b)
 				{
-					double num3 = Math.Sqrt((x[num] - x[num2]) * (x[num] - x[num2]) + (y[num] - y[num2]) * (y[num] - y[num2]));
-					all.Add(num3);
-					if ((num >= pointFrom && num < pointTo) || (num2 >= pointFrom && num2 < pointTo))
+					double length = Math.Sqrt((x[a] - x[b]) * (x[a] - x[b]) + (y[a] - y[b]) * (y[a] - y[b]));
+					all.Add(length);
+					if ((a >= pointFrom && a < pointTo) || (b >= pointFrom && b < pointTo))
 					{
-						belt.Add(num3);
+						belt.Add(length);
 					}
 				}
 			}
@@ -779,11 +775,11 @@ public static class TinBuilder
 	/// </summary>
 	internal static List<int> PeelLongBoundaryTriangles(double[] x, double[] y, List<int> tris, double maxEdge, Func<int, bool>? keep = null)
 	{
-		int num = tris.Count / 3;
+		int triangleCount = tris.Count / 3;
 		Dictionary<(int, int), List<int>> edges = new Dictionary<(int, int), List<int>>();
 		// For each kept vertex, counts how many live triangles use it.
 		Dictionary<int, int> alive = ((keep != null) ? new Dictionary<int, int>() : null);
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < triangleCount; i++)
 		{
 			for (int j = 0; j < 3; j++)
 			{
@@ -795,12 +791,12 @@ public static class TinBuilder
 				value.Add(i);
 				if (alive != null && keep(tris[3 * i + j]))
 				{
-					alive[tris[3 * i + j]] = (alive.TryGetValue(tris[3 * i + j], out var value2) ? (value2 + 1) : 1);
+					alive[tris[3 * i + j]] = (alive.TryGetValue(tris[3 * i + j], out var uses) ? (uses + 1) : 1);
 				}
 			}
 		}
-		bool[] removed = new bool[num];
-		Queue<int> queue = new Queue<int>(Enumerable.Range(0, num));
+		bool[] removed = new bool[triangleCount];
+		Queue<int> queue = new Queue<int>(Enumerable.Range(0, triangleCount));
 		while (queue.Count > 0)
 		{
 			int t = queue.Dequeue();
@@ -813,9 +809,9 @@ public static class TinBuilder
 				int u = tris[3 * t + k];
 				int v = tris[3 * t + (k + 1) % 3];
 				var key2 = Key(u, v);
-				bool flag = edges[key2].All((int o) => o == t || removed[o]);
-				double num2 = Math.Sqrt((x[u] - x[v]) * (x[u] - x[v]) + (y[u] - y[v]) * (y[u] - y[v]));
-				if (!flag || num2 <= maxEdge)
+				bool onBoundary = edges[key2].All((int o) => o == t || removed[o]);
+				double length = Math.Sqrt((x[u] - x[v]) * (x[u] - x[v]) + (y[u] - y[v]) * (y[u] - y[v]));
+				if (!onBoundary || length <= maxEdge)
 				{
 					continue;
 				}
@@ -840,23 +836,23 @@ public static class TinBuilder
 				// lie on the boundary.
 				for (int m = 0; m < 3; m++)
 				{
-					foreach (int item in edges[Key(tris[3 * t + m], tris[3 * t + (m + 1) % 3])])
+					foreach (int neighbour in edges[Key(tris[3 * t + m], tris[3 * t + (m + 1) % 3])])
 					{
-						if (!removed[item])
+						if (!removed[neighbour])
 						{
-							queue.Enqueue(item);
+							queue.Enqueue(neighbour);
 						}
 					}
 				}
 				break;
 			}
 		}
-		List<int> list = new List<int>(tris.Count);
-		for (int n = 0; n < num; n++)
+		List<int> kept = new List<int>(tris.Count);
+		for (int n = 0; n < triangleCount; n++)
 		{
 			if (!removed[n])
 			{
-				list.AddRange(new int[3]
+				kept.AddRange(new int[3]
 				{
 					tris[3 * n],
 					tris[3 * n + 1],
@@ -864,7 +860,7 @@ public static class TinBuilder
 				});
 			}
 		}
-		return list;
+		return kept;
 	}
 
 	/// <summary>
