@@ -46,9 +46,9 @@ public class HaulCommands
 	{
 		CommandGuard.Run("ZALDELIA_LT_CUNGDO", delegate(Document doc, Editor ed)
 		{
-			System.Collections.Generic.List<SurfaceDefinition> list = SurfaceStore.List(doc.Database);
+			System.Collections.Generic.List<SurfaceDefinition> surfaces = SurfaceStore.List(doc.Database);
 			// A before surface and an after surface are both needed, so one surface is not enough.
-			if (list.Count < 2)
+			if (surfaces.Count < 2)
 			{
 				throw new UserException("Cần ít nhất 2 bề mặt (hiện trạng và kế hoạch) để biết khối lượng cần chở.");
 			}
@@ -58,7 +58,7 @@ public class HaulCommands
 			var (before, after) = VolumeService.DefaultPair(doc.Database, haulRequest.Before, haulRequest.After);
 			haulRequest.Before = before;
 			haulRequest.After = after;
-			System.Collections.Generic.List<string> surfaceNames = list.Select((SurfaceDefinition d) => d.Name).ToList();
+			System.Collections.Generic.List<string> surfaceNames = surfaces.Select((SurfaceDefinition d) => d.Name).ToList();
 			System.Collections.Generic.List<string> layers = LayerNames(doc.Database);
 			VolumeRequest volumeRequest = VolumeService.LoadLast(doc.Database);
 			System.Collections.Generic.List<RockMaterial> materials = volumeRequest.Materials;
@@ -67,12 +67,10 @@ public class HaulCommands
 			{
 				// The dialog gets a compute callback so it can run a preview against this
 				// document. It returns the chosen action and, when it has one, a new report.
-				var (haulDialogAction, haulReport2) = HaulDialog.Show(haulRequest, haulReport, surfaceNames, layers, materials, (HaulRequest r) => HaulService.Compute(doc, r));
-				HaulDialogAction item = haulDialogAction;
+				var (action, report) = HaulDialog.Show(haulRequest, haulReport, surfaceNames, layers, materials, (HaulRequest r) => HaulService.Compute(doc, r));
 				// Keeps the earlier report when the dialog returns none.
-				haulReport = haulReport2 ?? haulReport;
-				HaulDialogAction haulDialogAction2 = item;
-				if (haulDialogAction2 == HaulDialogAction.PickBoundary)
+				haulReport = report ?? haulReport;
+				if (action == HaulDialogAction.PickBoundary)
 				{
 					PromptEntityResult entity = ed.GetEntity(ClosedCurve.Options("\nChọn polyline kín giới hạn vùng khai thác: "));
 					if (entity.Status == PromptStatus.OK)
@@ -93,12 +91,12 @@ public class HaulCommands
 					haulReport = null;
 					continue;
 				}
-				if (haulDialogAction2 == HaulDialogAction.Draw)
+				if (action == HaulDialogAction.Draw)
 				{
 					break;
 				}
 				// Any action other than the three handled here ends the command without drawing.
-				if (haulDialogAction2 != HaulDialogAction.PickDump)
+				if (action != HaulDialogAction.PickDump)
 				{
 					return;
 				}
@@ -138,7 +136,7 @@ public class HaulCommands
 				// The label height comes from the block size of the request the report was
 				// computed from.
 				double h = HaulService.LabelHeight(haulReport.Request.BlockSize);
-				int num = HaulService.Draw(doc, haulReport, h);
+				int labelled = HaulService.Draw(doc, haulReport, h);
 				PromptPointResult promptPointResult = ed.GetPoint(new PromptPointOptions("\nChọn điểm đặt bảng cung độ (Enter = không chèn bảng): ")
 				{
 					AllowNone = true
@@ -148,7 +146,7 @@ public class HaulCommands
 				{
 					VolumeService.InsertTable(doc, promptPointResult.Value.TransformBy(ed.CurrentUserCoordinateSystem), ("CUNG ĐỘ VẬN CHUYỂN (" + haulReport.Request.Before + " → " + haulReport.Request.After + ")").ToUpperInvariant(), HaulService.SummaryHeader, HaulService.SummaryRows(haulReport), volumeRequest.TableTextHeight, "KL-BANG", null, null, null, false);
 				}
-				ed.WriteMessage($"\n[ZALDELIA] Đã ghi cung độ quy đổi của {num} khối lên bình đồ (layer {"ZALDELIA-VC-CUNG_DO"}).\n");
+				ed.WriteMessage($"\n[ZALDELIA] Đã ghi cung độ quy đổi của {labelled} khối lên bình đồ (layer {HaulService.ResultLayer}).\n");
 			}
 		});
 	}
