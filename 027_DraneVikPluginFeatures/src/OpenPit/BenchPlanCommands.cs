@@ -540,9 +540,9 @@ namespace DraneVik.Plugin.Features.OpenPit
                         terrain.TryGetZ(x, y, out var dem) && plan.TryGetZ(x, y, out var planZ) && dem - planZ > 0.005;
                     bool IsFill(double x, double y) =>
                         terrain.TryGetZ(x, y, out var dem) && plan.TryGetZ(x, y, out var planZ) && planZ - dem > 0.005;
-                    // Du clips a 3D line to the points where keep holds and draws pieces of at
-                    // least two vertices and 0.5 m plan length, counting each one.
-                    void Du(List<P3> line, Func<double, double, bool> keep, string layer)
+                    // DrawClipped clips a 3D line to the points where keep holds and draws pieces of
+                    // at least two vertices and 0.5 m plan length, counting each one.
+                    void DrawClipped(List<P3> line, Func<double, double, bool> keep, string layer)
                     {
                         foreach (var piece in SurfaceComposite.ClipPolyline(line, false, keep, step))
                         {
@@ -565,16 +565,16 @@ namespace DraneVik.Plugin.Features.OpenPit
                         // length.
                         foreach (var eone in new[] { shape.LeftEdge, shape.RightEdge })
                         {
-                            Du(eone, IsCut, toeLayer);      // vùng đào: chân taluy
-                            Du(eone, IsFill, crestLayer);   // vùng đắp: mép taluy
+                            DrawClipped(eone, IsCut, toeLayer);      // vùng đào: chân taluy
+                            DrawClipped(eone, IsFill, crestLayer);   // vùng đắp: mép taluy
                         }
                         // Inner rings are never drawn; upward rings show only inside cut zones and
                         // downward rings only inside fill zones, on crest or toe layer by role.
                         foreach (var r in shape.UpRings.Where(r => r.Role != BenchRingRole.Inner))
-                            Du(r.Pts, IsCut,
+                            DrawClipped(r.Pts, IsCut,
                                 r.Role == BenchRingRole.Crest ? crestLayer : toeLayer);
                         foreach (var r in shape.DownRings.Where(r => r.Role != BenchRingRole.Inner))
-                            Du(r.Pts, IsFill,
+                            DrawClipped(r.Pts, IsFill,
                                 r.Role == BenchRingRole.Crest ? crestLayer : toeLayer);
                         // Vạch taluy mỗi băng sườn, chỉ phần nằm trong vùng đào (băng lên) / đắp (băng xuống)
                         if (b.Record.Options.Taluy)

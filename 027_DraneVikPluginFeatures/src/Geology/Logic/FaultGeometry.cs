@@ -3,7 +3,7 @@
  * PlaneZ gives the plane's elevation at one plan point from the nearest trace segment, the dip and
  * a single reference elevation. OnSection samples that along a section line, clips each step to a
  * depth band with Clip, and joins the pieces into polylines thinned by Simplify. Cuts and
- * Intersect test plan segments against traces using the jsr orientation sign. Check gathers
+ * Intersect test plan segments against traces using the Cross orientation sign. Check gathers
  * messages about bad fault records, and DipAzimuthToward derives a dip azimuth from a picked
  * point.
  */
@@ -245,7 +245,7 @@ public static class FaultGeometry
     private static bool Intersect((double x, double y) p1, (double x, double y) p2,
                                   (double x, double y) p3, (double x, double y) p4)
     {
-        double d1 = jsr(p3, p4, p1), d2 = jsr(p3, p4, p2), d3 = jsr(p1, p2, p3), d4 = jsr(p1, p2, p4);
+        double d1 = Cross(p3, p4, p1), d2 = Cross(p3, p4, p2), d3 = Cross(p1, p2, p3), d4 = Cross(p1, p2, p4);
         // Both sign tests must change strictly, and a or b lying on the fault line (d1 or d2 zero)
         // never counts, so a segment that merely ends on a trace is not cut. Collinear overlap
         // gives zeros and returns false.
@@ -331,6 +331,6 @@ public static class FaultGeometry
     /// Cross product of a→b and a→c: positive when c lies left of a→b, negative to the right, zero
     /// when collinear.
     /// </summary>
-    internal static double jsr((double x, double y) a, (double x, double y) b, (double x, double y) c)
+    internal static double Cross((double x, double y) a, (double x, double y) b, (double x, double y) c)
         => (b.x - a.x) * (c.y - a.y) - (b.y - a.y) * (c.x - a.x);
 }

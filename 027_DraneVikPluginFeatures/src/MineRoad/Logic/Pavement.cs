@@ -247,9 +247,9 @@ public static class Pavement
         if (t.Pavement.Count > 0)
         {
             string desc = string.Join("; ", t.Pavement.Select((l, i) =>
-                $"{i + 1}. {l.Name}{(l.Material.Length > 0 ? " (" + l.Material + ")" : "")} dày {izw(l.Thickness)} m, " +
-                $"rộng {(l.Width > 0 ? izw(l.Width) + " m" : "theo phần xe chạy")}" +
-                (Math.Abs(l.Extend) > 1e-9 ? $" {(l.Extend > 0 ? "+" : "−")} {izw(Math.Abs(l.Extend))} m mỗi bên" : "")));
+                $"{i + 1}. {l.Name}{(l.Material.Length > 0 ? " (" + l.Material + ")" : "")} dày {Comma(l.Thickness)} m, " +
+                $"rộng {(l.Width > 0 ? Comma(l.Width) + " m" : "theo phần xe chạy")}" +
+                (Math.Abs(l.Extend) > 1e-9 ? $" {(l.Extend > 0 ? "+" : "−")} {Comma(Math.Abs(l.Extend))} m mỗi bên" : "")));
             L.Add($"Kết cấu áo đường theo hồ sơ thiết kế được duyệt (TCVN 4054:2005 / 22TCN 211-06 nếu áp dụng): {desc}. " +
                   "F lớp = h · (B trái + B phải) — lớp song song mặt đường hoàn thiện, không vượt mép lề; " +
                   "V lớp cùng công thức giữa 2 cọc.");
@@ -266,8 +266,8 @@ public static class Pavement
         if (t.StripDepth > 0)
         {
             L.Add($"{t.StripName} theo hồ sơ thiết kế được duyệt (TCVN 4054:2005 / 22TCN 211-06 nếu áp dụng): " +
-                  $"dày h_b = {izw(t.StripDepth)} m trong phạm vi chiếm đất (giữa 2 điểm chạm taluy" +
-                  (t.StripExtend > 0 ? $", rộng thêm {izw(t.StripExtend)} m mỗi bên" : "") + "); " +
+                  $"dày h_b = {Comma(t.StripDepth)} m trong phạm vi chiếm đất (giữa 2 điểm chạm taluy" +
+                  (t.StripExtend > 0 ? $", rộng thêm {Comma(t.StripExtend)} m mỗi bên" : "") + "); " +
                   "F bóc = h_b · B; khối lượng bóc tính riêng, đào / đắp nền tính từ mặt đất sau bóc " +
                   "(điểm chạm taluy lấy theo mặt đất trước khi bóc).");
         }
@@ -286,5 +286,5 @@ public static class Pavement
     /// <summary>
     /// Formats with at most three decimals and a comma separator. Example: 0.25 gives "0,25".
     /// </summary>
-    internal static string izw(double v) => v.ToString("0.###", Inv).Replace('.', ',');
+    internal static string Comma(double v) => v.ToString("0.###", Inv).Replace('.', ',');
 }

@@ -103,7 +103,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
             IReadOnlyList<DrawnText> names, IReadOnlyList<(double X, double Y, double Right, double Top)> frames = null)
         {
             // Hit-test a point's frame (-1 = no frames in the drawing, -2 = outside every frame).
-            int fr((double X, double Y) p)
+            int FrameOf((double X, double Y) p)
             {
                 // -1 (no frames) and -2 (outside every frame) both compare equal between two
                 // points, so items outside all frames can still pair with each other.
@@ -123,7 +123,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
             for (int i = 0; i < myB.Count; i++)
                 for (int j = 0; j < myA.Count; j++)
                 {
-                    if (frames != null && fr(Center(myB[i])) != fr(Center(myA[j]))) continue;
+                    if (frames != null && FrameOf(Center(myB[i])) != FrameOf(Center(myA[j]))) continue;
                     double overlap = Math.Min(myB[i].Box.Mx, myA[j].Box.Mx) - Math.Max(myB[i].Box.X, myA[j].Box.X);
                     double yOverlap = Math.Min(myB[i].Box.My, myA[j].Box.My) - Math.Max(myB[i].Box.Y, myA[j].Box.Y);
                     // Despite its name this is the taller of the two heights; it sets how far
@@ -158,7 +158,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
                 {
                     var bx = boxes[i];
                     var t = names[j];
-                    if (frames != null && fr(Center(myB[i])) != fr((t.X, t.Y))) continue;
+                    if (frames != null && FrameOf(Center(myB[i])) != FrameOf((t.X, t.Y))) continue;
                     double spanH = bx.Top - bx.Y;
                     double gap = bx.Y - t.Y;
                     // gap is positive when the text lies below the box bottom; text up to 0.5
@@ -202,7 +202,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
                     var best = joBox.Select((l, j) =>
                             { var c = l.Pts[0]; return (L: l, J: j, DX: c.X - t.X, DY: c.Y - t.Y); })
                         .Where(c => !usedJ.Contains(c.J) && c.DX >= -5.0 && c.DX <= maxBW && c.DY >= -0.5 && c.DY <= cellH
-                                    && (frames == null || fr(c.L.Pts[0]) == fr((t.X, t.Y))))
+                                    && (frames == null || FrameOf(c.L.Pts[0]) == FrameOf((t.X, t.Y))))
                         .OrderBy(c => c.DY + c.DX).FirstOrDefault();
                     // FirstOrDefault on a tuple sequence yields default with a null L when nothing
                     // qualifies.
@@ -223,7 +223,7 @@ namespace DraneVik.Plugin.Features.OpenPit.Logic
                     if (nUsed.Contains(z) || !grid.HasMates(z, named0)) continue;
                     var t = names[z];
                     // With frames present, a name outside every frame (code -2) is skipped.
-                    if (frames != null && fr((t.X, t.Y)) < 0) continue;
+                    if (frames != null && FrameOf((t.X, t.Y)) < 0) continue;
                     // Skips a name already used by another section, compared case-insensitively.
                     if (result.Any(p => string.Equals(p.Name, t.Text.Trim(), StringComparison.OrdinalIgnoreCase))) continue;
                     nUsed.Add(z);
