@@ -292,13 +292,13 @@ namespace DraneVik.Plugin.Features.OpenPit
                 ws.Cell(r, 4).Value = a.Rocks[i].Density;
                 r++;
             }
-            int dgq = r;
-            ws.Cell(dgq, 2).Value = "DLgq = Σ(V·DL) / ΣV";
+            int densityRow = r;
+            ws.Cell(densityRow, 2).Value = "DLgq = Σ(V·DL) / ΣV";
             // Weighted density is Σ(V·DL)/ΣV; e.g. 1,000 m³ at 2.5 and 3,000 m³ at 2.7 give (2,500
             // + 8,100)/4,000 = 2.65. With no rocks, "0" is written in place of the empty range.
-            ws.Cell(dgq, 4).FormulaA1 = a.Rocks.Count == 0 ? "0" :
+            ws.Cell(densityRow, 4).FormulaA1 = a.Rocks.Count == 0 ? "0" :
                 $"SUMPRODUCT(C{d0}:C{r - 1},D{d0}:D{r - 1})/SUM(C{d0}:C{r - 1})";
-            ws.Row(dgq).Style.Font.Bold = true;
+            ws.Row(densityRow).Style.Font.Bold = true;
             r++;
             Box(ws, tS, r - 1, 4);
             ws.Range(tS + 1, 3, r - 1, 3).Style.NumberFormat.Format = "#,##0";
@@ -326,7 +326,7 @@ namespace DraneVik.Plugin.Features.OpenPit
                 // gives 10,000 and 20,000.
                 ws.Cell(r, 7).FormulaA1 = e.Separate ? $"E{r}" : $"IF(F{eSum}=0,0,MAX(0,C{i6}-E{eSum})/F{eSum}*F{r})";
                 // Every row points at the single weighted density cell of section II.
-                ws.Cell(r, 8).FormulaA1 = $"D{dgq}";
+                ws.Cell(r, 8).FormulaA1 = $"D{densityRow}";
                 if (e.HaulKm > 0) ws.Cell(r, 9).Value = e.HaulKm;
                 // A blank haul distance counts as zero in Excel, so the product is 0 for those
                 // rows.
@@ -442,9 +442,9 @@ namespace DraneVik.Plugin.Features.OpenPit
             {
                 int rr = row + (i / 3) * 8;
                 var (c0, c1) = positions[i % 3];
-                void Slot(int rrr, string text, bool bold)
+                void Slot(int slotRow, string text, bool bold)
                 {
-                    var rg = ws.Range(rrr, c0, rrr, c1);
+                    var rg = ws.Range(slotRow, c0, slotRow, c1);
                     if (c1 > c0) rg.Merge();
                     rg.FirstCell().Value = text; rg.Style.Alignment.Horizontal = ClosedXML.Excel.XLAlignmentHorizontalValues.Center; rg.Style.Alignment.WrapText = true; rg.Style.Font.Bold = bold;
                 }
