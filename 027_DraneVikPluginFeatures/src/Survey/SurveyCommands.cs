@@ -97,7 +97,7 @@ public class SurveyCommands
     [CommandMethod("ZALDELIA_TD_NGHICH")] public void Inverse() => Run("ZALDELIA_TD_NGHICH", d => { C.Refresh(d); SurveyTools.Inverse(d); });
     [CommandMethod("ZALDELIA_TD_THUAN")] public void Forward() => Run("ZALDELIA_TD_THUAN", d => { C.Refresh(d); SurveyTools.Forward(d); });
 
-    /// <summary>Bài 5: giao hội.</summary>
+    /// <summary>Giao hội.</summary>
     [CommandMethod("ZALDELIA_TD_GIAOHOI")]
     public void Intersect() => Run("ZALDELIA_TD_GIAOHOI", d =>
     {
@@ -118,7 +118,7 @@ public class SurveyCommands
         d.Editor.WriteMessage("\n[ZALDELIA] " + C.Status + "\n");
     });
 
-    /// <summary>Bài 5: chuyển toạ độ địa phương ⇄ bản vẽ. Tham số lưu trong bản vẽ.</summary>
+    /// <summary>Chuyển toạ độ địa phương ⇄ bản vẽ. Tham số lưu trong bản vẽ.</summary>
     [CommandMethod("ZALDELIA_TD_CHUYENDOI")]
     public void ConvertCoords() => Run("ZALDELIA_TD_CHUYENDOI", d =>
     {
@@ -184,7 +184,7 @@ public class SurveyCommands
     [CommandMethod("ZALDELIA_TD_ZOOMLO")] public void ZoomDrift() => Run("ZALDELIA_TD_ZOOMLO", DriftService.Zoom);
     [CommandMethod("ZALDELIA_TD_METLO")] public void Report() => Run("ZALDELIA_TD_METLO", DriftService.Report);
     [CommandMethod("ZALDELIA_TD_CHOHUONG")] public void Direction() => Run("ZALDELIA_TD_CHOHUONG", d => { C.Refresh(d); DirectionService.Run(d); });
-    /// <summary>Đấu tren/dưới (bài 11).</summary>
+    /// <summary>Đấu tren/dưới.</summary>
     [CommandMethod("ZALDELIA_TD_DINHHUONG")] public void Orient() => Run("ZALDELIA_TD_DINHHUONG", d => { C.Refresh(d); OrientService.Run(d); });
     [CommandMethod("ZALDELIA_TD_CHUYENCAO")] public void HeightDown() => Run("ZALDELIA_TD_CHUYENCAO", d => { C.Refresh(d); HeightTransferService.Run(d); });
     // ---------------------------------------------------------- trắc dọc
@@ -196,21 +196,21 @@ public class SurveyCommands
     [CommandMethod("ZALDELIA_TD_TRACDOCEXCEL")] public void LongProfileExcel() => Run("ZALDELIA_TD_TRACDOCEXCEL", LongProfileService.Excel);
     [CommandMethod("ZALDELIA_TD_DINHRAY")] public void RailProfileRun() => Run("ZALDELIA_TD_DINHRAY", RailProfileService.Command);
 
-    // ---------------------------------------------------------- mỏ (bài 8)
+    // ---------------------------------------------------------- mỏ
 
     [CommandMethod("ZALDELIA_TD_CAMMOC")] public void StakeOut() => Run("ZALDELIA_TD_CAMMOC", d => { C.Refresh(d); OpenPitSurveyService.Stake(d); });
     [CommandMethod("ZALDELIA_TD_KHOANNO")] public void BlastPattern() => Run("ZALDELIA_TD_KHOANNO", d => { C.Refresh(d); OpenPitSurveyService.Blast(d); });
     [CommandMethod("ZALDELIA_TD_QUANTRAC")] public void Monitoring() => Run("ZALDELIA_TD_QUANTRAC", d => { C.Refresh(d); OpenPitSurveyService.Monitor(d); });
     [CommandMethod("ZALDELIA_TD_DAMMAY")] public void PointCloud() => Run("ZALDELIA_TD_DAMMAY", CloudService.Import);
     [CommandMethod("ZALDELIA_TD_MATCATSCAN")] public void ScanSections() => Run("ZALDELIA_TD_MATCATSCAN", CloudService.Sections);
-    // ---------------------------------------------------------- bản đồ (bài 15)
+    // ---------------------------------------------------------- bản đồ
     [CommandMethod("ZALDELIA_TD_MANHBANDO")] public void MapSheetsCmd() => Run("ZALDELIA_TD_MANHBANDO", MapService.Sheets);
     [CommandMethod("ZALDELIA_TD_KYHIEU")] public void MapSymbolsCmd() => Run("ZALDELIA_TD_KYHIEU", MapService.Symbols);
     // ---------------------------------------------------------- mã điểm (2026-05-26)
 
     [CommandMethod("ZALDELIA_TD_VEMA")] public void DrawByCode() => Run("ZALDELIA_TD_VEMA", d =>
     {
-        // Nguồn mặc định là TEP, không phải bản vẽ (bug #22).
+        // Nguồn mặc định là TEP, không phải bản vẽ.
         var n = Features.Survey.UI.CodeDrawDialog.Show(d, "TEP", new System.Collections.Generic.List<Logic.CodedInput>());
         if (n > 0) { C.Status = $"Đã vẽ theo mã {n} đối tượng."; d.Editor.WriteMessage("\n[ZALDELIA] " + C.Status + "\n"); }
     });
@@ -223,7 +223,7 @@ public class SurveyCommands
     // ---------------------------------------------------------- bình sai
 
     /// <summary>Hồ sơ mới nhất trong bản vẽ — toàn bộ lệnh bình sai (BINHSAI/THUYCHUAN/DUONGCHUYEN/VELUOI)
-    /// dùng CHUNG MỘT hồ sơ: số đo nhập ở đâu cũng xuất hiện ở đó (bài 17, 2026-05-24).</summary>
+    /// dùng CHUNG MỘT hồ sơ: số đo nhập ở đâu cũng xuất hiện ở đó.</summary>
     static Logic.AdjProject Latest(AppDoc d, string newName = "Hồ sơ 1") =>
         SurveyStore.ListAdjust(d.Database).OrderByDescending(p => p.Saved).FirstOrDefault() ?? new Logic.AdjProject { Name = newName };
 
@@ -237,12 +237,12 @@ public class SurveyCommands
     /// <summary>Binh sai mp: toạ độ mốc = sổ đo + trị đo, mọi số liệu nằm trong bản vẽ.</summary>
     [CommandMethod("ZALDELIA_TD_BINHSAI")] public void Adjust() => Run("ZALDELIA_TD_BINHSAI",
         d => OpenAdjust(d, Features.Survey.UI.AdjustDialog.Page.Points));
-    /// <summary>Đường chuyền (bài 20.2, 2026-05-24).</summary>
+    /// <summary>Đường chuyền.</summary>
     [CommandMethod("ZALDELIA_TD_DUONGCHUYEN")] public void Traverse() => Run("ZALDELIA_TD_DUONGCHUYEN",
         d => OpenAdjust(d, Features.Survey.UI.AdjustDialog.Page.Sequence));
     [CommandMethod("ZALDELIA_TD_THUYCHUAN")] public void Leveling() => Run("ZALDELIA_TD_THUYCHUAN", d => OpenAdjust(d, Features.Survey.UI.AdjustDialog.Page.Heights));
 
-    /// <summary>Nhap so lieu binh sai o file rieng roi dua vao (bai 28 yeu cau b).</summary>
+    /// <summary>Nhap so lieu binh sai o file rieng roi dua vao.</summary>
     [CommandMethod("ZALDELIA_TD_NHAPBS")] public void ImportAdjust() => Run("ZALDELIA_TD_NHAPBS", d =>
     {
         // Three input kinds are routed by extension. Any extension other than .thgbs or .xlsx,
@@ -306,7 +306,7 @@ public class SurveyCommands
         OpenAdjust(d, Features.Survey.UI.AdjustDialog.Page.Points, p);
     });
 
-    /// <summary>Mở nguồn đo của điểm được chọn (bài 7, 2026-05-26).</summary>
+    /// <summary>Mở nguồn đo của điểm được chọn.</summary>
     [CommandMethod("ZALDELIA_TD_NGUONDO", CommandFlags.UsePickSet)] public void SourceCmd() => Run("ZALDELIA_TD_NGUONDO", d =>
     {
         ObjectId? sel = null;
@@ -412,9 +412,9 @@ public class SurveyCommands
             + ". Điểm không dời; muốn đưa về đúng số đo → ZALDELIA_TD_TINHLAIDO.\n");
     });
 
-    // ---------------------------------------------------------- bài 27
+    // ---------------------------------------------------------- hạn sai
 
-    /// <summary>Bảng hạn sai (bài 27.3, 2026-05-24).</summary>
+    /// <summary>Bảng hạn sai.</summary>
     [CommandMethod("ZALDELIA_TD_HANSAI")] public void Tolerances() => Run("ZALDELIA_TD_HANSAI", _ =>
     {
         // Works from stored tolerances only and does not touch the document.
