@@ -172,8 +172,8 @@ public static class DemoTerrain
             var near = grid.Nearest(new DemoPoint("", p.East, p.North, p.Z, ""), 8);
             return near.Count < 4 || Math.Abs(p.Z - Median(near)) <= 15;
         }
-        var klept = pts.Where(Grid).ToList();
-        var klines = new List<List<(double, double, double)>>();
+        var keptPoints = pts.Where(Grid).ToList();
+        var keptLines = new List<List<(double, double, double)>>();
         foreach (var line in lines)
         {
             var seg = new List<(double, double, double)>();
@@ -185,16 +185,16 @@ public static class DemoTerrain
                     seg.Add(v);
                 else
                 {
-                    if (seg.Count >= 2) klines.Add(seg);
+                    if (seg.Count >= 2) keptLines.Add(seg);
                     // A failed step closes the piece and starts a new one at this vertex; a vertex
                     // that does not fit starts an empty piece. Pieces with fewer than two vertices
                     // are discarded.
                     seg = Grid(new DemoPoint("", v.Item1, v.Item2, v.Item3, "")) ? [v] : [];
                 }
             }
-            if (seg.Count >= 2) klines.Add(seg);
+            if (seg.Count >= 2) keptLines.Add(seg);
         }
-        return (klept, klines);
+        return (keptPoints, keptLines);
 
         bool Step((double, double, double) a, (double, double, double) b)
         {

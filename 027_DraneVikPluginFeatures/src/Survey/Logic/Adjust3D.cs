@@ -345,7 +345,7 @@ public static class Adjust3D
 
         // ── Số hiệu chỉnh, W chuẩn hoá, số dư thừa riêng, sai số thô nhỏ nhất phát hiện được
         // và ảnh hưởng lớn nhất của nó lên toạ độ/độ cao.
-        var ois = new (double v, double w, bool used, double ru, double sg, double mab, string eb)[obs.Count];
+        var obsInfo = new (double v, double w, bool used, double redundancy, double mdb, double external, string externalPoint)[obs.Count];
         // For each observation xv = Q·aᵀ. From it follow the residual cofactor qll = 1/w − a·Q·aᵀ,
         // the redundancy number pl = qll·w, and the minimal detectable bias ru = 4.13·σ/√pl.
         // Observations with pl ≤ 1e-4 are not testable and get NaN.
@@ -371,21 +371,21 @@ public static class Adjust3D
                     if (!(ab <= mab)) { mab = ab; eb = names[p]; }
                 }
             // The tuple holds the residual v = −l and the normalised w statistic v/(sigma0·√qll).
-            // It also holds the testable flag, the redundancy number clamped at 0 in the ru slot,
-            // and the detectable bias in the sg slot.
-            ois[i] = (-l, red > 0 && pl > 1e-4 ? -l / (sigma0 * Math.Sqrt(qll)) : 0, red > 0 && pl > 1e-4, Math.Max(pl, 0), ru, mab, eb);
+            // It also holds the testable flag, the redundancy number clamped at 0 and the
+            // detectable bias.
+            obsInfo[i] = (-l, red > 0 && pl > 1e-4 ? -l / (sigma0 * Math.Sqrt(qll)) : 0, red > 0 && pl > 1e-4, Math.Max(pl, 0), ru, mab, eb);
         }
         // When the global test fails and m0 exceeds 2.5·sigma0, w values are divided by the robust
         // scale 1.4826·median|w|, never below 1. Example: |w| of 1, 2 and 4 gives median 2 and
         // scale 2.97, so w = 6 becomes 2.02 and is no longer above 3.29.
-        var absW = ois.Where(t => t.used).Select(t => Math.Abs(t.w)).OrderBy(t => t).ToList();
+        var absW = obsInfo.Where(t => t.used).Select(t => Math.Abs(t.w)).OrderBy(t => t).ToList();
         if (res.GlobalTest == false && res.M0 > 2.5 * sigma0 && absW.Count >= 3)
             res.WScale = Math.Max(1.0, 1.4826 * (absW.Count % 2 == 1
                 ? absW[absW.Count / 2] : (absW[absW.Count / 2 - 1] + absW[absW.Count / 2]) / 2));
         for (int i = 0; i < obs.Count; i++)
         {
             var o = obs[i];
-            var (v, w, used, ru, sg, mab, eb) = ois[i];
+            var (v, w, used, redundancy, mdb, external, externalPoint) = obsInfo[i];
             double ww = w / res.WScale;
             // The adjusted value is the observed one plus the residual converted back from
             // arcseconds or millimetres.
@@ -393,7 +393,7 @@ public static class Adjust3D
                 ? Angle.Norm360(o.Value + v / 3600) : o.Value + v / 1000;
             // An observation is suspect only if it is testable and its scaled |w| exceeds 3.29.
             res.Obs.Add(new AdjObsResult(o.Kind, o.Label, o.Value, orig, v, ww,
-                used && Math.Abs(ww) > 3.29, used, ru, rows2[i].Sig, sg, mab, eb));
+                used && Math.Abs(ww) > 3.29, used, redundancy, rows2[i].Sig, mdb, external, externalPoint));
         }
 
         // ── Sai số trung phương cạnh theo toạ độ mặt bằng sau bình sai

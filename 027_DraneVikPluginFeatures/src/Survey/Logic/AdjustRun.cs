@@ -142,21 +142,21 @@ public static class AdjustRun
             {
                 // Limit from the grade, or the fallback: 4 angles give 60 × 2 = 120, and zero
                 // angles give 60 because Max keeps the factor at 1.
-                double halMist = o.PlanGrade?.FBetaLimit(traverse.AngleCount)
+                double fBetaLimit = o.PlanGrade?.FBetaLimit(traverse.AngleCount)
                                  ?? FBetaFallback * Math.Sqrt(Math.Max(traverse.AngleCount, 1));
                 var kindAlt = p.AngleKind == AngleKind.Right ? AngleKind.Left : AngleKind.Right;
                 // The other convention is tried only when the chosen one exceeds the limit, and it
                 // is suggested only when its own f_β stays within that same limit.
-                if (Math.Abs(traverse.FBeta) > halMist)
+                if (Math.Abs(traverse.FBeta) > fBetaLimit)
                 {
                     var altFb = TraverseApprox.TryRun(Fed(kindAlt), out var altNote, cs, hCours);
                     if (altFb != null && !double.IsNaN(altFb.FBeta)
-                        && Math.Abs(altFb.FBeta) <= halMist)
+                        && Math.Abs(altFb.FBeta) <= fBetaLimit)
                     {
                         o.SuggestAngleKind = kindAlt;
                         o.Warnings.Add(
                             $"Có vẻ là {(kindAlt == AngleKind.Right ? "góc phải" : "góc trái")} — đổi? " +
-                            $"Với kiểu góc đang chọn f_β = {traverse.FBeta:0.0}\" vượt hạn ±{halMist:0.0}\"; " +
+                            $"Với kiểu góc đang chọn f_β = {traverse.FBeta:0.0}\" vượt hạn ±{fBetaLimit:0.0}\"; " +
                             $"nếu là {(kindAlt == AngleKind.Right ? "góc phải" : "góc trái")} thì " +
                             $"f_β = {altFb.FBeta:0.0}\" (đạt). Đổi ở thẻ Thiết lập → Kiểu góc rồi bấm Tính.");
                     }

@@ -81,10 +81,10 @@ namespace DraneVik.Plugin.Features.Survey.Logic
         {
             // Uses Inverse of the same VN-2000 to WGS-84 transformation, so both directions rely
             // on one parameter set and one Convention.
-            GeoPoint wsg = Ecef.ToGeo(Datum7.Vn2000ToWgs84(Convention).Inverse(Ecef.FromGeo(g)));
+            GeoPoint vn2000 = Ecef.ToGeo(Datum7.Vn2000ToWgs84(Convention).Inverse(Ecef.FromGeo(g)));
             // The elevation returned is the H left after the inverse shift, not a height measured
             // on the grid.
-            return (Projection.Forward(wsg.B, wsg.L), wsg.H);
+            return (Projection.Forward(vn2000.B, vn2000.L), vn2000.H);
         }
 
         /// <summary>Chuyển (E, N) <b>của hệ này</b> sang hệ múi <b>khác</b> qua tọa độ địa lý

@@ -384,12 +384,12 @@ public sealed class RailProfileDialog : System.Windows.Window
         s.CheckRail = _checkRail.IsChecked == true;
         // A bad entry is reported and replaced by the range minimum, e.g. "abc" for the minimum
         // rail grade stores 0.
-        s.RailMin = Fak(_railMin, "Độ dốc ray nhỏ nhất", 0, 100, err);
-        s.RailMax = Fak(_railMax, "Độ dốc ray lớn nhất", 0, 200, err);
+        s.RailMin = NumberInRange(_railMin, "Độ dốc ray nhỏ nhất", 0, 100, err);
+        s.RailMax = NumberInRange(_railMax, "Độ dốc ray lớn nhất", 0, 200, err);
         // The order of the rail limits is enforced only while the rail check is on.
         if (s.CheckRail && s.RailMax < s.RailMin) err.Add("Độ dốc ray lớn nhất phải ≥ nhỏ nhất.");
         s.DrainFlow = _flow.SelectedIndex switch { 1 => 1, 2 => -1, _ => 0 };
-        s.DrainMin = Fak(_drainMin, "Độ dốc cống tối thiểu", 0, 100, err);
+        s.DrainMin = NumberInRange(_drainMin, "Độ dốc cống tối thiểu", 0, 100, err);
         t.RowRail = _rows["Rail"].IsChecked == true;
         t.RowDrain = _rows["Drain"].IsChecked == true;
         t.RowFloor = _rows["Floor"].IsChecked == true;
@@ -402,18 +402,18 @@ public sealed class RailProfileDialog : System.Windows.Window
         t.RowName = _rows["Name"].IsChecked == true;
         t.RowNote = _rows["Note"].IsChecked == true;
         t.Arrows = _arrows.IsChecked == true;
-        t.HScale = Fak(_hScale, "Tỉ lệ ngang", 50, 50000, err);
-        t.VScale = Fak(_vScale, "Tỉ lệ đứng", 5, 50000, err);
-        t.TextMm = Fak(_textMm, "Chữ tên hàng", 0.5, 20, err);
-        t.ValueMm = Fak(_valueMm, "Chữ số liệu", 0.5, 20, err);
-        t.TitleMm = Fak(_titleMm, "Chữ tiêu đề", 0.5, 50, err);
-        t.RowMm = Fak(_rowMm, "Cao hàng", 3, 100, err);
-        t.LabelMm = Fak(_labelMm, "Rộng cột tên", 10, 300, err);
-        t.GridStep = Fak(_gridStep, "Bước lưới cao độ", 0, 500, err);
-        t.TickStep = Fak(_tickStep, "Bước thước lý trình", 1, 1000, err);
+        t.HScale = NumberInRange(_hScale, "Tỉ lệ ngang", 50, 50000, err);
+        t.VScale = NumberInRange(_vScale, "Tỉ lệ đứng", 5, 50000, err);
+        t.TextMm = NumberInRange(_textMm, "Chữ tên hàng", 0.5, 20, err);
+        t.ValueMm = NumberInRange(_valueMm, "Chữ số liệu", 0.5, 20, err);
+        t.TitleMm = NumberInRange(_titleMm, "Chữ tiêu đề", 0.5, 50, err);
+        t.RowMm = NumberInRange(_rowMm, "Cao hàng", 3, 100, err);
+        t.LabelMm = NumberInRange(_labelMm, "Rộng cột tên", 10, 300, err);
+        t.GridStep = NumberInRange(_gridStep, "Bước lưới cao độ", 0, 500, err);
+        t.TickStep = NumberInRange(_tickStep, "Bước thước lý trình", 1, 1000, err);
         // An empty font entry falls back to isocp.shx.
         t.NumberFont = _numFont.Text.Trim().Length > 0 ? _numFont.Text.Trim() : "isocp.shx";
-        t.NumberWidth = Fak(_numWidth, "Hệ số rộng font số liệu", 0.3, 2, err);
+        t.NumberWidth = NumberInRange(_numWidth, "Hệ số rộng font số liệu", 0.3, 2, err);
 
         // An empty box clears the design; a non-numeric entry adds an error and leaves the earlier
         // DesignStart in place.
@@ -440,7 +440,7 @@ public sealed class RailProfileDialog : System.Windows.Window
     /// an in-range value. For example, "20" for the horizontal scale (50–50000) adds an error and
     /// returns 50. The bounds in the message are formatted with the current culture.
     /// </summary>
-    private static double Fak(TextBox t, string what, double min, double max, List<string> err)
+    private static double NumberInRange(TextBox t, string what, double min, double max, List<string> err)
     {
         if (DialogKit.Num(t, out double v) && v >= min && v <= max) return v;
         err.Add(string.Format("{0} phải là số trong khoảng {1} – {2}.", what, min, max));

@@ -281,16 +281,16 @@ public static class PatternMaker
         // split corners can make the result longer than the input.
         if (n < 2 || Math.Abs(d) < 1e-12) return pts.ToList();
         int m = closed ? n : n - 1;                              // số cạnh
-        (double x, double y) elm(int i) { var a = pts[i]; var b = pts[(i + 1) % n]; double dx = b.Item1 - a.Item1, dy = b.Item2 - a.Item2; double q = Math.Sqrt(dx * dx + dy * dy); return q < 1e-12 ? (0, 0) : (-dy / q, dx / q); }
+        (double x, double y) edgeNormal(int i) { var a = pts[i]; var b = pts[(i + 1) % n]; double dx = b.Item1 - a.Item1, dy = b.Item2 - a.Item2; double q = Math.Sqrt(dx * dx + dy * dy); return q < 1e-12 ? (0, 0) : (-dy / q, dx / q); }
         for (int i = 0; i < n; i++)
         {
             bool hasPrev = closed || i > 0, hasNext = closed || i < n - 1;
             var p = pts[i];
-            if (!hasPrev) { var nn = elm(i); res.Add((p.Item1 + nn.x * d, p.Item2 + nn.y * d)); continue; }
-            if (!hasNext) { var np = elm((i - 1 + n) % n); res.Add((p.Item1 + np.x * d, p.Item2 + np.y * d)); continue; }
+            if (!hasPrev) { var nn = edgeNormal(i); res.Add((p.Item1 + nn.x * d, p.Item2 + nn.y * d)); continue; }
+            if (!hasNext) { var np = edgeNormal((i - 1 + n) % n); res.Add((p.Item1 + np.x * d, p.Item2 + np.y * d)); continue; }
             // h is the normal of the edge entering point i and u that of the edge leaving it; in a
             // closed ring, point 0 takes edge m − 1 as its incoming edge.
-            var h = elm((i - 1 + m) % m); var u = elm(i % m);
+            var h = edgeNormal((i - 1 + m) % m); var u = edgeNormal(i % m);
             double sx = h.x + u.x, sy = h.y + u.y, q2 = Math.Sqrt(sx * sx + sy * sy), dot = h.x * u.x + h.y * u.y;
             // When the normals nearly cancel (dot < −0.8, a turn sharper than about 143°), a mitre
             // would reach far out, so the corner gets one point on each edge's offset.

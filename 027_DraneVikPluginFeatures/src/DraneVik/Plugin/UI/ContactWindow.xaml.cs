@@ -152,7 +152,7 @@ namespace DraneVik.Plugin.UI
             };
             body.SetResourceReference(FrameworkElement.StyleProperty, "Zaldelia.Hint");
 
-            var yell = new Button
+            var feedback = new Button
             {
                 Content = "Gửi góp ý",
                 MinWidth = 100,
@@ -161,7 +161,7 @@ namespace DraneVik.Plugin.UI
             // The dialog is closed first, and the command is sent only after 400ms from a one-shot
             // timer. The timer stops itself on its first tick, so the command is sent exactly once
             // per click.
-            yell.Click += (_, _) =>
+            feedback.Click += (_, _) =>
             {
                 Close();
                 // Gửi command VỀ dòng lệnh (sau khi cửa sổ đóng) thay vì gọi
@@ -185,7 +185,7 @@ namespace DraneVik.Plugin.UI
                 HorizontalAlignment = HorizontalAlignment.Right,
                 Margin = new Thickness(20, 12, 20, 16),
             };
-            buttons.Children.Add(yell);
+            buttons.Children.Add(feedback);
             buttons.Children.Add(close);
 
             var root = new StackPanel();
