@@ -2,7 +2,7 @@
  * Solves the plan coordinates, heights and direction-set orientations of new points as one
  * weighted least-squares system, then reports precision and blunder statistics. Run calls the
  * separate plan and levelling adjustments only to get starting values and already-reduced
- * distances and azimuths. It turns every active measurement into an O record and numbers the
+ * distances and azimuths. It turns every active measurement into an Ob record and numbers the
  * unknowns. Gauss–Newton passes then rebuild numeric Jacobian rows through JacRows, which perturbs
  * the shared State in place and reads it back through compute, ZCalc and robsSigma. After
  * convergence, the inverted normal matrix gives point ellipses, height errors, residual tests,
@@ -52,7 +52,7 @@ public static class Adjust3D
     /// Height and the corrected slope distance for Zenith. Sigma is left 0 where robsSigma derives
     /// the precision itself.
     /// </summary>
-    private sealed record O(ObsKind Kind, string P1, string P2, string P3, double Value, double Sigma,
+    private sealed record Ob(ObsKind Kind, string P1, string P2, string P3, double Value, double Sigma,
                             string Label, int Group = -1, double HI = 0.0, double HT = 0.0, double LenKm = 0.0);
 
     /// <summary>
@@ -126,7 +126,7 @@ public static class Adjust3D
         // Error of measuring instrument and target height, also in metres.
         double sh = proj.MHeightMm / 1000.0;
 
-        var obs = new List<O>();
+        var obs = new List<Ob>();
         // Angles enter with the a priori angle sigma; centring is added later in robsSigma.
         foreach (var a in proj.Angles.Where(a => !a.Off))
             obs.Add(new(ObsKind.Angle, NormKey(a.Back), NormKey(a.At), NormKey(a.Fore), proj.LeftAngle(a), sigma0,
@@ -444,7 +444,7 @@ public static class Adjust3D
         }
         // The value each observation predicts from state s, in degrees for angular kinds and
         // metres for lengths.
-        double compute(O o, State s) => o.Kind switch
+        double compute(Ob o, State s) => o.Kind switch
         {
             ObsKind.Angle => Angle.Norm360(
                 SurveyMath.Azimuth(s.Pos[o.P2], s.Pos[o.P3]) - SurveyMath.Azimuth(s.Pos[o.P2], s.Pos[o.P1])),
@@ -455,7 +455,7 @@ public static class Adjust3D
             // Cạnh nghiêng / góc thiên đỉnh: d = D/m, Δ = H₂ + v − H₁ − i − (1−k)d²/(2R)
             _ => ZCalc(o, s),
         };
-        double ZCalc(O o, State s)
+        double ZCalc(Ob o, State s)
         {
             // The grid distance divided by the scale gives the horizontal distance. The height
             // difference along the sight subtracts the curvature and refraction term: for 1000 m
@@ -465,7 +465,7 @@ public static class Adjust3D
             double dh = s.H[o.P2] + o.HT - s.H[o.P1] - o.HI - (1 - k) * dhh * dhh / (2 * R);
             return o.Kind == ObsKind.SlopeDistance ? Math.Sqrt(dhh * dhh + dh * dh) : Angle.ToDeg(Math.Atan2(dhh, dh));
         }
-        double robsSigma(O o, State s)
+        double robsSigma(Ob o, State s)
         {
             // Distances are floored at 1 mm, so the centring terms never divide by zero.
             double dist(string a, string b) => Math.Max(SurveyMath.Distance(s.Pos[a], s.Pos[b]), 0.001);
@@ -569,12 +569,12 @@ public static class Adjust3D
     }
 
     // Hiệu số theo đơn vị nhỏ: giây cho góc (đưa về ±180°), mm cho chiều dài.
-    private static double Misclosure(O o, double calc) => IsAngular(o.Kind) ? Angle.Norm180(o.Value - calc) * 3600
+    private static double Misclosure(Ob o, double calc) => IsAngular(o.Kind) ? Angle.Norm180(o.Value - calc) * 3600
         : (o.Value - calc) * 1000;
     /// <summary>
     /// This wraps like Misclosure, so numeric derivatives that cross 0°/360° stay small: 359°59′59″
     /// minus 0°0′1″ gives −2″.
     /// </summary>
-    private static double Difference(O o, double a, double b) => IsAngular(o.Kind) ? Angle.Norm180(a - b) * 3600
+    private static double Difference(Ob o, double a, double b) => IsAngular(o.Kind) ? Angle.Norm180(a - b) * 3600
         : (a - b) * 1000;
 }
