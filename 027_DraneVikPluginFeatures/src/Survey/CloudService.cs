@@ -79,7 +79,7 @@ public static class CloudService
         if (r.Status != PromptStatus.OK) return null;
         using var tr = doc.Database.TransactionManager.StartOpenCloseTransaction();
         var list = new List<AxisVertex>();
-        var ent = (DBObject)tr.GetObject(r.ObjectId, OpenMode.ForRead);
+        var ent = tr.GetObject(r.ObjectId, OpenMode.ForRead);
         if (ent is Polyline pl)
             for (int i = 0; i < pl.NumberOfVertices; i++)
             {

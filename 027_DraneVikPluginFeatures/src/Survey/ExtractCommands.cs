@@ -239,7 +239,7 @@ public class ExtractCommands
         bool Fails(List<ObjectId> s)
         {
             try { using (db.Wblock(new ObjectIdCollection(s.ToArray()), Point3d.Origin)) { return false; } }
-            catch (Autodesk.AutoCAD.Runtime.Exception ex) when ((int)ex.ErrorStatus == 303) { return true; }
+            catch (Autodesk.AutoCAD.Runtime.Exception ex) when ((int)ex.ErrorStatus == ProxyCloneError) { return true; }
         }
         bool Bisect(List<ObjectId> s)
         {

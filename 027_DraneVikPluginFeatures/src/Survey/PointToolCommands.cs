@@ -344,7 +344,7 @@ public class PointToolCommands
             // so every new point uses the same definition.
             var def = CosPointBlock.Ensure(db, tr, z.Decimals);
             CosAutoUpdater.KnownDefinition(db, def);
-            ((DBObject)block).UpgradeOpen();
+            block.UpgradeOpen();
             // Numbering continues after the existing serials. If Next returns 8, serial starts at
             // 7 and the pre-increment below gives the first new point prefix + "8".
             var serial = prefix.Length > 0 ? SerialNumbers.Next(serials, prefix) - 1 : 0;

@@ -77,8 +77,7 @@ public static class ThinService
             });
         });
         // Non-destructive copy: Hide returns ByText as 0, and only the text count is replaced.
-        r = r with { ByText = byText };
-        return r;
+        return r with { ByText = byText };
     }
 
     /// <summary>Lọc theo MÃ KHẢO SÁT — cặp với <see cref="Run"/> (khoảng thưa): keepListed = true giữ các mã

@@ -397,7 +397,7 @@ internal static class RegionToolService
             {
                 // A region has no vertex list, so its bounding box serves as Ring for label
                 // placement only. Area and perimeter still come from the region itself.
-                var bb = ((Entity)region).GeometricExtents;
+                var bb = region.GeometricExtents;
                 return new AreaItem
                 {
                     Area = region.Area,

@@ -126,10 +126,10 @@ public static class RailProfile
             foreach (var s in res.Of(RailLine.Drain))
             {
                 // With flow +1, a drain falling 2‰ along the chainage has grade −2 and along +2.
-                // Below −0.05 is reversed and up to GradeEps is flat. Only then is a positive
+                // Below −GradeEps is reversed and up to GradeEps is flat. Only then is a positive
                 // DrainMin applied, so DrainMin 3 flags along 2.
                 double along = -s.Grade * res.Flow;          // ‰ theo chiều nước chảy
-                if (along < -0.05)
+                if (along < -GradeEps)
                     Flag(res, s, $"cống dốc ngược {Fmt(Math.Abs(s.Grade))}‰ — nước không chảy về " +
                                  $"{(res.Flow > 0 ? "cọc cuối" : "cọc đầu")}");
                 else if (along <= GradeEps)

@@ -104,7 +104,7 @@ public static class AreaFramePresets
         var item = new AreaFramePreset
         {
             Name = name,
-            Settings = (AreaFrameSettings)s.Clone(),
+            Settings = s.Clone(),
         };
         // A preset with the same name is replaced at its old position; a new name goes to the end.
         var at = list.FindIndex(p => p.Name == name);

@@ -99,7 +99,7 @@ namespace DraneVik.Plugin.Features.Utilities.Logic
             double sw = a.StartWidth, ew = a.EndWidth;
             // Width runs linearly by index; sub-segment k goes from W(k) to W(k+1), so
             // neighbouring pieces meet at the same width.
-            double W(int k) { return sw + (ew - sw) * k / (double)n; }
+            double W(int k) { return sw + (ew - sw) * k / n; }
 
             double ex = b.X - a.X, ey = b.Y - a.Y;
             double chord = Math.Sqrt(ex * ex + ey * ey);
