@@ -126,15 +126,15 @@ public static class AdjustRun
         {
             // Adjusted heights keyed by name, or null when there is no height result; ToDictionary
             // needs the names to be distinct ignoring case.
-            var hCours = o.Height?.Points.ToDictionary(x => x.Name, x => x.H, StringComparer.OrdinalIgnoreCase);
+            var adjustedHeights = o.Height?.Points.ToDictionary(x => x.Name, x => x.H, StringComparer.OrdinalIgnoreCase);
             if (!is3d)
             {
-                try { o.Plan = PlanAdjust.Run(p, cs, hCours); }
+                try { o.Plan = PlanAdjust.Run(p, cs, adjustedHeights); }
                 catch (ArgumentException ex) { o.PlanError = ex.Message; }
             }
             // Bước 2: bình sai gần đúng đường chuyền — luôn chạy để so.
             // Nếu f_β của kiểu góc đang chọn vượt hạn thì thử kiểu còn lại; đạt hạn thì gợi ý đổi.
-            var traverse = TraverseApprox.TryRun(Fed(p.AngleKind), out var trNote, cs, hCours);
+            var traverse = TraverseApprox.TryRun(Fed(p.AngleKind), out var trNote, cs, adjustedHeights);
             o.Traverse = traverse;
             o.TraverseNote = trNote;
             if (traverse != null && !double.IsNaN(traverse.FBeta)
@@ -149,7 +149,7 @@ public static class AdjustRun
                 // is suggested only when its own f_β stays within that same limit.
                 if (Math.Abs(traverse.FBeta) > fBetaLimit)
                 {
-                    var altFb = TraverseApprox.TryRun(Fed(kindAlt), out var altNote, cs, hCours);
+                    var altFb = TraverseApprox.TryRun(Fed(kindAlt), out var altNote, cs, adjustedHeights);
                     if (altFb != null && !double.IsNaN(altFb.FBeta)
                         && Math.Abs(altFb.FBeta) <= fBetaLimit)
                     {

@@ -18,7 +18,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
-using AutodesktApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using DraneVik.Plugin.Core;
 using Polyfills;
 
@@ -172,7 +172,7 @@ public sealed class GuideWindow : Window
         {
             _open = new GuideWindow();
             // Modeless: AutoCAD vẫn nhận lệnh trong lúc tra hướng dẫn.
-            AutodesktApp.ShowModelessWindow(_open);
+            AcadApp.ShowModelessWindow(_open);
         }
         else _open.Activate();
         if (topic == null) return;
