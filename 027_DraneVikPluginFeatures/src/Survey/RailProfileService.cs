@@ -396,21 +396,21 @@ public static class RailProfileService
         int q = lastRow + 2;
         // Appends one note line in column A at row q and advances q; notes start one blank row
         // below the table.
-        void eq(string t, bool bold = false) { ws.Cell(q, 1).Value = t; if (bold) ws.Cell(q, 1).Style.Font.Bold = true; q++; }
-        eq("CĂN CỨ TÍNH VÀ THIẾT LẬP KIỂM TRA", true);
-        eq("• Khoảng cách lẻ: l = Lý trình(i) − Lý trình(i−1) (m).");
-        eq("• Độ dốc đoạn: i = (H(i) − H(i−1)) / l × 1000 (‰); dương = lên theo chiều lý trình. Cọc thiếu số liệu: đoạn nối 2 cọc có số liệu gần nhất.");
-        if (res.HasDesign) eq("• Thiết kế đỉnh ray: H_TK = H_TK đầu + Σ i_TK × l / 1000; " +
+        void addNote(string t, bool bold = false) { ws.Cell(q, 1).Value = t; if (bold) ws.Cell(q, 1).Style.Font.Bold = true; q++; }
+        addNote("CĂN CỨ TÍNH VÀ THIẾT LẬP KIỂM TRA", true);
+        addNote("• Khoảng cách lẻ: l = Lý trình(i) − Lý trình(i−1) (m).");
+        addNote("• Độ dốc đoạn: i = (H(i) − H(i−1)) / l × 1000 (‰); dương = lên theo chiều lý trình. Cọc thiếu số liệu: đoạn nối 2 cọc có số liệu gần nhất.");
+        if (res.HasDesign) addNote("• Thiết kế đỉnh ray: H_TK = H_TK đầu + Σ i_TK × l / 1000; " +
                              "H_TK đầu = " + (p.DesignStart is { } ds ? ds.ToString("0.000", Inv) : null) +
                              $" m, i_TK = {(p.DesignGrades.Trim().Length > 0 ? p.DesignGrades.Trim() : "0")} ‰ (theo lý trình).");
-        if (res.HasDesign) eq("• Nâng (+) / hạ (−) ray = (H_TK − H_ray) × 1000 (mm): dương = phải nâng ray lên, âm = phải hạ ray xuống.");
-        eq("• " + RailProfile.Basis(p.Settings, res.Flow));
-        eq("• Ngưỡng độ dốc ray là thiết lập của người lập (mặc định đề xuất 3‰ – 5‰ cho lò vận tải đường ray) — đối chiếu hộ chiếu / thiết kế được duyệt của đường lò.");
-        eq($"• Kết quả: {sta.Count} cọc, dài {res.Length.ToString("0.000", Inv)} m; {res.BadRail} đoạn ray, {res.BadDrain} đoạn cống vi phạm (ô tô đỏ).");
+        if (res.HasDesign) addNote("• Nâng (+) / hạ (−) ray = (H_TK − H_ray) × 1000 (mm): dương = phải nâng ray lên, âm = phải hạ ray xuống.");
+        addNote("• " + RailProfile.Basis(p.Settings, res.Flow));
+        addNote("• Ngưỡng độ dốc ray là thiết lập của người lập (mặc định đề xuất 3‰ – 5‰ cho lò vận tải đường ray) — đối chiếu hộ chiếu / thiết kế được duyệt của đường lò.");
+        addNote($"• Kết quả: {sta.Count} cọc, dài {res.Length.ToString("0.000", Inv)} m; {res.BadRail} đoạn ray, {res.BadDrain} đoạn cống vi phạm (ô tô đỏ).");
         if (res.Issues.Count > 0)
         {
-            q++; eq("Cần xem lại:", true);
-            foreach (string s in res.Issues) eq("  " + s);
+            q++; addNote("Cần xem lại:", true);
+            foreach (string s in res.Issues) addNote("  " + s);
         }
         // Widths are fitted to the header and data rows only, so the long note lines under the
         // table do not widen column A; minimum widths are applied afterwards.

@@ -93,8 +93,8 @@ public static class AdjustRun
         // Trị đo dốc → trị đo ngang cho các bước sau; Adjust3D dùng hồ sơ gốc.
         {
             // src keeps the slope observations for Adjust3D. The variable p is replaced by the
-            // reduced copy, which every later step reads, including Fed, because Fed captures the
-            // variable.
+            // reduced copy, which every later step reads, including TraverseInput, because
+            // TraverseInput captures the variable.
             var src = p;
             p = p.WithSlopesReduced();
             // is3d needs the ThreeD flag and at least one slope that is not off; Plan and Height
@@ -134,7 +134,7 @@ public static class AdjustRun
             }
             // Bước 2: bình sai gần đúng đường chuyền — luôn chạy để so.
             // Nếu f_β của kiểu góc đang chọn vượt hạn thì thử kiểu còn lại; đạt hạn thì gợi ý đổi.
-            var traverse = TraverseApprox.TryRun(Fed(p.AngleKind), out var trNote, cs, adjustedHeights);
+            var traverse = TraverseApprox.TryRun(TraverseInput(p.AngleKind), out var trNote, cs, adjustedHeights);
             o.Traverse = traverse;
             o.TraverseNote = trNote;
             if (traverse != null && !double.IsNaN(traverse.FBeta)
@@ -149,7 +149,7 @@ public static class AdjustRun
                 // is suggested only when its own f_β stays within that same limit.
                 if (Math.Abs(traverse.FBeta) > fBetaLimit)
                 {
-                    var altFb = TraverseApprox.TryRun(Fed(kindAlt), out var altNote, cs, adjustedHeights);
+                    var altFb = TraverseApprox.TryRun(TraverseInput(kindAlt), out var altNote, cs, adjustedHeights);
                     if (altFb != null && !double.IsNaN(altFb.FBeta)
                         && Math.Abs(altFb.FBeta) <= fBetaLimit)
                     {
@@ -197,7 +197,7 @@ public static class AdjustRun
         // Input cho bình sai gần đúng đường chuyền: có kết quả lưới chặt thì dùng cạnh rút gọn và
         // phương vị lưới với hệ số chiếu 1; góc phải đổi sang góc trái; thêm góc suy từ hướng đo.
         // <kind> = kiểu góc dùng để tính thử.
-        AdjProject Fed(AngleKind kind)
+        AdjProject TraverseInput(AngleKind kind)
         {
             // Each call starts from p.Clone() and overrides the fields below; it runs a second
             // time when the other angle kind is tried.
