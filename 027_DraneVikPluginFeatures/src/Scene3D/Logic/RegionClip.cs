@@ -317,8 +317,8 @@ public static class RegionClip
         {
             // parts[0] starts at pts[0], which is also the last point of cur, so its first point
             // is skipped to avoid a duplicate vertex.
-            var first_ = parts[0];
-            cur.AddRange(first_.Skip(1));
+            var firstPart = parts[0];
+            cur.AddRange(firstPart.Skip(1));
             parts.RemoveAt(0);
         }
         return parts;

@@ -179,8 +179,7 @@ public static class Adjust3D
                 // Every kind except Height needs plan coordinates, and Height, Zenith and
                 // SlopeDistance also need heights, so slope pairs must pass both checks.
                 bool plane = o.Kind is not ObsKind.Height;
-                var kdo = o.Kind;
-                bool hgt = kdo is ObsKind.Height or ObsKind.Zenith or ObsKind.SlopeDistance;
+                bool hgt = o.Kind is ObsKind.Height or ObsKind.Zenith or ObsKind.SlopeDistance;
                 if (plane && !gPlan.ContainsKey(n))
                     throw new ArgumentException($"Điểm {names.GetValueOrDefault(n, n)} chưa có toạ độ gần đúng.");
                 if (hgt && !gHeight.ContainsKey(n))
