@@ -1,5 +1,5 @@
 // Stand-in for the outside triangulation library "CDT" (not served): the value types its callers use.
-// Own code, written from the calls in the AutoCAD add-in (OpenPit/Logic/TinBuilder.2.cs,
+// Own code, written from the calls in the AutoCAD add-in (OpenPit/Logic/TinBuilder.cs,
 // Scene3D/Logic/RingTriangulator.cs).
 using System;
 

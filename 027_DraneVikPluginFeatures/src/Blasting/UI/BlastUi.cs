@@ -133,7 +133,7 @@ internal static class BlastUi
     /// </summary>
     public static string ExportExcel(Window owner, BlastSite s, string what)
     {
-        var path = Td4Kit.SaveFile(owner, "Xuất Excel — " + what, $"{s.Name} - {what}.xlsx", "Excel (*.xlsx)|*.xlsx");
+        var path = SurveyDialogKit.SaveFile(owner, "Xuất Excel — " + what, $"{s.Name} - {what}.xlsx", "Excel (*.xlsx)|*.xlsx");
         if (path == null) return "";
         List<BlastTable> tables = what switch
         {

@@ -96,7 +96,7 @@ public sealed class AreaSymbolDialog : Window
 		};
 		bar.Children.Add(GridKit.Btn("Vẽ lại vùng đã có…", () => Done(CartoAction.Redraw)));
 		bar.Children.Add(GridKit.Btn("Đổi sang kiểu này…", () => Done(CartoAction.Restyle)));
-		bar.Children.Add(Td4Kit.Primary("Chọn vùng và vẽ…", () => Done(CartoAction.Apply)));
+		bar.Children.Add(SurveyDialogKit.Primary("Chọn vùng và vẽ…", () => Done(CartoAction.Apply)));
 		bar.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
 		root.Children.Add(bar);
 		Content = root;

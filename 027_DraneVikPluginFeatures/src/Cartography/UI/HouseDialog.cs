@@ -65,7 +65,7 @@ public sealed class HouseDialog : Window
 		bar.Children.Add(GridKit.Btn("Thống kê nhà…", () => Done(CartoAction.Stats)));
 		bar.Children.Add(GridKit.Btn("Đổi loại nhà đã vẽ…", () => Done(CartoAction.Restyle)));
 		bar.Children.Add(GridKit.Btn("Bấm các góc…", () => Done(CartoAction.Corners)));
-		bar.Children.Add(Td4Kit.Primary("Chọn polyline nhà…", () => Done(CartoAction.Apply)));
+		bar.Children.Add(SurveyDialogKit.Primary("Chọn polyline nhà…", () => Done(CartoAction.Apply)));
 		bar.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
 		root.Children.Add(bar);
 		Content = root;

@@ -89,7 +89,7 @@ public sealed class LineSymbolDialog : Window
 		};
 		bar.Children.Add(GridKit.Btn("Vẽ lại ký hiệu đã có…", () => Done(CartoAction.Redraw)));
 		bar.Children.Add(GridKit.Btn("Đổi sang kiểu này…", () => Done(CartoAction.Restyle)));
-		bar.Children.Add(Td4Kit.Primary("Vẽ lên đường chọn…", () => Done(CartoAction.Apply)));
+		bar.Children.Add(SurveyDialogKit.Primary("Vẽ lên đường chọn…", () => Done(CartoAction.Apply)));
 		// IsCancel closes the dialog with a non-true result, so Show returns null.
 		bar.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
 		root.Children.Add(bar);

@@ -139,7 +139,7 @@ public sealed class MifImportDialog : Window
     private void ExportMap()
     {
         if (ReadMap() is not { } m) return;
-        var path = Td4Kit.SaveFile(this, "Xuất bảng đổi kiểu MIF", "Bang doi kieu MIF.json", "JSON (*.json)|*.json");
+        var path = SurveyDialogKit.SaveFile(this, "Xuất bảng đổi kiểu MIF", "Bang doi kieu MIF.json", "JSON (*.json)|*.json");
         if (path == null) return;
         try { File.WriteAllText(path, JsonSerializer.Serialize(m, new JsonSerializerOptions { WriteIndented = true })); _status.Text = "Đã xuất " + path; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không ghi được tệp: " + ex.Message; }

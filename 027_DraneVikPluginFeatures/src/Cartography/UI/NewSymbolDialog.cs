@@ -334,7 +334,7 @@ public sealed class SymbolLibraryDialog : Window
             _status.Text = "Chưa chọn ký hiệu nào.";
             return;
         }
-        var path = Td4Kit.SaveFile(this, "Xuất gói ký hiệu", "Ky hieu ZALDELIA.thgkh.json",
+        var path = SurveyDialogKit.SaveFile(this, "Xuất gói ký hiệu", "Ky hieu ZALDELIA.thgkh.json",
             "Gói ký hiệu ZALDELIA (*.thgkh.json)|*.thgkh.json|JSON (*.json)|*.json");
         if (path == null)
         {

@@ -172,7 +172,7 @@ public sealed class BoreholeDialog : Window
 
     private void ExportExcel()
     {
-        var path = Td4Kit.SaveFile(this, "Xuất bảng lỗ khoan (mẫu Excel)", "Lo khoan.xlsx", "Excel (*.xlsx)|*.xlsx");
+        var path = SurveyDialogKit.SaveFile(this, "Xuất bảng lỗ khoan (mẫu Excel)", "Lo khoan.xlsx", "Excel (*.xlsx)|*.xlsx");
         if (path != null) Run(() => { GeologyService.WriteBoreholeExcel(path, _p.Holes); _status.Text = "Đã xuất " + path; });
     }
 
@@ -186,7 +186,7 @@ public sealed class BoreholeDialog : Window
 
     private void Report()
     {
-        var path = Td4Kit.SaveFile(this, "Báo cáo Excel lỗ khoan", "Bao cao lo khoan.xlsx", "Excel (*.xlsx)|*.xlsx");
+        var path = SurveyDialogKit.SaveFile(this, "Báo cáo Excel lỗ khoan", "Bao cao lo khoan.xlsx", "Excel (*.xlsx)|*.xlsx");
         if (path != null) Run(() => { Read(); GeologyService.WriteExcel(path, _p, _rocks); _status.Text = "Đã xuất " + path; });
     }
 

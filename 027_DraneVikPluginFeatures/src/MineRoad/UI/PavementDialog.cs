@@ -130,9 +130,9 @@ public sealed class PavementDialog : Window
             ("Bóc rộng thêm ngoài chân / đỉnh taluy mỗi bên (m)", _sExt)));
         panel.Children.Add(DialogKit.Hint("Phạm vi bóc: giữa 2 điểm chạm taluy của trắc ngang (+ rộng thêm). Đào / đắp nền tính từ mặt đất sau khi bóc; khối lượng bóc ghi riêng trong bảng đào đắp và Excel."));
 
-        var (root, bottom, status) = Td4Kit.Foot(this, "dm.tracngang");
+        var (root, bottom, status) = SurveyDialogKit.Foot(this, "dm.tracngang");
         _status = status;
-        bottom.Children.Add(Td4Kit.Primary("Ghi", Ok));
+        bottom.Children.Add(SurveyDialogKit.Primary("Ghi", Ok));
         bottom.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         panel.Children.Add(root);
         Content = panel;

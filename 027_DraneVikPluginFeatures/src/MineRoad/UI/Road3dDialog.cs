@@ -64,9 +64,9 @@ public sealed class Road3dDialog : Window
             ("Bước rải mặt cắt 3D (m)", _step)));
         panel.Children.Add(DialogKit.Hint("Taluy 3D tính chạm bề mặt nền đã chọn (vd đường chạy trên mặt tầng kế hoạch: taluy chạm mặt tầng). Trắc dọc, trắc ngang và bảng đào đắp theo cọc vẫn tính theo địa hình của tuyến (thẻ Địa hình). Sửa tuyến sau này thì phần 3D tự vẽ lại."));
 
-        var (root, bottom, status) = Td4Kit.Foot(this, "dm.3d");
+        var (root, bottom, status) = SurveyDialogKit.Foot(this, "dm.3d");
         _status = status;
-        bottom.Children.Add(Td4Kit.Primary("Vẽ 3D", Ok));
+        bottom.Children.Add(SurveyDialogKit.Primary("Vẽ 3D", Ok));
         bottom.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         panel.Children.Add(root);
         Content = panel;

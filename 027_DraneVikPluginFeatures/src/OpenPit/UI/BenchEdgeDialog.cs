@@ -1,7 +1,7 @@
 /*
  * Shows a modal WPF window for bench-edge planning settings, prefilled from a caller-owned
  * BenchEdgeOptions object and a separate TaluyOptions value. The constructor builds the form with
- * the DialogKit and Td4Kit helpers, then loads every control from the options. A TextChanged
+ * the DialogKit and SurveyDialogKit helpers, then loads every control from the options. A TextChanged
  * handler on the period field keeps the surface name tracking the period until the user types
  * their own name. Show runs the window modally, and Ok checks all input on a fresh
  * BenchEdgeOptions before copying it into the caller's object. Nothing is written on cancel or on
@@ -96,7 +96,7 @@ public sealed class BenchEdgeDialog : Window
     };
     readonly TextBox _textH = new() { Width = 60, Margin = new Thickness(8, 0, 0, 0) };
     /// <summary>
-    /// This is assigned in the constructor from the footer that Td4Kit.Foot returns. Ok writes its
+    /// This is assigned in the constructor from the footer that SurveyDialogKit.Foot returns. Ok writes its
     /// error messages here.
     /// </summary>
     readonly TextBlock _status;
@@ -186,9 +186,9 @@ public sealed class BenchEdgeDialog : Window
         labelRow.Children.Add(_textH);
         panel.Children.Add(labelRow);
 
-        var (foot, actions, status) = Td4Kit.Foot(this, "lt.thietke");
+        var (foot, actions, status) = SurveyDialogKit.Foot(this, "lt.thietke");
         _status = status;
-        actions.Children.Add(Td4Kit.Primary("Vẽ và dựng bề mặt", Ok));
+        actions.Children.Add(SurveyDialogKit.Primary("Vẽ và dựng bề mặt", Ok));
         actions.Children.Add(new Button
         {
             Content = "Hủy", IsCancel = true, Padding = new Thickness(16, 6, 16, 6),

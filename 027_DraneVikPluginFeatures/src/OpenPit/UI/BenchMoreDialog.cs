@@ -132,9 +132,9 @@ public sealed class BenchMoreDialog : Window
 
         // The status text block returned here is where Ok reports every input and validation
         // error.
-        var (foot, bar, status) = Td4Kit.Foot(this, "lt.thietke");
+        var (foot, bar, status) = SurveyDialogKit.Foot(this, "lt.thietke");
         _status = status;
-        bar.Children.Add(Td4Kit.Primary("OK", Ok));
+        bar.Children.Add(SurveyDialogKit.Primary("OK", Ok));
         // IsCancel closes the window on Esc or a click without touching _src, and _ok stays false.
         bar.Children.Add(new Button { Content = "Hủy", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         root.Children.Add(foot);

@@ -174,9 +174,9 @@ namespace DraneVik.Plugin.Features.OpenPit.UI
 
             // The footer supplies a panel for the buttons and the status TextBlock that Ok writes
             // every rejection message into. Ok is passed as the primary button's action.
-            var (foot, extra, status) = Td4Kit.Foot(this, "lt.thietke");
+            var (foot, extra, status) = SurveyDialogKit.Foot(this, "lt.thietke");
             _status = status;
-            extra.Children.Add(Td4Kit.Primary("Dựng tầng", Ok));
+            extra.Children.Add(SurveyDialogKit.Primary("Dựng tầng", Ok));
             extra.Children.Add(new Button
             {
                 Content = "Hủy",

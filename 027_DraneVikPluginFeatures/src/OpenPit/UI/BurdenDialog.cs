@@ -150,7 +150,7 @@ public sealed class BurdenDialog : Window
     private void Excel()
     {
         if (Evaluate() is not var (input, res)) return;
-        var path = Td4Kit.SaveFile(this, "Xuất Excel kiểm đường cản", $"Kiem W {_p.Name}.xlsx", "Excel (*.xlsx)|*.xlsx");
+        var path = SurveyDialogKit.SaveFile(this, "Xuất Excel kiểm đường cản", $"Kiem W {_p.Name}.xlsx", "Excel (*.xlsx)|*.xlsx");
         if (path == null) return;
         SheetWriter.WriteExcel(path, $"KIỂM ĐƯỜNG CẢN W · {_p.Name.ToUpperInvariant()} · NGÀY {DateTime.Today:dd.MM.yyyy}",
             _p.Basis, BurdenService.Sheet(_p, input, res), VolumeCheckService.LoadSigners());

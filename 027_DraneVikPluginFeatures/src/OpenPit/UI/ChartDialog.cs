@@ -50,7 +50,7 @@ public sealed class ChartDialog : Window
         Margin = new(0, 4, 0, 0),
     };
     /// <summary>
-    /// Assigned from the footer that Td4Kit.Foot builds, before Load runs, because Sync writes to
+    /// Assigned from the footer that SurveyDialogKit.Foot builds, before Load runs, because Sync writes to
     /// it.
     /// </summary>
     readonly TextBlock _status;
@@ -118,9 +118,9 @@ public sealed class ChartDialog : Window
 
         // The footer must exist before Load(s) at the end of the constructor, since Sync sets
         // _status.Text.
-        var (footer, right, status) = Td4Kit.Foot(this, "lt.bieudo");
+        var (footer, right, status) = SurveyDialogKit.Foot(this, "lt.bieudo");
         _status = status;
-        right.Children.Add(Td4Kit.Primary("Vẽ", Ok));
+        right.Children.Add(SurveyDialogKit.Primary("Vẽ", Ok));
         var reset = new Button { Content = "Mặc định", Padding = new Thickness(12, 6, 12, 6), Margin = new(0, 0, 8, 0) };
         // Reset replaces only the layout fields with defaults; the chart kind and the surface, set
         // and source choices stay as they are.

@@ -20,7 +20,7 @@ namespace DraneVik.Plugin.Features.OpenPit.UI;
 public sealed class CosSettingsDialog : Window
 {
     /// <summary>
-    /// Comes from the shared footer built by Td4Kit.Foot; Save writes its validation messages here
+    /// Comes from the shared footer built by SurveyDialogKit.Foot; Save writes its validation messages here
     /// instead of closing the window.
     /// </summary>
     private readonly TextBlock _status;
@@ -134,9 +134,9 @@ public sealed class CosSettingsDialog : Window
         grid.Columns.Add(new DataGridTextColumn { Header = "LAYER", Binding = new System.Windows.Data.Binding(nameof(LayerRow.Name)), IsReadOnly = true, Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
         grid.Columns.Add(new DataGridTextColumn { Header = "NGUỒN", Binding = new System.Windows.Data.Binding(nameof(LayerRow.Info)), IsReadOnly = true, Width = 170 });
 
-        var (foot, actions, status) = Td4Kit.Foot(this, "lt.diemcos");
+        var (foot, actions, status) = SurveyDialogKit.Foot(this, "lt.diemcos");
         _status = status!;
-        actions.Children.Add(Td4Kit.Primary("Lưu", Save));
+        actions.Children.Add(SurveyDialogKit.Primary("Lưu", Save));
         actions.Children.Add(new Button
         {
             Content = "Hủy", IsCancel = true,

@@ -111,9 +111,9 @@ namespace DraneVik.Plugin.Features.OpenPit.UI
 
             // The footer's TextBlock becomes _status, the one place every parse, validation and
             // file message is written.
-            var (bottom, actions, status) = Td4Kit.Foot(this, "lt.khoiluong");
+            var (bottom, actions, status) = SurveyDialogKit.Foot(this, "lt.khoiluong");
             _status = status;
-            actions.Children.Add(Td4Kit.Primary("OK", Ok));
+            actions.Children.Add(SurveyDialogKit.Primary("OK", Ok));
             // IsCancel lets Esc or this button close the modal window without a true result, so
             // Show returns null.
             actions.Children.Add(new Button { Content = "Hủy", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });

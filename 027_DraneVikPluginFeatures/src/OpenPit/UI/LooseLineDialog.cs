@@ -104,11 +104,11 @@ public sealed class LooseLineDialog : Window
         p.Children.Add(DialogKit.Form(200, ("Tên (trống = tự đánh số)", GridKit.Wrap(_name, DialogKit.Label("   theo cách đặt tên của hệ"))) ));
         p.Children.Add(_repeat);
 
-        var (foot, right, status) = Td4Kit.Foot(this, "lt.matcat");
+        var (foot, right, status) = SurveyDialogKit.Foot(this, "lt.matcat");
         _status = status; _status.Text = r.Status;
         // Setting DialogResult closes the modal window; when Collect fails the window stays open
         // and the errors appear in the status line.
-        right.Children.Add(Td4Kit.Primary("Thêm tuyến", () => { if (Collect()) { _ok = true; DialogResult = true; } }));
+        right.Children.Add(SurveyDialogKit.Primary("Thêm tuyến", () => { if (Collect()) { _ok = true; DialogResult = true; } }));
         right.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         p.Children.Add(foot);
         Content = p;

@@ -80,7 +80,7 @@ public sealed class PeriodDialog : Window
         top.Children.Add(GridKit.Wrap(DialogKit.Label("Tên kỳ "), _name,
             DialogKit.Label("   Ngày "), _date,
             DialogKit.Label("   Lần tính gần nhất: " + (lastPair.Length > 0 ? lastPair : "chưa có") + "  ")));
-        top.Children.Add(GridKit.Wrap(Td4Kit.Primary("Lưu lần tính gần nhất thành kỳ",
+        top.Children.Add(GridKit.Wrap(SurveyDialogKit.Primary("Lưu lần tính gần nhất thành kỳ",
             SaveLast)));
 
         DataGrid grid = new()
@@ -121,12 +121,12 @@ public sealed class PeriodDialog : Window
 
         // The status block from the footer replaces the field's initial value, so validation
         // messages from SaveLast and Pick appear in the footer.
-        var (footer, actions, status) = Td4Kit.Foot(this, "lt.kytinh");
+        var (footer, actions, status) = SurveyDialogKit.Foot(this, "lt.kytinh");
         _status = status;
         actions.Children.Add(GridKit.Btn("Xóa kỳ đã chọn", () => Pick(PeriodAction.Delete, 1)));
         actions.Children.Add(GridKit.Btn("Mở lại thông số…", () => Pick(PeriodAction.Reopen, 1, exactlyOne: true)));
         actions.Children.Add(GridKit.Btn("Vẽ vùng tính", () => Pick(PeriodAction.DrawAreas, 1)));
-        actions.Children.Add(Td4Kit.Primary("Chèn bảng tổng hợp", () => Pick(PeriodAction.InsertTable, 1)));
+        actions.Children.Add(SurveyDialogKit.Primary("Chèn bảng tổng hợp", () => Pick(PeriodAction.InsertTable, 1)));
         actions.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
 
         // The grid is added last so that the DockPanel fills the space between the top panel and

@@ -148,7 +148,7 @@ public sealed class SectionManagerDialog : Window
 
         // The footer's hint text block becomes the status line, so the status text passed in shows
         // there.
-        var (foot, right, hint) = Td4Kit.Foot(this, "lt.matcat");
+        var (foot, right, hint) = SurveyDialogKit.Foot(this, "lt.matcat");
         _status = hint;
         _status.Text = status;
         right.Children.Add(GridKit.Btn("Hướng dẫn", () => Finish(ManagerAction.Guide)));
@@ -164,7 +164,7 @@ public sealed class SectionManagerDialog : Window
         DockPanel.SetDock(lh, Dock.Top);
         left.Children.Add(lh);
         var add = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-        add.Children.Add(Td4Kit.Primary("＋ Hệ theo trục…", () => Finish(ManagerAction.NewAxis)));
+        add.Children.Add(SurveyDialogKit.Primary("＋ Hệ theo trục…", () => Finish(ManagerAction.NewAxis)));
         add.Children.Add(GridKit.Btn("＋ Tuyến lẻ…", () => Finish(ManagerAction.NewLoose)));
         // Rename and delete go through NeedSet because they act on the selected set; the two
         // create buttons stay enabled even in an empty drawing.
@@ -248,7 +248,7 @@ public sealed class SectionManagerDialog : Window
         paramsTab.Children.Add(DialogKit.Section("THÔNG SỐ HỆ"));
         paramsTab.Children.Add(_params);
         var pacts = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
-        pacts.Children.Add(NeedSet(Td4Kit.Primary("Sửa thông số / dựng lại tuyến…", () => Finish(ManagerAction.EditSet))));
+        pacts.Children.Add(NeedSet(SurveyDialogKit.Primary("Sửa thông số / dựng lại tuyến…", () => Finish(ManagerAction.EditSet))));
         paramsTab.Children.Add(pacts);
         paramsTab.Children.Add(DialogKit.Hint("Hệ theo trục: đổi khoảng cách, bề rộng, lý trình, cách đặt tên rồi dựng lại — tuyến cùng tên giữ kế hoạch vẽ trên mặt cắt, mặt cắt vẽ lại tại chỗ cũ. Kéo sửa polyline trục trên bình đồ rồi dựng lại thì tuyến đi theo trục mới. Nhóm tuyến lẻ: đổi tên nhóm, cách đặt tên tuyến mới, tỷ lệ."));
         _tabs.Items.Add(new TabItem { Header = "Thông số hệ", Content = paramsTab });
@@ -257,7 +257,7 @@ public sealed class SectionManagerDialog : Window
         sectTab.Children.Add(DialogKit.Section("MẶT CẮT & KHỐI LƯỢNG"));
         sectTab.Children.Add(_summary);
         var sacts = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
-        sacts.Children.Add(NeedSet(Td4Kit.Primary("Vẽ mặt cắt…", () => Finish(ManagerAction.DrawSections))));
+        sacts.Children.Add(NeedSet(SurveyDialogKit.Primary("Vẽ mặt cắt…", () => Finish(ManagerAction.DrawSections))));
         sacts.Children.Add(NeedSet(GridKit.Btn("Cập nhật MC đã cũ", () => Finish(ManagerAction.UpdateStale))));
         sacts.Children.Add(NeedSet(GridKit.Btn("Phóng tới mặt cắt", () => Finish(ManagerAction.ZoomSections))));
         sacts.Children.Add(NeedSet(GridKit.Btn("Bảng tham số MC", () => Finish(ManagerAction.ParamTable))));

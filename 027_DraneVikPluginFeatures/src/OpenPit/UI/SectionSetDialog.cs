@@ -12,7 +12,7 @@ using System.Windows.Controls;
 using DraneVik.Plugin.Features.Survey.UI;
 using static DraneVik.Plugin.Features.Survey.UI.DialogKit;
 using static DraneVik.Plugin.Features.Survey.UI.GridKit;
-using static DraneVik.Plugin.Features.Survey.UI.Td4Kit;
+using static DraneVik.Plugin.Features.Survey.UI.SurveyDialogKit;
 using DraneVik.Plugin.Features.OpenPit.Logic;
 
 namespace DraneVik.Plugin.Features.OpenPit.UI;

@@ -136,10 +136,10 @@ public sealed class SlopeArrowDialog : Window
         panel.Children.Add(_legend);
         panel.Children.Add(_boundary);
 
-        var (foot, bar, status) = Td4Kit.Foot(this, "lt.huongdoc");
+        var (foot, bar, status) = SurveyDialogKit.Foot(this, "lt.huongdoc");
         _status = status;
         // Draw and Clear both go through Ok; passing true skips all parsing and validation.
-        bar.Children.Add(Td4Kit.Primary("Vẽ", () => Ok(false)));
+        bar.Children.Add(SurveyDialogKit.Primary("Vẽ", () => Ok(false)));
         var clear = new Button
         {
             Content = "Xóa mũi tên của bề mặt", Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(0, 0, 8, 0),

@@ -67,9 +67,9 @@ public sealed class SlopeClassDialog : Window
         root.Children.Add(_legend);
         // Foot returns the footer container, the button row and the status text; buttons appear in
         // the order they are added to the row.
-        var (foot, row, status) = Td4Kit.Foot(this, "lt.bematkh33");
+        var (foot, row, status) = SurveyDialogKit.Foot(this, "lt.bematkh33");
         _status = status;
-        row.Children.Add(Td4Kit.Primary("Tô", () => Ok(clear: false)));
+        row.Children.Add(SurveyDialogKit.Primary("Tô", () => Ok(clear: false)));
         var clear = new Button
         {
             Content = "Xóa tô của bề mặt",

@@ -16,7 +16,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace DraneVik.Plugin.Features.OpenPit.UI;
 
 /// <summary>
-/// Thiết lập ký hiệu taluy răng lược — sườn dùng chung Td4Kit/DialogKit (theme + chân
+/// Thiết lập ký hiệu taluy răng lược — sườn dùng chung SurveyDialogKit/DialogKit (theme + chân
 /// trang thiết kế).
 /// </summary>
 public sealed class TaluyDialog : Window
@@ -107,11 +107,11 @@ public sealed class TaluyDialog : Window
             + " (trung vị khoảng cách mép – chân gần nhất). Cặp xa hơn không ghép."));
         panel.Children.Add(_batchFixed);
 
-        // Td4Kit.Foot returns the footer, its right-hand button panel and a status text block. The
+        // SurveyDialogKit.Foot returns the footer, its right-hand button panel and a status text block. The
         // status block is kept so that Ok can show parse and validation errors in it.
-        var (foot, right, status) = Td4Kit.Foot(this, "lt.thietke");
+        var (foot, right, status) = SurveyDialogKit.Foot(this, "lt.thietke");
         _status = status;
-        right.Children.Add(Td4Kit.Primary("OK", Ok));
+        right.Children.Add(SurveyDialogKit.Primary("OK", Ok));
         var reset = new Button
         {
             Content = "Mặc định", Padding = new Thickness(12, 6, 12, 6),

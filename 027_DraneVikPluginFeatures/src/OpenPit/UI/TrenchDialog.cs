@@ -170,9 +170,9 @@ public sealed class TrenchDialog : Window
         labelsRow.Children.Add(_textH);
         root.Children.Add(labelsRow);
 
-        var (footer, actions, status) = Td4Kit.Foot(this, "lt.thietke");
+        var (footer, actions, status) = SurveyDialogKit.Foot(this, "lt.thietke");
         _status = status;
-        actions.Children.Add(Td4Kit.Primary("Vẽ hào và dựng bề mặt", Ok));
+        actions.Children.Add(SurveyDialogKit.Primary("Vẽ hào và dựng bề mặt", Ok));
         actions.Children.Add(new Button { Content = "Hủy", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         root.Children.Add(footer);
 

@@ -134,7 +134,7 @@ public sealed class Scene3DDialog : Window
         var foot = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
         foot.Children.Add(GridKit.Btn("Hướng dẫn", () => Finish(Scene3DAction.Guide)));
         foot.Children.Add(GridKit.Btn("Xem trước", () => Finish(Scene3DAction.Preview)));
-        foot.Children.Add(Td4Kit.Primary("Xuất", () => Finish(Scene3DAction.Export)));
+        foot.Children.Add(SurveyDialogKit.Primary("Xuất", () => Finish(Scene3DAction.Export)));
         foot.Children.Add(GridKit.Btn("Đóng", () => Finish(Scene3DAction.Close)));
         var panel = new StackPanel { Margin = new Thickness(12) };
         panel.Children.Add(_tabs);

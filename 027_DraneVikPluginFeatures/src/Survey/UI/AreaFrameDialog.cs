@@ -66,10 +66,10 @@ public sealed class AreaFrameDialog : Window
             ("Ghi toạ độ trên viền", _labels)));
         body.Children.Add(_round);
 
-        var (footer, right, status) = Td4Kit.Foot(this, "td.khungxien");
+        var (footer, right, status) = SurveyDialogKit.Foot(this, "td.khungxien");
         _status = status;
         right.Children.Add(GridKit.Btn("Mặc định", Defaults));
-        right.Children.Add(Td4Kit.Primary("Chọn vùng và tạo", () => { if (Collect()) { Create = true; DialogResult = true; } }));
+        right.Children.Add(SurveyDialogKit.Primary("Chọn vùng và tạo", () => { if (Collect()) { Create = true; DialogResult = true; } }));
         right.Children.Add(GridKit.Btn("Lưu", () => { if (Collect()) DialogResult = true; }));
         right.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         Content = new StackPanel { Margin = new Thickness(12), Children = { body, footer } };

@@ -308,7 +308,7 @@ public sealed class AreaFrameWindow : Window
         bar.Children.Add(GridKit.Btn("Phóng tới", () => Finish(AreaFrameAction.Zoom, true)));
         bar.Children.Add(GridKit.Btn("Mở Layout", () => Finish(AreaFrameAction.OpenLayout, true)));
         bar.Children.Add(GridKit.Btn("Nạp thông số của khung", LoadFromFrame));
-        bar.Children.Add(Td4Kit.Primary("Áp thông số đang nhập cho khung", () => Finish(AreaFrameAction.Apply, true)));
+        bar.Children.Add(SurveyDialogKit.Primary("Áp thông số đang nhập cho khung", () => Finish(AreaFrameAction.Apply, true)));
         bar.Children.Add(GridKit.Btn("Đổi tên", () => Finish(AreaFrameAction.Rename, true)));
         bar.Children.Add(GridKit.Btn("Xóa", () => Finish(AreaFrameAction.Delete, true)));
         bar.Children.Add(GridKit.Btn("In PDF…", () => Finish(AreaFrameAction.PrintPdf, true)));
@@ -384,13 +384,13 @@ public sealed class AreaFrameWindow : Window
         presets.Children.Add(GridKit.Btn("Xuất…", ExportPresets));
         presets.Children.Add(GridKit.Btn("Nhập…", ImportPresets));
 
-        var (foot, buttons, status) = Td4Kit.Foot(this, "td.khungxien");
+        var (foot, buttons, status) = SurveyDialogKit.Foot(this, "td.khungxien");
         _status = status;
         _status.Text = _st.Status;
         // Footer actions pass needFrame false, so they work with no frame selected.
         buttons.Children.Add(GridKit.Btn("Hướng dẫn", () => Finish(AreaFrameAction.Guide, false)));
         buttons.Children.Add(GridKit.Btn("Lưu", () => Finish(AreaFrameAction.Save, false)));
-        buttons.Children.Add(Td4Kit.Primary("Chọn vùng và tạo", () => Finish(AreaFrameAction.Create, false)));
+        buttons.Children.Add(SurveyDialogKit.Primary("Chọn vùng và tạo", () => Finish(AreaFrameAction.Create, false)));
         // IsCancel closes the window without Finish, so _action and _st stay unchanged.
         buttons.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new(16, 6, 16, 6) });
 

@@ -124,14 +124,14 @@ public sealed class BlastDialog : Window
             ("LỆCH SÂU (m)", nameof(DevRow.DDepth), 0)));
         tabs.Items.Add(new TabItem { Header = "So lỗ thực tế", Content = d });
 
-        var (foot, bar, s) = Td4Kit.Foot(this, "td.khoanno");
+        var (foot, bar, s) = SurveyDialogKit.Foot(this, "td.khoanno");
         _status = s;
         bar.Children.Add(GridKit.Btn("Tính", () => Compute()));
         bar.Children.Add(GridKit.Btn("Vẽ lỗ khoan", DrawHoles));
         bar.Children.Add(GridKit.Btn("Xuất Excel…", Excel));
         bar.Children.Add(GridKit.Btn("Tệp cho GNSS…", Csv));
         bar.Children.Add(GridKit.Btn("Chèn bảng vào bản vẽ", () => { if (Compute()) Done(BlastAction.Insert); }));
-        bar.Children.Add(Td4Kit.Primary("Lưu và đóng", () => { if (Collect()) Done(BlastAction.Close); }));
+        bar.Children.Add(SurveyDialogKit.Primary("Lưu và đóng", () => { if (Collect()) Done(BlastAction.Close); }));
         bar.Children.Add(new Button { Content = "Hủy", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         DockPanel.SetDock(root, Dock.Top);
         DockPanel.SetDock(foot, Dock.Bottom);
@@ -229,7 +229,7 @@ public sealed class BlastDialog : Window
     void Excel()
     {
         // Nothing is written unless Compute succeeds and the user picks a path.
-        if (!Compute() || Td4Kit.SaveFile(this, "Xuất bảng lỗ khoan", "Bai no " + _p.Name, "Excel (*.xlsx)|*.xlsx") is not { } path) return;
+        if (!Compute() || SurveyDialogKit.SaveFile(this, "Xuất bảng lỗ khoan", "Bai no " + _p.Name, "Excel (*.xlsx)|*.xlsx") is not { } path) return;
         try
         {
             SheetWriter.WriteExcel(path, $"MẠNG LỖ KHOAN NỔ MÌN · NGÀY {DateTime.Today:dd.MM.yyyy}",
@@ -240,10 +240,10 @@ public sealed class BlastDialog : Window
     }
     void Csv()
     {
-        if (!Compute() || Td4Kit.SaveFile(this, "Tệp lỗ khoan cho GNSS", "Lo khoan " + _p.Name, "CSV (*.csv)|*.csv") is not { } path) return;
+        if (!Compute() || SurveyDialogKit.SaveFile(this, "Tệp lỗ khoan cho GNSS", "Lo khoan " + _p.Name, "CSV (*.csv)|*.csv") is not { } path) return;
         // Each hole is written with its name, position, collar elevation (possibly null) and the
         // fixed code "LN".
-        try { Td4Kit.WriteCsv(path, _list.Select(h => (h.Name, h.Pos, h.CollarZ, "LN"))); _status.Text = "Đã lưu " + path; }
+        try { SurveyDialogKit.WriteCsv(path, _list.Select(h => (h.Name, h.Pos, h.CollarZ, "LN"))); _status.Text = "Đã lưu " + path; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không lưu được: " + ex.Message; }
     }
 

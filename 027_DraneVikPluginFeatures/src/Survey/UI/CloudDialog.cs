@@ -103,11 +103,11 @@ public sealed class CloudDialog : Window
             GridKit.Btn("Chọn ranh giới (polyline)…", () => { if (Collect()) Done(CloudAction.PickBoundary); }),
             GridKit.Btn("Bỏ ranh giới", () => { s.Boundary = new(); Result = null; _info.Text = "Đã bỏ ranh giới."; })));
         source.Children.Add(_info);
-        var (undo, foot, status) = Td4Kit.Foot(this, "td.dammay");
+        var (undo, foot, status) = SurveyDialogKit.Foot(this, "td.dammay");
         _status = status;
         foot.Children.Add(GridKit.Btn("Xử lý", () => Process()));
         foot.Children.Add(GridKit.Btn("Ghi tệp XYZ…", WriteXyz));
-        foot.Children.Add(Td4Kit.Primary("Đưa vào bản vẽ + tạo bề mặt", () => { if (Process()) Done(CloudAction.ToDrawing); }));
+        foot.Children.Add(SurveyDialogKit.Primary("Đưa vào bản vẽ + tạo bề mặt", () => { if (Process()) Done(CloudAction.ToDrawing); }));
         foot.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
 
         var panel = new StackPanel { Margin = new Thickness(12) };
@@ -226,7 +226,7 @@ public sealed class CloudDialog : Window
     private void WriteXyz()
     {
         if (Result == null && !Process()) return;   // ghi từ kết quả vừa xử lý — không thưa/lọc lại lần hai
-        var path = Td4Kit.SaveFile(this, "Ghi tệp XYZ", _s.Name, "XYZ (*.xyz)|*.xyz|TXT (*.txt)|*.txt");
+        var path = SurveyDialogKit.SaveFile(this, "Ghi tệp XYZ", _s.Name, "XYZ (*.xyz)|*.xyz|TXT (*.txt)|*.txt");
         if (path == null) return;
         try
         {

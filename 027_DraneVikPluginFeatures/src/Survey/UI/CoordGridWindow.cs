@@ -189,7 +189,7 @@ public sealed class CoordGridWindow : Window
         // List actions pass needGrid true, so Finish refuses them until a row is selected.
         bar.Children.Add(GridKit.Btn("Phóng tới", () => Finish(CoordGridAction.Zoom, true)));
         bar.Children.Add(GridKit.Btn("Nạp thông số", LoadFromGrid));
-        bar.Children.Add(Td4Kit.Primary("Vẽ lại với thông số đang nhập", () => Finish(CoordGridAction.Redraw, true)));
+        bar.Children.Add(SurveyDialogKit.Primary("Vẽ lại với thông số đang nhập", () => Finish(CoordGridAction.Redraw, true)));
         bar.Children.Add(GridKit.Btn("Xóa", () => Finish(CoordGridAction.Delete, true)));
         DockPanel.SetDock(bar, Dock.Bottom);
         right.Children.Add(bar);
@@ -214,12 +214,12 @@ public sealed class CoordGridWindow : Window
         _list.MouseDoubleClick += (_, _) => { if (_list.SelectedItem != null) Finish(CoordGridAction.Zoom, true); };
         right.Children.Add(_list);
 
-        var (footer, stack, statusBlock) = Td4Kit.Foot(this, "td.khungxien");
+        var (footer, stack, statusBlock) = SurveyDialogKit.Foot(this, "td.khungxien");
         _status = statusBlock;
         _status.Text = _st.Status;
         stack.Children.Add(GridKit.Btn("Hướng dẫn", () => Finish(CoordGridAction.Guide, false)));
         stack.Children.Add(GridKit.Btn("Lưu", () => Finish(CoordGridAction.Save, false)));
-        stack.Children.Add(Td4Kit.Primary("Vẽ lưới", () => Finish(CoordGridAction.Draw, false)));
+        stack.Children.Add(SurveyDialogKit.Primary("Vẽ lưới", () => Finish(CoordGridAction.Draw, false)));
         // The cancel button closes the window without calling Finish, so _action and the state are
         // left untouched.
         stack.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });

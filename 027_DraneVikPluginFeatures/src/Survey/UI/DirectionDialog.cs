@@ -105,10 +105,10 @@ public sealed class DirectionDialog : Window
         _tabs.Items.Add(new TabItem { Header = "2. Cho hướng", Content = setPage });
         _tabs.SelectedIndex = Math.Max(0, Math.Min(1, tab));
 
-        var (foot, buttons, status) = Td4Kit.Foot(this, "td.chohuong");
+        var (foot, buttons, status) = SurveyDialogKit.Foot(this, "td.chohuong");
         _status = status;
         buttons.Children.Add(GridKit.Btn("Xuất Excel…", Excel));
-        buttons.Children.Add(Td4Kit.Primary("Chèn phiếu vào bản vẽ", () => { if (Compute(true)) Done(DirectionAction.Insert); }));
+        buttons.Children.Add(SurveyDialogKit.Primary("Chèn phiếu vào bản vẽ", () => { if (Compute(true)) Done(DirectionAction.Insert); }));
         buttons.Children.Add(GridKit.Btn("Lưu và đóng", () => Done(DirectionAction.Close)));
         buttons.Children.Add(new Button { Content = "Hủy", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         var root = new StackPanel { Margin = new Thickness(12) };
@@ -187,7 +187,7 @@ public sealed class DirectionDialog : Window
     private void Excel()
     {
         if (!Compute(true) || Computed is null) return;
-        var path = Td4Kit.SaveFile(this, "Xuất phiếu cho hướng", "Cho huong " + _d.Name.Replace("/", "-"), "Excel (*.xlsx)|*.xlsx");
+        var path = SurveyDialogKit.SaveFile(this, "Xuất phiếu cho hướng", "Cho huong " + _d.Name.Replace("/", "-"), "Excel (*.xlsx)|*.xlsx");
         if (path is null) return;
         try { DirectionService.WriteExcel(path, _d, Computed, StationName, BacksightName, Signers); _status.Text = "Đã xuất " + System.IO.Path.GetFileName(path); }
         catch (System.IO.IOException ex) { _status.Text = "Không ghi được (tệp đang mở?): " + ex.Message; }

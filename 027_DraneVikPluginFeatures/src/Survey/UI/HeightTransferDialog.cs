@@ -145,11 +145,11 @@ public sealed class HeightTransferDialog : Window
         _tabs.Items.Add(new TabItem { Header = "Thủy chuẩn", Content = lev });
 
         Fill();
-        var (foot, buttons, status) = Td4Kit.Foot(this, "td.chuyencao");
+        var (foot, buttons, status) = SurveyDialogKit.Foot(this, "td.chuyencao");
         _status = status;
         buttons.Children.Add(GridKit.Btn("Tính", () => Compute(true)));
         buttons.Children.Add(GridKit.Btn("Ghi độ cao vào danh mục mốc", () => { if (Compute(true)) Done(HeightAction.ToCatalog); }));
-        buttons.Children.Add(Td4Kit.Primary("Chèn phiếu vào bản vẽ", () => { if (Compute(true)) Done(HeightAction.Insert); }));
+        buttons.Children.Add(SurveyDialogKit.Primary("Chèn phiếu vào bản vẽ", () => { if (Compute(true)) Done(HeightAction.Insert); }));
         buttons.Children.Add(GridKit.Btn("Lưu và đóng", () => { if (Collect(new List<string>())) Done(HeightAction.Close); }));
         buttons.Children.Add(new Button { Content = "Hủy", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         var sg = VolumeCheckService.LoadSigners();

@@ -153,11 +153,11 @@ public sealed class LongProfileDialog : Window
             result.Columns.Add(new DataGridTextColumn { Header = h, Binding = new System.Windows.Data.Binding(path), IsReadOnly = true, Width = 85 });
         result.Columns.Add(new DataGridTextColumn { Header = "GHI CHÚ", Binding = new System.Windows.Data.Binding("Note") { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.LostFocus }, Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
 
-        var (foot, buttons, status) = Td4Kit.Foot(this, "td.tracdoc");
+        var (foot, buttons, status) = SurveyDialogKit.Foot(this, "td.tracdoc");
         _status = status;
         buttons.Children.Add(GridKit.Btn("Tính lại", Compute));
         buttons.Children.Add(GridKit.Btn("Xuất Excel…", Excel));
-        buttons.Children.Add(Td4Kit.Primary("Vẽ trắc dọc", () => Done(ProfileAction.Draw)));
+        buttons.Children.Add(SurveyDialogKit.Primary("Vẽ trắc dọc", () => Done(ProfileAction.Draw)));
         buttons.Children.Add(GridKit.Btn("Lưu và đóng", () => Done(ProfileAction.Close)));
         buttons.Children.Add(new Button { Content = "Hủy", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         var head = GridKit.Wrap(DialogKit.Label("Hồ sơ "), _name, GridKit.Gap(), DialogKit.Label("Tên lò (tiêu đề) "), _title, GridKit.Gap(), DialogKit.Label("Ngày "), _date);

@@ -128,12 +128,12 @@ public sealed class MapSheetDialog : Window
 
         // status is the shared message line, and feet is the right-aligned button row that this
         // dialog appends to.
-        var (foot, feet, status) = Td4Kit.Foot(this, "td.manhbando");
+        var (foot, feet, status) = SurveyDialogKit.Foot(this, "td.manhbando");
         _status = status;
         // Row raises no change notifications, so the grid must be refreshed to show the new ticks.
         feet.Children.Add(GridKit.Btn("Chọn hết", () => { foreach (var r in _rows) r.Use = true; grid.Items.Refresh(); }));
         feet.Children.Add(GridKit.Btn("Bỏ hết", () => { foreach (var r in _rows) r.Use = false; grid.Items.Refresh(); }));
-        feet.Children.Add(Td4Kit.Primary("Vẽ khung các mảnh đã chọn", () =>
+        feet.Children.Add(SurveyDialogKit.Primary("Vẽ khung các mảnh đã chọn", () =>
         {
             // Draw closes the dialog only when at least one row is ticked.
             if (!Collect()) return;

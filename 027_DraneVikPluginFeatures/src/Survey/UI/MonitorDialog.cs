@@ -111,7 +111,7 @@ public sealed class MonitorDialog : Window
         tabs.Items.Add(new TabItem { Header = "Chu kỳ đo", Content = left });
         tabs.Items.Add(new TabItem { Header = "Dịch chuyển", Content = right });
 
-        var (helpPanel, footPanel, status) = Td4Kit.Foot(this, "td.quantrac");
+        var (helpPanel, footPanel, status) = SurveyDialogKit.Foot(this, "td.quantrac");
         _status = status;
         // Switches to the displacement tab only when at least one displacement row was produced.
         footPanel.Children.Add(GridKit.Btn("Tính", () => { if (Compute()) tabs.SelectedIndex = 1; }));
@@ -121,7 +121,7 @@ public sealed class MonitorDialog : Window
         // fresh Sheet.
         footPanel.Children.Add(GridKit.Btn("Chèn bảng vào bản vẽ", () => { if (Compute()) Done(MonitorAction.Insert); }));
         // Saving validates and stores inputs through Collect but does not compute.
-        footPanel.Children.Add(Td4Kit.Primary("Lưu và đóng", () => { if (Collect()) Done(MonitorAction.Close); }));
+        footPanel.Children.Add(SurveyDialogKit.Primary("Lưu và đóng", () => { if (Collect()) Done(MonitorAction.Close); }));
         footPanel.Children.Add(new Button { Content = "Hủy", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
 
         var root = new DockPanel { Margin = new Thickness(12) };
@@ -315,7 +315,7 @@ public sealed class MonitorDialog : Window
             ? string.Join("\n", _res.Warnings)
             : $"Tốc độ lớn nhất chu kỳ cuối {_res.MaxVelocity:0.00} mm/ngđ → đề xuất đo lại sau ≈ {_res.NextIntervalDays:0} ngày (12.2.3.2)." +
               $"  Mốc nguy hiểm: {string.Join(", ", _res.Rows.Where(r => r.Date == _p.Epochs.Max(x => x.Date) && r.Level == 2).Select(r => r.Point).DefaultIfEmpty("không"))}.";
-        // Publishes the checks under the key td.quantrac, the same key passed to Td4Kit.Foot.
+        // Publishes the checks under the key td.quantrac, the same key passed to SurveyDialogKit.Foot.
         RefCatalog.Publish("td.quantrac", _p.Name,
             _res.Checks.Select(c => new RefLive(c.Item, c.Value, c.Limit, c.Pass, c.Clause)), new[] { _summary.Text });
         if (_res.Rows.Count == 0 && show) _status.Text = "Cần ít nhất 2 chu kỳ đo.";
@@ -345,7 +345,7 @@ public sealed class MonitorDialog : Window
     {
         // Recomputing first means Sheet reflects the current inputs.
         if (!Compute()) return;
-        var path = Td4Kit.SaveFile(this, "Xuất kết quả quan trắc", "Quan trac " + _p.Name, "Excel (*.xlsx)|*.xlsx");
+        var path = SurveyDialogKit.SaveFile(this, "Xuất kết quả quan trắc", "Quan trac " + _p.Name, "Excel (*.xlsx)|*.xlsx");
         if (path is null) return;
         try
         {

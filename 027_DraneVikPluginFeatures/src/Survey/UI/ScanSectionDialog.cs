@@ -111,13 +111,13 @@ public sealed class ScanSectionDialog : Window
             ("RỘNG m", "W", 60), ("CAO m", "H", 60),
             ("S LẦN 2", "Area2", 70), ("ΔS m²", "DArea", 60), ("Δ RỘNG", "DW", 60), ("Δ CAO", "DH", 0));
 
-        var (foot, acts, status) = Td4Kit.Foot(this, "td.matcatscan");
+        var (foot, acts, status) = SurveyDialogKit.Foot(this, "td.matcatscan");
         _status = status;
         acts.Children.Add(GridKit.Btn("Tính", () => Compute()));
         acts.Children.Add(GridKit.Btn("Xuất Excel…", Excel));
         // Existing sections are reused as they are; Compute runs only when there are none. The
         // dialog closes with Draw only when at least one section exists.
-        acts.Children.Add(Td4Kit.Primary("Vẽ mặt cắt vào bản vẽ", () => { if (Sections.Count > 0 || Compute()) Done(ScanAction.Draw); }));
+        acts.Children.Add(SurveyDialogKit.Primary("Vẽ mặt cắt vào bản vẽ", () => { if (Sections.Count > 0 || Compute()) Done(ScanAction.Draw); }));
         // IsCancel lets Esc close the window without setting DialogResult to true, so Show reports
         // Close.
         acts.Children.Add(new Button { Content = "Đóng", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
@@ -294,7 +294,7 @@ public sealed class ScanSectionDialog : Window
         // Computes only when no sections exist yet; otherwise the current results are exported as
         // they are.
         if (Sections.Count == 0 && !Compute()) return;
-        var file = Td4Kit.SaveFile(this, "Xuất mặt cắt lò từ scan", "Mat cat scan", "Excel (*.xlsx)|*.xlsx");
+        var file = SurveyDialogKit.SaveFile(this, "Xuất mặt cắt lò từ scan", "Mat cat scan", "Excel (*.xlsx)|*.xlsx");
         if (file == null) return;
         // The sheet is built from the table's formatted strings, so the cells match the grid's
         // decimals and column order.

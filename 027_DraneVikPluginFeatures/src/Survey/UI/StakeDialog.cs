@@ -85,12 +85,12 @@ public sealed class StakeDialog : Window
         Grid.SetColumn(outRows, 2);
         grid.Children.Add(GridKit.Table(_in, false, ("ĐIỂM", nameof(XyzRow.Name), 70), ("X", nameof(XyzRow.X), 110), ("Y", nameof(XyzRow.Y), 100), ("H", nameof(XyzRow.H), 70), ("MÃ", nameof(XyzRow.Code), 0)));
         grid.Children.Add(outRows);
-        (var controlStrip, var actions, var status) = Td4Kit.Foot(this, "td.cammoc"); _status = status;
+        (var controlStrip, var actions, var status) = SurveyDialogKit.Foot(this, "td.cammoc"); _status = status;
         actions.Children.Add(GridKit.Btn("Tính", () => Compute()));
         actions.Children.Add(GridKit.Btn("Xuất Excel…", Excel));
         actions.Children.Add(GridKit.Btn("Xuất tệp cho máy…", Csv));
         actions.Children.Add(GridKit.Btn("Chèn bảng vào bản vẽ", () => { if (Compute()) Done(StakeAction.Insert); }));
-        actions.Children.Add(Td4Kit.Primary("Lưu và đóng", () => { if (Collect()) Done(StakeAction.Close); }));
+        actions.Children.Add(SurveyDialogKit.Primary("Lưu và đóng", () => { if (Collect()) Done(StakeAction.Close); }));
         actions.Children.Add(new Button { Content = "Hủy", IsCancel = true, Padding = new Thickness(16, 6, 16, 6) });
         Content = new DockPanel { Margin = new Thickness(12) };
         DockPanel.SetDock(controls, Dock.Top); DockPanel.SetDock(controlStrip, Dock.Bottom);
@@ -173,17 +173,17 @@ public sealed class StakeDialog : Window
     {
         // Cancelling the save dialog gives null and nothing is written. The sheet title carries
         // today's date as dd.MM.yyyy.
-        if (!Compute() || Td4Kit.SaveFile(this, "Xuất yếu tố cắm mốc", "Cam moc " + State.Station, "Excel (*.xlsx)|*.xlsx") is not { } p) return;
+        if (!Compute() || SurveyDialogKit.SaveFile(this, "Xuất yếu tố cắm mốc", "Cam moc " + State.Station, "Excel (*.xlsx)|*.xlsx") is not { } p) return;
         try { SheetWriter.WriteExcel(p, "YẾU TỐ CẮM MỐC · NGÀY " + DateTime.Today.ToString("dd.MM.yyyy"), "Bố trí điểm từ trạm máy", Sheet, VolumeCheckService.LoadSigners()); _status.Text = "Đã lưu " + p; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không lưu được (file đang mở?): " + ex.Message; }
     }
 
     private void Csv()
     {
-        if (!Compute() || Td4Kit.SaveFile(this, "Tệp toạ độ cho máy", "Cam moc " + State.Station, "CSV (*.csv)|*.csv") is not { } p) return;
+        if (!Compute() || SurveyDialogKit.SaveFile(this, "Tệp toạ độ cho máy", "Cam moc " + State.Station, "CSV (*.csv)|*.csv") is not { } p) return;
         // Each CSV record holds the name, target coordinates, H and code taken from the computed
         // rows.
-        try { Td4Kit.WriteCsv(p, _rows.Select(r => (r.Name, r.Target, r.H, r.Code))); _status.Text = "Đã lưu " + p; }
+        try { SurveyDialogKit.WriteCsv(p, _rows.Select(r => (r.Name, r.Target, r.H, r.Code))); _status.Text = "Đã lưu " + p; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không lưu được: " + ex.Message; }
     }
 

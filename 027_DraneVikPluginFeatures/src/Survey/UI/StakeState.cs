@@ -38,7 +38,7 @@ public sealed class StakeState
 }
 
 /// <summary>UI phụ của Khảo sát & địa hình: chân hộp thoại, nút chính, lưu tệp, ghi CSV.</summary>
-internal static class Td4Kit
+internal static class SurveyDialogKit
 {
     public static (StackPanel All, StackPanel Feet, TextBlock Status) Foot(Window w, string topic)
     {

@@ -120,7 +120,7 @@ public sealed class ReserveBlockDialog : Window
     {
         var rows = Calc();
         if (rows == null) return;
-        var path = Td4Kit.SaveFile(this, "Xuất Excel trữ lượng", "Tru luong khoi dia chat.xlsx", "Excel (*.xlsx)|*.xlsx");
+        var path = SurveyDialogKit.SaveFile(this, "Xuất Excel trữ lượng", "Tru luong khoi dia chat.xlsx", "Excel (*.xlsx)|*.xlsx");
         if (path == null) return;
         try { _excel(path, rows); _status.Text = "Đã xuất " + path; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _status.Text = "Không ghi được tệp: " + ex.Message; }

@@ -108,7 +108,7 @@ public sealed class SeamQualityDialog : Window
 
     private void Template()
     {
-        var path = Td4Kit.SaveFile(this, "Ghi Excel mẫu phân tích", "Mau phan tich.xlsx", "Excel (*.xlsx)|*.xlsx");
+        var path = SurveyDialogKit.SaveFile(this, "Ghi Excel mẫu phân tích", "Mau phan tich.xlsx", "Excel (*.xlsx)|*.xlsx");
         if (path == null) return;
         Run(() => ReserveExcel.WriteTemplate(path, _p.Samples, _p.Indicators), () => "Đã ghi " + path);
     }
@@ -130,7 +130,7 @@ public sealed class SeamQualityDialog : Window
 
     private void Export()
     {
-        var path = Td4Kit.SaveFile(this, "Xuất bảng chiều dày – độ tro", "Chieu day do tro.xlsx", "Excel (*.xlsx)|*.xlsx");
+        var path = SurveyDialogKit.SaveFile(this, "Xuất bảng chiều dày – độ tro", "Chieu day do tro.xlsx", "Excel (*.xlsx)|*.xlsx");
         if (path == null) return;
         Run(() =>
         {
