@@ -109,8 +109,7 @@ namespace vListData
             // Double quotes in the table name are doubled so the name stays a single quoted
             // identifier, for example a"b becomes "a""b".
             DataTable dataTable = read("PRAGMA table_info(\"" + tableName?.Replace("\"", "\"\"") + "\")");
-            var names = dataTable.AsEnumerable().Select(p => p.Field<string>("name")).ToList();
-            return names;
+            return dataTable.AsEnumerable().Select(p => p.Field<string>("name")).ToList();
         }
     }
 }

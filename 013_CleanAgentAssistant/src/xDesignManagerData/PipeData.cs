@@ -309,8 +309,7 @@ namespace xDesignManagerData
                 if (row["MPRohr"].GetType().Name == "DBNull") return 0;
                 try
                 {
-                    double retVal = (double)row["MPRohr"];
-                    return retVal;
+                    return (double)row["MPRohr"];
                 }
                 catch
                 {
@@ -333,8 +332,7 @@ namespace xDesignManagerData
                 if (row["MassenstromAnteil"].GetType().Name == "DBNull") return 0;
                 try
                 {
-                    double retVal = (double)row["MassenstromAnteil"];
-                    return retVal;
+                    return (double)row["MassenstromAnteil"];
                 }
                 catch
                 {
@@ -351,8 +349,7 @@ namespace xDesignManagerData
                 if (row["p_aus"].GetType().Name == "DBNull") return 0;
                 try
                 {
-                    double retVal = (double)row["p_aus"];
-                    return retVal;
+                    return (double)row["p_aus"];
                 }
                 catch
                 {
@@ -368,8 +365,7 @@ namespace xDesignManagerData
                 if (row["p_aus_start"].GetType().Name == "DBNull") return 0;
                 try
                 {
-                    double retVal = (double)row["p_aus_start"];
-                    return retVal;
+                    return (double)row["p_aus_start"];
                 }
                 catch
                 {
