@@ -73,8 +73,7 @@ namespace vCalcReports {
 
         #region =============== Frame helpers
         private frames.frameOXEOPrintOptions getOptionsFrame() {
-            var lResult = frameBOMOptions.Content as frames.frameOXEOPrintOptions;
-            return lResult;
+            return frameBOMOptions.Content as frames.frameOXEOPrintOptions;
         }
         #endregion
 

@@ -212,8 +212,7 @@ namespace xReportsNamespace
         /// </summary>
         static double newPage()
         {
-            double retVal = newLandscapePage();
-            return retVal;
+            return newLandscapePage();
         }
 
         /// <summary>
