@@ -180,27 +180,27 @@ namespace xDesignManagerData
 						// read table.errorList, which matches only when this instance is
 						// table.errorList.
 						this.row = row;
-						if ((table.errorList.ErrContext & 1) != 0)
+						if ((table.errorList.ErrContext & (long)Context.CRaumteile) != 0)
 						{
 							ErrContextString += res.Str("Room ");
 						}
-						if ((table.errorList.ErrContext & 2) != 0)
+						if ((table.errorList.ErrContext & (long)Context.CMengenauslegung) != 0)
 						{
 							ErrContextString += res.Str("Room ");
 						}
-						if ((table.errorList.ErrContext & 4) != 0)
+						if ((table.errorList.ErrContext & (long)Context.CRohrnetz) != 0)
 						{
 							ErrContextString += res.Str("Pipe ");
 						}
-						if ((table.errorList.ErrContext & 8) != 0)
+						if ((table.errorList.ErrContext & (long)Context.CHydraulik) != 0)
 						{
 							ErrContextString += res.Str("Nozzle ");
 						}
-						if ((table.errorList.ErrContext & 0x10) != 0)
+						if ((table.errorList.ErrContext & (long)Context.CDuesen) != 0)
 						{
 							ErrContextString += res.Str("Nozzle ");
 						}
-						if ((table.errorList.ErrContext & 0x20) != 0)
+						if ((table.errorList.ErrContext & (long)Context.CMisc) != 0)
 						{
 							ErrContextString += res.Str("Project ");
 						}
