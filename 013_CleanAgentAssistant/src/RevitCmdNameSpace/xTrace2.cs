@@ -789,12 +789,10 @@ namespace RevitCmdNameSpace
                             break;
                         case PartType.Union:
                         case PartType.SolidConnectInUse:
-                            // 2010 and 2011 are the part numbers used here for inline unions and
-                            // transitions.
-                            partNumber = 2010;
+                            partNumber = (long)xDesignManagerData.PipeData.eComponent.Union;
                             break;
                         case PartType.Transition:
-                            partNumber = 2011;
+                            partNumber = (long)xDesignManagerData.PipeData.eComponent.Transition;
                             break;
                         default:
                             partNumber = -1;

@@ -41,8 +41,8 @@ namespace RevitCmdNameSpace
                 xDesignManagerData.table.pipe.initializePipeTables();
                 xDesignManagerData.table.nozzle.initializeNozzleTables();
 
-                // First pass: for each row that is not a dirt trap cap, not system part 902 and
-                // not part 1003, the part, nozzle and room of the row are copied onto the rows
+                // First pass: for each row that is not a dirt trap cap, not a selector valve and
+                // not a pipe, the part, nozzle and room of the row are copied onto the rows
                 // ending at its start node.
                 foreach (DataRow r in xDesignManagerData.table.vikingRevitElements.dt.Rows)
                 {
@@ -51,8 +51,8 @@ namespace RevitCmdNameSpace
                     xDesignManagerData.table.vikingRevitElements.setRow(r);
 
                     if (xDesignManagerData.table.vikingRevitElements.StartNode != VikingRevitElements.DirtTrapCap &&
-                        xDesignManagerData.table.vikingRevitElements.SystemPart != 902 &&
-                        xDesignManagerData.table.vikingRevitElements.PartNumber != 1003)
+                        xDesignManagerData.table.vikingRevitElements.SystemPart != (long)PipeData.eSystemPart.Selector &&
+                        xDesignManagerData.table.vikingRevitElements.PartNumber != (long)PipeData.eComponent.Pipe)
                     {
                         var node = xDesignManagerData.table.vikingRevitElements.StartNode;
                         var partNumber = xDesignManagerData.table.vikingRevitElements.PartNumber;
@@ -65,8 +65,8 @@ namespace RevitCmdNameSpace
 
                             // The part number tested here comes from the outer row, while the
                             // system part and end node come from the inner row.
-                            if (partNumber != 2010 && partNumber != 2011 &&
-                                partNumber != 1020 && xDesignManagerData.table.vikingRevitElements.SystemPart != 907 &&
+                            if (partNumber != (long)PipeData.eComponent.Union && partNumber != (long)PipeData.eComponent.Transition &&
+                                partNumber != (long)PipeData.eComponent.PressureReducer && xDesignManagerData.table.vikingRevitElements.SystemPart != (long)PipeData.eSystemPart.DirtTrap &&
                                 xDesignManagerData.table.vikingRevitElements.EndNode == node)
                             {
                                 xDesignManagerData.table.vikingRevitElements.PartNumber = partNumber;
@@ -107,9 +107,9 @@ namespace RevitCmdNameSpace
 
                         if (xDesignManagerData.table.vikingRevitElements.StartNode != VikingRevitElements.DirtTrapCap)
                         {
-                            if (xDesignManagerData.table.vikingRevitElements.SystemPart == 904)
+                            if (xDesignManagerData.table.vikingRevitElements.SystemPart == (long)PipeData.eSystemPart.Manifold)
                             {
-                                // With a manifold of system part 904, the offset is the value
+                                // With a manifold, the offset is the value
                                 // returned minus 2, so later nodes follow the inserted manifold
                                 // nodes.
                                 offset = xDesignManagerData.table.pipe.insertManifold(xDesignManagerData.table.vikingRevitElements.Length,
@@ -150,9 +150,9 @@ namespace RevitCmdNameSpace
                                    xDesignManagerData.table.vikingRevitElements.X, xDesignManagerData.table.vikingRevitElements.Y,
                                    xDesignManagerData.table.vikingRevitElements.Z, true);
                             }
-                            else if (xDesignManagerData.table.vikingRevitElements.SystemPart == 907)
+                            else if (xDesignManagerData.table.vikingRevitElements.SystemPart == (long)PipeData.eSystemPart.DirtTrap)
                             {
-                                // System part 907 rows get -1 as their end node, so no node is
+                                // Dirt trap rows get -1 as their end node, so no node is
                                 // attached after them.
                                 xDesignManagerData.table.pipe.insertPipe((int)(xDesignManagerData.table.vikingRevitElements.StartNode + offset),
                                     -1, xDesignManagerData.table.vikingRevitElements.Length,

@@ -615,7 +615,7 @@ namespace xDesignManagerData
             foreach (DataRow r in dt.Rows)
             {
                 setRow(r);
-                if (this.PartNumber == 1005)
+                if (this.PartNumber == (long)PipeData.eComponent.Tee)
                 {
                     long startNode = this.StartNode;
 
@@ -630,7 +630,7 @@ namespace xDesignManagerData
                         setRow(r2);
                         if (this.StartNode == startNode)
                         {
-                            if (this.PartNumber == 1003 && dir == this.Direction)
+                            if (this.PartNumber == (long)PipeData.eComponent.Pipe && dir == this.Direction)
                             {
                                 noElse = false;
                             }
@@ -641,7 +641,7 @@ namespace xDesignManagerData
                     {
                         // Goes back to the outer row, because the inner loop moved row elsewhere.
                         setRow(r);
-                        this.PartNumber = 1012;
+                        this.PartNumber = (long)PipeData.eComponent.BullTee;
                         this.Description = PipeData.dComponentStr[(int)this.PartNumber]+" "+this.LengthActualString;
                         
                     }

@@ -84,12 +84,12 @@ namespace vCalc.CleanAgentAssistant2.managers.Design3d {
 
         private bool isSelectorValve {
             get {
-                return (int)row["Component"] == 1013;
+                return (int)row["Component"] == (int)xDesignManagerData.PipeData.eComponent.SelectorValve;
             }
         }
         private bool isPressureReducer {
             get {
-                return (int)row["SystemPart"] == 906;
+                return (int)row["SystemPart"] == (int)xDesignManagerData.PipeData.eSystemPart.PressureReducer;
             }
         }
         private bool isHighPressure {
@@ -103,7 +103,7 @@ namespace vCalc.CleanAgentAssistant2.managers.Design3d {
         }
         private bool isAdapter {
             get {
-                return (int)row["Component"] == 1018;
+                return (int)row["Component"] == (int)xDesignManagerData.PipeData.eComponent.Adapter;
             }
         }
 
