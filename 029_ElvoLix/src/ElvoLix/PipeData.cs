@@ -841,14 +841,13 @@ namespace ElvoLix
                         r["PressureStart"] = ConvertMetricImperialCAA.convertMetricImperialCAA.isImperial ? table.plant.Flaschendruck_us : table.plant.Flaschendruck;
                     }
 
-                    // For container-supply rows (Component = 1001), DN and Length are meaningless.
+                    // For container-supply rows, DN and Length are meaningless.
                     try
                     {
-                        // GetHashCode of an enum gives its underlying int value, here 1001.
                         // NennweiteText and LaengeText are not columns of this query, so assigning
                         // them throws; the empty catch hides the exception, and it comes only
                         // after Nennweite and Laenge have already been cleared.
-                        if ((int)r["Component"] == PipeData.eComponent.Container.GetHashCode())
+                        if ((int)r["Component"] == (int)PipeData.eComponent.Container)
                         {
                             r["Nennweite"] = 0;
                             r["Laenge"] = 0.0;

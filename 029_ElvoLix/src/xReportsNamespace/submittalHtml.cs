@@ -978,9 +978,9 @@ namespace xReportsNamespace
                         // Any fraction is dropped.
                         string pipetype = PipeConfiguration.getPipeTypeBOM((long)(double)r["nPressure"], (string)r["Quality"]);
                         string pipeLength = convertMetricImperialCAA.MtoF((double)r["Laenge"], true).ToString();
-                        // Part 904 rows are reported as "Manifold" with no length shown. Their
+                        // Manifold rows are reported as "Manifold" with no length shown. Their
                         // length still counts toward the Manifold entry in dSystemPipes.
-                        if((long)r["systemPart"] == 904)
+                        if((long)r["systemPart"] == (int)PipeData.eSystemPart.Manifold)
                         {
                             pipeLength = "";
                             pipetype = "Manifold";
