@@ -67,7 +67,7 @@ namespace ElvoLix
         { CompPressReducer, res.Str("Pressure Reducer") },
         { CompThruBranch, res.Str("Thru Branch") },
         { CompSideBranch, res.Str("Side Branch") },
-        { CompSelectorVent, res.Str("Selector Valve") },
+        { CompSelectorValve, res.Str("Selector Valve") },
         { CompCap, res.Str("Cap") },
         { CompNozzle, res.Str("Nozzle") },
         { CompPressRegulator, res.Str("Pressure Regulator") }
@@ -627,7 +627,7 @@ namespace ElvoLix
 
         const int CompCont = 1001;
         const int CompContValve = 1017;
-        const int CompSelectorVent = 1013;
+        const int CompSelectorValve = 1013;
         const int CompElbow = 1002;
         const int CompPipe = 1003;
         const int CompSideTee = 1004;
