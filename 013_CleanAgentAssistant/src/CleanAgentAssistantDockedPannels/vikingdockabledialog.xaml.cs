@@ -169,7 +169,7 @@ namespace CleanAgentAssistantDockedPannels
         public void SetupDockablePane(DockablePaneProviderData data)
         {
             // Revit hosts this control as the pane's content.
-            data.FrameworkElement = this as FrameworkElement;
+            data.FrameworkElement = this;
 
             data.InitialState = new DockablePaneState()
             {

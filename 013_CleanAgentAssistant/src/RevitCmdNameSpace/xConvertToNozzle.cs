@@ -94,7 +94,7 @@ namespace RevitCmdNameSpace
                     Pipe pipe = (Pipe)DalsaVia.appInfo.rt.doc.GetElement(pipeId);
 
                     o_draw.addNozzle(NozzleId, startNode, pipe, xDesignManagerData.table.vikingRevitElements.StartNode, xDesignManagerData.table.vikingRevitElements.EndNode, 
-                                                          xDesignManagerData.table.vikingRevitElements.Description, (long)NozzleId, partNumber, sprayAngle, roomPart, xDesignManagerData.table.vikingRevitElements.Diameter, discharge, level, isSprinkler, true);
+                                                          xDesignManagerData.table.vikingRevitElements.Description, NozzleId, partNumber, sprayAngle, roomPart, xDesignManagerData.table.vikingRevitElements.Diameter, discharge, level, isSprinkler, true);
 
                     // Returns after the first cap or nozzle. Any elements listed after it at this
                     // node are neither deleted nor replaced.

@@ -922,7 +922,7 @@ namespace RevitCmdNameSpace
             if (manafoldElements != null)
             {
                 startNode = 2;
-                long ownerId = ((Element)xPipeStruct.owner).Id.getElementId();
+                long ownerId = xPipeStruct.owner.Id.getElementId();
                 foreach (var element in manafoldElements)
                 {
                     if (element.getElementId() == ownerId)
@@ -939,14 +939,14 @@ namespace RevitCmdNameSpace
 
                 foreach (xPipe2 pipe in returnList)
                 {
-                    if (traceSeen.Contains(((Element)pipe.owner).Id.getElementId()))
+                    if (traceSeen.Contains(pipe.owner.Id.getElementId()))
                     {
                         continue;
                     }
                     XYZ lastDirection = new XYZ(0, 0, 0);
                     string lastAxis = " ";
-                    traceSeen.Add(((Element)pipe.owner).Id.getElementId());
-                    if (((Element)pipe.owner).GetType().Name == "Pipe")
+                    traceSeen.Add(pipe.owner.Id.getElementId());
+                    if (pipe.owner.GetType().Name == "Pipe")
                     {
 
                         long lastLongAxis;
@@ -964,11 +964,11 @@ namespace RevitCmdNameSpace
                             int newAxis = getCorrectedDirection((Pipe)pipe.owner, pipe.xyz, lastAxis, lastDirection);
                             if (newAxis == -1)
                             {
-                                highlighted.Add(((Element)pipe.owner).Id);
+                                highlighted.Add(pipe.owner.Id);
                                 appInfo.rt.uidoc.Selection.SetElementIds(highlighted);
-                                Zoom.ZoomInfo zi = Zoom.highlightElement(appInfo.rt.doc, appInfo.rt.uidoc, ((Element)pipe.owner).Id.getElementId(), null, true, true);
+                                Zoom.ZoomInfo zi = Zoom.highlightElement(appInfo.rt.doc, appInfo.rt.uidoc, pipe.owner.Id.getElementId(), null, true, true);
                                 string eventMsg = res.Str("Non-aligned pipe found!\nPipe networks must have fittings that are 90 degrees.\nCheck the fitting on the highlighted pipe that is closest to the container(s)") + Environment.NewLine + Environment.NewLine;
-                                eventMsg = eventMsg + " Revit element id:" + ((Element)pipe.owner).Id?.ToString();
+                                eventMsg = eventMsg + " Revit element id:" + pipe.owner.Id?.ToString();
                                 log.warn(log.eApp.rSrvRevit, eventMsg);
                                 MsgBox.Show(eventMsg, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 Zoom.highlightElement(appInfo.rt.doc, appInfo.rt.uidoc, xDesignManagerData.table.vikingRevitElements.ElementId, zi, true, true);
@@ -985,7 +985,7 @@ namespace RevitCmdNameSpace
                                 if (diameter == 0)
                                 {
                                     List<ElementId> selected = new List<ElementId>();
-                                    selected.Add(((Element)pipe.owner).Id);
+                                    selected.Add(pipe.owner.Id);
                                     appInfo.rt.uidoc.Selection.SetElementIds(selected);
                                     // Substring(4) removes the first four characters of the joined
                                     // size list before it is shown.
@@ -1230,17 +1230,17 @@ namespace RevitCmdNameSpace
 
                 foreach (xPipe2 pipe in returnList)
                 {
-                    if (foundAll.Contains(((Element)pipe.owner).Id))
+                    if (foundAll.Contains(pipe.owner.Id))
                     {
                         continue;
                     }
-                    found.Add((Element)pipe.owner);
-                    foundAll.Add(((Element)pipe.owner).Id);
+                    found.Add(pipe.owner);
+                    foundAll.Add(pipe.owner.Id);
 
                     // The -1 start node makes addElement return straight away, so this discovery
                     // pass writes no rows.
                     int nextUnusedEndNode = -1;
-                    List<xPipe2> additionalPipes = getConnected((Element)pipe.owner, ref nextUnusedEndNode);
+                    List<xPipe2> additionalPipes = getConnected(pipe.owner, ref nextUnusedEndNode);
 
                     if (additionalPipes != null)
                     {
@@ -1375,7 +1375,7 @@ namespace RevitCmdNameSpace
                 // With no container or manifold, the only open element is the source, and tracing
                 // starts at its unused connector.
                 selectedPipe = appInfo.rt.doc.GetElement(open[0]);
-                if (((Element)selectedPipe).Category.Id.getElementId() != (long)eRevitCategory.Pipe)
+                if (selectedPipe.Category.Id.getElementId() != (long)eRevitCategory.Pipe)
                 {
                     showNotAPipeError(selectedPipe);
                     return 1;
@@ -1546,7 +1546,7 @@ namespace RevitCmdNameSpace
 
                 foreach (xPipe2 pipe in returnList)
                 {
-                    Element e = (Element)pipe.owner;
+                    Element e = pipe.owner;
                     if (!manifoldElementsTemp.Contains(e.Id))
                     {
                         manifoldElementsTemp.Add(e.Id);
@@ -1597,7 +1597,7 @@ namespace RevitCmdNameSpace
 
                 foreach (xPipe2 pipe in returnList)
                 {
-                    Element e = (Element)pipe.owner;
+                    Element e = pipe.owner;
                     bool isFirstElement = e.Id.getElementId() == firstElementFound.Id.getElementId() && firstPass;
                     if (!manifoldElementsTemp.Contains(e.Id) || isFirstElement)
                     {

@@ -113,7 +113,7 @@ namespace RevitCmdNameSpace
                                 // returned minus 2, so later nodes follow the inserted manifold
                                 // nodes.
                                 offset = xDesignManagerData.table.pipe.insertManifold(xDesignManagerData.table.vikingRevitElements.Length,
-                                    (long)xDesignManagerData.table.vikingRevitElements.Direction, xDesignManagerData.table.vikingRevitElements.Diameter,
+                                    xDesignManagerData.table.vikingRevitElements.Direction, xDesignManagerData.table.vikingRevitElements.Diameter,
                                     xDesignManagerData.table.vikingRevitElements.ElementId, xDesignManagerData.table.vikingRevitElements.X, 
                                     xDesignManagerData.table.vikingRevitElements.Y, xDesignManagerData.table.vikingRevitElements.Z) - 2;
                             }

@@ -521,7 +521,7 @@ namespace xDesignManagerData
         public string agentNameOBNENIA { get { return CagentInfo.Name; } }
         public string AgentShortName{ get { return CagentInfo.MXDMDescription; } }
 
-        public bool isMX1230 { get { return (int)table.project.agent == (int)Configuration.eAgent.MX1230; } }
+        public bool isMX1230 { get { return table.project.agent == (int)Configuration.eAgent.MX1230; } }
         /// <summary>
         /// The raw codes 1, 2, 8 and 7 are Argon, Nitrogen, IG541 and IG55 in eAgent.
         /// </summary>

@@ -113,7 +113,7 @@ namespace xDesignManagerData
                     long artNrTemp = ArtNr;
 
 
-                    Durchmesser_us = ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch((double)(long)tcontainerRow["Aussendurchmesser"]);
+                    Durchmesser_us = ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch((long)tcontainerRow["Aussendurchmesser"]);
                     LaengeVentil = ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch(LaengeVentil);
                     Zuschlagmenge = 0;
 

@@ -207,7 +207,7 @@ namespace xWizard
             }
             else
             {
-                progressCalc.Value = (double)step;
+                progressCalc.Value = step;
             } 
         }
 

@@ -123,7 +123,7 @@ namespace CleanAgentAssistant.tabs
             if (newFlaschenArtikelnummer != 0)
             {
 
-                for (int i = 0; i < (int)dgContainers.Items.Count; i++)
+                for (int i = 0; i < dgContainers.Items.Count; i++)
                 {
 
                     // Rows come from table.flask.dt with a long "ArtNr" column. The cast throws if

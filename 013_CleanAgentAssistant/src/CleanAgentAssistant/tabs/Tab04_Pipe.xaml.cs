@@ -165,7 +165,7 @@ namespace CleanAgentAssistant.tabs
             cbxZones.ItemsSource = table.selneRix.dAllZones;
             cbxZones.DisplayMemberPath = "Value";
             cbxZones.SelectedValuePath = "Key";
-            cbxZones.SelectedValue = table.selneRix.CurrentZoneId as object;
+            cbxZones.SelectedValue = table.selneRix.CurrentZoneId;
         }
 
         private void CbxZones_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -387,7 +387,7 @@ namespace CleanAgentAssistant.tabs
         {
             // The dialog is modal, so the grid reload runs only after it closes.
             xAddNozzle a = new xAddNozzle();
-            a.Owner = (System.Windows.Window)DalsaVia.appInfo.CAAMainWindow;
+            a.Owner = DalsaVia.appInfo.CAAMainWindow;
             a.ShowDialog();
             reloadDataGrid();
         }

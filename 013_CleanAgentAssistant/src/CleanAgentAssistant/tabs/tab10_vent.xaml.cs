@@ -161,7 +161,7 @@ namespace CleanAgentAssistant.tabs
             bind.toControl(numMaxOver, table.vent, "dp_Raum_oCVT");
             // Limits come from a table keyed by agent: MX1230 systems use their own entry, every
             // other system uses the ENCLOSURE entry.
-            VentData.OverUnder oObj = VentData.dOverUnder[(Configuration.eAgent)(table.systemConfig.isMX1230 ? Configuration.eAgent.MX1230: Configuration.eAgent.Argon)];
+            VentData.OverUnder oObj = VentData.dOverUnder[table.systemConfig.isMX1230 ? Configuration.eAgent.MX1230: Configuration.eAgent.Argon];
             numMaxOver.MinValue = oObj.minOver;
             numMaxOver.MaxValue = oObj.maxnOver;
             // A stored value below the agent's minimum is replaced by the agent's default rather
