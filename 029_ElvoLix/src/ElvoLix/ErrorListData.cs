@@ -146,7 +146,7 @@ namespace ElvoLix
                     string item = ErrText;
                     int x = item.IndexOf(id);
                     // Strips the "(id)" marker from the text, including a marker at position 0.
-                    if (x >= 0) item = item.Remove(x, id.Length) as string;
+                    if (x >= 0) item = item.Remove(x, id.Length);
                     combinedRow["Issue"] = item;
                     sendingBuffer.Rows.Add(combinedRow);
                     lastErrContext = ErrContext;

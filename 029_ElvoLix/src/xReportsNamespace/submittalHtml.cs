@@ -539,7 +539,7 @@ namespace xReportsNamespace
                 {
                     // For MX1230, the total agent is the container count times the fill quantity
                     // per container. For example, 4 × 56.5 = 226.
-                    double calcQty = ((double)table.plant.FlaschenAnzahl * table.containerCalculation.fillQtyCVT);
+                    double calcQty = (table.plant.FlaschenAnzahl * table.containerCalculation.fillQtyCVT);
                     h.AddCell(calcQty.ToString("####.###"));
                 }
                 else

@@ -125,7 +125,7 @@ namespace vCalcReports.frames {
             numZones.UnitsWidth = 0;
             // The stored zone count must lie within 1 to 9, or the control presumably shows it out
             // of range.
-            numZones.Value = (double)table.velriRix.BomZones;
+            numZones.Value = table.velriRix.BomZones;
 
             // BOM Door signs
             numDoorEng.MinValue = 0;
@@ -133,28 +133,28 @@ namespace vCalcReports.frames {
             numDoorEng.Increment = 1;
             numDoorEng.DecimalPlaces = 0;
             numDoorEng.UnitsWidth = 0;
-            numDoorEng.Value = (double)table.velriRix.SignsEng;
+            numDoorEng.Value = table.velriRix.SignsEng;
 
             numDoorFra.MinValue = 0;
             numDoorFra.MaxValue = 99;
             numDoorFra.Increment = 1;
             numDoorFra.DecimalPlaces = 0;
             numDoorFra.UnitsWidth = 0;
-            numDoorFra.Value = (double)table.velriRix.SignsFra;
+            numDoorFra.Value = table.velriRix.SignsFra;
 
             numDoorEsp.MinValue = 0;
             numDoorEsp.MaxValue = 99;
             numDoorEsp.Increment = 1;
             numDoorEsp.DecimalPlaces = 0;
             numDoorEsp.UnitsWidth = 0;
-            numDoorEsp.Value = (double)table.velriRix.SignsEsp;
+            numDoorEsp.Value = table.velriRix.SignsEsp;
 
             cmbRackType.ItemsSource = dRack;
             cmbRackType.DisplayMemberPath = "Key";
             cmbRackType.SelectedValuePath = "Value";
             // Cast to Int64 so it compares equal to the dRack values, which are Int64; a boxed int
             // would match nothing.
-            cmbRackType.SelectedValue = (Int64)table.velriRix.NoRack;
+            cmbRackType.SelectedValue = table.velriRix.NoRack;
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e) {
