@@ -522,10 +522,7 @@ namespace xDesignManagerData
         public string AgentShortName{ get { return CagentInfo.MXDMDescription; } }
 
         public bool isMX1230 { get { return table.project.agent == (int)Configuration.eAgent.MX1230; } }
-        /// <summary>
-        /// The raw codes 1, 2, 8 and 7 are Argon, Nitrogen, IG541 and IG55 in eAgent.
-        /// </summary>
-        public bool isOXEO { get { return table.project.agent == 1 || table.project.agent == 2 || table.project.agent == 8 || table.project.agent == 7; } }
+        public bool isOXEO { get { return table.project.agent == (int)eAgent.Argon || table.project.agent == (int)eAgent.Nitrogen || table.project.agent == (int)eAgent.IG541 || table.project.agent == (int)eAgent.IG55; } }
         /// <summary>
         /// This needs CagentInfo to be set, and it reads the system type from the current entry,
         /// not from the plant table.
