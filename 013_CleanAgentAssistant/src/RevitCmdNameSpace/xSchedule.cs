@@ -1237,9 +1237,9 @@ namespace RevitCmdNameSpace
                     if ( xDesignManagerData.table.vikingRevitElements.EndNode != xDesignManagerData.VikingRevitElements.NoEndNode )
                     {
                         vals.Add(xDesignManagerData.table.vikingRevitElements.StartNode.ToString());
-                        // For system part 907, the end node cell is left blank and the fitting
+                        // For a dirt trap, the end node cell is left blank and the fitting
                         // cell shows that part's name instead of the end node fittings.
-                        if (xDesignManagerData.table.vikingRevitElements.SystemPart == 907)
+                        if (xDesignManagerData.table.vikingRevitElements.SystemPart == (long)xDesignManagerData.PipeData.eSystemPart.DirtTrap)
                         {
                             // don't list the end node if it's a head, end the end node should be -1
                             vals.Add("");
@@ -1251,10 +1251,10 @@ namespace RevitCmdNameSpace
                         vals.Add(ConvertMetricImperialCAA.convertMetricImperialCAA.dMmToInch[xDesignManagerData.table.vikingRevitElements.Diameter].ToString());
                         vals.Add(xDesignManagerData.table.vikingRevitElements.LengthActualString);
 
-                        if (xDesignManagerData.table.vikingRevitElements.SystemPart == 907 )
+                        if (xDesignManagerData.table.vikingRevitElements.SystemPart == (long)xDesignManagerData.PipeData.eSystemPart.DirtTrap)
                         {
                             // don't list the end node if it's a head
-                            string strHeadCode = xDesignManagerData.PipeData.dSystemPart[907];
+                            string strHeadCode = xDesignManagerData.PipeData.dSystemPart[(int)xDesignManagerData.PipeData.eSystemPart.DirtTrap];
                             vals.Add(strHeadCode);
                         }
                         else
@@ -1268,9 +1268,9 @@ namespace RevitCmdNameSpace
                             foreach (KeyValuePair<long,string > d in textList)
                             {
                                 string val = d.Value;
-                                if (val.Contains(xDesignManagerData.PipeData.dComponentStr[1002]) || val.Contains(xDesignManagerData.PipeData.dComponentStr[1005])
-                                        || val.Contains(xDesignManagerData.PipeData.dComponentStr[2011]) || val.Contains(xDesignManagerData.PipeData.dComponentStr[2010])
-                                        || val.Contains(xDesignManagerData.PipeData.dComponentStr[9002]))
+                                if (val.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Elbow]) || val.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Tee])
+                                        || val.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Transition]) || val.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Union])
+                                        || val.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Nozzle]))
                                 {
                                     if (strValue != "")
                                     {

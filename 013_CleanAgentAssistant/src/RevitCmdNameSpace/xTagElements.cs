@@ -221,8 +221,8 @@ namespace RevitCmdNameSpace
                             {
                                 try
                                 {
-                                    if (desc.Contains(xDesignManagerData.PipeData.dComponentStr[2010]) ||
-                                        desc.Contains(xDesignManagerData.PipeData.dComponentStr[2011]))
+                                    if (desc.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Union]) ||
+                                        desc.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Transition]))
 
                                     {
                                         // For these two components, only one tag is placed per
@@ -238,15 +238,15 @@ namespace RevitCmdNameSpace
                                                 tagFitting(element, (int)node);
                                         }
                                     }
-                                    else if (desc.Contains(xDesignManagerData.PipeData.dComponentStr[9001]))
+                                    else if (desc.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Cap]))
                                     {
                                         tagDirtTrap(element);
                                     }
-                                    else if (desc.Contains(xDesignManagerData.PipeData.dComponentStr[1003]))
+                                    else if (desc.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Pipe]))
                                     {
                                         tagPipe(element);
                                     }
-                                    else if (desc.Contains(xDesignManagerData.PipeData.dSystemPart[907]))
+                                    else if (desc.Contains(xDesignManagerData.PipeData.dSystemPart[(int)xDesignManagerData.PipeData.eSystemPart.DirtTrap]))
                                     {
                                         tagPipe(element);
                                     }
@@ -282,7 +282,7 @@ namespace RevitCmdNameSpace
         }
 
         /// <summary>
-        /// Counts the rows at this node that have no end node and match component 2010 or 2011.
+        /// Counts the rows at this node that have no end node and match a union or a transition.
         /// lastElementId ends up holding the last match in table order.
         /// </summary>
         int foundMultipleTogether(long node, ref ElementId lastElementId)
@@ -293,8 +293,8 @@ namespace RevitCmdNameSpace
                 if ((long)r["StartNode"] == node && (long)r["EndNode"] == VikingRevitElements.NoEndNode)
                 {
                     var desc = r["Description"].ToString();
-                    if (desc.Contains(xDesignManagerData.PipeData.dComponentStr[2010]) ||
-                         desc.Contains(xDesignManagerData.PipeData.dComponentStr[2011]))
+                    if (desc.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Union]) ||
+                         desc.Contains(xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Transition]))
                     {
                         var ri = (long)r["ElementId"];
                         lastElementId = ri.createElementId();

@@ -56,7 +56,7 @@ namespace RevitCmdNameSpace
                         // A null manufacturer value falls back to the generic 180-degree nozzle text.
                         if (description == null)
                         {
-                            description = xDesignManagerData.PipeData.dComponentStr[9002] + " 180\u00B0";
+                            description = xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Nozzle] + " 180\u00B0";
                         }
                         sprayAngle = 180;
                     }
@@ -64,7 +64,7 @@ namespace RevitCmdNameSpace
                     {
                         if (description == null)
                         {
-                            description = xDesignManagerData.PipeData.dComponentStr[9002] + " 360\u00B0";
+                            description = xDesignManagerData.PipeData.dComponentStr[(int)xDesignManagerData.PipeData.eComponent.Nozzle] + " 360\u00B0";
                         }
                         sprayAngle = 360;
                     }
@@ -842,7 +842,7 @@ namespace RevitCmdNameSpace
                         // caller's ref sees that change.
                         getLastDirection(startnode, ref last_Axis, out lastAxis, ref last_direction);
                         int direction = (int)lastAxis;
-                        addElement(direction, 50, 0, startnode, ++startnode, element, last_direction, 1020, (long)eCategory.XsysPressureReducer);
+                        addElement(direction, 50, 0, startnode, ++startnode, element, last_direction, (long)xDesignManagerData.PipeData.eComponent.PressureReducer, (long)eCategory.XsysPressureReducer);
                         connectorIter = ((FamilyInstance)element).MEPModel.ConnectorManager.Connectors.ForwardIterator();
                     }
                     else if (family.Contains("OBNENIA OXEO Shutoff Valve"))
@@ -1049,7 +1049,7 @@ namespace RevitCmdNameSpace
                                         // node is used up, and nextNode moves forward to keep node
                                         // numbers unique.
                                         addElement(newAxis2, diameter, previousLength, endNode, endNode + 1,
-                                            null, correctedDirection, 1013, (long)eCategory.XsysSelectorValve);
+                                            null, correctedDirection, (long)xDesignManagerData.PipeData.eComponent.SelectorValve, (long)eCategory.XsysSelectorValve);
                                         nextNode++;
                                     }
 
@@ -1071,12 +1071,12 @@ namespace RevitCmdNameSpace
                                 {
                                     // A dirt trap ends at the fixed DirtTrapEndNode and its
                                     // neighbours are not traced, so the branch stops here.
-                                    addElement(newAxis2, diameter, length, newNode, xDesignManagerData.VikingRevitElements.DirtTrapEndNode, pipe.owner, correctedDirection, 1003, (long)eCategory.XsysDirtTrap);
+                                    addElement(newAxis2, diameter, length, newNode, xDesignManagerData.VikingRevitElements.DirtTrapEndNode, pipe.owner, correctedDirection, (long)xDesignManagerData.PipeData.eComponent.Pipe, (long)eCategory.XsysDirtTrap);
 
                                 }
                                 else if(selectorValve is null)
                                 {
-                                    addElement(newAxis2, diameter, length, newNode, endNode, pipe.owner, correctedDirection, 1003, (long)eCategory.XsysStraightTee);
+                                    addElement(newAxis2, diameter, length, newNode, endNode, pipe.owner, correctedDirection, (long)xDesignManagerData.PipeData.eComponent.Pipe, (long)eCategory.XsysStraightTee);
 
                                 }
 

@@ -606,9 +606,9 @@ namespace xDesignManagerData
         }
 
         /// <summary>
-        /// A part-1005 row whose upstream element has no part-1003 sibling in the same direction
-        /// from the same start node is turned into part 1012, with a new description built from the
-        /// part name and length. Always returns 0.
+        /// A tee row whose upstream element has no pipe sibling in the same direction from the same
+        /// start node is turned into a bull tee, with a new description built from the part name
+        /// and length. Always returns 0.
         /// </summary>
         public int checkForBullTee()
         {
