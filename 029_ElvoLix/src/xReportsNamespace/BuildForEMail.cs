@@ -775,11 +775,11 @@ namespace xReportsNamespace
                 return;
             }
 
-            string seletorValveNodes = table.selneRix.getAllNetworkNodesNodes(true);
+            string selectorValveNodes = table.selneRix.getAllNetworkNodesNodes(true);
 
             // A node list of just "," means there are no selector valve nodes, so nothing is
             // added.
-            if (seletorValveNodes == ",")
+            if (selectorValveNodes == ",")
             {
                 return;
             }
@@ -787,7 +787,7 @@ namespace xReportsNamespace
             long key = 0;
 
             // This keeps only pipes that touch none of the selector valve nodes.
-            string where = "where RP_aus not in (" + seletorValveNodes + ") and RP_ein not in (" + seletorValveNodes + ");";
+            string where = "where RP_aus not in (" + selectorValveNodes + ") and RP_ein not in (" + selectorValveNodes + ");";
             
             foreach (DataRow r in table.pipe.readAll(where).Rows)
             {
