@@ -93,12 +93,12 @@ namespace xDesignManagerData
             while (stop < 3)
             {
 
-                using (var trans = new SQLiteCommand(table.dbProject))
+                using (var command = new SQLiteCommand(table.dbProject))
                 {
-                    trans.CommandText = "select * from vikingRevitElements";
+                    command.CommandText = "select * from vikingRevitElements";
                     try
                     {
-                        SQLiteDataReader sqlite_datareader = trans.ExecuteReader();
+                        SQLiteDataReader sqlite_datareader = command.ExecuteReader();
                         dt = new DataTable();
                         dt.Load(sqlite_datareader);
                         // row is moved to the first row only when rows exist, so after reading an
@@ -128,15 +128,15 @@ namespace xDesignManagerData
         {
             // Drops any existing table first, so every stored element is lost; column defaults
             // such as StartNode -1 apply only to inserts that omit the column.
-            using (var trans = new SQLiteCommand(table.dbProject))
+            using (var command = new SQLiteCommand(table.dbProject))
             {
-                trans.CommandText = "DROP TABLE IF EXISTS vikingRevitElements;";
+                command.CommandText = "DROP TABLE IF EXISTS vikingRevitElements;";
                 
-                trans.CommandText += "create table vikingRevitElements (StartNode INTEGER DEFAULT -1,EndNode INTEGER, ElementId LONG,Length DOUBLE,LengthActualFeet DOUBLE,LengthActualString varchar(128), Diameter LONG, Direction LONG,Description varchar(128),PartNumber INTEGER  DEFAULT 0, VikingPartNumber TEXT DEFAULT '',SprayAngle INTEGER DEFAULT 0,SystemPart INTEGER DEFAULT 0,NozzleId INTEGER DEFAULT 0,RoomPart varchar(128),Discharge Double DEFAULT 0,X Double DEFAULT 0,Y Double DEFAULT 0, Z Double DEFAULT 0) ;";
+                command.CommandText += "create table vikingRevitElements (StartNode INTEGER DEFAULT -1,EndNode INTEGER, ElementId LONG,Length DOUBLE,LengthActualFeet DOUBLE,LengthActualString varchar(128), Diameter LONG, Direction LONG,Description varchar(128),PartNumber INTEGER  DEFAULT 0, VikingPartNumber TEXT DEFAULT '',SprayAngle INTEGER DEFAULT 0,SystemPart INTEGER DEFAULT 0,NozzleId INTEGER DEFAULT 0,RoomPart varchar(128),Discharge Double DEFAULT 0,X Double DEFAULT 0,Y Double DEFAULT 0, Z Double DEFAULT 0) ;";
 
 
 
-                trans.ExecuteNonQuery();
+                command.ExecuteNonQuery();
             }
         }
         /// <summary>
@@ -148,10 +148,10 @@ namespace xDesignManagerData
             // recreated empty, so the end state is an empty table either way.
             try
             {
-                using (var trans = new SQLiteCommand(table.dbProject))
+                using (var command = new SQLiteCommand(table.dbProject))
                 {
-                    trans.CommandText = "delete from vikingRevitElements;";
-                    var x = trans.ExecuteNonQuery();
+                    command.CommandText = "delete from vikingRevitElements;";
+                    var x = command.ExecuteNonQuery();
                 }
             }
             catch
@@ -169,11 +169,11 @@ namespace xDesignManagerData
             {
                 // All stored rows are cleared before the loop, so the database ends up holding
                 // exactly the rows of dt.
-                using (var trans = new SQLiteCommand(table.dbProject))
+                using (var command = new SQLiteCommand(table.dbProject))
                 {
                     // One transaction wraps the clearing and every insert, so the rows are
                     // committed together at the end.
-                    using (var transtrans = table.dbProject.BeginTransaction())
+                    using (var transaction = table.dbProject.BeginTransaction())
                     {
                         delete();
                         if (dt != null)
@@ -186,43 +186,43 @@ namespace xDesignManagerData
                                 // Parameters.Add is called again for every row on the same
                                 // command, so parameters from earlier rows remain in the
                                 // collection.
-                                trans.CommandText = "insert into vikingRevitElements (StartNode,EndNode,ElementId,Length,LengthActualFeet,LengthActualString,Diameter,Direction,Description,PartNumber,VikingPartNumber,SprayAngle,SystemPart,NozzleId,RoomPart,Discharge,X,Y,Z) values(:StartNode,:EndNode,:ElementId,:Length,:LengthActualFeet,:LengthActualString,:Diameter,:Direction,:Description,:PartNumber,:VikingPartNumber,:SprayAngle,:SystemPart,:NozzleId,:RoomPart,:Discharge,:X,:Y,:Z) ";
-                                trans.Parameters.Add("StartNode", System.Data.DbType.Int32).Value = this.StartNode;
-                                trans.Parameters.Add("EndNode", System.Data.DbType.Int32).Value = this.EndNode;
-                                trans.Parameters.Add("ElementId", System.Data.DbType.Int32).Value = this.ElementId;
-                                trans.Parameters.Add("Length", System.Data.DbType.Double).Value = this.Length;
-                                trans.Parameters.Add("LengthActualFeet", System.Data.DbType.Double).Value = this.LengthActualFeet;
+                                command.CommandText = "insert into vikingRevitElements (StartNode,EndNode,ElementId,Length,LengthActualFeet,LengthActualString,Diameter,Direction,Description,PartNumber,VikingPartNumber,SprayAngle,SystemPart,NozzleId,RoomPart,Discharge,X,Y,Z) values(:StartNode,:EndNode,:ElementId,:Length,:LengthActualFeet,:LengthActualString,:Diameter,:Direction,:Description,:PartNumber,:VikingPartNumber,:SprayAngle,:SystemPart,:NozzleId,:RoomPart,:Discharge,:X,:Y,:Z) ";
+                                command.Parameters.Add("StartNode", System.Data.DbType.Int32).Value = this.StartNode;
+                                command.Parameters.Add("EndNode", System.Data.DbType.Int32).Value = this.EndNode;
+                                command.Parameters.Add("ElementId", System.Data.DbType.Int32).Value = this.ElementId;
+                                command.Parameters.Add("Length", System.Data.DbType.Double).Value = this.Length;
+                                command.Parameters.Add("LengthActualFeet", System.Data.DbType.Double).Value = this.LengthActualFeet;
                                 // Trim throws if LengthActualString holds DBNull or null, which
                                 // stops the write before the commit.
-                                trans.Parameters.Add("LengthActualString", System.Data.DbType.String).Value = this.LengthActualString.Trim();
-                                trans.Parameters.Add("Diameter", System.Data.DbType.Int32).Value = this.Diameter;
+                                command.Parameters.Add("LengthActualString", System.Data.DbType.String).Value = this.LengthActualString.Trim();
+                                command.Parameters.Add("Diameter", System.Data.DbType.Int32).Value = this.Diameter;
                                
                                
-                                trans.Parameters.Add("Direction", System.Data.DbType.Int32).Value = this.Direction;
+                                command.Parameters.Add("Direction", System.Data.DbType.Int32).Value = this.Direction;
 
-                                trans.Parameters.Add("Description", System.Data.DbType.String).Value = this.Description;
+                                command.Parameters.Add("Description", System.Data.DbType.String).Value = this.Description;
 
-                                trans.Parameters.Add("PartNumber", System.Data.DbType.Int32).Value = this.PartNumber;
+                                command.Parameters.Add("PartNumber", System.Data.DbType.Int32).Value = this.PartNumber;
                                 
-                                trans.Parameters.Add("VikingPartNumber", System.Data.DbType.String).Value = this.VikingPartNumber;
+                                command.Parameters.Add("VikingPartNumber", System.Data.DbType.String).Value = this.VikingPartNumber;
 
-                                trans.Parameters.Add("SprayAngle", System.Data.DbType.Int32).Value = this.SprayAngle;
+                                command.Parameters.Add("SprayAngle", System.Data.DbType.Int32).Value = this.SprayAngle;
 
-                                trans.Parameters.Add("SystemPart", System.Data.DbType.Int32).Value = this.SystemPart;
-                                trans.Parameters.Add("NozzleId", System.Data.DbType.Int32).Value = this.NozzleId;
-                                trans.Parameters.Add("RoomPart", System.Data.DbType.String).Value = this.RoomPart;
+                                command.Parameters.Add("SystemPart", System.Data.DbType.Int32).Value = this.SystemPart;
+                                command.Parameters.Add("NozzleId", System.Data.DbType.Int32).Value = this.NozzleId;
+                                command.Parameters.Add("RoomPart", System.Data.DbType.String).Value = this.RoomPart;
 
-                                trans.Parameters.Add("Discharge", System.Data.DbType.Double).Value = this.Discharge;
-                                trans.Parameters.Add("X", System.Data.DbType.Double).Value = this.X;
-                                trans.Parameters.Add("Y", System.Data.DbType.Double).Value = this.Y;
-                                trans.Parameters.Add("Z", System.Data.DbType.Double).Value = this.Z;
+                                command.Parameters.Add("Discharge", System.Data.DbType.Double).Value = this.Discharge;
+                                command.Parameters.Add("X", System.Data.DbType.Double).Value = this.X;
+                                command.Parameters.Add("Y", System.Data.DbType.Double).Value = this.Y;
+                                command.Parameters.Add("Z", System.Data.DbType.Double).Value = this.Z;
 
 
 
-                                trans.ExecuteNonQuery();
+                                command.ExecuteNonQuery();
                             }
                         }
-                        transtrans.Commit();
+                        transaction.Commit();
                     }
                 }
             }
@@ -267,27 +267,27 @@ namespace xDesignManagerData
             long rp_aus, 
             long nennweite)
         {
-            using (var trans = new SQLiteCommand(table.dbProject))
-            using (var transtrans = table.dbProject.BeginTransaction())
+            using (var command = new SQLiteCommand(table.dbProject))
+            using (var transaction = table.dbProject.BeginTransaction())
             {
                 // Any failure is logged and rolled back, so a missing pipe or a database error
                 // never reaches the caller.
                 try
                 {
-                    trans.CommandText = "update vikingRevitElements set Diameter = :Diameter  where StartNode =:StartNode and EndNode =:Endnode";
+                    command.CommandText = "update vikingRevitElements set Diameter = :Diameter  where StartNode =:StartNode and EndNode =:Endnode";
 
-                        trans.Parameters.Add("Diameter", System.Data.DbType.Int32).Value = nennweite;
-                        trans.Parameters.Add("StartNode", System.Data.DbType.Int32).Value = rp_ein;
-                        trans.Parameters.Add("EndNode", System.Data.DbType.Int32).Value = rp_aus;
+                        command.Parameters.Add("Diameter", System.Data.DbType.Int32).Value = nennweite;
+                        command.Parameters.Add("StartNode", System.Data.DbType.Int32).Value = rp_ein;
+                        command.Parameters.Add("EndNode", System.Data.DbType.Int32).Value = rp_aus;
 
-                    trans.ExecuteNonQuery();
- transtrans.Commit();
+                    command.ExecuteNonQuery();
+ transaction.Commit();
 
                 }
                 catch
                 {
                     warn(eApp.VkRevit, "Error updating pipe diameter node " + rp_ein.ToString() + "," + rp_aus.ToString());
-                    transtrans.Rollback();
+                    transaction.Rollback();
                 }
             }
         }
@@ -314,12 +314,12 @@ namespace xDesignManagerData
             try
             {
                 
-                using (var trans = new SQLiteCommand(table.dbProject))
+                using (var command = new SQLiteCommand(table.dbProject))
                 {
-                    trans.CommandText=" select PartNumber, SprayAngle, RoomPart,ElementId,Description from vikingRevitElements where StartNode =:StartNode and EndNode<0";
-                    trans.Parameters.Add("StartNode", System.Data.DbType.Int32).Value = node;
+                    command.CommandText=" select PartNumber, SprayAngle, RoomPart,ElementId,Description from vikingRevitElements where StartNode =:StartNode and EndNode<0";
+                    command.Parameters.Add("StartNode", System.Data.DbType.Int32).Value = node;
                                        
-                    SQLiteDataReader sqlite_datareader = trans.ExecuteReader();
+                    SQLiteDataReader sqlite_datareader = command.ExecuteReader();
                     DataTable dt = new DataTable();
                     dt.Load(sqlite_datareader);
                     foreach (DataRow r in dt.Rows)
@@ -382,12 +382,12 @@ namespace xDesignManagerData
         {
             try
             {
-                using (var trans = new SQLiteCommand(table.dbProject))
+                using (var command = new SQLiteCommand(table.dbProject))
                 {
-                    trans.CommandText = "select * from vikingRevitElements where EndNode=:Endnode";
-                    trans.Parameters.Add("EndNode", System.Data.DbType.Int32).Value = node;
+                    command.CommandText = "select * from vikingRevitElements where EndNode=:Endnode";
+                    command.Parameters.Add("EndNode", System.Data.DbType.Int32).Value = node;
                     
-                    SQLiteDataReader sqlite_datareader = trans.ExecuteReader();
+                    SQLiteDataReader sqlite_datareader = command.ExecuteReader();
                     DataTable dt = new DataTable();
                     dt.Load(sqlite_datareader);
                     // row changes only for exactly one match; with none or several matches the
@@ -427,14 +427,14 @@ namespace xDesignManagerData
         {
             try
             {
-                using (var trans = new SQLiteCommand(table.dbProject))
+                using (var command = new SQLiteCommand(table.dbProject))
                 {
                     // Finds the element whose EndNode equals the positive StartNode of elementId,
                     // meaning the element upstream of it.
-                    trans.CommandText = "select ElementId from vikingRevitElements where (select StartNode from vikingRevitElements where ElementId=:ElementId and StartNode>0)=EndNode";
-                    trans.Parameters.Add("ElementId", System.Data.DbType.Int32).Value = elementId;
+                    command.CommandText = "select ElementId from vikingRevitElements where (select StartNode from vikingRevitElements where ElementId=:ElementId and StartNode>0)=EndNode";
+                    command.Parameters.Add("ElementId", System.Data.DbType.Int32).Value = elementId;
                     
-                    SQLiteDataReader sqlite_datareader = trans.ExecuteReader();
+                    SQLiteDataReader sqlite_datareader = command.ExecuteReader();
                     DataTable dt = new DataTable();
                     dt.Load(sqlite_datareader);
                     
@@ -459,13 +459,13 @@ namespace xDesignManagerData
             try
             {
                 
-                using (var trans = new SQLiteCommand(table.dbProject))
+                using (var command = new SQLiteCommand(table.dbProject))
                 {
-                    trans.CommandText = "select ElementId,Description from vikingRevitElements where StartNode=:StartNode and EndNode==:EndNode";
-                    trans.Parameters.Add("StartNode", System.Data.DbType.Int32).Value = node;
-                    trans.Parameters.Add("EndNode", System.Data.DbType.Int32).Value = NoEndNode;
+                    command.CommandText = "select ElementId,Description from vikingRevitElements where StartNode=:StartNode and EndNode==:EndNode";
+                    command.Parameters.Add("StartNode", System.Data.DbType.Int32).Value = node;
+                    command.Parameters.Add("EndNode", System.Data.DbType.Int32).Value = NoEndNode;
 
-                    SQLiteDataReader sqlite_datareader = trans.ExecuteReader();
+                    SQLiteDataReader sqlite_datareader = command.ExecuteReader();
                     dtElement = new DataTable();
                     dtElement.Load(sqlite_datareader);
                     foreach (DataRow d in dtElement.Rows)
@@ -488,14 +488,14 @@ namespace xDesignManagerData
         {
             try
             {
-                using (var trans = new SQLiteCommand(table.dbProject))
-                using (var transtrans = table.dbProject.BeginTransaction())
+                using (var command = new SQLiteCommand(table.dbProject))
+                using (var transaction = table.dbProject.BeginTransaction())
                 {
-                    trans.CommandText = "delete from vikingRevitElements where StartNode=:StartNode and EndNode=:Endnode";
-                    trans.Parameters.Add("StartNode", System.Data.DbType.Int32).Value = StartNode;
-                    trans.Parameters.Add("EndNode", System.Data.DbType.Int32).Value = EndNode;
-                    trans.ExecuteNonQuery();
-                    transtrans.Commit();
+                    command.CommandText = "delete from vikingRevitElements where StartNode=:StartNode and EndNode=:Endnode";
+                    command.Parameters.Add("StartNode", System.Data.DbType.Int32).Value = StartNode;
+                    command.Parameters.Add("EndNode", System.Data.DbType.Int32).Value = EndNode;
+                    command.ExecuteNonQuery();
+                    transaction.Commit();
                 }
 
 
@@ -698,10 +698,10 @@ namespace xDesignManagerData
         {
             try
             {
-                using (var trans = new SQLiteCommand(table.dbProject))
+                using (var command = new SQLiteCommand(table.dbProject))
                 {
-                    trans.CommandText = pipeSql;
-                    trans.ExecuteNonQuery();
+                    command.CommandText = pipeSql;
+                    command.ExecuteNonQuery();
                 }
 
 

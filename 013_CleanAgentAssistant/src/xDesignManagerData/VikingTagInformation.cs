@@ -18,14 +18,14 @@ namespace xDesignManagerData
         }
         public void add(long vId,long eId)
         {
-            using (var trans = new SQLiteCommand(table.dbProject))
+            using (var command = new SQLiteCommand(table.dbProject))
             {
 
                 // Adds one view and element pair; nothing stops the same pair from being added
                 // twice.
-                trans.CommandText = " INSERT INTO vikingTagInformation Values(" + vId.ToString() + ","+ eId.ToString()+");";
+                command.CommandText = " INSERT INTO vikingTagInformation Values(" + vId.ToString() + ","+ eId.ToString()+");";
 
-               trans.ExecuteNonQuery();
+               command.ExecuteNonQuery();
             }
 
         }
@@ -34,16 +34,16 @@ namespace xDesignManagerData
             List<long> x = new();
             try
             {
-                using (var trans = new SQLiteCommand(table.dbProject))
+                using (var command = new SQLiteCommand(table.dbProject))
                 {
                     // The create-if-missing statement is sent first, so the select works on a new
                     // database.
-                    trans.CommandText = createSql;
+                    command.CommandText = createSql;
                     // DISTINCT means a pair stored more than once is returned only once; rows with
                     // element id 0 or below are left out.
-                    trans.CommandText += "select DISTINCT  ElementId from vikingTagInformation where ElementId>0 and ViewId='" + viewId.ToString()+"';";
+                    command.CommandText += "select DISTINCT  ElementId from vikingTagInformation where ElementId>0 and ViewId='" + viewId.ToString()+"';";
                     
-                    SQLiteDataReader sqlite_datareader = trans.ExecuteReader();
+                    SQLiteDataReader sqlite_datareader = command.ExecuteReader();
                     DataTable dt = new DataTable();
                     dt.Load(sqlite_datareader);
 
@@ -62,11 +62,11 @@ namespace xDesignManagerData
         {
             try
             {
-                using (var trans = new SQLiteCommand(table.dbProject))
+                using (var command = new SQLiteCommand(table.dbProject))
                 {
                     // An empty list gives "in ()", which SQLite accepts and which matches no rows.
-                    trans.CommandText  = "delete from vikingTagInformation where elementId in (" + string.Join(",",tags) +");";
-                    trans.ExecuteNonQuery(); 
+                    command.CommandText  = "delete from vikingTagInformation where elementId in (" + string.Join(",",tags) +");";
+                    command.ExecuteNonQuery(); 
                 }
             }
             catch(System.Exception e)
