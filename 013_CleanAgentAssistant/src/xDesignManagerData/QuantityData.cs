@@ -139,7 +139,7 @@ namespace xDesignManagerData
         /// <summary>
         /// Returns early when the value is unchanged, so repeated sets raise no events.
         /// </summary>
-        public void write(string index, object newVal, bool invokeInvents = true)
+        public void write(string index, object newVal, bool invokeEvents = true)
         {
             if (row == null) return;
             if (row[index].Equals(newVal)) return;
@@ -158,7 +158,7 @@ namespace xDesignManagerData
                 }
                 // The NoEvent setters pass false, so the value and the temperature check still
                 // apply but no listeners are notified.
-                if (invokeInvents)
+                if (invokeEvents)
                 {
                     designConcentrationChanged?.Invoke();
                     volumeAgentRetotalEvent?.Invoke();
