@@ -1,7 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using FenmeRia;
-using RevitCmdNameSpace; // vCalcRequests
+using RevitCmdNameSpace; // HACommands
 using vCalc;
 using vCalc.Calculations; // hydraulicCalculation
 using BelsaVia; // MsgBox

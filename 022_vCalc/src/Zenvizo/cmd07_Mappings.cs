@@ -3,7 +3,7 @@ using Autodesk.Revit.UI;
 using BelsaVia;
 using ZenbeRel;
 using System.Windows.Forms;
-using RevitCmdNameSpace; // vCalcRequests
+using RevitCmdNameSpace; // HACommands
 using BelsaVia.Network;
 using configNameSpace;
 

@@ -2,7 +2,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using BelsaVia.Network;
 using configNameSpace;
-using RevitCmdNameSpace; // vCalcRequests
+using RevitCmdNameSpace; // HACommands
 
 namespace Zenvizo
 {

@@ -5,7 +5,7 @@ using BelsaVia;
 using ZenbeRel;
 using System.Windows.Forms;
 using FenmeRia;
-using RevitCmdNameSpace; // vCalcRequests
+using RevitCmdNameSpace; // HACommands
 using vCalcData;
 using Autodesk.Revit.UI.Selection;
 
