@@ -12,7 +12,7 @@ using Atalasoft.PdfDoc.Generating.Shapes;
 using Atalasoft.PdfDoc.Geometry;
 using vCalcDataReports;
 using vResourceStr = ZenbeRel.res;
-using property = configNameSpace.configHA;
+using configHA = configNameSpace.configHA;
 
 namespace vReportsNamespace {
 	internal sealed class CalcPdfDocumentLayout {
@@ -24,7 +24,7 @@ namespace vReportsNamespace {
 		internal CalcPdfDocumentLayout() {
 			// The options and company info must be loaded before styles and logo are set up,
 			// because both read from them.
-			ReportLayoutOptions.Load(property.vCalcReportOptions);
+			ReportLayoutOptions.Load(configHA.vCalcReportOptions);
 			Company_Info.read();
 			document = new PdfGeneratedDocument();
 			CreatedOn = DateTime.Now.ToString();

@@ -1,4 +1,4 @@
-using ASTM = configNameSpace.configHA;
+using configHA = configNameSpace.configHA;
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -35,7 +35,7 @@ namespace vCalc.configuration
         {
             // With no categories loaded the combo box stays collapsed and unbound, so this handler
             // is only reached when there are fitting members.
-            ASTM.fittingStandard = (string)cbxFitting.SelectedValue;
+            configHA.fittingStandard = (string)cbxFitting.SelectedValue;
         }
         private void CbxDisplayStyle_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -45,7 +45,7 @@ namespace vCalc.configuration
             {
                 return;
             }
-            ASTM.displayStyle = (int)cbxDisplayStyle.SelectedValue;
+            configHA.displayStyle = (int)cbxDisplayStyle.SelectedValue;
             if (fileManager.prjFileName == null)
             {
                 return;
@@ -63,11 +63,11 @@ namespace vCalc.configuration
             string language = (string)cbxLanguage.SelectedValue;
             // Skips the culture reload when the value set in bindControls, or a reselection,
             // matches the stored language.
-            if (language == ASTM.language)
+            if (language == configHA.language)
             {
                 return;
             }
-            ASTM.language = language;
+            configHA.language = language;
             // After the culture switch, the parent window relabels its own chrome; this page
             // relabels itself through Page_Loaded.
             res.setCulture(language, true, false);
@@ -119,7 +119,7 @@ namespace vCalc.configuration
                 cbxFitting.ItemsSource = vCalcData.CategoryMember.dFittingMember;
                 cbxFitting.DisplayMemberPath = "Value";
                 cbxFitting.SelectedValuePath = "Key";
-                cbxFitting.SelectedValue = ASTM.fittingStandard;
+                cbxFitting.SelectedValue = configHA.fittingStandard;
             }
             else
             {
@@ -129,10 +129,10 @@ namespace vCalc.configuration
             // The handler is also wired in XAML and again in eventsOn, so it is detached while the
             // source and selection are set. This stops it from firing on the initial assignment.
             cbxDisplayStyle.SelectionChanged -= CbxDisplayStyle_SelectionChanged;
-            cbxDisplayStyle.ItemsSource = ASTM.dDisplayStyle;
+            cbxDisplayStyle.ItemsSource = configHA.dDisplayStyle;
             cbxDisplayStyle.DisplayMemberPath = "Name";
             cbxDisplayStyle.SelectedValuePath = "Id";
-            cbxDisplayStyle.SelectedValue = ASTM.displayStyle;
+            cbxDisplayStyle.SelectedValue = configHA.displayStyle;
             cbxDisplayStyle.SelectionChanged += CbxDisplayStyle_SelectionChanged;
 
             // Only 2 to 4 decimal places can be chosen; a stored value outside that range leaves
@@ -144,32 +144,32 @@ namespace vCalc.configuration
             cbxLanguage.ItemsSource = new Dictionary<string, string>() { { "en", "English" }, { "es", "Español" } };
             cbxLanguage.DisplayMemberPath = "Value";
             cbxLanguage.SelectedValuePath = "Key";
-            cbxLanguage.SelectedValue = ASTM.language;
+            cbxLanguage.SelectedValue = configHA.language;
 
-            btnReverseInput.Selected = ASTM.reverseInput == 1;
-            btnCalcPopup.Selected = ASTM.calcPopup == "on";
+            btnReverseInput.Selected = configHA.reverseInput == 1;
+            btnCalcPopup.Selected = configHA.calcPopup == "on";
         }
         private void BtnReverseInput_Click(object sender, EventArgs e)
         {
-            ASTM.reverseInput = btnReverseInput.Selected ? 1 : 0;
+            configHA.reverseInput = btnReverseInput.Selected ? 1 : 0;
             // When a project is open, its ReverseInput follows the saved default right away.
             if (vCalcData.table.projectInformation != null)
-                vCalcData.table.projectInformation.ReverseInput = ASTM.reverseInput;
+                vCalcData.table.projectInformation.ReverseInput = configHA.reverseInput;
         }
         private void BtnLastUsed_Click(object sender, EventArgs e)
         {
             // An empty string is the cleared state for the stored component list.
-            ASTM.LastUsedComponents = "";
+            configHA.LastUsedComponents = "";
             MsgBox.Show(ZenbeRel.res.Str("Last used components were reset."), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
         }
         private void BtnFavs_Click(object sender, EventArgs e)
         {
-            ASTM.FavoriteComponents = "";
+            configHA.FavoriteComponents = "";
             MsgBox.Show(ZenbeRel.res.Str("Favorite components were reset."), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
         }
         private void BtnCalcPopup_Click(object sender, EventArgs e)
         {
-            ASTM.calcPopup = btnCalcPopup.Selected ? "on" : "off";
+            configHA.calcPopup = btnCalcPopup.Selected ? "on" : "off";
         }
     }
 }

@@ -1,4 +1,4 @@
-using ASTM = configNameSpace.configHA;
+using configHA = configNameSpace.configHA;
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -56,7 +56,7 @@ namespace vCalc.configuration
                 // The cast truncates any fractional value from the control.
                 vCalcData.table.projectInformation.CalculationIterations = (int)numCalc.Value;
             }
-            ASTM.calculationIterations = (int)numCalc.Value;
+            configHA.calculationIterations = (int)numCalc.Value;
         }
         public void localize()
         {
@@ -67,7 +67,7 @@ namespace vCalc.configuration
             btnKpa.Selected = configNameSpace.configCommon.ShowKPA == 1;
             // The kPa option only applies to metric display, so the toggle and its label are
             // hidden for any other unit system.
-            btnKpa.Visibility = lblKpa.Visibility = ASTM.massSystem == 2 ? Visibility.Visible : Visibility.Collapsed;
+            btnKpa.Visibility = lblKpa.Visibility = configHA.massSystem == 2 ? Visibility.Visible : Visibility.Collapsed;
         }
         private void BtnKpa_Click(object sender, EventArgs e)
         {
@@ -80,14 +80,14 @@ namespace vCalc.configuration
         {
             // Reassigning the previous value after a cancel raises this handler again; this early
             // return stops that from prompting a second time.
-            if ((int)cbxMarket.SelectedValue == ASTM.MarketComponentDb)
+            if ((int)cbxMarket.SelectedValue == configHA.MarketComponentDb)
             {
                 return;
             }
             var dr = BelsaVia.MsgBox.Show(ZenbeRel.res.Str("You are about to change the components that are used. Are you sure you want to proceed?"), System.Windows.Forms.MessageBoxButtons.OKCancel, System.Windows.Forms.MessageBoxIcon.Asterisk);
             if (dr == System.Windows.Forms.DialogResult.Cancel)
             {
-                cbxMarket.SelectedValue = ASTM.MarketComponentDb; 
+                cbxMarket.SelectedValue = configHA.MarketComponentDb; 
                 return;
             }
             // Standalone applies the change by closing the main window; inside Revit the market
@@ -97,13 +97,13 @@ namespace vCalc.configuration
                 dr = BelsaVia.MsgBox.Show(ZenbeRel.res.Str("vCalc will now close. Do you want to proceed?"), System.Windows.Forms.MessageBoxButtons.OKCancel, System.Windows.Forms.MessageBoxIcon.Asterisk);
                 if (dr == System.Windows.Forms.DialogResult.Cancel)
                 {
-                    cbxMarket.SelectedValue = ASTM.MarketComponentDb;
+                    cbxMarket.SelectedValue = configHA.MarketComponentDb;
                     return;
                 }
                 // The tracking text is built from the old and new names before MarketComponentDb
                 // is overwritten, so the old name must still be current here.
-                new BelsaVia.Network.Tracking(configNameSpace.configHA.TID, "D", "Market", ASTM.dMarketComponentName[ASTM.MarketComponentDb] + " to " + ASTM.dMarketComponentName[(int)cbxMarket.SelectedValue], DalsaVia.appInfo.rt.getProjectPath());
-                ASTM.MarketComponentDb = (int)cbxMarket.SelectedValue;
+                new BelsaVia.Network.Tracking(configNameSpace.configHA.TID, "D", "Market", configHA.dMarketComponentName[configHA.MarketComponentDb] + " to " + configHA.dMarketComponentName[(int)cbxMarket.SelectedValue], DalsaVia.appInfo.rt.getProjectPath());
+                configHA.MarketComponentDb = (int)cbxMarket.SelectedValue;
                 DalsaVia.appInfo.mainWindow.Close();
             }
             else
@@ -111,17 +111,17 @@ namespace vCalc.configuration
                 dr = BelsaVia.MsgBox.Show(ZenbeRel.res.Str("You will need to restart Revit (so the changes to market can be applied). Do you want to proceed?"), System.Windows.Forms.MessageBoxButtons.OKCancel, System.Windows.Forms.MessageBoxIcon.Asterisk);
                 if (dr == System.Windows.Forms.DialogResult.Cancel)
                 {
-                    cbxMarket.SelectedValue = ASTM.MarketComponentDb;
+                    cbxMarket.SelectedValue = configHA.MarketComponentDb;
                     return;
                 }
-                new BelsaVia.Network.Tracking(configNameSpace.configHA.TID, "R", "Market", ASTM.dMarketComponentName[ASTM.MarketComponentDb] + " to " + ASTM.dMarketComponentName[(int)cbxMarket.SelectedValue], DalsaVia.appInfo.rt.getProjectPath());
-                ASTM.MarketComponentDb = (int)cbxMarket.SelectedValue;
+                new BelsaVia.Network.Tracking(configNameSpace.configHA.TID, "R", "Market", configHA.dMarketComponentName[configHA.MarketComponentDb] + " to " + configHA.dMarketComponentName[(int)cbxMarket.SelectedValue], DalsaVia.appInfo.rt.getProjectPath());
+                configHA.MarketComponentDb = (int)cbxMarket.SelectedValue;
             }
             helpers.MenuBar.configWindow.Close();
         }
         private void CbxUnits_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ASTM.massSystem = (int)cbxUnits.SelectedValue;
+            configHA.massSystem = (int)cbxUnits.SelectedValue;
             localize();
             // With no project file open, only the stored setting and labels change; there is no
             // project data to convert.
@@ -129,7 +129,7 @@ namespace vCalc.configuration
             {
                 return;
             }
-            BelsaVia.ConvertMetricImperial.setImperialMetric(ASTM.massSystem != 2, true);
+            BelsaVia.ConvertMetricImperial.setImperialMetric(configHA.massSystem != 2, true);
             // Resetting the current culture with the refresh flag redraws the text that depends on
             // units; localize runs again afterwards so the kPa visibility matches the new system.
             ZenbeRel.res.setCulture(ZenbeRel.res.getCulture(), true);
@@ -140,17 +140,17 @@ namespace vCalc.configuration
             cbxUnits.ItemsSource = dUnits;
             cbxUnits.DisplayMemberPath = "Key";
             cbxUnits.SelectedValuePath = "Value";
-            cbxUnits.SelectedValue = ASTM.massSystem;
+            cbxUnits.SelectedValue = configHA.massSystem;
 
-            cbxMarket.ItemsSource = ASTM.dMarketComponent;
+            cbxMarket.ItemsSource = configHA.dMarketComponent;
             cbxMarket.DisplayMemberPath = "Key";
             cbxMarket.SelectedValuePath = "Value";
-            cbxMarket.SelectedValue = ASTM.MarketComponentDb;
+            cbxMarket.SelectedValue = configHA.MarketComponentDb;
             // The iteration count is limited to 500 through 20000, in steps of 10.
             numCalc.MinValue = 500;
             numCalc.MaxValue = 20000;
             numCalc.Increment = 10;
-            numCalc.Value = ASTM.calculationIterations;
+            numCalc.Value = configHA.calculationIterations;
         }
     }
 }
