@@ -1102,13 +1102,13 @@ namespace RevitCmdNameSpace
                     section.start_elevation, section.end_elevation, section.elevation_change, fittingsList, x, y, z, xyz_error, type_id);
                 sectionList.Add(ret_section);
             }
-            string str2 = JsonConvert.SerializeObject((object)sectionList);
+            string traceJson = JsonConvert.SerializeObject(sectionList);
 
             if (System.IO.File.Exists(configHA.traceFilePath))
             {
                 System.IO.File.Delete(configHA.traceFilePath);
             }
-            System.IO.File.AppendAllText(configHA.traceFilePath, str2);
+            System.IO.File.AppendAllText(configHA.traceFilePath, traceJson);
         }
         #endregion
 

@@ -627,7 +627,7 @@ namespace vCalc.Managers {
 
             foreach (var c in args.SelectedVisuals) {
                 if (c.GetType().Name == "DrawPipe") {
-                    DrawPipe pipe = (DrawPipe)(object)c;
+                    DrawPipe pipe = (DrawPipe)c;
                     if (multiPick == ModelSelectionMode.MULTIPIPE) {
                         viewModel.bms.selectPipe(pipe);
                         continue;
@@ -639,7 +639,7 @@ namespace vCalc.Managers {
                 }
 
                 if (c.GetType().Name == "DrawNode") {
-                    var node = (DrawNode)(object)c;
+                    var node = (DrawNode)c;
                     if (multiPick == ModelSelectionMode.MULTINODE) {
                         viewModel.bmns.selectNode(node);
                     }
