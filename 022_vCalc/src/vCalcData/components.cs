@@ -833,7 +833,7 @@ namespace vCalcData
             , string owner
             , string notes
             , string shortHand
-            , double _1
+            , double roughness
             , Int64 cfactor
             , Int64 checkValve
             , Int64 fittingId

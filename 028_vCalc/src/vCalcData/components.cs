@@ -785,7 +785,7 @@ namespace vCalcData
         /// saveNow.
         /// </summary>
         public void update(string gid, string membergId, string name, string owner, string notes, string shortHand,
-            double _1, long cfactor, long checkValve, long fittingId)
+            double roughness, long cfactor, long checkValve, long fittingId)
         {
             // Returns without saving when the owner check fails.
             if (!table.VikingCorporateCheck(TableName, owner, false)) return;

@@ -49,7 +49,7 @@ namespace vCalc.Testing
     /// </summary>
     public static class OpenExistingTest
     {
-        public static void run(string _1)
+        public static void run(string title)
         {
             // Lets Tests.Close shut the main window once the test is done.
             Tests.bClose = true;
@@ -69,7 +69,7 @@ namespace vCalc.Testing
         /// Same output as the other tests: results, pipes.dt and pipes.dtResults are appended into
         /// one file.
         /// </summary>
-        public static void post(string _1)
+        public static void post(string key)
         {
             string traceFileName = configHA.vCalcWorkFolder(Tests.isTesting) + Tests.currentTest.TestName + ".core.json";
             string traceFileNameBase = traceFileName.Replace(".core.json", ".core.json.base");
@@ -86,7 +86,7 @@ namespace vCalc.Testing
                 File.Copy(traceFileName, traceFileNameBase);
 
         }
-        public static void pre(string _1)
+        public static void pre(string key)
         {
         }
     }

@@ -19,7 +19,7 @@ namespace vCalc.Testing {
         /// Copies the t1.vdb fixture into the tests folder and opens it. bClose makes the main
         /// window close once the test is done.
         /// </summary>
-        public static void run(string _1) {
+        public static void run(string title) {
             Tests.bClose = true; // close the project after the test
             fileManager.close(false);
 
@@ -39,7 +39,7 @@ namespace vCalc.Testing {
         /// Writes the report in the same way as the other tests: any old file is deleted, three
         /// JSON sections are appended, and a .base copy is made only if one does not exist yet.
         /// </summary>
-        public static void post(string _1) {
+        public static void post(string key) {
             // Generate reports
             string reportPath = configHA.vCalcWorkFolder(Tests.isTesting) + Tests.currentTest.TestName + ".json";
             string reportPathBase = reportPath.Replace(".json", ".json.base");
@@ -59,6 +59,6 @@ namespace vCalc.Testing {
             }
 
         }
-        public static void pre(string _1) { }
+        public static void pre(string key) { }
     }
 }
