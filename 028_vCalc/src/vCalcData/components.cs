@@ -511,7 +511,7 @@ namespace vCalcData
                     DataRow r = dt.Rows[0];
                     // Returns 0 for any component that is not a pipe (type 3). The outputs stay
                     // zero from the start of the method, and nothing is cached.
-                    if ((long)r["component_type"] != 3) return 0;
+                    if ((long)r["component_type"] != (long)eComponentType.Pipe) return 0;
                     lastPipeCFactor = (long)r["cfactor"];
                     lastPipeRough =(double)r["roughness"];
                     lastPipeName = (string)r["name"];

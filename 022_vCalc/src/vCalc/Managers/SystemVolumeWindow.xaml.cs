@@ -39,7 +39,7 @@ public partial class SystemVolumeWindow : Window
             var pipes = ReadPipeVolumes();
             // Volumes are computed in US gallons and scaled by this factor in metric mode, so 10
             // gallons shows as 37.85.
-            var volumeFactor = ConvertMetricImperial.isMetric ? 3.785 : 1;
+            var volumeFactor = ConvertMetricImperial.isMetric ? SystemVolumeCalculator.LitersPerGallon : 1;
             var results = SystemVolumeCalculator.Calculate(pipes, volumeFactor);
 
             dgvTotals.ItemsSource = results.Totals;

@@ -34,7 +34,7 @@ namespace vCalc.Managers
                 IReadOnlyList<PipeVolumeInput> pipeVolumes = ReadPipeVolumes();
                 // In metric mode the factor is litres per US gallon (3.785), so 10 gallons shows
                 // as 37.85; in imperial it stays 1 and gallons pass through unchanged.
-                double volumeUnitsPerGallon = BelsaVia.ConvertMetricImperial.isMetric ? 3.785 : 1d;
+                double volumeUnitsPerGallon = BelsaVia.ConvertMetricImperial.isMetric ? SystemVolumeCalculator.LitersPerGallon : 1d;
                 SystemVolumeResultSet results = SystemVolumeCalculator.Calculate(pipeVolumes, volumeUnitsPerGallon);
 
                 dgvTotals.ItemsSource = results.Totals;
