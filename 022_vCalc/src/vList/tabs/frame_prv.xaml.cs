@@ -9,7 +9,7 @@ using vCalc.helpers;
 using vCalc.tabs;
 using vCalcData;
 using BelsaVia;
-using ZenvizoControls;
+using ControlLib;
 using ZenbeRel;
 
 namespace vList.tabs
