@@ -71,7 +71,7 @@ namespace StartPage.frames {
         private void getNews() {
             try {
                 // The sort compares the date strings as text, not as parsed dates.
-                var _nw = News.getNews(); news = _nw.OrderByDescending(o => o.date).ToList();
+                news = News.getNews().OrderByDescending(o => o.date).ToList();
                 // Controls may only be touched on the UI thread, so the update is marshalled back
                 // through the dispatcher.
                 this.Dispatcher.Invoke(() => {
@@ -104,8 +104,7 @@ namespace StartPage.frames {
         }
         private void Btn_Click(object sender, EventArgs e) {
             var b = (FrameworkElement)sender;
-            string _f = (string)b.ToolTip;
-            vCalc.helpers.fileManager.openProject(true, _f);
+            vCalc.helpers.fileManager.openProject(true, (string)b.ToolTip);
         }
         private void eventsOn() {
             vCalc.helpers.fileManager.projectChangedEvent += FileManager_projectChangedEvent;
