@@ -203,10 +203,8 @@ namespace vCalcDataReports
                 " LEFT JOIN fixed_flows ON fixed_flows.node = n.node" +
                 " WHERE n.node IN (SELECT distinct(start) FROM pipes UNION SELECT DISTINCT(end) from pipes) order by n.sprinkler DESC ,length(n.node_name), n.node_name ";
 
-        // Never returns null, so callers can bind the result directly.
-        DataTable NodeData = SqlUtils.read(sql) ?? new DataTable();
-
-            return NodeData;
+            // Never returns null, so callers can bind the result directly.
+            return SqlUtils.read(sql) ?? new DataTable();
         }
 
         public string getNodeName(long node)

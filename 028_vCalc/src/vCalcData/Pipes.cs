@@ -3012,8 +3012,7 @@ namespace vCalcData
                     SQLiteDataReader reader = command.ExecuteReader();
                     DataTable dtt = new DataTable();
                     dtt.Load(reader);
-                    double flow = (double)dtt.Rows[0][0];
-                    return flow;
+                    return (double)dtt.Rows[0][0];
                 }
             }
             catch
