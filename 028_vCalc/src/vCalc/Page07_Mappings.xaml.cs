@@ -117,7 +117,7 @@ namespace vCalc
             // The GID columns are shown only in display style 9. Hidden keeps their width
             // reserved.
             hdrFittingStandardGid.Visibility =
-                hdrComponentGid.Visibility = configNameSpace.configHA.displayStyle == 9 ?
+                hdrComponentGid.Visibility = configNameSpace.configHA.displayStyle == (int)configNameSpace.configHA.DisplayStyle.ShowAllColumns ?
                 Visibility.Visible : Visibility.Hidden;
         }
 

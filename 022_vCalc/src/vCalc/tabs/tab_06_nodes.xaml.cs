@@ -281,7 +281,7 @@ namespace vCalc.tabs
             // Shows the third column, the locate button, which the markup declares collapsed.
             this.dgvNodeNames.Columns[2].Visibility = System.Windows.Visibility.Visible;
             // The node number column is shown only for display style 9.
-            this.hdrNode.Visibility = configNameSpace.configHA.displayStyle == 9 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            this.hdrNode.Visibility = configNameSpace.configHA.displayStyle == (int)configNameSpace.configHA.DisplayStyle.ShowAllColumns ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 
 
         }

@@ -1182,7 +1182,7 @@ namespace vCalc.tabs
             // A displayStyle of 9 shows the extra engineering columns; only 2 shows Display Order,
             // which also gates drag reorder and the Move to menu.
             int displayStyle = configNameSpace.configHA.displayStyle;
-            Visibility visible = displayStyle == 9 ? Visibility.Visible : Visibility.Hidden;
+            Visibility visible = displayStyle == (int)configNameSpace.configHA.DisplayStyle.ShowAllColumns ? Visibility.Visible : Visibility.Hidden;
             hdrEle.Visibility           = visible;
             hdrEQLR.Visibility          = visible;
             hdrDiaIn.Visibility         = visible;
@@ -1195,7 +1195,7 @@ namespace vCalc.tabs
             // Hidden, not Collapsed, keeps the column's space; the visibility of these columns is
             // read elsewhere to decide reorder mode.
             hdrId.Visibility = Visibility.Visible;
-            hdrDisplayId.Visibility = displayStyle == 2 ? Visibility.Visible : Visibility.Hidden;
+            hdrDisplayId.Visibility = displayStyle == (int)configNameSpace.configHA.DisplayStyle.PipeStyle1 ? Visibility.Visible : Visibility.Hidden;
             UpdatePipeDragHandleVisibility();
         }
 
