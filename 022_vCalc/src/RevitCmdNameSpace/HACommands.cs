@@ -924,15 +924,15 @@ namespace RevitCmdNameSpace
                                 f.type_name += " Through";}}
                         string key = f.family_name + ":" + f.type_name + ":" + f.type.ToString() ;
 
-                        if (!mapIdFitting.TryGetValue(key, out List<long> idsq))
+                        if (!mapIdFitting.TryGetValue(key, out List<long> fittingElementIds))
                         {
-                            idsq = new List<long>();
-                            mapIdFitting[key] = idsq;
+                            fittingElementIds = new List<long>();
+                            mapIdFitting[key] = fittingElementIds;
                         }
 
                         if (f.element != null)
                         {
-                            idsq.Add(f.element.Id.getElementId());
+                            fittingElementIds.Add(f.element.Id.getElementId());
                         }
                     }
                 }
