@@ -1122,7 +1122,7 @@ namespace vCalcData
             string gid = GID;
             // Pipes (3) and unknown types (0) are never recorded as last used. Note that this
             // reads table.components, not this instance.
-            if (table.components.ComponentType == 3 || table.components.ComponentType == 0) return;
+            if (table.components.ComponentType == (long)eComponentType.Pipe || table.components.ComponentType == (long)eComponentType.UnKnown) return;
             string last = configNameSpace.configHA.LastUsedComponents;
             char[] delimiters = new char[] { ',' };
             string[] arrayLast = last.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);

@@ -141,7 +141,7 @@ namespace vCalc.Managers {
 				case 4:	//pump
 					// Type 2 is a curve and type 4 is a pump; both redraw from the current
 					// eqlCurve gid.
-					string strX = table.components.ComponentType == 2 ? "curveeql" : "pump";
+					string strX = table.components.ComponentType == (long)Components.eComponentType.Curve ? "curveeql" : "pump";
 					dgvCurveSize.ItemsSource = table.sizes.readAllSizes(table.components.GID);
 					Curves_curvesChangedEvent(strX, table.eqlCurve.currentGid);
 					break;
@@ -1063,7 +1063,7 @@ namespace vCalc.Managers {
 					try {
 						// Pipes (type 3) cannot be inserted into a pipe section, so Insert is
 						// hidden for them. If reading the type throws, Insert stays visible.
-						if (table.components.ComponentType == 3) {
+						if (table.components.ComponentType == (long)Components.eComponentType.Pipe) {
 							cmfIns.Visibility = cmIns.Visibility = btnIns.Visibility = Visibility.Collapsed;
 						} else {
 							cmfIns.Visibility = cmIns.Visibility = btnIns.Visibility = Visibility.Visible;
@@ -1150,7 +1150,7 @@ namespace vCalc.Managers {
 				//Setup the map datagrid
 				dgvMap.ItemsSource = table.map.readDv((string)dr["gid"]);
 
-				if (table.components.ComponentType == 3) {
+				if (table.components.ComponentType == (long)Components.eComponentType.Pipe) {
 					// Pipes
 					dgvPipe.ItemsSource = table.sizes.readAllSizes((string)dr["gid"]);
 
@@ -1171,7 +1171,7 @@ namespace vCalc.Managers {
 					lblShortHand.Visibility = txtShortHand.Visibility = Visibility.Collapsed;
 					hdrEQL.Header = string.Format(res.Str("EQL [{0}]"), ConvertMetricImperial.strInch );
 
-				} else if (table.components.ComponentType == 2) {
+				} else if (table.components.ComponentType == (long)Components.eComponentType.Curve) {
 					// curves
 					dgvCurveSize.ItemsSource = table.sizes.readAllSizes((string)dr["gid"]);
 					dgvCurveSize.SelectedIndex = 0;
@@ -1189,7 +1189,7 @@ namespace vCalc.Managers {
 					lblCFactor.Visibility = txtCFactor.Visibility = lblRough.Visibility = lblRoughUnits.Visibility = txtRough.Visibility = lblDryPipe.Visibility = btnDryPipe.Visibility = Visibility.Collapsed;
 					lblShortHand.Visibility = txtShortHand.Visibility = Visibility.Visible;
 
-				} else if (table.components.ComponentType == 4) {
+				} else if (table.components.ComponentType == (long)Components.eComponentType.Pump) {
 					//pump
 					table.eqlCurve.read(table.components.GID);
 					// Curve points are keyed by the eqlCurve gid, so the eqlCurve row of the
@@ -1217,7 +1217,7 @@ namespace vCalc.Managers {
 					lblShortHand.Visibility = txtShortHand.Visibility = Visibility.Visible;
 					hdrEQL.Header = string.Format( res.Str( "EQL [{0}]" ), ConvertMetricImperial.strFeet );
 
-				} else if (table.components.ComponentType == 5) {
+				} else if (table.components.ComponentType == (long)Components.eComponentType.Fitting) {
 					//Fittings
 					dgvEql.ItemsSource = table.sizes.readAllSizes((string)dr["gid"]);
 
@@ -1234,7 +1234,7 @@ namespace vCalc.Managers {
 					lblCFactor.Visibility = txtCFactor.Visibility = lblRough.Visibility = lblRoughUnits.Visibility = txtRough.Visibility = lblDryPipe.Visibility = btnDryPipe.Visibility = Visibility.Collapsed;
 					lblShortHand.Visibility = txtShortHand.Visibility = Visibility.Visible;
 					hdrEQL.Header = string.Format(res.Str("EQL [{0}]"), ConvertMetricImperial.strFeet);
-				} else if (table.components.ComponentType == 6) {
+				} else if (table.components.ComponentType == (long)Components.eComponentType.FlexPipe) {
 					//Flex pipe
 					dgvFlex.ItemsSource = table.eqlCurve.readDvFlex((string)dr["gid"]);
 					dgvFlex.SelectedIndex = 0;

@@ -178,7 +178,7 @@ namespace vCalc.Managers
                     
                     // Curve type 2 refreshes the generic curve grid, and type 4 uses a name
                     // containing "pump" so the pump grid and plot are refreshed.
-                    string curveType = table.components.ComponentType == 2 ? "curveeql" : "pump";
+                    string curveType = table.components.ComponentType == (long)Components.eComponentType.Curve ? "curveeql" : "pump";
                     Curves_curvesChangedEvent(curveType,  table.eqlCurve.currentGid);
                     break;
 
@@ -1468,7 +1468,7 @@ namespace vCalc.Managers
                     {
                         // Pipes, type 3, cannot be inserted into a pipe section, so Insert is
                         // hidden for them. If ComponentType cannot be read, Insert stays visible.
-                        if (table.components.ComponentType == 3)   // Pipe
+                        if (table.components.ComponentType == (long)Components.eComponentType.Pipe)   // Pipe
                         {
                             cmfIns.Visibility = cmIns.Visibility = btnIns.Visibility = Visibility.Collapsed;
                         }

@@ -1166,7 +1166,7 @@ namespace vCalc.Managers {
                 var qty = (long)row["qty"];
                 if (qty != 0) {
                     table.components.read(gid);
-                    if (table.components.ComponentType == 6) {
+                    if (table.components.ComponentType == (long)Components.eComponentType.FlexPipe) {
                         // Asks for a flex length only when the prompt reports a valid flex
                         // component.
                         var dlg = new PromptForFlexLength(gid);

@@ -1740,7 +1740,7 @@ namespace vCalc.tabs
                 if (qty == 0) continue;
 
                 vCalcData.table.components.read(gid);
-                if (vCalcData.table.components.ComponentType == 6)
+                if (vCalcData.table.components.ComponentType == (long)vCalcData.Components.eComponentType.FlexPipe)
                 {
                     if (qty > 0)
                     {
