@@ -224,7 +224,7 @@ namespace vCalc.Calculations
                     TimeSpan tSpan = watch.Elapsed;
                     if (ret > 0)
                     {
-                        if (calcType == 0)
+                        if (calcType == eCalcType.NoPeak)
                         {
                             // Whole elapsed seconds are shown, so a 65.43 s run reads as
                             // "65.43 seconds"; Milliseconds / 10 gives hundredths.
