@@ -601,7 +601,7 @@ namespace vCalcDataReports
         {
             if (row[index].Equals(newVal)) return;
 
-            row[index] = (Int64)newVal;
+            row[index] = newVal;
             utils.saveNow(this.TableName, index, newVal);
         }
         /// <summary>

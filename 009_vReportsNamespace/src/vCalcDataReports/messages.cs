@@ -442,7 +442,7 @@ namespace vCalcDataReports
         /// </summary>
         public void ShowMeMessage()
         {
-            using (DbDataReader r = (DbDataReader)SqlUtils.reader("select * from messages where gid='" + SqlUtils.fixText(validationMessageGid) + "';"))
+            using (DbDataReader r = SqlUtils.reader("select * from messages where gid='" + SqlUtils.fixText(validationMessageGid) + "';"))
             {
                 if (!r.Read())
                     return;

@@ -1282,8 +1282,8 @@ namespace RevitCmdNameSpace
                 foreach (KeyValuePair<long,string> i in newNames)
                 {
                     try {
-                        long id = (long)i.Key;
-                        string newName = (string)i.Value;
+                        long id = i.Key;
+                        string newName = i.Value;
                         ElementId myElementId1 = new ElementId(id);
                         Element e2 = DalsaVia.appInfo.rt.doc.GetElement(myElementId1);
                         if (e2 == null) {

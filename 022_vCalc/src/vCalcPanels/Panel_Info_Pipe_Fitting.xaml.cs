@@ -20,7 +20,7 @@ namespace vCalcPanels {
             InitializeComponent();
             Element _ele = (Element)ele;
             FamilyInstance inst = _ele as FamilyInstance;
-            FamilySymbol type = (FamilySymbol)inst.Symbol;
+            FamilySymbol type = inst.Symbol;
 
             // The family name comes from the type symbol, while Name on the instance gives the
             // type name.

@@ -157,8 +157,8 @@ namespace vCalcData
                 }
                 else
                 {
-                    currentNodeNames[Node].NodeName = (string)senderNodeName;
-                    writeNow(fieldName, (string)senderNodeName);
+                    currentNodeNames[Node].NodeName = senderNodeName;
+                    writeNow(fieldName, senderNodeName);
 
                     // The new name and this node's current cached elevation are passed on to the
                     // pipes, and supply is reloaded so it shows the new name.
@@ -490,10 +490,10 @@ namespace vCalcData
 
                             // The progress bar belongs to the UI thread, so it is advanced through
                             // its Dispatcher, once per inserted node.
-                            node.Current.Value.draw_options.pm.form.Dispatcher.Invoke((System.Action)(() =>
+                            node.Current.Value.draw_options.pm.form.Dispatcher.Invoke(() =>
                             {
                                 node.Current.Value.draw_options.pm.form.progressBar.Value += 1;
-                            }), DispatcherPriority.ContextIdle);
+                            }, DispatcherPriority.ContextIdle);
                         }
                     }
                 }

@@ -149,7 +149,7 @@ namespace vCalcData
             }
             set
             {
-                write("area", (double)value);
+                write("area", value);
             }
         }
         public double AreaNoWrite

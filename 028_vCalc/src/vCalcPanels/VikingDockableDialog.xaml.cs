@@ -88,7 +88,7 @@ namespace vCalcPanels
 
         private void DesignAreas_designAreaChanged(string action) {
 
-            if ((int)vCalcData.table.messages.validationMessageLevel  == (int)vCalcData.Messages.eLevel.none) {
+            if (vCalcData.table.messages.validationMessageLevel  == vCalcData.Messages.eLevel.none) {
                 //Update Safety Message
                 imgShowMe.Visibility = Visibility.Collapsed;
                 imgShowURL.Visibility = Visibility.Collapsed;
@@ -164,7 +164,7 @@ namespace vCalcPanels
         }
 
         public void SetupDockablePane(DockablePaneProviderData data) {
-            data.FrameworkElement = this as FrameworkElement;
+            data.FrameworkElement = this;
             data.InitialState = new DockablePaneState() {
                 DockPosition = DockPosition.Tabbed,TabBehind= Autodesk.Revit.UI.DockablePanes.BuiltInDockablePanes.ProjectBrowser
             };

@@ -69,7 +69,7 @@ namespace vCalc.Managers
 
             set
             {
-                (this.RectangleSelectionCommand as SelectionCommand).SelectionHitMode = value;
+                this.RectangleSelectionCommand.SelectionHitMode = value;
             }
         }
 

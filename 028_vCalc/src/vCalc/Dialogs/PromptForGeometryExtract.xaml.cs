@@ -32,15 +32,15 @@ namespace vCalc.Dialogs
     private void updateTotals()
     {
       lblExtractCeilingsCountTotal.Text = eg.counts[ExtractGeometry.ExtractedGeometryType.CEILING].ToString();
-      pgCeiling.Maximum = (double)eg.counts[ExtractGeometry.ExtractedGeometryType.CEILING];
+      pgCeiling.Maximum = eg.counts[ExtractGeometry.ExtractedGeometryType.CEILING];
       lblExtractFloorsCountTotal.Text = eg.counts[ExtractGeometry.ExtractedGeometryType.FLOOR].ToString();
-      pgFloor.Maximum = (double)eg.counts[ExtractGeometry.ExtractedGeometryType.FLOOR];
+      pgFloor.Maximum = eg.counts[ExtractGeometry.ExtractedGeometryType.FLOOR];
       lblExtractRoofsCountTotal.Text = eg.counts[ExtractGeometry.ExtractedGeometryType.ROOF].ToString();
-      pgRoof.Maximum = (double)eg.counts[ExtractGeometry.ExtractedGeometryType.ROOF];
+      pgRoof.Maximum = eg.counts[ExtractGeometry.ExtractedGeometryType.ROOF];
       lblExtractWallsCountTotal.Text = eg.counts[ExtractGeometry.ExtractedGeometryType.WALL].ToString();
-      pgWall.Maximum = (double)eg.counts[ExtractGeometry.ExtractedGeometryType.WALL];
+      pgWall.Maximum = eg.counts[ExtractGeometry.ExtractedGeometryType.WALL];
       lblExtractWindowsCountTotal.Text = eg.counts[ExtractGeometry.ExtractedGeometryType.WINDOW].ToString();
-      pgWindow.Maximum = (double)eg.counts[ExtractGeometry.ExtractedGeometryType.WINDOW];
+      pgWindow.Maximum = eg.counts[ExtractGeometry.ExtractedGeometryType.WINDOW];
     }
     private async Task storeAsync()
     {

@@ -721,7 +721,7 @@ namespace vCalc.Managers {
                 viewModel.draw();
 
                 //Then we save it with our options set...
-                Dispatcher.Invoke((Action)delegate () {
+                Dispatcher.Invoke(delegate () {
                     // Runs at Render priority so the draw above has been rendered before the
                     // viewport is captured. The factor 2 is passed straight to SaveBitmap.
                     Viewport3DHelper.SaveBitmap(mainView.Viewport, fileManager.prjFileName + "Cap.png", null, 2, BitmapExporter.OutputFormat.Png);

@@ -541,7 +541,7 @@ namespace vCalc.tabs
         private void DragHandle_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             pipeDragSourceRowView = GetPipeRowViewFromElement(sender as DependencyObject);
-            pipeDragStartPoint = pipeDragSourceRowView == null ? (Point?)null : e.GetPosition(dgvPipe);
+            pipeDragStartPoint = pipeDragSourceRowView == null ? null : e.GetPosition(dgvPipe);
             pipeDragSourceId = pipeDragSourceRowView == null ? 0 : GetPipeRowId(pipeDragSourceRowView);
 
             if (pipeDragSourceRowView != null)

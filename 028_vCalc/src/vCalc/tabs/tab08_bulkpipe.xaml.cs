@@ -31,7 +31,7 @@ namespace vCalc.tabs
         private void GridComboBox_valueChanged(object sender)
         {
             GridComboBox obj = (GridComboBox)sender;
-            DataRowView rowView = (DataRowView)obj.callingDataRow;
+            DataRowView rowView = obj.callingDataRow;
             switch (obj.Name)
             {
                 case "schedule_name":
