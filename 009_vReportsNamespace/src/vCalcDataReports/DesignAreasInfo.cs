@@ -119,8 +119,7 @@ namespace vCalcDataReports
                 {
                     // Any failure reading the sprinkler table, such as it not being loaded,
                     // reports "0" instead of throwing.
-                    int n= table.sprinklers.dt.Rows.Count;
-                    return   n.ToString();
+                    return table.sprinklers.dt.Rows.Count.ToString();
                 }
                 catch
                 {

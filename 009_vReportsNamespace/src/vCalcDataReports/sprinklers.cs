@@ -152,8 +152,7 @@ namespace vCalcDataReports
             {
                 if (endId == (long)r["node"])
                 {
-                    double i = (double)r["kfactor"];
-                    return i.ToString("N2");
+                    return ((double)r["kfactor"]).ToString("N2");
                 }
             }
             return "";

@@ -33,8 +33,7 @@ namespace CleanAgentAssistant.frames
         }
         private void Btn_Click(object sender, EventArgs e)
         {
-            string s = (string)((FrameworkElement)sender).ToolTip;
-            fileManager.openProject(true, s);
+            fileManager.openProject(true, (string)((FrameworkElement)sender).ToolTip);
         }
         private void eventsOn() {
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
