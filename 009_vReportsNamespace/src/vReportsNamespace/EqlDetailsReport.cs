@@ -38,7 +38,7 @@ namespace vReportsNamespace
             // Max keeps the loop step at least 1, so the loop always advances.
             int dataColumnsPerTable = Math.Max(1, (int)Math.Ceiling(totalSizes / (double)TablesPerPage));
             double smallGap = 10;
-            double normalSizeSize = ScaleLandscapeFontForPortrait(docLayout.GridHeaderFontSize, 4.5);
+            double headerSize = ScaleLandscapeFontForPortrait(docLayout.GridHeaderFontSize, 4.5);
             double dataSize = ScaleLandscapeFontForPortrait(docLayout.GridDataFontSize, 4.5);
             for (int sizeStart = 0; sizeStart < totalSizes; sizeStart += dataColumnsPerTable)
             {
@@ -73,7 +73,7 @@ namespace vReportsNamespace
                     page = BeginPage("EQL Details", false, out y);
                 }
 
-                y = DrawTableHeader(page, y, cols, w, normalSizeSize, false, docLayout.FontGridHeader, docLayout.GridHeaderColor, 1, true);
+                y = DrawTableHeader(page, y, cols, w, headerSize, false, docLayout.FontGridHeader, docLayout.GridHeaderColor, 1, true);
 
                 bool zebra = false;
                 foreach (string gidSize in gids)
@@ -106,7 +106,7 @@ namespace vReportsNamespace
                     {
                         EndPage(page);
                         page = BeginPage("EQL Details", false, out y);
-                        y = DrawTableHeader(page, y, cols, w, normalSizeSize, false, docLayout.FontGridHeader, docLayout.GridHeaderColor, 1, true);
+                        y = DrawTableHeader(page, y, cols, w, headerSize, false, docLayout.FontGridHeader, docLayout.GridHeaderColor, 1, true);
                     }
 
                     y = DrawWrappedTableRow(page, y, data, w, dataSize, zebra, noWrapForThisRow, true, docLayout.FontGridData, docLayout.GridDataColor, true);
