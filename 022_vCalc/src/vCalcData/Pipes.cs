@@ -3035,7 +3035,7 @@ namespace vCalcData
         /// Flow of the first result row whose pipe starts at the given node. The parameter is
         /// compared with start. Returns 0 when there is no row or on any error.
         /// </summary>
-        internal double flowAddedAddedThisStep(long pipeId)
+        internal double flowAddedThisStep(long pipeId)
         {
             try
             {

@@ -3001,7 +3001,7 @@ namespace vCalcData
         /// The argument is compared with the start node column. Returns the first matching result
         /// flow, or 0 when there is none.
         /// </summary>
-        internal double flowAddedAddedThisStep(long pipeId)
+        internal double flowAddedThisStep(long pipeId)
         {
             try
             {
