@@ -412,7 +412,7 @@ public class SurveyCommands
             + ". Điểm không dời; muốn đưa về đúng số đo → ZALDELIA_TD_TINHLAIDO.\n");
     });
 
-    // ---------------------------------------------------------- hạn sai
+    // ---------------------------------------------------------- hạn sai, sơ đồ lưới
 
     /// <summary>Bảng hạn sai.</summary>
     [CommandMethod("ZALDELIA_TD_HANSAI")] public void Tolerances() => Run("ZALDELIA_TD_HANSAI", _ =>
