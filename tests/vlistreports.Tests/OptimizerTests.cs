@@ -71,10 +71,30 @@ namespace vlistreports.Tests
         [Fact]
         public void The_robot_code_gives_a_pipe_length_as_zero_padded_feet_inches_and_quarters()
         {
-            new Barcode_Generator.robot_pipe().set_pipe_length(13);
+            var pipe = new Barcode_Generator.robot_pipe();
+            pipe.set_pipe_length(13);
 
-            string length = new string(Barcode_Generator.robot_pipe.pipe_length_feet) + new string(Barcode_Generator.robot_pipe.pipe_length_inches) + new string(Barcode_Generator.robot_pipe.pipe_length_quarters);
+            string length = new string(pipe.pipe_length_feet) + new string(pipe.pipe_length_inches) + new string(pipe.pipe_length_quarters);
             Assert.Equal("01010", length);
+        }
+
+        [Fact]
+        public void Each_pipe_keeps_its_own_robot_code_when_the_next_pipe_is_coded()
+        {
+            Barcode_Generator.robot_pipe coded(double diameter, double length, int outlets)
+            {
+                var pipe = new Barcode_Generator.robot_pipe();
+                pipe.set_pipe_diameter(diameter);
+                pipe.set_pipe_type("sch10");
+                pipe.set_pipe_length(length);
+                pipe.set_number_of_outlets(outlets);
+                return pipe;
+            }
+            var first = coded(2, 180, 3);
+            var second = coded(4, 50.5, 12);
+
+            Assert.Equal("3011500003", first.robot_pipe_code);
+            Assert.Equal("7010402212", second.robot_pipe_code);
         }
 
         [Fact]

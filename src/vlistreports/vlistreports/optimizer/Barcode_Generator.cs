@@ -15,13 +15,11 @@ namespace vListReports.optimizer
         bool use_run_dim { get { return input_center == 0; } }
 
         /// <summary>
-        /// Every field except robot_pipe_code is static, so all robot_pipe instances share a single
-        /// diameter, type, length, outlet count and QR gid. A setter call on one instance changes
-        /// the code of every other.
+        /// Each robot_pipe instance holds its own diameter, type, length, outlet count and QR gid.
         /// </summary>
         public class robot_pipe
         {
-            public static Guid pipe_qr_code { get; private set; } = Guid.NewGuid();
+            public Guid pipe_qr_code { get; private set; } = Guid.NewGuid();
             /// <summary>
             /// This gives diameter(1) type(2) feet(2) inches(2) quarters(1) outlets(2), 10
             /// characters. Fields that were never set stay as '\0' characters, not '0'.
@@ -36,7 +34,7 @@ namespace vListReports.optimizer
                 }
             }
             /// <summary>
-            /// An empty or omitted gid replaces the shared code with a new random Guid.
+            /// An empty or omitted gid replaces the code with a new random Guid.
             /// </summary>
             public int assign_pipe_qr_code(Guid pipe_gid = default)
             {
@@ -136,16 +134,16 @@ namespace vListReports.optimizer
                 return 0;
             }
 
-            public static char[] pipe_diameter { get; set; } = new char[1];
-            public static char[] pipe_type { get; set; } = new char[2];
-            public static char[] pipe_length_feet { get; set; } = new char[2];
-            public static char[] pipe_length_inches { get; set; } = new char[2];
-            public static char[] pipe_length_quarters { get; set; } = new char[1];
-            public static char[] number_of_outlets { get; set; } = new char[2];
+            public char[] pipe_diameter { get; set; } = new char[1];
+            public char[] pipe_type { get; set; } = new char[2];
+            public char[] pipe_length_feet { get; set; } = new char[2];
+            public char[] pipe_length_inches { get; set; } = new char[2];
+            public char[] pipe_length_quarters { get; set; } = new char[1];
+            public char[] number_of_outlets { get; set; } = new char[2];
         }
         /// <summary>
         /// Encodes one outlet as feet(2) inches(2) quarters(1) diameter(2) type(1) position(1), 9
-        /// characters. These arrays belong to each instance, unlike those in robot_pipe.
+        /// characters. These arrays belong to each instance, as in robot_pipe.
         /// </summary>
         public class robot_outlet
         {
