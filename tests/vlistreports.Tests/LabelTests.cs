@@ -44,10 +44,12 @@ namespace vlistreports.Tests
             Assert.Equal(2, File.ReadAllText(files + "_NICE_W.XML").Split("<IT_LABEL_DATA>").Length - 1);
         }
 
-        [Fact]
-        public void On_the_company_network_the_nice_label_jobs_are_posted_to_the_label_server()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void On_the_company_network_the_nice_label_jobs_are_posted_to_the_label_server(bool fabricationJob)
         {
-            labels();
+            labels(options => { if (fabricationJob) { options.source = Options.eSource.vFab; options.vfm_project_gid = Guid.NewGuid(); } });
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
             Options.opt.niceLabelServer = "127.0.0.1";

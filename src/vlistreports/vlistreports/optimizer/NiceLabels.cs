@@ -22,8 +22,6 @@ namespace vListReports.optimizer
 
             if (projOptimizer.is_vfab)
             {
-                // print_nice_labels always uses the project-name
-                // path, so it does not see the gid-named file written here.
                 fileNameWeldedSelect = fileNameWeldedPath;
             }
 
@@ -414,8 +412,8 @@ namespace vListReports.optimizer
 
             try
             {
-                string weldedFilePath = projOptimizer.output_folder + projOptimizer.project_name + "_NICE_W.XML";
-                string threadedFilePath = projOptimizer.output_folder + projOptimizer.project_name + "_NICE_T.XML";
+                string weldedFilePath = projOptimizer.output_folder + (projOptimizer.is_vfab ? projOptimizer.vfm_project_gid.ToString() : projOptimizer.project_name) + "_NICE_W.XML";
+                string threadedFilePath = projOptimizer.output_folder + (projOptimizer.is_vfab ? projOptimizer.vfm_project_gid.ToString() : projOptimizer.project_name) + "_NICE_T.XML";
 
                 string xmlContent = "";
 
