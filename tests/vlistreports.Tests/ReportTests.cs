@@ -19,6 +19,7 @@ namespace vlistreports.Tests
             Assert.Contains("GR-Tee", text);
             Assert.Contains("Non Weld Report", text);
             Assert.Contains("W1.3", text);
+            Assert.Contains("Pipe Piece Summary", text);
             Assert.Contains("Fab Materials", text);
             Assert.Contains("10-200", text);
             Assert.Contains("Outlet is too close to the pipe end", text);

@@ -253,7 +253,7 @@ namespace PDFShopRpt
                             }
                         }
                     }
-                    else if ((rs.report_type == PDFCommon.ReportOptions.eReportType.ShopReport) && (rs.report_sheet_type == PDFCommon.ReportOptions.eReportSheetType.PipeSummary_Welded_Shop))
+                    else if ((rs.report_type == PDFCommon.ReportOptions.eReportType.ShopReport) && (rs.report_sheet_type == PDFCommon.ReportOptions.eReportSheetType.PipeSketchSummary2_Shop))
                     {
                         // If the user selected the sheet to be printed, included in the job and number of copies > 0 create the sheet.
                         if (sheet_in_job && rs.num_copies > 0)
