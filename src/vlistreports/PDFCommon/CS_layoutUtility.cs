@@ -355,8 +355,8 @@ namespace PDFCommon
         }
 
         /// <summary>
-        /// Draws a four-line job block between two thin rules; the returned 24 is less than the 59
-        /// points actually consumed, so callers must allow for the difference.
+        /// Draws a four-line job block between two thin rules and returns the height it takes, down
+        /// to the lower rule.
         /// </summary>
         public double pageHeader2(PdfGeneratedPage page, string reportTitle)
         {
@@ -421,7 +421,7 @@ namespace PDFCommon
             y -= 4;
             page.DrawingList.Add(separatorLineSmall(y));
 
-            return separatorBottomPadding * 2;
+            return docLayout.pageFullHeight - y;
         }
     }
 }
