@@ -247,8 +247,7 @@ namespace vCalcDataReports
                     try
                     {
                         r["flowdir"] = dr["flowdir"];
-                        // Results are always converted to metric here, unlike convert(), which
-                        // converts only when the project is not imperial.
+                        // Each converter changes the value only when the project is metric.
                         r["real_flow"] = ConvertMetricImperial.gpmToLpm( (double)dr["real_flow"],true);
                         r["pf"] = ConvertMetricImperial.psiToBar( (double)dr["pf"]);
                         r["pe"] = ConvertMetricImperial.psiToBar((double)dr["pe"]);

@@ -47,8 +47,8 @@ namespace vReportsNamespace
                     foreach (DataRow dr in table.sizes.dt.Rows)
                     {
                         var sizeId = (long)dr["id"];
-                        // Both branches of the metric check format the same way, so the EQL value
-                        // is printed unconverted whatever the unit setting.
+                        // readForSubmittal has already converted the EQL value for metric, so both
+                        // branches of the metric check format it the same way.
                         row.AddCell(res.ContainsKey(sizeId) ? ConvertMetricImperial.isMetric ?
                             res[sizeId].ToString("N2") : res[sizeId].ToString("N2") : 
                             "0", "", "", "");
