@@ -164,5 +164,18 @@ namespace vCalcReports.Tests
             Assert.Equal(2, shown.Count);
             Assert.All(shown, m => Assert.StartsWith("This project does not have the required results", m));
         }
+
+        [Fact]
+        public void A_statement_that_fails_on_a_user_library_listed_first_still_runs_on_the_project()
+        {
+            string project = Open(Desktop.Project("Curves.vdb", "insert into curves (gid, eqlcurve_gid) values ('c1', null);"));
+            // A user library that is not open stands first of the two component connections.
+            table.vCalcUserComponentSqlConnection = new System.Data.SQLite.SQLiteConnection("Data Source=" + project);
+            table.vCalcComponentSqlConnections.Insert(0, table.vCalcUserComponentSqlConnection);
+
+            table.curves.noNulls();
+
+            Assert.Equal(0L, new System.Data.SQLite.SQLiteCommand("select count(1) from curves;", table.vCalcProjectSqlConnection).ExecuteScalar());
+        }
     }
 }

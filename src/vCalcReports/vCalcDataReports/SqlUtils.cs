@@ -30,7 +30,8 @@ namespace vCalcDataReports
         }
         /// <summary>
         /// Runs the statement on every component connection in list order. Returns 0 when all
-        /// succeed, and 1 at the first failure without running the remaining connections.
+        /// succeed, and 1 at the first failure without running the remaining connections; a failure
+        /// on the user component connection, when there are exactly two, is skipped.
         /// </summary>
         public static int execute(string strSql)
         {
@@ -46,14 +47,15 @@ namespace vCalcDataReports
                 }
                 catch (Exception e)
                 {
-                    // The error is logged unless there are exactly two connections and the failing
-                    // one is the user component connection.
+                    // The error is logged and ends the run unless there are exactly two connections
+                    // and the failing one is the user component connection; then the statement
+                    // still runs on the other connection.
                     if (table.vCalcComponentSqlConnections.Count != 2 || conn != table.vCalcUserComponentSqlConnection)
                     { // one of the connections must fail, first user library or second viking library 
                       // unfortunately there is no good way to check if user library is open and exclude it from SQL executions
                         log.fatal(log.eApp.core, "execSql " + strSql + " error:" + e.Message);
+                        return 1;
                     }
-                    return 1;
                 }
             }
             return 0;
