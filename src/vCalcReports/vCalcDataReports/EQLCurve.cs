@@ -934,8 +934,8 @@ namespace vCalcDataReports
                 }
 
 
-                // The whole batch runs on each connection. The first failure returns, and any
-                // connections after it are skipped.
+                // The whole batch runs on each connection. A failure on the user component
+                // connection, when there are exactly two, goes on to the next; any other returns.
                 foreach (SQLiteConnection conn in table.vCalcComponentSqlConnections)
                 {
                     try
@@ -951,8 +951,8 @@ namespace vCalcDataReports
                         if (table.vCalcComponentSqlConnections.Count != 2 || conn != table.vCalcUserComponentSqlConnection)//it may not exist yet
                         {
                             log.fatal(log.eApp.PipeSizing, "Table  " + TableName + ", insertOnly error:" + ex.Message, true);
+                            return;
                         }
-                        return;
                     }
                 }
 
