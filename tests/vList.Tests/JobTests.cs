@@ -187,6 +187,17 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void ThePipeKeypadHasAKeyForEachPipeOfTheWeldPieces()
+        {
+            Projects.New();
+            Projects.WeldLine(new[] { 120.0, 120.0 });
+            SqlUtils.executeNonQuery("update WeldPieces set pipe_type_gid = 'T-Pipe40' where gid = 'P2';");
+            table.componentKeyPad.cacheReset(SubCategory.eSubCategoryType.WeldPipe);
+            var pad = table.componentKeyPad.dPad;
+            Assert.Equal(new[] { "PDB- Sch 10 Black", "PDB- Sch 40 Black" }, new[] { "Current0", "Current1" }.Where(pad.ContainsKey).Select(key => pad[key].desc));
+        }
+
+        [Fact]
         public void TheWeldCheckListsAnOutletEndingAPieceAndAnUnknownPipe()
         {
             Projects.New();

@@ -898,8 +898,7 @@ namespace vListData
             try
             {
                 var dtable = SqlUtils.read(query);
-                // countIndex never changes, so every row is written to "Current0" and only the
-                // last pipe type remains in the layout.
+                // Each pipe type gets its own key: "Current0", "Current1" and so on.
                 int countIndex = 0;
                 foreach (DataRow dr in dtable.Rows)
                 {
@@ -908,6 +907,7 @@ namespace vListData
                           new KeyPad("Current" + countIndex.ToString(),
                           subType, (string)dr["desc"], gid);
                     dropDown["Current" + countIndex.ToString()] = (string)dr["desc"];
+                    countIndex++;
                 }
 
             }
