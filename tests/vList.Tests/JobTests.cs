@@ -138,6 +138,15 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void ALocationWithNoOwnerIsDeleted()
+        {
+            Projects.New();
+            SqlUtils.executeNonQuery("insert into locations (gid, name, owner) values ('Loc-1', 'Branch', null);");
+            table.locations.delete(table.locations.read().Select("gid = 'Loc-1'")[0]);
+            Assert.Null(Scalar("select name from locations where gid = 'Loc-1'"));
+        }
+
+        [Fact]
         public void AnUnmappedPipeTypeIsOfferedAgainWithoutAnotherBlankMapping()
         {
             Projects.New();

@@ -77,7 +77,7 @@ namespace vListData {
         }
 
         internal void delete (DataRow dr) {
-            if (!table.VikingCorporateCheck(TableName, (string)dr["owner"], false)) {
+            if (!table.VikingCorporateCheck(TableName, dr["owner"].ToString(), false)) {
                 return;
             }
 
