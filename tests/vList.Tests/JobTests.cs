@@ -138,6 +138,15 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void TheDrillOfAnImportedOneHoleOutletIsListedWithItsMapping()
+        {
+            Projects.New();
+            SqlUtils.executeNonQuery("insert into lanvozo_mainData (fitting_sizes, fitting) values ('025x030', 'ONEHOL DRILL 0.30');" +
+                "insert into map_parts (gid, component_part_gid, owner, size, class_name) values ('M-Drill', 'T-Tee-2x1', 'U', '', 'DRILL 0.30');");
+            Assert.Contains(" DRILL 0.30", table.mapParts.readPartsImport().Rows.Cast<System.Data.DataRow>().Select(r => (string)r["import_name"]));
+        }
+
+        [Fact]
         public void ALocationWithNoOwnerIsDeleted()
         {
             Projects.New();

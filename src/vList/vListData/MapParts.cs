@@ -68,7 +68,8 @@ namespace vListData
                     string NewKey = " " + key.Substring(idxDRILL).Replace("ONE", len);
                     var sizes = partsDic.FirstOrDefault(e => e.Key == key);
                     partsDic.Remove(key);
-                    partsDic.Add(key, new SizeClassName("", ""));
+                    partsDic.Remove(NewKey);
+                    partsDic.Add(NewKey, new SizeClassName("", ""));
                 }
                 else if (idxDRILL > 0)
                 {
