@@ -1,4 +1,5 @@
 using Calculations;
+using CleanAgentAssistant.helpers;
 using RevitCmdNameSpace;
 using xDesignManagerData;
 
@@ -47,6 +48,27 @@ namespace vInert.Tests
             table.pipe.read();
             Assert.True(pipeValidate.validate());
             Assert.Equal("Pipe section between tees is too short", table.pipe.dt.Select("RP_ein = 2 and RP_aus = 3")[0]["Error"]);
+        }
+
+        [Fact]
+        public void ACalculationWhoseZoneCannotBeFixedAfterwardsEndsWithErrors()
+        {
+            // No room, so no zone for the calculation's results to be put back into.
+            Project.New();
+            fileManager.saveProject();
+            using var ended = new ManualResetEventSlim();
+            designManager.calculationProgressDelegate progress = step => { if (step == -1) ended.Set(); };
+            designManager.calculationProgressEvent += progress;
+            try
+            {
+                designManager.run(new DesignManagerData.ZoneArgs(-1, ""));
+                Assert.True(ended.Wait(TimeSpan.FromSeconds(60)));
+            }
+            finally
+            {
+                designManager.calculationProgressEvent -= progress;
+            }
+            Assert.Equal(eCalcStatus.errors, designManager.calcState);
         }
 
         [Fact]

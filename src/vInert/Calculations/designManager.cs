@@ -259,9 +259,9 @@ namespace Calculations
                 if (table.selneRix.postCalcFixZones(zoneArgs)!=0)
                 {
                     log.fatal(log.eApp.Calc, res.Str("buildMxdmForAllZones for zone failed"), true);
-                    // Setting process to null here leaves the state as running and sends no final
-                    // -1 progress.
                     process=null;
+                    calcState=eCalcStatus.errors;
+                    calculationProgressEvent?.Invoke(-1);
                     return;
                 }
             }
@@ -270,6 +270,8 @@ namespace Calculations
                 if (table.selneRix.postCalcFixRoomZones()!=0)
                 {
                     process=null;
+                    calcState=eCalcStatus.errors;
+                    calculationProgressEvent?.Invoke(-1);
                     return;
                 }
             }
