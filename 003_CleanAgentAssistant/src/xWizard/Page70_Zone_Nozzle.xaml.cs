@@ -145,6 +145,8 @@ namespace xWizard
         public void BtnNext_Click(object sender, EventArgs e)
         {
             this.btnNext.Selected = false;
+            foreach (DataRow dr in dt.Rows)
+                xDesignManagerData.table.nozzle.updateAngle((long)dr["node"], (long)dr["spray"], "", "");
             // The zone name comes from zi.zoneName, which the combo's SelectedValue is bound to;
             // update only changes a zone that already has that name.
             xDesignManagerData.table.selneRix.update(zi.zoneName, zi.selectorNode, zi.nozzles, zi.nodes);

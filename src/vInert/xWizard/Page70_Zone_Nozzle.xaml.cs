@@ -119,6 +119,8 @@ namespace xWizard
         public void BtnNext_Click(object sender, EventArgs e)
         {
             btnNext.Selected = false;
+            foreach (DataRow r in dt.Rows)
+                xDesignManagerData.table.nozzle.updateAngle((long)r["node"], (long)r["spray"], "", "");
 			// Saves the zone chosen in the combo box with the selector node, nozzles and nodes,
 			// and read reloads the zone table from that store.
 			xDesignManagerData.table.selneRix.update(cmbZone.SelectedValue, zi.selectorNode, zi.nozzles, zi.nodes);
