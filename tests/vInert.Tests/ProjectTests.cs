@@ -34,6 +34,19 @@ namespace vInert.Tests
         }
 
         [Fact]
+        public void TheNozzleCatalogueGivesTheInnerDiameterInInches()
+        {
+            // An inert agent's catalogue, then the 1230 one: the first nozzle of each is 13.5 mm inside.
+            Project.New();
+            foreach (var (agent, partNumber) in new[] { ("rbNitrogenPR", 889136), ("rb1230", 889061) })
+            {
+                table.systemConfig.set(agent);
+                table.nozzleType.read();
+                Assert.Equal(0.53, (double)table.nozzleType.dt.Select("ArtNr = " + partNumber)[0]["D_i"], 2);
+            }
+        }
+
+        [Fact]
         public void AnOlderProjectFileGetsTheNewTablesAndColumnsWhenOpened()
         {
             string file = Project.Folder + Guid.NewGuid().ToString("N") + ".mxdm";

@@ -43,8 +43,7 @@ namespace xDesignManagerData
                 // row before the conversions below.
                 row = currentRow;
                 DNText = ConvertMetricImperialCAA.convertMetricImperialCAA.mapMmToInch(DN);
-                // D_i is stored as long, so the inch value is truncated to a whole number.
-                D_i = (long)ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch((double)D_i);
+                D_i = ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch((double)D_i);
                 Bohr_min = ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch(Bohr_min);
                 Bohr_max = ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch(Bohr_max);
                 // Appends the inch size and unit text to the catalogue name, e.g. "Name 1/2 in"

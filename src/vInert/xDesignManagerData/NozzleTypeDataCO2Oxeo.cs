@@ -108,12 +108,12 @@ namespace xDesignManagerData
                 }
 
                 // Converts each row in place: sizes in mm become inch values, and names become
-                // display names. D_i is cut to a whole number of inches.
+                // display names.
                 foreach (DataRow row in dt.Rows)
                 {
                     this.row = row;
                     DNText = ConvertMetricImperialCAA.convertMetricImperialCAA.mapMmToInch(DN);
-                    D_i = (long)ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch((double)D_i);
+                    D_i = ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch((double)D_i);
                     Blende = ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch(Blende);
                     Name = NozzleData.BezeichnungToName(Name);
                     // Reading the property only forces the column access and its cast, so a bad
