@@ -72,6 +72,27 @@ namespace vInert.Tests
         }
 
         [Fact]
+        public void AClassBHazardThatTheFileDoesNotHoldGivesNoConcentration()
+        {
+            Project.New();
+            table.systemConfig.set("rbArgonPR");
+            var nozzle = SystemConfiguration.Nozzle.currentNozzleInfo;
+            SystemConfiguration.Nozzle.currentNozzleInfo = SystemConfiguration.Nozzle.dNozzleInfo[SystemConfiguration.Nozzle.eNozzleAgent.VN_AR_PR];
+            try
+            {
+                var discharge = SystemConfiguration.Nozzle.currentNozzleInfo.Discharge180;
+                Assert.Equal(45.2, discharge.getDischarge(SystemConfiguration.FireClass.eClass.B));
+                SystemConfiguration.ClassBConcentration.CurrentClassBHazzard = 23;
+                Assert.Equal(0, discharge.getDischarge(SystemConfiguration.FireClass.eClass.B));
+            }
+            finally
+            {
+                SystemConfiguration.ClassBConcentration.CurrentClassBHazzard = 22;
+                SystemConfiguration.Nozzle.currentNozzleInfo = nozzle;
+            }
+        }
+
+        [Fact]
         public void WithoutACylinderTheBillOfMaterialsStaysEmpty()
         {
             Project.WithRoom("rb1230", 10, 5, 3);

@@ -124,7 +124,7 @@ namespace SystemConfiguration
                     iAgent = 6;
             }
 
-            // If iAgent stays -1, the index lookup throws, the error is logged as fatal, and -1 is
+            // If iAgent stays -1, the index lookup throws, the error is logged as fatal, and 0 is
             // returned.
             try
             {
@@ -138,9 +138,8 @@ namespace SystemConfiguration
             {
                 BelsaVia.log.fatal(BelsaVia.log.eApp.avCli, ZenbeRel.res.Str("The class B concentration can not be determined"), true);
             }
-            // The same value comes back when no row matches the hazard id: -1, or the column index
-            // that was found.
-            return iAgent;
+            // No row matches the hazard id: no concentration, as for a value the file can't parse.
+            return 0;
 
         }
     }
