@@ -63,6 +63,24 @@ namespace rendaDex.Tests
         }
 
         [Fact]
+        public void In_metric_units_the_HTML_submittal_names_a_pipe_by_its_nominal_diameter()
+        {
+            string path = Project.Open("INSERT INTO Rohrnetz VALUES (2, 4, 50, 1.0, 903, 1003, 0, 2.0, 'Sch40', 0, 60.0, 0.0005);" +
+                "INSERT INTO RohrnetzEx VALUES (2, 4, 6);");
+            ConvertMetricImperialCAA.convertMetricImperialCAA.setImperialMetric(false, false);
+            try
+            {
+                submittalHtml.create(path, false);
+            }
+            finally
+            {
+                ConvertMetricImperialCAA.convertMetricImperialCAA.setImperialMetric(true, false);
+            }
+            // The pipe and fitting list names the capped pipe of DN 50 by that size.
+            Assert.Contains("<tr><td>2</td><td>4</td><td> 50</td><td>1</td>", File.ReadAllText(Path.ChangeExtension(path, ".html")));
+        }
+
+        [Fact]
         public void The_HTML_submittal_names_a_pipe_end_without_a_nozzle_a_cap()
         {
             string path = Project.Open("INSERT INTO Rohrnetz VALUES (2, 4, 25, 1.0, 903, 1003, 0, 2.0, 'Sch40', 0, 60.0, 0.0005);" +

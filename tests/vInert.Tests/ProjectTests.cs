@@ -47,6 +47,25 @@ namespace vInert.Tests
         }
 
         [Fact]
+        public void InMetricUnitsAPipeIsNamedByItsNominalDiameter()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            foreach (var (end, size) in new[] { (2, 50), (3, 80) })
+                Project.Execute($"insert into Rohrnetz (RP_ein, RP_aus, Nennweite, Laenge, Component, SystemPart) values (1, {end}, {size}, 1, 0, 903);" +
+                    $"insert into RohrnetzEx (RP_ein, RP_aus, Ausrichtung) values (1, {end}, 6); insert into Massenstrom (RP_ein, RP_aus) values (1, {end})");
+            ConvertMetricImperialCAA.convertMetricImperialCAA.setImperialMetric(false, false);
+            try
+            {
+                table.pipe.read();
+            }
+            finally
+            {
+                ConvertMetricImperialCAA.convertMetricImperialCAA.setImperialMetric(true, false);
+            }
+            Assert.Equal(new[] { " 50", " 80" }, table.pipe.dt.Select("", "RP_aus").Select(r => (string)r["NennweiteText"]));
+        }
+
+        [Fact]
         public void AnOlderProjectFileGetsTheNewTablesAndColumnsWhenOpened()
         {
             string file = Project.Folder + Guid.NewGuid().ToString("N") + ".mxdm";

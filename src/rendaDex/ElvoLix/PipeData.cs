@@ -26,11 +26,10 @@ namespace ElvoLix
         { 50, " 2" }, { 65, " 2½" }, { 80, " 3" }, { 100, " 4" }
       };
 
-            // Shown in metric mode. Entries 50 and 80 map to text that differs from their key, so
-            // a DN is not always printed as its own number.
+            // Shown in metric mode.
             MetricDiameters = new() {
         { 12, " 12" }, { 15, " 15" }, { 20, " 20" }, { 25, " 25" }, { 32, " 32" }, { 40, " 40" },
-        { 50, " 60" }, { 65, " 65" }, { 80, " 90" }, { 100, " 100" }
+        { 50, " 50" }, { 65, " 65" }, { 80, " 80" }, { 100, " 100" }
       };
 
             // Display names for the systemPart codes. The keys match eSystemPart; read() uses this
