@@ -56,9 +56,8 @@ namespace CleanAgentAssistantDockedPannels
 
             res.localizationEvent += localize;
 
-            // The relative URI is resolved against this control's XAML location, so moving either
-            // file breaks the start page.
-            frameStartPageUpdate.Source = new Uri("../frames/startPage/StartPage Update.xaml", System.UriKind.Relative);
+            // The update page builds itself in code, with no XAML to be found by a Uri.
+            frameStartPageUpdate.Content = new global::StartPage.frames.StartPage_Update();
 
             application.DockableFrameVisibilityChanged += Application_DockableFrameVisibilityChanged;
 

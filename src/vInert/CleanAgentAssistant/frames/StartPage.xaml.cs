@@ -39,15 +39,16 @@ namespace CleanAgentAssistant.frames
         }
 
         /// <summary>
-        /// Each frame gets a fresh relative Uri on every Loaded event, so the child pages load
-        /// again whenever this page is loaded.
+        /// Each frame gets a fresh page on every Loaded event, so the child pages load again
+        /// whenever this page is loaded. The news and update pages build themselves in code, with
+        /// no XAML to be found by a Uri.
         /// </summary>
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
             frameStartPageProject.Source = new Uri("StartPage Project.xaml", UriKind.Relative);
-            frameStartPageNews.Source = new Uri("StartPage News.xaml", UriKind.Relative);
+            frameStartPageNews.Content = new global::StartPage.frames.StartPage_News();
             frameStartPageResources.Source = new Uri("StartPage Resources.xaml", UriKind.Relative);
-            frameStartPageUpdate.Source = new Uri("StartPage Update.xaml", UriKind.Relative);
+            frameStartPageUpdate.Content = new global::StartPage.frames.StartPage_Update();
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
