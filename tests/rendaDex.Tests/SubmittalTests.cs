@@ -81,6 +81,24 @@ namespace rendaDex.Tests
         }
 
         [Fact]
+        public void The_unit_system_set_in_the_settings_gives_the_HTML_submittal_its_units()
+        {
+            string path = Project.Open();
+            table.config.massSystem = (int)ConvertMetricImperialCAA.convertMetricImperialCAA.eMassSystemType.Metric;
+            try
+            {
+                submittalHtml.create(path, false);
+            }
+            finally
+            {
+                table.config.massSystem = (int)ConvertMetricImperialCAA.convertMetricImperialCAA.eMassSystemType.Imperial;
+            }
+            string html = File.ReadAllText(Path.ChangeExtension(path, ".html"));
+            // The room's part in metres and cubic metres.
+            Assert.Contains("<tr><td>Hall A | Main space</td><td>10</td><td>8</td><td>3.12</td><td>250</td>", html);
+        }
+
+        [Fact]
         public void The_HTML_submittal_names_a_pipe_end_without_a_nozzle_a_cap()
         {
             string path = Project.Open("INSERT INTO Rohrnetz VALUES (2, 4, 25, 1.0, 903, 1003, 0, 2.0, 'Sch40', 0, 60.0, 0.0005);" +

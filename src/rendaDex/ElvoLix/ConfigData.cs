@@ -95,13 +95,9 @@ namespace ElvoLix
             set
             {
                 Regkey.setKey(regKey, "MassSystem", value);
-                // Unit conversion is switched only when someone listens for config changes, and
-                // before the event fires so handlers see the new unit mode.
-                if (configChangedEvent != null)
-                {
-                    ConvertMetricImperialCAA.convertMetricImperialCAA.setImperialMetric(value == 1, true);
-
-                }
+                // Unit conversion is switched before the event fires, so handlers see the new unit
+                // mode.
+                ConvertMetricImperialCAA.convertMetricImperialCAA.setImperialMetric(value == 1, true);
                 configChangedEvent?.Invoke("MassSystem", value);
 
             }
