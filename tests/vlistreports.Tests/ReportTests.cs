@@ -38,6 +38,17 @@ namespace vlistreports.Tests
         }
 
         [Fact]
+        public void A_loose_hanger_part_without_a_name_leaves_the_next_parts_on_the_same_page()
+        {
+            string project = Jobs.Project("update HangerLines set fabricate_hanger = 0;" +
+                " insert into HangerParts (gid, hanger_line_gid, part_gid, qty) values ('0b0c6ad0-1d34-4f6e-9d8e-000000000063', '0b0c6ad0-1d34-4f6e-9d8e-000000000051', 'gone', 1);");
+
+            string text = Jobs.Report(project, Options.eReportType.StockList, ReportOptions.eReportType.StockList, "Stocklist");
+
+            Assert.Contains("Clevis hanger", Jobs.Page(text, "Hanger Loose Material"));
+        }
+
+        [Fact]
         public void The_field_report_lists_the_threaded_make_ons_the_pieces_without_welds_and_the_fabricated_hangers()
         {
             string text = Jobs.Report(Jobs.Project(), Options.eReportType.Field, ReportOptions.eReportType.Field, "Field");

@@ -85,10 +85,10 @@ namespace PDFStockList
             double y = currentY;
             double x = LeftMargin * 2;
             double x2 = (pageWidth - x);
-            // Rows with no common name draw nothing and return 0.
+            // Rows with no common name draw nothing and leave the cursor where it was.
             if (row["common_name"].ToString() == "")
             {
-                return 0;
+                return currentY;
             }
             y -= 12;
             if (colorRow)
