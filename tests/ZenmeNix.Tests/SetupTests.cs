@@ -88,5 +88,16 @@ namespace ZenmeNix.Tests
             Assert.Empty(Directory.GetFiles(Machine.AddinFolder("2024")));
             Assert.Equal(new[] { other }, Directory.GetFiles(Machine.AddinFolder("2026")));
         }
+
+        [Fact]
+        public void The_vInert_start_menu_shortcut_has_its_Viking_folder_when_it_is_the_only_one()
+        {
+            string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "Viking");
+            if (Directory.Exists(startMenu)) Directory.Delete(startMenu, true);
+
+            utilsNameSpace.shortcut.CreateStartMenuCAA();
+
+            Assert.True(Directory.Exists(startMenu));
+        }
     }
 }

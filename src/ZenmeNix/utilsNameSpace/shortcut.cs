@@ -95,12 +95,12 @@ namespace utilsNameSpace
             CreateStartMenu("vList Parts Manager", startMenuVListCM, pathToVListExe, "PM_Icon.ico", "CM");
         }
 
-        /// <summary>
-        /// Unlike the other two Start-menu routines this does not create the Viking folder, so Save
-        /// fails unless one of them ran first.
-        /// </summary>
         public static void CreateStartMenuCAA()
         {
+            if (!Directory.Exists(appStartMenuPath))
+            {
+                Directory.CreateDirectory(appStartMenuPath);
+            }
             CreateStartMenu("vInert", startMenuODA, pathToCAAExe, "vInert_Icon.ico");
         }
 
