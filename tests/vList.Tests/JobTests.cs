@@ -113,6 +113,19 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void MovingThreadMakeOnFittingsLeavesTheFittingsThatAreNotMadeOn()
+        {
+            Projects.New();
+            // The second piece's end fitting is not made on; its start fitting is.
+            SqlUtils.executeNonQuery("insert into ThreadLines (gid, line_name) values ('T1', 'BL-1');" +
+                "insert into ThreadPieces (gid, line_gid, piece_id, diameter_id, end_prep, length, pipe_type_gid, component_gid, component_part_gid, make_on, component_part_gid_start, makeon_start) values " +
+                "('TP1', 'T1', 1, 7, 'TT', 100, 'T-Pipe10', 'T-Coupling', 'T-Coupling-2', 'Y', '', 'N'), ('TP2', 'T1', 2, 7, 'TT', 100, 'T-Pipe10', 'T-Coupling', 'T-Coupling-2', 'N', 'T-Coupling-2', 'Y');");
+            Assert.Equal(2, new MoveMakeOn().CopyThreadMakeOnToLooseAndReplace());
+            Assert.Equal(2L, Scalar("select count(*) from LooseParts"));
+            Assert.Equal("TP1::N:N,TP2:T-Coupling-2:N:N", Scalar("select group_concat(gid || ':' || component_part_gid || ':' || make_on || ':' || makeon_start) from (select * from ThreadPieces order by gid)"));
+        }
+
+        [Fact]
         public void CuttingAColourLeavesTheOtherLinesInTheProject()
         {
             Projects.New();

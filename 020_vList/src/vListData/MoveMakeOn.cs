@@ -196,9 +196,9 @@ namespace vListData
           "left join subcategory sc_second on sc_second.gid = c_second.subcategory_gid " +
           "where tp.deleted_at is null and tl.deleted_at is null " +
           "and ( " +
-            "(tp.component_part_gid is not null and tp.component_part_gid != '') " +
-            "   or (tp.component_part_gid_start is not null and tp.component_part_gid_start != '') " +
-            "   or (tp.component_part_gid_second is not null and tp.component_part_gid_second != '') " +
+            "(tp.make_on in ('Y', 'B') and ((tp.component_part_gid is not null and tp.component_part_gid != '') " +
+            "   or (tp.component_part_gid_second is not null and tp.component_part_gid_second != ''))) " +
+            "   or (tp.makeon_start in ('Y', 'B') and tp.component_part_gid_start is not null and tp.component_part_gid_start != '') " +
           ") " +
           "order by tl.line_name, tp.piece_id;";
         
@@ -237,8 +237,11 @@ namespace vListData
           // Quantity is line qty times piece qty. For example, line 2 with piece 3 gives 6 loose
           // parts per fitting slot.
           long qty = lineQty * pieceQty;
+          // make_on holds for the normal and second fittings, makeon_start for the start fitting
+          bool moveNormal = originalMakeOn == "Y" || originalMakeOn == "B";
+          bool moveStart = originalMakeOnStart == "Y" || originalMakeOnStart == "B";
           // Handle REGULAR fitting if present
-          if (!string.IsNullOrEmpty(componentPartGid))
+          if (moveNormal && !string.IsNullOrEmpty(componentPartGid))
           {
             // Each filled slot adds the full qty, so a piece with all three slots set adds 3 ×
             // qty.
@@ -263,7 +266,7 @@ namespace vListData
           }
           
           // Handle START fitting if present
-          if (!string.IsNullOrEmpty(componentPartGidStart))
+          if (moveStart && !string.IsNullOrEmpty(componentPartGidStart))
           {
             movedCount += (int)qty;
             string originNotes = "Moved from " + fullName + " (start fitting)";
@@ -286,7 +289,7 @@ namespace vListData
           }
           
           // Handle SECOND fitting if present
-          if (!string.IsNullOrEmpty(componentPartGidSecond))
+          if (moveNormal && !string.IsNullOrEmpty(componentPartGidSecond))
           {
             movedCount += (int)qty;
             string originNotes = "Moved from " + fullName + " (second fitting)";
@@ -308,14 +311,14 @@ namespace vListData
               insertSQL, partUndo, transactionId);
           }
           
-          // Update the thread piece - clear ALL make-on fittings (normal, start, and second)
+          // Update the thread piece - clear the moved make-on fittings (normal and second, start)
           string updateThreadPieceSQL = "update threadPieces set " +
-            "component_gid = '', " +
+            (moveNormal ? "component_gid = '', " +
             "component_part_gid = '', " +
-            "component_part_gid_start = '', " +
             "component_part_gid_second = '', " +
-            "make_on = 'N', " +
-            "makeon_start = 'N', " +
+            "make_on = 'N', " : "") +
+            (moveStart ? "component_part_gid_start = '', " +
+            "makeon_start = 'N', " : "") +
             "notes = '" + SqlUtils.fixText("Make-on fitting(s) moved to loose. " + originalNotes) + "' " +
             "where gid = '" + threadPieceGid + "';";
           

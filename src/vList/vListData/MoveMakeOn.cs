@@ -95,8 +95,8 @@ namespace vListData
 		}
 
 		/// <summary>
-		/// Moves each threaded piece's normal, start and second fittings into LooseParts and clears
-		/// all three on the piece, with undo under one transaction id. Returns the total quantity
+		/// Moves each threaded piece's made-on normal, start and second fittings into LooseParts and
+		/// clears them on the piece, with undo under one transaction id. Returns the total quantity
 		/// moved.
 		/// </summary>
 		public int CopyThreadMakeOnToLooseAndReplace(string transactionId = null)
@@ -108,9 +108,10 @@ namespace vListData
 			{
 				string strSql;
 				string prefix = table.project == null ? configNameSpace.config_vList.FabLocationGid : table.project.Location;
-				// A piece is chosen if any of its three part gids is set; make_on is not checked
-				// here, and deleted lines are excluded as well as deleted pieces.
-				strSql = "select tp.gid, tp.line_gid, tp.component_gid, tp.component_part_gid, tp.component_part_gid_start, tp.component_part_gid_second, tp.make_on, tp.makeon_start, tp.notes, tp.element_id, tp.piece_id, tp.qty as piece_qty, tp.end_prep, tl.line_name, tl.qty as line_qty, tl.line_name||'.'||tp.piece_id as full_name, sc.short_name||'-'||c.name||' '||cp.name as description, sc_start.short_name||'-'||c_start.name||' '||cp_start.name as description_start, sc_second.short_name||'-'||c_second.name||' '||cp_second.name as description_second from threadPieces tp join threadLines tl on tl.gid = tp.line_gid left join components_parts cp on cp.gid = tp.component_part_gid left join components c on c.gid = cp.component_gid left join subcategory sc on sc.gid = c.subcategory_gid left join components_parts cp_start on cp_start.gid = tp.component_part_gid_start left join components c_start on c_start.gid = cp_start.component_gid left join subcategory sc_start on sc_start.gid = c_start.subcategory_gid left join components_parts cp_second on cp_second.gid = tp.component_part_gid_second left join components c_second on c_second.gid = cp_second.component_gid left join subcategory sc_second on sc_second.gid = c_second.subcategory_gid where tp.deleted_at is null and tl.deleted_at is null and ( (tp.component_part_gid is not null and tp.component_part_gid != '')    or (tp.component_part_gid_start is not null and tp.component_part_gid_start != '')    or (tp.component_part_gid_second is not null and tp.component_part_gid_second != '') ) order by tl.line_name, tp.piece_id;";
+				// A piece is chosen if one of its part gids is set with its make-on flag Y or B
+				// (make_on for the normal and second fittings, makeon_start for the start
+				// fitting); deleted lines are excluded as well as deleted pieces.
+				strSql = "select tp.gid, tp.line_gid, tp.component_gid, tp.component_part_gid, tp.component_part_gid_start, tp.component_part_gid_second, tp.make_on, tp.makeon_start, tp.notes, tp.element_id, tp.piece_id, tp.qty as piece_qty, tp.end_prep, tl.line_name, tl.qty as line_qty, tl.line_name||'.'||tp.piece_id as full_name, sc.short_name||'-'||c.name||' '||cp.name as description, sc_start.short_name||'-'||c_start.name||' '||cp_start.name as description_start, sc_second.short_name||'-'||c_second.name||' '||cp_second.name as description_second from threadPieces tp join threadLines tl on tl.gid = tp.line_gid left join components_parts cp on cp.gid = tp.component_part_gid left join components c on c.gid = cp.component_gid left join subcategory sc on sc.gid = c.subcategory_gid left join components_parts cp_start on cp_start.gid = tp.component_part_gid_start left join components c_start on c_start.gid = cp_start.component_gid left join subcategory sc_start on sc_start.gid = c_start.subcategory_gid left join components_parts cp_second on cp_second.gid = tp.component_part_gid_second left join components c_second on c_second.gid = cp_second.component_gid left join subcategory sc_second on sc_second.gid = c_second.subcategory_gid where tp.deleted_at is null and tl.deleted_at is null and ( (tp.make_on in ('Y', 'B') and ((tp.component_part_gid is not null and tp.component_part_gid != '')    or (tp.component_part_gid_second is not null and tp.component_part_gid_second != '')))    or (tp.makeon_start in ('Y', 'B') and tp.component_part_gid_start is not null and tp.component_part_gid_start != '') ) order by tl.line_name, tp.piece_id;";
 				DataTable makeonPieces = SqlUtils.read(strSql);
 				if (makeonPieces.Rows.Count == 0)
 					return 0;
@@ -139,10 +140,12 @@ namespace vListData
 					// Each loose row carries line qty times piece qty; line qty 2 and piece qty 3
 					// gives 6 per fitting.
 					long loosePartQty = lineQty * pieceQty;
+					bool moveNormal = originalMakeOn == "Y" || originalMakeOn == "B";
+					bool moveStart = originalMakeOnStart == "Y" || originalMakeOnStart == "B";
 
 					// Each of the three fittings is handled alone, so a piece with all three set
 					// adds three loose rows and triples its share of the total.
-					if (!string.IsNullOrEmpty(componentPartGid))
+					if (moveNormal && !string.IsNullOrEmpty(componentPartGid))
 					{
 						string moveNote = "Moved from " + fullName + " (normal fitting)";
 						if (!string.IsNullOrEmpty(originalNotes))
@@ -160,7 +163,7 @@ namespace vListData
 						transferredCount += (int)loosePartQty;
 					}
 
-					if (!string.IsNullOrEmpty(componentPartGidStart))
+					if (moveStart && !string.IsNullOrEmpty(componentPartGidStart))
 					{
 						string moveNote = "Moved from " + fullName + " (start fitting)";
 						if (!string.IsNullOrEmpty(originalNotes))
@@ -178,7 +181,7 @@ namespace vListData
 						transferredCount += (int)loosePartQty;
 					}
 
-					if (!string.IsNullOrEmpty(componentPartGidSecond))
+					if (moveNormal && !string.IsNullOrEmpty(componentPartGidSecond))
 					{
 						string moveNote = "Moved from " + fullName + " (second fitting)";
 						if (!string.IsNullOrEmpty(originalNotes))
@@ -200,9 +203,9 @@ namespace vListData
 					// update.
 					string undoPieceUpdate = "update threadPieces set component_gid = '" + SqlUtils.fixText(componentGid) + "', component_part_gid = '" + SqlUtils.fixText(componentPartGid) + "', component_part_gid_start = '" + SqlUtils.fixText(componentPartGidStart) + "', component_part_gid_second = '" + SqlUtils.fixText(componentPartGidSecond) + "', make_on = '" + SqlUtils.fixText(originalMakeOn) + "', makeon_start = '" + SqlUtils.fixText(originalMakeOnStart) + "', notes = '" + SqlUtils.fixText(originalNotes) + "' where gid = '" + SqlUtils.fixText(pieceGid) + "';";
 					string replaceNote = "Make-on fitting(s) moved to loose. " + originalNotes;
-					// The component and all part gids are cleared to empty strings, not null, and
-					// both make-on flags are set to 'N'.
-					string replacePieceUpdate = "update threadPieces set component_gid = '', component_part_gid = '', component_part_gid_start = '', component_part_gid_second = '', make_on = 'N', makeon_start = 'N', notes = '" + SqlUtils.fixText(replaceNote) + "' where gid = '" + SqlUtils.fixText(pieceGid) + "';";
+					// The moved fittings' component and part gids are cleared to empty strings, not
+					// null, and their make-on flags are set to 'N'; a fitting not made on stays.
+					string replacePieceUpdate = "update threadPieces set " + (moveNormal ? "component_gid = '', component_part_gid = '', component_part_gid_second = '', make_on = 'N', " : "") + (moveStart ? "component_part_gid_start = '', makeon_start = 'N', " : "") + "notes = '" + SqlUtils.fixText(replaceNote) + "' where gid = '" + SqlUtils.fixText(pieceGid) + "';";
 					manager.insert("update", "threadPieces", UnDo.CurrentTab, replacePieceUpdate, undoPieceUpdate, transactionId);
 
 					strSql += replacePieceUpdate;
