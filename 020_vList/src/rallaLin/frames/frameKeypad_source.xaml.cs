@@ -679,14 +679,21 @@ namespace rallaLin.frames
         private void cbxSubCategory_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             string gid = (string)this.cbxSubCategory.SelectedValue;
-            // Only the weld lines table writes the weld sub-category; every other table, including
-            // ISP Drop, writes the thread sub-category and rebuilds the thread fitting keypad.
+            // Only the weld lines table writes the weld sub-category; the ISP Drop fitting keypad
+            // is rebuilt as it is, and every other table writes the thread sub-category and
+            // rebuilds the thread fitting keypad.
             if (this.TableName == table.weldLines.TableName)
             {
                 rallaLinData.table.config.WeldFittingSubCategoryGID = gid;
                 rallaLinData.table.componentKeyPad.keypadReset(SubCategory.eSubCategoryType.WeldOutlet);
 
                 columnChangedEvent(table.weldOutlet.TableName, "fitting");
+            }
+            else if (rallaLinData.table.componentKeyPad.CurrentType == SubCategory.eSubCategoryType.ISPDropFitting)
+            {
+                rallaLinData.table.componentKeyPad.keypadReset(SubCategory.eSubCategoryType.ISPDropFitting);
+
+                columnChangedEvent(table.ispDropPieces.TableName, "fitting");
             }
             else
             {
