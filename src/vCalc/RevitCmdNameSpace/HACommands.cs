@@ -916,7 +916,7 @@ namespace RevitCmdNameSpace
                         if (f.type == SystemComponent.USCap)
                             f.type = SystemComponent.Plug;
 
-                        if (f.type == SystemComponent.USElbow45)
+                        if (f.type == SystemComponent.USElbow45 && !f.type_name.EndsWith(" 45", StringComparison.Ordinal))
                             f.type_name += " 45";
 
                         if (f.type == SystemComponent.USButterfly || f.type == SystemComponent.USCheckValve) {
@@ -988,7 +988,7 @@ namespace RevitCmdNameSpace
                         if (f.type == SystemComponent.USCap)
                             f.type = SystemComponent.Plug;
 
-                        if (f.type == SystemComponent.USElbow45)
+                        if (f.type == SystemComponent.USElbow45 && !f.type_name.EndsWith(" 45", StringComparison.Ordinal))
                             f.type_name += " 45";
 
                         if (f.type == SystemComponent.USButterfly || f.type == SystemComponent.USCheckValve) {
