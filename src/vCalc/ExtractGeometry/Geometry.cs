@@ -117,9 +117,6 @@ namespace ExtractGeometry
                   WhereElementIsNotElementType().OfCategory(BuiltInCategory.OST_Windows).ToElements();
 
                 this.docs[rl.UniqueId] = linkedDoc;
-                // The total transform places link geometry in host coordinates. extractElement
-                // applies it to every vertex that does not come from "CURRENT".
-                this.transforms[rl.UniqueId] = rl.GetTotalTransform();
                 this.counts[ExtractedGeometryType.WALL] += this.fa_walls[rl.UniqueId].Count;
                 this.counts[ExtractedGeometryType.CEILING] += this.fa_ceilings[rl.UniqueId].Count;
                 this.counts[ExtractedGeometryType.FLOOR] += this.fa_floors[rl.UniqueId].Count;
@@ -130,9 +127,12 @@ namespace ExtractGeometry
         }
         /// <summary>
         /// Walks links recursively, including links inside links. Links whose document is not
-        /// loaded return null and are skipped together with their children.
+        /// loaded return null and are skipped together with their children. Each link's transform
+        /// places its geometry in host coordinates; extractElement applies it to every vertex that
+        /// does not come from "CURRENT". A link's total transform is relative to the document that
+        /// holds it, so a nested link's is joined to its parent's.
         /// </summary>
-        void FindAllDocuments(Document currentDoc)
+        void FindAllDocuments(Document currentDoc, Transform parentTransform = null)
         {
             FilteredElementCollector links = new FilteredElementCollector(currentDoc).OfClass(typeof(RevitLinkInstance));
             foreach (Element link in links)
@@ -144,7 +144,8 @@ namespace ExtractGeometry
                     if (linkedDoc != null)
                     {
                         this.rlis.Add(rli);
-                        FindAllDocuments(linkedDoc);
+                        this.transforms[rli.UniqueId] = parentTransform == null ? rli.GetTotalTransform() : parentTransform.Multiply(rli.GetTotalTransform());
+                        FindAllDocuments(linkedDoc, this.transforms[rli.UniqueId]);
                     }
                 }
             }

@@ -64,6 +64,10 @@ namespace Autodesk.Revit.DB
 
         public XYZ OfPoint(XYZ point) =>
             Origin.Add(BasisX.Multiply(point.X)).Add(BasisY.Multiply(point.Y)).Add(BasisZ.Multiply(point.Z));
+
+        /// <summary>This placement after the right one: a point is carried by right, then by this.</summary>
+        public Transform Multiply(Transform right) =>
+            new Transform(OfPoint(right.Origin), OfPoint(right.BasisX).Subtract(Origin), OfPoint(right.BasisY).Subtract(Origin), OfPoint(right.BasisZ).Subtract(Origin));
     }
 
     /// <summary>The triangles of a face.</summary>
