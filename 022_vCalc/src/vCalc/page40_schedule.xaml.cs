@@ -69,6 +69,7 @@ namespace vCalc
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            res.localizationEvent -= localize;
             fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
             DesignAreas.designAreaChanged -= DesignAreas_designAreaChanged;
             ConvertMetricImperial.massSystemChangedEvent -= Page30_SummarySheet_massSystemChangedEvent;
@@ -81,6 +82,7 @@ namespace vCalc
         {
             Loaded -= Page_Loaded;
 
+            res.localizationEvent += localize;
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
             ConvertMetricImperial.massSystemChangedEvent += Page30_SummarySheet_massSystemChangedEvent;

@@ -54,6 +54,7 @@ namespace vCalc
         // loaded.
         private void Page_Unloaded(object sender, System.Windows.RoutedEventArgs e)
         {
+            ZenbeRel.res.localizationEvent -= localize;
             fileManager.projectChangedEvent -= FileManager_projectChangedEvent;
             vCalcData.DesignAreas.designAreaChanged -= DesignAreas_designAreaChanged;
             ConvertMetricImperial.massSystemChangedEvent -= Page30_SummarySheet_massSystemChangedEvent;
@@ -136,6 +137,7 @@ namespace vCalc
         private void Window_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             Page_Unloaded(sender, e);
+            ZenbeRel.res.localizationEvent += localize;
             fileManager.projectChangedEvent += FileManager_projectChangedEvent;
             vCalcData.DesignAreas.designAreaChanged += DesignAreas_designAreaChanged;
             ConvertMetricImperial.massSystemChangedEvent += Page30_SummarySheet_massSystemChangedEvent;
