@@ -55,6 +55,31 @@ namespace vInert.Tests
         {
             // No room, so no zone for the calculation's results to be put back into.
             Project.New();
+            CalculateToTheEnd();
+            Assert.Equal(eCalcStatus.errors, designManager.calcState);
+        }
+
+        [Fact]
+        public void ACalculationWhoseProgramCannotStartEndsWithErrors()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            string program = table.config.designManagerExePath;
+            File.Move(program, program + ".away");
+            try
+            {
+                CalculateToTheEnd();
+            }
+            finally
+            {
+                File.Move(program + ".away", program);
+            }
+            Assert.Equal(System.Data.ConnectionState.Open, table.dbProject.State);
+            Assert.Equal(eCalcStatus.errors, designManager.calcState);
+        }
+
+        /// <summary>Saves the project and runs its calculation as the wizard does, up to the run's last progress step (-1).</summary>
+        private static void CalculateToTheEnd()
+        {
             fileManager.saveProject();
             using var ended = new ManualResetEventSlim();
             designManager.calculationProgressDelegate progress = step => { if (step == -1) ended.Set(); };
@@ -68,7 +93,6 @@ namespace vInert.Tests
             {
                 designManager.calculationProgressEvent -= progress;
             }
-            Assert.Equal(eCalcStatus.errors, designManager.calcState);
         }
 
         [Fact]

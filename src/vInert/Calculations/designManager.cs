@@ -224,7 +224,7 @@ namespace Calculations
         {
             res.normalCursor(true);
 
-            ZoneArgs zoneArgs=e.Result as ZoneArgs;
+            ZoneArgs zoneArgs=e.Error==null ? e.Result as ZoneArgs : null;
             eventsOff();
 
             // This is not raised from the worker thread, while ProgressChanged is.
@@ -232,9 +232,9 @@ namespace Calculations
 
             log.info(log.eApp.Calc, "Finished calculations ");
             
-            // A null process means the work file could not be created. The tables are opened again
-            // so the app still has its data.
-            if (process==null)
+            // A null process means the work file could not be created, and an error that the outside
+            // program could not be started. The tables are opened again so the app still has its data.
+            if (process==null || e.Error!=null)
             {
 
                 table.open(fileManager.prjFileName, xDesignManagerData.ConfigData.designManagerDatPath);  //read from file
