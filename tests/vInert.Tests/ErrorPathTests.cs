@@ -96,6 +96,26 @@ namespace vInert.Tests
         }
 
         [Fact]
+        public void AGeneratedManifoldKeepsItsLengthWhereTheDecimalPointIsAComma()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Project.WithRoom("rb1230", 10, 5, 3);
+                table.plant.FlaschenAnzahl = 2;
+                Project.Execute("insert into Rohrnetz (RP_ein, RP_aus, Nennweite, Laenge, Component, SystemPart) values (1, 2, 50, 0, 1021, 904)");
+                table.pipe.updateManifoldLength(10);
+                Assert.True(table.pipe.validateManifoldLength(out string msg, out _, out _), msg);
+                Assert.Equal(3.05, Project.Scalar("select Laenge from Rohrnetz where Component = 1021"));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void AClassBHazardThatTheFileDoesNotHoldGivesNoConcentration()
         {
             Project.New();

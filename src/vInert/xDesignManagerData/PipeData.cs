@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using BelsaVia;
@@ -2342,7 +2343,7 @@ namespace xDesignManagerData
                 {
                     // The length is converted to metres and written with 2 decimals, for example
                     // 10 ft becomes 3.05.
-                    command.CommandText = "update Rohrnetz set Laenge = '" +ConvertMetricImperialCAA.convertMetricImperialCAA.FtoM( maxLength,false).ToString("N2") +
+                    command.CommandText = "update Rohrnetz set Laenge = '" +ConvertMetricImperialCAA.convertMetricImperialCAA.FtoM( maxLength,false).ToString("F2", CultureInfo.InvariantCulture) +
                         "' where SystemPart = " + ((long)eSystemPart.Manifold).ToString() + " and component = " + ((long)eComponent.Manifold).ToString();
 
                     command.ExecuteNonQuery();
