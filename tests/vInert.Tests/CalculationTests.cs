@@ -61,6 +61,16 @@ namespace vInert.Tests
         }
 
         [Fact]
+        public void IG541PressureReliefTakesTheConcentrationRangeOfAnInertGas()
+        {
+            Project.New();
+            table.systemConfig.set("rb1230");
+            // The nozzle catalogue holds no IG541 nozzle, which ends the pick after the ranges are set.
+            try { table.systemConfig.set("rbIG541PR"); } catch (Exception) { }
+            Assert.Equal((1.0, 99.0), (table.systemConfig.MinConcentration, table.systemConfig.MaxConcentration));
+        }
+
+        [Fact]
         public void TheCylinderCountCoversTheAgentLessTheKeptBackFillAndTheResidual()
         {
             Project.WithRoom("rb1230", 10, 5, 3);

@@ -447,11 +447,11 @@ namespace xDesignManagerData
                 log.fatal(log.eApp.plugin, "No Concentration support for CO2", true);
                 throw new NotImplementedException("No Concentration support for CO2");
             }
-            // IG541 has no case under PR, so it keeps whatever concentration range was set before.
             if (ai.SystemType == eSystemType.OXEOPRO) {
                 switch (ai.Agent) {
                     case eAgent.Argon:
                     case eAgent.Nitrogen:
+                    case eAgent.IG541:
                         MinConcentration = 1.0;
                         MaxConcentration = 99.0;
                         DefaultConcentration = 49.1;
