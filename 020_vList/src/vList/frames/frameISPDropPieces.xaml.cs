@@ -294,6 +294,19 @@ namespace vList.frames
 						break;
 					case vListData.SubCategory.eSubCategoryType.Qty:
 						return;
+					case vListData.SubCategory.eSubCategoryType.EndPrepThread:
+						dbCol = "end_prep";
+						tableName = "ispDropPieces";
+						vListData.table.ispDropPieces.update(tableName, gidWPH, dbCol, valueString);
+						keyHandled = true; autoNext = true;
+						break;
+					// The stored value is the key's gid (Y, N or B); the row shows its description.
+					case vListData.SubCategory.eSubCategoryType.MakeOn:
+						dbCol = "make_on";
+						tableName = "ispDropPieces";
+						vListData.table.ispDropPieces.update(tableName, gidWPH, dbCol, keyPad.gid);
+						keyHandled = true; autoNext = true;
+						break;
 					// A new fitting resets the part gid and the fitting sizes, because the sizes
 					// belong to the previous fitting.
 					case vListData.SubCategory.eSubCategoryType.ISPDropFitting:

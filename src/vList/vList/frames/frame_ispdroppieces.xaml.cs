@@ -283,6 +283,24 @@ namespace vList.frames {
                     case eSubCategoryType.Qty:
                         return;
 
+                    case eSubCategoryType.EndPrepThread:
+                        columnName = "end_prep";
+                        tableName = "ispDropPieces";
+                        table.ispDropPieces.update(tableName, targetGid, columnName, translatedString);
+                        keyHandled = true;
+                        autoNext = true;
+                        break;
+
+                    case eSubCategoryType.MakeOn:
+                        columnName = "make_on";
+                        tableName = "ispDropPieces";
+                        // The stored value is the key's gid (Y, N or B); the row shows its
+                        // description.
+                        table.ispDropPieces.update(tableName, targetGid, columnName, keyPad.gid);
+                        keyHandled = true;
+                        autoNext = true;
+                        break;
+
                     case eSubCategoryType.ISPDropFitting:
                         columnName = "fitting";
                         tableName = "ispDropPieces";
