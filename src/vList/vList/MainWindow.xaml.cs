@@ -366,8 +366,7 @@ namespace vList
         }
 
         /// <summary>
-        /// Ctrl+Z calls redo and Ctrl+Y calls undo on the current tab's manager; the keys are
-        /// handled in that swapped order, so remapping needs both branches changed together.
+        /// Ctrl+Z calls undo and Ctrl+Y calls redo on the current tab's manager.
         /// </summary>
         private void MainWindow_KeyDown(object sender, KeyEventArgs e)
         {
