@@ -64,6 +64,19 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void AComponentWhoseKeyIsTakenAwayLeavesTheKeypad()
+        {
+            Projects.New();
+            SqlUtils.executeNonQuery("insert into subcategory (gid, category_gid, name, short_name, type_code) values ('T-Drop', 'T-Pipe', 'Drops', 'DR', 4);" +
+                "insert into components (gid, subcategory_gid, name) values ('T-Drop1', 'T-Drop', 'Drop 1'), ('T-Drop2', 'T-Drop', 'Drop 2');");
+            table.componentKeyPad.insertDirect("key_default", "NumPad1", "T-Drop1");
+            table.componentKeyPad.insertDirect("key_default", "NumPad2", "T-Drop2");
+            table.componentKeyPad.delete("T-Drop2");
+            table.componentKeyPad.cacheReset(SubCategory.eSubCategoryType.ISPDrop);
+            Assert.Equal(new[] { "NumPad1:Drop 1" }, table.componentKeyPad.dPad["dropdown"].dropDown.Select(k => k.Key + ":" + k.Value));
+        }
+
+        [Fact]
         public void TheMergeDetailsListACategoryChange()
         {
             string project = Projects.New();

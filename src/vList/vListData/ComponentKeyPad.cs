@@ -785,15 +785,14 @@ namespace vListData
                 {
                     whereCat = $" where subcategory.type_code='{((int)cType).ToString()}' ";
                 }
-                // whereCat starts with " where", so the trailing "AND" attaches to it. The key
-                // condition is true for every row, since no value equals both '' and 'None'. Rows
-                // without an assigned key are therefore not filtered out here.
+                // whereCat starts with " where", so the trailing "AND" attaches to it. Rows whose
+                // defined and default keys are both empty or 'None' have no key and are left out.
                 string query = "select component_gid,id,desc,c.name as name,subcategory.short_name,pipe_code,cat.type as cat_type," +
                    "key_default,key_defined,png_default,png_defined from components_keypad " +
                    $"join components c on c.gid=components_keypad.component_gid " +
                    $"join subcategory on subcategory.gid = c.subcategory_gid  " +
                    $"join category cat on cat.gid=subcategory.category_gid {whereCat}" +
-                   "AND ( key_defined<>'' OR key_default<>'' OR key_defined<>'None' OR key_default<>'None');";
+                   "AND ( (key_defined<>'' AND key_defined<>'None') OR (key_default<>'' AND key_default<>'None'));";
 
                 foreach (DataRow dr in SqlUtils.read(query).Rows)
                 {
