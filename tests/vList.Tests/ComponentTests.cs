@@ -77,6 +77,24 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void LoosePartsAreSavedAsAKitOfAnOwnerWithAnApostrophe()
+        {
+            Projects.New();
+            SqlUtils.executeNonQuery("insert into category (gid, name, type, e_type) values ('T-Parts', 'Parts', '', " + (int)Category.eCategoryType.Parts + ");" +
+                "insert into LooseParts (gid, qty, description, part_number) values ('LP1', 2, 'Cap', 'C-1');");
+            CurrentOwner = "O'Neil";
+            try
+            {
+                Assert.True(table.looseParts.saveAsKit("Caps", "", "Kits", SqlUtils.read("select * from LooseParts").AsEnumerable().ToList()));
+            }
+            finally
+            {
+                CurrentOwner = "U";
+            }
+            Assert.Equal("Caps:O'Neil:Cap:2", SqlUtils.executeScalar("select c.name || ':' || c.owner || ':' || k.desc || ':' || k.qty from components c join components_parts_kits k on k.kit_gid = c.gid", true));
+        }
+
+        [Fact]
         public void TheMergeDetailsListACategoryChange()
         {
             string project = Projects.New();

@@ -329,15 +329,14 @@ namespace vListData
                 subCatGid = Guid.NewGuid().ToString();
 
                 SqlUtils.execute($"insert into subcategory (gid, category_gid, name, owner, notes, type_code) " +
-                                        $"values ('{subCatGid}','{catGid}','" + SqlUtils.fixText(newSubCatName) + "','" + configNameSpace.config_vList.CurrentOwner + $"','','{(int)SubCategory.eSubCategoryType.PartsKit }');");
+                                        $"values ('{subCatGid}','{catGid}','" + SqlUtils.fixText(newSubCatName) + $"',@owner,'','{(int)SubCategory.eSubCategoryType.PartsKit }');", new SQLiteParameter("@owner", configNameSpace.config_vList.CurrentOwner));
             }
 
             var kitGid = Guid.NewGuid().ToString();
-            var owner = configNameSpace.config_vList.CurrentOwner;
 
             var sql = SqlUtils.updateChangeSql() + 
                 "insert into components (gid, subcategory_gid, name, owner, notes, short_name) values " +
-                                        "('" + kitGid + "','" + subCatGid + "','" + SqlUtils.fixText(kitName) + "','" + owner + "','','');";
+                                        "('" + kitGid + "','" + subCatGid + "','" + SqlUtils.fixText(kitName) + "',@owner,'','');";
             foreach (DataRow dr in rows)
             {
                 var gidCpk = Guid.NewGuid().ToString();
@@ -349,10 +348,10 @@ namespace vListData
                 sql = sql + "insert into components_parts_kits " +
                                         " (gid, kit_gid, qty, desc, part_number, component_part_gid, owner, source) values " +
                                         "('" + gidCpk + "','" + kitGid + "','" + qty.ToString() +
-                                        "','" + desc + "','" + part_number + "','" + component_part_gid + "','" + owner + "','KitUser');";
+                                        "','" + desc + "','" + part_number + "','" + component_part_gid + "',@owner,'KitUser');";
             }
 
-            SqlUtils.execute(sql);
+            SqlUtils.execute(sql, new SQLiteParameter("@owner", configNameSpace.config_vList.CurrentOwner));
             return true;
         }
 

@@ -51,7 +51,7 @@ namespace vListData
         /// execute String sql
         /// </summary>
         /// <returns>1 for Error, else 0</returns>
-        public static int execute(string strSql)
+        public static int execute(string strSql, params SQLiteParameter[] parameters)
         {
             foreach (SQLiteConnection connection in table.vListComponentSqlConnections)
             {
@@ -60,6 +60,7 @@ namespace vListData
                     using (SQLiteCommand command = new SQLiteCommand(connection))
                     {
                         command.CommandText = strSql;
+                        command.Parameters.AddRange(parameters);
                         command.ExecuteNonQuery();
                     }
                 }
