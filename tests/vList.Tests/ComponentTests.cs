@@ -95,6 +95,28 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void SavedLoosePartNumbersRefreshTheLoosePartsTab()
+        {
+            Projects.New();
+            SqlUtils.executeNonQuery("insert into LooseParts (gid, qty, description) values ('LP1', 2, 'Cap');");
+            DataTable map = table.mapLooseParts.read();
+            map.Rows[0]["part_number"] = "C-1";
+            var events = new List<string>();
+            MapLooseParts.mapLoosePartsEventDelegate listener = events.Add;
+            MapLooseParts.Event += listener;
+            try
+            {
+                Assert.True(table.mapLooseParts.SaveChanges(map, true));
+            }
+            finally
+            {
+                MapLooseParts.Event -= listener;
+            }
+            Assert.Equal(new[] { "savechanges" }, events);
+            Assert.Equal("C-1", Databases.Scalar(UserComponentPath, "select part_number from map_loose_parts where desc='Cap'"));
+        }
+
+        [Fact]
         public void TheMergeDetailsListACategoryChange()
         {
             string project = Projects.New();

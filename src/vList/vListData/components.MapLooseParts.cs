@@ -126,13 +126,13 @@ namespace vListData
                 // Update global MapLooseParts if requested
                 if (updateGlobally)
                 {
-                    // With a global update, a failure fires the event and returns false; success
-                    // returns true without firing the event.
+                    // With a global update, a failure returns false; success fires the event and
+                    // returns true.
                     if (SqlUtils.execute(globalUpdates) != 0)
                     {
-                        Event?.Invoke("savechanges");
                         return false;
                     }
+                    Event?.Invoke("savechanges");
                 }
                 else
                 {
