@@ -93,9 +93,9 @@ namespace vListLocationManager.tabs
             // The row is taken after the dialog closes, so it is the item current when the grid
             // was clicked.
             DataRowView row = (DataRowView)dgvMappings.CurrentItem;
-            // Cancelling the picker writes null, which clears any pipe assignment for that row.
-            string guid = vListWizard.Page90_ChoosePipe.isCanceled ? null : table.config.PipeCom;
-            mapPipeType.setPipeGuid(row, guid, "lanvozo");
+            // Cancelling the picker leaves the row's pipe assignment as it was.
+            if (!vListWizard.Page90_ChoosePipe.isCanceled)
+                mapPipeType.setPipeGuid(row, table.config.PipeCom, "lanvozo");
 
             reloadDataGrid();
         }

@@ -101,11 +101,9 @@ namespace vListLocationManager.tabs
             DalsaVia.appInfo.wizardWindow = temp2;
 
             DataRowView dr = (DataRowView)dgvMappings.CurrentItem;
-            // A cancelled pick writes null to the mapping instead of the last chosen pipe.
-            string newVal = Page90_ChoosePipe.isCanceled ? null : vListData.table.config.PipeCom;
-
-            //Write this change back to the database.
-            vListData.table.mapPipeType.setPipeGuid(dr, newVal, "lanvozo");
+            //Write this change back to the database; a cancelled pick leaves the mapping as it was.
+            if (!Page90_ChoosePipe.isCanceled)
+                vListData.table.mapPipeType.setPipeGuid(dr, vListData.table.config.PipeCom, "lanvozo");
 
             //Reload the view.
             reloadDataGrid();
