@@ -80,10 +80,7 @@ namespace vListLocationManager.tabs
             // restored after it closes, so code reading appInfo.wizardWindow sees the picker while
             // it is open.
             vListWizard.vWizard oldWizard = DalsaVia.appInfo.wizardWindow;
-            tempWizardWindow = new vListWizard.vWizard
-            {
-                Visibility = Visibility.Visible
-            };
+            tempWizardWindow = new vListWizard.vWizard();
             DalsaVia.appInfo.wizardWindow = tempWizardWindow;
             tempWizardWindow._mainFrame.Navigate(new vListWizard.Page90_ChoosePipe(tempWizardWindow));
 
