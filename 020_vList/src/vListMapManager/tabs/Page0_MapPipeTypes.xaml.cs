@@ -97,10 +97,7 @@ public partial class Page0_MapPipeTypes : Page
         // The global wizard window is swapped for a temporary one while the dialog is open, then
         // restored, so other code sees the right window.
         var tmpWiz = DalsaVia.appInfo.wizardWindow;
-        tempWizardWindow = new vWizard
-        {
-            Visibility = Visibility.Visible
-        };
+        tempWizardWindow = new vWizard();
         DalsaVia.appInfo.wizardWindow = tempWizardWindow;
 
         tempWizardWindow._mainFrame.Navigate(new Page90_ChoosePipe(tempWizardWindow));
@@ -108,9 +105,8 @@ public partial class Page0_MapPipeTypes : Page
         DalsaVia.appInfo.wizardWindow = tmpWiz;
 
         var row = (DataRowView)dgvMappings.CurrentItem;
-        string pipeCommunity =
-            Page90_ChoosePipe.isCanceled ? null : config.PipeCom;
-        mapPipeType.setPipeGuid(row, pipeCommunity, "lanvozo");
+        if (!Page90_ChoosePipe.isCanceled)
+            mapPipeType.setPipeGuid(row, config.PipeCom, "lanvozo");
         reloadDataGrid();
     }
 

@@ -108,7 +108,6 @@ namespace vListMapManager.tabs
             // The wizard is published as the application's current wizard only while the dialog is
             // open, then the earlier one is put back.
             tempWizardWindow = DalsaVia.appInfo.wizardWindow = new vListWizard.vWizard();
-            DalsaVia.appInfo.wizardWindow.Visibility = Visibility.Visible;
             tempWizardWindow._mainFrame.Navigate(new Page90_ChoosePipe(tempWizardWindow));
             tempWizardWindow.ShowDialog();
             // Restored after ShowDialog returns, so the previous wizard reference is kept even
@@ -118,11 +117,9 @@ namespace vListMapManager.tabs
             // CurrentItem is the row that was clicked, since the mouse up lands on the grid before
             // the dialog opens.
             DataRowView dr = (DataRowView)dgvMappings.CurrentItem;
-            // A canceled choice passes null, so the row's pipe is cleared rather than left
-            // unchanged.
-            string pipeCom = Page90_ChoosePipe.isCanceled ? null : table.config.PipeCom;
-
-            table.mapPipeType.setPipeGuid(dr, pipeCom, "lanvozo");
+            // A canceled choice leaves the row's pipe unchanged.
+            if (!Page90_ChoosePipe.isCanceled)
+                table.mapPipeType.setPipeGuid(dr, table.config.PipeCom, "lanvozo");
             reloadDataGrid();
         }
     }
