@@ -178,9 +178,10 @@ namespace vListWizard
 
             tempWizardWindow.ShowDialog();
             appInfo.wizardWindow = temp;
+            if (Page90_ChoosePipe.isCanceled) return;
 
             // CurrentItem is the row whose pipe name cell was clicked; the chosen pipe is taken
-            // from config.PipeCom after the picker closes.
+            // from config.PipeCom after the picker closes with OK.
             DataRowView drv = (DataRowView)dgvMappings.CurrentItem;
             vListData.table.mapPipeType.setPipeGuid(drv, vListData.table.config.PipeCom, importType);
 

@@ -170,8 +170,9 @@ namespace vListWizard
             tempWizardWindow._mainFrame.Navigate(new Page90_ChoosePipe(tempWizardWindow));
             tempWizardWindow.ShowDialog();
             appInfo.wizardWindow = saveWizard;
-            // CurrentItem is read after the dialog closes. The chosen component is taken from
-            // config.PipeCom, whatever the dialog's outcome.
+            if (Page90_ChoosePipe.isCanceled) return;
+            // CurrentItem is read after the dialog closes with OK. The chosen component is taken
+            // from config.PipeCom.
             DataRowView d1 = (DataRowView)dgvMappings.CurrentItem;
             vListData.table.mapPipeType.setPipeGuid(d1, vListData.table.config.PipeCom, "lanvozo");
             reloadDataGrid();
