@@ -170,10 +170,7 @@ namespace vListWizard
             // The child wizard may replace appInfo.wizardWindow while it is open, so the current
             // one is saved and restored after ShowDialog returns.
             vWizard temp = appInfo.wizardWindow;
-            tempWizardWindow = new vWizard
-            {
-                Visibility = Visibility.Visible
-            };
+            tempWizardWindow = new vWizard();
             tempWizardWindow._mainFrame.Navigate(new Page90_ChoosePipe(tempWizardWindow));
 
             tempWizardWindow.ShowDialog();

@@ -257,10 +257,7 @@ namespace vListWizard
             if (dgvImport.CurrentItem == null) { return; }
 
             vWizard temp = appInfo.wizardWindow;
-            vWizard tempWizardWindow = new vWizard
-            {
-                Visibility = Visibility.Visible
-            };
+            vWizard tempWizardWindow = new vWizard();
             tempWizardWindow._mainFrame.Navigate(new Page80_PickAHangerKit(tempWizardWindow));
             tempWizardWindow.ShowDialog();
             // The picker may replace appInfo.wizardWindow, so the saved window is put back.

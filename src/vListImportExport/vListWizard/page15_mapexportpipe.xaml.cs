@@ -166,7 +166,6 @@ namespace vListWizard
 
             vWizard saveWizard = appInfo.wizardWindow;
             tempWizardWindow = new vWizard();
-            tempWizardWindow.Visibility = Visibility.Visible;
             tempWizardWindow._mainFrame.Navigate(new Page90_ChoosePipe(tempWizardWindow));
             tempWizardWindow.ShowDialog();
             appInfo.wizardWindow = saveWizard;
