@@ -56,7 +56,7 @@ namespace vListMapManager.tabs
     {
       try
       {
-        vListWizard.vWizard v = new vListWizard.vWizard { Visibility = Visibility.Visible };
+        vListWizard.vWizard v = new vListWizard.vWizard();
         v._mainFrame.Navigate(new vListWizard.Page80_PickAHangerKit(v));
         v.ShowDialog();
 

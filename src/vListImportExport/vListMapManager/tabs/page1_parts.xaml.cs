@@ -230,7 +230,6 @@ namespace vListMapManager.tabs
                     if (sortPath == "import_name")
                     {
                         vListWizard.vWizard wizard = new vListWizard.vWizard();
-                        wizard.Visibility = Visibility.Visible;
                         wizard._mainFrame.Navigate(new vListWizard.Page98_PickAHLFPart(wizard, ""));
                         wizard.ShowDialog();
                         if (!vListWizard.Page98_PickAHLFPart.isCanceled)

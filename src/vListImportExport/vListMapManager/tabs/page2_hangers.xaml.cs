@@ -47,7 +47,6 @@ namespace vListMapManager.tabs
             {
                 vListWizard.vWizard wizard = new vListWizard.vWizard();
 
-                wizard.Visibility = Visibility.Visible;
                 wizard._mainFrame.Navigate(new vListWizard.Page80_PickAHangerKit(wizard));
                 wizard.ShowDialog();
                 if (vListWizard.Page80_PickAHangerKit.isCanceled) return;
