@@ -110,6 +110,18 @@ namespace vCalc.Tests
         }
 
         [Fact]
+        public void ClearingACellsErrorsRemovesTheMessagesLoggedForItsRowAndColumnOnly()
+        {
+            Projects.Open();
+            table.messages.log(Messages.eNumber.eSprinklerKFactor, "sprinklers", 1, "kfactor", "K-factor is zero");
+            table.messages.log(Messages.eNumber.eSprinklerMinFlow, "sprinklers", 1, "min_flow", "Minimum flow is zero");
+
+            table.messages.clearCellErrors("1", "kfactor");
+
+            Assert.Equal("min_flow", SqlUtils.read("select group_concat(\"column\") from messages where rec_id = 1").Rows[0][0]);
+        }
+
+        [Fact]
         public void TheCitySupplyFallsWithThe1Point85PowerOfFlowToItsRunOut()
         {
             Projects.Open("update src set static_pressure=80, residual_pressure=60, residual_flow=200");

@@ -166,6 +166,18 @@ namespace vCalcReports.Tests
         }
 
         [Fact]
+        public void Clearing_a_cells_errors_removes_the_messages_logged_for_its_row_and_column_only()
+        {
+            Open(Desktop.Project("Messages.vdb"));
+            table.messages.log(Messages.eNumber.eSprinklerKFactor, "sprinklers", 1, "kfactor", "K-factor is zero");
+            table.messages.log(Messages.eNumber.eSprinklerMinFlow, "sprinklers", 1, "min_flow", "Minimum flow is zero");
+
+            table.messages.clearCellErrors("1", "kfactor");
+
+            Assert.Equal("min_flow", new System.Data.SQLite.SQLiteCommand("select group_concat(\"column\") from messages where rec_id = 1;", table.vCalcProjectSqlConnection).ExecuteScalar());
+        }
+
+        [Fact]
         public void A_statement_that_fails_on_a_user_library_listed_first_still_runs_on_the_project()
         {
             string project = Open(Desktop.Project("Curves.vdb", "insert into curves (gid, eqlcurve_gid) values ('c1', null);"));

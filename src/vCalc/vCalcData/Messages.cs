@@ -279,7 +279,7 @@ namespace vCalcData
 
         internal void clearCellErrors(string gid, string columnName)
         {
-            SqlUtils.executeNonQuery("delete from messages where line_gid='" + SqlUtils.fixText(gid) + "' and column='" + SqlUtils.fixText(columnName) + "';");
+            SqlUtils.executeNonQuery("delete from messages where rec_id='" + SqlUtils.fixText(gid) + "' and column='" + SqlUtils.fixText(columnName) + "';");
         }
 
         /// <summary>

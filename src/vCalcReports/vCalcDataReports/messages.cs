@@ -359,12 +359,13 @@ namespace vCalcDataReports
         }
 
         /// <summary>
-        /// Removes the messages that belong to one cell, matched on the line gid and column name.
+        /// Removes the messages that belong to one cell, matched on the row's id, which log stores
+        /// as rec_id, and the column name.
         /// </summary>
         internal void clearCellErrors(string gid, string columnName)
         {
             // remove errors from table related to gid/column
-            string sql = "delete from messages where line_gid='" + SqlUtils.fixText(gid) + "' and column='" + SqlUtils.fixText(columnName) + "';";
+            string sql = "delete from messages where rec_id='" + SqlUtils.fixText(gid) + "' and column='" + SqlUtils.fixText(columnName) + "';";
             SqlUtils.executeNonQuery(sql);
         }
 
