@@ -29,6 +29,7 @@ namespace vCalc.tabs
 
         private double posX;
         private double posY;
+        private int mouseEnter = 0;
 
         public PromptResetNode(Window parent, string CurrDiameterName = "")
         {
@@ -160,8 +161,8 @@ namespace vCalc.tabs
         }
 
         /// <summary>
-        /// Unlike the schedule prompt there is no entry counter, so this closes on the first move
-        /// more than 5 units outside, including a cursor that starts outside the window.
+        /// As in the schedule prompt, the dialog closes on a move more than 5 units outside only
+        /// after the mouse has been inside it, so a cursor that starts outside does not close it.
         /// </summary>
         private void PromptResetNode_MouseMove(object sender, MouseEventArgs e)
         {
@@ -175,7 +176,14 @@ namespace vCalc.tabs
                 posY < -5.0 || posY > (this.Height + 5.0)
                 )
             {
-                this.Close();
+                if (mouseEnter > 2)
+                {
+                    this.Close();
+                }
+            }
+            else
+            {
+                mouseEnter++;
             }
         }
 
