@@ -1844,21 +1844,21 @@ namespace vCalc.Managers
             if (MsgBox.Show(res.Str("Click YES to replace existing points. Click No to add to existing points"), System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Asterisk) == System.Windows.Forms.DialogResult.Yes) 
             {
                 // The YES answer clears every point on the current curve before the three computed
-                // points are written, so the result is exactly three points. On NO nothing is
-                // inserted at all.
+                // points are written, so the result is exactly three points. On NO the three
+                // points are added to the existing ones.
                 table.curves.deleteChildrenOfEqlCurve(table.eqlCurve.GID);  // deletes all points first
-
-                double pressure = numPressure.Value;
-                double flow = numFlow.Value;
-                double churn = numChurn.Value;   // %
-
-                // NFPA-style three-point curve from the rated point: churn at zero flow (churn% of
-                // rated pressure), rated point, and 150% flow at 65% pressure. Example: 100 psi,
-                // 200 gpm, churn 110 gives (0, 110), (200, 100), (300, 65).
-                table.curves.insert(table.eqlCurve.GID, 0, (pressure * (churn / 100)), true);
-                table.curves.insert(table.eqlCurve.GID, (flow), pressure, true);
-                table.curves.insert(table.eqlCurve.GID, (flow * 1.5), (pressure * .65), true);
             }
+
+            double pressure = numPressure.Value;
+            double flow = numFlow.Value;
+            double churn = numChurn.Value;   // %
+
+            // NFPA-style three-point curve from the rated point: churn at zero flow (churn% of
+            // rated pressure), rated point, and 150% flow at 65% pressure. Example: 100 psi,
+            // 200 gpm, churn 110 gives (0, 110), (200, 100), (300, 65).
+            table.curves.insert(table.eqlCurve.GID, 0, (pressure * (churn / 100)), true);
+            table.curves.insert(table.eqlCurve.GID, (flow), pressure, true);
+            table.curves.insert(table.eqlCurve.GID, (flow * 1.5), (pressure * .65), true);
 
         }
 
