@@ -21,6 +21,7 @@ public partial class PromptResetNode : Window
     public bool swapNode;
     private double posX;
     private double posY;
+    private int mouseEnter = 0;
 
     public PromptResetNode(Window parent, string CurrDiameterName)
     {
@@ -143,10 +144,10 @@ public partial class PromptResetNode : Window
         var p = e.GetPosition(this);
         posX = p.X;
         posY = p.Y;
-        // Unlike the schedule prompt, there is no count of moves inside the window here. The
-        // dialog closes on the first move more than 5 units outside it, even if it opened away
-        // from the pointer.
-        if (posX < -5 || posX > Width + 5 || posY < -5 || posY > Height + 5) Close();
+        // As in the schedule prompt, a move more than 5 units outside closes the dialog only after
+        // the pointer has been inside it.
+        if (posX < -5 || posX > Width + 5 || posY < -5 || posY > Height + 5) { if (mouseEnter > 2) Close(); }
+        else mouseEnter++;
     }
 
     private void PromptResetNode_Activated(object sender, EventArgs e)
