@@ -77,6 +77,29 @@ namespace vInert.Tests
             Assert.Equal(eCalcStatus.errors, designManager.calcState);
         }
 
+        [Fact]
+        public void ACancelledCalculationLeavesTheProjectAsItWas()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            string program = table.config.designManagerExePath;
+            File.Move(program, program + ".away");
+            // The program writes its work file, then is still running when the user cancels.
+            File.WriteAllText(program, $"#!/bin/sh\n'{program}.away' \"$@\"\nexec sleep 60\n");
+            File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            designManager.CancelCalculation = true;
+            try
+            {
+                CalculateToTheEnd();
+            }
+            finally
+            {
+                designManager.CancelCalculation = false;
+                File.Move(program + ".away", program, true);
+            }
+            Assert.Equal(0L, Project.Scalar("select count() from ErrorList"));
+            Assert.Equal(eCalcStatus.outofDate, designManager.calcState);
+        }
+
         /// <summary>Saves the project and runs its calculation as the wizard does, up to the run's last progress step (-1).</summary>
         private static void CalculateToTheEnd()
         {

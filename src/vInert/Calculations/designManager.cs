@@ -244,8 +244,10 @@ namespace Calculations
             }
             
             // Copies the result produced by the outside program back over the zone file before the
-            // tables are read.
-            File.Copy(configCAA.vikingDesignManagerWork()+"mxdm.temp", zoneArgs.ZoneFilePath, true);
+            // tables are read. A run that was stopped may have left the work file half written, so
+            // its zone file is kept.
+            if (!bCalculationTimedOut)
+                File.Copy(configCAA.vikingDesignManagerWork()+"mxdm.temp", zoneArgs.ZoneFilePath, true);
             if (configCommon.isJohnMachine)
             {
                 File.Copy(configCAA.vikingDesignManagerWork()+"mxdm.temp", configCAA.vikingDesignManagerWork()+"mxdm_end.temp", true);
