@@ -100,6 +100,21 @@ namespace vInert.Tests
             Assert.Equal(eCalcStatus.outofDate, designManager.calcState);
         }
 
+        [Fact]
+        public void ANetworkThatCannotBeCheckedIsNotReportedFreeOfErrors()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            Project.Execute("insert into Rohrnetz (RP_ein, RP_aus, Nennweite, Laenge, Component, SystemPart) values (0, 1, 25, 1, 0, 903), (1, 2, 25, 1, 0, 903)");
+            table.pipe.read();
+            // No containers yet, so there is no manifold to check; another program holds the project file.
+            table.plant.FlaschenAnzahl = 0;
+            using var other = new System.Data.SQLite.SQLiteConnection("Data Source=" + fileManager.prjFileName + ";Version=3;");
+            other.Open();
+            new System.Data.SQLite.SQLiteCommand("begin exclusive", other).ExecuteNonQuery();
+            table.dbProject.DefaultTimeout = 0;
+            Assert.True(pipeValidate.validate());
+        }
+
         /// <summary>Saves the project and runs its calculation as the wizard does, up to the run's last progress step (-1).</summary>
         private static void CalculateToTheEnd()
         {

@@ -539,7 +539,13 @@ namespace xDesignManagerData
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        // A check that could not run leaves the network unchecked, not free of errors.
+                        log.warn(log.eApp.Inertgas, ">>> Sql error " + ex.Message);
+                        lastMessage = ex.Message;
+                        hasErrors = true;
+                    }
                 }
                 // The tab is cleared and then set to fatal with the last message that was stored.
                 if (hasErrors)
