@@ -79,6 +79,22 @@ namespace vInert.Tests
         }
 
         [Fact]
+        public void APipeAddedAtANodeJoinsThatNodesZone()
+        {
+            Project.WithRoom("rbNitrogenPR", 10, 5, 3);
+            table.room.createRoom("Room 2", "Main", 4, 5, 3, 0, -1, true, 0);
+            foreach (var (start, end) in new[] { (1, 2), (2, 3), (2, 4) })
+                Project.Execute($"insert into Rohrnetz (RP_ein, RP_aus, Nennweite, Laenge, Component, SystemPart) values ({start}, {end}, 20, 4, 0, 903); insert into RohrnetzEx (RP_ein, RP_aus, Ausrichtung) values ({start}, {end}, 6); insert into Massenstrom (RP_ein, RP_aus) values ({start}, {end})");
+            Project.Execute("update selneRix set nodes='3' where id=(select min(id) from selneRix); update selneRix set nodes='4' where id=(select max(id) from selneRix)");
+            table.selneRix.read();
+            table.pipe.read();
+            // The pipe to node 4, of the other zone, is the current row.
+            table.pipe.setRow(table.pipe.dt.Select("RP_aus = 4")[0]);
+            int node = table.pipe.insertWithValues(3, 1, 20, 6);
+            Assert.Equal("3," + node, Project.Scalar("select nodes from selneRix where id=(select min(id) from selneRix)"));
+        }
+
+        [Fact]
         public void TheZonesTakeTheirCylindersWhereTheDecimalPointIsAComma()
         {
             var culture = System.Globalization.CultureInfo.CurrentCulture;

@@ -1078,7 +1078,7 @@ namespace xDesignManagerData
             if (table.selneRix.isMultiZone)
             {
                 table.selneRix.buildMxdmForAllZones();
-                table.selneRix.insertInToZone(RP_aus, newNode);
+                table.selneRix.insertInToZone(nodeId, newNode);
             }
 
             read();
