@@ -170,5 +170,13 @@ namespace rendaDex.Tests
             Project.Open("UPDATE viking SET bom_reserve = 1;");
             Assert.Equal(new[] { 2.0, 4.0, 8.0 }, ManifoldBomRules.build().Select(l => l.Quantity));
         }
+
+        [Fact]
+        public void A_manual_lockout_valve_is_not_taken_for_the_pilot_line_lockout()
+        {
+            Project.Open("UPDATE viking SET bom_lockout_valve = 2;");
+            Assert.True(table.velriRix.mechanicalLockoutRequired);
+            Assert.False(table.velriRix.usePilotLineLockout);
+        }
     }
 }

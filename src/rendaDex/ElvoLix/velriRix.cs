@@ -175,9 +175,9 @@ namespace ElvoLix
         {
             get
             {
-                // This is true whenever a mechanical lockout is required, whatever lockout type
+                // A required mechanical lockout is the pilot line lockout unless the manual valve
                 // was chosen.
-                return (mechanicalLockoutRequired || BOMLockOutValve == (long)eLockout.ePilotLineLockout);
+                return ((mechanicalLockoutRequired && BOMLockOutValve != (long)eLockout.eLockoutValve) || BOMLockOutValve == (long)eLockout.ePilotLineLockout);
             }
         }
 
