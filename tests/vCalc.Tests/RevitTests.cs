@@ -97,6 +97,25 @@ connect 12:1 31:0
         }
 
         [Fact]
+        public void AnInsertedSupplyBecomesTheProjectsSupplyAndACancelLeavesNoListenerBehind()
+        {
+            Projects.Open();
+            // One supply is placed, then Esc; a second placement is cancelled before a click.
+            ExternalCommandData data = Session("pick 0 at=30,0,10\npick 0\npick 0\n");
+            DalsaVia.appInfo.thisApp = new vCalc.RevitTools();
+
+            // The wizard it ends on is a window.
+            Exception window = Record.Exception(() => HACommands.insertSupplyActual("insertSource", "VK Supply"));
+            Assert.Contains("vWizard..ctor", window?.StackTrace ?? "");
+            long placed = (long)SqlUtils.executeScalar("select node from src", true);
+            Assert.Equal(30, ((LocationPoint)Doc(data).GetElement(new ElementId(placed)).Location).Point.X);
+            Assert.Equal("SRC", table.nodeNames.checkForExisting((int)placed));
+
+            Assert.Null(HACommands.insertOneFamilyInToRevitActual(configNameSpace.configHA.VHA, "VK Supply", ""));
+            Assert.Null(typeof(Autodesk.Revit.ApplicationServices.Application).GetField("DocumentChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(data.Application.Application));
+        }
+
+        [Fact]
         public void AStopEndsTheTraceAndPickingItAgainRemovesIt()
         {
             Projects.Open("update src set node=20");

@@ -1118,7 +1118,7 @@ namespace RevitCmdNameSpace
         /// <summary>
         /// Loads a family or a single type and prompts the user to place one instance. When
         /// typeName is empty, the first symbol of the loaded family is placed. Returns null when no
-        /// symbol is found or when too few elements were added.
+        /// symbol is found or when nothing was added.
         /// </summary>
         public static Element insertOneFamilyInToRevitActual(string product, string rfaName, string typeName) {
             revit_window = Process.GetCurrentProcess().MainWindowHandle;
@@ -1143,17 +1143,19 @@ namespace RevitCmdNameSpace
             // earlier placement would be picked as the result.
             _added_element_ids.Clear();
             try {
-                // The handler is attached on every call and is only removed once more than one
-                // element has been added, so a placement that adds fewer leaves it attached.
+                // The handler is attached on every call and removed once an element has been
+                // added, or when the placement ends without one.
                 DalsaVia.appInfo.rt.app.DocumentChanged += App_DocumentChanged;
                 DalsaVia.appInfo.rt.uidoc.PromptForFamilyInstancePlacement(fs);
                 retElement = null;
             } catch {
                 // Placement ends by the Escape keys posted from App_DocumentChanged, which makes
                 // PromptForFamilyInstancePlacement throw, so the normal result comes through this
-                // catch. An element is returned only when more than one id was recorded, and then
-                // the first recorded id is used.
-                retElement = (_added_element_ids.Count > 1) ? DalsaVia.appInfo.rt.doc.GetElement(_added_element_ids[0]) : null;
+                // catch. An element is returned only when an id was recorded, and then the first
+                // recorded id is used.
+                retElement = (_added_element_ids.Count > 0) ? DalsaVia.appInfo.rt.doc.GetElement(_added_element_ids[0]) : null;
+            } finally {
+                DalsaVia.appInfo.rt.app.DocumentChanged -= App_DocumentChanged;
             }
 
             return retElement;
@@ -1174,7 +1176,7 @@ namespace RevitCmdNameSpace
             _added_element_ids.AddRange(e.GetAddedElementIds());
 
             // Ends the placement once elements were added.
-            if (_added_element_ids.Count > 1) {
+            if (_added_element_ids.Count > 0) {
                 // The handler is removed before the keys are posted, so later document changes are
                 // not recorded into the list.
                 DalsaVia.appInfo.rt.app.DocumentChanged -= App_DocumentChanged;
