@@ -51,6 +51,48 @@ namespace vInert.Tests
         }
 
         [Fact]
+        public void ANodeThatWouldRepeatAPipeIsNeitherKeptNorUndone()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            foreach (int start in new[] { 1, 3 })
+                Project.Execute($"insert into Rohrnetz (RP_ein, RP_aus, Nennweite, Laenge, Component, SystemPart) values ({start}, 2, 25, 1, 0, 903);" +
+                    $"insert into RohrnetzEx (RP_ein, RP_aus, Ausrichtung) values ({start}, 2, 6); insert into Massenstrom (RP_ein, RP_aus) values ({start}, 2)");
+            table.pipe.read();
+            rollback.Clear();
+            table.pipe.setRowUniqueId("3-2");
+            table.pipe.setFieldValue("LaengeText", "10");
+            table.pipe.setFieldValue("RP_ein", "1");
+            Assert.Equal(3L, table.pipe.RP_ein);
+            // The one step to undo is the length.
+            rollback.Undo();
+            Assert.Equal(1.0, Project.Scalar("select Laenge from Rohrnetz where RP_ein = 3"));
+        }
+
+        [Fact]
+        public void APipeMissingFromTheCatalogueLeavesNoStepToUndo()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            Project.Execute("insert into Rohrnetz (RP_ein, RP_aus, Nennweite, Laenge, Component, SystemPart) values (1, 2, 25, 1, 0, 903);" +
+                "insert into RohrnetzEx (RP_ein, RP_aus, Ausrichtung) values (1, 2, 6); insert into Massenstrom (RP_ein, RP_aus) values (1, 2)");
+            table.pipe.read();
+            rollback.Clear();
+            table.pipe.setRowUniqueId("1-2");
+            table.pipe.setFieldValue("LaengeText", "10");
+            // No catalogue pipe has a nominal diameter of 999.
+            table.pipe.insertPipe(2, 3, 1, 999, 6, 0, 903, -1);
+            rollback.Undo();
+            Assert.Equal(1.0, Project.Scalar("select Laenge from Rohrnetz where RP_ein = 1"));
+        }
+
+        [Fact]
+        public void WithoutAReducerTheReducerHasItsDefaults()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            table.pipe.getReducer(out double orifice, out long sizeMM);
+            Assert.Equal((0.0, 20L), (orifice, sizeMM));
+        }
+
+        [Fact]
         public void ACalculationWhoseZoneCannotBeFixedAfterwardsEndsWithErrors()
         {
             // No room, so no zone for the calculation's results to be put back into.

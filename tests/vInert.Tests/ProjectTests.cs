@@ -34,6 +34,16 @@ namespace vInert.Tests
         }
 
         [Fact]
+        public void AReducersPartNumberEndsWithItsOrificeInThousandthsOfAnInch()
+        {
+            Project.WithRoom("rb1230", 10, 5, 3);
+            // A 2.5 mm orifice feeding a DN 50 pipe is 0.098 in.
+            Project.Execute("insert into Rohrnetz (RP_ein, RP_aus, Nennweite, Laenge, Component, SystemPart) values (1, 2, 25, 2.5, 0, 906), (2, 3, 50, 1, 0, 903)");
+            EvraRen.table.init("1230");
+            Assert.EndsWith("-0098", table.pipe.getReducers()["2"].partNumber);
+        }
+
+        [Fact]
         public void TheNozzleCatalogueGivesTheInnerDiameterInInches()
         {
             // An inert agent's catalogue, then the 1230 one: the first nozzle of each is 13.5 mm inside.
@@ -44,6 +54,18 @@ namespace vInert.Tests
                 table.nozzleType.read();
                 Assert.Equal(0.53, (double)table.nozzleType.dt.Select("ArtNr = " + partNumber)[0]["D_i"], 2);
             }
+        }
+
+        [Fact]
+        public void APlacedNozzleKeepsItsPartNumberAndSprayAngle()
+        {
+            Project.New();
+            table.vikingRevitElements.read();
+            // As the nozzle placement records a new nozzle at node 4.
+            table.vikingRevitElements.Update(30, "Nozzle 180", 4, VikingRevitElements.NoEndNode, 0, 0, "", 0, -1, 1, "Room 1|Main", 2.5, 889062, "", 180, 0, 10, 5, 10);
+            table.vikingRevitElements.write();
+            table.vikingRevitElements.getExistingNozzle(4, 15, out long partNumber, out long sprayAngle, out _, out _);
+            Assert.Equal((889062L, 180L), (partNumber, sprayAngle));
         }
 
         [Fact]

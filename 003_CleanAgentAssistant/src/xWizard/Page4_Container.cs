@@ -215,6 +215,10 @@ namespace xWizard {
     // Go to next step
     public void BtnSkip_Click(object sender, EventArgs e) {
       btnSkip.Selected = false;
+      if (bSingle == true) {
+        xWizardFrame.close();
+        return;
+      }
       xWizardFrame.goToPage(xWizardFrame.eWizardPage.Page5_Nozzle);
     }
 

@@ -601,6 +601,7 @@ namespace xDesignManagerData
             // The row holds a long and value is a string, so this check rarely matches. Unchanged
             // node ids still reach the update.
             if (row[fieldName].Equals(value)) return;
+            object oldVal = row[fieldName];
             if (emitRollback) rollback.AddAction(new RollbackAction(row[fieldName], val, fieldName, RP_ein, RP_aus, "setFieldValue"));
 
             string sqlWhere = " RP_ein =" + RP_ein.ToString()
@@ -608,10 +609,12 @@ namespace xDesignManagerData
 
             row[fieldName] = val;
             // updateAndCheck returns true when the update failed, for example on a duplicate start
-            // and end pair. In that case the extension and mass flow tables are left alone. The
-            // row has already been changed in memory and the rollback entry added.
+            // and end pair. In that case the extension and mass flow tables are left alone, the
+            // row gets its old value back and the rollback entry is dropped.
             if (updateAndCheck(sqlWhere, fieldName, val))
             {
+                row[fieldName] = oldVal;
+                if (emitRollback) rollback.PopLast();
                 Calculations.designManager.calcState = Calculations.eCalcStatus.outofDate;
                 pipeChangeEvent?.Invoke("update");
                 return;
@@ -1149,9 +1152,9 @@ namespace xDesignManagerData
                     string quality=table.plant.Rohrqualitaet;
                     string connection = dGeschraubtStrUnTranslated[table.config.connection].ToLower();
 
-                    // The pipe is inserted only when a catalogue pipe matching quality, diameter,
-                    // pressure and connection is found (read returns 0). Otherwise nothing is
-                    // inserted, yet the insert is still recorded in the rollback.
+                    // The pipe is inserted, and the insert recorded in the rollback, only when a
+                    // catalogue pipe matching quality, diameter, pressure and connection is found
+                    // (read returns 0).
                     if (table.rohreALL.read(quality, diameter, table.plant.DruckstufeD, connection, startNode, endNode) == 0)
                     {
                         command.Parameters.Add("Anlagenteil", DbType.String).Value = PlantPartBW;
@@ -1165,9 +1168,9 @@ namespace xDesignManagerData
 
                         command.ExecuteNonQuery();
                         table.pipeEx.insertRohrnetzEx(command, startNode, endNode, direction, elementId, x, y, z);
+                        if (emitRollback) rollback.AddAction(new RollbackAction(startNode, endNode));
                     }
                 }
-                if (emitRollback) rollback.AddAction(new RollbackAction(startNode, endNode));
             }
             catch (Exception er)
             {
@@ -1793,15 +1796,18 @@ namespace xDesignManagerData
                     orifice = 0;
                 }
 
-                // This needs at least one reducer row. With none, Rows[0] throws.
-                sql = "select Nennweite from Rohrnetz where RP_ein=" + ((long)dt.Rows[0]["RP_aus"]).ToString();
-                command.CommandText = sql;
-                dr = command.ExecuteReader();
-                dt = new DataTable();
-                dt.Load(dr);
+                // With no reducer row the outlet size keeps its default.
                 if (dt.Rows.Count > 0)
                 {
-                    sizeMM = (long)dt.Rows[0]["Nennweite"];
+                    sql = "select Nennweite from Rohrnetz where RP_ein=" + ((long)dt.Rows[0]["RP_aus"]).ToString();
+                    command.CommandText = sql;
+                    dr = command.ExecuteReader();
+                    dt = new DataTable();
+                    dt.Load(dr);
+                    if (dt.Rows.Count > 0)
+                    {
+                        sizeMM = (long)dt.Rows[0]["Nennweite"];
+                    }
                 }
                 if (table.plant.FlaschenAnzahl == 1)
                 {
@@ -1857,7 +1863,7 @@ namespace xDesignManagerData
                     EvraRen.table.productCatalog.getStockListItemFromCategory("reducer" + diameter.ToString(),out string artnr,out string description,pressure);
                     // The orifice in thousandths of an inch, padded to 4 digits. For example, 2.5
                     // mm is 0.098 inch, giving "-0098".
-                    int inchesFraction =(int)(System.Math.Round(convertMetricImperialCAA.MmToInch(v), 3)*1000);
+                    int inchesFraction =(int)(System.Math.Round(convertMetricImperialCAA.MmToInch(v, false), 3)*1000);
 
                     pnDesc desc = new pnDesc(artnr+"-"+ inchesFraction.ToString("D4"),0,description);
 

@@ -522,7 +522,7 @@ namespace xDesignManagerData
             s.Tables.Remove(dt);
         }
 
-        public void Add(long elementId,string desc, long start, long end, double length, double LengthActualFeet, string LengthActualString, long diameter, long direction, long Id = -1, string roomPart = "", double discharge = 0, long partNumber = 0, long SystemPart = 0, double X=0.0, double Y=0.0, double Z=0.0)
+        public void Add(long elementId,string desc, long start, long end, double length, double LengthActualFeet, string LengthActualString, long diameter, long direction, long Id = -1, string roomPart = "", double discharge = 0, long partNumber = 0, string vikingPartNumber = "", long sprayAngle = 0, long SystemPart = 0, double X=0.0, double Y=0.0, double Z=0.0)
         {
             // Adds the row to the shared table.vikingRevitElements.dt, which is not necessarily
             // this instance's dt.
@@ -536,12 +536,10 @@ namespace xDesignManagerData
             tmp["LengthActualString"]= LengthActualString;
             tmp["Diameter"] = diameter;
             tmp["Direction"] = direction;
-            // PartNumber, SprayAngle and SystemPart are set to -132 here, whatever the partNumber
-            // and SystemPart arguments say.
-            tmp["PartNumber"] = -132;
-            tmp["VikingPartNumber"] = "";
-            tmp["SprayAngle"] = -132;
-            tmp["SystemPart"] = -132;
+            tmp["PartNumber"] = partNumber;
+            tmp["VikingPartNumber"] = vikingPartNumber;
+            tmp["SprayAngle"] = sprayAngle;
+            tmp["SystemPart"] = SystemPart;
             tmp["NozzleId"] = Id;
             tmp["RoomPart"] = roomPart;
             tmp["Discharge"] = discharge;
@@ -584,9 +582,8 @@ namespace xDesignManagerData
                     return;
                 }
             }
-            // With no match a new row is added, and that row takes -132 and an empty part number
-            // instead of the given part number, spray angle and system part.
-            table.vikingRevitElements.Add(elementId, desc, start, end, length, LengthActualFeet, LengthActualString, diameter,  direction,  Id, roomPart, discharge, partNumber, SystemPart, X, Y, Z);
+            // With no match a new row is added with the given values.
+            table.vikingRevitElements.Add(elementId, desc, start, end, length, LengthActualFeet, LengthActualString, diameter,  direction,  Id, roomPart, discharge, partNumber, vikingPartNumber, sprayAngle, SystemPart, X, Y, Z);
                 
             
 

@@ -200,8 +200,7 @@ namespace xWizard
 
             btnPrev.Text = ZenbeRel.res.Str("Prev");
             btnPrev.Visibility = (bSingle == false) ? Visibility.Visible : Visibility.Collapsed;
-            // In single-panel mode the forward button reads Ok, though its click still goes to the
-            // nozzle page.
+            // In single-panel mode the forward button reads Ok and closes the wizard.
             btnSkip.Text = (bSingle == true) ? ZenbeRel.res.Str("Ok") : ZenbeRel.res.Str("Next");
 
             eventsOn();
@@ -216,6 +215,11 @@ namespace xWizard
         public void BtnSkip_Click(object sender, EventArgs e)
         {
             btnSkip.Selected = false;
+            if (bSingle == true)
+            {
+                xWizardFrame.close();
+                return;
+            }
             xWizardFrame.goToPage(xWizardFrame.eWizardPage.Page5_Nozzle);
         }
 
