@@ -222,6 +222,25 @@ namespace vCalc.Tests
             }
         }
 
+        // A metric project shows every simplified section in metric units, also past a size
+        // without a metric name and an empty pump effect.
+        [Fact]
+        public void EverySimplifiedSectionOfAMetricProjectIsConverted()
+        {
+            Projects.Open(Projects.Network, Projects.Results, "update sizes2 set metric_desc=null where id=4; update pipes_simple set pump_effect=null where start=20");
+            BelsaVia.ConvertMetricImperial.setImperialMetric(false);
+            try
+            {
+                Assert.Equal(3, table.simplePipes.read());
+
+                Assert.Equal(new[] { 41.0, 21, 20 }.Select(f => BelsaVia.ConvertMetricImperial.gpmToLpm(f, true)), table.simplePipes.dt.Rows.Cast<DataRow>().Select(r => (double)r["flow"]));
+            }
+            finally
+            {
+                BelsaVia.ConvertMetricImperial.setImperialMetric(true);
+            }
+        }
+
         // A deleted node's name is free again: given to a fixed flow or PRV, it names a new node
         // that the project holds.
         [Fact]

@@ -116,6 +116,31 @@ connect 12:1 31:0
         }
 
         [Fact]
+        public void APickedSupplyWhoseNodeNameAndPressureHaveNoValueTakesTheNextSupplyName()
+        {
+            Projects.Open();
+            ExternalCommandData data = Session("param 20 \"Node Name\"=\"\"\nparam 20 \"Static Pressure\"=\"\"\nparam 20 \"Supply Name\"=\"Main\"\npick 20\n");
+            foreach (string name in new[] { "Node Name", "Static Pressure" })
+                Doc(data).GetElement(new ElementId(20)).LookupParameter(name).Set((string)null);
+            DalsaVia.appInfo.thisApp = new vCalc.RevitTools();
+
+            // The wizard it ends on is a window, which the pick reports as a message.
+            HACommands.selectSupplyActual("selectSupply");
+            Assert.Equal("SRC", table.nodeNames.checkForExisting(20));
+            Assert.Equal("Main", SqlUtils.executeScalar("select supply_name from src", true));
+        }
+
+        [Fact]
+        public void ACancelledSprinklerPickLeavesNoNewDesignArea()
+        {
+            Projects.Open(Projects.Network);
+            Session();
+
+            HACommands.pickDesignAreaSprinklersActual("pickDesignArea,", null);
+            Assert.Equal(1L, SqlUtils.executeScalar("select count(*) from design_areas", true));
+        }
+
+        [Fact]
         public void AStopEndsTheTraceAndPickingItAgainRemovesIt()
         {
             Projects.Open("update src set node=20");
@@ -215,6 +240,41 @@ connect 12:1 31:0
             Assert.Equal(new long[] { 30 }, DesignAreaExtraction.DesignAreaExtraction.ret.sprinklers.Select(s => s.Id.Value));
             long area = (long)SqlUtils.executeScalar("select id from design_areas where name='Area B' and filled_region_id=50", true);
             Assert.Equal("30 15", SqlUtils.read("select node, min_flow from sprinklers where design_area_id=" + area).Rows.Cast<DataRow>().Select(r => $"{r[0]} {r[1]}").Single());
+        }
+
+        [Fact]
+        public void ADrawnRegionBecomesADesignAreaWhateverRevitsLanguage()
+        {
+            Projects.Open(Projects.Network);
+            ExternalCommandData data = Session();
+            Document doc = Doc(data);
+            var level = doc.Add(new Level(doc, "Level 1", 0), 60);
+            doc.ActiveView.LevelId = level.Id;
+            doc.GetElement(new ElementId(30)).LevelId = level.Id;
+            new DesignAreaExtraction.DesignAreaExtraction().createNewElement();
+
+            // The user draws the region around sprinkler 30 and finishes the sketch in a German Revit.
+            var square = CurveLoop.Create(new List<Curve> { Line.CreateBound(new XYZ(15, -5, 0), new XYZ(25, -5, 0)), Line.CreateBound(new XYZ(25, -5, 0), new XYZ(25, 5, 0)),
+                Line.CreateBound(new XYZ(25, 5, 0), new XYZ(15, 5, 0)), Line.CreateBound(new XYZ(15, 5, 0), new XYZ(15, -5, 0)) });
+            using (var finish = new Transaction(doc, "Skizze beenden"))
+            {
+                finish.Start();
+                FilledRegion.Create(doc, ElementId.InvalidElementId, doc.ActiveView.Id, new[] { square });
+                finish.Commit();
+            }
+            vCalc.Calculations.hydraulicCalculation.setDisableCalcsNoEvent(true);
+            try
+            {
+                var idling = (EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs>)typeof(UIApplication).GetField("Idling", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(data.Application);
+                // Revit's next idle; the wizard that shows the new design area is a window.
+                Exception window = Record.Exception(() => idling(data.Application, new Autodesk.Revit.UI.Events.IdlingEventArgs()));
+                Assert.Contains("vWizard..ctor", window?.StackTrace ?? "");
+            }
+            finally
+            {
+                vCalc.Calculations.hydraulicCalculation.setDisableCalcsNoEvent(false);
+            }
+            Assert.Equal("30", SqlUtils.executeScalar("select group_concat(node) from sprinklers where design_area_id=(select max(id) from design_areas)", true).ToString());
         }
     }
 }

@@ -571,31 +571,32 @@ namespace vCalcData
                     // its stored units, which is why the loop continues.
                     if (ConvertMetricImperial.convert)
                     {
-                        this.DiameterName = (string)row["metricName"];
+                        this.DiameterName = row["metricName"] as string;
                     }
                     else
                     {
-                        this.DiameterName = (string)row["imperialName"];
+                        this.DiameterName = row["imperialName"] as string;
                         continue;
                     }
 
                     if (ConvertMetricImperial.convert)
                     {
                         // Lengths, elevations and velocity use the same feet to metres conversion;
-                        // flow goes from gpm to lpm and every pressure term from psi to bar.
-                        this.PipeLength = ConvertMetricImperial.FtoM(this.PipeLength, false);
-                        this.EQL = ConvertMetricImperial.FtoM(this.EQL, false);
-                        this.Length = ConvertMetricImperial.FtoM(this.Length, false);
-                        this.StartElevation = ConvertMetricImperial.FtoM(this.StartElevation, false);
-                        this.EndElevation = ConvertMetricImperial.FtoM(this.EndElevation, false);
-                        this.Flow = ConvertMetricImperial.gpmToLpm(this.Flow, true);
-                        this.pf = ConvertMetricImperial.psiToBar(this.pf);
-                        this.pe = ConvertMetricImperial.psiToBar(this.pe);
-                        this.StartPressure = ConvertMetricImperial.psiToBar(this.StartPressure);
-                        this.EndPRessure = ConvertMetricImperial.psiToBar(this.EndPRessure);
-                        this.Velocity = ConvertMetricImperial.FtoM(this.Velocity, false);
-                        this.PumpEffect = ConvertMetricImperial.psiToBar(this.PumpEffect);
-                        this.CurveEffect = ConvertMetricImperial.psiToBar(this.CurveEffect);
+                        // flow goes from gpm to lpm and every pressure term from psi to bar. An
+                        // empty value stays empty.
+                        if (row["pipe_length"] != DBNull.Value) this.PipeLength = ConvertMetricImperial.FtoM(this.PipeLength, false);
+                        if (row["eql"] != DBNull.Value) this.EQL = ConvertMetricImperial.FtoM(this.EQL, false);
+                        if (row["length"] != DBNull.Value) this.Length = ConvertMetricImperial.FtoM(this.Length, false);
+                        if (row["start_elevation"] != DBNull.Value) this.StartElevation = ConvertMetricImperial.FtoM(this.StartElevation, false);
+                        if (row["end_elevation"] != DBNull.Value) this.EndElevation = ConvertMetricImperial.FtoM(this.EndElevation, false);
+                        if (row["flow"] != DBNull.Value) this.Flow = ConvertMetricImperial.gpmToLpm(this.Flow, true);
+                        if (row["pf"] != DBNull.Value) this.pf = ConvertMetricImperial.psiToBar(this.pf);
+                        if (row["pe"] != DBNull.Value) this.pe = ConvertMetricImperial.psiToBar(this.pe);
+                        if (row["start_pressure"] != DBNull.Value) this.StartPressure = ConvertMetricImperial.psiToBar(this.StartPressure);
+                        if (row["end_pressure"] != DBNull.Value) this.EndPRessure = ConvertMetricImperial.psiToBar(this.EndPRessure);
+                        if (row["velocity"] != DBNull.Value) this.Velocity = ConvertMetricImperial.FtoM(this.Velocity, false);
+                        if (row["pump_effect"] != DBNull.Value) this.PumpEffect = ConvertMetricImperial.psiToBar(this.PumpEffect);
+                        if (row["curve_effect"] != DBNull.Value) this.CurveEffect = ConvertMetricImperial.psiToBar(this.CurveEffect);
                     }
                 }
             }

@@ -104,8 +104,9 @@ namespace DesignAreaExtraction {
                 // Get the names of all operations that just occurred.
                 IList<string> transactionNames = e.GetTransactionNames();
 
-                // If a TransactionGroup or Transaction just completed.
-                if (transactionNames.Count == 1 && transactionNames[0] == "Finish sketch") {
+                // If a TransactionGroup or Transaction just completed that adds the filled region
+                // (Finish sketch, whose name is in Revit's language).
+                if (transactionNames.Count == 1 && e.GetAddedElementIds().Any(id => theDoc.GetElement(id) is FilledRegion)) {
                     completed = CompletionType.FINISHED;
                 }
             }

@@ -122,11 +122,12 @@ namespace DesignAreaExtraction
             else if (e.Operation == UndoOperation.TransactionCommitted)
             {
                 IList<string> transactions = e.GetTransactionNames();
-                // Only a commit made of the single "Finish sketch" transaction counts as
-                // finishing; other commits leave the state INCOMPLETE.
+                // Only a commit of a single transaction that adds the filled region (Finish sketch,
+                // whose name is in Revit's language) counts as finishing; other commits leave the
+                // state INCOMPLETE.
                 if (transactions.Count == 1)
                 {
-                    if (transactions[0] == "Finish sketch")
+                    if (e.GetAddedElementIds().Any(id => currentDoc.GetElement(id) is FilledRegion))
                     {
                         completed = CompletionType.FINISHED;
                     }

@@ -85,10 +85,7 @@ namespace RevitCmdNameSpace
 
             // Select sprinklers within the design area, and set the parameters in the table.
             vCalc.Calculations.hydraulicCalculation.disableCalcs = true;
-            // The new design area row is inserted before picking, so a cancelled or empty pick
-            // still leaves that row in the table.
             vCalcData.table.designAreas.clearCalcs();
-            long designAreaId = vCalcData.table.designAreas.insert(vCalc.Page05_Area.defaultName, 0);
             try
             {
                 // PickObjects throws when the user cancels, and the catch treats that as "not
@@ -187,7 +184,9 @@ namespace RevitCmdNameSpace
                 }
             }
 
-            // Insert in the table.
+            // Insert in the table. The design area row is added only now, so a cancelled or empty
+            // pick leaves no row behind.
+            long designAreaId = vCalcData.table.designAreas.insert(vCalc.Page05_Area.defaultName, 0);
             vCalcData.table.sprinklers.insert(designAreaId, selectedSprinklerIds, vCalc.Page05_Area.defaultMinFlow, vCalc.Page05_Area.defaultDensity, vCalc.Page05_Area.defaultArea, vCalc.Page05_Area.defaultMinPressure);
 
             // Show the wizard
@@ -413,7 +412,7 @@ namespace RevitCmdNameSpace
             // A blank or whitespace-only Node Name gets the next free SRC name. An existing
             // node-name row for this id is never overwritten, so the table can keep an older name
             // while nn holds the new one.
-            if (revParam != null && revParam.AsString() != "") {
+            if (revParam != null && !string.IsNullOrEmpty(revParam.AsString())) {
                 nn = revParam.AsString();
                 if (nn.Trim().Length == 0) {
                     nn = table.nodeNames.findNextNodeName("SRC");
@@ -455,7 +454,7 @@ namespace RevitCmdNameSpace
             // parameter keeps every table value, including residual pressure, residual flow and
             // hose allowance.
             if (revParam != null) {
-                string s = revParam.AsString().ToLower();
+                string s = (revParam.AsString() ?? "").ToLower();
                 // The unit is taken only from the Static Pressure text and is then applied to all
                 // four values. Text with neither psi nor bar is taken to already be in the
                 // project's units.
@@ -470,19 +469,19 @@ namespace RevitCmdNameSpace
                 // Get the Residual Pressure from the element.
                 revParam = fi.LookupParameter("Residual Pressure");
                 if (revParam != null) {
-                    double.TryParse(revParam.AsString().ToLower().Replace(" psi", "").Replace(" bar", "").Trim(), out rp);
+                    double.TryParse((revParam.AsString() ?? "").ToLower().Replace(" psi", "").Replace(" bar", "").Trim(), out rp);
                 }
 
                 // Get the Residual Flow from the element.
                 revParam = fi.LookupParameter("Residual Flow");
                 if (revParam != null) {
-                    double.TryParse(revParam.AsString().ToLower().Replace(" gpm", "").Replace(" lpm", "").Trim(), out rf);
+                    double.TryParse((revParam.AsString() ?? "").ToLower().Replace(" gpm", "").Replace(" lpm", "").Trim(), out rf);
                 }
 
                 // Get the Hose Allowance from the element.
                 revParam = fi.LookupParameter("Hose Allowance");
                 if (revParam != null) {
-                    double.TryParse(revParam.AsString().ToLower().Replace(" gpm", "").Replace(" lpm", "").Trim(), out ha);
+                    double.TryParse((revParam.AsString() ?? "").ToLower().Replace(" gpm", "").Replace(" lpm", "").Trim(), out ha);
                 }
 
                 // Values labelled psi in a metric project are converted to bar and lpm. Values

@@ -375,8 +375,8 @@ namespace vCalcData
         }
         /// <summary>
         /// Stored values are imperial. When metric display is on, lengths, elevations and velocity
-        /// go to metres, flow to L/min, and pressures to bar; otherwise only the imperial diameter
-        /// name is set.
+        /// go to metres, flow to L/min, and pressures to bar, and an empty value stays empty;
+        /// otherwise only the imperial diameter name is set.
         /// </summary>
         private void convert()
         {
@@ -399,28 +399,28 @@ namespace vCalcData
                     {
                         if (ConvertMetricImperial.convert)
                         {
-                            DiameterName = (string)row["metricName"];
+                            DiameterName = row["metricName"] as string;
                         }
                         else
                         {
-                            DiameterName = (string)row["imperialName"];
+                            DiameterName = row["imperialName"] as string;
                             // The imperial case skips the unit conversions below.
                             continue;
                         }
 
-                        PipeLength = ConvertMetricImperial.FtoM(PipeLength, false);
-                        EQL = ConvertMetricImperial.FtoM(EQL, false);
-                        Length = ConvertMetricImperial.FtoM(Length, false);
-                        StartElevation = ConvertMetricImperial.FtoM(StartElevation, false);
-                        EndElevation = ConvertMetricImperial.FtoM(EndElevation, false);
-                        Flow = ConvertMetricImperial.gpmToLpm(Flow, true);
-                        pf = ConvertMetricImperial.psiToBar(pf);
-                        pe = ConvertMetricImperial.psiToBar(pe);
-                        StartPressure = ConvertMetricImperial.psiToBar(StartPressure);
-                        EndPRessure = ConvertMetricImperial.psiToBar(EndPRessure);
-                        Velocity = ConvertMetricImperial.FtoM(Velocity, false);
-                        PumpEffect = ConvertMetricImperial.psiToBar(PumpEffect);
-                        CurveEffect = ConvertMetricImperial.psiToBar(CurveEffect);
+                        if (row["pipe_length"] != DBNull.Value) PipeLength = ConvertMetricImperial.FtoM(PipeLength, false);
+                        if (row["eql"] != DBNull.Value) EQL = ConvertMetricImperial.FtoM(EQL, false);
+                        if (row["length"] != DBNull.Value) Length = ConvertMetricImperial.FtoM(Length, false);
+                        if (row["start_elevation"] != DBNull.Value) StartElevation = ConvertMetricImperial.FtoM(StartElevation, false);
+                        if (row["end_elevation"] != DBNull.Value) EndElevation = ConvertMetricImperial.FtoM(EndElevation, false);
+                        if (row["flow"] != DBNull.Value) Flow = ConvertMetricImperial.gpmToLpm(Flow, true);
+                        if (row["pf"] != DBNull.Value) pf = ConvertMetricImperial.psiToBar(pf);
+                        if (row["pe"] != DBNull.Value) pe = ConvertMetricImperial.psiToBar(pe);
+                        if (row["start_pressure"] != DBNull.Value) StartPressure = ConvertMetricImperial.psiToBar(StartPressure);
+                        if (row["end_pressure"] != DBNull.Value) EndPRessure = ConvertMetricImperial.psiToBar(EndPRessure);
+                        if (row["velocity"] != DBNull.Value) Velocity = ConvertMetricImperial.FtoM(Velocity, false);
+                        if (row["pump_effect"] != DBNull.Value) PumpEffect = ConvertMetricImperial.psiToBar(PumpEffect);
+                        if (row["curve_effect"] != DBNull.Value) CurveEffect = ConvertMetricImperial.psiToBar(CurveEffect);
                     }
                 }
             }

@@ -385,8 +385,7 @@ namespace vCalcData
 		}
 
 		/// <summary>
-		/// partNumber and SystemPart are ignored here: new rows always get -132 for both. The row
-		/// goes to the shared table.vikingRevitElements.dt, not to this instance's dt.
+		/// The row goes to the shared table.vikingRevitElements.dt, not to this instance's dt.
 		/// </summary>
 		public void Add(long elementId , string desc, long start, long end, double length, double LengthActualFeet, string LengthActualString, long diameter, long direction ,long Id = -1, string roomPart = "", double discharge = 0,
 					long partNumber = 0, long SystemPart = 0,double X = 0, double Y = 0, double Z = 0)
@@ -401,8 +400,8 @@ namespace vCalcData
             newRow["LengthActualString"] = LengthActualString;
             newRow["Diameter"] = diameter;
 			newRow["Direction"] = direction;
-			newRow["PartNumber"] = -132;
-			newRow["SystemPart"] = -132;
+			newRow["PartNumber"] = partNumber;
+			newRow["SystemPart"] = SystemPart;
 			newRow["NozzleId"] = Id;
 			newRow["RoomPart"] = roomPart;
 			newRow["Discharge"] = discharge;
@@ -413,8 +412,7 @@ namespace vCalcData
 		}
 
 		/// <summary>
-		/// Updates the first dt row with the same StartNode/EndNode pair, or adds a new one. A new
-		/// row loses partNumber and SystemPart, because Add writes -132.
+		/// Updates the first dt row with the same StartNode/EndNode pair, or adds a new one.
 		/// </summary>
 		public void Update(long elementId, string desc, long start, long end, double length, double LengthActualFeet, string LengthActualString ,long diameter, long direction,long Id = -1L, string roomPart = "", double discharge = 0,
 							long partNumber = 0, long SystemPart = 0, double X = 0, double Y = 0, double Z = 0)

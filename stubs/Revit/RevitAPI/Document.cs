@@ -157,7 +157,7 @@ namespace Autodesk.Revit.DB
             if (status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
             document.openTransaction = null;
             document.CommittedTransactions.Add(name);
-            document.Application.RaiseDocumentChanged(new Events.DocumentChangedEventArgs(document, document.AddedInTransaction.ToList()));
+            document.Application.RaiseDocumentChanged(new Events.DocumentChangedEventArgs(document, document.AddedInTransaction.ToList()) { TransactionNames = { name } });
             return status = TransactionStatus.Committed;
         }
 

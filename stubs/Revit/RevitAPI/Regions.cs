@@ -61,7 +61,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<CurveLoop> boundaries;
 
-        internal FilledRegion(Document document, ElementId viewId, IList<CurveLoop> boundaries) : base(document, null)
+        internal FilledRegion(Document document, ElementId viewId, IList<CurveLoop> boundaries) : base(document, BuiltInCategory.OST_DetailComponents)
         {
             OwnerViewId = viewId;
             this.boundaries = boundaries.ToList();
