@@ -77,6 +77,36 @@ namespace vList.Tests
         }
 
         [Fact]
+        public void AKeyDescriptionIsReadBackAfterItIsSet()
+        {
+            Projects.New();
+            Select("T-Tee");
+            table.componentKeyPad.read("T-Tee");
+            table.componentKeyPad.readKeys("T-Tee");
+            table.componentKeyPad.KeyDesc = "Tee";
+            Assert.Equal("Tee", table.componentKeyPad.KeyDesc);
+        }
+
+        [Fact]
+        public void AKeyPickedForAComponentKeepsItsDescription()
+        {
+            Projects.New();
+            Select("T-Tee");
+            table.componentKeyPad.read("T-Tee");
+            table.componentKeyPad.KeyDesc = "Tee";
+            table.componentKeyPad.insertDirect("key_default", "NumPad1", "T-Tee");
+            Assert.Equal("Tee:NumPad1", SqlUtils.executeScalar("select desc || ':' || key_default from components_keypad where component_gid='T-Tee'", true));
+        }
+
+        [Fact]
+        public void ResettingTheNotesKeypadKeepsItsKeys()
+        {
+            Projects.New();
+            table.componentKeyPad.cacheReset(SubCategory.eSubCategoryType.Notes);
+            Assert.Equal("Add Piece", table.componentKeyPad.dPad["Multiply"].desc);
+        }
+
+        [Fact]
         public void LoosePartsAreSavedAsAKitOfAnOwnerWithAnApostrophe()
         {
             Projects.New();

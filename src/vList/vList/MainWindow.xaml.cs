@@ -200,7 +200,8 @@ namespace vList
                 lblProject.ToolTip = table.project.ProjectFilePath;
             }
 
-            // Any command-line argument starts the test run here instead of opening a file.
+            // A command-line argument is handed to the test run, which starts only a test its key
+            // names; any other argument, such as the project file that App opens, does nothing there.
             if (Environment.GetCommandLineArgs().Length > 1)
             {
                 Dispatcher.Invoke(() =>

@@ -525,14 +525,14 @@ namespace vListData
         DataRow row;
 
         /// <summary>
-        /// Empties the cached layout in place and rebuilds it. Because the dictionary is cleared
-        /// rather than replaced, static tables referenced from dAll (dMakeon_, dNotes_, dQty_,
-        /// dDefault and others) are emptied too. buildKeyPad then returns them empty, since it
-        /// neither rebuilds nor re-reads them.
+        /// Empties the cached layout in place and rebuilds it. The static tables referenced from
+        /// dAll (dMakeon_, dNotes_, dNotesThread_, dQty_, dDefault and the length layouts) are
+        /// shared by every instance and not read from the database, so they are kept as they are.
         /// </summary>
         public void cacheReset(SubCategory.eSubCategoryType cType)
         {
-            dAll[cType].Clear();
+            if (!new[] { dMakeon_, dNotes_, dNotesThread_, dQty_, dDefault, dLength_1Char, dLength_3Char }.Contains(dAll[cType]))
+                dAll[cType].Clear();
             buildKeyPad(cType);
         }
 
@@ -637,11 +637,11 @@ namespace vListData
             query += SqlUtils.updateChangeSql();
             SqlUtils.execute(query);
             read(componentGid);
+            readKeys(componentGid);
         }
         /// <summary>
         /// Unlike insert, this keeps the existing gid and does not add the change-tracking SQL.
-        /// Because "replace into" rewrites the whole row, every other column of an existing row
-        /// falls back to its default, and only column and component_gid keep a value.
+        /// An existing row has only this column changed; its other columns keep their values.
         /// </summary>
         public void insertDirect(string column, string value, string componentGid)
         {
@@ -649,7 +649,8 @@ namespace vListData
             var sql1 = "select gid from '" + TableName + "' where component_gid='" + sqlText(componentGid) + "'";
             var val = SqlUtils.executeScalar(sql1, true);
             string guid = val == null ? Guid.NewGuid().ToString() : (string)val;
-            query = $"replace into components_keypad (gid,component_gid,{sqlName(column)}) values ('{sqlText(guid)}','{sqlText(componentGid)}','{value?.Replace("'", "''")}'); ";
+            query = $"insert into components_keypad (gid,component_gid,{sqlName(column)}) values ('{sqlText(guid)}','{sqlText(componentGid)}','{value?.Replace("'", "''")}') " +
+                $"on conflict(gid) do update set {sqlName(column)}=excluded.{sqlName(column)}; ";
             SqlUtils.execute(query);
             read(componentGid);
 
@@ -1022,8 +1023,7 @@ namespace vListData
 
         /// <summary>
         /// All three length types share one static table, chosen by LengthKeyPadType: 1 selects the
-        /// one-character fraction layout, any other value the three-character layout. Clearing one
-        /// of them through cacheReset empties the table for all three.
+        /// one-character fraction layout, any other value the three-character layout.
         /// </summary>
         public void buildLengthKeypad()
         {
