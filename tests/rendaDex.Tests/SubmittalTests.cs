@@ -172,6 +172,17 @@ namespace rendaDex.Tests
         }
 
         [Fact]
+        public void The_bill_of_materials_suffixes_a_reducer_with_its_orifice_in_thousandths_of_an_inch()
+        {
+            // A 2.5 mm orifice feeding a DN 50 pipe is 0.098 in.
+            Project.Open("INSERT INTO Rohrnetz VALUES (3, 4, 25, 2.5, 906, 1020, 0, 2.0, 'Sch40', 0, 60.0, 0.0);" +
+                "INSERT INTO Rohrnetz VALUES (4, 5, 50, 1.0, 903, 1003, 0, 2.0, 'Sch40', 0, 60.0, 0.0);");
+            EvraRen.ProductCatalog.init("OXEO");
+            EvraRen.ProductCatalog.productCatalog.createBillOfMaterial();
+            Assert.Contains("25012-0098", EvraRen.ProductCatalog.productCatalog.bom.Select(b => b.partNumber));
+        }
+
+        [Fact]
         public void A_manual_lockout_valve_is_not_taken_for_the_pilot_line_lockout()
         {
             Project.Open("UPDATE viking SET bom_lockout_valve = 2;");

@@ -607,7 +607,7 @@ namespace ElvoLix
 
                     // Orifice in thousandths of an inch, padded to four digits. For example 2.5 mm
                     // is 0.098 in, giving iLen 98 and the suffix "-0098".
-                    int iLen = (int)(System.Math.Round(ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch(laenge), 3) * 1000);
+                    int iLen = (int)(System.Math.Round(ConvertMetricImperialCAA.convertMetricImperialCAA.MmToInch(laenge, false), 3) * 1000);
                     string combined = partNumber;
                     if (!string.IsNullOrEmpty(partNumber))
                     {
