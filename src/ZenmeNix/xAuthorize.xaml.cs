@@ -33,7 +33,7 @@ namespace ZenmeNix {
 			txtCode.Value = "";
 		}
 		void buttonClose_Click(object sender, System.EventArgs e) {
-			System.Diagnostics.Process.Start(configCommon.downloadUrl);
+			goToUrl.go(configCommon.downloadUrl);
 		}
 		void btnBack_Click(object sender, System.EventArgs e) {
 			NavigationService.Navigate(new xTerms());

@@ -32,10 +32,10 @@ namespace ZenmeNix {
             xMainWindow.mainWindow.DialogResult = true;
         }
         private void buttonContactUs(object sender, RoutedEventArgs e) {
-            System.Diagnostics.Process.Start("https://portal.example/contact");
+            BelsaVia.goToUrl.go("https://portal.example/contact");
         }
         private void buttonResourses(object sender, RoutedEventArgs e) {
-            System.Diagnostics.Process.Start("https://portal.example/resources");
+            BelsaVia.goToUrl.go("https://portal.example/resources");
         }
     }
 }

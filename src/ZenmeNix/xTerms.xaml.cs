@@ -20,13 +20,9 @@ namespace ZenmeNix
             btnNext.Text = res.Str("Accept");
             btnView.Text = res.Str("View");
             cbxAcceptTerms.Content = res.Str("I accept the terms and conditions.");
-            // The relative path resolves against the current working directory, not the setup's
-            // folder.
-            string fn = @".\Viking terms and conditions.rtf";
+            string fn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Viking terms and conditions.rtf");
             if (File.Exists(fn)) {
-                // File.Exists was checked just before, so OpenOrCreate here opens the existing
-                // file.
-                using (FileStream fileStream = new FileStream(fn, FileMode.OpenOrCreate)) {
+                using (FileStream fileStream = new FileStream(fn, FileMode.Open, FileAccess.Read)) {
                     TextRange range = new TextRange(richTB.Document.ContentStart, richTB.Document.ContentEnd);
                     range.Load(fileStream, System.Windows.DataFormats.Rtf);
                     fileStream.Close();
@@ -58,7 +54,7 @@ namespace ZenmeNix
             }
         }
         void btnView_Click(object sender, EventArgs e) {
-            System.Diagnostics.Process.Start(@".\Viking terms and conditions.rtf");
+            System.Diagnostics.Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Viking terms and conditions.rtf")) { UseShellExecute = true });
         }
     }
 }
