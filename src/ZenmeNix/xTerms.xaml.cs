@@ -54,7 +54,7 @@ namespace ZenmeNix
             }
         }
         void btnView_Click(object sender, EventArgs e) {
-            System.Diagnostics.Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Viking terms and conditions.rtf")) { UseShellExecute = true });
+            BelsaVia.goToUrl.go(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Viking terms and conditions.rtf"));
         }
     }
 }
